@@ -1,0 +1,19 @@
+using AddinInterfaces.Constants;
+using AddinInterfaces.Interfaces;
+using AddinAPI;
+using AddinMenu.Ctrls;
+using AddinMenu.Helpers.DrillDownHelper;
+using AddinMenu.Properties;
+using AddinInterfaces.Models;
+
+namespace AddinMenu.MenuHandlers.DrillDown;
+
+/// <summary>
+/// Shared base for the favourite-slot buttons; it adds nothing to DrillDownByPivot.
+/// </summary>
+public abstract class DrillDownButtonBase : DrillDownByPivot
+{
+    protected DrillDownButtonBase()
+    {
+    }
+}

@@ -1,0 +1,13 @@
+namespace AddinMenu.MenuHandlers.DrillDown
+{
+    /// <summary>
+    /// Shared base for drill-downs that work through pivot sheets.
+    /// </summary>
+    public abstract class DrillDownByPivotBase : DrillDownBase
+    {
+        protected DrillDownByPivotBase()
+        {
+
+        }
+    }
+}

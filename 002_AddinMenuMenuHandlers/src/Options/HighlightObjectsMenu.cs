@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Interfaces.Highlight;
+using AddinMenu.MenuHandlers.Reports.Functions;
+using AddinMenu.Properties;
+using AddinAPI;
+using Talvezo.DotNet.Utils;
+using Talvezo.DotNet.Utils.Logging;
+using Talvezo.DotNet.WinUtils;
+using Talvezo.DotNet.WinUtils.WinForms;
+using ExcelExtensions;
+
+namespace AddinMenu.MenuHandlers.Options
+{
+    [MenuHandler(Names = new[] { "highlight_objects" })]
+    class HighlightObjectsMenu : FunctionBase
+    {
+        private readonly Timer _highlightTimer = new Timer();
+        private EventHandler _elapsedCallback;
+
+        private const int HighlightTimerIntervalInMiliSec = 3000;
+
+        // Closes the timer when the handler ends so a pending tick cannot fire afterwards.
+        public override void End()
+        {
+            base.End();
+
+            WinFormsTimer.SafeClose(_highlightTimer);
+        }
+
+        protected override AnalyticsData Analytics(ICallContext context)
+        {
+            return new AnalyticsDataExcel(AnalyticsConstants.HIGLIGHT_OBJECTS_RIBBON, context);
+        }
+
+        public async override Task Do(ICallContext context)
+        {
+            LogHelper.Info("highlight_objects");
+
+            try
+            {
+                Ctrl.API.SendTrackAnalytics(Analytics(context), context.Cts.Token);
+
+                await Ctrl.HighlightObjectsManager.HighlightObjects(context, GetObjectsToHighlightFromActiveSheet(context));
+
+                _highlightTimer.Interval = HighlightTimerIntervalInMiliSec;
+                // The callback captures this call's context so the removal step acts on the same
+                // document that was highlighted.
+                _elapsedCallback = async (sender, args) => await OnHighlightTimerElapsedWithContext(sender, args, context);
+                _highlightTimer.Tick += _elapsedCallback;
+                WinFormsTimer.SafeEnable(_highlightTimer, true);
+
+                await Ctrl.UI.BeginOperation();
+            }
+            catch (Exception e)
+            {
+                e.LogExceptionError("highlight_objects");
+            }
+        }
+
+        // Never throws; on any failure, or with no active workbook or sheet, the list it returns
+        // is empty and the error is logged.
+        private List<IHighlightObject> GetObjectsToHighlightFromActiveSheet(ICallContext context)
+        {
+            List<IHighlightObject> objectsToHighlight = new List<IHighlightObject>();
+            try
+            {
+                var sheetName = context.RunningApp.Document.AsWorkbook()?.ActiveSheet?.Name;
+                objectsToHighlight.AddRange(Ctrl.HighlightObjectsManager.GetObjectsToHighlight(context, sheetName));
+            }
+            catch (Exception e)
+            {
+                e.LogExceptionError($"{this.GetType().Name}.GetObjectsToHighlightFromActiveSheet");
+            }
+
+            return objectsToHighlight;
+        }
+
+        private async Task OnHighlightTimerElapsedWithContext(object sender, EventArgs args, ICallContext context)
+        {
+            try
+            {
+                // Stopping the timer first makes the removal a one-shot, three seconds after
+                // highlighting.
+                WinFormsTimer.SafeEnable(_highlightTimer, false);
+
+                // Unsubscribing keeps a later run from stacking a second handler on the same Tick
+                // event.
+                if (_elapsedCallback != null)
+                    _highlightTimer.Tick -= _elapsedCallback;
+
+                // Resumes on the UI synchronization context before touching the sheet's highlight
+                // state.
+                await Ctrl.UI.SynchronizationContext;
+
+                // The object list is recomputed from whichever sheet is active now, not the list
+                // that was highlighted.
+                await Ctrl.HighlightObjectsManager.RemoveHighlightFromObjects(context, GetObjectsToHighlightFromActiveSheet(context));
+            }
+            finally
+            {
+                // Runs even when removal throws, pairing with the BeginOperation started in Do.
+                Ctrl.UI.EndOperation();
+            }
+        }
+
+        public override Bitmap GetBitmap(ICallContext context) => Resources.OutsideBorders_16x16;
+
+        public override string GetLabel(ICallContext context)
+        {
+            return Ctrl.RM.GetString("Borders");
+        }
+
+    }
+}

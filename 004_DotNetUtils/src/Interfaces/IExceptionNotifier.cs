@@ -1,0 +1,11 @@
+using System;
+
+namespace DotNetUtils.Interfaces;
+
+/// <summary>
+/// Receives exceptions to be reported.
+/// </summary>
+public interface IExceptionNotifier
+{
+	void Notify(Exception e);
+}

@@ -1,0 +1,134 @@
+using AddinInterfaces.Draw;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Widgets;
+using AddinManagers;
+using AddinManagers.Notifications;
+using ExcelExtensions;
+using Talvezo.DotNet.Utils;
+using Talvezo.DotNet.Utils.Interface;
+using Talvezo.DotNet.Utils.Logging;
+using Talvezo.DotNet.WinUtils;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace TelteBex
+{
+    public partial class ExcelAddinManager : AddinManager, IExceptionNotifier
+    {
+        #region Nested type: AddinNotificationSink
+
+        private sealed partial class AddinNotificationSink : INotificationEventSink
+        {
+
+            private Dictionary<string, List<Widget>> MetricFiles()
+            {
+                // Files that have no metric widgets are left out. The result holds only files with
+                // at least one metric widget.
+                return OpenFiles().Select(file => (file, FileMetrics(file)))
+                    .Where(f => f.Item2.Count > 0).ToDictionary(f => f.Item1, f => f.Item2);
+            }
+
+            private List<Widget> FileMetrics(string file)
+    {
+    return _manager.Widgets.For(file).GetWidgetsByFileName(file).Values.Where(w=>WidgetHelpers.IsMetric(w.Config)).ToList();
+    }
+
+    private static string Key(int templateId)
+    {
+    return templateId.ToString(CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Nulls are dropped first. If all inputs are null, DefaultIfEmpty yields one null, so the
+    /// result is null. For example, Max(null, 3, 7) is 7.
+    /// </summary>
+    private static long? Max(params long?[] values) => values.Where(v => v.HasValue).DefaultIfEmpty().Max();
+    }
+
+    #endregion
+
+        public async Task<Widget> RefreshTableAsync(CallContext context, string id, bool table)
+        {
+            if (table)
+            {
+                var addOrUpdateAsync = await ControlObjects.TablesData.AddOrUpdate(context, id, true).ConfigureAwait(false);
+                var widget = addOrUpdateAsync;
+                // The ConfigureAwait(false) above leaves this method on a pool thread. This await
+                // goes back to the UI context before the workbook is touched.
+                await ControlObjects.UI.SynchronizationContext;
+
+                if (widget != null)
+                {
+                    var firstTableCellIfExists = WidgetDraw.GetFirstTableCellIfExists(context.RunningApp.Document.AsWorkbook(), widget.ListName);
+                    if (firstTableCellIfExists != null)
+                    {
+                        ControlObjects.Draw.Draw(context, widget, firstTableCellIfExists.TryGetParentSheetName(), firstTableCellIfExists.TryGetAddress());
+                    }
+                    else
+                    {
+                        LogHelper.Error("Error drawing -> can't find cell/table " + widget.ListName);
+                    }
+                }
+
+                return widget;
+            }
+
+            // Clears cached caller info before the function refresh, so recalculation doesn't use
+            // stale callers.
+            ControlObjects.CallerInfoProvider?.ClearCache();
+
+            var addOrUpdate2Async = await ControlObjects.FunctionsData.AddOrUpdate(context, id, false).ConfigureAwait(false);
+            var function = addOrUpdate2Async;
+            await ControlObjects.UI.SynchronizationContext;
+
+            function?.ForceFunctionRecals(context.RunningApp, ControlObjects.NameRangesManager);
+
+            return function;
+        }
+
+        private async Task DriveOpenHandlingForReopenedWorkbook(string localPath)
+        {
+            try
+            {
+                if (string.IsNullOrWhiteSpace(localPath)) return;
+                // Replay needs the concrete ExcelEvents. With any other event source, the method
+                // returns quietly.
+                if (_events is not ExcelEvents excelEvents) return;
+                if (_openReplayedByPath.ContainsKey(localPath))
+                {
+                    LogHelper.Warn("DriveOpenHandlingForReopenedWorkbook -> already replayed open handling for this file and the switch fired again; the downloaded version is still not Windows-compatible. Not replaying, to avoid a switch loop");
+                    return;
+                }
+
+                var workbook = TryFindOpenWorkbook(localPath);
+                if (workbook == null)
+                {
+                    LogHelper.Warn("DriveOpenHandlingForReopenedWorkbook -> reopened workbook not present yet; open handling not driven");
+                    return;
+                }
+
+                // If widgets are already registered for this path, the open handling has already
+                // run, and replaying it would load the widgets twice.
+                if (ControlObjects.WP.Widgets.For(localPath).Count > 0)
+                {
+                    LogHelper.Info("DriveOpenHandlingForReopenedWorkbook -> registry already populated; nothing to drive");
+                    return;
+                }
+
+                // The path is marked before the await, so a second switch that fires while the
+                // open handling is still running sees the mark and returns early. Each file is
+                // replayed at most once.
+                _openReplayedByPath[localPath] = true;
+                await excelEvents.DriveWorkbookOpen(workbook, "os-switch-reopen");
+            }
+            catch (Exception ex)
+            {
+                // Errors are logged and swallowed, so a failed replay never reaches the caller.
+                ExceptionUtils.LogExceptionError(ex, "DriveOpenHandlingForReopenedWorkbook");
+            }
+        }
+    }
+}

@@ -1,0 +1,490 @@
+using AddinAPI;
+using TelteBex.AddinDetectors;
+using TelteBex.AddinErrors2;
+using TelteBex.AddinErrorsTesters;
+using TelteBex.AddinErrorsTesters.FilterValuesTesters;
+using TelteBex.Adapters.Storage.TableFilterStorageServer;
+using TelteBex.Analytics;
+using TelteBex.AppsTesters;
+using TelteBex.AutoFunctions;
+using TelteBex.BackgroundJobs;
+using TelteBex.BackgroundJobs.SquashFileVersionsJob;
+using TelteBex.Binding;
+using TelteBex.BusinessLogic.DataStorage;
+using TelteBex.BusinessLogic.EventRaiseData;
+using TelteBex.BusinessLogic.Events;
+using TelteBex.BusinessLogic.Events.DataRefreshProgress;
+using TelteBex.BusinessLogic.Events.DataStatus;
+using TelteBex.Conditioning;
+using TelteBex.Conditioning.Configurations.ConditionQuery;
+using TelteBex.Conditioning.FormattingSnapshot;
+using TelteBex.Config;
+using TelteBex.Containers.TabsContainer;
+using TelteBex.DataImporters.Datasets;
+using TelteBex.DatasetPermissions;
+using TelteBex.Default.Interfaces;
+using TelteBex.Default.PubSubs;
+using TelteBex.ExcelMode;
+using TelteBex.Exceptions;
+using TelteBex.FileCopy;
+using TelteBex.FileSave;
+using TelteBex.FileTabs;
+using TelteBex.Forgetters;
+using TelteBex.FunctionWidgets;
+using TelteBex.FunctionWidgetsControllers;
+using TelteBex.FunctionWidgetsControllers.EalerCalculator;
+using TelteBex.FunctionWidgetsControllers.EExPath;
+using TelteBex.FunctionWidgetsControllers.Registration.New;
+using TelteBex.FunctionWidgetsEvents;
+using TelteBex.FunctionWidgetsService;
+using TelteBex.GrowingFormulaImproved;
+using TelteBex.Importer;
+using TelteBex.Interfaces.AttachmentsMenu;
+using TelteBex.Interfaces.Automigration;
+using TelteBex.Interfaces.Container;
+using TelteBex.Interfaces.DataConnection;
+using TelteBex.Interfaces.EventSubscriptions.OnPasteCutEvents;
+using TelteBex.Interfaces.ExportDrTableFilterAndGlobalComment;
+using TelteBex.Interfaces.IO;
+using TelteBex.Interfaces.Messages;
+using TelteBex.Interfaces.ModalsSystem;
+using TelteBex.Interfaces.Popups;
+using TelteBex.Interfaces.Refresh;
+using TelteBex.Interfaces.RowsInsertion;
+using TelteBex.Lock;
+using TelteBex.M2mControllers;
+using TelteBex.Messages.DRFunctionParsingMessages;
+using TelteBex.Model;
+using TelteBex.Model.FileDateVersions;
+using TelteBex.Models.WidgetDocProperties;
+using TelteBex.Modules.DuplicateRows;
+using TelteBex.MultiSheetDragAndDrop;
+using TelteBex.NewAddon.IO;
+using TelteBex.PublicDataRaiser;
+using TelteBex.RangeSelectorHelper;
+using TelteBex.Refresh;
+using TelteBex.RefreshParams;
+using TelteBex.Reporting;
+using TelteBex.Services;
+using TelteBex.Services.BE;
+using TelteBex.Services.CacheII;
+using TelteBex.Services.ExportDrTableFilterAndGlobalComment;
+using TelteBex.Services.Permissions;
+using TelteBex.Settings;
+using TelteBex.Shapes;
+using TelteBex.Sheets;
+using TelteBex.Sorting;
+using TelteBex.TemplateOpenFileFlow;
+using TelteBex.TemplatesAPI;
+using TelteBex.Upgrade;
+using TelteBex.ValidationFunctionality.Finance;
+using TelteBex.WidgetData;
+using TelteBex.Widgets.DataContracts.UpdatesOnWidgets;
+using AddinErrorsManager;
+using AddinExcelMenu;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Interfaces.DidYouKnow;
+using AddinInterfaces.Interfaces.GlobalComment.Container;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Errors;
+using AddinInterfaces.Models.Widgets.FormattingSnapshot;
+using AddinManagers;
+using Talvezo.DotNet.CanonicalModel;
+using Talvezo.DotNet.Constants;
+using Talvezo.DotNet.ExtensionsMethods;
+using Talvezo.DotNet.Model.Dialogs;
+using Talvezo.DotNet.Utils;
+using Talvezo.DotNet.Utils.Extensions;
+using Talvezo.DotNet.Utils.Interface;
+using Talvezo.DotNet.Utils.Logging;
+using Talvezo.DotNet.WinUtils;
+using ValsaNix;
+using ValsaNix.Constants;
+using ValsaNix.Controls;
+using ValsaNix.Exceptions;
+using ValsaNix.Extensions;
+using ValsaNix.Functions;
+using ValsaNix.Localization;
+using ValsaNix.Models.ModalDialog.Implementations;
+using ValsaNix.MVP.Forgetters;
+using ValsaNix.MVP.Views.AttachmentsMenu;
+using ValsaNix.MVP.Views.ExportDrTableFilterAndGlobalComment;
+using ValsaNix.MVP.Views.ModalDialog.Properties;
+using ValsaNix.MVP.Views.ModalsSystem;
+using ValsaNix.PublishToDatawarehouse.Impl;
+using ValsaNix.PublishToDatawarehouse.Interfaces;
+using ValsaNix.Utils;
+using ValsaNix.WidgetEvents;
+using ValsaNix.WidgetEvents.NameCleanup;
+using ValsaNix.Widgets;
+using ValsaNix.Widgets.Representation;
+using WELRAREX;
+using WELRAREX.Client;
+using WELRAREX.Client.Model;
+using WELRAREX.Models;
+using DRMigration.DontMessWithMyNames.FileConversion;
+using ZaldeNia;
+using ZaldeNia.Controllers;
+using ZaldeNia.Helpers;
+using ZaldeNia.Interface;
+using ZaldeNia.Localization;
+using ZaldeNia.Model.DrEnums;
+using ZaldeNia.Utils;
+using ExcelExtensions;
+using ExcelExtensions.BulkCellClear;
+using ExcelExtensions.CellFormatRange;
+using ExcelExtensions.Extensions;
+using ExcelExtensions.ExcelUtils;
+using ExcelExtensions.Formulas;
+using ExcelExtensions.Workbooks;
+using ExcelExtensions.Workbooks.Interfaces;
+using ExcelExtensions.Workbooks.ObjectSwitcher;
+using ExcelExtensions.Workbooks.VersionManager;
+using ExcelExtensions.Wrapper;
+using ExcelNumberFormat;
+using ExcelNumberFormat.Parsing.Custom;
+using HiddenValueMarker.Contracts;
+using HiddenValueMarker.Implementations;
+using log4net;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Office.Interop.Excel;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Security.Authentication;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Timers;
+using System.Web;
+using System.Web.UI;
+using System.Windows.Forms;
+
+namespace TelteBex
+{
+    /// <summary>
+    /// Coordinates opening a workbook with the add-in: loads server data, filters and functions,
+    /// checks for errors, and restores event publishing once the open is done.
+    /// </summary>
+    public class ExcelAddinManager : AddinManager, IExceptionNotifier
+    {
+        /// <summary>
+        /// Returns false when the open is skipped or stopped early, and true once the full flow has
+        /// run. The finally block also runs when a step ends early or fails, so refresh
+        /// finalization, the after-load raise and re-enabling events are never skipped after the
+        /// try is entered.
+        /// </summary>
+        public async Task<bool> HandleWorkbookOpen(
+                    IAddinExecutionContext context,
+                    AddinAnalytics analytics)
+        {
+            if (context is null)
+            {
+                return false;
+            }
+
+            if (!IsLoggedIn())
+            {
+                return false;
+            }
+
+            // Resumes on the captured synchronization context before touching Excel objects. Each
+            // later await that uses ConfigureAwait(false) is followed by another await of this
+            // context for the same reason.
+            await SynchronizationContext;
+
+            LoadHandler loadHandler = GetLoadHandler(context);
+
+            try
+            {
+                try
+                {
+                    // Widget and filter events stay off while the workbook's state is rebuilt, so
+                    // the loading steps cannot trigger handlers. The finally block turns them back
+                    // on, and any step added here has to keep that pairing.
+                    WidgetEventsPublisher.EnableWidgetEvents = false;
+                    FilterEventsPublisher.EnableFilterEvents = false;
+
+                    var excelApp = context.RunningApp.App.AsExcelApp();
+
+                    await loadHandler.OnBegin();
+
+                    LogHelper.Info($"HandleDocumentOpen -> calc mode={excelApp.Calculation}");
+
+                    var workbook = context.RunningApp.Document.AsWorkbook();
+
+                    try
+                    {
+                        _sheets[workbook.FullName] = workbook.TryGetWorksheetsNames();
+                    }
+                    catch (Exception ex2)
+                    {
+                        ExceptionUtils.LogExceptionError(ex2, description: "HandleDocumentOpen --> TryGetWorksheetsNames");
+                    }
+
+                    // DR-8055 Cleanup  duplicate names from sheet as soon as possible
+                    var duplicateNameCleanupUserChoice = TryPromptForNameCleanup(context, workbook);
+
+                    BeginRefresh(context);
+
+                    if (duplicateNameCleanupUserChoice != null)
+                    {
+                        RunNameCleanup(context, workbook, duplicateNameCleanupUserChoice.Value);
+                    }
+
+                    try
+                    {
+                        // The value is read and then discarded. Any exception thrown while reading
+                        // it is caught by the handler below, before the copy step runs.
+                        _ = context.File.LocalPath;
+
+                        if (context.File.WorkbookCopyNeeded)
+                        {
+                            LogHelper.Info($"WorkbookCopyNeeded=true => Saving local path as {context.File.LocalPath}");
+                            workbook.SaveCopyAs(context.File.LocalPath);
+                        }
+                    }
+                    catch (Exception ex2)
+                    {
+                        ExceptionUtils.LogExceptionError(ex2, description: "HandleDocumentOpen --> Saving local path.");
+                    }
+
+                    InitProperties(context.RunningApp);
+
+                    LogHelper.Info($"HandleWorkbookOpen -> {context.FilePath}. ShowEmptyCellsErrors={DataStorage.IsShowEmptyCellsErrors(workbook)}");
+
+                    try
+                    {
+                        ControlObjects.DynamicRangesData?.MigratePreserveStaticValues(context); // DR-45468 MigratePreserveStaticValues on workbook open
+                    }
+                    catch (Exception ex2)
+                    {
+                        ExceptionUtils.LogExceptionError(ex2, description: "DR-45468 MigratePreserveStaticValues on workbook open");
+                    }
+
+                    // DR functions use cached values while the server load runs, and the flag is
+                    // cleared right after it. If the load throws, the flag is not reset here,
+                    // because the outer catch skips that line.
+                    ControlObjects.CachedSettingsManager.SetIsUsingCachedValuesForDrFunctions(context.FilePath, true);
+
+                    var loadFileResult = await LoadFileDataFromServer(context, analytics).ConfigureAwait(false);
+                    await SynchronizationContext;
+
+                    ControlObjects.CachedSettingsManager.SetIsUsingCachedValuesForDrFunctions(context.FilePath, false);
+                    ControlObjects.DataErrorsAPI.ClearAll(context.FilePath);
+
+                    // Stops the open only when the load failed with no internet connection, when
+                    // the open was cancelled, or when the user is no longer logged in. Other load
+                    // failures continue with whatever data exists locally.
+                    if ((!loadFileResult.Success && loadFileResult.HttpResult != null && !loadFileResult.HttpResult.HasInternetConnection()) ||
+                        context.Cts.IsCancellationRequested ||
+                        !IsLoggedIn())
+                    {
+                        return false;
+                    }
+
+                    // When the document is switched to another version, the reopened workbook is
+                    // handled by its own open flow, so this one returns false.
+                    if (await SwitchDocumentAccordingToOsIfNeeded(context))
+                    {
+                        LogHelper.Info($"HandleWorkbookOpen -> file {context.File.LocalPath} switched to win version");
+                        await DriveOpenHandlingForReopenedWorkbook(context.FilePath);
+                        return false;
+                    }
+
+                    LogHelper.Info($"HandleWorkbookOpen -> Loading widget configs  -> {context.FilePath}");
+
+                    await TemplatesAPI.GetSchemas(context).ConfigureAwait(false);
+
+                    await SynchronizationContext;
+
+                    // ShouldEnd is checked again after each long await, because the user or the
+                    // workbook state can change while the flow is suspended.
+                    if (ShouldEnd(context))
+                    {
+                        return false;
+                    }
+
+                    var widgetConfigs = DataStorage.LoadWidgetConfigs(workbook);
+
+                    var schemas = await LoadTablesAndFunctions(context, widgetConfigs).ConfigureAwait(false);
+
+                    await SynchronizationContext;
+
+                    if (ShouldEnd(context))
+                    {
+                        return false;
+                    }
+
+                    try
+                    {
+                        try
+                        {
+                            // When FunctionsData is null, a completed task is awaited instead. A
+                            // failure in this step is logged only, and the finally block puts
+                            // execution back on the captured context either way.
+                            await (ControlObjects.FunctionsData?.AutoAddAllFunctions(context) ?? Task.CompletedTask).ConfigureAwait(false);
+                        }
+                        catch (Exception ex2)
+                        {
+                            ExceptionUtils.LogExceptionError(ex2, description: "HandleDocumentOpen --> AutoAddAllFunctions");
+                        }
+                    }
+                    finally
+                    {
+                        await SynchronizationContext;
+                    }
+
+                    if (ShouldEnd(context))
+                    {
+                        return false;
+                    }
+
+                    LogHelper.Info("HandleWorkbookOpen -> RaiseFileBeforeLoad.");
+                    // Raised after tables, functions and auto-added functions are loaded, and
+                    // before filters are restored.
+                    GlobalEventsPublisher.RaiseFileBeforeLoad(context);
+
+                    UiContext.InvalidateRibbon();
+
+                    context.File.IsReadOnly = workbook.ReadOnly;
+                    LogHelper.Info($"HandleWorkbookOpen -> IsReadOnly {context.File.IsReadOnly}.");
+                    context.File.ReportOpen(true);
+
+                    LogHelper.Info("HandleWorkbookOpen -> LoadTableFilters.");
+
+                    // Table filters are loaded before global filters, and both use the schemas
+                    // that GetSchemas cached earlier.
+                    await TableFilterStorage.LoadFilters(context, TemplatesAPI.GetSchemasFromCache()).ConfigureAwait(false);
+                    await SynchronizationContext;
+
+                    LogHelper.Info("HandleWorkbookOpen -> Start with global filters.");
+                    await GlobalFilterStorage.LoadFilters(context, TemplatesAPI.GetSchemasFromCache()).ConfigureAwait(false);
+                    await SynchronizationContext;
+
+                    LogHelper.Info("End with global filters.");
+
+                    if (ShouldEnd(context))
+                    {
+                        return false;
+                    }
+
+                    LogHelper.Info("HandleWorkbookOpen -> LoadRibbonFilters");
+
+                    var ribbonFilters = DataStorage.LoadRibbonFilters(workbook);
+                    // An empty or null set falls back to an empty RibbonFilters, so later steps
+                    // always get a non-null object. Only the valid entries are added to the file.
+                    var ribbonFilterObjects = !CollectionUtils.IsNullOrEmpty(ribbonFilters) ? ribbonFilters.ValidOnly : new RibbonFilters();
+                    context.File.AddRibbonFilters(context, ribbonFilterObjects);
+
+                    var functionWidgets = Widgets.For(context).GetFunctionWidgetsByFileName(context.FilePath, false);
+
+                    if (ShouldEnd(context))
+                    {
+                        return false;
+                    }
+
+                    // Binds the unfiltered ribbonFilters collection, not the ValidOnly subset
+                    // added above, so it may receive null.
+                    BindRibbonFilters(functionWidgets, ribbonFilters);
+
+                    if (ShouldEnd(context))
+                    {
+                        return false;
+                    }
+
+                    await SynchronizationContext;
+
+                    if (ShouldEnd(context))
+                    {
+                        return false;
+                    }
+
+                    if (AddinUtils.GetLocalConfig().PrintAllAddins)
+                    {
+                        PrintAllAddins();
+                    }
+
+                    TryDetectAndCorruptTalvezoOfficeJs(false);
+                    PrintRunningExcels();
+
+                    if (_hasTalvezoOfficeJs)
+                    {
+                        ControlObjects.API.SendTrackAnalytics(new AnalyticsDataExcel(AnalyticsConstants.COM_JS_WINDOWS_CONFLICT, context), context.Cts.Token);
+
+                        LogHelper.Error($"TalvezoOfficeJS detected!");
+
+                        // The resolver may be missing, so the warning falls back to a fixed
+                        // message. Errors of this type are cleared before the new one is added, so
+                        // there is at most one conflict error per file.
+                        var errorResolver = _dataErrorsTester.GetByName("ConflictingAddins");
+
+                        var error = new DataError(DataErrorType.ConflictingAddinsErr, context.FilePath)
+                        {
+                            Resolver = errorResolver
+                        };
+                        ControlObjects.DataErrorsAPI.ClearAllForType(context.FilePath, DataErrorType.ConflictingAddinsErr);
+                        ControlObjects.DataErrorsAPI.Add(error);
+
+                        ControlObjects.Alerts.WarnMessage(errorResolver?.HelpString(error) ?? "Conflicting add-ins were detected.", title: "Conflicting Add-ins Detected");
+                    }
+                    else
+                    {
+                        // Clears any conflict error left from an earlier check once no conflict is
+                        // detected.
+                        ControlObjects.DataErrorsAPI.ClearAllForType(context.FilePath, DataErrorType.ConflictingAddinsErr);
+                    }
+
+                    // Data protection checks run only for a direct open or a file copy. The same
+                    // two sources decide whether FileAfterOpen is raised in the finally block.
+                    var isProtectDrData = (context.AppEventSource == ApplicationEvents.DocumentOpen) || (context.AppEventSource == ApplicationEvents.FileCopy);
+                    await _dataErrorsTester.RunAll(context, isProtectDrData).ConfigureAwait(false);
+                    await SynchronizationContext;
+                }
+                catch (Exception ex2)
+                {
+                    ExceptionUtils.LogExceptionError(ex2, description: $"HandleWorkbookOpen file={context.FilePath}");
+                }
+            }
+            finally
+            {
+                LogHelper.Info("HandleWorkbookOpen finally.");
+                // Turns off the zero-when-missing mode on every exit path. Nothing in this method
+                // turns it on.
+                CustomFunctionsInterface.ReturnZeroWhenMissingMode(false);
+                FinalizeRefresh(context);
+
+                RaiseAfterLoad(context);
+                loadHandler.OnEnd();
+
+                WidgetEventsPublisher.EnableWidgetEvents = true;
+                FilterEventsPublisher.EnableFilterEvents = true;
+
+                if ((context.AppEventSource == ApplicationEvents.DocumentOpen) ||
+                    (context.AppEventSource == ApplicationEvents.FileCopy))
+                {
+                    // FileAfterOpen is raised on the UI synchronization context, after the events
+                    // are re-enabled above.
+                    await context.UI.SynchronizationContext;
+
+                    LogHelper.Info("HandleWorkbookOpen ApplicationEvents.Open.");
+                    GlobalEventsPublisher.RaiseFileAfterOpen(context);
+                }
+
+                // Invalidates the ribbon a second time so it shows the final state, including
+                // after an early exit.
+                UiContext.InvalidateRibbon();
+                LogHelper.Info("HandleWorkbookOpen end finally.");
+            }
+
+            return true;
+        }
+    }
+}

@@ -1,0 +1,110 @@
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// The action names are sent as they are in the log_action parameter without URL encoding.
+    /// Changing a value splits the usage history for that action.
+    /// </summary>
+    public static class AnalyticsConstants
+    {
+        /// <summary>
+        /// Presentation add-in actions carry the pp_ prefix so they stay apart from the spreadsheet
+        /// actions of the same name.
+        /// </summary>
+        public static string PP_CONNECT_FILE = "pp_connect_file";
+        public static string PP_FILE_OPEN = "pp_file_open";
+        public static string PP_REFRESH_ALL = "pp_refresh_all";
+        public static string PP_REFRESH_SLIDE = "pp_refresh_slide";
+        public static string PP_LIVE = "pp_live";
+        public static string PP_ADD_OBJECT = "pp_add_object";
+        public static string PP_ADD_TEXT_OBJECT = "pp_add_text_object";
+        public static string PP_REPORT_FILTER = "pp_report_data_filter";
+        public static string PP_REPORT_FILTER_LIST_ONLY = "pp_report_filter_list_only";
+        public static string PP_INSERT_LOGO = "pp_insert_logo";
+
+        /// <summary>
+        /// Spreadsheet add-in actions.
+        /// </summary>
+        public static string CONNECT_FILE = "connect_file";
+        public static string SUBMIT_FINAL = "submit_final";
+        public static string SUBMIT_ADD_PUBLISH = "submit_add_publish";
+        public static string DISCONNECT_FILE = "disconnect_file";
+        public static string REPORT_REFRESH = "report_refresh";
+        public static string REPORT_REFRESH_DATA = "report_refresh_data";
+        public static string REFRESH_TABLES_DATA = "refresh_tables_data";
+        public static string REFRESH_TABLE_DATA = "refresh_table_data";
+        public static string FILE_OPEN = "file_open";
+        public static string PO_GENERATE_LINK = "publish_object_generate_link";
+        public static string GET_LATEST = "get_latest_version";
+        public static string DRILL_DOWN_LIST = "drill_down_list";
+        public static string DRILL_DOWN_GRAPH = "drill_down_graph";
+        public static string REPORT_FILTER = "report_data_filter";
+        public static string REPORT_FILTER_LIST_ONLY = "report_filter_list_only";
+        public static string HORIZONTAL_ANALYSIS = "horizontal_analysis";
+        public static string VERTICAL_ANALYSIS_ABS = "vertical_analysis_abs";
+        public static string VERTICAL_ANALYSIS_POS_NEG = "vertical_analysis_pos_neg";
+        public static string DRILL_DOWN_PIVOT = "drill_down_pivot";
+
+        public static string UPGRADE_VERSION = "upgrade_version";
+        public static string REFRESH_TABLES_FUNCTIONS_DATA = "refresh_tables_and_functions_data";
+
+        /// <summary>
+        /// The constant name and its sent value differ; the value is what gets logged.
+        /// </summary>
+        public static string REFRESH_PARTIAL_FUNCTIONS = "refresh_selected_cells";
+        public static string REFRESH_FILTER_DEPENDENCY = "refresh_filter_dependency";
+
+        public static string ADD_PUBLISH_ITEM_DASHBOARD = "add_publish_item_dashboard";
+        public static string ADD_PUBLISH_ITEM_WIDGET = "add_publish_item_widget";
+
+        public static string DOCUMENT_RESET_PASSWORD = "doc_reset_password";
+        public static string UPDATE_PUBLISHED_WIDGET = "update_published_widget";
+        public static string SPLIT_FILE = "split_file";
+
+        public static string DYNAMIC_RANGE_MANAGE_RIBBON = "dynamic_range_manage_ribbon";
+        public static string DYNAMIC_RANGE_MANAGE_MENU = "dynamic_range_manage_menu";
+        public static string DYNAMIC_RANGE_ADD_MENU = "dynamic_range_add_menu";
+        public static string DYNAMIC_RANGE_ADD_RIBBON = "dynamic_range_add_ribbon";
+        public static string DYNAMIC_RANGE_HELP_RIBBON = "dynamic_range_help_ribbon";
+
+        public static string DYNAMIC_RANGE_SCHEMA_LOAD = "dynamic_range_schema_load";
+        public static string DYNAMIC_RANGE_DATA_LOAD = "dynamic_range_data_load";
+        public static string DYNAMIC_RANGE_SCHEMA_UPDATE = "dynamic_range_schema_update";
+        public static string DYNAMIC_RANGE_RECOVER = "dynamic_range_recover";
+
+
+        /// <summary>
+        /// Sent as log_source; AnalyticsDataExcel and AnalyticsDataPowerPoint each pick one.
+        /// </summary>
+        public static string EXCEL_SOURCE = "excel_addin";
+        public static string POWERPOINT_SOURCE = "powerpoint_addin";
+
+        /// <summary>
+        /// These values hold spaces and a hyphen, and they reach the link without escaping when
+        /// used as an action.
+        /// </summary>
+        public static string EXCEL_RIGHT_PANE_RIBBON = "Right pane - ribbon";
+        public static string EXCEL_RIGHT_PANE_LOGIN = "Right pane - pane login";
+        public static string EXCEL_RIGHT_PANE_LOGOUT = "Right pane - pane logout";
+        
+        public static string EXCEL_RIGHT_PANE_REFRESH = "Right pane - refresh";
+        public static string EXCEL_RIGHT_PANE_REFRESH_SELECTED = "Right pane - refresh selected";
+        public static string EXCEL_RIGHT_PANE_CONNECT_FILE_BUTTON = "Right pane - connect file button";
+        public static string EXCEL_RIGHT_PANE_CONNECT_FILE_ICON = "Right pane - connect file icon";
+        public static string EXCEL_RIGHT_PANE_FILE_SUBMIT = "Right pane - file submit";
+        public static string EXCEL_RIGHT_PANE_FILE_DATE = "Right pane - file date";
+        /// <summary>
+        /// The missing space after the hyphen is part of the logged value, so fixing it would start
+        /// a separate action in the logs.
+        /// </summary>
+        public static string EXCEL_RIGHT_PANE_LEARN_MORE_LINK = "Right pane -learn more link";
+        public static string EXCEL_RIGHT_PANE_DR_IMAGE = "Right pane - pane dr image";
+        public static string EXCEL_RIGHT_PANE_DRILL_LIST = "Right pane - drill list";
+
+        public static string EXCEL_RIGHT_PANE_DRILL_BY_FAVORITES = "Right pane - drill by favorites";
+        public static string EXCEL_RIGHT_PANE_DRILL_BY_CUSTOM = "Right pane - drill by custom";
+        /// <summary>
+        /// Its wording differs from the constant name, and that wording is what gets recorded.
+        /// </summary>
+        public static string EXCEL_RIGHT_PANE_DRILL_DOWN_PIVOT = "Right pane - Pivot was made";
+    }
+}

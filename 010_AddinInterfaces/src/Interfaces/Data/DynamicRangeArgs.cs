@@ -1,0 +1,14 @@
+using System;
+using AddinInterfaces.Models.DynamicRanges;
+using SyncInterfaces.Interfaces.Data;
+
+namespace AddinInterfaces.Interfaces.Data
+{
+    public class DynamicRangeArgs : EventArgs
+    {
+        /// <summary>
+        /// Set to true to make the raiser skip the operation.
+        /// </summary>
+        public bool Cancel { get; set; }
+    }
+}

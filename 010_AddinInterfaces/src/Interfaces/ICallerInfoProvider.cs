@@ -1,0 +1,17 @@
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// The TryGet methods are meant for use while a worksheet function is being evaluated.
+    /// </summary>
+    public interface ICallerInfoProvider
+    {
+        string TryGetCallingFileName();
+        string TryGetCallingCell();
+        string TryGetCallingSheetName();
+
+        /// <summary>
+        /// defaultValue is the fallback when no cached value is available.
+        /// </summary>
+        object TryGetCachedValue(object defaultValue);
+    }
+}

@@ -1,0 +1,96 @@
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Filters;
+using AddinInterfaces.Models.Widgets;
+using DotNetUtils;
+using SyncInterfaces.Models;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// Client for the online finance data service; each call returns its payload together with a
+    /// MultiParamResultHttp describing the HTTP result.
+    /// </summary>
+    public interface IDRApi
+    {
+        Task<(WidgetSchemas, MultiParamResultHttp)> GetOldWidgetSchemas(ICallContext context, WidgetConfigs configs);
+
+        /// <summary>
+        /// The version is downloaded to targetFile; cts lets the caller cancel it.
+        /// </summary>
+        Task<(DownloadedFileData, MultiParamResultHttp)> GetVersion(int versionId, string targetFile, CancellationToken cts);
+        /// <summary>
+        /// Uploads a new version of an existing document; currentVersionId is null when there is no
+        /// known current version.
+        /// </summary>
+        Task<(CreateDocumentResponse, MultiParamResultHttp)> UploadFile(ICallContext context,
+            string localPath, int documentId, string documentVersionGuid, TagsValues tags, bool showInDashboard, int? currentVersionId, string password, AnalyticsData analytics, CancellationToken cts);
+
+        /// <summary>
+        /// Creates a new document; parent is optional.
+        /// </summary>
+        Task<(CreateDocumentResponse, MultiParamResultHttp)> CreateFileBox(
+            string localPath, string documentVersionGuid, string documentName, List<TagConf> tagsConfig, TagsValues tags, bool showInDashboard, int? parent, string password, AnalyticsData analytics, CancellationToken cts);
+
+        Task<(CreateDocumentResponse, MultiParamResultHttp)> GetDocumentData(ICallContext context, string fileNameOnly, string fileGuid, string versionGuid,
+            SyncFileConfig syncFileConfig, AnalyticsData analyticsData);
+
+        /// <summary>
+        /// Global filters and widget filters are passed separately, together with the active
+        /// selector value.
+        /// </summary>
+        Task<(WidgetProcessedData, MultiParamResultHttp)> GetWidgetData(ICallContext context,
+                                                                            Widget widget,
+                                                                            FilterValuesList globalFilters,
+                                                                            FilterValuesList widgetFilters,
+                                                                            Val selector,
+                                                                            AnalyticsData analytics);
+       
+        Task<(DocumentPassword, MultiParamResultHttp)> SetDocumentPassword(ICallContext context, DocumentPassword response, AnalyticsData analytics);
+
+        Task<(WidgetSchema, MultiParamResultHttp)> GetWidgetSchema(ICallContext context, int id, string widgetKey, bool isFunction, bool isNewTable);
+
+        /// <summary>
+        /// useCache lets the caller bypass the filter value cache.
+        /// </summary>
+        Task<(FilterValues, MultiParamResultHttp)> GetWidgetFilterValues(ICallContext context, Widget widget, FilterBase filter,
+            FilterValuesList globalFilters,
+            bool useCache);
+
+        Task<(DrillDownModel, MultiParamResultHttp)> GetWidgetDrillDownData(ICallContext context, int id, int templateId,
+            Val valuesColumn,
+            List<FilterValues> filter,
+            FilterValuesList globalFilters,
+            DrillDownDimensions drilldownFilter,
+            AnalyticsData analytics
+        );
+
+        Task<(LogicalId, MultiParamResultHttp)> GetLogicalId(ICallContext context, int documentVersionId, string sheetName, string coordinate);
+        /// <summary>
+        /// Polls by report, function and version ids, so callers can detect changes on the server.
+        /// </summary>
+        Task<(PollingResponseAddin, MultiParamResultHttp)> AddinPolling(List<int> reportIds, List<int> functionIds, List<int> versionIds, CancellationToken cts);
+
+        Task<(DataSelectors, MultiParamResultHttp)> GetDataSelectors(ICallContext context);
+
+       /// <summary>
+       /// timeTagValue is optional and may be null.
+       /// </summary>
+       Task<(DocumentLite, MultiParamResultHttp)> GetLatestVersionForDocument(ICallContext context, int documentId, long? timeTagValue, AnalyticsData analytics);
+        /// <summary>
+        /// Returns void, so analytics are sent without the caller awaiting a result.
+        /// </summary>
+        void SendTrackAnalytics(AnalyticsData analytics, CancellationToken cts);
+        /// <summary>
+        /// The cache-clearing members are separate from the calls, so callers decide when stale
+        /// schema or filter data is dropped.
+        /// </summary>
+        void DeleteAllCache();
+
+        void ClearWidgetSchemaCache(int id);
+        void DeleteFilterMemoryCache(FilterBase filter);
+        void DeleteAllFilterMemoryCache();
+    }
+}

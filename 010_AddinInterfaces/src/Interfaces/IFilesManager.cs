@@ -1,0 +1,28 @@
+using AddinInterfaces.Models;
+using SyncInterfaces.Models;
+using System.Threading.Tasks;
+namespace AddinInterfaces.Interfaces
+{
+      /// <summary>
+    /// IFilesManager: external logic for Excel Addin Excel
+    /// </summary>
+    public interface IFilesManager
+    {
+        /// <summary>
+        /// currentVersionId is nullable; refreshAfterTagChange controls a refresh after tag values
+        /// change.
+        /// </summary>
+        Task<bool> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver, int? currentVersionId, bool refreshAfterTagChange,
+            string password, AnalyticsData analytics);
+
+        Task<bool> ConnectFile(ICallContext context, string password, AnalyticsData analytics);
+
+        /// <summary>
+        /// Links the open workbook to an existing document by its id.
+        /// </summary>
+        Task<bool> ConnectToExisting(ICallContext context, string documentName, int existingDocument, TagsValues tags, string password, AnalyticsData analytics);
+
+        bool IsSyncConnect();
+
+     }
+}

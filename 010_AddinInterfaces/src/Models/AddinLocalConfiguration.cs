@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.Linq;
+using SyncInterfaces.Models;
+
+namespace AddinInterfaces.Models
+{
+    public class ConfigLanguage
+    {
+        public string CultureName { get; set; }
+
+        public string Name { get; set; }
+    }
+
+    public class AddinLocalConfiguration
+    {
+        /// <summary>
+        /// Compression defaults to on when the value is absent from stored configuration.
+        /// </summary>
+        public bool AllowRestRequestCompression { get; set; } = true;
+
+        public string OneDriveEndPointUri { get; set; } = string.Empty;
+        public string OneDriveLocalRootDir { get; set; } = string.Empty;
+
+        public ConfigLanguage Language { get; set; }
+
+        public List<UserInfo> UserInfos { get; set; } = new List<UserInfo>();
+        /// <summary>
+        /// A constant hash keeps equal instances in the same bucket, at the cost of putting all
+        /// instances in one bucket.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return 0;
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (obj == null)
+            {
+                return false;
+            }
+
+
+            var other = obj as AddinLocalConfiguration;
+
+            
+            // This resolves to the static object.Equals(object, object), which calls back into
+            // this override with the same argument.
+            return other != null && Equals(other);
+        }
+    }
+    public static class AddinLocalConfigurationExtensions
+    {
+        /// <summary>
+        /// True only for a named user already present in UserInfos whose first-login flag is set; a
+        /// blank name, null list or unknown user gives false.
+        /// </summary>
+        public static bool IsFirstTimeLoggedInUser(this AddinLocalConfiguration usersInfo, string userName)
+        {
+            if (string.IsNullOrWhiteSpace(userName))
+            {
+                return false;
+            }
+
+            var userInfo = usersInfo.UserInfos?.FirstOrDefault(info => info.Name == userName);
+            return userInfo != null && userInfo.IsFirstAddinLogin;
+        }
+    }
+}

@@ -1,0 +1,67 @@
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Interfaces.Data;
+using SyncInterfaces.Interfaces;
+
+namespace AddinInterfaces.Models
+{
+    /// <summary>
+    /// Bag of services handed around the add-in. Every property starts null until it is assigned,
+    /// so callers depend on setup having filled the ones they use.
+    /// </summary>
+    public class ControlObjects
+    {
+        public IAddinManager AddinManager { get; set; }
+        public IDRApi API { get; set; }
+        public IWidgetDataProvider WP { get; set; }
+        public IGlobalEventsSubscriber GlobalEvents { get; set; }
+        public IGlobalEventsPublisher GlobalEventsPublisher { get; set; }
+        public IDrawManager Draw { get; set; }
+        public IPerformanceSummaryManager PerformanceManager { get; set; }
+        public IUIContext UI { get; set; }
+        public ICachedSettingsManager CachedSettingsManager { get; set; }
+        public IDataStorage DataStorage { get; set; }
+        public ICustomFunctions Functions { get; set; }
+        public IWidgetEventsPublisher WidgetEventsPublisher { get; set; }
+        public IWidgetEventsSubscriber WidgetEvents { get; set; }
+        public IDynamicRangeEventsPublisher DynamicRangeEventsPublisher { get; set; }
+        public IDynamicRangeEventsSubscriber DynamicRangeEventsSubscriber { get; set; }
+        public IAddinTasks AddinTasks { get; set; }
+        public IServerDataProvider FunctionsData { get; set; }
+        /// <summary>
+        /// FunctionsData, TablesData, WidgetsData, WidgetsTableData and PublishObjectData share one
+        /// interface type, so only the property name tells them apart.
+        /// </summary>
+        public IServerDataProvider TablesData { get; set; }
+        public IServerDynamicRangesDataProvider DynamicRangesData { get; set; }
+        public IServerDataProvider WidgetsData { get; set; }
+    public IServerDataProvider WidgetsTableData { get; set; }
+    public IServerDataProvider PublishObjectData { get; set; }
+        public IExternalAppAPI ExternalAppAPI { get; set; }
+        public IFilterEventsSubscriber FilterEvents { get; set; }
+        public IFilterEventsPublisher FilterPublishEvents { get; set; }
+        public IFilterStorage GlobalFilters { get; set; }
+        public IFilterStorage TableFilters { get; set; }
+        public ITemplatesAPI TemplatesAPI { get; set; }
+        public IFilters Filters { get; set; }
+        public IAlertsManager Alerts { get; set; }
+        public IDataSelectorStorage DataSelectorStorage { get; set; }
+        public IRollForwardManager RollForwardManager { get; set; }
+        public IGraphicHighlight GraphicHighlight { get; set; }
+        public IDataErrorsAPI DataErrorsAPI { get; set; }
+        public IMenuManager MenuManager { get; set; }
+    public IAppContext AppContext { get; set; } 
+    public IPublishObjectsAPI PublishObjectsAPI { get; set; }
+        public IGlobalFiltersAPI GlobalFiltersAPI { get; set; }
+        public IFilesManager FilesManager { get; set; }
+        public IDrillDownAPI DrillDownAPI { get; set; }
+        public IFileCleaner FileCleaner { get; set; }
+        public IDataErrorsTester DataErrorsTester { get; set; }
+        public IFunctionsAPI FunctionsAPI { get; set; }
+        public ITablesAPI TablesAPI { get; set; }
+        public IDynamicRangesAPI DynamicRangesAPI { get; set; }
+        public ICallerInfoProvider CallerInfoProvider { get; set; }
+        public IResourceManager RM { get; set; }
+        public INameRangesManager NameRangesManager { get; set; }
+    }
+
+}

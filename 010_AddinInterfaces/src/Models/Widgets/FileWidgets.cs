@@ -1,0 +1,82 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace AddinInterfaces.Models.Widgets
+{
+    /// <summary>
+    /// Maps a workbook file path to the widgets of that workbook; each new entry shares this
+    /// object's Ctrl.
+    /// </summary>
+    public class FileWidgets: ConcurrentDictionary<string, Widgets>
+    {
+        public ControlObjects Ctrl { get; set; } 
+
+        public void AttachFrom(string file, string toFile)
+        {
+            if (!ContainsKey(file))
+            {
+                return;
+            }
+            if (!ContainsKey(toFile))
+            {
+                TryAdd(toFile, new Widgets { Ctrl = Ctrl});
+            }
+            // Both paths end up pointing at the same Widgets instance, so changes through either
+            // one show up in both. An unknown source path does nothing.
+            this[toFile] = this[file];
+        }
+
+        public Widgets For(string file)
+        {
+            // The check and the add are separate steps, but TryAdd keeps the first entry if two
+            // threads race, so both callers get the same instance.
+            if (!ContainsKey(file))
+            {
+                TryAdd(file, new Widgets { Ctrl = Ctrl });
+            }
+            return this[file];
+        }
+
+        public void CleanAllData()
+        {
+            foreach (var widgets in Values)
+            {
+                widgets.CleanAllData();
+            }
+        }
+
+        public Widgets For(ICallContext context)
+        {
+            return For(context.FilePath);
+        }
+
+        public List<string> AllFiles => Keys.ToList();
+
+        public List<int> AllNonFunctionWidgetIds
+        {
+            get
+            {
+                var ret = new List<int>();
+                foreach (var widget in Values)
+                {
+                    ret.AddRange(widget.Values.Where(a => !WidgetHelpers.IsNewFormula(a.Config)).Select(o=>o.SchemaId));
+                }
+                return ret;
+            }
+        }
+
+        public List<int> AllFunctionWidgetIds
+        {
+            get
+            {
+                var ret = new List<int>();
+                foreach (var widget in Values)
+                {
+                    ret.AddRange(widget.AllFunctionWidgetIds);
+                }
+                return ret;
+            }
+        }
+    }
+}

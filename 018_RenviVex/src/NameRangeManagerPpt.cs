@@ -1,0 +1,71 @@
+namespace RenviVex
+{
+    using AddinInterfaces;
+    using AddinInterfaces.Interfaces;
+    using Talvezo.DotNet.Utils;
+    using Microsoft.Extensions.Logging;
+    using Microsoft.Office.Interop.PowerPoint;
+    using PowerPointExtensions;
+    using System;
+    using ExcelExtensions.Interfaces;
+
+    public partial class NameRangeManagerPpt : INameRangesManager
+    {
+        public NameRangeManagerPpt(IPresentationCustomPartsHandler customPartsHandler)
+        {
+            _customPartsHandler = customPartsHandler;
+        }
+
+        /// <summary>
+        /// Returns false, never throws, when there is no open presentation or when storing fails;
+        /// exceptions are logged here.
+        /// </summary>
+        public bool TrySetValue<T>(ICallContext context, string name, T value)
+        {
+            try
+            {
+
+                // Each null-conditional step yields null if the context, app or document is
+                // absent, which leads to the false return.
+                Presentation presentation = context?.RunningApp?.Document?.AsPresentation();
+
+                if (presentation != null)
+                {
+                    return _customPartsHandler.TrySetCustomPart<T>(presentation, name, value);
+                }
+                return false;
+
+            }
+            catch (Exception ex)
+            {
+                ex.LogExceptionError(nameof(TrySetValue), null, true);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Mirrors TrySetValue: a missing presentation or any exception gives default(T), so
+        /// callers cannot tell a stored default from a failure.
+        /// </summary>
+        public T GetValue<T>(ICallContext context, string name)
+        {
+            try
+            {
+
+                Presentation presentation = context?.RunningApp?.Document?.AsPresentation();
+
+                if (presentation != null)
+                {
+                    return _customPartsHandler.GetCustomPart<T>(presentation, name);
+                }
+                return default(T);
+            }
+            catch (Exception ex)
+            {
+                ex.LogExceptionError(nameof(GetValue), null, true);
+
+                return default(T);
+            }
+        }
+    }
+}
