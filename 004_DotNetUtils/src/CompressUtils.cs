@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using Talvezo.DotNet.Utils.IO;
 using System.Linq;
 
 namespace DotNetUtils
@@ -20,7 +21,7 @@ namespace DotNetUtils
                     var gotException = false;
                     try
                     {
-                        archive.CreateEntryFromFile(file, FileUtils.GetFileNameOnly(file));
+                        archive.CreateEntryFromFile(file, FilesUtils.GetFileNameOnly(file));
                     }
                     catch (UnauthorizedAccessException e)
                     {
@@ -48,7 +49,7 @@ namespace DotNetUtils
                         LogHelper.Info("Copying log file from " + file + " to " + tmp);
                         File.Copy(file, tmp, true);
                         filesToCopy.Add(tmp);
-                        archive.CreateEntryFromFile(tmp, FileUtils.GetFileNameOnly(file));
+                        archive.CreateEntryFromFile(tmp, FilesUtils.GetFileNameOnly(file));
                     }
                     catch (Exception e)
                     {
@@ -63,7 +64,7 @@ namespace DotNetUtils
                 if (filesToCopy.Count > 0)
                 {
                     LogHelper.Info($"Deleting {filesToCopy.Count} temp log files");
-                    FileUtils.DeleteFiles(filesToCopy);
+                    FilesUtils.DeleteFiles(filesToCopy);
                 }
             }
             catch (Exception e)

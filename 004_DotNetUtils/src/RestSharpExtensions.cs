@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using RestSharp;
 
@@ -44,6 +45,15 @@ namespace DotNetUtils
             // Message and content are each cut to 255 characters to keep log lines bounded.
             return string.Format("(code={0} error={1} content={2})",
                 response.StatusCode, response.ErrorMessage.CutStringAndTrimIfNeeded(255), response.Content.CutStringAndTrimIfNeeded(255));
+        }
+
+        /// <summary>
+        /// The request body as text, for logging; empty when the request has none.
+        /// </summary>
+        public static string Payload(this IRestRequest request)
+        {
+            var body = request?.Parameters.FirstOrDefault(p => p.Type == ParameterType.RequestBody);
+            return body?.Value?.ToString() ?? "";
         }
     }
 }

@@ -557,7 +557,7 @@ namespace DotNetUtils
         /// Blank strings sort after non-blank ones and two blank strings are equal; null and
         /// whitespace-only both count as blank. Any other pair uses the given comparison.
         /// </summary>
-        public static int StringComparerIgnoreEmptyWhitespace(string x, string y,
+        public static int StringComparerIgnoreEmptyWhitespace(this string x, string y,
             StringComparison stringComparison = StringComparison.InvariantCulture)
         {
             if (string.IsNullOrWhiteSpace(x) && !string.IsNullOrWhiteSpace(y))

@@ -32,6 +32,11 @@ namespace DotNetUtils
             return obj.ToString();
         }
 
+        public static string ToStringOrEmpty(this object obj)
+        {
+            return obj.ToStringOrDefault("");
+        }
+
         public static string ToStringOrNull(this object obj)
         {
             if (obj == null)
@@ -85,6 +90,22 @@ namespace DotNetUtils
             }
 
             return result.ToString();
+        }
+
+        /// <summary>
+        /// SerializeJSON with its settings chosen: enums as names, null properties left out, and
+        /// indented output.
+        /// </summary>
+        public static string SerializeJSON<T>(this T obj, bool enumsAsNames, bool ignoreNulls, bool indented = false)
+        {
+            var settings = new JsonSerializerSettings
+            {
+                NullValueHandling = ignoreNulls ? NullValueHandling.Ignore : NullValueHandling.Include,
+                Formatting = indented ? Formatting.Indented : Formatting.None
+            };
+            if (enumsAsNames)
+                settings.Converters.Add(new StringEnumConverter());
+            return JsonConvert.SerializeObject(obj, settings);
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using System;
 using System.Windows.Forms;
 

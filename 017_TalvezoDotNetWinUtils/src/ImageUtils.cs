@@ -2,8 +2,8 @@ using System;
 using System.Drawing;
 using System.IO;
 
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 
 namespace Talvezo.DotNet.WinUtils
 {

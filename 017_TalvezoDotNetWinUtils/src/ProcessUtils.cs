@@ -2,11 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
-using Microsoft.Extensions.Logging;
+using DotNetUtils;
 
 namespace Talvezo.DotNet.WinUtils
 {

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Microsoft.Win32;
 
 namespace Talvezo.DotNet.WinUtils

@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Microsoft.Win32;
 
 namespace Talvezo.DotNet.WinUtils

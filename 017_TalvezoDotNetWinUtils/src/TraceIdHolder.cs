@@ -1,5 +1,4 @@
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 
 namespace Talvezo.DotNet.WinUtils
 {

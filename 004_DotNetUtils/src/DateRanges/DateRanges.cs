@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Talvezo.DotNet.WinUtils;
 
 namespace DotNetUtils.DateRanges;
 

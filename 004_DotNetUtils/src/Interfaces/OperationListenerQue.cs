@@ -7,10 +7,10 @@ namespace DotNetUtils.Interfaces;
 /// </summary>
 public interface ILogEventNotify
 {
-	void LogDebug(string message, object    param);
-	void LogInfo(string  message,  object    param);
-	void LogWarn(string  message,  object    param);
-	void LogError(string message,  object    param);
+	void LogDebug(string message, object    param = null);
+	void LogInfo(string  message,  object    param = null);
+	void LogWarn(string  message,  object    param = null);
+	void LogError(string message,  object    param = null);
 }
 
 /// <summary>

@@ -1,7 +1,7 @@
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Threading;
+using DotNetUtils.Pipes;
 
 namespace Talvezo.DotNet.WinUtils.Pipes
 {

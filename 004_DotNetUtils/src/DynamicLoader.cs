@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Linq;
 using System.Reflection;
+using DotNetUtils;
 
 namespace Talvezo.DotNet.WinUtils
 {

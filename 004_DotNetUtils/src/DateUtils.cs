@@ -1,0 +1,109 @@
+using System;
+using System.Globalization;
+
+namespace DotNetUtils
+{
+    /// <summary>
+    /// Unix timestamps and calendar periods in UTC. A period ends on its last second.
+    /// </summary>
+    public static class DateUtils
+    {
+        public static readonly TimeSpan Seconds1 = TimeSpan.FromSeconds(1);
+        public static readonly TimeSpan Seconds2 = TimeSpan.FromSeconds(2);
+        public static readonly TimeSpan Seconds5 = TimeSpan.FromSeconds(5);
+        public static readonly TimeSpan Seconds10 = TimeSpan.FromSeconds(10);
+
+        /// <summary>
+        /// Month names, short or full, with no capturing group.
+        /// </summary>
+        public const string MonthsRegEx =
+            "Jan(?:uary)?|Feb(?:ruary)?|Mar(?:ch)?|Apr(?:il)?|May|June?|July?|Aug(?:ust)?|Sep(?:t(?:ember)?)?|Oct(?:ober)?|Nov(?:ember)?|Dec(?:ember)?";
+
+        private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        public static long UnixTimestampLong(this DateTime dateTime)
+        {
+            return (long)(ToUtc(dateTime) - Epoch).TotalSeconds;
+        }
+
+        public static double UnixTimestampMilliseconds(DateTime dateTime)
+        {
+            return Math.Floor((ToUtc(dateTime) - Epoch).TotalMilliseconds);
+        }
+
+        public static DateTime UnixTimestampToUtcDateTime(this long timestamp)
+        {
+            return Epoch.AddSeconds(timestamp);
+        }
+
+        private static DateTime ToUtc(DateTime dateTime)
+        {
+            return dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime() : dateTime;
+        }
+
+        /// <summary>
+        /// A two-digit year is taken as 20yy: "24" gives 2024.
+        /// </summary>
+        public static int AlignYear(string year)
+        {
+            var y = int.Parse(year, CultureInfo.InvariantCulture);
+            return y < 100 ? 2000 + y : y;
+        }
+
+        /// <summary>
+        /// 1 to 12 from an English month name or its first three letters; 0 when not a month.
+        /// </summary>
+        public static int ParseMonth(this string month)
+        {
+            if (month == null || month.Length < 3)
+                return 0;
+            var names = CultureInfo.InvariantCulture.DateTimeFormat.AbbreviatedMonthNames;
+            return Array.FindIndex(names, n => n.Length > 0 && string.Equals(n, month.Substring(0, 3), StringComparison.OrdinalIgnoreCase)) + 1;
+        }
+
+        public static int GetQuarter(this int month)
+        {
+            return (month - 1) / 3 + 1;
+        }
+
+        public static DateTime MonthBeginUtc(int month, int year)
+        {
+            return new DateTime(year, month, 1, 0, 0, 0, DateTimeKind.Utc);
+        }
+
+        public static DateTime MonthEndUtc(int month, int year)
+        {
+            return MonthBeginUtc(month, year).AddMonths(1).AddSeconds(-1);
+        }
+
+        public static DateTime QuarterBeginUtc(int quarter, int year)
+        {
+            return MonthBeginUtc((quarter - 1) * 3 + 1, year);
+        }
+
+        public static DateTime QuarterEndUtc(int quarter, int year)
+        {
+            return MonthEndUtc(quarter * 3, year);
+        }
+
+        public static DateTime HalfBeginUtc(int half, int year)
+        {
+            return MonthBeginUtc((half - 1) * 6 + 1, year);
+        }
+
+        public static DateTime HalfEndUtc(int half, int year)
+        {
+            return MonthEndUtc(half * 6, year);
+        }
+
+        public static DateTime YearBeginUtc(int year)
+        {
+            return MonthBeginUtc(1, year);
+        }
+
+        public static DateTime YearEndUtc(int year)
+        {
+            return MonthEndUtc(12, year);
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using Newtonsoft.Json;
+
+namespace DotNetUtils
+{
+    /// <summary>
+    /// Logs an exception through LogHelper with a message and an optional parameter object (as
+    /// JSON); withStackTrace adds the stack trace. Returns the text logged.
+    /// </summary>
+    public static class ExceptionUtils
+    {
+        public static string LogExceptionError(this Exception e, string message, object param = null, bool withStackTrace = false)
+        {
+            var text = Format(e, message, param, withStackTrace);
+            LogHelper.Error(text);
+            return text;
+        }
+
+        public static string LogExceptionWarn(this Exception e, string message, object param = null, bool withStackTrace = false)
+        {
+            var text = Format(e, message, param, withStackTrace);
+            LogHelper.Warn(text);
+            return text;
+        }
+
+        public static string LogExceptionDebug(this Exception e, string message, object param = null, bool withStackTrace = false)
+        {
+            var text = Format(e, message, param, withStackTrace);
+            LogHelper.Debug(text);
+            return text;
+        }
+
+        private static string Format(Exception e, string message, object param, bool withStackTrace)
+        {
+            var text = $"{message} -> {e?.GetType().Name}: {e?.Message}";
+            if (param != null)
+            {
+                try
+                {
+                    text += " param=" + JsonConvert.SerializeObject(param);
+                }
+                catch (Exception)
+                {
+                    text += " param=" + param;
+                }
+            }
+            if (e?.InnerException != null)
+                text += " inner: " + e.InnerException.Message;
+            if (withStackTrace)
+                text += Environment.NewLine + e?.StackTrace;
+            return text;
+        }
+    }
+}
