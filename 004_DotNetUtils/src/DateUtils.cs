@@ -12,6 +12,8 @@ namespace DotNetUtils
         public static readonly TimeSpan Seconds2 = TimeSpan.FromSeconds(2);
         public static readonly TimeSpan Seconds5 = TimeSpan.FromSeconds(5);
         public static readonly TimeSpan Seconds10 = TimeSpan.FromSeconds(10);
+        public const int MillisecondsIn10Seconds = 10 * 1000;
+        public const int MillisecondsIn5Minutes = 5 * 60 * 1000;
 
         /// <summary>
         /// Month names, short or full, with no capturing group.

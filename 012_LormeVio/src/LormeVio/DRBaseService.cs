@@ -9,6 +9,7 @@ using System.Threading;
 using System.Timers;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
+using Talvezo.DotNet.Utils.IO;
 using Timer = System.Timers.Timer;
 
 namespace LormeVio {
@@ -98,7 +99,7 @@ namespace LormeVio {
                 LogHelper.Info($"Files number is {files.Length}");
                 
                 foreach (var f in files) {
-                    FileUtils.SafeDeleteFile(f);
+                    FilesUtils.SafeDeleteFile(f);
                 }
 
                 LogHelper.Info("Done deleting");

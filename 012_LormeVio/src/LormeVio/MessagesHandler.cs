@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Threading;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
+using Talvezo.DotNet.WinUtils;
 
 namespace LormeVio {
     /// <summary>

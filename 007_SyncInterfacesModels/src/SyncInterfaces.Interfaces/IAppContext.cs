@@ -1,0 +1,28 @@
+using RestSharp;
+using SyncInterfaces.Models;
+using SyncInterfaces.Urls;
+
+namespace SyncInterfaces.Interfaces {
+    /// <summary>
+    /// What a running sync service shares with its parts: names, folders, the server it talks to
+    /// and the objects that carry messages and logs.
+    /// </summary>
+    public interface IAppContext {
+        string ApplicationName { get; }
+        string ServiceName { get; }
+        string Version { get; }
+        string PipeName { get; }
+        string CacheDir { get; }
+        string MachineKey { get; }
+        string HostName { get; }
+        string DeviceType { get; }
+        BaseUrls Urls { get; }
+        IRestClient RestClient { get; }
+        ConfigSettings ConfigSettings { get; set; }
+        IFilesDao FilesDao { get; }
+        IMessageHandler MessageHandler { get; }
+        INotifyAPI NotifyAPI { get; }
+        IServiceControlAPI ServiceControlAPI { get; }
+        ILogManager LogsManager { get; set; }
+    }
+}

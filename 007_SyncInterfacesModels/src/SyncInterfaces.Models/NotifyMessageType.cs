@@ -1,0 +1,24 @@
+namespace SyncInterfaces.Models {
+    /// <summary>
+    /// Message kinds on the service pipe; they travel as names.
+    /// </summary>
+    public enum NotifyMessageType {
+        PipeReady,
+        GetManagedFiles,
+        GetManagedFilesReply,
+        DoLogin,
+        DoLoginReply,
+        DoLogout,
+        DoLogoutReply,
+        MapSyncConnect,
+        FolderConnectedReply,
+        MapSyncDisconnect,
+        FolderDisconnectedReply,
+        GetUserData,
+        GetUserDataReply,
+        ExitApp,
+        CancelTestsRequest,
+        MsgReSyncDirectoryPermissions,
+        MsgReSyncDirectoryPermissionsReply,
+    }
+}

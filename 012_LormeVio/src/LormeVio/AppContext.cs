@@ -1,0 +1,47 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Net;
+using LormeVio.DB;
+using RestSharp;
+using SyncInterfaces.Interfaces;
+using SyncInterfaces.Models;
+using SyncInterfaces.Urls;
+
+namespace LormeVio
+{
+    /// <summary>
+    /// The running service's context. The server address and pipe name are settings
+    /// (LormeVio.exe.config, appSettings ServerUrl and PipeName).
+    /// </summary>
+    public class AppContext : IAppContext
+    {
+        public AppContext(INotifyAPI notifyAPI, IServiceControlAPI serviceControlAPI, IMessageHandler messageHandler)
+        {
+            NotifyAPI = notifyAPI;
+            ServiceControlAPI = serviceControlAPI;
+            MessageHandler = messageHandler;
+            Directory.CreateDirectory(CacheDir);
+            Urls = new BaseUrls(ConfigurationManager.AppSettings["ServerUrl"] ?? "http://127.0.0.1:5000/");
+            RestClient = new RestClient(Urls.Machine);
+            FilesDao = new FilesDao(Path.Combine(CacheDir, "..", "files.json"));
+        }
+
+        public string ApplicationName => "LormeVio";
+        public string ServiceName => "LormeVio";
+        public string Version => typeof(AppContext).Assembly.GetName().Version.ToString();
+        public string PipeName => ConfigurationManager.AppSettings["PipeName"] ?? "LormeVio";
+        public string CacheDir { get; } = Path.Combine(Path.GetTempPath(), "LormeVio", "cache");
+        public string MachineKey => Environment.MachineName;
+        public string HostName => Dns.GetHostName();
+        public string DeviceType => Environment.OSVersion.Platform.ToString();
+        public BaseUrls Urls { get; }
+        public IRestClient RestClient { get; }
+        public ConfigSettings ConfigSettings { get; set; }
+        public IFilesDao FilesDao { get; }
+        public IMessageHandler MessageHandler { get; }
+        public INotifyAPI NotifyAPI { get; }
+        public IServiceControlAPI ServiceControlAPI { get; }
+        public ILogManager LogsManager { get; set; }
+    }
+}
