@@ -11,6 +11,7 @@ using XlConsolidationFunction = Microsoft.Office.Interop.Excel.XlConsolidationFu
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Models.Functions;
+using AddinInterfaces.Interfaces;
 
 namespace AddinInterfaces
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using AddinInterfaces.UIParse;
 using DotNetUtils;
 
 namespace AddinInterfaces

@@ -3,6 +3,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 using DotNetUtils;
 using AddinInterfaces.Models;
 using ExcelExtensions;
+using AddinInterfaces.Interfaces;
 
 namespace AddinInterfaces.Draw
 {

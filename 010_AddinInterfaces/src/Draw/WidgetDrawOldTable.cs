@@ -1,4 +1,3 @@
-using DataProcessing;
 using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;

@@ -9,7 +9,6 @@ using AddinInterfaces.Models;
 using Microsoft.Office.Interop.Excel;
 using Axis = AddinInterfaces.Models.Axis;
 using DataType = AddinInterfaces.Models.DataType;
-using Extensions = DotNetUtils.Extensions;
 using Types = AddinInterfaces.Models.Types;
 
 

@@ -1,7 +1,7 @@
 using System.Threading;
-using DataProcessing.Interfaces;
 using ExcelExtensions;
 using Microsoft.Office.Core;
+using AddinInterfaces.Interfaces;
 
 namespace AddinInterfaces.Models
 {

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using AddinInterfaces.Models.JsonConverters;
 using AddinInterfaces.Models.Widgets;
 
 namespace AddinInterfaces.Models

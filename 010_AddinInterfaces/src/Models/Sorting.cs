@@ -1,4 +1,3 @@
-using AddinInterfaces.Models.JsonConverters;
 using DotNetUtils;
 using Newtonsoft.Json;
 using SyncInterfaces.Interfaces;

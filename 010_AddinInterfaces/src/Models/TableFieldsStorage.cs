@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using DotNetUtils;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
-using SyncInterfaces.Utilities;
 
 namespace AddinInterfaces.Models
 {

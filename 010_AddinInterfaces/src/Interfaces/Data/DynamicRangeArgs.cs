@@ -1,6 +1,5 @@
 using System;
 using AddinInterfaces.Models.DynamicRanges;
-using SyncInterfaces.Interfaces.Data;
 
 namespace AddinInterfaces.Interfaces.Data
 {

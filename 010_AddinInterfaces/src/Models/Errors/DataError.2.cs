@@ -5,21 +5,11 @@ namespace AddinInterfaces.Models.Errors
     /// <summary>
     /// Data error base container in order maintain a sequence of data errors.
     /// </summary>
-    public class DataError
+    public partial class DataError
     {
 
 
-        /// <summary>
-        /// Errors are grouped by this file name.
-        /// </summary>
-        public string File { get; set; }
         public string Description { get; set; }
-
-        /// <summary>
-        /// Generic convinence parameter to pass additional information per source.
-        /// E.G For broken widget link, TableId parameter is passed. 
-        /// </summary>
-        public int Id { get; set; }
 
         /// <summary>
         /// Order key used when listing errors.
@@ -30,8 +20,6 @@ namespace AddinInterfaces.Models.Errors
         /// Source, Severity and Type are the fields the IDataErrorsAPI clear methods filter on.
         /// </summary>
         public DataErrorSource Source { get; set; }
-
-        public DataErrorSeverity Severity { get; set; }
 
         public DataErrorType Type { get; set; }
 
@@ -59,7 +47,13 @@ namespace AddinInterfaces.Models.Errors
     /// </summary>
     public enum DataErrorSeverity
     {
-        Info, Warning, Error
+        Info, Warning, Error,
+        None,
+        error = Error,
+        warning = Warning,
+        ERROR = Error,
+        WARNING = Warning,
+        NOTIFICATION = Info
     }
 
     /// <summary>
@@ -72,7 +66,12 @@ namespace AddinInterfaces.Models.Errors
         Ribbon,
         Backstage,
         BackstageLogged,
-        Analytics
+        Analytics,
+        dataError,
+        structureError,
+        Function,
+        FUNC = Function,
+        List
     }
 
     /// <summary>
@@ -111,6 +110,79 @@ namespace AddinInterfaces.Models.Errors
         SslIncompatibility,
         RefreshDynamicRanges,
         Onedrive,
-        WorkbookHash
+        WorkbookHash,
+        general,
+        function,
+        table,
+        drilldown,
+        filter,
+        queryData,
+        excelError,
+        invalidOrEmptyCell,
+        invalidFunction,
+        missingFunction,
+        missingFunctionBulk,
+        missingReport,
+        circularReference,
+        protectedWorkbook,
+        protectedControlSheet,
+        lotusCompatibility,
+        duplicateNamedRanges,
+        date1904,
+        API,
+        CircularReferences,
+        Client,
+        ClientError,
+        ConflictingAddinsErr,
+        DataSourceArchived,
+        DataSourceDeleted,
+        DrRangeMissingDate,
+        DrillDown,
+        DuplicateNamedRanges,
+        DynamicRangeFetchFailed,
+        ExcelFailedToCompleteTask,
+        Filter,
+        FilterError,
+        FormulaCurrencyMissing,
+        Function,
+        FunctionNotExists,
+        FunctionSchemaFailed,
+        FunctionSyntax,
+        Generic,
+        GenericAPIError,
+        GetGlobalFilters,
+        HttpError,
+        InvalidReference,
+        LARGE_TABLE,
+        LogOlder,
+        Login,
+        LotusCompatibility,
+        MetricCatalog,
+        MetricErrored,
+        MetricNotUpToDate,
+        MetricPlaceholderSlot,
+        MetricProcessing,
+        MissingFunction,
+        MissingInId,
+        MissingReport,
+        NamespaceConflict,
+        NestedDrFunctions,
+        None,
+        ONLY_INFO,
+        ProtectedControlSheet,
+        ProtectedWorkbook,
+        Server,
+        ServerError,
+        Table,
+        TableSizeLimit,
+        UnresolvedMetric,
+        UpdateAddinVersionRequired,
+        WidgetError,
+        WidgetFilterValuesRefreshFailed,
+        WidgetListFailed,
+        WidgetSchemaFailed,
+        WidgetTableSchemaFailed,
+        function_existence_check_failed,
+        function_missing_in_file_ID
     }
 }

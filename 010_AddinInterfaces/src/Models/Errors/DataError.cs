@@ -6,7 +6,7 @@ using DotNetUtils;
 
 namespace AddinInterfaces.Models.Errors
 {
-    public class DataError
+    public partial class DataError
     {
         /// <summary>
         /// Shared by every instance and incremented without locking, so ticket ids are unique only

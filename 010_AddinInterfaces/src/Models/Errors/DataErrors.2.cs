@@ -4,35 +4,26 @@ using System.Linq;
 namespace AddinInterfaces.Models.Errors
 {
     /// <summary>
-    /// Errors are the keys of a dictionary, so each entry is a distinct instance; the bool values
-    /// are not read here.
+    /// Adds and removes single errors in the sequence of a file, under their Key.
     /// </summary>
-    public class DataErrors
+    public partial class DataErrors
     {
-        /// <summary>
-        /// Errors Sequence for a specific file to remove and add.
-        /// </summary>
-        Dictionary<DataError, bool> errors { get; set; }
-        public DataErrors()
-        {
-            errors = new Dictionary<DataError, bool>();
-        }
         public void Add(DataError dataError)
         {
-            // Adding the same instance twice throws ArgumentException.
-            errors.Add(dataError, true);
+            // Adding an error whose key is already stored throws ArgumentException.
+            Add(dataError.Key, dataError);
         }
         public void Remove(DataError dataError)
         {
             // Removing an error that is not present does nothing.
-            errors.Remove(dataError);
+            Remove(dataError.Key);
         }
 
         public List<DataError> GetErrorsList()
         {
             // Returns a copy, so the caller may change the list without touching the stored
             // errors.
-            return errors.Keys.ToList();
+            return Values.ToList();
         }
     }
 }

@@ -8,7 +8,7 @@ namespace AddinInterfaces.Models.Errors
     /// Errors keyed by DataError.Key. Adding an error with an existing key keeps the first error
     /// stored under that key.
     /// </summary>
-    public class DataErrors : Dictionary<string, DataError>
+    public partial class DataErrors : Dictionary<string, DataError>
     {
         public DataErrors() { }
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DotNetUtils;
 using SyncInterfaces.Interfaces;
-using SyncInterfaces.Storage;
 using System.Runtime.Serialization;
 using AddinInterfaces.Interfaces;
 

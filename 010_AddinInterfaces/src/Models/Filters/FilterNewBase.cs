@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using SyncInterfaces.Storage;
 using DotNetUtils;
 using ExcelExtensions;
 

@@ -1,7 +1,6 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
-using DotNetUtils.Http;
 using ExcelExtensions;
 
 using System;

@@ -1,5 +1,4 @@
 using DotNetUtils;
-using DotNetUtils.Attributes;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

@@ -1,5 +1,4 @@
 using DotNetUtils;
-using DotNetUtils.Attributes;
 using System.Runtime.Serialization;
 
 namespace AddinInterfaces.Models.Filters

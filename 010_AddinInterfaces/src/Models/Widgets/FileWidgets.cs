@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using AddinInterfaces.Interfaces;
 
 namespace AddinInterfaces.Models.Widgets
 {

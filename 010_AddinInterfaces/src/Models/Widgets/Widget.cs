@@ -10,6 +10,7 @@ using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Performance;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
+using AddinInterfaces.Interfaces;
 
 namespace AddinInterfaces.Models.Widgets
 {

@@ -7,6 +7,7 @@ using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Performance;
 using DotNetUtils;
 using ExcelExtensions;
+using AddinInterfaces.Interfaces;
 
 namespace AddinInterfaces.Models.Widgets
 {

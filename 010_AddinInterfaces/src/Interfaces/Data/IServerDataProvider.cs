@@ -1,0 +1,23 @@
+using System.Threading.Tasks;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Widgets;
+
+namespace AddinInterfaces.Interfaces.Data
+{
+    /// <summary>
+    /// Keeps one kind of server object of the open files (functions, tables, publish objects) and
+    /// their data.
+    /// </summary>
+    public interface IServerDataProvider
+    {
+        void Init();
+        Task AutoAddAllFunctions(ICallContext context);
+        Task LoadMetrics(ICallContext context, WidgetConfigs allConfigs);
+        Task LoadUnloadedMetrics(ICallContext context);
+        Task<bool> GetDataWithDependencies(ICallContext context, Widgets widgets);
+        Task<Widget> AddOrUpdate(ICallContext context, WidgetConfig config);
+        Task<Widget> AddOrUpdate(ICallContext context, int id, bool getData, bool ignoreEmptyOrError);
+        Task<bool> RefreshData(ICallContext context, bool deleteAndRecalcData, bool refreshPivotsAndConnections, AnalyticsData analytics = null);
+        Task<bool> RefreshData(ICallContext context, bool deleteAndRecalcData, Widgets objects, bool refreshPivotsAndConnections, AnalyticsData analytics = null);
+    }
+}

@@ -1,0 +1,11 @@
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// Reads and writes named values of the document (Excel names, PowerPoint custom parts).
+    /// </summary>
+    public interface INameRangesManager
+    {
+        bool TrySetValue<T>(ICallContext context, string name, T value);
+        T GetValue<T>(ICallContext context, string name);
+    }
+}

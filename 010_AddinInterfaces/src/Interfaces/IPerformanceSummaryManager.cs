@@ -1,0 +1,14 @@
+using AddinInterfaces.Models.Performance;
+
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// Starts and keeps the performance summaries of refreshes and drill-downs.
+    /// </summary>
+    public interface IPerformanceSummaryManager
+    {
+        PerformanceSummary GetLastSummary(ICallContext context);
+        RefreshPerformanceSummary RefreshStarted(ICallContext context);
+        DrillDownPerformanceSummary DrillDownStarted(ICallContext context);
+    }
+}

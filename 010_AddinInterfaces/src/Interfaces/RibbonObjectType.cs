@@ -1,0 +1,14 @@
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// Kind of object shown on the ribbon's filter area.
+    /// </summary>
+    public enum RibbonObjectType
+    {
+        widgetFilter,
+        globalFilter,
+        globalFilterV2,
+        tableFilter,
+        selectorValue
+    }
+}

@@ -1,0 +1,8 @@
+namespace AddinInterfaces.Models
+{
+    public enum AxisType
+    {
+        row,
+        col
+    }
+}

@@ -1,0 +1,8 @@
+namespace AddinInterfaces.Models
+{
+    public enum CalculateModeFlag
+    {
+        manual,
+        automatic
+    }
+}

@@ -1,0 +1,10 @@
+namespace AddinInterfaces.Models
+{
+    public enum InputObjectType
+    {
+        Input,
+        DropdownList,
+        FilterList,
+        Calendar
+    }
+}

@@ -1,0 +1,11 @@
+namespace AddinInterfaces.Models
+{
+    public enum LetterCaseMethod
+    {
+        none,
+        lowercase,
+        uppercase,
+        capitalize,
+        proper
+    }
+}

@@ -1,0 +1,8 @@
+namespace AddinInterfaces.Models
+{
+    public enum PublishSelectorType
+    {
+        range,
+        chart
+    }
+}

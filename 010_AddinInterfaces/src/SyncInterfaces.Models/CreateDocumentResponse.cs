@@ -1,0 +1,18 @@
+using System.Runtime.Serialization;
+
+namespace SyncInterfaces.Models
+{
+    /// <summary>
+    /// The server's answer when a file is created, uploaded or looked up: the document and the
+    /// version the local file stands for.
+    /// </summary>
+    [DataContract]
+    public class CreateDocumentResponse
+    {
+        [DataMember(Name = "document")]
+        public Document document { get; set; }
+
+        [DataMember(Name = "document_version")]
+        public DocumentVersion document_version { get; set; }
+    }
+}
