@@ -18,8 +18,10 @@ public class ServerPipe : BasicPipe
 	{
 		this.asyncReaderStart = asyncReaderStart;
 		PipeName              = pipeName;
-		var security = new PipeSecurity();
-		security.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+		// Mono on Unix takes neither access rules nor message mode.
+		var onWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+		var security  = onWindows ? new PipeSecurity() : null;
+		security?.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
 												  PipeAccessRights.ReadWrite                                      |
 												  PipeAccessRights.CreateNewInstance                              |
 												  PipeAccessRights.ReadPermissions                                |
@@ -30,7 +32,7 @@ public class ServerPipe : BasicPipe
 		// Message mode keeps each client write as one unit; the same buffer size is used for input
 		// and output.
 		serverPipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxCount,
-													 PipeTransmissionMode.Message,
+													 onWindows ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
 													 PipeOptions.Asynchronous, buffSize, buffSize, security);
 		pipeStream = serverPipeStream;
 
