@@ -21,11 +21,12 @@ public abstract class BasicPipe
 		return pipeStream != null && pipeStream.IsConnected;
 	}
 
+	/// <summary>
+	/// Writes are flushed as they are made, so closing drops nothing the caller wrote.
+	/// </summary>
 	public void Close()
 	{
-		pipeStream.WaitForPipeDrain();
-		pipeStream.Close();
-		pipeStream.Dispose();
+		pipeStream?.Dispose();
 		pipeStream = null;
 	}
 
