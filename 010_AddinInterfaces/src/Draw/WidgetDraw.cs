@@ -17,7 +17,7 @@ namespace AddinInterfaces.Draw
     public abstract class WidgetDraw
     {
         protected readonly IUIContext _ui;
-        protected readonly ICustomFunctions _csf;
+        protected readonly ICustomFunctions _customFunctions;
         protected readonly IRunningAppContextArgs _contextArgs;
         protected readonly IAddinTasks _tasks;
         protected readonly IDataStorage _storage;
@@ -45,7 +45,7 @@ namespace AddinInterfaces.Draw
         protected WidgetDraw(IUIContext ui, ICustomFunctions csf, IRunningAppContextArgs contextArgs, IAddinTasks tasks, IDataStorage storage, bool newFormula)
         {
             _ui = ui;
-            _csf = csf;
+            _customFunctions = csf;
             _contextArgs = contextArgs;
             _tasks = tasks;
             _storage = storage;

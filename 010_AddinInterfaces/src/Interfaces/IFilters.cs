@@ -1,4 +1,5 @@
 using AddinInterfaces.Interfaces;
+using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 
 namespace AddinInterfaces.Interfaces
@@ -9,5 +10,6 @@ namespace AddinInterfaces.Interfaces
     public interface IFilters
     {
         IFilterStorage Storage { get; set; }
+        FilterValues GetFilter(string file, FilterBaseInfo filterInfo);
     }
 }

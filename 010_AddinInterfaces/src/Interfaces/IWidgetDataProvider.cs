@@ -14,6 +14,13 @@ namespace AddinInterfaces.Interfaces
     public interface IWidgetDataProvider
     {
         bool WidgetsInfoForSelectorsRecalculated { get; set; }
+        FileWidgets Widgets { get; }
+        IUIContext UiContext { get; set; }
+        IFilterStorage GlobalFilterStorage { get; set; }
+        IFilterStorage TableFilterStorage { get; set; }
+        ManagedFileServerData GetOrCreateServerData(string file);
+        void SaveFileWidgetFilters(ICallContext context);
+        Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, bool newFormula, bool newTable);
         WidgetData GetCachedWidgetData(int id);
         /// <summary>
         /// wait chooses between blocking until the data is loaded and returning at once.

@@ -60,7 +60,7 @@ namespace AddinInterfaces.Models
                     }
                     catch (Exception ex)
                     {
-                        Extensions.LogExceptionWarn(ex, $"IsDate {this.Type}, Value {this.Value}");
+                        ExceptionUtils.LogExceptionWarn(ex, $"IsDate {this.Type}, Value {this.Value}");
                     }
                     // A date string that cannot be parsed is sent as Blank rather than failing the
                     // request.

@@ -344,7 +344,7 @@ namespace AddinInterfaces.Models
         /// </summary>
         public Axis GetAxisById(int fieldId)
         {
-            var row = Rows.FirstOrDefault(f => f.Id == fieldId);
+            Axis row = Rows.FirstOrDefault(f => f.Id == fieldId);
             if (row == null)
             {
                 row = Cols.FirstOrDefault(f => f.Id == fieldId);

@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using SyncInterfaces.Interfaces;
 
 namespace SyncInterfaces.Models
 {
@@ -7,12 +8,16 @@ namespace SyncInterfaces.Models
     /// version the local file stands for.
     /// </summary>
     [DataContract]
-    public class CreateDocumentResponse
+    public class CreateDocumentResponse : ISafeJsonValues
     {
         [DataMember(Name = "document")]
         public Document document { get; set; }
 
         [DataMember(Name = "document_version")]
         public DocumentVersion document_version { get; set; }
+
+        public virtual void DoDecode()
+        {
+        }
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using DotNetUtils;
+using ExcelExtensions;
 using SyncInterfaces.Interfaces;
 
 namespace AddinInterfaces.Models.DynamicRanges
@@ -155,6 +156,13 @@ namespace AddinInterfaces.Models.DynamicRanges
         /// Minus one means no recovered id has been set.
         /// </summary>
         public int RecoveredId { get; set; } = -1;
+
+        /// <summary>
+        /// Where the schema's list and formula rows stand on the sheet once drawn; not serialized.
+        /// </summary>
+        public SelectedRange ListRange { get; set; }
+
+        public SelectedRange FormulaRange { get; set; }
 
         public void DoDecode() => Name = Name.HtmlDecode();
     }

@@ -14,5 +14,10 @@ namespace AddinInterfaces.Models.Errors
         /// Decides whether this check is included in the run done when a file opens.
         /// </summary>
         bool RunOnFileOpen { get; }
+
+        /// <summary>
+        /// The text that tells the user what the error means and how to fix it.
+        /// </summary>
+        string HelpString(DataError err);
     }
 }

@@ -13,6 +13,7 @@ namespace AddinInterfaces.Models.Widgets {
             get; private set;
         }
         public WidgetBaseInfo() { }
+        public WidgetBaseInfo(string filePath, int id, int index) : this(filePath, id, index, false, false) { }
         public WidgetBaseInfo(string filePath, int id, int index, bool isFunction, bool isNewTable) {
 
             SchemaId = id;
