@@ -107,5 +107,29 @@ namespace DotNetUtils
         {
             return MonthEndUtc(12, year);
         }
+
+        /// <summary>
+        /// Time passed since a UTC start.
+        /// </summary>
+        public static TimeSpan GetTotalTimeUtc(DateTime startUtc)
+        {
+            return DateTime.UtcNow - startUtc;
+        }
+
+        /// <summary>
+        /// Sortable text of a date that also fits in a file name, e.g. 2024-03-01_13-05-09.
+        /// </summary>
+        public static string ToStandardDateTime(this DateTime dateTime)
+        {
+            return dateTime.ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The Excel serial day (days since 1899-12-30) of a Unix timestamp in seconds, UTC.
+        /// </summary>
+        public static long UnixTimestampToUtcExcelDate(this long timestamp)
+        {
+            return (long)Math.Floor(timestamp.UnixTimestampToUtcDateTime().ToOADate());
+        }
     }
 }

@@ -808,7 +808,7 @@ Synchronize
 
         #endregion
         #region Paths Manipulations - From PhysicalFileSystem
-        public static String NormalizePath(String path)
+        public static String NormalizePath(this String path)
         {
             return Path.GetFullPath(new Uri(path).LocalPath)
                 .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);

@@ -8,7 +8,7 @@ namespace DotNetUtils {
 				/// <summary>
 				/// Gives 32 lowercase hex characters from the UTF-8 bytes; a null string throws.
 				/// </summary>
-				public static string CalculateMD5(string str) {
+				public static string CalculateMD5(this string str) {
 						using (MD5 md5 = MD5.Create()) {
 								return BitConverter.ToString(
 										md5.ComputeHash(Encoding.UTF8.GetBytes(str)))

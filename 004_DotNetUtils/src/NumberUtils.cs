@@ -1,3 +1,4 @@
+using System.Globalization;
 using System;
 
 namespace DotNetUtils {
@@ -280,5 +281,28 @@ namespace DotNetUtils {
 						// show a single decimal place, and no space.
 						return $"{len:0.##} {sizes[order]}";
 				}
-		}
+						public static double Round(double value, int digits) {
+						return Math.Round(value, digits);
+				}
+
+				/// <summary>
+				/// Like ToInt, but with allowZero a parsed 0 is returned as 0 rather than null.
+				/// </summary>
+				public static int? ToInt(this string value, bool allowZero) {
+						if (!allowZero) {
+								return value.ToInt();
+						}
+						return int.TryParse(value, out var res) ? res : (int?)null;
+				}
+
+				/// <summary>
+				/// Parses with the given culture; blank or unparsable text gives 0.
+				/// </summary>
+				public static decimal ToDecimalOrZero(this string value, IFormatProvider culture) {
+						if (string.IsNullOrWhiteSpace(value)) {
+								return 0;
+						}
+						return decimal.TryParse(value, NumberStyles.Number | NumberStyles.AllowExponent, culture, out var res) ? res : 0;
+				}
+}
 }

@@ -12,6 +12,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Interfaces;
+using Talvezo.DotNet.WinUtils;
 
 namespace AddinInterfaces
 {
@@ -733,7 +734,7 @@ namespace AddinInterfaces
 			return totalLeafs;
 		}
 
-		public static object ToNormalizedValue(object val, bool excludeArrayNullValues = false)
+		public static object ToNormalizedValue(this object val, bool excludeArrayNullValues = false)
 		{
 			// JArray values are joined with ",". With excludeArrayNullValues, JSON nulls are
 			// dropped, so [1,null,2] gives "1,2" instead of "1,,2". Strings are HTML-decoded, and

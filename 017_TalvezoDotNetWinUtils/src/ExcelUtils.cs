@@ -72,7 +72,7 @@ namespace Talvezo.DotNet.WinUtils
         /// </summary>
         /// <param name="file"></param>
         /// <returns></returns>
-        public static bool IsCsvFile(string file) => FilesUtils.GetExtension(file) == CSV_EXT;
+        public static bool IsCsvFile(this string file) => FilesUtils.GetExtension(file) == CSV_EXT;
 
         /// <summary>
         /// Indicates whether the extension is a file with a Excel format.

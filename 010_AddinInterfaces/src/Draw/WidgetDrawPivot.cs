@@ -312,7 +312,7 @@ namespace AddinInterfaces.Draw
             }
             var startCell = _worksheet.Range[ds.NamedRange(Widget)].NextCol();
 
-            string lastCol = DotNetUtils.ExcelUtils.GetExcelColumnName(startCell.Column + Widget.FlatCols.LeafRecordsCount - 1);
+            string lastCol = Talvezo.DotNet.WinUtils.ExcelUtils.GetExcelColumnName(startCell.Column + Widget.FlatCols.LeafRecordsCount - 1);
             // The range spans one column per column leaf and one row per column field, which
             // matches colData's size when transposed.
             var range = _worksheet.Range[startCell, $"{lastCol}{(startCell.Row + Widget.Schema.Cols.Count - 1)}"];
@@ -339,7 +339,7 @@ namespace AddinInterfaces.Draw
                 var name = ds.NamedRange(Widget);
                 Range startCell = _worksheet.Range[name].NextRow();
 
-                string lastCol = DotNetUtils.ExcelUtils.GetExcelColumnName(startCell.Column);
+                string lastCol = Talvezo.DotNet.WinUtils.ExcelUtils.GetExcelColumnName(startCell.Column);
                 var range = _worksheet.Range[startCell, $"{lastCol}{(startCell.Row + Widget.FlatRows.LeafRecordsCount - 1)}"];
                 LogHelper.Info("Set format for row " + range.TryGetAddress());
                 range.TrySetFormat(ds.ValueFormat);
@@ -353,7 +353,7 @@ namespace AddinInterfaces.Draw
                 var name = ds.NamedRange(Widget);
                 Range startCell = _worksheet.Range[name].NextCol();
 
-                string lastCol = DotNetUtils.ExcelUtils.GetExcelColumnName(startCell.Column + Widget.FlatCols.LeafRecordsCount - 1);
+                string lastCol = Talvezo.DotNet.WinUtils.ExcelUtils.GetExcelColumnName(startCell.Column + Widget.FlatCols.LeafRecordsCount - 1);
                 var range = _worksheet.Range[startCell, $"{lastCol}{(startCell.Row)}"];
                 LogHelper.Info("Set format for col " + range.TryGetAddress());
                 range.TrySetFormat(ds.ValueFormat);
@@ -376,7 +376,7 @@ namespace AddinInterfaces.Draw
                 return;
             }
             var startCell = _worksheet.Range[ds.NamedRange(Widget)].NextRow();
-            string lastCol = DotNetUtils.ExcelUtils.GetExcelColumnName(startCell.Column + Widget.Schema.Rows.Count - 1);
+            string lastCol = Talvezo.DotNet.WinUtils.ExcelUtils.GetExcelColumnName(startCell.Column + Widget.Schema.Rows.Count - 1);
             // The range spans one row per row leaf and one column per row field, matching the
             // rowsData array.
             var range = _worksheet.Range[startCell, $"{lastCol}{(startCell.Row + Widget.FlatRows.LeafRecordsCount - 1)}"];

@@ -6,6 +6,7 @@ using AddinInterfaces.Models.Filters;
 using DotNetUtils;
 using SyncInterfaces.Helpers;
 using SyncInterfaces.Models;
+using Talvezo.DotNet.WinUtils;
 
 namespace AddinInterfaces.Models
 {

@@ -66,7 +66,7 @@ namespace AddinInterfaces.Models
         }
 
 
-        public static bool IsFloat(string Type)
+        public static bool IsFloat(this string Type)
         {
             return StringUtils.CmpNoCase(Type, FLOAT_TYPE);
         }

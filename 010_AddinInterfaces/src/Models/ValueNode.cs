@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using DotNetUtils;
 using System;
+using Talvezo.DotNet.WinUtils;
 
 namespace AddinInterfaces.Models
 {

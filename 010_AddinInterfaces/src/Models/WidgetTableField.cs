@@ -130,7 +130,7 @@ namespace AddinInterfaces.Models
             {
                 if (IsPivot)
                 {
-                    return SchemaAxis.FormatValue(Value, asString: true);
+                    return SchemaAxis.FormatValue(Value, dateAsFormattedString: true);
                 }
                 return Value.ToString();
             }

@@ -52,6 +52,11 @@ namespace AddinInterfaces.Models.Filters
 
         public List<string> AllCachedValues { get; set; }
 
+        public FilterValues(Widget widget, FilterBase filter, List<string> values = null)
+            : this(widget, filter, values, null, new List<string>(), false, false)
+        {
+        }
+
         /// <summary>
         /// Values are HTML-decoded on entry; a null values list gives an empty selection, which
         /// counts as all selected.

@@ -8,6 +8,7 @@ using AddinInterfaces.Models.Performance;
 using DotNetUtils;
 using ExcelExtensions;
 using AddinInterfaces.Interfaces;
+using Talvezo.DotNet.WinUtils;
 
 namespace AddinInterfaces.Models.Widgets
 {
