@@ -1,0 +1,63 @@
+// Stand-in for the Excel-DNA host library (ExcelDna.Integration.CustomUI): task panes holding a control; nothing is drawn.
+using System;
+
+namespace ExcelDna.Integration.CustomUI
+{
+    public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionTop = 1, msoCTPDockPositionRight = 2, msoCTPDockPositionBottom = 3, msoCTPDockPositionFloating = 4 }
+
+    public delegate void CTPVisibleStateChangeEventHandler(CustomTaskPane CustomTaskPaneInst);
+    public delegate void CTPDockPositionStateChangeEventHandler(CustomTaskPane CustomTaskPaneInst);
+
+    public interface CustomTaskPane
+    {
+        string Title { get; }
+        object ContentControl { get; }
+        bool Visible { get; set; }
+        int Width { get; set; }
+        MsoCTPDockPosition DockPosition { get; set; }
+        event CTPVisibleStateChangeEventHandler VisibleStateChange;
+        event CTPDockPositionStateChangeEventHandler DockPositionStateChange;
+        void Delete();
+    }
+
+    public static class CustomTaskPaneFactory
+    {
+        public static CustomTaskPane CreateCustomTaskPane(object userControl, string title) => new TaskPane(userControl, title);
+    }
+
+    /// <summary>A pane of the host: the same object answers as Office's own task pane type, as the host's pane does.</summary>
+    public class TaskPane : CustomTaskPane, Microsoft.Office.Core.CustomTaskPane
+    {
+        private bool _visible;
+        private MsoCTPDockPosition _dock = MsoCTPDockPosition.msoCTPDockPositionRight;
+
+        public TaskPane(object control, string title) { ContentControl = control; Title = title; }
+
+        public string Title { get; }
+        public object ContentControl { get; }
+        public int Width { get; set; } = 300;
+        public bool IsDeleted { get; private set; }
+        public event CTPVisibleStateChangeEventHandler VisibleStateChange;
+        public event CTPDockPositionStateChangeEventHandler DockPositionStateChange;
+
+        public bool Visible
+        {
+            get => _visible;
+            set { if (_visible == value) return; _visible = value; VisibleStateChange?.Invoke(this); }
+        }
+
+        public MsoCTPDockPosition DockPosition
+        {
+            get => _dock;
+            set { if (_dock == value) return; _dock = value; DockPositionStateChange?.Invoke(this); }
+        }
+
+        Microsoft.Office.Core.MsoCTPDockPosition Microsoft.Office.Core.CustomTaskPane.DockPosition
+        {
+            get => (Microsoft.Office.Core.MsoCTPDockPosition)_dock;
+            set => DockPosition = (MsoCTPDockPosition)value;
+        }
+
+        public void Delete() { Visible = false; IsDeleted = true; }
+    }
+}

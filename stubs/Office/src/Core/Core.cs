@@ -1,0 +1,127 @@
+// Stand-in for the Office core types (Microsoft.Office.Core): ribbon callbacks, task panes, file dialogs, document properties, shape enums.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.Office.Core
+{
+    public interface _IMsoDispObj { }
+
+    public interface IRibbonControl
+    {
+        string Id { get; }
+        string Tag { get; }
+        object Context { get; }
+    }
+
+    public interface IRibbonUI
+    {
+        void Invalidate();
+        void InvalidateControl(string ControlID);
+        void ActivateTab(string ControlID);
+    }
+
+    public interface IRibbonExtensibility
+    {
+        string GetCustomUI(string RibbonID);
+    }
+
+    public interface CustomTaskPane
+    {
+        string Title { get; }
+        object ContentControl { get; }
+        bool Visible { get; set; }
+        int Width { get; set; }
+        MsoCTPDockPosition DockPosition { get; set; }
+        void Delete();
+    }
+
+    public interface FileDialog
+    {
+        string Title { get; set; }
+        string InitialFileName { get; set; }
+        bool AllowMultiSelect { get; set; }
+        FileDialogSelectedItems SelectedItems { get; }
+        int Show();
+    }
+
+    public interface FileDialogSelectedItems : IEnumerable
+    {
+        int Count { get; }
+        string Item(int Index);
+    }
+
+    public interface DocumentProperties : IEnumerable
+    {
+        int Count { get; }
+        DocumentProperty this[object Index] { get; }
+        DocumentProperty Add(string Name, bool LinkToContent, object Type = null, object Value = null, object LinkSource = null);
+    }
+
+    public interface DocumentProperty
+    {
+        string Name { get; set; }
+        object Value { get; set; }
+        MsoDocProperties Type { get; }
+        void Delete();
+    }
+
+    public enum MsoAutoShapeType { msoShapeRectangle = 1 }
+    public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionTop = 1, msoCTPDockPositionRight = 2, msoCTPDockPositionBottom = 3, msoCTPDockPositionFloating = 4 }
+    public enum MsoFileDialogType { msoFileDialogOpen = 1, msoFileDialogSaveAs = 2, msoFileDialogFilePicker = 3, msoFileDialogFolderPicker = 4 }
+    public enum MsoTextOrientation { msoTextOrientationHorizontal = 1 }
+    public enum MsoShapeType { msoAutoShape = 1, msoChart = 3, msoPicture = 13, msoPlaceholder = 14, msoTextBox = 17 }
+    public enum MsoLineDashStyle { msoLineSolid = 1, msoLineSquareDot = 2, msoLineRoundDot = 3, msoLineDash = 4, msoLineDashDot = 5, msoLineDashDotDot = 6, msoLineLongDash = 7, msoLineLongDashDot = 8 }
+
+    /// <summary>A file dialog under a host that shows none: every dialog is cancelled (Show returns 0).</summary>
+    public class FileDialogObject : FileDialog, FileDialogSelectedItems
+    {
+        public string Title { get; set; }
+        public string InitialFileName { get; set; }
+        public bool AllowMultiSelect { get; set; }
+        public FileDialogSelectedItems SelectedItems => this;
+        public int Show() => 0;
+        public int Count => 0;
+        public string Item(int Index) => throw new ArgumentOutOfRangeException(nameof(Index));
+        public IEnumerator GetEnumerator() => Enumerable.Empty<string>().GetEnumerator();
+    }
+
+    /// <summary>A document's custom properties, kept in memory.</summary>
+    public class DocumentPropertiesObject : DocumentProperties
+    {
+        private readonly List<Property> _list = new List<Property>();
+        public int Count => _list.Count;
+
+        public DocumentProperty this[object Index] => Index is string s
+            ? _list.FirstOrDefault(p => string.Equals(p.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Invalid procedure call or argument")
+            : _list.ElementAtOrDefault(Convert.ToInt32(Index) - 1) ?? throw new ArgumentException("Invalid procedure call or argument");
+
+        public DocumentProperty Add(string Name, bool LinkToContent, object Type = null, object Value = null, object LinkSource = null)
+        {
+            if (_list.Any(p => string.Equals(p.Name, Name, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Invalid procedure call or argument");
+            var property = new Property(this) { Name = Name, Value = Value, Type = Type is MsoDocProperties t ? t : MsoDocProperties.msoPropertyTypeString };
+            _list.Add(property);
+            return property;
+        }
+
+        public IEnumerator GetEnumerator() => _list.ToList().GetEnumerator();
+
+        public class Property : DocumentProperty
+        {
+            private readonly DocumentPropertiesObject _owner;
+            public Property(DocumentPropertiesObject owner) { _owner = owner; }
+            public string Name { get; set; }
+            public object Value { get; set; }
+            public MsoDocProperties Type { get; internal set; }
+            public void Delete() => _owner._list.Remove(this);
+        }
+    }
+
+    /// <summary>The COM add-ins of a host: none is registered here.</summary>
+    public class COMAddInsObject : COMAddIns
+    {
+        public COMAddIn Item(ref object Index) => throw new ArgumentException("Invalid procedure call or argument");
+        public IEnumerator GetEnumerator() => Enumerable.Empty<COMAddIn>().GetEnumerator();
+    }
+}

@@ -1,0 +1,175 @@
+// Stand-in for Excel (Microsoft.Office.Interop.Excel): an in-memory Excel application with its workbooks and events.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Office.Core;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    public class ApplicationClass : Application
+    {
+        internal readonly List<WorkbookClass> Books = new List<WorkbookClass>();
+        internal WorkbookClass Active;
+        /// <summary>Cells given to Cut() and not yet pasted.</summary>
+        internal RangeObject CutRange;
+        private readonly WorkbooksObject _workbooks;
+        /// <summary>Keys passed to SendKeys, in order.</summary>
+        public readonly List<string> SentKeys = new List<string>();
+
+        public ApplicationClass() { _workbooks = new WorkbooksObject(this); }
+
+        public event AppEvents_NewWorkbookEventHandler NewWorkbook;
+        public event AppEvents_WorkbookOpenEventHandler WorkbookOpen;
+        public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
+        public event AppEvents_WorkbookDeactivateEventHandler WorkbookDeactivate;
+        public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
+        public event AppEvents_WorkbookBeforeSaveEventHandler WorkbookBeforeSave;
+        public event AppEvents_WorkbookAfterSaveEventHandler WorkbookAfterSave;
+        public event AppEvents_SheetSelectionChangeEventHandler SheetSelectionChange;
+        public event AppEvents_SheetBeforeDeleteEventHandler SheetBeforeDelete;
+        public event AppEvents_SheetActivateEventHandler SheetActivate;
+        public event AppEvents_SheetDeactivateEventHandler SheetDeactivate;
+        public event AppEvents_SheetChangeEventHandler SheetChange;
+
+        internal void OnNewWorkbook(Workbook wb) { if (EnableEvents) NewWorkbook?.Invoke(wb); }
+        internal void OnWorkbookOpen(Workbook wb) { if (EnableEvents) WorkbookOpen?.Invoke(wb); }
+        internal bool OnWorkbookBeforeClose(Workbook wb) { bool cancel = false; if (EnableEvents) WorkbookBeforeClose?.Invoke(wb, ref cancel); return cancel; }
+        internal bool OnWorkbookBeforeSave(Workbook wb, bool saveAsUi) { bool cancel = false; if (EnableEvents) WorkbookBeforeSave?.Invoke(wb, saveAsUi, ref cancel); return cancel; }
+        internal void OnWorkbookAfterSave(Workbook wb, bool success) { if (EnableEvents) WorkbookAfterSave?.Invoke(wb, success); }
+        internal void OnSheetSelectionChange(object sh, Range target) { if (EnableEvents) SheetSelectionChange?.Invoke(sh, target); }
+        internal void OnSheetBeforeDelete(object sh) { if (EnableEvents) SheetBeforeDelete?.Invoke(sh); }
+        internal void OnSheetChange(object sh, Range target) { if (EnableEvents) SheetChange?.Invoke(sh, target); }
+
+        internal void Activate(WorkbookClass wb)
+        {
+            if (Active == wb) return;
+            var old = Active;
+            Active = wb;
+            if (!EnableEvents) return;
+            if (old != null) WorkbookDeactivate?.Invoke(old);
+            if (wb != null) WorkbookActivate?.Invoke(wb);
+        }
+
+        internal void OnSheetActivated(WorksheetClass old, WorksheetClass now)
+        {
+            if (!EnableEvents) return;
+            if (old != null) SheetDeactivate?.Invoke(old);
+            SheetActivate?.Invoke(now);
+        }
+
+        public Application Application => this;
+        public Workbooks Workbooks => _workbooks;
+        public Workbook ActiveWorkbook => Active;
+        public dynamic ActiveSheet => Active?.ActiveSheetObject;
+        public Window ActiveWindow => Active == null ? null : new WindowObject(Active);
+        public Range ActiveCell => (Active?.ActiveSheetObject?.SelectionRange)?.TopLeft();
+        public dynamic Selection => Active?.ActiveSheetObject?.SelectionRange;
+        public Chart ActiveChart => null;
+        public Names Names => Active?.Names;
+        public Sheets Worksheets => Active?.Worksheets;
+        public AddIns AddIns { get; } = new AddInsObject();
+        public COMAddIns COMAddIns { get; } = new COMAddInsObject();
+        public bool AskToUpdateLinks { get; set; } = true;
+        public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
+        public XlMousePointer Cursor { get; set; } = XlMousePointer.xlDefault;
+        public bool DisplayAlerts { get; set; } = true;
+        public bool EnableEvents { get; set; } = true;
+        public bool Interactive { get; set; } = true;
+        public bool ScreenUpdating { get; set; } = true;
+        public XlReferenceStyle ReferenceStyle { get; set; } = XlReferenceStyle.xlA1;
+        public string Version => "16.0";
+        public int Hwnd => 0;
+
+        /// <summary>No dialog is shown here: every file dialog is cancelled.</summary>
+        public Indexed<FileDialog> FileDialog => new Indexed<FileDialog>((type, _) => new FileDialogObject());
+
+        /// <summary>No dialog is shown here: the Save As dialog is cancelled (false), as Excel returns then.</summary>
+        public dynamic GetSaveAsFilename(object InitialFilename = null, object FileFilter = null, object FilterIndex = null, object Title = null, object ButtonText = null) => false;
+
+        public void SendKeys(object Keys, object Wait = null) => SentKeys.Add(Convert.ToString(Keys));
+
+        /// <summary>No formula is evaluated: a reference or a name gives its range, a number or a quoted text itself, anything else #NAME?.</summary>
+        public dynamic Evaluate(object Name)
+        {
+            var text = Convert.ToString(Name)?.Trim() ?? "";
+            if (text.StartsWith("=")) text = text.Substring(1).Trim();
+            var range = Active == null ? null : Reference.Resolve(text, Active, Active.ActiveSheetObject);
+            if (range != null) return range;
+            if (double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) return d;
+            if (text.Length >= 2 && text.StartsWith("\"") && text.EndsWith("\"")) return text.Substring(1, text.Length - 2).Replace("\"\"", "\"");
+            return CellErrors.Name;
+        }
+
+        public Range Intersect(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null)
+        {
+            var result = RangeObject.Intersect((RangeObject)Arg1, (RangeObject)Arg2);
+            if (Arg3 is RangeObject r3) result = RangeObject.Intersect(result, r3);
+            if (Arg4 is RangeObject r4) result = RangeObject.Intersect(result, r4);
+            return result;
+        }
+    }
+
+    /// <summary>The error values Excel keeps in cells (as the interop assembly returns them).</summary>
+    public static class CellErrors
+    {
+        public const int Null = -2146826288, Div0 = -2146826281, Value = -2146826273, Ref = -2146826265, Name = -2146826259, Num = -2146826252, NA = -2146826246;
+        public static bool Is(object value) => value is int i && i >= Null && i <= NA;
+    }
+
+    public class WorkbooksObject : Workbooks
+    {
+        private readonly ApplicationClass _app;
+        public WorkbooksObject(ApplicationClass app) { _app = app; }
+
+        public int Count => _app.Books.Count;
+
+        public Workbook this[object Index] => Index is string s
+            ? _app.Books.FirstOrDefault(b => string.Equals(b.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw Com.Error("Subscript out of range")
+            : _app.Books.ElementAtOrDefault(Convert.ToInt32(Index) - 1) ?? throw Com.Error("Subscript out of range");
+
+        public Workbook Add(object Template = null)
+        {
+            int n = 1;
+            while (_app.Books.Any(b => b.Name == "Book" + n)) n++;
+            var wb = new WorkbookClass(_app, "Book" + n, null);
+            wb.AddSheet(0);
+            _app.Books.Add(wb);
+            _app.Activate(wb);
+            _app.OnNewWorkbook(wb);
+            return wb;
+        }
+
+        /// <summary>Opens a workbook saved by this stand-in (see WorkbookClass.Save), or a new empty one under that path.</summary>
+        public Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null, object Format = null, object Password = null)
+        {
+            var full = System.IO.Path.GetFullPath(Filename);
+            var open = _app.Books.FirstOrDefault(b => string.Equals(b.FullName, full, StringComparison.OrdinalIgnoreCase));
+            if (open != null) { _app.Activate(open); return open; }
+            if (!System.IO.File.Exists(full)) throw Com.Error($"Sorry, we couldn't find {Filename}.");
+            var wb = WorkbookClass.Load(_app, full);
+            wb.IsReadOnly = ExcelErrorFree(ReadOnly);
+            _app.Books.Add(wb);
+            _app.Activate(wb);
+            _app.OnWorkbookOpen(wb);
+            return wb;
+        }
+
+        private static bool ExcelErrorFree(object o) => Com.Bool(o, false);
+
+        public IEnumerator GetEnumerator() => _app.Books.ToList().GetEnumerator();
+    }
+
+    public class WindowObject : Window
+    {
+        private readonly WorkbookClass _wb;
+        public WindowObject(WorkbookClass wb) { _wb = wb; }
+        public Sheets SelectedSheets => new SheetsObject(_wb, () => new List<WorksheetClass> { _wb.ActiveSheetObject });
+        public bool FreezePanes { get; set; }
+    }
+
+    public class AddInsObject : AddIns
+    {
+        public IEnumerator GetEnumerator() => Enumerable.Empty<AddIn>().GetEnumerator();
+    }
+}
