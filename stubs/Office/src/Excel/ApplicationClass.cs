@@ -13,6 +13,8 @@ namespace Microsoft.Office.Interop.Excel
         internal WorkbookClass Active;
         /// <summary>Cells given to Cut() and not yet pasted.</summary>
         internal RangeObject CutRange;
+        /// <summary>The arguments of the last Range.Find, used by FindNext.</summary>
+        internal (object What, object LookIn, object LookAt, object SearchOrder, object MatchCase)? LastFind;
         private readonly WorkbooksObject _workbooks;
         /// <summary>Keys passed to SendKeys, in order.</summary>
         public readonly List<string> SentKeys = new List<string>();

@@ -128,6 +128,7 @@ namespace Microsoft.Office.Interop.Excel
         void Copy(object Before = null, object After = null);
         void Protect(object Password = null, object DrawingObjects = null, object Contents = null, object Scenarios = null, object UserInterfaceOnly = null, object AllowFormattingCells = null, object AllowFormattingColumns = null, object AllowFormattingRows = null, object AllowInsertingColumns = null, object AllowInsertingRows = null, object AllowInsertingHyperlinks = null, object AllowDeletingColumns = null, object AllowDeletingRows = null, object AllowSorting = null, object AllowFiltering = null, object AllowUsingPivotTables = null);
         void Unprotect(object Password = null);
+        void ClearArrows();
         dynamic ChartObjects(object Index = null);
         dynamic PivotTables(object Index = null);
         dynamic DrawingObjects(object Index = null);
@@ -140,7 +141,10 @@ namespace Microsoft.Office.Interop.Excel
         Application Application { get; }
         dynamic Parent { get; }
         Worksheet Worksheet { get; }
+        [System.Runtime.CompilerServices.IndexerName("_Default")]
         dynamic this[object RowIndex, object ColumnIndex = null] { get; }
+        Indexed<object> Item { get; }
+        Range MergeArea { get; }
         int Row { get; }
         int Column { get; }
         int Count { get; }
@@ -171,6 +175,7 @@ namespace Microsoft.Office.Interop.Excel
         dynamic HorizontalAlignment { get; set; }
         dynamic VerticalAlignment { get; set; }
         dynamic IndentLevel { get; set; }
+        dynamic WrapText { get; set; }
         dynamic ColumnWidth { get; set; }
         dynamic Left { get; }
         dynamic Top { get; }
@@ -201,6 +206,8 @@ namespace Microsoft.Office.Interop.Excel
         dynamic Ungroup();
         dynamic AutoFill(Range Destination, XlAutoFillType Type = XlAutoFillType.xlFillDefault);
         Range Find(object What, object After = null, object LookIn = null, object LookAt = null, object SearchOrder = null, XlSearchDirection SearchDirection = XlSearchDirection.xlNext, object MatchCase = null, object MatchByte = null, object SearchFormat = null);
+        Range FindNext(object After = null);
+        dynamic AutoFit();
         Range SpecialCells(XlCellType Type, object Value = null);
         Comment AddComment(object Text = null);
         dynamic NavigateArrow(object TowardPrecedent = null, object ArrowNumber = null, object LinkNumber = null);

@@ -146,8 +146,16 @@ namespace Microsoft.Office.Interop.Excel
         dynamic SourceData { get; set; }
         Range TableRange1 { get; }
         PivotCache PivotCache();
+        PivotField PivotFields(object Index);
+        dynamic AddFields(object RowFields = null, object ColumnFields = null, object PageFields = null, object AddToTable = null);
+        PivotField AddDataField(object Field, object Caption = null, object Function = null);
         void ChangePivotCache(object PivotCache);
         dynamic RefreshTable();
+    }
+
+    public interface PivotField
+    {
+        string Name { get; }
     }
 
     public interface ChartObjects : IEnumerable
@@ -161,6 +169,7 @@ namespace Microsoft.Office.Interop.Excel
         string Name { get; set; }
         Chart Chart { get; }
         dynamic Parent { get; }
+        dynamic Activate();
     }
 
     public interface Chart
@@ -418,6 +427,36 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic SourceData { get => _cache.SourceData; set => _cache = new PivotCacheObject(_at.Sheet.Book, value); }
         public Range TableRange1 => _at.TopLeft();
         public PivotCache PivotCache() => _cache;
+        /// <summary>The fields placed as rows, columns, pages and data, by name.</summary>
+        public readonly List<string> RowFields = new List<string>(), ColumnFields = new List<string>(), PageFields = new List<string>(), DataFields = new List<string>();
+        public PivotField PivotFields(object Index) => new Field(Convert.ToString(Index));
+
+        public dynamic AddFields(object RowFields = null, object ColumnFields = null, object PageFields = null, object AddToTable = null)
+        {
+            void Put(List<string> list, object fields)
+            {
+                if (Com.Missing(fields)) return;
+                if (!Com.Bool(AddToTable, false)) list.Clear();
+                list.AddRange(fields is Array a ? a.Cast<object>().Select(Convert.ToString) : new[] { Convert.ToString(fields) });
+            }
+            Put(this.RowFields, RowFields);
+            Put(this.ColumnFields, ColumnFields);
+            Put(this.PageFields, PageFields);
+            return true;
+        }
+
+        public PivotField AddDataField(object Field, object Caption = null, object Function = null)
+        {
+            var field = (Field)Field;
+            DataFields.Add(field.Name);
+            return field;
+        }
+
+        private class Field : PivotField
+        {
+            public Field(string name) { Name = name; }
+            public string Name { get; }
+        }
         public void ChangePivotCache(object PivotCache) => _cache = (PivotCacheObject)PivotCache;
         /// <summary>No pivot layout is computed here.</summary>
         public dynamic RefreshTable() => true;
@@ -445,5 +484,6 @@ namespace Microsoft.Office.Interop.Excel
         public Chart Chart => this;
         dynamic ChartObject.Parent => _sheet;
         dynamic Chart.Parent => this;
+        public dynamic Activate() { _sheet.Activate(); return true; }
     }
 }

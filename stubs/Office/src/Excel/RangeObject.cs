@@ -78,6 +78,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Parent => Sheet;
         public Worksheet Worksheet => Sheet;
 
+        [System.Runtime.CompilerServices.IndexerName("_Default")]
         public dynamic this[object RowIndex, object ColumnIndex = null]
         {
             get
@@ -92,6 +93,9 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
+        public Indexed<object> Item => new Indexed<object>((r, c) => this[r, c]);
+        /// <summary>Merged areas are not kept here: a cell is its own area.</summary>
+        public Range MergeArea => new RangeObject(Sheet, Rects);
         public int Row => First.R1;
         public int Column => First.C1;
         public int Count => Mode == RangeMode.Rows ? First.Rows : Mode == RangeMode.Columns ? First.Columns : (int)Math.Min(int.MaxValue, CountCells());
@@ -203,6 +207,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic MergeCells { get => GetProp("MergeCells"); set => SetProp("MergeCells", value); }
         public dynamic HorizontalAlignment { get => GetProp("HorizontalAlignment"); set => SetProp("HorizontalAlignment", Convert.ToInt32(value)); }
         public dynamic VerticalAlignment { get => GetProp("VerticalAlignment"); set => SetProp("VerticalAlignment", Convert.ToInt32(value)); }
+        public dynamic WrapText { get => GetProp("WrapText"); set => SetProp("WrapText", value); }
         public dynamic IndentLevel { get => GetProp("IndentLevel"); set => SetProp("IndentLevel", value); }
         public dynamic Style
         {
@@ -392,6 +397,28 @@ namespace Microsoft.Office.Interop.Excel
 
         public Range Find(object What, object After = null, object LookIn = null, object LookAt = null, object SearchOrder = null, XlSearchDirection SearchDirection = XlSearchDirection.xlNext, object MatchCase = null, object MatchByte = null, object SearchFormat = null)
         {
+            App.LastFind = (What, LookIn, LookAt, SearchOrder, MatchCase);
+            var found = Search(What, LookIn, LookAt, SearchOrder, MatchCase).ToList();
+            if (found.Count == 0) return null;
+            if (SearchDirection == XlSearchDirection.xlPrevious) found.Reverse();
+            return Cell(found[0].Item1, found[0].Item2);
+        }
+
+        /// <summary>The next cell the last Find matches after the given one, going round to the start as Excel does.</summary>
+        public Range FindNext(object After = null)
+        {
+            if (App.LastFind == null) return null;
+            var (what, lookIn, lookAt, order, matchCase) = App.LastFind.Value;
+            var found = Search(what, lookIn, lookAt, order, matchCase).ToList();
+            if (found.Count == 0) return null;
+            var after = After as RangeObject;
+            int i = after == null ? -1 : found.IndexOf((after.First.R1, after.First.C1));
+            var next = found[(i + 1) % found.Count];
+            return Cell(next.Item1, next.Item2);
+        }
+
+        private IEnumerable<(int, int)> Search(object What, object LookIn, object LookAt, object SearchOrder, object MatchCase)
+        {
             var what = Convert.ToString(What, CultureInfo.InvariantCulture);
             var pattern = Regex.Escape(what).Replace(@"\*", ".*").Replace(@"\?", ".");
             if (!Com.Missing(LookAt) && Convert.ToInt32(LookAt) == (int)XlLookAt.xlWhole) pattern = "^" + pattern + "$";
@@ -400,14 +427,23 @@ namespace Microsoft.Office.Interop.Excel
             bool byColumns = !Com.Missing(SearchOrder) && Convert.ToInt32(SearchOrder) == (int)XlSearchOrder.xlByColumns;
             var keys = Sheet.CellMap.Where(kv => kv.Value.HasContent && Rects.Any(a => a.Contains(kv.Key.Item1, kv.Key.Item2))).Select(kv => kv.Key);
             keys = byColumns ? keys.OrderBy(k => k.Item2).ThenBy(k => k.Item1) : keys.OrderBy(k => k.Item1).ThenBy(k => k.Item2);
-            if (SearchDirection == XlSearchDirection.xlPrevious) keys = keys.Reverse();
-            foreach (var k in keys)
+            foreach (var k in keys.ToList())
             {
                 var cell = Sheet.CellMap[k];
                 var text = formulas && cell.Formula != null ? cell.Formula : Convert.ToString(cell.Value, CultureInfo.InvariantCulture);
-                if (text != null && regex.IsMatch(text)) return Cell(k.Item1, k.Item2);
+                if (text != null && regex.IsMatch(text)) yield return k;
             }
-            return null;
+        }
+
+        /// <summary>Widens the columns to their longest text (one unit a character).</summary>
+        public dynamic AutoFit()
+        {
+            foreach (var c in Rects.SelectMany(a => Enumerable.Range(a.C1, a.Columns)).Distinct().ToList())
+            {
+                var longest = Sheet.CellMap.Where(kv => kv.Key.Item2 == c).Select(kv => Convert.ToString(kv.Value.Value ?? "").Length).DefaultIfEmpty(0).Max();
+                Sheet.SetLine('C', c, "ColumnWidth", Math.Max(1, longest + 1.0));
+            }
+            return true;
         }
 
         public Range SpecialCells(XlCellType Type, object Value = null)

@@ -217,6 +217,9 @@ namespace Microsoft.Office.Interop.Excel
             };
         }
 
+        /// <summary>Tracer arrows are not drawn here.</summary>
+        public void ClearArrows() { }
+
         public void Unprotect(object Password = null)
         {
             if (_protection?.Password != null && _protection.Password != Convert.ToString(Password))

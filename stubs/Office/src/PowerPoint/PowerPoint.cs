@@ -118,6 +118,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         float Width { get; set; }
         float Height { get; set; }
         MsoShapeType Type { get; }
+        string Title { get; set; }
         MsoTriState LockAspectRatio { get; set; }
         Tags Tags { get; }
         TextFrame TextFrame { get; }
@@ -381,6 +382,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public float Width { get; set; }
         public float Height { get; set; }
         public MsoShapeType Type { get; }
+        public string Title { get; set; } = "";
         public MsoTriState LockAspectRatio { get; set; } = MsoTriState.msoFalse;
         public Tags Tags { get; } = new TagsObject();
         public TextFrame TextFrame => this;
