@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelDna.Integration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;

@@ -1,5 +1,5 @@
 using System;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 

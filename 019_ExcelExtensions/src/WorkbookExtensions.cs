@@ -1,8 +1,6 @@
 using CommonExcelObjects;
 using Talvezo.DotNet.Infra.Helpers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelDna.Integration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;

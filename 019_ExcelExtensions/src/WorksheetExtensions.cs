@@ -4,10 +4,7 @@ using System.Linq;
 using System.Threading;
 using ExcelExtensions;
 using ExcelExtensions.Enums;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Enums;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Exception = System.Exception;
 
 namespace ExcelExtensions

@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Microsoft.Office.Interop.PowerPoint;
 using PowerPointExtensions.Common;
 using System;

@@ -1,6 +1,5 @@
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 
-using Talvezo.DotNet.Utils.Logging;
 
 using Microsoft.Office.Core;
 

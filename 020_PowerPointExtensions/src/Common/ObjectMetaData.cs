@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;

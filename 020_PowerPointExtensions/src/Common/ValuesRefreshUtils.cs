@@ -1,5 +1,4 @@
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Microsoft.Office.Interop.PowerPoint;
 using System.Security.Policy;
 using System.Text.RegularExpressions;
