@@ -1,0 +1,424 @@
+// Stand-in for the product's backend: a loopback HTTP server (HttpListener) that answers the routes the
+// add-ins' *Urls classes name. It keeps what it is sent (tables, functions, filters, dynamic ranges,
+// publish items, documents ...) and answers from that and from data.json (an organisation, a user,
+// fields with a few rows of facts), computing function values, table rows and drill-downs from that data.
+// Usage: Backend.exe [port] [data.json]   (port also from env BACKEND_PORT; default 5081)
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Backend
+{
+    public class Reply
+    {
+        public int Code = 200;
+        public string ContentType = "application/json";
+        public byte[] Body;
+        public static Reply Json(JToken t, int code = 200) => new Reply { Code = code, Body = Encoding.UTF8.GetBytes(t.ToString(Formatting.None)) };
+        public static Reply Error(int code, string errorCode, string msg) => Json(new JObject { ["error_code"] = errorCode, ["message"] = msg }, code);
+        public static Reply File(byte[] bytes, string type) => new Reply { Body = bytes, ContentType = type };
+    }
+
+    public class BackendServer : IDisposable
+    {
+        readonly HttpListener _listener = new HttpListener();
+        readonly JObject _data;
+        readonly Dictionary<string, List<JObject>> _store = new Dictionary<string, List<JObject>>();
+        readonly object _lock = new object();
+        int _nextId = 1000;
+        public int Port { get; }
+        public string BaseAddress => $"http://127.0.0.1:{Port}/";
+
+        public BackendServer(int port, string dataFile)
+        {
+            Port = port;
+            _data = JObject.Parse(System.IO.File.ReadAllText(dataFile));
+            foreach (var kind in new[] { "functions", "metrics", "extables", "templates" })
+                _store["api/" + kind] = (_data[kind] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
+            _listener.Prefixes.Add(BaseAddress);
+        }
+
+        public void Start()
+        {
+            _listener.Start();
+            new Thread(Loop) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() { try { _listener.Stop(); _listener.Close(); } catch { } }
+
+        void Loop()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = _listener.GetContext(); } catch { return; }
+                ThreadPool.QueueUserWorkItem(_ => Serve(ctx));
+            }
+        }
+
+        void Serve(HttpListenerContext ctx)
+        {
+            Reply reply;
+            try
+            {
+                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                var path = ctx.Request.Url.AbsolutePath.Trim('/');
+                lock (_lock) reply = Handle(ctx.Request.HttpMethod, path, ctx.Request.QueryString, body);
+            }
+            catch (Exception e)
+            {
+                reply = Reply.Error(400, "bad_request", e.Message);
+            }
+            try
+            {
+                ctx.Response.StatusCode = reply.Code;
+                ctx.Response.ContentType = reply.ContentType;
+                ctx.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
+                ctx.Response.Close();
+            }
+            catch { }
+        }
+
+        static JObject ParseBody(string body) => string.IsNullOrWhiteSpace(body) ? new JObject() : (JToken.Parse(body) as JObject ?? new JObject { ["items"] = JToken.Parse(body) });
+
+        public Reply Handle(string method, string path, System.Collections.Specialized.NameValueCollection query, string body)
+        {
+            var seg = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (seg.Count > 1 && seg[1] == "v2") seg.RemoveAt(1);
+            var p = string.Join("/", seg.Select(s => int.TryParse(s, out _) ? "{}" : s));
+            var ids = seg.Where(s => int.TryParse(s, out _)).Select(int.Parse).ToList();
+            int id = ids.Count > 0 ? ids[ids.Count - 1] : 0;
+            JObject req = method == "GET" || method == "DELETE" ? new JObject() : ParseBody(body);
+
+            switch (p)
+            {
+                case "api/version": return Reply.Json(new JObject { ["version"] = _data["version"] });
+                case "api/organization": return Reply.Json(_data["organization"]);
+                case "api/user": return Reply.Json(_data["user"]);
+                case "api/organization/logo": return Reply.File(BlankPng, "image/png");
+                case "api/addin/polling": Keep("api/addin/polling", req); return Reply.Json(new JObject { ["messages"] = new JArray() });
+                case "api/functions/{}/data":
+                case "api/metrics/{}/data": return FunctionData(Kind(seg[1]), id, req);
+                case "api/functions/{}/filter_values":
+                case "api/metrics/{}/filter_values": return FilterValuesOf(Kind(seg[1]), id, req);
+                case "api/functions/{}/drilldown":
+                case "api/metrics/{}/drilldown":
+                case "api/extables/{}/drilldown":
+                case "api/widgets/{}/drilldown":
+                case "api/templates/{}/drilldown":
+                    return DrillDown(FindWidget(id), req, query["page"]);
+                case "api/functions/{}/drilldown/export":
+                case "api/metrics/{}/drilldown/export": return DrillDownExport(FindWidget(id), req);
+                case "api/extables/{}/data": return TableData(id, req);
+                case "api/extables/{}/clone": return Clone("api/extables", id, " " + (query["suffix"] ?? "copy"));
+                case "api/extables/catalog":
+                case "api/templates/catalog": return Reply.Json(new JObject { ["items"] = new JArray(List("api/" + seg[1]).Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"] })) });
+                case "api/widgets/{}": return FindWidget(id) is JObject w ? Reply.Json(w) : Reply.Error(404, "function_not_found", "no widget " + id);
+                case "api/templates/{}/execution_graph": return Reply.Json(new JObject { ["template_id"] = id, ["nodes"] = new JArray(Fields().Where(f => (int?)f["template_id"] == id).Select(f => f["name"])) });
+                case "api/filters/{}/values":
+                case "api/global_filters/{}/values": return Reply.Json(new JArray(DistinctValues(FieldOfFilter(p.StartsWith("api/global") ? Get("api/global_filters", id) : null, id), Rows(req["filter"]))));
+                case "api/templates/dynamic_range/data":
+                    return Reply.Json(new JArray(IdsOf(query).Select(i => DynamicRangeData(Get("api/templates/dynamic_range", i), null)).Where(d => d != null)));
+                case "api/templates/{}/dynamic_range/{}/data":
+                    return Get("api/templates/dynamic_range", id) is JObject dr ? Reply.Json(DynamicRangeData(dr, req)) : Reply.Error(404, "not_found", "no dynamic range " + id);
+                case "api/templates/dynamic_range/clone":
+                    return Reply.Json(new JArray(IdsOf(query).Select(i => Clone("api/templates/dynamic_range", i, " copy")).Where(r => r.Code == 200).Select(r => JToken.Parse(Encoding.UTF8.GetString(r.Body)))));
+                case "api/published_items/widget_id":
+                    var item = List("api/documents/publish/create_widget").FirstOrDefault(o => (string)o["name"] == query["name"] && (int?)o["doc_id"] == int.Parse(query["doc_id"] ?? "0"));
+                    return item != null ? Reply.Json(item) : Reply.Error(404, "not_found", "no published item " + query["name"]);
+                case "api/documents/publish/create_widget":
+                    req["doc_id"] = id; break;
+                case "api/dashboards/widgets/{}/data": return WidgetData(id, req);
+                case "api/dashboards/widgets/{}/image": return Reply.File(BlankPng, "image/png");
+                case "api/dashboards/widgets/{}/image_ai_text": return Reply.Json(new JObject { ["image"] = Convert.ToBase64String(BlankPng), ["text"] = Describe(id, req) });
+                case "api/dashboards/widgets/images/prepare":
+                case "api/dashboards/widgets/images/prepare_ai_text": return Reply.Json(new JObject { ["status"] = "ready", ["widgets"] = req["widgets"] ?? new JArray() });
+                case "api/documents/check":
+                    var doc = List("api/documents").FirstOrDefault(o => (string)o["name"] == query["name"]);
+                    return Reply.Json(doc ?? new JObject { ["exists"] = false });
+                case "api/documents/check_by_location":
+                    var byLoc = List("api/documents").FirstOrDefault(o => (string)o["location_uuid"] == (string)req["location_uuid"]);
+                    return Reply.Json(byLoc ?? new JObject { ["exists"] = false });
+                case "api/documents/{}/latest":
+                    var latest = List("api/documents/versions").Where(v => (int?)v["document_id"] == id).LastOrDefault();
+                    return latest != null ? Reply.Json(latest) : Reply.Error(404, "not_found", "no version of document " + id);
+                case "api/documents/{}/file":
+                case "api/versions/{}/file":
+                    var v1 = p.StartsWith("api/doc") ? List("api/documents/versions").LastOrDefault(v => (int?)v["document_id"] == id) : Get("api/documents/versions", id);
+                    return v1?["content"] != null ? Reply.File(Convert.FromBase64String((string)v1["content"]), "application/octet-stream") : Reply.Error(404, "not_found", "no file");
+                case "api/files/{}/csv":
+                case "api/files/{}/excel":
+                    return Reply.File(Encoding.UTF8.GetBytes(Csv(Get("api/exreports/reports", id) ?? FindWidget(id), null)), "text/csv");
+                case "api/documents/mini":
+                case "api/dashboards/mini":
+                    return Reply.Json(new JArray(List("api/" + seg[1]).Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"] })));
+                case "api/documents/tags":
+                case "api/documents/version_tags":
+                    return Reply.Json(new JArray(List("api/documents" + (seg[2] == "tags" ? "" : "/versions")).SelectMany(o => o["tags"] as JArray ?? new JArray()).Distinct(JToken.EqualityComparer)));
+                case "api/dashboards/hidden":
+                    return Reply.Json(List("api/dashboards").FirstOrDefault(o => (bool?)o["hidden"] == true) ?? Keep("api/dashboards", new JObject { ["name"] = "Hidden", ["hidden"] = true, ["widgets"] = new JArray() }));
+            }
+            return Generic(method, p, seg, ids, query, req);
+        }
+
+        // Everything without its own computation is kept as sent: POST adds (with a new id), PUT merges,
+        // GET answers the item or the list (?id=a&id=b picks), DELETE removes.
+        Reply Generic(string method, string p, List<string> seg, List<int> ids, System.Collections.Specialized.NameValueCollection query, JObject req)
+        {
+            var lastIsId = seg.Count > 0 && int.TryParse(seg[seg.Count - 1], out _);
+            var coll = string.Join("/", seg.Where(s => !int.TryParse(s, out _)));
+            int id = lastIsId ? ids.Last() : 0;
+            if (!lastIsId && ids.Count > 0) req["parent_id"] = ids.Last();
+            switch (method)
+            {
+                case "POST" when !lastIsId:
+                    return Reply.Json(Keep(coll, req));
+                case "GET" when lastIsId:
+                    return Get(coll, id) is JObject o ? Reply.Json(o) : Reply.Error(404, "not_found", $"{coll} {id}");
+                case "GET":
+                    var wanted = IdsOf(query);
+                    var list = List(coll).Where(x => wanted.Count == 0 || wanted.Contains((int)x["id"]));
+                    return Reply.Json(coll == "api/personal_configuration" ? (JToken)(List(coll).LastOrDefault() ?? new JObject()) : new JArray(list));
+                case "PUT" when !lastIsId:
+                    _store[coll] = new List<JObject>();
+                    return Reply.Json(Keep(coll, req));
+                case "DELETE":
+                    var n = List(coll).RemoveAll(x => (int?)x["id"] == id);
+                    return n > 0 ? Reply.Json(new JObject { ["deleted"] = id }) : Reply.Error(404, "not_found", $"{coll} {id}");
+                default: // PUT or POST on an id
+                    var existing = Get(coll, id);
+                    if (existing == null) { req["id"] = id; return Reply.Json(Keep(coll, req, false)); }
+                    existing.Merge(req, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
+                    return Reply.Json(existing);
+            }
+        }
+
+        List<JObject> List(string coll) => _store.TryGetValue(coll, out var l) ? l : (_store[coll] = new List<JObject>());
+        JObject Get(string coll, int id) => List(coll).FirstOrDefault(o => (int?)o["id"] == id);
+        JObject Keep(string coll, JObject o, bool newId = true)
+        {
+            if (newId || o["id"] == null) o["id"] = ++_nextId;
+            List(coll).Add(o);
+            return o;
+        }
+        static List<int> IdsOf(System.Collections.Specialized.NameValueCollection q) =>
+            (q.GetValues("id") ?? new string[0]).SelectMany(v => v.Split(',')).Where(v => int.TryParse(v, out _)).Select(int.Parse).ToList();
+        static string Kind(string s) => "api/" + s;
+        JObject FindWidget(int id) => new[] { "api/functions", "api/metrics", "api/extables", "api/dashboards/widgets", "api/templates" }.Select(c => Get(c, id)).FirstOrDefault(o => o != null);
+
+        Reply Clone(string coll, int id, string suffix)
+        {
+            var src = Get(coll, id);
+            if (src == null) return Reply.Error(404, "not_found", $"{coll} {id}");
+            var copy = (JObject)src.DeepClone();
+            copy["name"] = src["name"] + suffix;
+            return Reply.Json(Keep(coll, copy));
+        }
+
+        // ---- data ----
+        List<JObject> Fields() => ((JArray)_data["fields"]).Cast<JObject>().ToList();
+        JObject Field(JToken idOrName)
+        {
+            if (idOrName == null) return null;
+            var s = idOrName.ToString();
+            return Fields().FirstOrDefault(f => f["id"].ToString() == s || string.Equals((string)f["name"], s, StringComparison.OrdinalIgnoreCase));
+        }
+        int Col(JObject field) => Fields().FindIndex(f => (int)f["id"] == (int)field["id"]);
+        static string Str(JToken t) => t == null || t.Type == JTokenType.Null ? "" : t.Type == JTokenType.Float ? ((double)t).ToString(CultureInfo.InvariantCulture) : t.ToString();
+
+        // The field an axis or filter of a schema stands for: its "field", else its "id".
+        JObject FieldOf(JToken axis) => axis == null ? null : Field(axis["field"] ?? axis["id"]) ?? Field(axis["name"]);
+        JObject FieldOfFilter(JObject filter, int id) => filter != null ? (FieldOf(filter["fields"]?.FirstOrDefault()) ?? FieldOf(filter)) : Field(id);
+
+        // Rows that pass every filter given: [{fields:[{id}], values, is_excluded}] or [{field, name, values}].
+        List<JArray> Rows(JToken filters, JObject schema = null)
+        {
+            IEnumerable<JArray> rows = ((JArray)_data["rows"]).Cast<JArray>();
+            foreach (var f in filters as JArray ?? new JArray())
+            {
+                var values = (f["values"] as JArray)?.Select(Str).ToList();
+                if (values == null || values.Count == 0) continue;
+                var excluded = (bool?)f["is_excluded"] == true;
+                var cols = (f["fields"] as JArray)?.Select(FieldOf).Where(x => x != null).Select(Col).ToList()
+                           ?? new List<int>();
+                if (cols.Count == 0 && ResolveFilterField(f, schema) is JObject one) cols.Add(Col(one));
+                if (cols.Count == 0) continue;
+                rows = rows.Where(r => cols.Any(c => values.Contains(Str(r[c]))) != excluded).ToList();
+            }
+            return rows.ToList();
+        }
+
+        JObject ResolveFilterField(JToken f, JObject schema)
+        {
+            var byName = (schema?["filters"] as JArray)?.FirstOrDefault(x => string.Equals((string)x["name"], (string)f["name"], StringComparison.OrdinalIgnoreCase));
+            return FieldOf(byName) ?? Field(f["field"]) ?? Field(f["name"]);
+        }
+
+        static object Aggregate(IEnumerable<JToken> values, string agg)
+        {
+            var vals = values.ToList();
+            var nums = vals.Where(v => v.Type == JTokenType.Float || v.Type == JTokenType.Integer).Select(v => (double)v).ToList();
+            switch ((agg ?? "sum").ToLowerInvariant())
+            {
+                case "avg": case "average": return nums.Count == 0 ? 0 : nums.Average();
+                case "min": return nums.Count == 0 ? 0 : nums.Min();
+                case "max": return nums.Count == 0 ? 0 : nums.Max();
+                case "count": return vals.Count;
+                case "unique_count": return vals.Select(Str).Distinct().Count();
+                case "unique_values": return new JArray(vals.Select(Str).Distinct());
+                default: return nums.Sum();
+            }
+        }
+
+        JObject ValueField(JObject schema) => FieldOf((schema?["vals"] as JArray)?.FirstOrDefault()) ?? Fields().FirstOrDefault(f => (string)f["type"] == "float");
+
+        // PUT .../functions/{id}/data: {queries:[{client_key, fields:[{name, values}], agg_type}], global_filters, function_filters}
+        // Each query answers one entry per combination of the values asked, k = those values, v = the aggregate.
+        Reply FunctionData(string coll, int id, JObject req)
+        {
+            var schema = Get(coll, id);
+            if (schema == null) return Reply.Error(404, coll.EndsWith("metrics") ? "metric_not_found" : "function_not_found", $"no {coll} {id}");
+            var valueCol = Col(ValueField(schema));
+            var baseRows = Rows(req["global_filters"]).Intersect(Rows(req["function_filters"], schema)).ToList();
+            var results = new JArray();
+            foreach (var q in req["queries"] as JArray ?? new JArray())
+            {
+                var qFields = (q["fields"] as JArray ?? new JArray()).ToList();
+                var resolved = qFields.Select(f => ResolveFilterField(f, schema)).ToList();
+                var result = new JObject { ["client_key"] = q["client_key"], ["res"] = new JArray() };
+                var unknown = qFields.Where((f, i) => resolved[i] == null).Select(f => (string)f["name"]).FirstOrDefault();
+                if (unknown != null) { result["error"] = new JObject { ["Msg"] = $"Unknown field {unknown}" }; results.Add(result); continue; }
+                var rows = baseRows.Where(r => qFields.Select((f, i) => (f, i)).All(x =>
+                    !(x.f["values"] is JArray vs) || vs.Count == 0 || vs.Select(Str).Contains(Str(r[Col(resolved[x.i])])))).ToList();
+                var agg = (string)q["agg_type"] ?? (string)schema["aggfun"];
+                foreach (var g in rows.GroupBy(r => string.Join("\u0001", resolved.Select(f => Str(r[Col(f)])))))
+                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select(f => g.First()[Col(f)])), ["v"] = JToken.FromObject(Aggregate(g.Select(r => r[valueCol]), agg)) });
+                results.Add(result);
+            }
+            return Reply.Json(new JObject { ["query_results"] = results });
+        }
+
+        // PUT .../filter_values {fields:[names]} -> [{name, values}]
+        Reply FilterValuesOf(string coll, int id, JObject req)
+        {
+            var schema = Get(coll, id);
+            if (schema == null) return Reply.Error(404, "function_not_found", $"no {coll} {id}");
+            return Reply.Json(new JArray((req["fields"] as JArray ?? new JArray()).Select(n =>
+                new JObject { ["name"] = n, ["values"] = new JArray(DistinctValues(ResolveFilterField(new JObject { ["name"] = n }, schema), Rows(null))) })));
+        }
+
+        IEnumerable<string> DistinctValues(JObject field, List<JArray> rows) =>
+            field == null ? Enumerable.Empty<string>() : rows.Select(r => Str(r[Col(field)])).Distinct().OrderBy(s => s);
+
+        // PUT api/extables/{id}/data {globalFilters, epochTimeNow, referenceDate} -> {table_id, fields, data}
+        Reply TableData(int id, JObject req)
+        {
+            var schema = Get("api/extables", id);
+            if (schema == null) return Reply.Error(404, "table_not_found", "no table " + id);
+            var (fields, data) = Grouped(schema, Rows(req["globalFilters"] ?? req["global_filters"]), null);
+            return Reply.Json(new JObject { ["table_id"] = id, ["fields"] = fields, ["data"] = data });
+        }
+
+        // Rows grouped by the schema's row and column axes (or the dimensions asked), one aggregate per value axis.
+        (JArray fields, JArray data) Grouped(JObject schema, List<JArray> rows, List<JObject> dims)
+        {
+            dims = dims ?? ((schema["rows"] as JArray ?? new JArray()).Concat(schema["cols"] as JArray ?? new JArray())).Select(FieldOf).Where(f => f != null).ToList();
+            var vals = (schema["vals"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).ToList();
+            if (vals.Count == 0) vals.Add(ValueField(schema));
+            var fields = new JArray(dims.Concat(vals).Select(f => new JObject { ["field"] = f["id"], ["field_name"] = f["name"], ["type"] = f["type"], ["is_pivot"] = false }));
+            var data = new JArray(rows.GroupBy(r => string.Join("\u0001", dims.Select(d => Str(r[Col(d)])))).OrderBy(g => g.Key)
+                .Select(g => new JArray(dims.Select(d => g.First()[Col(d)]).Concat(vals.Select(v => JToken.FromObject(Aggregate(g.Select(r => r[Col(v)]), (string)schema["aggfun"])))))));
+            return (fields, data);
+        }
+
+        // Drill-down: rows matching the filters, grouped by the dimensions shown (show_in_graph) or, with none
+        // named, by every text dimension; answered as objects by field name, the header {fields} last.
+        Reply DrillDown(JObject schema, JObject req, string page)
+        {
+            if (schema == null) return Reply.Error(404, "function_not_found", "no such widget");
+            var filters = req["table_filters"] is JArray t && t.Count > 0 ? t : req["function_filters"] as JArray ?? new JArray();
+            var rows = Rows(req["global_filters"]).Intersect(Rows(filters, schema)).ToList();
+            var dims = filters.Where(f => (bool?)f["show_in_graph"] == true).Select(f => ResolveFilterField(f, schema)).Where(f => f != null).ToList();
+            if (req["dimension"] != null) dims.Add(Field(req["dimension"]));
+            if (dims.Count == 0) dims = Fields().Where(f => (string)f["type"] == "string").ToList();
+            var (fields, data) = Grouped(schema, rows, dims);
+            var value = ValueField(schema);
+            var objects = new JArray(data.Select(r => { var o = new JObject(); for (int i = 0; i < fields.Count; i++) o[(string)fields[i]["field_name"]] = r[i]; return o; }));
+            objects.Add(new JObject { ["fields"] = new JArray(dims.Select(d => new JObject { ["id"] = d["id"], ["field"] = d["id"], ["name"] = d["name"], ["type"] = d["type"] })), ["empty_fields"] = new JArray(), ["value_field"] = new JObject { ["id"] = value["id"], ["name"] = value["name"], ["type"] = value["type"] } });
+            if (page == null) return Reply.Json(objects);
+            return Reply.Json(new JObject { ["page"] = int.Parse(page), ["total_pages"] = 1, ["objects"] = int.Parse(page) == 1 ? objects : new JArray() });
+        }
+
+        Reply DrillDownExport(JObject schema, JObject req)
+        {
+            if (schema == null) return Reply.Error(404, "function_not_found", "no such widget");
+            var rows = Rows(req["global_filters"]).Intersect(Rows(req["function_filters"], schema)).ToList();
+            var doc = Keep("api/exreports/reports", new JObject { ["name"] = schema["name"] + " drill-down", ["widget_id"] = schema["id"], ["filters"] = req["function_filters"] });
+            return Reply.Json(new JObject { ["file_id"] = doc["id"], ["rows_count"] = rows.Count, ["status"] = "ready" });
+        }
+
+        string Csv(JObject schema, JToken filters)
+        {
+            if (schema == null) return "";
+            var src = schema["widget_id"] != null ? FindWidget((int)schema["widget_id"]) ?? schema : schema;
+            var (fields, data) = Grouped(src, Rows(filters ?? schema["filters"], src), src["rows"] == null ? Fields().Where(f => (string)f["type"] == "string").ToList() : null);
+            var sb = new StringBuilder(string.Join(",", fields.Select(f => (string)f["field_name"])) + "\n");
+            foreach (JArray r in data) sb.Append(string.Join(",", r.Select(Str))).Append('\n');
+            return sb.ToString();
+        }
+
+        JObject DynamicRangeData(JObject dr, JObject req)
+        {
+            if (dr == null) return null;
+            var template = (int?)dr["parent_id"] ?? (int?)dr["template_id"] ?? 0;
+            var dims = Fields().Where(f => (int?)f["template_id"] == template && (string)f["type"] == "string")
+                .Where(f => dr["field"] == null || Str(dr["field"]) == Str(f["id"]) || Str(dr["field"]) == (string)f["name"]).Take(1).ToList();
+            var values = dims.SelectMany(d => DistinctValues(d, Rows(req?["global_filters"] ?? dr["filters"]))).ToList();
+            return new JObject { ["id"] = dr["id"], ["template_id"] = template, ["values"] = new JArray(values) };
+        }
+
+        Reply WidgetData(int id, JObject req)
+        {
+            var w = FindWidget(id);
+            if (w == null) return Reply.Error(404, "widget_not_found", "no widget " + id);
+            var (fields, data) = Grouped(w, Rows(req["global_filters"] ?? req["globalFilters"], w), null);
+            return Reply.Json(new JObject { ["id"] = id, ["name"] = w["name"], ["fields"] = fields, ["data"] = data });
+        }
+
+        string Describe(int id, JObject req)
+        {
+            var w = FindWidget(id);
+            if (w == null) return "";
+            var (fields, data) = Grouped(w, Rows(req["global_filters"], w), null);
+            return $"{w["name"]}: {data.Count} rows; total {data.Sum(r => r.Last.Type == JTokenType.Float || r.Last.Type == JTokenType.Integer ? (double)r.Last : 0).ToString(CultureInfo.InvariantCulture)}.";
+        }
+
+        // 1x1 transparent PNG for logos and widget images.
+        static readonly byte[] BlankPng = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+    }
+
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            int port = args.Length > 0 ? int.Parse(args[0]) : int.TryParse(Environment.GetEnvironmentVariable("BACKEND_PORT"), out var p) ? p : 5081;
+            var data = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json");
+            using (var server = new BackendServer(port, data))
+            {
+                server.Start();
+                Console.WriteLine("Backend stand-in listening on " + server.BaseAddress);
+                var done = new ManualResetEvent(false);
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; done.Set(); };
+                done.WaitOne();
+            }
+            return 0;
+        }
+    }
+}
