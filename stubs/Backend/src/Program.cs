@@ -68,9 +68,10 @@ namespace Backend
             Reply reply;
             try
             {
-                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                var raw = new MemoryStream();
+                ctx.Request.InputStream.CopyTo(raw);
                 var path = ctx.Request.Url.AbsolutePath.Trim('/');
-                lock (_lock) reply = Handle(ctx.Request.HttpMethod, path, ctx.Request.QueryString, body);
+                lock (_lock) reply = Handle(ctx.Request.HttpMethod, path, ctx.Request.QueryString, Encoding.UTF8.GetString(raw.ToArray()), raw.ToArray());
             }
             catch (Exception e)
             {
@@ -86,16 +87,22 @@ namespace Backend
             catch { }
         }
 
-        static JObject ParseBody(string body) => string.IsNullOrWhiteSpace(body) ? new JObject() : (JToken.Parse(body) as JObject ?? new JObject { ["items"] = JToken.Parse(body) });
+        // A body that is not JSON (a file upload) is kept as base64 under "content".
+        static JObject ParseBody(string body, byte[] raw)
+        {
+            if (string.IsNullOrWhiteSpace(body)) return new JObject();
+            try { var t = JToken.Parse(body); return t as JObject ?? new JObject { ["items"] = t }; }
+            catch (JsonReaderException) { return new JObject { ["content"] = Convert.ToBase64String(raw ?? Encoding.UTF8.GetBytes(body)) }; }
+        }
 
-        public Reply Handle(string method, string path, System.Collections.Specialized.NameValueCollection query, string body)
+        public Reply Handle(string method, string path, System.Collections.Specialized.NameValueCollection query, string body, byte[] raw = null)
         {
             var seg = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             if (seg.Count > 1 && seg[1] == "v2") seg.RemoveAt(1);
             var p = string.Join("/", seg.Select(s => int.TryParse(s, out _) ? "{}" : s));
             var ids = seg.Where(s => int.TryParse(s, out _)).Select(int.Parse).ToList();
             int id = ids.Count > 0 ? ids[ids.Count - 1] : 0;
-            JObject req = method == "GET" || method == "DELETE" ? new JObject() : ParseBody(body);
+            JObject req = method == "GET" || method == "DELETE" ? new JObject() : ParseBody(body, raw);
 
             switch (p)
             {
@@ -147,11 +154,11 @@ namespace Backend
                     var byLoc = List("api/documents").FirstOrDefault(o => (string)o["location_uuid"] == (string)req["location_uuid"]);
                     return Reply.Json(byLoc ?? new JObject { ["exists"] = false });
                 case "api/documents/{}/latest":
-                    var latest = List("api/documents/versions").Where(v => (int?)v["document_id"] == id).LastOrDefault();
+                    var latest = List("api/documents/versions").Where(v => (int?)v["parent_id"] == id).LastOrDefault();
                     return latest != null ? Reply.Json(latest) : Reply.Error(404, "not_found", "no version of document " + id);
                 case "api/documents/{}/file":
                 case "api/versions/{}/file":
-                    var v1 = p.StartsWith("api/doc") ? List("api/documents/versions").LastOrDefault(v => (int?)v["document_id"] == id) : Get("api/documents/versions", id);
+                    var v1 = p.StartsWith("api/doc") ? List("api/documents/versions").LastOrDefault(v => (int?)v["parent_id"] == id) : Get("api/documents/versions", id);
                     return v1?["content"] != null ? Reply.File(Convert.FromBase64String((string)v1["content"]), "application/octet-stream") : Reply.Error(404, "not_found", "no file");
                 case "api/files/{}/csv":
                 case "api/files/{}/excel":
