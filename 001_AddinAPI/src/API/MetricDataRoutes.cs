@@ -15,9 +15,9 @@ namespace AddinAPI.API
     {
         private const string Generic = "GenericAPIError";
 
-        private readonly Urls _urls;
+        private readonly SyncInterfaces.Models.Urls _urls;
 
-        public MetricDataRoutes(Urls urls)
+        public MetricDataRoutes(SyncInterfaces.Models.Urls urls)
         {
             _urls = urls;
         }

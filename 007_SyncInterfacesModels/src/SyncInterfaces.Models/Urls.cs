@@ -18,7 +18,6 @@ namespace SyncInterfaces.Models
 
         public string ServerVersion => "api/version";
         public string Usage => "api/usage";
-        public string AddLogs => "api/logs";
         public string AddinPolling => "api/addin/polling";
         public string AddinHeartbeat => "api/addin/heartbeat";
         public string PersonalConfiguration => "api/personal_configuration";

@@ -1,13 +1,10 @@
-namespace SyncInterfaces.Urls
-{
+namespace SyncInterfaces.Urls {
     /// <summary>
-    /// Base of the route builders. Routes are relative to the REST client's base address (the
-    /// session's host); the machine key names the add-in installation the routes are built for.
+    /// Server routes, relative to the machine address the client is built with (the REST client's
+    /// base address, the session's host); the machine key names the installation they are built for.
     /// </summary>
-    public class BaseUrls
-    {
-        public BaseUrls(string machine)
-        {
+    public class BaseUrls {
+        public BaseUrls(string machine) {
             Machine = machine;
         }
 
@@ -17,6 +14,10 @@ namespace SyncInterfaces.Urls
         /// The backend's base address, set by whoever creates the application context.
         /// </summary>
         public string Host { get; set; }
+
+        public string AddLogs => "api/sync/logs";
+
+        public string PhysicalFilesPermissions => "api/sync/physical-permissions";
 
         protected static string Ids(System.Collections.Generic.IEnumerable<int> ids) => "id=" + string.Join("&id=", ids);
 
