@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using AddinUI.PublicCode;
 using Talvezo.DotNet.WinUtils.WinForms;
 using AddinInterfaces.Models;
 using AddinUI.Events;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Extensions;
-using Microsoft.Extensions.Logging;
 
 namespace AddinUI
 {
