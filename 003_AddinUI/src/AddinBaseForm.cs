@@ -6,8 +6,9 @@ using System.Windows.Forms;
 using Talvezo.DotNet.WinUtils.WinForms;
 using AddinInterfaces.Models;
 using AddinUI.Events;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using static DotNetUtils.ExceptionUtils;
+using static DotNetUtils.ReflectionUtils;
+using static DotNetUtils.Utils;
 
 namespace AddinUI
 {

@@ -387,7 +387,7 @@ namespace DotNetUtils
         /// Returns default(T) when no public property of that name exists; the cast throws if the
         /// value is not a T.
         /// </summary>
-        public static T GetPropertyValue<T>(object obj, string propName)
+        public static T GetPropertyValue<T>(this object obj, string propName)
         {
             var field = obj.GetType().GetProperty(propName);
             if (field == null)
