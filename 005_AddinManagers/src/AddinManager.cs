@@ -45,7 +45,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace AddinManagers
 {
-    public abstract partial class AddinManager : IAddinManager
+    public abstract partial class AddinManager : IAddinManager, IWidgetDataProvider
     {
         public bool CreateConfigTimer { get; set; } = true;
 
@@ -333,6 +333,7 @@ namespace AddinManagers
 
         public IUIContext UiContext { get; set; }
         public IDRApi API { get; set; }
+        public IWidgetDataProvider WidgetDataProvider { get; set; }
         public IAppContext AppContext { get; set; }
         public IGraphicHighlight GraphicHighlight { get; set; }
         public IWidgetEventsSubscriber WidgetEvents { get; set; }

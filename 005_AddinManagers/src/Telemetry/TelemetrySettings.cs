@@ -5,7 +5,11 @@ namespace AddinManagers.Telemetry
     /// </summary>
     public sealed class TelemetrySettings
     {
-        public const string DefaultEndpoint = "https://telemetry.example";
+        /// <summary>
+        /// The collector's address, from the add-in's "TelemetryEndpoint" app setting; this machine when unset.
+        /// </summary>
+        public static readonly string DefaultEndpoint =
+            System.Configuration.ConfigurationManager.AppSettings["TelemetryEndpoint"] ?? "http://localhost:4318";
 
         public string Endpoint { get; }
         public string ApiKey { get; }

@@ -1,0 +1,10 @@
+namespace AddinManagers.Telemetry
+{
+    public enum TelemetrySeverity
+    {
+        Verbose,
+        Information,
+        Warning,
+        Error
+    }
+}
