@@ -4,10 +4,8 @@ using System.IO;
 using System.Linq;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using Microsoft.Win32;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 
 namespace AddinManagers.Managers
 {

@@ -10,7 +10,7 @@ using AddinInterfaces.Models.Refresh;
 using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Interfaces.Data;
 using AddinInterfaces.Models.DynamicRanges;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System.Collections.Concurrent;
 
 namespace AddinManagers.Managers

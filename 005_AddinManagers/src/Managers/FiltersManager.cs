@@ -16,9 +16,7 @@ using AddinInterfaces.Helpers;
 using AddinInterfaces.Models.Performance;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 
 namespace AddinManagers.Managers

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Performance;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 
 namespace AddinManagers.Managers
 {

@@ -4,9 +4,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Resources;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinManagers.Managers
 {

@@ -1,9 +1,7 @@
 using System;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 

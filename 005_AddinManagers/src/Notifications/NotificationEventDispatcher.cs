@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinManagers.Notifications
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinManagers.Notifications
 {

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinManagers.Notifications
 {

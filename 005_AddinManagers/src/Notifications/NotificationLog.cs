@@ -1,5 +1,5 @@
 using System;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinManagers.Notifications
 {

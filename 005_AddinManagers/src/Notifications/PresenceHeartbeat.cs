@@ -7,7 +7,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

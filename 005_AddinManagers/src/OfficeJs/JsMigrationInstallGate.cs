@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinManagers.OfficeJs
 {

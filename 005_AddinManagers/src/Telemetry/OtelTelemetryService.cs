@@ -7,7 +7,7 @@ using System.Net.Http;
 using System.Text;
 using AddinInterfaces;
 using AddinInterfaces.Models.Performance;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Newtonsoft.Json;
 using OpenTelemetry;
 using OpenTelemetry.Exporter;

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinManagers.Telemetry
 {

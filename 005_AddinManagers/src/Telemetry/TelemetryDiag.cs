@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using log4net;
 
 namespace AddinManagers.Telemetry

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using AddinManagers.LLM.Interfaces;
 using AddinManagers.LLM.Models;
 using AddinManagers.LLM.Services;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Newtonsoft.Json;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;

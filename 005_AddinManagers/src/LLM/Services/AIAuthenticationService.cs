@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.RestSharp;
 using Newtonsoft.Json;
 using RestSharp;

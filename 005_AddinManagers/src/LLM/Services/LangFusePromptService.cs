@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using AddinManagers.LLM.Interfaces;
 using AddinManagers.LLM.Models;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Newtonsoft.Json;
 
 namespace AddinManagers.LLM.Services
