@@ -22,7 +22,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
 {
     public abstract partial class DrillDownBase : MenuHandlerBase
     {
-        private async Task<Tuple<MultiParamResultHttp, DrillDownModel>> GetWidgetDrillDownData(ActionContext context, Widget widget, List<DrillDownDimensions> paramsForDrillDown, int targetTemplateId, bool isTemplateDrillDown, AnalyticsData analytics)
+        private async Task<Tuple<MultiParamResultHttp, DrillDownModel>> GetWidgetDrillDownData(ICallContext context, Widget widget, List<DrillDownDimensions> paramsForDrillDown, int targetTemplateId, bool isTemplateDrillDown, AnalyticsData analytics)
         {
             // Without at least one schema value there is nothing to drill into, so both parts of
             // the result come back null and callers must handle a (null, null) tuple.
@@ -85,7 +85,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
         }
 
         private async Task<(MultiParamResultHttp responseToUser, List<DrillDownModel> flatDown)> GetMetricDrillDownModel(
-            ActionContext context, DrillDownDataWidget widgetData, DrillDownContext drillDownContext, AnalyticsData analytics)
+            ICallContext context, DrillDownDataWidget widgetData, DrillDownContext drillDownContext, AnalyticsData analytics)
         {
             var widget = widgetData.Widget;
             // The level is normalized before use, so the "raw" comparison in the log and the level
@@ -107,7 +107,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
         /// Downloads a generated drill down CSV and hands it to HandleDrillDownFileDownloadedResult.
         /// </summary>
         protected async Task<(DownloadedFileData, MultiParamResultHttp)> GetDownloadedDrillDownCsv(
-            ActionContext context, DrillDownReportData reportData, string fileName = null)
+            ICallContext context, DrillDownReportData reportData, string fileName = null)
         {
             try
             {
@@ -144,7 +144,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
             }
         }
 
-        public async Task AddAnalysisSheetToWorkbook(ActionContext context, DrillDownContext drillDownContext, Workbook wb, string sheetBaseName, DrillDownModel mergedModel, int originalTemplateId, DrillDownDimensions allDimensions)
+        public async Task AddAnalysisSheetToWorkbook(ICallContext context, DrillDownContext drillDownContext, Workbook wb, string sheetBaseName, DrillDownModel mergedModel, int originalTemplateId, DrillDownDimensions allDimensions)
         {
             var drillDownReportData = await SheetCreator.CreateDrillDownReport(
                     mergedModel, originalTemplateId, allDimensions.Select(di => new KeyValuePair<string, string>(di.FilterId, di.FilterName)))
@@ -161,12 +161,5 @@ namespace AddinMenu.MenuHandlers.DrillDown
             // sheet has been added.
             WorkbookEvents.RegisteringAddinTempWorkbookPath(context.Cts, filePath);
         }
-    }
-
-    public struct DrillDownContext
-    {
-        public int SelectedTemplateId;
-        public string MetricLevel;
-        public IReadOnlyList<(WidgetSchema Schema, TemplateTable Template)> MetricOperands;
     }
 }

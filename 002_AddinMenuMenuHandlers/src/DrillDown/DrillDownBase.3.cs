@@ -107,7 +107,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
             }
         }
 
-        void RenameAndOrderColumns(DataTable tbl, DrillDownContext drillDownContext, TemplateTable template)
+        void RenameAndOrderColumns(DataTable tbl, DrillDownContext drillDownContext, TemplateTable template = null)
         {
             // If the source data already has a column with this name, a numbered suffix is
             // appended until unique, for example drFileLink_1 when drFileLink and no drFileLink_1

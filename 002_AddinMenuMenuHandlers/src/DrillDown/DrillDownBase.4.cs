@@ -153,7 +153,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
 
                     drillDownContext.SelectedTemplateId = firstMetricWidget.SafeSchemaId();
                     drillDownContext.SelectedTemplateName = "Metrics table";
-                    await ResolveMetricTargetInputsAsync(drillDownContext).ConfigureAwait(false);
+                    await ResolveMetricsContextAsync(drillDownContext).ConfigureAwait(false);
 
                     // Returning to the UI context is needed because the awaited resolve call was
                     // configured not to resume on it.
@@ -325,7 +325,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                     if (dtm.Widget.Kind == WidgetKind.METRIC)
                     {
                         List<DrillDownModel> models;
-                        (result, models) = await GetMetricDrillDownModels(context, drillDownContext, dtm, analytics)
+                        (result, models) = await GetMetricDrillDownModel(context, dtm, drillDownContext, analytics)
                             .ConfigureAwait(false);
                         drillDownModel = models?.FirstOrDefault(m => m.TabName == null);
                         tabs.AddRange(models?.Where(m => m.TabName != null) ?? Enumerable.Empty<DrillDownModel>());
@@ -384,7 +384,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                         // HTTP 405: no permission - show the friendly denial, not the generic error.
                         if (result?.HttpCode == HttpStatusCode.MethodNotAllowed)
                         {
-                            NotifyOrThrow(context, Ctrl.RM.GetString("DrillDownNoPermissionMessage"), log: false, okText: "Close");
+                            NotifyOrThrow(context, Ctrl.RM.GetString("DrillDownNoPermissionMessage"), isError: false, okButtonCaption: "Close");
                             return;
                         }
 
@@ -523,7 +523,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                     }
                     else
                     {
-                        NotifyOrThrow(context, Ctrl.RM.GetString("ErrorBuildingDrillDownError"), log: true);
+                        NotifyOrThrow(context, Ctrl.RM.GetString("ErrorBuildingDrillDownError"), isError: true);
                     }
 
                     return;

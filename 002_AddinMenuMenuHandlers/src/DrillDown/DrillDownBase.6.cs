@@ -112,58 +112,5 @@ namespace AddinMenu.MenuHandlers.DrillDown
                 return id.HasValue && templates.TryGetValue(id.Value, out var template) ? template : null;
             }
         }
-
-        /// <summary>
-        /// Resolves the per-operand data templates from the in-memory schema
-        /// cache, fetching the missing ones through one GetSchemas round trip.
-        /// A lookup that needs the network must never fail the drill.
-        /// </summary>
-        private async Task<Dictionary<int, TemplateTable>> ResolveTemplatesAsync(ICallContext context, List<int> ids)
-        {
-            var resolved = new Dictionary<int, TemplateTable>();
-            var missing = new List<int>();
-            // Ids found in the schema cache skip the network; an empty list returns at once with
-            // an empty map.
-            foreach (var id in ids)
-            {
-                var cached = Ctrl.TemplatesAPI.GetSchemaFromCache(id);
-                if (cached != null)
-                {
-                    resolved[id] = cached;
-                }
-                else
-                {
-                    missing.Add(id);
-                }
-            }
-
-            if (missing.Count == 0)
-            {
-                return resolved;
-            }
-
-            try
-            {
-                var (templates, _) = await Ctrl.TemplatesAPI.GetSchemas(context, missing).ConfigureAwait(false);
-                foreach (var template in templates ?? new TemplateTables())
-                {
-                    // Only templates that were asked for are kept; null entries are skipped and a
-                    // null result acts as empty.
-                    if (template != null && missing.Contains(template.Id))
-                    {
-                        resolved[template.Id] = template;
-                    }
-                }
-            }
-            catch (Exception e) when (e is not OperationCanceledException)
-            {
-                LogHelper.Warn(
-                    "DrillDown: the metric's source tables could not be read (" + e.GetType().Name +
-                    ") StackTrace=" + e.StackTrace);
-                LogHelper.Debug($"DrillDown: the metric's source tables could not be read: {e}");
-            }
-
-            return resolved;
-        }
     }
 }

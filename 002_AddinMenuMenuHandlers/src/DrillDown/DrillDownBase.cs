@@ -299,6 +299,12 @@ namespace AddinMenu.MenuHandlers.DrillDown
                 || OnTryChooseMetricDrillTarget(drillDownContext);
         }
 
+        // A metric drill-down's choice of target; the base keeps the metric's own level.
+        protected virtual bool OnTryChooseMetricDrillTarget(DrillDownContext drillDownContext)
+        {
+            return true;
+        }
+
         protected virtual bool OnBeforeDataSheetCreated(DrillDownContext drillDownContext)
         {
             return true;

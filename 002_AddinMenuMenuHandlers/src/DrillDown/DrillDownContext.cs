@@ -11,6 +11,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
     /// </summary>
     public class DrillDownContext
     {
+        public AddinInterfaces.Interfaces.ICallContext Context { get; set; }
         public Excel._Worksheet DrillDownDataSheet { get; set; }
         public DrillDownModels AllModels { get; set; }
         public string TableNameDataRange { get; set; }
