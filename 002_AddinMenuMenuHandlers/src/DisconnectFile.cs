@@ -16,7 +16,6 @@ using Talvezo.DotNet.WinUtils;
 using System.Collections.Generic;
 using System.Drawing;
 using AddinInterfaces.Models;
-using AddinMenu.Attributes;
 using Talvezo.DotNet.Utils.Diagnostics;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.XL;

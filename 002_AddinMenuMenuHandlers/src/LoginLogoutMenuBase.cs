@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using System.Drawing;
 using System.Threading.Tasks;
 using System;
-using AddinMenu.Entities.Connect;
 using AddinAPI;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.Utils;

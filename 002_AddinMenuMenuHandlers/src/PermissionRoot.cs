@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
-using AddinMenu.RibbonButtons;
 using Talvezo.DotNet.Utils.Extensions;
 
 namespace AddinMenu.MenuHandlers

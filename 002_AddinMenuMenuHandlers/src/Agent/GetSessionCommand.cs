@@ -6,7 +6,6 @@ using AddinInterfaces.Attributes;
 using AddinInterfaces.Exceptions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Utils;
-using AddinMenu.MenuHandlers.AddIn.NewDesign;
 using AddinUI.IconConversion;
 using ExcelExtensions.Core.DataStorage;
 using Microsoft.Office.Interop.Excel;

@@ -7,7 +7,6 @@ using AddinInterfaces.Attributes;
 using AddinInterfaces.Exceptions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Utils;
-using AddinMenu.MenuHandlers.AddIn.NewDesign;
 using AddinUI.IconConversion;
 
 namespace AddinMenu.MenuHandlers.Agent

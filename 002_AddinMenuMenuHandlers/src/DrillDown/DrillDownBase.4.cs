@@ -6,7 +6,6 @@ using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Enums.Performance;
-using AddinMenu.MenuHandlers.DrillDown.MenuHandlerProvider;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Exceptions;
 using Talvezo.DotNet.Utils.Extensions;

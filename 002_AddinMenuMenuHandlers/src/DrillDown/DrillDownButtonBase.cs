@@ -1,8 +1,6 @@
 using AddinInterfaces.Constants;
 using AddinInterfaces.Interfaces;
 using AddinAPI;
-using AddinMenu.Ctrls;
-using AddinMenu.Helpers.DrillDownHelper;
 using AddinMenu.Properties;
 using AddinInterfaces.Models;
 

@@ -1,4 +1,3 @@
-using AddinMenu.Controllers;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.Logging;
 

@@ -1,7 +1,6 @@
 using AddinInterfaces.Constants;
 using AddinInterfaces.Interfaces;
 using AddinAPI;
-using AddinMenu.Helpers.DrillDownHelper;
 using AddinMenu.Properties;
 using System.Drawing;
 using System.Threading.Tasks;

@@ -3,8 +3,6 @@ using AddinInterfaces.Helpers;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinManagers.Models;
-using AddinMenu.Exceptions;
-using AddinMenu.Utils;
 using AddinUI;
 using Talvezo.Common.Exceptions;
 using Talvezo.DotNet.Utils.Extensions;

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using AddinAPI;
 using AddinAPI.CallContext;
 using AddinInterfaces.Interfaces;
-using AddinMenu.MenuHandlers.Auth;
 using AddinUI;
 using ExcelExtensions;
 using Talvezo.DotNet.Utils;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
-using AddinMenu.Handlers.Publish;
 using AddinMenu.MenuHandlers.Publish;
 using AddinMenu.Properties;
 using AddinUI.Forms;

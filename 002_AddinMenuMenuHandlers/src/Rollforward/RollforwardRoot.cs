@@ -1,7 +1,6 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using AddinMenu.MenuHandlers.Accounting;
 using AddinMenu.Properties;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Models.Constants;

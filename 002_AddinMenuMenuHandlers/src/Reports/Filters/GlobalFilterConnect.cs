@@ -1,6 +1,5 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinMenu.StartupHandlers;
 using SyncInterfaces.Extentions;
 using System.Drawing;
 

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinMenu.StartupHandlers;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.WinUtils;

@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinMenu.StartupHandlers;
 
 namespace AddinMenu.MenuHandlers.Reports.Filters
 {

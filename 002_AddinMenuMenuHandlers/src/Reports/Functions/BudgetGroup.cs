@@ -1,7 +1,5 @@
 using AddinInterfaces.Interfaces;
 using AddinAPI;
-using AddinMenu.JSAPI;
-using AddinMenu.Reports.Functions;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
