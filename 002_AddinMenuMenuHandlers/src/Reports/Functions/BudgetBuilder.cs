@@ -1,3 +1,18 @@
+using AddinAPI;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Electron;
+using AddinManagers.Helpers;
+using AddinMenu.Properties;
+using ExcelExtensions;
+using Microsoft.Office.Interop.Excel;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
 namespace AddinMenu.MenuHandlers.Reports.Functions;
 
 [MenuHandler(Names = new[] { "budget_builder_ribbon", "budget_split_button" })]
