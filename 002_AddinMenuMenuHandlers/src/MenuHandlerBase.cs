@@ -148,6 +148,12 @@ namespace AddinMenu.MenuHandlers
         public ControlObjects Ctrl { get; set; }
         public IRangeUserSelection RangeUserSelection { get; set; }
 
+        public abstract Task Do(ICallContext context);
+
+        public abstract System.Drawing.Bitmap GetBitmap(ICallContext context);
+
+        public abstract string GetLabel(ICallContext context);
+
         protected void InvalidateRibbon()
         {
             Ctrl.UI.InvalidateRibbon();

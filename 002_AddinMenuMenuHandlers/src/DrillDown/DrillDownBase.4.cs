@@ -211,7 +211,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                         {
                             drillDownFailures.RecordCell(
                                 $"build widget={widget.Key} kind={widget.Kind} cell={cell.Cell.TryGetAddress()} code={failed.ErrorCode ?? "-"}",
-                                cellRef, failed.Reason, swallowed: true);
+                                cellRef, failed.Reason, log: true);
                             shownDrillDownMessage = drillDownFailures.Shown;
                             aMetricDrillCellFailed = true;
                             // The failure is written as a drill entry for that sheet and address,
@@ -372,7 +372,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                                 && fetchResult?.HttpCode != HttpStatusCode.MethodNotAllowed)
                             {
                                 drillDownFailures.RecordCell(fetchText,
-                                    dtm.MetricCells.FirstOrDefault(), MetricFailureReason(fetchResult), dtm.MetricCells.Count, swallowed: true);
+                                    dtm.MetricCells.FirstOrDefault(), MetricFailureReason(fetchResult), dtm.MetricCells.Count, log: true);
                             }
                             else
                             {

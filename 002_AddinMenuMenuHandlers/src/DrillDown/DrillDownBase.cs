@@ -403,5 +403,116 @@ namespace AddinMenu.MenuHandlers.DrillDown
             ApplyFormatting(listObject, mergedModel);
         }
 
+        // The base name of every drill-down sheet; operand tabs add the operand's name to it.
+        protected const string _drillDownPrefix = "DrillDown";
+        protected static readonly Random _random = new Random();
+        // Header row of the drill-down table: white text on the add-in's blue.
+        protected static readonly int _drColor = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(99, 142, 198));
+        protected static readonly int _colorWhite = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.White);
+
+        // Headings shown for the columns RenameAndOrderColumns puts first; other columns keep
+        // their own names. ApplyFormatting reads the map back to find each field's format.
+        protected static readonly Dictionary<string, string> _nameToDisplayName = new Dictionary<string, string>
+        {
+            { "drFileLink", "File" },
+            { "value", "Value" },
+            { "VT_File Status", "File Status" },
+        };
+        protected static readonly Dictionary<string, string> _displayNameToName =
+            _nameToDisplayName.ToDictionary(p => p.Value, p => p.Key);
+
+        public const string MetricDrillIncompleteMessage = "The drill-down was not created: no sheet was added.";
+        public const string OneMoreCellFailedMessage = "1 more cell also failed.";
+        public const string MoreCellsFailedMessageFormat = "{0} more cells also failed.";
+        public const string MultipleMetricsMessage = "A drill-down shows one metric. Select cells of a single metric and drill again.";
+        public const string UnloadedMetricCallsMessage = "Some selected metric cells are not loaded yet. Refresh them, then drill down again.";
+        public const string AgentNeedsFileMessage = "This drill-down is too large for a sheet and can only be downloaded as a file.";
+
+        // Metric cells in the selection are drilled along with function cells.
+        protected virtual bool IncludeMetricsInDrill => true;
+
+        // A result that only a downloaded file can hold cannot go back to an agent.
+        protected void ThrowIfAgentNeedsFile(AddinInterfaces.Interfaces.ICallContext context)
+        {
+            if (context?.Agent != null)
+            {
+                throw new InvalidOperationException(AgentNeedsFileMessage);
+            }
+        }
+
+        // Metric calls the selection names but that are not loaded cannot be drilled: the user is
+        // told to refresh them and the drill-down stops.
+        protected bool RefusesUnloadedMetricCalls(AddinInterfaces.Interfaces.ICallContext context, IEnumerable<UnloadedMetricCall> unloaded)
+        {
+            var calls = unloaded?.ToList() ?? new List<UnloadedMetricCall>();
+            if (calls.Count == 0)
+            {
+                return false;
+            }
+
+            LogHelper.Info($"DrillDown refused: {calls.Count} unloaded metric calls, first {calls[0].Sheet}!{calls[0].Address}");
+            NotifyOrThrow(context, UnloadedMetricCallsMessage);
+            return true;
+        }
+
+        // A cell that shows an Excel error (#N/A, #VALUE! ...) holds no value to drill.
+        protected static bool CellShowsError(Microsoft.Office.Interop.Excel.Range cell)
+        {
+            var text = cell?.Text as string;
+            return !text.IsNullOrWhiteSpace() && text.StartsWith("#");
+        }
+
+        // The text recorded for a failed fetch: the server's message when it gave one, else the
+        // generic retrieval error.
+        protected string FailureTextFor(MultiParamResultHttp result, WidgetKind kind)
+        {
+            if (result?.HttpCode == System.Net.HttpStatusCode.MethodNotAllowed)
+            {
+                return Ctrl.RM.GetString("DrillDownNoPermissionMessage");
+            }
+
+            var message = result?.ErrorMsgHttp;
+            return !message.IsNullOrWhiteSpace() ? message : Ctrl.RM.GetString("DataRetrievalError");
+        }
+
+        // The reason a metric fetch failed, for the failure alert.
+        protected static string MetricFailureReason(MultiParamResultHttp result)
+        {
+            var message = result?.ErrorMsgHttp;
+            return !message.IsNullOrWhiteSpace() ? message : MetricErrorCatalog.Get("INTERNAL_ERROR").Description;
+        }
+
+        // Operand tabs of the same name, fetched for different cells, become one tab.
+        protected List<DrillDownModel> MergeOperandTabs(DrillDownModels tabs)
+        {
+            return tabs
+                .GroupBy(m => m.TabName)
+                .Select(g =>
+                {
+                    var group = new DrillDownModels();
+                    group.AddRange(g);
+                    return CreateMergedModel(group);
+                })
+                .ToList();
+        }
+
+        // The base name when the workbook has no such sheet, else the first free "name (n)".
+        protected static string GetUniqueSheetName(Sheets sheets, string baseName)
+        {
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var sheet in sheets)
+            {
+                names.Add(((_Worksheet)sheet).Name);
+            }
+
+            var name = baseName;
+            for (var i = 2; names.Contains(name); i++)
+            {
+                name = $"{baseName} ({i})";
+            }
+
+            return name;
+        }
+
     }
     }
