@@ -1,10 +1,54 @@
+using System.Collections.Generic;
+
 namespace SyncInterfaces.Models {
     /// <summary>
-    /// The signed-in user's settings that a client hands to the service at login.
+    /// The signed-in user's settings that a client hands to the service at login. The add-ins read
+    /// them from the session file the desktop app writes at sign-in (SessionId, CsrfToken, Host) and
+    /// from its params file (the user, the organisation, features, analytics settings).
     /// </summary>
     public class ConfigSettings {
         public string AccountType { get; set; }
         public bool UseProxy { get; set; }
         public bool BypassProxy { get; set; }
+
+        public string SessionId { get; set; }
+        public string CsrfToken { get; set; }
+        /// <summary>
+        /// The backend's base address, e.g. "http://127.0.0.1:5081/".
+        /// </summary>
+        public string Host { get; set; }
+        /// <summary>
+        /// "production", "staging" ...; empty means production.
+        /// </summary>
+        public string Environment { get; set; }
+
+        public string UserName { get; set; }
+        public string UserFirstName { get; set; }
+        public string UserLastName { get; set; }
+        public List<string> UserPermissions { get; set; }
+        public List<string> Features { get; set; } = new List<string>();
+        public int UserId { get; set; }
+        public string MixPanelToken { get; set; }
+        public string MixPanelIngestUrl { get; set; }
+        public string FiscalYear { get; set; }
+        public int? WebView2DebuggingPort { get; set; }
+        public string AnalyticsProvider { get; set; }
+        public string Role { get; set; }
+        public string Name { get; set; }
+        public string OrganizationName { get; set; }
+        public int OrganizationId { get; set; }
+        public string OrganizationAccountId { get; set; }
+        public string OrganizationCategory { get; set; }
+        public string IntegrationCore { get; set; }
+        public string CoreInterface { get; set; }
+        public bool? IsCustomer { get; set; }
+        public bool IsSupportUser { get; set; }
+        public int? ConnectFileBoxParentId { get; set; }
+        public bool IsSupportingManager { get; set; }
+        public bool IsLoggedAs { get; set; }
+        public string OriginalUserEmail { get; set; }
+        public string OriginalUserRole { get; set; }
+
+        public string GetEnvironment() => string.IsNullOrWhiteSpace(Environment) ? "production" : Environment;
     }
 }
