@@ -18,6 +18,10 @@ namespace SyncInterfaces.Models {
         /// </summary>
         public string Host { get; set; }
         /// <summary>
+        /// The server address from the params file, read where Host is empty.
+        /// </summary>
+        public string ServerUrl { get; set; }
+        /// <summary>
         /// "production", "staging" ...; empty means production.
         /// </summary>
         public string Environment { get; set; }
@@ -48,6 +52,8 @@ namespace SyncInterfaces.Models {
         public bool IsLoggedAs { get; set; }
         public string OriginalUserEmail { get; set; }
         public string OriginalUserRole { get; set; }
+
+        public bool HasFeatureFlag(string flag) => Features != null && Features.Contains(flag);
 
         public string GetEnvironment() => string.IsNullOrWhiteSpace(Environment) ? "production" : Environment;
     }
