@@ -1,4 +1,4 @@
-using SyncInterfaces.Models;
+using DotNetUtils;
 
 namespace AddinAPI.API
 {
