@@ -28,10 +28,14 @@ public class ServerPipe : BasicPipe
 												 , AccessControlType.Allow));
 		const int buffSize = 2048;
 		// Message mode keeps each client write as one unit; the same buffer size is used for input
-		// and output.
-		serverPipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxCount,
-													 PipeTransmissionMode.Message,
-													 PipeOptions.Asynchronous, buffSize, buffSize, security);
+		// and output. Unix pipes (Mono) take neither message mode nor an ACL: there each read is
+		// taken as it comes, and the socket file's own mode applies.
+		serverPipeStream = Environment.OSVersion.Platform == PlatformID.Unix
+			? new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxCount, PipeTransmissionMode.Byte,
+										PipeOptions.Asynchronous, buffSize, buffSize)
+			: new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxCount,
+										PipeTransmissionMode.Message,
+										PipeOptions.Asynchronous, buffSize, buffSize, security);
 		pipeStream = serverPipeStream;
 
 		// Waiting starts from the constructor, so Connected can fire before a caller subscribes to
