@@ -1,6 +1,6 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;

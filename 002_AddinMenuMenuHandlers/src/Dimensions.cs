@@ -1,8 +1,7 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
 using System;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinAPI;
 using AddinInterfaces.Utils;
 using System.Drawing;

@@ -10,15 +10,11 @@ using AddinInterfaces.Utils;
 using AddinManagers;
 using AddinMenu.Properties;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System.Collections.Generic;
 using System.Drawing;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils.Diagnostics;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.XL;
 
 namespace AddinMenu.MenuHandlers
 {

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 

@@ -3,8 +3,7 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using AddinMenu.Properties;
 
 namespace AddinMenu.MenuHandlers

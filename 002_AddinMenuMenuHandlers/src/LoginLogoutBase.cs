@@ -1,14 +1,12 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinAPI;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
-using Microsoft.Extensions.Logging;
 using Talvezo.DotNet.WinUtils.Models;
-using Talvezo.DotNet.Utils;
 
 
 namespace AddinMenu.MenuHandlers

@@ -2,16 +2,14 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.Models;
 using ExcelExtensions;
-using Microsoft.Extensions.Logging;
 using System.Drawing;
 using System.Threading.Tasks;
 using System;
 using AddinAPI;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.Utils;
 
 namespace AddinMenu.MenuHandlers
 {

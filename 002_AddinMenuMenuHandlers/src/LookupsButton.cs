@@ -7,11 +7,9 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Lookups;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
-using Microsoft.Extensions.Logging;
 
 namespace AddinMenu.MenuHandlers
 {

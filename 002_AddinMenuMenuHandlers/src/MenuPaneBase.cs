@@ -1,6 +1,6 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Microsoft.Office.Core;
 using System;
 using System.Windows.Forms;

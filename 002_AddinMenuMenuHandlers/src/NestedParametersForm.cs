@@ -1,6 +1,5 @@
 using AddinUI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Windows.Forms;

@@ -1,7 +1,6 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using SyncInterfaces.Models;
 using System;
 using System.Drawing;

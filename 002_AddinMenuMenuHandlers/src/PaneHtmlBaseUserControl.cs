@@ -3,7 +3,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinUI;
 using AddinUI.WebFormModels;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using Microsoft.Web.WebView2.Core;
 using System;

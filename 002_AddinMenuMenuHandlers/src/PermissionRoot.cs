@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers
 {

@@ -1,6 +1,6 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Threading.Tasks;
 using Talvezo.DotNet.WinUtils;

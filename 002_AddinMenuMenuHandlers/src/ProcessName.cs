@@ -9,11 +9,8 @@ using AddinMenu.Properties;
 using AddinAPI;
 using AddinManagers.Helpers;
 using AddinMenu.MenuHandlers.Logic;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Microsoft.Extensions.Logging;
 using NativeExcel;
 using SyncInterfaces.Helpers;
 

@@ -1,8 +1,7 @@
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;

@@ -1,6 +1,5 @@
 using AddinUI;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System.Windows.Forms;
 
 namespace AddinMenu.MenuHandlers

@@ -1,5 +1,5 @@
 using AddinInterfaces.Models.Electron;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System.Threading.Tasks;
 using System.Drawing;

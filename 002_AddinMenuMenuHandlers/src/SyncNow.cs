@@ -2,12 +2,10 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Electron;
 using AddinMenu.Properties;
 using Talvezo.DotNet.Models.Misc;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Threading.Tasks;
-using Microsoft.Extensions.Logging;
 using System.Drawing;
 
 namespace AddinMenu.MenuHandlers;

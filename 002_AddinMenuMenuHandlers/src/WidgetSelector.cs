@@ -1,7 +1,6 @@
 using AddinInterfaces.Models.Widgets;
 using AddinUI;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Models;
+using DotNetUtils;
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;

@@ -1,9 +1,7 @@
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.Grid;
-using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
 using System.Windows.Forms;

@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelExtensions.Helpers;
 using Microsoft.Office.Core;
 

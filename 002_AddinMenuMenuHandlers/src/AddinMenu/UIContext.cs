@@ -1,7 +1,5 @@
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Microsoft.Office.Core;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinMenu.MenuHandlers.Reports.Filters;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using System;
 using System.Drawing;

@@ -1,7 +1,7 @@
 using AddinAPI;
 using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

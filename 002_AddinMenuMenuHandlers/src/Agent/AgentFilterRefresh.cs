@@ -2,7 +2,7 @@ using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.Agent
 {

@@ -3,7 +3,7 @@ using AddinInterfaces.AgentChannels;
 using AddinInterfaces.AgentChannels.Models;
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -3,7 +3,7 @@ using AddinInterfaces.AgentChannels;
 using AddinInterfaces.AgentChannels.Models;
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.Agent
 {

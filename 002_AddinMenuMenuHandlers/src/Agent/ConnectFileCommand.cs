@@ -10,8 +10,7 @@ using AddinInterfaces.AgentChannels;
 using AddinInterfaces.AgentChannels.Models;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Filebox;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Newtonsoft.Json;
 using SyncInterfaces.Models;
 

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using AddinInterfaces.AgentChannels;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using SyncInterfaces.Models;
 
 namespace AddinMenu.MenuHandlers.Agent

@@ -10,7 +10,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Tables;
 using AddinMenu.MenuHandlers.Reports.Filters;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using Newtonsoft.Json;
 using SyncInterfaces.Models;

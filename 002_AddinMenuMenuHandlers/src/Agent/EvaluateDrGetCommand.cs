@@ -25,7 +25,7 @@ using AddinManagers;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.Exel;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using System;

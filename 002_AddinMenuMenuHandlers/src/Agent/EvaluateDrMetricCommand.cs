@@ -15,10 +15,8 @@ using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
 using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions.FeatureFlags;
-using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

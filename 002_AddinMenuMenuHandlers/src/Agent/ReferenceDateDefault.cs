@@ -1,5 +1,5 @@
 using System;
-using Talvezo.DotNet.Utils.Date;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.Agent
 {

@@ -6,7 +6,7 @@ using AddinInterfaces.AgentChannels.Models;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Widgets;
 using AddinAPI;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.Agent
 {

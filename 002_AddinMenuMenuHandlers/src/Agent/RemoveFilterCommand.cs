@@ -5,7 +5,7 @@ using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Filters;
 using AddinAPI;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.Agent
 {

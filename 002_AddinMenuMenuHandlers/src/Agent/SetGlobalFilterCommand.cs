@@ -2,7 +2,7 @@ using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Filters;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Service;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.Analysis
 {

@@ -5,8 +5,7 @@ using AddinAPI;
 using AddinAPI.CommonTasks;
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinMenu.MenuHandlers.Analysis

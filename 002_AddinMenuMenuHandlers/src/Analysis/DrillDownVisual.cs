@@ -4,7 +4,7 @@ using AddinAPI.Interfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelExtensions;
 using System;
 using System.Drawing;

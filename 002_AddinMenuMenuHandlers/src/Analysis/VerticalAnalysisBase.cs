@@ -8,8 +8,7 @@ using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers.Analysis;
 using ExcelExtensions;
 using SyncInterfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Microsoft.Office.Interop.Excel;
 

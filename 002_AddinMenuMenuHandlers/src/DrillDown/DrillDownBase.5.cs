@@ -8,12 +8,9 @@ using System.Windows.Forms;
 using AddinInterfaces.DataContracts;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Excel;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.Windows;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 
 #endregion Usings

@@ -8,8 +8,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.QueryRelatedManagers;
 using AddinUI.Helpers;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 
 namespace AddinMenu.MenuHandlers.DrillDown

@@ -10,9 +10,7 @@ using AddinMenu.Properties;
 using AddinMenu.Tasks;
 using AddinUI.UIBase;
 using Talvezo.DotNet.Infra;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
@@ -29,7 +27,6 @@ using AddinUI;
 using AddinUI.IUIObjects;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.KeyValueObjects;
-using Microsoft.Extensions.Logging;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using Version = System.Version;
 

@@ -1,5 +1,4 @@
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.DrillDown
 {

@@ -5,7 +5,7 @@ using AddinMenu.Properties;
 using System.Drawing;
 using System.Threading.Tasks;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.DrillDown
 {

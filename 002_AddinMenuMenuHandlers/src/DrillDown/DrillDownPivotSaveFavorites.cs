@@ -5,17 +5,15 @@ using AddinInterfaces.Models;
 using AddinManagers.Models;
 using AddinUI;
 using Talvezo.Common.Exceptions;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Logging;
 using ExcelExtensions;
 using ExcelExtensions.CacheManagers;
 using AddinInterfaces.Interfaces.Events;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
-using Talvezo.DotNet.Utils;
 using TalveZo.AddinSDK.Enums;
 using AddinAPI;
 

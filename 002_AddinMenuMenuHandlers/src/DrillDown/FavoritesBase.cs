@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using AddinInterfaces.Models;
 using AddinManagers;
 using AddinUI;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using ExcelExtensions;
 

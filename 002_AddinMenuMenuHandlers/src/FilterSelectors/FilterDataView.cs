@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using AddinInterfaces;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using System.Linq;
 using System.Data;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.Grid;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
 using AddinInterfaces.Models.Filters;
 
 namespace AddinMenu.MenuHandlers.FilterSelectors

@@ -5,8 +5,7 @@ using AddinInterfaces.Models.Metrics;
 using AddinUI;
 using ExcelExtensions;
 using System.Windows.Forms;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinMenu.MenuHandlers.Metrics

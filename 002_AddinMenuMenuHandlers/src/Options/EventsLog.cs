@@ -5,8 +5,7 @@ using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinUI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinMenu.MenuHandlers.Options

@@ -4,8 +4,7 @@ using System.Text;
 using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinAPI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.Options
 {

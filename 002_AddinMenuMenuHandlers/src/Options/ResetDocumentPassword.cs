@@ -1,10 +1,9 @@
 using AddinInterfaces.Interfaces;
 using System.Drawing;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
-using Talvezo.DotNet.Utils.Logging;
 
 namespace AddinMenu.MenuHandlers.Options
 {

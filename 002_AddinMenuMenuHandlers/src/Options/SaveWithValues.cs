@@ -5,10 +5,8 @@ using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinAPI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinMenu.MenuHandlers.Options

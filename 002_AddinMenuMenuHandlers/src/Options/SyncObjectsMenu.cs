@@ -12,9 +12,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Interfaces.Repair;
 using AddinUI;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using AddinMenu.MenuHandlers.Options;
 

@@ -1,7 +1,7 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
 
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 using System;
 using System.Drawing;

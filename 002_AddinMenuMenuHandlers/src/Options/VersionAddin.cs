@@ -2,8 +2,7 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers;
 using AddinMenu.MenuHandlers.Options;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Drawing;
 

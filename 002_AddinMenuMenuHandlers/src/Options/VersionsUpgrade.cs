@@ -6,8 +6,7 @@ using AddinMenu.Properties;
 
 using AnalyticsUtils;
 
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 using ExtensionUtils;

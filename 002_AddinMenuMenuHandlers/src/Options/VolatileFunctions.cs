@@ -9,9 +9,8 @@ using AddinUIDemo.UDLookUpTables;
 
 using CommonModels;
 
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 

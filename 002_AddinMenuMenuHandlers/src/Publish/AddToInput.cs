@@ -13,10 +13,7 @@ using AddinInterfaces.Models.Filters;
 using AddinUI;
 using ExcelExtensions;
 using Talvezo.DotNet.Infra.Constants;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 
 using Excel = Microsoft.Office.Interop.Excel;

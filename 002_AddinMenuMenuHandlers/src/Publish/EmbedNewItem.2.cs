@@ -7,8 +7,7 @@ using AddinAPI.CallContext;
 using AddinInterfaces.Interfaces;
 using AddinUI;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 
 using Excel = Microsoft.Office.Interop.Excel;

@@ -1,5 +1,5 @@
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 
 namespace AddinMenu.MenuHandlers.Publish

@@ -1,7 +1,7 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.Publish
 {

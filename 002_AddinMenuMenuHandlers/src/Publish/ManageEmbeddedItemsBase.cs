@@ -1,10 +1,9 @@
 using AddinMenu.Helpers;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;

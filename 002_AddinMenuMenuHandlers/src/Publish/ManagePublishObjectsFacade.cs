@@ -3,7 +3,7 @@ using AddinInterfaces.Interfaces;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.Publish
 {

@@ -11,8 +11,7 @@ using AddinInterfaces.AgentChannels.Models;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace AddinMenu.MenuHandlers.Publish

@@ -1,10 +1,8 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinManagers.Controllers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 using System.Threading.Tasks;
 using AddinMenu.Properties;

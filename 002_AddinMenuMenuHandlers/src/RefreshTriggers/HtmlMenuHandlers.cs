@@ -7,12 +7,9 @@ using AddinUI.Forms;
 using AddinManagers.Controllers;
 using AddinAPI;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
 
 namespace AddinMenu.MenuHandlers.RefreshTriggers;
 

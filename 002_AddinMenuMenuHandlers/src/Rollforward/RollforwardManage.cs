@@ -3,7 +3,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinMenu.Properties;
 using Talvezo.DotNet.Models.Constants;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Threading.Tasks;
 

@@ -3,7 +3,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Functions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using System.Linq;
 using System.Threading.Tasks;

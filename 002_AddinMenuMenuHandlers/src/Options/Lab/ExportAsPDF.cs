@@ -2,9 +2,8 @@ using AddinAPI;
 
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using ExtensionUtils;
 
 using System;

@@ -3,8 +3,7 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinMenu.MenuHandlers.Reports.Filters

@@ -6,7 +6,7 @@ using AddinInterfaces.Interfaces;
 using AddinManagers.Controls;
 using AddinManagers.Helpers;
 using AddinMenu.MenuHandlers.Reports.Functions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using SyncInterfaces.Extentions;
 

@@ -5,7 +5,7 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinManagers.Controls;
 using AddinMenu.MenuHandlers.Reports.Functions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using SyncInterfaces.Extentions;
 

@@ -6,8 +6,7 @@ using AddinAPI.CommonTasks;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using SyncInterfaces.Extentions;
 

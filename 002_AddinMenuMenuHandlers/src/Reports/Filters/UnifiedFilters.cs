@@ -1,12 +1,11 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.Services;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using AddinAPI;
 using System;
 using System.Threading.Tasks;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Logging;
 
 namespace AddinMenu.MenuHandlers.Reports.Filters;
 

@@ -1,7 +1,7 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Drawing;

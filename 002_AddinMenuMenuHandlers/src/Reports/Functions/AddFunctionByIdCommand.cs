@@ -10,8 +10,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinAPI;
 using AddinMenu.JSAPI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 

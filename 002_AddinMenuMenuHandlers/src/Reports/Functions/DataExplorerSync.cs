@@ -13,11 +13,7 @@ using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Errors;
 using AddinAPI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Enums;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.TelemetryObjects;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 using XC = ExcelExtensions.XlConstants;
 

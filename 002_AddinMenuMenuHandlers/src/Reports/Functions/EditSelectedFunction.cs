@@ -2,14 +2,13 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Drawing;
 using System.Resources;
 using System.Threading.Tasks;
 using Microsoft.CSharp.RuntimeBinder;
-using Talvezo.DotNet.Utils;
 
 namespace AddinMenu.MenuHandlers.Reports.Functions
 {

@@ -12,9 +12,7 @@ using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
 using ExcelExtensions;
 using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Microsoft.Office.Interop.Excel;
 

@@ -8,9 +8,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.Properties;
 using AddinMenu.Wizards;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 

@@ -5,7 +5,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Services.Interfaces.Backend;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Drawing;

@@ -8,7 +8,7 @@ using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.MenuHandlers.Reports.Functions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 

@@ -1,7 +1,7 @@
 using AddinInterfaces.Models;
 using AddinUI;
 using AddinUI.WebFormModels;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.Json;
 
 namespace AddinMenu.Ribbon.Forms
