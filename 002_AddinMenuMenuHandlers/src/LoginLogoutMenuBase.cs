@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System;
 using AddinAPI;
 using Talvezo.DotNet.WinUtils;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 namespace AddinMenu.MenuHandlers
 {

@@ -3,6 +3,7 @@ using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Windows.Forms;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 namespace AddinMenu.MenuHandlers
 {

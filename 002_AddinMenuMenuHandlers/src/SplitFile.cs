@@ -21,6 +21,7 @@ using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
 using Reporting;
 using Microsoft.Office.Interop.Excel;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 using Range = Microsoft.Office.Interop.Excel.Range;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
 using Task = System.Threading.Tasks.Task;

@@ -6,6 +6,7 @@ using System.Drawing;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 
 namespace AddinMenu.MenuHandlers

@@ -21,7 +21,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
         {
             foreach (var favorite in FavoriteDrillDowns)
             {
-                listBox.Items.Add(new ControlItem<FavoriteDrillDown>(favorite.DisplayName, favorite));
+                listBox.Items.Add(new Talvezo.DotNet.WinUtils.WinForms.ControlItem<FavoriteDrillDown>(favorite.DisplayName, favorite));
             }
         }
 

@@ -13,6 +13,7 @@ using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.IO;
 using Talvezo.DotNet.WinUtils.WinForms;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 using File = System.IO.File;
 using Path = System.IO.Path;
 

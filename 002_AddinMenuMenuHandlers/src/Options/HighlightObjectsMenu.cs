@@ -12,6 +12,7 @@ using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using ExcelExtensions;
+using WinFormsTimer = Talvezo.DotNet.WinUtils.WinForms.WinFormsTimer;
 
 namespace AddinMenu.MenuHandlers.Options
 {

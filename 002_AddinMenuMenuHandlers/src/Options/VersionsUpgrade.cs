@@ -14,6 +14,7 @@ using ExtensionUtils;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 namespace AddinMenu.MenuHandlers.Options;
 

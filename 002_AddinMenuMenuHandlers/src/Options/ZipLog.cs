@@ -10,6 +10,7 @@ using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using ServiceUtils;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 using Path = System.IO.Path;
 
 namespace AddinMenu.MenuHandlers.Options

@@ -8,6 +8,7 @@ using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using ExcelExtensions;
+using WinFormsUtils = Talvezo.DotNet.WinUtils.WinForms.WinFormsUtils;
 using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace AddinMenu.MenuHandlers.Publish
@@ -142,7 +143,7 @@ namespace AddinMenu.MenuHandlers.Publish
             {
                 if (text.IsNullOrWhiteSpace() || dashboard.Name.ContainsNoCase(text))
                 {
-                    listBoxDashboards.Items.Add(new ControlItem<Dashboard>(dashboard.Name, dashboard));
+                    listBoxDashboards.Items.Add(new Talvezo.DotNet.WinUtils.WinForms.ControlItem<Dashboard>(dashboard.Name, dashboard));
                 }
             }
         }
@@ -181,7 +182,7 @@ namespace AddinMenu.MenuHandlers.Publish
                         // The new dashboard is added only to the list and not to _dashboards, so
                         // the next search or refresh rebuilds the list without it unless the
                         // service returns it.
-                        listBoxDashboards.SelectedIndex = listBoxDashboards.Items.Add(new ControlItem<Dashboard>(newDashboard.Result.Name, newDashboard.Result));
+                        listBoxDashboards.SelectedIndex = listBoxDashboards.Items.Add(new Talvezo.DotNet.WinUtils.WinForms.ControlItem<Dashboard>(newDashboard.Result.Name, newDashboard.Result));
                     }
                 }
             }

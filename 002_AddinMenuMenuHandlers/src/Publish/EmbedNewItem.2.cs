@@ -9,6 +9,7 @@ using AddinUI;
 using ExcelExtensions;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
+using WinFormsUtils = Talvezo.DotNet.WinUtils.WinForms.WinFormsUtils;
 
 using Excel = Microsoft.Office.Interop.Excel;
 

@@ -4,6 +4,7 @@ using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System.Drawing;
 using System.IO;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 namespace AddinMenu.MenuHandlers.Reports
 {

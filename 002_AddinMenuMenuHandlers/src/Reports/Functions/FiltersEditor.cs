@@ -191,7 +191,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
             foreach (var filter in ControlObjects.GlobalFilters.For(Context.FilePath))
             {
                 if (filter.Filter.IsNewListOnly != CreateLists) continue;
-                listBoxCurrentFilters.Items.Add(new ControlItem<FilterValues>(filter.Filter.DisplayName + " " + GlobalText,
+                listBoxCurrentFilters.Items.Add(new Talvezo.DotNet.WinUtils.WinForms.ControlItem<FilterValues>(filter.Filter.DisplayName + " " + GlobalText,
                     filter));
             }
 
@@ -201,7 +201,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
                 foreach (var tableFilter in ControlObjects.TableFilters.For(Context.FilePath))
                 {
                     if (tableFilter.Filter.IsNewListOnly != CreateLists) continue;
-                    listBoxCurrentFilters.Items.Add(new ControlItem<FilterValues>(
+                    listBoxCurrentFilters.Items.Add(new Talvezo.DotNet.WinUtils.WinForms.ControlItem<FilterValues>(
                         tableFilter.Filter.DisplayName + " " + TableText, tableFilter));
                 }
             }
@@ -211,7 +211,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
                 foreach (var filter in widget.Value.CustomWidgetFilters)
                 {
                     if (filter.Filter.IsNewListOnly != CreateLists) continue;
-                    listBoxCurrentFilters.Items.Add(new ControlItem<FilterValues>(
+                    listBoxCurrentFilters.Items.Add(new Talvezo.DotNet.WinUtils.WinForms.ControlItem<FilterValues>(
                         filter.Filter.DisplayName + " " + FunctionText + " (" +
                         filter.Widget.SafeSchemaName() + ")", filter));
                 }
@@ -278,7 +278,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
             if (listBoxCurrentFilters.Items.Count == 0) return filters;
             foreach (var item in listBoxCurrentFilters.Items)
             {
-                filters.Add((item as ControlItem<FilterValues>).Value);
+                filters.Add((item as Talvezo.DotNet.WinUtils.WinForms.ControlItem<FilterValues>).Value);
             }
             return filters;
         }
@@ -472,7 +472,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
         /// The dialog opens with the ribbon entry's custom name and order when one exists.
         /// Otherwise it opens with the filter's own display name and order 0.
         /// </summary>
-        private void EditGlobalFilter(ControlItem<FilterValues> item)
+        private void EditGlobalFilter(Talvezo.DotNet.WinUtils.WinForms.ControlItem<FilterValues> item)
         {
             try
             {
