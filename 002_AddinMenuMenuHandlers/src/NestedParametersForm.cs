@@ -1,9 +1,9 @@
 using AddinUI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Windows.Forms;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 namespace AddinMenu.MenuHandlers
 {

@@ -7,9 +7,9 @@ using AddinAPI.CallContext;
 using AddinInterfaces.Interfaces;
 using AddinUI;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
+using WinFormsUtils = Talvezo.DotNet.WinUtils.WinForms.WinFormsUtils;
 
 using Excel = Microsoft.Office.Interop.Excel;
 
