@@ -11,8 +11,8 @@ namespace AddinAPI.API
     public class FunctionDataRoutes : IWidgetDataRoutes
     {
         private const string Generic = "GenericAPIError";
-        private readonly Urls _urls;
-        public FunctionDataRoutes(Urls urls) => _urls = urls;
+        private readonly SyncInterfaces.Models.Urls _urls;
+        public FunctionDataRoutes(SyncInterfaces.Models.Urls urls) => _urls = urls;
 
         public string DataUrl(int widgetId, string cacheKey) => _urls.FunctionDataV2(widgetId, cacheKey);
         /// <summary>

@@ -6,14 +6,8 @@ using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Enums.Performance;
-using AddinMenu.MenuHandlers.DrillDown.MenuHandlerProvider;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Exceptions;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Extensions.ExcelExtensions;
-using Talvezo.DotNet.Utils.Extensions.Net;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
 using WELRAREX.Telemetry.Entities;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
@@ -153,7 +147,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
 
                     drillDownContext.SelectedTemplateId = firstMetricWidget.SafeSchemaId();
                     drillDownContext.SelectedTemplateName = "Metrics table";
-                    await ResolveMetricTargetInputsAsync(drillDownContext).ConfigureAwait(false);
+                    await ResolveMetricsContextAsync(drillDownContext).ConfigureAwait(false);
 
                     // Returning to the UI context is needed because the awaited resolve call was
                     // configured not to resume on it.
@@ -212,7 +206,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                         {
                             drillDownFailures.RecordCell(
                                 $"build widget={widget.Key} kind={widget.Kind} cell={cell.Cell.TryGetAddress()} code={failed.ErrorCode ?? "-"}",
-                                cellRef, failed.Reason, swallowed: true);
+                                cellRef, failed.Reason, log: true);
                             shownDrillDownMessage = drillDownFailures.Shown;
                             aMetricDrillCellFailed = true;
                             // The failure is written as a drill entry for that sheet and address,
@@ -325,7 +319,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                     if (dtm.Widget.Kind == WidgetKind.METRIC)
                     {
                         List<DrillDownModel> models;
-                        (result, models) = await GetMetricDrillDownModels(context, drillDownContext, dtm, analytics)
+                        (result, models) = await GetMetricDrillDownModel(context, dtm, drillDownContext, analytics)
                             .ConfigureAwait(false);
                         drillDownModel = models?.FirstOrDefault(m => m.TabName == null);
                         tabs.AddRange(models?.Where(m => m.TabName != null) ?? Enumerable.Empty<DrillDownModel>());
@@ -373,7 +367,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                                 && fetchResult?.HttpCode != HttpStatusCode.MethodNotAllowed)
                             {
                                 drillDownFailures.RecordCell(fetchText,
-                                    dtm.MetricCells.FirstOrDefault(), MetricFailureReason(fetchResult), dtm.MetricCells.Count, swallowed: true);
+                                    dtm.MetricCells.FirstOrDefault(), MetricFailureReason(fetchResult), dtm.MetricCells.Count, log: true);
                             }
                             else
                             {
@@ -384,7 +378,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                         // HTTP 405: no permission - show the friendly denial, not the generic error.
                         if (result?.HttpCode == HttpStatusCode.MethodNotAllowed)
                         {
-                            NotifyOrThrow(context, Ctrl.RM.GetString("DrillDownNoPermissionMessage"), log: false, okText: "Close");
+                            NotifyOrThrow(context, Ctrl.RM.GetString("DrillDownNoPermissionMessage"), isError: false, okButtonCaption: "Close");
                             return;
                         }
 
@@ -523,7 +517,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                     }
                     else
                     {
-                        NotifyOrThrow(context, Ctrl.RM.GetString("ErrorBuildingDrillDownError"), log: true);
+                        NotifyOrThrow(context, Ctrl.RM.GetString("ErrorBuildingDrillDownError"), isError: true);
                     }
 
                     return;

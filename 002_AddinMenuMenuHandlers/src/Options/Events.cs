@@ -8,12 +8,12 @@ using AddinInterfaces.Models.Widgets;
 using AddinMenu.Properties;
 using AddinUI;
 using Talvezo.DotNet.Infra.Constants;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.IO;
 using Talvezo.DotNet.WinUtils.WinForms;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 using File = System.IO.File;
 using Path = System.IO.Path;
 

@@ -6,13 +6,11 @@ using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Addin;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using ServiceUtils;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 using Path = System.IO.Path;
 
 namespace AddinMenu.MenuHandlers.Options

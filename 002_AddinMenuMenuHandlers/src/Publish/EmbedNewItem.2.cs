@@ -5,12 +5,11 @@ using System.Windows.Forms;
 using AddinAPI;
 using AddinAPI.CallContext;
 using AddinInterfaces.Interfaces;
-using AddinMenu.MenuHandlers.Auth;
 using AddinUI;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
+using WinFormsUtils = Talvezo.DotNet.WinUtils.WinForms.WinFormsUtils;
 
 using Excel = Microsoft.Office.Interop.Excel;
 

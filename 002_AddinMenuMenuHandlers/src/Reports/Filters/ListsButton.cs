@@ -3,9 +3,7 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinMenu.StartupHandlers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinMenu.MenuHandlers.Reports.Filters
