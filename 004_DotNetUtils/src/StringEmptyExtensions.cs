@@ -1,0 +1,14 @@
+namespace DotNetUtils
+{
+    /// <summary>
+    /// String.IsNullOrEmpty as an extension, beside StringUtils.IsNullOrWhiteSpace; the add-ins call
+    /// it on strings (PowerPoint tags, cell texts) and it stood nowhere.
+    /// </summary>
+    public static class StringEmptyExtensions
+    {
+        public static bool IsNullOrEmpty(this string s)
+        {
+            return string.IsNullOrEmpty(s);
+        }
+    }
+}
