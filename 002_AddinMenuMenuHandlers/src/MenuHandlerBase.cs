@@ -9,9 +9,7 @@ using AddinUI;
 using AddinUI.Controls;
 using AddinUI.Models;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.Models;
 using ExcelExtensions;
@@ -147,6 +145,12 @@ namespace AddinMenu.MenuHandlers
         public IAddinManager AddinManager { get; set; }
         public ControlObjects Ctrl { get; set; }
         public IRangeUserSelection RangeUserSelection { get; set; }
+
+        public abstract Task Do(ICallContext context);
+
+        public abstract System.Drawing.Bitmap GetBitmap(ICallContext context);
+
+        public abstract string GetLabel(ICallContext context);
 
         protected void InvalidateRibbon()
         {

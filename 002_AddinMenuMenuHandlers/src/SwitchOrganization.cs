@@ -1,11 +1,12 @@
 using AddinInterfaces.Models.Electron;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System.Threading.Tasks;
 using System.Drawing;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 
 namespace AddinMenu.MenuHandlers

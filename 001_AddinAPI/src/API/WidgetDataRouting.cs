@@ -9,7 +9,7 @@ namespace AddinAPI.API
     // Select the widget data route for a widget kind.
     public static class WidgetDataRouting
     {
-        public static IWidgetDataRoutes For(WidgetKind kind, Urls urls)
+        public static IWidgetDataRoutes For(WidgetKind kind, SyncInterfaces.Models.Urls urls)
         {
             // Metric widgets use the metric routes; every other kind falls back to function
             // routes.

@@ -1,6 +1,4 @@
-using AddinMenu.Controllers;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.DrillDown
 {

@@ -1,13 +1,11 @@
 using AddinInterfaces.Constants;
 using AddinInterfaces.Interfaces;
 using AddinAPI;
-using AddinMenu.Ctrls;
-using AddinMenu.Helpers.DrillDownHelper;
 using AddinMenu.Properties;
 using System.Drawing;
 using System.Threading.Tasks;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 
 namespace AddinMenu.MenuHandlers.DrillDown
 {

@@ -1,12 +1,9 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using AddinMenu.MenuHandlers.Accounting;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Models.Constants;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Threading.Tasks;

@@ -22,7 +22,7 @@ namespace LormeVio
             ServiceControlAPI = serviceControlAPI;
             MessageHandler = messageHandler;
             Directory.CreateDirectory(CacheDir);
-            Urls = new BaseUrls(ConfigurationManager.AppSettings["ServerUrl"] ?? "http://127.0.0.1:5000/");
+            Urls = new Urls(ConfigurationManager.AppSettings["ServerUrl"] ?? "http://127.0.0.1:5000/");
             RestClient = new RestClient(Urls.Machine);
             FilesDao = new FilesDao(Path.Combine(CacheDir, "..", "files.json"));
         }
@@ -35,7 +35,7 @@ namespace LormeVio
         public string MachineKey => Environment.MachineName;
         public string HostName => Dns.GetHostName();
         public string DeviceType => Environment.OSVersion.Platform.ToString();
-        public BaseUrls Urls { get; }
+        public Urls Urls { get; }
         public IRestClient RestClient { get; }
         public ConfigSettings ConfigSettings { get; set; }
         public IFilesDao FilesDao { get; }
