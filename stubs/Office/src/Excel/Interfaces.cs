@@ -111,6 +111,7 @@ namespace Microsoft.Office.Interop.Excel
         Range Columns { get; }
         Range UsedRange { get; }
         Indexed<Range> Range { get; }
+        Range this[object Cell1, object Cell2] { get; }
         Names Names { get; }
         Shapes Shapes { get; }
         ListObjects ListObjects { get; }
@@ -142,7 +143,7 @@ namespace Microsoft.Office.Interop.Excel
         dynamic Parent { get; }
         Worksheet Worksheet { get; }
         [System.Runtime.CompilerServices.IndexerName("_Default")]
-        dynamic this[object RowIndex, object ColumnIndex = null] { get; }
+        dynamic this[object RowIndex, object ColumnIndex = null] { get; set; }
         Indexed<object> Item { get; }
         Range MergeArea { get; }
         int Row { get; }
@@ -157,6 +158,7 @@ namespace Microsoft.Office.Interop.Excel
         Areas Areas { get; }
         Address Address { get; }
         Indexed<Range> Offset { get; }
+        Range get_Offset(object RowOffset = null, object ColumnOffset = null);
         Indexed<Range> Resize { get; }
         Indexed<Range> Range { get; }
         dynamic Value { get; set; }

@@ -91,6 +91,11 @@ namespace Microsoft.Office.Interop.Excel
                 int j = ColumnIndex is string col ? Rect.ColumnNumber(col) : Convert.ToInt32(ColumnIndex);
                 return Cell(First.R1 + i - 1, First.C1 + j - 1);
             }
+            set
+            {
+                // range.Cells[r, c] = v writes the value of that cell
+                ((Range)this[RowIndex, ColumnIndex]).Value = value;
+            }
         }
 
         public Indexed<object> Item => new Indexed<object>((r, c) => this[r, c]);
@@ -113,6 +118,7 @@ namespace Microsoft.Office.Interop.Excel
             int dr = Com.Missing(r) ? 0 : Convert.ToInt32(r), dc = Com.Missing(c) ? 0 : Convert.ToInt32(c);
             return new RangeObject(Sheet, Rects.Select(a => new Rect(a.R1 + dr, a.C1 + dc, a.R2 + dr, a.C2 + dc)).ToList(), Mode);
         });
+        public Range get_Offset(object RowOffset = null, object ColumnOffset = null) => Offset[RowOffset, ColumnOffset];
         public Indexed<Range> Resize => new Indexed<Range>((r, c) =>
         {
             int rows = Com.Missing(r) ? First.Rows : Convert.ToInt32(r), cols = Com.Missing(c) ? First.Columns : Convert.ToInt32(c);
