@@ -701,7 +701,7 @@ namespace ExcelExtensions
             }
         }
 
-        public static void SafeDeleteNamedRange(this Application app, string[] namedRanges)
+        public static void SafeDeleteNamedRange(this Application app, params string[] namedRanges)
         {
             try
             {

@@ -297,6 +297,87 @@ namespace ExcelExtensions
             }
         }
 
+        /// <summary>
+        /// Grows or shrinks the area to the given number of rows (at least one) by inserting or
+        /// deleting whole sheet rows at its end, points the name at the new area and returns it.
+        /// </summary>
+        public static Range AdjustRangeRows(this Range range, string name, int rows)
+        {
+            if (range == null) return null;
+            rows = Math.Max(1, rows);
+            try
+            {
+                int current = range.Rows.Count;
+                if (rows > current)
+                {
+                    range.Rows[current].Offset[1, 0].Resize[rows - current].EntireRow.Insert(XlInsertShiftDirection.xlShiftDown);
+                }
+                else if (rows < current)
+                {
+                    range.Rows[rows + 1].Resize[current - rows].EntireRow.Delete(XlDeleteShiftDirection.xlShiftUp);
+                }
+
+                var adjusted = range.Cells[1, 1].Resize[rows, range.Columns.Count];
+                if (!string.IsNullOrEmpty(name))
+                {
+                    (range.Worksheet.Parent.Names as Names)?.Add(name, adjusted);
+                }
+                return adjusted;
+            }
+            catch (Exception e)
+            {
+                e.LogExceptionWarn($"AdjustRangeRows {name} {rows}");
+                return range;
+            }
+        }
+
+        /// <summary>
+        /// Repeats the first row (formulas and formats) over every row of the range.
+        /// </summary>
+        public static void ApplyFirstRowFormattingToRange(this Range range) => range.FillFromRow(range.TryGetFirstRowAsRange());
+
+        /// <summary>
+        /// Repeats the last row (formulas and formats) over every row of the range.
+        /// </summary>
+        public static void ApplyLastRowFormattingToRange(this Range range) => range.FillFromRow(range.TryGetLastRowAsRange());
+
+        /// <summary>
+        /// Repeats, column by column, only the first row's formula cells over the rows below.
+        /// </summary>
+        public static void ApplyFirstRowFormulasOnlyFormattingToRange(this Range range)
+        {
+            var first = range.TryGetFirstRowAsRange();
+            if (first == null || range.Rows.Count < 2) return;
+            for (int c = 1; c <= first.Columns.Count; c++)
+            {
+                try
+                {
+                    Range cell = first.Cells[1, c];
+                    if (cell.HasFormula is bool hasFormula && hasFormula)
+                    {
+                        cell.AutoFill(range.Worksheet.Range[range.Cells[2, c], range.Cells[range.Rows.Count, c]]);
+                    }
+                }
+                catch (Exception e)
+                {
+                    e.LogExceptionWarn($"ApplyFirstRowFormulasOnlyFormattingToRange column {c}");
+                }
+            }
+        }
+
+        private static void FillFromRow(this Range range, Range row)
+        {
+            try
+            {
+                if (range == null || row == null || range.Rows.Count < 2) return;
+                row.AutoFill(range);
+            }
+            catch (Exception e)
+            {
+                e.LogExceptionWarn("FillFromRow");
+            }
+        }
+
         public static bool TryClearContents(this Range range)
         {
             try
