@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Filters;
+using Xunit;
+
+namespace Tests.AddinInterfaces
+{
+    public class FilterValuesTests
+    {
+        private static FilterValues Select(Filter filter, params string[] values) =>
+            new FilterValues(null, filter, new List<string>(values), null, new List<string>(), false, false);
+
+        [Fact]
+        public void SelectedValueMatchesAndSameSelectionHasNoDiff()
+        {
+            var filter = new Filter(new Axis { Id = 3, Type = "Text" });
+            var selection = Select(filter, "North", "R&amp;D");
+
+            Assert.True(selection.HasValue("North"));
+            Assert.True(selection.HasValue("R&D"));
+            Assert.False(selection.HasDiff(Select(filter, "North", "R&D")));
+            Assert.False(Select(filter).HasDiff(Select(filter)));
+        }
+
+        [Fact]
+        public void OtherValueDoesNotMatchAndAnotherSelectionDiffers()
+        {
+            var filter = new Filter(new Axis { Id = 3, Type = "Text" });
+            var selection = Select(filter, "North");
+
+            Assert.False(selection.HasValue("South"));
+            Assert.True(selection.HasDiff(Select(filter, "South")));
+            Assert.True(selection.HasDiff(Select(new Filter(new Axis { Id = 3, Type = "Text" }), "North")));
+        }
+    }
+}
