@@ -9,14 +9,14 @@ namespace DotNetUtils
     /// </summary>
     public static class ExceptionUtils
     {
-        public static string LogExceptionError(this Exception e, string message, object param = null, bool withStackTrace = false)
+        public static string LogExceptionError(this Exception e, string message = null, object param = null, bool withStackTrace = false)
         {
             var text = Format(e, message, param, withStackTrace);
             LogHelper.Error(text);
             return text;
         }
 
-        public static string LogExceptionWarn(this Exception e, string message, object param = null, bool withStackTrace = false)
+        public static string LogExceptionWarn(this Exception e, string message = null, object param = null, bool withStackTrace = false)
         {
             var text = Format(e, message, param, withStackTrace);
             LogHelper.Warn(text);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DotNetUtils;
 using ExcelDna.Integration;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 using static ExcelExtensions.RangeExtensions;
 
@@ -724,7 +723,7 @@ namespace ExcelExtensions
         {
             try
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("SafeDeleteNamedRange " + namedRange);
+                LogHelper.Info("SafeDeleteNamedRange " + namedRange);
 
                 var n = app.GetNamedRange(namedRange);
 
@@ -772,7 +771,7 @@ namespace ExcelExtensions
         {
             try
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("SafeRenameNamedRange old=" + oldNamedRange + " new=" +
+                LogHelper.Info("SafeRenameNamedRange old=" + oldNamedRange + " new=" +
                                                                newNamedRange);
 
                 var n = app.GetNamedRange(oldNamedRange);

@@ -1,6 +1,5 @@
 using System;
 using DotNetUtils;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 
 namespace ExcelExtensions

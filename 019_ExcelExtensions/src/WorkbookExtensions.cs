@@ -1,8 +1,6 @@
 using CommonExcelObjects;
-using Talvezo.DotNet.Infra.Helpers;
 using DotNetUtils;
 using ExcelDna.Integration;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 using Talvezo.DotNet.WinUtils;
 using System;
@@ -1352,6 +1350,58 @@ namespace ExcelExtensions
                     ExceptionUtils.LogExceptionError(ex);
                 }
             }
+        }
+
+        /// <summary>The sheet's table of that name (case ignored); null when there is none.</summary>
+        public static ListObject GetListObjectByName(this ListObjects listObjects, string name)
+        {
+            foreach (ListObject lo in listObjects)
+            {
+                if (string.Equals(lo.Name, name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return lo;
+                }
+            }
+
+            return null;
+        }
+
+        public static bool SafeDeleteObjectByName(this ListObjects listObjects, string name)
+        {
+            try
+            {
+                var lo = listObjects.GetListObjectByName(name);
+                lo?.Delete();
+                return lo != null;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, "SafeDeleteObjectByName " + name);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A sheet name not yet taken: <paramref name="baseName"/> itself, or with a number after it
+        /// (from 1) when it is taken or <paramref name="addCounter"/> asks for one; cut to Excel's 31
+        /// characters.
+        /// </summary>
+        public static string GetNextSheetName(this Sheets sheets, string baseName, bool addCounter = false)
+        {
+            var taken = new HashSet<string>(sheets.Cast<object>().Select(s => (string)((dynamic)s).Name), StringComparer.OrdinalIgnoreCase);
+            string Fit(string suffix) => (baseName.Length + suffix.Length > 31 ? baseName.Substring(0, 31 - suffix.Length) : baseName) + suffix;
+            if (!addCounter && !taken.Contains(Fit("")))
+            {
+                return Fit("");
+            }
+
+            int i = 1;
+            while (taken.Contains(Fit(i.ToString())))
+            {
+                i++;
+            }
+
+            return Fit(i.ToString());
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using ExcelExtensions;
-using ExcelExtensions.Enums;
 using DotNetUtils;
 using Exception = System.Exception;
 

@@ -48,7 +48,7 @@ namespace Microsoft.Office.Interop.Excel
         Sheets Worksheets { get; }
         dynamic Evaluate(object Name);
         dynamic GetSaveAsFilename(object InitialFilename = null, object FileFilter = null, object FilterIndex = null, object Title = null, object ButtonText = null);
-        Range Intersect(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null);
+        Range Intersect(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null, object Arg5 = null, object Arg6 = null, object Arg7 = null, object Arg8 = null, object Arg9 = null, object Arg10 = null, object Arg11 = null, object Arg12 = null, object Arg13 = null, object Arg14 = null, object Arg15 = null, object Arg16 = null, object Arg17 = null, object Arg18 = null, object Arg19 = null, object Arg20 = null, object Arg21 = null, object Arg22 = null, object Arg23 = null, object Arg24 = null, object Arg25 = null, object Arg26 = null, object Arg27 = null, object Arg28 = null, object Arg29 = null, object Arg30 = null);
         void SendKeys(object Keys, object Wait = null);
     }
 
@@ -76,7 +76,7 @@ namespace Microsoft.Office.Interop.Excel
         bool Saved { get; set; }
         bool ReadOnly { get; }
         bool ProtectStructure { get; }
-        dynamic Connections { get; }
+        Connections Connections { get; }
         dynamic SharedWorkspace { get; }
         DocumentProperties CustomDocumentProperties { get; }
         void Activate();
@@ -90,6 +90,17 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     public interface Workbook : _Workbook { }
+
+    public interface Connections : IEnumerable
+    {
+        int Count { get; }
+    }
+
+    public interface WorkbookConnection
+    {
+        string Name { get; }
+        void Refresh();
+    }
 
     public interface Sheets : IEnumerable
     {

@@ -170,6 +170,7 @@ namespace Microsoft.Office.Interop.Excel
         Chart Chart { get; }
         dynamic Parent { get; }
         dynamic Activate();
+        dynamic Select(object Replace = null);
     }
 
     public interface Chart
@@ -485,5 +486,6 @@ namespace Microsoft.Office.Interop.Excel
         dynamic ChartObject.Parent => _sheet;
         dynamic Chart.Parent => this;
         public dynamic Activate() { _sheet.Activate(); return true; }
+        public dynamic Select(object Replace = null) => Activate();
     }
 }

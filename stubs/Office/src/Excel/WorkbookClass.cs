@@ -39,7 +39,8 @@ namespace Microsoft.Office.Interop.Excel
         public bool Saved { get; set; } = true;
         public bool ReadOnly => IsReadOnly;
         public bool ProtectStructure => false;
-        public dynamic Connections => new List<object>();
+        /// <summary>No external data connection is kept here.</summary>
+        public Connections Connections { get; } = new ConnectionsObject();
         public dynamic SharedWorkspace => null;
         public DocumentProperties CustomDocumentProperties { get; } = new DocumentPropertiesObject();
 
@@ -154,6 +155,12 @@ namespace Microsoft.Office.Interop.Excel
             wb.ActiveSheetObject = wb.SheetList[0];
             return wb;
         }
+    }
+
+    public class ConnectionsObject : Connections
+    {
+        public int Count => 0;
+        public IEnumerator GetEnumerator() => Enumerable.Empty<WorkbookConnection>().GetEnumerator();
     }
 
     public class SheetsObject : Sheets
