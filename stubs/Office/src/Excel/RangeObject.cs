@@ -467,9 +467,9 @@ namespace Microsoft.Office.Interop.Excel
 
         // ---- precedents: the references written in the formula text
 
-        private static readonly Regex RefPattern = new Regex(@"(?:('(?:[^']|'')+'|[A-Za-z_][\w.]*)!)?(\$?[A-Za-z]{1,3}\$?\d+(?::\$?[A-Za-z]{1,3}\$?\d+)?)");
+        private static readonly Regex RefPattern = new Regex(@"(?<![\w.])(?:('(?:[^']|'')+'|[A-Za-z_][\w.]*)!)?(\$?[A-Za-z]{1,3}\$?\d+(?::\$?[A-Za-z]{1,3}\$?\d+)?)(?![\w.(!])");
 
-        private List<RangeObject> Precedents()
+        internal List<RangeObject> Precedents()
         {
             var formula = Sheet.Get(First.R1, First.C1)?.Formula;
             if (formula == null) return new List<RangeObject>();

@@ -157,8 +157,29 @@ namespace Microsoft.Office.Interop.Excel
         public bool ProtectionMode => _protection != null && _protection.UserInterfaceOnly;
         public bool TransitionExpEval { get; set; }
         public bool TransitionFormEntry { get; set; }
-        /// <summary>No formula is evaluated, so no circular reference is found.</summary>
-        public Range CircularReference => null;
+        /// <summary>A formula cell that its own formula reaches again through the references written in the formulas (nothing is evaluated).</summary>
+        public Range CircularReference
+        {
+            get
+            {
+                foreach (var key in CellMap.Where(kv => kv.Value.Formula != null).Select(kv => kv.Key).OrderBy(k => k.Item1).ThenBy(k => k.Item2).ToList())
+                {
+                    var visited = new HashSet<(WorksheetClass, int, int)>();
+                    var stack = new Stack<RangeObject>(new RangeObject(this, new Rect(key.Item1, key.Item2, key.Item1, key.Item2)).Precedents());
+                    while (stack.Count > 0)
+                    {
+                        var p = stack.Pop();
+                        foreach (var k in p.Sheet.CellMap.Where(kv => kv.Value.Formula != null && p.Rects.Any(a => a.Contains(kv.Key.Item1, kv.Key.Item2))).Select(kv => kv.Key).ToList())
+                        {
+                            if (p.Sheet == this && k == key) return new RangeObject(this, new Rect(k.Item1, k.Item2, k.Item1, k.Item2));
+                            if (visited.Add((p.Sheet, k.Item1, k.Item2)))
+                                foreach (var next in new RangeObject(p.Sheet, new Rect(k.Item1, k.Item2, k.Item1, k.Item2)).Precedents()) stack.Push(next);
+                        }
+                    }
+                }
+                return null;
+            }
+        }
 
         public void Activate()
         {
