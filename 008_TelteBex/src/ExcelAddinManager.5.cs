@@ -173,7 +173,7 @@ namespace TelteBex
     /// Coordinates opening a workbook with the add-in: loads server data, filters and functions,
     /// checks for errors, and restores event publishing once the open is done.
     /// </summary>
-    public class ExcelAddinManager : AddinManager, IExceptionNotifier
+    public partial class ExcelAddinManager : AddinManager, IExceptionNotifier
     {
         /// <summary>
         /// Returns false when the open is skipped or stopped early, and true once the full flow has
@@ -181,9 +181,7 @@ namespace TelteBex
         /// finalization, the after-load raise and re-enabling events are never skipped after the
         /// try is entered.
         /// </summary>
-        public async Task<bool> HandleWorkbookOpen(
-                    IAddinExecutionContext context,
-                    AddinAnalytics analytics)
+        public override async Task<bool> HandleDocumentOpen(ICallContext context, AnalyticsData analytics)
         {
             if (context is null)
             {
@@ -200,7 +198,7 @@ namespace TelteBex
             // context for the same reason.
             await SynchronizationContext;
 
-            LoadHandler loadHandler = GetLoadHandler(context);
+            BaseLoadHandler loadHandler = GetLoadHandler(context);
 
             try
             {

@@ -51,7 +51,7 @@ namespace TelteBex
         /// cached name is dropped. A failure in any of them is logged, the cache is left as it was,
         /// and false is returned.
         /// </summary>
-        private async Task<bool> HandleSheetDeletion(IAddinContext context, string sheetName)
+        private async Task<bool> HandleSheetDeletion(ICallContext context, string sheetName)
         {
             if (context == null || !this.IsLoggedIn())
                 return false;
@@ -87,7 +87,7 @@ namespace TelteBex
         /// as newly added. Returns false when there is no context, the user is not logged in, the
         /// sheet no longer resolves, or an exception was logged.
         /// </summary>
-        private async Task<bool> HandleSheetActivated(IAddinContext context, string sheetName)
+        private async Task<bool> HandleSheetActivated(ICallContext context, string sheetName)
         {
             if (context == null || !this.IsLoggedIn())
                 return false;
@@ -179,25 +179,12 @@ namespace TelteBex
             return false;
         }
 
-        private async Task<LoadFileResult> LoadFileDataFromServer(IAddinContext context, bool analytics)
-        {
-            // The server call runs without the captured context, and execution then moves back to
-            // the UI context before the load event is raised.
-            var res = await this.GetFile(context, analytics).ConfigureAwait(false);
-            await context.UI.SynchronizationContext.GetAwaiter();
-
-            GlobalEventsPublisher.RaiseFileAfterLoadDocument(context, res.Success);
-            LogHelper.Info($"LoadFileDataFromServer done. success={res.Success}");
-
-            return res;
-        }
-
         /// <summary>
         /// Function schemas are loaded first, then table schemas, then metrics. ShouldEnd is
         /// checked after each server call, so a cancelled load returns whatever schemas were
         /// collected so far.
         /// </summary>
-        private async Task<WidgetSchemas> GetWidgetSchemasAsync(IAddinContext context, WidgetType allConfigs)
+        private async Task<WidgetSchemas> GetWidgetSchemasAsync(ICallContext context, WidgetType allConfigs)
         {
             WidgetSchemas ws = new WidgetSchemas();
 

@@ -348,7 +348,7 @@ namespace TelteBex
             }
         }
         
-        private async Task<bool> RefreshSchemasAndData(Context context, Dictionary<string, string> analytics)
+        public override async Task<bool> RefreshSchemasAndData(ICallContext context, AnalyticsData analytics = null)
         {
             try
             {
@@ -398,7 +398,7 @@ namespace TelteBex
             return false;
         }
         
-        private async Task<bool> HandleWorkbookLoadAsync(Context context, Dictionary<string, string> analytics)
+        private async Task<bool> HandleWorkbookLoadAsync(ICallContext context, AnalyticsData analytics)
         {
             LogHelper.Info($"START Refresh full for {context.FilePath}");
             try

@@ -73,7 +73,7 @@ namespace TelteBex
         private sealed partial class AddinNotificationSink :
             AddinManagers.Notifications.INotificationEventSink
         {
-            public async Task<MetricRefetchResult> RefetchMetric(
+            public async Task<MetricRefetchResult> RefetchMetricsAsync(
                 MetricRefetchRequest request)
             {
                 await _manager.SynchronizationContext;

@@ -597,7 +597,7 @@ namespace TelteBex
         {
             // Widget data is cleared only when the base handler accepts the deletion. The sheet
             // still exists at this point.
-            var result = await base.HandleSheetDeletion(context, sheetName, analytics);
+            var result = await HandleSheetDeletion(context, sheetName);
             if (result == false)
             {
                 return false;
@@ -611,7 +611,7 @@ namespace TelteBex
 
         public override async Task<bool> HandleSheetActivated(ICallContext context, string sheetName, AnalyticsData analytics = null)
         {
-            var result = await base.HandleSheetActivated(context, sheetName, analytics);
+            var result = await HandleSheetActivated(context, sheetName);
             if (result == false)
             {
                 return false;

@@ -9,7 +9,7 @@ using ExcelExtensions;
 
 namespace TelteBex.Reports
 {
-    public partial class ReportCommandsActivator : TalveZo.DotNet.Infra.Abstracts.IReportCommandsActivator
+    public partial class ReportCommandsActivator : IReportCommandsActivator<Excel.Workbook>
         <Excel.Workbook>
     {
         /// <summary>
