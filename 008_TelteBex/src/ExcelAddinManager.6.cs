@@ -1,15 +1,10 @@
-using TelteBex.AddinServicesManager;
 using TelteBex.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using TelteBex.Helpers;
-using TelteBex.LocalDebug;
 using TelteBex.Managers;
-using TelteBex.UI.Formulas;
-using TelteBex.Utils;
 using AddinErrorsManager;
 using AddinExcelMenu;
 using AddinInterfaces;

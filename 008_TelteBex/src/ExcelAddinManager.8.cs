@@ -109,7 +109,6 @@ using AddinAPI.Interfaces;
 using AddinAPI.Models.Ai;
 using AddinAPI.Models.Ai.Request;
 using AddinAPI.Models.Ai.Request.Enums;
-using TelteBex.SheetIO;
 using AddinAPI.Models.Ai.Response;
 using AddinAPI.Models.Events;
 using AddinAPI.Models.Events.Headers;
@@ -117,8 +116,6 @@ using AddinInterfaces.Models.Events;
 using Talvezo.DotNet.Utils.Json.Converters.UtilsConverters.DefaultConverterManagers;
 using ExcelExtensions;
 using ExcelExtensionsEPPlus;
-using TelteBex.Excel.Api;
-using TelteBex.Excel.Workflows.FilesTemplateDownload;
 using ExcelExtensions.FeatureFlags;
 using Talvezo.DotNet.Models.UpdateContext;
 

@@ -11,8 +11,6 @@ using AddinAPI.Models;
 using AddinAPI.Models.ServerData.Widgets;
 using TelteBex;
 using TelteBex.Models;
-using TelteBex.Models.CallerInfoProvider;
-using TelteBex.Models.Functions;
 using AddinInterfaces;
 using AddinInterfaces.Extensions;
 using AddinInterfaces.Interfaces;

@@ -1,5 +1,4 @@
 using TelteBex.Functions;
-using TelteBex.WidgetControlPanel;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Utils;

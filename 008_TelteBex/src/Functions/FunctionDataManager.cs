@@ -1,7 +1,4 @@
 using AddinAPI.EventsAPI.Widget;
-using TelteBex.Api.Extensions;
-using TelteBex.MenuHandlers.Displayer.FunctionHandlers;
-using TelteBex.MenuHandlers.Displayer.MetricListings.Listings;
 using AddinInterfaces.Extensions;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;

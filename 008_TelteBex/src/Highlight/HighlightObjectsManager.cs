@@ -1,4 +1,3 @@
-using TelteBex.General;
 using AddinInterfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Highlight;

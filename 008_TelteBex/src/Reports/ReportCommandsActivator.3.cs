@@ -5,9 +5,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 using ExcelExtensions;
 using AddinAPI;
 using AddinAPI.Commands;
-using TelteBex.Logic.Utilities.Business;
-using TelteBex.Logic.Utilities.Common;
-using TelteBex.Controls.Reports.Dialogs;
 
 using TalveZo.DotNet.Infra.Abstracts;
 using TalveZo.DotNet.Infra.Contracts.Reports;

@@ -1,5 +1,4 @@
 using AddinAPI.Urls;
-using TelteBex.Datastorage;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,7 +15,6 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Reports;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
-using TelteBex.Reports.ApplyCommands;
 using AddinInterfaces.Interfaces.Filters;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Performance;

@@ -1,4 +1,3 @@
-using TelteBex.NameRanges.Internal;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
