@@ -1,3 +1,4 @@
+using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
 using DotNetUtils;

@@ -1,3 +1,4 @@
+using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Electron;
 using AddinMenu.Properties;

@@ -1,3 +1,14 @@
+using AddinAPI;
+using AddinInterfaces.Interfaces;
+using AddinManagers.Helpers;
+using DotNetUtils;
+using ExcelExtensions;
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
 namespace AddinMenu.MenuHandlers.Reports.Functions;
 
 [MenuHandler(Names = new[] { "budget_dynamic_settings_ribbon" })]
