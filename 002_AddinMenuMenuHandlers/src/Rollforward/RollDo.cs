@@ -114,7 +114,7 @@ namespace AddinMenu.MenuHandlers.Rollforward
             {
                 // Errors are logged and the base tooltip is used, so a failure here cannot break
                 // the ribbon.
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(e, "GetToolTip");
+                DotNetUtils.ExceptionUtils.LogExceptionError(e, "GetToolTip");
             }
             return base.GetToolTip(context);
         }

@@ -51,7 +51,7 @@ namespace AddinMenu.MenuHandlers.Rollforward
             }
             catch (Exception e)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(e, "IsVisible");
+                DotNetUtils.ExceptionUtils.LogExceptionError(e, "IsVisible");
             }
             return false;
         }
@@ -66,7 +66,7 @@ namespace AddinMenu.MenuHandlers.Rollforward
             }
             catch (Exception e)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(e, "HasRollForwardRanges");
+                DotNetUtils.ExceptionUtils.LogExceptionError(e, "HasRollForwardRanges");
             }
             return false;
         }

@@ -84,7 +84,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
             {
                 // Errors are logged, not rethrown, so the finally block still ends the loading
                 // state.
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(e, "EditSelectedFunction->Do", null, true);
+                DotNetUtils.ExceptionUtils.LogExceptionError(e, "EditSelectedFunction->Do", null, true);
             }
             finally
             {

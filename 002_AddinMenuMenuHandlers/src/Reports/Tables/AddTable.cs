@@ -69,7 +69,7 @@ namespace AddinMenu.MenuHandlers.Reports.Tables
             }
             finally
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("AddTable -> RefreshData -> Ended.");
+                DotNetUtils.LogHelper.Info("AddTable -> RefreshData -> Ended.");
                 Ctrl.UI.EndOperation();
             }
         }

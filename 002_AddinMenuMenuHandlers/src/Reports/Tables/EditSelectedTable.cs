@@ -82,7 +82,7 @@ namespace AddinMenu.MenuHandlers.Reports.Tables
             {
                 // Runs after early returns and errors alike, so the operation begun above is
                 // always ended.
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("end EditSelectedTable");
+                DotNetUtils.LogHelper.Info("end EditSelectedTable");
                 Ctrl.UI.EndOperation();
             }
         }
