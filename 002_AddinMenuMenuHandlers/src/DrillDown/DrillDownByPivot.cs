@@ -171,8 +171,8 @@ namespace AddinMenu.MenuHandlers.DrillDown
 			}
 
 			var built = BuildMetricPickerEntries(drillDownContext);
-			var entries = built.entries;
-			var defaultIndex = built.defaultIndex;
+			var entries = built.Entries;
+			var defaultIndex = built.CurrentIndex;
 
 			if (drillDownContext.Context?.Agent != null)
 			{
