@@ -118,6 +118,14 @@ namespace AddinMenu.MenuHandlers
 			return true;
 		}
 
+		// The date the picker holds (MinValue when none), where the host keeps it.
+		protected abstract DateTime GetDatePickerValue(ICallContext context);
+
+		protected abstract void TrySetDatePickerValue(ICallContext context, DateTime? datePickerValue);
+
+		// Refreshes the data after the date changed.
+		protected abstract Task Refresh(ICallContext context);
+
 		/// <summary>
 		/// The base does nothing here; a subclass overrides it to place the picker in the workbook.
 		/// </summary>

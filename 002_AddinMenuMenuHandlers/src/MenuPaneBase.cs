@@ -14,6 +14,9 @@ namespace AddinMenu.MenuHandlers
 
         protected abstract string PaneName { get; }
 
+        // The control the pane shows, made when the pane is first opened.
+        protected abstract object CreateUserControl(ICallContext cntx);
+
         protected virtual string PaneTitle
         {
             get

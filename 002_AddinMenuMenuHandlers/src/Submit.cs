@@ -657,6 +657,9 @@ namespace AddinMenu.MenuHandlers
             
             return AddInState.Connect;
         }
+
+        // Moves the user to the add-in this button names.
+        protected abstract void SwitchTo(ICallContext context);
         
         public override Task Do(ICallContext context)
         {
