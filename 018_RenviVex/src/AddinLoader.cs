@@ -42,6 +42,15 @@ namespace RenviVex
 
         #endregion IHostAppEvents
 
+        public void Init()
+        {
+            Application.WindowActivate += Application_WindowActivate;
+            Application.WindowDeactivate += Application_WindowDeactivate;
+            Application.PresentationSave += Application_PresentationSave;
+            Application.PresentationBeforeClose += Application_PresentationBeforeClose;
+            Application.PresentationOpen += Application_PresentationOpen;
+        }
+
         public void End()
         {
         }
@@ -295,6 +304,7 @@ namespace RenviVex
 
         IRibbonUI _ribbonUi;
         IUIContext _uiContext;
+        PowerPointMenuManager _menuManager;
 
         #region Work Block
 
