@@ -7,11 +7,8 @@ using AddinInterfaces.Models.Filters;
 using AddinMenu.MenuHandlers;
 using AddinMenu.MenuHandlers.Reports;
 using AddinPowerPointMenu.Properties;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Filters;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Microsoft.Extensions.Logging;
 using System.Drawing;
 
 namespace AddinPowerPointMenu.MenuHandlers

@@ -3,7 +3,7 @@ using AddinInterfaces;
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers;
 using AddinPowerPointMenu.Properties;
-using Talvezo.DotNet.Utils.Date;
+using DotNetUtils;
 using System.Globalization;
 
 namespace AddinPowerPointMenu.MenuHandlers

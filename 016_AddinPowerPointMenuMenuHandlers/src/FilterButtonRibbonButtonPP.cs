@@ -6,9 +6,7 @@ using AddinInterfaces.Models.Filters;
 using AddinMenu;
 using AddinMenu.MenuHandlers;
 using AddinPowerPointMenu.Properties;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System.Drawing;
 
 namespace AddinPowerPointMenu.MenuHandlers

@@ -3,8 +3,7 @@ using AddinInterfaces.Interfaces;
 using AddinMenu;
 using AddinMenu.MenuHandlers;
 using AddinPowerPointMenu.Properties;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System.Drawing;
 
 namespace AddinPowerPointMenu.MenuHandlers

@@ -1,8 +1,7 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinPowerPointMenu.MenuHandlers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Microsoft.Office.Interop.PowerPoint;
 using PowerPointExtensions;
 using PowerPointExtensions.Common;

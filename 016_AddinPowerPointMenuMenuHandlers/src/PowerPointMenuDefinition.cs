@@ -4,12 +4,11 @@ using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinPowerPointMenu.Properties;
-using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Microsoft.Office.Interop.PowerPoint;
 using PowerPointExtensions;
-using static Talvezo.DotNet.Utils.ExceptionUtils;
+using static DotNetUtils.ExceptionUtils;
 
 namespace AddinPowerPointMenu.MenuHandlers
 {

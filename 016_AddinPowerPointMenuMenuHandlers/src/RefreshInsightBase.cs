@@ -8,13 +8,9 @@ using System.Drawing;
 using System.Threading.Tasks;
 using PowerPointExtensions;
 using PowerPointExtensions.Common;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinInterfaces.Models.Filters;
-using PowerPointExtensions.V1;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.Attachment;
-using Talvezo.DotNet.Utils.Extensions;
 
 namespace AddinPowerPointMenu.MenuHandlers
 {

@@ -1,8 +1,7 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Drawing;

@@ -1,8 +1,6 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Microsoft.Office.Interop.PowerPoint;
 using PowerPointExtensions;

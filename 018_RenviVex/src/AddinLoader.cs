@@ -3,7 +3,6 @@ using AddinInterfaces.Interfaces;
 using AddinManagers;
 using AddinMenu;
 using Talvezo.DotNet.WinUtils;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 using SyncInterfaces.Interfaces;
@@ -15,10 +14,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using AddinInterfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using ValsaNix;
-using SyncInterfaces;
+using DotNetUtils;
 using Office = Microsoft.Office.Core;
 
 namespace RenviVex
@@ -104,9 +100,9 @@ namespace RenviVex
             
             try
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info($"Closing {Pres.FullName}");
+                DotNetUtils.LogHelper.Info($"Closing {Pres.FullName}");
                 ForceInvalidateRibbon();
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("Close after invalidate.");
+                DotNetUtils.LogHelper.Info("Close after invalidate.");
             }
             catch (Exception ex)
             {

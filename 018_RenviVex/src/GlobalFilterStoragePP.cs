@@ -1,7 +1,6 @@
 using AddinAPI.Filters;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace RenviVex
 {

@@ -2,8 +2,7 @@ namespace RenviVex
 {
     using AddinInterfaces;
     using AddinInterfaces.Interfaces;
-    using Talvezo.DotNet.Utils;
-    using Microsoft.Extensions.Logging;
+    using DotNetUtils;
     using Microsoft.Office.Interop.PowerPoint;
     using PowerPointExtensions;
     using System;

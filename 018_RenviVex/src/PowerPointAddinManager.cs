@@ -8,16 +8,12 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using RenviVex.PublishObject;
 using ExcelExtensions.Presentation;
 using Microsoft.Office.Interop.PowerPoint;
-using Microsoft.VisualStudio.Tools.Applications.Runtime.Interfaces;
-using Microsoft.VSTO_MinimalUtils;
 using Newtonsoft.Json.Linq;
 using PowerPointExtensions;
 using PowerPointExtensions.Common;
@@ -31,7 +27,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using PowerPointApp = Microsoft.Office.Interop.PowerPoint.Application;
-using ExceptionUtils = Talvezo.DotNet.Utils.ExceptionUtils;
+using ExceptionUtils = DotNetUtils.ExceptionUtils;
 
 namespace RenviVex
 {
@@ -243,7 +239,7 @@ namespace RenviVex
             // slides, so they can be prepared in one batch after every slide has been walked.
             var prepareObjects = new List<Tuple<Shape, ObjectMetaData>>();
             try {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info($"RefreshFull -> {context.File.FilePath}");
+                DotNetUtils.LogHelper.Info($"RefreshFull -> {context.File.FilePath}");
                 // The cache is cleared before the document is reloaded, so the full refresh works
                 // from fresh server data rather than earlier results.
                 API.DeleteAllCache();
@@ -478,7 +474,7 @@ namespace RenviVex
                 // Nothing is written to the shape unless the request succeeded and a valid image
                 // came back, so the existing picture stays on failure.
                 if (!data.Item2.Success || !data.Item1.IsValid()) {
-                    Talvezo.DotNet.Utils.Logging.LogHelper.Error("Error refreshing image.");
+                    DotNetUtils.LogHelper.Error("Error refreshing image.");
                     return false;
                 }
 
