@@ -128,7 +128,7 @@ namespace RenviVex
                     IWidgetDataProvider dataProvider = AddinManager.WidgetDataProvider;
                     // Server data is keyed by the presentation's full path, so a presentation
                     // saved under a new path gets a different entry.
-                    Talvezo.DotNet.Models.ServerGeneratedData pres = AddinManager.WidgetDataProvider.GetOrCreateServerData(Pres.FullName);
+                    AddinInterfaces.Models.ManagedFileServerData pres = AddinManager.WidgetDataProvider.GetOrCreateServerData(Pres.FullName);
                     AddinInterfaces.Models.CallContext context = new AddinInterfaces.Models.CallContext(pres, UiContext);
                     context.Cts = cts;
                     // The running-app context is built from the same presentation and path that

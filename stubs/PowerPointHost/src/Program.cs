@@ -94,7 +94,7 @@ namespace PowerPointHost
             var until = DateTime.Now.AddMilliseconds(int.TryParse(Environment.GetEnvironmentVariable("PRESS_WAIT_MS"), out var ms) ? ms : 3000);
             while (DateTime.Now < until)
             {
-                Application.DoEvents();
+                System.Windows.Forms.Application.DoEvents();
                 System.Threading.Thread.Sleep(10);
             }
         }
