@@ -12,6 +12,7 @@ namespace DotNetUtils
         public static readonly TimeSpan Seconds2 = TimeSpan.FromSeconds(2);
         public static readonly TimeSpan Seconds5 = TimeSpan.FromSeconds(5);
         public static readonly TimeSpan Seconds10 = TimeSpan.FromSeconds(10);
+        public const int SecondsInHour = 60 * 60;
         public const int MillisecondsIn10Seconds = 10 * 1000;
         public const int MillisecondsIn5Minutes = 5 * 60 * 1000;
 

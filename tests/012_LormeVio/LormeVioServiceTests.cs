@@ -71,7 +71,7 @@ namespace Tests.LormeVio
             while (_server.IsListening) {
                 try {
                     var ctx = _server.GetContext();
-                    Posts.Enqueue((ctx.Request.Url.AbsolutePath, new StreamReader(ctx.Request.InputStream).ReadToEnd()));
+                    Posts.Enqueue((ctx.Request.HttpMethod + " " + ctx.Request.RawUrl, new StreamReader(ctx.Request.InputStream).ReadToEnd()));
                     ctx.Response.StatusCode = 200;
                     ctx.Response.Close();
                 } catch { return; }
@@ -111,7 +111,8 @@ namespace Tests.LormeVio
 
             Assert.True((bool) reply["Success"]);
             var files = JArray.Parse((string) reply["Data"]);
-            Assert.Equal(new[] {_f.Sheet}, files.Select(t => (string) t["FilePath"]));
+            Assert.Contains(_f.Sheet, files.Select(t => (string) t["FilePath"]));
+            Assert.DoesNotContain(files, t => ((string) t["FilePath"]).EndsWith(".txt"));
         }
 
         [Fact]
@@ -139,9 +140,8 @@ namespace Tests.LormeVio
             var reply = _f.Send(NotifyMessageType.MsgReSyncDirectoryPermissions, null, NotifyMessageType.MsgReSyncDirectoryPermissionsReply);
 
             Assert.True((bool) reply["Success"]);
-            var post = _f.Posts.Last(p => p.path == "/api/sync/physical-permissions");
-            var sent = JArray.Parse(post.body).Single();
-            Assert.Equal(_f.Sheet, (string) sent["filename"]);
+            var post = _f.Posts.Last(p => p.path == "POST /api/sync/physical-permissions");
+            var sent = JArray.Parse(post.body).Single(t => (string) t["filename"] == _f.Sheet);
             Assert.Equal(_f.Folder, (string) sent["location_uuid"]);
             // Windows sends the file's ACL; where there is none (Mono on Linux) the entry says why.
             Assert.True(sent["connection_permissions"] != null || (bool) sent["has_error"]);
@@ -155,15 +155,29 @@ namespace Tests.LormeVio
             for (var i = 0; i < 120; i++)
                 logs.Add(new ServerLog {action = ServerLogs.ERROR_LOG, text = "line " + i});
 
-            var before = _f.Posts.Count(p => p.path == "/api/sync/logs");
+            var before = _f.Posts.Count(p => p.path == "POST /api/sync/logs");
             Assert.True(logs.Flush());
-            var batches = _f.Posts.Where(p => p.path == "/api/sync/logs").Skip(before)
+            var batches = _f.Posts.Where(p => p.path == "POST /api/sync/logs").Skip(before)
                 .Select(p => JObject.Parse(p.body)).ToList();
 
             Assert.Equal(new[] {50, 50, 20}, batches.Select(b => ((JArray) b["logs"]).Count));
             Assert.Equal(_f.Service.AppContext.MachineKey, (string) batches[0]["machine_id"]);
             Assert.False(logs.Flush());
             logs.End();
+        }
+
+        [Fact]
+        public void SheetCreatedInFolderIsUploaded()
+        {
+            var sub = Directory.CreateDirectory(Path.Combine(_f.Folder, "sub")).FullName;
+            File.WriteAllText(Path.Combine(sub, "b.xlsx"), "b");
+
+            var put = $"PUT /api/sync/folders/{Uri.EscapeDataString(_f.Folder)}/files/b.xlsx";
+            for (var i = 0; i < 300 && !_f.Posts.Any(p => p.path == put); i++) Thread.Sleep(100);
+
+            Assert.Contains(_f.Posts, p => p.path == put);
+            // A new folder under an auto-sync root gets its own config, syncing by itself.
+            Assert.True(SyncFileConfig.GetConfig(sub).AutoSync);
         }
 
         [Fact]

@@ -20,5 +20,14 @@ namespace SyncInterfaces.Models {
         CancelTestsRequest,
         MsgReSyncDirectoryPermissions,
         MsgReSyncDirectoryPermissionsReply,
+        MsgSyncPermissions,
+        SYPMsgInitStarted,
+        SYPMsgRefreshBacklog,
+        SYPMsgUpdateServerConfig,
+        SYPMsgProgressStarting,
+        SYPMsgSyncedFile,
+        SYPMsgAllSyncCompleted,
+        SYPMsgConnectedFiles,
+        SYPMsgDisconnectedFiles,
     }
 }

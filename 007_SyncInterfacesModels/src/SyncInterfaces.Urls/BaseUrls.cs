@@ -1,3 +1,5 @@
+using System;
+
 namespace SyncInterfaces.Urls {
     /// <summary>
     /// Server routes, relative to the machine address the client is built with.
@@ -12,5 +14,8 @@ namespace SyncInterfaces.Urls {
         public string AddLogs => "api/sync/logs";
 
         public string PhysicalFilesPermissions => "api/sync/physical-permissions";
+
+        public string SyncFile(string folderId, string fileName) =>
+            $"api/sync/folders/{Uri.EscapeDataString(folderId ?? "")}/files/{Uri.EscapeDataString(fileName)}";
     }
 }

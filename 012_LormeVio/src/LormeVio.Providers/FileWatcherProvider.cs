@@ -12,13 +12,16 @@ using Talvezo.DotNet.WinUtils;
 namespace LormeVio.Providers
 {
     /// <summary>
-    /// Manages the spreadsheets under the folders the service is given (the folder path is its
-    /// folder id) and sends their file permissions to the server.
+    /// Manages the spreadsheets under the root folders the service is given. The roots sync by
+    /// themselves with their subfolders; a folder's own config file (its folder id and AutoSync)
+    /// comes first, else the root's path is the folder id. Watches the roots for file events,
+    /// polls them every time the sync manager asks, and sends the files' permissions to the server.
     /// </summary>
     public class FileWatcherProvider : IFileWatcherProvider
     {
         private readonly IAppContext _appContext;
-        private readonly string[] _folders;
+        private readonly List<string> _folders;
+        private readonly List<FileSystemWatcher> _watchers = new List<FileSystemWatcher>();
 
         static FileWatcherProvider()
         {
@@ -33,11 +36,35 @@ namespace LormeVio.Providers
         public FileWatcherProvider(IAppContext appContext, IEnumerable<string> folders)
         {
             _appContext = appContext;
-            _folders = folders.ToArray();
+            _folders = folders.Select(Path.GetFullPath).ToList();
             ScanFolders();
         }
 
+        public event FileSystemEventHandler FileChanged;
+        public event FileSystemEventHandler FileCreated;
+        public event FileSystemEventHandler FileRenamed;
+        public event FileSystemEventHandler FileDeleted;
+        public event ErrorEventHandler FileWatchError;
+        public event EventHandler<FileState> FileChangedPolling;
+        public event Action<List<FileReport>> FileDisconnectedFromServer;
+        public event Action<List<FileReport>> FileConnectedFromServer;
+        public event Action<List<FileReport>> FileConfigUpdatedFromServer;
+
         public Dictionary<string, FileState> ManagedFiles { get; } = new Dictionary<string, FileState>(StringComparer.OrdinalIgnoreCase);
+
+        private string RootOf(string path) =>
+            _folders.FirstOrDefault(f => path.Equals(f, StringComparison.OrdinalIgnoreCase) ||
+                                         path.StartsWith(f + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+
+        private FileState StateOf(string filePath)
+        {
+            var config = SyncFileConfig.TryInitConfigFile(Path.GetDirectoryName(filePath));
+            return new FileState {
+                FilePath = filePath,
+                FolderId = config?.FolderID ?? RootOf(filePath),
+                AutoSyncFolder = config?.AutoSync ?? true
+            };
+        }
 
         private void ScanFolders()
         {
@@ -45,9 +72,148 @@ namespace LormeVio.Providers
             {
                 ManagedFiles.Clear();
                 foreach (var folder in _folders.Where(Directory.Exists))
-                foreach (var f in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(ExcelUtils.IsExcelFile))
-                    ManagedFiles[f] = new FileState {FilePath = f, FolderId = folder};
+                foreach (var f in GetFilesUnderDirectory(folder))
+                    ManagedFiles[f] = StateOf(f);
             }
+        }
+
+        /// <summary>
+        /// A root without a config gets one, syncing by itself, with its path as folder id.
+        /// </summary>
+        public void Init()
+        {
+            foreach (var folder in _folders.Where(Directory.Exists))
+            {
+                if (SyncFileConfig.GetConfig(folder) == null)
+                    SyncFileConfig.WriteIniFromSyncLocation(folder, true, folder);
+                var watcher = new FileSystemWatcher(folder) {IncludeSubdirectories = true};
+                watcher.Changed += (s, e) => FileChanged?.Invoke(s, e);
+                watcher.Created += (s, e) => FileCreated?.Invoke(s, e);
+                watcher.Deleted += (s, e) => FileDeleted?.Invoke(s, e);
+                watcher.Renamed += (s, e) => FileRenamed?.Invoke(s, e);
+                watcher.Error += (s, e) => FileWatchError?.Invoke(s, e);
+                _watchers.Add(watcher);
+            }
+        }
+
+        public void Start()
+        {
+            _watchers.ForEach(w => w.EnableRaisingEvents = true);
+        }
+
+        public void End()
+        {
+            _watchers.ForEach(w => w.Dispose());
+            _watchers.Clear();
+        }
+
+        /// <summary>
+        /// Rescans the folders and raises FileChangedPolling for every managed file; the sync
+        /// loop skips those whose date the local DB already holds.
+        /// </summary>
+        public void UpdateConnection()
+        {
+            ScanFolders();
+            List<FileState> files;
+            lock (ManagedFiles)
+                files = ManagedFiles.Values.ToList();
+            foreach (var f in files)
+                FileChangedPolling?.Invoke(this, f);
+        }
+
+        public void DoServerPollingNow()
+        {
+            UpdateConnection();
+        }
+
+        /// <summary>
+        /// A spreadsheet (not a temp file) under a managed folder, whether or not it still exists.
+        /// </summary>
+        public bool IsValidFileForSync(string filePath)
+        {
+            return ExcelUtils.IsExcelFile(filePath) && RootOf(filePath) != null;
+        }
+
+        /// <summary>
+        /// True when the local DB holds no sync of this file at this modified time.
+        /// </summary>
+        public bool IsValidFileFromLocalDB(string filePath, DateTime fileModifiedTime)
+        {
+            return _appContext.FilesDao.Get(filePath)?.FileModifiedTime != fileModifiedTime;
+        }
+
+        public void CommitFile(string filePath, DateTime fileModifiedTime, string documentId, DateTime? recordModifiedTime)
+        {
+            LogHelper.Info($"Committed {filePath} modified={fileModifiedTime} document={documentId}");
+            lock (ManagedFiles)
+                ManagedFiles[filePath] = StateOf(filePath);
+        }
+
+        public void ReportError(CustomSyncObject customSyncObject, string text)
+        {
+            LogHelper.Error($"Data query {customSyncObject.DataQueryId}: {text}");
+        }
+
+        public void AddToDeletedConfigFiles(string configFile)
+        {
+            LogHelper.Info($"Config {configFile} is gone, rescanning");
+            ScanFolders();
+        }
+
+        public void TryAddLocalDirectory(string dir)
+        {
+            if (RootOf(dir) == null)
+                _folders.Add(Path.GetFullPath(dir));
+            ScanFolders();
+        }
+
+        public FolderRootSettings GetFolderRootSettings(string dir)
+        {
+            return RootOf(dir) == null ? null : new FolderRootSettings {AutoSync = true, FolderIncludeSub = true};
+        }
+
+        /// <summary>
+        /// Excel saves to a temp name and renames it over the workbook: the content changed.
+        /// </summary>
+        public bool IsFileChanged(string fullPath, string oldFullPath)
+        {
+            return IsValidFileForSync(fullPath) && !ExcelUtils.IsExcelFile(oldFullPath);
+        }
+
+        public bool IsFileRenamed(string fullPath, string oldFullPath)
+        {
+            return IsValidFileForSync(fullPath) && ExcelUtils.IsExcelFile(oldFullPath);
+        }
+
+        public bool RenameFileBox(string oldFullPath, string fullPath)
+        {
+            lock (ManagedFiles)
+            {
+                if (!ManagedFiles.Remove(oldFullPath))
+                    return false;
+                ManagedFiles[fullPath] = StateOf(fullPath);
+                return true;
+            }
+        }
+
+        public bool RenameFolder(string oldFullPath, string fullPath)
+        {
+            lock (ManagedFiles)
+            {
+                var moved = ManagedFiles.Keys.Where(k => k.StartsWith(oldFullPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)).ToList();
+                foreach (var old in moved)
+                {
+                    ManagedFiles.Remove(old);
+                    var path = fullPath + old.Substring(oldFullPath.Length);
+                    ManagedFiles[path] = StateOf(path);
+                }
+                return moved.Any();
+            }
+        }
+
+        public IEnumerable<string> GetFilesUnderDirectory(string dir)
+        {
+            return Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(IsValidFileForSync);
         }
 
         /// <summary>

@@ -32,6 +32,7 @@ namespace LormeVio
         public string Version => typeof(AppContext).Assembly.GetName().Version.ToString();
         public string PipeName => ConfigurationManager.AppSettings["PipeName"] ?? "LormeVio";
         public string CacheDir { get; } = Path.Combine(Path.GetTempPath(), "LormeVio", "cache");
+        public string DrIniFile => SyncFileConfig.IniFileName;
         public string MachineKey => Environment.MachineName;
         public string HostName => Dns.GetHostName();
         public string DeviceType => Environment.OSVersion.Platform.ToString();

@@ -8,8 +8,8 @@ using SyncInterfaces.Models;
 namespace LormeVio
 {
     /// <summary>
-    /// The sync service: its context, message handler, file provider and server log, started
-    /// behind the pipes. Run "LormeVio.exe console FOLDER..." to run it in a console (Enter
+    /// The sync service: its context, message handler, file provider, server log and sync
+    /// manager, started behind the pipes. Run "LormeVio.exe console FOLDER..." to run it in a console (Enter
     /// stops it); without "console" it runs as a Windows service (or under mono-service).
     /// </summary>
     public class LormeVioService : DRBaseService
@@ -31,19 +31,15 @@ namespace LormeVio
             AppContext.LogsManager = new ServerLogsManager();
             AppContext.LogsManager.Init(AppContext);
             StartPipes();
-            return true;
+            var syncManager = new SyncManager {AppContext = AppContext, FileWatcherProvider = FileWatcherProvider};
+            ServiceComponent = syncManager;
+            return syncManager.Init();
         }
 
         public override bool UpdateConfig(ConfigSettings configSettings)
         {
             AppContext.ConfigSettings = configSettings;
             return true;
-        }
-
-        protected override void OnStop()
-        {
-            base.OnStop();
-            AppContext.LogsManager?.End();
         }
 
         public static void Main(string[] args)

@@ -8,8 +8,9 @@ using SyncInterfaces;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
 using DotNetUtils;
-using DotNetUtils.Net;
 using LormeVio.DB;
+using Talvezo.DotNet.Utils.IO;
+using Talvezo.DotNet.WinUtils;
 using Timer = System.Timers.Timer;
 
 
@@ -151,7 +152,7 @@ namespace LormeVio
                             // days old to be removed.
                             if ((now - f.LastWriteTimeUtc).Days > 1)
                             {
-                                FileUtils.SafeDeleteFile(f.FullName);
+                                FilesUtils.SafeDeleteFile(f.FullName);
                             }
                             else
                             {
