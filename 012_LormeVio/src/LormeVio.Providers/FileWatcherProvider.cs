@@ -127,11 +127,11 @@ namespace LormeVio.Providers
         }
 
         /// <summary>
-        /// A spreadsheet (not a temp file) under a managed folder, whether or not it still exists.
+        /// A spreadsheet, not a temp file, whether or not it still exists.
         /// </summary>
         public bool IsValidFileForSync(string filePath)
         {
-            return ExcelUtils.IsExcelFile(filePath) && RootOf(filePath) != null;
+            return ExcelUtils.IsExcelFile(filePath);
         }
 
         /// <summary>

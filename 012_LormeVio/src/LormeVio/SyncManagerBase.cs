@@ -140,7 +140,7 @@ namespace LormeVio
         {
             try
             {
-                var allFiles = DirectoryUtils.GetFilesByLastModifiedFile(AppContext.CacheDir, DirectoryUtils.WILDCARD);
+                var allFiles = DirectoryUtils.GetFilesByLastModifiedFile(AppContext.CacheDir, DirectoryUtils.WILDCARD).Reverse();
                 var now = DateTime.UtcNow;
                 foreach (var f in allFiles)
                 {
