@@ -98,12 +98,30 @@ namespace AddinExcelMenu.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to CSV file isn&apos;t supported. Please open xls or xlsx file..
+        /// </summary>
+        internal static string CSVFileNotSupportedTooltip {
+            get {
+                return ResourceManager.GetString("CSVFileNotSupportedTooltip", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized resource of type System.Drawing.Bitmap.
         /// </summary>
         internal static System.Drawing.Bitmap DatePicker_connect_48x48 {
             get {
                 object obj = ResourceManager.GetObject("DatePicker_connect_48x48", resourceCulture);
                 return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Results are not linked to TalveZo. Connect first to use this.
+        /// </summary>
+        internal static string DisabledFileboxTooltip {
+            get {
+                return ResourceManager.GetString("DisabledFileboxTooltip", resourceCulture);
             }
         }
         
@@ -124,6 +142,15 @@ namespace AddinExcelMenu.Properties {
             get {
                 object obj = ResourceManager.GetObject("Dots_Small_Hover", resourceCulture);
                 return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Dynamic Range.
+        /// </summary>
+        internal static string DynamicRanges {
+            get {
+                return ResourceManager.GetString("DynamicRanges", resourceCulture);
             }
         }
         
@@ -174,6 +201,15 @@ namespace AddinExcelMenu.Properties {
             get {
                 object obj = ResourceManager.GetObject("DynamicRanges_DisabledRefresh_48x48", resourceCulture);
                 return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to If off, data will refresh, but dynamic ranges will not refresh..
+        /// </summary>
+        internal static string DynamicRangesRefreshTooltip {
+            get {
+                return ResourceManager.GetString("DynamicRangesRefreshTooltip", resourceCulture);
             }
         }
         
