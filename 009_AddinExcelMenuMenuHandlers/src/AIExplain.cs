@@ -1,10 +1,8 @@
 using System;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.MenuHandler;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.MenuHandlers.Reports;
-using AddinMenu.MenuHandlers.WidgetSelector;
 using System.Threading.Tasks;
 using Microsoft.Office.Interop.Excel;
 using ExcelExtensions;

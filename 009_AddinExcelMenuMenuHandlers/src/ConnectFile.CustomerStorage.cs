@@ -11,7 +11,6 @@ using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.Extensions;
 using Talvezo.DotNet.WinUtils.Windows;
 using Talvezo.DotNet.WinUtils.Windows.Dialogs;
-using AddinExcelMenu.MenuHandlers.Models;
 using Talvezo.DotNet.Models;
 using ExcelExtensions;
 using Talvezo.DotNet.Utils.Auth;

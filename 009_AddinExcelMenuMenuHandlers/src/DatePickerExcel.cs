@@ -13,7 +13,6 @@ using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
-using Talvezo.WELRAREX.Models.AxbSettingFiles;
 using Talvezo.DotNet.Models;
 
 namespace AddinExcelMenu.MenuHandlers

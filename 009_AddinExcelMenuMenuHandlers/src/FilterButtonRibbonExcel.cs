@@ -6,7 +6,6 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using ExcelExtensions;
-using AddinExcelMenu.MenuHandlers.Helpers;
 using AddinMenu;
 using AddinMenu.MenuHandlers;
 using Talvezo.DotNet.Utils.Extensions;

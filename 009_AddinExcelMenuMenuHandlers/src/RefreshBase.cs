@@ -1,6 +1,5 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers;
-using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 using System.Drawing;
 using Talvezo.DotNet.Utils.Extensions;

@@ -8,7 +8,6 @@ using AddinInterfaces.Models;
 using Talvezo.DotNet.Utils;
 using System;
 using System.Drawing;
-using AddinInterfaces.Models.Documents;
 
 namespace AddinExcelMenu.MenuHandlers
 {

@@ -6,7 +6,6 @@ using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Errors;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.WinUtils;
-using Microsoft.Extensions.Logging;
 
 namespace AddinErrorsManager.ErrorHandlers
 {

@@ -7,7 +7,6 @@ using AddinUI;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
-using Microsoft.Extensions.Logging;
 using System;
 using System.Text;
 using System.Threading.Tasks;

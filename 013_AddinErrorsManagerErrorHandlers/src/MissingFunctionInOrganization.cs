@@ -1,4 +1,3 @@
-using AddinErrorsManager.Base;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;

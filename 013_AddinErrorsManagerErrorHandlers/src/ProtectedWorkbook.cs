@@ -1,6 +1,5 @@
 using AddinAPI.Password;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.IoC;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using Talvezo.DotNet.Utils.Logging;

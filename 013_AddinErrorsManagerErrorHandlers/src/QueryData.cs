@@ -1,5 +1,4 @@
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.IoC;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using Talvezo.DotNet.Utils.Extensions;

@@ -11,7 +11,6 @@ using AddinMenu.MenuHandlers;
 using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;

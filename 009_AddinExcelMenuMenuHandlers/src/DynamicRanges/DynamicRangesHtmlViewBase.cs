@@ -1,8 +1,6 @@
 using AddinAPI;
 using AddinExcelMenu.MenuHandlers.DynamicRanges;
 using AddinInterfaces.Interfaces.Data;
-using AddinInterfaces.Utils;
-using AddinInterfaces.WebApi;
 using AddinUI;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.Logging;
@@ -16,13 +14,9 @@ using Microsoft.Office.Core;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinMenu.MenuHandlers;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Exceptions;
 using System.Threading;
-using AddinExcelMenu.MenuHandlers.AddToDataBase;
 using AddinManagers.Helpers;
-using DisplayForm;
 using ExcelExtensions;
-using AddinInterfaces.Constants.DynamicRanges;
 using AddinInterfaces.Properties;
 using Microsoft.Web.WebView2.Core;
 

@@ -1,6 +1,5 @@
 using AddinAPI;
 using AddinExcelMenu.AddinForms.DynamicRanges.Recovery;
-using AddinExcelMenu.Interfaces;
 using AddinInterfaces.Interfaces;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Exceptions;

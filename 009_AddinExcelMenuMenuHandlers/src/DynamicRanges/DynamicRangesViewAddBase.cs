@@ -1,5 +1,4 @@
 using AddinExcelMenu.AddinForms.DynamicRanges.Recovery;
-using AddinExcelMenu.AddinForms.Properties;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.DynamicRanges;
 using Talvezo.DotNet.Utils.Logging;

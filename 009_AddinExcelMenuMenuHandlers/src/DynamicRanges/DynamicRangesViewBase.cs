@@ -1,8 +1,6 @@
 using AddinAPI;
 using AddinExcelMenu.MenuHandlers.DynamicRanges;
 using AddinInterfaces.Interfaces.Data;
-using AddinInterfaces.Utils;
-using AddinInterfaces.WebApi;
 using AddinUI;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.Logging;
@@ -15,9 +13,7 @@ using Microsoft.Office.Core;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinMenu.MenuHandlers;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Exceptions;
 using ExcelExtensions;
-using AddinInterfaces.Constants.DynamicRanges;
 
 namespace AddinExcelMenu.MenuHandlers.DynamicRanges
 {

@@ -1,4 +1,3 @@
-using AddinExcelMenu.Interfaces;
 using AddinInterfaces.Interfaces;
 using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;

@@ -7,14 +7,12 @@ using System.Drawing;
 using System;
 using System.Threading.Tasks;
 using AddinExcelMenu.Properties;
-using AddinHtml;
 using System.Windows.Forms;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Interfaces.Data;
 using AddinUI;
 using System.Linq;
 using AddinManagers;
-using WELRAREX.Models.DynamicRanges;
 
 namespace AddinExcelMenu.MenuHandlers.DynamicRanges
 {

@@ -5,7 +5,6 @@ using AddinUI;
 using AddinUI.WebFormModels.Controls;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.XLAddinFoundation.AddinInterfaces.Interfaces;
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;

@@ -3,8 +3,6 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinExcelMenu.MenuHandlers.DynamicRanges;
 using Talvezo.DotNet.Utils;
-using Talvezo.XLAddinFoundation.AddinInterfaces;
-using Talvezo.XLAddinFoundation.AddinInterfaces.Interfaces.Factory;
 using ExcelExtensions;
 using System;
 using System.Threading.Tasks;
