@@ -1,13 +1,10 @@
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using AddinAPI.Services;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Errors;
-using AddinInterfaces.Models.BaseMenu;
 using AddinInterfaces.Models.Widgets;
-using AddinMenus.BaseMenu;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using Action = System.Action;
