@@ -1,79 +1,58 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-namespace SyncInterfaces.Models
-{
+namespace SyncInterfaces.Models {
     /// <summary>
-    /// The sync settings of one folder, kept in a small ini file inside it (key=value lines):
-    /// whether files there sync by themselves and the server folder they sync to.
+    /// A synced folder's settings, kept in the folder's own config file (IniFileName): the server
+    /// folder id and whether every spreadsheet in it syncs by itself.
     /// </summary>
-    public class SyncFileConfig
-    {
-        public static string IniFileName { get; set; } = "sync.ini";
-
-        public bool AutoSync { get; set; }
+    public class SyncFileConfig {
+        public const string IniFileName = "dr.ini";
 
         public string FolderID { get; set; }
-
-        public static string IniPath(string dir) => Path.Combine(dir ?? "", IniFileName);
+        public bool AutoSync { get; set; }
 
         /// <summary>
-        /// Reads the folder's config; null when the folder has none.
+        /// The folder's config, or null when the folder has none.
         /// </summary>
-        public static SyncFileConfig GetConfig(string dir)
-        {
-            var path = IniPath(dir);
-            if (!File.Exists(path))
-            {
+        public static SyncFileConfig GetConfig(string dir) {
+            var ini = Path.Combine(dir, IniFileName);
+            if (!File.Exists(ini))
                 return null;
-            }
-
-            var values = File.ReadAllLines(path)
-                .Select(l => l.Split(new[] { '=' }, 2))
-                .Where(p => p.Length == 2)
-                .GroupBy(p => p[0].Trim(), StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(g => g.Key, g => g.Last()[1].Trim(), StringComparer.OrdinalIgnoreCase);
-
-            return new SyncFileConfig
-            {
-                AutoSync = values.TryGetValue("AutoSync", out var autoSync) && bool.TryParse(autoSync, out var b) && b,
-                FolderID = values.TryGetValue("FolderID", out var folderId) && folderId.Length > 0 ? folderId : null
-            };
+            var values = File.ReadAllLines(ini).Select(l => l.Split(new[] {'='}, 2)).Where(p => p.Length == 2)
+                .ToDictionary(p => p[0].Trim(), p => p[1].Trim());
+            values.TryGetValue("FolderID", out var folderId);
+            values.TryGetValue("AutoSync", out var autoSync);
+            return new SyncFileConfig {FolderID = folderId, AutoSync = autoSync == "true"};
         }
 
         /// <summary>
-        /// Like GetConfig, but a missing folder or an unreadable file gives null instead of throwing.
+        /// The folder's config; a folder without one under a synced folder gets a copy of the
+        /// nearest one above it. Null when there is none, or when it can't be read or written.
         /// </summary>
-        public static SyncFileConfig TryInitConfigFile(string dir)
-        {
-            try
-            {
-                return string.IsNullOrEmpty(dir) || !Directory.Exists(dir) ? null : GetConfig(dir);
-            }
-            catch (IOException)
-            {
+        public static SyncFileConfig TryInitConfigFile(string dir) {
+            try {
+                var config = GetConfig(dir);
+                if (config != null)
+                    return config;
+                for (var parent = Path.GetDirectoryName(dir); parent != null; parent = Path.GetDirectoryName(parent)) {
+                    var parentConfig = GetConfig(parent);
+                    if (parentConfig != null)
+                        return WriteIniFromSyncLocation(dir, parentConfig.AutoSync, parentConfig.FolderID);
+                }
                 return null;
-            }
-            catch (UnauthorizedAccessException)
-            {
+            } catch (IOException) {
+                return null;
+            } catch (UnauthorizedAccessException) {
                 return null;
             }
         }
 
-        /// <summary>
-        /// Writes the folder's config and returns it.
-        /// </summary>
-        public static SyncFileConfig WriteIniFromSyncLocation(string dir, bool autoSync, string folderId)
-        {
-            var config = new SyncFileConfig { AutoSync = autoSync, FolderID = folderId };
-            File.WriteAllLines(IniPath(dir), new List<string>
-            {
-                $"AutoSync={config.AutoSync}",
-                $"FolderID={config.FolderID}"
-            });
-            return config;
+        public static SyncFileConfig WriteIniFromSyncLocation(string dir, bool autoSync, string folderId) {
+            File.WriteAllLines(Path.Combine(dir, IniFileName),
+                new[] {"FolderID=" + folderId, "AutoSync=" + (autoSync ? "true" : "false")});
+            return GetConfig(dir);
         }
     }
 }
