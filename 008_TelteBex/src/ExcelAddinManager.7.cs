@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using AddinInterfaces;
 using AddinAPI.Api;
 using AddinAPI.Models.Template;
-using TelteBex.API.Requests;
 using AddinManagers.Files;
 using AddinManagers.Models;
 using AddinManagers.Widgets;
@@ -22,8 +21,6 @@ using System.Threading.Tasks;
 using AddinAPI;
 using AddinAPI.Api.Extensions;
 using AddinAPI.Models;
-using TelteBex.API.Extensions;
-using TelteBex.API.Models;
 using AddinErrorsManager;
 using AddinErrorsManager.Errors;
 using AddinManagers;
@@ -75,7 +72,6 @@ using log4net;
 using Talvezo.DotNet.Utils.Logging.Appenders;
 using EXCEL = Microsoft.Office.Interop.Excel;
 using AddinErrorsManager.UserErrors;
-using TelteBex.Referersh.Helpers;
 using RestSharp;
 using ExcelExtensions.Tables;
 using ExcelExtensions.Talvezo;
@@ -83,7 +79,6 @@ using ExcelExtensions.Helpers;
 using ExcelExtensions.Registry;
 using WELRAREX.Templates;
 using FunctionCreator;
-using TelteBex.Enums;
 using ExcelExtensions.Office.Saver;
 using FunctionSetup.RefreshResult;
 using AddinInterfaces.Models;
@@ -348,7 +343,7 @@ namespace TelteBex
             }
         }
         
-        private async Task<bool> RefreshSchemasAndData(Context context, Dictionary<string, string> analytics)
+        public override async Task<bool> RefreshSchemasAndData(ICallContext context, AnalyticsData analytics = null)
         {
             try
             {
@@ -398,7 +393,7 @@ namespace TelteBex
             return false;
         }
         
-        private async Task<bool> HandleWorkbookLoadAsync(Context context, Dictionary<string, string> analytics)
+        private async Task<bool> HandleWorkbookLoadAsync(ICallContext context, AnalyticsData analytics)
         {
             LogHelper.Info($"START Refresh full for {context.FilePath}");
             try

@@ -1,3 +1,5 @@
+using System;
+
 namespace SyncInterfaces.Urls {
     /// <summary>
     /// Server routes, relative to the machine address the client is built with (the REST client's
@@ -22,5 +24,8 @@ namespace SyncInterfaces.Urls {
         protected static string Ids(System.Collections.Generic.IEnumerable<int> ids) => "id=" + string.Join("&id=", ids);
 
         protected static string CacheKeyQuery(string cacheKey) => string.IsNullOrEmpty(cacheKey) ? "" : "?cache_key=" + System.Uri.EscapeDataString(cacheKey);
+
+        public string SyncFile(string folderId, string fileName) =>
+            $"api/sync/folders/{Uri.EscapeDataString(folderId ?? "")}/files/{Uri.EscapeDataString(fileName)}";
     }
 }
