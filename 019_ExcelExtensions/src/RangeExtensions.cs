@@ -10,7 +10,7 @@ namespace ExcelExtensions
     /// <summary>
     /// Safe reads and writes on ranges: each logs a failure and answers null or false instead of throwing.
     /// </summary>
-    public static class RangeExtensions
+    public static partial class RangeExtensions
     {
         /// <summary>The A1 address with absolute rows and columns ("$A$1:$B$2"); null when it cannot be read.</summary>
         public static string TryGetAddress(this Range range)

@@ -41,23 +41,6 @@ namespace ExcelExtensions
         }
     }
 
-    public static class NameExtensions
-    {
-        public static bool SafeDelete(this Name name)
-        {
-            try
-            {
-                name?.Delete();
-                return name != null;
-            }
-            catch (Exception e)
-            {
-                e.LogExceptionWarn("SafeDelete");
-                return false;
-            }
-        }
-    }
-
     public static class ExcelExtensions
     {
         /// <summary>

@@ -40,16 +40,6 @@ namespace ExcelExtensions
     /// </summary>
     public static class ListObjectExtensions
     {
-        public static ListObject GetListObjectByName(this ListObjects lists, string name)
-        {
-            if (lists == null || string.IsNullOrEmpty(name)) return null;
-            foreach (ListObject list in lists)
-            {
-                if (string.Equals(list.Name, name, StringComparison.OrdinalIgnoreCase)) return list;
-            }
-            return null;
-        }
-
         public static ListColumn GetListColumn(this ListColumns columns, string name)
         {
             if (columns == null || name == null) return null;

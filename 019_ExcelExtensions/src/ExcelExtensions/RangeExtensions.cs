@@ -15,19 +15,6 @@ namespace ExcelExtensions
         public const string TEXT_FORMAT = "@";
         public const string DECIMAL_FORMAT = "#,##0.00";
 
-        public static string TryGetAddress(this Range range)
-        {
-            try
-            {
-                return range?.get_Address(false, false, XlReferenceStyle.xlA1, true);
-            }
-            catch (Exception e)
-            {
-                e.LogExceptionWarn("TryGetAddress");
-                return null;
-            }
-        }
-
         /// <summary>
         /// The addresses of every cell of the range, sheet-qualified.
         /// </summary>
@@ -375,20 +362,6 @@ namespace ExcelExtensions
             catch (Exception e)
             {
                 e.LogExceptionWarn("FillFromRow");
-            }
-        }
-
-        public static bool TryClearContents(this Range range)
-        {
-            try
-            {
-                range?.ClearContents();
-                return range != null;
-            }
-            catch (Exception e)
-            {
-                e.LogExceptionWarn("TryClearContents");
-                return false;
             }
         }
 
