@@ -173,8 +173,9 @@ namespace AddinInterfaces.Draw
         }
 
         /// <summary>
-        /// The renderer for a widget: a pivot report unless it is a table, else the table renderer
-        /// of its table version (WidgetDrawOldTable is built directly for old table-mode widgets).
+        /// The renderer for a widget: a pivot report unless it is a new table, else the table
+        /// renderer of its table version. Create is not told whether a widget is an old table-mode
+        /// one, so it never picks WidgetDrawOldTable.
         /// </summary>
         public static WidgetDraw Create(IUIContext ui, ICustomFunctions csf, IRunningAppContextArgs contextArgs, IAddinTasks tasks, IDataStorage storage,
             INameRangesManager nameRangesManager, bool newFormula, bool newTable, TableVersion tableVersion)
