@@ -7,25 +7,8 @@ using Microsoft.Office.Interop.Excel;
 
 namespace ExcelExtensions
 {
-    /// <summary>
-    /// Safe reads and writes on ranges: each logs a failure and answers null or false instead of throwing.
-    /// </summary>
-    public static class RangeExtensions
+    public static partial class RangeExtensions
     {
-        /// <summary>The A1 address with absolute rows and columns ("$A$1:$B$2"); null when it cannot be read.</summary>
-        public static string TryGetAddress(this Range range)
-        {
-            try
-            {
-                return range?.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
-            }
-            catch (Exception ex)
-            {
-                ex.LogExceptionError(nameof(TryGetAddress));
-                return null;
-            }
-        }
-
         /// <summary>The address with the workbook and sheet ("[Book1.xlsx]Sheet1!$A$1"); null when it cannot be read.</summary>
         public static string TryGetFullAddress(this Range range)
         {
@@ -57,26 +40,12 @@ namespace ExcelExtensions
                 string sheet = range.Worksheet.Name;
                 bool quote = withApostrophe && (!onlyIfNeeded || sheet.Any(c => !char.IsLetterOrDigit(c) && c != '_' && c != '.'));
                 string name = quote ? $"'{sheet.Replace("'", "''")}'" : sheet;
-                return name + "!" + range.TryGetAddress();
+                return name + "!" + range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
             }
             catch (Exception ex)
             {
                 ex.LogExceptionError(nameof(TryGetFullAddressWithoutExcelName));
                 return null;
-            }
-        }
-
-        public static bool TryClearContents(this Range range)
-        {
-            try
-            {
-                range.ClearContents();
-                return true;
-            }
-            catch (Exception ex)
-            {
-                ex.LogExceptionError(nameof(TryClearContents));
-                return false;
             }
         }
 

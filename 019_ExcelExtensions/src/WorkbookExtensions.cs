@@ -1352,20 +1352,6 @@ namespace ExcelExtensions
             }
         }
 
-        /// <summary>The sheet's table of that name (case ignored); null when there is none.</summary>
-        public static ListObject GetListObjectByName(this ListObjects listObjects, string name)
-        {
-            foreach (ListObject lo in listObjects)
-            {
-                if (string.Equals(lo.Name, name, StringComparison.OrdinalIgnoreCase))
-                {
-                    return lo;
-                }
-            }
-
-            return null;
-        }
-
         public static bool SafeDeleteObjectByName(this ListObjects listObjects, string name)
         {
             try

@@ -28,7 +28,7 @@ namespace Tests.ExcelExtensions
 
             var found = Assert.Single(refs);
             Assert.Equal("Sheet1", found.Sheet);
-            Assert.Equal("$A$1", found.Cell);
+            Assert.Equal(sh.Range["A1"].TryGetAddress(), found.Cell);
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace ExcelExtensions
         }
     }
 
-    public static class NameExtensions
+    public static partial class NameExtensions
     {
         public static bool SafeDelete(this Name name)
         {
