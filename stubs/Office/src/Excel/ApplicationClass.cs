@@ -70,6 +70,8 @@ namespace Microsoft.Office.Interop.Excel
         public Chart ActiveChart => null;
         public Names Names => Active?.Names;
         public Sheets Worksheets => Active?.Worksheets;
+        /// <summary>A reference ("Sheet1!A1", a name) of the active workbook, on the active sheet when it names none.</summary>
+        public Indexed<Range> Range => new Indexed<Range>((c1, c2) => RangeObject.FromArguments(Active?.ActiveSheetObject ?? throw Com.Error("No workbook is open."), null, c1, c2));
         public AddIns AddIns { get; } = new AddInsObject();
         public COMAddIns COMAddIns { get; } = new COMAddInsObject();
         public bool AskToUpdateLinks { get; set; } = true;

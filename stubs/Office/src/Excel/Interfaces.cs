@@ -46,6 +46,7 @@ namespace Microsoft.Office.Interop.Excel
         string Version { get; }
         Workbooks Workbooks { get; }
         Sheets Worksheets { get; }
+        Indexed<Range> Range { get; }
         dynamic Evaluate(object Name);
         dynamic GetSaveAsFilename(object InitialFilename = null, object FileFilter = null, object FilterIndex = null, object Title = null, object ButtonText = null);
         Range Intersect(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null, object Arg5 = null, object Arg6 = null, object Arg7 = null, object Arg8 = null, object Arg9 = null, object Arg10 = null, object Arg11 = null, object Arg12 = null, object Arg13 = null, object Arg14 = null, object Arg15 = null, object Arg16 = null, object Arg17 = null, object Arg18 = null, object Arg19 = null, object Arg20 = null, object Arg21 = null, object Arg22 = null, object Arg23 = null, object Arg24 = null, object Arg25 = null, object Arg26 = null, object Arg27 = null, object Arg28 = null, object Arg29 = null, object Arg30 = null);
@@ -80,6 +81,8 @@ namespace Microsoft.Office.Interop.Excel
         dynamic SharedWorkspace { get; }
         DocumentProperties CustomDocumentProperties { get; }
         void Activate();
+        void Protect(object Password = null, object Structure = null, object Windows = null);
+        void Unprotect(object Password = null);
         void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null);
         void Save();
         void SaveAs(object Filename = null, object FileFormat = null, object Password = null, object WriteResPassword = null, object ReadOnlyRecommended = null, object CreateBackup = null, XlSaveAsAccessMode AccessMode = XlSaveAsAccessMode.xlNoChange, object ConflictResolution = null, object AddToMru = null, object TextCodepage = null, object TextVisualLayout = null, object Local = null);
@@ -115,6 +118,8 @@ namespace Microsoft.Office.Interop.Excel
         Application Application { get; }
         dynamic Parent { get; }
         string Name { get; set; }
+        string CodeName { get; }
+        Tab Tab { get; }
         int Index { get; }
         XlSheetVisibility Visible { get; set; }
         Range Cells { get; }
@@ -147,6 +152,11 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     public interface Worksheet : _Worksheet { }
+
+    public interface Tab
+    {
+        dynamic Color { get; set; }
+    }
 
     public interface Range : IEnumerable
     {

@@ -38,7 +38,20 @@ namespace Microsoft.Office.Interop.Excel
         public Styles Styles => new StylesObject(this);
         public bool Saved { get; set; } = true;
         public bool ReadOnly => IsReadOnly;
-        public bool ProtectStructure => false;
+        public bool ProtectStructure => _protectedWith != null;
+        private string _protectedWith;
+
+        public void Protect(object Password = null, object Structure = null, object Windows = null)
+        {
+            if (Com.Bool(Structure, true)) _protectedWith = Com.Missing(Password) ? "" : Convert.ToString(Password);
+        }
+
+        public void Unprotect(object Password = null)
+        {
+            if (_protectedWith == null) return;
+            if (_protectedWith != (Com.Missing(Password) ? "" : Convert.ToString(Password))) throw Com.Error("The password you supplied is not correct.");
+            _protectedWith = null;
+        }
         /// <summary>No external data connection is kept here.</summary>
         public Connections Connections { get; } = new ConnectionsObject();
         public dynamic SharedWorkspace => null;

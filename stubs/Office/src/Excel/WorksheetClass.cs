@@ -63,6 +63,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             Book = book;
             Name = name;
+            CodeName = "Sheet" + (book.SheetList.Count + 1);
             SelectionRange = new RangeObject(this, new Rect(1, 1, 1, 1));
         }
 
@@ -140,6 +141,8 @@ namespace Microsoft.Office.Interop.Excel
         public Application Application => Book.App;
         public dynamic Parent => Book;
         public string Name { get; set; }
+        public string CodeName { get; }
+        public Tab Tab { get; } = new TabObject();
         public int Index => Book.SheetList.IndexOf(this) + 1;
         public XlSheetVisibility Visible { get; set; } = XlSheetVisibility.xlSheetVisible;
         public Range Cells => new RangeObject(this, new Rect(1, 1, Rect.MaxRows, Rect.MaxColumns));
@@ -254,6 +257,12 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic PivotTables(object Index = null) => Com.Missing(Index) ? (dynamic)new PivotTablesObject(this) : new PivotTablesObject(this).Item(Index);
 
         public dynamic DrawingObjects(object Index = null) => Com.Missing(Index) ? (dynamic)Shapes : Shapes.Item(Index);
+    }
+
+    public class TabObject : Tab
+    {
+        /// <summary>No color: xlColorIndexNone, as Excel answers for a plain tab.</summary>
+        public dynamic Color { get; set; } = false;
     }
 
     public class ProtectionObject : Protection

@@ -11,6 +11,21 @@ namespace Microsoft.Office.Interop.PowerPoint
     public enum PpSaveAsFileType { ppSaveAsPresentation = 1, ppSaveAsDefault = 11 }
     public enum PpSelectionType { ppSelectionNone = 0, ppSelectionSlides = 1, ppSelectionShapes = 2, ppSelectionText = 3 }
 
+    public delegate void EApplication_WindowActivateEventHandler(Presentation Pres, DocumentWindow Wn);
+    public delegate void EApplication_WindowDeactivateEventHandler(Presentation Pres, DocumentWindow Wn);
+    public delegate void EApplication_PresentationSaveEventHandler(Presentation Pres);
+    public delegate void EApplication_PresentationBeforeCloseEventHandler(Presentation Pres, ref bool Cancel);
+    public delegate void EApplication_PresentationOpenEventHandler(Presentation Pres);
+
+    public interface EApplication_Event
+    {
+        event EApplication_WindowActivateEventHandler WindowActivate;
+        event EApplication_WindowDeactivateEventHandler WindowDeactivate;
+        event EApplication_PresentationSaveEventHandler PresentationSave;
+        event EApplication_PresentationBeforeCloseEventHandler PresentationBeforeClose;
+        event EApplication_PresentationOpenEventHandler PresentationOpen;
+    }
+
     public interface _Application
     {
         Presentation ActivePresentation { get; }
@@ -21,7 +36,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         Indexed<FileDialog> FileDialog { get; }
     }
 
-    public interface Application : _Application { }
+    public interface Application : _Application, EApplication_Event { }
 
     public interface DocumentWindow
     {
@@ -50,6 +65,7 @@ namespace Microsoft.Office.Interop.PowerPoint
     {
         int Count { get; }
         Presentation Add(MsoTriState WithWindow = MsoTriState.msoTrue);
+        Presentation Open(string FileName, MsoTriState ReadOnly = MsoTriState.msoFalse, MsoTriState Untitled = MsoTriState.msoFalse, MsoTriState WithWindow = MsoTriState.msoTrue);
     }
 
     public interface Presentation
@@ -59,6 +75,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         string Path { get; }
         Slides Slides { get; }
         Tags Tags { get; }
+        MsoTriState Saved { get; set; }
         dynamic CustomDocumentProperties { get; }
         CustomXMLParts CustomXMLParts { get; }
         void Save();
@@ -219,6 +236,30 @@ namespace Microsoft.Office.Interop.PowerPoint
         private SlideClass _slide;
         internal readonly List<ShapeClass> Selected = new List<ShapeClass>();
 
+        public event EApplication_WindowActivateEventHandler WindowActivate;
+        public event EApplication_WindowDeactivateEventHandler WindowDeactivate;
+        public event EApplication_PresentationSaveEventHandler PresentationSave;
+        public event EApplication_PresentationBeforeCloseEventHandler PresentationBeforeClose;
+        public event EApplication_PresentationOpenEventHandler PresentationOpen;
+
+        internal void OnSave(PresentationClass p) => PresentationSave?.Invoke(p);
+
+        internal bool OnBeforeClose(PresentationClass p)
+        {
+            bool cancel = false;
+            PresentationBeforeClose?.Invoke(p, ref cancel);
+            return cancel;
+        }
+
+        /// <summary>Makes the presentation the one in the active window, telling the window events.</summary>
+        internal void Activate(PresentationClass p)
+        {
+            if (Active == p) return;
+            if (Active != null) WindowDeactivate?.Invoke(Active, this);
+            Active = p;
+            if (p != null) WindowActivate?.Invoke(p, this);
+        }
+
         public Presentation ActivePresentation => Active ?? throw new System.Runtime.InteropServices.COMException("No presentation is open.");
         public DocumentWindow ActiveWindow => Active == null ? null : this;
         public Presentations Presentations => this;
@@ -241,7 +282,17 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             var p = new PresentationClass(this, "Presentation" + (List.Count + 1));
             List.Add(p);
-            Active = p;
+            Activate(p);
+            return p;
+        }
+
+        /// <summary>Opens a file saved by this stand-in (see PresentationClass.Save).</summary>
+        public Presentation Open(string FileName, MsoTriState ReadOnly = MsoTriState.msoFalse, MsoTriState Untitled = MsoTriState.msoFalse, MsoTriState WithWindow = MsoTriState.msoTrue)
+        {
+            var p = PresentationClass.Load(this, System.IO.Path.GetFullPath(FileName));
+            List.Add(p);
+            PresentationOpen?.Invoke(p);
+            Activate(p);
             return p;
         }
 
@@ -273,18 +324,38 @@ namespace Microsoft.Office.Interop.PowerPoint
         public string Path => _fullName == null ? "" : System.IO.Path.GetDirectoryName(_fullName);
         public Slides Slides => this;
         public Tags Tags { get; } = new TagsObject();
+        public MsoTriState Saved { get; set; } = MsoTriState.msoTrue;
         public dynamic CustomDocumentProperties { get; } = new DocumentPropertiesObject();
         public CustomXMLParts CustomXMLParts { get; } = new XmlParts();
         public float SlideWidth { get; set; } = 960;
         public float SlideHeight { get; set; } = 540;
 
-        /// <summary>Writes each slide's shapes with their texts and tags, the stand-in's own file.</summary>
+        /// <summary>Writes the slides and their text boxes (place, text, tags), the stand-in's own file (JSON).</summary>
         public void Save()
         {
             if (_fullName == null) return;
-            var lines = SlideList.SelectMany(s => new[] { "slide " + s.Name }.Concat(s.ShapeList.Select(sh =>
-                $"shape {sh.Name}\t{sh.TextFrame.TextRange.Text}\t{string.Join(";", ((TagsObject)sh.Tags).Pairs.Select(t => t.Key + "=" + t.Value))}")));
-            System.IO.File.WriteAllLines(_fullName, lines);
+            var saved = SlideList.Select(s => new { s.Name, Shapes = s.ShapeList.Select(sh => new { sh.Name, sh.Left, sh.Top, sh.Width, sh.Height, sh.Text, Tags = ((TagsObject)sh.Tags).Pairs }) });
+            System.IO.File.WriteAllText(_fullName, Newtonsoft.Json.JsonConvert.SerializeObject(saved));
+            Saved = MsoTriState.msoTrue;
+            App.OnSave(this);
+        }
+
+        internal static PresentationClass Load(ApplicationClass app, string path)
+        {
+            var p = new PresentationClass(app, System.IO.Path.GetFileName(path)) { _fullName = path };
+            foreach (var s in Newtonsoft.Json.Linq.JArray.Parse(System.IO.File.ReadAllText(path)))
+            {
+                var slide = (SlideClass)p.Add(p.SlideList.Count + 1, 12);
+                slide.Name = (string)s["Name"];
+                foreach (var sh in s["Shapes"])
+                {
+                    var shape = (ShapeClass)slide.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, (float)sh["Left"], (float)sh["Top"], (float)sh["Width"], (float)sh["Height"]);
+                    shape.Name = (string)sh["Name"];
+                    shape.Text = (string)sh["Text"];
+                    foreach (var t in sh["Tags"]) shape.Tags.Add((string)t["Key"], (string)t["Value"]);
+                }
+            }
+            return p;
         }
 
         public void SaveAs(string FileName, PpSaveAsFileType FileFormat = PpSaveAsFileType.ppSaveAsDefault, MsoTriState EmbedTrueTypeFonts = MsoTriState.msoTriStateMixed)
@@ -296,8 +367,9 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public void Close()
         {
+            if (App.OnBeforeClose(this)) return;
             App.List.Remove(this);
-            if (App.Active == this) App.Active = App.List.LastOrDefault();
+            if (App.Active == this) App.Activate(App.List.LastOrDefault());
         }
 
         int Slides.Count => SlideList.Count;
