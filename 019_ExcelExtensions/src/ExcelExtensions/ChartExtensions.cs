@@ -41,6 +41,23 @@ namespace ExcelExtensions
         }
     }
 
+    public static partial class NameExtensions
+    {
+        public static bool SafeDelete(this Name name)
+        {
+            try
+            {
+                name?.Delete();
+                return name != null;
+            }
+            catch (Exception e)
+            {
+                e.LogExceptionWarn("SafeDelete");
+                return false;
+            }
+        }
+    }
+
     public static class ExcelExtensions
     {
         /// <summary>
