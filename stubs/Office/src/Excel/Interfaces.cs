@@ -77,6 +77,7 @@ namespace Microsoft.Office.Interop.Excel
         bool Saved { get; set; }
         bool ReadOnly { get; }
         bool ProtectStructure { get; }
+        bool HasPassword { get; }
         Connections Connections { get; }
         dynamic SharedWorkspace { get; }
         DocumentProperties CustomDocumentProperties { get; }

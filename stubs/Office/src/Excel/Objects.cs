@@ -8,6 +8,12 @@ using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Excel
 {
+    /// <summary>The drawings of a sheet (Worksheet.DrawingObjects()).</summary>
+    public interface DrawingObjects : IEnumerable
+    {
+        int Count { get; }
+    }
+
     public interface Shapes : IEnumerable
     {
         int Count { get; }
@@ -179,7 +185,7 @@ namespace Microsoft.Office.Interop.Excel
         dynamic Parent { get; }
     }
 
-    public class ShapesObject : Shapes
+    public class ShapesObject : Shapes, DrawingObjects
     {
         private readonly WorksheetClass _sheet;
         public ShapesObject(WorksheetClass sheet) { _sheet = sheet; }

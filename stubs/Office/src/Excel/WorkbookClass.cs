@@ -39,6 +39,8 @@ namespace Microsoft.Office.Interop.Excel
         public bool Saved { get; set; } = true;
         public bool ReadOnly => IsReadOnly;
         public bool ProtectStructure => _protectedWith != null;
+        /// <summary>Whether the file is saved with a password to open it (SaveAs Password).</summary>
+        public bool HasPassword { get; private set; }
         private string _protectedWith;
 
         public void Protect(object Password = null, object Structure = null, object Windows = null)
@@ -99,6 +101,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (App.OnWorkbookBeforeSave(this, true)) return;
             _fullName = System.IO.Path.GetFullPath(Convert.ToString(Filename));
+            if (!Com.Missing(Password)) HasPassword = Convert.ToString(Password).Length > 0;
             Name = System.IO.Path.GetFileName(_fullName);
             Write(_fullName);
             Saved = true;

@@ -256,7 +256,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public dynamic PivotTables(object Index = null) => Com.Missing(Index) ? (dynamic)new PivotTablesObject(this) : new PivotTablesObject(this).Item(Index);
 
-        public dynamic DrawingObjects(object Index = null) => Com.Missing(Index) ? (dynamic)Shapes : Shapes.Item(Index);
+        public dynamic DrawingObjects(object Index = null) => Com.Missing(Index) ? (dynamic)new ShapesObject(this) : Shapes.Item(Index);
     }
 
     public class TabObject : Tab
