@@ -1,10 +1,8 @@
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Diagnostics;
@@ -198,7 +196,7 @@ namespace AddinAPI
 
             // The settings count only while the desktop UI app runs in this Windows session, so
             // session files left by a closed app do not yield a live session.
-            if (!ProcessUtils.IsProcessRunningForCurrentSession(AppContext.UIAppExeName))
+            if (!Talvezo.DotNet.WinUtils.ProcessUtils.IsProcessRunningForCurrentSession(AppContext.UIAppExeName))
             {
                 return null;
             }

@@ -1,5 +1,4 @@
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Microsoft.Office.Core;
 using System;
 using System.Collections.Generic;

@@ -8,6 +8,10 @@ namespace DotNetUtils
     /// </summary>
     public static class DateUtils
     {
+        public static readonly TimeSpan Zero = TimeSpan.Zero;
+        public const int MillisecondsIn5Sec = 5000;
+        public static DateTime LocalNow() => DateTime.Now;
+        public static long ToOADateLong(DateTime dateTime) => (long)dateTime.ToOADate();
         public static readonly TimeSpan Seconds1 = TimeSpan.FromSeconds(1);
         public static readonly TimeSpan Seconds2 = TimeSpan.FromSeconds(2);
         public static readonly TimeSpan Seconds5 = TimeSpan.FromSeconds(5);

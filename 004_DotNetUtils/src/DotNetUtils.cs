@@ -512,6 +512,7 @@ namespace DotNetUtils
     {
         public bool OverrideLogCalls { get; set; }
         public bool RetryOn404 { get; set; }
+        public bool RetryOnBadGateWay { get; set; } = true;
     }
 
     public static class RestClientContextInfoHelpers

@@ -23,6 +23,10 @@ namespace DotNetUtils {
 				public string    Payload      { get; set; }
 				public HttpStatusCode HttpCode { get; set; }
 				public string    ErrorMsgHttp { get; set; }
+				public string    Content      { get; set; }
+				public int       NumOfTries   { get; set; }
+
+				public bool IsAuthenticated() => HttpCode != HttpStatusCode.Unauthorized;
 
 				public static MultiParamResultHttp CreateSuccess() {
 						return new MultiParamResultHttp { Success = true, HttpCode = HttpStatusCode.OK };

@@ -74,7 +74,7 @@ namespace DotNetUtils
         /// A cancelled or failed request still reaches Fail, because the response carries a
         /// non-completed status.
         /// </summary>
-        public async Task<IRestResponse> ExecuteTaskAsyncEx(IRestRequest request, CancellationToken token, IRestClientContextInfo context)
+        public async Task<IRestResponse> ExecuteTaskAsyncEx(IRestRequest request, CancellationToken token, IRestClientContextInfo context = null)
         {
             LogOutBound(request, context);
 

@@ -18,6 +18,17 @@ namespace DotNetUtils
             LogCalls = logCalls;
         }
 
+        /// <summary>
+        /// Carries the settings' trace id in the X-Trace-Id header and asks for compressed answers when allowed.
+        /// </summary>
+        public RestRequestEx(string resource, Method method, RestRequestSettings settings) : base(resource, method)
+        {
+            TraceId = (settings ?? new RestRequestSettings()).NewTraceId();
+            if (settings?.AllowRestRequestCompression == true) AddHeader("Accept-Encoding", "gzip, deflate");
+        }
+
+        public string TraceId { get => Parameters.Find(p => p.Name == "X-Trace-Id")?.Value?.ToString(); set { Parameters.RemoveAll(p => p.Name == "X-Trace-Id"); if (value != null) AddHeader("X-Trace-Id", value); } }
+
         public bool LogCalls { get; } = true;
 
         /// <summary>

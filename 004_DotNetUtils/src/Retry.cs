@@ -91,8 +91,11 @@ namespace DotNetUtils
         /// <param name="tryCount">total number of attempts</param>
         /// <param name="retryCallback">if we return false, we will stop all attempts</param>
         /// <param name="sleepPeriodCallback">override default sleep period by return the next sleep period</param>
-        public static async Task DoWithRetryAsync(Func<Task<bool>> callMethod, TimeSpan sleepPeriod, CancellationToken cancellationToken, int tryCount = 1, RetryCallback retryCallback = null, SleepPeriodCallback sleepPeriodCallback = null)
+        public static async Task DoWithRetryAsync(Func<Task<bool>> callMethod, TimeSpan sleepPeriod, CancellationToken cancellationToken, int tryCount = 1, RetryCallback retryCallback = null, SleepPeriodCallback sleepPeriodCallback = null, Action<int> onFinished = null, Func<Exception, bool> onException = null)
         {
+            // onFinished gets the number of attempts made; onException returning false stops the attempts.
+            int attempts = 0;
+            try {
             // No result is returned; callers learn of success only through callMethod's own side
             // effects.
             bool stop = false;
@@ -112,6 +115,7 @@ namespace DotNetUtils
                     {
                         sleepTime = sleepPeriodCallback(i);
                     }
+                    attempts++;
                     success = await callMethod();
                     if (success)
                     {
@@ -131,6 +135,7 @@ namespace DotNetUtils
                 catch (Exception ex)
                 {
                     ex.LogExceptionWarn(nameof(DoWithRetryAsync));
+                    if (onException != null && !onException(ex)) break;
                     // After an exception, stopping depends only on cancellation, not on
                     // retryCallback.
                     stop = cancellationToken.IsDisposedOrCancelled();
@@ -146,6 +151,7 @@ namespace DotNetUtils
                     }
                 }
             }
+            } finally { onFinished?.Invoke(attempts); }
         }
     }
 }

@@ -388,7 +388,7 @@ namespace AddinInterfaces
 			LogHelper.Info("End PopulateDataTable");
 		}
 
-		public static WidgetProcessedData ToDataTableAndUniqueValuesTableNew(ICallContext context, string content, WidgetSchema schema, Val valueObject)
+		public static WidgetProcessedData ToDataTableAndUniqueValuesTableNew(this ICallContext context, string content, WidgetSchema schema, Val valueObject)
 		{
 			// An empty body or the literal "[]" returns an empty result without deserializing.
 			if (content.IsNullOrWhiteSpace() || content == "[]")

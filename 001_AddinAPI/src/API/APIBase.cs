@@ -1,18 +1,14 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.RestSharp;
-using Microsoft.Extensions.Logging;
 using RestSharp;
 using SyncInterfaces.Interfaces;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Date;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinAPI.API
@@ -240,7 +236,7 @@ namespace AddinAPI.API
                 RestRequestEx request = new RestRequestEx(AnalyticsHelper.BuildUrl(analytics, url), method, AppContext.RequestSettings);
                 // The body is serialized again on every attempt; with ignoreNullValuesInJsonObj,
                 // null members are left out of the JSON.
-                request.AddParameter(GeneralUtils.APPLICATION_JSON, input.Serialize(ignoreNullValuesInJsonObj), ParameterType.RequestBody);
+                request.AddParameter(Utils.APPLICATION_JSON, input.Serialize(ignoreNullValuesInJsonObj), ParameterType.RequestBody);
                 var success = false;
                 var httpRes = await Rest.ExecuteTaskAsyncEx(request, context.Cts.Token).ConfigureAwait(false);
                 traceIdHolder.TraceId = request.TraceId;

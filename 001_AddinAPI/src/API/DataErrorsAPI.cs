@@ -1,7 +1,7 @@
 using System;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Errors;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using ExcelExtensions.FeatureFlags;
 
 namespace AddinAPI.API
@@ -126,6 +126,18 @@ namespace AddinAPI.API
 
                 OnRemoveError?.Invoke(file, _data[file].GetBySource(sourceType));
                 _data[file].TryRemoveBySource(sourceType);
+            }
+        }
+
+        public void ClearAllForSeverity(string file, DataErrorSeverity severity)
+        {
+            lock (_data)
+            {
+                if (!_data.ContainsKey(file))
+                    return;
+
+                OnRemoveError?.Invoke(file, _data[file].GetBySeverity(severity));
+                _data[file].TryRemoveBySeverity(severity);
             }
         }
 

@@ -1,36 +1,16 @@
-using AddinAPI.AddinHelpers;
 using AddinAPI.Analytics;
-using AddinAPI.Requests;
 using AddinAPI.Urls;
 using AddinInterfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Analytics;
-using AddinInterfaces.Interfaces.Sync;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using AddinInterfaces.Models.Filebox;
 using AddinInterfaces.Models.Filters;
-using AddinInterfaces.Models.Init;
-using AddinInterfaces.Models.Lookups;
-using AddinInterfaces.Models.Requests;
-using AddinInterfaces.Models.Snapshots;
-using AddinInterfaces.Models.Tables;
-using AddinInterfaces.Models.Versions;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.Licensing;
-using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Compression;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Retry;
 using Talvezo.DotNet.WinUtils;
-using WELRAREX.Files;
-using WELRAREX.ModelExtensions;
 using WELRAREX.Syncers;
 using LormeVio;
 using LormeVio.Providers;
@@ -39,7 +19,6 @@ using Newtonsoft.Json.Linq;
 using RestSharp;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
-using SyncInterfaces.Models.Versions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -49,18 +28,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.RestSharp;
-using Talvezo.DotNet.Models.Requests;
-using AddinInterfaces.Models.Invoice;
-using AddinInterfaces.Models.Filters.TableFilters;
-using AddinAPI.Models;
-using Talvezo.DotNet.Utils.Extensions.TypeDescriptors;
-using AddinInterfaces.Models.Widgets.Editor;
-using AddinInterfaces.Models.Tables.Exceprion;
-using SyncInterfaces.Models.Filebox;
-using SyncInterfaces.Enums;
-using AddinInterfaces.Models.Issues;
-using AddinInterfaces.Models.Tables.ExcelTable;
 
 // ReSharper disable CheckNamespace
 
@@ -494,7 +461,7 @@ namespace AddinAPI.API
                                     filter.Name
                                 }
                             };
-                            request.AddParameter(GeneralUtils.APPLICATION_JSON, serializer.Serialize(payload), ParameterType.RequestBody);
+                            request.AddParameter(Utils.APPLICATION_JSON, serializer.Serialize(payload), ParameterType.RequestBody);
                             request.TraceId = traceIdHolder.TraceId;
                             var res = AppContext.RestClient.Execute(request);
 
@@ -565,7 +532,7 @@ namespace AddinAPI.API
                             var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                             // Sends the global filters in the body so the returned values are
                             // limited by them.
-                            request.AddParameter(GeneralUtils.APPLICATION_JSON, serializer.Serialize(new {filter = globalFilters.ToServerGlobalFilterObject2()}), ParameterType.RequestBody);
+                            request.AddParameter(Utils.APPLICATION_JSON, serializer.Serialize(new {filter = globalFilters.ToServerGlobalFilterObject2()}), ParameterType.RequestBody);
                             traceIdHolder.TraceId = request.TraceId;
                             var res = AppContext.RestClient.Execute(request);
 
@@ -662,7 +629,7 @@ namespace AddinAPI.API
                             custom_widget_filters = filter.ToServerFilterObject(drilldownFilter, true),
                             frame_date_filter_reference_date = referenceDateTs
                         };
-                        request.AddParameter(GeneralUtils.APPLICATION_JSON, payload.Serialize(minified: true), ParameterType.RequestBody);
+                        request.AddParameter(Utils.APPLICATION_JSON, payload.Serialize(minified: true), ParameterType.RequestBody);
                         traceIdHolder.TraceId = request.TraceId;
                         
                         var res = AppContext.RestClient.Execute(request);
@@ -763,7 +730,7 @@ namespace AddinAPI.API
 
                         var request = new RestRequestEx(AppContext.Urls.CheckDocumentByLocationUuid, Method.POST, requestSettings1);
                         var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                        request.AddParameter(GeneralUtils.APPLICATION_JSON, serializer.Serialize(new
+                        request.AddParameter(Utils.APPLICATION_JSON, serializer.Serialize(new
                         {
                             filename = fileNameOnly,
                             layout_uuid = locationGuid
@@ -859,7 +826,7 @@ namespace AddinAPI.API
 
                         var request = new RestRequestEx(AnalyticsHelper.BuildUrl(analytics, AppContext.Urls.CheckDocument(fileNameOnly)), Method.POST, requestSettings1);
                         var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                        request.AddParameter(GeneralUtils.APPLICATION_JSON, serializer.Serialize(new
+                        request.AddParameter(Utils.APPLICATION_JSON, serializer.Serialize(new
                         {
                             fileGuid, versionGuid
                         }), ParameterType.RequestBody);
@@ -1152,7 +1119,7 @@ namespace AddinAPI.API
                 // The five-second timeout keeps a slow poll from blocking the next one.
                 var request = new RestRequestEx(AppContext.Urls.AddinPolling, Method.POST, AppContext.RequestSettings) {Timeout = DateUtils.MillisecondsIn5Sec};
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                request.AddParameter(GeneralUtils.APPLICATION_JSON, serializer.Serialize(new {function_ids = functionIds, widget_ids = widgetIds, version_ids = versionIds}), ParameterType.RequestBody);
+                request.AddParameter(Utils.APPLICATION_JSON, serializer.Serialize(new {function_ids = functionIds, widget_ids = widgetIds, version_ids = versionIds}), ParameterType.RequestBody);
                 var res = await (AppContext.RestClient as RestClientEx).ExecuteTaskAsyncEx(request, cts, _defaultDisableCallCalls);
                 if (res.StatusCode == HttpStatusCode.OK)
                 {
@@ -1191,7 +1158,7 @@ namespace AddinAPI.API
 
                 var request = new RestRequestEx(AppContext.Urls.AddinHeartbeat, Method.POST, AppContext.RequestSettings) {Timeout = DateUtils.MillisecondsIn5Sec};
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                request.AddParameter(GeneralUtils.APPLICATION_JSON, serializer.Serialize(new {version_ids = versionIds}), ParameterType.RequestBody);
+                request.AddParameter(Utils.APPLICATION_JSON, serializer.Serialize(new {version_ids = versionIds}), ParameterType.RequestBody);
                 var res = await (AppContext.RestClient as RestClientEx).ExecuteTaskAsyncEx(request, cts, _defaultDisableCallCalls);
                 if (res.StatusCode == HttpStatusCode.OK)
                 {

@@ -1,7 +1,5 @@
 using AddinInterfaces.Interfaces;
-using Microsoft.Extensions.Logging;
-using SyncInterfaces.Logging;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using AddinInterfaces.Models;
 
 namespace AddinAPI.API;

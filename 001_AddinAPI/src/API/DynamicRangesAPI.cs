@@ -8,13 +8,11 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Performance;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using RestSharp;
 using SyncInterfaces.Interfaces;
-using ExcelExtensions.FeatureFlags;  
-using Talvezo.DotNet.Utils.Logging;
 using AddinAPI.Urls;
+using ExcelExtensions.FeatureFlags;
 
 
 

@@ -1,21 +1,12 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
-using AddinInterfaces.Models.Electron.EmbeddedRange;
-using AddinInterfaces.Models.Electron.ForecastModule;
-using AddinInterfaces.Models.Filebox;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Refresh;
-using AddinInterfaces.Models.Reports;
 using AddinInterfaces.Models.Widgets;
-using AddinUtils;
-using Talvezo.DotNet.Models.Common;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -640,7 +631,7 @@ namespace AddinAPI.API
             }, cts.Token);
             if (widgetInfo == null || widgetInfo.ContextId == 0)
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("GetElectronWidgetId -> User hit cancel on external app.");
+                DotNetUtils.LogHelper.Info("GetElectronWidgetId -> User hit cancel on external app.");
                 return null;
             }
             return widgetInfo;

@@ -1,5 +1,5 @@
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using AddinInterfaces;
-using AddinInterfaces.Functions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
@@ -7,15 +6,8 @@ using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Models;
-using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Export;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.RestSharp;
 using Talvezo.DotNet.WinUtils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -186,7 +178,7 @@ namespace AddinAPI.API
                 {
                     var jsonRequest = new RestRequestEx(AnalyticsHelper.BuildUrl(analytics, url), Method.PUT, cloned);
                     LogPayload(context, requestParams, $"func_req_{function.SafeSchemaId()}.json");
-                    jsonRequest.AddParameter(GeneralUtils.APPLICATION_JSON, requestParams, ParameterType.RequestBody);
+                    jsonRequest.AddParameter(Utils.APPLICATION_JSON, requestParams, ParameterType.RequestBody);
                     // The trace id is read back after the request is built, so the first attempt
                     // stores the id it was given.
                     traceIdHolder.TraceId = jsonRequest.TraceId;
@@ -939,7 +931,7 @@ namespace AddinAPI.API
                         //Log file stuff
                         var jsonRequest = new RestRequestEx(url, Method.PUT, cloned);
                         traceIdHolder.TraceId = jsonRequest.TraceId;
-                        jsonRequest.AddParameter(GeneralUtils.APPLICATION_JSON, JsonUtils.Serialize(body, true, false, false), ParameterType.RequestBody);
+                        jsonRequest.AddParameter(Utils.APPLICATION_JSON, JsonUtils.Serialize(body, true, false, false), ParameterType.RequestBody);
                         if (schema.Config.IsNewTable())
                         {
                             LogPayload(context, body, $"extable_drilldown_req_{schema.SafeSchemaId()}.json");
@@ -1108,7 +1100,7 @@ namespace AddinAPI.API
                             cloned.RestRequestTraceFormat = traceIdHolder.TraceId;
                         }
                         var request = new RestRequestEx(url, Method.PUT, cloned) { TraceId = traceIdHolder.TraceId };
-                        request.AddParameter(GeneralUtils.APPLICATION_JSON, JsonUtils.Serialize(body, true, false, false), ParameterType.RequestBody);
+                        request.AddParameter(Utils.APPLICATION_JSON, JsonUtils.Serialize(body, true, false, false), ParameterType.RequestBody);
                         LogPayload(context, body, $"func_drilldown_csv_req_{schema.SafeSchemaId()}.json");
                         var response = AppContext.RestClient.Execute(request);
                         return response.AfterResponse(content =>
@@ -1201,7 +1193,7 @@ namespace AddinAPI.API
                         //Log file stuff
                         var jsonRequest = new RestRequestEx(urlWithPage, Method.PUT, cloned);
                         traceIdHolder.TraceId = jsonRequest.TraceId;
-                        jsonRequest.AddParameter(GeneralUtils.APPLICATION_JSON, JsonUtils.Serialize(body, true, false, false), ParameterType.RequestBody);
+                        jsonRequest.AddParameter(Utils.APPLICATION_JSON, JsonUtils.Serialize(body, true, false, false), ParameterType.RequestBody);
                         LogPayload(context, body, $"func_drilldown_req_page{page}_{schema.SafeSchemaId()}.json");
 
                         var response = AppContext.RestClient.Execute(jsonRequest);
@@ -1678,7 +1670,7 @@ namespace AddinAPI.API
                         }
                         var jsonRequest = new RestRequestEx(url, Method.PUT, cloned) { TraceId = traceIdHolder.TraceId };
                         traceIdHolder.TraceId = jsonRequest.TraceId;
-                        jsonRequest.AddParameter(GeneralUtils.APPLICATION_JSON, body, ParameterType.RequestBody);
+                        jsonRequest.AddParameter(Utils.APPLICATION_JSON, body, ParameterType.RequestBody);
                         LogPayload(context, payload, $"{logName}_req_{metric.SafeSchemaId()}.json");
                         var response = AppContext.RestClient.Execute(jsonRequest);
                         return response.AfterResponse(content =>

@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using System.Collections.Generic;
 
 namespace AddinAPI.API

@@ -8,15 +8,10 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.RestSharp;
 using Talvezo.DotNet.WinUtils;
 using RestSharp;
-using Extensions = Talvezo.DotNet.Utils.Extensions.Extensions;
 
 namespace AddinAPI.API
 {
@@ -82,7 +77,7 @@ namespace AddinAPI.API
                                 requestSetting.RestRequestTraceFormat = traceIdHolder.TraceId;
                             }
                             var request = new RestRequestEx(AppContext.Urls.GetGlobalFilterValues(filter.Id), Method.PUT, requestSetting);
-                            request.AddParameter(GeneralUtils.APPLICATION_JSON,
+                            request.AddParameter(Utils.APPLICATION_JSON,
                                 new JavaScriptSerializer().Serialize(new
                                 {
                                     FiltersObj = globalFiltersObject.ToServerGlobalFilterObject2()

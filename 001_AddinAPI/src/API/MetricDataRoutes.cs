@@ -1,7 +1,7 @@
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using SyncInterfaces.Models;
 
 namespace AddinAPI.API

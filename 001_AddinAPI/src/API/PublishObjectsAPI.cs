@@ -8,19 +8,9 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Filters;
 using AddinAPI.Urls;
-using AddinInterfaces.Models.Logging;
-using Talvezo.DotNet.Models.Objects;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Attributes;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Extensions.Collections;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.RestSharp;
-using Talvezo.DotNet.Utils.Sync;
 using Talvezo.DotNet.WinUtils;
-using global::AddinAPI.Utils;
 using Newtonsoft.Json;
 using RestSharp;
 using SyncInterfaces.Interfaces;
@@ -83,7 +73,7 @@ namespace AddinAPI.API
                          }
 
                          RestRequestEx request = new RestRequestEx(AppContext.Urls.GetWidgetData(id), Method.POST, requestSettings);
-                         request.AddParameter(GeneralUtils.APPLICATION_JSON,
+                         request.AddParameter(Utils.APPLICATION_JSON,
                              new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new
                              {
                                  GlobalFilter = globalFilters.ToServerGlobalFilterObject(),
@@ -169,7 +159,7 @@ namespace AddinAPI.API
                         }
 
                         RestRequestEx request = new RestRequestEx(AppContext.Urls.GetWidgetImage(id, dpi, compressImage), Method.POST, requestSettings);
-                        request.AddParameter(GeneralUtils.APPLICATION_JSON,
+                        request.AddParameter(Utils.APPLICATION_JSON,
                             new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new
                             {
                                 GlobalFilter = globalFilters.ToServerGlobalFilterObject(),
@@ -248,7 +238,7 @@ namespace AddinAPI.API
                     }
 
                     RestRequestEx request = new RestRequestEx(AppContext.Urls.GetWidgetImageAndAiText(id), Method.POST, requestSettings);
-                    request.AddParameter(GeneralUtils.APPLICATION_JSON,
+                    request.AddParameter(Utils.APPLICATION_JSON,
                         new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new
                         {
                             GenerateImage = generateImage,
@@ -465,7 +455,7 @@ namespace AddinAPI.API
                         // Both PrepareImages and PrepareValues post to the PrepareImages url. Only
                         // the ImagesOnly flag tells them apart.
                         RestRequestEx request = new RestRequestEx(AppContext.Urls.PrepareImages, Method.POST, requestSettings);
-                        request.AddParameter(GeneralUtils.APPLICATION_JSON,
+                        request.AddParameter(Utils.APPLICATION_JSON,
                             new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new
                             {
                                 WidgetIds = prepareModel.WidgetIds,
@@ -535,7 +525,7 @@ namespace AddinAPI.API
                     }
 
                     RestRequestEx request = new RestRequestEx(AppContext.Urls.PrepareImagesAndAiText, Method.POST, requestSettings);
-                    request.AddParameter(GeneralUtils.APPLICATION_JSON,
+                    request.AddParameter(Utils.APPLICATION_JSON,
                         new PrepareWidgetRequest
                         {
                             DatePicker = datePicker.Value.ToLongOrZero(), 

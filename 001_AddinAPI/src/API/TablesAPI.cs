@@ -1,4 +1,3 @@
-using AddinAPI.Extensions;
 using AddinAPI.Urls;
 using AddinInterfaces;
 using AddinInterfaces.Interfaces;
@@ -7,11 +6,7 @@ using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.RestSharp;
-using Talvezo.DotNet.Utils.Settings;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
@@ -124,7 +119,7 @@ namespace AddinAPI.API
 
                 var request = new RestRequestEx(AnalyticsHelper.BuildUrl(analytics, _urls.ExcelTableData(table.SchemaId)), Method.PUT, requestSettings);
                 LogPayload(context, data, $"extable_data_req_{table.SchemaId}.json");
-                request.AddParameter(GeneralUtils.APPLICATION_JSON, data, ParameterType.RequestBody);
+                request.AddParameter(Utils.APPLICATION_JSON, data, ParameterType.RequestBody);
 
                 var extra = new RestClientContextInfo {RetryOnBadGateWay = false};
                 // Captured after the request is built so the next attempt can reuse it.

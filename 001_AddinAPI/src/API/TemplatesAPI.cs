@@ -11,15 +11,11 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
+using SyncInterfaces.Interfaces;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.RestSharp;
 using Talvezo.DotNet.WinUtils;
-using static Talvezo.DotNet.Utils.Retry;
+using static DotNetUtils.Retry;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -142,7 +138,7 @@ namespace AddinAPI.API
                             values = filter.ToServerFilterObjects(drilldownFilter, true),
                             groupBy = drilldownFilter.Select(a => a.FirstAggregator()).ToList()
                         };
-                        request.AddParameter(GeneralUtils.APPLICATION_JSON, requestSreialize.Serialize(packet), ParameterType.RequestBody);
+                        request.AddParameter(Utils.APPLICATION_JSON, requestSreialize.Serialize(packet), ParameterType.RequestBody);
                         LogPayload(context, request.Parameters, $"template_drilldown_req_{templateId}.json");
                         // Stored after the request is built so later attempts pick up this id.
                         traceIdHolder.TraceId = request.TraceId;

@@ -1,6 +1,5 @@
 using AddinInterfaces.Models.Widgets;
 
-using Talvezo.DotNet.ServerModels;
 
 using SyncInterfaces.Models;
 

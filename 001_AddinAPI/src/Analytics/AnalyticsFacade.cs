@@ -4,13 +4,11 @@ using System.Threading;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Analytics;
 
-using WELRAREX.FeatureFlags;
 
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
 
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 
 namespace AddinAPI.Analytics
 {

@@ -5,8 +5,7 @@ using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Analytics;
 
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 
 using RestSharp;
 
@@ -47,7 +46,7 @@ namespace AddinAPI.Analytics
             try
             {
                 var request = GetRestRequest();
-                request.AddParameter(GeneralUtils.APPLICATION_JSON, GetJson(analytics), ParameterType.RequestBody);
+                request.AddParameter(Utils.APPLICATION_JSON, GetJson(analytics), ParameterType.RequestBody);
 
                 var content = _appContext.RestClient.Execute(request);
 

@@ -1,6 +1,6 @@
 using System;
-
 using AddinInterfaces.Interfaces.Analytics;
+
 
 namespace AddinAPI.Analytics
 {

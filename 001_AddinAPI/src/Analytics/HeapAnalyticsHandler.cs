@@ -1,17 +1,14 @@
 using System;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
-using Talvezo.DotNet.Utils.RestSharp;
 using RestSharp;
 using Talvezo.DotNet.Utils.Json;
 using System.Globalization;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Extensions;
 
 namespace AddinAPI.Analytics
 {

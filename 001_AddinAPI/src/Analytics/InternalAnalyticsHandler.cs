@@ -1,5 +1,5 @@
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils.RestSharp;
+using DotNetUtils;
 using RestSharp;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;

@@ -3,7 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
-using Talvezo.DotNet.Utils.RestSharp;
+using DotNetUtils;
+using SyncInterfaces.Interfaces;
 using RestSharp;
 using Talvezo.DotNet.Utils.Json;
 using System.Text.RegularExpressions;
@@ -39,13 +40,13 @@ namespace AddinAPI.Analytics
             _session = session;
         }
 
-        public override Talvezo.DotNet.Utils.MultiParamResultHttp TrackAnalyticsSync(AnalyticsData analytics)
+        public override DotNetUtils.MultiParamResultHttp TrackAnalyticsSync(AnalyticsData analytics)
         {
             // Only events that ComActionMap or a caller gave a Mixpanel event name are sent; all
             // others report failure without any request.
             if (string.IsNullOrEmpty(analytics?.MixpanelEvent))
             {
-                return Talvezo.DotNet.Utils.MultiParamResultHttp.Create(false);
+                return DotNetUtils.MultiParamResultHttp.Create(false);
             }
 
             return base.TrackAnalyticsSync(analytics);
@@ -213,7 +214,7 @@ namespace AddinAPI.Analytics
 
         private static void WarnUnrecognizedServerUrl(string serverUrl)
         {
-            if (!Talvezo.DotNet.Utils.Logging.LogHelper.IsWarnEnabled) return;
+            if (!DotNetUtils.LogHelper.IsWarnEnabled) return;
             // CompareExchange lets exactly one caller across threads log; later unrecognized URLs,
             // even different ones, stay silent.
             if (System.Threading.Interlocked.CompareExchange(ref _warnedUnrecognizedServerUrl, 1, 0) != 0) return;
@@ -221,7 +222,7 @@ namespace AddinAPI.Analytics
             // Logging failures are swallowed so analytics never throws into the caller.
             try
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Warn(
+                DotNetUtils.LogHelper.Warn(
                     $"Mixpanel: serverUrl {serverUrl} matches no known deployment; events from this session are reported as environment=dev.");
             }
             catch

@@ -1,9 +1,6 @@
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.RestSharp;
 using RestSharp;
 using SyncInterfaces.Interfaces;
 using System;
@@ -109,7 +106,7 @@ namespace AddinAPI.Analytics
                 request.AddHeader("accept", "application/json");
 
                 // Raw JSON request body.
-                request.AddParameter(GeneralUtils.APPLICATION_JSON, payload, RestSharp.ParameterType.RequestBody);
+                request.AddParameter(Utils.APPLICATION_JSON, payload, RestSharp.ParameterType.RequestBody);
 
                 var response = _appContext.RestClient.Execute(request);
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using AddinInterfaces.Interfaces;
-using Microsoft.Extensions.Logging;
 
 namespace AddinAPI.Analytics
 {
@@ -76,7 +75,7 @@ namespace AddinAPI.Analytics
             {
                 // Logs as a warning under the caller's label and never rethrows, so a click or
                 // close handler carries on whatever happens here.
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionWarn(ex, where, (ILogger)null, true);
+                DotNetUtils.ExceptionUtils.LogExceptionWarn(ex, where, (ILogger)null, true);
             }
         }
 

@@ -4,12 +4,9 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using ExcelFormulaParser;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;
@@ -17,8 +14,6 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Application = Microsoft.Office.Interop.Excel.Application;
-using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Models.Excel;
 
 namespace AddinAPI.Common {
 	public class Tasks {

@@ -6,11 +6,8 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using ExcelExtensions;
 using Excel = Microsoft.Office.Interop.Excel;
 

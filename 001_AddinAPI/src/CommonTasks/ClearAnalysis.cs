@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.NameRanges;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 
 namespace AddinAPI.CommonTasks

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.NameRanges;
 using AddinInterfaces.Models.Electron;
 using System.Collections.Generic;
 using Talvezo.DotNet.Utils.Json;

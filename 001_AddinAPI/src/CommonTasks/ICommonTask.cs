@@ -1,5 +1,4 @@
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Models.CommonTasks;
 using AddinInterfaces.Models.Widgets;
 using System.Threading.Tasks;
 

@@ -5,7 +5,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 using Talvezo.DotNet.WinUtils;
 

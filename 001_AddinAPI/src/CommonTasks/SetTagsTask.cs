@@ -5,7 +5,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinAPI.CommonTasks
 {

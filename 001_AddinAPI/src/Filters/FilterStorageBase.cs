@@ -1,16 +1,12 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
-using Talvezo.DotNet.Models.Filters.FilterStorage;
 using ExcelExtensions;
-using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinAPI.Filters
 {

@@ -2,15 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Models.Filters.FilterStorage;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Filters;
-using ControlObjects;
 
 namespace AddinAPI.Filters
 {
@@ -122,7 +118,7 @@ namespace AddinAPI.Filters
         /// HTTP call itself failed (auth, network, 5xx), or it returned an empty list for IDs we asked
         /// about. In either case the caller should preserve any existing filter state.
         /// </summary>
-        private static bool FetchFailed(Talvezo.DotNet.Utils.MultiParamResultHttp http, GlobalFilterList data, List<int> requestedIds)
+        private static bool FetchFailed(DotNetUtils.MultiParamResultHttp http, GlobalFilterList data, List<int> requestedIds)
         {
             // A null http result is not treated as a failure here; only an explicit unsuccessful
             // response is.

@@ -1,14 +1,10 @@
 using System;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Models.Filters.FilterStorage;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Filters;
-using ControlObjects;
 using ExcelExtensions;
 
 namespace AddinAPI.Filters

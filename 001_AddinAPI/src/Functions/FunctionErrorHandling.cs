@@ -1,12 +1,9 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.RestApiModels;
 using AddinInterfaces.Models.Widgets;
-using AddinInterfaces.ViewModels;
 using AddinUI;
-using DBL.Utils;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.ComponentModel;
 using System.Drawing;

@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
 using ExcelExtensions;
+using ExcelExtensions.Facade;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using Microsoft.Office.Interop.Excel;
 using System.IO;
 using ExcelDna.Integration;
+
+using WindowWrapper = Talvezo.DotNet.WinUtils.WinForms.WindowWrapper;
 
 namespace AddinAPI.RunningAppContexts
 {
@@ -42,6 +45,7 @@ namespace AddinAPI.RunningAppContexts
             }
         }
         public object Document { get; set; }
+        public IExcelAppFacade GetExcelAppFacade() => new ExcelAppFacade(App.AsExcelApp());
         public object Sh { get; set; }
         public object Presentation { get; set; }
         public object Slide { get; set; }

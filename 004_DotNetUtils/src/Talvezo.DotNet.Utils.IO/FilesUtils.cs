@@ -63,5 +63,39 @@ namespace Talvezo.DotNet.Utils.IO
             }
             return false;
         }
-    }
+    
+        /// <summary>
+        /// The file's text, or "" when it is missing or can't be read.
+        /// </summary>
+        public static string GetAllFileText(string path)
+        {
+            try { return File.Exists(path) ? File.ReadAllText(path) : ""; }
+            catch (Exception e) { e.LogExceptionWarn("GetAllFileText " + path); return ""; }
+        }
+
+        /// <summary>
+        /// Writes (or appends) the text, creating the folder; false when it can't be written.
+        /// </summary>
+        public static bool SaveAllTextToFile(string path, string text, bool append)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+                if (append) File.AppendAllText(path, text); else File.WriteAllText(path, text);
+                return true;
+            }
+            catch (Exception e) { e.LogExceptionWarn("SaveAllTextToFile " + path); return false; }
+        }
+
+        /// <summary>
+        /// Writes the text in pieces of chunkSize characters, so a large text is never copied whole.
+        /// </summary>
+        public static void WriteStringToFileInChunks(string path, string text, int chunkSize)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            using (var writer = new StreamWriter(path, false))
+                for (var i = 0; i < text.Length; i += chunkSize)
+                    writer.Write(text.Substring(i, Math.Min(chunkSize, text.Length - i)));
+        }
+}
 }

@@ -1,3 +1,4 @@
+using DotNetUtils;
 using RestSharp;
 using SyncInterfaces.Models;
 using SyncInterfaces.Urls;
@@ -19,6 +20,10 @@ namespace SyncInterfaces.Interfaces {
         string DeviceType { get; }
         Models.Urls Urls { get; }
         IRestClient RestClient { get; }
+        RestRequestSettings RequestSettings { get; set; }
+        string UIAppExeName { get; }
+        string CommandsFile { get; }
+        string PayloadDir { get; }
         ConfigSettings ConfigSettings { get; set; }
         IFilesDao FilesDao { get; }
         IMessageHandler MessageHandler { get; }

@@ -24,6 +24,10 @@ namespace AddinInterfaces.Interfaces
         IDataErrorsAPI DataErrorsAPI { get; set; }
         bool IsLatestVersion();
 
+        bool HasFeatureFlag(string feature);
+
+        string GetReportingCurrencyOrNull(ICallContext context);
+
         bool RunUIApp(string exe);
 
         /// <summary>

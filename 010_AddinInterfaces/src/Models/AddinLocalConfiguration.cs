@@ -24,6 +24,22 @@ namespace AddinInterfaces.Models
         public ConfigLanguage Language { get; set; }
 
         public List<UserInfo> UserInfos { get; set; } = new List<UserInfo>();
+
+        /// <summary>
+        /// The layout version of the stored file; files written before it was kept read as 0.
+        /// </summary>
+        public int SchemaVersion { get; set; }
+
+        /// <summary>
+        /// Brings an older file up to the current layout; true when something changed and the file should be written again.
+        /// </summary>
+        public bool MigrateToCurrentSchema()
+        {
+            if (SchemaVersion >= 1)
+                return false;
+            SchemaVersion = 1;
+            return true;
+        }
         /// <summary>
         /// A constant hash keeps equal instances in the same bucket, at the cost of putting all
         /// instances in one bucket.

@@ -75,5 +75,6 @@ namespace AddinInterfaces.Models
         public bool UseDataCache { get; set; }
         public bool UseOldFunctionEndpoint { get; set; }
         public bool UseDateTagAsTableFilter { get; set; }
+        public bool SaveDataPayload { get; set; }
     }
 }

@@ -62,6 +62,43 @@ namespace AddinInterfaces.Models
         public ICallerInfoProvider CallerInfoProvider { get; set; }
         public IResourceManager RM { get; set; }
         public INameRangesManager NameRangesManager { get; set; }
+        public IDatePickerManager DatePickerManager { get; set; }
+
+        /// <summary>
+        /// Called once when the server refuses the current session.
+        /// </summary>
+        public System.Action OnSessionExpired { get; set; }
+        public bool WasSessionExpired { get; private set; }
+        public void ResetSessionExpiredFlag() => WasSessionExpired = false;
+
+        /// <summary>
+        /// An answer counts only for the session it was sent under while that session is still the
+        /// current one; the first refusal of that session ends it.
+        /// </summary>
+        public void ReportAuthSuccess(string sessionIdAtSend)
+        {
+            if (IsCurrentSession(sessionIdAtSend))
+                WasSessionExpired = false;
+        }
+
+        public void ReportAuthFailure(string sessionIdAtSend)
+        {
+            if (!IsCurrentSession(sessionIdAtSend) || WasSessionExpired)
+                return;
+            WasSessionExpired = true;
+            OnSessionExpired?.Invoke();
+        }
+
+        private bool IsCurrentSession(string sessionId) => !string.IsNullOrEmpty(sessionId) && sessionId == AppContext?.ConfigSettings?.SessionId;
+
+        /// <summary>
+        /// What a data request sends about the workbook: its reference date (the date picker's value, when set) and its reporting currency.
+        /// </summary>
+        public WorkbookRequestInputs GetWorkbookRequestInputs(ICallContext context) => new WorkbookRequestInputs
+        {
+            ReferenceDate = DatePickerManager != null && DatePickerManager.IsDatePickerValueExists(context) ? DatePickerManager.GetDatePickerValueAsUnixTimestampLong(context) : (long?)null,
+            CurrencyCode = AddinManager?.GetReportingCurrencyOrNull(context)
+        };
     }
 
 }

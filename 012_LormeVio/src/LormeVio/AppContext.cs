@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Net;
+using DotNetUtils;
 using LormeVio.DB;
 using RestSharp;
 using SyncInterfaces.Interfaces;
@@ -38,6 +39,10 @@ namespace LormeVio
         public string DeviceType => Environment.OSVersion.Platform.ToString();
         public Urls Urls { get; }
         public IRestClient RestClient { get; }
+        public RestRequestSettings RequestSettings { get; set; } = new RestRequestSettings { RestRequestTraceFormat = "lormevio-{0}" };
+        public string UIAppExeName => "TalveZoSync";
+        public string CommandsFile => "commands.txt";
+        public string PayloadDir => Path.Combine(CacheDir, "payloads");
         public ConfigSettings ConfigSettings { get; set; }
         public IFilesDao FilesDao { get; }
         public IMessageHandler MessageHandler { get; }

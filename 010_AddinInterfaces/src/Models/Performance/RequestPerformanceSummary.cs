@@ -15,7 +15,7 @@ namespace AddinInterfaces.Models.Performance
         /// <summary>
         /// Returns a rounded copy and leaves this instance unchanged.
         /// </summary>
-        public RequestPerformanceSummary Build(int round)
+        public RequestPerformanceSummary Build(int round = 2)
         {
             return new RequestPerformanceSummary
             {

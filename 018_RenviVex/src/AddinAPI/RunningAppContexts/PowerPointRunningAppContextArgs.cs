@@ -7,7 +7,9 @@ using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 using PowerPointExtensions;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
+
+using WindowWrapper = Talvezo.DotNet.WinUtils.WinForms.WindowWrapper;
 
 namespace AddinAPI.RunningAppContexts
 {

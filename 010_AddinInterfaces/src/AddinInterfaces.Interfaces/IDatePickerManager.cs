@@ -1,0 +1,11 @@
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// The workbook's reference date, as the date picker keeps it.
+    /// </summary>
+    public interface IDatePickerManager
+    {
+        bool IsDatePickerValueExists(ICallContext context);
+        long GetDatePickerValueAsUnixTimestampLong(ICallContext context);
+    }
+}
