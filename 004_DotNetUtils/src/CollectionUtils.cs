@@ -101,6 +101,13 @@ namespace DotNetUtils
             }
         }
 
+        public static void ClearConcurrentBag<T>(this ConcurrentBag<T> @this)
+        {
+            while (@this.TryTake(out _))
+            {
+            }
+        }
+
         public static void Sort2ArraysIgnoreEmpty(string[] keys, object[] values)
         {
             // values is reordered in step with keys.

@@ -12,6 +12,8 @@ namespace DotNetUtils
 
         public delegate TimeSpan SleepPeriodCallback(int attemptNumber);
 
+        public delegate void OnFinishedCallback(int tries);
+
         /// <summary>
         /// Fire-and-forget: always returns true at once; the callback's result is ignored and the
         /// timer disposes itself after the single run.
@@ -43,8 +45,11 @@ namespace DotNetUtils
         /// <param name="tryCount"> total number of attempts </param>
         /// <param name="retryCallback">if we return false, we will stop all attempts</param>
         /// <param name="sleepPeriodCallback">override default sleep period by return the next sleep period</param>
-        public static bool DoWithRetry(Func<bool> callMethod, TimeSpan sleepPeriod, int tryCount = 1, RetryCallback retryCallback = null, SleepPeriodCallback sleepPeriodCallback = null)
+        public static bool DoWithRetry(Func<bool> callMethod, TimeSpan sleepPeriod, int tryCount = 1, RetryCallback retryCallback = null, SleepPeriodCallback sleepPeriodCallback = null, OnFinishedCallback onFinished = null)
         {
+            // onFinished gets the number of attempts made.
+            int attempts = 0;
+            try {
             // Returns the last attempt's result; an exception leaves res at its previous value and
             // is swallowed, moving on to the next attempt.
             bool res = false;
@@ -52,6 +57,7 @@ namespace DotNetUtils
             {
                 try
                 {
+                    attempts++;
                     res = callMethod();
                     if (res)
                     {
@@ -81,6 +87,7 @@ namespace DotNetUtils
                 }
             }
             return res;
+            } finally { onFinished?.Invoke(attempts); }
         }
 
         /// <summary>
@@ -91,7 +98,7 @@ namespace DotNetUtils
         /// <param name="tryCount">total number of attempts</param>
         /// <param name="retryCallback">if we return false, we will stop all attempts</param>
         /// <param name="sleepPeriodCallback">override default sleep period by return the next sleep period</param>
-        public static async Task DoWithRetryAsync(Func<Task<bool>> callMethod, TimeSpan sleepPeriod, CancellationToken cancellationToken, int tryCount = 1, RetryCallback retryCallback = null, SleepPeriodCallback sleepPeriodCallback = null, Action<int> onFinished = null, Func<Exception, bool> onException = null)
+        public static async Task DoWithRetryAsync(Func<Task<bool>> callMethod, TimeSpan sleepPeriod, CancellationToken cancellationToken, int tryCount = 1, RetryCallback retryCallback = null, SleepPeriodCallback sleepPeriodCallback = null, OnFinishedCallback onFinished = null, Func<Exception, bool> onException = null)
         {
             // onFinished gets the number of attempts made; onException returning false stops the attempts.
             int attempts = 0;

@@ -489,6 +489,26 @@ namespace DotNetUtils
             return System.Net.WebUtility.HtmlDecode(s);
         }
 
+        /// <summary>
+        /// HTML-decodes every string value (and property name) inside a JSON text; a text that is
+        /// not JSON is decoded as a whole.
+        /// </summary>
+        public static string HtmlDecodeJson(this string s)
+        {
+            if (s.IsNullOrWhiteSpace())
+            {
+                return s;
+            }
+
+            Newtonsoft.Json.Linq.JToken token;
+            try { token = Newtonsoft.Json.Linq.JToken.Parse(s); }
+            catch (Newtonsoft.Json.JsonException) { return s.HtmlDecode(); }
+
+            foreach (var v in token.SelectTokens("$..*").OfType<Newtonsoft.Json.Linq.JValue>().Where(v => v.Type == Newtonsoft.Json.Linq.JTokenType.String).ToList())
+                v.Value = ((string)v.Value).HtmlDecode();
+            return token.ToString(Newtonsoft.Json.Formatting.None);
+        }
+
         public static string HtmlEncode(this string s)
         {
             if (s.IsNullOrWhiteSpace())

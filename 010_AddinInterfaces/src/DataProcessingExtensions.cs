@@ -215,7 +215,7 @@ namespace AddinInterfaces
 			}
 		}
 
-		public static DataTable ToDataTableForDrillDown(ICallContext context, JArray jArray, List<Axis> axis, string valuesColumnName, string valuesColumnType, string valuesColumnAggregator)
+		public static DataTable ToDataTableForDrillDown(this ICallContext context, JArray jArray, List<Axis> axis, string valuesColumnName, string valuesColumnType, string valuesColumnAggregator)
 		{
 			LogHelper.Info("Create columns");
 			

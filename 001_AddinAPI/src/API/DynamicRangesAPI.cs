@@ -91,7 +91,7 @@ public class DynamicRangesAPI : APIBase, IDynamicRangesAPI
     { 
         var url = _urls.DynamicRangesCloneByIds(ids);
         var request = new DynamicRangeDataRequest();
-        var result = await PostPutGenericWithResult<DynamicRangesSchemas, DynamicRangeDataRequest>(context, request, url, null, Method.Post, true, false);
+        var result = await PostPutGenericWithResult<DynamicRangesSchemas, DynamicRangeDataRequest>(context, request, url, null, Method.POST, true, false);
         result.Item1?.DoDecode();
         return result;
     }
@@ -126,7 +126,7 @@ public class DynamicRangesAPI : APIBase, IDynamicRangesAPI
         var keepRowsOnFailure = DynamicRangeFeatureFlags.IsKeepRowsOnFetchFailureEnabled;
         var result = await PostPutGenericWithResult<DynamicRangeData, DynamicRangeDataRequest>(context, request,
             _urls.DynamicRangeData(dynamicRangeSchema.TemplateId, dynamicRangeSchema.Id), null, 
-            Method.Post, true, true, keepRowsOnFailure: keepRowsOnFailure);
+            Method.POST, true, true, failOnNoResponse: keepRowsOnFailure);
 
         // The caller's existing 'fetched.Data is null' check will skip the refresh,
         // and the prior cached Data (if any) will continue to render.
@@ -172,7 +172,7 @@ public class DynamicRangesAPI : APIBase, IDynamicRangesAPI
         var result = await PostPutGenericWithResult<DynamicRangesData, DynamicRangeDataRequest>(context, request,
             _urls.DynamicRangesDataByIds(ids),
             analytics,
-            Method.Put, true, false, keepRowsOnFailure: keepRowsOnFailure);
+            Method.PUT, true, false, failOnNoResponse: keepRowsOnFailure);
         if (keepRowsOnFailure && !result.Item2.Success)
         {
             result.Item1 = null;
@@ -267,7 +267,7 @@ public class DynamicRangesAPI : APIBase, IDynamicRangesAPI
                 createDynamicRangeSchema,
                 _urls.CreateDynamicRange(createDynamicRangeSchema.TemplateId),
                 analytics,
-                Method.Post,
+                Method.POST,
                 true,
                 false, 
                 1
@@ -297,7 +297,7 @@ public class DynamicRangesAPI : APIBase, IDynamicRangesAPI
                 iddt,
                 _urls.UpdateDynamicRange(schema.TemplateId, schema.Id),
                 analytics,
-                Method.Put,
+                Method.PUT,
                 true,
                 false);
         // Unlike Create, the returned schema is cached without decoding.

@@ -237,7 +237,7 @@ namespace AddinAPI.API
                 return MultiParamResultExtensions.SuccessResult(ret);
             }
 
-            var result = await GetByParam1<TemplateTables>(AppContext.Urls.AllTemplates, null, context);
+            (TemplateTables dataTable, MultiParamResultHttp data) result = await GetByParam1<TemplateTables>(AppContext.Urls.AllTemplates, null, context);
             result.dataTable?.DoDecode();
             result.dataTable?.InitTemplateFields();
 

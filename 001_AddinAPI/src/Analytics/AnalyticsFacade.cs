@@ -9,6 +9,7 @@ using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
 
 using DotNetUtils;
+using WELRAREX.FeatureFlags;
 
 namespace AddinAPI.Analytics
 {

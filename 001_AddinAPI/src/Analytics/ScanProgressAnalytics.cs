@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using AddinInterfaces.Interfaces;
+using Microsoft.Extensions.Logging;
 
 namespace AddinAPI.Analytics
 {

@@ -14,6 +14,9 @@ namespace AddinAPI.Filters
     {
         protected GlobalFiltersPerFile _globalFilterValues = new GlobalFiltersPerFile();
         public ControlObjects ControlObjects { get; set; }
+        protected IDataStorage DataStorage => ControlObjects.DataStorage;
+        protected IGlobalFiltersAPI GlobalFiltersAPI => ControlObjects.GlobalFiltersAPI;
+        protected IDataErrorsTester DataErrorsTester => ControlObjects.DataErrorsTester;
 
         public virtual void Init()
         {

@@ -79,6 +79,12 @@ namespace AddinInterfaces.Interfaces
         public static string POWERPOINT_SOURCE = "powerpoint_addin";
 
         /// <summary>
+        /// Surface and source of the events the COM add-ins send to product analytics.
+        /// </summary>
+        public static string COM_SURFACE = "office_com";
+        public static string COM_ADDIN_SOURCE = "com_addin";
+
+        /// <summary>
         /// These values hold spaces and a hyphen, and they reach the link without escaping when
         /// used as an action.
         /// </summary>

@@ -33,6 +33,15 @@ namespace AddinInterfaces.Interfaces
 
         public int? FileBoxId { get; set; }
 
+        public int? FileVersionId { get; set; }
+
+        /// <summary>
+        /// The product-analytics event name and properties, when the action is also sent there.
+        /// </summary>
+        public string MixpanelEvent { get; set; }
+
+        public System.Collections.Generic.Dictionary<string, object> MixpanelProperties { get; set; }
+
 
         /// <summary>
         /// The file box id is added only when it has a value.

@@ -65,5 +65,11 @@ namespace AddinInterfaces.Models
         [DataMember] public string DisplayName { get; set; }
 
         [DataMember] public bool IncludeNullValues { get; set; }
+
+        [DataMember] public bool? CreatedFromSplit { get; set; }
+
+        [DataMember] public bool? IsExcluded { get; set; }
+
+        [DataMember] public bool? IsRestrictValues { get; set; }
     }
 }

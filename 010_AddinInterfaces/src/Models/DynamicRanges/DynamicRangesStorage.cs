@@ -192,5 +192,6 @@ namespace AddinInterfaces.Models.DynamicRanges
     public class DynamicRangeDataRequest
     {
         [DataMember(Name = "global_filters")] public object GlobalFiltersList { get; set; }
+        [DataMember(Name = "currency_code")] public string CurrencyCode { get; set; }
     }
 }

@@ -61,8 +61,12 @@ namespace AddinInterfaces.Models.Filters
         /// Values are HTML-decoded on entry; a null values list gives an empty selection, which
         /// counts as all selected.
         /// </summary>
-        public FilterValues(Widget widget, FilterBase filter, List<string> values, FilterValues allValues, List<string> allCachedValues, bool listOnly, bool includeNullValues)
+        public FilterValues(Widget widget, FilterBase filter, List<string> values, FilterValues allValues, List<string> allCachedValues, bool listOnly = false, bool includeNullValues = false,
+            bool? createdFromSplit = null, bool isExcluded = false, bool isRestrictValues = true)
         {
+            CreatedFromSplit = createdFromSplit;
+            IsExcluded = isExcluded;
+            IsRestrictValues = isRestrictValues;
             ListOnly = listOnly;
             Widget = widget;
             Filter = filter;
@@ -332,6 +336,13 @@ namespace AddinInterfaces.Models.Filters
         }
 
         public bool IncludeNullValues { get; set; }
+        /// <summary>
+        /// Set on a filter a split made; whether the selected values are left out rather than kept,
+        /// and whether only they may be picked. Kept with the filter's stored values.
+        /// </summary>
+        public bool? CreatedFromSplit { get; set; }
+        public bool? IsExcluded { get; set; }
+        public bool? IsRestrictValues { get; set; }
 
         public string SafeNameOrNull => Filter?.Name;
 
