@@ -13,6 +13,7 @@ namespace SyncInterfaces.Interfaces {
         string Version { get; }
         string PipeName { get; }
         string CacheDir { get; }
+        string AppStoragePath { get; }
         string MachineKey { get; }
         string HostName { get; }
         string DeviceType { get; }

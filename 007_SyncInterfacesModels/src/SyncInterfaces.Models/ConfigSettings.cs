@@ -6,5 +6,6 @@ namespace SyncInterfaces.Models {
         public string AccountType { get; set; }
         public bool UseProxy { get; set; }
         public bool BypassProxy { get; set; }
+        public int? WebView2DebuggingPort { get; set; }
     }
 }

@@ -31,6 +31,7 @@ namespace LormeVio
         public string ServiceName => "LormeVio";
         public string Version => typeof(AppContext).Assembly.GetName().Version.ToString();
         public string PipeName => ConfigurationManager.AppSettings["PipeName"] ?? "LormeVio";
+        public string AppStoragePath { get; } = Path.Combine(Path.GetTempPath(), "LormeVio");
         public string CacheDir { get; } = Path.Combine(Path.GetTempPath(), "LormeVio", "cache");
         public string MachineKey => Environment.MachineName;
         public string HostName => Dns.GetHostName();
