@@ -6,22 +6,16 @@ using AddinInterfaces.Exceptions;
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils.XL;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 using AddinInterfaces.Interfaces.ExternalAppAPI;
 using AddinInterfaces.Models.Document;
-using Talvezo.DotNet.Utils.Diagnostics;
 using AddinInterfaces.Interfaces.BLLApi;
 using AddinInterfaces.Utils;
 using AddinMenu.Utils;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Objects;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using Newtonsoft.Json.Linq;
@@ -123,6 +117,14 @@ namespace AddinMenu.MenuHandlers
 		{
 			return true;
 		}
+
+		// The date the picker holds (MinValue when none), where the host keeps it.
+		protected abstract DateTime GetDatePickerValue(ICallContext context);
+
+		protected abstract void TrySetDatePickerValue(ICallContext context, DateTime? datePickerValue);
+
+		// Refreshes the data after the date changed.
+		protected abstract Task Refresh(ICallContext context);
 
 		/// <summary>
 		/// The base does nothing here; a subclass overrides it to place the picker in the workbook.

@@ -2,17 +2,15 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.Models;
 using ExcelExtensions;
-using Microsoft.Extensions.Logging;
 using System.Drawing;
 using System.Threading.Tasks;
 using System;
-using AddinMenu.Entities.Connect;
 using AddinAPI;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.Utils;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 namespace AddinMenu.MenuHandlers
 {

@@ -1,6 +1,6 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Microsoft.Office.Core;
 using System;
 using System.Windows.Forms;
@@ -13,6 +13,9 @@ namespace AddinMenu.MenuHandlers
         protected const string PaneEmptyTitle = " ";
 
         protected abstract string PaneName { get; }
+
+        // The control the pane shows, made when the pane is first opened.
+        protected abstract object CreateUserControl(ICallContext cntx);
 
         protected virtual string PaneTitle
         {

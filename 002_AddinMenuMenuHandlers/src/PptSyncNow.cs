@@ -1,6 +1,7 @@
+using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Threading.Tasks;
 using Talvezo.DotNet.WinUtils;

@@ -8,9 +8,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using SyncInterfaces.Helpers;
 using SyncInterfaces.Models;
@@ -659,6 +657,9 @@ namespace AddinMenu.MenuHandlers
             
             return AddInState.Connect;
         }
+
+        // Moves the user to the add-in this button names.
+        protected abstract void SwitchTo(ICallContext context);
         
         public override Task Do(ICallContext context)
         {

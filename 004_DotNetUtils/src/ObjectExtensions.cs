@@ -35,5 +35,12 @@ namespace DotNetUtils {
 
 						return props;
 				}
+
+				// Runs the action on the object and hands the object back, so settings can be chained
+				// after an initializer.
+				public static T Assign<T>(this T obj, System.Action<T> action) {
+						action(obj);
+						return obj;
+				}
 		}
 }

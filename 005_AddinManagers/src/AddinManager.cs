@@ -27,25 +27,21 @@ using AddinManagers.Managers;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.Ribbons;
 using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
-using Talvezo.DotNet.WinUtils.Win32;
 using ExcelExtensions;
 using ExcelExtensions.FeatureFlags;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
-using User32 = Talvezo.DotNet.WinUtils.Win32.User32;
+using User32 = DotNetUtils.Win32.User32;
 using Timer = System.Windows.Forms.Timer;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace AddinManagers
 {
-    public abstract partial class AddinManager : IAddinManager
+    public abstract partial class AddinManager : IAddinManager, IWidgetDataProvider
     {
         public bool CreateConfigTimer { get; set; } = true;
 
@@ -333,6 +329,7 @@ namespace AddinManagers
 
         public IUIContext UiContext { get; set; }
         public IDRApi API { get; set; }
+        public IWidgetDataProvider WidgetDataProvider { get; set; }
         public IAppContext AppContext { get; set; }
         public IGraphicHighlight GraphicHighlight { get; set; }
         public IWidgetEventsSubscriber WidgetEvents { get; set; }

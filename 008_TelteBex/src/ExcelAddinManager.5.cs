@@ -1,85 +1,4 @@
 using AddinAPI;
-using TelteBex.AddinDetectors;
-using TelteBex.AddinErrors2;
-using TelteBex.AddinErrorsTesters;
-using TelteBex.AddinErrorsTesters.FilterValuesTesters;
-using TelteBex.Adapters.Storage.TableFilterStorageServer;
-using TelteBex.Analytics;
-using TelteBex.AppsTesters;
-using TelteBex.AutoFunctions;
-using TelteBex.BackgroundJobs;
-using TelteBex.BackgroundJobs.SquashFileVersionsJob;
-using TelteBex.Binding;
-using TelteBex.BusinessLogic.DataStorage;
-using TelteBex.BusinessLogic.EventRaiseData;
-using TelteBex.BusinessLogic.Events;
-using TelteBex.BusinessLogic.Events.DataRefreshProgress;
-using TelteBex.BusinessLogic.Events.DataStatus;
-using TelteBex.Conditioning;
-using TelteBex.Conditioning.Configurations.ConditionQuery;
-using TelteBex.Conditioning.FormattingSnapshot;
-using TelteBex.Config;
-using TelteBex.Containers.TabsContainer;
-using TelteBex.DataImporters.Datasets;
-using TelteBex.DatasetPermissions;
-using TelteBex.Default.Interfaces;
-using TelteBex.Default.PubSubs;
-using TelteBex.ExcelMode;
-using TelteBex.Exceptions;
-using TelteBex.FileCopy;
-using TelteBex.FileSave;
-using TelteBex.FileTabs;
-using TelteBex.Forgetters;
-using TelteBex.FunctionWidgets;
-using TelteBex.FunctionWidgetsControllers;
-using TelteBex.FunctionWidgetsControllers.EalerCalculator;
-using TelteBex.FunctionWidgetsControllers.EExPath;
-using TelteBex.FunctionWidgetsControllers.Registration.New;
-using TelteBex.FunctionWidgetsEvents;
-using TelteBex.FunctionWidgetsService;
-using TelteBex.GrowingFormulaImproved;
-using TelteBex.Importer;
-using TelteBex.Interfaces.AttachmentsMenu;
-using TelteBex.Interfaces.Automigration;
-using TelteBex.Interfaces.Container;
-using TelteBex.Interfaces.DataConnection;
-using TelteBex.Interfaces.EventSubscriptions.OnPasteCutEvents;
-using TelteBex.Interfaces.ExportDrTableFilterAndGlobalComment;
-using TelteBex.Interfaces.IO;
-using TelteBex.Interfaces.Messages;
-using TelteBex.Interfaces.ModalsSystem;
-using TelteBex.Interfaces.Popups;
-using TelteBex.Interfaces.Refresh;
-using TelteBex.Interfaces.RowsInsertion;
-using TelteBex.Lock;
-using TelteBex.M2mControllers;
-using TelteBex.Messages.DRFunctionParsingMessages;
-using TelteBex.Model;
-using TelteBex.Model.FileDateVersions;
-using TelteBex.Models.WidgetDocProperties;
-using TelteBex.Modules.DuplicateRows;
-using TelteBex.MultiSheetDragAndDrop;
-using TelteBex.NewAddon.IO;
-using TelteBex.PublicDataRaiser;
-using TelteBex.RangeSelectorHelper;
-using TelteBex.Refresh;
-using TelteBex.RefreshParams;
-using TelteBex.Reporting;
-using TelteBex.Services;
-using TelteBex.Services.BE;
-using TelteBex.Services.CacheII;
-using TelteBex.Services.ExportDrTableFilterAndGlobalComment;
-using TelteBex.Services.Permissions;
-using TelteBex.Settings;
-using TelteBex.Shapes;
-using TelteBex.Sheets;
-using TelteBex.Sorting;
-using TelteBex.TemplateOpenFileFlow;
-using TelteBex.TemplatesAPI;
-using TelteBex.Upgrade;
-using TelteBex.ValidationFunctionality.Finance;
-using TelteBex.WidgetData;
-using TelteBex.Widgets.DataContracts.UpdatesOnWidgets;
 using AddinErrorsManager;
 using AddinExcelMenu;
 using AddinInterfaces.Interfaces;
@@ -98,26 +17,6 @@ using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.Interface;
 using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
-using ValsaNix;
-using ValsaNix.Constants;
-using ValsaNix.Controls;
-using ValsaNix.Exceptions;
-using ValsaNix.Extensions;
-using ValsaNix.Functions;
-using ValsaNix.Localization;
-using ValsaNix.Models.ModalDialog.Implementations;
-using ValsaNix.MVP.Forgetters;
-using ValsaNix.MVP.Views.AttachmentsMenu;
-using ValsaNix.MVP.Views.ExportDrTableFilterAndGlobalComment;
-using ValsaNix.MVP.Views.ModalDialog.Properties;
-using ValsaNix.MVP.Views.ModalsSystem;
-using ValsaNix.PublishToDatawarehouse.Impl;
-using ValsaNix.PublishToDatawarehouse.Interfaces;
-using ValsaNix.Utils;
-using ValsaNix.WidgetEvents;
-using ValsaNix.WidgetEvents.NameCleanup;
-using ValsaNix.Widgets;
-using ValsaNix.Widgets.Representation;
 using WELRAREX;
 using WELRAREX.Client;
 using WELRAREX.Client.Model;
@@ -173,7 +72,7 @@ namespace TelteBex
     /// Coordinates opening a workbook with the add-in: loads server data, filters and functions,
     /// checks for errors, and restores event publishing once the open is done.
     /// </summary>
-    public class ExcelAddinManager : AddinManager, IExceptionNotifier
+    public partial class ExcelAddinManager : AddinManager, IExceptionNotifier
     {
         /// <summary>
         /// Returns false when the open is skipped or stopped early, and true once the full flow has
@@ -181,9 +80,7 @@ namespace TelteBex
         /// finalization, the after-load raise and re-enabling events are never skipped after the
         /// try is entered.
         /// </summary>
-        public async Task<bool> HandleWorkbookOpen(
-                    IAddinExecutionContext context,
-                    AddinAnalytics analytics)
+        public override async Task<bool> HandleDocumentOpen(ICallContext context, AnalyticsData analytics)
         {
             if (context is null)
             {
@@ -200,7 +97,7 @@ namespace TelteBex
             // context for the same reason.
             await SynchronizationContext;
 
-            LoadHandler loadHandler = GetLoadHandler(context);
+            BaseLoadHandler loadHandler = GetLoadHandler(context);
 
             try
             {

@@ -3,7 +3,6 @@ using AddinInterfaces.Interfaces;
 using AddinManagers;
 using AddinMenu;
 using Talvezo.DotNet.WinUtils;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 using SyncInterfaces.Interfaces;
@@ -15,10 +14,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using AddinInterfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using ValsaNix;
-using SyncInterfaces;
+using DotNetUtils;
 using Office = Microsoft.Office.Core;
 
 namespace RenviVex
@@ -41,6 +37,15 @@ namespace RenviVex
         public bool EnableEvents { get; set; } = true;
 
         #endregion IHostAppEvents
+
+        public void Init()
+        {
+            Application.WindowActivate += Application_WindowActivate;
+            Application.WindowDeactivate += Application_WindowDeactivate;
+            Application.PresentationSave += Application_PresentationSave;
+            Application.PresentationBeforeClose += Application_PresentationBeforeClose;
+            Application.PresentationOpen += Application_PresentationOpen;
+        }
 
         public void End()
         {
@@ -95,9 +100,9 @@ namespace RenviVex
             
             try
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info($"Closing {Pres.FullName}");
+                DotNetUtils.LogHelper.Info($"Closing {Pres.FullName}");
                 ForceInvalidateRibbon();
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("Close after invalidate.");
+                DotNetUtils.LogHelper.Info("Close after invalidate.");
             }
             catch (Exception ex)
             {
@@ -123,7 +128,7 @@ namespace RenviVex
                     IWidgetDataProvider dataProvider = AddinManager.WidgetDataProvider;
                     // Server data is keyed by the presentation's full path, so a presentation
                     // saved under a new path gets a different entry.
-                    Talvezo.DotNet.Models.ServerGeneratedData pres = AddinManager.WidgetDataProvider.GetOrCreateServerData(Pres.FullName);
+                    AddinInterfaces.Models.ManagedFileServerData pres = AddinManager.WidgetDataProvider.GetOrCreateServerData(Pres.FullName);
                     AddinInterfaces.Models.CallContext context = new AddinInterfaces.Models.CallContext(pres, UiContext);
                     context.Cts = cts;
                     // The running-app context is built from the same presentation and path that
@@ -295,6 +300,7 @@ namespace RenviVex
 
         IRibbonUI _ribbonUi;
         IUIContext _uiContext;
+        PowerPointMenuManager _menuManager;
 
         #region Work Block
 

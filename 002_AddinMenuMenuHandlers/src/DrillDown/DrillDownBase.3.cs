@@ -6,9 +6,7 @@ using System.Linq;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -107,7 +105,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
             }
         }
 
-        void RenameAndOrderColumns(DataTable tbl, DrillDownContext drillDownContext, TemplateTable template)
+        void RenameAndOrderColumns(DataTable tbl, DrillDownContext drillDownContext, TemplateTable template = null)
         {
             // If the source data already has a column with this name, a numbered suffix is
             // appended until unique, for example drFileLink_1 when drFileLink and no drFileLink_1

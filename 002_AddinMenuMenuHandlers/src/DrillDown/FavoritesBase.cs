@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using AddinInterfaces.Models;
 using AddinManagers;
 using AddinUI;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using ExcelExtensions;
 
@@ -21,7 +21,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
         {
             foreach (var favorite in FavoriteDrillDowns)
             {
-                listBox.Items.Add(new ControlItem<FavoriteDrillDown>(favorite.DisplayName, favorite));
+                listBox.Items.Add(new Talvezo.DotNet.WinUtils.WinForms.ControlItem<FavoriteDrillDown>(favorite.DisplayName, favorite));
             }
         }
 

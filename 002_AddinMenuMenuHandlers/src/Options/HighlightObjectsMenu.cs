@@ -8,11 +8,11 @@ using AddinInterfaces.Interfaces.Highlight;
 using AddinMenu.MenuHandlers.Reports.Functions;
 using AddinMenu.Properties;
 using AddinAPI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using ExcelExtensions;
+using WinFormsTimer = Talvezo.DotNet.WinUtils.WinForms.WinFormsTimer;
 
 namespace AddinMenu.MenuHandlers.Options
 {

@@ -5,11 +5,10 @@ using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinAPI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 namespace AddinMenu.MenuHandlers.Options
 {

@@ -6,8 +6,7 @@ using AddinMenu.Properties;
 
 using AnalyticsUtils;
 
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 using ExtensionUtils;
@@ -15,6 +14,7 @@ using ExtensionUtils;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 
 namespace AddinMenu.MenuHandlers.Options;
 

@@ -2,13 +2,13 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinManagers;
 using AddinUI;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using WinFormsUtils = Talvezo.DotNet.WinUtils.WinForms.WinFormsUtils;
 
 namespace AddinMenu.MenuHandlers.Publish
 {

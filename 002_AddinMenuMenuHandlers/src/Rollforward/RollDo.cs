@@ -2,7 +2,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinMenu.Properties;
 using Talvezo.DotNet.Models.Constants;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
@@ -114,7 +114,7 @@ namespace AddinMenu.MenuHandlers.Rollforward
             {
                 // Errors are logged and the base tooltip is used, so a failure here cannot break
                 // the ribbon.
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(e, "GetToolTip");
+                DotNetUtils.ExceptionUtils.LogExceptionError(e, "GetToolTip");
             }
             return base.GetToolTip(context);
         }

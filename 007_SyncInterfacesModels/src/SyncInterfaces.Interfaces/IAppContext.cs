@@ -17,7 +17,7 @@ namespace SyncInterfaces.Interfaces {
         string MachineKey { get; }
         string HostName { get; }
         string DeviceType { get; }
-        BaseUrls Urls { get; }
+        Models.Urls Urls { get; }
         IRestClient RestClient { get; }
         ConfigSettings ConfigSettings { get; set; }
         IFilesDao FilesDao { get; }

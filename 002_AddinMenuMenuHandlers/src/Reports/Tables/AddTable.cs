@@ -4,7 +4,7 @@ using AddinInterfaces.Constants;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Services.Interfaces.Backend;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Drawing;
@@ -69,7 +69,7 @@ namespace AddinMenu.MenuHandlers.Reports.Tables
             }
             finally
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("AddTable -> RefreshData -> Ended.");
+                DotNetUtils.LogHelper.Info("AddTable -> RefreshData -> Ended.");
                 Ctrl.UI.EndOperation();
             }
         }

@@ -5,7 +5,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Services.Interfaces.Backend;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Drawing;
@@ -82,7 +82,7 @@ namespace AddinMenu.MenuHandlers.Reports.Tables
             {
                 // Runs after early returns and errors alike, so the operation begun above is
                 // always ended.
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("end EditSelectedTable");
+                DotNetUtils.LogHelper.Info("end EditSelectedTable");
                 Ctrl.UI.EndOperation();
             }
         }
