@@ -33,6 +33,7 @@ namespace LormeVio
         public string PipeName => ConfigurationManager.AppSettings["PipeName"] ?? "LormeVio";
         public string AppStoragePath { get; } = Path.Combine(Path.GetTempPath(), "LormeVio");
         public string CacheDir { get; } = Path.Combine(Path.GetTempPath(), "LormeVio", "cache");
+        public string DrIniFile => SyncFileConfig.IniFileName;
         public string MachineKey => Environment.MachineName;
         public string HostName => Dns.GetHostName();
         public string DeviceType => Environment.OSVersion.Platform.ToString();
