@@ -22,7 +22,7 @@ namespace LormeVio
             ServiceControlAPI = serviceControlAPI;
             MessageHandler = messageHandler;
             Directory.CreateDirectory(CacheDir);
-            Urls = new Urls(ConfigurationManager.AppSettings["ServerUrl"] ?? "http://127.0.0.1:5000/");
+            Urls = new Urls(ConfigurationManager.AppSettings["ServerUrl"] ?? "http://127.0.0.1:5081/");
             RestClient = new RestClient(Urls.Machine);
             FilesDao = new FilesDao(Path.Combine(CacheDir, "..", "files.json"));
         }
