@@ -1389,5 +1389,90 @@ namespace ExcelExtensions
 
             return Fit(i.ToString());
         }
+
+        public static IEnumerable<string> GetAllSheetNames(this Sheets sheets)
+        {
+            return sheets.Cast<object>().Select(s => (string)((dynamic)s).Name).ToList();
+        }
+
+        public static IEnumerable<Worksheet> GetSheetsStartWithString(this Sheets sheets, string prefix)
+        {
+            return sheets.OfType<Worksheet>().Where(s => s.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();
+        }
+
+        /// <summary>Turns full calculation on; answers the value it had, or null when it could not be set.</summary>
+        public static bool? TryForceFullCalculation(this Workbook wb)
+        {
+            try
+            {
+                bool before = wb.ForceFullCalculation;
+                wb.ForceFullCalculation = true;
+                return before;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(TryForceFullCalculation));
+                return null;
+            }
+        }
+
+        public static void TryRestoreForceFullCalculation(this Workbook wb, bool value)
+        {
+            try
+            {
+                wb.ForceFullCalculation = value;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(TryRestoreForceFullCalculation));
+            }
+        }
+
+        public static _Worksheet SafeGetParentSheet(this ListObject listObject)
+        {
+            try
+            {
+                return listObject?.Range.Worksheet;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(SafeGetParentSheet));
+                return null;
+            }
+        }
+
+        public static bool SafeRenameListObject(this ListObject listObject, string name)
+        {
+            try
+            {
+                listObject.Name = name;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(SafeRenameListObject) + " " + name);
+                return false;
+            }
+        }
+
+        public static bool SafeDeleteListObject(this ListObject listObject)
+        {
+            try
+            {
+                listObject.Delete();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(SafeDeleteListObject));
+                return false;
+            }
+        }
+
+        /// <summary>Applies the table's own filters again, so rows changed since are shown or hidden by them.</summary>
+        public static void ReApplyTableFilter(this ListObject listObject)
+        {
+            listObject.ApplyFilterOptions(listObject.GetFilters());
+        }
     }
 }

@@ -31,5 +31,6 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlSpecialCellsValue { xlNumbers = 1, xlTextValues = 2, xlLogical = 4, xlErrors = 16 }
     public enum XlUnderlineStyle { xlUnderlineStyleNone = -4142, xlUnderlineStyleSingle = 2 }
     public enum XlYesNoGuess { xlGuess = 0, xlYes = 1, xlNo = 2 }
+    public enum XlDVType { xlValidateInputOnly = 0, xlValidateWholeNumber = 1, xlValidateDecimal = 2, xlValidateList = 3 }
     public enum XlAutoFillType { xlFillDefault = 0 }
 }

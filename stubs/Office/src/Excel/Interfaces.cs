@@ -78,6 +78,7 @@ namespace Microsoft.Office.Interop.Excel
         bool ReadOnly { get; }
         bool ProtectStructure { get; }
         bool HasPassword { get; }
+        bool ForceFullCalculation { get; set; }
         Connections Connections { get; }
         dynamic SharedWorkspace { get; }
         DocumentProperties CustomDocumentProperties { get; }
@@ -211,6 +212,7 @@ namespace Microsoft.Office.Interop.Excel
         Borders Borders { get; }
         Comment Comment { get; }
         FormatConditions FormatConditions { get; }
+        Validation Validation { get; }
         ListObject ListObject { get; }
         Range DirectPrecedents { get; }
         string get_Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null);
@@ -236,6 +238,15 @@ namespace Microsoft.Office.Interop.Excel
         Comment AddComment(object Text = null);
         dynamic NavigateArrow(object TowardPrecedent = null, object ArrowNumber = null, object LinkNumber = null);
         dynamic ShowPrecedents(object Remove = null);
+    }
+
+    /// <summary>A cell's data validation; reading it where there is none fails, as in Excel.</summary>
+    public interface Validation
+    {
+        dynamic Type { get; }
+        string Formula1 { get; }
+        void Add(XlDVType Type, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null);
+        void Delete();
     }
 
     public interface Areas : IEnumerable

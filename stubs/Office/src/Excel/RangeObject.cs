@@ -521,6 +521,28 @@ namespace Microsoft.Office.Interop.Excel
 
         public FormatConditions FormatConditions => new FormatConditionsObject(this);
 
+        public Validation Validation => new ValidationObject(this);
+
+        /// <summary>Kept in the cells' formats ("Validation.Type", "Validation.Formula1").</summary>
+        private class ValidationObject : Validation
+        {
+            private readonly RangeObject _range;
+            public ValidationObject(RangeObject range) { _range = range; }
+            public dynamic Type => _range.GetProp("Validation.Type") ?? throw Com.Error("Application-defined or object-defined error");
+            public string Formula1 => (string)_range.GetProp("Validation.Formula1");
+
+            public void Add(XlDVType Type, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null)
+            {
+                _range.SetProp("Validation.Type", (int)Type);
+                _range.SetProp("Validation.Formula1", Com.Missing(Formula1) ? null : Convert.ToString(Formula1));
+            }
+
+            public void Delete()
+            {
+                foreach (var k in _range.CellKeys().ToList()) { var c = _range.Sheet.Get(k.r, k.c); c?.Props.Remove("Validation.Type"); c?.Props.Remove("Validation.Formula1"); }
+            }
+        }
+
         public IEnumerator GetEnumerator()
         {
             if (Mode == RangeMode.Rows) return Rects.SelectMany(a => Enumerable.Range(a.R1, a.Rows).Select(r => new RangeObject(Sheet, new Rect(r, a.C1, r, a.C2)))).GetEnumerator();

@@ -41,6 +41,7 @@ namespace Microsoft.Office.Interop.Excel
         public bool ProtectStructure => _protectedWith != null;
         /// <summary>Whether the file is saved with a password to open it (SaveAs Password).</summary>
         public bool HasPassword { get; private set; }
+        public bool ForceFullCalculation { get; set; }
         private string _protectedWith;
 
         public void Protect(object Password = null, object Structure = null, object Windows = null)
