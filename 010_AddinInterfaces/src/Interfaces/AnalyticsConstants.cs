@@ -81,6 +81,62 @@ namespace AddinInterfaces.Interfaces
         /// <summary>
         /// Surface and source of the events the COM add-ins send to product analytics.
         /// </summary>
+        /// <summary>
+        /// Ribbon and menu actions the COM add-in's action map reports; each value is the name in lower case.
+        /// </summary>
+        public static string ACCOUNT_LOG_OUT_OPEN = "account_log_out_open";
+        public static string ACCOUNT_LOG_OUT_OPEN_CONNECT = "account_log_out_open_connect";
+        public static string ADD_NEW_FUNCTION = "add_new_function";
+        public static string ADD_NEW_TABLE = "add_new_table";
+        public static string ADD_PLANNING_MODE = "add_planning_mode";
+        public static string ADD_REFRESH_TRIGGER = "add_refresh_trigger";
+        public static string ADD_TO_INPUT = "add_to_input";
+        public static string APPLY_EXISTING_GLOBAL_FILTER = "apply_existing_global_filter";
+        public static string APPLY_EXISTING_LIST = "apply_existing_list";
+        public static string APPLY_EXISTING_TABLE_FILTER = "apply_existing_table_filter";
+        public static string CLEAN_NAMED_RANGES = "clean_named_ranges";
+        public static string DOWNLOAD_COMPATIBLE_FILE = "download_compatible_file";
+        public static string DRILL_DOWN_CLEAN = "drill_down_clean";
+        public static string DRILL_DOWN_FAVORITE = "drill_down_favorite";
+        public static string DRILL_DOWN_LIST_CONNECT = "drill_down_list_connect";
+        public static string DRILL_DOWN_PIVOT_CONNECT = "drill_down_pivot_connect";
+        public static string DR_CONTROL = "dr_control";
+        public static string EDIT_EXISTING_FUNCTION = "edit_existing_function";
+        public static string EDIT_EXISTING_TABLE = "edit_existing_table";
+        public static string EDIT_PLANNING_MODE = "edit_planning_mode";
+        public static string EDIT_TAG = "edit_tag";
+        public static string EMBEDDED_RANGE_APPLY = "embedded_range_apply";
+        public static string EMBEDDED_RANGE_CREATE = "embedded_range_create";
+        public static string EXPORT_AS_PDF = "export_as_pdf";
+        public static string EXPORT_AS_VALUES = "export_as_values";
+        public static string FILTERS_CLEAR = "filters_clear";
+        public static string FORMULA_BUILDER = "formula_builder";
+        public static string HELP_OPEN = "help_open";
+        public static string HELP_OPEN_CONNECT = "help_open_connect";
+        public static string MANAGE_EMBEDDED_RANGES = "manage_embedded_ranges";
+        public static string MANAGE_REFRESH_TRIGGERS = "manage_refresh_triggers";
+        public static string OPEN_DATE_PICKER = "open_date_picker";
+        public static string OPEN_FUNCTIONS_MANAGEMENT = "open_functions_management";
+        public static string OPEN_GLOBAL_FILTERS_MANAGEMENT = "open_global_filters_management";
+        public static string OPEN_LISTS_MANAGEMENT = "open_lists_management";
+        public static string OPEN_PUBLISH_MANAGEMENT = "open_publish_management";
+        public static string OPEN_REPORT_BUILDER_DYNAMIC_SETTINGS = "open_report_builder_dynamic_settings";
+        public static string OPEN_TABLES_MANAGEMENT = "open_tables_management";
+        public static string OPEN_TABLE_FILTERS_MANAGEMENT = "open_table_filters_management";
+        public static string OPEN_UNIFIED_MANAGE_FILTERS = "open_unified_manage_filters";
+        public static string REFRESH_SELECTED_CELLS = "refresh_selected_cells";
+        public static string REFRESH_SELECTED_CELLS_CONNECT = "refresh_selected_cells_connect";
+        public static string REFRESH_TABLES_FUNCTIONS_DATA_CONNECT = "refresh_tables_functions_data_connect";
+        public static string REFRESH_TABLE_DATA_CONNECT = "refresh_table_data_connect";
+        public static string RELOAD = "reload";
+        public static string RELOAD_CONNECT = "reload_connect";
+        public static string REPORT_BUILDER_OPEN = "report_builder_open";
+        public static string SAVE_DATE_PICKER = "save_date_picker";
+        public static string SETTINGS_OPEN = "settings_open";
+        public static string SHOW_ERRORS_PANE = "show_errors_pane";
+        public static string SUBMIT_DRAFT = "submit_draft";
+        public static string SUBMIT_FILE = "submit_file";
+
         public static string COM_SURFACE = "office_com";
         public static string COM_ADDIN_SOURCE = "com_addin";
 

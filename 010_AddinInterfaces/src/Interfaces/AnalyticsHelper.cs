@@ -9,7 +9,16 @@ namespace AddinInterfaces.Interfaces
         {
             Action = action;
             FileBoxId = context.FileBoxId();
+            UITriggered = context?.UITriggered ?? false;
         }
+
+        /// <summary>
+        /// Whether a user's click started the action (from the call), whether code ran it on its
+        /// own, and where in the UI it was started.
+        /// </summary>
+        public bool UITriggered { get; set; }
+        public bool Programmatic { get; set; }
+        public string EntryPoint { get; set; }
 
         public override string Source => AnalyticsConstants.EXCEL_SOURCE;
     }
