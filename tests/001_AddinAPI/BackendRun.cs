@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using AddinAPI.RunningAppContexts;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Models;
+using Backend;
+using DotNetUtils;
+using Microsoft.Office.Interop.Excel;
+using Moq;
+using SyncInterfaces.Interfaces;
+using SyncInterfaces.Models;
+
+namespace Tests.AddinAPI
+{
+    /// <summary>
+    /// The backend stand-in on a free loopback port, and what the API classes are handed as the add-in
+    /// would hand it: the application context (session, REST client, routes) and the control objects.
+    /// </summary>
+    public sealed class BackendRun : IDisposable
+    {
+        public readonly BackendServer Server;
+        public readonly Mock<IAppContext> App = new Mock<IAppContext>();
+        public readonly ControlObjects Ctrl = new ControlObjects();
+        public readonly global::AddinAPI.API.DataErrorsAPI Errors = new global::AddinAPI.API.DataErrorsAPI();
+
+        static BackendRun() => LogHelper.InitLogger("AddinAPITests", Path.GetTempPath());
+
+        public BackendRun()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Server = new BackendServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+            Server.Start();
+
+            App.SetupGet(a => a.RestClient).Returns(new RestClientEx(Server.BaseAddress));
+            App.SetupProperty(a => a.RequestSettings, new RestRequestSettings { RestRequestTraceFormat = "test-{0}" });
+            App.SetupProperty(a => a.ConfigSettings, new ConfigSettings { SessionId = "s1", Host = Server.BaseAddress });
+            App.SetupGet(a => a.Urls).Returns(new Urls("m", Server.BaseAddress));
+            var ui = new Mock<IUIContext>();
+            ui.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
+            Ctrl.UI = ui.Object;
+            Ctrl.AppContext = App.Object;
+            Ctrl.AddinManager = new Mock<IAddinManager>().Object;
+            Ctrl.DataErrorsTester = new Mock<IDataErrorsTester>().Object;
+            Ctrl.DataErrorsAPI = Errors;
+            Errors.ControlObjects = Ctrl;
+        }
+
+        /// <summary>
+        /// A call on a new workbook of the Excel stand-in, as the add-in starts one.
+        /// </summary>
+        public ICallContext Call()
+        {
+            var excel = new ApplicationClass();
+            var args = new ExcelAppContextArgs(excel) { Document = excel.Workbooks.Add() };
+            args.Sh = ((Workbook)args.Document).Worksheets[1];
+            return new CallContext(new ManagedFileServerData(null) { FilePath = "book.xlsx" }, Ctrl.UI) { RunningApp = args, Cts = new CancellationTokenSource() };
+        }
+
+        public void Dispose() => Server.Dispose();
+    }
+}
