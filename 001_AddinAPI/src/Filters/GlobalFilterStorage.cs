@@ -172,8 +172,8 @@ namespace AddinAPI.Filters
             // Both shared filter buttons and dynamic dimension filter buttons count as shared
             // filter ids.
             return ribbons
-                .Where(rf => rf.RibbonObjectType == Talvezo.DotNet.Models.Ribbons.RibbonObjectType.GlobalFilter ||
-                             rf.RibbonObjectType == Talvezo.DotNet.Models.Ribbons.RibbonObjectType.DynamicDimensionFilter)
+                .Where(rf => rf.RibbonObjectType == RibbonObjectType.globalFilter ||
+                             rf.RibbonObjectType == RibbonObjectType.dynamicDimensionFilter)
                 .Select(rf => rf.Id)
                 .ToList();
         }

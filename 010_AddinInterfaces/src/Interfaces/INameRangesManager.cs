@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace AddinInterfaces.Interfaces
 {
     /// <summary>
@@ -7,5 +9,7 @@ namespace AddinInterfaces.Interfaces
     {
         bool TrySetValue<T>(ICallContext context, string name, T value);
         T GetValue<T>(ICallContext context, string name);
+        bool AddOrUpdateNamedValue(Microsoft.Office.Interop.Excel.Workbook wb, string name, string value);
+        void DeleteNameRanges(Microsoft.Office.Interop.Excel.Workbook wb, IEnumerable<string> names);
     }
 }

@@ -428,6 +428,11 @@ namespace AddinInterfaces.Models.Filters
                     ? null
                     : string.Join("_", this.Select(a => a.CacheKey)).CalculateMD5();
 
+        /// <summary>
+        /// The first filter whose first field is the given template field.
+        /// </summary>
+        public FilterValues FindByFirstTemplateId(int templateId) => this.FirstOrDefault(a => a.Filter?.Fields?.FirstOrDefault()?.Id == templateId);
+
         public FilterValues FindById(int filterId)
         {
             return this.FirstOrDefault(a => a.Filter.Id == filterId);
@@ -463,10 +468,10 @@ namespace AddinInterfaces.Models.Filters
         }
 
         /// <summary>
-        /// Only the first filter with the id is removed; its three named ranges are deleted only
-        /// when requested and an Excel application is available.
+        /// Only the first filter with the id is removed; its three named ranges are deleted, through
+        /// the name manager, only when requested.
         /// </summary>
-        public void RemoveFilter(IRunningAppContextArgs args, int id, bool removeNamedRange)
+        public void RemoveFilter(IRunningAppContextArgs args, int id, bool removeNamedRange, INameRangesManager nameRangesManager)
         {
             var _opFi = this.FirstOrDefault(a => a.Filter.Id == id);
             if (_opFi == null)
@@ -478,8 +483,7 @@ namespace AddinInterfaces.Models.Filters
 
             if (removeNamedRange)
             {
-                var _app = args.App.AsExcelApp();
-                _app?.SafeDeleteNamedRange(_opFi.Filter.NameNamedRange, _opFi.Filter.ValueNamedRange, _opFi.Filter.ControlledNamedRange);
+                nameRangesManager.DeleteNameRanges(args.Document.AsWorkbook(), new[] { _opFi.Filter.NameNamedRange, _opFi.Filter.ValueNamedRange, _opFi.Filter.ControlledNamedRange });
             }
         }
 

@@ -388,7 +388,7 @@ namespace AddinInterfaces.Models.Widgets
             return nv;
         }
 
-        public void RemoveFilter(ICallContext context, int id, IFilterEventsPublisher eventsPublisher)
+        public void RemoveFilter(ICallContext context, int id, IFilterEventsPublisher eventsPublisher, INameRangesManager nameRangesManager)
         {
             var filter = CustomWidgetFilters.FindById(id);
             if (filter == null)
@@ -396,7 +396,7 @@ namespace AddinInterfaces.Models.Widgets
                 LogHelper.Error($"RemoveFilter -> not found {id}");
                 return;
             }
-            CustomWidgetFilters.RemoveFilter(context.RunningApp, id, true);
+            CustomWidgetFilters.RemoveFilter(context.RunningApp, id, true, nameRangesManager);
             // Expects a non-null publisher, unlike AddOrUpdateFilter, which allows null.
             eventsPublisher.RaiseFilterRemoved(context, filter.Filter);
         }
