@@ -45,7 +45,7 @@ namespace AddinAPI.CommonTasks
                 this.Result =
                     await _api.GetDimensionsExternalInfo(new FileInfoModel(Guid.NewGuid().ToString(), context.File), context.Cts.Token);
 
-                if (this.Result != null && DownloadedFileDataHelper.IsValidContext(this.Result))
+                if (this.Result != null && ExternalAppUserActionExtension.IsValidContext(this.Result))
                 {
                     LogHelper.Info($"Result set ok, need to refresh filebox {this.Result.ContextId}, tags {this.Result.Tags.Serialize()}");
                     return true;

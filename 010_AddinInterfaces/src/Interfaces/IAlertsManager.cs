@@ -11,5 +11,10 @@ namespace AddinInterfaces.Interfaces
         void WarnMessage(string msg);
 
         void ErrorMessage(string msg);
+
+        /// <summary>
+        /// With useCancel the user may decline; true when they confirm.
+        /// </summary>
+        bool ErrorMessage(string msg, bool useCancel, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
     }
 }

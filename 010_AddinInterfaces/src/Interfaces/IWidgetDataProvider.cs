@@ -19,6 +19,10 @@ namespace AddinInterfaces.Interfaces
         IFilterStorage GlobalFilterStorage { get; set; }
         IFilterStorage TableFilterStorage { get; set; }
         ManagedFileServerData GetOrCreateServerData(string file);
+        /// <summary>
+        /// Reads the file's widgets, filters and tags from the server again.
+        /// </summary>
+        Task<LoadFileResult> LoadFileDataFromServer(ICallContext context, AnalyticsData analytics = null);
         void SaveFileWidgetFilters(ICallContext context);
         Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, bool newFormula, bool newTable);
         WidgetData GetCachedWidgetData(int id);

@@ -1,0 +1,11 @@
+namespace AddinInterfaces.Models
+{
+    /// <summary>
+    /// A widget's image and the insight text written about it.
+    /// </summary>
+    public class ImageAndInsightTextModel
+    {
+        public byte[] Image { get; set; }
+        public string Text { get; set; }
+    }
+}
