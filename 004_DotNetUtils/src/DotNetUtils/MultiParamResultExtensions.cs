@@ -10,9 +10,9 @@ namespace DotNetUtils
     /// </summary>
     public static class MultiParamResultExtensions
     {
-        public static (T, MultiParamResultHttp) SuccessResult<T>(this T value) => (value, MultiParamResultHttp.CreateSuccess());
+        public static (T item1, MultiParamResultHttp item2) SuccessResult<T>(this T value) => (value, MultiParamResultHttp.CreateSuccess());
 
-        public static (T, MultiParamResultHttp) SuccessResult<T>() => (default(T), MultiParamResultHttp.CreateSuccess());
+        public static (T item1, MultiParamResultHttp item2) SuccessResult<T>() => (default(T), MultiParamResultHttp.CreateSuccess());
 
         public static MultiParamResultHttp ToMultiParamResultHttp(this Exception e) => MultiParamResultHttp.Create(false, e?.Message, 0, e?.GetType().Name);
 
