@@ -72,5 +72,7 @@ namespace AddinAPI.CommonTasks
 
         private readonly IGraphicHighlight _graphicHighlight;
         private readonly IAlertsManager _alerts;
+        private readonly IAddinTasks _addinTasks;
+        private readonly INameRangesManager _NameRangesManager;
     }
 }

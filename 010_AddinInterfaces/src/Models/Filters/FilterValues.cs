@@ -483,7 +483,7 @@ namespace AddinInterfaces.Models.Filters
 
             if (removeNamedRange)
             {
-                nameRangesManager.DeleteNameRanges(args.Document.AsWorkbook(), new[] { _opFi.Filter.NameNamedRange, _opFi.Filter.ValueNamedRange, _opFi.Filter.ControlledNamedRange });
+                nameRangesManager.DeleteNameRanges(args.Document.AsWorkbook(), new HashSet<string> { _opFi.Filter.NameNamedRange, _opFi.Filter.ValueNamedRange, _opFi.Filter.ControlledNamedRange });
             }
         }
 
