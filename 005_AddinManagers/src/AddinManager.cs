@@ -13,10 +13,7 @@ using AddinAPI;
 using AddinAPI.API;
 using AddinAPI.Common;
 using AddinAPI.Urls;
-using AddinInterfaces.Common;
-using AddinInterfaces.HostApps;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Filters;
@@ -24,9 +21,6 @@ using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Managers;
-using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.Ribbons;
-using Talvezo.DotNet.ServerModels;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
@@ -344,6 +338,7 @@ namespace AddinManagers
         public IFilterStorage GlobalFilterStorage { get; set; }
         public IFilterStorage TableFilterStorage { get; set; }
         public IFilters Filters { get; set; }
+        public IDataSelectorStorage DataSelectorStorage { get; set; }
         public IFilesManager FilesManager { get; set; }
         public IRollForwardManager RollForwardManager { get; set; }
         public ConfigSettings ConfigSettings { get; protected set; }

@@ -1,13 +1,12 @@
 using AddinInterfaces.Interfaces;
+using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Models.Widgets;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using AddinInterfaces.Interfaces.EventsSubscriber;
 using AddinInterfaces.Models;
 using SyncInterfaces.Models;
 using AddinInterfaces.Models.Refresh;
-using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Interfaces.Data;
 using AddinInterfaces.Models.DynamicRanges;
 using DotNetUtils;

@@ -1,8 +1,8 @@
 using AddinAPI.Analytics;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Filebox;
+using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;

@@ -1,18 +1,13 @@
-using AddinInterfaces.Enums;
-using AddinInterfaces.Extensions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
-using AddinInterfaces.Models.Widgets.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Talvezo.DotNet.Models.Ribbons;
 using System.Threading;
 using System.Threading.Tasks;
-using AddinInterfaces.Helpers;
 using AddinInterfaces.Models.Performance;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
@@ -43,6 +38,7 @@ namespace AddinManagers.Managers
         /// without a null check.
         /// </summary>
         public ControlObjects ControlObjects { get; set; }
+        public IFilterStorage Storage { get; set; }
         private readonly string _filterAnalyticName;
         private readonly string _listAnalyticName;
 

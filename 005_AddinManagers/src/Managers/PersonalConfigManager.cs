@@ -5,8 +5,6 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Json.ConverterSettings;
-using Talvezo.DotNet.Utils.RestSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyncInterfaces.Interfaces;

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.RestSharp;
 using Newtonsoft.Json;
 using RestSharp;
 using SyncInterfaces.Interfaces;

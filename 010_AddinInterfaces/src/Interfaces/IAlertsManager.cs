@@ -6,9 +6,9 @@ namespace AddinInterfaces.Interfaces
     public interface IAlertsManager
     {
         IResourceManager ResourceManager { get; set; }
-        void InfoMessage(string msg);
+        bool InfoMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
 
-        void WarnMessage(string msg);
+        bool WarnMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
 
         void ErrorMessage(string msg);
     }

@@ -12,15 +12,15 @@ namespace AddinInterfaces.Interfaces
         /// currentVersionId is nullable; refreshAfterTagChange controls a refresh after tag values
         /// change.
         /// </summary>
-        Task<bool> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver, int? currentVersionId, bool refreshAfterTagChange,
-            string password, AnalyticsData analytics);
+        Task<SubmitFileResult> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver, int? currentVersionId, bool refreshAfterTagChange,
+            string password, string scenario, AnalyticsData analytics, bool showInDashboard = true);
 
         Task<bool> ConnectFile(ICallContext context, string password, AnalyticsData analytics);
 
         /// <summary>
         /// Links the open workbook to an existing document by its id.
         /// </summary>
-        Task<bool> ConnectToExisting(ICallContext context, string documentName, int existingDocument, TagsValues tags, string password, AnalyticsData analytics);
+        Task<bool> ConnectToExisting(ICallContext context, string documentName, int existingDocument, TagsValues tags, string password, string scenario, AnalyticsData analytics);
 
         bool IsSyncConnect();
 

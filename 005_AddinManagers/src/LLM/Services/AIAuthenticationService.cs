@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using DotNetUtils;
-using Talvezo.DotNet.Utils.RestSharp;
 using Newtonsoft.Json;
 using RestSharp;
 using SyncInterfaces.Interfaces;
