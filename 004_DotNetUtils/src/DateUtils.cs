@@ -10,6 +10,7 @@ namespace DotNetUtils
     {
         public static readonly TimeSpan Seconds1 = TimeSpan.FromSeconds(1);
         public static readonly TimeSpan Seconds2 = TimeSpan.FromSeconds(2);
+        public static readonly TimeSpan Seconds3 = TimeSpan.FromSeconds(3);
         public static readonly TimeSpan Seconds5 = TimeSpan.FromSeconds(5);
         public static readonly TimeSpan Seconds10 = TimeSpan.FromSeconds(10);
         public const int SecondsInHour = 60 * 60;

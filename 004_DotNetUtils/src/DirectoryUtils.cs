@@ -165,6 +165,15 @@ Synchronize
             return s.ToString();
         }
 
+        /// <summary>
+        /// Deletes the folder with everything under it; a missing folder is left as it is.
+        /// </summary>
+        public static void DeleteDirectoryRecursive(string path)
+        {
+            if (Directory.Exists(path))
+                Directory.Delete(path, true);
+        }
+
         public static string CurrentUserLocalApplicationPath()
         {
             return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); ;

@@ -5,7 +5,7 @@ namespace DotNetUtils
 {
     /// <summary>
     /// Logs an exception through LogHelper with a message and an optional parameter object (as
-    /// JSON); withStackTrace adds the stack trace. Returns the text logged.
+    /// JSON); withStackTrace adds the stack trace, shouldRethrow throws the exception again once logged. Returns the text logged.
     /// </summary>
     public static class ExceptionUtils
     {
@@ -16,17 +16,21 @@ namespace DotNetUtils
             return text;
         }
 
-        public static string LogExceptionWarn(this Exception e, string message = null, object param = null, bool withStackTrace = false)
+        public static string LogExceptionWarn(this Exception e, string message = null, object param = null, bool withStackTrace = false, bool shouldRethrow = false)
         {
             var text = Format(e, message, param, withStackTrace);
             LogHelper.Warn(text);
+            if (shouldRethrow)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
             return text;
         }
 
-        public static string LogExceptionDebug(this Exception e, string message, object param = null, bool withStackTrace = false)
+        public static string LogExceptionDebug(this Exception e, string message, object param = null, bool withStackTrace = false, bool shouldRethrow = false)
         {
             var text = Format(e, message, param, withStackTrace);
             LogHelper.Debug(text);
+            if (shouldRethrow)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
             return text;
         }
 

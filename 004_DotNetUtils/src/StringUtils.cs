@@ -67,6 +67,14 @@ namespace DotNetUtils
         /// ToTitleCase leaves all-uppercase words alone, so the text is lowercased first. "HELLO
         /// WORLD" becomes "Hello World".
         /// </summary>
+        /// <summary>
+        /// The text without one pair of double quotes around it, if it has them.
+        /// </summary>
+        public static string RemoveSurroundingQuotes(this string s)
+        {
+            return s != null && s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"' ? s.Substring(1, s.Length - 2) : s;
+        }
+
         public static string ProperCase(this string s)
         {
             return System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(s.ToLower());

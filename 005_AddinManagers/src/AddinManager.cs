@@ -22,6 +22,8 @@ using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Managers;
 using DotNetUtils;
+using RegistryUtils = Talvezo.DotNet.WinUtils.RegistryUtils;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
@@ -517,7 +519,7 @@ namespace AddinManagers
 
             try
             {
-                _timer.SafeClose();
+                Talvezo.DotNet.WinUtils.WinForms.WinFormsTimer.SafeClose(_timer);
             }
             catch
             {

@@ -5,6 +5,7 @@ using System.Linq;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using DotNetUtils;
+using RegistryUtils = Talvezo.DotNet.WinUtils.RegistryUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
 using Microsoft.Win32;

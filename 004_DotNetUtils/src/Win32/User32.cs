@@ -23,6 +23,21 @@ public static class User32
 	public static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
 	/// <summary>
+	/// True when a top-level window has one of the given titles (false where there is no user32).
+	/// </summary>
+	public static bool IsWindowOpen(System.Collections.Generic.List<string> windowTitles)
+	{
+		try
+		{
+			return windowTitles.Exists(t => !string.IsNullOrEmpty(t) && FindWindow(null, t) != IntPtr.Zero);
+		}
+		catch (DllNotFoundException)
+		{
+			return false;
+		}
+	}
+
+	/// <summary>
 	/// PostMessage only queues the message and returns without waiting for the window to handle it.
 	/// </summary>
 	[DllImport("User32.Dll", CharSet = CharSet.Unicode)]

@@ -8,6 +8,7 @@ using System.Text;
 using AddinInterfaces;
 using AddinInterfaces.Models.Performance;
 using DotNetUtils;
+using Talvezo.DotNet.Utils;
 using Newtonsoft.Json;
 using OpenTelemetry;
 using OpenTelemetry.Exporter;

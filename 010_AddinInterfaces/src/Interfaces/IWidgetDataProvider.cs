@@ -1,6 +1,9 @@
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
+using System.Collections.Generic;
+using AddinInterfaces.Models.Functions;
 using System.Threading.Tasks;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace AddinInterfaces.Interfaces
 {
@@ -15,6 +18,14 @@ namespace AddinInterfaces.Interfaces
         IFilterStorage TableFilterStorage { get; set; }
         ManagedFileServerData GetOrCreateServerData(string file);
         void SaveFileWidgetFilters(ICallContext context);
+        bool IsLoggedIn();
+        void InitProperties(IRunningAppContextArgs args);
+        bool IsVersioned(string fileName);
+        ManagedFileServerData RenameServerData(string oldFileName, string newFileName);
+        Task<bool> HandleDocumentOpen(ICallContext context, AnalyticsData analytics = null);
+        Task<bool> RefreshSchemasAndData(ICallContext context, AnalyticsData analytics = null);
+        Task<bool> GetFunctionPartialData(ICallContext context, Widget widget, FunctionDataQueries queries,
+            AnalyticsData analyticsData, IList<Excel.Range> cellsToRecalc = null);
         Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, bool newFormula, bool newTable);
     }
 }
