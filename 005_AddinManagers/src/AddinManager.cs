@@ -1107,7 +1107,7 @@ namespace AddinManagers
             // The list is built in this order: widget global filters, then the file's global
             // filters, then the filters of this table. Ribbon global filter ids are passed in when
             // the widget filters are collected.
-            var ribbonObjects = GetOrCreateServerData(file).GetRibbonObjectsByType(RibbonObjectType.Global_Filter);
+            var ribbonObjects = GetOrCreateServerData(file).GetRibbonObjectsByType(RibbonObjectType.globalFilter);
             var fileFilers = GlobalFilterStorage.For(file);
             FilterValuesList searchList = null;
             if (moreWidgets != null)

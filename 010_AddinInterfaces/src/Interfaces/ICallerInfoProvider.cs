@@ -13,5 +13,7 @@ namespace AddinInterfaces.Interfaces
         /// defaultValue is the fallback when no cached value is available.
         /// </summary>
         object TryGetCachedValue(object defaultValue);
+
+        void ClearCache();
     }
 }

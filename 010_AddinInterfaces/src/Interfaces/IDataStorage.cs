@@ -20,6 +20,10 @@ namespace AddinInterfaces.Interfaces
 
         FavoriteDrillDowns LoadFavorites(object container);
 
+        Talvezo.DotNet.Models.DatePickerSettings GetDatePickerSettings(object container);
+
+        string GetReportingCurrency(object document);
+
         void SaveRibbonFilters(object container, RibbonFilters ribbonFilters);
 
         /// <summary>

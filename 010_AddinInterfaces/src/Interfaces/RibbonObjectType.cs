@@ -9,6 +9,7 @@ namespace AddinInterfaces.Interfaces
         globalFilter,
         globalFilterV2,
         tableFilter,
-        selectorValue
+        selectorValue,
+        LogicalTemplate
     }
 }

@@ -60,6 +60,12 @@ namespace AddinInterfaces.Models
             }
         }
 
+        /// <summary>
+        /// True when the workbook runs from a web address (not a local file): the add-in writes the
+        /// copy at LocalPath itself.
+        /// </summary>
+        public bool WorkbookCopyNeeded => !string.IsNullOrEmpty(_filePath) && !_filePath.IsLocalFile();
+
         public bool AmIOwner => Document != null && Document.IsOwner;
         public bool CanISubmit => Document != null && Document.CanSubmit;
 

@@ -19,5 +19,17 @@ namespace SyncInterfaces.Models
         public virtual void DoDecode()
         {
         }
+
+        /// <summary>
+        /// The document's id, 0 when the answer has none.
+        /// </summary>
+        public int GetSafeDocumentId() => document?.id ?? 0;
+
+        /// <summary>
+        /// The version's id, 0 when the answer has none (the server refused the upload).
+        /// </summary>
+        public int GetSafeDocumentVersionId() => document_version?.id ?? 0;
+
+        public void DumpStats() => DotNetUtils.LogHelper.Info($"Document id={GetSafeDocumentId()}, version id={GetSafeDocumentVersionId()}");
     }
 }

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
+using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 
@@ -18,6 +20,9 @@ namespace AddinInterfaces.Interfaces.Data
         Task<Widget> AddOrUpdate(ICallContext context, WidgetConfig config);
         Task<Widget> AddOrUpdate(ICallContext context, int id, bool getData, bool ignoreEmptyOrError);
         Task<bool> RefreshData(ICallContext context, bool deleteAndRecalcData, bool refreshPivotsAndConnections, AnalyticsData analytics = null);
+        Task<bool> GetPartialData(ICallContext context, Widget widget, FunctionDataRequest requestParams, AnalyticsData analyticsData,
+            IList<Microsoft.Office.Interop.Excel.Range> cellsToRecalc = null);
+        List<string> GetSheetNamesWithDeletedPublishItems(ICallContext context);
         Task<bool> RefreshData(ICallContext context, bool deleteAndRecalcData, Widgets objects, bool refreshPivotsAndConnections, AnalyticsData analytics = null);
     }
 }

@@ -16,6 +16,15 @@ namespace AddinInterfaces.Models.Functions
         [DataMember(Name = "function_filters")]
         public object FunctionFilters { get; set; }
 
+        [DataMember(Name = "addin_version", EmitDefaultValue = false)]
+        public string AddinVersion { get; set; }
+
+        /// <summary>
+        /// The date picker's value (unix seconds) that relative date frames are counted from.
+        /// </summary>
+        [DataMember(Name = "frame_date_filter_reference_date", EmitDefaultValue = false)]
+        public long? FrameDateFilterReferenceDate { get; set; }
+
         /// <summary>
         /// Keyed by ClientKey, so duplicate client keys throw; Queries must not be null.
         /// </summary>
