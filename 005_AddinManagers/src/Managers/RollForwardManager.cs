@@ -107,7 +107,7 @@ namespace AddinManagers.Managers
                 // The autofill target spans from the original range's top row to the column of the
                 // moved range, so it covers both the source and the new period's cells.
                 var newRange = sheet.Range[sheet.Cells[range.Row, nextRange.Column], range];
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info($"Range is {range.TryGetAddress()}, next is {nextRange.TryGetAddress()}, new is {newRange.TryGetAddress()}");
+                LogHelper.Info($"Range is {range.TryGetAddress()}, next is {nextRange.TryGetAddress()}, new is {newRange.TryGetAddress()}");
                 
                 range.AutoFill(newRange);
                 // The name is repointed only after a successful autofill, so a failed fill leaves

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using DotNetUtils;
 using Newtonsoft.Json;
 using RestSharp;
 using SyncInterfaces.Interfaces;

@@ -15,6 +15,18 @@ namespace ExcelExtensions
         public const string TEXT_FORMAT = "@";
         public const string DECIMAL_FORMAT = "#,##0.00";
 
+        /// <summary>
+        /// The sheet column numbers the range covers, over all its areas.
+        /// </summary>
+        public static HashSet<int> GetUniqueColumns(this Range range)
+        {
+            var columns = new HashSet<int>();
+            foreach (Range area in range.Areas)
+                for (int c = 0; c < area.Columns.Count; c++)
+                    columns.Add(area.Column + c);
+            return columns;
+        }
+
         public static string TryGetAddress(this Range range)
         {
             try

@@ -10,6 +10,8 @@ namespace AddinInterfaces.Models.Performance
     {
         public string FileBoxName { get; set; }
         public string UserName { get; set; }
+        public int DocumentId { get; set; }
+        public int DocumentVersionId { get; set; }
         public RefreshPerformanceSummary Refresh { get; set; } = new RefreshPerformanceSummary();
         public DrillDownPerformanceSummary DrillDown { get; set; } = new DrillDownPerformanceSummary();
     }

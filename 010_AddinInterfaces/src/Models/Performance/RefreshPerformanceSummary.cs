@@ -15,6 +15,8 @@ namespace AddinInterfaces.Models.Performance
         public ExTableRefreshSummaryAggregate ExTablesRefreshSummary { get; set; } = new ExTableRefreshSummaryAggregate();
         public DynamicRangePerformanceSummaryAggregate DynamicRangesRefreshSummary { get; set; } = new DynamicRangePerformanceSummaryAggregate();
         public FunctionPerformanceSummaryAggregate FunctionRefreshSummary { get; set; } = new FunctionPerformanceSummaryAggregate();
+        public ReportPerformanceSummaryAggregate ReportsRefreshSummary { get; set; } = new ReportPerformanceSummaryAggregate();
+        public BudgetPerformanceSummaryAggregate BudgetsRefreshSummary { get; set; } = new BudgetPerformanceSummaryAggregate();
 
         public void Stop()
         {

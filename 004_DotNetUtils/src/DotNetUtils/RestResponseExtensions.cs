@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using System.Net;
+using RestSharp;
+
+namespace DotNetUtils
+{
+    /// <summary>
+    /// Readings of one REST answer, and a dictionary look-up that .NET Framework lacks.
+    /// </summary>
+    public static class RestResponseExtensions
+    {
+        /// <summary>
+        /// A successful answer that carries a body.
+        /// </summary>
+        public static bool HttpIsNonEmptySuccess(this IRestResponse response)
+            => response != null && response.IsSuccessful() && !string.IsNullOrEmpty(response.Content);
+
+        /// <summary>
+        /// False when the server refused the session (401 or 403).
+        /// </summary>
+        public static bool IsAuthenticated(this IRestResponse response)
+            => response == null || (response.StatusCode != HttpStatusCode.Unauthorized && response.StatusCode != HttpStatusCode.Forbidden);
+
+        public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key)
+            => dictionary != null && dictionary.TryGetValue(key, out var value) ? value : default(TValue);
+    }
+}
