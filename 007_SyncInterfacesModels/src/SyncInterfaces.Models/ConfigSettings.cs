@@ -52,8 +52,18 @@ namespace SyncInterfaces.Models {
         public bool IsLoggedAs { get; set; }
         public string OriginalUserEmail { get; set; }
         public string OriginalUserRole { get; set; }
+        /// <summary>
+        /// The AI service's token, got at run time from the backend (not in the session file).
+        /// </summary>
+        public string JwtToken { get; set; }
 
         public bool HasFeatureFlag(string flag) => Features != null && Features.Contains(flag);
+
+        /// <summary>
+        /// A signed-in session: a session id, a user and a server to talk to.
+        /// </summary>
+        public bool IsValidConfig() => !string.IsNullOrWhiteSpace(SessionId) && !string.IsNullOrWhiteSpace(UserName)
+                                       && !(string.IsNullOrWhiteSpace(Host) && string.IsNullOrWhiteSpace(ServerUrl));
 
         public string GetEnvironment() => string.IsNullOrWhiteSpace(Environment) ? "production" : Environment;
     }

@@ -22,6 +22,7 @@ namespace AddinInterfaces.Interfaces
         IDataSelectorStorage DataSelectorStorage { get; set; }
         IFilters Filters { get; set; }
         IDataErrorsAPI DataErrorsAPI { get; set; }
+        TableTemplatesStatuses TableTemplatesStatuses { get; set; }
         bool IsLatestVersion();
 
         bool RunUIApp(string exe);

@@ -62,6 +62,12 @@ namespace AddinInterfaces.Models
         public ICallerInfoProvider CallerInfoProvider { get; set; }
         public IResourceManager RM { get; set; }
         public INameRangesManager NameRangesManager { get; set; }
+        public ICalculationModeSwitcher CalculationModeSwitcher { get; set; }
+        public Interfaces.Repair.IDetachedObjectsEventsPublisher DetachedObjectsEventsPublisher { get; set; }
+        public Interfaces.Repair.IDetachedObjectsEventsSubscriber DetachedObjectsEventsSubscriber { get; set; }
+        public Interfaces.Reports.IReportsManager ReportsManager { get; set; }
+        public Interfaces.Budgets.IBudgetsManager BudgetsManager { get; set; }
+        public Interfaces.Highlight.IHighlightObjectsManager HighlightObjectsManager { get; set; }
     }
 
 }

@@ -1,0 +1,15 @@
+using System;
+using System.Threading.Tasks;
+using AddinInterfaces.Interfaces;
+
+namespace AddinInterfaces.Interfaces.Highlight
+{
+    /// <summary>
+    /// The highlights drawn over the add-in's objects in the document.
+    /// </summary>
+    public interface IHighlightObjectsManager
+    {
+        Task<bool> RefreshHighlights(ICallContext context, Type highlightObjectType = null, string worksheet = null);
+        void End();
+    }
+}

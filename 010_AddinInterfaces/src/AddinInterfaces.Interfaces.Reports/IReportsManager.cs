@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using AddinInterfaces.Interfaces;
+
+namespace AddinInterfaces.Interfaces.Reports
+{
+    /// <summary>
+    /// The workbook's reports.
+    /// </summary>
+    public interface IReportsManager
+    {
+        Task<bool> RefreshReports(ICallContext context, bool refreshWidgets, AnalyticsData analytics = null);
+    }
+}
