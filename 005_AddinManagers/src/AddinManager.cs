@@ -850,7 +850,7 @@ namespace AddinManagers
             string logFile = Path.Combine(AppContext.LogPath, AppContext.LogFileName);
             
             
-            LogHelper.InitLogger(loggerName);
+            LogHelper.InitLogger(loggerName, AppContext.LogPath);
             LogHelper.SetLevel(loggerName, "INFO");
             LogHelper.AddAppender(loggerName, LogHelper.CreateFileAppender("fileAppender", logFile));
 
@@ -1240,7 +1240,7 @@ namespace AddinManagers
         {
             // The install folder is read from the current user's registry for both 32- and 64-bit
             // views. The app is started with the login screen shown.
-            var dir = RegistryUtils.Read3264ValueAsString(RegistryUtils.RegistryHiveExtended.HKEY_CurrentUser,
+            var dir = RegistryUtils.Read3264ValueAsString(RegistryUtils.RegistryHiveExtended.CurrentUser,
                 AppContext.RegPathSyncApp,
                 "InstallDir");
             try
@@ -1249,7 +1249,7 @@ namespace AddinManagers
                 LogHelper.Info($"Application dir from registry {dir}");
                 exe = Path.Combine(dir, exe);
                 LogHelper.Info($"Running {exe}");
-                if (ProcessUtils.RunProcess(exe, "--showLogin=true", true))
+                if (ProcessUtils.RunProcess(exe, "--showLogin=true", true, false))
                 {
                     return true;
                 }

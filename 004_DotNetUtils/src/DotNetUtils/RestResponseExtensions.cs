@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Net;
+using Newtonsoft.Json.Linq;
 using RestSharp;
 
 namespace DotNetUtils
@@ -20,6 +21,29 @@ namespace DotNetUtils
         /// </summary>
         public static bool IsAuthenticated(this IRestResponse response)
             => response == null || (response.StatusCode != HttpStatusCode.Unauthorized && response.StatusCode != HttpStatusCode.Forbidden);
+
+        /// <summary>
+        /// The text the server gave for a refused request: the "message" (or "Message", "error") of a
+        /// JSON body, else the body itself; null when there is none.
+        /// </summary>
+        public static string TryGetUserErrorMessage(this MultiParamResultHttp result)
+        {
+            var body = result?.ErrorMsgHttp?.Trim();
+            if (string.IsNullOrEmpty(body))
+                return null;
+            if (!body.StartsWith("{"))
+                return body;
+            try
+            {
+                var json = JObject.Parse(body);
+                var message = (json["message"] ?? json["Message"] ?? json["error"])?.ToString();
+                return string.IsNullOrWhiteSpace(message) ? body : message;
+            }
+            catch (Newtonsoft.Json.JsonException)
+            {
+                return body;
+            }
+        }
 
         public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key)
             => dictionary != null && dictionary.TryGetValue(key, out var value) ? value : default(TValue);

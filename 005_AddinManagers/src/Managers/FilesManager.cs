@@ -74,7 +74,7 @@ namespace AddinManagers.Managers
                 return;
             }
 
-            ICallContext updatedContext = contextSource.CloneWithNewToken();
+            ICallContext updatedContext = CallContext.CloneWithNewToken(contextSource);
             updatedContext.AppEventSource = ApplicationEvents.SaveAsFile;
             ControlObjects.UI.SynchronizationContext.Post(async (state) =>
             {

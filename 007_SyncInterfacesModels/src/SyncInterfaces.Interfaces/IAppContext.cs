@@ -11,6 +11,14 @@ namespace SyncInterfaces.Interfaces {
         string ApplicationName { get; }
         string ServiceName { get; }
         string Version { get; }
+        System.Version ParsedVersion { get; }
+        string LogPath { get; }
+        string LogFileName { get; }
+        /// <summary>
+        /// The desktop app's key under HKEY_CURRENT_USER (its InstallDir).
+        /// </summary>
+        string RegPathSyncApp { get; }
+        void ShutDown();
         string PipeName { get; }
         string CacheDir { get; }
         string DrIniFile { get; }

@@ -19,7 +19,7 @@ namespace AddinInterfaces.Interfaces
         void CancelTasks();
         void StartMessageFilter(CancellationTokenSource cancellationSource);
         void StopMessageFilter();
-        Task BeginOperation(bool showDialog = true, bool showCancelDialogButton = false, CancellationTokenSource cancellationSource = null, string dialogText = null, bool enableScreenUpdating = false, ICallContext callContext = null);
+        Task BeginOperation(bool waitCursor = true, bool showCancelDialogButton = false, CancellationTokenSource cancellationSource = null, string dialogText = null, bool enableScreenUpdating = false, ICallContext callContext = null);
         void EndOperation();
         void InvalidateRibbon();
         void SetLabelText(string str);

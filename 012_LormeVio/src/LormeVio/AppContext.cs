@@ -30,6 +30,11 @@ namespace LormeVio
         public string ApplicationName => "LormeVio";
         public string ServiceName => "LormeVio";
         public string Version => typeof(AppContext).Assembly.GetName().Version.ToString();
+        public Version ParsedVersion => typeof(AppContext).Assembly.GetName().Version;
+        public string LogPath => Path.GetTempPath();
+        public string LogFileName => "LormeVio";
+        public string RegPathSyncApp => @"Software\" + ApplicationName;
+        public void ShutDown() => DotNetUtils.LogHelper.ShutDown();
         public string PipeName => ConfigurationManager.AppSettings["PipeName"] ?? "LormeVio";
         public string CacheDir { get; } = Path.Combine(Path.GetTempPath(), "LormeVio", "cache");
         public string DrIniFile => SyncFileConfig.IniFileName;
