@@ -22,6 +22,8 @@ namespace AddinInterfaces.Interfaces
         /// </summary>
         Task<bool> ConnectToExisting(ICallContext context, string documentName, int existingDocument, TagsValues tags, string password, string scenario, AnalyticsData analytics);
 
+        void Init();
+
         bool IsSyncConnect();
 
      }
