@@ -4,7 +4,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Collections.Generic;
 using Talvezo.DotNet.Utils;

@@ -8,24 +8,17 @@ using TelteBex.Managers;
 using AddinErrorsManager;
 using AddinExcelMenu;
 using AddinInterfaces;
-using AddinInterfaces.Actions;
 using AddinInterfaces.Models;
 using AddinManagers;
 using AddinMenu;
-using AddinMenu.Managers;
 using AddinMenu.Utils;
 using WELRAREX;
-using WELRAREX.Api;
-using WELRAREX.Objects;
 using Talvezo.DotNet.Infra;
-using Talvezo.DotNet.Infra.Interfaces;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Interface;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
-using Talvezo.DotNet.Utils.Logging;
 
 using ExcelDna.Integration;
 using ExcelExtensions;

@@ -1,5 +1,5 @@
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace TelteBex
 {

@@ -1,6 +1,3 @@
-using AddinErrorManager.PostErrorDelegate;
-using AddinInterfaces.Consts;
-using AddinInterfaces.Enums;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinManagers.Managers;

@@ -7,8 +7,7 @@ using Talvezo.DotNet.Utils;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 namespace TelteBex
 {
     /// <summary>

@@ -1,11 +1,8 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.ExcelConvertor;
 using ExcelExtensions;
 using Talvezo.DotNet.WinUtils;
 using System;

@@ -2,7 +2,7 @@ using AddinInterfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelDna.Integration;
 using System;
 using System.Collections.Concurrent;

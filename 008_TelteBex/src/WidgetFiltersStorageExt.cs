@@ -1,5 +1,4 @@
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Models.Filters;
 using Talvezo.DotNet.Utils.Json;
 using System.Collections.Generic;
 

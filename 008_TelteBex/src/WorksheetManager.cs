@@ -1,10 +1,7 @@
 using AddinInterfaces.Interfaces.NameRanges;
-using AddinInterfaces.Interfaces.WorksheetManager;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
-using ExcelExtensions.NameRanges;
 using Excel = Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;

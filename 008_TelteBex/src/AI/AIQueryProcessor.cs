@@ -5,12 +5,11 @@ using System.Threading.Tasks;
 using TelteBex.Models;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using AddinManagers.LLM.Models;
 using AddinManagers.LLM.Services;
 using AddinManagers.LLM.Providers;
-using Talvezo.DotNet.Utils.Date;
 
 namespace TelteBex.AI
 {

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace TelteBex.AgentChannels

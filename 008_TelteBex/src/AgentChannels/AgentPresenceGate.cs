@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinInterfaces.AgentChannels;
 using System;
 using System.Collections.Generic;

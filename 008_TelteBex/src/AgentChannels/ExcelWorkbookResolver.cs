@@ -1,5 +1,4 @@
 using ExcelDna.Integration;
-using AddinInterfaces.AgentChannels;
 using System;
 using System.Linq;
 using Excel = Microsoft.Office.Interop.Excel;

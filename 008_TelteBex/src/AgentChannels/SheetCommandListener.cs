@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Excel = Microsoft.Office.Interop.Excel;
 using ExcelDna.Integration;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinInterfaces.AgentChannels;
 using AddinInterfaces.AgentChannels.Models;
 using Newtonsoft.Json;

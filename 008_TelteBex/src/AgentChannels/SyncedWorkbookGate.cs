@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace TelteBex.AgentChannels
 {

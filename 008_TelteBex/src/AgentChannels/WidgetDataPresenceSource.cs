@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using SyncInterfaces.Models;

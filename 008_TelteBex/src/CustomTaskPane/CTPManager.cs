@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using AddinInterfaces.Interfaces;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelDna.Integration.CustomUI;
 
 namespace TelteBex.CustomTaskPane

@@ -5,8 +5,7 @@ namespace TelteBex.DatePicker
     using AddinInterfaces.Interfaces;
     using AddinInterfaces.Models;
     using Talvezo.DotNet.Utils;
-    using Talvezo.DotNet.Utils.Date;
-    using Talvezo.DotNet.Utils.Extensions;
+    using DotNetUtils;
     using TalveZo.DotNet.Infra.Abstracts;
     using ExcelExtensions;
     using Microsoft.Office.Interop.Excel;

@@ -1,4 +1,3 @@
-using Talvezo.DotNet.Models.Functions;
 using System.Collections.Generic;
 
 namespace TelteBex.DynamicTables

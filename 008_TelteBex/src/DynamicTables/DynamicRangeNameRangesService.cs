@@ -3,7 +3,7 @@ using AddinInterfaces.Models.DynamicRanges;
 using ExcelExtensions;
 using System.Collections.Generic;
 using System.Linq;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using AddinInterfaces.Interfaces.NameRanges;
 using Microsoft.Office.Interop.Excel;
 

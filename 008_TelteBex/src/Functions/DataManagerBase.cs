@@ -1,8 +1,6 @@
 namespace TelteBex.Functions
 {
-    using TelteBex.Aggregations;
     using AddinInterfaces.Constants;
-    using AddinInterfaces.Events;
     using AddinInterfaces.Helpers;
     using AddinInterfaces.Interfaces;
     using AddinInterfaces.Models;
@@ -10,13 +8,11 @@ namespace TelteBex.Functions
     using AddinInterfaces.Models.Functions;
     using AddinInterfaces.Models.Performance;
     using AddinInterfaces.Models.Widgets;
-    using AddinManagers.API;
     using AddinManagers.Managers;
     using Talvezo.DotNet.Models;
-    using Talvezo.DotNet.Models.Filters;
     using Talvezo.DotNet.ServerModels;
     using Talvezo.DotNet.Utils;
-    using Talvezo.DotNet.Utils.Logging;
+    using DotNetUtils;
     using Talvezo.DotNet.WinUtils;
     using WELRAREX;
     using Microsoft.Office.Interop.Excel;

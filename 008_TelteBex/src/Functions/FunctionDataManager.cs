@@ -1,36 +1,22 @@
-using AddinAPI.EventsAPI.Widget;
 using AddinInterfaces.Extensions;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using AddinInterfaces.Models.Events;
-using AddinInterfaces.Models.Extensions;
 using AddinInterfaces.Models.Functions;
-using AddinInterfaces.Models.Formatting;
-using AddinInterfaces.Models.General;
-using AddinInterfaces.Models.Menu;
 using AddinInterfaces.Models.Metrics;
-using AddinInterfaces.Models.NameRanges;
-using AddinInterfaces.Models.OfflineAnalysis;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Refresh;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Menu;
 using AddinInterfaces.Interfaces.NameRanges;
-using AddinInterfaces.Interfaces.Offline;
 using WELRAREX.FeatureFlags;
 using Talvezo.DotNet.ServerModels;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
 using ExcelExtensions;
-using ExcelExtensions.Extensions;
 using ExcelExtensions.Facade;
 using ExcelExtensions.FeatureFlags;
-using ExcelNumberFormat;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.Dialogs;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Extensions.Logging;
@@ -47,7 +33,6 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
-using ExcelExtensions.Utils;
 
 namespace TelteBex.Functions
 {

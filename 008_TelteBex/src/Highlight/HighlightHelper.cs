@@ -1,7 +1,7 @@
 using AddinInterfaces.Interfaces.Highlight;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Highlight;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;

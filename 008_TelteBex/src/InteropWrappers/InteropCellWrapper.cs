@@ -3,12 +3,8 @@ using System.Drawing;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Models.Styles;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Interface;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 
 namespace TelteBex.InteropWrappers
 {

@@ -8,12 +8,9 @@ using ExcelWorksheet = Microsoft.Office.Interop.Excel.Worksheet;
 using ExcelRange = Microsoft.Office.Interop.Excel.Range;
 using Talvezo.DotNet.Models.ReportBuilder;
 using ExcelExtensions;
-using ExcelExtensions.FormulaParsing;
 using ExcelDna.Integration;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Models.Styles;
-using Talvezo.DotNet.Utils.Interface;
+using DotNetUtils;
 
 namespace TelteBex.InteropWrappers
 {

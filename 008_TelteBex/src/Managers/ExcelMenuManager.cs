@@ -1,18 +1,10 @@
 using System.Windows.Forms;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.AppInstance.Metadata;
 using AddinManagers.Managers;
-using AddinMenu.Managers;
-using AddinMenu.Models.Commands;
 using ExcelExtensions;
 using Microsoft.Office.Core;
 using SyncInterfaces;
-using SyncInterfaces.DataRefresh;
-using SyncInterfaces.Extensions;
-using SyncInterfaces.Menu;
 using SyncInterfaces.Models;
-using SyncInterfaces.Models.RefreshWidget;
-using SyncInterfaces.Models.WorkbookMetadata;
 
 namespace TelteBex.Managers
 {

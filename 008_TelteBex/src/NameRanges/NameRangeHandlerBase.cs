@@ -1,6 +1,6 @@
 using System;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Excel = Microsoft.Office.Interop.Excel;
 using ExcelExtensions;
 

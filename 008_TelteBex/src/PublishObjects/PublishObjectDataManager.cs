@@ -1,7 +1,6 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Data;
 using AddinInterfaces.Interfaces.Highlight;
-using AddinInterfaces.Interfaces.PublishRange;
 using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Connect;
@@ -9,10 +8,7 @@ using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Draw;
 using Talvezo.DotNet.Infra.Constants;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Interface;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
@@ -24,7 +20,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Models.PublishItems;
 using Action = System.Action;
 
 namespace TelteBex.PublishObjects

@@ -2,7 +2,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -5,13 +5,7 @@ using TalveZo.DotNet.Infra.Abstracts;
 using Microsoft.Office.Interop.Excel;
 using ExcelExtensions;
 using Talvezo.DotNet.Utils;
-using TalveZo.DotNet.ExtAccImpl;
-using AddinErros.DotNet.ErrorDefinition;
-using TalveZo.DotNet.Infra.CommonInterfaces;
-using Talvezo.DotNet.Utils.Logging;
-using AddIn.Common;
-using AddinLib.ErrorHandling;
-using AddinAPI.AppLogic.ReportData.Sync.UpstreamReportActionsLogic;
+using DotNetUtils;
 
 
 namespace TelteBex.Reports

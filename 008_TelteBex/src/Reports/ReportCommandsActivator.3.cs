@@ -4,17 +4,12 @@ using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
 using ExcelExtensions;
 using AddinAPI;
-using AddinAPI.Commands;
 
 using TalveZo.DotNet.Infra.Abstracts;
-using TalveZo.DotNet.Infra.Contracts.Reports;
 
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
-using TalveZo.DotNet.Infra.Infos;
+using DotNetUtils;
 
 using Talvezo.DotNet.Utils;
-using TalveZo.DotNet.WinUtils.Utilities;
 using TelteBex;
 namespace TelteBex.Reports
 {

@@ -3,13 +3,13 @@ using System.Linq;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Excel = Microsoft.Office.Interop.Excel;
 using ExcelExtensions;
 
 namespace TelteBex.Reports
 {
-    public partial class ReportCommandsActivator : IReportCommandsActivator<Excel.Workbook>
+    public partial class ReportCommandsActivator : TalveZo.DotNet.Infra.Abstracts.IReportCommandsActivator
         <Excel.Workbook>
     {
         /// <summary>

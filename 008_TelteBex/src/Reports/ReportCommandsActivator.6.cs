@@ -4,13 +4,12 @@ using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Office.Interop.Excel;
-using Talvezo.DotNet.Utils.Logging;
 using Newtonsoft.Json;
 using ExcelDna.Integration;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalveZo.DotNet.Infra.Helpers;
-using Talvezo.DotNet.Infra.Helpers;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
 using ExcelExtensions;
@@ -10,13 +8,9 @@ using Microsoft.Office.Interop.Excel;
 using NumberFormatData = Talvezo.DotNet.Models.NumberFormatData;
 using TalveZoSystemException = Talvezo.DotNet.Utils.TalveZoSystemException;
 using TalveZoCustomerBugException = Talvezo.DotNet.Utils.TalveZoCustomerBugException;
-using Talvezo.DotNet.Models.Styles;
-using Talvezo.DotNet.Infra.Adapters;
 using Talvezo.DotNet.Infra.Abstracts;
-using Talvezo.DotNet.Models.Grouping;
-using Talvezo.DotNet.Infra.Adapters.DataDownloaders;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 // ReSharper disable once CheckNamespace
 namespace TelteBex.Reports

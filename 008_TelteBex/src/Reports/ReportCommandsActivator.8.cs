@@ -1,5 +1,4 @@
 using TalveZo.DotNet.Infra.Abstracts;
-using Talvezo.DotNet.Models.Grouping;
 using Microsoft.Office.Interop.Excel;
 
 namespace TelteBex.Reports

@@ -3,7 +3,7 @@ using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.ServerModels;
 using System;
@@ -11,7 +11,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Extensions;
 
 namespace TelteBex.Reports
 {

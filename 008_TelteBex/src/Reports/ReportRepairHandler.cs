@@ -9,11 +9,10 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Reports;
 using Talvezo.DotNet.Models.ReportBuilder;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using TalveZo.DotNet.Infra.Abstracts;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
-using Talvezo.DotNet.Utils.Extensions;
 
 namespace TelteBex.Reports
 {

@@ -1,8 +1,7 @@
 using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 using System.Collections.Generic;
 using Style = Microsoft.Office.Interop.Excel.Style;

@@ -1,14 +1,12 @@
 using AddinAPI.API;
 using AddinAPI.Urls;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.Reports;
 using Talvezo.DotNet.Models.ReportBuilder;
 using Talvezo.DotNet.Utils;
 using RestSharp;
 using SyncInterfaces.Interfaces;
 using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Reports;
 
 namespace TelteBex.Reports
 {

@@ -1,9 +1,8 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Infra.Helpers;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
