@@ -5,7 +5,6 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Json;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;

@@ -7,7 +7,6 @@ using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
 using System;
 using System.Collections.Generic;
-using Talvezo.DotNet.Utils;
 using AddinInterfaces.Models.ForecastModule;
 using System.Linq;
 using ExcelExtensions;

@@ -19,7 +19,6 @@ using AddinAPI.RunningAppContexts;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
@@ -29,6 +28,7 @@ using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using WorkbookExtensions = ExcelExtensions.WorkbookExtensions;
 using WorkbooksExtensions = ExcelExtensions.WorkbooksExtensions;
+using DotNetUtils.Interfaces;
 
 namespace TelteBex
 {

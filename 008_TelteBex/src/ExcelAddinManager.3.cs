@@ -30,7 +30,6 @@ using Newtonsoft.Json;
 using AddinMenu;
 using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using AddinManagers;
@@ -39,6 +38,8 @@ using AddinManagers.Telemetry;
 using Microsoft.Office.Interop.Excel;
 
 using Path = System.IO.Path;
+using DotNetUtils.Interfaces;
+using AddinMenu.MenuHandlers;
 
 namespace TelteBex
 {

@@ -4,7 +4,6 @@ using AddinInterfaces.Models.Widgets;
 using AddinManagers;
 using AddinManagers.Notifications;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
@@ -12,6 +11,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using DotNetUtils.Interfaces;
 
 namespace TelteBex
 {

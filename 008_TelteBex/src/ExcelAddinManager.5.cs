@@ -5,7 +5,6 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinManagers;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using WELRAREX;
@@ -32,6 +31,7 @@ using System.Timers;
 using System.Web;
 using System.Web.UI;
 using System.Windows.Forms;
+using DotNetUtils.Interfaces;
 
 namespace TelteBex
 {

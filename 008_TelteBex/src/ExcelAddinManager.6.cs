@@ -15,7 +15,6 @@ using AddinMenu.Utils;
 using WELRAREX;
 using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
@@ -29,6 +28,8 @@ using ExcelApp = Microsoft.Office.Interop.Excel.Application;
 using Cursors = System.Windows.Forms.Cursors;
 
 using DataTable = System.Data.DataTable;
+using DotNetUtils.Interfaces;
+using AddinInterfaces.Interfaces;
 
 namespace TelteBex
 {

@@ -19,7 +19,6 @@ using AddinManagers;
 using AddinManagers.Notifications;
 using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using WELRAREX;
@@ -36,6 +35,8 @@ using log4net;
 using EXCEL = Microsoft.Office.Interop.Excel;
 using RestSharp;
 using AddinInterfaces.Models;
+using DotNetUtils.Interfaces;
+using AddinInterfaces.Interfaces;
 
 namespace TelteBex
 {

@@ -6,12 +6,9 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Performance;
 using AddinManagers;
 using AddinManagers.Notifications;
-using Talvezo;
-using Talvezo.DotNet;
 using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.Requests;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;
@@ -39,6 +36,7 @@ using System.Windows;
 using System.Windows.Forms;
 using ExcelExtensions;
 using ExcelExtensions.FeatureFlags;
+using DotNetUtils.Interfaces;
 
 namespace TelteBex
 {

@@ -12,7 +12,6 @@ using System.Net.Security;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.Infra;
@@ -32,6 +31,7 @@ using AddinManagers.Notifications;
 using System.Linq;
 using AddinErrorsManager;
 using RestSharp.Authenticators;
+using DotNetUtils.Interfaces;
 
 namespace TelteBex
 {

@@ -39,7 +39,6 @@ using AddinManagers.Notifications;
 using TalveZo.DotNet.Infra.Abstracts;
 using WELRAREX.FeatureFlags;
 using Talvezo.DotNet.Infra.Constants;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelDna.Integration;
@@ -47,6 +46,7 @@ using ExcelExtensions;
 using ExcelExtensions.FeatureFlags;
 using Microsoft.Office.Interop.Excel;
 using SyncInterfaces.Models;
+using DotNetUtils.Interfaces;
 
 namespace TelteBex
 {

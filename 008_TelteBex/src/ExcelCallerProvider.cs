@@ -1,6 +1,5 @@
 using AddinInterfaces.Interfaces;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils;
 using RestSharp;
 using System;
 using System.Collections.Concurrent;

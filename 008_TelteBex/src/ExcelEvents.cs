@@ -15,7 +15,6 @@ using AddinManagers.OfficeJs;
 using ExcelDna.Integration;
 using ExcelExtensions;
 using ExcelExtensions.FeatureFlags;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Microsoft.Office.Interop.Excel;

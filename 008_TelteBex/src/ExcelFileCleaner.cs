@@ -4,7 +4,6 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 using System;

@@ -20,7 +20,6 @@ using AddinInterfaces.Models.Metrics;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
 using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using ExcelDna.Integration;
 using Newtonsoft.Json;

@@ -13,7 +13,6 @@ using AddinExcelMenu.Helpers;
 using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Interfaces;
 using AddinMenu;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using WELRAREX.FeatureFlags;

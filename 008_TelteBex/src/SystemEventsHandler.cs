@@ -3,7 +3,6 @@ using System.Linq;
 using Excel = Microsoft.Office.Interop.Excel;
 using ExcelDna.Integration;
 
-using Talvezo.DotNet.Utils;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;

@@ -1,6 +1,5 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using ExcelExtensions;

@@ -1,7 +1,6 @@
 using AddinInterfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using ExcelDna.Integration;
 using System;

@@ -1,7 +1,6 @@
 using TelteBex.Functions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using ExcelDna.Integration;
 using ExcelDna.IntelliSense;

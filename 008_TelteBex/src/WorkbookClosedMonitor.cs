@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 using System;
 

@@ -3,8 +3,9 @@ using AddinInterfaces.Interfaces.NameRanges;
 using Talvezo.DotNet.Infra.Abstracts;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
+using AddinInterfaces.Interfaces;
 
 namespace TelteBex.Budgets
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using TelteBex.Reports;
 using AddinInterfaces.Interfaces;

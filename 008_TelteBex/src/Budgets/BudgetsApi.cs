@@ -4,7 +4,7 @@ using AddinAPI.Urls;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using RestSharp;
 using SyncInterfaces.Interfaces;
 

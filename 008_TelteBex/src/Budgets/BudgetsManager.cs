@@ -20,7 +20,6 @@ using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
 using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using ExcelDna.Integration.CustomUI;
 

@@ -4,7 +4,6 @@ namespace TelteBex.DatePicker
     using AddinInterfaces;
     using AddinInterfaces.Interfaces;
     using AddinInterfaces.Models;
-    using Talvezo.DotNet.Utils;
     using DotNetUtils;
     using TalveZo.DotNet.Infra.Abstracts;
     using ExcelExtensions;

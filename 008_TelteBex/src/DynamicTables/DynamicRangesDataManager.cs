@@ -14,7 +14,6 @@ using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.ForecastModule;
 using AddinInterfaces.Models.Functions;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;

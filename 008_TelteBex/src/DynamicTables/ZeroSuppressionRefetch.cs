@@ -6,7 +6,7 @@ namespace TelteBex.DynamicTables
     using AddinInterfaces.Interfaces.Data;
     using AddinInterfaces.Models;
     using AddinInterfaces.Models.Widgets;
-    using Talvezo.DotNet.Utils;
+    using DotNetUtils;
 
     /// <summary>
     /// Forces a fetch of DR function values that zero suppression left unfetched.

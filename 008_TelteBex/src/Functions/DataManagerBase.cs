@@ -11,7 +11,6 @@ namespace TelteBex.Functions
     using AddinManagers.Managers;
     using Talvezo.DotNet.Models;
     using Talvezo.DotNet.ServerModels;
-    using Talvezo.DotNet.Utils;
     using DotNetUtils;
     using Talvezo.DotNet.WinUtils;
     using WELRAREX;

@@ -10,7 +10,6 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.NameRanges;
 using WELRAREX.FeatureFlags;
 using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.Json;
 using ExcelExtensions;

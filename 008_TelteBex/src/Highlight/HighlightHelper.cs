@@ -1,6 +1,5 @@
 using AddinInterfaces.Interfaces.Highlight;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using ExcelExtensions;
 using System;

@@ -2,7 +2,6 @@ using AddinInterfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Highlight;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;

@@ -3,7 +3,6 @@ using System.Drawing;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 
 namespace TelteBex.InteropWrappers
@@ -14,6 +13,7 @@ namespace TelteBex.InteropWrappers
     using Microsoft.Office.Interop.Excel;
 
     using Style = Microsoft.Office.Interop.Excel.Style;
+    using AddinInterfaces.Models;
 
     /// <summary>
     /// Adapts report-building cell operations to Excel interop ranges. Every write goes through

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using Talvezo.DotNet.Infra.Constants;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 

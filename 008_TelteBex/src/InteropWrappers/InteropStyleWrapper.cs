@@ -9,7 +9,6 @@ using ExcelRange = Microsoft.Office.Interop.Excel.Range;
 using Talvezo.DotNet.Models.ReportBuilder;
 using ExcelExtensions;
 using ExcelDna.Integration;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 
 namespace TelteBex.InteropWrappers

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;

@@ -7,7 +7,6 @@ using AddinInterfaces.Models.Connect;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Draw;
 using Talvezo.DotNet.Infra.Constants;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;

@@ -1,7 +1,6 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using System;
 using System.Collections.Generic;

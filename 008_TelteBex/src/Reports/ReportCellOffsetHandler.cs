@@ -1,6 +1,6 @@
 using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using System;

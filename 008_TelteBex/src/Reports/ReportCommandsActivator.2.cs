@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using TalveZo.DotNet.Infra.Abstracts;
 using Microsoft.Office.Interop.Excel;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 
 

@@ -9,7 +9,6 @@ using TalveZo.DotNet.Infra.Abstracts;
 
 using DotNetUtils;
 
-using Talvezo.DotNet.Utils;
 using TelteBex;
 namespace TelteBex.Reports
 {

@@ -6,7 +6,6 @@ using TalveZo.DotNet.Infra.Abstracts;
 using ExcelExtensions;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Microsoft.Extensions.Logging;
 using AddinAPI.Models;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Excel = Microsoft.Office.Interop.Excel;
 using ExcelExtensions;

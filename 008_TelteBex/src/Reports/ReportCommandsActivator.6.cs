@@ -3,7 +3,6 @@ using AddinInterfaces.Models;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using System;
 using System.Collections.Generic;

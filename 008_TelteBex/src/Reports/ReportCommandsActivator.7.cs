@@ -9,7 +9,6 @@ using NumberFormatData = Talvezo.DotNet.Models.NumberFormatData;
 using TalveZoSystemException = Talvezo.DotNet.Utils.TalveZoSystemException;
 using TalveZoCustomerBugException = Talvezo.DotNet.Utils.TalveZoCustomerBugException;
 using Talvezo.DotNet.Infra.Abstracts;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 
 // ReSharper disable once CheckNamespace

@@ -11,7 +11,6 @@ using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using ExcelDna.Integration;
 using Newtonsoft.Json;

@@ -3,7 +3,6 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;

@@ -2,7 +2,6 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.ServerModels;

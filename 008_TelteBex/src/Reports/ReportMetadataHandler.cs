@@ -2,7 +2,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.NameRanges;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;

@@ -8,7 +8,6 @@ using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Reports;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using TalveZo.DotNet.Infra.Abstracts;
 using ExcelExtensions;

@@ -1,6 +1,5 @@
 using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 using System.Collections.Generic;

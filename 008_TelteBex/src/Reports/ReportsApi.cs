@@ -2,7 +2,7 @@ using AddinAPI.API;
 using AddinAPI.Urls;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using RestSharp;
 using SyncInterfaces.Interfaces;
 using System.Threading.Tasks;

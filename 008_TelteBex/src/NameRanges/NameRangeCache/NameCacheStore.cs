@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;

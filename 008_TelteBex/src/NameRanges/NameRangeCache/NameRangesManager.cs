@@ -1,7 +1,6 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
 using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Extensions.Logging;
