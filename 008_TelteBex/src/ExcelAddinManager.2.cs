@@ -267,7 +267,7 @@ namespace TelteBex
                         // auto-suppress decision below, separately from the cancellation check.
                         completed = ControlObjects.NameRangesManager.CleanRefNamesAndPrimeCache(
                             wb, cts.Token,
-                            progressCallback: (done, total) =>
+                            onScanProgress: (done, total) =>
                             {
                                 try
                                 {
@@ -282,7 +282,7 @@ namespace TelteBex
                                     // best-effort UI update; never let it kill the sweep
                                 }
                             },
-                            deleteProgressCallback: (done, total) =>
+                            onDeleteProgress: (done, total) =>
                             {
                                 try
                                 {
