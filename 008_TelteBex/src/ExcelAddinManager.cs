@@ -37,6 +37,7 @@ using AddinManagers;
 using AddinManagers.Managers;
 using AddinManagers.Notifications;
 using TalveZo.DotNet.Infra.Abstracts;
+using TalveZo.DotNet.Infra.Services;
 using WELRAREX.FeatureFlags;
 using Talvezo.DotNet.Infra.Constants;
 using DotNetUtils;

@@ -1,0 +1,9 @@
+using System;
+
+namespace DotNetUtils
+{
+    public class DateService : IDateService
+    {
+        public DateTime GetUtcNow() => DateTime.UtcNow;
+    }
+}

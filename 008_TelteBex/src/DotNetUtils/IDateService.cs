@@ -1,0 +1,9 @@
+using System;
+
+namespace DotNetUtils
+{
+    public interface IDateService
+    {
+        DateTime GetUtcNow();
+    }
+}
