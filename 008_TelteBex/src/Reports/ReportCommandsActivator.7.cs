@@ -208,7 +208,7 @@ namespace TelteBex.Reports
                 if (groupColumnsWithIds == null || !groupColumnsWithIds.Any()) return new List<GroupObjects>();
                     
                return  groupColumnsWithIds
-                    .Select(abstractGroup => abstractGroup)
+                    .Select(abstractGroup => ToGroupObjects(abstractGroup, range, reportId))
                     .Where(gc => gc != null && gc.FromIndex > 0 && gc.ToIndex > 0 && gc.ToIndex > gc.FromIndex)
                     .ToList();
                     

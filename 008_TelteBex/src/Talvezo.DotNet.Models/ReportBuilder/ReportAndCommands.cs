@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+
+namespace Talvezo.DotNet.Models.ReportBuilder
+{
+    /// <summary>
+    /// The server's answer for one report or budget: the commands that bring its range up to date,
+    /// its theme and its row/column layout.
+    /// </summary>
+    public class ReportAndCommands
+    {
+        public int Id { get; set; }
+        /// <summary>"report", or "budegt" for a budget (the token BudgetsManager sets).</summary>
+        public string ReportKind { get; set; }
+        public List<ReportCommand> Commands { get; set; } = new List<ReportCommand>();
+        public ReportBuilderThemeData Theme { get; set; }
+        public List<RowStyle> RowStyles { get; set; }
+        public List<ColumnStyle> ColumnStyles { get; set; }
+        public List<TalveZo.DotNet.Infra.Abstracts.GroupObjectsWithIds> ColumnGroups { get; set; }
+        public ReportUsersCellsData UserCellsCellData { get; set; }
+        public string DesignOption { get; set; }
+        public string CycleName { get; set; }
+        public int? CycleYear { get; set; }
+    }
+
+    /// <summary>
+    /// One command: Type "insert", "delete", "update", "move", "delete_bulk" or "update_styles" on
+    /// Object "row" or "column".
+    /// </summary>
+    public class ReportCommand
+    {
+        public string Type { get; set; }
+        public string Object { get; set; }
+        public string CurrentRefId { get; set; }
+        public string NewRefId { get; set; }
+        public string MoveToRefId { get; set; }
+        public int NumOfObjects { get; set; }
+        public List<ReportBuilderCellData> Cells { get; set; }
+        public List<string> CellStyles { get; set; }
+    }
+}
