@@ -20,6 +20,7 @@ namespace TelteBex
     /// </summary>
     public partial class DrawManager : IDrawManager
     {
+        private readonly DynamicRangeDraw _dynamicRangeDraw;
         public ControlObjects ControlObjects { get; set; }
 
         public DrawManager(DynamicRangeDraw dynamicRangeDraw)

@@ -28,6 +28,7 @@ namespace TelteBex
     [ComVisible(true)]
     public partial class RibbonControllerDr : ExcelRibbon, IDisposable
     {
+        private ExcelMenuManager _menuManager;
         public delegate global::RestSharp.Method MethodResolver();
 
         public delegate string SubmitUrlResolver(int documentId);

@@ -14,6 +14,7 @@ namespace TelteBex.Budgets
     /// </summary>
     public partial class BudgetIdsMigrator : IBudgetIdsMigrator<Workbook>
     {
+        private readonly INameRangesManager _nameRangesManager;
         private readonly IReportNameRangesProvider _reportNameRangesProvider;
         private readonly IBudgetNameRangesProvider _budgetNameRangesProvider;
 

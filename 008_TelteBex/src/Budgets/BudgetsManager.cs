@@ -30,6 +30,7 @@ namespace TelteBex.Budgets
     public partial class BudgetsManager : IBudgetsManager, IRepairObjectsHandler
 
     {
+        private readonly IReportStylesHandler _reportStylesHandler;
         private readonly IBudgetsApi _budgetsApi;
         private readonly IBudgetNameRangesProvider _budgetNameRangeProvider;
         private readonly IBudgetMetadataHandler<Workbook, Worksheet> _budgetMetadataHandler;

@@ -11,6 +11,7 @@ namespace TelteBex.DynamicTables
 {
     public partial class DynamicRangeNameRangesService : IDynamicRangeNameRangesService
     {
+        private readonly INameRangesManager _NameRangesManager;
         private readonly string DynamicRangeFormat;
         private readonly string DynamicRangeFormatPrefixNoSpecificField;
         

@@ -23,6 +23,7 @@ namespace TelteBex.DynamicTables;
 
 public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider, IRepairObjectsHandler
 {
+    private readonly IForecastModuleDesignHandler _forecastModuleDesignHandler;
     private readonly ControlObjects _ctrl;
     private readonly IDynamicRangeNameRangesService _dynamicRangeNameRangesService;
     private readonly Dictionary<(string worksheet, int row), DynamicRangeFunctionStatusData> _rangeCellsDrFunctionStatusMap;

@@ -14,6 +14,7 @@ namespace TelteBex.Highlight
 {
     public partial class HighlightObjectsManager : IHighlightObjectsManager
     {
+        private readonly HighlightHelper _helper;
         /// <summary>
         /// Handlers are keyed by the exact runtime type of the objects they mark. Each type can
         /// have only one handler.

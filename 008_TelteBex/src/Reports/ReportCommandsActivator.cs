@@ -23,6 +23,7 @@ namespace TelteBex.Reports
 {
     public partial class ReportCommandsActivator : IReportCommandsActivator<excel.Workbook>
     {
+        private readonly IReportStylesHandler _reportStylesHandler;
         /// <summary>
         /// Pump the Windows message queue after every this many commands, so a long command list
         /// does not leave Excel unresponsive.

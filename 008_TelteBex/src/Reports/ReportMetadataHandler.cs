@@ -15,6 +15,7 @@ namespace TelteBex.Reports
 {
     public partial class ReportMetadataHandler : IReportMetadataHandler<Workbook, Worksheet>
     {
+        private readonly INameRangesManager _NameRangesManager;
         private readonly IDataStorage _dataStorage;
 
         public ReportMetadataHandler(IDataStorage dataStorage, INameRangesManager NameRangesManager)

@@ -1,4 +1,5 @@
 using Talvezo.DotNet.Infra.Abstracts;
+using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
 using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
@@ -11,7 +12,7 @@ namespace TelteBex.Reports
     /// Finds, creates, updates and deletes the workbook styles that belong to one report, matched
     /// by a "-{reportId}" name suffix.
     /// </summary>
-    public class ReportStylesHandler
+    public class ReportStylesHandler : IReportStylesHandler
     {
         private IStyleWrapper<Workbook, Style> _styleWrapper;
 

@@ -31,6 +31,7 @@ namespace TelteBex.Reports
 {
     public partial class ReportsManager : IReportsManager, IRepairObjectsHandler, IHighlightObjectsHandler
     {
+        private readonly IReportStylesHandler _reportStylesHandler;
         private readonly IReportMetadataHandler<Workbook, Worksheet> _metadataHandler;
         private readonly IReportNameRangesProvider _reportNameRangesProvider;
         private readonly IReportsApi _reportsApi;
