@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Talvezo.DotNet.Models.Functions;
 
 namespace TelteBex.DynamicTables
 {

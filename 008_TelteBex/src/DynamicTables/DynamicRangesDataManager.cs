@@ -18,6 +18,7 @@ using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using WELRAREX.FeatureFlags;
+using Talvezo.DotNet.Models.Functions;
 
 namespace TelteBex.DynamicTables;
 
