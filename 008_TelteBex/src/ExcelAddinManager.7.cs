@@ -145,7 +145,7 @@ namespace TelteBex
                                             // This callback can run off the UI thread, so the
                                             // handler is posted to the synchronization context
                                             // instead of being invoked directly.
-                                            SynchronizationContext.Post((o) => { OnShouldRefreshChanged(serverData, refreshEventArgs); }, null);
+                                            SynchronizationContext.Post((o) => { RaiseFileShouldRefreshChanged(serverData, refreshEventArgs); }, null);
                                         }
                                         catch (Exception ex)
                                         {
