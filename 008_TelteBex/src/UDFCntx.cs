@@ -42,6 +42,11 @@ namespace TelteBex
         public static string _aggType;
 
         /// <summary>
+        /// The widget of the call being evaluated (set from the call's params before its values are read).
+        /// </summary>
+        public static AddinInterfaces.Models.Widgets.Widget _widget;
+
+        /// <summary>
         /// When using totals, the logic is that each total value interection call will have a generated address and name
         /// for the left/top header totals columns. 
         /// </summary>
