@@ -23,7 +23,7 @@ using SyncInterfaces.Interfaces;
 
 namespace TelteBex;
 
-public class ExcelEvents : IHostAppEvents
+public partial class ExcelEvents : IHostAppEvents
 {
     private bool _isSavingAs;
     private WorkbookClosedMonitor _wbClosedMonitor;

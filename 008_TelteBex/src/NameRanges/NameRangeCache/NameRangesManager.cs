@@ -17,7 +17,7 @@ namespace TelteBex.NameRanges.NameRangeCache
     /// Single owner of workbook name-range logic:
     /// cache, handler, safe-execution wrappers, and business logic.
     /// </summary>
-    public class NameRangesManager
+    public class NameRangesManager : INameRangesManager
     {
         private readonly INameRangesHandlerFactory _factory;
         private readonly INameCacheStore _nameCacheStore;
