@@ -16,7 +16,7 @@ namespace TelteBex.AgentChannels
     /// rows, and writes the outbox response and a status for each row when the
     /// dispatcher completes.
     /// </summary>
-    public class SheetCommandListener : ICommandTransport
+    public partial class SheetCommandListener : ICommandTransport
     {
         private const int PollIntervalMs = 250;
         /// <summary>
