@@ -5,6 +5,7 @@ using System.Threading;
 using TelteBex.AI;
 using AddinErrorsManager;
 using AddinInterfaces.Interfaces;
+using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
 using AddinManagers;
 using AddinManagers.Notifications;
@@ -75,5 +76,11 @@ namespace TelteBex
         {
             _app = (Excel.Application)app;
         }
+
+        /// <summary>
+        /// The widgets of one open file; "All" (the only type asked for) gives every one of them.
+        /// </summary>
+        internal Widgets WidgetManager_GetWidgetsByFilenameAndType(ICallContext context, string file, string type) =>
+            Widgets.For(context).GetWidgetsByFileName(file);
     }
 }

@@ -154,6 +154,14 @@ namespace TelteBex.Functions
             }
         }
 
+        /// <summary>
+        /// Called around a data fill of the manager's widgets (the function manager raises its
+        /// before/after refresh events here).
+        /// </summary>
+        protected abstract void BeforeDataFill(ICallContext context, Widgets widgets);
+
+        protected abstract void AfterDataFill(ICallContext context, Widgets widgets);
+
         protected async Task<WidgetsPerformanceInfo> FillWidgetsData(
             ICallContext context, Widgets widgets, bool setLastUpdate, bool recalc)
         {
