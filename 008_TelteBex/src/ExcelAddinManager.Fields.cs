@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using TelteBex.AI;
 using AddinErrorsManager;
 using AddinInterfaces.Interfaces;
@@ -82,5 +83,12 @@ namespace TelteBex
         /// </summary>
         internal Widgets WidgetManager_GetWidgetsByFilenameAndType(ICallContext context, string file, string type) =>
             Widgets.For(context).GetWidgetsByFileName(file);
+
+        /// <summary>
+        /// Excel keeps no per-object refresh (the PowerPoint add-in refreshes one slide): the
+        /// workbook's tables and functions are refreshed.
+        /// </summary>
+        public override Task<bool> RefreshObject(ICallContext context, object o, AnalyticsData analytics = null) =>
+            RefreshTablesAndFunctions(context, analytics);
     }
 }
