@@ -1322,7 +1322,7 @@ namespace TelteBex
 
         public Talvezo.DotNet.Models.DatePickerSettings GetDatePickerSettings(object container)
         {
-            return Load<Talvezo.DotNet.Models.DatePickerSettings>(container.AsWorkbook(), _date_picker_settings);
+            return Load<Talvezo.DotNet.Models.DatePickerSettings>(container.AsWorkbook(), _date_picker_settings, null);
         }
 
         public void SetDatePickerSettings(object container, Talvezo.DotNet.Models.DatePickerSettings settings)
