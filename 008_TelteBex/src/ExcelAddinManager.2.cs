@@ -27,7 +27,6 @@ using ExcelExtensions;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using WorkbookExtensions = ExcelExtensions.WorkbookExtensions;
-using WorkbooksExtensions = ExcelExtensions.WorkbooksExtensions;
 using DotNetUtils.Interfaces;
 
 namespace TelteBex

@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using AddinAPI.Models;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using ExcelDna.Integration;
-using TextAlignment = Talvezo.DotNet.Models.ReportBuilder.TextAlignment;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
 using Worksheet = Microsoft.Office.Interop.Excel.Worksheet;
 using Range = Microsoft.Office.Interop.Excel.Range;
@@ -19,7 +18,6 @@ using NamedRange = Microsoft.Office.Interop.Excel.Name;
 
 using Newtonsoft.Json;
 using System.Windows;
-using SyncErrorCode = Talvezo.DotNet.Exceptions.SyncErrorCode;
 
 namespace TelteBex.Reports
 {

@@ -5,9 +5,6 @@ using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
-using NumberFormatData = Talvezo.DotNet.Models.NumberFormatData;
-using TalveZoSystemException = Talvezo.DotNet.Utils.TalveZoSystemException;
-using TalveZoCustomerBugException = Talvezo.DotNet.Utils.TalveZoCustomerBugException;
 using Talvezo.DotNet.Infra.Abstracts;
 using DotNetUtils;
 
