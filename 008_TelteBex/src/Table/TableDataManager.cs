@@ -17,6 +17,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Talvezo.DotNet.WinUtils;
 
 namespace TelteBex.Table
 {
