@@ -358,7 +358,7 @@ namespace TelteBex
             if (context.AppEventSource == ApplicationEvents.WorkbookOpened ||
                 context.AppEventSource == ApplicationEvents.ManagedFileStartupRefresh)
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info($"FinalizeRefresh -> StopMessageFilter {context.FilePath}");
+                DotNetUtils.LogHelper.Info($"FinalizeRefresh -> StopMessageFilter {context.FilePath}");
                 UiContext.StopMessageFilter();
             }
 
@@ -433,7 +433,7 @@ namespace TelteBex
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Warn(
+                DotNetUtils.LogHelper.Warn(
                     $"RaiseRefreshEnded failed: {ex.GetType().Name} StackTrace={ex.StackTrace}");
             }
         }
@@ -697,7 +697,7 @@ namespace TelteBex
         {
             if (!HasAddinFunctionPermission())
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info(
+                DotNetUtils.LogHelper.Info(
                     $"TryAddMissingObject skipped - function-insert permission not granted. file={context.FilePath} name={item.Name} operator={item.Operator} siteId={item.SiteId}");
                 return null;
             }

@@ -81,7 +81,7 @@ namespace TelteBex.DatePicker
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Error($"{this.GetType().Name}.{nameof(ClearDatePickerValue)} - {ex.GetType().Name}");
+                DotNetUtils.LogHelper.Error($"{this.GetType().Name}.{nameof(ClearDatePickerValue)} - {ex.GetType().Name}");
                 return false;
             }
         }

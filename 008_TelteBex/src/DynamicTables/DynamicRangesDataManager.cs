@@ -168,7 +168,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
 
             if (dynamicRangeSchema == null || !res.Success)
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Warn($"DynamicRangesDataManager --> Repair dynamic range fail to clone for id {schema.Id}, " +
+                DotNetUtils.LogHelper.Warn($"DynamicRangesDataManager --> Repair dynamic range fail to clone for id {schema.Id}, " +
                                                               "keeping named ranges. " + DescribeCloneFailure(res));
                 return false;
             }
@@ -239,7 +239,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
 
     public async Task CreateDynamicRange(ICallContext context, DynamicRangeSchema schema, SelectedRange listRange, SelectedRange formulaRange, bool shouldRefresh = true)
     {
-        Talvezo.DotNet.Utils.Logging.LogHelper.Info($"DynamicRange Create -> Start drawing range id={schema.Id}, name={schema.Name}, listRange={listRange?.Range}, formulaRange={formulaRange?.Range}");
+        DotNetUtils.LogHelper.Info($"DynamicRange Create -> Start drawing range id={schema.Id}, name={schema.Name}, listRange={listRange?.Range}, formulaRange={formulaRange?.Range}");
 
         try
         {
@@ -247,7 +247,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
             if (listRange != null && !listRange.Range.IsNullOrEmpty())
             {
                 _ctrl.Draw.CreateDynamicRange(context, schema, listRange, formulaRange);
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info($"DynamicRange Create -> Done drawing range id={schema.Id}");
+                DotNetUtils.LogHelper.Info($"DynamicRange Create -> Done drawing range id={schema.Id}");
 
                 if (shouldRefresh)
                 {
@@ -258,7 +258,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
             }
             else
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Warn($"CreateDynamicRange cannot create dynamic range");
+                DotNetUtils.LogHelper.Warn($"CreateDynamicRange cannot create dynamic range");
             }
         }
         catch (Exception ex)
@@ -522,7 +522,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
         if (schemaToDelete == null)
         {
             var msg = $"Delete Dynamic Range -> id {schemaId} not found.";
-            Talvezo.DotNet.Utils.Logging.LogHelper.Error(msg);
+            DotNetUtils.LogHelper.Error(msg);
             // With forceDelete the method goes on even when the schema is unknown. That way stored
             // metadata, drawn ranges and names still get cleaned up.
             if (!forceDelete)
@@ -821,7 +821,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
 
     public async Task<(DynamicRangeSchema dynamicRangeSchema, MultiParamResultHttp httpResult)> Add(ICallContext context, DynamicRangeSchema dynamicRangeSchema, AnalyticsData analytics = null)
     {
-        Talvezo.DotNet.Utils.Logging.LogHelper.Info($"DynamicRange Add -> Start adding range id={dynamicRangeSchema.Id}, name={dynamicRangeSchema.Name}");
+        DotNetUtils.LogHelper.Info($"DynamicRange Add -> Start adding range id={dynamicRangeSchema.Id}, name={dynamicRangeSchema.Name}");
 
         // Names must be unique within the file's cached schemas.
         if (For(context).GetByName(dynamicRangeSchema.Name) != null)
@@ -832,7 +832,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
         await _ctrl.UI.SynchronizationContext;
         For(context).Add(dynamicRangeSchema);
         DynamicRangeAdded?.Invoke(context, dynamicRangeSchema);
-        Talvezo.DotNet.Utils.Logging.LogHelper.Info($"DynamicRange Add -> Done adding range id={dynamicRangeSchema.Id}");
+        DotNetUtils.LogHelper.Info($"DynamicRange Add -> Done adding range id={dynamicRangeSchema.Id}");
         return MultiParamResultExtensions.SuccessResult<DynamicRangeSchema>(dynamicRangeSchema);
     }
 
@@ -841,7 +841,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
                                                                                                       SelectedRange listRange,
                                                                                                       SelectedRange formulaRange)
     {
-        Talvezo.DotNet.Utils.Logging.LogHelper.Info($"DynamicRange Clone -> Start cloning range id={dynamicRangeSchema.Id}");
+        DotNetUtils.LogHelper.Info($"DynamicRange Clone -> Start cloning range id={dynamicRangeSchema.Id}");
 
         var schemaIdsToClone = new List<int>() { dynamicRangeSchema.Id };
         var (schemasFromClone, res) = await _ctrl.DynamicRangesAPI.CloneSchemas(context, schemaIdsToClone,
@@ -860,7 +860,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
 
         var res1 = await HandleNewSchema(context, schemasFromClone[0], listRange, formulaRange, oldMetadata, dynamicRangeSchema.ForecastModuleSchema, true);
 
-        Talvezo.DotNet.Utils.Logging.LogHelper.Info($"DynamicRange Clone -> Done cloning range sourceId={dynamicRangeSchema.Id}, newId={res1.dynamicRangeSchema?.Id}");
+        DotNetUtils.LogHelper.Info($"DynamicRange Clone -> Done cloning range sourceId={dynamicRangeSchema.Id}, newId={res1.dynamicRangeSchema?.Id}");
 
         return res1;
     }
@@ -895,7 +895,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
             AdditionalData = oldMetadata?.AdditionalData
         }))
         {
-            Talvezo.DotNet.Utils.Logging.LogHelper.Error(
+            DotNetUtils.LogHelper.Error(
                 $"HandleNewSchema -> index write failed for id={newSchema.Id}, rolling back");
             For(context).Remove(newSchema);
             // A schema created on the server for this call is deleted there again, so a failed
@@ -908,7 +908,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
                     await context.UI.SynchronizationContext;
                     if (!deleted)
                     {
-                        Talvezo.DotNet.Utils.Logging.LogHelper.Error(
+                        DotNetUtils.LogHelper.Error(
                             $"HandleNewSchema -> rollback could not delete schema id={newSchema.Id} from the server");
                     }
                 }
@@ -951,7 +951,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
 
     public async Task<(DynamicRangeSchema dynamicRangeSchema, MultiParamResultHttp httpResult)> Rename(ICallContext context, DynamicRangeSchema schema, string newName, AnalyticsData analytics)
     {
-        Talvezo.DotNet.Utils.Logging.LogHelper.Info($"DynamicRange Rename -> Start renaming range id={schema.Id}, from={schema.Name}, to={newName}");
+        DotNetUtils.LogHelper.Info($"DynamicRange Rename -> Start renaming range id={schema.Id}, from={schema.Name}, to={newName}");
 
         var oldName = schema.Name;
 
@@ -995,7 +995,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
             DynamicRangeUpdated?.Invoke(context, result.Item1, new DynamicRangeSchemaUpdatedArgs()
             { OldName = oldName });
 
-            Talvezo.DotNet.Utils.Logging.LogHelper.Info($"DynamicRange Rename -> Done renaming range id={schema.Id}, newName={result.Item1.Name}");
+            DotNetUtils.LogHelper.Info($"DynamicRange Rename -> Done renaming range id={schema.Id}, newName={result.Item1.Name}");
             return MultiParamResultExtensions.SuccessResult<DynamicRangeSchema>(result.Item1);
         }
 
@@ -1043,7 +1043,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
             return;
         }
 
-        Talvezo.DotNet.Utils.Logging.LogHelper.Info($"{GetType().Name}.{nameof(PrepareDataForZeroSuppression)}, schemaId = {schemaId}");
+        DotNetUtils.LogHelper.Info($"{GetType().Name}.{nameof(PrepareDataForZeroSuppression)}, schemaId = {schemaId}");
 
         var app = context.RunningApp.App.AsExcelApp();
 
@@ -1098,7 +1098,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
                 }
                 catch
                 {
-                    Talvezo.DotNet.Utils.Logging.LogHelper.Error(
+                    DotNetUtils.LogHelper.Error(
                         $"{GetType().Name}.{nameof(PrepareDataForZeroSuppression)} - Failed for cell = {cellAddress}");
                 }
             }

@@ -69,7 +69,7 @@ namespace TelteBex.DynamicTables
                 return false;
             }
 
-            Talvezo.DotNet.Utils.Logging.LogHelper.Info($"Zero suppression left DR function values unfetched -> fetching (functions={functions.Count})");
+            DotNetUtils.LogHelper.Info($"Zero suppression left DR function values unfetched -> fetching (functions={functions.Count})");
 
             // Returning true only after the fetch completes tells the caller the view holds new
             // values to export.

@@ -68,7 +68,7 @@ namespace TelteBex.Reports
                     // A column without a name is logged and skipped; the rest are still processed.
                     if (string.IsNullOrWhiteSpace(columnNamedRange))
                     {
-                        Talvezo.DotNet.Utils.Logging.LogHelper.Warn($@"{GetType().Name}.AdjustNameRangesAfterRowsToStart - could get column named range, reportId = {reportId}, column = {col}");
+                        DotNetUtils.LogHelper.Warn($@"{GetType().Name}.AdjustNameRangesAfterRowsToStart - could get column named range, reportId = {reportId}, column = {col}");
                         continue;
                     }
 
@@ -80,7 +80,7 @@ namespace TelteBex.Reports
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(ex, $@"{GetType().Name}.{nameof(AdjustNameRangesAfterRowsToStart)}");
+                DotNetUtils.ExceptionUtils.LogExceptionError(ex, $@"{GetType().Name}.{nameof(AdjustNameRangesAfterRowsToStart)}");
                 return false;
             }
 
@@ -147,7 +147,7 @@ namespace TelteBex.Reports
                 /// can't move the report's header column (not nessasry - additional check to - code below supports it)
                 if (reportFirstColumn.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] == source.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1])
                 {
-                    Talvezo.DotNet.Utils.Logging.LogHelper.Error($@"{GetType().Name}.MoveBulkColumns - command does not support cutting report's first column");
+                    DotNetUtils.LogHelper.Error($@"{GetType().Name}.MoveBulkColumns - command does not support cutting report's first column");
                     return false;
                 }
 
@@ -176,7 +176,7 @@ namespace TelteBex.Reports
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(ex, $@"{GetType().Name}.MoveBulkColumns");
+                DotNetUtils.ExceptionUtils.LogExceptionError(ex, $@"{GetType().Name}.MoveBulkColumns");
                 return false;
             }
         }
@@ -205,7 +205,7 @@ namespace TelteBex.Reports
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(ex, $@"{GetType().Name}.MoveBulkColumnsToStartOfReport");
+                DotNetUtils.ExceptionUtils.LogExceptionError(ex, $@"{GetType().Name}.MoveBulkColumnsToStartOfReport");
                 return false;
             }
 
