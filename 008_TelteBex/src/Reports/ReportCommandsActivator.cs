@@ -16,7 +16,6 @@ using ExcelDna.Integration;
 using Newtonsoft.Json;
 using excel = Microsoft.Office.Interop.Excel;
 using static TelteBex.Reports.ReportCommandsFunctions.CustomGroupingFlows;
-using static Talvezo.DotNet.Models.Styles.ReportStylesProperties;
 using Talvezo.DotNet.WinUtils;
 
 namespace TelteBex.Reports
