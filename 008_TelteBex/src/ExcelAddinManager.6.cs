@@ -173,7 +173,7 @@ namespace TelteBex
         /// checked after each server call, so a cancelled load returns whatever schemas were
         /// collected so far.
         /// </summary>
-        private async Task<WidgetSchemas> GetWidgetSchemasAsync(ICallContext context, WidgetType allConfigs)
+        internal async Task<WidgetSchemas> GetWidgetSchemasAsync(ICallContext context, WidgetConfigs allConfigs)
         {
             WidgetSchemas ws = new WidgetSchemas();
 

@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Talvezo.DotNet.WinUtils;
 using Application = Microsoft.Office.Interop.Excel.Application;
 
 namespace TelteBex
@@ -146,6 +147,28 @@ namespace TelteBex
             _controlObjects.CachedSettingsManager.SetIsUsingCachedValuesForDrFunctions(_context.FilePath, false);
             _controlObjects.CallerInfoProvider.ClearCache();
             _controlObjects.WP.Widgets.For(_context).GetWidgetsByFileName(_context.FilePath).ForceRecalc(_context, true);
+        }
+
+        /// <summary>
+        /// Loads the file's functions and tables into the managers from the server's schemas
+        /// (between OnBegin and OnEnd, whose recalculation shows their values), hands the backend
+        /// schemas to onBackendSchemas and returns them.
+        /// </summary>
+        public async Task<WidgetSchemas> LoadTablesAndFunctionsToView(WidgetConfigs allConfigs, Action<WidgetSchemas> onBackendSchemas)
+        {
+            await OnBegin();
+            try
+            {
+                var manager = (ExcelAddinManager)_controlObjects.AddinManager;
+                var schemas = await manager.GetWidgetSchemasAsync(_context, allConfigs).ConfigureAwait(false);
+                await manager.SynchronizationContext;
+                onBackendSchemas?.Invoke(schemas);
+                return schemas;
+            }
+            finally
+            {
+                OnEnd();
+            }
         }
     }
     public class OpenLoadHandler : BaseLoadHandler
