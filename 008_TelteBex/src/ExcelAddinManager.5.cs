@@ -8,7 +8,6 @@ using AddinManagers;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using WELRAREX;
-using ZaldeNia;
 using ExcelExtensions;
 using log4net;
 using Microsoft.Extensions.Logging;
