@@ -6,7 +6,7 @@ namespace TelteBex
     {
         /// <summary>
         /// Attaches the handlers to Excel's application events, starts the closed-workbook monitor
-        /// and claims the workbooks that were already open when the add-in loaded.
+        /// and then claims the workbooks that were already open when the add-in loaded.
         /// </summary>
         public void Init()
         {
@@ -21,7 +21,9 @@ namespace TelteBex
             _wbClosedMonitor = new WorkbookClosedMonitor(Application, ControlObjects.NameRangesManager);
             _wbClosedMonitor.WorkbookClosed += _wbClosedMonitor_WorkbookClosed;
 
-            BootstrapAlreadyOpenWorkbooks();
+            // Posted, so the workbooks already open are claimed once the add-in manager has
+            // finished its own Init (this runs early in it, before the data managers exist).
+            ControlObjects.UI.SynchronizationContext.Post(_ => BootstrapAlreadyOpenWorkbooks(), null);
         }
     }
 }
