@@ -112,6 +112,14 @@ namespace Microsoft.Office.Interop.Excel
                 if (more is RangeObject r) result = RangeObject.Intersect(result, r);
             return result;
         }
+
+        /// <summary>The areas of all the ranges, which must stand on one sheet.</summary>
+        public Range Union(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null, object Arg5 = null, object Arg6 = null, object Arg7 = null, object Arg8 = null, object Arg9 = null, object Arg10 = null, object Arg11 = null, object Arg12 = null, object Arg13 = null, object Arg14 = null, object Arg15 = null, object Arg16 = null, object Arg17 = null, object Arg18 = null, object Arg19 = null, object Arg20 = null, object Arg21 = null, object Arg22 = null, object Arg23 = null, object Arg24 = null, object Arg25 = null, object Arg26 = null, object Arg27 = null, object Arg28 = null, object Arg29 = null, object Arg30 = null)
+        {
+            var ranges = new object[] { Arg1, Arg2, Arg3, Arg4, Arg5, Arg6, Arg7, Arg8, Arg9, Arg10, Arg11, Arg12, Arg13, Arg14, Arg15, Arg16, Arg17, Arg18, Arg19, Arg20, Arg21, Arg22, Arg23, Arg24, Arg25, Arg26, Arg27, Arg28, Arg29, Arg30 }.OfType<RangeObject>().ToList();
+            if (ranges.Select(r => r.Sheet).Distinct().Count() != 1) throw Com.Error("Method 'Union' of object '_Application' failed");
+            return new RangeObject(ranges[0].Sheet, ranges.SelectMany(r => r.Rects).ToList());
+        }
     }
 
     /// <summary>The error values Excel keeps in cells (as the interop assembly returns them).</summary>

@@ -95,6 +95,8 @@ namespace Microsoft.Office.Interop.Excel
         ListRows ListRows { get; }
         bool ShowTotals { get; set; }
         dynamic TableStyle { get; set; }
+        AutoFilter AutoFilter { get; }
+        Sort Sort { get; }
         void Resize(Range Range);
         void Delete();
     }
@@ -207,7 +209,7 @@ namespace Microsoft.Office.Interop.Excel
         public IEnumerator GetEnumerator() => _sheet.ShapeList.ToList().GetEnumerator();
     }
 
-    public class ShapeObject : Shape, FillFormat, LineFormat, ColorFormat, TextFrame, Characters
+    public class ShapeObject : Shape, TextFrame, Characters
     {
         private readonly WorksheetClass _sheet;
         public ShapeObject(WorksheetClass sheet, string name, MsoShapeType type) { _sheet = sheet; Name = name; Type = type; }
@@ -221,8 +223,8 @@ namespace Microsoft.Office.Interop.Excel
         public bool Locked { get; set; } = true;
         public MsoTriState LockAspectRatio { get; set; } = MsoTriState.msoFalse;
         public string Title { get; set; } = "";
-        public FillFormat Fill => this;
-        public LineFormat Line => this;
+        public FillFormat Fill { get; } = new FillObject();
+        public LineFormat Line { get; } = new LineObject();
         public TextFrame TextFrame => this;
         /// <summary>The cell under the shape's top left corner.</summary>
         public Range TopLeftCell => new RangeObject(_sheet, new Rect(_sheet.RowAt(Top), _sheet.ColumnAt(Left), _sheet.RowAt(Top), _sheet.ColumnAt(Left)));
@@ -230,18 +232,26 @@ namespace Microsoft.Office.Interop.Excel
         public Chart Chart => null;
         public void Delete() => _sheet.ShapeList.Remove(this);
 
-        MsoTriState FillFormat.Visible { get; set; } = MsoTriState.msoTrue;
+        public Characters Characters(object Start = null, object Length = null) => this;
+        public string Text { get; set; } = "";
+    }
+
+    public class FillObject : FillFormat
+    {
+        public MsoTriState Visible { get; set; } = MsoTriState.msoTrue;
         public MsoTriState TextureTile { get; set; } = MsoTriState.msoFalse;
         /// <summary>The picture file the shape is filled with.</summary>
         public string Picture { get; private set; }
         public void UserPicture(string PictureFile) => Picture = PictureFile;
-        MsoTriState LineFormat.Visible { get; set; } = MsoTriState.msoTrue;
+    }
+
+    public class LineObject : LineFormat, ColorFormat
+    {
+        public MsoTriState Visible { get; set; } = MsoTriState.msoTrue;
         public MsoLineDashStyle DashStyle { get; set; } = MsoLineDashStyle.msoLineSolid;
         public float Weight { get; set; } = 0.75f;
         public ColorFormat ForeColor => this;
         public int RGB { get; set; }
-        public Characters Characters(object Start = null, object Length = null) => this;
-        public string Text { get; set; } = "";
     }
 
     public class ListObjectsObject : ListObjects
@@ -282,7 +292,11 @@ namespace Microsoft.Office.Interop.Excel
         private readonly WorksheetClass _sheet;
         internal RangeObject Area;
 
-        public ListObjectObject(WorksheetClass sheet, string name, Rect area) { _sheet = sheet; Name = name; Area = new RangeObject(sheet, area); }
+        public ListObjectObject(WorksheetClass sheet, string name, Rect area) { _sheet = sheet; Name = name; Area = new RangeObject(sheet, area); Filter = new TableFilterObject(this); }
+
+        internal readonly TableFilterObject Filter;
+        public AutoFilter AutoFilter => Filter;
+        public Sort Sort => Filter;
 
         private Rect A => Area.Rects[0];
         public string Name { get; set; }
@@ -296,7 +310,8 @@ namespace Microsoft.Office.Interop.Excel
         public void Resize(Range Range) => Area = new RangeObject(_sheet, ((RangeObject)Range).Rects[0]);
         public void Delete() { Area.Clear(); _sheet.Tables.Remove(this); }
 
-        int ListColumns.Count => A.Columns;
+        /// <summary>The number of columns (ListColumns.Count).</summary>
+        public int Count => A.Columns;
 
         /// <summary>A column by position, or by its header text.</summary>
         public ListColumn this[object Index]
@@ -330,7 +345,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public IEnumerator GetEnumerator() => Enumerable.Range(1, A.Columns).Select(i => new Column(this, i)).GetEnumerator();
 
-        private class Rows : ListRows
+        public class Rows : ListRows
         {
             private readonly ListObjectObject _t;
             public Rows(ListObjectObject t) { _t = t; }
@@ -352,7 +367,7 @@ namespace Microsoft.Office.Interop.Excel
             public IEnumerator GetEnumerator() => Enumerable.Range(1, Count).Select(i => new Row(_t, i)).GetEnumerator();
         }
 
-        private class Column : ListColumn
+        public class Column : ListColumn
         {
             private readonly ListObjectObject _t;
             public Column(ListObjectObject t, int index) { _t = t; Index = index; }
@@ -369,7 +384,7 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        private class Row : ListRow
+        public class Row : ListRow
         {
             private readonly ListObjectObject _t;
             public Row(ListObjectObject t, int index) { _t = t; Index = index; }
@@ -459,7 +474,7 @@ namespace Microsoft.Office.Interop.Excel
             return field;
         }
 
-        private class Field : PivotField
+        public class Field : PivotField
         {
             public Field(string name) { Name = name; }
             public string Name { get; }
@@ -483,15 +498,22 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     /// <summary>A chart placed on a sheet (by the host program); nothing is drawn.</summary>
-    public class ChartObjectObject : ChartObject, Chart
+    public class ChartObjectObject : ChartObject
     {
         private readonly WorksheetClass _sheet;
-        public ChartObjectObject(WorksheetClass sheet, string name) { _sheet = sheet; Name = name; }
+        public ChartObjectObject(WorksheetClass sheet, string name) { _sheet = sheet; Name = name; Chart = new ChartClass(this); }
         public string Name { get; set; }
-        public Chart Chart => this;
-        dynamic ChartObject.Parent => _sheet;
-        dynamic Chart.Parent => this;
+        public Chart Chart { get; }
+        public dynamic Parent => _sheet;
         public dynamic Activate() { _sheet.Activate(); return true; }
         public dynamic Select(object Replace = null) => Activate();
+    }
+
+    public class ChartClass : Chart
+    {
+        private readonly ChartObjectObject _holder;
+        public ChartClass(ChartObjectObject holder) { _holder = holder; }
+        public string Name => _holder.Name;
+        public dynamic Parent => _holder;
     }
 }

@@ -441,6 +441,15 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
+        /// <summary>Filters the column Field (1-based) of the table the range is in by the criteria; without a field, shows every row.</summary>
+        public dynamic AutoFilter(object Field = null, object Criteria1 = null, object Operator = null, object Criteria2 = null, object VisibleDropDown = null)
+        {
+            var table = (ListObjectObject)ListObject ?? throw Com.Error("AutoFilter method of Range class failed");
+            if (Com.Missing(Field)) table.Filter.ShowAllData();
+            else table.Filter.SetFilter(Convert.ToInt32(Field), Criteria1, Operator, Criteria2);
+            return true;
+        }
+
         /// <summary>Widens the columns to their longest text (one unit a character).</summary>
         public dynamic AutoFit()
         {
@@ -524,7 +533,7 @@ namespace Microsoft.Office.Interop.Excel
         public Validation Validation => new ValidationObject(this);
 
         /// <summary>Kept in the cells' formats ("Validation.Type", "Validation.Formula1").</summary>
-        private class ValidationObject : Validation
+        public class ValidationObject : Validation
         {
             private readonly RangeObject _range;
             public ValidationObject(RangeObject range) { _range = range; }

@@ -276,7 +276,8 @@ namespace Microsoft.Office.Interop.PowerPoint
             set { _slide = (SlideClass)value; Selected.Clear(); }
         }
 
-        int Presentations.Count => List.Count;
+        /// <summary>The number of presentations (Presentations.Count).</summary>
+        public int Count => List.Count;
 
         public Presentation Add(MsoTriState WithWindow = MsoTriState.msoTrue)
         {
@@ -372,7 +373,8 @@ namespace Microsoft.Office.Interop.PowerPoint
             if (App.Active == this) App.Activate(App.List.LastOrDefault());
         }
 
-        int Slides.Count => SlideList.Count;
+        /// <summary>The number of slides (Slides.Count).</summary>
+        public int Count => SlideList.Count;
         public Slide this[object Index] => SlideList.ElementAtOrDefault(Convert.ToInt32(Index) - 1) ?? throw new System.Runtime.InteropServices.COMException("Slides (unknown member) : Integer out of range.");
 
         public Slide Add(int Index, int Layout)
@@ -384,7 +386,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public IEnumerator GetEnumerator() => SlideList.ToList().GetEnumerator();
 
-        private class XmlParts : CustomXMLParts
+        public class XmlParts : CustomXMLParts
         {
             private readonly List<XmlPart> _parts = new List<XmlPart>();
             public int Count => _parts.Count;
@@ -399,7 +401,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             public IEnumerator GetEnumerator() => _parts.ToList().GetEnumerator();
         }
 
-        private class XmlPart : CustomXMLPart
+        public class XmlPart : CustomXMLPart
         {
             private readonly List<XmlPart> _owner;
             public XmlPart(List<XmlPart> owner, string xml) { _owner = owner; XML = xml; }
@@ -442,7 +444,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public IEnumerator GetEnumerator() => ShapeList.ToList().GetEnumerator();
     }
 
-    public class ShapeClass : Shape, TextFrame, TextRange, FillFormat, LineFormat
+    public class ShapeClass : Shape, TextFrame, TextRange
     {
         private readonly SlideClass _slide;
         public ShapeClass(SlideClass slide, int id, string name, MsoShapeType type) { _slide = slide; Id = id; Name = name; Type = type; }
@@ -459,8 +461,8 @@ namespace Microsoft.Office.Interop.PowerPoint
         public Tags Tags { get; } = new TagsObject();
         public TextFrame TextFrame => this;
         public MsoTriState HasTextFrame => MsoTriState.msoTrue;
-        public FillFormat Fill => this;
-        public LineFormat Line => this;
+        public FillFormat Fill { get; } = new FillObject();
+        public LineFormat Line { get; } = new LineObject();
         /// <summary>No chart is made by this stand-in: reading it fails as on a shape without one.</summary>
         public MsoTriState HasChart => MsoTriState.msoFalse;
         public Chart Chart => throw new System.Runtime.InteropServices.COMException("This member can only be accessed for a chart object.");
@@ -480,12 +482,20 @@ namespace Microsoft.Office.Interop.PowerPoint
         public string Text { get; set; } = "";
         public Font Font { get; } = new FontObject();
 
-        MsoTriState FillFormat.Visible { get; set; } = MsoTriState.msoTrue;
+    }
+
+    public class FillObject : FillFormat
+    {
+        public MsoTriState Visible { get; set; } = MsoTriState.msoTrue;
         public MsoTriState TextureTile { get; set; } = MsoTriState.msoFalse;
         /// <summary>The picture file the shape is filled with.</summary>
         public string Picture { get; private set; }
         public void UserPicture(string PictureFile) => Picture = PictureFile;
-        MsoTriState LineFormat.Visible { get; set; } = MsoTriState.msoTrue;
+    }
+
+    public class LineObject : LineFormat
+    {
+        public MsoTriState Visible { get; set; } = MsoTriState.msoTrue;
         public MsoLineDashStyle DashStyle { get; set; } = MsoLineDashStyle.msoLineSolid;
         public float Weight { get; set; } = 0.75f;
         public ColorFormat ForeColor { get; } = new FontObject();
