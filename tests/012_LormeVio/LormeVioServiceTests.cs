@@ -82,7 +82,8 @@ namespace Tests.LormeVio
         public JObject Send(NotifyMessageType type, string data, NotifyMessageType replyType)
         {
             Client.WriteString(JsonConvert.SerializeObject(new {Id = Guid.NewGuid().ToString(), MessageType = type.ToString(), Data = data}));
-            while (Replies.TryTake(out var reply, TimeSpan.FromSeconds(20)))
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (Replies.TryTake(out var reply, deadline - DateTime.UtcNow > TimeSpan.Zero ? deadline - DateTime.UtcNow : TimeSpan.Zero))
                 if ((string) reply["MessageType"] == replyType.ToString())
                     return reply;
             throw new TimeoutException("no " + replyType);
