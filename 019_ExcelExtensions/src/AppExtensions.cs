@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelDna.Integration;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 using static ExcelExtensions.RangeExtensions;
 
@@ -702,7 +700,7 @@ namespace ExcelExtensions
             }
         }
 
-        public static void SafeDeleteNamedRange(this Application app, string[] namedRanges)
+        public static void SafeDeleteNamedRange(this Application app, params string[] namedRanges)
         {
             try
             {
@@ -725,7 +723,7 @@ namespace ExcelExtensions
         {
             try
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("SafeDeleteNamedRange " + namedRange);
+                LogHelper.Info("SafeDeleteNamedRange " + namedRange);
 
                 var n = app.GetNamedRange(namedRange);
 
@@ -773,7 +771,7 @@ namespace ExcelExtensions
         {
             try
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("SafeRenameNamedRange old=" + oldNamedRange + " new=" +
+                LogHelper.Info("SafeRenameNamedRange old=" + oldNamedRange + " new=" +
                                                                newNamedRange);
 
                 var n = app.GetNamedRange(oldNamedRange);

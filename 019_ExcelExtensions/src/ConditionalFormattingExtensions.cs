@@ -1,6 +1,5 @@
 using System;
-using Talvezo.DotNet.Utils;
-using Microsoft.Extensions.Logging;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 
 namespace ExcelExtensions

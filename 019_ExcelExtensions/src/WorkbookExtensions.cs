@@ -1,10 +1,6 @@
 using CommonExcelObjects;
-using Talvezo.DotNet.Infra.Helpers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelDna.Integration;
-using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 using Talvezo.DotNet.WinUtils;
 using System;
@@ -1354,6 +1350,129 @@ namespace ExcelExtensions
                     ExceptionUtils.LogExceptionError(ex);
                 }
             }
+        }
+
+        public static bool SafeDeleteObjectByName(this ListObjects listObjects, string name)
+        {
+            try
+            {
+                var lo = listObjects.GetListObjectByName(name);
+                lo?.Delete();
+                return lo != null;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, "SafeDeleteObjectByName " + name);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A sheet name not yet taken: <paramref name="baseName"/> itself, or with a number after it
+        /// (from 1) when it is taken or <paramref name="addCounter"/> asks for one; cut to Excel's 31
+        /// characters.
+        /// </summary>
+        public static string GetNextSheetName(this Sheets sheets, string baseName, bool addCounter = false)
+        {
+            var taken = new HashSet<string>(sheets.Cast<object>().Select(s => (string)((dynamic)s).Name), StringComparer.OrdinalIgnoreCase);
+            string Fit(string suffix) => (baseName.Length + suffix.Length > 31 ? baseName.Substring(0, 31 - suffix.Length) : baseName) + suffix;
+            if (!addCounter && !taken.Contains(Fit("")))
+            {
+                return Fit("");
+            }
+
+            int i = 1;
+            while (taken.Contains(Fit(i.ToString())))
+            {
+                i++;
+            }
+
+            return Fit(i.ToString());
+        }
+
+        public static IEnumerable<string> GetAllSheetNames(this Sheets sheets)
+        {
+            return sheets.Cast<object>().Select(s => (string)((dynamic)s).Name).ToList();
+        }
+
+        public static IEnumerable<Worksheet> GetSheetsStartWithString(this Sheets sheets, string prefix)
+        {
+            return sheets.OfType<Worksheet>().Where(s => s.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();
+        }
+
+        /// <summary>Turns full calculation on; answers the value it had, or null when it could not be set.</summary>
+        public static bool? TryForceFullCalculation(this Workbook wb)
+        {
+            try
+            {
+                bool before = wb.ForceFullCalculation;
+                wb.ForceFullCalculation = true;
+                return before;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(TryForceFullCalculation));
+                return null;
+            }
+        }
+
+        public static void TryRestoreForceFullCalculation(this Workbook wb, bool value)
+        {
+            try
+            {
+                wb.ForceFullCalculation = value;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(TryRestoreForceFullCalculation));
+            }
+        }
+
+        public static _Worksheet SafeGetParentSheet(this ListObject listObject)
+        {
+            try
+            {
+                return listObject?.Range.Worksheet;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(SafeGetParentSheet));
+                return null;
+            }
+        }
+
+        public static bool SafeRenameListObject(this ListObject listObject, string name)
+        {
+            try
+            {
+                listObject.Name = name;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(SafeRenameListObject) + " " + name);
+                return false;
+            }
+        }
+
+        public static bool SafeDeleteListObject(this ListObject listObject)
+        {
+            try
+            {
+                listObject.Delete();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(SafeDeleteListObject));
+                return false;
+            }
+        }
+
+        /// <summary>Applies the table's own filters again, so rows changed since are shown or hidden by them.</summary>
+        public static void ReApplyTableFilter(this ListObject listObject)
+        {
+            listObject.ApplyFilterOptions(listObject.GetFilters());
         }
     }
 }

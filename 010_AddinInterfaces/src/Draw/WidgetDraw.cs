@@ -17,7 +17,7 @@ namespace AddinInterfaces.Draw
     public abstract class WidgetDraw
     {
         protected readonly IUIContext _ui;
-        protected readonly ICustomFunctions _csf;
+        protected readonly ICustomFunctions _customFunctions;
         protected readonly IRunningAppContextArgs _contextArgs;
         protected readonly IAddinTasks _tasks;
         protected readonly IDataStorage _storage;
@@ -45,7 +45,7 @@ namespace AddinInterfaces.Draw
         protected WidgetDraw(IUIContext ui, ICustomFunctions csf, IRunningAppContextArgs contextArgs, IAddinTasks tasks, IDataStorage storage, bool newFormula)
         {
             _ui = ui;
-            _csf = csf;
+            _customFunctions = csf;
             _contextArgs = contextArgs;
             _tasks = tasks;
             _storage = storage;
@@ -173,8 +173,9 @@ namespace AddinInterfaces.Draw
         }
 
         /// <summary>
-        /// The renderer for a widget: a pivot report unless it is a table, else the table renderer
-        /// of its table version (WidgetDrawOldTable is built directly for old table-mode widgets).
+        /// The renderer for a widget: a pivot report unless it is a new table, else the table
+        /// renderer of its table version. Create is not told whether a widget is an old table-mode
+        /// one, so it never picks WidgetDrawOldTable.
         /// </summary>
         public static WidgetDraw Create(IUIContext ui, ICustomFunctions csf, IRunningAppContextArgs contextArgs, IAddinTasks tasks, IDataStorage storage,
             INameRangesManager nameRangesManager, bool newFormula, bool newTable, TableVersion tableVersion)

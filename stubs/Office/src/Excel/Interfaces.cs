@@ -46,10 +46,12 @@ namespace Microsoft.Office.Interop.Excel
         string Version { get; }
         Workbooks Workbooks { get; }
         Sheets Worksheets { get; }
+        Indexed<Range> Range { get; }
         dynamic Evaluate(object Name);
         dynamic GetSaveAsFilename(object InitialFilename = null, object FileFilter = null, object FilterIndex = null, object Title = null, object ButtonText = null);
-        Range Intersect(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null);
+        Range Intersect(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null, object Arg5 = null, object Arg6 = null, object Arg7 = null, object Arg8 = null, object Arg9 = null, object Arg10 = null, object Arg11 = null, object Arg12 = null, object Arg13 = null, object Arg14 = null, object Arg15 = null, object Arg16 = null, object Arg17 = null, object Arg18 = null, object Arg19 = null, object Arg20 = null, object Arg21 = null, object Arg22 = null, object Arg23 = null, object Arg24 = null, object Arg25 = null, object Arg26 = null, object Arg27 = null, object Arg28 = null, object Arg29 = null, object Arg30 = null);
         void SendKeys(object Keys, object Wait = null);
+        Range Union(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null, object Arg5 = null, object Arg6 = null, object Arg7 = null, object Arg8 = null, object Arg9 = null, object Arg10 = null, object Arg11 = null, object Arg12 = null, object Arg13 = null, object Arg14 = null, object Arg15 = null, object Arg16 = null, object Arg17 = null, object Arg18 = null, object Arg19 = null, object Arg20 = null, object Arg21 = null, object Arg22 = null, object Arg23 = null, object Arg24 = null, object Arg25 = null, object Arg26 = null, object Arg27 = null, object Arg28 = null, object Arg29 = null, object Arg30 = null);
     }
 
     public interface Application : _Application, AppEvents_Event { }
@@ -76,10 +78,14 @@ namespace Microsoft.Office.Interop.Excel
         bool Saved { get; set; }
         bool ReadOnly { get; }
         bool ProtectStructure { get; }
-        dynamic Connections { get; }
+        bool HasPassword { get; }
+        bool ForceFullCalculation { get; set; }
+        Connections Connections { get; }
         dynamic SharedWorkspace { get; }
         DocumentProperties CustomDocumentProperties { get; }
         void Activate();
+        void Protect(object Password = null, object Structure = null, object Windows = null);
+        void Unprotect(object Password = null);
         void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null);
         void Save();
         void SaveAs(object Filename = null, object FileFormat = null, object Password = null, object WriteResPassword = null, object ReadOnlyRecommended = null, object CreateBackup = null, XlSaveAsAccessMode AccessMode = XlSaveAsAccessMode.xlNoChange, object ConflictResolution = null, object AddToMru = null, object TextCodepage = null, object TextVisualLayout = null, object Local = null);
@@ -90,6 +96,17 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     public interface Workbook : _Workbook { }
+
+    public interface Connections : IEnumerable
+    {
+        int Count { get; }
+    }
+
+    public interface WorkbookConnection
+    {
+        string Name { get; }
+        void Refresh();
+    }
 
     public interface Sheets : IEnumerable
     {
@@ -104,6 +121,8 @@ namespace Microsoft.Office.Interop.Excel
         Application Application { get; }
         dynamic Parent { get; }
         string Name { get; set; }
+        string CodeName { get; }
+        Tab Tab { get; }
         int Index { get; }
         XlSheetVisibility Visible { get; set; }
         Range Cells { get; }
@@ -111,6 +130,7 @@ namespace Microsoft.Office.Interop.Excel
         Range Columns { get; }
         Range UsedRange { get; }
         Indexed<Range> Range { get; }
+        Range this[object Cell1, object Cell2] { get; }
         Names Names { get; }
         Shapes Shapes { get; }
         ListObjects ListObjects { get; }
@@ -136,13 +156,18 @@ namespace Microsoft.Office.Interop.Excel
 
     public interface Worksheet : _Worksheet { }
 
+    public interface Tab
+    {
+        dynamic Color { get; set; }
+    }
+
     public interface Range : IEnumerable
     {
         Application Application { get; }
         dynamic Parent { get; }
         Worksheet Worksheet { get; }
         [System.Runtime.CompilerServices.IndexerName("_Default")]
-        dynamic this[object RowIndex, object ColumnIndex = null] { get; }
+        dynamic this[object RowIndex, object ColumnIndex = null] { get; set; }
         Indexed<object> Item { get; }
         Range MergeArea { get; }
         int Row { get; }
@@ -157,6 +182,7 @@ namespace Microsoft.Office.Interop.Excel
         Areas Areas { get; }
         Address Address { get; }
         Indexed<Range> Offset { get; }
+        Range get_Offset(object RowOffset = null, object ColumnOffset = null);
         Indexed<Range> Resize { get; }
         Indexed<Range> Range { get; }
         dynamic Value { get; set; }
@@ -187,6 +213,7 @@ namespace Microsoft.Office.Interop.Excel
         Borders Borders { get; }
         Comment Comment { get; }
         FormatConditions FormatConditions { get; }
+        Validation Validation { get; }
         ListObject ListObject { get; }
         Range DirectPrecedents { get; }
         string get_Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null);
@@ -207,11 +234,21 @@ namespace Microsoft.Office.Interop.Excel
         dynamic AutoFill(Range Destination, XlAutoFillType Type = XlAutoFillType.xlFillDefault);
         Range Find(object What, object After = null, object LookIn = null, object LookAt = null, object SearchOrder = null, XlSearchDirection SearchDirection = XlSearchDirection.xlNext, object MatchCase = null, object MatchByte = null, object SearchFormat = null);
         Range FindNext(object After = null);
+        dynamic AutoFilter(object Field = null, object Criteria1 = null, object Operator = null, object Criteria2 = null, object VisibleDropDown = null);
         dynamic AutoFit();
         Range SpecialCells(XlCellType Type, object Value = null);
         Comment AddComment(object Text = null);
         dynamic NavigateArrow(object TowardPrecedent = null, object ArrowNumber = null, object LinkNumber = null);
         dynamic ShowPrecedents(object Remove = null);
+    }
+
+    /// <summary>A cell's data validation; reading it where there is none fails, as in Excel.</summary>
+    public interface Validation
+    {
+        dynamic Type { get; }
+        string Formula1 { get; }
+        void Add(XlDVType Type, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null);
+        void Delete();
     }
 
     public interface Areas : IEnumerable

@@ -91,6 +91,11 @@ namespace Microsoft.Office.Interop.Excel
                 int j = ColumnIndex is string col ? Rect.ColumnNumber(col) : Convert.ToInt32(ColumnIndex);
                 return Cell(First.R1 + i - 1, First.C1 + j - 1);
             }
+            set
+            {
+                // range.Cells[r, c] = v writes the value of that cell
+                ((Range)this[RowIndex, ColumnIndex]).Value = value;
+            }
         }
 
         public Indexed<object> Item => new Indexed<object>((r, c) => this[r, c]);
@@ -113,6 +118,7 @@ namespace Microsoft.Office.Interop.Excel
             int dr = Com.Missing(r) ? 0 : Convert.ToInt32(r), dc = Com.Missing(c) ? 0 : Convert.ToInt32(c);
             return new RangeObject(Sheet, Rects.Select(a => new Rect(a.R1 + dr, a.C1 + dc, a.R2 + dr, a.C2 + dc)).ToList(), Mode);
         });
+        public Range get_Offset(object RowOffset = null, object ColumnOffset = null) => Offset[RowOffset, ColumnOffset];
         public Indexed<Range> Resize => new Indexed<Range>((r, c) =>
         {
             int rows = Com.Missing(r) ? First.Rows : Convert.ToInt32(r), cols = Com.Missing(c) ? First.Columns : Convert.ToInt32(c);
@@ -435,6 +441,15 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
+        /// <summary>Filters the column Field (1-based) of the table the range is in by the criteria; without a field, shows every row.</summary>
+        public dynamic AutoFilter(object Field = null, object Criteria1 = null, object Operator = null, object Criteria2 = null, object VisibleDropDown = null)
+        {
+            var table = (ListObjectObject)ListObject ?? throw Com.Error("AutoFilter method of Range class failed");
+            if (Com.Missing(Field)) table.Filter.ShowAllData();
+            else table.Filter.SetFilter(Convert.ToInt32(Field), Criteria1, Operator, Criteria2);
+            return true;
+        }
+
         /// <summary>Widens the columns to their longest text (one unit a character).</summary>
         public dynamic AutoFit()
         {
@@ -467,9 +482,9 @@ namespace Microsoft.Office.Interop.Excel
 
         // ---- precedents: the references written in the formula text
 
-        private static readonly Regex RefPattern = new Regex(@"(?:('(?:[^']|'')+'|[A-Za-z_][\w.]*)!)?(\$?[A-Za-z]{1,3}\$?\d+(?::\$?[A-Za-z]{1,3}\$?\d+)?)");
+        private static readonly Regex RefPattern = new Regex(@"(?<![\w.])(?:('(?:[^']|'')+'|[A-Za-z_][\w.]*)!)?(\$?[A-Za-z]{1,3}\$?\d+(?::\$?[A-Za-z]{1,3}\$?\d+)?)(?![\w.(!])");
 
-        private List<RangeObject> Precedents()
+        internal List<RangeObject> Precedents()
         {
             var formula = Sheet.Get(First.R1, First.C1)?.Formula;
             if (formula == null) return new List<RangeObject>();
@@ -514,6 +529,28 @@ namespace Microsoft.Office.Interop.Excel
         public ListObject ListObject => Sheet.Tables.FirstOrDefault(t => t.Area.First.Contains(First.R1, First.C1));
 
         public FormatConditions FormatConditions => new FormatConditionsObject(this);
+
+        public Validation Validation => new ValidationObject(this);
+
+        /// <summary>Kept in the cells' formats ("Validation.Type", "Validation.Formula1").</summary>
+        public class ValidationObject : Validation
+        {
+            private readonly RangeObject _range;
+            public ValidationObject(RangeObject range) { _range = range; }
+            public dynamic Type => _range.GetProp("Validation.Type") ?? throw Com.Error("Application-defined or object-defined error");
+            public string Formula1 => (string)_range.GetProp("Validation.Formula1");
+
+            public void Add(XlDVType Type, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null)
+            {
+                _range.SetProp("Validation.Type", (int)Type);
+                _range.SetProp("Validation.Formula1", Com.Missing(Formula1) ? null : Convert.ToString(Formula1));
+            }
+
+            public void Delete()
+            {
+                foreach (var k in _range.CellKeys().ToList()) { var c = _range.Sheet.Get(k.r, k.c); c?.Props.Remove("Validation.Type"); c?.Props.Remove("Validation.Formula1"); }
+            }
+        }
 
         public IEnumerator GetEnumerator()
         {

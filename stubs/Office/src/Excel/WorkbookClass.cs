@@ -38,8 +38,25 @@ namespace Microsoft.Office.Interop.Excel
         public Styles Styles => new StylesObject(this);
         public bool Saved { get; set; } = true;
         public bool ReadOnly => IsReadOnly;
-        public bool ProtectStructure => false;
-        public dynamic Connections => new List<object>();
+        public bool ProtectStructure => _protectedWith != null;
+        /// <summary>Whether the file is saved with a password to open it (SaveAs Password).</summary>
+        public bool HasPassword { get; private set; }
+        public bool ForceFullCalculation { get; set; }
+        private string _protectedWith;
+
+        public void Protect(object Password = null, object Structure = null, object Windows = null)
+        {
+            if (Com.Bool(Structure, true)) _protectedWith = Com.Missing(Password) ? "" : Convert.ToString(Password);
+        }
+
+        public void Unprotect(object Password = null)
+        {
+            if (_protectedWith == null) return;
+            if (_protectedWith != (Com.Missing(Password) ? "" : Convert.ToString(Password))) throw Com.Error("The password you supplied is not correct.");
+            _protectedWith = null;
+        }
+        /// <summary>No external data connection is kept here.</summary>
+        public Connections Connections { get; } = new ConnectionsObject();
         public dynamic SharedWorkspace => null;
         public DocumentProperties CustomDocumentProperties { get; } = new DocumentPropertiesObject();
 
@@ -85,6 +102,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (App.OnWorkbookBeforeSave(this, true)) return;
             _fullName = System.IO.Path.GetFullPath(Convert.ToString(Filename));
+            if (!Com.Missing(Password)) HasPassword = Convert.ToString(Password).Length > 0;
             Name = System.IO.Path.GetFileName(_fullName);
             Write(_fullName);
             Saved = true;
@@ -154,6 +172,12 @@ namespace Microsoft.Office.Interop.Excel
             wb.ActiveSheetObject = wb.SheetList[0];
             return wb;
         }
+    }
+
+    public class ConnectionsObject : Connections
+    {
+        public int Count => 0;
+        public IEnumerator GetEnumerator() => Enumerable.Empty<WorkbookConnection>().GetEnumerator();
     }
 
     public class SheetsObject : Sheets
