@@ -7,7 +7,6 @@ using TelteBex.AI;
 using AddinErrorsManager;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Widgets;
-using DotNetUtils;
 using AddinManagers;
 using AddinManagers.Notifications;
 using AddinManagers.Telemetry;
