@@ -14,53 +14,32 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using TelteBex.CustomTaskPane;
 using TelteBex.Properties;
-using AddinErrorsManager.Models.Errors.Tables;
 using AddinInterfaces;
 using AddinInterfaces.Extensions;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Managers;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.ClassWrapper;
-using AddinInterfaces.Models.ClientData;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Metrics;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Refresh;
-using AddinInterfaces.Models.Results;
-using AddinInterfaces.Models.Types;
 using AddinInterfaces.Models.Widgets;
 using ExcelDna.Integration;
 using ExcelDna.Integration.CustomUI;
 using ExcelExtensions;
 using Newtonsoft.Json;
 using AddinMenu;
-using AddinMenu.Host;
-using WELRAREX.DataErrors;
-using WELRAREX.DataTypes;
-using WELRAREX.DataTypes.Models;
-using WELRAREX.DataTypes.Models.Extensions;
-using WELRAREX.DataTypes.ServerApis.API;
-using WELRAREX.DataTypes.ServerApis.GlobalFilters.Models.Filters;
-using WELRAREX.DataTypes.ServerApis.SyncServiceApi.Models;
-using WELRAREX.DataTypes.ServerApis.SyncServiceApi.Models.Result;
-using WELRAREX.DataTypes.Utils;
 using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.COM;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Interface;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using AddinManagers;
-using AddinManagers.Models.DataErrorTypes;
-using AddinManagers.Models.DataErrorTypes.Repos;
 using AddinManagers.Notifications;
-using AddinManagers.Notifications.ModelPush;
 using AddinManagers.Telemetry;
 using Microsoft.Office.Interop.Excel;
 
 using Path = System.IO.Path;
+using DotNetUtils.Interfaces;
+using AddinMenu.MenuHandlers;
 
 namespace TelteBex
 {
@@ -379,7 +358,7 @@ namespace TelteBex
             if (context.AppEventSource == ApplicationEvents.WorkbookOpened ||
                 context.AppEventSource == ApplicationEvents.ManagedFileStartupRefresh)
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info($"FinalizeRefresh -> StopMessageFilter {context.FilePath}");
+                DotNetUtils.LogHelper.Info($"FinalizeRefresh -> StopMessageFilter {context.FilePath}");
                 UiContext.StopMessageFilter();
             }
 
@@ -454,7 +433,7 @@ namespace TelteBex
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Warn(
+                DotNetUtils.LogHelper.Warn(
                     $"RaiseRefreshEnded failed: {ex.GetType().Name} StackTrace={ex.StackTrace}");
             }
         }
@@ -718,7 +697,7 @@ namespace TelteBex
         {
             if (!HasAddinFunctionPermission())
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info(
+                DotNetUtils.LogHelper.Info(
                     $"TryAddMissingObject skipped - function-insert permission not granted. file={context.FilePath} name={item.Name} operator={item.Operator} siteId={item.SiteId}");
                 return null;
             }

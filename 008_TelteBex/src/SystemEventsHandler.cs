@@ -3,12 +3,10 @@ using System.Linq;
 using Excel = Microsoft.Office.Interop.Excel;
 using ExcelDna.Integration;
 
-using Talvezo.DotNet.Utils;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 namespace TelteBex
 {
     /// <summary>

@@ -21,6 +21,7 @@ namespace SyncInterfaces.Interfaces {
         void ShutDown();
         string PipeName { get; }
         string CacheDir { get; }
+        string AppStoragePath { get; }
         string DrIniFile { get; }
         string MachineKey { get; }
         string HostName { get; }

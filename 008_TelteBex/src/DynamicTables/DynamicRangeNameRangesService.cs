@@ -3,7 +3,7 @@ using AddinInterfaces.Models.DynamicRanges;
 using ExcelExtensions;
 using System.Collections.Generic;
 using System.Linq;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using AddinInterfaces.Interfaces.NameRanges;
 using Microsoft.Office.Interop.Excel;
 
@@ -11,6 +11,7 @@ namespace TelteBex.DynamicTables
 {
     public partial class DynamicRangeNameRangesService : IDynamicRangeNameRangesService
     {
+        private readonly INameRangesManager _NameRangesManager;
         private readonly string DynamicRangeFormat;
         private readonly string DynamicRangeFormatPrefixNoSpecificField;
         

@@ -3,12 +3,7 @@ using System.Drawing;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Models.Styles;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Interface;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 
 namespace TelteBex.InteropWrappers
 {
@@ -18,6 +13,7 @@ namespace TelteBex.InteropWrappers
     using Microsoft.Office.Interop.Excel;
 
     using Style = Microsoft.Office.Interop.Excel.Style;
+    using AddinInterfaces.Models;
 
     /// <summary>
     /// Adapts report-building cell operations to Excel interop ranges. Every write goes through

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using AddinAPI;
-using AddinErrorsManager.ErrorHandling.ProgressNotifier;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Interfaces.Repair;
@@ -15,38 +14,24 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Reports;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
-using AddinInterfaces.Interfaces.Filters;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Performance;
-using AddinInterfaces.Services.Models.Filters;
 using AddinManagers;
-using AddinManagers.Sheets;
 using Talvezo.DotNet.Infra;
 using TalveZo.DotNet.Infra.Abstracts;
-using Talvezo.DotNet.Models.Filters;
-using Talvezo.DotNet.Models.Menus;
 using Talvezo.DotNet.Models.ReportBuilder;
 using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Services.Models.Filters;
-using Talvezo.DotNet.Services.WS;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Containers;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
-using TalveZo.DRUtils;
 using AddinInterfaces.Interfaces.Highlight;
-using AddinInterfaces.Models.Menus;
-using AddinInterfaces.Models.SheetData;
-using Talvezo.DotNet.WinUtils.Shapes.Highlight;
 using System.Runtime.CompilerServices;
-using AddinInterfaces.Interfaces.Infra;
 
 namespace TelteBex.Reports
 {
     public partial class ReportsManager : IReportsManager, IRepairObjectsHandler, IHighlightObjectsHandler
     {
+        private readonly IReportStylesHandler _reportStylesHandler;
         private readonly IReportMetadataHandler<Workbook, Worksheet> _metadataHandler;
         private readonly IReportNameRangesProvider _reportNameRangesProvider;
         private readonly IReportsApi _reportsApi;

@@ -9,8 +9,7 @@ using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
 using Talvezo.DotNet.Infra.Constants;
 using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using System;
@@ -18,6 +17,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Talvezo.DotNet.WinUtils;
 
 namespace TelteBex.Table
 {

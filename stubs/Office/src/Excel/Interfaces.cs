@@ -51,6 +51,7 @@ namespace Microsoft.Office.Interop.Excel
         dynamic GetSaveAsFilename(object InitialFilename = null, object FileFilter = null, object FilterIndex = null, object Title = null, object ButtonText = null);
         Range Intersect(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null, object Arg5 = null, object Arg6 = null, object Arg7 = null, object Arg8 = null, object Arg9 = null, object Arg10 = null, object Arg11 = null, object Arg12 = null, object Arg13 = null, object Arg14 = null, object Arg15 = null, object Arg16 = null, object Arg17 = null, object Arg18 = null, object Arg19 = null, object Arg20 = null, object Arg21 = null, object Arg22 = null, object Arg23 = null, object Arg24 = null, object Arg25 = null, object Arg26 = null, object Arg27 = null, object Arg28 = null, object Arg29 = null, object Arg30 = null);
         void SendKeys(object Keys, object Wait = null);
+        Range Union(Range Arg1, Range Arg2, object Arg3 = null, object Arg4 = null, object Arg5 = null, object Arg6 = null, object Arg7 = null, object Arg8 = null, object Arg9 = null, object Arg10 = null, object Arg11 = null, object Arg12 = null, object Arg13 = null, object Arg14 = null, object Arg15 = null, object Arg16 = null, object Arg17 = null, object Arg18 = null, object Arg19 = null, object Arg20 = null, object Arg21 = null, object Arg22 = null, object Arg23 = null, object Arg24 = null, object Arg25 = null, object Arg26 = null, object Arg27 = null, object Arg28 = null, object Arg29 = null, object Arg30 = null);
     }
 
     public interface Application : _Application, AppEvents_Event { }
@@ -78,6 +79,7 @@ namespace Microsoft.Office.Interop.Excel
         bool ReadOnly { get; }
         bool ProtectStructure { get; }
         bool HasPassword { get; }
+        bool ForceFullCalculation { get; set; }
         Connections Connections { get; }
         dynamic SharedWorkspace { get; }
         DocumentProperties CustomDocumentProperties { get; }
@@ -211,6 +213,7 @@ namespace Microsoft.Office.Interop.Excel
         Borders Borders { get; }
         Comment Comment { get; }
         FormatConditions FormatConditions { get; }
+        Validation Validation { get; }
         ListObject ListObject { get; }
         Range DirectPrecedents { get; }
         string get_Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null);
@@ -231,11 +234,21 @@ namespace Microsoft.Office.Interop.Excel
         dynamic AutoFill(Range Destination, XlAutoFillType Type = XlAutoFillType.xlFillDefault);
         Range Find(object What, object After = null, object LookIn = null, object LookAt = null, object SearchOrder = null, XlSearchDirection SearchDirection = XlSearchDirection.xlNext, object MatchCase = null, object MatchByte = null, object SearchFormat = null);
         Range FindNext(object After = null);
+        dynamic AutoFilter(object Field = null, object Criteria1 = null, object Operator = null, object Criteria2 = null, object VisibleDropDown = null);
         dynamic AutoFit();
         Range SpecialCells(XlCellType Type, object Value = null);
         Comment AddComment(object Text = null);
         dynamic NavigateArrow(object TowardPrecedent = null, object ArrowNumber = null, object LinkNumber = null);
         dynamic ShowPrecedents(object Remove = null);
+    }
+
+    /// <summary>A cell's data validation; reading it where there is none fails, as in Excel.</summary>
+    public interface Validation
+    {
+        dynamic Type { get; }
+        string Formula1 { get; }
+        void Add(XlDVType Type, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null);
+        void Delete();
     }
 
     public interface Areas : IEnumerable

@@ -441,6 +441,15 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
+        /// <summary>Filters the column Field (1-based) of the table the range is in by the criteria; without a field, shows every row.</summary>
+        public dynamic AutoFilter(object Field = null, object Criteria1 = null, object Operator = null, object Criteria2 = null, object VisibleDropDown = null)
+        {
+            var table = (ListObjectObject)ListObject ?? throw Com.Error("AutoFilter method of Range class failed");
+            if (Com.Missing(Field)) table.Filter.ShowAllData();
+            else table.Filter.SetFilter(Convert.ToInt32(Field), Criteria1, Operator, Criteria2);
+            return true;
+        }
+
         /// <summary>Widens the columns to their longest text (one unit a character).</summary>
         public dynamic AutoFit()
         {
@@ -520,6 +529,28 @@ namespace Microsoft.Office.Interop.Excel
         public ListObject ListObject => Sheet.Tables.FirstOrDefault(t => t.Area.First.Contains(First.R1, First.C1));
 
         public FormatConditions FormatConditions => new FormatConditionsObject(this);
+
+        public Validation Validation => new ValidationObject(this);
+
+        /// <summary>Kept in the cells' formats ("Validation.Type", "Validation.Formula1").</summary>
+        public class ValidationObject : Validation
+        {
+            private readonly RangeObject _range;
+            public ValidationObject(RangeObject range) { _range = range; }
+            public dynamic Type => _range.GetProp("Validation.Type") ?? throw Com.Error("Application-defined or object-defined error");
+            public string Formula1 => (string)_range.GetProp("Validation.Formula1");
+
+            public void Add(XlDVType Type, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null)
+            {
+                _range.SetProp("Validation.Type", (int)Type);
+                _range.SetProp("Validation.Formula1", Com.Missing(Formula1) ? null : Convert.ToString(Formula1));
+            }
+
+            public void Delete()
+            {
+                foreach (var k in _range.CellKeys().ToList()) { var c = _range.Sheet.Get(k.r, k.c); c?.Props.Remove("Validation.Type"); c?.Props.Remove("Validation.Formula1"); }
+            }
+        }
 
         public IEnumerator GetEnumerator()
         {
