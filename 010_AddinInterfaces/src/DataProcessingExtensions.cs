@@ -215,7 +215,7 @@ namespace AddinInterfaces
 			}
 		}
 
-		public static DataTable ToDataTableForDrillDown(ICallContext context, JArray jArray, List<Axis> axis, string valuesColumnName, string valuesColumnType, string valuesColumnAggregator)
+		public static DataTable ToDataTableForDrillDown(this ICallContext context, JArray jArray, List<Axis> axis, string valuesColumnName, string valuesColumnType, string valuesColumnAggregator)
 		{
 			LogHelper.Info("Create columns");
 			
@@ -388,7 +388,7 @@ namespace AddinInterfaces
 			LogHelper.Info("End PopulateDataTable");
 		}
 
-		public static WidgetProcessedData ToDataTableAndUniqueValuesTableNew(ICallContext context, string content, WidgetSchema schema, Val valueObject)
+		public static WidgetProcessedData ToDataTableAndUniqueValuesTableNew(this ICallContext context, string content, WidgetSchema schema, Val valueObject)
 		{
 			// An empty body or the literal "[]" returns an empty result without deserializing.
 			if (content.IsNullOrWhiteSpace() || content == "[]")

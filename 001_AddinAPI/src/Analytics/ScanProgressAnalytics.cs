@@ -76,7 +76,7 @@ namespace AddinAPI.Analytics
             {
                 // Logs as a warning under the caller's label and never rethrows, so a click or
                 // close handler carries on whatever happens here.
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionWarn(ex, where, (ILogger)null, true);
+                DotNetUtils.ExceptionUtils.LogExceptionWarn(ex, where, (ILogger)null, true);
             }
         }
 

@@ -9,7 +9,16 @@ namespace AddinInterfaces.Interfaces
         {
             Action = action;
             FileBoxId = context.FileBoxId();
+            UITriggered = context?.UITriggered ?? false;
         }
+
+        /// <summary>
+        /// Whether a user's click started the action (from the call), whether code ran it on its
+        /// own, and where in the UI it was started.
+        /// </summary>
+        public bool UITriggered { get; set; }
+        public bool Programmatic { get; set; }
+        public string EntryPoint { get; set; }
 
         public override string Source => AnalyticsConstants.EXCEL_SOURCE;
     }
@@ -32,6 +41,15 @@ namespace AddinInterfaces.Interfaces
         public string Action { get; set; }
 
         public int? FileBoxId { get; set; }
+
+        public int? FileVersionId { get; set; }
+
+        /// <summary>
+        /// The product-analytics event name and properties, when the action is also sent there.
+        /// </summary>
+        public string MixpanelEvent { get; set; }
+
+        public System.Collections.Generic.Dictionary<string, object> MixpanelProperties { get; set; }
 
 
         /// <summary>

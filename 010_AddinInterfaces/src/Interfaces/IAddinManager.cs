@@ -25,6 +25,10 @@ namespace AddinInterfaces.Interfaces
         TableTemplatesStatuses TableTemplatesStatuses { get; set; }
         bool IsLatestVersion();
 
+        bool HasFeatureFlag(string feature);
+
+        string GetReportingCurrencyOrNull(ICallContext context);
+
         bool RunUIApp(string exe);
 
         /// <summary>

@@ -61,8 +61,12 @@ namespace AddinInterfaces.Models.Filters
         /// Values are HTML-decoded on entry; a null values list gives an empty selection, which
         /// counts as all selected.
         /// </summary>
-        public FilterValues(Widget widget, FilterBase filter, List<string> values, FilterValues allValues, List<string> allCachedValues, bool listOnly, bool includeNullValues)
+        public FilterValues(Widget widget, FilterBase filter, List<string> values, FilterValues allValues, List<string> allCachedValues, bool listOnly = false, bool includeNullValues = false,
+            bool? createdFromSplit = null, bool isExcluded = false, bool isRestrictValues = true)
         {
+            CreatedFromSplit = createdFromSplit;
+            IsExcluded = isExcluded;
+            IsRestrictValues = isRestrictValues;
             ListOnly = listOnly;
             Widget = widget;
             Filter = filter;
@@ -332,6 +336,13 @@ namespace AddinInterfaces.Models.Filters
         }
 
         public bool IncludeNullValues { get; set; }
+        /// <summary>
+        /// Set on a filter a split made; whether the selected values are left out rather than kept,
+        /// and whether only they may be picked. Kept with the filter's stored values.
+        /// </summary>
+        public bool? CreatedFromSplit { get; set; }
+        public bool? IsExcluded { get; set; }
+        public bool? IsRestrictValues { get; set; }
 
         public string SafeNameOrNull => Filter?.Name;
 
@@ -417,6 +428,11 @@ namespace AddinInterfaces.Models.Filters
                     ? null
                     : string.Join("_", this.Select(a => a.CacheKey)).CalculateMD5();
 
+        /// <summary>
+        /// The first filter whose first field is the given template field.
+        /// </summary>
+        public FilterValues FindByFirstTemplateId(int templateId) => this.FirstOrDefault(a => a.Filter?.Fields?.FirstOrDefault()?.Id == templateId);
+
         public FilterValues FindById(int filterId)
         {
             return this.FirstOrDefault(a => a.Filter.Id == filterId);
@@ -452,10 +468,10 @@ namespace AddinInterfaces.Models.Filters
         }
 
         /// <summary>
-        /// Only the first filter with the id is removed; its three named ranges are deleted only
-        /// when requested and an Excel application is available.
+        /// Only the first filter with the id is removed; its three named ranges are deleted, through
+        /// the name manager, only when requested.
         /// </summary>
-        public void RemoveFilter(IRunningAppContextArgs args, int id, bool removeNamedRange)
+        public void RemoveFilter(IRunningAppContextArgs args, int id, bool removeNamedRange, INameRangesManager nameRangesManager)
         {
             var _opFi = this.FirstOrDefault(a => a.Filter.Id == id);
             if (_opFi == null)
@@ -467,8 +483,7 @@ namespace AddinInterfaces.Models.Filters
 
             if (removeNamedRange)
             {
-                var _app = args.App.AsExcelApp();
-                _app?.SafeDeleteNamedRange(_opFi.Filter.NameNamedRange, _opFi.Filter.ValueNamedRange, _opFi.Filter.ControlledNamedRange);
+                nameRangesManager.DeleteNameRanges(args.Document.AsWorkbook(), new[] { _opFi.Filter.NameNamedRange, _opFi.Filter.ValueNamedRange, _opFi.Filter.ControlledNamedRange });
             }
         }
 
