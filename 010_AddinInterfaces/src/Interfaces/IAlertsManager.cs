@@ -10,6 +10,6 @@ namespace AddinInterfaces.Interfaces
 
         bool WarnMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
 
-        void ErrorMessage(string msg);
+        bool ErrorMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
     }
 }
