@@ -13,10 +13,7 @@ using AddinAPI;
 using AddinAPI.API;
 using AddinAPI.Common;
 using AddinAPI.Urls;
-using AddinInterfaces.Common;
-using AddinInterfaces.HostApps;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Filters;
@@ -24,10 +21,9 @@ using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Managers;
-using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.Ribbons;
-using Talvezo.DotNet.ServerModels;
 using DotNetUtils;
+using RegistryUtils = Talvezo.DotNet.WinUtils.RegistryUtils;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
@@ -344,6 +340,7 @@ namespace AddinManagers
         public IFilterStorage GlobalFilterStorage { get; set; }
         public IFilterStorage TableFilterStorage { get; set; }
         public IFilters Filters { get; set; }
+        public IDataSelectorStorage DataSelectorStorage { get; set; }
         public IFilesManager FilesManager { get; set; }
         public IRollForwardManager RollForwardManager { get; set; }
         public ConfigSettings ConfigSettings { get; protected set; }
@@ -522,7 +519,7 @@ namespace AddinManagers
 
             try
             {
-                _timer.SafeClose();
+                Talvezo.DotNet.WinUtils.WinForms.WinFormsTimer.SafeClose(_timer);
             }
             catch
             {
@@ -853,7 +850,7 @@ namespace AddinManagers
             string logFile = Path.Combine(AppContext.LogPath, AppContext.LogFileName);
             
             
-            LogHelper.InitLogger(loggerName);
+            LogHelper.InitLogger(loggerName, AppContext.LogPath);
             LogHelper.SetLevel(loggerName, "INFO");
             LogHelper.AddAppender(loggerName, LogHelper.CreateFileAppender("fileAppender", logFile));
 
@@ -1110,7 +1107,7 @@ namespace AddinManagers
             // The list is built in this order: widget global filters, then the file's global
             // filters, then the filters of this table. Ribbon global filter ids are passed in when
             // the widget filters are collected.
-            var ribbonObjects = GetOrCreateServerData(file).GetRibbonObjectsByType(RibbonObjectType.Global_Filter);
+            var ribbonObjects = GetOrCreateServerData(file).GetRibbonObjectsByType(RibbonObjectType.globalFilter);
             var fileFilers = GlobalFilterStorage.For(file);
             FilterValuesList searchList = null;
             if (moreWidgets != null)
@@ -1243,7 +1240,7 @@ namespace AddinManagers
         {
             // The install folder is read from the current user's registry for both 32- and 64-bit
             // views. The app is started with the login screen shown.
-            var dir = RegistryUtils.Read3264ValueAsString(RegistryUtils.RegistryHiveExtended.HKEY_CurrentUser,
+            var dir = RegistryUtils.Read3264ValueAsString(RegistryUtils.RegistryHiveExtended.CurrentUser,
                 AppContext.RegPathSyncApp,
                 "InstallDir");
             try
@@ -1252,7 +1249,7 @@ namespace AddinManagers
                 LogHelper.Info($"Application dir from registry {dir}");
                 exe = Path.Combine(dir, exe);
                 LogHelper.Info($"Running {exe}");
-                if (ProcessUtils.RunProcess(exe, "--showLogin=true", true))
+                if (ProcessUtils.RunProcess(exe, "--showLogin=true", true, false))
                 {
                     return true;
                 }

@@ -5,13 +5,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Forms;
 using AddinInterfaces;
-using AddinAPI.Api;
-using AddinAPI.Models.Template;
-using AddinManagers.Files;
 using AddinManagers.Models;
-using AddinManagers.Widgets;
-using Talvezo.TypeSafeEnum;
-using ExcelExtensions.Office.Excel;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System.Linq;
@@ -19,70 +13,30 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using AddinAPI;
-using AddinAPI.Api.Extensions;
 using AddinAPI.Models;
 using AddinErrorsManager;
-using AddinErrorsManager.Errors;
 using AddinManagers;
-using AddinManagers.DTOs;
-using AddinManagers.Extensions;
-using AddinManagers.HelperObjects;
-using AddinManagers.HttpCalls;
 using AddinManagers.Notifications;
-using AddinSelection;
 using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.CPU;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Interface;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using WELRAREX;
-using WELRAREX.BLManagers;
-using DRFunctions;
-using DRFunctions.Migration;
 using ExcelDna.Integration.CustomUI;
 using ExcelExtensions;
-using ExcelExtensions.Attributes;
-using ExcelExtensions.Talvezo.ExcelGlobalApp;
-using ExcelExtensions.Excel_Select;
 using ExcelExtensions.FeatureFlags;
-using ExcelExtensions.Office;
-using ExcelExtensions.Office.Excel.Saver;
-using ExcelExtensions.Office.PowerPoint;
 using Microsoft.Office.Interop.Excel;
-using ExcelExtensions.Office.RangeIntellisense;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using SyncInterfaces;
 using AddinMenu;
-using Talvezo.DotNet.Utils.Singleton;
-using ZaldeNia.Enums;
 using System.Runtime.InteropServices.ComTypes;
-using ZaldeNia.HttpCalls;
-using Talvezo.DotNet.Utils.Threading;
-using Talvezo.DotNet.Utils.Utils.Email;
-using ExcelExtensions.Extensions;
-using Talvezo.DotNet.Utils.ThreadSafeCrossTaskStorage;
-using ExcelExtensions.Scripts;
-using ExcelExtensions.SpreadSheet;
 using log4net;
-using Talvezo.DotNet.Utils.Logging.Appenders;
 using EXCEL = Microsoft.Office.Interop.Excel;
-using AddinErrorsManager.UserErrors;
 using RestSharp;
-using ExcelExtensions.Tables;
-using ExcelExtensions.Talvezo;
-using ExcelExtensions.Helpers;
-using ExcelExtensions.Registry;
-using WELRAREX.Templates;
-using FunctionCreator;
-using ExcelExtensions.Office.Saver;
-using FunctionSetup.RefreshResult;
 using AddinInterfaces.Models;
-using ExcelNumberFormat;
+using DotNetUtils.Interfaces;
+using AddinInterfaces.Interfaces;
 
 namespace TelteBex
 {
@@ -191,7 +145,7 @@ namespace TelteBex
                                             // This callback can run off the UI thread, so the
                                             // handler is posted to the synchronization context
                                             // instead of being invoked directly.
-                                            SynchronizationContext.Post((o) => { OnShouldRefreshChanged(serverData, refreshEventArgs); }, null);
+                                            SynchronizationContext.Post((o) => { RaiseFileShouldRefreshChanged(serverData, refreshEventArgs); }, null);
                                         }
                                         catch (Exception ex)
                                         {

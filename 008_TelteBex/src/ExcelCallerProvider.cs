@@ -1,6 +1,5 @@
 using AddinInterfaces.Interfaces;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils;
 using RestSharp;
 using System;
 using System.Collections.Concurrent;
@@ -8,7 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace TelteBex
 {

@@ -13,10 +13,7 @@ using AddinExcelMenu.Helpers;
 using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Interfaces;
 using AddinMenu;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.RestSharp;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using WELRAREX.FeatureFlags;
 using ExcelDna.Integration;
@@ -31,6 +28,7 @@ namespace TelteBex
     [ComVisible(true)]
     public partial class RibbonControllerDr : ExcelRibbon, IDisposable
     {
+        private ExcelMenuManager _menuManager;
         public delegate global::RestSharp.Method MethodResolver();
 
         public delegate string SubmitUrlResolver(int documentId);

@@ -1,8 +1,7 @@
 using AddinInterfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelDna.Integration;
 using System;
 using System.Collections.Concurrent;
@@ -41,6 +40,11 @@ namespace TelteBex
         public static int _totalSplittedIndex = 0;
 
         public static string _aggType;
+
+        /// <summary>
+        /// The widget of the call being evaluated (set from the call's params before its values are read).
+        /// </summary>
+        public static AddinInterfaces.Models.Widgets.Widget _widget;
 
         /// <summary>
         /// When using totals, the logic is that each total value interection call will have a generated address and name

@@ -21,7 +21,7 @@ namespace DotNetUtils
             Success = false,
             Data = response?.ErrorMessage ?? response?.StatusDescription,
             HttpCode = response?.StatusCode ?? 0,
-            ErrorMsgHttp = response?.GetFullError(),
+            ErrorMsgHttp = string.IsNullOrEmpty(response?.Content) ? response?.ErrorMessage ?? response?.StatusDescription : response.Content,
             Url = response?.ResponseUri?.ToString() ?? response?.Request?.Resource,
             Content = response?.Content
         };

@@ -1,22 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalveZo.DotNet.Infra.Helpers;
-using Talvezo.DotNet.Infra.Helpers;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
-using NumberFormatData = Talvezo.DotNet.Models.NumberFormatData;
-using TalveZoSystemException = Talvezo.DotNet.Utils.TalveZoSystemException;
-using TalveZoCustomerBugException = Talvezo.DotNet.Utils.TalveZoCustomerBugException;
-using Talvezo.DotNet.Models.Styles;
-using Talvezo.DotNet.Infra.Adapters;
 using Talvezo.DotNet.Infra.Abstracts;
-using Talvezo.DotNet.Models.Grouping;
-using Talvezo.DotNet.Infra.Adapters.DataDownloaders;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 // ReSharper disable once CheckNamespace
 namespace TelteBex.Reports
@@ -215,7 +205,7 @@ namespace TelteBex.Reports
                 if (groupColumnsWithIds == null || !groupColumnsWithIds.Any()) return new List<GroupObjects>();
                     
                return  groupColumnsWithIds
-                    .Select(abstractGroup => abstractGroup)
+                    .Select(abstractGroup => ToGroupObjects(abstractGroup, range, reportId))
                     .Where(gc => gc != null && gc.FromIndex > 0 && gc.ToIndex > 0 && gc.ToIndex > gc.FromIndex)
                     .ToList();
                     

@@ -6,15 +6,10 @@ namespace AddinInterfaces.Interfaces
     public interface IAlertsManager
     {
         IResourceManager ResourceManager { get; set; }
-        void InfoMessage(string msg);
+        bool InfoMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
 
-        void WarnMessage(string msg);
+        bool WarnMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
 
-        void ErrorMessage(string msg);
-
-        /// <summary>
-        /// With useCancel the user may decline; true when they confirm.
-        /// </summary>
-        bool ErrorMessage(string msg, bool useCancel, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
+        bool ErrorMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
     }
 }
