@@ -598,6 +598,9 @@ namespace AddinInterfaces
 			return XlConsolidationFunction.xlSum;
 		}
 
+		public static WidgetProcessedData BuildFunctionData(this ICallContext context, Widget function, FunctionDataResponse response, Dictionary<string, string> keyToAddress)
+			=> BuildFunctionData(function, response, keyToAddress);
+
 		public static WidgetProcessedData BuildFunctionData(Widget function, FunctionDataResponse response, Dictionary<string, string> keyToAddress)
 		{
 			// we treat missing, not just any error from the addin as missing.

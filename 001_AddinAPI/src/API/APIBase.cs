@@ -149,7 +149,7 @@ namespace AddinAPI.API
         /// Returns a new TReturn, not null, when nothing is deserialized, so callers must check
         /// httpResult.Success rather than the object.
         /// </summary>
-        protected async Task<(TReturn response, MultiParamResultHttp httpResult)> GetByParam1<TReturn>(string url, AnalyticsData analytics, ICallContext context, int? retries = null,
+        protected async Task<(TReturn item1, MultiParamResultHttp item2)> GetByParam1<TReturn>(string url, AnalyticsData analytics, ICallContext context, int? retries = null,
                         CustomResponseDeserializer customResponseDeserializer = null,
                         DataErrorType errorType = DataErrorType.Generic, string errorResolverName = "GenericAPIError", IRestClientContextInfo clientContextInfo = null, bool failOnNoResponse = false, bool reportErrors = true) where TReturn : class, new()
         {

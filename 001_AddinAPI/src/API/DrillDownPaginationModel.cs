@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using DotNetUtils;
 using Newtonsoft.Json;
 
 namespace AddinAPI.API
@@ -23,5 +25,21 @@ namespace AddinAPI.API
 
         [JsonProperty("objects")]
         public List<object> Objects { get; set; }
+
+        [JsonProperty("value_field")]
+        public AddinInterfaces.Models.Functions.ValueField ValueField { get; set; }
+
+        /// <summary>The header (the last object) names its fields html-encoded, as the other schemas do.</summary>
+        public void DoDecode()
+        {
+            if (Objects?.LastOrDefault() is Newtonsoft.Json.Linq.JObject header && header["fields"] is Newtonsoft.Json.Linq.JArray fields)
+            {
+                foreach (var field in fields.OfType<Newtonsoft.Json.Linq.JObject>().Where(f => f["name"]?.Type == Newtonsoft.Json.Linq.JTokenType.String))
+                {
+                    field["name"] = ((string)field["name"]).HtmlDecode();
+                }
+            }
+            if (ValueField != null) ValueField.Name = ValueField.Name.HtmlDecode();
+        }
     }
 }

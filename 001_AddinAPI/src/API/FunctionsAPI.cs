@@ -20,7 +20,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using static Talvezo.DotNet.Models.Types;
+using Talvezo.DotNet.ServerModels;
+using static AddinInterfaces.Models.Types;
 
 namespace AddinAPI.API
 {
@@ -1369,7 +1370,7 @@ namespace AddinAPI.API
             }
             else
             {
-                model.DT = context.ToDataTableForDrillDown(theObjects, model.Fields, fieldValues.Name, fieldValues.Type, fieldValues.Aggregator);
+                model.DT = context.ToDataTableForDrillDown(new JArray(theObjects), model.Fields, fieldValues.Name, fieldValues.Type, fieldValues.Aggregator);
             }
 
             GCHelper.CleanUp();

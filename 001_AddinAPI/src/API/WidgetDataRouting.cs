@@ -2,6 +2,7 @@ using AddinInterfaces.Models.Widgets;
 
 
 using SyncInterfaces.Models;
+using Talvezo.DotNet.ServerModels;
 
 namespace AddinAPI.API
 {

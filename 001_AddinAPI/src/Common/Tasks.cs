@@ -5,6 +5,7 @@ using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
+using Talvezo.DotNet.ServerModels;
 using ExcelExtensions;
 using ExcelFormulaParser;
 using Microsoft.Office.Interop.Excel;

@@ -15,6 +15,8 @@ namespace AddinInterfaces.Interfaces
     /// </summary>
     public interface IDRApi
     {
+        ISyncConfigurationProvider ConfigurationProvider { get; }
+
         Task<(WidgetSchemas, MultiParamResultHttp)> GetOldWidgetSchemas(ICallContext context, WidgetConfigs configs);
 
         /// <summary>

@@ -11,6 +11,12 @@ namespace AddinInterfaces.Models
         public string Name { get; set; }
     }
 
+    public class DrillDownApiConfiguration
+    {
+        public int PollingIntervalInSeconds { get; set; } = 1;
+        public int TryCount { get; set; } = 60;
+    }
+
     public class AddinLocalConfiguration
     {
         /// <summary>
@@ -22,6 +28,9 @@ namespace AddinInterfaces.Models
         public string OneDriveLocalRootDir { get; set; } = string.Empty;
 
         public ConfigLanguage Language { get; set; }
+
+        /// <summary>How a drill-down waits for its result: seconds between polls and how many polls.</summary>
+        public DrillDownApiConfiguration DrillDownApi { get; set; } = new DrillDownApiConfiguration();
 
         public List<UserInfo> UserInfos { get; set; } = new List<UserInfo>();
 

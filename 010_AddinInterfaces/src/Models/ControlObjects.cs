@@ -100,6 +100,8 @@ namespace AddinInterfaces.Models
         /// <summary>
         /// What a data request sends about the workbook: its reference date (the date picker's value, when set) and its reporting currency.
         /// </summary>
+        public string GetWorkbookCurrencyCode(ICallContext context) => AddinManager?.GetReportingCurrencyOrNull(context);
+
         public WorkbookRequestInputs GetWorkbookRequestInputs(ICallContext context) => new WorkbookRequestInputs
         {
             ReferenceDate = DatePickerManager != null && DatePickerManager.IsDatePickerValueExists(context) ? DatePickerManager.GetDatePickerValueAsUnixTimestampLong(context) : (long?)null,

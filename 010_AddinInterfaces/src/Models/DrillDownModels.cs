@@ -38,6 +38,31 @@ namespace AddinInterfaces.Models
 
         [IgnoreDataMember]
         public int TemplateId { get; set; }
+
+        [DataMember(Name = "value_field")]
+        public AddinInterfaces.Models.Functions.ValueField ValueField { get; set; }
+
+        /// <summary>The error summary a drill answered with in place of rows.</summary>
+        [IgnoreDataMember]
+        public DrillDownErrorData ErrorData { get; set; }
+
+        // A metric operand's tab: the operand metric, its name, the drilled metric, and why it failed.
+        [IgnoreDataMember] public bool OperandFailed { get; set; }
+        [IgnoreDataMember] public string OperandFailure { get; set; }
+        [IgnoreDataMember] public int? OperandMetricId { get; set; }
+        [IgnoreDataMember] public string TabName { get; set; }
+        [IgnoreDataMember] public int? DrilledMetricId { get; set; }
+        [IgnoreDataMember] public string DrilledMetricName { get; set; }
+    }
+
+    /// <summary>A drill that found too much to show answers with the sizes it would have had.</summary>
+    [DataContract]
+    public class DrillDownErrorData
+    {
+        [DataMember(Name = "cols_count")]
+        public long? ColsCount { get; set; }
+        [DataMember(Name = "rows_count")]
+        public long? RowsCount { get; set; }
     }
     
     /// <summary>

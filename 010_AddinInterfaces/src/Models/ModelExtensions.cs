@@ -27,6 +27,10 @@ namespace AddinInterfaces.Models
             });
             return ret;
         }
+        /// <summary>The drill request of a function (not a new table): its filters per drill level and one aggregator per level.</summary>
+        public static (object, List<string>) ToServerFilterObjectsV4(this List<Filters.FilterValues> widgetFilters, List<DrillDownDimensions> drilldownFilter, bool convertDatesToTimeStamp = true)
+            => (widgetFilters.ToServerFilterObjects(drilldownFilter, convertDatesToTimeStamp), drilldownFilter.Select(a => a.FirstAggregator()).ToList());
+
         /// <summary>
         /// Drill-down values are merged into the matching widget filter, or added as a new filter
         /// when none matches.

@@ -22,6 +22,8 @@ namespace AddinInterfaces.Models
 		public string Key { get; set; }
 		public bool NewFormula { get; set; }
 		public bool NewTable { get; set; }
+		/// <summary>The widget's kind as stored with its config (a metric is told apart by it).</summary>
+		public Talvezo.DotNet.ServerModels.WidgetKind Kind { get; set; }
 		public long LastRefresh { get; set; }
 
 		/// <summary>
@@ -75,6 +77,8 @@ namespace AddinInterfaces.Models
 			}
 			return widgetConfig.NewFormula;
 		}
+
+		public static bool IsMetric(this WidgetConfig widgetConfig) => widgetConfig?.Kind == Talvezo.DotNet.ServerModels.WidgetKind.Metric;
 
 		public static bool IsNewTable(this WidgetConfig widgetConfig)
 		{

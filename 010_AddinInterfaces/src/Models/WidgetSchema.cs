@@ -26,6 +26,10 @@ namespace AddinInterfaces.Models
         /// </summary>
         public static int DR_ADDIN_FIELD_ID = int.MaxValue - 1;
 
+        /// <summary>A metric's value field: the column its drill-down values are read from.</summary>
+        [DataMember(Name = "value_field_id")]
+        public int? MetricValueFieldId { get; set; }
+
         public WidgetSchema()
         {
             Fields = new AxisDictionary();

@@ -11,6 +11,9 @@ namespace AddinInterfaces.Models.Errors
 
         public string Description { get; set; }
 
+        /// <summary>What the card is about (a metric's or operand's name), shown beside its text.</summary>
+        public string Subject { get; set; }
+
         /// <summary>
         /// Order key used when listing errors.
         /// </summary>

@@ -25,6 +25,13 @@ namespace AddinInterfaces.Models.Functions
         [DataMember(Name = "frame_date_filter_reference_date", EmitDefaultValue = false)]
         public long? FrameDateFilterReferenceDate { get; set; }
 
+        /// <summary>The reporting currency the values are converted to; absent = the base currency.</summary>
+        [DataMember(Name = "currency_code", EmitDefaultValue = false)]
+        public string CurrencyCode { get; set; }
+
+        /// <summary>Who asks (not sent): a tab refresh or another caller.</summary>
+        public FunctionFetchScope Scope { get; set; }
+
         /// <summary>
         /// Keyed by ClientKey, so duplicate client keys throw; Queries must not be null.
         /// </summary>

@@ -31,6 +31,8 @@ namespace AddinInterfaces.Models.Performance
 
         [JsonProperty(Order = 1)]
         public string AggType { get; set; }
+
+        public Talvezo.DotNet.ServerModels.WidgetKind? Kind { get; set; }
         [JsonProperty(Order = 11)]
         public FunctionCalculatePerformanceSummary CalculateBeforeApi { get; set; }
         [JsonProperty(Order = 12)]

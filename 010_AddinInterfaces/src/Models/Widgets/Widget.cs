@@ -11,6 +11,7 @@ using AddinInterfaces.Models.Performance;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using AddinInterfaces.Interfaces;
+using Talvezo.DotNet.ServerModels;
 
 namespace AddinInterfaces.Models.Widgets
 {
@@ -61,6 +62,27 @@ namespace AddinInterfaces.Models.Widgets
         public Widget(string fileName, int schemaId, int index, bool isNewTable) : base(fileName, schemaId, index, false, isNewTable)
         {
         }
+
+        public Widget(string fileName, int schemaId, int index, WidgetKind kind) : base(fileName, schemaId, index, kind == WidgetKind.Function || kind == WidgetKind.Metric, kind == WidgetKind.Table) { _kind = kind; }
+
+        public Widget(string fileName, string key, WidgetKind kind) : base(fileName, key, kind == WidgetKind.Function || kind == WidgetKind.Metric, kind == WidgetKind.Table) { _kind = kind; }
+
+        private WidgetKind? _kind;
+
+        /// <summary>The widget's kind: the one it was made with, else what its info says (function, table, template table).</summary>
+        public WidgetKind Kind { get => _kind ?? (IsFunctionInfo ? WidgetKind.Function : IsNewTableInfo ? WidgetKind.Table : WidgetKind.TemplateTable); set => _kind = value; }
+
+        // The fetch state of the last data request (FunctionFetchFailures records it) and a metric's error code.
+        public bool HasFetchError { get; set; }
+        public string FetchErrorReason { get; set; }
+        public bool FetchErrorRetryable { get; set; }
+        public bool LastFetchFailed { get; set; }
+        public bool HasCurrencyMissingError { get; set; }
+        public string MetricErrorCode { get; set; }
+        /// <summary>A fetch for a caller that shows no error pane (a test call) adds and clears no cards.</summary>
+        public bool LeavesPaneUntouched { get; set; }
+        /// <summary>How many times a fetch waits for data still being prepared, when not the default.</summary>
+        public int? ReadinessAttemptsOverride { get; set; }
 
         public WidgetConfig Config { get; set; }
 

@@ -98,6 +98,21 @@ namespace AddinInterfaces.Models.Widgets
 
         public Dictionary<string, FunctionErrorDataList> NewFunctionErrors = new Dictionary<string, FunctionErrorDataList>();
 
+        /// <summary>The query errors the server reported (BuildFunctionData fills them).</summary>
+        public Dictionary<string, FunctionErrorDataList> NewFunctionServerErrors => NewFunctionErrors;
+
+        /// <summary>The query errors the add-in found itself before or after the call.</summary>
+        public Dictionary<string, FunctionErrorDataList> NewFunctionClientErrors { get; set; } = new Dictionary<string, FunctionErrorDataList>(StringComparer.InvariantCultureIgnoreCase);
+
+        /// <summary>The values the server sent, by client key.</summary>
+        public NewFunctionData AccumulatedServerFlatData => FlatDataNew;
+
+        /// <summary>A metric response's error codes and state.</summary>
+        public AddinInterfaces.Models.Functions.MetricResponseDetails Metric { get; set; }
+
+        /// <summary>The reporting currency the values were asked in (null = the base currency).</summary>
+        public string CurrencyCode { get; set; }
+
         public ValueNode Rows { get; set; } = new ValueNode();
 
         public ValueNode Cols { get; set; } = new ValueNode();
