@@ -1,16 +1,12 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
-using Talvezo.DotNet.Models.Filters.FilterStorage;
 using ExcelExtensions;
-using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 
 namespace AddinAPI.Filters
 {
@@ -18,6 +14,9 @@ namespace AddinAPI.Filters
     {
         protected GlobalFiltersPerFile _globalFilterValues = new GlobalFiltersPerFile();
         public ControlObjects ControlObjects { get; set; }
+        protected IDataStorage DataStorage => ControlObjects.DataStorage;
+        protected IGlobalFiltersAPI GlobalFiltersAPI => ControlObjects.GlobalFiltersAPI;
+        protected IDataErrorsTester DataErrorsTester => ControlObjects.DataErrorsTester;
 
         public virtual void Init()
         {
