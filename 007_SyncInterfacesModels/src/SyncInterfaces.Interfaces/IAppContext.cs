@@ -13,8 +13,8 @@ namespace SyncInterfaces.Interfaces {
         string Version { get; }
         string PipeName { get; }
         string CacheDir { get; }
-        string DrIniFile { get; }
         string AppStoragePath { get; }
+        string DrIniFile { get; }
         string MachineKey { get; }
         string HostName { get; }
         string DeviceType { get; }
