@@ -10,6 +10,8 @@ using AddinPowerPointMenu.Properties;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System.Drawing;
+using System;
+using System.Threading.Tasks;
 
 namespace AddinPowerPointMenu.MenuHandlers
 {

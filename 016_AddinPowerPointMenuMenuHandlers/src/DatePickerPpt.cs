@@ -5,6 +5,8 @@ using AddinMenu.MenuHandlers;
 using AddinPowerPointMenu.Properties;
 using DotNetUtils;
 using System.Globalization;
+using System;
+using System.Threading.Tasks;
 
 namespace AddinPowerPointMenu.MenuHandlers
 {

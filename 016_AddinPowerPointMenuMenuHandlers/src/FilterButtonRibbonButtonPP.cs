@@ -8,6 +8,8 @@ using AddinMenu.MenuHandlers;
 using AddinPowerPointMenu.Properties;
 using DotNetUtils;
 using System.Drawing;
+using System;
+using System.Threading.Tasks;
 
 namespace AddinPowerPointMenu.MenuHandlers
 {

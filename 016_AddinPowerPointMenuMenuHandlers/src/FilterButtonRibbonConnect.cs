@@ -5,6 +5,7 @@ using AddinMenu.MenuHandlers;
 using AddinPowerPointMenu.Properties;
 using DotNetUtils;
 using System.Drawing;
+using System;
 
 namespace AddinPowerPointMenu.MenuHandlers
 {

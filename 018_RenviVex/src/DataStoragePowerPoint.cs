@@ -36,6 +36,8 @@ namespace RenviVex
 
         public string StorageContainerName { get; }
 
+        private readonly IPresentationCustomPartsHandler _customPartsHandler;
+
         public DataStoragePowerPoint(IPresentationCustomPartsHandler customPartsHandler)
         {
             _customPartsHandler = customPartsHandler;
@@ -105,6 +107,19 @@ namespace RenviVex
         }
 
         public WidgetFiltersStorages LoadWidgetsFilters(object container)
+        {
+            return null;
+        }
+
+        public void SaveDataSelectors(object container, DataSelectors dataSelectors)
+        {
+        }
+
+        public void SaveSelectorActiveValues(object container, ValuesAxis activeValues)
+        {
+        }
+
+        public ValuesAxis LoadSelectorActiveValues(object container)
         {
             return null;
         }

@@ -10,6 +10,8 @@ namespace RenviVex
 
     public partial class NameRangeManagerPpt : INameRangesManager
     {
+        private readonly IPresentationCustomPartsHandler _customPartsHandler;
+
         public NameRangeManagerPpt(IPresentationCustomPartsHandler customPartsHandler)
         {
             _customPartsHandler = customPartsHandler;

@@ -17,7 +17,6 @@ using Microsoft.Office.Interop.PowerPoint;
 using Newtonsoft.Json.Linq;
 using PowerPointExtensions;
 using PowerPointExtensions.Common;
-using PowerPointExtensions.Common.Extensions;
 using SyncInterfaces.Interfaces;
 using System;
 using System.Collections.Generic;

@@ -92,7 +92,13 @@ namespace Microsoft.Office.Interop.PowerPoint
     public interface CustomXMLPart
     {
         string XML { get; }
+        CustomXMLNode SelectSingleNode(string XPath);
         void Delete();
+    }
+
+    public interface CustomXMLNode
+    {
+        string Text { get; }
     }
 
     public interface Slides : IEnumerable
@@ -405,6 +411,21 @@ namespace Microsoft.Office.Interop.PowerPoint
             public XmlPart(List<XmlPart> owner, string xml) { _owner = owner; XML = xml; }
             public string XML { get; }
             public void Delete() => _owner.Remove(this);
+
+            /// <summary>The first node the XPath finds in the part's XML, or null.</summary>
+            public CustomXMLNode SelectSingleNode(string XPath)
+            {
+                var doc = new System.Xml.XmlDocument();
+                doc.LoadXml(XML);
+                var node = doc.SelectSingleNode(XPath);
+                return node == null ? null : new XmlNode(node.InnerText);
+            }
+        }
+
+        private class XmlNode : CustomXMLNode
+        {
+            public XmlNode(string text) { Text = text; }
+            public string Text { get; }
         }
     }
 
