@@ -11,6 +11,7 @@ using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System.Drawing;
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace AddinPowerPointMenu.MenuHandlers

@@ -140,7 +140,7 @@ namespace AddinPowerPointMenu.MenuHandlers
                 }
 
                 // Message filtering is stopped before the refresh; the refresh result is returned.
-                AddinManager.StopAndProcessAfterMessageFilter(context);
+                AddinManager.StopAndProcessAfterMessageFilter(context, false);
 
                 return await Ctrl.WP.RefreshSchemasAndData(context, null);
             }

@@ -38,7 +38,7 @@ namespace AddinPowerPointMenu.MenuHandlers
 
                 LogHelper.Info($"InsertLogo -> {context.File.FilePath}");
 
-                var slide = context.RunningApp.App.ActiveSlide();
+                var slide = ((_Application)context.RunningApp.App).ActiveSlide();
 
                 if (slide == null)
                 {

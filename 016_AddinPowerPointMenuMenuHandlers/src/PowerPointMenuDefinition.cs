@@ -50,7 +50,7 @@ namespace AddinPowerPointMenu.MenuHandlers
             }
             catch (Exception ex)
             {
-                Ctrl.Alerts.ErrorMessage(LogExceptionError(ex, "OnButtonRefresh"));
+                Ctrl.Alerts.ErrorMessage(ex.LogExceptionError("OnButtonRefresh"));
             }
             finally
             {
@@ -139,7 +139,7 @@ namespace AddinPowerPointMenu.MenuHandlers
             }
             catch (Exception ex)
             {
-                Ctrl.Alerts.ErrorMessage(LogExceptionError(ex, "RefreshSlidePowerPoint"));
+                Ctrl.Alerts.ErrorMessage(ex.LogExceptionError("RefreshSlidePowerPoint"));
             }
             finally
             {
@@ -306,7 +306,7 @@ namespace AddinPowerPointMenu.MenuHandlers
             {
                 // Unlike the other commands, failures here are only logged and no error alert is
                 // shown to the user.
-                LogExceptionError(ex, "RefreshSlideInsightText");
+                ex.LogExceptionError("RefreshSlideInsightText");
             }
             finally
             {

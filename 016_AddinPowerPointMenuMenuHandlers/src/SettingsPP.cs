@@ -41,7 +41,7 @@ namespace AddinPowerPointMenu.MenuHandlers
                     Ctrl.DataStorage.SetPublishCompressImages(context.RunningApp.Document, dlg.CompressImages);
                     if (compressImages != dlg.CompressImages)
                     {
-                        await Ctrl.WP.UiContext.BeginOperation(canCancel: true, showRefresh: true, context.Cts, Ctrl.RM.GetString("RefreshData")).ConfigureAwait(continueOnCapturedContext: false);
+                        await Ctrl.WP.UiContext.BeginOperation(true, true, context.Cts, Ctrl.RM.GetString("RefreshData")).ConfigureAwait(continueOnCapturedContext: false);
                         // Each await above resumes off the UI thread, so control returns to the UI
                         // synchronization context before touching PowerPoint or dialogs.
                         await Ctrl.UI.SynchronizationContext;

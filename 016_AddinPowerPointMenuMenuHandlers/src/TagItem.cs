@@ -123,7 +123,7 @@ namespace AddinPowerPointMenu.MenuHandlers
                 UIContext = AddinManager.UiContext,
                 ElementName = selected.Name + " " + selected.Title,
                 AsPicture = AsPicture,
-                Input = new ObjectMetaData(text, isAdd: true),
+                Input = new ObjectMetaData(text, AsPicture),
                 Description = "Enter the widget id from dashboard",
                 CustomTitle = "Attach TalveZo object",
                 IsManualSizeManage = isMSM
@@ -138,7 +138,7 @@ namespace AddinPowerPointMenu.MenuHandlers
                 selected.Tags.SetTagLinkValue(dlg.Output.RawString);
                 selected.Tags.SetManualSizeManage(dlg.IsManualSizeManage);
                 selected.Tags.SetIsPicture(dlg.Output.Type);
-                await Ctrl.WP.UiContext.BeginOperation(canCancel: true, showRefresh: true, context.Cts, LoadingSlideText(slide.Name)).ConfigureAwait(continueOnCapturedContext: false);
+                await Ctrl.WP.UiContext.BeginOperation(true, true, context.Cts, LoadingSlideText(slide.Name)).ConfigureAwait(continueOnCapturedContext: false);
                 await Ctrl.UI.SynchronizationContext;
                 _ = await Ctrl.WP.RefreshObject(context, slide).ConfigureAwait(continueOnCapturedContext: false);
                 await Ctrl.UI.SynchronizationContext;

@@ -134,7 +134,7 @@ namespace RenviVex
                     // The running-app context is built from the same presentation and path that
                     // were used to fetch the server data.
                     context.RunningApp = AddinManager.CurrentContext(Pres, Pres.FullName);
-                    await dataProvider.HandleDocumentOpen(context, new AnalyticsDataPowerPoint(AnalyticsConstants.FILE_OPEN));
+                    await dataProvider.HandleDocumentOpen(context, new AnalyticsDataPowerPoint(AnalyticsConstants.FILE_OPEN, context));
                     
                 }
             }

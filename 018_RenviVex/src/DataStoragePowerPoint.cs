@@ -145,9 +145,9 @@ namespace RenviVex
 
                 foreach (var item in jarr)
                 {
-                    // Only entries whose RibbonObjectType parses to Filter are kept; entries
+                    // Only entries whose RibbonObjectType parses to globalFilter are kept; entries
                     // without the field or with other types are skipped.
-                    if (item["RibbonObjectType"] != null && Enum.TryParse(item["RibbonObjectType"].ToString(), out RibbonObjectType ribbonItemType) && ribbonItemType == RibbonObjectType.Filter)
+                    if (item["RibbonObjectType"] != null && Enum.TryParse(item["RibbonObjectType"].ToString(), out RibbonObjectType ribbonItemType) && ribbonItemType == RibbonObjectType.globalFilter)
                     {
                         rf.Add(item.ToString().Deserialize<RibbonGlobalFilter>());
                     }

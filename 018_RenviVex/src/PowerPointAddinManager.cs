@@ -34,6 +34,7 @@ namespace RenviVex
     {
         protected PowerPointApp _app;
         private PublishObjectFactory _publishObjectFactory;
+        private readonly PresentationCustomPartsHandler _customPartsHandler;
 
         public PowerPointAddinManager(IAppContext context, IUIContext uiContext, object app) : base(context,
             uiContext) {
@@ -92,7 +93,7 @@ namespace RenviVex
                 // turns them back on even when loading throws.
                 WidgetEventsPublisher.EnableWidgetEvents = false;
                 FilterEventsPublisher.EnableFilterEvents = false;
-                ClearAllCacheAndData(context);
+                ClearAllCacheAndData(context, false);
                 LogHelper.Info("HandleDocumentOpen");
                 InitProperties(context.RunningApp);
                 LogHelper.Info($"HandleDocumentOpen -> {context.File.FilePath}");
@@ -110,7 +111,7 @@ namespace RenviVex
                 // the global filters have loaded for this file.
                 ff.AddRibbonFilters(context, filters);
                 // This marks the file for a full refresh once opening has finished.
-                AddFullRefresh(context.File.FilePath);
+                AddFullRefresh(context.File.FilePath, true);
                 return true;
             }
             catch (Exception e) {

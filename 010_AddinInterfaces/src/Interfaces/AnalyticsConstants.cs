@@ -20,6 +20,23 @@ namespace AddinInterfaces.Interfaces
         public static string PP_REPORT_FILTER = "pp_report_data_filter";
         public static string PP_REPORT_FILTER_LIST_ONLY = "pp_report_filter_list_only";
         public static string PP_INSERT_LOGO = "pp_insert_logo";
+        public static string PP_ADD_NEW_GLOBAL_FILTER = "pp_add_new_global_filter";
+        public static string PP_DATE_PICKER_OPEN_CONNECT = "pp_date_picker_open_connect";
+        public static string PP_GLOBAL_FILTERS_OPEN_CONNECT = "pp_global_filters_open_connect";
+        public static string PP_HELP = "pp_help";
+        public static string PP_HELP_CONNECT = "pp_help_connect";
+        public static string PP_IMPORT_WIDGET = "pp_import_widget";
+        public static string PP_IMPORT_WIDGET_CONNECT = "pp_import_widget_connect";
+        public static string PP_LIVE_CONNECT = "pp_live_connect";
+        public static string PP_OPEN_GLOBAL_FILTERS_MANAGEMENT = "pp_open_global_filters_management";
+        public static string PP_REFRESH_ALL_CONNECT = "pp_refresh_all_connect";
+        public static string PP_REFRESH_ALL_SLIDE_INSIGHTS_TEXT = "pp_refresh_all_slide_insights_text";
+        public static string PP_REFRESH_ALL_SLIDE_INSIGHTS_TEXT_CONNECT = "pp_refresh_all_slide_insights_text_connect";
+        public static string PP_REFRESH_INSIGHTS_TEXT = "pp_refresh_insights_text";
+        public static string PP_REFRESH_SLIDE_CONNECT = "pp_refresh_slide_connect";
+        public static string PP_REFRESH_SLIDE_INSIGHTS_TEXT = "pp_refresh_slide_insights_text";
+        public static string PP_REFRESH_SLIDE_INSIGHTS_TEXT_CONNECT = "pp_refresh_slide_insights_text_connect";
+        public static string PP_REMOVE_GLOBAL_FILTER = "pp_remove_global_filter";
 
         /// <summary>
         /// Spreadsheet add-in actions.

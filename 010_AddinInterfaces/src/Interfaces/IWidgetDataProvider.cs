@@ -74,5 +74,8 @@ namespace AddinInterfaces.Interfaces
 
         bool IsFetchingSchemaData(ICallContext context, int id);
 
+        Task<bool> RefreshObject(ICallContext context, object o, AnalyticsData analytics = null);
+        ManagedFileServerData GetOrCreateActiveFileServerData();
+        Task<bool> ConnectToServerFromUI(ICallContext context);
     }
 }

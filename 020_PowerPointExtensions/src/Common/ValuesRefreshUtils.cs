@@ -43,7 +43,7 @@ namespace PowerPointExtensions.Common
 
         public static Regex _publishObjectRegEx = new Regex(DR_PUBLISH_OBJECT_REGEX, RegexOptions.IgnoreCase);
 
-        public static string GetChartValue(string raw)
+        public static string GetChartValue(this string raw)
         {
             if (!_chartRegEx.IsMatch(raw))
             {
