@@ -1,4 +1,5 @@
 using System.Threading;
+using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Models;
 using Microsoft.Office.Core;
 
@@ -20,6 +21,8 @@ namespace AddinInterfaces.Interfaces
         object Param { get; set; }
         ApplicationEvents AppEventSource { get; set; }
         ManagedFileServerData File { get; }
+        /// <summary>The agent request this call serves; null when a user started it.</summary>
+        IAgentInvocationContext Agent { get; set; }
         void ReInitFile(ManagedFileServerData file);
     }
 }

@@ -35,6 +35,8 @@ namespace AddinInterfaces.Models
 
         public ApplicationEvents AppEventSource { get; set; }
 
+        public AgentChannels.IAgentInvocationContext Agent { get; set; }
+
         public ManagedFileServerData File { get; private set; }
 
         /// <summary>
