@@ -46,17 +46,28 @@ namespace PowerPointHost
 
     static class Program
     {
-        /// <summary>Usage: PowerPointHost [backend base address] control-id ...  (the address defaults to BACKEND_URL, else http://127.0.0.1:5081/)</summary>
+        /// <summary>
+        /// Usage: PowerPointHost [backend base address] control-id ...  The address defaults to BACKEND_URL; without
+        /// one the backend stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081.
+        /// </summary>
         [STAThread]
         static int Main(string[] args)
         {
-            var backend = args.FirstOrDefault(a => a.StartsWith("http")) ?? Environment.GetEnvironmentVariable("BACKEND_URL") ?? "http://127.0.0.1:5081/";
+            LogHelper.InitLogger("PowerPointHost", Path.GetTempPath());
+            var backend = args.FirstOrDefault(a => a.StartsWith("http")) ?? Environment.GetEnvironmentVariable("BACKEND_URL");
+            Backend.BackendServer server = null;
+            if (backend == null)
+            {
+                server = new Backend.BackendServer(int.TryParse(Environment.GetEnvironmentVariable("BACKEND_PORT"), out var port) ? port : 5081,
+                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+                server.Start();
+                backend = server.BaseAddress;
+            }
             WriteSession(backend);
+            Console.WriteLine($"backend: {backend}");
 
             var app = new ApplicationClass();
-            var pres = app.Presentations.Add();
-            var slide = pres.Slides.Add(1, 12);
-            slide.Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 40, 40, 400, 60).TextFrame.TextRange.Text = "Revenue";
+            var pres = MakePresentation(app);
 
             // The runtime's part: make the add-in, initialize it, start it, and ask it for its ribbon.
             var services = new HostServices(app);
@@ -82,7 +93,29 @@ namespace PowerPointHost
 
             Print(pres);
             entry.OnShutdown();
+            server?.Dispose();
             return 0;
+        }
+
+        /// <summary>
+        /// A saved presentation (its full name keys the add-in's file data) with one slide: a title, a chart link,
+        /// a published object shown as a picture and one shown as values (tags as the add-in writes them).
+        /// </summary>
+        public static Presentation MakePresentation(ApplicationClass app)
+        {
+            var pres = app.Presentations.Add();
+            var slide = pres.Slides.Add(1, 12);
+            slide.Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 40, 20, 600, 40).TextFrame.TextRange.Text = "Quarterly revenue";
+            var chart = slide.Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 40, 80, 300, 200);
+            chart.Tags.Add("talvezo_link", "dr_chart:101");
+            var picture = slide.Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 360, 80, 300, 200);
+            picture.Tags.Add("talvezo_link", "dr_publish_object:102");
+            var values = slide.Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 40, 300, 300, 60);
+            values.Tags.Add("talvezo_link", "dr_publish_object:101");
+            values.Tags.Add("dr_publish_as_picture", "False");
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "PowerPointHost")).FullName;
+            pres.SaveAs(Path.Combine(folder, "Quarterly.pptx"));
+            return pres;
         }
 
         /// <summary>
@@ -119,7 +152,8 @@ namespace PowerPointHost
                 foreach (Shape sh in s.Shapes)
                 {
                     var text = sh.HasTextFrame == MsoTriState.msoTrue ? sh.TextFrame.TextRange.Text : "";
-                    PrintTags($"  shape {sh.Id} {sh.Name} {sh.Type} '{text}'", sh.Tags);
+                    var picture = (sh as ShapeClass)?.Picture;
+                    PrintTags($"  shape {sh.Id} {sh.Name} {sh.Type} '{text}'" + (picture == null ? "" : $" picture {Path.GetFileName(picture)}"), sh.Tags);
                 }
             }
         }
