@@ -338,7 +338,7 @@ namespace RenviVex
             // AppContext and its request settings must exist before the manager is constructed,
             // because the manager is handed this context.
             AddinUtils.AppContext = new AddinContext();            
-            AddinUtils.AppContext.RequestSettings = new Talvezo.DotNet.Utils.RestSharp.RestRequestSettings
+            AddinUtils.AppContext.RequestSettings = new DotNetUtils.RestRequestSettings
             {
                 AllowRestRequestCompression = false,
                 RestRequestTraceFormat = "msppt-{0}"
