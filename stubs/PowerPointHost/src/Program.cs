@@ -2,9 +2,11 @@
 // stand-in PowerPoint with a presentation, starts ThisAddIn as the VSTO runtime does, reads GetCustomUI, calls OnLoad,
 // presses each control id given on the command line and prints the presentation's shapes and tags.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using AddinAPI;
 using DotNetUtils;
@@ -18,90 +20,63 @@ using RenviVex;
 namespace PowerPointHost
 {
     /// <summary>What the VSTO runtime hands the add-in: its factory (this add-in asks the ribbon factory for nothing).</summary>
-    class HostFactory : Factory, RibbonFactory
+    public class HostFactory : Factory, RibbonFactory
     {
         public RibbonFactory GetRibbonFactory() => this;
     }
 
-    class HostServices : IServiceProvider
+    public class HostServices : IServiceProvider
     {
         private readonly object _app;
         public HostServices(object app) { _app = app; }
         public object GetService(Type serviceType) => serviceType.IsInstanceOfType(_app) ? _app : null;
     }
 
-    class Control : IRibbonControl
+    public class Control : IRibbonControl
     {
         public string Id { get; set; }
         public string Tag { get; set; }
         public object Context { get; set; }
     }
 
-    class RibbonUI : IRibbonUI
+    public class RibbonUI : IRibbonUI
     {
         public void Invalidate() { }
         public void InvalidateControl(string ControlID) { }
         public void ActivateTab(string ControlID) { }
     }
 
-    static class Program
+    /// <summary>PowerPoint's part, step by step; the tests start the add-in through these too.</summary>
+    public static class Host
     {
         /// <summary>
-        /// Usage: PowerPointHost [backend base address] control-id ...  The address defaults to BACKEND_URL; without
-        /// one the backend stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081.
+        /// The add-in counts a session only while the desktop app (TalveZoSync) runs: unless it does, a process of that
+        /// name is started that only waits (a copy of sleep), and ended by the caller.
         /// </summary>
-        [STAThread]
-        static int Main(string[] args)
+        public static Process StartDesktopApp()
         {
-            LogHelper.InitLogger("PowerPointHost", Path.GetTempPath());
-            var backend = args.FirstOrDefault(a => a.StartsWith("http")) ?? Environment.GetEnvironmentVariable("BACKEND_URL");
-            Backend.BackendServer server = null;
-            if (backend == null)
-            {
-                server = new Backend.BackendServer(int.TryParse(Environment.GetEnvironmentVariable("BACKEND_PORT"), out var port) ? port : 5081,
-                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
-                server.Start();
-                backend = server.BaseAddress;
-            }
-            WriteSession(backend);
-            Console.WriteLine($"backend: {backend}");
+            if (Process.GetProcesses().Any(p => p.ProcessName == "TalveZoSync") || Environment.OSVersion.Platform != PlatformID.Unix)
+                return null;
+            var exe = Path.Combine(Path.GetTempPath(), "TalveZoSync");
+            File.Copy("/bin/sleep", exe, true);
+            return Process.Start(new ProcessStartInfo(exe, "3600") { UseShellExecute = false });
+        }
 
-            var app = new ApplicationClass();
-            var pres = MakePresentation(app);
-
-            // The runtime's part: make the add-in, initialize it, start it, and ask it for its ribbon.
-            var services = new HostServices(app);
-            var addIn = new ThisAddIn(new HostFactory(), services);
-            IEntryPoint entry = addIn;
-            entry.Initialize(services);
-            entry.FinishInitialization();
-            entry.OnStartup();
-            var ribbon = (RibbonController)addIn.RequestService(typeof(IRibbonExtensibility).GUID);
-
-            var xml = ribbon.GetCustomUI("Microsoft.PowerPoint.Presentation");
-            Console.WriteLine($"ribbon XML: {xml.Length} chars");
-            ribbon.OnLoad(new RibbonUI());
-
-            foreach (var id in args.Where(a => !a.StartsWith("http")))
-            {
-                var tag = Regex.Match(xml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value;
-                var control = new Control { Id = id, Tag = tag };
-                Console.WriteLine($"press {id}: label '{ribbon.OnRibbonGetLabel(control)}', enabled {ribbon.OnRibbonEnabled(control)}");
-                ribbon.OnRibbonClick(control);
-                Pump();
-            }
-
-            Print(pres);
-            entry.OnShutdown();
-            server?.Dispose();
-            return 0;
+        /// <summary>The desktop app writes these at sign-in; here they point the add-in at the backend stand-in.</summary>
+        public static void WriteSession(string backend)
+        {
+            var session = AddinUtils.GetSessionFilePath();
+            Directory.CreateDirectory(Path.GetDirectoryName(session));
+            File.WriteAllText(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
+            File.WriteAllText(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
+                "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\"}");
         }
 
         /// <summary>
         /// A saved presentation (its full name keys the add-in's file data) with one slide: a title, a chart link,
         /// a published object shown as a picture and one shown as values (tags as the add-in writes them).
         /// </summary>
-        public static Presentation MakePresentation(ApplicationClass app)
+        public static Presentation MakePresentation(ApplicationClass app, string name = "Quarterly.pptx")
         {
             var pres = app.Presentations.Add();
             var slide = pres.Slides.Add(1, 12);
@@ -114,15 +89,40 @@ namespace PowerPointHost
             values.Tags.Add("talvezo_link", "dr_publish_object:101");
             values.Tags.Add("dr_publish_as_picture", "False");
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "PowerPointHost")).FullName;
-            pres.SaveAs(Path.Combine(folder, "Quarterly.pptx"));
+            pres.SaveAs(Path.Combine(folder, name));
             return pres;
+        }
+
+        /// <summary>The runtime's part: make the add-in, initialize it, start it, ask it for its ribbon, load the ribbon.</summary>
+        public static RibbonController Load(ApplicationClass app, out IEntryPoint entry, out string ribbonXml)
+        {
+            var services = new HostServices(app);
+            var addIn = new ThisAddIn(new HostFactory(), services);
+            entry = addIn;
+            entry.Initialize(services);
+            entry.FinishInitialization();
+            entry.OnStartup();
+            var ribbon = (RibbonController)addIn.RequestService(typeof(IRibbonExtensibility).GUID);
+            ribbonXml = ribbon.GetCustomUI("Microsoft.PowerPoint.Presentation");
+            ribbon.OnLoad(new RibbonUI());
+            return ribbon;
+        }
+
+        /// <summary>A control of the ribbon XML with its tag; pressing it calls OnRibbonClick and pumps the UI thread.</summary>
+        public static IRibbonControl Control(string ribbonXml, string id) =>
+            new Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value };
+
+        public static void Press(RibbonController ribbon, IRibbonControl control)
+        {
+            ribbon.OnRibbonClick(control);
+            Pump();
         }
 
         /// <summary>
         /// OnRibbonClick is async void, as Office wants: the host pumps the UI thread's messages (where the
         /// handler's continuations are posted) for PRESS_WAIT_MS, 3000 by default.
         /// </summary>
-        static void Pump()
+        public static void Pump()
         {
             var until = DateTime.Now.AddMilliseconds(int.TryParse(Environment.GetEnvironmentVariable("PRESS_WAIT_MS"), out var ms) ? ms : 3000);
             while (DateTime.Now < until)
@@ -131,16 +131,49 @@ namespace PowerPointHost
                 System.Threading.Thread.Sleep(10);
             }
         }
+    }
 
-        /// <summary>The desktop app writes these at sign-in; here they point the add-in at the backend stand-in.</summary>
-        static void WriteSession(string backend)
+    static class Program
+    {
+        /// <summary>
+        /// Usage: PowerPointHost [backend base address] control-id ...  The address defaults to BACKEND_URL; without
+        /// one the backend stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081.
+        /// </summary>
+        [STAThread]
+        static int Main(string[] args)
         {
-            var session = AddinUtils.GetSessionFilePath();
-            var folder = Path.GetDirectoryName(session);
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
-            File.WriteAllText(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
-                "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\"}");
+            LogHelper.InitLogger("PowerPointHost", Path.GetTempPath());
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var backend = args.FirstOrDefault(a => a.StartsWith("http")) ?? Environment.GetEnvironmentVariable("BACKEND_URL");
+            Backend.BackendServer server = null;
+            if (backend == null)
+            {
+                server = new Backend.BackendServer(int.TryParse(Environment.GetEnvironmentVariable("BACKEND_PORT"), out var port) ? port : 5081,
+                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+                server.Start();
+                backend = server.BaseAddress;
+            }
+            var desktopApp = Host.StartDesktopApp();
+            Host.WriteSession(backend);
+            Console.WriteLine($"backend: {backend}");
+
+            var app = new ApplicationClass();
+            var pres = Host.MakePresentation(app);
+            var ribbon = Host.Load(app, out var entry, out var xml);
+            Console.WriteLine($"ribbon XML: {xml.Length} chars");
+
+            foreach (var id in args.Where(a => !a.StartsWith("http")))
+            {
+                var control = Host.Control(xml, id);
+                Console.WriteLine($"press {id}: label '{ribbon.OnRibbonGetLabel(control)}', enabled {ribbon.OnRibbonEnabled(control)}");
+                Host.Press(ribbon, control);
+            }
+
+            Print(pres);
+            entry.OnShutdown();
+            server?.Dispose();
+            desktopApp?.Kill();
+            return 0;
         }
 
         static void Print(Presentation pres)
