@@ -22,6 +22,8 @@ using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Managers;
 using DotNetUtils;
+using RegistryUtils = Talvezo.DotNet.WinUtils.RegistryUtils;
+using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
@@ -517,7 +519,7 @@ namespace AddinManagers
 
             try
             {
-                _timer.SafeClose();
+                Talvezo.DotNet.WinUtils.WinForms.WinFormsTimer.SafeClose(_timer);
             }
             catch
             {
@@ -1105,7 +1107,7 @@ namespace AddinManagers
             // The list is built in this order: widget global filters, then the file's global
             // filters, then the filters of this table. Ribbon global filter ids are passed in when
             // the widget filters are collected.
-            var ribbonObjects = GetOrCreateServerData(file).GetRibbonObjectsByType(RibbonObjectType.Global_Filter);
+            var ribbonObjects = GetOrCreateServerData(file).GetRibbonObjectsByType(RibbonObjectType.globalFilter);
             var fileFilers = GlobalFilterStorage.For(file);
             FilterValuesList searchList = null;
             if (moreWidgets != null)
