@@ -7,9 +7,7 @@ using System.Windows.Forms;
 using AddinMenu.Properties;
 using AddinAPI;
 using AddinInterfaces.Models.Electron;
-using Talvezo.DotNet.Models.Models;
 using Talvezo.DotNet.WinUtils;
-using AddinInterfaces.Interfaces.Cash;
 
 namespace AddinMenu.MenuHandlers
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Models.Electron;
 using Talvezo.DotNet.WinUtils;
-using AddinInterfaces.Interfaces.Cash;
 using AddinMenu.Properties;
 
 namespace AddinMenu.MenuHandlers

@@ -3,7 +3,6 @@ using AddinMenu.Properties;
 using System;
 using DotNetUtils;
 using AddinAPI;
-using AddinInterfaces.Utils;
 using System.Drawing;
 
 namespace AddinMenu.MenuHandlers

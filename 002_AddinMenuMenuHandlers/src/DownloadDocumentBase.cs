@@ -1,6 +1,5 @@
 using AddinAPI;
 using AddinManagers;
-using Talvezo.DotNet.Models.Http;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using System;
@@ -8,11 +7,8 @@ using System.Threading.Tasks;
 using System.IO;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using SyncInterfaces.Enums;
-using static Talvezo.DotNet.Utils.Constants.Constants;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
-using AddinInterfaces.Enums;
 
 namespace AddinMenu.MenuHandlers
 {

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using AddinManagers.SplitManagers.Dialogs;
 
 namespace AddinMenu.MenuHandlers
 {

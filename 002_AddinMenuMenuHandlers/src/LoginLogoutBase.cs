@@ -6,7 +6,6 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
-using Talvezo.DotNet.WinUtils.Models;
 
 
 namespace AddinMenu.MenuHandlers

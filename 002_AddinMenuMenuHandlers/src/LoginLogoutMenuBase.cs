@@ -3,7 +3,6 @@ using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models;
 using AddinMenu.Properties;
 using DotNetUtils;
-using Talvezo.DotNet.WinUtils.Models;
 using ExcelExtensions;
 using System.Drawing;
 using System.Threading.Tasks;

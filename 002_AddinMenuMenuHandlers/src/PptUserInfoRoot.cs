@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Models.Models;
 
 namespace AddinMenu.MenuHandlers
 {

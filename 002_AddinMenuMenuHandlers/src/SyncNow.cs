@@ -2,7 +2,6 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Electron;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Models.Misc;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;

@@ -1,7 +1,7 @@
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
-using Talvezo.DotNet.WinUtils.Grid;
+using DotNetUtils.Grid;
 using System;
 using System.Linq;
 using System.Windows.Forms;

@@ -1,5 +1,4 @@
 using DotNetUtils;
-using ExcelExtensions.Helpers;
 using Microsoft.Office.Core;
 
 

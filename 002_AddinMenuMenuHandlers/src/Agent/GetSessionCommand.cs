@@ -2,12 +2,7 @@ using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
-using AddinInterfaces.Attributes;
-using AddinInterfaces.Exceptions;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Utils;
-using AddinUI.IconConversion;
-using ExcelExtensions.Core.DataStorage;
 using Microsoft.Office.Interop.Excel;
 using SyncInterfaces.Models;
 

@@ -3,11 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using AddinAPI;
-using AddinInterfaces.Attributes;
-using AddinInterfaces.Exceptions;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Utils;
-using AddinUI.IconConversion;
 
 namespace AddinMenu.MenuHandlers.Agent
 {

@@ -2,12 +2,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using AddinAPI;
-using AddinInterfaces.Attributes;
-using AddinInterfaces.Exceptions;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Utils;
-using AddinMenu.MenuHandlers.AddIn.NewDesign;
-using AddinUI.IconConversion;
 using AddinInterfaces.AgentChannels;
 
 namespace AddinMenu.MenuHandlers.Agent

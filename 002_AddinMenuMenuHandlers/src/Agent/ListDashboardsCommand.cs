@@ -4,11 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using AddinAPI;
-using AddinInterfaces.Attributes;
-using AddinInterfaces.Exceptions;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Utils;
-using AddinUI.IconConversion;
 
 namespace AddinMenu.MenuHandlers.Agent
 {

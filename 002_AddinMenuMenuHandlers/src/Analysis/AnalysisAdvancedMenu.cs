@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Models.Ribbons;
 using AddinMenu.Properties;
 using Talvezo.DotNet.WinUtils;
 

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Service;
 using AddinMenu.Properties;
 using DotNetUtils;
 

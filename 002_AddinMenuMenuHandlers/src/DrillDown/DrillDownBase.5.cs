@@ -5,12 +5,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using ExcelExtensions;
 using System.Windows.Forms;
-using AddinInterfaces.DataContracts;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Models;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.Windows;
 using Microsoft.Office.Interop.Excel;
 
 #endregion Usings

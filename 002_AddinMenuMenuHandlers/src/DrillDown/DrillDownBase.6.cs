@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using AddinAPI.Constants;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using AddinManagers.QueryRelatedManagers;
-using AddinUI.Helpers;
 using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 

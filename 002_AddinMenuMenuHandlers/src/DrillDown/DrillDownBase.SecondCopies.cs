@@ -16,18 +16,12 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using System.Diagnostics;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Date;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
-using Talvezo.DotNet.Models;
 using Timer = System.Threading.Timer;
-using Talvezo.DotNet.Models.ORM;
 using AddinManagers;
 using MessageBox = System.Windows.Forms.MessageBox;
 using System.Net;
-using Talvezo.DotNet.ServerModels;
 
 namespace AddinMenu.MenuHandlers.DrillDown
 {

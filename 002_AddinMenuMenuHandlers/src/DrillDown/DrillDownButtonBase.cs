@@ -1,4 +1,3 @@
-using AddinInterfaces.Constants;
 using AddinInterfaces.Interfaces;
 using AddinAPI;
 using AddinMenu.Properties;

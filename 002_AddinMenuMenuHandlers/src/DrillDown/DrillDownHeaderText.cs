@@ -1,5 +1,4 @@
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Models;
 using System;
 using System.Collections;
 using System.Collections.Generic;

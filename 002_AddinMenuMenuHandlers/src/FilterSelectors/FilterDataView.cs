@@ -7,7 +7,7 @@ using DotNetUtils;
 using System.Linq;
 using System.Data;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.Grid;
+using DotNetUtils.Grid;
 using System.Threading.Tasks;
 using AddinInterfaces.Models.Filters;
 

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AddinAPI;
-using AddinAPI.CallContext;
 using AddinInterfaces.Interfaces;
 using AddinUI;
 using ExcelExtensions;

@@ -1,6 +1,5 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Models.FileSubmit;
 using AddinMenu.MenuHandlers.Options;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;

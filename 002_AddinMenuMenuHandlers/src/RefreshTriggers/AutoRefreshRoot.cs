@@ -1,12 +1,10 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinManagers.Controllers;
 using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using System.Threading.Tasks;
 using AddinMenu.Properties;
-using AddinUI.Forms;
 
 namespace AddinMenu.MenuHandlers.RefreshTriggers;
 

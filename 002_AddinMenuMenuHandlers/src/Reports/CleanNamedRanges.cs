@@ -3,7 +3,6 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Models.Constants;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;

@@ -1,7 +1,6 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Models.Constants;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;

@@ -3,7 +3,6 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinMenu.Properties;
 using DotNetUtils;
-using Talvezo.DotNet.Models.Constants;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Threading.Tasks;

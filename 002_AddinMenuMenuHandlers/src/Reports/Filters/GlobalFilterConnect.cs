@@ -1,6 +1,5 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using SyncInterfaces.Extentions;
 using System.Drawing;
 
 namespace AddinMenu.MenuHandlers.Reports.Filters

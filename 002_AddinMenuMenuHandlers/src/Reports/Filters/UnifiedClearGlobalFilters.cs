@@ -8,7 +8,6 @@ using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using SyncInterfaces.Extentions;
 
 namespace AddinMenu.MenuHandlers.Reports.Filters
 {

@@ -9,7 +9,6 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinAPI;
-using AddinMenu.JSAPI;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using ExcelExtensions;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.Models.Electron;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Widgets;

@@ -1,9 +1,6 @@
 using AddinAPI;
-using AddinAPI.Global;
-using AddinInterfaces.Constants;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using AddinInterfaces.Services.Interfaces.Backend;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;

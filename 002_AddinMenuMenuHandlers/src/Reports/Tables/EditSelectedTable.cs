@@ -1,10 +1,7 @@
 using AddinAPI;
-using AddinAPI.Global;
-using AddinInterfaces.Constants;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using AddinInterfaces.Services.Interfaces.Backend;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;

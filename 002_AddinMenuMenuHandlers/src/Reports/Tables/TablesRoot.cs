@@ -1,5 +1,4 @@
 using AddinAPI;
-using AddinAPI.Global;
 using AddinInterfaces.Interfaces;
 using System.Drawing;
 using System.Threading.Tasks;
