@@ -132,5 +132,29 @@ namespace DotNetUtils
         {
             return (long)Math.Floor(timestamp.UnixTimestampToUtcDateTime().ToOADate());
         }
-    }
+    
+
+        public static readonly TimeSpan Milliseconds1 = TimeSpan.FromMilliseconds(1);
+
+        public static int UnixTimestamp(DateTime dateTime)
+        {
+            return (int)UnixTimestampLong(dateTime);
+        }
+
+        /// <summary>
+        /// The calendar day of the date, at midnight, marked UTC.
+        /// </summary>
+        public static DateTime ToDateOnlyUTC(this DateTime dateTime)
+        {
+            return DateTime.SpecifyKind(dateTime.Date, DateTimeKind.Utc);
+        }
+
+        /// <summary>
+        /// Noon UTC of the date's calendar day, so a shift of a few hours keeps the day.
+        /// </summary>
+        public static DateTime ToMidDayUtc(this DateTime dateTime)
+        {
+            return dateTime.ToDateOnlyUTC().AddHours(12);
+        }
+}
 }

@@ -869,7 +869,7 @@ Synchronize
         /// " (n)" variant. The check and any later create are separate steps, so another process
         /// can take the name in between.
         /// </summary>
-        public static string NextAvailableFilename(string path)
+        public static string NextAvailableFilename(this string path)
         {
             // Short-cut if already available
             if (!File.Exists(path))

@@ -85,5 +85,15 @@ namespace DotNetUtils {
 						// replaced by directory.
 						return new Uri(new Uri(server), directory).AbsoluteUri;
 				}
-		}
+		
+
+				/// <summary>
+				/// Joins a base address and a path with exactly one slash between them.
+				/// </summary>
+				public static string CombineUrl(string baseUrl, string path) {
+						if (string.IsNullOrEmpty(baseUrl)) return path;
+						if (string.IsNullOrEmpty(path)) return baseUrl;
+						return baseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
+				}
+}
 }

@@ -577,5 +577,63 @@ namespace DotNetUtils
 
             return string.Compare(x, y, stringComparison);
         }
-    }
+    
+
+        /// <summary>
+        /// The text made fit for one file name: characters a file name can't hold become "_".
+        /// </summary>
+        public static string CleanSingleFileName(this string s)
+        {
+            if (s == null)
+                return null;
+            var invalid = System.IO.Path.GetInvalidFileNameChars();
+            var chars = s.ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
+                if (Array.IndexOf(invalid, chars[i]) >= 0)
+                    chars[i] = '_';
+            return new string(chars);
+        }
+
+        /// <summary>
+        /// The text escaped for a DataView LIKE pattern: quotes doubled, wildcards and brackets bracketed.
+        /// </summary>
+        public static string EscapeLikeValue(this string s)
+        {
+            if (s == null)
+                return null;
+            var sb = new System.Text.StringBuilder(s.Length);
+            foreach (char c in s)
+            {
+                if (c == '*' || c == '%' || c == '[' || c == ']')
+                    sb.Append('[').Append(c).Append(']');
+                else if (c == '\'')
+                    sb.Append("''");
+                else
+                    sb.Append(c);
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>Index of the last c at or before index, -1 if none.</summary>
+        public static int GetIndexOfCharBeforeIndex(this string s, char c, int index)
+        {
+            if (string.IsNullOrEmpty(s) || index < 0)
+                return -1;
+            return s.LastIndexOf(c, Math.Min(index, s.Length - 1));
+        }
+
+        /// <summary>Index of the first occurrence of value at or after index, -1 if none.</summary>
+        public static int GetIndexOfStringAfterIndex(this string s, string value, int index)
+        {
+            if (string.IsNullOrEmpty(s) || index < 0 || index >= s.Length)
+                return -1;
+            return s.IndexOf(value, index, StringComparison.Ordinal);
+        }
+
+        /// <summary>The text from first to last, both included.</summary>
+        public static string GetSubstringByIndices(this string s, int first, int last)
+        {
+            return s.Substring(first, last - first + 1);
+        }
+}
 }

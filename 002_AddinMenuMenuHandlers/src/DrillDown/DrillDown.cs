@@ -121,7 +121,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                     // With no name given, the file goes to the user's downloads folder;
                     // NextAvailableFilename picks a free variant so an existing download is not
                     // overwritten.
-                    var defaultFileName = Path.Combine(DirectoryUtils.GetUserDownloadFolderPath(), "Drill Down.csv");
+                    var defaultFileName = Path.Combine(DirectoryUtils.GetUserDownloadFolder(), "Drill Down.csv");
                     fileName = DirectoryUtils.NextAvailableFilename(defaultFileName);
                 }
 

@@ -32,7 +32,7 @@ namespace AddinMenu.MenuHandlers.Options
                 if (summary != null)
                 {
                     string summaryText = JsonUtils.Serialize(summary, true, true, true);
-                    string directoryPath = DirectoryUtils.GetUserDownloadFolderPath();
+                    string directoryPath = DirectoryUtils.GetUserDownloadFolder();
                     if (Directory.Exists(directoryPath))
                     {
                         // A UTC timestamp down to seconds, e.g.

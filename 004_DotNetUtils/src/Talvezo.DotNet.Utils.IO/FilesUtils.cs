@@ -63,5 +63,68 @@ namespace Talvezo.DotNet.Utils.IO
             }
             return false;
         }
-    }
+    
+
+        public static string GetFileNameWithoutExt(this string path)
+        {
+            return Path.GetFileNameWithoutExtension(path);
+        }
+
+        /// <summary>
+        /// The path with the text put before the extension: "c:\a\b.xlsx" + "_1" gives "c:\a\b_1.xlsx".
+        /// </summary>
+        public static string AppendToFileName(this string path, string text)
+        {
+            return Path.Combine(Path.GetDirectoryName(path) ?? "", Path.GetFileNameWithoutExtension(path) + text + Path.GetExtension(path));
+        }
+
+        /// <summary>
+        /// Copies over an existing target; false (logged) when the copy fails.
+        /// </summary>
+        public static bool CopyFile(string source, string target)
+        {
+            try
+            {
+                File.Copy(source, target, true);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Warn($"CopyFile {source} -> {target} failed: {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Moves the file to the target, replacing a file already there.
+        /// </summary>
+        public static void MoveOverwrite(string source, string target)
+        {
+            if (File.Exists(target))
+                File.Delete(target);
+            File.Move(source, target);
+        }
+
+        /// <summary>
+        /// True when the file exists and another process holds it open (it can't be opened exclusively).
+        /// </summary>
+        public static bool IsOpened(string path)
+        {
+            if (!File.Exists(path))
+                return false;
+            try
+            {
+                using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    return false;
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return true;
+            }
+        }
+}
 }

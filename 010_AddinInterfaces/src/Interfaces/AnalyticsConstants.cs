@@ -106,5 +106,48 @@ namespace AddinInterfaces.Interfaces
         /// Its wording differs from the constant name, and that wording is what gets recorded.
         /// </summary>
         public static string EXCEL_RIGHT_PANE_DRILL_DOWN_PIVOT = "Right pane - Pivot was made";
+
+        /// <summary>
+        /// Menu actions of the shared menu handlers (AddinMenu).
+        /// </summary>
+        public static string ADD_NEW_GLOBAL_FILTER = "add_new_global_filter";
+        public static string ADD_NEW_LIST = "add_new_list";
+        public static string ADD_NEW_TABLE_FILTER = "add_new_table_filter";
+        public static string ADD_NEW_UNIFIED_FILTER = "add_new_unified_filter";
+        public static string ADD_NEW_UNIFIED_FILTER_WITHOUT_TEXT = "add_new_unified_filter_without_text";
+        public static string BUDGET_BUILDER_ADD = "budget_builder_add";
+        public static string BUDGET_BUILDER_OPEN = "budget_builder_open";
+        public static string BUDGET_BUILDER_REMOVE = "budget_builder_remove";
+        public static string COMPARATIVE_ANALYSIS = "comparative_analysis";
+        public static string FIND_UNSUPPORTED_FUNCTIONS = "find_unsupported_functions";
+        public static string GET_DATA_OPEN = "get_data_open";
+        public static string GIFT_OPEN = "gift_open";
+        public static string HIGLIGHT_OBJECTS_RIBBON = "higlight_objects_ribbon";
+        public static string MESSAGE_OCCUPIED_CELL = "message_occupied_cell";
+        public static string OPEN_BUDGET_BUILDER_DYNAMIC_SETTINGS = "open_budget_builder_dynamic_settings";
+        public static string OPEN_LOOKUPS_CONNECT = "open_lookups_connect";
+        public static string PP_ACCOUNT_LOG_OUT_OPEN = "pp_account_log_out_open";
+        public static string PP_ACCOUNT_LOG_OUT_OPEN_CONNECT = "pp_account_log_out_open_connect";
+        public static string REMOVE_UNIFIED_FILTER = "remove_unified_filter";
+        public static string REORDER_UNIFIED_FILTER = "reorder_unified_filter";
+        public static string REPORT_BUILDER_ADD = "report_builder_add";
+        public static string REPORT_BUILDER_REMOVE = "report_builder_remove";
+        public static string SPLIT_FILE_KEEP_FORMULAS_KEEP_DYNAMIC_RANGE = "split_file_keep_formulas_keep_dynamic_range";
+        public static string SPLIT_FILE_KEEP_FORMULAS_REMOVE_DYNAMIC_RANGE = "split_file_keep_formulas_remove_dynamic_range";
+        public static string SPLIT_FILE_VALUES_ONLY_KEEP_DYNAMIC_RANGE = "split_file_values_only_keep_dynamic_range";
+        public static string SPLIT_FILE_VALUES_ONLY_REMOVE_DYNAMIC_RANGE = "split_file_values_only_remove_dynamic_range";
+        public static string SUBMIT_ADD_PUBLISH_CONNECT = "submit_add_publish_connect";
+        public static string SUBMIT_CREATE_NEW_EMBEDDED_ITEM_CONNECT = "submit_create_new_embedded_item_connect";
+        public static string SWITCH_ADDIN_TO_CASH = "switch_addin_to_cash";
+        public static string SWITCH_ADDIN_TO_CONNECT = "switch_addin_to_connect";
+        public static string SWITCH_ADDIN_TO_FPNA = "switch_addin_to_fpna";
+        public static string SYNC_OBJECTS_COPY_SHEET_FOUND_ITEMS = "sync_objects_copy_sheet_found_items";
+        public static string SYNC_OBJECTS_RIBBON = "sync_objects_ribbon";
+        public static string SYNC_OBJECTS_RIBBON_FOUND_ITEMS = "sync_objects_ribbon_found_items";
+        public static string SYNC_OBJECTS_RUN_REMOVE = "sync_objects_run_remove";
+        public static string SYNC_OBJECTS_RUN_REPAIR = "sync_objects_run_repair";
+        public static string SYNC_OPEN = "sync_open";
+        public static string UPGRADE_VERSION_CONNECT = "upgrade_version_connect";
+
     }
 }
