@@ -21,6 +21,7 @@ namespace SyncInterfaces.Models {
         /// The server address from the params file, read where Host is empty.
         /// </summary>
         public string ServerUrl { get; set; }
+        public string DefaultServerUrl { get; set; }
         /// <summary>
         /// "production", "staging" ...; empty means production.
         /// </summary>

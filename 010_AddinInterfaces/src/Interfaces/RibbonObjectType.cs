@@ -9,6 +9,10 @@ namespace AddinInterfaces.Interfaces
         globalFilter,
         globalFilterV2,
         tableFilter,
-        selectorValue
+        selectorValue,
+        FunctionFilter,
+        ListFilter,
+        Horizontal,
+        Vertical
     }
 }

@@ -15,6 +15,13 @@ namespace AddinInterfaces.Models
         Text,
         Integer,
         Float,
-        Bool
+        Bool,
+        Boolean = Bool,
+        DateTime,
+        TimeStamp,
+        Numeric,
+        DataVersion,
+        EmployeeList,
+        Field
     }
 }

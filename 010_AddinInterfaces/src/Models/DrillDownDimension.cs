@@ -30,6 +30,10 @@ namespace AddinInterfaces.Models
 
         public long DrillId { get; set; }
 
+        /// <summary>The filter the dimension is drilled by: its field id as text and its name.</summary>
+        public string FilterId => Field.ToString();
+        public string FilterName => Name;
+
         /// <summary>
         /// Value in server form: null becomes the Null marker, and a date held as a string is read
         /// as an OLE date and sent as a Unix timestamp.
@@ -77,6 +81,10 @@ namespace AddinInterfaces.Models
     {
         public Widget Widget { get; set; }
         public List<DrillDownDimensions> Dims { get; set; } = new List<DrillDownDimensions>();
+
+        /// <summary>A metric's query and the cells ("Sheet!A1") that share it.</summary>
+        public AddinInterfaces.Models.Functions.FunctionDataQuery MetricQuery { get; set; }
+        public List<string> MetricCells { get; set; } = new List<string>();
     }
 
     [DataContract]

@@ -116,6 +116,22 @@ namespace AddinInterfaces.Models
         [DataMember(Name = "calculated_value_names")]
         public HashSet<string> CalculatedValuesNames;
 
+        /// <summary>A calculated metric: its formula over the operand metrics.</summary>
+        [DataMember(Name = "is_calculated")]
+        public bool IsCalculatedMetric { get; set; }
+
+        [DataMember(Name = "formula")]
+        public string MetricFormula { get; set; }
+
+        [DataMember(Name = "operand_ids")]
+        public List<int> MetricOperandIds { get; set; }
+
+        [DataMember(Name = "dimensions")]
+        public List<string> MetricDimensions { get; set; }
+
+        /// <summary>The template a metric reads its data from.</summary>
+        public int? MetricSourceTemplateId => TemplateId;
+
         /// <summary>
         /// Cols and Rows may be null; a null axis counts as zero.
         /// </summary>

@@ -15,6 +15,10 @@ namespace AddinInterfaces.Models.Electron
 
         public ElectronModel() { }
 
+        /// <summary>The analytics session of the flow the window belongs to.</summary>
+        [DataMember(Name = "flowSessionId")]
+        public string FlowSessionId { get; set; }
+
         public ElectronModel(string guid)
         {
             CommandGuid = guid;
@@ -76,6 +80,9 @@ namespace AddinInterfaces.Models.Electron
 
         [DataMember(Name = "globalFilters")]
         public object GlobalFilters { get; set; }
+
+        [DataMember(Name = "hasDateTagTableFilter")]
+        public bool HasDateTagTableFilter { get; set; }
     }
 
     [DataContract]
