@@ -10,6 +10,10 @@ namespace AddinInterfaces.Interfaces
         globalFilterV2,
         tableFilter,
         selectorValue,
-        LogicalTemplate
+        LogicalTemplate,
+        FunctionFilter,
+        ListFilter,
+        Horizontal,
+        Vertical
     }
 }
