@@ -124,6 +124,11 @@ namespace RenviVex
             return null;
         }
 
+        public string GetReportingCurrency(object document)
+        {
+            return null;
+        }
+
         /// <summary>
         /// Returns null both when no part exists and when parsing fails, so callers cannot tell the
         /// two apart.
