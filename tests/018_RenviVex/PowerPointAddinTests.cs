@@ -1,0 +1,153 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using ExcelExtensions.Presentation;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.PowerPoint;
+using PowerPointExtensions.Common;
+using PowerPointHost;
+using RenviVex;
+using Xunit;
+
+namespace Tests.RenviVex
+{
+    /// <summary>
+    /// The add-in started once as PowerPoint starts it (stubs/PowerPointHost; VSTO makes one ThisAddIn a process), on a
+    /// UI thread of its own, against the backend stand-in in this process. Needs a display (xvfb-run).
+    /// </summary>
+    public static class Started
+    {
+        public static readonly ApplicationClass App = new ApplicationClass();
+        public static RibbonController Ribbon;
+        public static string Xml;
+        private static SynchronizationContext _ui;
+
+        static Started()
+        {
+            DotNetUtils.LogHelper.InitLogger("Tests", Path.GetTempPath());
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var backend = new Backend.BackendServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+            backend.Start();
+            var desktopApp = Host.StartDesktopApp();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { backend.Dispose(); desktopApp?.Kill(); };
+            Host.WriteSession(backend.BaseAddress);
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(_ui = new WindowsFormsSynchronizationContext());
+                Host.MakePresentation(App, "Start.pptx");
+                Ribbon = Host.Load(App, out _, out Xml);
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            Wait(() => Ui(() => Ribbon.OnRibbonEnabled(Host.Control(Xml, "pp_refresh_all_slides_connect"))));
+        }
+
+        public static T Ui<T>(Func<T> f)
+        {
+            T result = default(T);
+            _ui.Send(_ => result = f(), null);
+            return result;
+        }
+
+        /// <summary>Presses the control on the UI thread and waits until done holds (at most 20 s).</summary>
+        public static bool Press(string id, Func<bool> done)
+        {
+            Ui(() => { Ribbon.OnRibbonClick(Host.Control(Xml, id)); return 0; });
+            return Wait(() => Ui(done));
+        }
+
+        public static bool Wait(Func<bool> done)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < 20000) Thread.Sleep(50);
+            return done();
+        }
+
+        public static Presentation NewPresentation(string name) => Ui(() => Host.MakePresentation(App, name));
+        public static string Picture(Shape shape) => ((ShapeClass)shape).Picture;
+    }
+
+    public class PowerPointAddinTests
+    {
+        [Fact]
+        public void RibbonLoadsAndItsCommandsAreEnabledOnASavedPresentationWithASession()
+        {
+            Assert.Contains("id='pp_refresh_all_slides_connect'", Started.Xml);
+            Assert.True(Started.Ui(() => Started.Ribbon.OnRibbonEnabled(Host.Control(Started.Xml, "pp_refresh_slide_connect"))));
+        }
+
+        [Fact]
+        public void RefreshAllSlidesFillsEveryLinkedShapeAndLeavesTheOthers()
+        {
+            var pres = Started.NewPresentation("RefreshAll.pptx");
+            var shapes = pres.Slides[1].Shapes;
+            Assert.True(Started.Press("pp_refresh_all_slides_connect", () => shapes[2].Tags[ValuesRefreshUtils.DR_LAST_REFRESH_TIME_TAG] != ""));
+            Assert.NotNull(Started.Picture(shapes[2]));
+            Assert.True(Started.Wait(() => Started.Picture(shapes[3]) != null));
+            Assert.Equal(0, shapes[1].Tags.Count);
+            Assert.Null(Started.Picture(shapes[1]));
+        }
+
+        [Fact]
+        public void RefreshSlideFillsOnlyTheActiveSlide()
+        {
+            var pres = Started.NewPresentation("RefreshSlide.pptx");
+            var other = Started.Ui(() =>
+            {
+                var slide = pres.Slides.Add(2, 12);
+                var shape = slide.Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 0, 0, 100, 100);
+                shape.Tags.Add(ValuesRefreshUtils.DR_LINK_TAG, "dr_chart:102");
+                pres.Slides[1].Select();
+                return shape;
+            });
+            var chart = pres.Slides[1].Shapes[2];
+            Assert.True(Started.Press("pp_refresh_slide_connect", () => Started.Picture(chart) != null));
+            Assert.Null(Started.Picture(other));
+        }
+
+        [Fact]
+        public void RefreshInsightTextWritesTheWidgetsTextIntoTheSelectedShape()
+        {
+            var pres = Started.NewPresentation("Insight.pptx");
+            var title = Started.Ui(() =>
+            {
+                var shape = pres.Slides[1].Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 0, 400, 300, 40);
+                shape.Tags.SetParentWidgetLink("dr_chart:101");
+                shape.Tags.SetInsightTextTitleTag(true);
+                shape.Select();
+                return shape;
+            });
+            Assert.True(Started.Press("context_menu_refresh_insights_text", () => title.TextFrame.TextRange.Text != ""));
+            Assert.Contains("Revenue", title.TextFrame.TextRange.Text);
+        }
+
+        [Fact]
+        public void DocumentSettingsAreKeptInThePresentationAndOnlyOncePerName()
+        {
+            var pres = Started.NewPresentation("Storage.pptx");
+            var storage = new DataStoragePowerPoint(new PresentationCustomPartsHandler());
+            Started.Ui(() =>
+            {
+                storage.SetPublishCompressImages(pres, true);
+                storage.SetPublishCompressImages(pres, false);
+                storage.SetDatePickerSettings(pres, new Talvezo.DotNet.Models.DatePickerSettings { Format = "MMM yyyy" });
+                return 0;
+            });
+            Assert.False(storage.IsPublishCompressImages(pres));
+            Assert.Equal("MMM yyyy", storage.GetDatePickerSettings(pres).Format);
+            Assert.Equal(2, pres.CustomXMLParts.Count);
+        }
+    }
+}
