@@ -99,6 +99,12 @@ namespace AddinInterfaces.Models
             ReferenceDate = DatePickerManager != null && DatePickerManager.IsDatePickerValueExists(context) ? DatePickerManager.GetDatePickerValueAsUnixTimestampLong(context) : (long?)null,
             CurrencyCode = AddinManager?.GetReportingCurrencyOrNull(context)
         };
+        public ICalculationModeSwitcher CalculationModeSwitcher { get; set; }
+        public Interfaces.Repair.IDetachedObjectsEventsPublisher DetachedObjectsEventsPublisher { get; set; }
+        public Interfaces.Repair.IDetachedObjectsEventsSubscriber DetachedObjectsEventsSubscriber { get; set; }
+        public Interfaces.Reports.IReportsManager ReportsManager { get; set; }
+        public Interfaces.Budgets.IBudgetsManager BudgetsManager { get; set; }
+        public Interfaces.Highlight.IHighlightObjectsManager HighlightObjectsManager { get; set; }
     }
 
 }
