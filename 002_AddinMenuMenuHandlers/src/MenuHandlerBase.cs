@@ -369,7 +369,7 @@ namespace AddinMenu.MenuHandlers
         {
             try
             {
-                if (range.Name != null && StringUtils.ContainsNoCase(range.Name.Name, Analysis._dr_analysis))
+                if (range.Name != null && StringUtils.ContainsNoCase(range.Name.Name, ExcelExtensions.Analysis._dr_analysis))
                 {
                     return true;
                 }                
@@ -681,8 +681,8 @@ namespace AddinMenu.MenuHandlers
             return false;
         }
 
-        public async Task<SubmitFileResult> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver,
-            int? currentVersionId, bool refreshAfterTagChange, AnalyticsData analytics, bool showInDashboard = true, string password=null)
+        public async Task<SubmitFileResult> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver = null,
+            int? currentVersionId = null, bool refreshAfterTagChange = false, AnalyticsData analytics = null, bool showInDashboard = true, string password=null)
         {
             // When the org policy blocks the COM add-in, the upload fails at once with a message,
             // before analytics or any dialog.
@@ -814,7 +814,7 @@ namespace AddinMenu.MenuHandlers
             return true;
         }
 
-        protected bool IsHighDPI => SystemUtils.GetWindowsScaling() >= Scaling.Scale200;
+        protected bool IsHighDPI => SystemUtils.GetWindowsScalingFactor() >= 2;
 
         // Hack: I don't have a formal window so a don't have an event to reposition the dialog, so this is how I perfrom "preperations" for this
         // ability.

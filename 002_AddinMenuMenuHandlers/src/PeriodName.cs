@@ -77,7 +77,7 @@ namespace AddinMenu.MenuHandlers
                 // The result is stored in a field so AfterDo can decide whether to raise the
                 // period-changed event; a failed or skipped run before this line leaves the value
                 // from the previous run in place.
-                _wasLastFileSubmitted = (bool)await SubmitFile(context, setTagHandler, refreshAfterChangeTag: RefreshAfterChangeTag, analyticsData: context.Param as AnalyticsData);
+                _wasLastFileSubmitted = (bool)await SubmitFile(context, setTagHandler, refreshAfterTagChange: RefreshAfterChangeTag, analytics: context.Param as AnalyticsData);
                 LogHelper.Info($"PeriodName->After submitting file {context.FilePath} result={_wasLastFileSubmitted}");
             }
             catch (Exception ex)

@@ -91,7 +91,7 @@ namespace AddinMenu.MenuHandlers.Publish
                 await context.UI.SynchronizationContext;
 
                 var addAnalytics = analytics ?? new AnalyticsDataExcel(AnalyticsConstants.SUBMIT_ADD_PUBLISH, context);
-                var submitResult = await this.SubmitFile(context, addAnalytics: addAnalytics).ConfigureAwait(false);
+                var submitResult = await this.SubmitFile(context, analytics: addAnalytics).ConfigureAwait(false);
 
                 // The error alert is shown from the UI context after the submit, which ran off it.
                 await this.Ctrl.UI.SynchronizationContext;

@@ -10,6 +10,9 @@ namespace AddinInterfaces.Interfaces
     public interface IAddinManager
     {
         LatestRelease LatestRelease { get; set; }
+        bool IsLoggedIn();
+        TableTemplatesStatuses TableTemplatesStatuses { get; }
+        IPersonalConfigManager PersonalConfigManager { get; }
 
         /// <summary>
         /// Service members are settable so a host can assign or replace each implementation.

@@ -21,6 +21,9 @@ namespace AddinInterfaces.Interfaces
         FavoriteDrillDowns LoadFavorites(object container);
 
         Talvezo.DotNet.Models.DatePickerSettings GetDatePickerSettings(object container);
+        void SetDatePickerSettings(object container, Talvezo.DotNet.Models.DatePickerSettings settings);
+        bool IsSaveDataPayload(object wb);
+        bool IsSyncObjectsOnCopiedSheet(object wb);
 
         string GetReportingCurrency(object document);
 

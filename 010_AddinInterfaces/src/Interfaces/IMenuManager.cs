@@ -14,6 +14,8 @@ namespace AddinInterfaces.Interfaces
         IAddinManager AddinManager { get; set; }
         ControlObjects Ctrl { get; set; }
         Task OnRibbonClick(IRibbonControl control);
+        System.Collections.Generic.IEnumerable<IMenuHandler> GetAllHandlers();
+        IMenuHandler TryGetHandler(string command);
         Task OnCheckBoxDo(IRibbonControl control, bool val);
         bool OnRibbonCheckBoxGetPressed(IRibbonControl control);
         string OnRibbonGetLabel(IRibbonControl control);

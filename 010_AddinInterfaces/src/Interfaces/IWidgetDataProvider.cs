@@ -27,5 +27,26 @@ namespace AddinInterfaces.Interfaces
         Task<bool> GetFunctionPartialData(ICallContext context, Widget widget, FunctionDataQueries queries,
             AnalyticsData analyticsData, IList<Excel.Range> cellsToRecalc = null);
         Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, bool newFormula, bool newTable);
+        SyncInterfaces.Interfaces.IAppContext AppContext { get; }
+        SyncInterfaces.Models.ConfigSettings ConfigSettings { get; }
+        IFunctionsAPI FunctionsAPI { get; }
+        string ActiveFile { get; }
+        Excel.Workbook ActiveWorkBook { get; }
+        Excel.Worksheet ActiveWorksheet { get; }
+        Excel.Range ActiveCell { get; }
+        bool IsElectronOpenedNow { get; }
+        bool IsNewFunctionsMode(ICallContext context);
+        bool IsAutoCalculateMode(ICallContext context);
+        bool IsFileLoading(ICallContext context);
+        void SetFileLoading(ICallContext context, bool state);
+        void SetFullRefreshNeeded(ICallContext context, bool state);
+        bool IsVersionedAndLocationBased(string fileName);
+        void RemoveExcelData(string filePath);
+        void DoLogout(bool deleteSessionFile);
+        AddinInterfaces.Models.Filters.FilterValuesList GetMergedGlobalFilters(string file, int sourceTemplateId, Widgets moreWidgets);
+        Task<bool> RefreshSchemas(ICallContext context, AnalyticsData analytics = null);
+        Task<bool> RefreshTablesAndFunctions(ICallContext context, AnalyticsData analytics = null);
+        Task<LoadFileResult> LoadFileDataFromServer(ICallContext context, AnalyticsData analytics);
+        Task<WidgetProcessedData> GetWidgetData(ICallContext context, Widget widget, Widgets validWidgets = null);
     }
 }
