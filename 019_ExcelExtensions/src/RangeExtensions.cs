@@ -33,18 +33,6 @@ namespace ExcelExtensions
 
         public static Range PrevCol(this Range range) => range?.Offset[0, -1];
 
-        /// <summary>The column numbers the range covers.</summary>
-        public static HashSet<int> GetUniqueColumns(this Range range)
-        {
-            var columns = new HashSet<int>();
-            foreach (Range area in range.Areas)
-            {
-                columns.UnionWith(Enumerable.Range(area.Column, area.Columns.Count));
-            }
-
-            return columns;
-        }
-
         public static bool HasFormulaValue(this Range range)
         {
             try
