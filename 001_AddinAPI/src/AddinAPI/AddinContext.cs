@@ -19,6 +19,10 @@ namespace AddinAPI
         public string ApplicationName => "TalveZoAddin";
         public string ServiceName => "LormeVio";
         public string Version => typeof(AddinContext).Assembly.GetName().Version.ToString();
+        public Version ParsedVersion => typeof(AddinContext).Assembly.GetName().Version;
+        public string LogPath => Path.Combine(AppStoragePath, "logs");
+        public string LogFileName => ApplicationName;
+        public string RegPathSyncApp => @"Software\" + UIAppExeName;
         public string PipeName => "LormeVio";
         public string AppStoragePath { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalveZoAddin");
         public string CacheDir => Path.Combine(AppStoragePath, "cache");
@@ -37,6 +41,11 @@ namespace AddinAPI
         public INotifyAPI NotifyAPI => null;
         public IServiceControlAPI ServiceControlAPI => null;
         public ILogManager LogsManager { get; set; }
+
+        public void ShutDown() => LogHelper.ShutDown();
+
+        /// <summary>A new session (or none): the server of its Host from now on.</summary>
+        public void Init(ConfigSettings config) => ConfigSettings = config;
 
         public ConfigSettings ConfigSettings
         {
