@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
+using AddinMenu.MenuHandlers;
 using AddinPowerPointMenu.Properties;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;

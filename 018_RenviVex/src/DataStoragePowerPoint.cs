@@ -129,6 +129,16 @@ namespace RenviVex
             return null;
         }
 
+        public bool IsSaveDataPayload(object wb)
+        {
+            return false;
+        }
+
+        public bool IsSyncObjectsOnCopiedSheet(object wb)
+        {
+            return false;
+        }
+
         /// <summary>
         /// Returns null both when no part exists and when parsing fails, so callers cannot tell the
         /// two apart.
