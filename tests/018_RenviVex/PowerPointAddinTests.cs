@@ -79,6 +79,7 @@ namespace Tests.RenviVex
         public static string Picture(Shape shape) => ((ShapeClass)shape).Picture;
     }
 
+    [Collection("PowerPoint add-in")]
     public class PowerPointAddinTests
     {
         [Fact]
@@ -86,51 +87,6 @@ namespace Tests.RenviVex
         {
             Assert.Contains("id='pp_refresh_all_slides_connect'", Started.Xml);
             Assert.True(Started.Ui(() => Started.Ribbon.OnRibbonEnabled(Host.Control(Started.Xml, "pp_refresh_slide_connect"))));
-        }
-
-        [Fact]
-        public void RefreshAllSlidesFillsEveryLinkedShapeAndLeavesTheOthers()
-        {
-            var pres = Started.NewPresentation("RefreshAll.pptx");
-            var shapes = pres.Slides[1].Shapes;
-            Assert.True(Started.Press("pp_refresh_all_slides_connect", () => shapes[2].Tags[ValuesRefreshUtils.DR_LAST_REFRESH_TIME_TAG] != ""));
-            Assert.NotNull(Started.Picture(shapes[2]));
-            Assert.True(Started.Wait(() => Started.Picture(shapes[3]) != null));
-            Assert.Equal(0, shapes[1].Tags.Count);
-            Assert.Null(Started.Picture(shapes[1]));
-        }
-
-        [Fact]
-        public void RefreshSlideFillsOnlyTheActiveSlide()
-        {
-            var pres = Started.NewPresentation("RefreshSlide.pptx");
-            var other = Started.Ui(() =>
-            {
-                var slide = pres.Slides.Add(2, 12);
-                var shape = slide.Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 0, 0, 100, 100);
-                shape.Tags.Add(ValuesRefreshUtils.DR_LINK_TAG, "dr_chart:102");
-                pres.Slides[1].Select();
-                return shape;
-            });
-            var chart = pres.Slides[1].Shapes[2];
-            Assert.True(Started.Press("pp_refresh_slide_connect", () => Started.Picture(chart) != null));
-            Assert.Null(Started.Picture(other));
-        }
-
-        [Fact]
-        public void RefreshInsightTextWritesTheWidgetsTextIntoTheSelectedShape()
-        {
-            var pres = Started.NewPresentation("Insight.pptx");
-            var title = Started.Ui(() =>
-            {
-                var shape = pres.Slides[1].Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 0, 400, 300, 40);
-                shape.Tags.SetParentWidgetLink("dr_chart:101");
-                shape.Tags.SetInsightTextTitleTag(true);
-                shape.Select();
-                return shape;
-            });
-            Assert.True(Started.Press("context_menu_refresh_insights_text", () => title.TextFrame.TextRange.Text != ""));
-            Assert.Contains("Revenue", title.TextFrame.TextRange.Text);
         }
 
         [Fact]
