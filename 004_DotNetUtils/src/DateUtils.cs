@@ -14,6 +14,7 @@ namespace DotNetUtils
         public static long ToOADateLong(DateTime dateTime) => (long)dateTime.ToOADate();
         public static readonly TimeSpan Seconds1 = TimeSpan.FromSeconds(1);
         public static readonly TimeSpan Seconds2 = TimeSpan.FromSeconds(2);
+        public static readonly TimeSpan Seconds3 = TimeSpan.FromSeconds(3);
         public static readonly TimeSpan Seconds5 = TimeSpan.FromSeconds(5);
         public static readonly TimeSpan Seconds10 = TimeSpan.FromSeconds(10);
         public const int SecondsInHour = 60 * 60;
@@ -136,5 +137,29 @@ namespace DotNetUtils
         {
             return (long)Math.Floor(timestamp.UnixTimestampToUtcDateTime().ToOADate());
         }
-    }
+    
+
+        public static readonly TimeSpan Milliseconds1 = TimeSpan.FromMilliseconds(1);
+
+        public static int UnixTimestamp(DateTime dateTime)
+        {
+            return (int)UnixTimestampLong(dateTime);
+        }
+
+        /// <summary>
+        /// The calendar day of the date, at midnight, marked UTC.
+        /// </summary>
+        public static DateTime ToDateOnlyUTC(this DateTime dateTime)
+        {
+            return DateTime.SpecifyKind(dateTime.Date, DateTimeKind.Utc);
+        }
+
+        /// <summary>
+        /// Noon UTC of the date's calendar day, so a shift of a few hours keeps the day.
+        /// </summary>
+        public static DateTime ToMidDayUtc(this DateTime dateTime)
+        {
+            return dateTime.ToDateOnlyUTC().AddHours(12);
+        }
+}
 }

@@ -10,6 +10,8 @@ namespace AddinInterfaces.Interfaces
     public interface IAddinManager
     {
         LatestRelease LatestRelease { get; set; }
+        bool IsLoggedIn();
+        IPersonalConfigManager PersonalConfigManager { get; }
 
         /// <summary>
         /// Service members are settable so a host can assign or replace each implementation.
@@ -22,6 +24,7 @@ namespace AddinInterfaces.Interfaces
         IDataSelectorStorage DataSelectorStorage { get; set; }
         IFilters Filters { get; set; }
         IDataErrorsAPI DataErrorsAPI { get; set; }
+        TableTemplatesStatuses TableTemplatesStatuses { get; set; }
         bool IsLatestVersion();
 
         bool HasFeatureFlag(string feature);

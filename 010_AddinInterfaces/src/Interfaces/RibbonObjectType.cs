@@ -9,6 +9,11 @@ namespace AddinInterfaces.Interfaces
         globalFilter,
         globalFilterV2,
         tableFilter,
-        selectorValue
+        selectorValue,
+        LogicalTemplate,
+        FunctionFilter,
+        ListFilter,
+        Horizontal,
+        Vertical
     }
 }
