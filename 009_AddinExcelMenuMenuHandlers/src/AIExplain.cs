@@ -6,8 +6,7 @@ using AddinMenu.MenuHandlers.Reports;
 using System.Threading.Tasks;
 using Microsoft.Office.Interop.Excel;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinMenu.MenuHandlers;
 using AddinAPI.CommonTasks;
 

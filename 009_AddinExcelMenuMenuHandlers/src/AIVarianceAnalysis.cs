@@ -2,7 +2,7 @@ using AddinAPI;
 using AddinAPI.CommonTasks;
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using ExcelExtensions;
 using System.Drawing;
 using System.Threading.Tasks;
@@ -22,7 +22,7 @@ namespace AddinExcelMenu.MenuHandlers
         {
             try
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("AI Variance Analysis menu clicked");
+                DotNetUtils.LogHelper.Info("AI Variance Analysis menu clicked");
 
                 var app = context.RunningApp.App.AsExcelApp();
                 // Only the part of the selection inside the used range is analysed, so a selection

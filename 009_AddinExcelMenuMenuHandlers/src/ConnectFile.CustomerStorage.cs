@@ -3,17 +3,13 @@ using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinAPI;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Models.Authentication;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.Extensions;
 using Talvezo.DotNet.WinUtils.Windows;
 using Talvezo.DotNet.WinUtils.Windows.Dialogs;
 using Talvezo.DotNet.Models;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils.Auth;
 using Talvezo.DotNet.WinUtils.Extensions.General;
 namespace AddinExcelMenu.MenuHandlers
 {

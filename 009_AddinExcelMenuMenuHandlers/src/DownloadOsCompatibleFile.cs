@@ -8,11 +8,9 @@ using AddinManagers;
 using AddinMenu.MenuHandlers;
 using AddinMenu.Utils;
 using WELRAREX.FeatureFlags;
-using Talvezo.DotNet.Utils.Date;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.ExcelConvertor;
-using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using SyncInterfaces.Models;
@@ -23,7 +21,6 @@ using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Office.Interop.Excel;
-using Talvezo.DotNet.Utils;
 
 namespace AddinExcelMenu.MenuHandlers
 {

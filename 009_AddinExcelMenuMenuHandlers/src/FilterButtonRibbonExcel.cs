@@ -8,7 +8,7 @@ using AddinInterfaces.Models;
 using ExcelExtensions;
 using AddinMenu;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 namespace AddinExcelMenu.MenuHandlers
 {
     /// <summary>
@@ -25,7 +25,7 @@ namespace AddinExcelMenu.MenuHandlers
                 return;
             try
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Info("FilterButtonRibbonButtonExcel " + context.FilePath);
+                DotNetUtils.LogHelper.Info("FilterButtonRibbonButtonExcel " + context.FilePath);
                 IRibbonObject ribbonFilter = GetRibbonFilter(context);
                 if (ribbonFilter == null)
                     return;

@@ -10,8 +10,7 @@ using AddinInterfaces.Models.Electron;
 using AddinManagers.Helpers;
 using AddinManagers.RibbonSeparatorContracts;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.Extensions.General;
 namespace AddinExcelMenu.MenuHandlers

@@ -6,7 +6,7 @@ using System.Drawing;
 using AddinInterfaces.Models;
 using AddinMenu;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 namespace AddinExcelMenu.MenuHandlers
 {
     /// <summary>

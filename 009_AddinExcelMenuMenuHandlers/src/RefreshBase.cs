@@ -2,11 +2,9 @@ using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers;
 using System.Collections.Generic;
 using System.Drawing;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
 using System;
 using SyncInterfaces.Models;
 

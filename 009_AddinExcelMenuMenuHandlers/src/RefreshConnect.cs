@@ -5,7 +5,7 @@ using AddinInterfaces.Models.Refresh;
 using AddinInterfaces.Models.Electron;
 using System;
 using System.Runtime.InteropServices;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinExcelMenu.MenuHandlers

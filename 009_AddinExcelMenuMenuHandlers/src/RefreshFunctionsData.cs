@@ -1,12 +1,11 @@
 using AddinInterfaces.Interfaces;
 using AddinAPI;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System.Drawing;
 using Talvezo.DotNet.WinUtils;
 using AddinInterfaces.Models;
 using System;
-using Talvezo.DotNet.Utils;
 
 namespace AddinExcelMenu.MenuHandlers
 {

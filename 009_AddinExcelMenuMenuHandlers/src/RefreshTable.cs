@@ -1,11 +1,10 @@
 using AddinInterfaces.Interfaces;
 using AddinAPI;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
 using System;
 using System.Drawing;
 

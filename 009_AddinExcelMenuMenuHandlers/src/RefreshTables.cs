@@ -7,8 +7,7 @@ using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinExcelMenu.MenuHandlers

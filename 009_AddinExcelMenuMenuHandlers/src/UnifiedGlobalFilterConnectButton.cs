@@ -2,10 +2,9 @@ using System;
 using System.Drawing;
 using AddinAPI;
 using AddinExcelMenu.Properties;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using AddinInterfaces.Interfaces;
 using AddinMenu;
-using Talvezo.DotNet.Utils.Extensions;
 using AddinInterfaces.Models;
 
 namespace AddinExcelMenu.MenuHandlers

@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
@@ -13,7 +13,6 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Talvezo.DotNet.Infra.Logging;
-using Talvezo.DotNet.Utils.Extensions;
 using AggregationType = AddinInterfaces.RangesModels.AggregationType;
 
 namespace AddinErrorsManager.ErrorHandlers

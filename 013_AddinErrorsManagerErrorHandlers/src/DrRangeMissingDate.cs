@@ -3,7 +3,7 @@ namespace AddinErrorsManager.ErrorHandlers
     using AddinInterfaces.Interfaces;
     using AddinInterfaces.Models;
     using AddinInterfaces.Models.Errors;
-    using Talvezo.DotNet.Utils;
+    using DotNetUtils;
     using System;
     using System.Threading.Tasks;
 

@@ -7,7 +7,7 @@ using AddinInterfaces.Models.Widgets;
 using ExcelExtensions;
 using Name = Microsoft.Office.Interop.Excel.Name;
 using Range = Microsoft.Office.Interop.Excel.Range;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Microsoft.Office.Interop.Excel;
 

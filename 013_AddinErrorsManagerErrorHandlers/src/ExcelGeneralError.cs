@@ -2,7 +2,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Refresh;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Threading.Tasks;
 
@@ -61,7 +61,7 @@ namespace AddinErrorsManager.ErrorHandlers
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(ex, "ExcelGeneralError");
+                DotNetUtils.ExceptionUtils.LogExceptionError(ex, "ExcelGeneralError");
             }
             return true;
         }

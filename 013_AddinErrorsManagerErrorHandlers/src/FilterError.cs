@@ -31,7 +31,7 @@ namespace AddinErrorsManager.ErrorHandlers
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(ex, "FilterError");
+                DotNetUtils.ExceptionUtils.LogExceptionError(ex, "FilterError");
             }
             return true;
         }

@@ -5,7 +5,7 @@ using AddinAPI.Functions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 
 namespace AddinErrorsManager.ErrorHandlers
 {
@@ -57,7 +57,7 @@ namespace AddinErrorsManager.ErrorHandlers
             {
                 if (errorHandling.ShowDialog() == System.Windows.Forms.DialogResult.Cancel)
                 {
-                    Talvezo.DotNet.Utils.Logging.LogHelper.Info("User cancelled function error dialog.");
+                    DotNetUtils.LogHelper.Info("User cancelled function error dialog.");
                     return false;
                 }
             }

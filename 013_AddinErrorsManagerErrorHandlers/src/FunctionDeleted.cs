@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinErrorsManager.ErrorHandlers

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using AddinUI;
 using System.Windows.Forms;
 using AddinAPI.Functions;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 
@@ -84,7 +84,7 @@ namespace AddinErrorsManager.ErrorHandlers
                 if (dlgResult == DialogResult.Cancel)
                 {
                     // test for User cancel
-                    Talvezo.DotNet.Utils.Logging.LogHelper.Info($"User cancelled function error dialog.");
+                    DotNetUtils.LogHelper.Info($"User cancelled function error dialog.");
                     return false;
                 }
 
@@ -97,7 +97,7 @@ namespace AddinErrorsManager.ErrorHandlers
 
                     if (menuHandler == null)
                     {
-                        Talvezo.DotNet.Utils.Logging.LogHelper.Error($"{this.GetType().Name}.ShowErrorWindowAndGo - menuHandler - for manage_function_ribbon not found!");
+                        DotNetUtils.LogHelper.Error($"{this.GetType().Name}.ShowErrorWindowAndGo - menuHandler - for manage_function_ribbon not found!");
                         return false;
                     }
 

@@ -1,7 +1,7 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using System;
@@ -65,7 +65,7 @@ namespace AddinErrorsManager.ErrorHandlers
             {
                 // Exceptions are logged and Validate then returns true, so a failed check never
                 // blocks the caller.
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(exp, "ProtectedSheet");
+                DotNetUtils.ExceptionUtils.LogExceptionError(exp, "ProtectedSheet");
             }
             return true;
         }

@@ -2,7 +2,7 @@ using AddinAPI.Password;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using System;
@@ -103,7 +103,7 @@ namespace AddinErrorsManager.ErrorHandlers
             {
                 // Exceptions are logged and true is returned, so a failed check lets the workflow
                 // go on.
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(exp, "ProtectedWorkbook");
+                DotNetUtils.ExceptionUtils.LogExceptionError(exp, "ProtectedWorkbook");
             }
             return true;
         }

@@ -1,8 +1,7 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -41,7 +40,7 @@ namespace AddinErrorsManager.ErrorHandlers
             }
             catch (System.Exception exp)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(exp, nameof(QueryData));
+                DotNetUtils.ExceptionUtils.LogExceptionError(exp, nameof(QueryData));
             }
             return true;
         }

@@ -33,7 +33,7 @@ namespace AddinErrorsManager.ErrorHandlers
             catch (System.Exception exp)
             {
                 // The log tag comes from the runtime type, so it names any subclass correctly.
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(exp, $"{this.GetType().Name}.Validate");
+                DotNetUtils.ExceptionUtils.LogExceptionError(exp, $"{this.GetType().Name}.Validate");
             }
             return true;
         }

@@ -8,7 +8,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Refresh;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
@@ -18,8 +18,8 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using static AddinInterfaces.AgentChannels.AgentParams;
-using CoreExceptionUtils = Talvezo.DotNet.Utils.ExceptionUtils;
-using FunctionLogHelper = Talvezo.DotNet.Utils.Logging.LogHelper;
+using CoreExceptionUtils = DotNetUtils.ExceptionUtils;
+using FunctionLogHelper = DotNetUtils.LogHelper;
 
 namespace AddinExcelMenu.MenuHandlers.DynamicRanges
 {

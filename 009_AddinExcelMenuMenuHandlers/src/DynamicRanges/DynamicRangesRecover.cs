@@ -1,10 +1,7 @@
 using AddinAPI;
 using AddinExcelMenu.AddinForms.DynamicRanges.Recovery;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Exceptions;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;

@@ -1,7 +1,7 @@
 using AddinExcelMenu.AddinForms.DynamicRanges.Recovery;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.DynamicRanges;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Threading.Tasks;

@@ -1,6 +1,6 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using ExcelExtensions;
 
 namespace AddinExcelMenu.MenuHandlers.DynamicRanges

@@ -1,5 +1,5 @@
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Diagnostics.CodeAnalysis;

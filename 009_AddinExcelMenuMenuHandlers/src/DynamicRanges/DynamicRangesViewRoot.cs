@@ -1,5 +1,5 @@
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using AddinAPI;
 using AddinMenu.MenuHandlers;
 using AddinInterfaces.Interfaces;
@@ -125,14 +125,14 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
         if (tableArea.Range.Rows.Count != data.Count ||
             tableArea.Range.Columns.Count != data[0].Count)
         {
-          Talvezo.DotNet.Utils.Logging.LogHelper.Info($"Something changed in dynamic range: range rows={tableArea.Range.Rows.Count} data rows={data.Count}, range cols={tableArea.Range.Columns.Count} data cols={data[0].Count}");
+          DotNetUtils.LogHelper.Info($"Something changed in dynamic range: range rows={tableArea.Range.Rows.Count} data rows={data.Count}, range cols={tableArea.Range.Columns.Count} data cols={data[0].Count}");
           outdatedDynamicRanges.Add(schema);
         }
       }
       // When no range changed, no dialog is shown and the fill goes ahead.
       if (!outdatedDynamicRanges.Any())
       {
-        Talvezo.DotNet.Utils.Logging.LogHelper.Info("No dynamic ranges had changes. Skipping the dialog.");
+        DotNetUtils.LogHelper.Info("No dynamic ranges had changes. Skipping the dialog.");
         return;
       }
 

@@ -1,8 +1,6 @@
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Exceptions;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;

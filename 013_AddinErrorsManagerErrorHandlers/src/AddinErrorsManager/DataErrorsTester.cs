@@ -8,9 +8,8 @@ namespace AddinErrorsManager
     using AddinInterfaces.Interfaces;
     using AddinInterfaces.Models;
     using AddinInterfaces.Models.Errors;
-    using Talvezo.DotNet.Utils.Logging;
+    using DotNetUtils;
     using Talvezo.DotNet.WinUtils;
-    using Talvezo.DotNet.Utils;
 
     /// <summary>
     /// Registry of error handlers keyed by the Name in their ErrorHandlerAtt; handlers are found
@@ -60,14 +59,14 @@ namespace AddinErrorsManager
             // Starts on the UI context because handlers read the workbook through the add-in's UI
             // objects.
             await ControlObjects.UI.SynchronizationContext;
-            Talvezo.DotNet.Utils.Logging.LogHelper.Info($"RunAll tests -> count={_errorTesters.Count}");
+            DotNetUtils.LogHelper.Info($"RunAll tests -> count={_errorTesters.Count}");
             foreach (var name in _errorTesters.Keys)
             {
                 // On file open, handlers whose RunOnFileOpen is false are skipped;
                 // ConflictingAddins is one of them.
                 if (isFileOpening && !_errorTesters[name].RunOnFileOpen)
                     continue;
-                Talvezo.DotNet.Utils.Logging.LogHelper.Debug($"Running test -> {name}");
+                DotNetUtils.LogHelper.Debug($"Running test -> {name}");
                 // Handlers run one after another, never in parallel, and each Validate result is
                 // ignored here; problems are reported through DataErrorsAPI.
                 await _errorTesters[name].Validate(context, ControlObjects).ConfigureAwait(false);
@@ -76,7 +75,7 @@ namespace AddinErrorsManager
                 await ControlObjects.UI.SynchronizationContext;
             }
 
-            Talvezo.DotNet.Utils.Logging.LogHelper.Info($"RunAll tests -> done");
+            DotNetUtils.LogHelper.Info($"RunAll tests -> done");
             // Always true once the loop finishes; an exception from a handler propagates to the
             // caller instead.
             return true;

@@ -2,7 +2,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinExcelMenu.MenuHandlers.DynamicRanges;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using ExcelExtensions;
 using System;
 using System.Threading.Tasks;

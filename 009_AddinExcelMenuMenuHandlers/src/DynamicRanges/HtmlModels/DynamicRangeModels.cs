@@ -2,7 +2,7 @@ using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.DynamicRanges.FieldSelector;
 using AddinInterfaces.Models.WebFormInterfaces;
 using AddinUI.WebFormModels.Controls;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using System.Collections.Generic;
 using System.Security.Permissions;
 using static AddinInterfaces.Constants.Constants;
