@@ -448,6 +448,11 @@ namespace DotNetUtils
                 .Append(e);
         }
 
+        /// <summary>
+        /// A name-like id made from the text's hash: the same text gives the same id.
+        /// </summary>
+        public static string NewUniqueNameHashcodeBased(this string s) => "n" + ((uint)(s ?? "").GetHashCode()).ToString("x8");
+
         public static string AddQuotes(this string s)
         {
             if (s == null)

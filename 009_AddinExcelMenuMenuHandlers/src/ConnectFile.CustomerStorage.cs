@@ -5,12 +5,7 @@ using AddinAPI;
 using AddinInterfaces.Models;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.Extensions;
-using Talvezo.DotNet.WinUtils.Windows;
-using Talvezo.DotNet.WinUtils.Windows.Dialogs;
-using Talvezo.DotNet.Models;
 using ExcelExtensions;
-using Talvezo.DotNet.WinUtils.Extensions.General;
 namespace AddinExcelMenu.MenuHandlers
 {
     /// <summary>

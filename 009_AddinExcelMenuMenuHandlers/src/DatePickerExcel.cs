@@ -12,7 +12,6 @@ using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
-using Talvezo.DotNet.Models;
 
 namespace AddinExcelMenu.MenuHandlers
 {

@@ -2,7 +2,6 @@ using AddinExcelMenu.Properties;
 using AddinInterfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.Files;
 using AddinAPI;
 using AddinManagers;
 using AddinMenu.MenuHandlers;

@@ -8,11 +8,9 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using AddinManagers.Helpers;
-using AddinManagers.RibbonSeparatorContracts;
 using AddinMenu.MenuHandlers;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.Extensions.General;
 namespace AddinExcelMenu.MenuHandlers
 {
     [MenuHandler(Names = new string[] { "fx_report_view" })]

@@ -2,18 +2,13 @@ using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
-using AddinInterfaces.AddinUI.UIInterfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using AddinInterfaces.RangesModels;
-using AddinInterfaces.Utilites;
 using System;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Infra.Logging;
-using AggregationType = AddinInterfaces.RangesModels.AggregationType;
 
 namespace AddinErrorsManager.ErrorHandlers
 {

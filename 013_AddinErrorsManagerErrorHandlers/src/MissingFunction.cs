@@ -1,11 +1,8 @@
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Widgets;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
-using AddinInterfaces.ModelsLogic.Widgets;
-using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Infra.Constants;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;

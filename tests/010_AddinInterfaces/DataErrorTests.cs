@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
+using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using Xunit;
 
@@ -9,7 +10,11 @@ namespace Tests.AddinInterfaces
     {
         private class Resolver : IDataErrorResolver
         {
-            public Task<ErrorTestResult> Validate(ICallContext context) => Task.FromResult(new ErrorTestResult { Success = true });
+            public Task<bool> Validate(ICallContext context, ControlObjects controlObjects) => Task.FromResult(true);
+            public Task<bool> TryResolve(ICallContext context, ControlObjects controlObjects, DataError err = null, ConfirmOperation confirmOperation = null) => Task.FromResult(false);
+            public ErrorTestResult Result { get; set; }
+            public bool UseCacheForValidate { get; set; }
+            public bool NeedPostRefresh => false;
             public bool RunOnFileOpen => false;
             public string HelpString(DataError err) => $"Fix the cycle at {err.Location}";
         }

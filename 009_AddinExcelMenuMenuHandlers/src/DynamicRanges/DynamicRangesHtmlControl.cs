@@ -23,7 +23,6 @@ using ExcelExtensions;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.InteropServices;
-using AddinInterfaces.Models.Data;
 using AddinInterfaces.Interfaces.Data;
 
 namespace AddinExcelMenu.MenuHandlers.DynamicRanges

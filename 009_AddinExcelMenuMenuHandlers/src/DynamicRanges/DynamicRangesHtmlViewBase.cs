@@ -139,6 +139,8 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
     /// </summary>
     public abstract class DynamicRangesHtmlViewAddBase : DynamicRangesHtmlViewBase
     {
+      protected abstract InteropExcel.Range GetRange(ICallContext context);
+
       public override bool IsEnabled(ICallContext context)
       {
         if (SplitFileHelper.IsSplitFileWithRestrictions(context, Ctrl))

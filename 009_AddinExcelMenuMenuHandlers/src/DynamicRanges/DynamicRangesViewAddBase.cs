@@ -14,6 +14,8 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
     /// </summary>
     public abstract class DynamicRangesViewAddBase : DynamicRangesViewBase
     {
+        protected abstract Microsoft.Office.Interop.Excel.Range GetRange(ICallContext context);
+
         public override async Task Do(ICallContext context)
         {
             if (IsRunningOrLoading(context))

@@ -1,6 +1,7 @@
 using AddinInterfaces.Draw;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
+using AddinInterfaces.Models.ForecastModule;
 using AddinInterfaces.Models.Widgets;
 using ExcelExtensions;
 using System.Collections.Generic;
@@ -31,6 +32,12 @@ namespace AddinInterfaces.Interfaces
         bool RemoveDynamicRange(ICallContext context, int id);
 
         DynamicRangeData GetExistingDynamicRangeData(ICallContext context, int id);
+
+        bool GetDynamicRangeInfo(ICallContext context, int id, ref SelectedRange listRange, ref SelectedRange formulaRange);
+
+        ForecastModuleSchema GetForecastModuleInfo(ICallContext context, int dynamicRangeId);
+
+        void UpdateForecastModuleNameRanges(ICallContext context, DynamicRangeSchema drSchema, Microsoft.Office.Interop.Excel.Range formulaRange);
 
         void RedrawPublishedItems(ICallContext context);
 

@@ -1,11 +1,8 @@
 using AddinInterfaces.Models.DynamicRanges;
-using AddinInterfaces.Models.DynamicRanges.FieldSelector;
-using AddinInterfaces.Models.WebFormInterfaces;
 using AddinUI.WebFormModels.Controls;
 using DotNetUtils;
 using System.Collections.Generic;
 using System.Security.Permissions;
-using static AddinInterfaces.Constants.Constants;
 
 namespace AddinExcelMenu.MenuHandlers.DynamicRanges.HtmlModels
 {

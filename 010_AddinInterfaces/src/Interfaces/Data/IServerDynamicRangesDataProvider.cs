@@ -22,7 +22,7 @@ namespace AddinInterfaces.Interfaces.Data
         DynamicRangesSchemas For(ICallContext context);
         Task<bool> RefreshData(ICallContext context, AnalyticsData analytics = null);
         void MigratePreserveStaticValues(ICallContext context);
-        Task<(bool success, MultiParamResultHttp httpResult)> Delete(ICallContext context, int schemaId, bool forceDelete = false, AnalyticsData analytics = null, bool deleteFromServer = true, bool deleteSchemaNamedRanges = true);
+        Task<(bool success, MultiParamResultHttp httpResult)> Delete(ICallContext context, int schemaId, bool forceDelete = false, AnalyticsData analytics = null, bool deleteFromServer = true, bool deleteSchemaNamedRanges = true, bool isDeletedOnCreation = false);
         Task<(bool success, MultiParamResultHttp httpResult)> DeleteAll(ICallContext context, bool forceDelete = false, AnalyticsData analytics = null, bool deleteFromServer = false, bool deleteSchemaNamedRanges = false);
         Task<(DynamicRangeSchema dynamicRangeSchema, MultiParamResultHttp httpResult)> Add(ICallContext context, DynamicRangeSchema dynamicRangeSchema, AnalyticsData analytics = null);
         Task<(DynamicRangeSchema dynamicRangeSchema, MultiParamResultHttp httpResult)> Update(ICallContext context, DynamicRangeSchema dynamicRangeSchema, AnalyticsData analytics, bool isNewServerSchema = false);

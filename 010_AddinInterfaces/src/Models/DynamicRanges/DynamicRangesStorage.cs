@@ -164,6 +164,8 @@ namespace AddinInterfaces.Models.DynamicRanges
 
         public SelectedRange FormulaRange { get; set; }
 
+        public ForecastModule.ForecastModuleSchema ForecastModuleSchema { get; set; }
+
         public void DoDecode() => Name = Name.HtmlDecode();
     }
 

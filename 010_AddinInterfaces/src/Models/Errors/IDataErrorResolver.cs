@@ -8,7 +8,27 @@ namespace AddinInterfaces.Models.Errors
     /// </summary>
     public interface IDataErrorResolver
     {
-        Task<ErrorTestResult> Validate(ICallContext context);
+        /// <summary>
+        /// Looks for the error in the file and reports what it finds through DataErrorsAPI; Result holds the outcome.
+        /// </summary>
+        Task<bool> Validate(ICallContext context, ControlObjects controlObjects);
+
+        /// <summary>
+        /// Tries to fix the error (all of its kind when err is null); Result holds the outcome.
+        /// </summary>
+        Task<bool> TryResolve(ICallContext context, ControlObjects controlObjects, DataError err = null, ConfirmOperation confirmOperation = null);
+
+        ErrorTestResult Result { get; set; }
+
+        /// <summary>
+        /// When set, Validate reports from what the last full scan found instead of scanning again.
+        /// </summary>
+        bool UseCacheForValidate { get; set; }
+
+        /// <summary>
+        /// A resolution that changed the file's functions or tables needs a refresh afterwards.
+        /// </summary>
+        bool NeedPostRefresh { get; }
 
         /// <summary>
         /// Decides whether this check is included in the run done when a file opens.
