@@ -39,6 +39,14 @@ namespace DotNetUtils
             return Epoch.AddSeconds(timestamp);
         }
 
+        /// <summary>
+        /// A unix time (seconds) as the user's local date and time; empty for null.
+        /// </summary>
+        public static string ToDisplayDate(this long? timestamp)
+        {
+            return timestamp.HasValue ? timestamp.Value.UnixTimestampToUtcDateTime().ToLocalTime().ToString("g") : string.Empty;
+        }
+
         private static DateTime ToUtc(DateTime dateTime)
         {
             return dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime() : dateTime;

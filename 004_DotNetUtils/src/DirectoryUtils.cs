@@ -869,6 +869,11 @@ Synchronize
         /// " (n)" variant. The check and any later create are separate steps, so another process
         /// can take the name in between.
         /// </summary>
+        public static string NextAvailableFileInTemp(string name, string extension)
+        {
+            return NextAvailableFilename(Path.Combine(Path.GetTempPath(), name + extension));
+        }
+
         public static string NextAvailableFilename(string path)
         {
             // Short-cut if already available

@@ -24,6 +24,11 @@ namespace DotNetUtils {
 				public HttpStatusCode HttpCode { get; set; }
 				public string    ErrorMsgHttp { get; set; }
 
+				/// <summary>
+				/// The server's message for the user, else the call's own message.
+				/// </summary>
+				public string UserErrorMessage => string.IsNullOrWhiteSpace(ErrorMsgHttp) ? Data : ErrorMsgHttp;
+
 				public static MultiParamResultHttp CreateSuccess() {
 						return new MultiParamResultHttp { Success = true, HttpCode = HttpStatusCode.OK };
 				}

@@ -4,6 +4,7 @@ namespace AddinErrorsManager.ErrorHandlers
     using AddinInterfaces.Models;
     using AddinInterfaces.Models.Errors;
     using System;
+    using Talvezo.DotNet.WinUtils;
     using System.Threading.Tasks;
 
     [ErrorHandlerAtt(Name = "ConflictingAddins")]

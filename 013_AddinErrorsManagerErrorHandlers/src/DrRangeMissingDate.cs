@@ -5,6 +5,7 @@ namespace AddinErrorsManager.ErrorHandlers
     using AddinInterfaces.Models.Errors;
     using DotNetUtils;
     using System;
+    using Talvezo.DotNet.WinUtils;
     using System.Threading.Tasks;
 
     [ErrorHandlerAtt(Name = "DrRangeMissingDate")]

@@ -4,6 +4,7 @@ using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Refresh;
 using DotNetUtils;
 using System;
+using Talvezo.DotNet.WinUtils;
 using System.Threading.Tasks;
 
 namespace AddinErrorsManager.ErrorHandlers

@@ -2,6 +2,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using System;
+using Talvezo.DotNet.WinUtils;
 using System.Threading.Tasks;
 
 namespace AddinErrorsManager.ErrorHandlers

@@ -1,4 +1,5 @@
 using System;
+using Talvezo.DotNet.WinUtils;
 using System.Text;
 using System.Threading.Tasks;
 using AddinAPI.Functions;

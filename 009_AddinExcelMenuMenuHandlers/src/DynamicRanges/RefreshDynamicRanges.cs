@@ -2,6 +2,7 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using DotNetUtils;
 using System;
+using Talvezo.DotNet.WinUtils;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 

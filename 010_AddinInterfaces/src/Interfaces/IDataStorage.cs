@@ -128,6 +128,10 @@ namespace AddinInterfaces.Interfaces
         void SetPublishCompressImages(object container,  bool compressImages);
 
         bool IsShowErrorsPaneOnRefresh(object wb);
+        bool IsEnableDynamicRangeRefresh(object wb);
+        void SetEnableDynamicRangeRefresh(object container, bool update);
+        string GetSavingPlatform(object wb);
+        void SetReportingCurrency(object wb, string currencyCode);
 
         bool IsEnableDynamicRangeAutoUpdate(object wb);
 

@@ -30,6 +30,18 @@ namespace AddinInterfaces.Models.DynamicRanges
 
         [DataMember(Name = "Name")]
         public string Name { get; set; }
+
+        /// <summary>
+        /// Rows of the range keep their typed (static) values on refresh.
+        /// </summary>
+        [DataMember(Name = "PreserveStaticValues")]
+        public bool PreserveStaticValues { get; set; }
+
+        /// <summary>
+        /// The range is kept by the Office.js add-in; this add-in leaves its planning mode alone.
+        /// </summary>
+        [DataMember(Name = "IsManagedByOfficeJs")]
+        public bool IsManagedByOfficeJs { get; set; }
     }
 
     [DataContract]

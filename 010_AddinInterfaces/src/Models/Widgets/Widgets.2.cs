@@ -628,5 +628,18 @@ namespace AddinInterfaces.Models.Widgets
             foreach (var widget in Values)
                 this[widget.Key].AccumulatedMissingKeys.Clear();
         }
+
+        /// <summary>
+        /// Drops the values fetched so far, so the next refresh asks the server for all of them again.
+        /// </summary>
+        public void InvalidateAccumulatedServerData()
+        {
+            foreach (var widget in Values)
+            {
+                widget.FlatData.Clear();
+                widget.FlatDataNew.Clear();
+                widget.AccumulatedMissingKeys.Clear();
+            }
+        }
     }
 }
