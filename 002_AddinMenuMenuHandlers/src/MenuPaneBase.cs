@@ -30,7 +30,7 @@ namespace AddinMenu.MenuHandlers
         /// Creates the pane on first call; later calls either force it visible or toggle it.
         /// Failures are logged and return whatever pane was found so far, possibly null.
         /// </summary>
-        protected object ShowHidePane(ICallContext cntrx, bool ensureVisible)
+        protected object ShowHidePane(ICallContext cntrx, bool ensureVisible = false)
         {
             object tp = null;
             try

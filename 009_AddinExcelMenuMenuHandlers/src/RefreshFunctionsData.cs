@@ -27,11 +27,11 @@ namespace AddinExcelMenu.MenuHandlers
                 // ConfigureAwait(false) may resume off the UI thread; the following await returns
                 // to the UI context before workbook work.
                 await Ctrl.UI.BeginOperation(true, true, context.Cts, Ctrl.RM.GetString("RefreshData"), false, context).ConfigureAwait(false);
-                _ = await Ctrl.UI.SynchronizationContext;
+                await Ctrl.UI.SynchronizationContext;
                 AnalyticsDataExcel analyticsData = new AnalyticsDataExcel(AnalyticsConstants.REPORT_REFRESH_DATA, context);
                 // Analytics is sent before the refresh and the same data is passed into it.
                 Ctrl.API.SendTrackAnalytics(analyticsData, context.Cts.Token);
-                await Ctrl.FunctionsData.RefreshData(context, forceCalculate: true, addEventToHistory: true, analyticsData);
+                await Ctrl.FunctionsData.RefreshData(context, true, true, analyticsData);
             }
             catch (Exception e)
             {

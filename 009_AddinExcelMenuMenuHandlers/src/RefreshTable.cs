@@ -45,8 +45,8 @@ namespace AddinExcelMenu.MenuHandlers
                 // Progress text includes the widget's schema name; ConfigureAwait(false) is
                 // followed by an explicit return to the UI context.
                 await Ctrl.UI.BeginOperation(true, true, context.Cts, string.Format(Ctrl.RM.GetString("RefreshParam1"), widgetWrap.Widget.SafeSchemaName())).ConfigureAwait(continueOnCapturedContext: false);
-                _ = await Ctrl.UI.SynchronizationContext;
-                await Ctrl.TablesData.RefreshData(context, addEventToHistory: false, new Widgets(widgetWrap.Widget, Ctrl), forceCalculate: true, analyticsData);
+                await Ctrl.UI.SynchronizationContext;
+                await Ctrl.TablesData.RefreshData(context, false, new Widgets(widgetWrap.Widget, Ctrl), true, analyticsData);
             }
             catch (Exception e)
             {

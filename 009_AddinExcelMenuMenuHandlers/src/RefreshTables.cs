@@ -54,7 +54,7 @@ namespace AddinExcelMenu.MenuHandlers
                 Ctrl.API.SendTrackAnalytics(eventData, context.Cts.Token);
                 // The same eventData instance is passed to the refresh after being sent, so
                 // tracking and refresh share one context.
-                await Ctrl.TablesData.RefreshData(context, userTriggered: true, glideFilterWasChanged: true, eventData)
+                await Ctrl.TablesData.RefreshData(context, true, true, eventData)
                     .ConfigureAwait(false);
             }
             catch (Exception e)

@@ -42,6 +42,12 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
 
         private RangeSelectorForm _rangeSelectorDlg;
 
+        private SelectedRange _listRange;
+
+        private SelectedRange _formulaRange;
+
+        private SelectionHelper _selectionHelper;
+
         private const string ForecastModuleIdFormat = "Forecast Module {0}";
         public DynamicRangesHtmlControl()
         {
@@ -853,7 +859,7 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
                 _selectionHelper = new SelectionHelper(CurrentRunningApp.App.AsExcelApp(), null,
                     AllowedSelectedObjects.Range, selectedRange);
 
-                _rangeSelectorDlg.SafeCloseAndDispose();
+                Talvezo.DotNet.WinUtils.WinForms.WinFormsUtils.SafeCloseAndDispose(_rangeSelectorDlg);
                 selectedRange?.Select();
 
                 _rangeSelectorDlg = new RangeSelectorForm(_selectionHelper)

@@ -164,6 +164,23 @@ namespace ExcelExtensions
 
         public static Range FirstCell(this Range range) => range?.Cells[1, 1];
 
+        public static Range LastCell(this Range range) => range?.Cells[range.Rows.Count, range.Columns.Count];
+
+        /// <summary>
+        /// The part of the range that lies in the given column (letters); null when none does.
+        /// </summary>
+        public static Range ColumnIntersectionWithRange(this Range range, Application app, string column)
+        {
+            try
+            {
+                return app.Intersect(range, range.Worksheet.Range[$"{column}:{column}"]);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
         public static Range GetStart(this Range range) => range.FirstCell();
 
         public static Range GetEnd(this Range range)

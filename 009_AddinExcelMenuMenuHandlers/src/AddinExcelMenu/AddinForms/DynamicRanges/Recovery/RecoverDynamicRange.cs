@@ -39,7 +39,7 @@ namespace AddinExcelMenu.AddinForms.DynamicRanges.Recovery
         protected override async void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            var (schemas, _) = await ControlObjects.DynamicRangesData.GetSchemas(Context);
+            var schemas = await ControlObjects.DynamicRangesData.GetSchemas(Context);
             _schemas.Items.Clear();
             foreach (var schema in schemas ?? new DynamicRangesSchemas())
                 _schemas.Items.Add(schema);
