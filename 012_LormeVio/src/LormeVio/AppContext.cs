@@ -22,7 +22,7 @@ namespace LormeVio
             ServiceControlAPI = serviceControlAPI;
             MessageHandler = messageHandler;
             Directory.CreateDirectory(CacheDir);
-            Urls = new Urls(ConfigurationManager.AppSettings["ServerUrl"] ?? "http://127.0.0.1:5000/");
+            Urls = new Urls(ConfigurationManager.AppSettings["ServerUrl"] ?? "http://127.0.0.1:5081/");
             RestClient = new RestClient(Urls.Machine);
             FilesDao = new FilesDao(Path.Combine(CacheDir, "..", "files.json"));
         }
@@ -31,6 +31,7 @@ namespace LormeVio
         public string ServiceName => "LormeVio";
         public string Version => typeof(AppContext).Assembly.GetName().Version.ToString();
         public string PipeName => ConfigurationManager.AppSettings["PipeName"] ?? "LormeVio";
+        public string AppStoragePath { get; } = Path.Combine(Path.GetTempPath(), "LormeVio");
         public string CacheDir { get; } = Path.Combine(Path.GetTempPath(), "LormeVio", "cache");
         public string DrIniFile => SyncFileConfig.IniFileName;
         public string MachineKey => Environment.MachineName;
