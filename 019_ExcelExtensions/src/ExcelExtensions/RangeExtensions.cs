@@ -164,8 +164,6 @@ namespace ExcelExtensions
 
         public static Range FirstCell(this Range range) => range?.Cells[1, 1];
 
-        public static Range LastCell(this Range range) => range?.Cells[range.Rows.Count, range.Columns.Count];
-
         /// <summary>
         /// The part of the range that lies in the given column (letters); null when none does.
         /// </summary>
