@@ -23,6 +23,10 @@ namespace DotNetUtils {
 				public string    Payload      { get; set; }
 				public HttpStatusCode HttpCode { get; set; }
 				public string    ErrorMsgHttp { get; set; }
+				public string    Content      { get; set; }
+				public int       NumOfTries   { get; set; }
+
+				public bool IsAuthenticated() => HttpCode != HttpStatusCode.Unauthorized;
 
 				/// <summary>
 				/// The server's message for the user, else the call's own message.

@@ -1,3 +1,4 @@
+using DotNetUtils;
 using RestSharp;
 using SyncInterfaces.Models;
 using SyncInterfaces.Urls;
@@ -13,13 +14,17 @@ namespace SyncInterfaces.Interfaces {
         string Version { get; }
         string PipeName { get; }
         string CacheDir { get; }
-        string AppStoragePath { get; }
         string DrIniFile { get; }
+        string AppStoragePath { get; }
         string MachineKey { get; }
         string HostName { get; }
         string DeviceType { get; }
         Models.Urls Urls { get; }
         IRestClient RestClient { get; }
+        RestRequestSettings RequestSettings { get; set; }
+        string UIAppExeName { get; }
+        string CommandsFile { get; }
+        string PayloadDir { get; }
         ConfigSettings ConfigSettings { get; set; }
         IFilesDao FilesDao { get; }
         IMessageHandler MessageHandler { get; }

@@ -35,6 +35,8 @@ namespace AddinInterfaces.Models
 
         public ApplicationEvents AppEventSource { get; set; }
 
+        public AgentChannels.IAgentInvocationContext Agent { get; set; }
+
         public ManagedFileServerData File { get; private set; }
 
         /// <summary>
@@ -75,5 +77,6 @@ namespace AddinInterfaces.Models
         public bool UseDataCache { get; set; }
         public bool UseOldFunctionEndpoint { get; set; }
         public bool UseDateTagAsTableFilter { get; set; }
+        public bool SaveDataPayload { get; set; }
     }
 }
