@@ -7,5 +7,6 @@ namespace AddinInterfaces.Interfaces
     {
         bool IsDatePickerValueExists(ICallContext context);
         long GetDatePickerValueAsUnixTimestampLong(ICallContext context);
+        bool IsDatePickerFormula(string formula);
     }
 }

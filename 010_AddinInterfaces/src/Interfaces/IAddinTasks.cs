@@ -51,5 +51,7 @@ namespace AddinInterfaces.Interfaces
         /// </summary>
         void ClearConditionalFormatting(_Worksheet sh, string formulaContained);
 
+        Range CreateAndFormatCell(string formula, string value, string format, string namedRange, Color fontColor, Range cell, bool isBold = false);
+
     }
 }

@@ -40,7 +40,7 @@ namespace AddinInterfaces.Interfaces
         /// tableId and templateId are optional; numberOfColumns and suggestedName shape the new
         /// range.
         /// </summary>
-        Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct);
+        Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct, long? referenceDate = null);
     }
 
 }

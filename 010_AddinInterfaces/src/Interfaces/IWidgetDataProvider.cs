@@ -19,6 +19,9 @@ namespace AddinInterfaces.Interfaces
         ManagedFileServerData GetOrCreateServerData(string file);
         void SaveFileWidgetFilters(ICallContext context);
         bool IsLoggedIn();
+        bool DoesFileNeedRefresh(ICallContext c);
+        bool IsFullRefreshNeeded(ICallContext context);
+        string GetFileRefreshReason(ICallContext c);
         void InitProperties(IRunningAppContextArgs args);
         bool IsVersioned(string fileName);
         ManagedFileServerData RenameServerData(string oldFileName, string newFileName);
