@@ -25,6 +25,7 @@ namespace AddinInterfaces.Interfaces.Data
         void MigratePreserveStaticValues(ICallContext context);
         Task<(bool success, MultiParamResultHttp httpResult)> Delete(ICallContext context, int schemaId, bool forceDelete = false, AnalyticsData analytics = null, bool deleteFromServer = true, bool deleteSchemaNamedRanges = true, bool isDeletedOnCreation = false);
         Task<(bool success, MultiParamResultHttp httpResult)> DeleteAll(ICallContext context, bool forceDelete = false, AnalyticsData analytics = null, bool deleteFromServer = false, bool deleteSchemaNamedRanges = false);
+        Task CreateDynamicRange(ICallContext context, DynamicRangeSchema schema, ExcelExtensions.SelectedRange listRange, ExcelExtensions.SelectedRange formulaRange, bool shouldRefresh = true);
         Task<(DynamicRangeSchema dynamicRangeSchema, MultiParamResultHttp httpResult)> Add(ICallContext context, DynamicRangeSchema dynamicRangeSchema, AnalyticsData analytics = null);
         Task<(DynamicRangeSchema dynamicRangeSchema, MultiParamResultHttp httpResult)> Update(ICallContext context, DynamicRangeSchema dynamicRangeSchema, AnalyticsData analytics, bool isNewServerSchema = false);
         Task<(DynamicRangeSchema dynamicRangeSchema, MultiParamResultHttp httpResult)> Rename(ICallContext context, DynamicRangeSchema schema, string newName, AnalyticsData analytics = null);
