@@ -19,14 +19,14 @@ namespace AddinInterfaces.Interfaces
         ManagedFileServerData GetOrCreateServerData(string file);
         void SaveFileWidgetFilters(ICallContext context);
         bool IsLoggedIn();
-        bool DoesFileNeedRefresh(ICallContext c);
-        bool IsFullRefreshNeeded(ICallContext context);
-        string GetFileRefreshReason(ICallContext c);
         void InitProperties(IRunningAppContextArgs args);
         bool IsVersioned(string fileName);
         ManagedFileServerData RenameServerData(string oldFileName, string newFileName);
         Task<bool> HandleDocumentOpen(ICallContext context, AnalyticsData analytics = null);
         Task<bool> RefreshSchemasAndData(ICallContext context, AnalyticsData analytics = null);
+        bool DoesFileNeedRefresh(ICallContext c);
+        bool IsFullRefreshNeeded(ICallContext context);
+        string GetFileRefreshReason(ICallContext c);
         Task<bool> GetFunctionPartialData(ICallContext context, Widget widget, FunctionDataQueries queries,
             AnalyticsData analyticsData, IList<Excel.Range> cellsToRecalc = null);
         Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, bool newFormula, bool newTable);
