@@ -1,0 +1,126 @@
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AddinAPI.API;
+using AddinErrorsManager;
+using AddinErrorsManager.ErrorHandlers;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Errors;
+using AddinInterfaces.Models.Refresh;
+using Microsoft.Office.Interop.Excel;
+using Moq;
+using Tests.AddinInterfaces;
+using Xunit;
+
+namespace Tests.AddinErrorsManager
+{
+    /// <summary>
+    /// The error handlers as the errors manager loads them (DataErrorsTester.Load, by ErrorHandlerAtt),
+    /// run on the Office stand-in's workbook.
+    /// </summary>
+    public class ErrorHandlersTests
+    {
+        private const string ControlSheet = "dr_control";
+
+        static ErrorHandlersTests() => global::DotNetUtils.LogHelper.InitLogger("AddinErrorsManagerTests", System.IO.Path.GetTempPath());
+
+        private readonly ExcelRunningApp _host = new ExcelRunningApp();
+        private readonly ICallContext _context;
+        private readonly Mock<IWidgetDataProvider> _wp = new Mock<IWidgetDataProvider>();
+        private readonly ControlObjects _ctrl;
+        private readonly DataErrorsTester _tester;
+
+        public ErrorHandlersTests()
+        {
+            var ui = new Mock<IUIContext>();
+            ui.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
+            _context = new CallContext(new ManagedFileServerData(null) { FilePath = _host.File }, ui.Object) { RunningApp = _host, Cts = new CancellationTokenSource() };
+            var storage = new Mock<IDataStorage>();
+            storage.SetupGet(s => s.StorageContainerName).Returns(ControlSheet);
+            _ctrl = new ControlObjects { UI = ui.Object, DataStorage = storage.Object, WP = _wp.Object, DataErrorsAPI = new DataErrorsAPI() };
+            _tester = new DataErrorsTester(_ctrl);
+            _ctrl.DataErrorsTester = _tester;
+            Assert.True(_tester.Load());
+        }
+
+        private DataErrors Errors() => _ctrl.DataErrorsAPI.Get(_context.FilePath);
+
+        [Fact]
+        public void LoadRegistersEachHandlerUnderItsAttributeName()
+        {
+            Assert.IsType<CircularReferences>(_tester.GetByName("CircularReference"));
+            Assert.IsType<ProtectedControlSheet>(_tester.GetByName("ProtectedSheet"));
+            Assert.IsType<MissingFunctionInOrganization>(_tester.GetByName("MissingFunctionInOrganization"));
+            Assert.Null(_tester.GetByName("RemoveRefNamedRanges"));
+        }
+
+        [Fact]
+        public async Task CircularReferenceIsReportedWithItsSheet()
+        {
+            _host.Sheet.Range["A1"].Formula = "=B1+1";
+            _host.Sheet.Range["B1"].Formula = "=A1+1";
+
+            await _tester.ValidateByName(_context, "CircularReference");
+
+            var error = Errors().Values.Single();
+            Assert.Equal(DataErrorType.CircularReferences, error.DataErrorType);
+            Assert.Equal(_host.Sheet.Name, error.Sheet);
+            Assert.Same(_tester.GetByName("CircularReference"), error.Resolver);
+        }
+
+        [Fact]
+        public async Task WorkbookWithoutTheErrorReportsNothing()
+        {
+            _host.Sheet.Range["A1"].Formula = "=B1+1";
+
+            await _tester.ValidateByName(_context, "CircularReference");
+            await _tester.ValidateByName(_context, "ProtectedSheet");
+
+            Assert.Empty(Errors());
+        }
+
+        [Fact]
+        public async Task ProtectedControlSheetIsUnprotectedByItsResolution()
+        {
+            Worksheet control = _host.Document is Workbook wb ? (Worksheet)wb.Worksheets.Add() : null;
+            control.Name = ControlSheet;
+            control.Protect();
+
+            await _tester.ValidateByName(_context, "ProtectedSheet");
+            var error = Errors().Values.Single();
+            Assert.Equal(DataErrorType.ProtectedControlSheet, error.DataErrorType);
+
+            Assert.True(await error.Resolver.TryResolve(_context, _ctrl, error));
+
+            Assert.False(control.ProtectContents);
+            Assert.Empty(Errors());
+        }
+
+        [Fact]
+        public async Task SheetCopyOfAControlNameIsReportedAsDuplicate()
+        {
+            _wp.SetupGet(w => w.Widgets).Returns(new global::AddinInterfaces.Models.Widgets.FileWidgets());
+            _host.Sheet.Names.Add("DR_TAG_DATE", "=" + _host.Sheet.Name + "!$A$1");
+
+            await _tester.ValidateByName(_context, "DuplicateNamedRanges");
+
+            var error = Errors().Values.Single();
+            Assert.Equal(DataErrorType.DuplicateNamedRanges, error.DataErrorType);
+            Assert.Equal("DR_TAG_DATE", error.Address);
+        }
+
+        [Fact]
+        public async Task ExcelGeneralErrorSavesAndRefreshesWithoutAddingMissingFunctions()
+        {
+            _wp.Setup(w => w.RefreshSchemasAndData(_context, null)).ReturnsAsync(true);
+            var resolver = _tester.GetByName("ExcelGeneralError");
+
+            Assert.True(await resolver.TryResolve(_context, _ctrl));
+
+            _wp.Verify(w => w.RefreshSchemasAndData(_context, null), Times.Once);
+            Assert.False(((RefreshContextParams)_context.Param).AddMissingFunctions);
+            Assert.True(resolver.Result.Success);
+        }
+    }
+}
