@@ -7,8 +7,7 @@ using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinExcelMenu.MenuHandlers
@@ -55,7 +54,7 @@ namespace AddinExcelMenu.MenuHandlers
                 Ctrl.API.SendTrackAnalytics(eventData, context.Cts.Token);
                 // The same eventData instance is passed to the refresh after being sent, so
                 // tracking and refresh share one context.
-                await Ctrl.TablesData.RefreshData(context, userTriggered: true, glideFilterWasChanged: true, eventData)
+                await Ctrl.TablesData.RefreshData(context, true, true, eventData)
                     .ConfigureAwait(false);
             }
             catch (Exception e)

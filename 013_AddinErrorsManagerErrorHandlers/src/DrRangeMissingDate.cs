@@ -3,8 +3,9 @@ namespace AddinErrorsManager.ErrorHandlers
     using AddinInterfaces.Interfaces;
     using AddinInterfaces.Models;
     using AddinInterfaces.Models.Errors;
-    using Talvezo.DotNet.Utils;
+    using DotNetUtils;
     using System;
+    using Talvezo.DotNet.WinUtils;
     using System.Threading.Tasks;
 
     [ErrorHandlerAtt(Name = "DrRangeMissingDate")]

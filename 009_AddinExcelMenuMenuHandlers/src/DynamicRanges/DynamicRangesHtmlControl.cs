@@ -16,16 +16,13 @@ using AddinUI;
 using AddinUI.WebFormModels;
 using AddinUI.WebFormModels.Controls;
 using WELRAREX.FeatureFlags;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using ExcelExtensions;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.InteropServices;
-using AddinInterfaces.Models.Data;
 using AddinInterfaces.Interfaces.Data;
 
 namespace AddinExcelMenu.MenuHandlers.DynamicRanges
@@ -44,6 +41,12 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
         private bool _shouldUpdateSelectedItem = true;
 
         private RangeSelectorForm _rangeSelectorDlg;
+
+        private SelectedRange _listRange;
+
+        private SelectedRange _formulaRange;
+
+        private SelectionHelper _selectionHelper;
 
         private const string ForecastModuleIdFormat = "Forecast Module {0}";
         public DynamicRangesHtmlControl()
@@ -856,7 +859,7 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
                 _selectionHelper = new SelectionHelper(CurrentRunningApp.App.AsExcelApp(), null,
                     AllowedSelectedObjects.Range, selectedRange);
 
-                _rangeSelectorDlg.SafeCloseAndDispose();
+                Talvezo.DotNet.WinUtils.WinForms.WinFormsUtils.SafeCloseAndDispose(_rangeSelectorDlg);
                 selectedRange?.Select();
 
                 _rangeSelectorDlg = new RangeSelectorForm(_selectionHelper)
