@@ -255,7 +255,7 @@ namespace Talvezo.DotNet.WinUtils
         /// Shell execute lets path be a document or other file opened through its associated
         /// program.
         /// </summary>
-        public static bool ShellRun(string path, string cmdLine, bool showWnd, bool wait, string workingDir = null)
+        public static bool ShellRun(string path, string cmdLine = "", bool showWnd = true, bool wait = false, string workingDir = null)
         {
             var retCode = ProcessUtils.RunProcessAndGetExitCode(path, cmdLine, showWnd, wait, workingDir, shellExec: true);
             return retCode == 0;

@@ -26,7 +26,7 @@ namespace AddinMenu.MenuHandlers.Options
 
                 // Opens the link through the shell so the default browser handles it; a false
                 // result is logged only, without alerting the user.
-                var retVal = Ctrl.ProcessManager.ShellRun(helpLink, "", synchronised: true, waitForInputIdle: false, appUrlForLogging: null);
+                var retVal = Ctrl.ProcessManager.ShellRun(helpLink, "");
                 if (!retVal)
                 {
                     LogHelper.Error($"RunProcess failed - {helpLink} cannot be open");

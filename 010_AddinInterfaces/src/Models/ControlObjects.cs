@@ -63,6 +63,10 @@ namespace AddinInterfaces.Models
         public IResourceManager RM { get; set; }
         public INameRangesManager NameRangesManager { get; set; }
         public IDatePickerManager DatePickerManager { get; set; }
+        public IProcessManager ProcessManager { get; set; }
+        /// <summary>Puts text on the clipboard; when unset, callers use the system clipboard.</summary>
+        public System.Action<string> SetClipboardText { get; set; }
+        public Interfaces.WorksheetManager.IWorksheetManager WorksheetManager { get; set; }
 
         /// <summary>
         /// Called once when the server refuses the current session.
