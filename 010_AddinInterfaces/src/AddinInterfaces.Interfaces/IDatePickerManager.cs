@@ -7,5 +7,7 @@ namespace AddinInterfaces.Interfaces
     {
         bool IsDatePickerValueExists(ICallContext context);
         long GetDatePickerValueAsUnixTimestampLong(ICallContext context);
+        System.DateTime GetDatePickerValue(ICallContext context);
+        bool ClearDatePickerValue(ICallContext context);
     }
 }

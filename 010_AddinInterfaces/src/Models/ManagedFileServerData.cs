@@ -251,6 +251,24 @@ namespace AddinInterfaces.Models
             }
             return TagHelper.GetForecastTagValue(Document.tags_config, DocumentVersion.tags);
         }
+        /// <summary>The document's scenario (Actual, Budget, Forecast ... or None).</summary>
+        public string GetScenario() => Document?.Scenario;
+
+        public bool IsBudgetScenario() => string.Equals(GetScenario(), "Budget", StringComparison.OrdinalIgnoreCase);
+
+        public TagValue GetBudgetCycleTagValue()
+            => Document == null || DocumentVersion == null ? null : TagHelper.GetTagValueOfType(Document.tags_config, DocumentVersion.tags, TagHelper.BUDGET_CYCLE_TAG);
+
+        public TagValue GetForecastCycleTagValue()
+            => Document == null || DocumentVersion == null ? null : TagHelper.GetTagValueOfType(Document.tags_config, DocumentVersion.tags, TagHelper.FORECAST_CYCLE_TAG);
+
+        /// <summary>True when the document's tags include the file status tag.</summary>
+        public bool HasFileStatusTag()
+            => Document?.tags_config?.Any(c => c != null && string.Equals(c.name, CommonTagNames.FILE_STATUS, StringComparison.OrdinalIgnoreCase)) == true;
+
+        /// <summary>The version's file status (Draft, Final ...), "" when it has none.</summary>
+        public string FileStatusValue() => DocumentVersion?.tags?.GetByName(CommonTagNames.FILE_STATUS)?.DisplayName ?? "";
+
         public TagValue GetForecastNewTagValue()
         {
             if (DocumentVersion == null || Document == null)

@@ -15,6 +15,8 @@ namespace SyncInterfaces.Helpers
         public const string FORECAST_TAG = "forecast";
         public const string FORECAST_NEW_TAG = "forecast_new";
         public const string PLAN_TAG = "plan";
+        public const string BUDGET_CYCLE_TAG = "budget_cycle";
+        public const string FORECAST_CYCLE_TAG = "forecast_cycle";
 
         public static TagValue GetTagValueOfType(this TagConfs confs, TagsValues values, string type)
         {

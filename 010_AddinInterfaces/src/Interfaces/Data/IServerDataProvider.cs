@@ -14,6 +14,7 @@ namespace AddinInterfaces.Interfaces.Data
     {
         void Init();
         Task AutoAddAllFunctions(ICallContext context);
+        Task<AddinInterfaces.Models.Widgets.MetricInsertResult> AddOrUpdateMetric(ICallContext context, int metricId);
         Task LoadMetrics(ICallContext context, WidgetConfigs allConfigs);
         Task LoadUnloadedMetrics(ICallContext context);
         Task<bool> GetDataWithDependencies(ICallContext context, Widgets widgets);
