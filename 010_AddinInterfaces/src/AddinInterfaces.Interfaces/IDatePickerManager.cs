@@ -8,5 +8,7 @@ namespace AddinInterfaces.Interfaces
         bool IsDatePickerValueExists(ICallContext context);
         long GetDatePickerValueAsUnixTimestampLong(ICallContext context);
         bool IsDatePickerFormula(string formula);
+        System.DateTime GetDatePickerValue(ICallContext context);
+        bool ClearDatePickerValue(ICallContext context);
     }
 }
