@@ -8,5 +8,19 @@ namespace AddinInterfaces.Interfaces
         bool TrySetValue<T>(ICallContext context, string name, T value);
         T GetValue<T>(ICallContext context, string name);
         void TryDeleteNames(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Worksheet worksheet, string namedRange, bool contains = false);
+        bool SafeDeleteName(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange, bool clearContents = true);
+        bool SafeRenameName(Microsoft.Office.Interop.Excel.Workbook workbook, string oldName, string newName);
+        bool SetNamedValue(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange, string value);
+        bool TryAddNamedValue(Microsoft.Office.Interop.Excel.Workbook workbook, string name, string value);
+        string TryGetNamedValueAsString(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
+        bool DoesNameRefersToRange(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
+        void ClearNameCache(Microsoft.Office.Interop.Excel.Workbook workbook);
+        void SyncWorksheetNames(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel._Worksheet worksheet);
+        System.Collections.Generic.IEnumerable<string> GetNameValuesByPredicate(Microsoft.Office.Interop.Excel.Workbook workbook, System.Func<string, bool> predicate);
+        System.Collections.Generic.IEnumerable<Microsoft.Office.Interop.Excel.Name> GetNamesByNameRegex(Microsoft.Office.Interop.Excel.Workbook workbook, System.Text.RegularExpressions.Regex regex);
+        System.Collections.Generic.IEnumerable<AddinInterfaces.Models.NameWithValue> GetNamesWithValuesByValueRegex(Microsoft.Office.Interop.Excel.Workbook workbook, System.Text.RegularExpressions.Regex regex);
+        System.Collections.Generic.IEnumerable<Microsoft.Office.Interop.Excel.Name> GetWorksheetNamesByPredicate(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Worksheet worksheet, System.Func<string, bool> predicate);
+        System.Collections.Generic.IEnumerable<Microsoft.Office.Interop.Excel.Name> GetWorksheetNamesByRegex(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel._Worksheet worksheet, string pattern);
+        System.Collections.Generic.List<string> GetNamesRangesFromRange(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Range range, System.Text.RegularExpressions.Regex matchingRegex = null);
     }
 }

@@ -98,7 +98,7 @@ namespace AddinInterfaces.Models
         /// <summary>
         /// What a data request sends about the workbook: its reference date (the date picker's value, when set) and its reporting currency.
         /// </summary>
-        public WorkbookRequestInputs GetWorkbookRequestInputs(ICallContext context) => new WorkbookRequestInputs
+        public WorkbookRequestInputs GetWorkbookRequestInputs(ICallContext context) => _scopedInputs != null && context?.FilePath != null && context.FilePath == _scopedInputsFile ? _scopedInputs : new WorkbookRequestInputs
         {
             ReferenceDate = DatePickerManager != null && DatePickerManager.IsDatePickerValueExists(context) ? DatePickerManager.GetDatePickerValueAsUnixTimestampLong(context) : (long?)null,
             CurrencyCode = AddinManager?.GetReportingCurrencyOrNull(context)
@@ -109,6 +109,35 @@ namespace AddinInterfaces.Models
         public Interfaces.Reports.IReportsManager ReportsManager { get; set; }
         public Interfaces.Budgets.IBudgetsManager BudgetsManager { get; set; }
         public Interfaces.Highlight.IHighlightObjectsManager HighlightObjectsManager { get; set; }
+        public IAIQueryProcessor AIQueryProcessor { get; set; }
+        public Metrics.WidgetlessMetricCells WidgetlessMetricCells { get; } = new Metrics.WidgetlessMetricCells();
+        public WidgetRegistryGate WidgetRegistryGate { get; } = new WidgetRegistryGate();
+        public SessionExpiryGate SessionExpiryGate { get; } = new SessionExpiryGate();
+
+        private string _scopedInputsFile;
+        private WorkbookRequestInputs _scopedInputs;
+
+        /// <summary>
+        /// Reads the workbook's request inputs once, on the calling (Excel) thread, and hands them to
+        /// every GetWorkbookRequestInputs of that file until the scope is disposed, so data requests
+        /// running off the UI thread do not touch the workbook.
+        /// </summary>
+        public System.IDisposable BeginWorkbookRequestInputsScope(ICallContext context)
+        {
+            var previousFile = _scopedInputsFile;
+            var previousInputs = _scopedInputs;
+            var inputs = GetWorkbookRequestInputs(context);
+            _scopedInputsFile = context?.FilePath;
+            _scopedInputs = inputs;
+            return new RequestInputsScope(() => { _scopedInputsFile = previousFile; _scopedInputs = previousInputs; });
+        }
+
+        private sealed class RequestInputsScope : System.IDisposable
+        {
+            private System.Action _end;
+            public RequestInputsScope(System.Action end) => _end = end;
+            public void Dispose() => System.Threading.Interlocked.Exchange(ref _end, null)?.Invoke();
+        }
     }
 
 }
