@@ -15,6 +15,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Models.DynamicRanges;
+using Talvezo.DotNet.Models.PublishItems;
 namespace TelteBex
 {
     /// <summary>

@@ -20,6 +20,8 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Action = System.Action;
+using Talvezo.DotNet.Models.PublishItems;
+using AddinInterfaces.Interfaces.PublishRange;
 
 namespace TelteBex.PublishObjects
 {

@@ -163,5 +163,15 @@ namespace AddinInterfaces.Interfaces
         void UpdateDynamicRange(object container, DynamicRangeStorage storage);
 
        DynamicRangeStorage GetDynamicRange( object container, int schemaId);
+        System.Collections.Generic.List<string> LoadUnusedFunctionKeys(object wb);
+        bool SaveUnusedFunctionKeys(object wb, System.Collections.Generic.IEnumerable<string> keys);
+        bool IsDynamicRangeForecastMode(object wb);
+        void SetDynamicRangeForecastMode(object container, bool update);
+        void SetSavingPlatform(object wb, string savingPlatform);
+        bool IsHighlightDrObjects(object wb);
+        void UpdatePublishItemsMetadata(object container, Talvezo.DotNet.Models.PublishItems.PublishItemsMetadata metadata);
+        Talvezo.DotNet.Models.PublishItems.PublishItemsMetadata GetPublishItemsMetadata(object container);
+        void UpdatePublishFormatSnapshots(object container, PublishItemFormatSnapshots snapshots);
+        PublishItemFormatSnapshots GetPublishFormatSnapshots(object container);
     }
 }
