@@ -51,5 +51,11 @@ namespace AddinInterfaces.Interfaces
         bool UpdatePublishItem(ICallContext context, PublishItem publishItem, ISelectedObject selectedObject);
 
         bool DeletePublishItem(ICallContext context, PublishItem publishItem);
+        bool RemoveDetachedDynamicRange(ICallContext context, DynamicRangeSchema schema);
+        DynamicRangesSchemas GetLocalSheetDynamicRanges(ICallContext context, string sheetName = null);
+        void RealignFormulaRangeNames(ICallContext context, string sheetName = null);
+        void RedrawDynamicRangesForecastMode(ICallContext context, DynamicRangesSchemas schemas);
+        bool RemoveDynamicRangeAbsoluteRows(ICallContext context, DynamicRangesSchemas schemas, Dictionary<int, HashSet<int>> idToRowsToDeleteMap, IReadOnlyDictionary<int, HashSet<int>> idToDrawnRowsMap);
+        void UnhideDynamicRangeRows(ICallContext context, DynamicRangesSchemas schemas);
     }
 }
