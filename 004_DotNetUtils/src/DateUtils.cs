@@ -11,7 +11,7 @@ namespace DotNetUtils
         public static readonly TimeSpan Zero = TimeSpan.Zero;
         public const int MillisecondsIn5Sec = 5000;
         public static DateTime LocalNow() => DateTime.Now;
-        public static long ToOADateLong(DateTime dateTime) => (long)dateTime.ToOADate();
+        public static long ToOADateLong(this DateTime dateTime) => (long)dateTime.ToOADate();
         public static readonly TimeSpan Seconds1 = TimeSpan.FromSeconds(1);
         public static readonly TimeSpan Seconds2 = TimeSpan.FromSeconds(2);
         public static readonly TimeSpan Seconds3 = TimeSpan.FromSeconds(3);
@@ -168,6 +168,27 @@ namespace DotNetUtils
         public static DateTime ToMidDayUtc(this DateTime dateTime)
         {
             return dateTime.ToDateOnlyUTC().AddHours(12);
+        }
+
+        /// <summary>
+        /// The first moment of the date's month, marked UTC.
+        /// </summary>
+        public static DateTime ToBeginOfMonthUTC(this DateTime dateTime) => MonthBeginUtc(dateTime.Month, dateTime.Year);
+
+        /// <summary>
+        /// The last second of the date's month, marked UTC.
+        /// </summary>
+        public static DateTime ToEndOfMonthUTC(this DateTime dateTime) => MonthEndUtc(dateTime.Month, dateTime.Year);
+
+        /// <summary>
+        /// Whether the number format shows a date: it has a day, month or year code outside quoted text and brackets.
+        /// </summary>
+        public static bool IsValidDateFormat(string format)
+        {
+            if (string.IsNullOrWhiteSpace(format))
+                return false;
+            var codes = System.Text.RegularExpressions.Regex.Replace(format, "\"[^\"]*\"|\\[[^\\]]*\\]|\\\\.", "");
+            return System.Text.RegularExpressions.Regex.IsMatch(codes, "[dDmMyY]");
         }
 }
 }

@@ -940,5 +940,21 @@ Synchronize
         /// </summary>
         private static readonly string numberPattern = " ({0})";
         #endregion
+
+        /// <summary>
+        /// The directory path unchanged if nothing stands there; otherwise the first free " (n)" variant.
+        /// </summary>
+        public static string NextAvailableDirectoryName(string path)
+        {
+            if (!Directory.Exists(path) && !File.Exists(path))
+                return path;
+            var trimmed = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            for (int i = 1; ; i++)
+            {
+                var candidate = trimmed + string.Format(numberPattern, i);
+                if (!Directory.Exists(candidate) && !File.Exists(candidate))
+                    return candidate;
+            }
+        }
     }
 }

@@ -668,5 +668,10 @@ namespace DotNetUtils
         {
             return s.Substring(first, last - first + 1);
         }
+
+        /// <summary>
+        /// The text with its double quotes removed.
+        /// </summary>
+        public static string ClearQuotes(this string s) => s?.Replace("\"", string.Empty);
 }
 }

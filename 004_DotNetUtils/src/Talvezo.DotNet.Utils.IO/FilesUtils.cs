@@ -160,5 +160,17 @@ namespace Talvezo.DotNet.Utils.IO
                 for (var i = 0; i < text.Length; i += chunkSize)
                     writer.Write(text.Substring(i, Math.Min(chunkSize, text.Length - i)));
         }
+
+        public static bool IsLocalFile(string path) => StringMatchExtensions.IsLocalFile(path);
+
+        /// <summary>
+        /// The path with its drive letter in upper case ("c:\\a" gives "C:\\a"); other paths unchanged.
+        /// </summary>
+        public static string NormalizeDriveLetter(string path)
+        {
+            if (path != null && path.Length >= 2 && path[1] == ':' && char.IsLetter(path[0]))
+                return char.ToUpperInvariant(path[0]) + path.Substring(1);
+            return path;
+        }
 }
 }
