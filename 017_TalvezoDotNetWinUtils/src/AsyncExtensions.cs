@@ -30,5 +30,8 @@ namespace Talvezo.DotNet.WinUtils
         public void OnCompleted(Action continuation) => _context?.Post(_postCallback, continuation);
 
         public void GetResult() { }
+
+        /// <summary>The awaiter awaited itself (await context.GetAwaiter()).</summary>
+        public SynchronizationContextAwaiter GetAwaiter() => this;
     }
 }

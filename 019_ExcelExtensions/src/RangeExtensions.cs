@@ -283,5 +283,23 @@ namespace ExcelExtensions
 
             return text.ToString();
         }
+
+        /// <summary>
+        /// Inserts a sheet row above the range, shifting it down; the new row takes its format from the row above, or else from the row below.
+        /// </summary>
+        public static bool TryInsertRow(this Range range, bool formatFromAbove) => Try(nameof(TryInsertRow), () =>
+            range.EntireRow.Insert(XlInsertShiftDirection.xlShiftDown, formatFromAbove ? XlInsertFormatOrigin.xlFormatFromLeftOrAbove : XlInsertFormatOrigin.xlFormatFromRightOrBelow));
+
+        /// <summary>
+        /// Freezes the panes of the cell's sheet above and left of the cell (Excel freezes at the window's active cell).
+        /// </summary>
+        public static bool FreezePanes(this Range cell) => Try(nameof(FreezePanes), () =>
+        {
+            cell.Worksheet.Activate();
+            var window = cell.Application.ActiveWindow;
+            window.FreezePanes = false;
+            cell.Select();
+            window.FreezePanes = true;
+        });
     }
 }

@@ -50,7 +50,7 @@ namespace TelteBex.Reports
                 // The old last column's name moves to the shifted copy on the left, which frees
                 // the rightmost column for the new column name.
                 if (!TryApplyNameToRange(workbook, newColumnFirstCell, lastColumnNameRange,
-                    createScoped: true))
+                    checkNameRangeExists: true))
                 {
                     return false;
                 }
@@ -247,7 +247,7 @@ namespace TelteBex.Reports
                     return false;
                 }
 
-                if (!TryApplyNameToRange(workbook, resizedRange, reportName, createScoped: true))
+                if (!TryApplyNameToRange(workbook, resizedRange, reportName, checkNameRangeExists: true))
                 {
                     return false;
                 }
@@ -441,7 +441,7 @@ namespace TelteBex.Reports
                 var resizedRange = reportFirstCell.Worksheet.TryCreateRange(reportFirstCell.Row,
                     reportFirstCell.Column, reportFirstCell.Row + 1,
                     reportFirstCell.Column + reportRange.Columns.Count - 1);
-                if (!TryApplyNameToRange(workbook, resizedRange, reportName, true))
+                if (!TryApplyNameToRange(workbook, resizedRange, reportName, checkNameRangeExists: true))
                 {
                     return false;
                 }
@@ -514,7 +514,7 @@ namespace TelteBex.Reports
                     reportFirstCell.Column + reportRange.Columns.Count - 1);
 
                 // Example: a report at B2:E2 is renamed to cover B2:E3 after the insert.
-                TryApplyNameToRange(workbook, resizedRange, reportNameRange, createScoped: true);
+                TryApplyNameToRange(workbook, resizedRange, reportNameRange, checkNameRangeExists: true);
 
                 var firstRowInResizedRange = resizedRange.GetRowOffset(0);
                 if (firstRowInResizedRange == null)

@@ -12,6 +12,7 @@ using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
 using DotNetUtils;
+using ExcelExtensions;
 using ExcelDna.Integration;
 using Newtonsoft.Json;
 using excel = Microsoft.Office.Interop.Excel;

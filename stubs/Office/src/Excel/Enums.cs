@@ -9,6 +9,7 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlConsolidationFunction { xlAverage = -4106, xlCount = -4112, xlSum = -4157 }
     public enum XlDeleteShiftDirection { xlShiftToLeft = -4159, xlShiftUp = -4162 }
     public enum XlInsertShiftDirection { xlShiftDown = -4121, xlShiftToRight = -4161 }
+    public enum XlInsertFormatOrigin { xlFormatFromLeftOrAbove = 0, xlFormatFromRightOrBelow = 1 }
     public enum XlFindLookIn { xlFormulas = -4123, xlValues = -4163 }
     public enum XlFixedFormatType { xlTypePDF = 0, xlTypeXPS = 1 }
     public enum XlFormatConditionOperator { xlEqual = 3 }
