@@ -87,6 +87,7 @@ namespace AddinInterfaces.Interfaces
         public static string DYNAMIC_RANGE_DATA_LOAD = "dynamic_range_data_load";
         public static string DYNAMIC_RANGE_SCHEMA_UPDATE = "dynamic_range_schema_update";
         public static string DYNAMIC_RANGE_RECOVER = "dynamic_range_recover";
+        public static string DYNAMIC_RANGE_CLONE_SCHEMA = "dynamic_range_clone_schema";
 
 
         /// <summary>
@@ -156,6 +157,10 @@ namespace AddinInterfaces.Interfaces
 
         public static string COM_SURFACE = "office_com";
         public static string COM_ADDIN_SOURCE = "com_addin";
+        public static string COM_JS_WINDOWS_CONFLICT = "com_js_windows_conflict";
+        public static string COM_JS_WINDOWS_FILE_COMPATIBILITY = "com_js_windows_file_compatibility";
+        public static string COM_JS_MIGRATION_INVITE_SHOWN = "com_js_migration_invite_shown";
+        public static string COM_JS_MIGRATION_INVITE_NO_REPLY = "com_js_migration_invite_no_reply";
 
         /// <summary>
         /// These values hold spaces and a hyphen, and they reach the link without escaping when
@@ -225,6 +230,8 @@ namespace AddinInterfaces.Interfaces
         public static string SYNC_OBJECTS_RIBBON_FOUND_ITEMS = "sync_objects_ribbon_found_items";
         public static string SYNC_OBJECTS_RUN_REMOVE = "sync_objects_run_remove";
         public static string SYNC_OBJECTS_RUN_REPAIR = "sync_objects_run_repair";
+        public static string SYNC_OBJECTS_REPAIR_FOR_OBJECT = "sync_objects_repair_for_object_";
+        public static string SYNC_OBJECTS_REMOVE_FOR_OBJECT = "sync_objects_remove_for_object_";
         public static string SYNC_OPEN = "sync_open";
         public static string UPGRADE_VERSION_CONNECT = "upgrade_version_connect";
 

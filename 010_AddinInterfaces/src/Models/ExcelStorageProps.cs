@@ -20,6 +20,9 @@ namespace AddinInterfaces.Models
         public bool DisableSubmitWhenOthersAreWorking { get; set; }
         public bool ShowErrorsPaneOnRefresh { get; set; }
         public bool EnableDynamicRangeAutoUpdate { get; set; }
+        public bool DynamicRangeForecastMode { get; set; }
+        public bool SyncObjectsOnCopiedSheet { get; set; }
+        public bool HighlightDrObjects { get; set; }
         public CalculateMode RefreshCalculateMode { get; set; }
     }
 }

@@ -22,6 +22,9 @@ namespace AddinInterfaces.Models
         public Dictionary<string, IRibbonObject> RibbonFilters { get; set; } = new Dictionary<string, IRibbonObject>();
         public OpenedUsers OpenedUsers { get; private set; } = new OpenedUsers();
         public bool IsOpened { get; private set; } = true;
+        /// <summary>The file's AI prompt and forecast queries by query id (answered or pending), as its worksheet functions registered them.</summary>
+        public System.Collections.Concurrent.ConcurrentDictionary<string, object> AIQueries { get; } = new System.Collections.Concurrent.ConcurrentDictionary<string, object>();
+        public System.Collections.Concurrent.ConcurrentDictionary<string, object> AIForecastQueries { get; } = new System.Collections.Concurrent.ConcurrentDictionary<string, object>();
 
         public ManagedFileServerData(List<OneDriveModel> dirs)
         {
