@@ -513,16 +513,16 @@ namespace TelteBex
 
                         switch (ribbonObjectType)
                         {
-                            case RibbonObjectType.Filter:
+                            case RibbonObjectType.widgetFilter:
                                 result.Add(filter.ToString().Deserialize<RibbonFilter>());
                                 continue;
-                            case RibbonObjectType.GlobalFilter:
+                            case RibbonObjectType.globalFilter:
                                 result.Add(filter.ToString().Deserialize<RibbonGlobalFilter>());
                                 continue;
-                            case RibbonObjectType.GlobalFilterV2:
+                            case RibbonObjectType.globalFilterV2:
                                 result.Add(filter.ToString().Deserialize<RibbonGlobalFilterV2>());
                                 continue;
-                            case RibbonObjectType.TableFilter:
+                            case RibbonObjectType.tableFilter:
                                 result.Add(filter.ToString().Deserialize<RibbonTableFilter>());
                                 continue;
                             default:

@@ -11,5 +11,6 @@ namespace AddinInterfaces.Interfaces.Highlight
     {
         Task<bool> RefreshHighlights(ICallContext context, Type highlightObjectType = null, string worksheet = null);
         void End();
+        System.Collections.Generic.IEnumerable<string> GetAllHighlightNamesPrefixes();
     }
 }

@@ -3,7 +3,7 @@ namespace AddinInterfaces.Models.Performance
     /// <summary>
     /// Timing of one budget's refresh.
     /// </summary>
-    public class BudgetPerformanceSummary : PerformanceSummaryBase
+    public class BudgetPerformanceSummary : CommandsPerformanceSummaryBase
     {
     }
 

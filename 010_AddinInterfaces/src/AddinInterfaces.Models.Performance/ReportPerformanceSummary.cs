@@ -3,7 +3,7 @@ namespace AddinInterfaces.Models.Performance
     /// <summary>
     /// Timing of one report's refresh.
     /// </summary>
-    public class ReportPerformanceSummary : PerformanceSummaryBase
+    public class ReportPerformanceSummary : CommandsPerformanceSummaryBase
     {
     }
 

@@ -15,5 +15,10 @@ namespace AddinInterfaces.Interfaces
         object TryGetCachedValue(object defaultValue);
 
         void ClearCache();
+
+        /// <summary>
+        /// Remembers the file a query was made from, for a later call that cannot tell its caller.
+        /// </summary>
+        void AddFileToCache(string queryId, string filepath);
     }
 }

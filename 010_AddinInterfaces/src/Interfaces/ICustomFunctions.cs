@@ -61,6 +61,7 @@ namespace AddinInterfaces.Interfaces
         string DrGetNewFunctionRecognizerRegEx { get; }
         string DrGetOldFunctionRecognizer { get; }
         string DrGetOldFunctionRecognizerRegEx { get; }
+        string DrGetWithDrIncludeRecognizerRegEx { get; }
 
         string MTGFunction { get; }
         string MTDFunction { get; }

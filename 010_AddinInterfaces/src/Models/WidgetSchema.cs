@@ -130,7 +130,17 @@ namespace AddinInterfaces.Models
         public List<string> MetricDimensions { get; set; }
 
         /// <summary>The template a metric reads its data from.</summary>
-        public int? MetricSourceTemplateId => TemplateId;
+        public int? MetricSourceTemplateId { get => TemplateId; set => TemplateId = value; }
+
+        [DataMember(Name = "metric_kind")]
+        public string MetricKind { get; set; }
+
+        /// <summary>The version of the metric's data the server last delivered; it only moves forward.</summary>
+        [DataMember(Name = "data_version")]
+        public long? MetricDataVersion { get; set; }
+
+        [DataMember(Name = "updated_at")]
+        public string MetricUpdatedAt { get; set; }
 
         /// <summary>
         /// Cols and Rows may be null; a null axis counts as zero.

@@ -38,5 +38,19 @@ namespace SyncInterfaces.Helpers
         public static TagValue GetForecastNewTagValue(this TagConfs confs, TagsValues values) => GetTagValueOfType(confs, values, FORECAST_NEW_TAG);
 
         public static TagValue GetPlanTagValue(this TagConfs confs, TagsValues values) => GetTagValueOfType(confs, values, PLAN_TAG);
+
+        /// <summary>
+        /// The version's value for the tag configured under the given name (names compare without case).
+        /// </summary>
+        public static TagValue GetTagValue(string tagName, TagConfs confs, TagsValues values)
+        {
+            if (confs == null || values == null)
+            {
+                return null;
+            }
+
+            var conf = confs.FirstOrDefault(c => c != null && string.Equals(c.name, tagName, StringComparison.OrdinalIgnoreCase));
+            return conf == null ? null : values.GetById(conf.id);
+        }
     }
 }

@@ -17,6 +17,7 @@ namespace AddinInterfaces.Models.Performance
         public FunctionPerformanceSummaryAggregate FunctionRefreshSummary { get; set; } = new FunctionPerformanceSummaryAggregate();
         public ReportPerformanceSummaryAggregate ReportsRefreshSummary { get; set; } = new ReportPerformanceSummaryAggregate();
         public BudgetPerformanceSummaryAggregate BudgetsRefreshSummary { get; set; } = new BudgetPerformanceSummaryAggregate();
+        public CalculationModeSwitchesPerformanceSummary CalculationModeSwitches { get; set; } = new CalculationModeSwitchesPerformanceSummary();
 
         public void Stop()
         {
