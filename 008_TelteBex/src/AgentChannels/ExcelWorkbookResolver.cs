@@ -1,4 +1,5 @@
 using ExcelDna.Integration;
+using AddinInterfaces.AgentChannels;
 using System;
 using System.Linq;
 using Excel = Microsoft.Office.Interop.Excel;

@@ -1,4 +1,5 @@
 using System;
+using AddinInterfaces.AgentChannels;
 using System.Linq;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;

@@ -16,6 +16,7 @@ namespace AddinInterfaces.AgentChannels
         Cancelled,
         Timeout,
         Internal,
-        InternalError
+        InternalError,
+        ContentTooLarge
     }
 }
