@@ -26,7 +26,7 @@ namespace DotNetUtils {
 				public string    Content      { get; set; }
 				public int       NumOfTries   { get; set; }
 
-				public bool IsAuthenticated() => HttpCode != HttpStatusCode.Unauthorized;
+				public bool IsAuthenticated() => HttpCode != HttpStatusCode.Unauthorized && HttpCode != HttpStatusCode.Forbidden;
 
 				/// <summary>
 				/// The server's message for the user, else the call's own message.

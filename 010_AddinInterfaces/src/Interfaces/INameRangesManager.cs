@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace AddinInterfaces.Interfaces
 {
     /// <summary>
@@ -7,6 +9,10 @@ namespace AddinInterfaces.Interfaces
     {
         bool TrySetValue<T>(ICallContext context, string name, T value);
         T GetValue<T>(ICallContext context, string name);
+        bool AddOrUpdateNamedValue(Microsoft.Office.Interop.Excel.Workbook workbook, string name, string value);
+        void DeleteNameRanges(Microsoft.Office.Interop.Excel.Workbook workbook, HashSet<string> namedRanges);
+        bool SafeDelete(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Name name);
+        IEnumerable<Microsoft.Office.Interop.Excel.Name> GetWorksheetNamesByPrefix(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel._Worksheet worksheet, string prefix);
         void TryDeleteNames(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Worksheet worksheet, string namedRange, bool contains = false);
         bool SafeDeleteName(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange, bool clearContents = true);
         bool SafeRenameName(Microsoft.Office.Interop.Excel.Workbook workbook, string oldName, string newName);

@@ -10,6 +10,7 @@ namespace AddinInterfaces.Interfaces
         globalFilterV2,
         tableFilter,
         selectorValue,
+        dynamicDimensionFilter,
         LogicalTemplate,
         FunctionFilter,
         ListFilter,
