@@ -7,6 +7,7 @@ using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Enums.Performance;
 using DotNetUtils;
+using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.Utils.Json;
 using WELRAREX.Telemetry.Entities;
 using ExcelExtensions;

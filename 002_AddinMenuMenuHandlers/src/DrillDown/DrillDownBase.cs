@@ -231,6 +231,20 @@ namespace AddinMenu.MenuHandlers.DrillDown
             return false;
         }
 
+        /// <summary>
+        /// Puts a "can't be drilled" card for the metric in the errors pane, with the gate's reason.
+        /// </summary>
+        private void AddMetricNotDrillableCard(AddinInterfaces.Interfaces.ICallContext context, Widget metric,
+            AddinInterfaces.Models.Functions.MetricDrillGate.Verdict verdict)
+        {
+            Ctrl.DataErrorsAPI.Add(new AddinInterfaces.Models.Errors.DataError(AddinInterfaces.Models.Errors.DataErrorType.MetricNotDrillable,
+                context.FilePath, metric.SafeSchemaId().ToString(), null, null, verdict.Reason)
+            {
+                Subject = metric.SchemaName,
+                Resolver = Ctrl.DataErrorsTester.GetByName("MetricNotDrillable")
+            });
+        }
+
         // A drill-down shows one metric. "Distinct schema ids" - not widget
         // instances - because one metric used in two columns is one metric.
         private bool PassesOneMetricRule(

@@ -43,7 +43,7 @@ namespace AddinInterfaces.Interfaces
         bool IsVersionedAndLocationBased(string fileName);
         void RemoveExcelData(string filePath);
         void DoLogout(bool deleteSessionFile);
-        AddinInterfaces.Models.Filters.FilterValuesList GetMergedGlobalFilters(string file, int sourceTemplateId, Widgets moreWidgets);
+        AddinInterfaces.Models.Filters.FilterValuesList GetMergedGlobalFilters(string file, int sourceTemplateId, Widgets moreWidgets = null);
         Task<bool> RefreshSchemas(ICallContext context, AnalyticsData analytics = null);
         Task<bool> RefreshTablesAndFunctions(ICallContext context, AnalyticsData analytics = null);
         Task<LoadFileResult> LoadFileDataFromServer(ICallContext context, AnalyticsData analytics);

@@ -162,6 +162,7 @@ namespace AddinInterfaces.Models.Errors
         MetricNotUpToDate,
         MetricPlaceholderSlot,
         MetricProcessing,
+        MetricNotDrillable,
         MissingFunction,
         MissingInId,
         MissingReport,
