@@ -12,38 +12,22 @@ using System.Windows.Forms;
 using AddinInterfaces.Interfaces;
 using AddinManagers;
 using AddinManagers.OfficeJs;
-using AddinManagers.RibbonMenu;
 using AddinMenu;
 using AddinAPI;
 using TelteBex.NameRanges;
 using AddinAPI.RunningAppContexts;
-using AddinAPI.UIObjects;
-using AddinAPI.Utils;
-using AddinInterfaceEvents;
-using AddinInterfaces.Migration;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
-using AddinInterfaces.MultiDimension;
-using AddinInterfaces.MultiDimension.Models;
-using AddinManagers.Registry;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Interface;
+using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.WinUtils.WinForms;
 using ExcelExtensions;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using WorkbookExtensions = ExcelExtensions.WorkbookExtensions;
-using WorkbooksExtensions = ExcelExtensions.WorkbooksExtensions;
-using Talvezo.DotNet.HttpsHandling;
-using Talvezo.DotNet.Utils.Async;
-using AddinManagers.FileNameProviders;
-using AddinNewData.Models;
-using AddinNewData.Models.Action;
+using DotNetUtils.Interfaces;
 
 namespace TelteBex
 {
@@ -282,7 +266,7 @@ namespace TelteBex
                         // auto-suppress decision below, separately from the cancellation check.
                         completed = ControlObjects.NameRangesManager.CleanRefNamesAndPrimeCache(
                             wb, cts.Token,
-                            progressCallback: (done, total) =>
+                            onScanProgress: (done, total) =>
                             {
                                 try
                                 {
@@ -297,7 +281,7 @@ namespace TelteBex
                                     // best-effort UI update; never let it kill the sweep
                                 }
                             },
-                            deleteProgressCallback: (done, total) =>
+                            onDeleteProgress: (done, total) =>
                             {
                                 try
                                 {

@@ -4,15 +4,14 @@ using AddinInterfaces.Models.Widgets;
 using AddinManagers;
 using AddinManagers.Notifications;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Interface;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using DotNetUtils.Interfaces;
 
 namespace TelteBex
 {

@@ -2,12 +2,9 @@ using System.Threading.Tasks;
 using AddinAPI.API;
 using AddinAPI.Urls;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Budgets;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.Budgets;
-using AddinInterfaces.Models.Reports;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using RestSharp;
 using SyncInterfaces.Interfaces;
 

@@ -1,5 +1,5 @@
-using Talvezo.DotNet.Models.Functions;
 using System.Collections.Generic;
+using Talvezo.DotNet.Models.Functions;
 
 namespace TelteBex.DynamicTables
 {

@@ -5,57 +5,24 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using AddinInterfaces.Interfaces.AppComponents;
-using AddinInterfaces.Interfaces.AppComponents.Excel;
-using AddinInterfaces.Interfaces.Extensions;
-using AddinInterfaces.Interfaces.Managers;
-using AddinInterfaces.Interfaces.Managers.Models.ExecutableFinanceFunctions;
-using AddinInterfaces.Interfaces.QueryFromOdataParams;
 using AddinInterfaces.Interfaces.Reports;
-using AddinInterfaces.Interfaces.Restrictions;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.AutoExpand;
-using AddinInterfaces.Models.AutoExpand.Events;
-using AddinInterfaces.Models.QueryFromOdataParams;
-using AddinInterfaces.Models.RenameReferenceRange;
-using AddinInterfaces.Models.SetValuesInColumn;
 using TalveZo.DotNet.Infra.Abstracts;
-using WELRAREX.Models.Constants;
-using WELRAREX.Models.Constants.ReportRowTypes;
-using WELRAREX.QueryFromOdataEngine.Clipboard;
-using WELRAREX.QueryFromOdataEngine.Engine;
-using WELRAREX.Tables.Utils;
 using Talvezo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.AutoExpand;
-using Talvezo.DotNet.Models.FinanceFunction;
-using Talvezo.DotNet.Models.Grouping;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Models.Restrictions;
-using Talvezo.DotNet.Models.Schemas;
-using Talvezo.DotNet.Models.Schemas.Reports;
-using Talvezo.DotNet.Models.Styles;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
-using ZaldeNia.Services;
+using DotNetUtils;
 using ExcelDna.Integration;
-using Infra.Common.ActionsQueue;
 using Newtonsoft.Json;
-using Talvezo.DotNet.Utils.Environemnt;
 using excel = Microsoft.Office.Interop.Excel;
 using static TelteBex.Reports.ReportCommandsFunctions.CustomGroupingFlows;
-using static Talvezo.DotNet.Models.Styles.ReportStylesProperties;
-using Talvezo.DotNet.Infra.Reporting.ReportBuilder.Commands.RenameReferenceRange;
-using Talvezo.DotNet.Infra.Abstracts.StyleUpdate;
-using Talvezo.DotNet.Infra.Abstracts.StyleUpdate.FormatCell;
-using Talvezo.DotNet.Infra.Abstracts.StyleUpdate.MakeCellAsHyperlink;
 using Talvezo.DotNet.WinUtils;
-using TalveZo.DotNet.Infra.Reporting.ReportBuilder.Commands.SetValuesInColumn;
 
 namespace TelteBex.Reports
 {
     public partial class ReportCommandsActivator : IReportCommandsActivator<excel.Workbook>
     {
+        private readonly IReportStylesHandler _reportStylesHandler;
         /// <summary>
         /// Pump the Windows message queue after every this many commands, so a long command list
         /// does not leave Excel unresponsive.
