@@ -14,6 +14,7 @@ namespace AddinInterfaces.Interfaces
         FunctionFilter,
         ListFilter,
         Horizontal,
-        Vertical
+        Vertical,
+        dynamicDimensionFilter
     }
 }
