@@ -25,6 +25,7 @@ namespace AddinInterfaces.Interfaces
         IDataSelectorStorage DataSelectorStorage { get; set; }
         IFilters Filters { get; set; }
         IDataErrorsAPI DataErrorsAPI { get; set; }
+        TableTemplatesStatuses TableTemplatesStatuses { get; set; }
         bool IsLatestVersion();
 
         bool HasFeatureFlag(string feature);
