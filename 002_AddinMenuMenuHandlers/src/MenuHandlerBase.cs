@@ -1,21 +1,16 @@
 #pragma warning disable 1591
 using AddinAPI.RunningAppContexts;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.NameRanges;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
 using AddinUI;
-using AddinUI.Controls;
-using AddinUI.Models;
 using Talvezo.DotNet.Models;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.Models;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
-using SyncInterfaces.Enums;
 using SyncInterfaces.Models;
 using System;
 using System.Collections.Generic;

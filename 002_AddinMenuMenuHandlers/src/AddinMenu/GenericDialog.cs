@@ -49,6 +49,9 @@ namespace AddinMenu
             }
         }
 
+        /// <summary>Changes the text while the dialog is up (from any thread).</summary>
+        public void SetLabelText(string text) => WaitMessage = text;
+
         public bool ShowCancelButton { get => _cancelButton.Visible; set => _cancelButton.Visible = value; }
 
         public CancellationTokenSource CancellationSource { get; set; }

@@ -11,5 +11,11 @@ namespace AddinInterfaces.Interfaces
         T GetValue<T>(ICallContext context, string name);
         bool AddOrUpdateNamedValue(Microsoft.Office.Interop.Excel.Workbook wb, string name, string value);
         void DeleteNameRanges(Microsoft.Office.Interop.Excel.Workbook wb, IEnumerable<string> names);
+        bool SetCellByNamedRange(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Worksheet worksheet, string namedRange, Microsoft.Office.Interop.Excel.Range range);
+        bool DoesWorkbookContainName(Microsoft.Office.Interop.Excel.Workbook workbook, string prefix);
+        IEnumerable<string> GetAllWorkbookNameValues(Microsoft.Office.Interop.Excel.Workbook workbook);
+        bool TryDeleteName(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
+        IEnumerable<Microsoft.Office.Interop.Excel.Name> GetNamesByPredicate(Microsoft.Office.Interop.Excel.Workbook workbook, System.Func<string, bool> predicate);
+        bool SyncNameFromWorkbook(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
     }
 }
