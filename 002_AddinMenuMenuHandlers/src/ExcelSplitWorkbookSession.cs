@@ -1,3 +1,4 @@
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using AddinInterfaces.Interfaces;

@@ -16,10 +16,8 @@ using System.IO;
 using MessageBox = System.Windows.Forms.MessageBox;
 using Talvezo.DotNet.Utils.IO;
 using System.Security.Policy;
-using ServiceUtils.Errors;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
-using Reporting;
 using Microsoft.Office.Interop.Excel;
 using ProcessUtils = Talvezo.DotNet.WinUtils.ProcessUtils;
 using Range = Microsoft.Office.Interop.Excel.Range;
@@ -36,7 +34,7 @@ namespace AddinMenu.MenuHandlers
 
         // A delegate so the flag lookup can be swapped out; it is read once per run in
         // PostSplitOperations.
-        public Func<bool> IsValuesOnlyInertEnabled { get; set; } = () => FeatureFlags.SplitFeatureFlags.IsValuesOnlyInertEnabled;
+        public Func<bool> IsValuesOnlyInertEnabled { get; set; } = () => ExcelExtensions.FeatureFlags.SplitFeatureFlags.IsValuesOnlyInertEnabled;
 
         public override async Task Do(ICallContext context)
         {

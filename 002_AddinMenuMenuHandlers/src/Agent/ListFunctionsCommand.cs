@@ -35,7 +35,7 @@ namespace AddinMenu.MenuHandlers.Agent
                 1, AgentParams.OptionalInt(context, "pageSize",
                     DefaultPageSize)));
 
-            (WidgetSchemas Schemas, Talvezo.DotNet.Utils.MultiParamResultHttp Result) =
+            (WidgetSchemas Schemas, DotNetUtils.MultiParamResultHttp Result) =
                 await Ctrl.FunctionsAPI.GetFunctions(context)
                     .ConfigureAwait(false);
 

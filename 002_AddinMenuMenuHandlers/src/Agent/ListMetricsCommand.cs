@@ -50,7 +50,7 @@ namespace AddinMenu.MenuHandlers.Agent
             }
 
             (WidgetSchemas Schemas,
-                Talvezo.DotNet.Utils.MultiParamResultHttp Result) =
+                DotNetUtils.MultiParamResultHttp Result) =
                 await Ctrl.FunctionsAPI.GetMetrics(context)
                     .ConfigureAwait(false);
 

@@ -4,12 +4,10 @@ using AddinInterfaces.Interfaces;
 
 using AddinMenu.Properties;
 
-using AnalyticsUtils;
 
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
-using ExtensionUtils;
 
 using System;
 using System.Drawing;

@@ -24,6 +24,8 @@ namespace SyncInterfaces.Interfaces {
         string CacheDir { get; }
         string DrIniFile { get; }
         string AppStoragePath { get; }
+        /// <summary>The folder, under AppStoragePath, that keeps the copies of files saved under another name.</summary>
+        string SavedAsFolderName { get; }
         string MachineKey { get; }
         string HostName { get; }
         string DeviceType { get; }

@@ -46,7 +46,7 @@ namespace AddinInterfaces.Models
         {
             return StringUtils.CmpNoCase(Type, UNSPECIFIED_TYPE);
         }
-        public static bool IsDate(string Type)
+        public static bool IsDate(this string Type)
         {
             return StringUtils.CmpNoCase(Type, DATE_TYPE);
         }

@@ -38,6 +38,7 @@ namespace LormeVio
         public void ShutDown() => DotNetUtils.LogHelper.ShutDown();
         public string PipeName => ConfigurationManager.AppSettings["PipeName"] ?? "LormeVio";
         public string AppStoragePath { get; } = Path.Combine(Path.GetTempPath(), "LormeVio");
+        public string SavedAsFolderName => "SavedAs";
         public string CacheDir { get; } = Path.Combine(Path.GetTempPath(), "LormeVio", "cache");
         public string DrIniFile => SyncFileConfig.IniFileName;
         public string MachineKey => Environment.MachineName;

@@ -4,7 +4,7 @@ using AddinInterfaces.Interfaces;
 using AddinMenu.Properties;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
-using ExtensionUtils;
+using ExcelExtensions;
 
 using System;
 using System.Drawing;
