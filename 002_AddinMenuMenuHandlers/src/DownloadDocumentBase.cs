@@ -18,6 +18,24 @@ namespace AddinMenu.MenuHandlers
     /// </summary>
     public abstract class DownloadDocumentBase : MenuHandlerBase
     {
+        /// <summary>
+        /// Saves the open workbook under path (it then stands there), leaving its old file free
+        /// to be replaced; false, logged, when the save fails.
+        /// </summary>
+        protected bool TrySaveAs(ICallContext context, string path)
+        {
+            try
+            {
+                ExcelExtensions.AppExtensions.AsWorkbook(context.RunningApp.Document).SaveAs(path);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(TrySaveAs));
+                return false;
+            }
+        }
+
         protected async Task<bool> DoDownloadWithVersion(ICallContext context, int documentId, int versionId, bool overrideCurrent = true)
         {
             try

@@ -20,7 +20,7 @@ namespace AddinMenu.MenuHandlers
             try
             {
                 // A null result means the dialog gave no widget, and nothing is pasted.
-                Widget chosenWidget = GetWidgetFromDialog(context, null, false, AddinInterfaces.Models.Widgets.WidgetSelector.WidgetSelectorMode.functions);
+                Widget chosenWidget = GetWidgetFromDialog(context, null, false, WidgetSelector.WidgetSelectorMode.functions);
 
                 if (chosenWidget != null)
                 {

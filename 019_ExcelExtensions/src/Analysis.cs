@@ -30,7 +30,7 @@ namespace ExcelExtensions
                 $"{_dr_analysis}{columnId}_horiz_diff_{postfix.SafeNameForNamedRange()}";
         }
 
-        public static string BuildVerticalNamedRange(int columnId, string postfix)
+        public static string BuildVerticalNamedRange(int columnId, string postfix = null)
         {
             return
                 $"{_dr_analysis}{columnId}_vert_{postfix.SafeNameForNamedRange()}";

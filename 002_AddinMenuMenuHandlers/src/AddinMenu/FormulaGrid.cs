@@ -97,7 +97,7 @@ namespace AddinMenu
             }
             catch (Exception ex)
             {
-                ExceptionUtils.LogExceptionError(ex, "LoadRows error", logger: null, willThrowException: true);
+                ExceptionUtils.LogExceptionError(ex, "LoadRows error");
             }
         }
 

@@ -19,6 +19,8 @@ namespace AddinMenu.MenuHandlers.Options
     [MenuHandler(Names = new[] { "unsupported_functions" })]
     public class FindUnsupportedMethodsMenu : MenuHandlerBase
     {
+        private const string ItemId = "unsupported_functions";
+
         #region MenuHandlerBase Implementations
 
         protected override AnalyticsData Analytics(ICallContext context)

@@ -38,5 +38,28 @@ namespace SyncInterfaces.Helpers
         public static TagValue GetForecastNewTagValue(this TagConfs confs, TagsValues values) => GetTagValueOfType(confs, values, FORECAST_NEW_TAG);
 
         public static TagValue GetPlanTagValue(this TagConfs confs, TagsValues values) => GetTagValueOfType(confs, values, PLAN_TAG);
+
+        /// <summary>
+        /// Moves the version's date tag (a Unix timestamp in seconds) by months, forward or back;
+        /// a month end stays a month end. False when there is no date tag or its value is no timestamp.
+        /// </summary>
+        public static bool TrySetNextPrevPeriod(TagConfs confs, TagsValues values, int months)
+        {
+            var tag = GetDateTagValue(confs, values);
+            if (tag?.value == null || !long.TryParse(Convert.ToString(tag.value, System.Globalization.CultureInfo.InvariantCulture), out var seconds))
+            {
+                return false;
+            }
+            var date = DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime;
+            var wasMonthEnd = date.Day == DateTime.DaysInMonth(date.Year, date.Month);
+            var moved = date.AddMonths(months);
+            if (wasMonthEnd)
+            {
+                moved = new DateTime(moved.Year, moved.Month, DateTime.DaysInMonth(moved.Year, moved.Month), date.Hour, date.Minute, date.Second, DateTimeKind.Utc);
+            }
+            tag.value = new DateTimeOffset(moved).ToUnixTimeSeconds();
+            tag.label = null;
+            return true;
+        }
     }
 }

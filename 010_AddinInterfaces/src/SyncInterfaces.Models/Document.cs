@@ -40,5 +40,10 @@ namespace SyncInterfaces.Models
 
         [DataMember(Name = "tags_config")]
         public TagConfs tags_config { get; set; }
+
+        /// <summary>The document's dimension tags (type "dimension"), in their order.</summary>
+        public System.Collections.Generic.List<TagConf> get_dimension_tags
+            => tags_config == null ? new System.Collections.Generic.List<TagConf>()
+                : System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(tags_config, c => c != null && string.Equals(c.type, "dimension", System.StringComparison.OrdinalIgnoreCase)));
     }
 }
