@@ -9,5 +9,9 @@ namespace AddinInterfaces.Interfaces.Budgets
     public interface IBudgetsManager
     {
         Task<bool> RefreshBudgets(ICallContext context, bool refreshWidgets, AnalyticsData analytics = null);
+        Task<bool> RefreshBudget(ICallContext context, int reportId, bool refreshWidgets = true, AnalyticsData analytics = null);
+        void RemoveBudget(Microsoft.Office.Interop.Excel.Workbook workbook, int budgetId);
+        bool IsBudgetAvailable(ICallContext context);
+        bool CheckAndHandleFiltersAvailability(ICallContext context);
     }
 }

@@ -9,5 +9,7 @@ namespace AddinInterfaces.Interfaces.Reports
     public interface IReportsManager
     {
         Task<bool> RefreshReports(ICallContext context, bool refreshWidgets, AnalyticsData analytics = null);
+        Task<bool> RefreshReport(ICallContext context, int reportId, bool refreshWidgets = true, AnalyticsData analytics = null);
+        void RemoveReport(Microsoft.Office.Interop.Excel.Workbook workbook, int reportId);
     }
 }
