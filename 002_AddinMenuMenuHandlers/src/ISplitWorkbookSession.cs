@@ -6,6 +6,7 @@ namespace AddinMenu.MenuHandlers
     public interface ISplitWorkbookSession
     {
         /// <summary>Opens a saved workbook.</summary>
+        void CloseActiveWorkbook(AddinInterfaces.Interfaces.ICallContext context);
         object OpenWorkbook(string path);
         /// <summary>Refreshes all links of the workbook.</summary>
         void TryRefreshAll(object workbook);

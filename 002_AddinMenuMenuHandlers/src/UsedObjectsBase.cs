@@ -21,7 +21,7 @@ namespace AddinMenu.MenuHandlers
                     widgets.AddRange(Ctrl.WP.Widgets.For(context).GetNewTableWidgetsByFileName(context.FilePath));
                     break;
                 case WidgetSelectorMode.screens:
-                    widgets = Ctrl.WP.Widgets.For(context).GetPickerWidgetsByFileName(context.FilePath);
+                    widgets = Ctrl.WP.Widgets.For(context).GetWidgetsReportsByFileName(context.FilePath);
                     break;
             }
 

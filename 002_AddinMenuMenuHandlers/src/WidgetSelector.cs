@@ -42,7 +42,7 @@ namespace AddinMenu.MenuHandlers
                 // must pass CurrentWidgets.
                 if (Mode == WidgetSelectorMode.all)
                 {
-                    CurrentWidgets = ControlObjects.WP.Widgets.For(FilePath).GetPickerWidgetsByFileName(FilePath);
+                    CurrentWidgets = ControlObjects.WP.Widgets.For(FilePath).GetWidgetsReportsByFileName(FilePath);
                 }
                 else if (Mode == WidgetSelectorMode.functions)
                 {

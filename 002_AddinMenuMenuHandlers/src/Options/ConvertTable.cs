@@ -86,7 +86,7 @@ namespace AddinMenu.MenuHandlers.Options
                 var widgets = Ctrl.WP.Widgets.For(context);
                 // The version change is persisted into the document before the refresh, so the
                 // refresh runs against the saved type_2 config.
-                Ctrl.DataStorage.SaveWidgetConfigs(context.RunningApp.Document, widgets.RegistryConfigs);
+                Ctrl.DataStorage.SaveWidgetConfigs(context.RunningApp.Document, widgets.AllConfigs);
 
                 // update data
                 await Ctrl.TablesData.RefreshData(context, false, new AddinInterfaces.Models.Widgets.Widgets(currWidget.Widget, Ctrl), true,

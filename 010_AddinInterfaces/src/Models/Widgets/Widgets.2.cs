@@ -274,6 +274,12 @@ namespace AddinInterfaces.Models.Widgets
             return Values.Where(b => b.Config.IsNewTable() && b.ListName.CmpNoCase(name)).FirstOrDefault();
         }
 
+        /// <summary>A table widget (old or new) by its list name.</summary>
+        public Widget GetTableByName(string name)
+        {
+            return Values.Where(b => b.Config != null && (b.Config.IsOldTable() || b.Config.IsNewTable()) && b.ListName.CmpNoCase(name)).FirstOrDefault();
+        }
+
         public Widget GetOldTableByName(string name)
         {
             return Values.Where(b => b.Config.IsOldTable() && b.ListName.CmpNoCase(name)).FirstOrDefault();

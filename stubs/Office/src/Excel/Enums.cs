@@ -6,7 +6,7 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlBorderWeight { xlHairline = 1, xlThin = 2, xlMedium = -4138, xlThick = 4 }
     public enum XlCellType { xlCellTypeFormulas = -4123, xlCellTypeAllFormatConditions = -4172 }
     public enum XlColorIndex { xlColorIndexAutomatic = -4105, xlColorIndexNone = -4142 }
-    public enum XlConsolidationFunction { xlAverage = -4106, xlCount = -4112, xlSum = -4157 }
+    public enum XlConsolidationFunction { xlAverage = -4106, xlCount = -4112, xlMax = -4136, xlMin = -4139, xlSum = -4157 }
     public enum XlDeleteShiftDirection { xlShiftToLeft = -4159, xlShiftUp = -4162 }
     public enum XlInsertShiftDirection { xlShiftDown = -4121, xlShiftToRight = -4161 }
     public enum XlFindLookIn { xlFormulas = -4123, xlValues = -4163 }
