@@ -335,6 +335,23 @@ namespace AddinInterfaces.Models.Filters
             Values?.Sort(new StringValueSort(Filter.Sorting, Filter.DataType));
         }
 
+        /// <summary>True when a value is a JSON object (an object filter, sent as it is).</summary>
+        public bool IsValuesContainsJobject() => Values?.Any(v => v != null && v.TrimStart().StartsWith("{")) == true;
+
+        /// <summary>The JSON object values merged into one dictionary, as the API takes an object filter.</summary>
+        public object GetObjectFilterForApi()
+        {
+            var result = new Dictionary<string, object>();
+            foreach (var v in Values.Where(v => v != null && v.TrimStart().StartsWith("{")))
+            {
+                foreach (var p in Newtonsoft.Json.Linq.JObject.Parse(v).Properties())
+                {
+                    result[p.Name] = p.Value.ToObject<object>();
+                }
+            }
+            return result;
+        }
+
         public bool IncludeNullValues { get; set; }
         /// <summary>
         /// Set on a filter a split made; whether the selected values are left out rather than kept,
@@ -456,6 +473,18 @@ namespace AddinInterfaces.Models.Filters
         }
 
         public List<int> GetAllIds => this.Select(a => a.Filter.Id).ToList();
+
+        /// <summary>The templates the filters' fields come from, each once.</summary>
+        public List<int> GetAllTemplateIds => this.Where(a => a?.Filter != null).SelectMany(a => a.Filter.GetUniqueTemplateIds()).Distinct().ToList();
+
+        /// <summary>Empties every filter's chosen values (the filters stay).</summary>
+        public void ClearWidgetFilterValues()
+        {
+            foreach (var filterValues in this)
+            {
+                filterValues?.Values?.Clear();
+            }
+        }
 
         public FilterValuesList FindByTableId(int tableId)
         {
