@@ -25,6 +25,7 @@ namespace AddinAPI
         public string RegPathSyncApp => @"Software\" + UIAppExeName;
         public string PipeName => "LormeVio";
         public string AppStoragePath { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalveZoAddin");
+        public string SavedAsFolderName => "SavedAs";
         public string CacheDir => Path.Combine(AppStoragePath, "cache");
         public string DrIniFile => SyncFileConfig.IniFileName;
         public string MachineKey => Environment.MachineName;

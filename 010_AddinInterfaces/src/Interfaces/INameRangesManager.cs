@@ -28,5 +28,11 @@ namespace AddinInterfaces.Interfaces
         System.Collections.Generic.IEnumerable<Microsoft.Office.Interop.Excel.Name> GetWorksheetNamesByPredicate(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Worksheet worksheet, System.Func<string, bool> predicate);
         System.Collections.Generic.IEnumerable<Microsoft.Office.Interop.Excel.Name> GetWorksheetNamesByRegex(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel._Worksheet worksheet, string pattern);
         System.Collections.Generic.List<string> GetNamesRangesFromRange(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Range range, System.Text.RegularExpressions.Regex matchingRegex = null);
+        bool SetCellByNamedRange(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Worksheet worksheet, string namedRange, Microsoft.Office.Interop.Excel.Range range);
+        bool DoesWorkbookContainName(Microsoft.Office.Interop.Excel.Workbook workbook, string prefix);
+        IEnumerable<string> GetAllWorkbookNameValues(Microsoft.Office.Interop.Excel.Workbook workbook);
+        bool TryDeleteName(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
+        IEnumerable<Microsoft.Office.Interop.Excel.Name> GetNamesByPredicate(Microsoft.Office.Interop.Excel.Workbook workbook, System.Func<string, bool> predicate);
+        bool SyncNameFromWorkbook(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
     }
 }
