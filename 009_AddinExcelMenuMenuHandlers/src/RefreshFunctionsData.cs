@@ -37,7 +37,7 @@ namespace AddinExcelMenu.MenuHandlers
             {
                 // The exception is logged once by LogExceptionError, so the alert is told not to
                 // log it again.
-                Ctrl.Alerts.ErrorMessage(e.LogExceptionError("RefreshFunctionsData"), logError: false);
+                Ctrl.Alerts.ErrorMessage(e.LogExceptionError("RefreshFunctionsData"), false);
             }
             finally
             {

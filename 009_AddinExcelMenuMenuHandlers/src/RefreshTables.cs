@@ -45,8 +45,8 @@ namespace AddinExcelMenu.MenuHandlers
                 // ConfigureAwait(false) may resume off the UI thread, which is why the next line
                 // switches back before touching document or analytics state.
                 await Ctrl.UI
-                    .BeginOperation(showProgress: true, canCancel: true, context.Cts,
-                        operationName: Ctrl.RM.GetString("RefreshTables"), false, context)
+                    .BeginOperation(true, true, context.Cts,
+                        Ctrl.RM.GetString("RefreshTables"), false, context)
                     .ConfigureAwait(false);
 
                 await Ctrl.UI.SynchronizationContext; // continue on UI thread

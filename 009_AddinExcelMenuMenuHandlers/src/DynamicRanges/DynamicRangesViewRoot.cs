@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using AddinExcelMenu.Properties;
 using System.Windows.Forms;
 using AddinInterfaces.Models.DynamicRanges;
+using ExcelExtensions;
 using AddinInterfaces.Interfaces.Data;
 using AddinUI;
 using System.Linq;
