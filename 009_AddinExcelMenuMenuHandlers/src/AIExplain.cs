@@ -75,7 +75,7 @@ namespace AddinExcelMenu.MenuHandlers
                     // current widgets to use.
                     var task = new DrillDownAIExplainTask(Ctrl.WP, Ctrl.GraphicHighlight, Ctrl.Functions, Ctrl.AddinTasks, Ctrl.NameRangesManager, currentWidgets =>
                         {
-                            return GetWidgetFromDialog(context, currentWidgets);
+                            return GetWidgetFromDialog(context, currentWidgets, false);
                         })
                     {
                         // Limits the explanation to functions inside the trimmed selection instead

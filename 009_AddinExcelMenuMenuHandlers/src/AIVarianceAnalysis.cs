@@ -51,7 +51,7 @@ namespace AddinExcelMenu.MenuHandlers
                     Ctrl.Functions,
                     Ctrl.AddinTasks,
                     Ctrl.NameRangesManager,
-                    (currentWidgets) => GetWidgetFromDialog(context, currentWidgets, wholeComposition: false))
+                    (currentWidgets) => GetWidgetFromDialog(context, currentWidgets, false))
                 {
                     SelectedCells = selection
                 };
