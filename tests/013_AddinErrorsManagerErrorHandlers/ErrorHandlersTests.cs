@@ -38,7 +38,9 @@ namespace Tests.AddinErrorsManager
             _context = new CallContext(new ManagedFileServerData(null) { FilePath = _host.File }, ui.Object) { RunningApp = _host, Cts = new CancellationTokenSource() };
             var storage = new Mock<IDataStorage>();
             storage.SetupGet(s => s.StorageContainerName).Returns(ControlSheet);
-            _ctrl = new ControlObjects { UI = ui.Object, DataStorage = storage.Object, WP = _wp.Object, DataErrorsAPI = new DataErrorsAPI() };
+            var errors = new DataErrorsAPI();
+            _ctrl = new ControlObjects { UI = ui.Object, DataStorage = storage.Object, WP = _wp.Object, DataErrorsAPI = errors };
+            errors.ControlObjects = _ctrl;
             _tester = new DataErrorsTester(_ctrl);
             _ctrl.DataErrorsTester = _tester;
             Assert.True(_tester.Load());
@@ -108,6 +110,20 @@ namespace Tests.AddinErrorsManager
             var error = Errors().Values.Single();
             Assert.Equal(DataErrorType.DuplicateNamedRanges, error.DataErrorType);
             Assert.Equal("DR_TAG_DATE", error.Address);
+        }
+
+        [Fact]
+        public async Task DoubleSeparatorIsRemovedFromTheFunctionOfTheError()
+        {
+            var sep = ExcelExtensions.ExcelExtensions.GetFunctionsSeparator();
+            _host.Sheet.Range["B2"].Formula = $"=DR.GET(1{sep}{sep}2)";
+            var error = new DataError(DataErrorType.FunctionSyntax, _context.FilePath, "1", _host.Sheet.Name, "B2") { Resolver = _tester.GetByName("FunctionSyntax") };
+            _ctrl.DataErrorsAPI.Add(error);
+
+            Assert.True(await error.Resolver.TryResolve(_context, _ctrl, error));
+
+            Assert.Equal($"=DR.GET(1{sep}2)", (string)_host.Sheet.Range["B2"].Formula);
+            Assert.Empty(Errors());
         }
 
         [Fact]
