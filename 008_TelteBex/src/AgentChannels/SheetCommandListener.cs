@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Excel = Microsoft.Office.Interop.Excel;
 using ExcelDna.Integration;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinInterfaces.AgentChannels;
 using AddinInterfaces.AgentChannels.Models;
 using Newtonsoft.Json;
@@ -16,7 +16,7 @@ namespace TelteBex.AgentChannels
     /// rows, and writes the outbox response and a status for each row when the
     /// dispatcher completes.
     /// </summary>
-    public class SheetCommandListener : ICommandTransport
+    public partial class SheetCommandListener : ICommandTransport
     {
         private const int PollIntervalMs = 250;
         /// <summary>

@@ -4,9 +4,7 @@ namespace TelteBex.DatePicker
     using AddinInterfaces;
     using AddinInterfaces.Interfaces;
     using AddinInterfaces.Models;
-    using Talvezo.DotNet.Utils;
-    using Talvezo.DotNet.Utils.Date;
-    using Talvezo.DotNet.Utils.Extensions;
+    using DotNetUtils;
     using TalveZo.DotNet.Infra.Abstracts;
     using ExcelExtensions;
     using Microsoft.Office.Interop.Excel;
@@ -83,7 +81,7 @@ namespace TelteBex.DatePicker
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.Logging.LogHelper.Error($"{this.GetType().Name}.{nameof(ClearDatePickerValue)} - {ex.GetType().Name}");
+                DotNetUtils.LogHelper.Error($"{this.GetType().Name}.{nameof(ClearDatePickerValue)} - {ex.GetType().Name}");
                 return false;
             }
         }

@@ -2,8 +2,7 @@ using AddinInterfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Highlight;
 using AddinInterfaces.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
@@ -15,6 +14,7 @@ namespace TelteBex.Highlight
 {
     public partial class HighlightObjectsManager : IHighlightObjectsManager
     {
+        private readonly HighlightHelper _helper;
         /// <summary>
         /// Handlers are keyed by the exact runtime type of the objects they mark. Each type can
         /// have only one handler.

@@ -1,8 +1,7 @@
 using Talvezo.DotNet.Infra.Abstracts;
+using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
 using System.Collections.Generic;
 using Style = Microsoft.Office.Interop.Excel.Style;
@@ -13,7 +12,7 @@ namespace TelteBex.Reports
     /// Finds, creates, updates and deletes the workbook styles that belong to one report, matched
     /// by a "-{reportId}" name suffix.
     /// </summary>
-    public class ReportStylesHandler
+    public class ReportStylesHandler : IReportStylesHandler
     {
         private IStyleWrapper<Workbook, Style> _styleWrapper;
 

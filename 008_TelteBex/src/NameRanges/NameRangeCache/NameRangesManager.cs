@@ -1,9 +1,7 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Infra.Helpers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using ExcelExtensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
@@ -19,7 +17,7 @@ namespace TelteBex.NameRanges.NameRangeCache
     /// Single owner of workbook name-range logic:
     /// cache, handler, safe-execution wrappers, and business logic.
     /// </summary>
-    public class NameRangesManager
+    public class NameRangesManager : INameRangesManager
     {
         private readonly INameRangesHandlerFactory _factory;
         private readonly INameCacheStore _nameCacheStore;
