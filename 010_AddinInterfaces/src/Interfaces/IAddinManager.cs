@@ -11,7 +11,6 @@ namespace AddinInterfaces.Interfaces
     {
         LatestRelease LatestRelease { get; set; }
         bool IsLoggedIn();
-        TableTemplatesStatuses TableTemplatesStatuses { get; }
         IPersonalConfigManager PersonalConfigManager { get; }
 
         /// <summary>
