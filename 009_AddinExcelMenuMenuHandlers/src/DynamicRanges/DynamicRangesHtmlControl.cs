@@ -22,6 +22,7 @@ using Talvezo.DotNet.WinUtils.WinForms;
 using ExcelExtensions;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.ComponentModel.DataAnnotations;
+using ValidationResult = System.ComponentModel.DataAnnotations.ValidationResult;
 using System.Runtime.InteropServices;
 using AddinInterfaces.Interfaces.Data;
 
