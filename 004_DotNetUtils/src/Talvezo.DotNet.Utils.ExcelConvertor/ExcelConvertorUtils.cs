@@ -120,6 +120,8 @@ namespace Talvezo.DotNet.Utils.ExcelConvertor
                 }
                 foreach (var name in removed)
                     RemovePartReferences(extractedDir, name);
+                if (!Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Any())
+                    Directory.Delete(folder, true);
                 return true;
             }
             catch (Exception ex)
