@@ -72,12 +72,23 @@ namespace Tests.AddinErrorsManager
         }
 
         [Fact]
+        public async Task ProtectedWorkbookIsReported()
+        {
+            ((Workbook)_host.Document).Protect();
+
+            await _tester.ValidateByName(_context, "ProtectedWorkbook");
+
+            Assert.Equal(DataErrorType.ProtectedWorkbook, Errors().Values.Single().DataErrorType);
+        }
+
+        [Fact]
         public async Task WorkbookWithoutTheErrorReportsNothing()
         {
             _host.Sheet.Range["A1"].Formula = "=B1+1";
 
             await _tester.ValidateByName(_context, "CircularReference");
             await _tester.ValidateByName(_context, "ProtectedSheet");
+            await _tester.ValidateByName(_context, "ProtectedWorkbook");
 
             Assert.Empty(Errors());
         }
