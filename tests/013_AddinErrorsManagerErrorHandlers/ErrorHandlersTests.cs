@@ -82,6 +82,18 @@ namespace Tests.AddinErrorsManager
         }
 
         [Fact]
+        public async Task SheetWithLotusFormulaEntryIsReported()
+        {
+            _host.Sheet.TransitionFormEntry = true;
+
+            await _tester.ValidateByName(_context, "LotusCompatibility");
+
+            var error = Errors().Values.Single();
+            Assert.Equal(DataErrorType.LotusCompatibility, error.DataErrorType);
+            Assert.Equal(_host.Sheet.Name, error.Sheet);
+        }
+
+        [Fact]
         public async Task WorkbookWithoutTheErrorReportsNothing()
         {
             _host.Sheet.Range["A1"].Formula = "=B1+1";
@@ -89,6 +101,7 @@ namespace Tests.AddinErrorsManager
             await _tester.ValidateByName(_context, "CircularReference");
             await _tester.ValidateByName(_context, "ProtectedSheet");
             await _tester.ValidateByName(_context, "ProtectedWorkbook");
+            await _tester.ValidateByName(_context, "LotusCompatibility");
 
             Assert.Empty(Errors());
         }
