@@ -38,7 +38,9 @@ namespace Tests.AddinErrorsManager
             _context = new CallContext(new ManagedFileServerData(null) { FilePath = _host.File }, ui.Object) { RunningApp = _host, Cts = new CancellationTokenSource() };
             var storage = new Mock<IDataStorage>();
             storage.SetupGet(s => s.StorageContainerName).Returns(ControlSheet);
-            _ctrl = new ControlObjects { UI = ui.Object, DataStorage = storage.Object, WP = _wp.Object, DataErrorsAPI = new DataErrorsAPI() };
+            var errors = new DataErrorsAPI();
+            _ctrl = new ControlObjects { UI = ui.Object, DataStorage = storage.Object, WP = _wp.Object, DataErrorsAPI = errors };
+            errors.ControlObjects = _ctrl;
             _tester = new DataErrorsTester(_ctrl);
             _ctrl.DataErrorsTester = _tester;
             Assert.True(_tester.Load());
@@ -70,12 +72,36 @@ namespace Tests.AddinErrorsManager
         }
 
         [Fact]
+        public async Task ProtectedWorkbookIsReported()
+        {
+            ((Workbook)_host.Document).Protect();
+
+            await _tester.ValidateByName(_context, "ProtectedWorkbook");
+
+            Assert.Equal(DataErrorType.ProtectedWorkbook, Errors().Values.Single().DataErrorType);
+        }
+
+        [Fact]
+        public async Task SheetWithLotusFormulaEntryIsReported()
+        {
+            _host.Sheet.TransitionFormEntry = true;
+
+            await _tester.ValidateByName(_context, "LotusCompatibility");
+
+            var error = Errors().Values.Single();
+            Assert.Equal(DataErrorType.LotusCompatibility, error.DataErrorType);
+            Assert.Equal(_host.Sheet.Name, error.Sheet);
+        }
+
+        [Fact]
         public async Task WorkbookWithoutTheErrorReportsNothing()
         {
             _host.Sheet.Range["A1"].Formula = "=B1+1";
 
             await _tester.ValidateByName(_context, "CircularReference");
             await _tester.ValidateByName(_context, "ProtectedSheet");
+            await _tester.ValidateByName(_context, "ProtectedWorkbook");
+            await _tester.ValidateByName(_context, "LotusCompatibility");
 
             Assert.Empty(Errors());
         }
@@ -108,6 +134,35 @@ namespace Tests.AddinErrorsManager
             var error = Errors().Values.Single();
             Assert.Equal(DataErrorType.DuplicateNamedRanges, error.DataErrorType);
             Assert.Equal("DR_TAG_DATE", error.Address);
+        }
+
+        [Fact]
+        public async Task DoubleSeparatorIsRemovedFromTheFunctionOfTheError()
+        {
+            var sep = ExcelExtensions.ExcelExtensions.GetFunctionsSeparator();
+            _host.Sheet.Range["B2"].Formula = $"=DR.GET(1{sep}{sep}2)";
+            var error = new DataError(DataErrorType.FunctionSyntax, _context.FilePath, "1", _host.Sheet.Name, "B2") { Resolver = _tester.GetByName("FunctionSyntax") };
+            _ctrl.DataErrorsAPI.Add(error);
+
+            Assert.True(await error.Resolver.TryResolve(_context, _ctrl, error));
+
+            Assert.Equal($"=DR.GET(1{sep}2)", (string)_host.Sheet.Range["B2"].Formula);
+            Assert.Empty(Errors());
+        }
+
+        [Fact]
+        public async Task MissingFunctionResolutionOpensTheUsedFunctionsPanel()
+        {
+            var panel = new Mock<IMenuHandler>();
+            var menus = new Mock<IMenuManager>();
+            menus.Setup(m => m.TryGetHandler("used_functions_tables_ribbon")).Returns(panel.Object);
+            _ctrl.MenuManager = menus.Object;
+            var resolver = _tester.GetByName("MissingFunction");
+
+            Assert.True(await resolver.TryResolve(_context, _ctrl, new DataError(DataErrorType.MissingFunction, _context.FilePath, "7")));
+
+            panel.Verify(h => h.Do(_context), Times.Once);
+            Assert.True(resolver.Result.Success);
         }
 
         [Fact]
