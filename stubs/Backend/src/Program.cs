@@ -143,7 +143,7 @@ namespace Backend
                 case "api/documents/publish/create_widget":
                     req["doc_id"] = id; break;
                 case "api/dashboards/widgets/{}/data": return WidgetData(id, req);
-                case "api/dashboards/widgets/{}/image": return Reply.File(BlankPng, "image/png");
+                case "api/dashboards/widgets/{}/image": return Reply.File(Encoding.ASCII.GetBytes(Convert.ToBase64String(BlankPng)), "text/plain");
                 case "api/dashboards/widgets/{}/image_ai_text": return Reply.Json(new JObject { ["image"] = Convert.ToBase64String(BlankPng), ["text"] = Describe(id, req) });
                 case "api/dashboards/widgets/images/prepare":
                 case "api/dashboards/widgets/images/prepare_ai_text": return Reply.Json(new JObject { ["status"] = "ready", ["widgets"] = req["widgets"] ?? new JArray() });
@@ -395,8 +395,12 @@ namespace Backend
         {
             var w = FindWidget(id);
             if (w == null) return Reply.Error(404, "widget_not_found", "no widget " + id);
-            var (fields, data) = Grouped(w, Rows(req["global_filters"] ?? req["globalFilters"], w), null);
-            return Reply.Json(new JObject { ["id"] = id, ["name"] = w["name"], ["fields"] = fields, ["data"] = data });
+            var (fields, data) = Grouped(w, Rows(req["global_filters"] ?? req["globalFilters"] ?? req["GlobalFilter"], w), null);
+            // A published value is an HTML page whose first cell is the figure (the values' total), then the rows.
+            var total = data.Sum(r => r.Last.Type == JTokenType.Float || r.Last.Type == JTokenType.Integer ? (double)r.Last : 0);
+            var html = new StringBuilder($"<html><body><table><tr><td>{total.ToString("#,##0.##", CultureInfo.InvariantCulture)}</td></tr>");
+            foreach (var r in data) html.Append("<tr>").Append(string.Concat(r.Select(c => $"<td>{WebUtility.HtmlEncode(c.ToString())}</td>"))).Append("</tr>");
+            return Reply.File(Encoding.UTF8.GetBytes(html.Append("</table></body></html>").ToString()), "text/html");
         }
 
         string Describe(int id, JObject req)
