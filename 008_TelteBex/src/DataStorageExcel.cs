@@ -5,20 +5,14 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Extensions;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.Utils.Files;
 using Talvezo.DotNet.Infra;
-using Talvezo.DotNet.Models.Filters;
 using Talvezo.DotNet.Models.Ribbons;
-using Talvezo.XLService.Library;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.Ribbons;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Models.DynamicRanges;
 namespace TelteBex
@@ -1328,7 +1322,7 @@ namespace TelteBex
 
         public Talvezo.DotNet.Models.DatePickerSettings GetDatePickerSettings(object container)
         {
-            return Load<Talvezo.DotNet.Models.DatePickerSettings>(container.AsWorkbook(), _date_picker_settings);
+            return Load<Talvezo.DotNet.Models.DatePickerSettings>(container.AsWorkbook(), _date_picker_settings, null);
         }
 
         public void SetDatePickerSettings(object container, Talvezo.DotNet.Models.DatePickerSettings settings)

@@ -4,10 +4,9 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
 using System.Collections.Generic;
-using Talvezo.DotNet.Utils;
 using AddinInterfaces.Models.ForecastModule;
 using System.Linq;
 using ExcelExtensions;
@@ -21,6 +20,7 @@ namespace TelteBex
     /// </summary>
     public partial class DrawManager : IDrawManager
     {
+        private readonly DynamicRangeDraw _dynamicRangeDraw;
         public ControlObjects ControlObjects { get; set; }
 
         public DrawManager(DynamicRangeDraw dynamicRangeDraw)

@@ -8,24 +8,16 @@ using TelteBex.Managers;
 using AddinErrorsManager;
 using AddinExcelMenu;
 using AddinInterfaces;
-using AddinInterfaces.Actions;
 using AddinInterfaces.Models;
 using AddinManagers;
 using AddinMenu;
-using AddinMenu.Managers;
 using AddinMenu.Utils;
 using WELRAREX;
-using WELRAREX.Api;
-using WELRAREX.Objects;
 using Talvezo.DotNet.Infra;
-using Talvezo.DotNet.Infra.Interfaces;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Interface;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
-using Talvezo.DotNet.Utils.Logging;
 
 using ExcelDna.Integration;
 using ExcelExtensions;
@@ -36,6 +28,8 @@ using ExcelApp = Microsoft.Office.Interop.Excel.Application;
 using Cursors = System.Windows.Forms.Cursors;
 
 using DataTable = System.Data.DataTable;
+using DotNetUtils.Interfaces;
+using AddinInterfaces.Interfaces;
 
 namespace TelteBex
 {
@@ -179,7 +173,7 @@ namespace TelteBex
         /// checked after each server call, so a cancelled load returns whatever schemas were
         /// collected so far.
         /// </summary>
-        private async Task<WidgetSchemas> GetWidgetSchemasAsync(ICallContext context, WidgetType allConfigs)
+        internal async Task<WidgetSchemas> GetWidgetSchemasAsync(ICallContext context, WidgetConfigs allConfigs)
         {
             WidgetSchemas ws = new WidgetSchemas();
 

@@ -9,21 +9,13 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Errors;
-using AddinInterfaces.Models.Extensions;
 using AddinInterfaces.Models.Functions;
-using AddinInterfaces.Models.Office;
 using AddinInterfaces.Models.Widgets;
-using AddinManagers.ErrorManager;
 using AddinManagers.OfficeJs;
-using AddinManagers.WidgetManager;
-using AddinManagers.Workbook;
-using AddinMenu.Menus.ExcelMenu;
 using ExcelDna.Integration;
 using ExcelExtensions;
 using ExcelExtensions.FeatureFlags;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Microsoft.Office.Interop.Excel;
 using SyncInterfaces.Helpers;
@@ -31,7 +23,7 @@ using SyncInterfaces.Interfaces;
 
 namespace TelteBex;
 
-public class ExcelEvents : IHostAppEvents
+public partial class ExcelEvents : IHostAppEvents
 {
     private bool _isSavingAs;
     private WorkbookClosedMonitor _wbClosedMonitor;

@@ -3,8 +3,9 @@ using AddinInterfaces.Interfaces.NameRanges;
 using Talvezo.DotNet.Infra.Abstracts;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
+using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
+using AddinInterfaces.Interfaces;
 
 namespace TelteBex.Budgets
 {
@@ -13,6 +14,7 @@ namespace TelteBex.Budgets
     /// </summary>
     public partial class BudgetIdsMigrator : IBudgetIdsMigrator<Workbook>
     {
+        private readonly INameRangesManager _nameRangesManager;
         private readonly IReportNameRangesProvider _reportNameRangesProvider;
         private readonly IBudgetNameRangesProvider _budgetNameRangesProvider;
 

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using AddinAPI.Urls;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Budgets;
 using AddinInterfaces.Interfaces.NameRanges;
 using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Interfaces.Repair;
@@ -19,12 +18,9 @@ using AddinInterfaces.Models.Reports;
 using AddinInterfaces.Models.Widgets;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Infra.Abstracts;
-using Talvezo.DotNet.Models.Filters;
 using Talvezo.DotNet.Models.ReportBuilder;
 using Talvezo.DotNet.ServerModels;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
@@ -34,6 +30,7 @@ namespace TelteBex.Budgets
     public partial class BudgetsManager : IBudgetsManager, IRepairObjectsHandler
 
     {
+        private readonly IReportStylesHandler _reportStylesHandler;
         private readonly IBudgetsApi _budgetsApi;
         private readonly IBudgetNameRangesProvider _budgetNameRangeProvider;
         private readonly IBudgetMetadataHandler<Workbook, Worksheet> _budgetMetadataHandler;

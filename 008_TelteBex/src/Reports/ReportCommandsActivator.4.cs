@@ -1,53 +1,23 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AddinAPI.Infra.Abstracts;
 using TelteBex.Properties;
 using TalveZo.DotNet.Infra.Abstracts;
 using ExcelExtensions;
-using Talvezo.DotNet.Exceptions;
-using Talvezo.DotNet.GraphApi;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.Annotations;
 using Talvezo.DotNet.Models.ReportBuilder;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
-using TalveZo.DotNet.Models.AddinMenu;
+using DotNetUtils;
 using Microsoft.Extensions.Logging;
 using AddinAPI.Models;
 using Application = Microsoft.Office.Interop.Excel.Application;
-using Talvezo.ReportsAddins.Enums;
-using Talvezo.ReportsAddins.Forms;
-using TalveZo.DotNet.Models.ReportBuilder;
 using ExcelDna.Integration;
-using ReportsAddins.Models;
-using ReportsAddins.Services;
-using WinUtils;
-using WinUtils.Application;
-using WinUtils.Extensions;
-using WinUtils.Forms.FormActivators;
-using WinUtils.Forms.MessageBox;
-using WinUtils.Forms.Popup;
-using TextAlignment = Talvezo.DotNet.Models.ReportBuilder.TextAlignment;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
 using Worksheet = Microsoft.Office.Interop.Excel.Worksheet;
-using Talvezo.DotNet.Models.Forms;
-using Talvezo.DotNet.WinUtils.Excel;
-using ReportBuilder.Data.Models;
-using ReportBuilder.Data.Models.Enum;
 using Range = Microsoft.Office.Interop.Excel.Range;
 using NamedRange = Microsoft.Office.Interop.Excel.Name;
-using Talvezo.DotNet.WinUtils.Forms.MessageBox;
 
 using Newtonsoft.Json;
-using Talvezo.DotNet.WinUtils.Forms;
-using AddinAPI.Models.Annotations;
 using System.Windows;
-using TalveZo.DotNet.Apis;
-using Talvezo.DotNet.WinUtils.Excel.Email;
-using ReportBuilder.Data.Models.Requests;
-using SyncErrorCode = Talvezo.DotNet.Exceptions.SyncErrorCode;
 
 namespace TelteBex.Reports
 {
