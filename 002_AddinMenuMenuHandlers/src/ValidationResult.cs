@@ -8,10 +8,10 @@ namespace AddinMenu.MenuHandlers
         public ValidationResult(bool result, string reason)
         {
             Result = result;
-            Reason = reason;
+            Message = reason;
         }
 
         public bool Result { get; }
-        public string Reason { get; }
+        public string Message { get; }
     }
 }
