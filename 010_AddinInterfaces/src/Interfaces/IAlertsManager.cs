@@ -10,11 +10,6 @@ namespace AddinInterfaces.Interfaces
 
         bool WarnMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
 
-        void ErrorMessage(string msg);
-
-        /// <summary>
-        /// With useCancel the user may decline; true when they confirm.
-        /// </summary>
-        bool ErrorMessage(string msg, bool useCancel, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
+        bool ErrorMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
     }
 }
