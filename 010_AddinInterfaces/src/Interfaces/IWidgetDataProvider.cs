@@ -53,7 +53,6 @@ namespace AddinInterfaces.Interfaces
         AddinInterfaces.Models.Filters.FilterValuesList GetMergedGlobalFilters(string file, int sourceTemplateId, Widgets moreWidgets = null);
         Task<bool> RefreshSchemas(ICallContext context, AnalyticsData analytics = null);
         Task<bool> RefreshTablesAndFunctions(ICallContext context, AnalyticsData analytics = null);
-        Task<LoadFileResult> LoadFileDataFromServer(ICallContext context, AnalyticsData analytics);
         Task<WidgetProcessedData> GetWidgetData(ICallContext context, Widget widget, Widgets validWidgets = null);
     }
 }
