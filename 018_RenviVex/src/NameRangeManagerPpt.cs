@@ -44,6 +44,16 @@ namespace RenviVex
             }
         }
 
+        /// <summary>A presentation has no workbook names: nothing is kept by workbook.</summary>
+        public bool AddOrUpdateNamedValue(Microsoft.Office.Interop.Excel.Workbook wb, string name, string value)
+        {
+            return false;
+        }
+
+        public void DeleteNameRanges(Microsoft.Office.Interop.Excel.Workbook wb, System.Collections.Generic.IEnumerable<string> names)
+        {
+        }
+
         /// <summary>
         /// Mirrors TrySetValue: a missing presentation or any exception gives default(T), so
         /// callers cannot tell a stored default from a failure.

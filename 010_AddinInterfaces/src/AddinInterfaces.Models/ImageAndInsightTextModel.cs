@@ -6,6 +6,6 @@ namespace AddinInterfaces.Models
     public class ImageAndInsightTextModel
     {
         public byte[] Image { get; set; }
-        public string Text { get; set; }
+        public InsightText Text { get; set; }
     }
 }

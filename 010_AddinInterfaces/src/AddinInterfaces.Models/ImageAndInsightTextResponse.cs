@@ -8,6 +8,6 @@ namespace AddinInterfaces.Models
     public class ImageAndInsightTextResponse
     {
         [JsonProperty("image")] public string Base64Image { get; set; }
-        [JsonProperty("text")] public string Text { get; set; }
+        [JsonProperty("text")] public InsightText Text { get; set; }
     }
 }

@@ -23,5 +23,13 @@ namespace AddinInterfaces.Models
         {
             return data != null && StringUtils.IsNullOrWhiteSpace(data.Path) == false && File.Exists(data.Path);
         }
+
+        /// <summary>
+        /// Valid when the server gave an image or an insight text.
+        /// </summary>
+        public static bool IsValid(this ImageAndInsightTextModel data)
+        {
+            return data != null && (data.Image?.Length > 0 || data.Text != null);
+        }
     }
 }
