@@ -46,7 +46,7 @@ namespace Tests.RenviVex
                 Host.MakePresentation(App, "Start.pptx");
                 Ribbon = Host.Load(App, out _, out Xml);
                 ready.Set();
-                Application.Run();
+                System.Windows.Forms.Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -76,7 +76,7 @@ namespace Tests.RenviVex
         }
 
         public static Presentation NewPresentation(string name) => Ui(() => Host.MakePresentation(App, name));
-        public static string Picture(Shape shape) => ((ShapeClass)shape).Picture;
+        public static string Picture(Shape shape) => ((FillObject)shape.Fill).Picture;
     }
 
     [Collection("PowerPoint add-in")]

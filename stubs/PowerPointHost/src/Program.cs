@@ -185,7 +185,7 @@ namespace PowerPointHost
                 foreach (Shape sh in s.Shapes)
                 {
                     var text = sh.HasTextFrame == MsoTriState.msoTrue ? sh.TextFrame.TextRange.Text : "";
-                    var picture = (sh as ShapeClass)?.Picture;
+                    var picture = (sh.Fill as FillObject)?.Picture;
                     PrintTags($"  shape {sh.Id} {sh.Name} {sh.Type} '{text}'" + (picture == null ? "" : $" picture {Path.GetFileName(picture)}"), sh.Tags);
                 }
             }
