@@ -27,6 +27,7 @@ namespace AddinAPI
         public string AppStoragePath { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalveZoAddin");
         public string CacheDir => Path.Combine(AppStoragePath, "cache");
         public string DrIniFile => SyncFileConfig.IniFileName;
+        public string SavedAsFolderName => "SavedAs";
         public string MachineKey => Environment.MachineName;
         public string HostName => Dns.GetHostName();
         public string DeviceType => Environment.OSVersion.Platform.ToString();
