@@ -25,9 +25,9 @@ namespace AddinAPI
         public string RegPathSyncApp => @"Software\" + UIAppExeName;
         public string PipeName => "LormeVio";
         public string AppStoragePath { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalveZoAddin");
-        public string SavedAsFolderName => "SavedAs";
         public string CacheDir => Path.Combine(AppStoragePath, "cache");
         public string DrIniFile => SyncFileConfig.IniFileName;
+        public string SavedAsFolderName => "SavedAs";
         public string MachineKey => Environment.MachineName;
         public string HostName => Dns.GetHostName();
         public string DeviceType => Environment.OSVersion.Platform.ToString();
