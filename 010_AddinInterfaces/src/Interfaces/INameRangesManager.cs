@@ -34,5 +34,7 @@ namespace AddinInterfaces.Interfaces
         bool TryDeleteName(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
         IEnumerable<Microsoft.Office.Interop.Excel.Name> GetNamesByPredicate(Microsoft.Office.Interop.Excel.Workbook workbook, System.Func<string, bool> predicate);
         bool SyncNameFromWorkbook(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
+        int GetWorkbookNamesCount(Microsoft.Office.Interop.Excel.Workbook workbook);
+        bool CleanRefNamesAndPrimeCache(Microsoft.Office.Interop.Excel.Workbook workbook, System.Threading.CancellationToken cancellationToken, System.Action<int, int> onScanProgress, System.Action<int, int> onDeleteProgress);
     }
 }

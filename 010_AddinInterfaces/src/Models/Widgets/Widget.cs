@@ -84,6 +84,18 @@ namespace AddinInterfaces.Models.Widgets
 
         public bool HasLastError { get; set; }
 
+        /// <summary>A function widget made by a formula in this session and not yet stored in the workbook.</summary>
+        public bool OnlyInMemory { get; set; }
+
+        /// <summary>A formula called the widget since the last save.</summary>
+        public bool CalledByFormula { get; set; }
+
+        /// <summary>The widget's data is being fetched.</summary>
+        public bool IsRefreshing { get; set; }
+
+        /// <summary>The server has a newer version of the widget than the one loaded.</summary>
+        public bool IsNewVersion { get; set; }
+
         public HashSet<string> SchemaCalculatedValues => Schema == null ? new HashSet<string>(StringComparer.InvariantCultureIgnoreCase) : Schema.CalculatedValuesNames;
         
         /// <summary>

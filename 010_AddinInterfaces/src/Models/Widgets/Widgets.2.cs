@@ -549,6 +549,21 @@ namespace AddinInterfaces.Models.Widgets
 
         public WidgetConfigs AllConfigs => new WidgetConfigs(this.Select(a => a.Value.Config));
 
+        /// <summary>The in-memory widgets a formula called: the ones a save stores.</summary>
+        public Widgets CalledOnlyInMemory => new Widgets(Values.Where(w => w != null && w.OnlyInMemory && w.CalledByFormula)) { Ctrl = Ctrl };
+
+        public void SetIsRefreshing(bool isRefreshing)
+        {
+            foreach (var widget in Values)
+                widget.IsRefreshing = isRefreshing;
+        }
+
+        public void SetIsNewVersion(bool isNewVersion)
+        {
+            foreach (var widget in Values)
+                widget.IsNewVersion = isNewVersion;
+        }
+
         /// <summary>
         /// Returns false on any exception, and also when the file holds no table, or more than one
         /// table, for the id. Reloading should not pick one of several matches.
