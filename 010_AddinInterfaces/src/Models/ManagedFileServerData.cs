@@ -21,6 +21,18 @@ namespace AddinInterfaces.Models
 
         public Dictionary<string, IRibbonObject> RibbonFilters { get; set; } = new Dictionary<string, IRibbonObject>();
         public OpenedUsers OpenedUsers { get; private set; } = new OpenedUsers();
+        /// <summary>When the other users who have the file open were last confirmed (null: never, so the list is not to be trusted).</summary>
+        public DateTime? LastOpenedUsersUtc { get; private set; }
+
+        /// <summary>Takes the users the server reports having the file open; true when the list changed.</summary>
+        public bool ApplyOpenedBy(OpenedUsers openedUsers)
+        {
+            var users = openedUsers ?? new OpenedUsers();
+            var changed = OpenedUsers == null || OpenedUsers.Signature != users.Signature;
+            OpenedUsers = users;
+            LastOpenedUsersUtc = DateTime.UtcNow;
+            return changed;
+        }
         public bool IsOpened { get; private set; } = true;
         /// <summary>The file's AI prompt and forecast queries by query id (answered or pending), as its worksheet functions registered them.</summary>
         public System.Collections.Concurrent.ConcurrentDictionary<string, object> AIQueries { get; } = new System.Collections.Concurrent.ConcurrentDictionary<string, object>();

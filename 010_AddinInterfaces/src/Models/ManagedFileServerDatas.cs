@@ -148,6 +148,22 @@ namespace AddinInterfaces.Models
         }
 
         /// <summary>
+        /// Hands each opened file the users the server reports for its document version (a file
+        /// whose version is not in the answer keeps its list); true when any file's list changed.
+        /// </summary>
+        public bool ApplyOpenedBy(IReadOnlyDictionary<int, OpenedUsers> openedBy)
+        {
+            var changed = false;
+            if (openedBy == null)
+                return false;
+            foreach (var file in Values.Where(f => f.IsOpened && f.IsValidDocumentVersion()))
+            {
+                if (openedBy.TryGetValue(file.DocumentVersionId, out var users))
+                    changed |= file.ApplyOpenedBy(users);
+            }
+            return changed;        }
+
+        /// <summary>
         /// Returns true if any file's report said a report is required. Every file is still
         /// processed, so no early exit is taken.
         /// </summary>

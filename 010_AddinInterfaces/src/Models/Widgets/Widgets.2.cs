@@ -550,6 +550,9 @@ namespace AddinInterfaces.Models.Widgets
         public WidgetConfigs AllConfigs => new WidgetConfigs(this.Select(a => a.Value.Config));
 
         /// <summary>The in-memory widgets a formula called: the ones a save stores.</summary>
+        /// <summary>The configs the workbook stores: widgets made only in memory are left out.</summary>
+        public WidgetConfigs RegistryConfigs => new WidgetConfigs(Values.Where(w => w != null && !w.OnlyInMemory && w.Config != null).Select(w => w.Config));
+
         public Widgets CalledOnlyInMemory => new Widgets(Values.Where(w => w != null && w.OnlyInMemory && w.CalledByFormula)) { Ctrl = Ctrl };
 
         public void SetIsRefreshing(bool isRefreshing)
