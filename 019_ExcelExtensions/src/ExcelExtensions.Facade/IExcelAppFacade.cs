@@ -6,5 +6,8 @@ namespace ExcelExtensions.Facade
     public interface IExcelAppFacade
     {
         bool ScreenUpdating { get; set; }
+
+        /// <summary>Queues setting ScreenUpdating for when Excel takes work again; false when it can not be queued.</summary>
+        bool TryEnableScreenUpdatingAsync(bool screenUpdating);
     }
 }
