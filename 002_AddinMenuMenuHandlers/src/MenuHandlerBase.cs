@@ -1,21 +1,16 @@
 #pragma warning disable 1591
 using AddinAPI.RunningAppContexts;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.NameRanges;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
 using AddinUI;
-using AddinUI.Controls;
-using AddinUI.Models;
 using Talvezo.DotNet.Models;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.Models;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
-using SyncInterfaces.Enums;
 using SyncInterfaces.Models;
 using System;
 using System.Collections.Generic;
@@ -369,7 +364,7 @@ namespace AddinMenu.MenuHandlers
         {
             try
             {
-                if (range.Name != null && StringUtils.ContainsNoCase(range.Name.Name, Analysis._dr_analysis))
+                if (range.Name != null && StringUtils.ContainsNoCase(range.Name.Name, ExcelExtensions.Analysis._dr_analysis))
                 {
                     return true;
                 }                
@@ -681,8 +676,8 @@ namespace AddinMenu.MenuHandlers
             return false;
         }
 
-        public async Task<SubmitFileResult> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver,
-            int? currentVersionId, bool refreshAfterTagChange, AnalyticsData analytics, bool showInDashboard = true, string password=null)
+        public async Task<SubmitFileResult> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver = null,
+            int? currentVersionId = null, bool refreshAfterTagChange = false, AnalyticsData analytics = null, bool showInDashboard = true, string password=null)
         {
             // When the org policy blocks the COM add-in, the upload fails at once with a message,
             // before analytics or any dialog.
@@ -814,7 +809,7 @@ namespace AddinMenu.MenuHandlers
             return true;
         }
 
-        protected bool IsHighDPI => SystemUtils.GetWindowsScaling() >= Scaling.Scale200;
+        protected bool IsHighDPI => SystemUtils.GetWindowsScalingFactor() >= 2;
 
         // Hack: I don't have a formal window so a don't have an event to reposition the dialog, so this is how I perfrom "preperations" for this
         // ability.

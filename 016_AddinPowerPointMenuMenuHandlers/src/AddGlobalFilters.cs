@@ -10,6 +10,9 @@ using AddinPowerPointMenu.Properties;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System.Drawing;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace AddinPowerPointMenu.MenuHandlers
 {

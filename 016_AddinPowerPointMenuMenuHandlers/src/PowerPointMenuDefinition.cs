@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
+using AddinMenu.MenuHandlers;
 using AddinPowerPointMenu.Properties;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
@@ -50,7 +51,7 @@ namespace AddinPowerPointMenu.MenuHandlers
             }
             catch (Exception ex)
             {
-                Ctrl.Alerts.ErrorMessage(LogExceptionError(ex, "OnButtonRefresh"));
+                Ctrl.Alerts.ErrorMessage(ex.LogExceptionError("OnButtonRefresh"));
             }
             finally
             {
@@ -139,7 +140,7 @@ namespace AddinPowerPointMenu.MenuHandlers
             }
             catch (Exception ex)
             {
-                Ctrl.Alerts.ErrorMessage(LogExceptionError(ex, "RefreshSlidePowerPoint"));
+                Ctrl.Alerts.ErrorMessage(ex.LogExceptionError("RefreshSlidePowerPoint"));
             }
             finally
             {
@@ -306,7 +307,7 @@ namespace AddinPowerPointMenu.MenuHandlers
             {
                 // Unlike the other commands, failures here are only logged and no error alert is
                 // shown to the user.
-                LogExceptionError(ex, "RefreshSlideInsightText");
+                ex.LogExceptionError("RefreshSlideInsightText");
             }
             finally
             {

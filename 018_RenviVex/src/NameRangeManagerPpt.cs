@@ -6,10 +6,15 @@ namespace RenviVex
     using Microsoft.Office.Interop.PowerPoint;
     using PowerPointExtensions;
     using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using Excel = Microsoft.Office.Interop.Excel;
     using ExcelExtensions.Interfaces;
 
     public partial class NameRangeManagerPpt : INameRangesManager
     {
+        private readonly IPresentationCustomPartsHandler _customPartsHandler;
+
         public NameRangeManagerPpt(IPresentationCustomPartsHandler customPartsHandler)
         {
             _customPartsHandler = customPartsHandler;
@@ -41,6 +46,18 @@ namespace RenviVex
                 return false;
             }
         }
+
+        // A presentation has no workbook names: the members that take a workbook keep and find nothing.
+        public bool AddOrUpdateNamedValue(Excel.Workbook workbook, string name, string value) => false;
+        public void DeleteNameRanges(Excel.Workbook workbook, HashSet<string> namedRanges) { }
+        public bool SafeDelete(Excel.Workbook workbook, Excel.Name name) => false;
+        public IEnumerable<Excel.Name> GetWorksheetNamesByPrefix(Excel.Workbook workbook, Excel._Worksheet worksheet, string prefix) => Enumerable.Empty<Excel.Name>();
+        public bool SetCellByNamedRange(Excel.Workbook workbook, Excel.Worksheet worksheet, string namedRange, Excel.Range range) => false;
+        public bool DoesWorkbookContainName(Excel.Workbook workbook, string prefix) => false;
+        public IEnumerable<string> GetAllWorkbookNameValues(Excel.Workbook workbook) => Enumerable.Empty<string>();
+        public bool TryDeleteName(Excel.Workbook workbook, string namedRange) => false;
+        public IEnumerable<Excel.Name> GetNamesByPredicate(Excel.Workbook workbook, Func<string, bool> predicate) => Enumerable.Empty<Excel.Name>();
+        public bool SyncNameFromWorkbook(Excel.Workbook workbook, string namedRange) => false;
 
         /// <summary>
         /// Mirrors TrySetValue: a missing presentation or any exception gives default(T), so

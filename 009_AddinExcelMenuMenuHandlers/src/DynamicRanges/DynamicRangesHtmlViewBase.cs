@@ -2,8 +2,7 @@ using AddinAPI;
 using AddinExcelMenu.MenuHandlers.DynamicRanges;
 using AddinInterfaces.Interfaces.Data;
 using AddinUI;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using InteropExcel = Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Interop.Excel;
@@ -140,6 +139,8 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
     /// </summary>
     public abstract class DynamicRangesHtmlViewAddBase : DynamicRangesHtmlViewBase
     {
+      protected abstract InteropExcel.Range GetRange(ICallContext context);
+
       public override bool IsEnabled(ICallContext context)
       {
         if (SplitFileHelper.IsSplitFileWithRestrictions(context, Ctrl))

@@ -11,6 +11,10 @@ namespace AddinInterfaces.Interfaces
         tableFilter,
         selectorValue,
         dynamicDimensionFilter,
-        LogicalTemplate
+        LogicalTemplate,
+        FunctionFilter,
+        ListFilter,
+        Horizontal,
+        Vertical
     }
 }

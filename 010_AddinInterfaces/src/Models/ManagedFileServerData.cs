@@ -21,7 +21,22 @@ namespace AddinInterfaces.Models
 
         public Dictionary<string, IRibbonObject> RibbonFilters { get; set; } = new Dictionary<string, IRibbonObject>();
         public OpenedUsers OpenedUsers { get; private set; } = new OpenedUsers();
+        /// <summary>When the other users who have the file open were last confirmed (null: never, so the list is not to be trusted).</summary>
+        public DateTime? LastOpenedUsersUtc { get; private set; }
+
+        /// <summary>Takes the users the server reports having the file open; true when the list changed.</summary>
+        public bool ApplyOpenedBy(OpenedUsers openedUsers)
+        {
+            var users = openedUsers ?? new OpenedUsers();
+            var changed = OpenedUsers == null || OpenedUsers.Signature != users.Signature;
+            OpenedUsers = users;
+            LastOpenedUsersUtc = DateTime.UtcNow;
+            return changed;
+        }
         public bool IsOpened { get; private set; } = true;
+        /// <summary>The file's AI prompt and forecast queries by query id (answered or pending), as its worksheet functions registered them.</summary>
+        public System.Collections.Concurrent.ConcurrentDictionary<string, object> AIQueries { get; } = new System.Collections.Concurrent.ConcurrentDictionary<string, object>();
+        public System.Collections.Concurrent.ConcurrentDictionary<string, object> AIForecastQueries { get; } = new System.Collections.Concurrent.ConcurrentDictionary<string, object>();
 
         public ManagedFileServerData(List<OneDriveModel> dirs)
         {
@@ -251,6 +266,24 @@ namespace AddinInterfaces.Models
             }
             return TagHelper.GetForecastTagValue(Document.tags_config, DocumentVersion.tags);
         }
+        /// <summary>The document's scenario (Actual, Budget, Forecast ... or None).</summary>
+        public string GetScenario() => Document?.Scenario;
+
+        public bool IsBudgetScenario() => string.Equals(GetScenario(), "Budget", StringComparison.OrdinalIgnoreCase);
+
+        public TagValue GetBudgetCycleTagValue()
+            => Document == null || DocumentVersion == null ? null : TagHelper.GetTagValueOfType(Document.tags_config, DocumentVersion.tags, TagHelper.BUDGET_CYCLE_TAG);
+
+        public TagValue GetForecastCycleTagValue()
+            => Document == null || DocumentVersion == null ? null : TagHelper.GetTagValueOfType(Document.tags_config, DocumentVersion.tags, TagHelper.FORECAST_CYCLE_TAG);
+
+        /// <summary>True when the document's tags include the file status tag.</summary>
+        public bool HasFileStatusTag()
+            => Document?.tags_config?.Any(c => c != null && string.Equals(c.name, CommonTagNames.FILE_STATUS, StringComparison.OrdinalIgnoreCase)) == true;
+
+        /// <summary>The version's file status (Draft, Final ...), "" when it has none.</summary>
+        public string FileStatusValue() => DocumentVersion?.tags?.GetByName(CommonTagNames.FILE_STATUS)?.DisplayName ?? "";
+
         public TagValue GetForecastNewTagValue()
         {
             if (DocumentVersion == null || Document == null)

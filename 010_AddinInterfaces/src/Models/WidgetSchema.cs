@@ -120,6 +120,32 @@ namespace AddinInterfaces.Models
         [DataMember(Name = "calculated_value_names")]
         public HashSet<string> CalculatedValuesNames;
 
+        /// <summary>A calculated metric: its formula over the operand metrics.</summary>
+        [DataMember(Name = "is_calculated")]
+        public bool IsCalculatedMetric { get; set; }
+
+        [DataMember(Name = "formula")]
+        public string MetricFormula { get; set; }
+
+        [DataMember(Name = "operand_ids")]
+        public List<int> MetricOperandIds { get; set; }
+
+        [DataMember(Name = "dimensions")]
+        public List<string> MetricDimensions { get; set; }
+
+        /// <summary>The template a metric reads its data from.</summary>
+        public int? MetricSourceTemplateId { get => TemplateId; set => TemplateId = value; }
+
+        [DataMember(Name = "metric_kind")]
+        public string MetricKind { get; set; }
+
+        /// <summary>The version of the metric's data the server last delivered; it only moves forward.</summary>
+        [DataMember(Name = "data_version")]
+        public long? MetricDataVersion { get; set; }
+
+        [DataMember(Name = "updated_at")]
+        public string MetricUpdatedAt { get; set; }
+
         /// <summary>
         /// Cols and Rows may be null; a null axis counts as zero.
         /// </summary>

@@ -274,6 +274,12 @@ namespace AddinInterfaces.Models.Widgets
             return Values.Where(b => b.Config.IsNewTable() && b.ListName.CmpNoCase(name)).FirstOrDefault();
         }
 
+        /// <summary>A table widget (old or new) by its list name.</summary>
+        public Widget GetTableByName(string name)
+        {
+            return Values.Where(b => b.Config != null && (b.Config.IsOldTable() || b.Config.IsNewTable()) && b.ListName.CmpNoCase(name)).FirstOrDefault();
+        }
+
         public Widget GetOldTableByName(string name)
         {
             return Values.Where(b => b.Config.IsOldTable() && b.ListName.CmpNoCase(name)).FirstOrDefault();
@@ -543,6 +549,24 @@ namespace AddinInterfaces.Models.Widgets
 
         public WidgetConfigs AllConfigs => new WidgetConfigs(this.Select(a => a.Value.Config));
 
+        /// <summary>The in-memory widgets a formula called: the ones a save stores.</summary>
+        /// <summary>The configs the workbook stores: widgets made only in memory are left out.</summary>
+        public WidgetConfigs RegistryConfigs => new WidgetConfigs(Values.Where(w => w != null && !w.OnlyInMemory && w.Config != null).Select(w => w.Config));
+
+        public Widgets CalledOnlyInMemory => new Widgets(Values.Where(w => w != null && w.OnlyInMemory && w.CalledByFormula)) { Ctrl = Ctrl };
+
+        public void SetIsRefreshing(bool isRefreshing)
+        {
+            foreach (var widget in Values)
+                widget.IsRefreshing = isRefreshing;
+        }
+
+        public void SetIsNewVersion(bool isNewVersion)
+        {
+            foreach (var widget in Values)
+                widget.IsNewVersion = isNewVersion;
+        }
+
         /// <summary>
         /// Returns false on any exception, and also when the file holds no table, or more than one
         /// table, for the id. Reloading should not pick one of several matches.
@@ -627,6 +651,19 @@ namespace AddinInterfaces.Models.Widgets
             LogHelper.Info("CleanAccumulatedMissingData");
             foreach (var widget in Values)
                 this[widget.Key].AccumulatedMissingKeys.Clear();
+        }
+
+        /// <summary>
+        /// Drops the values fetched so far, so the next refresh asks the server for all of them again.
+        /// </summary>
+        public void InvalidateAccumulatedServerData()
+        {
+            foreach (var widget in Values)
+            {
+                widget.FlatData.Clear();
+                widget.FlatDataNew.Clear();
+                widget.AccumulatedMissingKeys.Clear();
+            }
         }
     }
 }
