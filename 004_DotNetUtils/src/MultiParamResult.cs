@@ -26,7 +26,7 @@ namespace DotNetUtils {
 				public string    Content      { get; set; }
 				public int       NumOfTries   { get; set; }
 
-				public bool IsAuthenticated() => HttpCode != HttpStatusCode.Unauthorized;
+				public bool IsAuthenticated() => HttpCode != HttpStatusCode.Unauthorized && HttpCode != HttpStatusCode.Forbidden;
 
 				public static MultiParamResultHttp CreateSuccess() {
 						return new MultiParamResultHttp { Success = true, HttpCode = HttpStatusCode.OK };

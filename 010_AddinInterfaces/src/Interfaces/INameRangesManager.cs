@@ -9,8 +9,10 @@ namespace AddinInterfaces.Interfaces
     {
         bool TrySetValue<T>(ICallContext context, string name, T value);
         T GetValue<T>(ICallContext context, string name);
-        bool AddOrUpdateNamedValue(Microsoft.Office.Interop.Excel.Workbook wb, string name, string value);
-        void DeleteNameRanges(Microsoft.Office.Interop.Excel.Workbook wb, IEnumerable<string> names);
+        bool AddOrUpdateNamedValue(Microsoft.Office.Interop.Excel.Workbook workbook, string name, string value);
+        void DeleteNameRanges(Microsoft.Office.Interop.Excel.Workbook workbook, HashSet<string> namedRanges);
+        bool SafeDelete(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Name name);
+        IEnumerable<Microsoft.Office.Interop.Excel.Name> GetWorksheetNamesByPrefix(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel._Worksheet worksheet, string prefix);
         bool SetCellByNamedRange(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Worksheet worksheet, string namedRange, Microsoft.Office.Interop.Excel.Range range);
         bool DoesWorkbookContainName(Microsoft.Office.Interop.Excel.Workbook workbook, string prefix);
         IEnumerable<string> GetAllWorkbookNameValues(Microsoft.Office.Interop.Excel.Workbook workbook);

@@ -17,6 +17,10 @@ namespace AddinInterfaces.Interfaces
         IFilterStorage GlobalFilterStorage { get; set; }
         IFilterStorage TableFilterStorage { get; set; }
         ManagedFileServerData GetOrCreateServerData(string file);
+        /// <summary>
+        /// Reads the file's widgets, filters and tags from the server again.
+        /// </summary>
+        Task<LoadFileResult> LoadFileDataFromServer(ICallContext context, AnalyticsData analytics = null);
         void SaveFileWidgetFilters(ICallContext context);
         bool IsLoggedIn();
         void InitProperties(IRunningAppContextArgs args);
@@ -46,7 +50,6 @@ namespace AddinInterfaces.Interfaces
         AddinInterfaces.Models.Filters.FilterValuesList GetMergedGlobalFilters(string file, int sourceTemplateId, Widgets moreWidgets = null);
         Task<bool> RefreshSchemas(ICallContext context, AnalyticsData analytics = null);
         Task<bool> RefreshTablesAndFunctions(ICallContext context, AnalyticsData analytics = null);
-        Task<LoadFileResult> LoadFileDataFromServer(ICallContext context, AnalyticsData analytics);
         Task<WidgetProcessedData> GetWidgetData(ICallContext context, Widget widget, Widgets validWidgets = null);
     }
 }
