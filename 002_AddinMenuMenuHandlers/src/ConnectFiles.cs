@@ -33,7 +33,7 @@ namespace AddinMenu.MenuHandlers
 
             try
             {
-                await Ctrl.UI.BeginOperation(true, true, cts: context.Cts).ConfigureAwait(false);
+                await Ctrl.UI.BeginOperation(true, true, context.Cts).ConfigureAwait(false);
                 // ConfigureAwait(false) above may leave the UI thread; this hops back before
                 // touching Office objects.
                 await Ctrl.UI.SynchronizationContext;
@@ -71,7 +71,7 @@ namespace AddinMenu.MenuHandlers
             {
                 if (_lastFileConnected)
                 {
-                    await Ctrl.UI.BeginOperation(true, true, cts: context.Cts).ConfigureAwait(false);
+                    await Ctrl.UI.BeginOperation(true, true, context.Cts).ConfigureAwait(false);
                     await Ctrl.UI.SynchronizationContext;
                     await Ctrl.WP.RefreshSchemas(context);
                 }
@@ -163,7 +163,7 @@ namespace AddinMenu.MenuHandlers
                 // Both sides are always evaluated because & does not short-circuit.
                 if (AddinUtils.HasRole("collaborator") & Ctrl.AddinManager.HasFeatureFlag("use_new_table_perms"))
                 {
-                    await Ctrl.UI.BeginOperation(true, true, cts: context.Cts).ConfigureAwait(false);
+                    await Ctrl.UI.BeginOperation(true, true, context.Cts).ConfigureAwait(false);
                     await Ctrl.UI.SynchronizationContext;
                     // Collaborators load server data into the file instead of connecting it, so
                     // base.Do and the post-connect refresh are skipped.

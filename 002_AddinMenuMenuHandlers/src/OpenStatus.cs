@@ -20,7 +20,7 @@ namespace AddinMenu.MenuHandlers
         {
             // Clicking does nothing while a run or load is in progress; otherwise it just ends the
             // UI operation.
-            if (IsRunningOrLoading(context, withMessage: false))
+            if (IsRunningOrLoading(context, false))
                 return;
 
             Ctrl.UI.EndOperation();

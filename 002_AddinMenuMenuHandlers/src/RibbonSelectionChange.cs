@@ -49,7 +49,7 @@ namespace AddinMenu.MenuHandlers
 
 		public override async Task Do(ICallContext contextSource)
 		{
-			if (_isSelecting || IsRunningOrLoading(contextSource, sayNo: false))
+			if (_isSelecting || IsRunningOrLoading(contextSource, false))
 			{
 				return;
 			}

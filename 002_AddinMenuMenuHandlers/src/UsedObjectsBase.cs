@@ -1,7 +1,7 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers.Reports;
 using AddinInterfaces.Models.Widgets;
-using WidgetViewer;
+using static AddinMenu.MenuHandlers.WidgetSelector;
 
 namespace AddinMenu.MenuHandlers
 {

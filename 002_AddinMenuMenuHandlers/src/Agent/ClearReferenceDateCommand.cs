@@ -30,7 +30,7 @@ namespace AddinMenu.MenuHandlers.Agent
         {
             // Fast-fail rather than queue while a refresh or load is in flight; the caller
             // re-reads and retries shortly.
-            if (IsRunningOrLoading(context, emitCancelIfNotStarted: false))
+            if (IsRunningOrLoading(context, false))
             {
                 Fail(context, "the add-in is busy (refreshing or loading); retry shortly");
                 return;

@@ -96,7 +96,7 @@ public abstract class VerticalAnalysisBase : AnalysisBase
                 return;
             // The analysis column is inserted before any formulas are written, so the next-column
             // addresses built above point into it.
-            AddAnalysisColumnIfNeeded(context.RunningApp.Document.AsWorkbook(), context.RunningApp.Sh.AsWorksheet(), (selectedCell.EntireColumn), ExcelExtensions.Analysis.BuildVerticalNamedRange(selectedCell.Column), 1, 1);
+            AddAnalysisColumnIfNeeded(context.RunningApp.Document.AsWorkbook(), (Worksheet)context.RunningApp.Sh.AsWorksheet(), (selectedCell.EntireColumn), ExcelExtensions.Analysis.BuildVerticalNamedRange(selectedCell.Column), 1, 1);
             if (!isSingleRange)
             {
                 // The top cell holds the whole, so it shows 100%.

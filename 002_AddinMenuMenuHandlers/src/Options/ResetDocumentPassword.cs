@@ -26,7 +26,7 @@ namespace AddinMenu.MenuHandlers.Options
             {
                 // The operation is started before any await on the server, and the finally block
                 // always ends it, even after an exception.
-                await Ctrl.UI.BeginOperation(true, true, context.Cts, optionalLabel: "Resetting password...").ConfigureAwait(false);
+                await Ctrl.UI.BeginOperation(true, true, context.Cts, "Resetting password...").ConfigureAwait(false);
                 // Returns to the UI context, since ConfigureAwait(false) may resume elsewhere.
                 await Ctrl.UI.SynchronizationContext;
                 (AddinInterfaces.Models.DocumentPassword, MultiParamResultHttp) SetDocPasswordResponse =

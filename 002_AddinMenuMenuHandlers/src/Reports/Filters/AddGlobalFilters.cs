@@ -43,7 +43,7 @@ namespace AddinMenu.MenuHandlers.Reports.Filters
 
                     // Locks the UI for the operation. The finally block always ends it, including
                     // on early returns and exceptions.
-                    await Ctrl.UI.BeginOperation(true, true, cancellationTokenSource: context.Cts).ConfigureAwait(false);
+                    await Ctrl.UI.BeginOperation(true, true, context.Cts).ConfigureAwait(false);
 
                     // Resumes on the UI thread, because the steps below read the active cell and
                     // workbook through Excel interop.

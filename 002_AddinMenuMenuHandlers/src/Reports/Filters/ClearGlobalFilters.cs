@@ -31,7 +31,7 @@ namespace AddinMenu.MenuHandlers.Reports.Filters
             {
                 try
                 {
-                    await Ctrl.UI.BeginOperation(true, true, cancellationTokenSource: context.Cts).ConfigureAwait(false);
+                    await Ctrl.UI.BeginOperation(true, true, context.Cts).ConfigureAwait(false);
 
                     // The rest of the method runs on the UI thread because it touches the
                     // workbook.

@@ -55,7 +55,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
             }
             // This check repeats the one in base.Do, so it stays after the flag branch; otherwise
             // the fallback paths would run it twice.
-            if (IsRunningOrLoading(context, showError: false))
+            if (IsRunningOrLoading(context, false))
                 return;
             // The cast yields null both when no handler is registered under this name and when the
             // registered one is not a GetDataBase, and both cases fall back to the explorer.

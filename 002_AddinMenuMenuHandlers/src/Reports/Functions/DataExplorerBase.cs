@@ -4,6 +4,7 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Electron;
 using Talvezo.DotNet.WinUtils;
+using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using ElectronModel = AddinInterfaces.Models.Electron.ElectronModel;
 
@@ -17,7 +18,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
         /// <param name="context"></param>
         public override async Task Do(ICallContext context)
         {
-            if (IsRunningOrLoading(context, showError: false)) return;
+            if (IsRunningOrLoading(context, false)) return;
             try
             {
                 var app = context.RunningApp.App.AsExcelApp();
@@ -27,8 +28,8 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
 
                 // The progress operation shares the context token, so pressing Cancel sets the
                 // flag that GetModel checks.
-                await Ctrl.UI.BeginOperation(showCancel: true, showProgress: true, cts: context.Cts,
-                        message: Ctrl.RM.GetString("LoadingData"))
+                await Ctrl.UI.BeginOperation(true, true, context.Cts,
+                        Ctrl.RM.GetString("LoadingData"))
                     .ConfigureAwait(false);
 
                 // GetModel and DoElectron touch Excel COM objects, so they must run back on the UI

@@ -39,8 +39,8 @@ public class ManageTables : FunctionBase
                 return;
             }
             await Ctrl.UI.BeginOperation(
-                isCancelEnabled: true,
-                canPerformInBackground: true,
+                true,
+                true,
                 context.Cts,
                 string.Format(Ctrl.RM.GetString("RefreshParam1"), externalInfo.FunctionName)
             ).ConfigureAwait(false);

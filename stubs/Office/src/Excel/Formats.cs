@@ -110,6 +110,13 @@ namespace Microsoft.Office.Interop.Excel
         public Interior Interior => new InteriorObject(_props.Get, _props.Set, "Interior.");
         public Font Font => new FontObject(_props.Get, _props.Set, "Font.");
         public void Delete() => Target.Sheet.Conditions.Remove(this);
+        /// <summary>A data bar's fill colour (kept, not drawn).</summary>
+        public DataBarColor BarColor { get; } = new DataBarColor();
+    }
+
+    public class DataBarColor
+    {
+        public object Color { get; set; }
     }
 
     /// <summary>The conditional formats that touch a range.</summary>
@@ -121,6 +128,9 @@ namespace Microsoft.Office.Interop.Excel
         private List<FormatConditionObject> List => _range.Sheet.Conditions.Where(f => RangeObject.Intersect(f.Target, _range) != null).ToList();
 
         public int Count => List.Count;
+
+        /// <summary>1-based, as Excel counts.</summary>
+        public dynamic this[object Index] => List[System.Convert.ToInt32(Index) - 1];
 
         public dynamic Add(XlFormatConditionType Type, object Operator = null, object Formula1 = null, object Formula2 = null)
         {

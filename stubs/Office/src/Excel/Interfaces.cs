@@ -346,6 +346,7 @@ namespace Microsoft.Office.Interop.Excel
     public interface FormatConditions : IEnumerable
     {
         int Count { get; }
+        dynamic this[object Index] { get; }
         dynamic Add(XlFormatConditionType Type, object Operator = null, object Formula1 = null, object Formula2 = null);
         dynamic AddDatabar();
         void Delete();
