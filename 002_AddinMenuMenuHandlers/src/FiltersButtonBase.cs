@@ -304,7 +304,7 @@ namespace AddinMenu.MenuHandlers
             // The ribbon state is read before the pop-up opens. After the update it is read again
             // to tell whether display on the ribbon changed.
             var prevRibbonInFilter = context.File.GetRibbonFilter(filterValues.Filter.Id);
-            ribbonFilters = context.File.GetRibbonObjectsByType(RibbonObjectType.Global);
+            ribbonFilters = context.File.GetRibbonObjectsByType(RibbonObjectType.globalFilter);
             var isPrevDisplayInRibbon = prevRibbonInFilter != null;
 
             FilterValuesList globalFilters = Ctrl.WP.GlobalFilterStorage.For(context.FilePath);
@@ -568,7 +568,7 @@ namespace AddinMenu.MenuHandlers
 
             filterValues.Widget = Ctrl.WP.Widgets.For(context).GetWidgetByKey(filterInfo.WidgetKey);
             var prevRibbonInFilter = context.File.GetRibbonFilter(filterValues.Filter.Id);
-            ribbonFilters = context.File.GetRibbonObjectsByType(RibbonObjectType.Global);
+            ribbonFilters = context.File.GetRibbonObjectsByType(RibbonObjectType.globalFilter);
 
             var isPrevDisplayInRibbon = prevRibbonInFilter != null;
             var listOnly = filterValues.ListOnly;

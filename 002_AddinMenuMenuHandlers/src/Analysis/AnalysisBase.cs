@@ -10,18 +10,14 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
-using AddinInterfaces.Service;
 using AddinManagers;
-using AddinMenu.Infra.Reporting;
 using AddinMenu.MenuHandlers.FilterSelectors;
 using AddinUI;
-using AnalyticsExtentionsLib.Logger;
-using Talvezo.DotNet.Models.Ribbons;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
+using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json.Linq;
-using Action = Talvezo.DotNet.Models.Analytics.Action;
 
 namespace AddinMenu.MenuHandlers.Analysis
 {
@@ -82,7 +78,7 @@ namespace AddinMenu.MenuHandlers.Analysis
             foreach (var ribbonFilter in ribbonFilters)
                 try
                 {
-                    if (ribbonFilter.RibbonObjectType == RibbonObjectType.GlobalFilter)
+                    if (ribbonFilter.RibbonObjectType == RibbonObjectType.globalFilter)
                     {
                         var filterValues = Ctrl.WP.GlobalFilterStorage.FindById(context.FilePath, ribbonFilter.Id);
                         // List-only entries are never offered in the selector.
@@ -92,7 +88,7 @@ namespace AddinMenu.MenuHandlers.Analysis
                             filters.Add(filterValues.Filter);
                         }
                     }
-                    else if (ribbonFilter.RibbonObjectType == RibbonObjectType.TableFilter)
+                    else if (ribbonFilter.RibbonObjectType == RibbonObjectType.tableFilter)
                     {
                         var filterValues = Ctrl.WP.TableFilterStorage.FindById(context.FilePath, ribbonFilter.Id);
                         if (filterValues?.Filter != null && !filterValues.ListOnly)
@@ -159,18 +155,20 @@ namespace AddinMenu.MenuHandlers.Analysis
             {
                 // Global filter values are handed to the dialog only when filterGlobals is set and
                 // the file lists global filters; otherwise GlobalFilters stays null.
-                var globalFiltersIds = context.File.GetRibbonObjectsByType(RibbonObjectType.GlobalFilter);
+                var globalFiltersIds = context.File.GetRibbonObjectsByType(RibbonObjectType.globalFilter);
                 if (globalFiltersIds != null)
                     globalFilterValuesList = Ctrl.WP.GlobalFilterStorage.For(context.FilePath)
                         .FindByIds(globalFiltersIds.AllIds);
             }
 
+            // ref parameters can't be read inside the lambdas; their values are copied first.
+            bool saveAsValuesIn = saveAsValues, keepDynamicRangesIn = keepDynamicRanges;
             var ctrl = new FilterSelector
                 {ExtendedMode = true, AllFilters = filters, CurrentFilter = filters.FirstOrDefault(), ControlObjects = Ctrl}
                 .Assign(fsForm => fsForm.Context = context)
-                .Assign(fsForm => fsForm.SaveAsValues = saveAsValues)
+                .Assign(fsForm => fsForm.SaveAsValues = saveAsValuesIn)
                 .Assign(fsForm => fsForm.GlobalFilters = globalFilterValuesList)
-                .Assign(fsForm => fsForm.KeepDynamicRange = keepDynamicRanges);
+                .Assign(fsForm => fsForm.KeepDynamicRange = keepDynamicRangesIn);
 
             // Disposes the dialog whatever the result; its values are read before it is disposed.
             using (ctrl)
