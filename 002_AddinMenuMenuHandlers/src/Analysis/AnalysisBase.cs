@@ -235,7 +235,7 @@ namespace AddinMenu.MenuHandlers.Analysis
                     // lose the computed result.
                     var val = range.Value;
                     range.Formula = null;
-                    range.TrySetValue(val);
+                    range.TrySetValue((object)val);
                     replaced++;
                 }
 
