@@ -1,11 +1,12 @@
 using System.Collections.Generic;
 using AddinInterfaces.Models;
 using Talvezo.DotNet.Models.PublishItems;
+using Talvezo.DotNet.Models.ReportBuilder;
 
 namespace RenviVex
 {
     // The storage members only the Excel add-in uses (unused function keys, dynamic-range forecast
-    // mode, saving platform, object highlights, published ranges): a presentation keeps none of them.
+    // mode, saving platform, object highlights, published ranges, report and budget metadata): a presentation keeps none of them.
     public partial class DataStoragePowerPoint
     {
         public List<string> LoadUnusedFunctionKeys(object wb) => new List<string>();
@@ -35,5 +36,37 @@ namespace RenviVex
         }
 
         public PublishItemFormatSnapshots GetPublishFormatSnapshots(object container) => null;
+
+        public void SaveReportsMetadata(object container, ReportsMetadata reports)
+        {
+        }
+
+        public ReportsMetadata GetReportsMetadata(object container) => null;
+
+        public void UpdateReportMetadata(object container, ReportMetadata report)
+        {
+        }
+
+        public void RemoveReportMetadata(object container, int id)
+        {
+        }
+
+        public ReportMetadata GetReportMetadata(object container, int id) => null;
+
+        public void SaveBudgetsMetadata(object container, ReportsMetadata reports)
+        {
+        }
+
+        public ReportsMetadata GetBudgetsMetadata(object container) => null;
+
+        public void UpdateBudgetMetadata(object container, ReportMetadata report)
+        {
+        }
+
+        public void RemoveBudgetMetadata(object container, int id)
+        {
+        }
+
+        public ReportMetadata GetBudgetMetadata(object container, int id) => null;
     }
 }

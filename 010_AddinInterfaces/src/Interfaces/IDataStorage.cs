@@ -173,5 +173,15 @@ namespace AddinInterfaces.Interfaces
         Talvezo.DotNet.Models.PublishItems.PublishItemsMetadata GetPublishItemsMetadata(object container);
         void UpdatePublishFormatSnapshots(object container, PublishItemFormatSnapshots snapshots);
         PublishItemFormatSnapshots GetPublishFormatSnapshots(object container);
+        void SaveReportsMetadata(object container, Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata reports);
+        Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata GetReportsMetadata(object container);
+        void UpdateReportMetadata(object container, Talvezo.DotNet.Models.ReportBuilder.ReportMetadata report);
+        void RemoveReportMetadata(object container, int id);
+        Talvezo.DotNet.Models.ReportBuilder.ReportMetadata GetReportMetadata(object container, int id);
+        void SaveBudgetsMetadata(object container, Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata reports);
+        Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata GetBudgetsMetadata(object container);
+        void UpdateBudgetMetadata(object container, Talvezo.DotNet.Models.ReportBuilder.ReportMetadata report);
+        void RemoveBudgetMetadata(object container, int id);
+        Talvezo.DotNet.Models.ReportBuilder.ReportMetadata GetBudgetMetadata(object container, int id);
     }
 }

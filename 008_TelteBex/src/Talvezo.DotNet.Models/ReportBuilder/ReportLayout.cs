@@ -24,28 +24,6 @@ namespace Talvezo.DotNet.Models.ReportBuilder
     }
 
     /// <summary>
-    /// A cell's place relative to the report's first cell.
-    /// </summary>
-    public class ReportOffsetAddressModel
-    {
-        public int RowOffset { get; set; }
-        public int ColumnOffset { get; set; }
-
-        public override bool Equals(object obj) =>
-            obj is ReportOffsetAddressModel other && other.RowOffset == RowOffset && other.ColumnOffset == ColumnOffset;
-
-        public override int GetHashCode() => RowOffset * 397 ^ ColumnOffset;
-    }
-
-    /// <summary>
-    /// The cells of a report the user filled in, kept with the report's metadata.
-    /// </summary>
-    public class ReportUsersCellsData
-    {
-        public List<ReportOffsetAddressModel> UserCellsAddresses { get; set; } = new List<ReportOffsetAddressModel>();
-    }
-
-    /// <summary>
     /// A formula reference: the cell RowOffset/ColumnOffset away from a named cell, with "$"
     /// before the column and/or row when anchored.
     /// </summary>
