@@ -14,6 +14,9 @@ namespace DotNetUtils
 
         public static (T item1, MultiParamResultHttp item2) SuccessResult<T>() => (default(T), MultiParamResultHttp.CreateSuccess());
 
+        /// <summary>No value, and a failed outcome carrying the message.</summary>
+        public static (T item1, MultiParamResultHttp item2) FailResult<T>(string message) => (default(T), MultiParamResultHttp.Create(false, message, 0, message));
+
         public static MultiParamResultHttp ToMultiParamResultHttp(this Exception e) => MultiParamResultHttp.Create(false, e?.Message, 0, e?.GetType().Name);
 
         public static MultiParamResultHttp ToMultiParamResultHttp(this IRestResponse response) => new MultiParamResultHttp

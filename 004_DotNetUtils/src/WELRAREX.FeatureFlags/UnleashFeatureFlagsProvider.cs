@@ -4,5 +4,15 @@ namespace WELRAREX.FeatureFlags
     public static class UnleashFeatureFlagsProvider
     {
         public static bool IsEnabled(string flagName, FeatureFlagsContext context) => false;
+
+        /// <summary>The add-in hands its app context at start; with no flag server there is nothing to set up.</summary>
+        public static void Initialize(object appContext)
+        {
+        }
+
+        /// <summary>Drops cached flag values (sign-in changed); nothing is cached here.</summary>
+        public static void InvalidateInstance()
+        {
+        }
     }
 }
