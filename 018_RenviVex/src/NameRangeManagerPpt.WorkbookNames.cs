@@ -27,6 +27,7 @@ namespace RenviVex
         public IEnumerable<Excel.Name> GetWorksheetNamesByRegex(Excel.Workbook workbook, Excel._Worksheet worksheet, string pattern) => Enumerable.Empty<Excel.Name>();
         public List<string> GetNamesRangesFromRange(Excel.Workbook workbook, Excel.Range range, Regex matchingRegex = null) => new List<string>();
         public int GetWorkbookNamesCount(Excel.Workbook workbook) => 0;
+        public bool IsExistsNamedValueContains(Excel.Workbook workbook, Excel._Worksheet worksheet, string substring) => false;
         public bool CleanRefNamesAndPrimeCache(Excel.Workbook workbook, CancellationToken cancellationToken, Action<int, int> onScanProgress, Action<int, int> onDeleteProgress) => true;
     }
 }

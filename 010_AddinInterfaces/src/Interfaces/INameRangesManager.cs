@@ -36,5 +36,6 @@ namespace AddinInterfaces.Interfaces
         bool SyncNameFromWorkbook(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
         int GetWorkbookNamesCount(Microsoft.Office.Interop.Excel.Workbook workbook);
         bool CleanRefNamesAndPrimeCache(Microsoft.Office.Interop.Excel.Workbook workbook, System.Threading.CancellationToken cancellationToken, System.Action<int, int> onScanProgress, System.Action<int, int> onDeleteProgress);
+        bool IsExistsNamedValueContains(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel._Worksheet worksheet, string substring);
     }
 }
