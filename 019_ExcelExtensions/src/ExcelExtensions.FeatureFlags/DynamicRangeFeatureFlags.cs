@@ -12,5 +12,7 @@ namespace ExcelExtensions.FeatureFlags
         public static void Initialize(Func<string, bool> isEnabled) => _isEnabled = isEnabled;
 
         public static bool IsKeepRowsOnFetchFailureEnabled => _isEnabled?.Invoke("dynamic_range_keep_rows_on_fetch_failure") ?? false;
+
+        public static bool IsUnhideBandRowsBeforeSuppressEnabled => _isEnabled?.Invoke("dynamic_range_unhide_band_rows_before_suppress") ?? false;
     }
 }
