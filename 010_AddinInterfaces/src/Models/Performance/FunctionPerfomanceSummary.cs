@@ -10,10 +10,12 @@ namespace AddinInterfaces.Models.Performance
     /// Passed to calculation code to say which aggregate to use and whether the calculation runs
     /// before the server call.
     /// </summary>
-    public class FunctionPerformanceCalculateInfo
+    public class FunctionPerformanceCalculateInfo : WidgetsPerformanceInfo
     {
         public FunctionPerformanceSummaryAggregate Entities { get; set; }
         public bool IsPriorApi { get; set; }
+        /// <summary>Each function's timing is closed (Stop) once its forced recalculation is done.</summary>
+        public bool StopPerformanceAfterForceFunctionCall { get; set; }
     }
 
     public class FunctionPerformanceSummaryAggregate : PerformanceSummaryWithIdsAggregateBase<FunctionPerformanceSummary> {}

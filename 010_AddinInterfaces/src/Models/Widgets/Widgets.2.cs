@@ -501,6 +501,8 @@ namespace AddinInterfaces.Models.Widgets
                 functionInfo?.StartRecalculatePerformance(functionPerformanceInfo.IsPriorApi);
                 widget.ForceFunctionRecals(callContext.RunningApp, retry);
                 functionInfo?.StopRecalculatePerformance(functionPerformanceInfo.IsPriorApi);
+                if (functionPerformanceInfo?.StopPerformanceAfterForceFunctionCall == true)
+                    functionInfo?.Stop();
             }
         }
 
