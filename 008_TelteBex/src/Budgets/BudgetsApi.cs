@@ -7,6 +7,8 @@ using Talvezo.DotNet.Models.ReportBuilder;
 using DotNetUtils;
 using RestSharp;
 using SyncInterfaces.Interfaces;
+using AddinInterfaces.Models.Reports;
+using AddinInterfaces.Models.Budgets;
 
 namespace TelteBex.Budgets
 {

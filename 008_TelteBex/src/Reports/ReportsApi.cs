@@ -7,6 +7,7 @@ using RestSharp;
 using SyncInterfaces.Interfaces;
 using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
+using AddinInterfaces.Models.Reports;
 
 namespace TelteBex.Reports
 {
