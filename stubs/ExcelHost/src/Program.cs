@@ -1,0 +1,284 @@
+// Stand-in for Excel loading the add-in through Excel-DNA: writes the session file pointing at the backend stand-in,
+// builds the stand-in Excel with a saved workbook, calls ValsaNix.AutoOpen, reads RibbonControllerDr's GetCustomUI,
+// calls OnLoad, presses each control id given on the command line, calls each worksheet function given there
+// (=NAME(args)) as Excel would, and prints the workbook's cells.
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using AddinAPI;
+using DotNetUtils;
+using ExcelDna.Integration;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.Excel;
+using TelteBex;
+
+namespace ExcelHost
+{
+    public class Control : IRibbonControl
+    {
+        public string Id { get; set; }
+        public string Tag { get; set; }
+        public object Context { get; set; }
+    }
+
+    public class RibbonUI : IRibbonUI
+    {
+        public void Invalidate() { }
+        public void InvalidateControl(string ControlID) { }
+        public void ActivateTab(string ControlID) { }
+    }
+
+    /// <summary>Excel's part, step by step; the tests start the add-in through these too.</summary>
+    public static class Host
+    {
+        /// <summary>
+        /// The add-in counts a session only while the desktop app (TalveZoSync) runs: unless it does, a process of that
+        /// name is started that only waits (a copy of sleep), and ended by the caller.
+        /// </summary>
+        public static Process StartDesktopApp()
+        {
+            if (Process.GetProcesses().Any(p => p.ProcessName == "TalveZoSync") || Environment.OSVersion.Platform != PlatformID.Unix)
+                return null;
+            var exe = Path.Combine(Path.GetTempPath(), "TalveZoSync");
+            File.Copy("/bin/sleep", exe, true);
+            return Process.Start(new ProcessStartInfo(exe, "3600") { UseShellExecute = false });
+        }
+
+        /// <summary>The desktop app writes these at sign-in; here they point the add-in at the backend stand-in.</summary>
+        public static void WriteSession(string backend)
+        {
+            var session = AddinUtils.GetSessionFilePath();
+            Directory.CreateDirectory(Path.GetDirectoryName(session));
+            File.WriteAllText(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
+            File.WriteAllText(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
+                "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\"}");
+        }
+
+        /// <summary>A saved workbook (its full name keys the add-in's file data): regions in column A, B2 selected.</summary>
+        public static Workbook MakeWorkbook(ApplicationClass app, string name = "Quarterly.xlsx")
+        {
+            var book = app.Workbooks.Add();
+            Worksheet sheet = book.ActiveSheet;
+            sheet.Range["A1"].Value2 = "Region";
+            sheet.Range["B1"].Value2 = "Revenue";
+            sheet.Range["A2"].Value2 = "North";
+            sheet.Range["A3"].Value2 = "South";
+            sheet.Range["A4"].Value2 = "East";
+            sheet.Range["B2"].Select();
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ExcelHost")).FullName;
+            book.SaveAs(Path.Combine(folder, name));
+            return book;
+        }
+
+        /// <summary>Excel-DNA's part: the add-in's AutoOpen, then the ribbon's XML and OnLoad; the open workbook is claimed on the UI thread.</summary>
+        public static RibbonControllerDr Load(ApplicationClass app, out IExcelAddIn addIn, out string ribbonXml)
+        {
+            ExcelDnaUtil.Application = app;
+            addIn = new ValsaNix();
+            addIn.AutoOpen();
+            var ribbon = new RibbonControllerDr();
+            ribbonXml = ribbon.GetCustomUI("Microsoft.Excel.Workbook");
+            ribbon.OnLoad(new RibbonUI());
+            Pump();
+            return ribbon;
+        }
+
+        /// <summary>A control of the ribbon XML with its tag; the window is its context, as in Excel.</summary>
+        public static IRibbonControl Control(ApplicationClass app, string ribbonXml, string id) =>
+            new Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value, Context = app.ActiveWindow };
+
+        /// <summary>A button calls OnRibbonClick, a toggle button OnRibbonCheckboxDo with its new state; then the UI thread is pumped.</summary>
+        public static void Press(RibbonControllerDr ribbon, string ribbonXml, IRibbonControl control)
+        {
+            if (ribbonXml.Contains($"<toggleButton id='{control.Id}'"))
+                ribbon.OnRibbonCheckboxDo(control, !ribbon.OnRibbonCheckBoxGetPressed(control));
+            else
+                ribbon.OnRibbonClick(control);
+            Pump();
+        }
+
+        /// <summary>
+        /// OnRibbonClick is async void, as Office wants: the host pumps the UI thread's messages (where the
+        /// handler's continuations are posted) for PRESS_WAIT_MS, 3000 by default.
+        /// </summary>
+        public static void Pump()
+        {
+            var until = DateTime.Now.AddMilliseconds(int.TryParse(Environment.GetEnvironmentVariable("PRESS_WAIT_MS"), out var ms) ? ms : 3000);
+            while (DateTime.Now < until)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>The worksheet function registered under this name (ExcelFunction's Name, else the method's).</summary>
+        public static MethodInfo Function(string name) => typeof(NewCustomFunctions).GetMethods(BindingFlags.Public | BindingFlags.Static)
+            .FirstOrDefault(m => m.GetCustomAttribute<ExcelFunctionAttribute>() is ExcelFunctionAttribute a && string.Equals(a.Name ?? m.Name, name, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>
+        /// Enters "=NAME(args)" into the cell (the active cell unless "B5=NAME(args)" names one) and calls the function
+        /// as Excel does: the cell is the caller, the arguments are literals, references (their values) or
+        /// nested worksheet functions, converted to the parameters' types.
+        /// </summary>
+        public static object Calculate(ApplicationClass app, string entry)
+        {
+            var at = entry.IndexOf('=');
+            Range cell = at > 0 ? app.Range[entry.Substring(0, at)] : app.ActiveCell;
+            var formula = entry.Substring(at);
+            cell.Formula = formula;
+            XlCall.Caller = new ExcelReference(cell);
+            try { return Evaluate(app, formula.Substring(1)); }
+            finally { XlCall.Caller = null; }
+        }
+
+        private static object Evaluate(ApplicationClass app, string text)
+        {
+            text = text.Trim();
+            if (text.Length == 0) return ExcelMissing.Value;
+            if (text.StartsWith("\"")) return text.Substring(1, text.Length - 2).Replace("\"\"", "\"");
+            if (bool.TryParse(text, out var b)) return b;
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
+            var call = Regex.Match(text, @"^([\w.]+)\((.*)\)$", RegexOptions.Singleline);
+            if (call.Success)
+            {
+                var method = Function(call.Groups[1].Value);
+                if (method == null) return ExcelError.ExcelErrorName;
+                var ps = method.GetParameters();
+                var args = Split(call.Groups[2].Value).Select(a => Evaluate(app, a)).ToList();
+                try
+                {
+                    return method.Invoke(null, ps.Select((p, i) => Coerce(i < args.Count ? args[i] : ExcelMissing.Value, p.ParameterType)).ToArray());
+                }
+                catch (TargetInvocationException ex)
+                {
+                    Console.WriteLine($"  {call.Groups[1].Value} threw {ex.InnerException}");
+                    return ExcelError.ExcelErrorValue;
+                }
+                catch (Exception ex) when (ex is FormatException || ex is InvalidCastException)
+                {
+                    return ExcelError.ExcelErrorValue;
+                }
+            }
+            var found = app.Evaluate(text);
+            if (!(found is Range range)) return ExcelError.ExcelErrorName;
+            if (range.Count == 1) return CellValue(range.Value2);
+            var values = new object[range.Rows.Count, range.Columns.Count];
+            for (int r = 0; r < values.GetLength(0); r++)
+                for (int c = 0; c < values.GetLength(1); c++)
+                    values[r, c] = CellValue(range.Cells[r + 1, c + 1].Value2);
+            return values;
+        }
+
+        private static object CellValue(object value) =>
+            value == null ? ExcelEmpty.Value : CellErrors.Is(value) ? (object)(ExcelError)(short)((int)value + 2146826288) : value;
+
+        /// <summary>What Excel-DNA hands a parameter: objects as they are, a missing or empty argument as the type's blank.</summary>
+        private static object Coerce(object value, Type type)
+        {
+            if (type == typeof(object)) return value;
+            if (value is ExcelMissing || value is ExcelEmpty) return type == typeof(string) ? "" : Activator.CreateInstance(type);
+            if (value is ExcelError) throw new InvalidCastException();
+            return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The arguments of a call: split at the commas outside quotes and parentheses.</summary>
+        private static System.Collections.Generic.List<string> Split(string args)
+        {
+            var parts = new System.Collections.Generic.List<string>();
+            var current = new StringBuilder();
+            int depth = 0;
+            bool quoted = false;
+            foreach (var ch in args)
+            {
+                if (ch == '"') quoted = !quoted;
+                else if (!quoted && ch == '(') depth++;
+                else if (!quoted && ch == ')') depth--;
+                else if (!quoted && depth == 0 && ch == ',') { parts.Add(current.ToString()); current.Clear(); continue; }
+                current.Append(ch);
+            }
+            if (parts.Count > 0 || current.ToString().Trim().Length > 0) parts.Add(current.ToString());
+            return parts;
+        }
+
+        public static string Show(object value) =>
+            value is Array a ? "{" + string.Join("; ", a.Cast<object>().Select(Show)) + "}"
+            : value is ExcelError e ? e.ToString() : Convert.ToString(value, CultureInfo.InvariantCulture);
+    }
+
+    static class Program
+    {
+        /// <summary>
+        /// Usage: ExcelHost [backend base address] (control-id | [cell]=NAME(args)) ...  The address defaults to
+        /// BACKEND_URL; without one the backend stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081.
+        /// </summary>
+        [STAThread]
+        static int Main(string[] args)
+        {
+            LogHelper.InitLogger("ExcelHost", Path.GetTempPath());
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var backend = args.FirstOrDefault(a => a.StartsWith("http")) ?? Environment.GetEnvironmentVariable("BACKEND_URL");
+            Backend.BackendServer server = null;
+            if (backend == null)
+            {
+                server = new Backend.BackendServer(int.TryParse(Environment.GetEnvironmentVariable("BACKEND_PORT"), out var port) ? port : 5081,
+                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+                server.Start();
+                backend = server.BaseAddress;
+            }
+            var desktopApp = Host.StartDesktopApp();
+            Host.WriteSession(backend);
+            Console.WriteLine($"backend: {backend}");
+
+            var app = new ApplicationClass();
+            var book = Host.MakeWorkbook(app);
+            var ribbon = Host.Load(app, out var addIn, out var xml);
+            Console.WriteLine($"ribbon XML: {xml.Length} chars");
+
+            foreach (var arg in args.Where(a => !a.StartsWith("http")))
+            {
+                if (arg.Contains("="))
+                {
+                    // Excel calls the function again once the add-in has its data and recalculates.
+                    var first = Host.Calculate(app, arg);
+                    Host.Pump();
+                    Console.WriteLine($"calc {arg}: {Host.Show(first)}, then {Host.Show(Host.Calculate(app, arg))}");
+                    continue;
+                }
+                var control = Host.Control(app, xml, arg);
+                Console.WriteLine($"press {arg}: label '{ribbon.OnRibbonGetLabel(control)}', enabled {ribbon.OnRibbonEnabled(control)}");
+                Host.Press(ribbon, xml, control);
+            }
+
+            Print(book);
+            Array custom = new object[0];
+            ribbon.OnBeginShutdown(ref custom);
+            addIn.AutoClose();
+            server?.Dispose();
+            desktopApp?.Kill();
+            return 0;
+        }
+
+        static void Print(Workbook book)
+        {
+            Console.WriteLine($"workbook {book.FullName}");
+            foreach (Worksheet sheet in book.Worksheets)
+            {
+                Console.WriteLine($"  sheet {sheet.Name}");
+                foreach (Range cell in sheet.UsedRange.Cells)
+                {
+                    if ((bool)cell.HasFormula || cell.Value2 != null)
+                        Console.WriteLine($"    {cell.get_Address(false, false)} {((bool)cell.HasFormula ? cell.Formula : Host.Show(cell.Value2))}");
+                }
+            }
+            foreach (Name name in book.Names)
+                Console.WriteLine($"  name {name.Name} = {name.RefersTo}");
+        }
+    }
+}
