@@ -143,7 +143,7 @@ namespace AddinMenu.MenuHandlers
             catch (Exception ex)
             {
                 // Errors are logged and shown, and the tooltip falls back to empty.
-                ExceptionUtils.LogExceptionError(ex, "GetToolTip", showMessageAllways: true);                
+                ExceptionUtils.LogExceptionError(ex, "GetToolTip");                
             }
             return string.Empty;
         }
@@ -192,7 +192,7 @@ namespace AddinMenu.MenuHandlers
             }
             catch (Exception ex)
             {
-                ExceptionUtils.LogExceptionError(ex, "ConnectFileExcel", showMessageAllways: true);                
+                ExceptionUtils.LogExceptionError(ex, "ConnectFileExcel");                
             }
             finally
             {

@@ -1,7 +1,7 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers.Reports;
 using AddinInterfaces.Models.Widgets;
-using static AddinMenu.MenuHandlers.WidgetSelector;
+using WidgetViewer;
 
 namespace AddinMenu.MenuHandlers
 {

@@ -245,7 +245,7 @@ namespace Talvezo.DotNet.WinUtils
         /// With null validReturnCodes only exit code 0 counts as success. When wait is false, the
         /// result is true as soon as the process starts.
         /// </summary>
-        public static bool RunProcess(string path, string cmdLine, bool showWnd, bool wait, string workingDir = null, int[] validReturnCodes = null, bool createNoWindow = false)
+        public static bool RunProcess(string path, string cmdLine, bool showWnd = true, bool wait = false, string workingDir = null, int[] validReturnCodes = null, bool createNoWindow = false)
         {
             var retCode = ProcessUtils.RunProcessAndGetExitCode(path, cmdLine, showWnd, wait, workingDir, shellExec: createNoWindow);
             if (validReturnCodes == null) return retCode == 0;

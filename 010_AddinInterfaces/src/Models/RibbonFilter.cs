@@ -235,7 +235,7 @@ namespace AddinInterfaces.Models
         }
 
 
-        public RibbonGlobalFilter([NotNull] FilterValues filterValues, [CanBeNull] string customName, int? customOrder) : base(filterValues, customName, customOrder)
+        public RibbonGlobalFilter([NotNull] FilterValues filterValues, [CanBeNull] string customName = null, int? customOrder = null) : base(filterValues, customName, customOrder)
         {
 
         }

@@ -41,9 +41,19 @@ namespace SyncInterfaces.Models
         [DataMember(Name = "tags_config")]
         public TagConfs tags_config { get; set; }
 
-        /// <summary>The document's dimension tags (type "dimension"), in their order.</summary>
-        public System.Collections.Generic.List<TagConf> get_dimension_tags
-            => tags_config == null ? new System.Collections.Generic.List<TagConf>()
-                : System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(tags_config, c => c != null && string.Equals(c.type, "dimension", System.StringComparison.OrdinalIgnoreCase)));
+        /// <summary>The document's dimension tags with their values, in their order.</summary>
+        [DataMember(Name = "dimension_tags")]
+        public System.Collections.Generic.List<DimensionTag> get_dimension_tags { get; set; } = new System.Collections.Generic.List<DimensionTag>();
+    }
+
+    /// <summary>A dimension tag of a document: its name and the value the document holds for it.</summary>
+    [DataContract]
+    public class DimensionTag
+    {
+        [DataMember(Name = "name")]
+        public string name { get; set; }
+
+        [DataMember(Name = "value")]
+        public string value { get; set; }
     }
 }
