@@ -1,12 +1,10 @@
 using AddinAPI;
 using AddinAPI.CommonTasks;
-using AddinAPI.Interfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.Properties;
 using DotNetUtils;
 using ExcelExtensions;
-using UIUtils;
 
 namespace AddinMenu.MenuHandlers.Analysis
 {
