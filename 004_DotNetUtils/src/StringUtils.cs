@@ -456,6 +456,11 @@ namespace DotNetUtils
                 .Append(e);
         }
 
+        /// <summary>
+        /// A name-like id made from the text's hash: the same text gives the same id.
+        /// </summary>
+        public static string NewUniqueNameHashcodeBased(this string s) => "n" + ((uint)(s ?? "").GetHashCode()).ToString("x8");
+
         public static string AddQuotes(this string s)
         {
             if (s == null)
@@ -663,5 +668,10 @@ namespace DotNetUtils
         {
             return s.Substring(first, last - first + 1);
         }
+
+        /// <summary>
+        /// The text with its double quotes removed.
+        /// </summary>
+        public static string ClearQuotes(this string s) => s?.Replace("\"", string.Empty);
 }
 }

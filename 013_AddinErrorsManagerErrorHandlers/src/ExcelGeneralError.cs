@@ -2,8 +2,9 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Refresh;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System;
+using Talvezo.DotNet.WinUtils;
 using System.Threading.Tasks;
 
 namespace AddinErrorsManager.ErrorHandlers
@@ -61,7 +62,7 @@ namespace AddinErrorsManager.ErrorHandlers
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(ex, "ExcelGeneralError");
+                DotNetUtils.ExceptionUtils.LogExceptionError(ex, "ExcelGeneralError");
             }
             return true;
         }

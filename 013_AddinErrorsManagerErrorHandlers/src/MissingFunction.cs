@@ -1,15 +1,10 @@
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Widgets;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
-using AddinInterfaces.ModelsLogic.Widgets;
-using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Infra.Constants;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;

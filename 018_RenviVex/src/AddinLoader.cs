@@ -134,7 +134,7 @@ namespace RenviVex
                     // The running-app context is built from the same presentation and path that
                     // were used to fetch the server data.
                     context.RunningApp = AddinManager.CurrentContext(Pres, Pres.FullName);
-                    await dataProvider.HandleDocumentOpen(context, new AnalyticsDataPowerPoint(AnalyticsConstants.FILE_OPEN));
+                    await dataProvider.HandleDocumentOpen(context, new AnalyticsDataPowerPoint(AnalyticsConstants.FILE_OPEN, context));
                     
                 }
             }
@@ -338,7 +338,7 @@ namespace RenviVex
             // AppContext and its request settings must exist before the manager is constructed,
             // because the manager is handed this context.
             AddinUtils.AppContext = new AddinContext();            
-            AddinUtils.AppContext.RequestSettings = new Talvezo.DotNet.Utils.RestSharp.RestRequestSettings
+            AddinUtils.AppContext.RequestSettings = new DotNetUtils.RestRequestSettings
             {
                 AllowRestRequestCompression = false,
                 RestRequestTraceFormat = "msppt-{0}"

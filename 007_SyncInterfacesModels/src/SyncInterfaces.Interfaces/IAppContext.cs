@@ -22,8 +22,8 @@ namespace SyncInterfaces.Interfaces {
         void ShutDown();
         string PipeName { get; }
         string CacheDir { get; }
-        string DrIniFile { get; }
         string AppStoragePath { get; }
+        string DrIniFile { get; }
         /// <summary>The folder, under AppStoragePath, that keeps the copies of files saved under another name.</summary>
         string SavedAsFolderName { get; }
         string MachineKey { get; }

@@ -20,6 +20,23 @@ namespace AddinInterfaces.Interfaces
         public static string PP_REPORT_FILTER = "pp_report_data_filter";
         public static string PP_REPORT_FILTER_LIST_ONLY = "pp_report_filter_list_only";
         public static string PP_INSERT_LOGO = "pp_insert_logo";
+        public static string PP_ADD_NEW_GLOBAL_FILTER = "pp_add_new_global_filter";
+        public static string PP_DATE_PICKER_OPEN_CONNECT = "pp_date_picker_open_connect";
+        public static string PP_GLOBAL_FILTERS_OPEN_CONNECT = "pp_global_filters_open_connect";
+        public static string PP_HELP = "pp_help";
+        public static string PP_HELP_CONNECT = "pp_help_connect";
+        public static string PP_IMPORT_WIDGET = "pp_import_widget";
+        public static string PP_IMPORT_WIDGET_CONNECT = "pp_import_widget_connect";
+        public static string PP_LIVE_CONNECT = "pp_live_connect";
+        public static string PP_OPEN_GLOBAL_FILTERS_MANAGEMENT = "pp_open_global_filters_management";
+        public static string PP_REFRESH_ALL_CONNECT = "pp_refresh_all_connect";
+        public static string PP_REFRESH_ALL_SLIDE_INSIGHTS_TEXT = "pp_refresh_all_slide_insights_text";
+        public static string PP_REFRESH_ALL_SLIDE_INSIGHTS_TEXT_CONNECT = "pp_refresh_all_slide_insights_text_connect";
+        public static string PP_REFRESH_INSIGHTS_TEXT = "pp_refresh_insights_text";
+        public static string PP_REFRESH_SLIDE_CONNECT = "pp_refresh_slide_connect";
+        public static string PP_REFRESH_SLIDE_INSIGHTS_TEXT = "pp_refresh_slide_insights_text";
+        public static string PP_REFRESH_SLIDE_INSIGHTS_TEXT_CONNECT = "pp_refresh_slide_insights_text_connect";
+        public static string PP_REMOVE_GLOBAL_FILTER = "pp_remove_global_filter";
 
         /// <summary>
         /// Spreadsheet add-in actions.
@@ -70,6 +87,7 @@ namespace AddinInterfaces.Interfaces
         public static string DYNAMIC_RANGE_DATA_LOAD = "dynamic_range_data_load";
         public static string DYNAMIC_RANGE_SCHEMA_UPDATE = "dynamic_range_schema_update";
         public static string DYNAMIC_RANGE_RECOVER = "dynamic_range_recover";
+        public static string DYNAMIC_RANGE_CLONE_SCHEMA = "dynamic_range_clone_schema";
 
 
         /// <summary>
@@ -139,6 +157,10 @@ namespace AddinInterfaces.Interfaces
 
         public static string COM_SURFACE = "office_com";
         public static string COM_ADDIN_SOURCE = "com_addin";
+        public static string COM_JS_WINDOWS_CONFLICT = "com_js_windows_conflict";
+        public static string COM_JS_WINDOWS_FILE_COMPATIBILITY = "com_js_windows_file_compatibility";
+        public static string COM_JS_MIGRATION_INVITE_SHOWN = "com_js_migration_invite_shown";
+        public static string COM_JS_MIGRATION_INVITE_NO_REPLY = "com_js_migration_invite_no_reply";
 
         /// <summary>
         /// These values hold spaces and a hyphen, and they reach the link without escaping when
@@ -208,6 +230,8 @@ namespace AddinInterfaces.Interfaces
         public static string SYNC_OBJECTS_RIBBON_FOUND_ITEMS = "sync_objects_ribbon_found_items";
         public static string SYNC_OBJECTS_RUN_REMOVE = "sync_objects_run_remove";
         public static string SYNC_OBJECTS_RUN_REPAIR = "sync_objects_run_repair";
+        public static string SYNC_OBJECTS_REPAIR_FOR_OBJECT = "sync_objects_repair_for_object_";
+        public static string SYNC_OBJECTS_REMOVE_FOR_OBJECT = "sync_objects_remove_for_object_";
         public static string SYNC_OPEN = "sync_open";
         public static string UPGRADE_VERSION_CONNECT = "upgrade_version_connect";
 

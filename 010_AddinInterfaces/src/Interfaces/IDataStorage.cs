@@ -135,6 +135,10 @@ namespace AddinInterfaces.Interfaces
         void SetPublishCompressImages(object container,  bool compressImages);
 
         bool IsShowErrorsPaneOnRefresh(object wb);
+        bool IsEnableDynamicRangeRefresh(object wb);
+        void SetEnableDynamicRangeRefresh(object container, bool update);
+        string GetSavingPlatform(object wb);
+        void SetReportingCurrency(object wb, string currencyCode);
 
         bool IsEnableDynamicRangeAutoUpdate(object wb);
 
@@ -159,5 +163,15 @@ namespace AddinInterfaces.Interfaces
         void UpdateDynamicRange(object container, DynamicRangeStorage storage);
 
        DynamicRangeStorage GetDynamicRange( object container, int schemaId);
+        System.Collections.Generic.List<string> LoadUnusedFunctionKeys(object wb);
+        bool SaveUnusedFunctionKeys(object wb, System.Collections.Generic.IEnumerable<string> keys);
+        bool IsDynamicRangeForecastMode(object wb);
+        void SetDynamicRangeForecastMode(object container, bool update);
+        void SetSavingPlatform(object wb, string savingPlatform);
+        bool IsHighlightDrObjects(object wb);
+        void UpdatePublishItemsMetadata(object container, Talvezo.DotNet.Models.PublishItems.PublishItemsMetadata metadata);
+        Talvezo.DotNet.Models.PublishItems.PublishItemsMetadata GetPublishItemsMetadata(object container);
+        void UpdatePublishFormatSnapshots(object container, PublishItemFormatSnapshots snapshots);
+        PublishItemFormatSnapshots GetPublishFormatSnapshots(object container);
     }
 }

@@ -28,9 +28,15 @@ namespace AddinInterfaces.Interfaces
         ManagedFileServerData RenameServerData(string oldFileName, string newFileName);
         Task<bool> HandleDocumentOpen(ICallContext context, AnalyticsData analytics = null);
         Task<bool> RefreshSchemasAndData(ICallContext context, AnalyticsData analytics = null);
+        bool DoesFileNeedRefresh(ICallContext c);
+        bool IsFullRefreshNeeded(ICallContext context);
+        string GetFileRefreshReason(ICallContext c);
         Task<bool> GetFunctionPartialData(ICallContext context, Widget widget, FunctionDataQueries queries,
             AnalyticsData analyticsData, IList<Excel.Range> cellsToRecalc = null);
         Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, bool newFormula, bool newTable);
+        Task<bool> RefreshObject(ICallContext context, object o, AnalyticsData analytics = null);
+        ManagedFileServerData GetOrCreateActiveFileServerData();
+        Task<bool> ConnectToServerFromUI(ICallContext context);
         SyncInterfaces.Interfaces.IAppContext AppContext { get; }
         SyncInterfaces.Models.ConfigSettings ConfigSettings { get; }
         IFunctionsAPI FunctionsAPI { get; }

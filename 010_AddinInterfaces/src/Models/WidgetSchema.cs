@@ -26,6 +26,10 @@ namespace AddinInterfaces.Models
         /// </summary>
         public static int DR_ADDIN_FIELD_ID = int.MaxValue - 1;
 
+        /// <summary>A metric's value field: the column its drill-down values are read from.</summary>
+        [DataMember(Name = "value_field_id")]
+        public int? MetricValueFieldId { get; set; }
+
         public WidgetSchema()
         {
             Fields = new AxisDictionary();
@@ -130,7 +134,17 @@ namespace AddinInterfaces.Models
         public List<string> MetricDimensions { get; set; }
 
         /// <summary>The template a metric reads its data from.</summary>
-        public int? MetricSourceTemplateId => TemplateId;
+        public int? MetricSourceTemplateId { get => TemplateId; set => TemplateId = value; }
+
+        [DataMember(Name = "metric_kind")]
+        public string MetricKind { get; set; }
+
+        /// <summary>The version of the metric's data the server last delivered; it only moves forward.</summary>
+        [DataMember(Name = "data_version")]
+        public long? MetricDataVersion { get; set; }
+
+        [DataMember(Name = "updated_at")]
+        public string MetricUpdatedAt { get; set; }
 
         /// <summary>
         /// Cols and Rows may be null; a null axis counts as zero.
