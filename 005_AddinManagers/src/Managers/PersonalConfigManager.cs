@@ -161,7 +161,7 @@ public class PersonalConfigManager : IPersonalConfigManager
         var restRequest = new RestRequestEx(_appContext.Urls.PersonalConfiguration, RestSharp.Method.PUT, requestSettings);
         var personalConfiguration = new PersonalConfiguration { Storage = new Dictionary<string, string> { [key] = value } };
         // Only the changed key is sent, not the whole cached storage.
-        restRequest.AddParameter(GeneralUtils.APPLICATION_JSON, JsonUtils.Serialize(personalConfiguration, true, false, false),
+        restRequest.AddParameter(Utils.APPLICATION_JSON, JsonUtils.Serialize(personalConfiguration, true, false, false),
             RestSharp.ParameterType.RequestBody);
         var response = _appContext.RestClient.Execute(restRequest);
 

@@ -16,6 +16,8 @@ namespace AddinInterfaces.Interfaces
 
         Task<WidgetExternalInfo> GetFiltersExternalInfo(ElectronModel data, CancellationToken ct);
 
+        Task<WidgetExternalInfo> OpenAgentAnnouncement(AgentAnnouncementModel data, CancellationToken ct);
+
         /// <summary>
         /// Not awaited: it returns void and takes no cancellation token.
         /// </summary>

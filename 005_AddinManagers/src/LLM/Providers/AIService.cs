@@ -237,7 +237,7 @@ namespace AddinManagers.LLM.Providers
         private string SetTraceHeader(string reuseTraceId = null)
         {
             _httpClient.DefaultRequestHeaders.Remove("X-Trace-id");
-            string traceId = reuseTraceId ?? Talvezo.DotNet.Utils.GeneralUtils.BuildTraceId(_appContext?.RequestSettings.RestRequestTraceFormat);
+            string traceId = reuseTraceId ?? (_appContext?.RequestSettings ?? new RestRequestSettings()).NewTraceId();
             if (traceId != null)
             {
                 _httpClient.DefaultRequestHeaders.TryAddWithoutValidation("X-Trace-id", traceId);
