@@ -1,6 +1,5 @@
 using AddinAPI;
 using AddinManagers;
-using Talvezo.DotNet.Models.Http;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using System;
@@ -8,11 +7,8 @@ using System.Threading.Tasks;
 using System.IO;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using SyncInterfaces.Enums;
-using static Talvezo.DotNet.Utils.Constants.Constants;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
-using AddinInterfaces.Enums;
 
 namespace AddinMenu.MenuHandlers
 {
@@ -22,6 +18,24 @@ namespace AddinMenu.MenuHandlers
     /// </summary>
     public abstract class DownloadDocumentBase : MenuHandlerBase
     {
+        /// <summary>
+        /// Saves the open workbook under path (it then stands there), leaving its old file free
+        /// to be replaced; false, logged, when the save fails.
+        /// </summary>
+        protected bool TrySaveAs(ICallContext context, string path)
+        {
+            try
+            {
+                ExcelExtensions.AppExtensions.AsWorkbook(context.RunningApp.Document).SaveAs(path);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ExceptionUtils.LogExceptionError(ex, nameof(TrySaveAs));
+                return false;
+            }
+        }
+
         protected async Task<bool> DoDownloadWithVersion(ICallContext context, int documentId, int versionId, bool overrideCurrent = true)
         {
             try

@@ -878,7 +878,12 @@ Synchronize
         /// " (n)" variant. The check and any later create are separate steps, so another process
         /// can take the name in between.
         /// </summary>
-        public static string NextAvailableFilename(string path)
+        public static string NextAvailableFileInTemp(string name, string extension)
+        {
+            return NextAvailableFilename(Path.Combine(Path.GetTempPath(), name + extension));
+        }
+
+        public static string NextAvailableFilename(this string path)
         {
             // Short-cut if already available
             if (!File.Exists(path))
@@ -935,5 +940,21 @@ Synchronize
         /// </summary>
         private static readonly string numberPattern = " ({0})";
         #endregion
+
+        /// <summary>
+        /// The directory path unchanged if nothing stands there; otherwise the first free " (n)" variant.
+        /// </summary>
+        public static string NextAvailableDirectoryName(string path)
+        {
+            if (!Directory.Exists(path) && !File.Exists(path))
+                return path;
+            var trimmed = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            for (int i = 1; ; i++)
+            {
+                var candidate = trimmed + string.Format(numberPattern, i);
+                if (!Directory.Exists(candidate) && !File.Exists(candidate))
+                    return candidate;
+            }
+        }
     }
 }

@@ -6,8 +6,7 @@ using AddinMenu.MenuHandlers.Reports;
 using System.Threading.Tasks;
 using Microsoft.Office.Interop.Excel;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using AddinMenu.MenuHandlers;
 using AddinAPI.CommonTasks;
 
@@ -76,7 +75,7 @@ namespace AddinExcelMenu.MenuHandlers
                     // current widgets to use.
                     var task = new DrillDownAIExplainTask(Ctrl.WP, Ctrl.GraphicHighlight, Ctrl.Functions, Ctrl.AddinTasks, Ctrl.NameRangesManager, currentWidgets =>
                         {
-                            return GetWidgetFromDialog(context, currentWidgets);
+                            return GetWidgetFromDialog(context, currentWidgets, false);
                         })
                     {
                         // Limits the explanation to functions inside the trimmed selection instead

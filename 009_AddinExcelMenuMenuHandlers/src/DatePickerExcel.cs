@@ -8,12 +8,10 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinMenu.MenuHandlers;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
-using Talvezo.DotNet.Models;
 
 namespace AddinExcelMenu.MenuHandlers
 {

@@ -1,12 +1,11 @@
 using AddinInterfaces.Interfaces;
 using AddinAPI;
 using System.Threading.Tasks;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using System.Drawing;
 using Talvezo.DotNet.WinUtils;
 using AddinInterfaces.Models;
 using System;
-using Talvezo.DotNet.Utils;
 
 namespace AddinExcelMenu.MenuHandlers
 {
@@ -28,17 +27,17 @@ namespace AddinExcelMenu.MenuHandlers
                 // ConfigureAwait(false) may resume off the UI thread; the following await returns
                 // to the UI context before workbook work.
                 await Ctrl.UI.BeginOperation(true, true, context.Cts, Ctrl.RM.GetString("RefreshData"), false, context).ConfigureAwait(false);
-                _ = await Ctrl.UI.SynchronizationContext;
+                await Ctrl.UI.SynchronizationContext;
                 AnalyticsDataExcel analyticsData = new AnalyticsDataExcel(AnalyticsConstants.REPORT_REFRESH_DATA, context);
                 // Analytics is sent before the refresh and the same data is passed into it.
                 Ctrl.API.SendTrackAnalytics(analyticsData, context.Cts.Token);
-                await Ctrl.FunctionsData.RefreshData(context, forceCalculate: true, addEventToHistory: true, analyticsData);
+                await Ctrl.FunctionsData.RefreshData(context, true, true, analyticsData);
             }
             catch (Exception e)
             {
                 // The exception is logged once by LogExceptionError, so the alert is told not to
                 // log it again.
-                Ctrl.Alerts.ErrorMessage(e.LogExceptionError("RefreshFunctionsData"), logError: false);
+                Ctrl.Alerts.ErrorMessage(e.LogExceptionError("RefreshFunctionsData"), false);
             }
             finally
             {

@@ -7,8 +7,7 @@ using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using ExcelExtensions;
-using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 
 namespace AddinExcelMenu.MenuHandlers
@@ -46,8 +45,8 @@ namespace AddinExcelMenu.MenuHandlers
                 // ConfigureAwait(false) may resume off the UI thread, which is why the next line
                 // switches back before touching document or analytics state.
                 await Ctrl.UI
-                    .BeginOperation(showProgress: true, canCancel: true, context.Cts,
-                        operationName: Ctrl.RM.GetString("RefreshTables"), false, context)
+                    .BeginOperation(true, true, context.Cts,
+                        Ctrl.RM.GetString("RefreshTables"), false, context)
                     .ConfigureAwait(false);
 
                 await Ctrl.UI.SynchronizationContext; // continue on UI thread
@@ -55,7 +54,7 @@ namespace AddinExcelMenu.MenuHandlers
                 Ctrl.API.SendTrackAnalytics(eventData, context.Cts.Token);
                 // The same eventData instance is passed to the refresh after being sent, so
                 // tracking and refresh share one context.
-                await Ctrl.TablesData.RefreshData(context, userTriggered: true, glideFilterWasChanged: true, eventData)
+                await Ctrl.TablesData.RefreshData(context, true, true, eventData)
                     .ConfigureAwait(false);
             }
             catch (Exception e)

@@ -2,6 +2,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using System;
+using Talvezo.DotNet.WinUtils;
 using System.Threading.Tasks;
 
 namespace AddinErrorsManager.ErrorHandlers
@@ -31,7 +32,7 @@ namespace AddinErrorsManager.ErrorHandlers
             }
             catch (Exception ex)
             {
-                Talvezo.DotNet.Utils.ExceptionUtils.LogExceptionError(ex, "FilterError");
+                DotNetUtils.ExceptionUtils.LogExceptionError(ex, "FilterError");
             }
             return true;
         }

@@ -1,7 +1,7 @@
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
-using Talvezo.DotNet.WinUtils.Grid;
+using DotNetUtils.Grid;
 using System;
 using System.Linq;
 using System.Windows.Forms;
@@ -97,7 +97,7 @@ namespace AddinMenu
             }
             catch (Exception ex)
             {
-                ExceptionUtils.LogExceptionError(ex, "LoadRows error", logger: null, willThrowException: true);
+                ExceptionUtils.LogExceptionError(ex, "LoadRows error");
             }
         }
 

@@ -1,7 +1,7 @@
 using AddinExcelMenu.AddinForms.DynamicRanges.Recovery;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.DynamicRanges;
-using Talvezo.DotNet.Utils.Logging;
+using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
 using System.Threading.Tasks;
@@ -14,6 +14,8 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
     /// </summary>
     public abstract class DynamicRangesViewAddBase : DynamicRangesViewBase
     {
+        protected abstract Microsoft.Office.Interop.Excel.Range GetRange(ICallContext context);
+
         public override async Task Do(ICallContext context)
         {
             if (IsRunningOrLoading(context))

@@ -20,6 +20,23 @@ namespace AddinInterfaces.Interfaces
         public static string PP_REPORT_FILTER = "pp_report_data_filter";
         public static string PP_REPORT_FILTER_LIST_ONLY = "pp_report_filter_list_only";
         public static string PP_INSERT_LOGO = "pp_insert_logo";
+        public static string PP_ADD_NEW_GLOBAL_FILTER = "pp_add_new_global_filter";
+        public static string PP_DATE_PICKER_OPEN_CONNECT = "pp_date_picker_open_connect";
+        public static string PP_GLOBAL_FILTERS_OPEN_CONNECT = "pp_global_filters_open_connect";
+        public static string PP_HELP = "pp_help";
+        public static string PP_HELP_CONNECT = "pp_help_connect";
+        public static string PP_IMPORT_WIDGET = "pp_import_widget";
+        public static string PP_IMPORT_WIDGET_CONNECT = "pp_import_widget_connect";
+        public static string PP_LIVE_CONNECT = "pp_live_connect";
+        public static string PP_OPEN_GLOBAL_FILTERS_MANAGEMENT = "pp_open_global_filters_management";
+        public static string PP_REFRESH_ALL_CONNECT = "pp_refresh_all_connect";
+        public static string PP_REFRESH_ALL_SLIDE_INSIGHTS_TEXT = "pp_refresh_all_slide_insights_text";
+        public static string PP_REFRESH_ALL_SLIDE_INSIGHTS_TEXT_CONNECT = "pp_refresh_all_slide_insights_text_connect";
+        public static string PP_REFRESH_INSIGHTS_TEXT = "pp_refresh_insights_text";
+        public static string PP_REFRESH_SLIDE_CONNECT = "pp_refresh_slide_connect";
+        public static string PP_REFRESH_SLIDE_INSIGHTS_TEXT = "pp_refresh_slide_insights_text";
+        public static string PP_REFRESH_SLIDE_INSIGHTS_TEXT_CONNECT = "pp_refresh_slide_insights_text_connect";
+        public static string PP_REMOVE_GLOBAL_FILTER = "pp_remove_global_filter";
 
         /// <summary>
         /// Spreadsheet add-in actions.
@@ -70,6 +87,7 @@ namespace AddinInterfaces.Interfaces
         public static string DYNAMIC_RANGE_DATA_LOAD = "dynamic_range_data_load";
         public static string DYNAMIC_RANGE_SCHEMA_UPDATE = "dynamic_range_schema_update";
         public static string DYNAMIC_RANGE_RECOVER = "dynamic_range_recover";
+        public static string DYNAMIC_RANGE_CLONE_SCHEMA = "dynamic_range_clone_schema";
 
 
         /// <summary>
@@ -139,6 +157,10 @@ namespace AddinInterfaces.Interfaces
 
         public static string COM_SURFACE = "office_com";
         public static string COM_ADDIN_SOURCE = "com_addin";
+        public static string COM_JS_WINDOWS_CONFLICT = "com_js_windows_conflict";
+        public static string COM_JS_WINDOWS_FILE_COMPATIBILITY = "com_js_windows_file_compatibility";
+        public static string COM_JS_MIGRATION_INVITE_SHOWN = "com_js_migration_invite_shown";
+        public static string COM_JS_MIGRATION_INVITE_NO_REPLY = "com_js_migration_invite_no_reply";
 
         /// <summary>
         /// These values hold spaces and a hyphen, and they reach the link without escaping when
@@ -168,5 +190,50 @@ namespace AddinInterfaces.Interfaces
         /// Its wording differs from the constant name, and that wording is what gets recorded.
         /// </summary>
         public static string EXCEL_RIGHT_PANE_DRILL_DOWN_PIVOT = "Right pane - Pivot was made";
+
+        /// <summary>
+        /// Menu actions of the shared menu handlers (AddinMenu).
+        /// </summary>
+        public static string ADD_NEW_GLOBAL_FILTER = "add_new_global_filter";
+        public static string ADD_NEW_LIST = "add_new_list";
+        public static string ADD_NEW_TABLE_FILTER = "add_new_table_filter";
+        public static string ADD_NEW_UNIFIED_FILTER = "add_new_unified_filter";
+        public static string ADD_NEW_UNIFIED_FILTER_WITHOUT_TEXT = "add_new_unified_filter_without_text";
+        public static string BUDGET_BUILDER_ADD = "budget_builder_add";
+        public static string BUDGET_BUILDER_OPEN = "budget_builder_open";
+        public static string BUDGET_BUILDER_REMOVE = "budget_builder_remove";
+        public static string COMPARATIVE_ANALYSIS = "comparative_analysis";
+        public static string FIND_UNSUPPORTED_FUNCTIONS = "find_unsupported_functions";
+        public static string GET_DATA_OPEN = "get_data_open";
+        public static string GIFT_OPEN = "gift_open";
+        public static string HIGLIGHT_OBJECTS_RIBBON = "higlight_objects_ribbon";
+        public static string MESSAGE_OCCUPIED_CELL = "message_occupied_cell";
+        public static string OPEN_BUDGET_BUILDER_DYNAMIC_SETTINGS = "open_budget_builder_dynamic_settings";
+        public static string OPEN_LOOKUPS_CONNECT = "open_lookups_connect";
+        public static string PP_ACCOUNT_LOG_OUT_OPEN = "pp_account_log_out_open";
+        public static string PP_ACCOUNT_LOG_OUT_OPEN_CONNECT = "pp_account_log_out_open_connect";
+        public static string REMOVE_UNIFIED_FILTER = "remove_unified_filter";
+        public static string REORDER_UNIFIED_FILTER = "reorder_unified_filter";
+        public static string REPORT_BUILDER_ADD = "report_builder_add";
+        public static string REPORT_BUILDER_REMOVE = "report_builder_remove";
+        public static string SPLIT_FILE_KEEP_FORMULAS_KEEP_DYNAMIC_RANGE = "split_file_keep_formulas_keep_dynamic_range";
+        public static string SPLIT_FILE_KEEP_FORMULAS_REMOVE_DYNAMIC_RANGE = "split_file_keep_formulas_remove_dynamic_range";
+        public static string SPLIT_FILE_VALUES_ONLY_KEEP_DYNAMIC_RANGE = "split_file_values_only_keep_dynamic_range";
+        public static string SPLIT_FILE_VALUES_ONLY_REMOVE_DYNAMIC_RANGE = "split_file_values_only_remove_dynamic_range";
+        public static string SUBMIT_ADD_PUBLISH_CONNECT = "submit_add_publish_connect";
+        public static string SUBMIT_CREATE_NEW_EMBEDDED_ITEM_CONNECT = "submit_create_new_embedded_item_connect";
+        public static string SWITCH_ADDIN_TO_CASH = "switch_addin_to_cash";
+        public static string SWITCH_ADDIN_TO_CONNECT = "switch_addin_to_connect";
+        public static string SWITCH_ADDIN_TO_FPNA = "switch_addin_to_fpna";
+        public static string SYNC_OBJECTS_COPY_SHEET_FOUND_ITEMS = "sync_objects_copy_sheet_found_items";
+        public static string SYNC_OBJECTS_RIBBON = "sync_objects_ribbon";
+        public static string SYNC_OBJECTS_RIBBON_FOUND_ITEMS = "sync_objects_ribbon_found_items";
+        public static string SYNC_OBJECTS_RUN_REMOVE = "sync_objects_run_remove";
+        public static string SYNC_OBJECTS_RUN_REPAIR = "sync_objects_run_repair";
+        public static string SYNC_OBJECTS_REPAIR_FOR_OBJECT = "sync_objects_repair_for_object_";
+        public static string SYNC_OBJECTS_REMOVE_FOR_OBJECT = "sync_objects_remove_for_object_";
+        public static string SYNC_OPEN = "sync_open";
+        public static string UPGRADE_VERSION_CONNECT = "upgrade_version_connect";
+
     }
 }

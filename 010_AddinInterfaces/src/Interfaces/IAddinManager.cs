@@ -10,6 +10,8 @@ namespace AddinInterfaces.Interfaces
     public interface IAddinManager
     {
         LatestRelease LatestRelease { get; set; }
+        bool IsLoggedIn();
+        IPersonalConfigManager PersonalConfigManager { get; }
 
         /// <summary>
         /// Service members are settable so a host can assign or replace each implementation.

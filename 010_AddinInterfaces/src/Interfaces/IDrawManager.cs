@@ -1,6 +1,7 @@
 using AddinInterfaces.Draw;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
+using AddinInterfaces.Models.ForecastModule;
 using AddinInterfaces.Models.Widgets;
 using ExcelExtensions;
 using System.Collections.Generic;
@@ -32,6 +33,12 @@ namespace AddinInterfaces.Interfaces
 
         DynamicRangeData GetExistingDynamicRangeData(ICallContext context, int id);
 
+        bool GetDynamicRangeInfo(ICallContext context, int id, ref SelectedRange listRange, ref SelectedRange formulaRange);
+
+        ForecastModuleSchema GetForecastModuleInfo(ICallContext context, int dynamicRangeId);
+
+        void UpdateForecastModuleNameRanges(ICallContext context, DynamicRangeSchema drSchema, Microsoft.Office.Interop.Excel.Range formulaRange);
+
         void RedrawPublishedItems(ICallContext context);
 
         PublishItems GetPublishItems(ICallContext context);
@@ -44,5 +51,11 @@ namespace AddinInterfaces.Interfaces
         bool UpdatePublishItem(ICallContext context, PublishItem publishItem, ISelectedObject selectedObject);
 
         bool DeletePublishItem(ICallContext context, PublishItem publishItem);
+        bool RemoveDetachedDynamicRange(ICallContext context, DynamicRangeSchema schema);
+        DynamicRangesSchemas GetLocalSheetDynamicRanges(ICallContext context, string sheetName = null);
+        void RealignFormulaRangeNames(ICallContext context, string sheetName = null);
+        void RedrawDynamicRangesForecastMode(ICallContext context, DynamicRangesSchemas schemas);
+        bool RemoveDynamicRangeAbsoluteRows(ICallContext context, DynamicRangesSchemas schemas, Dictionary<int, HashSet<int>> idToRowsToDeleteMap, IReadOnlyDictionary<int, HashSet<int>> idToDrawnRowsMap);
+        void UnhideDynamicRangeRows(ICallContext context, DynamicRangesSchemas schemas);
     }
 }

@@ -28,8 +28,34 @@ namespace AddinInterfaces.Interfaces
         ManagedFileServerData RenameServerData(string oldFileName, string newFileName);
         Task<bool> HandleDocumentOpen(ICallContext context, AnalyticsData analytics = null);
         Task<bool> RefreshSchemasAndData(ICallContext context, AnalyticsData analytics = null);
+        bool DoesFileNeedRefresh(ICallContext c);
+        bool IsFullRefreshNeeded(ICallContext context);
+        string GetFileRefreshReason(ICallContext c);
         Task<bool> GetFunctionPartialData(ICallContext context, Widget widget, FunctionDataQueries queries,
             AnalyticsData analyticsData, IList<Excel.Range> cellsToRecalc = null);
         Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, bool newFormula, bool newTable);
+        Task<bool> RefreshObject(ICallContext context, object o, AnalyticsData analytics = null);
+        ManagedFileServerData GetOrCreateActiveFileServerData();
+        Task<bool> ConnectToServerFromUI(ICallContext context);
+        SyncInterfaces.Interfaces.IAppContext AppContext { get; }
+        SyncInterfaces.Models.ConfigSettings ConfigSettings { get; }
+        IFunctionsAPI FunctionsAPI { get; }
+        string ActiveFile { get; }
+        Excel.Workbook ActiveWorkBook { get; }
+        Excel.Worksheet ActiveWorksheet { get; }
+        Excel.Range ActiveCell { get; }
+        bool IsElectronOpenedNow { get; }
+        bool IsNewFunctionsMode(ICallContext context);
+        bool IsAutoCalculateMode(ICallContext context);
+        bool IsFileLoading(ICallContext context);
+        void SetFileLoading(ICallContext context, bool state);
+        void SetFullRefreshNeeded(ICallContext context, bool state);
+        bool IsVersionedAndLocationBased(string fileName);
+        void RemoveExcelData(string filePath);
+        void DoLogout(bool deleteSessionFile);
+        AddinInterfaces.Models.Filters.FilterValuesList GetMergedGlobalFilters(string file, int sourceTemplateId, Widgets moreWidgets = null);
+        Task<bool> RefreshSchemas(ICallContext context, AnalyticsData analytics = null);
+        Task<bool> RefreshTablesAndFunctions(ICallContext context, AnalyticsData analytics = null);
+        Task<WidgetProcessedData> GetWidgetData(ICallContext context, Widget widget, Widgets validWidgets = null);
     }
 }

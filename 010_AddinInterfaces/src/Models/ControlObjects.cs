@@ -69,6 +69,10 @@ namespace AddinInterfaces.Models
         public Interfaces.Budgets.IBudgetsManager BudgetsManager { get; set; }
         public Interfaces.Highlight.IHighlightObjectsManager HighlightObjectsManager { get; set; }
         public IDatePickerManager DatePickerManager { get; set; }
+        public IProcessManager ProcessManager { get; set; }
+        /// <summary>Puts text on the clipboard; when unset, callers use the system clipboard.</summary>
+        public System.Action<string> SetClipboardText { get; set; }
+        public Interfaces.WorksheetManager.IWorksheetManager WorksheetManager { get; set; }
 
         /// <summary>
         /// Called once when the server refuses the current session.
@@ -102,11 +106,40 @@ namespace AddinInterfaces.Models
         /// </summary>
         public string GetWorkbookCurrencyCode(ICallContext context) => AddinManager?.GetReportingCurrencyOrNull(context);
 
-        public WorkbookRequestInputs GetWorkbookRequestInputs(ICallContext context) => new WorkbookRequestInputs
+        public WorkbookRequestInputs GetWorkbookRequestInputs(ICallContext context) => _scopedInputs != null && context?.FilePath != null && context.FilePath == _scopedInputsFile ? _scopedInputs : new WorkbookRequestInputs
         {
             ReferenceDate = DatePickerManager != null && DatePickerManager.IsDatePickerValueExists(context) ? DatePickerManager.GetDatePickerValueAsUnixTimestampLong(context) : (long?)null,
             CurrencyCode = AddinManager?.GetReportingCurrencyOrNull(context)
         };
+        public IAIQueryProcessor AIQueryProcessor { get; set; }
+        public Metrics.WidgetlessMetricCells WidgetlessMetricCells { get; } = new Metrics.WidgetlessMetricCells();
+        public WidgetRegistryGate WidgetRegistryGate { get; } = new WidgetRegistryGate();
+        public SessionExpiryGate SessionExpiryGate { get; } = new SessionExpiryGate();
+
+        private string _scopedInputsFile;
+        private WorkbookRequestInputs _scopedInputs;
+
+        /// <summary>
+        /// Reads the workbook's request inputs once, on the calling (Excel) thread, and hands them to
+        /// every GetWorkbookRequestInputs of that file until the scope is disposed, so data requests
+        /// running off the UI thread do not touch the workbook.
+        /// </summary>
+        public System.IDisposable BeginWorkbookRequestInputsScope(ICallContext context)
+        {
+            var previousFile = _scopedInputsFile;
+            var previousInputs = _scopedInputs;
+            var inputs = GetWorkbookRequestInputs(context);
+            _scopedInputsFile = context?.FilePath;
+            _scopedInputs = inputs;
+            return new RequestInputsScope(() => { _scopedInputsFile = previousFile; _scopedInputs = previousInputs; });
+        }
+
+        private sealed class RequestInputsScope : System.IDisposable
+        {
+            private System.Action _end;
+            public RequestInputsScope(System.Action end) => _end = end;
+            public void Dispose() => System.Threading.Interlocked.Exchange(ref _end, null)?.Invoke();
+        }
     }
 
 }

@@ -13,8 +13,17 @@ namespace AddinInterfaces.Models
         Date,
         Time,
         Text,
+        String = Text,
         Integer,
+        Int = Integer,
         Float,
-        Bool
+        Bool,
+        Boolean = Bool,
+        DateTime,
+        TimeStamp,
+        Numeric,
+        DataVersion,
+        EmployeeList,
+        Field
     }
 }

@@ -165,6 +165,7 @@ namespace AddinInterfaces.Models.Errors
         MetricNotUpToDate,
         MetricPlaceholderSlot,
         MetricProcessing,
+        MetricNotDrillable,
         MissingFunction,
         MissingInId,
         MissingReport,
