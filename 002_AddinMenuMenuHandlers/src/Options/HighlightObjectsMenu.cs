@@ -70,7 +70,7 @@ namespace AddinMenu.MenuHandlers.Options
             try
             {
                 var sheetName = context.RunningApp.Document.AsWorkbook()?.ActiveSheet?.Name;
-                objectsToHighlight.AddRange(Ctrl.HighlightObjectsManager.GetObjectsToHighlight(context, sheetName));
+                objectsToHighlight.AddRange(Ctrl.HighlightObjectsManager.GetObjectsToHighlight(context, worksheet: sheetName));
             }
             catch (Exception e)
             {

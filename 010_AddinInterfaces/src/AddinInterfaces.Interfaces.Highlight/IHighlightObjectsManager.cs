@@ -11,6 +11,9 @@ namespace AddinInterfaces.Interfaces.Highlight
     {
         Task<bool> RefreshHighlights(ICallContext context, Type highlightObjectType = null, string worksheet = null);
         void End();
+        System.Collections.Generic.List<IHighlightObject> GetObjectsToHighlight(ICallContext context, Type highlightObjectType = null, string worksheet = null);
+        Task<bool> HighlightObjects(ICallContext context, System.Collections.Generic.List<IHighlightObject> objectsList);
+        Task<bool> RemoveHighlightFromObjects(ICallContext context, System.Collections.Generic.List<IHighlightObject> objectsList);
         System.Collections.Generic.IEnumerable<string> GetAllHighlightNamesPrefixes();
     }
 }

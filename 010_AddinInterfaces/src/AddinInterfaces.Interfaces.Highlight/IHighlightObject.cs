@@ -1,0 +1,10 @@
+namespace AddinInterfaces.Interfaces.Highlight
+{
+    /// <summary>
+    /// An object of the add-in (a report, a published item ...) that can be highlighted in the
+    /// document; the manager hands it back to the handler of its type.
+    /// </summary>
+    public interface IHighlightObject
+    {
+    }
+}
