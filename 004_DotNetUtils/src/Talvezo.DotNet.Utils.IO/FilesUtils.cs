@@ -44,7 +44,7 @@ namespace Talvezo.DotNet.Utils.IO
         /// <summary>
         /// Never throws; a file still locked is tried again after a second, up to attempts times.
         /// </summary>
-        public static bool SafeDeleteFile(string path, int attempts = 1)
+        public static bool SafeDeleteFile(this string path, int attempts = 1)
         {
             for (var i = 1; i <= attempts; i++)
             {

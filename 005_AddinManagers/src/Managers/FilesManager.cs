@@ -185,7 +185,7 @@ namespace AddinManagers.Managers
 
                 if (syncConnect)
                 {
-                    if (!DownloadedFileDataHelper.IsValidContext(fb))
+                    if (!ExternalAppUserActionExtension.IsValidContext(fb))
                     {
                         LogHelper.Info("Have no files box in syncConnect. Ignore.");
                         return false;

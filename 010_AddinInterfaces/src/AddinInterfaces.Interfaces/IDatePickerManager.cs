@@ -10,5 +10,6 @@ namespace AddinInterfaces.Interfaces
         bool IsDatePickerFormula(string formula);
         System.DateTime GetDatePickerValue(ICallContext context);
         bool ClearDatePickerValue(ICallContext context);
+        void SetDatePickerValue(ICallContext context, System.DateTime? datePickerValue);
     }
 }

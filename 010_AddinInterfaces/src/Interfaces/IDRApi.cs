@@ -28,13 +28,15 @@ namespace AddinInterfaces.Interfaces
         /// known current version.
         /// </summary>
         Task<(CreateDocumentResponse, MultiParamResultHttp)> UploadFile(ICallContext context,
-            string localPath, int documentId, string documentVersionGuid, TagsValues tags, bool showInDashboard, int? currentVersionId, string password, AnalyticsData analytics, CancellationToken cts);
+            string localPath, int documentId, string documentVersionGuid, TagsValues tags, bool showInDashboard, int? currentVersionId, string password, string scenario, AnalyticsData analytics, CancellationToken cts);
 
         /// <summary>
         /// Creates a new document; parent is optional.
         /// </summary>
         Task<(CreateDocumentResponse, MultiParamResultHttp)> CreateFileBox(
-            string localPath, string documentVersionGuid, string documentName, List<TagConf> tagsConfig, TagsValues tags, bool showInDashboard, int? parent, string password, AnalyticsData analytics, CancellationToken cts);
+            string localPath, string documentVersionGuid, string documentName, List<TagConf> tagsConfig, TagsValues tags, bool showInDashboard, int? parent, string password, string scenario, string useType, IReadOnlyList<string> kinds, AnalyticsData analytics, CancellationToken cts);
+
+        Task<CycleValues> GetScenarioCycleTags(ICallContext context, CycleTagRequest request);
 
         Task<(CreateDocumentResponse, MultiParamResultHttp)> GetDocumentData(ICallContext context, string fileNameOnly, string fileGuid, string versionGuid,
             SyncFileConfig syncFileConfig, AnalyticsData analyticsData);

@@ -18,6 +18,8 @@ namespace AddinInterfaces.Interfaces
 
         Task<WidgetExternalInfo> OpenAgentAnnouncement(AgentAnnouncementModel data, CancellationToken ct);
 
+        Task<WidgetExternalInfo> GetSubmitScanConfirmation(SubmitScanConfirmationModel data, CancellationToken ct);
+
         /// <summary>
         /// Not awaited: it returns void and takes no cancellation token.
         /// </summary>
@@ -27,9 +29,9 @@ namespace AddinInterfaces.Interfaces
         
         Task<WidgetExternalInfo> GetDimensionsExternalInfo(FileInfoModel data, CancellationToken ct);
 
-        Task<WidgetExternalInfo> CreateNewFilebox(ElectronModel data, CancellationToken ct);
+        Task<FileboxInfo> CreateNewFilebox(ElectronModel data, CancellationToken ct);
 
-        Task<WidgetExternalInfo> CreateNewSyncFilebox(ElectronModel data, CancellationToken ct);
+        Task<FileboxInfo> CreateNewSyncFilebox(ElectronModel data, CancellationToken ct);
         /// <summary>
         /// Takes a CancellationTokenSource rather than a token; isEdit selects edit mode.
         /// </summary>

@@ -12,6 +12,7 @@ namespace AddinInterfaces.Interfaces
     public interface ITemplatesAPI
     {
         Task<(TemplateTables dataTable, MultiParamResultHttp data)> GetSchemas(ICallContext context, List<int> ids);
+        Task<TableScanExecutionGraph> GetScanExecutionGraph(ICallContext context, int templateId);
         Task<(DrillDownModel dataTable, MultiParamResultHttp data)> GetTemplateDrillDownData(ICallContext context, int templateId, Val valuesColumn, List<FilterValues> filter, FilterValuesList globalFilters, List<DrillDownDimensions> drilldownFilter, AnalyticsData analytics);
         TemplateTables GetSchemasFromCache();
         TemplateTable GetSchemaFromCache(int id);

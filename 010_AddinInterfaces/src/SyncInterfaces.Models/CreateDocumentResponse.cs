@@ -20,6 +20,13 @@ namespace SyncInterfaces.Models
         {
         }
 
+        /// <summary>An answer without tags reads as one with none, so its readers need no null checks.</summary>
+        public void InitTags()
+        {
+            if (document_version != null && document_version.tags == null) document_version.tags = new TagsValues();
+            if (document != null && document.tags_config == null) document.tags_config = new TagConfs();
+        }
+
         /// <summary>
         /// The document's id, 0 when the answer has none.
         /// </summary>

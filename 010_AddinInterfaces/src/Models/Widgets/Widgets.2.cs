@@ -472,6 +472,20 @@ namespace AddinInterfaces.Models.Widgets
         /// </summary>
         /// <param name="callContext"></param>
         /// <param name="retry"></param>
+        public void ForceRecalc(ICallContext callContext, bool retry, bool pivots,
+            FunctionPerformanceCalculateInfo functionPerformanceInfo = null)
+        {
+            ForceRecalc(callContext, retry, functionPerformanceInfo);
+            // Pivot tables over DR data keep their cached values until refreshed.
+            if (pivots && callContext?.RunningApp?.Document is Microsoft.Office.Interop.Excel.Workbook workbook)
+            {
+                foreach (Microsoft.Office.Interop.Excel._Worksheet sheet in workbook.Worksheets)
+                {
+                    sheet.TryRefreshPivots();
+                }
+            }
+        }
+
         public void ForceRecalc(ICallContext callContext, bool retry,
             FunctionPerformanceCalculateInfo functionPerformanceInfo = null)
         {
