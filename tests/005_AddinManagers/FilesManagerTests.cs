@@ -1,0 +1,68 @@
+using System.Threading;
+using System.Threading.Tasks;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Electron;
+using AddinManagers.Managers;
+using ExcelExtensions.FeatureFlags;
+using Moq;
+using Xunit;
+
+namespace Tests.AddinManagers
+{
+    public class FilesManagerTests
+    {
+        static FilesManagerTests() => global::DotNetUtils.LogHelper.InitLogger("Tests", System.IO.Path.GetTempPath());
+
+        // While a table still scans, a submit asks first; only an explicit "submit anyway" goes on.
+        [Theory]
+        [InlineData("submitScanCancel", false)]
+        [InlineData("submitScanAnyway", true)]
+        public async Task SubmitFile_WhileATableScansGoesOnOnlyWhenTheUserSubmitsAnyway(string answer, bool goesOn)
+        {
+            ScanIndicationFeatureFlags.Initialize(name => true);
+            try
+            {
+                var addin = new Mock<IAddinManager>();
+                addin.SetupGet(a => a.TableTemplatesStatuses).Returns(new TableTemplatesStatuses
+                {
+                    ["7"] = new TableTemplateStatus { ScanProgress = 40 },
+                    ["8"] = new TableTemplateStatus { ScanProgress = 100 }
+                });
+                var external = new Mock<IExternalAppAPI>();
+                SubmitScanConfirmationModel asked = null;
+                external.Setup(e => e.GetSubmitScanConfirmation(It.IsAny<SubmitScanConfirmationModel>(), It.IsAny<CancellationToken>()))
+                    .Callback<SubmitScanConfirmationModel, CancellationToken>((m, _) => asked = m)
+                    .ReturnsAsync(new WidgetExternalInfo { Command = answer });
+                var alerts = new Mock<IAlertsManager>();
+                var rm = new Mock<IResourceManager>();
+                rm.Setup(r => r.GetString(It.IsAny<string>())).Returns<string>(n => n);
+                var ctrl = new ControlObjects
+                {
+                    AddinManager = addin.Object, ExternalAppAPI = external.Object, Alerts = alerts.Object, RM = rm.Object,
+                    TemplatesAPI = new Mock<ITemplatesAPI>().Object, DataStorage = new Mock<IDataStorage>().Object
+                };
+                var app = new Mock<IRunningAppContextArgs>();
+                app.SetupGet(a => a.File).Returns("");
+                var context = new Mock<ICallContext>();
+                context.SetupGet(c => c.UITriggered).Returns(true);
+                context.SetupGet(c => c.Cts).Returns(new CancellationTokenSource());
+                context.SetupGet(c => c.RunningApp).Returns(app.Object);
+
+                var result = await new FilesManager(ctrl).SubmitFile(context.Object, null, null, false, null, null, null);
+
+                Assert.False(result.Success);
+                Assert.Equal("7", asked.TemplateId);
+                Assert.Equal(40, asked.Progress);
+                Assert.Equal(1, asked.Tables);
+                // Going on, the submit reaches the open-file check (no file here); refused, it stops before it.
+                alerts.Verify(a => a.ErrorMessage("NoFilesOpened", It.IsAny<bool>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>()), goesOn ? Times.Once() : Times.Never());
+                app.Verify(a => a.Save(), Times.Never());
+            }
+            finally
+            {
+                ScanIndicationFeatureFlags.Initialize(null);
+            }
+        }
+    }
+}
