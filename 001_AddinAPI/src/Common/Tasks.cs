@@ -7,6 +7,7 @@ using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
 using Talvezo.DotNet.ServerModels;
 using ExcelExtensions;
+using FeatureFlags = ExcelExtensions.FeatureFlags;
 using ExcelFormulaParser;
 using Microsoft.Office.Interop.Excel;
 using System;

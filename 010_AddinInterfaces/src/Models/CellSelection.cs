@@ -33,6 +33,15 @@ namespace AddinInterfaces.Models
     /// </summary>
     public class CellSelections : List<CellSelection>
     {
+        /// <summary>The precedent walk met a formula it could not follow by its text (INDIRECT/OFFSET), or a reference it could not resolve.</summary>
+        public bool SkippedDynamicRef { get; set; }
+        public bool SkippedUnresolvedRef { get; set; }
+
+        /// <summary>Metric calls met on the way whose metric is not loaded yet.</summary>
+        public List<UnloadedMetricCall> UnloadedMetricCalls { get; } = new List<UnloadedMetricCall>();
+
+        public void AddUnloadedMetricCalls(IEnumerable<UnloadedMetricCall> calls) => UnloadedMetricCalls.AddRange(calls ?? Enumerable.Empty<UnloadedMetricCall>());
+
         public bool HasKey(string key)
         {
             return this.Any(a => a.Key == key);

@@ -15,6 +15,19 @@ namespace ExcelExtensions
         public const string TEXT_FORMAT = "@";
         public const string DECIMAL_FORMAT = "#,##0.00";
 
+        public static string TryGetAddress(this Range range, bool rowAbsolute, bool columnAbsolute, XlReferenceStyle referenceStyle, bool external)
+        {
+            try
+            {
+                return range?.get_Address(rowAbsolute, columnAbsolute, referenceStyle, external);
+            }
+            catch (Exception e)
+            {
+                e.LogExceptionWarn("TryGetAddress");
+                return null;
+            }
+        }
+
         public static string TryGetAddress(this Range range)
         {
             try

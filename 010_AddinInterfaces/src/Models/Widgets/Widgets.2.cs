@@ -258,6 +258,26 @@ namespace AddinInterfaces.Models.Widgets
             return Values.Where(b => b.IsSameWidget(key)).FirstOrDefault();
         }
 
+        public Widget GetWidgetByKey(string key, Talvezo.DotNet.ServerModels.WidgetKind kind)
+        {
+            return Values.FirstOrDefault(b => b.IsSameWidget(key) && b.Kind == kind);
+        }
+
+        /// <summary>The function (new formula, not a metric) of the key.</summary>
+        public Widget GetFunctionByKey(string key)
+        {
+            return Values.FirstOrDefault(b => b.IsSameWidget(key) && b.Config.IsNewFormula() && b.Kind != Talvezo.DotNet.ServerModels.WidgetKind.Metric);
+        }
+
+        /// <summary>The loaded metric a metric's control name value points at, or null.</summary>
+        public Widget GetMetricByNameRangeValue(string value)
+        {
+            return WidgetBaseInfo.ParseNameRangeValue(value, out var key) == Talvezo.DotNet.ServerModels.WidgetKind.Metric
+                ? GetWidgetByKey(key, Talvezo.DotNet.ServerModels.WidgetKind.Metric) : null;
+        }
+
+        public static bool IsMetricNameValue(string value) => WidgetBaseInfo.ParseNameRangeValue(value, out _) == Talvezo.DotNet.ServerModels.WidgetKind.Metric;
+
         public Widget GetFunctionById(int id)
         {
             return Values.Where(b => b.SafeSchemaId() == id && b.Config.IsNewFormula()).FirstOrDefault();

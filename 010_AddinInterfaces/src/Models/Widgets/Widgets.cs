@@ -58,6 +58,23 @@ namespace AddinInterfaces.Models.Widgets {
             return 0;
         }
 
+        private static readonly Regex NameRangeValuePattern = new Regex(@"^=?""?widget_(?:(table|metric)_)?(\d+_\d+)_tt_\d+(?:[.,]\d+)?""?$", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// The kind and key a control name's value holds: "widget_{key}_tt_{tick}" for a function,
+        /// "widget_table_…" for a table and "widget_metric_…" for a metric; Unset for any other value.
+        /// </summary>
+        public static Talvezo.DotNet.ServerModels.WidgetKind ParseNameRangeValue(string value, out string key) {
+            var match = value == null ? null : NameRangeValuePattern.Match(value.Trim());
+            key = match != null && match.Success ? match.Groups[2].Value : null;
+            if (key == null) return Talvezo.DotNet.ServerModels.WidgetKind.Unset;
+            switch (match.Groups[1].Value.ToLowerInvariant()) {
+                case "table": return Talvezo.DotNet.ServerModels.WidgetKind.Table;
+                case "metric": return Talvezo.DotNet.ServerModels.WidgetKind.Metric;
+                default: return Talvezo.DotNet.ServerModels.WidgetKind.Function;
+            }
+        }
+
         public static string GetWidgetKeyFromNameRangeFunctionValue(string name) {
             // Returns the "a_b" key from a name such as "widget_12_3_tt_5", which gives "12_3".
             // The result is an empty string when there is no match.
