@@ -31,6 +31,7 @@ using ExcelExtensions;
 using ExcelExtensions.FeatureFlags;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
+using Talvezo.DotNet.ServerModels;
 using User32 = DotNetUtils.Win32.User32;
 using Timer = System.Windows.Forms.Timer;
 using Excel = Microsoft.Office.Interop.Excel;

@@ -33,7 +33,7 @@ namespace AddinInterfaces.Interfaces
         string GetFileRefreshReason(ICallContext c);
         Task<bool> GetFunctionPartialData(ICallContext context, Widget widget, FunctionDataQueries queries,
             AnalyticsData analyticsData, IList<Excel.Range> cellsToRecalc = null);
-        Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, bool newFormula, bool newTable);
+        Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, Talvezo.DotNet.ServerModels.WidgetKind kind);
         Task<bool> RefreshObject(ICallContext context, object o, AnalyticsData analytics = null);
         ManagedFileServerData GetOrCreateActiveFileServerData();
         Task<bool> ConnectToServerFromUI(ICallContext context);

@@ -69,8 +69,14 @@ namespace AddinInterfaces.Models.Widgets
 
         private WidgetKind? _kind;
 
-        /// <summary>The widget's kind: the one it was made with, else what its info says (function, table, template table).</summary>
-        public WidgetKind Kind { get => _kind ?? (IsFunctionInfo ? WidgetKind.Function : IsNewTableInfo ? WidgetKind.Table : WidgetKind.TemplateTable); set => _kind = value; }
+        /// <summary>The widget's kind: the one it was made with, else the one its config stores, else what its config or info says (function, table, template table).</summary>
+        public WidgetKind Kind
+        {
+            get => _kind ?? (Config != null && Config.Kind != WidgetKind.Unset ? Config.Kind
+                : Config.IsNewFormula() || IsFunctionInfo ? WidgetKind.Function
+                : Config.IsNewTable() || IsNewTableInfo ? WidgetKind.Table : WidgetKind.TemplateTable);
+            set => _kind = value;
+        }
 
         // The fetch state of the last data request (FunctionFetchFailures records it) and a metric's error code.
         public bool HasFetchError { get; set; }

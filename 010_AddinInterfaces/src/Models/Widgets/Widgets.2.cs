@@ -620,7 +620,7 @@ namespace AddinInterfaces.Models.Widgets
                 }
                 // get the schema for this widget
                 widget.FirstWidget().Schema = await Ctrl.WP.TryReloadSchema(context, widget.FirstWidget(),
-                    widget.FirstWidget().Config.IsNewFormula(), widget.FirstWidget().Config.IsNewTable());
+                    widget.FirstWidget().Kind);
                 widget.FirstWidget().Config.WidgetName = widget.FirstWidget().SchemaName;
 
                 // get all the widgets that could be effected by this change
@@ -651,7 +651,7 @@ namespace AddinInterfaces.Models.Widgets
                 var oldName = widget.SchemaName;
                 // get the schema for this widget
                 widget.Schema = await Ctrl.WP
-                    .TryReloadSchema(context, widget, widget.Config.IsNewFormula(), widget.Config.IsNewTable());
+                    .TryReloadSchema(context, widget, widget.Kind);
 
                 widget.Config.WidgetName = widget.SchemaName;
 
