@@ -354,6 +354,17 @@ namespace AddinInterfaces.Models.Widgets
             ) { Ctrl = Ctrl };
         }
 
+        /// <summary>The file's functions, with its metrics too when asked.</summary>
+        public Widgets GetFunctionWidgetsByFileName(string file, bool includeMetrics)
+        {
+            return new Widgets(
+                Values.Where(b => b.FilePath.CmpNoCase(file) && (b.Config.IsMetric() ? includeMetrics : b.Config.IsNewFormula()))
+            ) { Ctrl = Ctrl };
+        }
+
+        /// <summary>The schema ids of the functions held here (the ones the workbook has added).</summary>
+        public List<int> AddedFunctionWidgetIds => Values.Select(w => w.SafeSchemaId()).Distinct().ToList();
+
         public Widgets GetNewTableWidgetsByFileName(string file)
         {
             return new Widgets(
