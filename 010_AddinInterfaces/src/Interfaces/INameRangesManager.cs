@@ -10,7 +10,9 @@ namespace AddinInterfaces.Interfaces
         bool TrySetValue<T>(ICallContext context, string name, T value);
         T GetValue<T>(ICallContext context, string name);
         void TryDeleteNames(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Worksheet worksheet, string namedRange, bool contains = false);
-        bool AddOrUpdateNamedValue(Microsoft.Office.Interop.Excel.Workbook wb, string name, string value);
-        void DeleteNameRanges(Microsoft.Office.Interop.Excel.Workbook wb, IEnumerable<string> names);
+        bool AddOrUpdateNamedValue(Microsoft.Office.Interop.Excel.Workbook workbook, string name, string value);
+        void DeleteNameRanges(Microsoft.Office.Interop.Excel.Workbook workbook, HashSet<string> namedRanges);
+        bool SafeDelete(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Name name);
+        IEnumerable<Microsoft.Office.Interop.Excel.Name> GetWorksheetNamesByPrefix(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel._Worksheet worksheet, string prefix);
     }
 }
