@@ -1,7 +1,7 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers.Reports;
 using AddinInterfaces.Models.Widgets;
-using WidgetViewer;
+using static AddinMenu.MenuHandlers.WidgetSelector;
 
 namespace AddinMenu.MenuHandlers
 {
@@ -21,7 +21,7 @@ namespace AddinMenu.MenuHandlers
                     widgets.AddRange(Ctrl.WP.Widgets.For(context).GetNewTableWidgetsByFileName(context.FilePath));
                     break;
                 case WidgetSelectorMode.screens:
-                    widgets = Ctrl.WP.Widgets.For(context).GetPickerWidgetsByFileName(context.FilePath);
+                    widgets = Ctrl.WP.Widgets.For(context).GetWidgetsReportsByFileName(context.FilePath);
                     break;
             }
 

@@ -14,5 +14,11 @@ namespace AddinInterfaces.Interfaces
         void DeleteNameRanges(Microsoft.Office.Interop.Excel.Workbook workbook, HashSet<string> namedRanges);
         bool SafeDelete(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Name name);
         IEnumerable<Microsoft.Office.Interop.Excel.Name> GetWorksheetNamesByPrefix(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel._Worksheet worksheet, string prefix);
+        bool SetCellByNamedRange(Microsoft.Office.Interop.Excel.Workbook workbook, Microsoft.Office.Interop.Excel.Worksheet worksheet, string namedRange, Microsoft.Office.Interop.Excel.Range range);
+        bool DoesWorkbookContainName(Microsoft.Office.Interop.Excel.Workbook workbook, string prefix);
+        IEnumerable<string> GetAllWorkbookNameValues(Microsoft.Office.Interop.Excel.Workbook workbook);
+        bool TryDeleteName(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
+        IEnumerable<Microsoft.Office.Interop.Excel.Name> GetNamesByPredicate(Microsoft.Office.Interop.Excel.Workbook workbook, System.Func<string, bool> predicate);
+        bool SyncNameFromWorkbook(Microsoft.Office.Interop.Excel.Workbook workbook, string namedRange);
     }
 }
