@@ -7,7 +7,6 @@ using AddinErrorsManager.ErrorHandlers;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using AddinInterfaces.Models.Refresh;
 using Microsoft.Office.Interop.Excel;
 using Moq;
 using Tests.AddinInterfaces;
@@ -19,7 +18,7 @@ namespace Tests.AddinErrorsManager
     /// The error handlers as the errors manager loads them (DataErrorsTester.Load, by ErrorHandlerAtt),
     /// run on the Office stand-in's workbook.
     /// </summary>
-    public class ErrorHandlersTests
+    public partial class ErrorHandlersTests
     {
         private const string ControlSheet = "dr_control";
 
@@ -53,7 +52,7 @@ namespace Tests.AddinErrorsManager
         {
             Assert.IsType<CircularReferences>(_tester.GetByName("CircularReference"));
             Assert.IsType<ProtectedControlSheet>(_tester.GetByName("ProtectedSheet"));
-            Assert.IsType<MissingFunctionInOrganization>(_tester.GetByName("MissingFunctionInOrganization"));
+            Assert.IsType<FunctionSyntax>(_tester.GetByName("FunctionSyntax"));
             Assert.Null(_tester.GetByName("RemoveRefNamedRanges"));
         }
 
@@ -139,7 +138,7 @@ namespace Tests.AddinErrorsManager
         [Fact]
         public async Task DoubleSeparatorIsRemovedFromTheFunctionOfTheError()
         {
-            var sep = ExcelExtensions.ExcelExtensions.GetFunctionsSeparator();
+            var sep = global::ExcelExtensions.ExcelExtensions.GetFunctionsSeparator();
             _host.Sheet.Range["B2"].Formula = $"=DR.GET(1{sep}{sep}2)";
             var error = new DataError(DataErrorType.FunctionSyntax, _context.FilePath, "1", _host.Sheet.Name, "B2") { Resolver = _tester.GetByName("FunctionSyntax") };
             _ctrl.DataErrorsAPI.Add(error);
@@ -148,34 +147,6 @@ namespace Tests.AddinErrorsManager
 
             Assert.Equal($"=DR.GET(1{sep}2)", (string)_host.Sheet.Range["B2"].Formula);
             Assert.Empty(Errors());
-        }
-
-        [Fact]
-        public async Task MissingFunctionResolutionOpensTheUsedFunctionsPanel()
-        {
-            var panel = new Mock<IMenuHandler>();
-            var menus = new Mock<IMenuManager>();
-            menus.Setup(m => m.TryGetHandler("used_functions_tables_ribbon")).Returns(panel.Object);
-            _ctrl.MenuManager = menus.Object;
-            var resolver = _tester.GetByName("MissingFunction");
-
-            Assert.True(await resolver.TryResolve(_context, _ctrl, new DataError(DataErrorType.MissingFunction, _context.FilePath, "7")));
-
-            panel.Verify(h => h.Do(_context), Times.Once);
-            Assert.True(resolver.Result.Success);
-        }
-
-        [Fact]
-        public async Task ExcelGeneralErrorSavesAndRefreshesWithoutAddingMissingFunctions()
-        {
-            _wp.Setup(w => w.RefreshSchemasAndData(_context, null)).ReturnsAsync(true);
-            var resolver = _tester.GetByName("ExcelGeneralError");
-
-            Assert.True(await resolver.TryResolve(_context, _ctrl));
-
-            _wp.Verify(w => w.RefreshSchemasAndData(_context, null), Times.Once);
-            Assert.False(((RefreshContextParams)_context.Param).AddMissingFunctions);
-            Assert.True(resolver.Result.Success);
         }
     }
 }
