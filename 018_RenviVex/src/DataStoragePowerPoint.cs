@@ -36,6 +36,8 @@ namespace RenviVex
 
         public string StorageContainerName { get; }
 
+        private readonly IPresentationCustomPartsHandler _customPartsHandler;
+
         public DataStoragePowerPoint(IPresentationCustomPartsHandler customPartsHandler)
         {
             _customPartsHandler = customPartsHandler;
@@ -109,6 +111,34 @@ namespace RenviVex
             return null;
         }
 
+        public void SaveDataSelectors(object container, DataSelectors dataSelectors)
+        {
+        }
+
+        public void SaveSelectorActiveValues(object container, ValuesAxis activeValues)
+        {
+        }
+
+        public ValuesAxis LoadSelectorActiveValues(object container)
+        {
+            return null;
+        }
+
+        public string GetReportingCurrency(object document)
+        {
+            return null;
+        }
+
+        public bool IsSaveDataPayload(object wb)
+        {
+            return false;
+        }
+
+        public bool IsSyncObjectsOnCopiedSheet(object wb)
+        {
+            return false;
+        }
+
         /// <summary>
         /// Returns null both when no part exists and when parsing fails, so callers cannot tell the
         /// two apart.
@@ -130,9 +160,9 @@ namespace RenviVex
 
                 foreach (var item in jarr)
                 {
-                    // Only entries whose RibbonObjectType parses to Filter are kept; entries
+                    // Only entries whose RibbonObjectType parses to globalFilter are kept; entries
                     // without the field or with other types are skipped.
-                    if (item["RibbonObjectType"] != null && Enum.TryParse(item["RibbonObjectType"].ToString(), out RibbonObjectType ribbonItemType) && ribbonItemType == RibbonObjectType.Filter)
+                    if (item["RibbonObjectType"] != null && Enum.TryParse(item["RibbonObjectType"].ToString(), out RibbonObjectType ribbonItemType) && ribbonItemType == RibbonObjectType.globalFilter)
                     {
                         rf.Add(item.ToString().Deserialize<RibbonGlobalFilter>());
                     }

@@ -163,5 +163,25 @@ namespace AddinInterfaces.Interfaces
         void UpdateDynamicRange(object container, DynamicRangeStorage storage);
 
        DynamicRangeStorage GetDynamicRange( object container, int schemaId);
+        System.Collections.Generic.List<string> LoadUnusedFunctionKeys(object wb);
+        bool SaveUnusedFunctionKeys(object wb, System.Collections.Generic.IEnumerable<string> keys);
+        bool IsDynamicRangeForecastMode(object wb);
+        void SetDynamicRangeForecastMode(object container, bool update);
+        void SetSavingPlatform(object wb, string savingPlatform);
+        bool IsHighlightDrObjects(object wb);
+        void UpdatePublishItemsMetadata(object container, Talvezo.DotNet.Models.PublishItems.PublishItemsMetadata metadata);
+        Talvezo.DotNet.Models.PublishItems.PublishItemsMetadata GetPublishItemsMetadata(object container);
+        void UpdatePublishFormatSnapshots(object container, PublishItemFormatSnapshots snapshots);
+        PublishItemFormatSnapshots GetPublishFormatSnapshots(object container);
+        void SaveReportsMetadata(object container, Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata reports);
+        Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata GetReportsMetadata(object container);
+        void UpdateReportMetadata(object container, Talvezo.DotNet.Models.ReportBuilder.ReportMetadata report);
+        void RemoveReportMetadata(object container, int id);
+        Talvezo.DotNet.Models.ReportBuilder.ReportMetadata GetReportMetadata(object container, int id);
+        void SaveBudgetsMetadata(object container, Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata reports);
+        Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata GetBudgetsMetadata(object container);
+        void UpdateBudgetMetadata(object container, Talvezo.DotNet.Models.ReportBuilder.ReportMetadata report);
+        void RemoveBudgetMetadata(object container, int id);
+        Talvezo.DotNet.Models.ReportBuilder.ReportMetadata GetBudgetMetadata(object container, int id);
     }
 }

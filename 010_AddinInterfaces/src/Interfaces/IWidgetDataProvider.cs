@@ -34,6 +34,9 @@ namespace AddinInterfaces.Interfaces
         Task<bool> GetFunctionPartialData(ICallContext context, Widget widget, FunctionDataQueries queries,
             AnalyticsData analyticsData, IList<Excel.Range> cellsToRecalc = null);
         Task<WidgetSchema> TryReloadSchema(ICallContext context, WidgetBaseInfo widget, bool newFormula, bool newTable);
+        Task<bool> RefreshObject(ICallContext context, object o, AnalyticsData analytics = null);
+        ManagedFileServerData GetOrCreateActiveFileServerData();
+        Task<bool> ConnectToServerFromUI(ICallContext context);
         SyncInterfaces.Interfaces.IAppContext AppContext { get; }
         SyncInterfaces.Models.ConfigSettings ConfigSettings { get; }
         IFunctionsAPI FunctionsAPI { get; }

@@ -10,11 +10,11 @@ namespace AddinInterfaces.Interfaces
         globalFilterV2,
         tableFilter,
         selectorValue,
+        dynamicDimensionFilter,
         LogicalTemplate,
         FunctionFilter,
         ListFilter,
         Horizontal,
-        Vertical,
-        dynamicDimensionFilter
+        Vertical
     }
 }

@@ -40,6 +40,20 @@ namespace SyncInterfaces.Helpers
         public static TagValue GetPlanTagValue(this TagConfs confs, TagsValues values) => GetTagValueOfType(confs, values, PLAN_TAG);
 
         /// <summary>
+        /// The version's value for the tag configured under the given name (names compare without case).
+        /// </summary>
+        public static TagValue GetTagValue(string tagName, TagConfs confs, TagsValues values)
+        {
+            if (confs == null || values == null)
+            {
+                return null;
+            }
+
+            var conf = confs.FirstOrDefault(c => c != null && string.Equals(c.name, tagName, StringComparison.OrdinalIgnoreCase));
+            return conf == null ? null : values.GetById(conf.id);
+        }
+
+        /// <summary>
         /// Moves the version's date tag (a Unix timestamp in seconds) by months, forward or back;
         /// a month end stays a month end. False when there is no date tag or its value is no timestamp.
         /// </summary>

@@ -501,6 +501,8 @@ namespace AddinInterfaces.Models.Widgets
                 functionInfo?.StartRecalculatePerformance(functionPerformanceInfo.IsPriorApi);
                 widget.ForceFunctionRecals(callContext.RunningApp, retry);
                 functionInfo?.StopRecalculatePerformance(functionPerformanceInfo.IsPriorApi);
+                if (functionPerformanceInfo?.StopPerformanceAfterForceFunctionCall == true)
+                    functionInfo?.Stop();
             }
         }
 
@@ -548,6 +550,24 @@ namespace AddinInterfaces.Models.Widgets
         }
 
         public WidgetConfigs AllConfigs => new WidgetConfigs(this.Select(a => a.Value.Config));
+
+        /// <summary>The in-memory widgets a formula called: the ones a save stores.</summary>
+        /// <summary>The configs the workbook stores: widgets made only in memory are left out.</summary>
+        public WidgetConfigs RegistryConfigs => new WidgetConfigs(Values.Where(w => w != null && !w.OnlyInMemory && w.Config != null).Select(w => w.Config));
+
+        public Widgets CalledOnlyInMemory => new Widgets(Values.Where(w => w != null && w.OnlyInMemory && w.CalledByFormula)) { Ctrl = Ctrl };
+
+        public void SetIsRefreshing(bool isRefreshing)
+        {
+            foreach (var widget in Values)
+                widget.IsRefreshing = isRefreshing;
+        }
+
+        public void SetIsNewVersion(bool isNewVersion)
+        {
+            foreach (var widget in Values)
+                widget.IsNewVersion = isNewVersion;
+        }
 
         /// <summary>
         /// Returns false on any exception, and also when the file holds no table, or more than one
