@@ -258,6 +258,26 @@ namespace AddinInterfaces.Models.Widgets
             return Values.Where(b => b.IsSameWidget(key)).FirstOrDefault();
         }
 
+        public Widget GetWidgetByKey(string key, Talvezo.DotNet.ServerModels.WidgetKind kind)
+        {
+            return Values.FirstOrDefault(b => b.IsSameWidget(key) && b.Kind == kind);
+        }
+
+        /// <summary>The function (new formula, not a metric) of the key.</summary>
+        public Widget GetFunctionByKey(string key)
+        {
+            return Values.FirstOrDefault(b => b.IsSameWidget(key) && b.Config.IsNewFormula() && b.Kind != Talvezo.DotNet.ServerModels.WidgetKind.Metric);
+        }
+
+        /// <summary>The loaded metric a metric's control name value points at, or null.</summary>
+        public Widget GetMetricByNameRangeValue(string value)
+        {
+            return WidgetBaseInfo.ParseNameRangeValue(value, out var key) == Talvezo.DotNet.ServerModels.WidgetKind.Metric
+                ? GetWidgetByKey(key, Talvezo.DotNet.ServerModels.WidgetKind.Metric) : null;
+        }
+
+        public static bool IsMetricNameValue(string value) => WidgetBaseInfo.ParseNameRangeValue(value, out _) == Talvezo.DotNet.ServerModels.WidgetKind.Metric;
+
         public Widget GetFunctionById(int id)
         {
             return Values.Where(b => b.SafeSchemaId() == id && b.Config.IsNewFormula()).FirstOrDefault();
@@ -472,6 +492,20 @@ namespace AddinInterfaces.Models.Widgets
         /// </summary>
         /// <param name="callContext"></param>
         /// <param name="retry"></param>
+        public void ForceRecalc(ICallContext callContext, bool retry, bool pivots,
+            FunctionPerformanceCalculateInfo functionPerformanceInfo = null)
+        {
+            ForceRecalc(callContext, retry, functionPerformanceInfo);
+            // Pivot tables over DR data keep their cached values until refreshed.
+            if (pivots && callContext?.RunningApp?.Document is Microsoft.Office.Interop.Excel.Workbook workbook)
+            {
+                foreach (Microsoft.Office.Interop.Excel._Worksheet sheet in workbook.Worksheets)
+                {
+                    sheet.TryRefreshPivots();
+                }
+            }
+        }
+
         public void ForceRecalc(ICallContext callContext, bool retry,
             FunctionPerformanceCalculateInfo functionPerformanceInfo = null)
         {
@@ -588,7 +622,7 @@ namespace AddinInterfaces.Models.Widgets
                 }
                 // get the schema for this widget
                 widget.FirstWidget().Schema = await Ctrl.WP.TryReloadSchema(context, widget.FirstWidget(),
-                    widget.FirstWidget().Config.IsNewFormula(), widget.FirstWidget().Config.IsNewTable());
+                    widget.FirstWidget().Kind);
                 widget.FirstWidget().Config.WidgetName = widget.FirstWidget().SchemaName;
 
                 // get all the widgets that could be effected by this change
@@ -619,7 +653,7 @@ namespace AddinInterfaces.Models.Widgets
                 var oldName = widget.SchemaName;
                 // get the schema for this widget
                 widget.Schema = await Ctrl.WP
-                    .TryReloadSchema(context, widget, widget.Config.IsNewFormula(), widget.Config.IsNewTable());
+                    .TryReloadSchema(context, widget, widget.Kind);
 
                 widget.Config.WidgetName = widget.SchemaName;
 
