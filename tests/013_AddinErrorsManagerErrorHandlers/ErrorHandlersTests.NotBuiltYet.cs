@@ -9,25 +9,10 @@ using Xunit;
 namespace Tests.AddinErrorsManager
 {
     /// <summary>
-    /// Resolutions of handlers that are in 013's not-built-yet list (MissingFunction, ExcelGeneralError).
+    /// The resolution of ExcelGeneralError, which is in 013's not-built-yet list.
     /// </summary>
     public partial class ErrorHandlersTests
     {
-        [Fact]
-        public async Task MissingFunctionResolutionOpensTheUsedFunctionsPanel()
-        {
-            var panel = new Mock<IMenuHandler>();
-            var menus = new Mock<IMenuManager>();
-            menus.Setup(m => m.TryGetHandler("used_functions_tables_ribbon")).Returns(panel.Object);
-            _ctrl.MenuManager = menus.Object;
-            var resolver = _tester.GetByName("MissingFunction");
-
-            Assert.True(await resolver.TryResolve(_context, _ctrl, new DataError(DataErrorType.MissingFunction, _context.FilePath, "7")));
-
-            panel.Verify(h => h.Do(_context), Times.Once);
-            Assert.True(resolver.Result.Success);
-        }
-
         [Fact]
         public async Task ExcelGeneralErrorSavesAndRefreshesWithoutAddingMissingFunctions()
         {

@@ -52,7 +52,7 @@ namespace Tests.AddinErrorsManager
         {
             Assert.IsType<CircularReferences>(_tester.GetByName("CircularReference"));
             Assert.IsType<ProtectedControlSheet>(_tester.GetByName("ProtectedSheet"));
-            Assert.IsType<FunctionSyntax>(_tester.GetByName("FunctionSyntax"));
+            Assert.IsType<MissingFunctionInOrganization>(_tester.GetByName("MissingFunctionInOrganization"));
             Assert.Null(_tester.GetByName("RemoveRefNamedRanges"));
         }
 
@@ -133,6 +133,21 @@ namespace Tests.AddinErrorsManager
             var error = Errors().Values.Single();
             Assert.Equal(DataErrorType.DuplicateNamedRanges, error.DataErrorType);
             Assert.Equal("DR_TAG_DATE", error.Address);
+        }
+
+        [Fact]
+        public async Task MissingFunctionResolutionOpensTheUsedFunctionsPanel()
+        {
+            var panel = new Mock<IMenuHandler>();
+            var menus = new Mock<IMenuManager>();
+            menus.Setup(m => m.TryGetHandler("used_functions_tables_ribbon")).Returns(panel.Object);
+            _ctrl.MenuManager = menus.Object;
+            var resolver = _tester.GetByName("MissingFunction");
+
+            Assert.True(await resolver.TryResolve(_context, _ctrl, new DataError(DataErrorType.MissingFunction, _context.FilePath, "7")));
+
+            panel.Verify(h => h.Do(_context), Times.Once);
+            Assert.True(resolver.Result.Success);
         }
 
         [Fact]

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace AddinInterfaces.Models.Functions
 {
@@ -13,6 +16,12 @@ namespace AddinInterfaces.Models.Functions
             var n = name?.Trim().TrimEnd('(');
             return !string.IsNullOrEmpty(n) && (n.Equals(Metric, StringComparison.OrdinalIgnoreCase)
                 || n.StartsWith(Metric + ".", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>The matches of a function recognizer pattern in a formula; none for a null formula.</summary>
+        public static IEnumerable<Match> FunctionLookupMatches(this string formula, string recognizerRegEx)
+        {
+            return Regex.Matches(formula ?? string.Empty, recognizerRegEx).Cast<Match>();
         }
     }
 }
