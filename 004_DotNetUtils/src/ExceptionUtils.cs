@@ -16,6 +16,9 @@ namespace DotNetUtils
             return text;
         }
 
+        /// <summary>The form that names where it failed; the exception's message is always in the text logged and returned.</summary>
+        public static string LogExceptionError(this Exception e, string where, bool message) => LogExceptionError(e, where);
+
         public static string LogExceptionWarn(this Exception e, string message = null, object param = null, bool withStackTrace = false, bool shouldRethrow = false)
         {
             var text = Format(e, message, param, withStackTrace);

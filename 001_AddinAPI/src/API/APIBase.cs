@@ -149,7 +149,7 @@ namespace AddinAPI.API
         /// Returns a new TReturn, not null, when nothing is deserialized, so callers must check
         /// httpResult.Success rather than the object.
         /// </summary>
-        protected async Task<(TReturn item1, MultiParamResultHttp item2)> GetByParam1<TReturn>(string url, AnalyticsData analytics, ICallContext context, int? retries = null,
+        protected async Task<(TReturn Data, MultiParamResultHttp Result)> GetByParam1<TReturn>(string url, AnalyticsData analytics, ICallContext context, int? retries = null,
                         CustomResponseDeserializer customResponseDeserializer = null,
                         DataErrorType errorType = DataErrorType.Generic, string errorResolverName = "GenericAPIError", IRestClientContextInfo clientContextInfo = null, bool failOnNoResponse = false, bool reportErrors = true) where TReturn : class, new()
         {
@@ -223,7 +223,7 @@ namespace AddinAPI.API
         /// Same retry flow as GET, but it uses the shared request settings without cloning them and
         /// logs no data errors.
         /// </summary>
-        protected async Task<(TReturn response, MultiParamResultHttp httpResult)> PostPutGenericWithResult<TReturn, TInput>(ICallContext context, TInput input, string url, AnalyticsData analytics,
+        protected async Task<(TReturn Data, MultiParamResultHttp Result)> PostPutGenericWithResult<TReturn, TInput>(ICallContext context, TInput input, string url, AnalyticsData analytics,
             Method method = Method.POST, bool ignoreNullValuesInJsonObj = true, bool doDecode = false, int? retries = null, bool failOnNoResponse = false)
             where TReturn : class, new() where TInput : class,new()
         {

@@ -7,6 +7,11 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
+using AddinInterfaces.Models.Filebox;
+using AddinInterfaces.Models.Lookups;
+using AddinInterfaces.Models.Tables;
+using Talvezo.DotNet.ServerModels;
+using static DotNetUtils.Retry;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;
@@ -1106,7 +1111,7 @@ namespace AddinAPI.API
         /// <summary>
         /// One polling request for the given widget, function and version ids, without retries.
         /// </summary>
-        public async Task<(PollingResponseAddin PollResponse, MultiParamResultHttp Result)> AddinPolling(List<int> widgetIds, List<int> functionIds, List<int> versionIds, CancellationToken cts)
+        public async Task<(PollingResponseAddin, MultiParamResultHttp)> AddinPolling(List<int> widgetIds, List<int> functionIds, List<int> versionIds, CancellationToken cts)
         {
             var (addinData, result) = (addinData: (PollingResponseAddin) null, result: MultiParamResultHttp.CreateSuccess());
             try

@@ -1434,13 +1434,13 @@ namespace AddinAPI.API
             }
 
             var response = await this.GetByParam1<WidgetSchemas>(AppContext.Urls.AllFunctions, null, context);
-            if (response.item1 != null)
+            if (response.Data != null)
             {
-                response.item1.BindTemplates(_controlObjects.TemplatesAPI);
+                response.Data.BindTemplates(_controlObjects.TemplatesAPI);
                 // The bag is cleared before it is refilled, so a refresh replaces the catalogue
                 // instead of appending duplicates. A null response leaves the old cache as it is.
                 DeleteFunctionsCache();
-                _functionsCache.AddRange(response.item1);
+                _functionsCache.AddRange(response.Data);
             }
             return response;
         }
@@ -1448,7 +1448,7 @@ namespace AddinAPI.API
         public async Task<(WidgetSchemas item1, MultiParamResultHttp item2)> GetFunctions(ICallContext context, List<int> ids)
         {
             var response = await this.GetByParam1<WidgetSchemas>(AppContext.Urls.FunctionsByIds(ids), null, context);
-            response.item1?.BindTemplates(_controlObjects.TemplatesAPI);
+            response.Data?.BindTemplates(_controlObjects.TemplatesAPI);
             return response;
         }
 

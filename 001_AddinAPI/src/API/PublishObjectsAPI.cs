@@ -379,14 +379,14 @@ namespace AddinAPI.API
         
         public async Task<(Dashboard, MultiParamResultHttp)> CreateDashboard(ICallContext context, DashboardInput dashboard, AnalyticsData analytics)
         {
-            var result = await PostPutGenericWithResult<Dashboard, DashboardInput>(context, dashboard, _urls.CreateDashboard, analytics, Method.POST, topLevel: true, overrideTopLevel: false);
+            var result = await PostPutGenericWithResult<Dashboard, DashboardInput>(context, dashboard, _urls.CreateDashboard, analytics, Method.POST);
             result.Item1?.DoDecode();
             return result;
         }
 
         public async Task<(WidgetSchema, MultiParamResultHttp)> UpdatePublishedWidget(ICallContext context, int widgetId, WidgetSchema widgetSchema, AnalyticsData analytics)
         {
-            var result = await PostPutGenericWithResult<WidgetSchema, WidgetSchema>(context, widgetSchema, _urls.UpdatePublishedWidget(widgetId), analytics, Method.PUT, topLevel: false, overrideTopLevel: false);
+            var result = await PostPutGenericWithResult<WidgetSchema, WidgetSchema>(context, widgetSchema, _urls.UpdatePublishedWidget(widgetId), analytics, Method.PUT);
             result.Item1?.DoDecode();
             return result;
         }

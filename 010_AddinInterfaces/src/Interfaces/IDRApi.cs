@@ -6,6 +6,7 @@ using SyncInterfaces.Models;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Talvezo.DotNet.ServerModels;
 
 namespace AddinInterfaces.Interfaces
 {
@@ -17,12 +18,10 @@ namespace AddinInterfaces.Interfaces
     {
         ISyncConfigurationProvider ConfigurationProvider { get; }
 
-        Task<(WidgetSchemas, MultiParamResultHttp)> GetOldWidgetSchemas(ICallContext context, WidgetConfigs configs);
-
         /// <summary>
         /// The version is downloaded to targetFile; cts lets the caller cancel it.
         /// </summary>
-        Task<(DownloadedFileData, MultiParamResultHttp)> GetVersion(int versionId, string targetFile, CancellationToken cts);
+        Task<(DownloadedFileData File, MultiParamResultHttp Result)> GetVersion(int versionId, string targetFile, CancellationToken cts, bool valuesOnly = false);
         /// <summary>
         /// Uploads a new version of an existing document; currentVersionId is null when there is no
         /// known current version.
@@ -41,20 +40,10 @@ namespace AddinInterfaces.Interfaces
         Task<(CreateDocumentResponse, MultiParamResultHttp)> GetDocumentData(ICallContext context, string fileNameOnly, string fileGuid, string versionGuid,
             SyncFileConfig syncFileConfig, AnalyticsData analyticsData);
 
-        /// <summary>
-        /// Global filters and widget filters are passed separately, together with the active
-        /// selector value.
-        /// </summary>
-        Task<(WidgetProcessedData, MultiParamResultHttp)> GetWidgetData(ICallContext context,
-                                                                            Widget widget,
-                                                                            FilterValuesList globalFilters,
-                                                                            FilterValuesList widgetFilters,
-                                                                            Val selector,
-                                                                            AnalyticsData analytics);
        
         Task<(DocumentPassword, MultiParamResultHttp)> SetDocumentPassword(ICallContext context, DocumentPassword response, AnalyticsData analytics);
 
-        Task<(WidgetSchema, MultiParamResultHttp)> GetWidgetSchema(ICallContext context, int id, string widgetKey, bool isFunction, bool isNewTable);
+        Task<(WidgetSchema widgetSchema, MultiParamResultHttp result)> GetWidgetSchema(ICallContext context, int id, string widgetKey, WidgetKind kind);
 
         /// <summary>
         /// useCache lets the caller bypass the filter value cache.
@@ -71,18 +60,15 @@ namespace AddinInterfaces.Interfaces
             AnalyticsData analytics
         );
 
-        Task<(LogicalId, MultiParamResultHttp)> GetLogicalId(ICallContext context, int documentVersionId, string sheetName, string coordinate);
         /// <summary>
         /// Polls by report, function and version ids, so callers can detect changes on the server.
         /// </summary>
         Task<(PollingResponseAddin, MultiParamResultHttp)> AddinPolling(List<int> reportIds, List<int> functionIds, List<int> versionIds, CancellationToken cts);
 
-        Task<(DataSelectors, MultiParamResultHttp)> GetDataSelectors(ICallContext context);
-
        /// <summary>
        /// timeTagValue is optional and may be null.
        /// </summary>
-       Task<(DocumentLite, MultiParamResultHttp)> GetLatestVersionForDocument(ICallContext context, int documentId, long? timeTagValue, AnalyticsData analytics);
+       Task<(DocumentLite, MultiParamResultHttp)> GetLatestVersionForDocument(ICallContext context, int documentId, long? timeTagValue, string cycle, AnalyticsData analytics);
         /// <summary>
         /// Returns void, so analytics are sent without the caller awaiting a result.
         /// </summary>

@@ -1,0 +1,10 @@
+
+namespace AddinInterfaces.Models.Filters
+{
+    /// <summary>The outcome of a global filter create: the filter, or the HTTP status of a failed request.</summary>
+    public class GlobalFilterCreateResult
+    {
+        public CreatedGlobalFilter Filter { get; set; }
+        public int? HttpStatus { get; set; }
+    }
+}
