@@ -676,7 +676,7 @@ namespace AddinAPI.API
                             {
                                 // The values column name, type and aggregator decide how the rows
                                 // become table columns.
-                                result.drillDownModel.DT = values.ToDataTableForDrillDown(context, result.drillDownModel.Fields, valuesColumn.Name, valuesColumn.Type, valuesColumn.Aggregator);
+                                result.drillDownModel.DT = context.ToDataTableForDrillDown(values, result.drillDownModel.Fields, valuesColumn.Name, valuesColumn.Type, valuesColumn.Aggregator);
                             }
                         }
 
@@ -1212,7 +1212,7 @@ namespace AddinAPI.API
         /// <summary>
         /// Sends a PUT to the document password URL for DocId.
         /// </summary>
-        public async Task<(DocumentPassword, MultiParamResultHttp)> SetDocumentPassword(ICallContext context, DocumentPassword docPass, AnalyticsData analytics)
+        public async Task<(DocumentPassword Data, MultiParamResultHttp Result)> SetDocumentPassword(ICallContext context, DocumentPassword docPass, AnalyticsData analytics)
         {
             return await PostPutGenericWithResult<DocumentPassword, DocumentPassword>(context, docPass, AppContext.Urls.GetDocumentPassword(docPass.DocId), analytics, Method.PUT);
         }

@@ -17,6 +17,18 @@ namespace DotNetUtils
             => response != null && response.IsSuccessful() && !string.IsNullOrEmpty(response.Content);
 
         /// <summary>
+        /// A gzip body that the transport left compressed is unpacked into json; any other body is left as it is.
+        /// </summary>
+        public static void Decompress(this IRestResponse response, ref string json)
+        {
+            var raw = response?.RawBytes;
+            if (raw == null || raw.Length < 2 || raw[0] != 0x1f || raw[1] != 0x8b) return;
+            using (var gzip = new System.IO.Compression.GZipStream(new System.IO.MemoryStream(raw), System.IO.Compression.CompressionMode.Decompress))
+            using (var reader = new System.IO.StreamReader(gzip, System.Text.Encoding.UTF8))
+                json = reader.ReadToEnd();
+        }
+
+        /// <summary>
         /// False when the server refused the session (401 or 403).
         /// </summary>
         public static bool IsAuthenticated(this IRestResponse response)

@@ -8,6 +8,9 @@ namespace Talvezo.DotNet.Utils.IO
 {
     public static class FilesUtils
     {
+        /// <summary>The file's length in bytes, 0 when it does not exist.</summary>
+        public static long GetFileSize(string path) => File.Exists(path) ? new FileInfo(path).Length : 0;
+
         public static string GetFileNameOnly(string path)
         {
             return Path.GetFileName(path);

@@ -41,7 +41,7 @@ namespace AddinInterfaces.Interfaces
             SyncFileConfig syncFileConfig, AnalyticsData analyticsData);
 
        
-        Task<(DocumentPassword, MultiParamResultHttp)> SetDocumentPassword(ICallContext context, DocumentPassword response, AnalyticsData analytics);
+        Task<(DocumentPassword Data, MultiParamResultHttp Result)> SetDocumentPassword(ICallContext context, DocumentPassword response, AnalyticsData analytics);
 
         Task<(WidgetSchema widgetSchema, MultiParamResultHttp result)> GetWidgetSchema(ICallContext context, int id, string widgetKey, WidgetKind kind);
 
