@@ -26,7 +26,7 @@ namespace AddinAPI.API
 
         public void GetDataExplorer(ElectronModel data)
         {
-            AddinUtils.AddinUtils.WriteCommandToCommandsFile("open_formula_data_explorer", data);
+            AddinUtils.WriteCommandToCommandsFile("open_formula_data_explorer", data);
         }
         public async Task<WidgetExternalInfo> GetDatePicker(DatePickerModel data, CancellationToken ct)
         {
@@ -87,7 +87,7 @@ namespace AddinAPI.API
 
         public void OpenScanProgress(ScanProgressModel data)
         {
-            AddinUtils.AddinUtils.WriteCommandToCommandsFile(
+            AddinUtils.WriteCommandToCommandsFile(
                 "open_scan_progress",
                 data,
                 logLine: ScanProgressLogLine(data));
@@ -384,7 +384,7 @@ namespace AddinAPI.API
             // The state-change file is cleared before the command is written, so a stale state
             // from an earlier dialog cannot be read as a reply to this one.
             FilesUtils.SafeDeleteFile(StateChangeFileName);
-            AddinUtils.AddinUtils.WriteCommandToCommandsFile(writeCommand, data);
+            AddinUtils.WriteCommandToCommandsFile(writeCommand, data);
             bool ended = false;
             Task task = Task.Run(() =>
             {
@@ -442,7 +442,7 @@ namespace AddinAPI.API
             // Cleared before writing the command so that a leftover state from a previous dialog
             // is not picked up by this one.
             FilesUtils.SafeDeleteFile(StateChangeFileName);
-            AddinUtils.AddinUtils.WriteCommandToCommandsFile(writeCommand, data);
+            AddinUtils.WriteCommandToCommandsFile(writeCommand, data);
             // Set only when cancellation is seen; the retry predicate reads it to stop polling,
             // since the retry count is int.MaxValue and would otherwise never run out.
             bool ended = false;
@@ -522,7 +522,7 @@ namespace AddinAPI.API
                         // A reply that parses but is neither closed nor a valid context is left in
                         // place, so the success path can still read it on a later poll.
                         if (model != null
-                            && (model.IsClosed() || DownloadedFileDataHelper.IsValidContext(model)))
+                            && (model.IsClosed() || model.IsValidContext()))
                         {
                             model.Command = replyCommandName;
                             FilesUtils.SafeDeleteFile(path);
@@ -611,10 +611,9 @@ namespace AddinAPI.API
 
         public bool LogoutAndClose()
         {
-            // bringForward is passed so the app window is raised for the logout; the session file
-            // is removed right after writing, without waiting for any reply.
-            AddinUtils.AddinUtils.WriteCommandToCommandsFile("logout", ElectronModel.CreateDefault(), bringForward: true);
-            AddinUtils.AddinUtils.DeleteSessionFile();
+            // The session file is removed right after writing, without waiting for any reply.
+            AddinUtils.WriteCommandToCommandsFile("logout", ElectronModel.CreateDefault());
+            AddinUtils.DeleteSessionFile();
             return true;
         }
 

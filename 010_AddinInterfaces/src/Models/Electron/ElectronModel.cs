@@ -89,6 +89,7 @@ namespace AddinInterfaces.Models.Electron
     public class ManageDynamicRange : ElectronModel
     {
         public ManageDynamicRange(string guid) : base(guid) { }
+        public long? ReferenceDate { get; set; }
 
         [DataMember(Name = "dynamicRangeName")]
         public string DynamicRangeName { get; set; }
@@ -227,6 +228,7 @@ namespace AddinInterfaces.Models.Electron
     public class CreateWidgetModel : ElectronModel
     {
         public CreateWidgetModel(string guid, ManagedFileServerData serverData) : base(guid, serverData) { }
+        public CreateWidgetModel(string guid) : base(guid) { }
 
         [DataMember(Name = "isEdit")]
         public bool IsEdit { get; set; }

@@ -1,0 +1,10 @@
+namespace AddinInterfaces.Models.Electron
+{
+    /// <summary>One table being scanned.</summary>
+    public class ScanProgressTable
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public double Progress { get; set; }
+    }
+}
