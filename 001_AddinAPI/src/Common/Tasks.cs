@@ -18,7 +18,7 @@ using System.Runtime.InteropServices;
 using Application = Microsoft.Office.Interop.Excel.Application;
 
 namespace AddinAPI.Common {
-	public class Tasks {
+	public class Tasks : IAddinTasks {
 		/// <summary>
 		/// Exposes widget data.
 		/// </summary>

@@ -15,9 +15,9 @@ namespace AddinInterfaces.Interfaces
     {
         IWidgetDataProvider WP { get; set; }
         /// <summary>
-        /// max defaults to 10; the tuple pairs the found widgets with a set of strings.
+        /// The widgets whose formulas stand in the cells (at most max); metric calls only with includeMetrics.
         /// </summary>
-        Tuple<List<WidgetWrap>, HashSet<string>> GetCurrentWidgets(string file, Range cells, int max = 10);
+        DrillWidgetsInfo GetCurrentWidgets(string file, Range cells, int max = 100, bool includeMetrics = false);
 
         /// <summary>
         /// Overloads differ only by the explicit name argument; the shorter form leaves it out.
@@ -44,7 +44,7 @@ namespace AddinInterfaces.Interfaces
         /// also takes the Application.
         /// </summary>
         CellSelections GetRelevantCells(ICallContext context, Range range, int iteration = 1, bool lookInPrecedents = true);
-        CellSelections GetRelevantCellsAcrossSheets(ICallContext context, Application app, Range range, int iteration = 1, bool lookInPrecedents = true);
+        CellSelections GetRelevantCellsAcrossSheets(ICallContext context, Application app, Range range, int iteration = 1, bool lookInPrecedents = true, bool includeDrillIntoMetricsInRange = false);
 
         /// <summary>
         /// Only formatting whose formula contains formulaContained is targeted.
