@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using AddinInterfaces.Extensions;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.Properties;
 using AddinUI;

@@ -14,5 +14,8 @@ namespace AddinInterfaces.Models.Functions
             return !string.IsNullOrEmpty(n) && (n.Equals(Metric, StringComparison.OrdinalIgnoreCase)
                 || n.StartsWith(Metric + ".", StringComparison.OrdinalIgnoreCase));
         }
+
+        /// <summary>The formula that reads a metric through the workbook name it is registered under.</summary>
+        public static string InsertFormula(string token) => "=" + Metric + "(" + token + ")";
     }
 }

@@ -82,7 +82,7 @@ namespace AddinInterfaces.Interfaces
        /// <summary>
        /// timeTagValue is optional and may be null.
        /// </summary>
-       Task<(DocumentLite, MultiParamResultHttp)> GetLatestVersionForDocument(ICallContext context, int documentId, long? timeTagValue, AnalyticsData analytics);
+       Task<(DocumentLite, MultiParamResultHttp)> GetLatestVersionForDocument(ICallContext context, int documentId, long? timeTagValue, string cycle, AnalyticsData analytics);
         /// <summary>
         /// Returns void, so analytics are sent without the caller awaiting a result.
         /// </summary>

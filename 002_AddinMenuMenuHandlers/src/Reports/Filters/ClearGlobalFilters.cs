@@ -2,15 +2,12 @@ using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
-using AddinInterfaces.Data.Constants;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.UIQueue;
 using Talvezo.DotNetModels.Reports;
-using AddinInterfaces.Models.Electron.EventsArgs;
 using AddinManagers.Helpers;
 
 namespace AddinMenu.MenuHandlers.Reports.Filters

@@ -3,12 +3,10 @@ using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
 using AddinInterfaces.Interfaces;
-using AddinManagers.Controls;
 using AddinManagers.Helpers;
 using AddinMenu.MenuHandlers.Reports.Functions;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using SyncInterfaces.Extentions;
 
 namespace AddinMenu.MenuHandlers.Reports.Filters
 {
