@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Linq;
 using AddinAPI;
 using AddinAPI.API;
@@ -22,15 +23,32 @@ namespace Tests.AddinMenu
     {
         private sealed class Menu : MenuManager
         {
+            public ICallContext Context;
             public override bool SupportsBeforeDo => true;
-            public override ICallContext CurrentCallingContext(IRibbonControl control) => null;
+            public override ICallContext CurrentCallingContext(IRibbonControl control) => Context;
             public override ICallContext CallingContextFromDocument(object document) => null;
+        }
+
+        private sealed class Control : IRibbonControl
+        {
+            public string Id { get; set; }
+            public string Tag { get; set; }
+            public object Context => null;
+        }
+
+        private static Menu Build(BackendRun run, ICallContext context)
+        {
+            var addin = new Mock<IAddinManager>();
+            addin.SetupProperty(a => a.LockUI);
+            addin.Setup(a => a.UiContext).Returns(run.Ctrl.UI);
+            var menu = new Menu { AddinManager = addin.Object, Ctrl = run.Ctrl, Context = context };
+            menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
+            return menu;
         }
 
         private static JObject Run(BackendRun run, ICallContext context, string name, Dictionary<string, string> args = null)
         {
-            var menu = new Menu { AddinManager = new Mock<IAddinManager>().Object, Ctrl = run.Ctrl };
-            menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
+            var menu = Build(run, context);
             context.Agent = new AgentInvocationContext("r1", "test", "me", args, null);
             menu.TryGetHandler(name).Do(context).GetAwaiter().GetResult();
             return JObject.FromObject(context.Agent.Result);
@@ -83,6 +101,27 @@ namespace Tests.AddinMenu
 
                 Assert.DoesNotContain("__dr_agent", names);
                 Assert.Equal(book.Worksheets.Count - 1, names.Count);
+            }
+        }
+    
+        [Fact]
+        public async Task DrillDownFavoritesToggleHidesTheTemplateSheetsAndBringsThemBack()
+        {
+            using (var run = new BackendRun())
+            {
+                run.Ctrl.DrillDownAPI = new DrillDownAPI();
+                var context = run.Call();
+                var book = (Workbook)context.RunningApp.Document;
+                var template = (Worksheet)book.Worksheets.Add();
+                template.Name = "Dr_Pivot_Template1";
+                var menu = Build(run, context);
+
+                await menu.OnRibbonClick(new Control { Id = "toggle_drill_down_favorites" });
+                Assert.Equal(XlSheetVisibility.xlSheetVeryHidden, template.Visible);
+                Assert.Equal(XlSheetVisibility.xlSheetVisible, ((Worksheet)book.Worksheets[2]).Visible);
+
+                await menu.OnRibbonClick(new Control { Id = "toggle_drill_down_favorites" });
+                Assert.Equal(XlSheetVisibility.xlSheetHidden, template.Visible);
             }
         }
     }
