@@ -28,14 +28,14 @@ namespace AddinInterfaces.Models
         public IAddinTasks AddinTasks { get; set; }
         public IServerDataProvider FunctionsData { get; set; }
         /// <summary>
-        /// FunctionsData, TablesData, WidgetsData, WidgetsTableData and PublishObjectData share one
-        /// interface type, so only the property name tells them apart.
+        /// FunctionsData, TablesData, WidgetsData and WidgetsTableData share one interface type, so
+        /// only the property name tells them apart; PublishObjectData adds the published ranges.
         /// </summary>
         public IServerDataProvider TablesData { get; set; }
         public IServerDynamicRangesDataProvider DynamicRangesData { get; set; }
         public IServerDataProvider WidgetsData { get; set; }
     public IServerDataProvider WidgetsTableData { get; set; }
-    public IServerDataProvider PublishObjectData { get; set; }
+    public Interfaces.PublishRange.IPublishRangeManager PublishObjectData { get; set; }
         public IExternalAppAPI ExternalAppAPI { get; set; }
         public IFilterEventsSubscriber FilterEvents { get; set; }
         public IFilterEventsPublisher FilterPublishEvents { get; set; }
