@@ -1,3 +1,7 @@
+using System.Threading.Tasks;
+using AddinInterfaces.Models;
+using ExcelExtensions;
+
 namespace AddinInterfaces.Interfaces
 {
     /// <summary>
@@ -5,5 +9,6 @@ namespace AddinInterfaces.Interfaces
     /// </summary>
     public interface IRangeUserSelection
     {
+        Task<ISelectedObject> UserSelectRange(RangeUserSelectionParams selectionParams);
     }
 }

@@ -1,5 +1,6 @@
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
+using AddinInterfaces.Models.Electron.ForecastModule;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -45,6 +46,8 @@ namespace AddinInterfaces.Interfaces
         /// range.
         /// </summary>
         Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct, long? referenceDate = null);
+
+        Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
     }
 
 }

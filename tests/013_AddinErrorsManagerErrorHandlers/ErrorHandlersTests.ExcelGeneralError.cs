@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests.AddinErrorsManager
 {
     /// <summary>
-    /// The resolution of ExcelGeneralError, which is in 013's not-built-yet list.
+    /// The resolution of ExcelGeneralError: save, then refresh without adding missing functions.
     /// </summary>
     public partial class ErrorHandlersTests
     {
