@@ -1,0 +1,102 @@
+using System.Threading;
+using System.Threading.Tasks;
+using AddinExcelMenu.MenuHandlers;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Interfaces.Data;
+using AddinInterfaces.Models;
+using AddinManagers.Managers;
+using Microsoft.Office.Core;
+using Moq;
+using Tests.AddinInterfaces;
+using Xunit;
+
+namespace Tests.AddinExcelMenu
+{
+    /// <summary>
+    /// The Excel menu as the add-in builds it: AddinExcelMenu scanned by the menu manager, a ribbon click on a stand-in workbook.
+    /// </summary>
+    internal class ExcelMenuRun
+    {
+        static ExcelMenuRun() => global::DotNetUtils.LogHelper.InitLogger("AddinExcelMenuTests", System.IO.Path.GetTempPath());
+
+        public readonly ExcelRunningApp Host = new ExcelRunningApp();
+        public readonly Mock<IUIContext> UI = new Mock<IUIContext>();
+        public readonly Mock<IWidgetDataProvider> WP = new Mock<IWidgetDataProvider>();
+        public readonly Mock<IDataStorage> Storage = new Mock<IDataStorage>();
+        public readonly Mock<IAlertsManager> Alerts = new Mock<IAlertsManager>();
+        public readonly Mock<IServerDataProvider> Tables = new Mock<IServerDataProvider>();
+        public readonly Mock<IServerDataProvider> Functions = new Mock<IServerDataProvider>();
+        public readonly ControlObjects Ctrl;
+        public readonly Manager Menu;
+
+        public sealed class Control : IRibbonControl
+        {
+            public string Id { get; set; }
+            public string Tag { get; set; }
+            public object Context => null;
+        }
+
+        public sealed class Manager : MenuManager
+        {
+            public ExcelMenuRun Run;
+            public override bool SupportsBeforeDo => true;
+            public override ICallContext CurrentCallingContext(IRibbonControl control) =>
+                new CallContext(new ManagedFileServerData(null) { FilePath = Run.Host.File }, Run.UI.Object)
+                { RunningApp = Run.Host, RibbonControl = control, Cts = new CancellationTokenSource() };
+            public override ICallContext CallingContextFromDocument(object document) => null;
+        }
+
+        public ExcelMenuRun()
+        {
+            UI.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
+            var rm = new Mock<IResourceManager>();
+            rm.Setup(r => r.GetString(It.IsAny<string>())).Returns<string>(s => s);
+            var addin = new Mock<IAddinManager>();
+            addin.SetupProperty(a => a.LockUI);
+            addin.Setup(a => a.UiContext).Returns(UI.Object);
+            Ctrl = new ControlObjects
+            {
+                UI = UI.Object, WP = WP.Object, DataStorage = Storage.Object, Alerts = Alerts.Object, RM = rm.Object,
+                TablesData = Tables.Object, FunctionsData = Functions.Object, API = new Mock<IDRApi>().Object,
+                DynamicRangeEventsSubscriber = new Mock<IDynamicRangeEventsSubscriber>().Object
+            };
+            Menu = new Manager { Run = this, AddinManager = addin.Object, Ctrl = Ctrl };
+            Menu.BuildMenuHandlers(new[] { typeof(RefreshTables).Assembly });
+        }
+
+        public Task Click(string id) => Menu.OnRibbonClick(new Control { Id = id });
+    }
+
+    public class RefreshHandlersTests
+    {
+        [Fact]
+        public async Task RefreshTablesRefreshesTheTablesInsideAnOperationUnlessTheWorkbookDisablesIt()
+        {
+            var run = new ExcelMenuRun();
+            run.Tables.Setup(t => t.RefreshData(It.IsAny<ICallContext>(), true, true, It.IsAny<AnalyticsData>())).ReturnsAsync(true);
+
+            await run.Click("refresh_tables_ribbon");
+
+            run.Tables.Verify(t => t.RefreshData(It.Is<ICallContext>(c => c.RunningApp == run.Host), true, true, It.IsAny<AnalyticsData>()), Times.Once);
+            run.UI.Verify(u => u.BeginOperation(true, true, It.IsAny<CancellationTokenSource>(), "RefreshTables", false, It.IsAny<ICallContext>()), Times.Once);
+            run.UI.Verify(u => u.EndOperation(), Times.Once);
+
+            run.Storage.Setup(s => s.IsDrTablesRefreshDisabled(run.Host.Document)).Returns(true);
+            await run.Click("refresh_tables_table_menu");
+            run.Tables.Verify(t => t.RefreshData(It.IsAny<ICallContext>(), true, true, It.IsAny<AnalyticsData>()), Times.Once);
+            run.Alerts.Verify(a => a.InfoMessage("TablesRefreshDisabled", false, null, null, null), Times.Once);
+        }
+
+        [Fact]
+        public async Task RefreshFunctionsDataIsIgnoredWhileAnotherOperationRuns()
+        {
+            var run = new ExcelMenuRun();
+            run.UI.Setup(u => u.IsRunningOperation).Returns(true);
+
+            await run.Click("refresh_functions_data_ribbon");
+
+            run.Functions.Verify(f => f.RefreshData(It.IsAny<ICallContext>(), It.IsAny<bool>(), It.IsAny<bool>(), It.IsAny<AnalyticsData>()), Times.Never);
+            run.UI.Verify(u => u.BeginOperation(It.IsAny<bool>(), It.IsAny<bool>(), It.IsAny<CancellationTokenSource>(), It.IsAny<string>(), It.IsAny<bool>(), It.IsAny<ICallContext>()), Times.Never);
+        }
+    }
+}
