@@ -139,6 +139,24 @@ namespace RenviVex
             return false;
         }
 
+        public bool IsEnableDynamicRangeRefresh(object wb)
+        {
+            return false;
+        }
+
+        public void SetEnableDynamicRangeRefresh(object container, bool update)
+        {
+        }
+
+        public string GetSavingPlatform(object wb)
+        {
+            return null;
+        }
+
+        public void SetReportingCurrency(object wb, string currencyCode)
+        {
+        }
+
         /// <summary>
         /// Returns null both when no part exists and when parsing fails, so callers cannot tell the
         /// two apart.

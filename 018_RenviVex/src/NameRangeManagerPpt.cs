@@ -56,6 +56,7 @@ namespace RenviVex
         public bool DoesWorkbookContainName(Excel.Workbook workbook, string prefix) => false;
         public IEnumerable<string> GetAllWorkbookNameValues(Excel.Workbook workbook) => Enumerable.Empty<string>();
         public bool TryDeleteName(Excel.Workbook workbook, string namedRange) => false;
+        public void TryDeleteNames(Excel.Workbook workbook, Excel.Worksheet worksheet, string namedRange, bool contains = false) { }
         public IEnumerable<Excel.Name> GetNamesByPredicate(Excel.Workbook workbook, Func<string, bool> predicate) => Enumerable.Empty<Excel.Name>();
         public bool SyncNameFromWorkbook(Excel.Workbook workbook, string namedRange) => false;
 
