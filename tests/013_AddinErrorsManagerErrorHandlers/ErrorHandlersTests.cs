@@ -7,7 +7,6 @@ using AddinErrorsManager.ErrorHandlers;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
-using AddinInterfaces.Models.Refresh;
 using Microsoft.Office.Interop.Excel;
 using Moq;
 using Tests.AddinInterfaces;
@@ -19,7 +18,7 @@ namespace Tests.AddinErrorsManager
     /// The error handlers as the errors manager loads them (DataErrorsTester.Load, by ErrorHandlerAtt),
     /// run on the Office stand-in's workbook.
     /// </summary>
-    public class ErrorHandlersTests
+    public partial class ErrorHandlersTests
     {
         private const string ControlSheet = "dr_control";
 
@@ -137,20 +136,6 @@ namespace Tests.AddinErrorsManager
         }
 
         [Fact]
-        public async Task DoubleSeparatorIsRemovedFromTheFunctionOfTheError()
-        {
-            var sep = ExcelExtensions.ExcelExtensions.GetFunctionsSeparator();
-            _host.Sheet.Range["B2"].Formula = $"=DR.GET(1{sep}{sep}2)";
-            var error = new DataError(DataErrorType.FunctionSyntax, _context.FilePath, "1", _host.Sheet.Name, "B2") { Resolver = _tester.GetByName("FunctionSyntax") };
-            _ctrl.DataErrorsAPI.Add(error);
-
-            Assert.True(await error.Resolver.TryResolve(_context, _ctrl, error));
-
-            Assert.Equal($"=DR.GET(1{sep}2)", (string)_host.Sheet.Range["B2"].Formula);
-            Assert.Empty(Errors());
-        }
-
-        [Fact]
         public async Task MissingFunctionResolutionOpensTheUsedFunctionsPanel()
         {
             var panel = new Mock<IMenuHandler>();
@@ -166,16 +151,17 @@ namespace Tests.AddinErrorsManager
         }
 
         [Fact]
-        public async Task ExcelGeneralErrorSavesAndRefreshesWithoutAddingMissingFunctions()
+        public async Task DoubleSeparatorIsRemovedFromTheFunctionOfTheError()
         {
-            _wp.Setup(w => w.RefreshSchemasAndData(_context, null)).ReturnsAsync(true);
-            var resolver = _tester.GetByName("ExcelGeneralError");
+            var sep = global::ExcelExtensions.ExcelExtensions.GetFunctionsSeparator();
+            _host.Sheet.Range["B2"].Formula = $"=DR.GET(1{sep}{sep}2)";
+            var error = new DataError(DataErrorType.FunctionSyntax, _context.FilePath, "1", _host.Sheet.Name, "B2") { Resolver = _tester.GetByName("FunctionSyntax") };
+            _ctrl.DataErrorsAPI.Add(error);
 
-            Assert.True(await resolver.TryResolve(_context, _ctrl));
+            Assert.True(await error.Resolver.TryResolve(_context, _ctrl, error));
 
-            _wp.Verify(w => w.RefreshSchemasAndData(_context, null), Times.Once);
-            Assert.False(((RefreshContextParams)_context.Param).AddMissingFunctions);
-            Assert.True(resolver.Result.Success);
+            Assert.Equal($"=DR.GET(1{sep}2)", (string)_host.Sheet.Range["B2"].Formula);
+            Assert.Empty(Errors());
         }
     }
 }

@@ -354,6 +354,17 @@ namespace AddinInterfaces.Models.Widgets
             ) { Ctrl = Ctrl };
         }
 
+        /// <summary>The file's functions, with its metrics too when asked.</summary>
+        public Widgets GetFunctionWidgetsByFileName(string file, bool includeMetrics)
+        {
+            return new Widgets(
+                Values.Where(b => b.FilePath.CmpNoCase(file) && (b.Config.IsMetric() ? includeMetrics : b.Config.IsNewFormula()))
+            ) { Ctrl = Ctrl };
+        }
+
+        /// <summary>The schema ids of the functions held here (the ones the workbook has added).</summary>
+        public List<int> AddedFunctionWidgetIds => Values.Select(w => w.SafeSchemaId()).Distinct().ToList();
+
         public Widgets GetNewTableWidgetsByFileName(string file)
         {
             return new Widgets(
@@ -622,7 +633,7 @@ namespace AddinInterfaces.Models.Widgets
                 }
                 // get the schema for this widget
                 widget.FirstWidget().Schema = await Ctrl.WP.TryReloadSchema(context, widget.FirstWidget(),
-                    widget.FirstWidget().Config.IsNewFormula(), widget.FirstWidget().Config.IsNewTable());
+                    widget.FirstWidget().Kind);
                 widget.FirstWidget().Config.WidgetName = widget.FirstWidget().SchemaName;
 
                 // get all the widgets that could be effected by this change
@@ -653,7 +664,7 @@ namespace AddinInterfaces.Models.Widgets
                 var oldName = widget.SchemaName;
                 // get the schema for this widget
                 widget.Schema = await Ctrl.WP
-                    .TryReloadSchema(context, widget, widget.Config.IsNewFormula(), widget.Config.IsNewTable());
+                    .TryReloadSchema(context, widget, widget.Kind);
 
                 widget.Config.WidgetName = widget.SchemaName;
 
