@@ -23,5 +23,8 @@ namespace AddinInterfaces.Models.Functions
         {
             return Regex.Matches(formula ?? string.Empty, recognizerRegEx).Cast<Match>();
         }
+
+        /// <summary>The formula that reads a metric through the workbook name it is registered under.</summary>
+        public static string InsertFormula(string token) => "=" + Metric + "(" + token + ")";
     }
 }
