@@ -1,6 +1,7 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
+using AddinInterfaces.Models.Electron.ForecastModule;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Refresh;
 using AddinInterfaces.Models.Widgets;

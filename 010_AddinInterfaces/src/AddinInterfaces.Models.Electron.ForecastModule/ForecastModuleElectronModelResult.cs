@@ -8,7 +8,7 @@ namespace AddinInterfaces.Models.Electron.ForecastModule
     /// function.
     /// </summary>
     [DataContract]
-    public class ForecastModuleElectronModelResult
+    public class ForecastModuleElectronModelResult : AddinInterfaces.Models.WidgetExternalInfo
     {
         [DataMember(Name = "columns")]
         public List<string> Columns { get; set; }
