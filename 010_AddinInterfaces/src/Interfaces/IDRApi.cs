@@ -73,6 +73,8 @@ namespace AddinInterfaces.Interfaces
         /// Returns void, so analytics are sent without the caller awaiting a result.
         /// </summary>
         void SendTrackAnalytics(AnalyticsData analytics, CancellationToken cts);
+
+        Task<ServerVersionModel> GetServerVersion(ICallContext context);
         /// <summary>
         /// The cache-clearing members are separate from the calls, so callers decide when stale
         /// schema or filter data is dropped.
