@@ -124,5 +124,27 @@ namespace Tests.AddinMenu
                 Assert.Equal(XlSheetVisibility.xlSheetHidden, template.Visible);
             }
         }
+    
+        [Fact]
+        public async Task AddRefreshTriggerNamesEachSelectedCellOnce()
+        {
+            using (var run = new BackendRun())
+            {
+                run.Ctrl.API = new Mock<IDRApi>().Object;
+                var context = run.Call();
+                var sheet = (Worksheet)((Workbook)context.RunningApp.Document).Worksheets[1];
+                sheet.Range["B2"].Value2 = 1;
+                sheet.Range["C2"].Value2 = 2;
+                sheet.Range["B2:C2"].Select();
+                var menu = Build(run, context);
+
+                await menu.OnRibbonClick(new Control { Id = "add_to_refresh_trigger_menu" });
+                await menu.OnRibbonClick(new Control { Id = "add_to_refresh_trigger_menu" });
+
+                var names = ((Workbook)context.RunningApp.Document).Names.Cast<Name>().Select(n => n.Name).ToList();
+                Assert.Equal(2, names.Count);
+                Assert.All(names, n => Assert.StartsWith(RefreshTriggerNames.TriggerRefreshPrefix + "_", n));
+            }
+        }
     }
 }

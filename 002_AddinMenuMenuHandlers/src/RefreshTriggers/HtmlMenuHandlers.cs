@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers.Publish;
 using AddinMenu.Properties;
-using AddinUI.Forms;
-using AddinManagers.Controllers;
 using AddinAPI;
 using AddinInterfaces.Models;
 using DotNetUtils;

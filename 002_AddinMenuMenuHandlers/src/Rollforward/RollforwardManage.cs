@@ -2,7 +2,6 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinMenu.Properties;
-using Talvezo.DotNet.Models.Constants;
 using DotNetUtils;
 using System;
 using System.Threading.Tasks;
