@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace AddinInterfaces.Models.Functions
 {
@@ -17,5 +20,11 @@ namespace AddinInterfaces.Models.Functions
 
         /// <summary>The formula that reads a metric through the workbook name it is registered under.</summary>
         public static string InsertFormula(string token) => "=" + Metric + "(" + token + ")";
+
+        /// <summary>The matches of a function recognizer pattern in a formula; none for a null formula.</summary>
+        public static IEnumerable<Match> FunctionLookupMatches(this string formula, string recognizerRegEx)
+        {
+            return Regex.Matches(formula ?? string.Empty, recognizerRegEx).Cast<Match>();
+        }
     }
 }
