@@ -7,6 +7,11 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
+using AddinInterfaces.Models.Filebox;
+using AddinInterfaces.Models.Lookups;
+using AddinInterfaces.Models.Tables;
+using Talvezo.DotNet.ServerModels;
+using static DotNetUtils.Retry;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;
@@ -671,7 +676,7 @@ namespace AddinAPI.API
                             {
                                 // The values column name, type and aggregator decide how the rows
                                 // become table columns.
-                                result.drillDownModel.DT = values.ToDataTableForDrillDown(context, result.drillDownModel.Fields, valuesColumn.Name, valuesColumn.Type, valuesColumn.Aggregator);
+                                result.drillDownModel.DT = context.ToDataTableForDrillDown(values, result.drillDownModel.Fields, valuesColumn.Name, valuesColumn.Type, valuesColumn.Aggregator);
                             }
                         }
 
@@ -1106,7 +1111,7 @@ namespace AddinAPI.API
         /// <summary>
         /// One polling request for the given widget, function and version ids, without retries.
         /// </summary>
-        public async Task<(PollingResponseAddin PollResponse, MultiParamResultHttp Result)> AddinPolling(List<int> widgetIds, List<int> functionIds, List<int> versionIds, CancellationToken cts)
+        public async Task<(PollingResponseAddin, MultiParamResultHttp)> AddinPolling(List<int> widgetIds, List<int> functionIds, List<int> versionIds, CancellationToken cts)
         {
             var (addinData, result) = (addinData: (PollingResponseAddin) null, result: MultiParamResultHttp.CreateSuccess());
             try
@@ -1207,7 +1212,7 @@ namespace AddinAPI.API
         /// <summary>
         /// Sends a PUT to the document password URL for DocId.
         /// </summary>
-        public async Task<(DocumentPassword, MultiParamResultHttp)> SetDocumentPassword(ICallContext context, DocumentPassword docPass, AnalyticsData analytics)
+        public async Task<(DocumentPassword Data, MultiParamResultHttp Result)> SetDocumentPassword(ICallContext context, DocumentPassword docPass, AnalyticsData analytics)
         {
             return await PostPutGenericWithResult<DocumentPassword, DocumentPassword>(context, docPass, AppContext.Urls.GetDocumentPassword(docPass.DocId), analytics, Method.PUT);
         }
