@@ -82,5 +82,8 @@ namespace AddinInterfaces.Interfaces
         void ClearWidgetSchemaCache(int id);
         void DeleteFilterMemoryCache(FilterBase filter);
         void DeleteAllFilterMemoryCache();
+        Task<AddinInterfaces.Models.Tables.ExTableCatalog> GetAvailableTables(ICallContext context);
+        Task<AddinInterfaces.Models.Tables.ExTableCatalogItem> CreateExTable(ICallContext context, AddinInterfaces.Models.Tables.ExTableCreateRequest request);
+        Task<List<AvailableFilter>> GetAvailableFilters(ICallContext context);
     }
 }

@@ -15,6 +15,8 @@ namespace AddinInterfaces.Interfaces
         bool LogoutAndClose();
 
         Task<WidgetExternalInfo> GetFiltersExternalInfo(ElectronModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> GetElectronNewVersion(ElectronModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenSyncConnect(ElectronModel data, CancellationToken ct);
 
         Task<WidgetExternalInfo> OpenAgentAnnouncement(AgentAnnouncementModel data, CancellationToken ct);
 
