@@ -18,13 +18,13 @@ namespace AddinInterfaces.Models.Functions
                 || n.StartsWith(Metric + ".", StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>The formula that reads a metric through the workbook name it is registered under.</summary>
+        public static string InsertFormula(string token) => "=" + Metric + "(" + token + ")";
+
         /// <summary>The matches of a function recognizer pattern in a formula; none for a null formula.</summary>
         public static IEnumerable<Match> FunctionLookupMatches(this string formula, string recognizerRegEx)
         {
             return Regex.Matches(formula ?? string.Empty, recognizerRegEx).Cast<Match>();
         }
-
-        /// <summary>The formula that reads a metric through the workbook name it is registered under.</summary>
-        public static string InsertFormula(string token) => "=" + Metric + "(" + token + ")";
     }
 }
