@@ -811,7 +811,7 @@ namespace AddinManagers
             if (!_managedFiles.ContainsKey(file))
             {
                 // we are creating a new record so we operate the init - only for this file 
-                _managedFiles.TryAdd(file, new ManagedFileServerData(AppContext) { FilePath = file, FilterEventsPublisher = _filtersManager, Filters = _filtersManager , TableFilterStorage = TableFilterStorage});
+                _managedFiles.TryAdd(file, new ManagedFileServerData(null) { FilePath = file, FilterEventsPublisher = _filtersManager, Filters = _filtersManager , TableFilterStorage = TableFilterStorage});
                 if (!_managedFiles[file].Init()) // Don't do high level init 
                 {
                      LogHelper.Warn($"Init failed for {file}");

@@ -47,6 +47,7 @@ namespace AddinAPI
 
         /// <summary>A new session (or none): the server of its Host from now on.</summary>
         public void Init(ConfigSettings config) => ConfigSettings = config;
+        public string ServerVersion { get; set; }
 
         public ConfigSettings ConfigSettings
         {

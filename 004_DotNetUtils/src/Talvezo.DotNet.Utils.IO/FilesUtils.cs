@@ -35,6 +35,13 @@ namespace Talvezo.DotNet.Utils.IO
         /// <summary>
         /// Missing files are skipped.
         /// </summary>
+        /// <summary>Deletes the files directly in the folder (the folder itself stays).</summary>
+        public static void DeleteFilesFromDir(this string dir)
+        {
+            if (Directory.Exists(dir))
+                DeleteFiles(Directory.GetFiles(dir));
+        }
+
         public static void DeleteFiles(IEnumerable<string> files)
         {
             foreach (var file in files)

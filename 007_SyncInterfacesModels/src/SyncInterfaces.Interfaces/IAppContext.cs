@@ -36,6 +36,9 @@ namespace SyncInterfaces.Interfaces {
         string CommandsFile { get; }
         string PayloadDir { get; }
         ConfigSettings ConfigSettings { get; set; }
+        /// <summary>The backend's version, as its version route last gave it.</summary>
+        string ServerVersion { get; set; }
+        void Init(ConfigSettings config);
         IFilesDao FilesDao { get; }
         IMessageHandler MessageHandler { get; }
         INotifyAPI NotifyAPI { get; }

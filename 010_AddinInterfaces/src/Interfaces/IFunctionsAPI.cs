@@ -13,6 +13,7 @@ namespace AddinInterfaces.Interfaces
     /// </summary>
     public interface IFunctionsAPI
     {
+        Task<(WidgetProcessedData item1, MultiParamResultHttp item2)> GetFunctionData(ICallContext context, Widget widget, FunctionDataRequest requestParams, bool returnRawString, AnalyticsData analytics);
         Task<(WidgetProcessedData item1, MultiParamResultHttp item2)> GetFunctionData(ICallContext context, Widget function, string requestParams, bool returnRawString, Dictionary<string, string> keyToAddress, AnalyticsData analytics, Dictionary<string, long> clientKeyToNumOfValuesSentMap);
         void EmitDeletedFunctionError(ICallContext context, string idName, string errorCode, string schemaName, string cellAddress, MultiParamResultHttp httpResult = null);
         Task<(DrillDownModel item1, MultiParamResultHttp item2)> GetFunctionDrillDownData(ICallContext context, Widget schema, Val valuesColumn, List<FilterValues> filter, FilterValuesList globalFilters, List<DrillDownDimensions> drilldownFilters, AnalyticsData analytics);

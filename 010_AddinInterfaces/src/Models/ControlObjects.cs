@@ -62,6 +62,7 @@ namespace AddinInterfaces.Models
         public ICallerInfoProvider CallerInfoProvider { get; set; }
         public IResourceManager RM { get; set; }
         public INameRangesManager NameRangesManager { get; set; }
+        public UnreachedFilterStore UnreachedFilters { get; set; } = new UnreachedFilterStore();
         public ICalculationModeSwitcher CalculationModeSwitcher { get; set; }
         public Interfaces.Repair.IDetachedObjectsEventsPublisher DetachedObjectsEventsPublisher { get; set; }
         public Interfaces.Repair.IDetachedObjectsEventsSubscriber DetachedObjectsEventsSubscriber { get; set; }

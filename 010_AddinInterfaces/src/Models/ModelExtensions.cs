@@ -35,7 +35,7 @@ namespace AddinInterfaces.Models
         /// Drill-down values are merged into the matching widget filter, or added as a new filter
         /// when none matches.
         /// </summary>
-        public static object ToServerFilterObject(this List<Filters.FilterValues> widgetFilters, DrillDownDimensions drilldownFilter, bool convertDatesToTimeStamp = true)
+        public static object ToServerFilterObject(this List<Filters.FilterValues> widgetFilters, DrillDownDimensions drilldownFilter = null, bool convertDatesToTimeStamp = true)
         {
             // Skips list-only filters, filters with nothing to query and filters with everything
             // selected, since none of them restrict the query.

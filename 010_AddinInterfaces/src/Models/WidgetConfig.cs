@@ -69,6 +69,9 @@ namespace AddinInterfaces.Models
             return $"{widget.SafeSchemaId()} {widget.SafeSchemaName()}";
 		}
 
+		/// <summary>Function and metric widgets get their data through the function-data call.</summary>
+		public static bool UsesFunctionDataCall(this WidgetConfig widgetConfig) => widgetConfig.IsNewFormula() || widgetConfig.IsMetric();
+
 		public static bool IsNewFormula(this WidgetConfig widgetConfig)
 		{
 			if (widgetConfig == null)

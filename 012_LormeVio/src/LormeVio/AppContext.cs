@@ -51,6 +51,8 @@ namespace LormeVio
         public string CommandsFile => "commands.txt";
         public string PayloadDir => Path.Combine(CacheDir, "payloads");
         public ConfigSettings ConfigSettings { get; set; }
+        public string ServerVersion { get; set; }
+        public void Init(ConfigSettings config) => ConfigSettings = config;
         public IFilesDao FilesDao { get; }
         public IMessageHandler MessageHandler { get; }
         public INotifyAPI NotifyAPI { get; }

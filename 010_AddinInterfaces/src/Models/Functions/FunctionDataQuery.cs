@@ -66,7 +66,7 @@ namespace AddinInterfaces.Models.Functions
 			funcDataQuery.Fields.Build(arrayParams, address);
 		}
 
-		public void AddFromOther(string clientKey, FunctionDataFields otherParams, string address, string aggType)
+		public void AddFromOther(string clientKey, FunctionDataFields otherParams, string address = null, string aggType = null)
 		{
 			FunctionDataQuery funcDataQuery;
 			// Update the function data

@@ -45,6 +45,8 @@ namespace AddinInterfaces.Models.Widgets
         public Dictionary<string, FlatDataCaseSensitive> FlatDataNew = new Dictionary<string, FlatDataCaseSensitive>();
 
         public FilterValuesList CustomWidgetFilters { get; set; } = new FilterValuesList();
+        /// <summary>The widget's own filters, as a function-data request sends them.</summary>
+        public FilterValuesList FunctionFiltersForRequest => CustomWidgetFilters;
 
         public static string ListNameFromKey(string key)
         {
@@ -209,6 +211,8 @@ namespace AddinInterfaces.Models.Widgets
             LogHelper.Info("BuildFormulaNew=" + text);
             return text;
         }
+
+        public void ForceFunctionRecals(IRunningAppContextArgs args, INameRangesManager nameRangesManager, bool retry) => ForceFunctionRecals(args, retry);
 
         public void ForceFunctionRecals(IRunningAppContextArgs args, bool retry)
         {

@@ -38,6 +38,62 @@ namespace AddinInterfaces.Models.Widgets
         {
         }
 
+        public Widgets(IEnumerable<Widget> widgets, ControlObjects ctrl) : this(widgets)
+        {
+            Ctrl = ctrl;
+        }
+
+        /// <summary>The file holding a workbook's accumulated function data, in the app storage folder.</summary>
+        private static string AccumulatedDataFile(ControlObjects ctrl, string file) =>
+            System.IO.Path.Combine(ctrl.AppContext.AppStoragePath, "AccumulatedData", string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes((file ?? "").ToLowerInvariant())).Select(b => b.ToString("x2"))) + ".json");
+
+        /// <summary>
+        /// Writes the widgets' accumulated function data (by widget key), one JSON file per workbook,
+        /// adding to what the file already holds.
+        /// </summary>
+        public void DumpAccumulatedData(ControlObjects ctrl)
+        {
+            foreach (var byFile in Values.Where(w => w.FlatDataNew?.Count > 0).GroupBy(w => w.FilePath, StringComparer.InvariantCultureIgnoreCase))
+            {
+                var path = AccumulatedDataFile(ctrl, byFile.Key);
+                var stored = ReadAccumulatedData(path);
+                foreach (var widget in byFile)
+                {
+                    stored[widget.Key] = widget.FlatDataNew;
+                }
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+                System.IO.File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(stored));
+            }
+        }
+
+        /// <summary>Puts the dumped data of the file's widgets back into them (under what they hold now).</summary>
+        public Task ReloadAccumulatedData(ControlObjects ctrl, ICallContext context)
+        {
+            var stored = ReadAccumulatedData(AccumulatedDataFile(ctrl, context.FilePath));
+            foreach (var widget in Values)
+            {
+                if (!stored.TryGetValue(widget.Key, out var data) || data == null) continue;
+                foreach (var row in data)
+                {
+                    widget.FlatDataNew[row.Key] = widget.FlatDataNew.TryGetValue(row.Key, out var now) ? row.Value.MergeLeft(now) : row.Value;
+                }
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Deletes the dumped data files of the widgets' workbooks.</summary>
+        public void CleanFileSystemCache(ControlObjects ctrl)
+        {
+            foreach (var file in Values.Select(w => w.FilePath).Distinct(StringComparer.InvariantCultureIgnoreCase))
+            {
+                Talvezo.DotNet.Utils.IO.FilesUtils.SafeDeleteFile(AccumulatedDataFile(ctrl, file));
+            }
+        }
+
+        private static Dictionary<string, Dictionary<string, FlatDataCaseSensitive>> ReadAccumulatedData(string path) =>
+            (System.IO.File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, FlatDataCaseSensitive>>>(System.IO.File.ReadAllText(path)) : null)
+            ?? new Dictionary<string, Dictionary<string, FlatDataCaseSensitive>>();
+
         public ControlObjects Ctrl { get; set; }
 
         public void CleanAllData()
@@ -352,6 +408,11 @@ namespace AddinInterfaces.Models.Widgets
             return new Widgets(
                 Values.Where(b => b.FilePath.CmpNoCase(file) && b.Config.IsNewFormula())
             ) { Ctrl = Ctrl };
+        }
+
+        public Widgets GetMetricWidgetsByFileName(string file)
+        {
+            return new Widgets(Values.Where(b => b.FilePath.CmpNoCase(file) && b.Config.IsMetric())) { Ctrl = Ctrl };
         }
 
         /// <summary>The file's functions, with its metrics too when asked.</summary>
