@@ -49,17 +49,17 @@ namespace AddinInterfaces.Models.Widgets
 
         /// <summary>
         /// Writes the widgets' accumulated function data (by widget key), one JSON file per workbook,
-        /// adding to what the file already holds.
+        /// replacing what the file holds for them (an emptied widget empties its entry).
         /// </summary>
         public void DumpAccumulatedData(ControlObjects ctrl)
         {
-            foreach (var byFile in Values.Where(w => w.FlatDataNew?.Count > 0).GroupBy(w => w.FilePath, StringComparer.InvariantCultureIgnoreCase))
+            foreach (var byFile in Values.GroupBy(w => w.FilePath, StringComparer.InvariantCultureIgnoreCase))
             {
                 var path = AccumulatedDataFile(ctrl, byFile.Key);
                 var stored = ReadAccumulatedData(path);
                 foreach (var widget in byFile)
                 {
-                    stored[widget.Key] = widget.FlatDataNew;
+                    stored[widget.Key] = widget.FlatDataNew ?? new Dictionary<string, FlatDataCaseSensitive>();
                 }
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
                 System.IO.File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(stored));
