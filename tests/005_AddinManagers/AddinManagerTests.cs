@@ -51,5 +51,28 @@ namespace Tests.AddinManagers
             await reloaded.ReloadAccumulatedData(ctrl, context);
             Assert.Empty(reloaded.FirstWidget().FlatDataNew);
         }
+        // A file linked to a backend document gets that document's data loaded into its record.
+        [Fact]
+        public async Task LoadFileDataFromServer_LoadsTheLinkedDocument()
+        {
+            using (var run = new Tests.AddinAPI.BackendRun())
+            {
+                run.App.Object.RestClient.Execute(new RestSharp.RestRequest("api/documents", RestSharp.Method.POST)
+                    .AddJsonBody(new { name = "book.xlsx", document = new { id = 7, name = "book.xlsx" }, document_version = new { id = 9 } }));
+                var manager = new Mock<AddinManager>(run.App.Object, run.Ctrl.UI) { CallBase = true }.Object;
+                run.App.SetupGet(a => a.LogPath).Returns(Path.GetTempPath());
+                run.App.SetupGet(a => a.LogFileName).Returns("AddinManagerTests.log");
+                run.App.SetupGet(a => a.AppStoragePath).Returns(Path.GetTempPath());
+                manager.Init();
+                var data = manager.GetOrCreateServerData("book.xlsx");
+                data.DocumentGuid = "7";
+                data.DocumentVersionGuid = "9";
+
+                var loaded = await manager.LoadFileDataFromServer(run.Call(), null);
+
+                Assert.True(loaded.Success);
+                Assert.Equal(7, manager.TryGetServerData("book.xlsx").Document.id);
+            }
+        }
     }
 }

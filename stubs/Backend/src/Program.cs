@@ -149,7 +149,7 @@ namespace Backend
                 case "api/dashboards/widgets/images/prepare_ai_text": return Reply.Json(new JObject { ["status"] = "ready", ["widgets"] = req["widgets"] ?? new JArray() });
                 case "api/documents/check":
                     var doc = List("api/documents").FirstOrDefault(o => (string)o["name"] == query["name"]);
-                    return Reply.Json(doc ?? new JObject { ["exists"] = false });
+                    return Reply.Json(new JObject { ["documents"] = doc != null ? new JArray(doc) : new JArray() }); // the list DrAPI.CheckDocument reads
                 case "api/documents/check_by_location":
                     var byLoc = List("api/documents").FirstOrDefault(o => (string)o["location_uuid"] == (string)req["location_uuid"]);
                     return Reply.Json(byLoc ?? new JObject { ["exists"] = false });
