@@ -29,7 +29,7 @@ namespace Tests.RenviVex
 
         static Started()
         {
-            DotNetUtils.LogHelper.InitLogger("Tests", Path.GetTempPath());
+            global::DotNetUtils.LogHelper.InitLogger("Tests", Path.GetTempPath());
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             var port = ((IPEndPoint)free.LocalEndpoint).Port;

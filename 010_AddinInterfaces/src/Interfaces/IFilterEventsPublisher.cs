@@ -4,6 +4,7 @@ namespace AddinInterfaces.Interfaces
 {
     public interface IFilterEventsPublisher
     {
+        bool EnableFilterEvents { get; set; }
         void RaiseFilterDisplayNameChanged(ICallContext context, IRibbonObject filter, string oldDisplayName);
         void RaiseFilterRibbonRemoved(ICallContext context, IRibbonObject filter);
         void RaiseFilterRibbonAdded(ICallContext context, IRibbonObject filter);
