@@ -25,11 +25,22 @@ namespace Tests.RenviVex
         {
             var pres = Started.NewPresentation("RefreshAll.pptx");
             var shapes = pres.Slides[1].Shapes;
-            Assert.True(Started.Press("pp_refresh_all_slides_connect", () => shapes[2].Tags[ValuesRefreshUtils.DR_LAST_REFRESH_TIME_TAG] != ""));
+            // a published object the server does not know: its download fails and the shape keeps its picture
+            var unknown = Started.Ui(() =>
+            {
+                var shape = shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 360, 300, 300, 200);
+                shape.Tags.Add(ValuesRefreshUtils.DR_LINK_TAG, "dr_publish_object:999");
+                shape.Fill.UserPicture("kept.png");
+                return shape;
+            });
+            Assert.True(Started.Press("pp_refresh_all_slides_connect", () => shapes[4].Tags[ValuesRefreshUtils.DR_LAST_REFRESH_TIME_TAG] != ""));
             Assert.NotNull(Started.Picture(shapes[2]));
-            Assert.True(Started.Wait(() => Started.Picture(shapes[3]) != null));
+            Assert.NotNull(Started.Picture(shapes[3]));
+            Assert.Equal("6,950", shapes[4].TextFrame.TextRange.Text);
             Assert.Equal(0, shapes[1].Tags.Count);
             Assert.Null(Started.Picture(shapes[1]));
+            Assert.Equal("kept.png", Started.Picture(unknown));
+            Assert.Equal("", unknown.Tags[ValuesRefreshUtils.DR_LAST_REFRESH_TIME_TAG]);
         }
 
         [Fact]

@@ -37,21 +37,31 @@ namespace Tests.RenviVex
             var backend = new Backend.BackendServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
             backend.Start();
             var desktopApp = Host.StartDesktopApp();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { backend.Dispose(); desktopApp?.Kill(); };
+            StartedEnd.Stop = () => { backend.Dispose(); desktopApp?.Kill(); };
             Host.WriteSession(backend.BaseAddress);
+            // the UI thread works on locals: a static field of Started read or written off this thread waits for this
+            // type initializer to end, which waits for the UI thread
             var ready = new ManualResetEventSlim();
+            var app = App;
+            SynchronizationContext ui = null;
+            RibbonController ribbon = null;
+            string xml = null;
             var thread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(_ui = new WindowsFormsSynchronizationContext());
-                Host.MakePresentation(App, "Start.pptx");
-                Ribbon = Host.Load(App, out _, out Xml);
+                SynchronizationContext.SetSynchronizationContext(ui = new WindowsFormsSynchronizationContext());
+                Host.MakePresentation(app, "Start.pptx");
+                ribbon = Host.Load(app, out _, out xml);
                 ready.Set();
                 System.Windows.Forms.Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait();
-            Wait(() => Ui(() => Ribbon.OnRibbonEnabled(Host.Control(Xml, "pp_refresh_all_slides_connect"))));
+            _ui = ui;
+            Ribbon = ribbon;
+            Xml = xml;
+            var control = Host.Control(xml, "pp_refresh_all_slides_connect");
+            Wait(() => Ui(() => ribbon.OnRibbonEnabled(control)));
         }
 
         public static T Ui<T>(Func<T> f)
@@ -61,11 +71,16 @@ namespace Tests.RenviVex
             return result;
         }
 
-        /// <summary>Presses the control on the UI thread and waits until done holds (at most 20 s).</summary>
+        /// <summary>
+        /// Presses the control on the UI thread once it is enabled (no operation running, no file loading: a click
+        /// before that is ignored), waits until done holds and the operation has ended (at most 20 s each).
+        /// </summary>
         public static bool Press(string id, Func<bool> done)
         {
-            Ui(() => { Ribbon.OnRibbonClick(Host.Control(Xml, id)); return 0; });
-            return Wait(() => Ui(done));
+            var control = Host.Control(Xml, id);
+            Wait(() => Ui(() => Ribbon.OnRibbonEnabled(control)));
+            Ui(() => { Ribbon.OnRibbonClick(control); return 0; });
+            return Wait(() => Ui(done)) && Wait(() => Ui(() => Ribbon.OnRibbonEnabled(control)));
         }
 
         public static bool Wait(Func<bool> done)
@@ -78,6 +93,16 @@ namespace Tests.RenviVex
         public static Presentation NewPresentation(string name) => Ui(() => Host.MakePresentation(App, name));
         public static string Picture(Shape shape) => ((FillObject)shape.Fill).Picture;
     }
+
+    /// <summary>Ends the backend and desktop-app stand-ins Started started, once the collection's tests are done.</summary>
+    public class StartedEnd : IDisposable
+    {
+        public static Action Stop;
+        public void Dispose() => Stop?.Invoke();
+    }
+
+    [CollectionDefinition("PowerPoint add-in")]
+    public class PowerPointAddinCollection : ICollectionFixture<StartedEnd> { }
 
     [Collection("PowerPoint add-in")]
     public class PowerPointAddinTests

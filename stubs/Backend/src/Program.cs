@@ -143,7 +143,7 @@ namespace Backend
                 case "api/documents/publish/create_widget":
                     req["doc_id"] = id; break;
                 case "api/dashboards/widgets/{}/data": return WidgetData(id, req);
-                case "api/dashboards/widgets/{}/image": return Reply.File(Encoding.ASCII.GetBytes(Convert.ToBase64String(BlankPng)), "text/plain");
+                case "api/dashboards/widgets/{}/image": return FindWidget(id) == null ? Reply.Error(404, "not_found", "no widget " + id) : Reply.File(Encoding.ASCII.GetBytes(Convert.ToBase64String(BlankPng)), "text/plain");
                 case "api/dashboards/widgets/{}/image_ai_text": return Reply.Json(new JObject { ["image"] = Convert.ToBase64String(BlankPng), ["text"] = new JObject { ["title"] = FindWidget(id)?["name"], ["description"] = Describe(id, req) } });
                 case "api/dashboards/widgets/images/prepare":
                 case "api/dashboards/widgets/images/prepare_ai_text": return Reply.Json(new JObject { ["status"] = "ready", ["widgets"] = req["widgets"] ?? new JArray() });

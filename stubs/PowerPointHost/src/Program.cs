@@ -55,7 +55,7 @@ namespace PowerPointHost
         /// </summary>
         public static Process StartDesktopApp()
         {
-            if (Process.GetProcesses().Any(p => p.ProcessName == "TalveZoSync") || Environment.OSVersion.Platform != PlatformID.Unix)
+            if (Process.GetProcessesByName("TalveZoSync").Length > 0 || Environment.OSVersion.Platform != PlatformID.Unix)
                 return null;
             var exe = Path.Combine(Path.GetTempPath(), "TalveZoSync");
             File.Copy("/bin/sleep", exe, true);
