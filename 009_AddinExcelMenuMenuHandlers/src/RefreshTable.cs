@@ -46,7 +46,7 @@ namespace AddinExcelMenu.MenuHandlers
                 // followed by an explicit return to the UI context.
                 await Ctrl.UI.BeginOperation(true, true, context.Cts, string.Format(Ctrl.RM.GetString("RefreshParam1"), widgetWrap.Widget.SafeSchemaName())).ConfigureAwait(continueOnCapturedContext: false);
                 await Ctrl.UI.SynchronizationContext;
-                await Ctrl.TablesData.RefreshData(context, false, new Widgets(widgetWrap.Widget, Ctrl), true, analyticsData);
+                await Ctrl.TablesData.RefreshData(context, false, new Widgets(new[] { widgetWrap.Widget }, Ctrl), true, analyticsData);
             }
             catch (Exception e)
             {

@@ -50,6 +50,10 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct, long? referenceDate = null);
 
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
+
+        Task<RefreshExternalInfo> OpenRefreshWindow(ElectronModel data, CancellationToken ct);
+
+        Task<FxConversionExternalInfo> OpenFxConversion(FxConversionModel data, CancellationToken ct);
     }
 
 }
