@@ -22,7 +22,7 @@ namespace AddinMenu.MenuHandlers
         /// Saves the open workbook under path (it then stands there), leaving its old file free
         /// to be replaced; false, logged, when the save fails.
         /// </summary>
-        protected bool TrySaveAs(ICallContext context, string path)
+        protected virtual bool TrySaveAs(ICallContext context, string path)
         {
             try
             {

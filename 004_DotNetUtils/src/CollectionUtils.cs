@@ -9,6 +9,15 @@ namespace DotNetUtils
     public static class CollectionUtils
     {
         /// <summary>
+        /// True for null or for a collection with no items (called plainly, not as an extension, so it
+        /// does not clash with EnumerableExtensions.IsNullOrEmpty).
+        /// </summary>
+        public static bool IsNullOrEmpty<T>(IEnumerable<T> collection)
+        {
+            return collection == null || !collection.Any();
+        }
+
+        /// <summary>
         /// Distinct keeps first-seen order. Empty pieces are kept, so "a,,b" yields "a", "", "b".
         /// </summary>
         public static IEnumerable<string> SplitAndMergeUnique(this IEnumerable<string> collection, char separator)

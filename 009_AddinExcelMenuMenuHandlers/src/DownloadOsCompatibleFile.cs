@@ -5,7 +5,6 @@ using AddinInterfaces.Models;
 using AddinAPI;
 using AddinManagers;
 using AddinMenu.MenuHandlers;
-using AddinMenu.Utils;
 using WELRAREX.FeatureFlags;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.ExcelConvertor;

@@ -42,6 +42,24 @@ namespace AddinInterfaces.Models.DynamicRanges
         /// </summary>
         [DataMember(Name = "IsManagedByOfficeJs")]
         public bool IsManagedByOfficeJs { get; set; }
+
+        /// <summary>
+        /// Rows whose values are all zero are hidden after a refresh.
+        /// </summary>
+        [DataMember(Name = "SuppressZeros")]
+        public bool SuppressZeros { get; set; }
+
+        /// <summary>
+        /// The range's categories stay as they are on refresh (freeze mode).
+        /// </summary>
+        [DataMember(Name = "DisableCategoryUpdate")]
+        public bool DisableCategoryUpdate { get; set; }
+
+        /// <summary>
+        /// The user turned planning mode off for the range; null when never chosen.
+        /// </summary>
+        [DataMember(Name = "DisablePlanningMode")]
+        public bool? DisablePlanningMode { get; set; }
     }
 
     [DataContract]
