@@ -54,6 +54,8 @@ namespace AddinInterfaces.Interfaces
         Task<RefreshExternalInfo> OpenRefreshWindow(ElectronModel data, CancellationToken ct);
 
         Task<FxConversionExternalInfo> OpenFxConversion(FxConversionModel data, CancellationToken ct);
+
+        Task<PowerPointWidgetInfo> GetPowerPointWidgetInfo(PowerPointWidgetModel data, CancellationToken ct);
     }
 
 }
