@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using AddinExcelMenu.MenuHandlers;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Data;
+using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Models;
+using AddinInterfaces.Models.Widgets;
 using AddinManagers.Managers;
 using Microsoft.Office.Core;
 using Moq;
@@ -97,6 +100,46 @@ namespace Tests.AddinExcelMenu
 
             run.Functions.Verify(f => f.RefreshData(It.IsAny<ICallContext>(), It.IsAny<bool>(), It.IsAny<bool>(), It.IsAny<AnalyticsData>()), Times.Never);
             run.UI.Verify(u => u.BeginOperation(It.IsAny<bool>(), It.IsAny<bool>(), It.IsAny<CancellationTokenSource>(), It.IsAny<string>(), It.IsAny<bool>(), It.IsAny<ICallContext>()), Times.Never);
+        }
+
+        [Fact]
+        public async Task RefreshRibbonRebuildsSchemasThenRefreshesTablesAndFunctionsInsideOneOperation()
+        {
+            var run = new ExcelMenuRun();
+            run.WP.Setup(w => w.IsAutoCalculateMode(It.IsAny<ICallContext>())).Returns(true);
+            run.WP.Setup(w => w.IsFullRefreshNeeded(It.IsAny<ICallContext>())).Returns(true);
+            run.WP.Setup(w => w.IsNewFunctionsMode(It.IsAny<ICallContext>())).Returns(true);
+            ICallContext seen = null;
+            run.WP.Setup(w => w.RefreshTablesAndFunctions(It.IsAny<ICallContext>(), It.IsAny<AnalyticsData>()))
+                  .Callback<ICallContext, AnalyticsData>((c, a) => seen = c).ReturnsAsync(true);
+
+            await run.Click("refresh_ribbon");
+
+            run.WP.Verify(w => w.RefreshSchemas(It.IsAny<ICallContext>(), It.IsAny<AnalyticsData>()), Times.Once);
+            Assert.Equal(ApplicationEvents.Refresh, seen.AppEventSource);
+            Assert.False(seen.CallParams.ManageDataErrors);
+            run.UI.Verify(u => u.BeginOperation(true, true, It.IsAny<CancellationTokenSource>(), "RefreshData", false, It.IsAny<ICallContext>()), Times.Once);
+            run.UI.Verify(u => u.EndOperation(), Times.Once);
+        }
+
+        [Fact]
+        public async Task AnAgentRefreshLeftIncompleteReportsTheFailedFunctions()
+        {
+            var run = new ExcelMenuRun();
+            run.WP.Setup(w => w.IsNewFunctionsMode(It.IsAny<ICallContext>())).Returns(true);
+            run.WP.Setup(w => w.RefreshTablesAndFunctions(It.IsAny<ICallContext>(), It.IsAny<AnalyticsData>())).ReturnsAsync(false);
+            var widgets = new FileWidgets();
+            run.WP.Setup(w => w.Widgets).Returns(widgets);
+            var context = run.Menu.CurrentCallingContext(null);
+            widgets.For(context)["7_1"] = new Widget(context.FilePath, "7_1", true)
+            { Config = new WidgetConfig { WidgetName = "Sales" }, LastFetchFailed = true, FetchErrorReason = "the server answered 503" };
+            context.Agent = new AgentInvocationContext("r1", "test", "agent", new Dictionary<string, string>(), null);
+
+            await run.Menu.TryGetHandler("refresh_ribbon").Do(context);
+
+            var error = (string)context.Agent.Result.GetType().GetProperty("Error").GetValue(context.Agent.Result);
+            Assert.StartsWith(Refresh.IncompleteError, error);
+            Assert.Contains("Sales: the server answered 503", error);
         }
     }
 }
