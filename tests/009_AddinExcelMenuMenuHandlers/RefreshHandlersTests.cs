@@ -29,6 +29,7 @@ namespace Tests.AddinExcelMenu
         public readonly Mock<IAlertsManager> Alerts = new Mock<IAlertsManager>();
         public readonly Mock<IServerDataProvider> Tables = new Mock<IServerDataProvider>();
         public readonly Mock<IServerDataProvider> Functions = new Mock<IServerDataProvider>();
+        public readonly Mock<IAddinManager> Addin = new Mock<IAddinManager>();
         public readonly ControlObjects Ctrl;
         public readonly Manager Menu;
 
@@ -54,7 +55,7 @@ namespace Tests.AddinExcelMenu
             UI.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
             var rm = new Mock<IResourceManager>();
             rm.Setup(r => r.GetString(It.IsAny<string>())).Returns<string>(s => s);
-            var addin = new Mock<IAddinManager>();
+            var addin = Addin;
             addin.SetupProperty(a => a.LockUI);
             addin.Setup(a => a.UiContext).Returns(UI.Object);
             Ctrl = new ControlObjects

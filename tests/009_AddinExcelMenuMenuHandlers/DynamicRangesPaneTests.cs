@@ -1,0 +1,91 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using AddinExcelMenu.MenuHandlers.DynamicRanges;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Interfaces.Data;
+using AddinInterfaces.Interfaces.Repair;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.DynamicRanges;
+using AddinInterfaces.Models.Refresh;
+using ExcelExtensions;
+using Moq;
+using SyncInterfaces.Interfaces;
+using SyncInterfaces.Models;
+using Xunit;
+
+namespace Tests.AddinExcelMenu
+{
+    /// <summary>
+    /// The dynamic ranges pane as its ribbon button opens it: the page (WebView2 stand-in) picks a range and presses Done,
+    /// and the pane creates the dynamic range on the ranges the schema holds. Needs a display (xvfb-run).
+    /// </summary>
+    public class DynamicRangesPaneTests
+    {
+        private static void Pump(Func<bool> done)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!done() && DateTime.UtcNow < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+        }
+
+        [Fact]
+        public void DoneOnThePageCreatesTheSelectedDynamicRange()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var run = new ExcelMenuRun();
+            run.UI.Object.SynchronizationContext = SynchronizationContext.Current;
+            var app = new Mock<IAppContext>();
+            app.Setup(a => a.AppStoragePath).Returns(System.IO.Path.GetTempPath());
+            app.Setup(a => a.ConfigSettings).Returns(new ConfigSettings());
+            run.Ctrl.AppContext = app.Object;
+            run.Ctrl.AddinManager = run.Addin.Object;
+            run.Ctrl.Draw = new Mock<IDrawManager>().Object;
+            run.Ctrl.DetachedObjectsEventsSubscriber = new Mock<IDetachedObjectsEventsSubscriber>().Object;
+            run.Addin.Setup(a => a.AppContext).Returns(app.Object);
+            run.Addin.Setup(a => a.CurrentContext()).Returns(run.Host);
+            run.Addin.Setup(a => a.WidgetDataProvider).Returns(run.WP.Object);
+            run.WP.Setup(w => w.UiContext).Returns(run.UI.Object);
+            run.WP.Setup(w => w.GetOrCreateServerData(It.IsAny<string>())).Returns(new ManagedFileServerData(null) { FilePath = run.Host.File });
+            object pane = null;
+            run.Addin.Setup(a => a.GetOrCreateTaskPane(It.IsAny<ICallContext>(), "Dynamic Ranges", It.IsAny<string>(), It.IsAny<object>()))
+                     .Returns<ICallContext, string, string, object>((c, n, t, control) => pane = control);
+
+            var sheet = run.Host.Sheet;
+            var schema = new DynamicRangeSchema { Id = 5, Name = "Accounts", Fields = new AxisList { new Axis { Name = "Account" } },
+                ListRange = new SelectedRange(sheet.Range["A2:A3"]), FormulaRange = new SelectedRange(sheet.Range["B2:C3"]) };
+            var data = new Mock<IServerDynamicRangesDataProvider>();
+            data.Setup(d => d.GetSchemas(It.IsAny<ICallContext>(), false, true)).ReturnsAsync(new DynamicRangesSchemas { schema });
+            data.Setup(d => d.For(It.IsAny<string>())).Returns(new DynamicRangesSchemas { schema });
+            string origin = null;
+            data.Setup(d => d.CreateDynamicRange(It.IsAny<ICallContext>(), schema, It.IsAny<SelectedRange>(), It.IsAny<SelectedRange>(), true))
+                .Callback<ICallContext, DynamicRangeSchema, SelectedRange, SelectedRange, bool>((c, s, l, f, r) => origin = ((RefreshContextParams)c.Param).RefreshOrigin)
+                .Returns(Task.CompletedTask);
+            run.Ctrl.DynamicRangesData = data.Object;
+
+            var click = run.Click("dynamic_ranges_manage_html_ribbon");
+            Pump(() => click.IsCompleted);
+            var control = Assert.IsType<DynamicRangesHtmlControl>(pane);
+            using (var form = new Form())
+            {
+                form.Controls.Add(control);
+                form.Show();
+                Pump(() => control.Model?.DynamicRangeSelect.Items.Count > 1);
+                var id = control.Model.DynamicRangeSelect.Items.First(i => i.Name == "Accounts").Id;
+                var page = control.WebView2.CoreWebView2;
+                page.DeliverWebMessage("{\"messageType\":\"user_operation\",\"action\":\"selectionChanged\",\"controlId\":\"dynamicRangeSelect\",\"data\":\"" + id + "\"}");
+                page.DeliverWebMessage("{\"messageType\":\"user_operation\",\"action\":\"doneBtnClicked\",\"controlId\":\"doneBtn\"}");
+                Pump(() => origin != null);
+            }
+
+            data.Verify(d => d.CreateDynamicRange(It.IsAny<ICallContext>(), schema,
+                It.Is<SelectedRange>(l => l.Range.Address == "$A$2:$A$3"), It.Is<SelectedRange>(f => f.Range.Address == "$B$2:$C$3"), true), Times.Once);
+            Assert.Equal("DynamicRangeCreation", origin);
+        }
+    }
+}
