@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using AddinExcelMenu.MenuHandlers;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Data;
+using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Models;
+using AddinInterfaces.Models.Widgets;
 using AddinManagers.Managers;
 using Microsoft.Office.Core;
 using Moq;
@@ -26,6 +29,7 @@ namespace Tests.AddinExcelMenu
         public readonly Mock<IAlertsManager> Alerts = new Mock<IAlertsManager>();
         public readonly Mock<IServerDataProvider> Tables = new Mock<IServerDataProvider>();
         public readonly Mock<IServerDataProvider> Functions = new Mock<IServerDataProvider>();
+        public readonly Mock<IAddinManager> Addin = new Mock<IAddinManager>();
         public readonly ControlObjects Ctrl;
         public readonly Manager Menu;
 
@@ -51,14 +55,14 @@ namespace Tests.AddinExcelMenu
             UI.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
             var rm = new Mock<IResourceManager>();
             rm.Setup(r => r.GetString(It.IsAny<string>())).Returns<string>(s => s);
-            var addin = new Mock<IAddinManager>();
+            var addin = Addin;
             addin.SetupProperty(a => a.LockUI);
             addin.Setup(a => a.UiContext).Returns(UI.Object);
             Ctrl = new ControlObjects
             {
                 UI = UI.Object, WP = WP.Object, DataStorage = Storage.Object, Alerts = Alerts.Object, RM = rm.Object,
                 TablesData = Tables.Object, FunctionsData = Functions.Object, API = new Mock<IDRApi>().Object,
-                DynamicRangeEventsSubscriber = new Mock<IDynamicRangeEventsSubscriber>().Object
+                DynamicRangeEventsSubscriber = new Mock<IDynamicRangeEventsSubscriber>().Object, GlobalEvents = new EventsManager()
             };
             Menu = new Manager { Run = this, AddinManager = addin.Object, Ctrl = Ctrl };
             Menu.BuildMenuHandlers(new[] { typeof(RefreshTables).Assembly });
@@ -97,6 +101,46 @@ namespace Tests.AddinExcelMenu
 
             run.Functions.Verify(f => f.RefreshData(It.IsAny<ICallContext>(), It.IsAny<bool>(), It.IsAny<bool>(), It.IsAny<AnalyticsData>()), Times.Never);
             run.UI.Verify(u => u.BeginOperation(It.IsAny<bool>(), It.IsAny<bool>(), It.IsAny<CancellationTokenSource>(), It.IsAny<string>(), It.IsAny<bool>(), It.IsAny<ICallContext>()), Times.Never);
+        }
+
+        [Fact]
+        public async Task RefreshRibbonRebuildsSchemasThenRefreshesTablesAndFunctionsInsideOneOperation()
+        {
+            var run = new ExcelMenuRun();
+            run.WP.Setup(w => w.IsAutoCalculateMode(It.IsAny<ICallContext>())).Returns(true);
+            run.WP.Setup(w => w.IsFullRefreshNeeded(It.IsAny<ICallContext>())).Returns(true);
+            run.WP.Setup(w => w.IsNewFunctionsMode(It.IsAny<ICallContext>())).Returns(true);
+            ICallContext seen = null;
+            run.WP.Setup(w => w.RefreshTablesAndFunctions(It.IsAny<ICallContext>(), It.IsAny<AnalyticsData>()))
+                  .Callback<ICallContext, AnalyticsData>((c, a) => seen = c).ReturnsAsync(true);
+
+            await run.Click("refresh_ribbon");
+
+            run.WP.Verify(w => w.RefreshSchemas(It.IsAny<ICallContext>(), It.IsAny<AnalyticsData>()), Times.Once);
+            Assert.Equal(ApplicationEvents.Refresh, seen.AppEventSource);
+            Assert.False(seen.CallParams.ManageDataErrors);
+            run.UI.Verify(u => u.BeginOperation(true, true, It.IsAny<CancellationTokenSource>(), "RefreshData", false, It.IsAny<ICallContext>()), Times.Once);
+            run.UI.Verify(u => u.EndOperation(), Times.Once);
+        }
+
+        [Fact]
+        public async Task AnAgentRefreshLeftIncompleteReportsTheFailedFunctions()
+        {
+            var run = new ExcelMenuRun();
+            run.WP.Setup(w => w.IsNewFunctionsMode(It.IsAny<ICallContext>())).Returns(true);
+            run.WP.Setup(w => w.RefreshTablesAndFunctions(It.IsAny<ICallContext>(), It.IsAny<AnalyticsData>())).ReturnsAsync(false);
+            var widgets = new FileWidgets();
+            run.WP.Setup(w => w.Widgets).Returns(widgets);
+            var context = run.Menu.CurrentCallingContext(null);
+            widgets.For(context)["7_1"] = new Widget(context.FilePath, "7_1", true)
+            { Config = new WidgetConfig { WidgetName = "Sales" }, LastFetchFailed = true, FetchErrorReason = "the server answered 503" };
+            context.Agent = new AgentInvocationContext("r1", "test", "agent", new Dictionary<string, string>(), null);
+
+            await run.Menu.TryGetHandler("refresh_ribbon").Do(context);
+
+            var error = (string)context.Agent.Result.GetType().GetProperty("Error").GetValue(context.Agent.Result);
+            Assert.StartsWith(Refresh.IncompleteError, error);
+            Assert.Contains("Sales: the server answered 503", error);
         }
     }
 }
