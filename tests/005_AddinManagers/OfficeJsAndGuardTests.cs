@@ -1,8 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Electron;
 using AddinManagers.Managers;
 using AddinManagers.OfficeJs;
+using Moq;
 using Xunit;
 
 namespace Tests.AddinManagers
@@ -62,6 +68,56 @@ namespace Tests.AddinManagers
             guard.Logout();
             Assert.NotEqual(session, guard.SessionNumber);
             Assert.True(guard.ShouldCheck(true, false));
+        }
+    }
+
+    /// <summary>The agent announcement check, with the seen mark in the personal configuration of the backend stand-in.</summary>
+    public class AgentAnnouncementCheckTests
+    {
+        private static Mock<IExternalAppAPI> DesktopApp(params string[] replies)
+        {
+            var app = new Mock<IExternalAppAPI>();
+            var answers = app.SetupSequence(a => a.OpenAgentAnnouncement(It.IsAny<AgentAnnouncementModel>(), It.IsAny<CancellationToken>()));
+            foreach (var reply in replies)
+                answers = answers.ReturnsAsync(new WidgetExternalInfo { Command = reply });
+            return app;
+        }
+
+        // The announcement opens while the seen mark is unset, once more after a wait while the desktop app
+        // answers it unavailable, and not at all once the mark is set.
+        [Fact]
+        public async Task OpensUntilTheDesktopAppShowsIt_AndNotOnceSeen()
+        {
+            using (var run = new Tests.AddinAPI.BackendRun())
+            {
+                var config = new PersonalConfigManager(run.App.Object);
+                var app = DesktopApp("agentAnnouncementUnavailable", "agentAnnouncementShown");
+                var waits = 0;
+                Func<TimeSpan, Task> delay = _ => { waits++; return Task.CompletedTask; };
+
+                Assert.True(await AgentAnnouncementCheck.RunAsync(() => true, config, app.Object, TimeSpan.FromSeconds(5), null, delay));
+                Assert.Equal(1, waits);
+                config.AddOrUpdate("dr_addin_agent_announcement_seen", "1");
+                Assert.False(await AgentAnnouncementCheck.RunAsync(() => true, config, app.Object, TimeSpan.FromSeconds(5), null, delay));
+                app.Verify(a => a.OpenAgentAnnouncement(It.IsAny<AgentAnnouncementModel>(), It.IsAny<CancellationToken>()), Times.Exactly(2));
+            }
+        }
+
+        // A logout during the wait before a retry moves the guard's session on, which ends the check.
+        [Fact]
+        public async Task ALogoutDuringTheRetryWaitEndsTheCheck()
+        {
+            using (var run = new Tests.AddinAPI.BackendRun())
+            {
+                var guard = new AgentAnnouncementSessionGuard();
+                Assert.True(guard.ShouldCheck(true, false));
+                var session = guard.SessionNumber;
+                var app = DesktopApp("agentAnnouncementUnavailable", "agentAnnouncementUnavailable");
+
+                Assert.True(await AgentAnnouncementCheck.RunAsync(() => true, new PersonalConfigManager(run.App.Object), app.Object,
+                    TimeSpan.FromSeconds(5), () => guard.SessionNumber == session, _ => { guard.Logout(); return Task.CompletedTask; }));
+                app.Verify(a => a.OpenAgentAnnouncement(It.IsAny<AgentAnnouncementModel>(), It.IsAny<CancellationToken>()), Times.Once);
+            }
         }
     }
 }

@@ -192,9 +192,12 @@ namespace Backend
                 case "GET":
                     var wanted = IdsOf(query);
                     var list = List(coll).Where(x => wanted.Count == 0 || wanted.Contains((int)x["id"]));
-                    return Reply.Json(coll == "api/personal_configuration" ? (JToken)(List(coll).LastOrDefault() ?? new JObject()) : new JArray(list));
+                    // the personal configuration: the keys of every PUT, the later winning (each PUT sends only the keys it changes)
+                    return Reply.Json(coll == "api/personal_configuration"
+                        ? new JObject { ["personal_config"] = List(coll).Aggregate(new JObject(), (all, o) => { all.Merge(o["personal_config"]); return all; }) }
+                        : (JToken)new JArray(list));
                 case "PUT" when !lastIsId:
-                    _store[coll] = new List<JObject>();
+                    if (coll != "api/personal_configuration") _store[coll] = new List<JObject>();
                     return Reply.Json(Keep(coll, req));
                 case "DELETE":
                     var n = List(coll).RemoveAll(x => (int?)x["id"] == id);
