@@ -2,6 +2,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AddinAPI.API;
+using AddinAPI.Password;
 using AddinErrorsManager;
 using AddinErrorsManager.ErrorHandlers;
 using AddinInterfaces.Interfaces;
@@ -71,13 +72,23 @@ namespace Tests.AddinErrorsManager
         }
 
         [Fact]
-        public async Task ProtectedWorkbookIsReported()
+        public async Task ProtectedWorkbookIsReportedAndUnprotectedWithThePasswordTheUserGives()
         {
-            ((Workbook)_host.Document).Protect();
+            ((Workbook)_host.Document).Protect("pw");
 
             await _tester.ValidateByName(_context, "ProtectedWorkbook");
+            var error = Errors().Values.Single();
+            Assert.Equal(DataErrorType.ProtectedWorkbook, error.DataErrorType);
 
-            Assert.Equal(DataErrorType.ProtectedWorkbook, Errors().Values.Single().DataErrorType);
+            Answer<PasswordInput>(dialog =>
+            {
+                Descendants(dialog).OfType<System.Windows.Forms.TextBox>().Single().Text = "pw";
+                ((System.Windows.Forms.Button)dialog.AcceptButton).PerformClick();
+            });
+            Assert.True(await error.Resolver.TryResolve(_context, _ctrl, error));
+
+            Assert.False(((Workbook)_host.Document).ProtectStructure);
+            Assert.Empty(Errors());
         }
 
         [Fact]
@@ -123,16 +134,24 @@ namespace Tests.AddinErrorsManager
         }
 
         [Fact]
-        public async Task SheetCopyOfAControlNameIsReportedAsDuplicate()
+        public async Task SheetCopyOfAControlNameIsReportedAsDuplicateAndMovedToTheWorkbookByItsResolution()
         {
             _wp.SetupGet(w => w.Widgets).Returns(new global::AddinInterfaces.Models.Widgets.FileWidgets());
-            _host.Sheet.Names.Add("DR_TAG_DATE", "=" + _host.Sheet.Name + "!$A$1");
+            var names = new Mock<INameRangesManager>();
+            _ctrl.NameRangesManager = names.Object;
+            var copy = _host.Sheet.Names.Add("DR_TAG_DATE", "=" + _host.Sheet.Name + "!$A$1");
 
             await _tester.ValidateByName(_context, "DuplicateNamedRanges");
 
             var error = Errors().Values.Single();
             Assert.Equal(DataErrorType.DuplicateNamedRanges, error.DataErrorType);
             Assert.Equal("DR_TAG_DATE", error.Address);
+
+            Assert.True(await error.Resolver.TryResolve(_context, _ctrl, error));
+
+            names.Verify(n => n.AddOrUpdateNamedValue((Workbook)_host.Document, "DR_TAG_DATE", copy.Value));
+            names.Verify(n => n.SafeDelete((Workbook)_host.Document, It.Is<Name>(x => x.Name == copy.Name)));
+            Assert.Empty(Errors());
         }
 
         [Fact]
