@@ -9,14 +9,11 @@ using AddinAPI.CommonTasks;
 using AddinAPI.Functions;
 using AddinInterfaces;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Engines;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Functions;
-using AddinInterfaces.Models.Interfaces;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.Ribbons;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
@@ -656,7 +653,7 @@ namespace AddinMenu.MenuHandlers
                 if (values.Filter.IsNewListOnly)
                 {
                     Ctrl.DataErrorsAPI.ClearAllForSource(context.FilePath, DataErrorSource.List);
-                    return await Ctrl.FunctionsData.RefreshData(context);
+                    return await Ctrl.FunctionsData.RefreshData(context, false, false);
                 }
             }
             catch (Exception ex)

@@ -3,21 +3,16 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using AddinInterfaces.Helpers;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using AddinInterfaces.Utils;
 using AddinMenu.Properties;
 using AddinAPI;
 using AddinAPI.CommonTasks;
 using AddinManagers.Helpers;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.Logging;
 using SyncInterfaces.Helpers;
 using SyncInterfaces.Models;
-using SyncInterfaces.OperationsResults;
-using Logger = Talvezo.DotNet.Utils.Logging.Logger;
 
 namespace AddinMenu.MenuHandlers
 {

@@ -35,7 +35,7 @@ namespace AddinMenu.MenuHandlers.FilterSelectors
         public bool ListOnly { get; set; }
         public bool HideListOnly { get; set; }
         public bool IncludeNullValues { get; set; }
-        public bool CreatedFromSplit { get; set; }
+        public bool? CreatedFromSplit { get; set; }
 
         public bool SaveAsValues { get; set; }
         public bool SaveToPdf { get; set; }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using AddinInterfaces.Models;
 using AddinInterfaces.Models.Metrics;
 using AddinUI;
 using ExcelExtensions;

@@ -13,5 +13,6 @@ namespace AddinInterfaces.Interfaces.Budgets
         void RemoveBudget(Microsoft.Office.Interop.Excel.Workbook workbook, int budgetId);
         bool IsBudgetAvailable(ICallContext context);
         bool CheckAndHandleFiltersAvailability(ICallContext context);
+        Talvezo.DotNet.Infra.Abstracts.IBudgetMetadataHandler<Microsoft.Office.Interop.Excel.Workbook, Microsoft.Office.Interop.Excel.Worksheet> MetadataHandler { get; }
     }
 }

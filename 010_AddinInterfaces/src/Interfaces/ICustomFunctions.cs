@@ -28,6 +28,8 @@ namespace AddinInterfaces.Interfaces
 
         string GlobalFilterFunction { get; }
         string GlobalFilterNameFunction { get; }
+        string GlobalFilterFunctionOLD { get; }
+        string GlobalFilterNameFunctionOLD { get; }
 
         string TableFilterFunction { get; }
         string TableFilterNameFunction { get; }

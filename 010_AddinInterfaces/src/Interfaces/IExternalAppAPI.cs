@@ -50,6 +50,12 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct, long? referenceDate = null);
 
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
+
+        Task<WidgetExternalInfo> GetDatePicker(DatePickerModel data, CancellationToken ct);
+
+        Task<UpdateFilterElectronResponse> GetSpecificFilters(ElectronModel data, CancellationToken ct);
+
+        Task<UnifiedFiltersInfo> GetUnifiedFilters(ElectronModel data, CancellationToken ct);
     }
 
 }

@@ -85,6 +85,22 @@ namespace AddinInterfaces.Models
         [DataMember(Name = "data")]
         public List<ExportElectronTableDataList> Data { get; set; }
 
+        /// <summary>The date picker's reply: the format chosen for the date.</summary>
+        [DataMember(Name = "format")]
+        public string Format { get; set; }
+
+        /// <summary>The date picker's reply: the title given to the date.</summary>
+        [DataMember(Name = "title")]
+        public string Title { get; set; }
+
+        /// <summary>The date picker's reply: the date chosen, as a Unix timestamp (empty or 0 when none).</summary>
+        [DataMember(Name = "currentDate")]
+        public string CurrentDate { get; set; }
+
+        /// <summary>The date picker's reply: whether the date is also to be placed in the document.</summary>
+        [DataMember(Name = "addDatePickerToExcel")]
+        public bool AddDatePickerToExcel { get; set; }
+
         /// <summary>
         /// True for a web client closed by the user or a desktop app quit.
         /// </summary>

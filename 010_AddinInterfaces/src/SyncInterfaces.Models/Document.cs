@@ -41,6 +41,10 @@ namespace SyncInterfaces.Models
         [DataMember(Name = "tags_config")]
         public TagConfs tags_config { get; set; }
 
+        /// <summary>The process the file box belongs to, with its sibling file boxes.</summary>
+        [DataMember(Name = "bucket_obj")]
+        public Bucket bucket_obj { get; set; }
+
         /// <summary>The document's dimension tags with their values, in their order.</summary>
         [DataMember(Name = "dimension_tags")]
         public System.Collections.Generic.List<DimensionTag> get_dimension_tags { get; set; } = new System.Collections.Generic.List<DimensionTag>();

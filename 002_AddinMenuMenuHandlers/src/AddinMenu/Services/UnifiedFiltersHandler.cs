@@ -94,7 +94,7 @@ namespace AddinMenu.Services
 
             // The server copy is the source of truth for name and fields; if it is missing nothing
             // is added, no reorder happens and no data refresh is triggered.
-            var (serverGlobalFilter, _) = await _ctrl.GlobalFiltersAPI.GetGlobalFilter(context, unifiedFilters.ContextId);
+            var (serverGlobalFilter, _) = await _ctrl.GlobalFiltersAPI.GetGlobalFilter(context, unifiedFilters.ContextId, false);
             if (serverGlobalFilter == null)
             {
                 LogHelper.Error($"Filter {unifiedFilters.ContextId} was not found on server.");
@@ -114,7 +114,7 @@ namespace AddinMenu.Services
                 existingFilter.Filter.Fields = serverGlobalFilter.Fields;
                 // Registers the server version without building ribbon objects here; the ribbon
                 // entry is added just below, either with sheet cells or without them.
-                _ctrl.GlobalFilters.AddOrReplaceFilter(context, serverGlobalFilter, existingFilter, buildRibbonObject: false);
+                _ctrl.GlobalFilters.AddOrReplaceFilter(context, serverGlobalFilter, existingFilter);
                 if (withText)
                 {
                     AddOrReplaceAndBuildFilter(context, existingFilter.Filter as GlobalFilter, existingFilter, existingFilter.SafeNameOrNull);
@@ -129,7 +129,7 @@ namespace AddinMenu.Services
             }
             else
             {
-                var filterValues = _ctrl.GlobalFilters.AddOrReplaceFilter(context, serverGlobalFilter, null, buildRibbonObject: false);
+                var filterValues = _ctrl.GlobalFilters.AddOrReplaceFilter(context, serverGlobalFilter, null);
                 if (withText)
                 {
                     AddOrReplaceAndBuildFilter(context, filterValues.Filter as GlobalFilter, filterValues, filterValues.SafeNameOrNull);
@@ -181,7 +181,7 @@ namespace AddinMenu.Services
 
             // Raised once after all positions are set, so listeners see the final order rather
             // than each step.
-            callContext.File.FilterEventsPublisher.RaiseFilterRibbonCustomOrderChanged(callContext, null);
+            callContext.File.FilterEventsPublisher.RaiseFilterRibbonCustomOrderChanged(callContext, null, null);
         }
 
         private void AddOrReplaceAndBuildFilter(ICallContext context, GlobalFilter filter, FilterValues filterValues, string safeName)

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Threading.Tasks;
 using AddinAPI;
-using AddinInterfaces.Data.Constants;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
@@ -14,11 +13,9 @@ using AddinMenu.Services;
 using Talvezo.DotNetModels.Reports;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using ExcelExtensions.Ext;
+using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using AddinMenu.Properties;
-using AddinInterfaces.Models.Electron.EventsArgs;
-using AddinManagers.Managers.API;
 
 namespace AddinMenu.MenuHandlers.Reports.Filters
 {
@@ -70,7 +67,7 @@ namespace AddinMenu.MenuHandlers.Reports.Filters
                                 .For(context.FilePath)
                                 .GetAllTemplateIds);
 
-                            var electronModel = new GlobalFiltersModel(Guid.NewGuid().ToString())
+                            var electronModel = new GlobalFiltersModel(Guid.NewGuid().ToString(), null)
                             {
                                 FilterIds = Ctrl.GlobalFilters.For(context.FilePath).GetAllIds,
                                 TemplateIds = templateIds,
@@ -92,7 +89,7 @@ namespace AddinMenu.MenuHandlers.Reports.Filters
                                     Ctrl.API.SendTrackAnalytics(analyticsDataNewGlobalFilter, context.Cts.Token);
                                     // A null result means the filter could not be stored. The user
                                     // sees an error and no cells or ribbon entry are created.
-                                    FilterValues filterValues = await Ctrl.GlobalFilters.AddOrReplaceFilter(context, appResult.ContextId).ConfigureAwait(false);
+                                    FilterValues filterValues = await Ctrl.GlobalFilters.AddOrReplaceFilter(context, appResult.ContextId, null).ConfigureAwait(false);
                                     if (filterValues is null)
                                     {
                                         Ctrl.Alerts.ErrorMessage("Error adding global filter.");
