@@ -33,7 +33,7 @@ namespace AddinExcelMenu.MenuHandlers
 
                 // Tables go through the table path even when ToFilterBaseInfo returns null; other
                 // objects need a non-null FilterBaseInfo, or the click does nothing.
-                if (ribbonFilter.RibbonObjectType == Talvezo.DotNet.Models.Ribbons.RibbonObjectType.Table)
+                if (ribbonFilter.RibbonObjectType == RibbonObjectType.tableFilter)
                     await DoTableFilter(context, ribbonFilter.Id, ribbonFilter);
                 else if (filterBaseInfo != null)
                     await DoWidgetOrGlobalFilter(context, filterBaseInfo);
