@@ -205,7 +205,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
             }
 
             // custom widget filters last
-            foreach (var widget in ControlObjects.WP.Widgets.For(Context).GetFunctionWidgetsByFileName(Context.FilePath, includeSpecialWidgets: false))
+            foreach (var widget in ControlObjects.WP.Widgets.For(Context).GetFunctionWidgetsByFileName(Context.FilePath, false))
                 foreach (var filter in widget.Value.CustomWidgetFilters)
                 {
                     if (filter.Filter.IsNewListOnly != CreateLists) continue;
@@ -312,7 +312,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
                     var selectedData = addFilterForm.SelectedFilterInfo;
                     // The name cell goes at the address chosen in the dialog. The value cell goes
                     // one row below it, through NextRow in BuildFilter and BuildTableFilter.
-                    Range range = Context.RunningApp.Sh.AsWorksheet()[addFilterForm.AddToAddress];
+                    Range range = Context.RunningApp.Sh.AsWorksheet().Range[addFilterForm.AddToAddress];
 
                     // function filter or list
                     if (selectedData.Function != null)
@@ -330,7 +330,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
                     else
                     {
                         var filter = new TableFilter(selectedData.SelectedTemplateField, CreateLists);
-                        var filterValues = ControlObjects.TableFilters.AddOrReplaceFilter(Context, filter);
+                        var filterValues = ControlObjects.TableFilters.AddOrReplaceFilter(Context, filter, null);
 
                         // When AddOrReplaceFilter returns null, no ribbon entry and no sheet cells
                         // are created. The list is also not reloaded.
@@ -412,7 +412,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
                     if (addFilterForm.ShowDialog(this) == DialogResult.OK)
                     {
                         var selectedData = addFilterForm.SelectedFilterInfo;
-                        Range range = Context.RunningApp.Sh.AsWorksheet()[addFilterForm.AddToAddress];
+                        Range range = Context.RunningApp.Sh.AsWorksheet().Range[addFilterForm.AddToAddress];
 
                         // The old filter is removed before the replacement is added. If the add
                         // returns null, the old filter stays removed and no new one takes its
@@ -421,7 +421,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
                         ControlObjects.TableFilters.RemoveFilter(Context, oldId);
                         // create table filter
                         var tableFilter = new TableFilter(selectedData.SelectedTemplateField, CreateLists);
-                        var filterValue = ControlObjects.TableFilters.AddOrReplaceFilter(Context, tableFilter);
+                        var filterValue = ControlObjects.TableFilters.AddOrReplaceFilter(Context, tableFilter, null);
 
                         if (filterValue == null)
                         {
