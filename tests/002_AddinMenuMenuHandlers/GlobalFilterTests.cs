@@ -1,0 +1,118 @@
+using System.Collections.Specialized;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using AddinAPI.API;
+using AddinAPI.Common;
+using AddinAPI.Filters;
+using AddinAPI.RunningAppContexts;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Interfaces.Budgets;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Electron;
+using AddinInterfaces.Models.Widgets;
+using AddinManagers.Managers;
+using AddinMenu.MenuHandlers;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.Excel;
+using Moq;
+using Newtonsoft.Json.Linq;
+using Tests.AddinAPI;
+using Xunit;
+
+namespace Tests.AddinMenu.Filters
+{
+    // The global filter button as the add-in reaches it: built by the menu manager, clicked on a
+    // stand-in workbook; the filter comes from the backend stand-in and the desktop app's picker
+    // answers through its API.
+    public class GlobalFilterTests
+    {
+        private sealed class Menu : MenuManager
+        {
+            public ICallContext Context;
+            public override bool SupportsBeforeDo => true;
+            // Each click gets its own token source, as the add-in's contexts do (the click disposes it).
+            public override ICallContext CurrentCallingContext(IRibbonControl control)
+            {
+                Context.Cts = new CancellationTokenSource();
+                return Context;
+            }
+            public override ICallContext CallingContextFromDocument(object document) => null;
+        }
+
+        private sealed class Control : IRibbonControl
+        {
+            public string Id { get; set; }
+            public string Tag { get; set; }
+            public object Context => null;
+        }
+
+        [Fact]
+        public async Task AddGlobalFilterWritesItsCellsAndRibbonEntryAndRemoveTakesItOut()
+        {
+            using (var run = new BackendRun())
+            {
+                var posted = run.Server.Handle("POST", "/api/global_filters", new NameValueCollection(),
+                    "{\"name\":\"Region\",\"type\":\"string\",\"fields\":[{\"id\":1,\"template_id\":1}]}");
+                var id = (int)JObject.Parse(Encoding.UTF8.GetString(posted.Body))["id"];
+
+                var ctrl = run.Ctrl;
+                var filters = new FiltersManager("filter", "list") { ControlObjects = ctrl };
+                var storage = new GlobalFilterStorage { ControlObjects = ctrl };
+                var wp = new Mock<IWidgetDataProvider>();
+                wp.SetupGet(w => w.Widgets).Returns(new FileWidgets { Ctrl = ctrl });
+                wp.SetupGet(w => w.GlobalFilterStorage).Returns(storage);
+                var functions = new Mock<ICustomFunctions>();
+                functions.SetupGet(f => f.GlobalFilterNameFunction).Returns("DR.GLOBALFILTERNAME");
+                functions.SetupGet(f => f.GlobalFilterFunction).Returns("DR.GLOBALFILTER");
+                var budgets = new Mock<IBudgetsManager>();
+                budgets.Setup(b => b.CheckAndHandleFiltersAvailability(It.IsAny<ICallContext>())).Returns(true);
+                var picker = new Mock<IExternalAppAPI>();
+                ctrl.GlobalFiltersAPI = new GlobalFiltersAPI(run.App.Object, ctrl);
+                ctrl.GlobalFilters = storage;
+                ctrl.Filters = filters;
+                ctrl.FilterPublishEvents = filters;
+                ctrl.WP = wp.Object;
+                ctrl.Functions = functions.Object;
+                ctrl.BudgetsManager = budgets.Object;
+                ctrl.ExternalAppAPI = picker.Object;
+                ctrl.AddinTasks = new Tasks { WP = wp.Object, CustomFunctionsInterface = functions.Object };
+                ctrl.API = new Mock<IDRApi>().Object;
+                ctrl.DataStorage = new Mock<IDataStorage>().Object;
+                ctrl.NameRangesManager = new Mock<INameRangesManager>().Object;
+                ctrl.Alerts = new Mock<IAlertsManager>().Object;
+
+                var context = run.Call();
+                context.File.Filters = filters;
+                context.File.FilterEventsPublisher = filters;
+                var sheet = (Worksheet)((Workbook)context.RunningApp.Document).Worksheets[1];
+                ((ExcelAppContextArgs)context.RunningApp).Cell = sheet.Range["B2"];
+                ((ExcelAppContextArgs)context.RunningApp).File = context.FilePath;
+                var addin = new Mock<IAddinManager>();
+                addin.Setup(a => a.UiContext).Returns(ctrl.UI);
+                var menu = new Menu { AddinManager = addin.Object, Ctrl = ctrl, Context = context };
+                menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
+
+                picker.Setup(p => p.GetFiltersExternalInfo(It.IsAny<ElectronModel>(), It.IsAny<CancellationToken>()))
+                    .ReturnsAsync(new WidgetExternalInfo { Command = "addGlobalFilter", __Id = id });
+                await menu.OnRibbonClick(new Control { Id = "add_global_filter" });
+
+                Assert.Equal("Region", storage.For(context.FilePath).FindById(id).Filter.Name);
+                Assert.Single(context.File.RibbonFilters);
+                var formulas = sheet.UsedRange.Cells.Cast<Microsoft.Office.Interop.Excel.Range>().Select(c => c.Formula as string).Where(f => !string.IsNullOrEmpty(f)).ToList();
+                Assert.Equal(2, formulas.Count);
+                Assert.StartsWith("=DR.GLOBALFILTERNAME(", formulas[0]);
+                Assert.StartsWith("=DR.GLOBALFILTER(", formulas[1]);
+                Assert.EndsWith($", {id}, \"Region\")", formulas[1]);
+
+                picker.Setup(p => p.GetFiltersExternalInfo(It.IsAny<ElectronModel>(), It.IsAny<CancellationToken>()))
+                    .ReturnsAsync(new WidgetExternalInfo { Command = "removeGlobalFilter", __Id = id });
+                await menu.OnRibbonClick(new Control { Id = "add_global_filter" });
+
+                Assert.Null(storage.For(context.FilePath).FindById(id));
+                wp.Verify(w => w.RefreshSchemasAndData(context, null), Times.Once);
+            }
+        }
+    }
+}
