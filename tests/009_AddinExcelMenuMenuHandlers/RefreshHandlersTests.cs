@@ -58,7 +58,8 @@ namespace Tests.AddinExcelMenu
             {
                 UI = UI.Object, WP = WP.Object, DataStorage = Storage.Object, Alerts = Alerts.Object, RM = rm.Object,
                 TablesData = Tables.Object, FunctionsData = Functions.Object, API = new Mock<IDRApi>().Object,
-                DynamicRangeEventsSubscriber = new Mock<IDynamicRangeEventsSubscriber>().Object
+                DynamicRangeEventsSubscriber = new Mock<IDynamicRangeEventsSubscriber>().Object,
+                GlobalEvents = new Mock<IGlobalEventsSubscriber>().Object, FilterEvents = new Mock<IFilterEventsSubscriber>().Object
             };
             Menu = new Manager { Run = this, AddinManager = addin.Object, Ctrl = Ctrl };
             Menu.BuildMenuHandlers(new[] { typeof(RefreshTables).Assembly });
