@@ -56,6 +56,12 @@ namespace AddinInterfaces.Interfaces
         Task<UpdateFilterElectronResponse> GetSpecificFilters(ElectronModel data, CancellationToken ct);
 
         Task<UnifiedFiltersInfo> GetUnifiedFilters(ElectronModel data, CancellationToken ct);
+
+        Task<RefreshExternalInfo> OpenRefreshWindow(ElectronModel data, CancellationToken ct);
+
+        Task<FxConversionExternalInfo> OpenFxConversion(FxConversionModel data, CancellationToken ct);
+
+        Task<PowerPointWidgetInfo> GetPowerPointWidgetInfo(PowerPointWidgetModel data, CancellationToken ct);
     }
 
 }
