@@ -73,7 +73,7 @@ namespace AddinMenu.MenuHandlers
 					{
 						// Only the first cell of the selection is checked for a filter formula; a
 						// multi-cell selection is judged by its top-left cell.
-						dynamic filterBaseInfoFromFormula = Filter.GetFilterBaseInfoFromFormula(context.FilePath, range[1, Type.Missing], context.RunningApp.App.AsExcelApp(), Ctrl.Functions.FilterFunction, Ctrl.Functions.GlobalFilterFunction, Ctrl.Functions.GlobalFilterFunctionOLD, Ctrl.Functions.FilterFunctionGetParams, Ctrl.Functions.TableFilterFunction, Ctrl.Functions.TableListFunction, Ctrl.Functions.FunctionFilterFunction, Ctrl.Functions.FunctionListFunction, Ctrl.Functions.TableListDateFunction, Ctrl.Functions.FunctionListDateFunction, Ctrl.AddinTasks);
+						dynamic filterBaseInfoFromFormula = AddinInterfaces.Models.Filters.Filter.GetFilterBaseInfoFromFormula(context.FilePath, range[1, Type.Missing], context.RunningApp.App.AsExcelApp(), Ctrl.Functions.FilterFunction, Ctrl.Functions.GlobalFilterFunction, Ctrl.Functions.GlobalFilterFunctionOLD, Ctrl.Functions.FilterFunctionGetParams, Ctrl.Functions.TableFilterFunction, Ctrl.Functions.TableListFunction, Ctrl.Functions.FunctionFilterFunction, Ctrl.Functions.FunctionListFunction, Ctrl.Functions.TableListDateFunction, Ctrl.Functions.FunctionListDateFunction, Ctrl.AddinTasks);
 						filterBaseInfo = filterBaseInfoFromFormula;
 					}
 					if (filterBaseInfo != null)
