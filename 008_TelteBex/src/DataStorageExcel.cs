@@ -9,7 +9,6 @@ using Talvezo.DotNet.Utils.Json;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.Infra;
-using Talvezo.DotNet.Models.Ribbons;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
@@ -1185,6 +1184,26 @@ namespace TelteBex
         public void SetOldFunctionEndpoint(object wb, bool mode)
         {
             WriteBoolParam(wb, mode, _dr_old_function_endpoint, "_dr_old_function_endpoint");
+        }
+
+        public bool IsOldFunctionEndpoint(object wb)
+        {
+            return IsGenericBoolParam(wb, _dr_old_function_endpoint).ToBoolOrDefault(false);
+        }
+
+        public void SaveDataSelectors(object container, DataSelectors dataSelectors)
+        {
+            TrySaveValue(container, _dr_global_data_selectors_min, _dr_global_data_selectors_max, "_dr_global_data_selectors", dataSelectors.Serialize());
+        }
+
+        public void SaveSelectorActiveValues(object container, ValuesAxis activeValues)
+        {
+            TrySaveValue(container, _dr_global_active_selectors_index, null, "_dr_global_active_selectors", activeValues.Serialize());
+        }
+
+        public ValuesAxis LoadSelectorActiveValues(object container)
+        {
+            return Load<ValuesAxis>(container.AsWorkbook(), _dr_global_active_selectors_index, null);
         }
 
         public void SetIsWorkbookPasswordSet(object wb, bool mode)

@@ -117,6 +117,36 @@ namespace TelteBex
             _dynamicRangeDraw.RedrawAllDynamicRanges(context, schemas);
         }
 
+        public void RedrawDynamicRangesV2(ICallContext context, DynamicRangesSchemas schemas)
+        {
+            _dynamicRangeDraw.RedrawAllDynamicRangesV2(context, schemas);
+        }
+
+        public void RedrawPublishedItems(ICallContext context)
+        {
+            PublishObjectDraw.Redraw(context);
+        }
+
+        public PublishItems GetPublishItems(ICallContext context)
+        {
+            return PublishObjectDraw.GetObjects(context);
+        }
+
+        public string CreatePublishItem(ICallContext context, ISelectedObject selectedObject)
+        {
+            return PublishObjectDraw.Create(context, selectedObject);
+        }
+
+        public bool UpdatePublishItem(ICallContext context, PublishItem publishItem, ISelectedObject selectedObject)
+        {
+            return PublishObjectDraw.Update(context, publishItem, selectedObject);
+        }
+
+        public bool DeletePublishItem(ICallContext context, PublishItem publishItem)
+        {
+            return PublishObjectDraw.Delete(context, publishItem);
+        }
+
 
         public void RealignFormulaRangeNames(ICallContext context, string sheetName)
         {

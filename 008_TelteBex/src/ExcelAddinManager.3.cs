@@ -15,7 +15,6 @@ using System.Windows.Forms;
 using TelteBex.CustomTaskPane;
 using TelteBex.Properties;
 using AddinInterfaces;
-using AddinInterfaces.Extensions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;

@@ -89,7 +89,7 @@ namespace TelteBex
                     }
                     catch (Exception ex2)
                     {
-                        ExceptionUtils.LogExceptionError(ex2, description: "HandleDocumentOpen --> TryGetWorksheetsNames");
+                        ExceptionUtils.LogExceptionError(ex2, message: "HandleDocumentOpen --> TryGetWorksheetsNames");
                     }
 
                     // DR-8055 Cleanup  duplicate names from sheet as soon as possible
@@ -116,7 +116,7 @@ namespace TelteBex
                     }
                     catch (Exception ex2)
                     {
-                        ExceptionUtils.LogExceptionError(ex2, description: "HandleDocumentOpen --> Saving local path.");
+                        ExceptionUtils.LogExceptionError(ex2, message: "HandleDocumentOpen --> Saving local path.");
                     }
 
                     InitProperties(context.RunningApp);
@@ -129,7 +129,7 @@ namespace TelteBex
                     }
                     catch (Exception ex2)
                     {
-                        ExceptionUtils.LogExceptionError(ex2, description: "DR-45468 MigratePreserveStaticValues on workbook open");
+                        ExceptionUtils.LogExceptionError(ex2, message: "DR-45468 MigratePreserveStaticValues on workbook open");
                     }
 
                     // DR functions use cached values while the server load runs, and the flag is
@@ -197,7 +197,7 @@ namespace TelteBex
                         }
                         catch (Exception ex2)
                         {
-                            ExceptionUtils.LogExceptionError(ex2, description: "HandleDocumentOpen --> AutoAddAllFunctions");
+                            ExceptionUtils.LogExceptionError(ex2, message: "HandleDocumentOpen --> AutoAddAllFunctions");
                         }
                     }
                     finally
@@ -313,7 +313,7 @@ namespace TelteBex
                 }
                 catch (Exception ex2)
                 {
-                    ExceptionUtils.LogExceptionError(ex2, description: $"HandleWorkbookOpen file={context.FilePath}");
+                    ExceptionUtils.LogExceptionError(ex2, message: $"HandleWorkbookOpen file={context.FilePath}");
                 }
             }
             finally

@@ -11,7 +11,6 @@ using AddinInterfaces;
 using AddinInterfaces.Models;
 using AddinManagers;
 using AddinMenu;
-using AddinMenu.Utils;
 using WELRAREX;
 using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Models;

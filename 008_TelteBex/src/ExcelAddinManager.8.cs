@@ -1,14 +1,12 @@
 using TelteBex.DynamicTables;
 using AddinExcelMenu;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.Events;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Performance;
 using AddinManagers;
 using AddinManagers.Notifications;
 using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.Requests;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;

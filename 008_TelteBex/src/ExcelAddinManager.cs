@@ -28,7 +28,6 @@ using AddinInterfaces.Draw;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Data;
 using AddinInterfaces.Interfaces.Highlight;
-using AddinInterfaces.Interfaces.NameRanges;
 using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Models;
@@ -120,7 +119,7 @@ namespace TelteBex
             }
             catch (Exception ex)
             {
-                ExceptionUtils.LogExceptionError(ex, nameof(AIQueryProcessor), checkToReport: true);
+                ExceptionUtils.LogExceptionError(ex, nameof(AIQueryProcessor), true);
                 // Continue without AI Query Processor - not critical for core functionality
             }
 
@@ -468,7 +467,7 @@ namespace TelteBex
             }
             catch (Exception ex)
             {
-                ExceptionUtils.LogExceptionError(ex, nameof(GlobalEvents_LoginStatusChanged), checkToReport: true);
+                ExceptionUtils.LogExceptionError(ex, nameof(GlobalEvents_LoginStatusChanged), true);
             }
         }
         private void GlobalEvents_FileSavedAs(ICallContext context, string prevFileName)
@@ -514,7 +513,7 @@ namespace TelteBex
             }
             catch (Exception ex)
             {
-                ExceptionUtils.LogExceptionError(ex, nameof(StopAndProcessAfterMessageFilter), checkToReport: true);
+                ExceptionUtils.LogExceptionError(ex, nameof(StopAndProcessAfterMessageFilter), true);
             }
             finally
             {
@@ -656,7 +655,7 @@ namespace TelteBex
             }
             catch (Exception ex)
             {
-                ExceptionUtils.LogExceptionError(ex, $"{GetType().Name}.{nameof(SwitchDocumentAccordingToOsIfNeeded)}", checkToReport: true);
+                ExceptionUtils.LogExceptionError(ex, $"{GetType().Name}.{nameof(SwitchDocumentAccordingToOsIfNeeded)}", true);
             }
 
             // Any exception is reported as "not switched", so the original workbook keeps being
@@ -708,7 +707,7 @@ namespace TelteBex
             }
             catch (Exception ex)
             {
-                ExceptionUtils.LogExceptionError(ex, nameof(DriveOpenHandlingForReopenedWorkbook), checkToReport: true);
+                ExceptionUtils.LogExceptionError(ex, nameof(DriveOpenHandlingForReopenedWorkbook), true);
             }
         }
     }

@@ -15,7 +15,6 @@ using Application = Microsoft.Office.Interop.Excel.Application;
 using Convert = System.Convert;
 using Filter = AddinInterfaces.Models.Filters.Filter;
 using Microsoft.Extensions.Logging;
-using AddinInterfaces.Interfaces.NameRanges;
 
 // ReSharper disable RedundantIfElseBlock
 

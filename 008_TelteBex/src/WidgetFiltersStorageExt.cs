@@ -30,7 +30,7 @@ namespace TelteBex
                     storages.Add(new WidgetFiltersStorage
                     {
                         Key = storage.Key,
-                        FilterStorageValues = new List<Talvezo.DotNet.Models.Filters.FilterStorage.FiltersStorageValues> { value }
+                        FilterStorageValues = new List<FiltersStorageValues> { value }
                     });
                 }
             }

@@ -1,10 +1,10 @@
-using AddinInterfaces.Interfaces.NameRanges;
 using DotNetUtils;
 using ExcelExtensions;
 using Excel = Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;
 using AddinInterfaces.Interfaces;
+using AddinInterfaces.Interfaces.WorksheetManager;
 
 namespace TelteBex
 {

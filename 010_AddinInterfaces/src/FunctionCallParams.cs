@@ -70,6 +70,8 @@ namespace AddinInterfaces
             }
         }
         public Widget Widget { get; private set; }
+        /// <summary>What makes the call itself wrong (a placeholder left in a parameter ...), found by Init.</summary>
+        public Models.Functions.FunctionCallError CallError { get; private set; }
         public bool ExtendedLogs { get; set; }
         public string WidgetKey { get; set; }
 
@@ -85,6 +87,7 @@ namespace AddinInterfaces
             IndexWithErrors.Clear();
             StructuresQueryParams.Clear();
             Widget = null;
+            CallError = Models.Functions.FunctionCallError.NONE;
 
             _cell = null;
             _sheetName = null;
@@ -246,6 +249,7 @@ namespace AddinInterfaces
             ParamValues[29] = p30Value;
             ParamValues[30] = p31Value;
             ParamValues[31] = p32Value;
+            CallError = Models.Functions.FunctionParamRules.FindCallError(ParamValues);
 
             // The widget key comes from QueryId; a blank key leaves Widget null, and the schema
             // normalisation below is skipped.

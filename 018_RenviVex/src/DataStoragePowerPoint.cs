@@ -501,12 +501,14 @@ namespace RenviVex
         {
         }
 
-        public void SaveDynamicRanges(object container, DynamicRangesStorage storage)
+        public bool SaveDynamicRanges(object container, DynamicRangesStorage storage)
         {
+            return false;
         }
 
-        public void AddDynamicRangesIfNotExists(object container, DynamicRangeStorage storage)
+        public bool AddDynamicRangesIfNotExists(object container, DynamicRangeStorage storage)
         {
+            return false;
         }
 
         public DatePickerSettings GetDatePickerSettings(object container)

@@ -1,5 +1,4 @@
 using System;
-using AddinInterfaces.Interfaces.NameRanges;
 using Talvezo.DotNet.Infra.Abstracts;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;

@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using AddinAPI.Urls;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.NameRanges;
+using AddinInterfaces.Interfaces.Budgets;
 using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Models;

@@ -4,7 +4,6 @@ using ExcelExtensions;
 using System.Collections.Generic;
 using System.Linq;
 using DotNetUtils;
-using AddinInterfaces.Interfaces.NameRanges;
 using Microsoft.Office.Interop.Excel;
 
 namespace TelteBex.DynamicTables

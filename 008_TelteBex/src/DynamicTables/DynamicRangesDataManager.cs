@@ -512,9 +512,9 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
         }
     }
 
-    public async Task<(bool success, MultiParamResultHttp httpResult)> Delete(ICallContext context, int schemaId, bool forceDelete = false, AnalyticsData analytics = null, bool deleteFromServer = true, bool deleteSchemaNamedRanges = true)
+    public async Task<(bool success, MultiParamResultHttp httpResult)> Delete(ICallContext context, int schemaId, bool forceDelete = false, AnalyticsData analytics = null, bool deleteFromServer = true, bool deleteSchemaNamedRanges = true, bool isDeletedOnCreation = false)
     {
-        LogHelper.Info($"DynamicRange Delete -> Start deleting range id={schemaId}, deleteFromServer={deleteFromServer}");
+        LogHelper.Info($"DynamicRange Delete -> Start deleting range id={schemaId}, deleteFromServer={deleteFromServer}, isDeletedOnCreation={isDeletedOnCreation}");
 
         var schemaToDelete = For(context).GetById(schemaId);
 

@@ -1,7 +1,5 @@
 namespace TelteBex.Functions
 {
-    using AddinInterfaces.Constants;
-    using AddinInterfaces.Helpers;
     using AddinInterfaces.Interfaces;
     using AddinInterfaces.Models;
     using AddinInterfaces.Models.Errors;

@@ -1,4 +1,3 @@
-using AddinInterfaces.Extensions;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using AddinInterfaces.Models.Functions;
@@ -7,7 +6,6 @@ using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Refresh;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.NameRanges;
 using WELRAREX.FeatureFlags;
 using Talvezo.DotNet.ServerModels;
 using DotNetUtils;
@@ -822,6 +820,11 @@ namespace TelteBex.Functions
 
         // Saves the called in-memory functions to the file and records the kept ones
         // no formula calls.
+        /// <summary>
+        /// Published items are kept by the publish-object manager; this provider has none.
+        /// </summary>
+        public List<string> GetSheetNamesWithDeletedPublishItems(ICallContext context) => new List<string>();
+
         public void PersistCalledFunctions(ICallContext context)
         {
             try

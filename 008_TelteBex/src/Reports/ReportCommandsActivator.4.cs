@@ -8,7 +8,6 @@ using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.ReportBuilder;
 using DotNetUtils;
 using Microsoft.Extensions.Logging;
-using AddinAPI.Models;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using ExcelDna.Integration;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;

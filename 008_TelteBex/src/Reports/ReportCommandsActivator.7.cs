@@ -22,7 +22,7 @@ namespace TelteBex.Reports
             }
             catch (Exception ex)
             {
-                ex.LogExceptionError($"{GetType().Name}.SafeDeleteNamedRange nameRange={nameRange}", logLabelAndErrorMessage: true);
+                ex.LogExceptionError($"{GetType().Name}.SafeDeleteNamedRange nameRange={nameRange}", true);
                 return false;
             }
         }
@@ -157,7 +157,7 @@ namespace TelteBex.Reports
             }
             catch (Exception ex)
             {
-                ex.LogExceptionError(GetType().Name + ".UpdateColumnAndRowStyles", logLabelAndErrorMessage: true);
+                ex.LogExceptionError(GetType().Name + ".UpdateColumnAndRowStyles", true);
             }
         }
         private Tuple<Dictionary<int, ColumnStyle>, Dictionary<int, RowStyle>> GetRowAndColumnStylesMapping(Range range, ReportAndCommands reportAndCommands)
@@ -190,7 +190,7 @@ namespace TelteBex.Reports
             }
             catch (Exception ex)
             {
-                ex.LogExceptionError(GetType().Name + ".GetRowAndColumnStylesMapping", logLabelAndErrorMessage: true);
+                ex.LogExceptionError(GetType().Name + ".GetRowAndColumnStylesMapping", true);
             }
             
             return new Tuple<Dictionary<int, ColumnStyle>, Dictionary<int, RowStyle>>(columnStylesMapping,rowStylesMapping);
@@ -212,7 +212,7 @@ namespace TelteBex.Reports
             }
             catch (Exception ex)
             {
-                ex.LogExceptionError(GetType().Name + ".GetIndexBasedGroupColumns - Failed!", logLabelAndErrorMessage: true);
+                ex.LogExceptionError(GetType().Name + ".GetIndexBasedGroupColumns - Failed!", true);
                 return null;
             }
         }
@@ -251,7 +251,7 @@ namespace TelteBex.Reports
             }
             catch (Exception ex)
             {
-                ex.LogExceptionError("UpdateColumnsGroups - Failed!", logLabelAndErrorMessage: true);
+                ex.LogExceptionError("UpdateColumnsGroups - Failed!", true);
             }
 
             return columnStylesMapping;
@@ -297,7 +297,7 @@ namespace TelteBex.Reports
             }
             catch (Exception ex)
             {
-                ex.LogExceptionError(GetType().Name + ".AdjustReportColumnsWidth", logLabelAndErrorMessage: true);
+                ex.LogExceptionError(GetType().Name + ".AdjustReportColumnsWidth", true);
             }
         }
         

@@ -1,4 +1,3 @@
-using AddinInterfaces.Extensions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Models;

@@ -1,5 +1,4 @@
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.NameRanges;
 using TalveZo.DotNet.Infra.Abstracts;
 using Talvezo.DotNet.Models.ReportBuilder;
 using DotNetUtils;

@@ -1,8 +1,6 @@
 using TelteBex.Functions;
-using AddinInterfaces.Enums;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.Data;
-using AddinInterfaces.Interfaces.NameRanges;
 using AddinInterfaces.Interfaces.Repair;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
@@ -72,6 +70,11 @@ namespace TelteBex.Table
         {
             _ctrl.WidgetEventsPublisher.RaiseAfterTablesDataRefresh(context, tables);
         }
+
+        /// <summary>
+        /// Published items are kept by the publish-object manager; this provider has none.
+        /// </summary>
+        public List<string> GetSheetNamesWithDeletedPublishItems(ICallContext context) => new List<string>();
 
         public async Task<Widget> AddOrUpdate(ICallContext context, int id, bool getData, bool ignoreEmptyOrError)
         {

@@ -6,5 +6,9 @@ namespace AddinInterfaces.Interfaces.Highlight
     /// </summary>
     public interface IHighlightObject
     {
+        /// <summary>The name of the highlight shape drawn over the object.</summary>
+        string Name { get; }
+        Microsoft.Office.Interop.Excel.Range RangeToHighlight { get; }
+        AddinInterfaces.Models.HighlightFeatures ShapeFeatures { get; }
     }
 }

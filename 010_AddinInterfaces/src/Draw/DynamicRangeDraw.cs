@@ -35,6 +35,20 @@ namespace AddinInterfaces.Draw
             _ctrl = ctrl;
         }
 
+        private IForecastModuleDesignHandler _forecastModuleDesignHandler;
+
+        public DynamicRangeDraw(IDynamicRangeNameRangesService dynamicRangeNameRangesService, IForecastModuleDesignHandler forecastModuleDesignHandler, ControlObjects ctrl)
+            : this(dynamicRangeNameRangesService, ctrl)
+        {
+            _forecastModuleDesignHandler = forecastModuleDesignHandler;
+        }
+
+        public AddinInterfaces.Models.ForecastModule.ForecastModuleSchema GetForecastModuleInfo(ICallContext context, int dynamicRangeId)
+            => _forecastModuleDesignHandler?.GetForecastModuleInfo(context, dynamicRangeId);
+
+        public void UpdateForecastModuleNameRanges(ICallContext context, DynamicRangeSchema drSchema, Range formulaRange)
+            => _forecastModuleDesignHandler?.UpdateForecastModuleNameRanges(context, drSchema, formulaRange);
+
         /// <summary>
         /// Returns false only when renaming or the name-service update throws; the exception is
         /// logged, not rethrown.

@@ -146,12 +146,12 @@ namespace AddinInterfaces.Interfaces
 
         void SetShowErrorsPaneOnRefresh(object wb, bool show);
 
-        void SaveDynamicRanges(object container, DynamicRangesStorage storage);
+        bool SaveDynamicRanges(object container, DynamicRangesStorage storage);
 
         /// <summary>
         /// Adds only when no range with the same schema is stored, so repeated calls are harmless.
         /// </summary>
-        void AddDynamicRangesIfNotExists(object container, DynamicRangeStorage storage);
+        bool AddDynamicRangesIfNotExists(object container, DynamicRangeStorage storage);
 
         DynamicRangesStorage GetDynamicRanges(object wb);
 

@@ -64,6 +64,7 @@ namespace AddinInterfaces.Models
         public INameRangesManager NameRangesManager { get; set; }
         public UnreachedFilterStore UnreachedFilters { get; set; } = new UnreachedFilterStore();
         public ICalculationModeSwitcher CalculationModeSwitcher { get; set; }
+        public Interfaces.Repair.IDetachedObjectsManager DetachedObjectsManager { get; set; }
         public Interfaces.Repair.IDetachedObjectsEventsPublisher DetachedObjectsEventsPublisher { get; set; }
         public Interfaces.Repair.IDetachedObjectsEventsSubscriber DetachedObjectsEventsSubscriber { get; set; }
         public Interfaces.Reports.IReportsManager ReportsManager { get; set; }

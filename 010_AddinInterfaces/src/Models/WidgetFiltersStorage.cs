@@ -71,5 +71,11 @@ namespace AddinInterfaces.Models
         [DataMember] public bool? IsExcluded { get; set; }
 
         [DataMember] public bool? IsRestrictValues { get; set; }
+
+        /// <summary>
+        /// A global filter's field is its id: the stored filter and the incoming one are the same
+        /// filter when their ids match.
+        /// </summary>
+        public bool IsEquivalentToFilterByField(AddinInterfaces.Models.Filters.GeneralFilter filter) => filter != null && filter.Id == Id;
     }
 }
