@@ -38,7 +38,7 @@ namespace TelteBex.Budgets
                     request,
                     urlApi,
                     analytics,
-                    Method.Post);
+                    Method.POST);
 
             // A null result means the call gave no body; the status part is still returned so
             // callers can tell why.
@@ -68,7 +68,7 @@ namespace TelteBex.Budgets
                 request,
                 urlApi,
                 analytics,
-                Method.Post);
+                Method.POST);
         }
     }
 }

@@ -170,7 +170,7 @@ namespace TelteBex.Budgets
                 // depends on enumeration order.
                 var filters = budgetCommandsMapping.Values.SelectMany(bc => bc.GlobalFilters)
                     .DistinctBy(f => f.Id);
-                await _reportFiltersHandler.HandleFilters(context, new Filters
+                await _reportFiltersHandler.HandleFilters(context, new Talvezo.DotNet.Models.Filters.Filters
                     {
                         GlobalFilters =
                             new GeneralFilters(filters)
@@ -299,7 +299,7 @@ namespace TelteBex.Budgets
                 {
                     LogHelper.Info(GetType().Name +
                                    $".{nameof(RefreshBudgets)} - Starting updating filters for report Id = {reportAndCommands.Id}");
-                    await _reportFiltersHandler.HandleFilters(context, new Filters
+                    await _reportFiltersHandler.HandleFilters(context, new Talvezo.DotNet.Models.Filters.Filters
                         {
                             GlobalFilters = new GeneralFilters(reportAndCommands.GlobalFilters)
                         })

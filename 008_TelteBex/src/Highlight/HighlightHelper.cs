@@ -16,7 +16,7 @@ namespace TelteBex.Highlight
     /// lifting sheet protection around each change and restoring it afterwards through
     /// HandleSheetProtection.
     /// </summary>
-    public class HighlightHelper
+    public class HighlightHelper : AddinInterfaces.Interfaces.IHighlightHelper
     {
         private readonly ControlObjects _ctrl;
 

@@ -29,7 +29,7 @@ namespace TelteBex.Reports
             
             // Posts the request; the decode and response logging below run only when a body came
             // back, and the HTTP details are returned either way.
-            var result = await PostPutGenericWithResult<ReportAndCommands, ReportsCommandsRequest>(context, request, reportCommandsUrl, analytics, Method.Post);
+            var result = await PostPutGenericWithResult<ReportAndCommands, ReportsCommandsRequest>(context, request, reportCommandsUrl, analytics, Method.POST);
             
             if (result.Item1 != null)
             {
@@ -51,7 +51,7 @@ namespace TelteBex.Reports
         {
             var reportCommandsUrl = _reportUrls.CloneReport(reportId);
 
-            var result = await PostPutGenericWithResult<ReportCloneResponse, ReportCloneRequest>(context, request, reportCommandsUrl, analytics, Method.Post);
+            var result = await PostPutGenericWithResult<ReportCloneResponse, ReportCloneRequest>(context, request, reportCommandsUrl, analytics, Method.POST);
 
             return result;
         }

@@ -15,5 +15,6 @@ namespace AddinInterfaces.Interfaces.Highlight
         Task<bool> HighlightObjects(ICallContext context, System.Collections.Generic.List<IHighlightObject> objectsList);
         Task<bool> RemoveHighlightFromObjects(ICallContext context, System.Collections.Generic.List<IHighlightObject> objectsList);
         System.Collections.Generic.IEnumerable<string> GetAllHighlightNamesPrefixes();
+        void RegisterHandler(IHighlightObjectsHandler handler);
     }
 }

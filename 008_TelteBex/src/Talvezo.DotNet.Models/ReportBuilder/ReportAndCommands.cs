@@ -20,6 +20,10 @@ namespace Talvezo.DotNet.Models.ReportBuilder
         public string DesignOption { get; set; }
         public string CycleName { get; set; }
         public int? CycleYear { get; set; }
+        /// <summary>The global filters the report or budget applies.</summary>
+        public List<AddinInterfaces.Models.Filters.GeneralFilter> GlobalFilters { get; set; } = new List<AddinInterfaces.Models.Filters.GeneralFilter>();
+        /// <summary>The functions the report or budget refers to.</summary>
+        public List<Talvezo.DotNet.ServerModels.FunctionDataBase> Functions { get; set; } = new List<Talvezo.DotNet.ServerModels.FunctionDataBase>();
     }
 
     /// <summary>

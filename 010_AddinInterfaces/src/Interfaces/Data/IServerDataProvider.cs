@@ -19,7 +19,8 @@ namespace AddinInterfaces.Interfaces.Data
         Task LoadUnloadedMetrics(ICallContext context);
         Task<bool> GetDataWithDependencies(ICallContext context, Widgets widgets);
         Task<Widget> AddOrUpdate(ICallContext context, WidgetConfig config);
-        Task<Widget> AddOrUpdate(ICallContext context, int id, bool getData, bool ignoreEmptyOrError);
+        Task<Widget> AddOrUpdate(ICallContext context, WidgetConfig config, WidgetSchema schema);
+        Task<Widget> AddOrUpdate(ICallContext context, int id, bool getData, bool ignoreEmptyOrError = false);
         Task<bool> RefreshData(ICallContext context, bool deleteAndRecalcData, bool refreshPivotsAndConnections, AnalyticsData analytics = null);
         Task<bool> GetPartialData(ICallContext context, Widget widget, FunctionDataRequest requestParams, AnalyticsData analyticsData,
             IList<Microsoft.Office.Interop.Excel.Range> cellsToRecalc = null);

@@ -130,7 +130,7 @@ namespace Microsoft.Office.Interop.Excel
         Range Columns { get; }
         Range UsedRange { get; }
         Indexed<Range> Range { get; }
-        Range this[object Cell1, object Cell2] { get; }
+        Range this[object Cell1, object Cell2 = null] { get; }
         Names Names { get; }
         Shapes Shapes { get; }
         ListObjects ListObjects { get; }

@@ -150,7 +150,7 @@ namespace Microsoft.Office.Interop.Excel
         public Range Columns => new RangeObject(this, new List<Rect> { new Rect(1, 1, Rect.MaxRows, Rect.MaxColumns) }, RangeMode.Columns);
         public Range UsedRange => new RangeObject(this, UsedRect());
         public Indexed<Range> Range => new Indexed<Range>((c1, c2) => RangeObject.FromArguments(this, null, c1, c2));
-        public Range this[object Cell1, object Cell2] => RangeObject.FromArguments(this, null, Cell1, Cell2);
+        public Range this[object Cell1, object Cell2 = null] => RangeObject.FromArguments(this, null, Cell1, Cell2);
         public Names Names => new NamesObject(Book, this);
         public Shapes Shapes => new ShapesObject(this);
         public ListObjects ListObjects => new ListObjectsObject(this);
