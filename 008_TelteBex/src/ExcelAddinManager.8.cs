@@ -78,7 +78,7 @@ namespace TelteBex
                 //refresh reports
                 LogHelper.Info("Start refresh reports");
                 sw.ReportsRefreshSummary.Start();
-                await ControlObjects.ReportsManager.RefreshReports(context).ConfigureAwait(false);
+                await ControlObjects.ReportsManager.RefreshReports(context, false).ConfigureAwait(false);
                 sw.ReportsRefreshSummary.Stop();
                 // Every stage awaits with ConfigureAwait(false), so execution comes back to the UI
                 // synchronization context before ShouldEnd or any workbook access. Workbook and
@@ -93,7 +93,7 @@ namespace TelteBex
                 //refresh budgets
                 LogHelper.Info("Start refresh budgets");
                 sw.BudgetsRefreshSummary.Start();
-                await ControlObjects.BudgetsManager.RefreshBudgets(context).ConfigureAwait(false);
+                await ControlObjects.BudgetsManager.RefreshBudgets(context, false).ConfigureAwait(false);
                 sw.BudgetsRefreshSummary.Stop();
                 await ControlObjects.UI.SynchronizationContext;
                 if (ShouldEnd(context))

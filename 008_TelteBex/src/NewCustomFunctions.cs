@@ -433,7 +433,7 @@ namespace TelteBex
 
                 // The quarter is derived from the parsed date. Example: 2024-05-10 is quarter 2,
                 // so the pair spans the first of April to the end of June.
-                var quarter = DateUtils.GetQuarter(dt.Value);
+                var quarter = DateUtils.GetQuarter(dt.Value.Month);
                 var y1 = DateUtils.QuarterBeginUtc(quarter, dt.Value.Year).ToOADateLong();
                 var y2 = DateUtils.QuarterEndUtc(quarter, dt.Value.Year).ToOADateLong();
 
@@ -747,7 +747,7 @@ namespace TelteBex
         public static object[] DrTextSplitFun(object v1)
         {
             var paramsBuilder = new ExcelParamsBuilder();
-            paramsBuilder.AddIfNotMissingArray(v1, ',');
+            paramsBuilder.AddIfNotMissingArray(v1, new[] { ',' });
 
             return paramsBuilder.Values.ToArray();
         }

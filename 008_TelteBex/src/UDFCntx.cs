@@ -337,7 +337,7 @@ namespace TelteBex
                 return;
             }
 
-            if (paramSchema != null && paramSchema.DataType == Talvezo.DotNet.Models.DataType.String)
+            if (paramSchema != null && paramSchema.DataType == AddinInterfaces.Models.DataType.String)
             {
                 _callParams[index] = paramSchema.NormalizeValueOld(s);
                 return;

@@ -70,6 +70,8 @@ namespace AddinInterfaces
             }
         }
         public Widget Widget { get; private set; }
+        /// <summary>The kind of the widget the call resolved to; null when it resolved to none.</summary>
+        public Talvezo.DotNet.ServerModels.WidgetKind? Kind => Widget?.Kind;
         /// <summary>What makes the call itself wrong (a placeholder left in a parameter ...), found by Init.</summary>
         public Models.Functions.FunctionCallError CallError { get; private set; }
         public bool ExtendedLogs { get; set; }

@@ -13,5 +13,6 @@ namespace AddinInterfaces.Interfaces.Budgets
         void RemoveBudget(Microsoft.Office.Interop.Excel.Workbook workbook, int budgetId);
         bool IsBudgetAvailable(ICallContext context);
         bool CheckAndHandleFiltersAvailability(ICallContext context);
+        void HandleSheetDeletion(ICallContext context, string sheetName);
     }
 }

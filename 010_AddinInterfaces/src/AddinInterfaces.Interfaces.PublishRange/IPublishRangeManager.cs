@@ -15,5 +15,6 @@ namespace AddinInterfaces.Interfaces.PublishRange
         bool EditPublishItemRange(ICallContext context, PublishItem publishItem, string newAddress, AnalyticsData analytics);
         bool HighlightPublishItem(ICallContext context, string publishItemNameRangeName);
         void UpdateMetadata(ICallContext context);
+        void HandleSheetDeletion(ICallContext context, string sheetName);
     }
 }

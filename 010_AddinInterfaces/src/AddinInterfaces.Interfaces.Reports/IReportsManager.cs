@@ -11,5 +11,6 @@ namespace AddinInterfaces.Interfaces.Reports
         Task<bool> RefreshReports(ICallContext context, bool refreshWidgets, AnalyticsData analytics = null);
         Task<bool> RefreshReport(ICallContext context, int reportId, bool refreshWidgets = true, AnalyticsData analytics = null);
         void RemoveReport(Microsoft.Office.Interop.Excel.Workbook workbook, int reportId);
+        void HandleSheetDeletion(ICallContext context, string sheetName);
     }
 }

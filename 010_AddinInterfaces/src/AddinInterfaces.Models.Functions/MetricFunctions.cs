@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace AddinInterfaces.Models.Functions
 {
     /// <summary>The metric worksheet functions: DR.METRIC and its window forms (DR.METRIC.YTD ...).</summary>
-    public static class MetricFunctions
+    public static partial class MetricFunctions
     {
         public const string Metric = "DR.METRIC";
 

@@ -6,6 +6,7 @@ namespace AddinInterfaces.Interfaces
     public interface ICallerInfoProvider
     {
         string TryGetCallingFileName();
+        string TryGetCallingFileName(string queryId);
         string TryGetCallingCell();
         string TryGetCallingSheetName();
 

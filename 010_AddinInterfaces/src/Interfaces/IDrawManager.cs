@@ -13,6 +13,7 @@ namespace AddinInterfaces.Interfaces
     /// </summary>
     public interface IDrawManager
     {
+        void Init();
         /// <summary>
         /// Places the widget at the given sheet and address.
         /// </summary>

@@ -8,6 +8,7 @@ namespace AddinInterfaces.Interfaces
     public interface IPerformanceSummaryManager
     {
         PerformanceSummary GetLastSummary(ICallContext context);
+        PerformanceSummary GetLastSummary(string fileName);
         RefreshPerformanceSummary RefreshStarted(ICallContext context);
         DrillDownPerformanceSummary DrillDownStarted(ICallContext context);
     }

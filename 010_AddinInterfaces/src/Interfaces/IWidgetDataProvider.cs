@@ -57,5 +57,13 @@ namespace AddinInterfaces.Interfaces
         Task<bool> RefreshSchemas(ICallContext context, AnalyticsData analytics = null);
         Task<bool> RefreshTablesAndFunctions(ICallContext context, AnalyticsData analytics = null);
         Task<WidgetProcessedData> GetWidgetData(ICallContext context, Widget widget, Widgets validWidgets = null);
+        Task ClearAllCacheAndData(ICallContext context, bool recalculate);
+        void AddLastRefreshNow(ICallContext c);
+        void BeginRefresh(ICallContext context);
+        Task<bool> HandleSheetActivated(ICallContext context, string sheetName, AnalyticsData analytics = null);
+        Task<bool> HandleSheetDeletion(ICallContext context, string sheetName, AnalyticsData analytics = null);
+        void StopAndProcessAfterMessageFilter(ICallContext context, bool refreshPivotsAndConnections);
+        Task<Widget> TryAddMissingObject(ICallContext context, WidgetMissingItem item);
+        ManagedFileServerData TryGetServerData(string file);
     }
 }

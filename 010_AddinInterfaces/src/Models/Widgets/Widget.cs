@@ -298,6 +298,7 @@ namespace AddinInterfaces.Models.Widgets
             {
                 FlatDataNew = data.FlatDataNew;
             }
+            RawServerFlatData = data.FlatDataNew;
             Cols = data.Cols;
             Rows = data.Rows;
             FlatCols = data.FlatCols;
@@ -478,6 +479,44 @@ namespace AddinInterfaces.Models.Widgets
             var wb = callContext.Document.AsWorkbook();
             wb.AddOrUpdateNamedValue(WidgetControlNamedRange, WidgetControlTick);
         }
+
+        /// <summary>The same control name, written through the name manager so its cache follows.</summary>
+        public void SetWidgetControl(IRunningAppContextArgs callContext, INameRangesManager nameRangesManager)
+        {
+            nameRangesManager.AddOrUpdateNamedValue(callContext.Document.AsWorkbook(), WidgetControlNamedRange, WidgetControlTick);
+        }
+
+        public bool RemoveWidgetControl(Workbook workbook, INameRangesManager nameRangesManager)
+        {
+            return nameRangesManager.SafeDeleteName(workbook, WidgetControlNamedRange);
+        }
+
+        /// <summary>The values the server sent for each client key, merged over the refresh (the new-formula flat data).</summary>
+        public Dictionary<string, FlatDataCaseSensitive> AccumulatedServerFlatData => FlatDataNew;
+
+        /// <summary>The last server answer's values alone, before they were merged into the accumulated data.</summary>
+        public Dictionary<string, FlatDataCaseSensitive> RawServerFlatData { get; set; } = new Dictionary<string, FlatDataCaseSensitive>();
+
+        /// <summary>Per client key, the value kept for each value key the server reported as missing.</summary>
+        public Dictionary<string, Dictionary<string, object>> AccumulatedServerMissingData { get; } = new Dictionary<string, Dictionary<string, object>>();
+
+        /// <summary>The query errors the server reported.</summary>
+        public Dictionary<string, FunctionErrorDataList> NewFunctionServerErrors => NewFunctionErrors;
+
+        /// <summary>The query errors the add-in found itself.</summary>
+        public Dictionary<string, FunctionErrorDataList> NewFunctionClientErrors { get; } = new Dictionary<string, FunctionErrorDataList>(StringComparer.InvariantCultureIgnoreCase);
+
+        /// <summary>Per client key, why its last fetch failed.</summary>
+        public System.Collections.Concurrent.ConcurrentDictionary<string, QueryFetchFailure> FailedQueries { get; } = new System.Collections.Concurrent.ConcurrentDictionary<string, QueryFetchFailure>();
+
+        /// <summary>Per client key, the error code the server gave each row (value key) it could not compute.</summary>
+        public Dictionary<string, IReadOnlyDictionary<string, string>> MetricRowErrors { get; } = new Dictionary<string, IReadOnlyDictionary<string, string>>();
+
+        /// <summary>The client keys whose failed fetch was answered later.</summary>
+        public System.Collections.Concurrent.ConcurrentDictionary<string, bool> RecoveredQueries { get; } = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
+
+        /// <summary>Per client key, the global filters the server could not apply to this function.</summary>
+        public Dictionary<string, List<string>> UnreachedGlobalFilters { get; } = new Dictionary<string, List<string>>();
 
         /// <summary>
         /// Null or empty input gives 0. Count and UniqueCount add up the incoming counts instead of
