@@ -584,9 +584,9 @@ namespace TelteBex
                 var storage = tableFilters.Select(w => new WidgetFiltersStorage()
                 {
                     Key = "tablefilters",
-                    FilterStorageValues = new List<FilterStorage.FiltersStorageValues>()
+                    FilterStorageValues = new List<FiltersStorageValues>()
                     {
-                        new FilterStorage.FiltersStorageValues()
+                        new FiltersStorageValues()
                         {
                             Id = w.Filter.Id,
                             TableId = w.Filter.TableId,
@@ -632,9 +632,9 @@ namespace TelteBex
                     new WidgetFiltersStorage()
                     {
                         Key = FilterKeys.Global,
-                        FilterStorageValues = new List<FilterStorage.FiltersStorageValues>()
+                        FilterStorageValues = new List<FiltersStorageValues>()
                         {
-                            new FilterStorage.FiltersStorageValues()
+                            new FiltersStorageValues()
                             {
                                 Id = w.Filter.Id,
                                 Name = w.SafeNameOrNull,
@@ -702,7 +702,7 @@ namespace TelteBex
                     {
                         Key = w.Value.Key,
                         FilterStorageValues = w.Value.CustomWidgetFilters.Where(g=> g.Filter.Id != excludeFilterId).Select(k =>
-                            new FilterStorage.FiltersStorageValues()
+                            new FiltersStorageValues()
                             {
                                 Id = k.Filter.Id,
                                 ListOnly = k.ListOnly,
@@ -795,7 +795,7 @@ namespace TelteBex
         /// </summary>
         private WidgetFiltersStorage LoadFiltersInternal(object wb, int minStorageIndex, int maxStorageIndex, CustomResponseDeserializer customDeserializer = null)
         {
-            var result = new WidgetFiltersStorage() { FilterStorageValues = new List<FilterStorage.FiltersStorageValues>() };
+            var result = new WidgetFiltersStorage() { FilterStorageValues = new List<FiltersStorageValues>() };
             try
             {
                 LogHelper.Info($"DataStorage->LoadFiltersInternal min={minStorageIndex} max={maxStorageIndex}");

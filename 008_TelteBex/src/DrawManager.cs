@@ -399,7 +399,7 @@ namespace TelteBex
                 }
                 // Saved with workbookScope false; persistence errors are only logged, leaving the
                 // in-memory promotion in place.
-                ControlObjects.DataStorage.SaveWidgetConfigs(document, configs, workbookScope: false);
+                ControlObjects.DataStorage.SaveWidgetConfigs(document, configs, mergeWithExisting: false);
                 LogHelper.Info($"Legacy-stamped table promoted to newImpl. key={widget.Key}");
             }
             catch (Exception ex)

@@ -227,7 +227,7 @@ namespace TelteBex
 
                 // Base cleanup runs before the Excel application COM object is released.
                 base.OnClose();
-                _app.ReleaseComObject();
+                DotNetUtils.MarshalHelpers.ReleaseComObject(_app);
             }
             catch
             {
@@ -297,7 +297,7 @@ namespace TelteBex
             ControlObjects.NameRangesManager.TrySetValue(
                 c,
                 "DR_LAST_REFRESH_ALL",
-                DateUtils.UnixTimestampToDateTime(time));
+                DateUtils.UnixTimestampToUtcDateTime(time));
 
             foreach (var w in Widgets.For(c).GetWidgetsByFileName(c.File.FilePath))
             {

@@ -146,7 +146,7 @@ namespace TelteBex
                     else
                     {
                         summary.AddIfNotExists(widget.SchemaName);
-                        ControlObjects.WP.Widgets.For(context).RemoveWidget(context, kvp);
+                        ControlObjects.WP.Widgets.For(context).RemoveWidget(context, kvp.Key);
                     }
                 }
 
@@ -325,7 +325,7 @@ namespace TelteBex
                         if (!app.IsNamedRangeExists(n))
                             nameMgr.SafeDeleteName(wb, n);
                     }
-                    else if (n.IsFilterNamedRange())
+                    else if (FilterHelpers.IsFilterNamedRange(n))
                     {
                         // drivers and reportFilterControlRg (filter control range - must Refer to a cell)
                         // handle old named ranges with #REF -> refers to invalid range.
@@ -382,7 +382,7 @@ namespace TelteBex
 
                                 if (!key.IsNullOrWhiteSpace())
                                 {
-                                    w = new WidgetBaseInfo(workbookFn, key, true);
+                                    w = new WidgetBaseInfo(workbookFn, key, true, false);
                                 }
                                 else
                                 {

@@ -2,6 +2,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
+using Talvezo.DotNet.Utils.ExcelConvertor;
 using ExcelExtensions;
 using Talvezo.DotNet.WinUtils;
 using System;
@@ -101,7 +102,7 @@ namespace TelteBex
             {
                 var tmpDir = DirectoryUtils.GetAndCreateUniqueTempDir();
                 var fileNameWithoutExt = inputFile.GetFileNameWithoutExt();
-                var tmpCopiedFile = $"{fileNameWithoutExt}_copy{inputFile.GetExtension()}";
+                var tmpCopiedFile = $"{fileNameWithoutExt}_copy{FilesUtils.GetExtension(inputFile)}";
                 var tmpCopiedFilePath = Path.Combine(tmpDir, tmpCopiedFile);
 
                 FilesUtils.CopyFile(inputFile, tmpCopiedFilePath);
@@ -191,7 +192,7 @@ namespace TelteBex
                 return false;
             }
             
-            return ControlObjects.NameRangesManager.TrySetValue(context, _refreshAllNameRangeName, lastRefreshUnixTimestamp.UnixTimestampToDateTime());
+            return ControlObjects.NameRangesManager.TrySetValue(context, _refreshAllNameRangeName, lastRefreshUnixTimestamp.UnixTimestampToUtcDateTime());
         }
         private bool TrySetFileBoxNameRange(ICallContext context)
         {

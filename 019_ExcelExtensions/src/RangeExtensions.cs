@@ -189,6 +189,13 @@ namespace ExcelExtensions
             }
         }
 
+        /// <summary>The full address; with cleanIllegalChars, control characters (which no address holds) are dropped.</summary>
+        public static string TryGetFullAddress(this Range range, bool cleanIllegalChars)
+        {
+            var address = range.TryGetFullAddress();
+            return cleanIllegalChars && address != null ? new string(address.Where(c => !char.IsControl(c)).ToArray()) : address;
+        }
+
         /// <summary>The address with the workbook and sheet ("[Book1.xlsx]Sheet1!$A$1"); null when it cannot be read.</summary>
         public static string TryGetFullAddress(this Range range)
         {

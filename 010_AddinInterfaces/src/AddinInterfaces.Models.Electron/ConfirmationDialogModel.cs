@@ -6,5 +6,12 @@ namespace AddinInterfaces.Models.Electron
         public ConfirmationDialogModel() { }
 
         public ConfirmationDialogModel(string guid) : base(guid) { }
+
+        public string Title { get; set; }
+        public string Description { get; set; }
+        public string Question { get; set; }
+        public string ButtonText { get; set; }
+        /// <summary>The page the confirm button opens.</summary>
+        public string ConfirmUrl { get; set; }
     }
 }

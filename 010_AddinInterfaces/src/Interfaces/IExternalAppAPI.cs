@@ -20,6 +20,8 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> OpenSyncConnect(ElectronModel data, CancellationToken ct);
 
         Task<WidgetExternalInfo> OpenAgentAnnouncement(AgentAnnouncementModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenConfirmationDialog(ConfirmationDialogModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenJsMigrationInvite(JsMigrationInviteModel data, CancellationToken ct);
 
         Task<WidgetExternalInfo> GetSubmitScanConfirmation(SubmitScanConfirmationModel data, CancellationToken ct);
 

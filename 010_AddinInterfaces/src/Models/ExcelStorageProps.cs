@@ -23,6 +23,7 @@ namespace AddinInterfaces.Models
         public bool DynamicRangeForecastMode { get; set; }
         public bool SyncObjectsOnCopiedSheet { get; set; }
         public bool HighlightDrObjects { get; set; }
+        public bool SaveDataPayload { get; set; }
         public CalculateMode RefreshCalculateMode { get; set; }
     }
 }

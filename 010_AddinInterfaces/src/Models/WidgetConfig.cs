@@ -24,6 +24,13 @@ namespace AddinInterfaces.Models
 		public bool NewTable { get; set; }
 		/// <summary>The widget's kind as stored with its config (a metric is told apart by it).</summary>
 		public Talvezo.DotNet.ServerModels.WidgetKind Kind { get; set; }
+		/// <summary>Marks the config as a metric's (its kind); not stored on its own.</summary>
+		[Newtonsoft.Json.JsonIgnore]
+		public bool Metric
+		{
+			get => Kind == Talvezo.DotNet.ServerModels.WidgetKind.Metric;
+			set { if (value) Kind = Talvezo.DotNet.ServerModels.WidgetKind.Metric; }
+		}
 		public long LastRefresh { get; set; }
 
 		/// <summary>
@@ -198,6 +205,44 @@ namespace AddinInterfaces.Models
 				return new WidgetConfigs();
 			}
 			return new WidgetConfigs(this.Where(a => a.IsNewFormula()));
+		}
+
+		public WidgetConfigs GetMetrics()
+		{
+			return new WidgetConfigs(this.Where(a => a.IsMetric()));
+		}
+
+		/// <summary>
+		/// These configs, plus the metric configs of the stored ones that they lack (metrics are
+		/// registered apart from the functions and tables a full save holds).
+		/// </summary>
+		public WidgetConfigs WithMetricsFrom(WidgetConfigs stored)
+		{
+			var result = new WidgetConfigs(this);
+			if (stored == null)
+			{
+				return result;
+			}
+			foreach (var metric in stored.GetMetrics())
+			{
+				if (result.GetForWidget(metric.Key) == null)
+				{
+					result.Add(metric);
+				}
+			}
+			return result;
+		}
+
+		/// <summary>Stamps the table config of this key with the new table implementation; false when no such config.</summary>
+		public bool TryMarkTableNewImpl(string key)
+		{
+			var config = GetForWidget(key);
+			if (config == null)
+			{
+				return false;
+			}
+			config.TableVersion = TableVersion.NewImpl;
+			return true;
 		}
 
 		public WidgetConfigs GetNewTables()

@@ -72,6 +72,8 @@ namespace AddinInterfaces.Models
 
         [DataMember] public bool? IsRestrictValues { get; set; }
 
+        [DataMember] public FilterFields Fields { get; set; }
+
         /// <summary>
         /// A global filter's field is its id: the stored filter and the incoming one are the same
         /// filter when their ids match.

@@ -13,5 +13,13 @@ namespace SyncInterfaces.Helpers
 
         public static bool BlocksComAddin(ConfigSettings settings)
             => settings?.HasFeatureFlag(OfficeJsOnlyFeature) == true;
+
+        /// <summary>An Office.js-only organisation is told, on opening one of its files, that this add-in submits nothing.</summary>
+        public static bool ShouldWarnOnOpen(ConfigSettings settings, System.Func<bool> isEligible)
+            => BlocksComAddin(settings) && (isEligible?.Invoke() ?? false);
+
+        /// <summary>Any other organisation may be invited to switch to Office.js on opening one of its files.</summary>
+        public static bool ShouldInviteOnOpen(ConfigSettings settings, System.Func<bool> isEligible)
+            => settings != null && !BlocksComAddin(settings) && (isEligible?.Invoke() ?? false);
     }
 }

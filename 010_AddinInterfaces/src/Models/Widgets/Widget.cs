@@ -72,7 +72,7 @@ namespace AddinInterfaces.Models.Widgets
         private WidgetKind? _kind;
 
         /// <summary>The widget's kind: the one it was made with, else the one its config stores, else what its config or info says (function, table, template table).</summary>
-        public WidgetKind Kind
+        public override WidgetKind Kind
         {
             get => _kind ?? (Config != null && Config.Kind != WidgetKind.Unset ? Config.Kind
                 : Config.IsNewFormula() || IsFunctionInfo ? WidgetKind.Function

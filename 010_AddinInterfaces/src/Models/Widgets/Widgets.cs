@@ -38,6 +38,16 @@ namespace AddinInterfaces.Models.Widgets {
         }
         private static readonly Dictionary<string,int> _widgetsRegexResults = new Dictionary<string, int>(128);
 
+        private Talvezo.DotNet.ServerModels.WidgetKind? _infoKind;
+
+        /// <summary>The kind the info was made for: a function, a new table, or else a template table (unless set).</summary>
+        public virtual Talvezo.DotNet.ServerModels.WidgetKind Kind
+        {
+            get => _infoKind ?? (IsFunctionInfo ? Talvezo.DotNet.ServerModels.WidgetKind.Function
+                : IsNewTableInfo ? Talvezo.DotNet.ServerModels.WidgetKind.Table : Talvezo.DotNet.ServerModels.WidgetKind.TemplateTable);
+            set => _infoKind = value;
+        }
+
         /// <summary>
         /// Returns only the schema id, the first number of a single "a_b" pair, and 0 when the
         /// pattern is missing or repeated. Successful lookups are cached in a plain static
