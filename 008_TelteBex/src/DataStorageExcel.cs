@@ -9,7 +9,6 @@ using Talvezo.DotNet.Utils.Json;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.Infra;
-using Talvezo.DotNet.Models.Ribbons;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
@@ -585,9 +584,9 @@ namespace TelteBex
                 var storage = tableFilters.Select(w => new WidgetFiltersStorage()
                 {
                     Key = "tablefilters",
-                    FilterStorageValues = new List<FilterStorage.FiltersStorageValues>()
+                    FilterStorageValues = new List<FiltersStorageValues>()
                     {
-                        new FilterStorage.FiltersStorageValues()
+                        new FiltersStorageValues()
                         {
                             Id = w.Filter.Id,
                             TableId = w.Filter.TableId,
@@ -633,9 +632,9 @@ namespace TelteBex
                     new WidgetFiltersStorage()
                     {
                         Key = FilterKeys.Global,
-                        FilterStorageValues = new List<FilterStorage.FiltersStorageValues>()
+                        FilterStorageValues = new List<FiltersStorageValues>()
                         {
-                            new FilterStorage.FiltersStorageValues()
+                            new FiltersStorageValues()
                             {
                                 Id = w.Filter.Id,
                                 Name = w.SafeNameOrNull,
@@ -703,7 +702,7 @@ namespace TelteBex
                     {
                         Key = w.Value.Key,
                         FilterStorageValues = w.Value.CustomWidgetFilters.Where(g=> g.Filter.Id != excludeFilterId).Select(k =>
-                            new FilterStorage.FiltersStorageValues()
+                            new FiltersStorageValues()
                             {
                                 Id = k.Filter.Id,
                                 ListOnly = k.ListOnly,
@@ -796,7 +795,7 @@ namespace TelteBex
         /// </summary>
         private WidgetFiltersStorage LoadFiltersInternal(object wb, int minStorageIndex, int maxStorageIndex, CustomResponseDeserializer customDeserializer = null)
         {
-            var result = new WidgetFiltersStorage() { FilterStorageValues = new List<FilterStorage.FiltersStorageValues>() };
+            var result = new WidgetFiltersStorage() { FilterStorageValues = new List<FiltersStorageValues>() };
             try
             {
                 LogHelper.Info($"DataStorage->LoadFiltersInternal min={minStorageIndex} max={maxStorageIndex}");
@@ -1185,6 +1184,26 @@ namespace TelteBex
         public void SetOldFunctionEndpoint(object wb, bool mode)
         {
             WriteBoolParam(wb, mode, _dr_old_function_endpoint, "_dr_old_function_endpoint");
+        }
+
+        public bool IsOldFunctionEndpoint(object wb)
+        {
+            return IsGenericBoolParam(wb, _dr_old_function_endpoint).ToBoolOrDefault(false);
+        }
+
+        public void SaveDataSelectors(object container, DataSelectors dataSelectors)
+        {
+            TrySaveValue(container, _dr_global_data_selectors_min, _dr_global_data_selectors_max, "_dr_global_data_selectors", dataSelectors.Serialize());
+        }
+
+        public void SaveSelectorActiveValues(object container, ValuesAxis activeValues)
+        {
+            TrySaveValue(container, _dr_global_active_selectors_index, null, "_dr_global_active_selectors", activeValues.Serialize());
+        }
+
+        public ValuesAxis LoadSelectorActiveValues(object container)
+        {
+            return Load<ValuesAxis>(container.AsWorkbook(), _dr_global_active_selectors_index, null);
         }
 
         public void SetIsWorkbookPasswordSet(object wb, bool mode)

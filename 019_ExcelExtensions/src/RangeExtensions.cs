@@ -87,7 +87,7 @@ namespace ExcelExtensions
         public static Range NextEmptyColumnAndRow(this Range range)
         {
             Range cell = range.FirstCell();
-            while (!cell.IsNullOrEmpty() || cell.HasFormulaValue())
+            while (!string.IsNullOrEmpty(Convert.ToString(cell.Value2)) || cell.HasFormulaValue())
             {
                 cell = cell.NextRow();
             }
@@ -187,6 +187,13 @@ namespace ExcelExtensions
                 ex.LogExceptionError(what);
                 return false;
             }
+        }
+
+        /// <summary>The full address; with cleanIllegalChars, control characters (which no address holds) are dropped.</summary>
+        public static string TryGetFullAddress(this Range range, bool cleanIllegalChars)
+        {
+            var address = range.TryGetFullAddress();
+            return cleanIllegalChars && address != null ? new string(address.Where(c => !char.IsControl(c)).ToArray()) : address;
         }
 
         /// <summary>The address with the workbook and sheet ("[Book1.xlsx]Sheet1!$A$1"); null when it cannot be read.</summary>

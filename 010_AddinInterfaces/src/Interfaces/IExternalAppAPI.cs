@@ -20,6 +20,8 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> OpenSyncConnect(ElectronModel data, CancellationToken ct);
 
         Task<WidgetExternalInfo> OpenAgentAnnouncement(AgentAnnouncementModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenConfirmationDialog(ConfirmationDialogModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenJsMigrationInvite(JsMigrationInviteModel data, CancellationToken ct);
 
         Task<WidgetExternalInfo> GetSubmitScanConfirmation(SubmitScanConfirmationModel data, CancellationToken ct);
 
@@ -50,6 +52,12 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct, long? referenceDate = null);
 
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
+
+        Task<WidgetExternalInfo> GetDatePicker(DatePickerModel data, CancellationToken ct);
+
+        Task<UpdateFilterElectronResponse> GetSpecificFilters(ElectronModel data, CancellationToken ct);
+
+        Task<UnifiedFiltersInfo> GetUnifiedFilters(ElectronModel data, CancellationToken ct);
 
         Task<RefreshExternalInfo> OpenRefreshWindow(ElectronModel data, CancellationToken ct);
 
