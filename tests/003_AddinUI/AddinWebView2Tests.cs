@@ -61,11 +61,15 @@ namespace AddinUITests
         {
             LogHelper.InitLogger("AddinUITests", Path.GetTempPath());
             LogHelper.SetEventNotify(_log);
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var form = new HtmlForm();
-            _ = form.Handle;
-            form.View.InitializeAsync(Path.Combine(Path.GetTempPath(), "edge_cache"), "addin-dialogs/settings-dialog/index.html").Wait();
-            form.InitializeAsync(false).Wait();
+            // on the UI thread, as the add-in opens its forms: the page's load message comes after this work is done
+            HtmlForm form = null;
+            Tests.UiThread.Context.Send(_ =>
+            {
+                form = new HtmlForm();
+                _ = form.Handle;
+                form.View.InitializeAsync(Path.Combine(Path.GetTempPath(), "edge_cache"), "addin-dialogs/settings-dialog/index.html").Wait();
+                form.InitializeAsync(false).Wait();
+            }, null);
             return form;
         }
 

@@ -39,25 +39,16 @@ namespace Tests.RenviVex
             var desktopApp = Host.StartDesktopApp();
             StartedEnd.Stop = () => { backend.Dispose(); desktopApp?.Kill(); };
             Host.WriteSession(backend.BaseAddress);
-            // the UI thread works on locals: a static field of Started read or written off this thread waits for this
-            // type initializer to end, which waits for the UI thread
-            var ready = new ManualResetEventSlim();
+            // the add-in runs on the test run's UI thread (UiThread), as on PowerPoint's
             var app = App;
-            SynchronizationContext ui = null;
             RibbonController ribbon = null;
             string xml = null;
-            var thread = new Thread(() =>
+            UiThread.Context.Send(_ =>
             {
-                SynchronizationContext.SetSynchronizationContext(ui = new WindowsFormsSynchronizationContext());
                 Host.MakePresentation(app, "Start.pptx");
-                ribbon = Host.Load(app, out _, out xml);
-                ready.Set();
-                System.Windows.Forms.Application.Run();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.Wait();
-            _ui = ui;
+                ribbon = Host.Load(app, out var _, out xml);
+            }, null);
+            _ui = UiThread.Context;
             Ribbon = ribbon;
             Xml = xml;
             var control = Host.Control(xml, "pp_refresh_all_slides_connect");
