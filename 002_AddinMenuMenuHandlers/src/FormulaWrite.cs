@@ -76,7 +76,7 @@ namespace AddinMenu.MenuHandlers
 
             // The refresh task is returned unawaited; the caller decides whether to await it. The
             // cache is cleared so the new cell is not served a cached value.
-            return ctrl.FunctionsData.RefreshData(context, clearCache: true, isMenu: true);
+            return ctrl.FunctionsData.RefreshData(context, deleteAndRecalcData: true, refreshPivotsAndConnections: true);
         }
     }
 }

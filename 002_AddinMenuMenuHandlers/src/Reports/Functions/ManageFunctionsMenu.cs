@@ -106,7 +106,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
                         catch (Exception e)
                         {
                             Ctrl.Alerts.ErrorMessage($"Error removing function {electronInfo.ContextId}", false);
-                            ExceptionUtils.LogExceptionError(e, "Delete function", logError: true);
+                            ExceptionUtils.LogExceptionError(e, "Delete function");
                         }
                     }
                     else if (electronInfo.Command == "editFunction")
@@ -124,7 +124,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
                 }
                 catch (Exception e)
                 {
-                    ExceptionUtils.LogExceptionError(e, "ManageFunctionsMenu->Do", logError: true);
+                    ExceptionUtils.LogExceptionError(e, "ManageFunctionsMenu->Do");
                 }
             }
             finally
