@@ -31,7 +31,7 @@ namespace AddinMenu.MenuHandlers
 
         public override async Task Do(ICallContext context)
         {
-            await OpenIntoActiveCell(context, Ctrl.ExternalAppAPI.OpenWidgetBuilder, "Do", alertOnFailure: false);
+            await OpenIntoActiveCell(context, Ctrl.ExternalAppAPI.GetDataBuilder, "Do", alertOnFailure: false);
         }
 
         /// <summary>
@@ -283,7 +283,7 @@ namespace AddinMenu.MenuHandlers
                 return;
             }
 
-            var funcWidget = await Ctrl.FunctionsData.AddOrUpdate(context, schemaId);
+            var funcWidget = await Ctrl.FunctionsData.AddOrUpdate(context, schemaId, false, true);
 
             // AddOrUpdate may resume on another thread, so return to the UI context before writing
             // the cell.
@@ -386,7 +386,7 @@ namespace AddinMenu.MenuHandlers
 
             // ConfigureAwait(false) leaves the UI thread, so the next await is needed before any
             // Excel call.
-            var tableWidget = await Ctrl.TablesData.AddOrUpdate(context, tableId, isTable: true).ConfigureAwait(false);
+            var tableWidget = await Ctrl.TablesData.AddOrUpdate(context, tableId, true, false).ConfigureAwait(false);
 
             await context.UI.SynchronizationContext;
 
@@ -408,7 +408,7 @@ namespace AddinMenu.MenuHandlers
 
                     // Each table goes on a new sheet, using the next free name starting with
                     // "Table"; the sheet is selected so the active cell read next belongs to it.
-                    var ws = book.GetOrCreateAndSelectSheet(book.Worksheets.GetNextSheetName("Table", zeroSuffix: true));
+                    var ws = book.GetOrCreateAndSelectSheet(book.Worksheets.GetNextSheetName("Table", true));
 
                     var ac = Ctrl.WP.ActiveCell;
 

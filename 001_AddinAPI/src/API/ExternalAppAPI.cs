@@ -4,6 +4,7 @@ using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Electron.ForecastModule;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Refresh;
+using AddinInterfaces.Models.Reports;
 using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;

@@ -18,6 +18,9 @@ namespace AddinInterfaces.Interfaces
     {
         ISyncConfigurationProvider ConfigurationProvider { get; }
 
+        /// <summary>The analytics session a desktop-app flow is tied to; null while analytics is off.</summary>
+        string AnalyticsSessionId { get; }
+
         /// <summary>
         /// The version is downloaded to targetFile; cts lets the caller cancel it.
         /// </summary>

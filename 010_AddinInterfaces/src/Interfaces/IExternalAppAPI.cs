@@ -49,6 +49,11 @@ namespace AddinInterfaces.Interfaces
         /// </summary>
         Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct, long? referenceDate = null);
 
+        /// <summary>The data builder's first screen; its reply says what to do (write a formula, draw a table, export a report).</summary>
+        Task<DataBuilder> GetDataBuilder(BuilderModel data, CancellationToken ct);
+        /// <summary>The formula builder opened on a cell's formula; its reply carries the built formula.</summary>
+        Task<DataBuilder> OpenFormulaBuilder(BuilderModel data, CancellationToken ct);
+
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
     }
 
