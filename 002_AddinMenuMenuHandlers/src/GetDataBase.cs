@@ -35,6 +35,14 @@ namespace AddinMenu.MenuHandlers
         }
 
         /// <summary>
+        /// The formula builder (functions and metrics) on the active cell; failures are shown to the user.
+        /// </summary>
+        public Task OpenFormulaBuilderChooser(ICallContext context)
+        {
+            return OpenIntoActiveCell(context, Ctrl.ExternalAppAPI.OpenFormulaBuilder, nameof(OpenFormulaBuilderChooser), alertOnFailure: true);
+        }
+
+        /// <summary>
         /// Shared open flow: confirms overwriting an occupied active cell, opens the builder,
         /// returns to the UI context and routes the result into the active cell.
         /// <paramref name="caller"/> names the entry point in the logs.

@@ -50,9 +50,9 @@ namespace AddinInterfaces.Models
         /// <summary>
         /// Keeps the first selection for each widget key, so one Widget object is returned per key.
         /// </summary>
-        public IList<Widget> UniqueWidgets()
+        public IList<Widget> UniqueWidgets
         {
-            return this.DistinctBy(b => b.Widget.Key).Select(m => m.Widget).ToList();
+            get { return this.DistinctBy(b => b.Widget.Key).Select(m => m.Widget).ToList(); }
         }
         public string FirstAgg()
         {

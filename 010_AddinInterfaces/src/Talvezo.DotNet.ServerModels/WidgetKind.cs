@@ -15,3 +15,13 @@ namespace Talvezo.DotNet.ServerModels
         METRIC = Metric
     }
 }
+
+namespace Talvezo.DotNet.ServerModels
+{
+    public static class WidgetKindExtensions
+    {
+        public static bool IsFunction(this WidgetKind kind) => kind == WidgetKind.Function;
+
+        public static bool IsMetric(this WidgetKind kind) => kind == WidgetKind.Metric;
+    }
+}

@@ -146,7 +146,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
                 LogHelper.Info("The request was cancelled.");
                 return null;
             }
-            CommonTasks.BuildDrillDownParams buildDrillDownParams = null;
+            AddinAPI.CommonTasks.BuildDrillDownParams buildDrillDownParams = null;
 
             int? functionId = null;
             string functionAlias = null;
@@ -159,7 +159,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
             {
                 LogHelper.Info("No widget found for drilldown, continue to insert mode");
                 var widget = uniqueWidgets[0];
-                buildDrillDownParams = new CommonTasks.BuildDrillDownParams(widget, Ctrl.Functions)
+                buildDrillDownParams = new AddinAPI.CommonTasks.BuildDrillDownParams(widget, Ctrl.Functions)
                 {
                     Cells = cellSelections.CellsForWidget(widget).ToList()
                 };

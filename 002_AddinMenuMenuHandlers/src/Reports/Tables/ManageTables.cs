@@ -80,7 +80,7 @@ public class ManageTables : FunctionBase
 
     protected async Task AfterSelectTable(ICallContext context, WidgetExternalInfo externalInfo)
     {
-        Widget widget = await Ctrl.TablesData.AddOrUpdate(context, externalInfo.ContextId).ConfigureAwait(false);
+        Widget widget = await Ctrl.TablesData.AddOrUpdate(context, externalInfo.ContextId, true, false).ConfigureAwait(false);
         await context.UI.SynchronizationContext;
         // The checks run in order, so a widget with a last error is reported as too large even if
         // its table data is also empty; a sheet is only created when all three checks pass.
@@ -114,7 +114,7 @@ public class ManageTables : FunctionBase
         await Ctrl.UI.SynchronizationContext;
         // Read again after the server update, so the refresh uses the updated table definition.
         Widget widget = Ctrl.WP.Widgets.For(context).GetTableForSchemaId(context.FilePath, id);
-        await Ctrl.TablesData.RefreshData(context, true, new AddinInterfaces.Models.Widgets.Widgets(widget, Ctrl));
+        await Ctrl.TablesData.RefreshData(context, true, new AddinInterfaces.Models.Widgets.Widgets(widget, Ctrl), false);
     }
 
     protected async Task<WidgetExternalInfo?> GetElectron(ICallContext context, int? tableId = null)

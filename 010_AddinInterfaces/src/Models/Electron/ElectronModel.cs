@@ -83,6 +83,10 @@ namespace AddinInterfaces.Models.Electron
 
         [DataMember(Name = "hasDateTagTableFilter")]
         public bool HasDateTagTableFilter { get; set; }
+
+        /// <summary>The date picker's date (unix time) the table's date frame filters count from; null when the file has none.</summary>
+        [DataMember(Name = "frameDateFilterReferenceDate")]
+        public long? FrameDateFilterReferenceDate { get; set; }
     }
 
     [DataContract]

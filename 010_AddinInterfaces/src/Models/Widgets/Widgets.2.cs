@@ -43,6 +43,11 @@ namespace AddinInterfaces.Models.Widgets
             Ctrl = ctrl;
         }
 
+        public Widgets(Widget w, ControlObjects ctrl) : this(w)
+        {
+            Ctrl = ctrl;
+        }
+
         /// <summary>The file holding a workbook's accumulated function data, in the app storage folder.</summary>
         private static string AccumulatedDataFile(ControlObjects ctrl, string file) =>
             System.IO.Path.Combine(ctrl.AppContext.AppStoragePath, "AccumulatedData", string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes((file ?? "").ToLowerInvariant())).Select(b => b.ToString("x2"))) + ".json");
