@@ -87,7 +87,7 @@ namespace ExcelExtensions
         public static Range NextEmptyColumnAndRow(this Range range)
         {
             Range cell = range.FirstCell();
-            while (!cell.IsNullOrEmpty() || cell.HasFormulaValue())
+            while (!string.IsNullOrEmpty(Convert.ToString(cell.Value2)) || cell.HasFormulaValue())
             {
                 cell = cell.NextRow();
             }

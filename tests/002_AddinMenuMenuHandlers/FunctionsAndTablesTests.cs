@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using AddinAPI;
+using AddinAPI.API;
+using AddinInterfaces.Interfaces;
+using AddinInterfaces.Interfaces.Data;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Widgets;
+using AddinManagers.Managers;
+using AddinMenu.MenuHandlers;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.Excel;
+using Moq;
+using Tests.AddinAPI;
+using Xunit;
+
+namespace Tests.AddinMenu
+{
+    // The function and table handlers as the add-in reaches them: built by the menu manager, clicked
+    // on a stand-in workbook; the desktop app's window is answered through its command and reply files.
+    [Collection("AddinUtils.AppContext")]
+    public class FunctionsAndTablesTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "addinmenu-" + Guid.NewGuid().ToString("N"));
+        private readonly BackendRun _run = new BackendRun();
+        private readonly Mock<IWidgetDataProvider> _wp = new Mock<IWidgetDataProvider>();
+        private readonly ICallContext _context;
+        private readonly MenuManager _menu;
+
+        private sealed class Menu : MenuManager
+        {
+            public ICallContext Context;
+            public override bool SupportsBeforeDo => true;
+            public override ICallContext CurrentCallingContext(IRibbonControl control) => Context;
+            public override ICallContext CallingContextFromDocument(object document) => null;
+        }
+
+        private sealed class Control : IRibbonControl
+        {
+            public string Id { get; set; }
+            public string Tag { get; set; }
+            public object Context => null;
+        }
+
+        public FunctionsAndTablesTests()
+        {
+            Directory.CreateDirectory(_dir);
+            _run.App.SetupGet(a => a.AppStoragePath).Returns(_dir);
+            _run.App.SetupGet(a => a.CommandsFile).Returns("commands.txt");
+            AddinUtils.AppContext = _run.App.Object;
+            var rm = new Mock<IResourceManager>();
+            rm.Setup(r => r.GetString(It.IsAny<string>())).Returns<string>(s => s + " {0}");
+            _wp.SetupGet(w => w.Widgets).Returns(new FileWidgets { Ctrl = _run.Ctrl });
+            _run.Ctrl.WP = _wp.Object;
+            _run.Ctrl.RM = rm.Object;
+            _run.Ctrl.API = new Mock<IDRApi>().Object;
+            _run.Ctrl.Alerts = new Mock<IAlertsManager>().Object;
+            _run.Ctrl.DataStorage = new Mock<IDataStorage>().Object;
+            _run.Ctrl.DatePickerManager = new Mock<IDatePickerManager>().Object;
+            _run.Ctrl.ExternalAppAPI = new ExternalAppAPI();
+            _context = _run.Call();
+            _context.Cts.CancelAfter(TimeSpan.FromSeconds(20));
+            var addin = new Mock<IAddinManager>();
+            addin.Setup(a => a.UiContext).Returns(_run.Ctrl.UI);
+            _menu = new Menu { AddinManager = addin.Object, Ctrl = _run.Ctrl, Context = _context };
+            _menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
+        }
+
+        public void Dispose()
+        {
+            _run.Dispose();
+            Directory.Delete(_dir, true);
+        }
+
+        private Worksheet Sheet => (Worksheet)((Workbook)_context.RunningApp.Document).ActiveSheet;
+
+        // The desktop app's part: waits for the command the add-in writes and answers it in the reply file.
+        private Task Answer(string command, string reply, string json) => Task.Run(async () =>
+        {
+            var commands = Path.Combine(_dir, "commands.txt");
+            while (!File.Exists(commands) || !File.ReadAllText(commands).StartsWith(command + " "))
+                await Task.Delay(50);
+            var guid = Regex.Match(File.ReadAllText(commands), "\"addinGuid\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
+            Directory.CreateDirectory(Path.Combine(_dir, "replies"));
+            File.WriteAllText(Path.Combine(_dir, "replies", $"reply_{guid}.txt"), $"{reply} talvezo-delimiter {json}-eol$\n\r");
+        });
+
+        [Fact]
+        public async Task AddFunctionWritesTheChosenFunctionBelowTheActiveCellAndRefreshes()
+        {
+            var functions = new Mock<IServerDataProvider>();
+            var widget = new Widget("book.xlsx", 101, 0) { Config = new WidgetConfig { WidgetName = "Revenue" } };
+            functions.Setup(f => f.AddOrUpdate(_context, 101, false, true)).ReturnsAsync(widget);
+            _run.Ctrl.FunctionsData = functions.Object;
+            var custom = new Mock<ICustomFunctions>();
+            custom.SetupGet(c => c.DataFormulaNew).Returns("DR.GET");
+            _run.Ctrl.Functions = custom.Object;
+            Sheet.Range["B2"].Value2 = "taken";
+            _context.RunningApp.Cell = Sheet.Range["B2"];
+
+            var desktop = Answer("manage_functions", "selectFunction", "{\"id\":101,\"name\":\"Revenue\"}");
+            await _menu.OnRibbonClick(new Control { Id = "add_function_ribbon" });
+            await desktop;
+
+            Assert.Equal("=DR.GET(Revenue)", Sheet.Range["B3"].Formula);
+            functions.Verify(f => f.RefreshData(_context, true, true, null), Times.Once);
+        }
+
+        [Fact]
+        public async Task ManageTablesDrawsTheChosenTableOnANewTableSheet()
+        {
+            var tables = new Mock<IServerDataProvider>();
+            var widget = new Widget("book.xlsx", 201, 0, true);
+            widget.WidgetDataForTable.Fields.Add(new WidgetTableField());
+            widget.WidgetDataForTable.Data = new DataRowsList { new DataObjectList() };
+            tables.Setup(t => t.AddOrUpdate(_context, 201, true, false)).ReturnsAsync(widget);
+            _run.Ctrl.TablesData = tables.Object;
+            var draw = new Mock<IDrawManager>();
+            _run.Ctrl.Draw = draw.Object;
+            _wp.SetupGet(w => w.ActiveCell).Returns(() => (Microsoft.Office.Interop.Excel.Range)((Worksheet)((Workbook)_context.RunningApp.Document).ActiveSheet).Range["A1"]);
+
+            var desktop = Answer("manage_tables", "selectTable", "{\"id\":201,\"name\":\"Sales\"}");
+            await _menu.OnRibbonClick(new Control { Id = "manage_tables_ribbon" });
+            await desktop;
+
+            Assert.Equal("Table", Sheet.Name);
+            draw.Verify(d => d.Draw(_context, widget, "Table", "[Book1]Table!A1"), Times.Once);
+        }
+    }
+}
