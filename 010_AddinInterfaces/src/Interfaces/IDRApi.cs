@@ -21,6 +21,9 @@ namespace AddinInterfaces.Interfaces
         /// <summary>The analytics session a desktop-app flow is tied to; null while analytics is off.</summary>
         string AnalyticsSessionId { get; }
 
+        /// <summary>The organisation's documents (without versions) with their lookup misses; a null result on a failure.</summary>
+        Task<(AddinInterfaces.Models.Lookups.LookupFilesModel File, MultiParamResultHttp Result)> GetDocumentV2Task(ICallContext context);
+
         /// <summary>
         /// The version is downloaded to targetFile; cts lets the caller cancel it.
         /// </summary>

@@ -54,6 +54,9 @@ namespace AddinInterfaces.Interfaces
         /// <summary>The formula builder opened on a cell's formula; its reply carries the built formula.</summary>
         Task<DataBuilder> OpenFormulaBuilder(BuilderModel data, CancellationToken ct);
 
+        Task<WidgetExternalInfo> OpenFunctionsManagement(ElectronModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenLookupsConnect(ElectronModel data, CancellationToken ct);
+
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
     }
 
