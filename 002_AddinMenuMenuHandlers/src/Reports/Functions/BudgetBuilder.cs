@@ -2,6 +2,7 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
+using AddinInterfaces.Models.Reports;
 using AddinManagers.Helpers;
 using AddinMenu.Properties;
 using ExcelExtensions;

@@ -14,7 +14,6 @@ using AddinInterfaces.Models.Errors;
 using AddinAPI;
 using DotNetUtils;
 using Microsoft.Office.Interop.Excel;
-using XC = ExcelExtensions.XlConstants;
 
 namespace AddinMenu.MenuHandlers.Reports.Functions
 {
@@ -51,7 +50,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
 
                     LogHelper.Info($"Trying to add functions data table {tableDataExplorer.Function.Id}");
 
-                    var widget = await Ctrl.FunctionsData.AddOrUpdate(context, tableDataExplorer.Function.Id).ConfigureAwait(false);
+                    var widget = await Ctrl.FunctionsData.AddOrUpdate(context, tableDataExplorer.Function.Id, false, true).ConfigureAwait(false);
 
                     if (widget == null)
                     {
@@ -134,7 +133,7 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
         protected override DataExplorerModel GetModel(ICallContext context, Microsoft.Office.Interop.Excel.Range selectedCells)
         {
             // Each model gets a fresh GUID, so every open of the explorer window is distinct.
-            var model = new DataExplorerModel(Guid.NewGuid().ToString(), showBackButton: true)
+            var model = new DataExplorerModel(Guid.NewGuid().ToString(), true)
             {
                 Separator = ExcelExtensions.ExcelExtensions.GetFunctionsSeparator()
             };
