@@ -1,12 +1,16 @@
 using AddinInterfaces.Interfaces;
 using AddinMenu.MenuHandlers.Reports;
 using AddinInterfaces.Models.Widgets;
-using WidgetViewer;
+using static AddinMenu.MenuHandlers.WidgetViewer;
 
 namespace AddinMenu.MenuHandlers
 {
     public abstract class UsedObjectsBase : ReportBase
     {
+        /// <summary>The items of <paramref name="widgetsToCheck"/> the workbook does not hold (in <paramref name="widgets"/>, with their control name).</summary>
+        protected abstract System.Collections.Generic.IEnumerable<WidgetMissingItem> GetMissingItems(ICallContext context, Widgets widgets,
+            System.Collections.Generic.HashSet<string> widgetsToCheck, WidgetSelectorMode mode);
+
         protected Widgets GetWidgets(ICallContext context, WidgetSelectorMode mode)
         {
             // For any mode other than functions or screens, null is returned; callers must handle

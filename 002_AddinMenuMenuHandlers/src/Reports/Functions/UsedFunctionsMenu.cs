@@ -7,7 +7,6 @@ using AddinAPI;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.Properties;
-using AddinMenu.Wizards;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;
@@ -73,7 +72,7 @@ public class UsedFunctionsMenu : UsedObjectsBase, IMissingFunctionsProvider
         }
         catch (Exception ex)
         {
-            Ctrl.Alerts.ErrorMessage(ex.Message, showBugTracker: false);
+            Ctrl.Alerts.ErrorMessage(ex.Message);
         }
     }
 
