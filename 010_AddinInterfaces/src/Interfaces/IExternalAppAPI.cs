@@ -58,6 +58,12 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> OpenLookupsConnect(ElectronModel data, CancellationToken ct);
 
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
+
+        Task<RefreshExternalInfo> OpenRefreshWindow(ElectronModel data, CancellationToken ct);
+
+        Task<FxConversionExternalInfo> OpenFxConversion(FxConversionModel data, CancellationToken ct);
+
+        Task<PowerPointWidgetInfo> GetPowerPointWidgetInfo(PowerPointWidgetModel data, CancellationToken ct);
     }
 
 }
