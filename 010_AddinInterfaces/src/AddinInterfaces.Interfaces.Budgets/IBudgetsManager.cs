@@ -8,6 +8,9 @@ namespace AddinInterfaces.Interfaces.Budgets
     /// </summary>
     public interface IBudgetsManager
     {
+        Talvezo.DotNet.Infra.Abstracts.IBudgetMetadataHandler<Microsoft.Office.Interop.Excel.Workbook, Microsoft.Office.Interop.Excel.Worksheet> MetadataHandler { get; }
+        System.Collections.Generic.Dictionary<int, AddinInterfaces.Models.Reports.ReportSettingsModel> GetBudgetsSettings(Microsoft.Office.Interop.Excel.Workbook workbook);
+        bool UpdateBudgetsSettings(Microsoft.Office.Interop.Excel.Workbook workbook, System.Collections.Generic.Dictionary<int, AddinInterfaces.Models.Reports.ReportSettingsModel> reportsSettings);
         Task<bool> RefreshBudgets(ICallContext context, bool refreshWidgets, AnalyticsData analytics = null);
         Task<bool> RefreshBudget(ICallContext context, int reportId, bool refreshWidgets = true, AnalyticsData analytics = null);
         void RemoveBudget(Microsoft.Office.Interop.Excel.Workbook workbook, int budgetId);

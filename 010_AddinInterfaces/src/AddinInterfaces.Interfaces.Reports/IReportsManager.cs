@@ -8,6 +8,7 @@ namespace AddinInterfaces.Interfaces.Reports
     /// </summary>
     public interface IReportsManager
     {
+        TalveZo.DotNet.Infra.Abstracts.IReportMetadataHandler<Microsoft.Office.Interop.Excel.Workbook, Microsoft.Office.Interop.Excel.Worksheet> MetadataHandler { get; }
         Task<bool> RefreshReports(ICallContext context, bool refreshWidgets, AnalyticsData analytics = null);
         Task<bool> RefreshReport(ICallContext context, int reportId, bool refreshWidgets = true, AnalyticsData analytics = null);
         void RemoveReport(Microsoft.Office.Interop.Excel.Workbook workbook, int reportId);

@@ -46,9 +46,6 @@ namespace AddinInterfaces.Interfaces
         Excel.Range ActiveCell { get; }
         bool IsElectronOpenedNow { get; }
         bool IsNewFunctionsMode(ICallContext context);
-
-        /// <summary>Adds a function or table the workbook uses but does not hold; null when it can't be added.</summary>
-        Task<Models.Widgets.Widget> TryAddMissingObject(ICallContext context, Models.Widgets.WidgetMissingItem item);
         bool IsAutoCalculateMode(ICallContext context);
         bool IsFileLoading(ICallContext context);
         void SetFileLoading(ICallContext context, bool state);
