@@ -62,7 +62,6 @@ namespace Tests.AddinMenu
             _run.Ctrl.DataStorage = new Mock<IDataStorage>().Object;
             _run.Ctrl.DatePickerManager = new Mock<IDatePickerManager>().Object;
             _run.Ctrl.ExternalAppAPI = new ExternalAppAPI();
-            _run.Ctrl.GlobalEvents = new EventsManager();
             _context = _run.Call();
             _context.Cts.CancelAfter(TimeSpan.FromSeconds(20));
             var addin = new Mock<IAddinManager>();

@@ -41,7 +41,6 @@ namespace Tests.AddinMenu
             var addin = new Mock<IAddinManager>();
             addin.SetupProperty(a => a.LockUI);
             addin.Setup(a => a.UiContext).Returns(run.Ctrl.UI);
-            run.Ctrl.GlobalEvents = new EventsManager();
             var menu = new Menu { AddinManager = addin.Object, Ctrl = run.Ctrl, Context = context };
             menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
             return menu;
