@@ -21,6 +21,11 @@ namespace AddinInterfaces.Interfaces
         /// <summary>The analytics session a desktop-app flow is tied to; null while analytics is off.</summary>
         string AnalyticsSessionId { get; }
 
+        /// <summary>Downloads a generated report's workbook to targetFile.</summary>
+        Task<(DownloadedFileData Path, MultiParamResultHttp Result)> GetReportExcel(string targetFile, int fileId, CancellationToken cts);
+        /// <summary>Downloads a generated budget's workbook to targetFile.</summary>
+        Task<(DownloadedFileData Path, MultiParamResultHttp Result)> GetBudgetExcel(string targetFile, int fileId, CancellationToken cts);
+
         /// <summary>The organisation's documents (without versions) with their lookup misses; a null result on a failure.</summary>
         Task<(AddinInterfaces.Models.Lookups.LookupFilesModel File, MultiParamResultHttp Result)> GetDocumentV2Task(ICallContext context);
 

@@ -57,6 +57,11 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> OpenFunctionsManagement(ElectronModel data, CancellationToken ct);
         Task<WidgetExternalInfo> OpenLookupsConnect(ElectronModel data, CancellationToken ct);
 
+        /// <summary>The report builder management; its reply names the report to export or remove.</summary>
+        Task<Models.Reports.ReportExternalInfo> GetElectronReportData(ManageReportsModel data, CancellationToken ct);
+        /// <summary>The budget builder management; its reply names the budget to export or remove.</summary>
+        Task<Models.Reports.ReportExternalInfo> GetElectronBudgetData(ManageBudgetsModel data, CancellationToken ct);
+
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
 
         Task<WidgetExternalInfo> GetDatePicker(DatePickerModel data, CancellationToken ct);

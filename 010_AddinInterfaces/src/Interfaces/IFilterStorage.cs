@@ -48,5 +48,8 @@ namespace AddinInterfaces.Interfaces
         void ReplaceFilter(ICallContext context, FilterValues filterValues);
 
         void ClearAll(ICallContext context);
+
+        /// <summary>Replaces only the values of the stored filter the given values belong to; the filter itself stays.</summary>
+        FilterValues ReplaceFilterValues(ICallContext context, FilterValues filterValues);
     }
 }

@@ -5,6 +5,8 @@ using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Reports;
 using AddinManagers.Helpers;
 using AddinMenu.Properties;
+using DotNetUtils;
+using Talvezo.DotNet.Utils.Json;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using System;
@@ -106,7 +108,7 @@ public class BudgetBuilder : ReportBuilder
 
             if (info.Command == "exportBudgetBuilder")
             {
-                this.Ctrl.API.SendTrackAnalytics(new AnalyticsDataExcel(AnalyticsConstants.BUDGET_BUILDER_ADD, context), cancellationToken: context.Cts.Token);
+                this.Ctrl.API.SendTrackAnalytics(new AnalyticsDataExcel(AnalyticsConstants.BUDGET_BUILDER_ADD, context), context.Cts.Token);
                 // When no generated report id comes back, the context id stands in for it.
                 if (info.GeneratedReportId <= 0)
                 {
@@ -124,7 +126,7 @@ public class BudgetBuilder : ReportBuilder
             }
             else if (info.Command == "removeBudgetBuilder")
             {
-                this.Ctrl.API.SendTrackAnalytics(new AnalyticsDataExcel(AnalyticsConstants.BUDGET_BUILDER_REMOVE, context), cancellationToken: context.Cts.Token);
+                this.Ctrl.API.SendTrackAnalytics(new AnalyticsDataExcel(AnalyticsConstants.BUDGET_BUILDER_REMOVE, context), context.Cts.Token);
                 // The same fallback applies on removal; with -1, TryRemoveReport returns false
                 // without touching the workbook.
                 if (info.ReportId <= 0)

@@ -427,7 +427,7 @@ public class ReportBuilder : DataExplorerBase, IReportMenuHandler
         Widgets functions = new Widgets();
         foreach (WidgetConfig widgetConfig in configs)
         {
-            Widget widget = await Ctrl.FunctionsData.AddOrUpdate(context, widgetConfig.Id).ConfigureAwait(continueOnCapturedContext: false);
+            Widget widget = await Ctrl.FunctionsData.AddOrUpdate(context, widgetConfig.Id, false, true).ConfigureAwait(continueOnCapturedContext: false);
             await Ctrl.UI.SynchronizationContext;
             if (widget == null)
             {
