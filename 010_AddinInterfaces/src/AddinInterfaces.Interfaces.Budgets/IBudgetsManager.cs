@@ -16,5 +16,6 @@ namespace AddinInterfaces.Interfaces.Budgets
         bool IsBudgetAvailable(ICallContext context);
         bool CheckAndHandleFiltersAvailability(ICallContext context);
         Talvezo.DotNet.Infra.Abstracts.IBudgetMetadataHandler<Microsoft.Office.Interop.Excel.Workbook, Microsoft.Office.Interop.Excel.Worksheet> MetadataHandler { get; }
+        void HandleSheetDeletion(ICallContext context, string sheetName);
     }
 }
