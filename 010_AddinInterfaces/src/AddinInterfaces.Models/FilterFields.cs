@@ -11,6 +11,9 @@ namespace AddinInterfaces.Models
     {
         [DataMember] public int Id { get; set; }
         [DataMember] public int TemplateId { get; set; }
+
+        /// <summary>The same field of the same template.</summary>
+        public bool EquivalentTo(FilterField other) => other != null && other.Id == Id && other.TemplateId == TemplateId;
     }
 
     public class FilterFields : List<FilterField>
