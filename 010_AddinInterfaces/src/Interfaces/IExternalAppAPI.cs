@@ -51,6 +51,19 @@ namespace AddinInterfaces.Interfaces
         /// </summary>
         Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct, long? referenceDate = null);
 
+        /// <summary>The data builder's first screen; its reply says what to do (write a formula, draw a table, export a report).</summary>
+        Task<DataBuilder> GetDataBuilder(BuilderModel data, CancellationToken ct);
+        /// <summary>The formula builder opened on a cell's formula; its reply carries the built formula.</summary>
+        Task<DataBuilder> OpenFormulaBuilder(BuilderModel data, CancellationToken ct);
+
+        Task<WidgetExternalInfo> OpenFunctionsManagement(ElectronModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenLookupsConnect(ElectronModel data, CancellationToken ct);
+
+        /// <summary>The report builder management; its reply names the report to export or remove.</summary>
+        Task<Models.Reports.ReportExternalInfo> GetElectronReportData(ManageReportsModel data, CancellationToken ct);
+        /// <summary>The budget builder management; its reply names the budget to export or remove.</summary>
+        Task<Models.Reports.ReportExternalInfo> GetElectronBudgetData(ManageBudgetsModel data, CancellationToken ct);
+
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
 
         Task<WidgetExternalInfo> GetDatePicker(DatePickerModel data, CancellationToken ct);

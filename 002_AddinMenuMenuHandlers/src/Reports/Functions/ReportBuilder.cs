@@ -1,7 +1,6 @@
 using AddinAPI;
 using AddinInterfaces;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interfaces.NameRanges;
 using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
@@ -10,14 +9,7 @@ using AddinInterfaces.Models.Reports;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers;
 using AddinMenu.Properties;
-using AddinUI.DataExplorer;
-using AddinUI.DataExplorer.DataPicker;
-using AddinUI.Shared.Globalization;
-using AddinUI.Shared.Objects;
-using WELRAREX._WorkBook;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.Filters.FilterStorage;
-using Talvezo.DotNet.Models.ManageReportQuery;
 using Talvezo.DotNet.Models.ReportBuilder;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
@@ -435,7 +427,7 @@ public class ReportBuilder : DataExplorerBase, IReportMenuHandler
         Widgets functions = new Widgets();
         foreach (WidgetConfig widgetConfig in configs)
         {
-            Widget widget = await Ctrl.FunctionsData.AddOrUpdate(context, widgetConfig.Id).ConfigureAwait(continueOnCapturedContext: false);
+            Widget widget = await Ctrl.FunctionsData.AddOrUpdate(context, widgetConfig.Id, false, true).ConfigureAwait(continueOnCapturedContext: false);
             await Ctrl.UI.SynchronizationContext;
             if (widget == null)
             {
