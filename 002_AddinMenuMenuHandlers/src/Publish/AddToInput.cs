@@ -5,8 +5,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AddinAPI;
-using AddinAPI.CallContext;
-using AddinAPI.PublisherExcelUtils;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;

@@ -6,7 +6,6 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Connect;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Electron.EmbeddedRange;
-using AddinMenu.Windows;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using ExcelExtensions;

@@ -1,4 +1,3 @@
-using AddinMenu.Helpers;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using System;
@@ -120,12 +119,12 @@ namespace AddinMenu.MenuHandlers.Publish
 
         private async Task<bool> DeleteEmbeddedItem(ICallContext context, PublishItem item, bool deleteServerData)
         {
-            return await Ctrl.PublishObjectData.DeletePublishItem(context, item, deleteServerData);
+            return await Ctrl.PublishObjectData.DeletePublishItem(context, item, deleteServerData, null);
         }
 
         private bool EditEmbeddedItemRange(ICallContext context, PublishItem publishItem, string newAddress)
         {
-            return Ctrl.PublishObjectData.EditPublishItemRange(context,  publishItem, newAddress);
+            return Ctrl.PublishObjectData.EditPublishItemRange(context,  publishItem, newAddress, null);
         }
 
         private PublishItem GetEmbeddedItemByNameRange(PublishItems items, string nameRange)

@@ -10,6 +10,8 @@ namespace AddinInterfaces.Interfaces.PublishRange
     public interface IPublishRangeManager : IServerDataProvider
     {
         bool? HasPublishItems(ICallContext context);
+        Task<PublishRangeAndSubmitResult> PublishRangeAndSubmit(ICallContext context, IFileSubmitHandler handler, PublishRangeParams publishRangeParams, AnalyticsData analytics);
+        Task<Dashboards> GetDashboards(ICallContext context, AnalyticsData analytics);
         Task<PublishItems> GetPublishItems(ICallContext context, bool getServerData);
         Task<bool> DeletePublishItem(ICallContext context, PublishItem publishItem, bool deleteServerData, AnalyticsData analytics);
         bool EditPublishItemRange(ICallContext context, PublishItem publishItem, string newAddress, AnalyticsData analytics);

@@ -6,6 +6,7 @@ namespace AddinInterfaces.Interfaces
     public interface IAlertsManager
     {
         IResourceManager ResourceManager { get; set; }
+        bool AllowShowErrorsToTheUser { get; set; }
         bool InfoMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);
 
         bool WarnMessage(string msg, bool useCancel = false, string okButtonCaption = null, string cancelButtonCaption = null, string title = null);

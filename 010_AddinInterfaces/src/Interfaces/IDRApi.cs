@@ -17,6 +17,7 @@ namespace AddinInterfaces.Interfaces
     public interface IDRApi
     {
         ISyncConfigurationProvider ConfigurationProvider { get; }
+        string AnalyticsSessionId { get; }
 
         /// <summary>
         /// The version is downloaded to targetFile; cts lets the caller cancel it.

@@ -21,6 +21,13 @@ namespace AddinInterfaces.Interfaces
 
         Task<WidgetExternalInfo> OpenAgentAnnouncement(AgentAnnouncementModel data, CancellationToken ct);
 
+        Task<Models.Electron.EmbeddedRange.CreatePublishItemElectronResultModel> OpenCreatePublishItem(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.EmbeddedItemsManagementResultModel> OpenManageEmbeddedRanges(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.ReminderEmbeddedRangeResultModel> OpenEmbeddedRangesReminder(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.EmbeddedRangeWelcomeScreenResultModel> OpenEmbeddedRangeWelcomeScreen(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.EmbeddedRangeFailureResult> OpenEmbeddedRangeFailureScreen(ElectronModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenEmbeddedRangeSuccessScreen(ElectronModel data, CancellationToken ct);
+
         Task<WidgetExternalInfo> GetSubmitScanConfirmation(SubmitScanConfirmationModel data, CancellationToken ct);
 
         /// <summary>

@@ -25,6 +25,18 @@ namespace AddinInterfaces.Models
         public string Sheet { get; set; }
         public string Address { get; set; }
 
+        /// <summary>The dashboard the item's widget stands on, once loaded from the server.</summary>
+        public int? DashboardId { get; set; }
+        public string DashboardName { get; set; }
+
+        /// <summary>The server widget of the item (0 until its schema is loaded).</summary>
+        public int Id => WidgetSchema?.Id ?? 0;
+
+        /// <summary>An item is linked when the server still holds a widget for it.</summary>
+        public bool IsLinked => WidgetSchema != null;
+
+        public string WorksheetName => Sheet;
+
         public abstract void Select();
         protected abstract string GetDisplayName();
 

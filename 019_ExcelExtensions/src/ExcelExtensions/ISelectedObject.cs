@@ -8,6 +8,8 @@ namespace ExcelExtensions
     {
         string Name { get; }
         string Address { get; }
+        /// <summary>The kind the server knows it by: "range" or "chart".</summary>
+        string Type { get; }
         bool Rename(string newName);
         void Select();
     }

@@ -15,7 +15,7 @@ namespace ExcelExtensions
         public const string TEXT_FORMAT = "@";
         public const string DECIMAL_FORMAT = "#,##0.00";
 
-        public static string TryGetAddress(this Range range, bool rowAbsolute, bool columnAbsolute, XlReferenceStyle referenceStyle, bool external)
+        public static string TryGetAddress(this Range range, bool rowAbsolute, bool columnAbsolute, XlReferenceStyle referenceStyle = XlReferenceStyle.xlA1, bool external = false)
         {
             try
             {

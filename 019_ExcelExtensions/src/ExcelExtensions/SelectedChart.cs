@@ -19,6 +19,8 @@ namespace ExcelExtensions
 
         public string Address => Name;
 
+        public string Type => "chart";
+
         public bool Rename(string newName)
         {
             try

@@ -16,6 +16,8 @@ namespace ExcelExtensions
 
         public Range Range { get; }
 
+        public string Type => "range";
+
         public string Address
         {
             get
