@@ -1,6 +1,4 @@
 using AddinAPI;
-using AddinAPI.MenuHandlers;
-using AddinAPI.PostProcess.Actions;
 using AddinAPI.RunningAppContexts;
 using AddinMenu.MenuHandlers.Analysis;
 using System.Threading.Tasks;
@@ -8,7 +6,6 @@ using AddinInterfaces.Interfaces;
 using ExcelExtensions;
 using System.Collections.Generic;
 using System;
-using AddinInterfaces.Enums;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using AddinInterfaces.Models;

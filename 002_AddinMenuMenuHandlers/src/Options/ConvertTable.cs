@@ -56,7 +56,7 @@ namespace AddinMenu.MenuHandlers.Options
                 // Returns to the UI context after ConfigureAwait(false), since the Excel objects
                 // below must be used on that thread.
                 await Ctrl.UI.SynchronizationContext;
-                await Ctrl.TablesData.GetDataWithDependencies(context, new AddinInterfaces.Models.Widgets.Widgets(currWidget.Widget, Ctrl)).ConfigureAwait(false);
+                await Ctrl.TablesData.GetDataWithDependencies(context, new AddinInterfaces.Models.Widgets.Widgets(new[] { currWidget.Widget }, Ctrl)).ConfigureAwait(false);
                 await Ctrl.UI.SynchronizationContext;
 
                 LogHelper.Info($"Number of existing {currTable.ListColumns.Count} -> number of server {currWidget.Widget.WidgetDataForTable.OrderedFields.Count}");
@@ -86,10 +86,10 @@ namespace AddinMenu.MenuHandlers.Options
                 var widgets = Ctrl.WP.Widgets.For(context);
                 // The version change is persisted into the document before the refresh, so the
                 // refresh runs against the saved type_2 config.
-                Ctrl.DataStorage.SaveWidgetConfigs(context.RunningApp.Document, widgets.AllConfigs);
+                Ctrl.DataStorage.SaveWidgetConfigs(context.RunningApp.Document, widgets.AllConfigs, true);
 
                 // update data
-                await Ctrl.TablesData.RefreshData(context, false, new AddinInterfaces.Models.Widgets.Widgets(currWidget.Widget, Ctrl), true,
+                await Ctrl.TablesData.RefreshData(context, false, new AddinInterfaces.Models.Widgets.Widgets(new[] { currWidget.Widget }, Ctrl), true,
                     new AddinInterfaces.Interfaces.AnalyticsDataExcel(AddinInterfaces.Interfaces.AnalyticsConstants.REFRESH_TABLE_DATA, context)).ConfigureAwait(false);
 
                 await Ctrl.UI.SynchronizationContext;

@@ -5,9 +5,7 @@ using AddinMenu.Properties;
 using AddinUI;
 
 using AddinUIDemo;
-using AddinUIDemo.UDLookUpTables;
 
-using CommonModels;
 
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
@@ -28,6 +26,7 @@ using System.Windows.Forms;
 
 using Application = Microsoft.Office.Interop.Excel.Application;
 using Range = Microsoft.Office.Interop.Excel.Range;
+using WinFormsUtils = Talvezo.DotNet.WinUtils.WinForms.WinFormsUtils;
 
 #nullable disable
 namespace AddinMenu.MenuHandlers.Options
@@ -98,7 +97,7 @@ namespace AddinMenu.MenuHandlers.Options
             {
                 // Any dialog from an earlier run is closed first, so only one results list stays
                 // open.
-                _dlg.SafeCloseAndDispose();
+                WinFormsUtils.SafeCloseAndDispose(_dlg);
                 PrepareModalessDialog();
                 _dlg = new CellsListDlg { ExcelCellReferences = replcsngs , ControlObjects = Ctrl, Context = context };
                 _dlg.Show(AddinManager.CurrentContext().ActiveWin32Window());
@@ -112,7 +111,7 @@ namespace AddinMenu.MenuHandlers.Options
         public override void End()
         {
             base.End();
-            _dlg.SafeCloseAndDispose();
+            WinFormsUtils.SafeCloseAndDispose(_dlg);
         }
 
         /// <summary>

@@ -5,6 +5,13 @@ namespace WELRAREX.FeatureFlags
     {
         public static bool IsEnabled(string flagName, FeatureFlagsContext context) => false;
 
+        /// <summary>Reads a flag only from the cache; nothing is cached here, so it is never found.</summary>
+        public static bool TryGetCachedEnabled(string flagName, FeatureFlagsContext context, out bool enabled)
+        {
+            enabled = false;
+            return false;
+        }
+
         /// <summary>The add-in hands its app context at start; with no flag server there is nothing to set up.</summary>
         public static void Initialize(object appContext)
         {

@@ -5,6 +5,6 @@ namespace AddinInterfaces.Models.Electron
     {
         public string Id { get; set; }
         public string Name { get; set; }
-        public double Progress { get; set; }
+        public int Progress { get; set; }
     }
 }

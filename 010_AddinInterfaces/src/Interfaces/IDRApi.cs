@@ -44,6 +44,8 @@ namespace AddinInterfaces.Interfaces
        
         Task<(DocumentPassword Data, MultiParamResultHttp Result)> SetDocumentPassword(ICallContext context, DocumentPassword response, AnalyticsData analytics);
 
+        Task<(DownloadedFileData file, MultiParamResultHttp result)> ExportAsValues(ICallContext context, string localPath, string outPath, string password, AnalyticsData analytics, CancellationToken cts);
+
         Task<(WidgetSchema widgetSchema, MultiParamResultHttp result)> GetWidgetSchema(ICallContext context, int id, string widgetKey, WidgetKind kind);
 
         /// <summary>

@@ -35,6 +35,8 @@ namespace AddinInterfaces.Interfaces
         /// </summary>
         void GetDataExplorer(ElectronModel data);
 
+        void OpenScanProgress(ScanProgressModel data);
+
         Task<WidgetExternalInfo> GetDataExplorerExcelTable( ElectronModel data, CancellationToken ct);
         
         Task<WidgetExternalInfo> GetDimensionsExternalInfo(FileInfoModel data, CancellationToken ct);

@@ -69,6 +69,13 @@ namespace AddinInterfaces.Models
             if (callContext == null || callContext.File == null || callContext.File.Document == null) return null;
             return callContext.File.Document.id;
         }
+
+        public static int? FileVersionId(this ICallContext callContext)
+        {
+            // Null when the context or the file is missing, as for FileBoxId.
+            if (callContext == null || callContext.File == null) return null;
+            return callContext.File.DocumentVersionId;
+        }
     }
 
     public class CallContextParams

@@ -236,6 +236,9 @@ namespace AddinInterfaces.Models.Widgets
             DumpFlatDataSize();
         }
 
+        /// <summary>How many records the server's last data for the widget held; null until data is set.</summary>
+        public int? ServerRecordCount { get; private set; }
+
         public void DumpFlatDataSize()
         {
             // Table widgets count table rows; new formulas count FlatDataNew; others count
@@ -245,6 +248,7 @@ namespace AddinInterfaces.Models.Widgets
             {
                 cnt = 0;
             }
+            ServerRecordCount = cnt;
             if (cnt == 0)
             {
                 LogHelper.Error("Widget " + Key + " record count is ZERO. Please check the filters or server cache.");
