@@ -192,13 +192,13 @@ namespace AddinMenu.MenuHandlers.Agent
             // filebox, 0 creates a new one.
             var result = await Ctrl.FilesManager.CreateFileBox(context, documentName, usedTagConfigs, tagValues,
                 existingFileboxId, parent, null, scenario, useType,
-                serviceKinds).ConfigureAwait(true);
+                serviceKinds, null).ConfigureAwait(true);
 
             bool connected = result.Connected;
             // CreateFileBox may report no id on failure; falling back to the requested existing id
             // lets the result still name the target filebox. A new-filebox failure with no id
             // gives 0, which is reported as a null fileboxId.
-            int id = result.FileboxId > 0 ? result.FileboxId : existingFileboxId;
+            int id = result.DocumentId > 0 ? result.DocumentId : existingFileboxId;
             // The reload runs only after a real connect. A failed reload does not undo the
             // connect: connected stays true and the reason is carried in loadError.
             string loadError = connected ? await LoadAfterConnect(context).ConfigureAwait(true) : null;

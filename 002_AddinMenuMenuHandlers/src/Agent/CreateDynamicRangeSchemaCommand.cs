@@ -192,7 +192,7 @@ namespace AddinMenu.MenuHandlers.Agent
             List<ResolvedFilter> resolvedFilters = ResolveFilters(templates, request, filters);
 
             (DynamicRangeSchema created, MultiParamResultHttp result) =
-                await Ctrl.DynamicRangesAPI.Create(context, request).ConfigureAwait(true);
+                await Ctrl.DynamicRangesAPI.Create(context, request, null).ConfigureAwait(true);
 
             DynamicRangeSchema schema = created;
             // Success with a null schema or a non-positive id is still treated as a failure,
@@ -264,7 +264,7 @@ namespace AddinMenu.MenuHandlers.Agent
         internal static void ValidateFieldsBelongToTemplate(TemplateCatalog templates, CreateDynamicRangeSchema request)
         {
             // A null catalog entry is skipped rather than dereferenced.
-            TemplateCatalogItem template = templates.FirstOrDefault(t => t != null && t.Id == request.TemplateId);
+            TemplateItem template = templates.FirstOrDefault(t => t != null && t.Id == request.TemplateId);
             if (template == null)
             {
                 throw new AgentRequiredParamException("templateId",

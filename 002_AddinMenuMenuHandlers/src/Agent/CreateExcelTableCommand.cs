@@ -35,7 +35,7 @@ namespace AddinMenu.MenuHandlers.Agent
         {
             // ConfigureAwait(true) resumes on the captured context, which keeps the worksheet
             // placement below on the calling thread.
-            var widget = await Ctrl.TablesData.AddOrUpdate(context, tableId, includeData: true, deepRefresh: false).ConfigureAwait(true);
+            var widget = await Ctrl.TablesData.AddOrUpdate(context, tableId, true, false).ConfigureAwait(true);
             if (widget == null) { Fail(context, tableId, $"Table not found or could not be added: {tableId}"); return; }
             if (widget.HasLastError) { Fail(context, tableId, "the table could not be added"); return; }
             // Placement needs rows to write, so a null or empty data set is rejected before

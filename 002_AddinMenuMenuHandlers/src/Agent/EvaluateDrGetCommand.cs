@@ -23,7 +23,6 @@ using AddinAPI;
 using AddinAPI.CommonTasks;
 using AddinManagers;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.Exel;
 using Talvezo.DotNet.Utils.IO;
 using DotNetUtils;
 using ExcelExtensions;
@@ -453,7 +452,7 @@ namespace AddinMenu.MenuHandlers.Agent
 
         // Read the value for a (fieldName, rowMember, dimField=dimValue) line from a
         // widget's flat data cache: clientKey selects the entry, valKey the row.
-        private static object ReadFromFlatData(FunctionFlatDataWithKey flatData, string fieldName, string rowMember, string dimField, string dimValue)
+        private static object ReadFromFlatData(NewFunctionData flatData, string fieldName, string rowMember, string dimField, string dimValue)
         {
             if (flatData == null)
                 return null;

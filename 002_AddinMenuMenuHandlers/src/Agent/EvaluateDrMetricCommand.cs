@@ -253,7 +253,7 @@ namespace AddinMenu.MenuHandlers.Agent
         /// <param name="exactKeyOnly">
         /// When set, the single-value shortcut is not taken and only the call's own key is read.
         /// </param>
-        internal static (object Value, bool NoData) ReadValue(FunctionFlatDataWithKey flatData, string valueKey, bool exactKeyOnly = false)
+        internal static (object Value, bool NoData) ReadValue(NewFunctionData flatData, string valueKey, bool exactKeyOnly = false)
         {
             if (flatData == null || !flatData.TryGetValue(ClientKey, out FlatDataCaseSensitive results) || results == null || results.Count == 0)
             {

@@ -2,7 +2,6 @@ using AddinAPI;
 using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Tables;
-using AddinMenu.Utilities;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -57,7 +57,7 @@ namespace AddinMenu.MenuHandlers.Agent
                 // The returned flag is passed through unchanged as "refreshed"; a false value
                 // still produces a success-shaped result with sources.
                 var refreshed = await Ctrl.TablesData.RefreshData(
-                    context, true, new Widgets(table, Ctrl), true, null).ConfigureAwait(true);
+                    context, true, new Widgets(new[] { table }, Ctrl), true, null).ConfigureAwait(true);
 
                 context.Agent.Result = new
                 {

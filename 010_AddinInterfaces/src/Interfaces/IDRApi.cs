@@ -44,6 +44,10 @@ namespace AddinInterfaces.Interfaces
        
         Task<(DocumentPassword Data, MultiParamResultHttp Result)> SetDocumentPassword(ICallContext context, DocumentPassword response, AnalyticsData analytics);
 
+        Task<TagConfs> GetDocumentVersionTags(ICallContext context);
+        Task<Models.Filebox.DocumentMiniList> GetFileboxTree(ICallContext context);
+        Task<Models.Tables.TemplateCatalog> GetTemplates(ICallContext context);
+
         Task<(DownloadedFileData file, MultiParamResultHttp result)> ExportAsValues(ICallContext context, string localPath, string outPath, string password, AnalyticsData analytics, CancellationToken cts);
 
         Task<(WidgetSchema widgetSchema, MultiParamResultHttp result)> GetWidgetSchema(ICallContext context, int id, string widgetKey, WidgetKind kind);

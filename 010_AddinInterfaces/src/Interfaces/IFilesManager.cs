@@ -22,6 +22,10 @@ namespace AddinInterfaces.Interfaces
         /// </summary>
         Task<bool> ConnectToExisting(ICallContext context, string documentName, int existingDocument, TagsValues tags, string password, string scenario, AnalyticsData analytics);
 
+        Task<Models.Filebox.ConnectFileResult> CreateFileBox(ICallContext context, string documentName, TagConfs tagConfigs, TagsValues tagValues,
+            int existingDocumentId, int? parent, string password, string scenario, string useType, System.Collections.Generic.IReadOnlyList<string> kinds,
+            AnalyticsData analytics);
+
         void Init();
 
         bool IsSyncConnect();

@@ -17,5 +17,9 @@ namespace SyncInterfaces.Models
 
         [DataMember(Name = "type")]
         public string type { get; set; }
+
+        /// <summary>The values the tag offers, as the server lists them.</summary>
+        [DataMember(Name = "values")]
+        public System.Collections.Generic.List<object> values { get; set; }
     }
 }

@@ -132,7 +132,38 @@ namespace AddinInterfaces.Models.DynamicRanges
         public string Name { get; set; }
 
         [DataMember(Name = "fields")]
-        public AxisList Fields { get; set; }
+        public List<DynamicRangeFieldRef> Fields { get; set; }
+
+        [DataMember(Name = "filters", EmitDefaultValue = false)]
+        public List<DynamicRangeFilterRef> Filters { get; set; }
+    }
+
+    /// <summary>A field of a new dynamic range: the template field's id and its column position.</summary>
+    [DataContract]
+    public class DynamicRangeFieldRef
+    {
+        [DataMember(Name = "field")]
+        public int Field { get; set; }
+
+        [DataMember(Name = "index")]
+        public int Index { get; set; }
+    }
+
+    /// <summary>A filter of a new dynamic range on one field of its template: the values kept (or excluded).</summary>
+    [DataContract]
+    public class DynamicRangeFilterRef
+    {
+        [DataMember(Name = "field")]
+        public int Field { get; set; }
+
+        [DataMember(Name = "values")]
+        public List<string> Values { get; set; }
+
+        [DataMember(Name = "is_excluded")]
+        public bool IsExcluded { get; set; }
+
+        [DataMember(Name = "override_global_filter")]
+        public bool OverrideGlobalFilter { get; set; }
     }
 
     [DataContract]
