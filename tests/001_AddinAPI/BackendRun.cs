@@ -46,6 +46,7 @@ namespace Tests.AddinAPI
             Ctrl.UI = ui.Object;
             Ctrl.AppContext = App.Object;
             Ctrl.AddinManager = new Mock<IAddinManager>().Object;
+            Ctrl.GlobalEvents = new Mock<IGlobalEventsSubscriber>().Object;
             Ctrl.DataErrorsTester = new Mock<IDataErrorsTester>().Object;
             Ctrl.DataErrorsAPI = Errors;
             Errors.ControlObjects = Ctrl;

@@ -19,7 +19,7 @@ namespace Tests.AddinMenu
 {
     // The handlers of AddinMenu as the add-in reaches them: built by the menu manager from the
     // assembly, run on a workbook of the Excel stand-in with the backend stand-in behind the API.
-    public class MenuHandlerTests
+    public partial class MenuHandlerTests
     {
         private sealed class Menu : MenuManager
         {
