@@ -20,6 +20,8 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> OpenSyncConnect(ElectronModel data, CancellationToken ct);
 
         Task<WidgetExternalInfo> OpenAgentAnnouncement(AgentAnnouncementModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenConfirmationDialog(ConfirmationDialogModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenJsMigrationInvite(JsMigrationInviteModel data, CancellationToken ct);
 
         Task<Models.Electron.EmbeddedRange.CreatePublishItemElectronResultModel> OpenCreatePublishItem(ElectronModel data, CancellationToken ct);
         Task<Models.Electron.EmbeddedRange.EmbeddedItemsManagementResultModel> OpenManageEmbeddedRanges(ElectronModel data, CancellationToken ct);
@@ -59,6 +61,18 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct, long? referenceDate = null);
 
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
+
+        Task<WidgetExternalInfo> GetDatePicker(DatePickerModel data, CancellationToken ct);
+
+        Task<UpdateFilterElectronResponse> GetSpecificFilters(ElectronModel data, CancellationToken ct);
+
+        Task<UnifiedFiltersInfo> GetUnifiedFilters(ElectronModel data, CancellationToken ct);
+
+        Task<RefreshExternalInfo> OpenRefreshWindow(ElectronModel data, CancellationToken ct);
+
+        Task<FxConversionExternalInfo> OpenFxConversion(FxConversionModel data, CancellationToken ct);
+
+        Task<PowerPointWidgetInfo> GetPowerPointWidgetInfo(PowerPointWidgetModel data, CancellationToken ct);
     }
 
 }
