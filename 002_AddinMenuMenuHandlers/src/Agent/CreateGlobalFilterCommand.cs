@@ -324,7 +324,8 @@ namespace AddinMenu.MenuHandlers.Agent
         {
             // Omitting "values" gives null, which means a filter with no selection. This is
             // different from an explicit empty array, which is rejected below.
-            if (!AgentParams.TryGet(context, "values", out var raw))
+            string raw = null;
+            if (!AgentParams.TryGet(context, "values", ref raw))
                 return null;
             List<string> parsed;
             // Malformed JSON and the literal null are both reported with the same array-format

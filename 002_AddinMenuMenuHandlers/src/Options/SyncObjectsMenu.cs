@@ -21,6 +21,9 @@ namespace AddinMenu.MenuHandlers.Options
     [MenuHandler(Names = new[] { "sync_objects" })]
     public class SyncObjectsMenu : MenuHandlerBase
     {
+        // The handler's name in the log lines.
+        private string Name => GetType().Name;
+
         #region MenuHandlerBase
 
         private SyncObjectsDlg _dlg;

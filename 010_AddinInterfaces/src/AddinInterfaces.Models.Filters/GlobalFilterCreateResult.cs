@@ -6,5 +6,8 @@ namespace AddinInterfaces.Models.Filters
     {
         public CreatedGlobalFilter Filter { get; set; }
         public int? HttpStatus { get; set; }
+
+        /// <summary>The server refused the create as a permission problem.</summary>
+        public bool Forbidden => HttpStatus == 403;
     }
 }

@@ -45,6 +45,8 @@ namespace AddinInterfaces.Interfaces
         Task<(DocumentPassword Data, MultiParamResultHttp Result)> SetDocumentPassword(ICallContext context, DocumentPassword response, AnalyticsData analytics);
 
         Task<TagConfs> GetDocumentVersionTags(ICallContext context);
+        Task<Models.Filters.HiddenDashboard> GetHiddenDashboard(ICallContext context);
+        Task<Models.Filters.GlobalFilterCreateResult> CreateGlobalFilter(ICallContext context, int dashboardId, Models.Filters.GlobalFilterCreateRequest request);
         Task<Models.Filebox.DocumentMiniList> GetFileboxTree(ICallContext context);
         Task<Models.Tables.TemplateCatalog> GetTemplates(ICallContext context);
 
