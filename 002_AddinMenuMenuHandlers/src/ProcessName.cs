@@ -11,7 +11,6 @@ using AddinManagers.Helpers;
 using AddinMenu.MenuHandlers.Logic;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
-using NativeExcel;
 using SyncInterfaces.Helpers;
 
 namespace AddinMenu.MenuHandlers
@@ -57,7 +56,7 @@ namespace AddinMenu.MenuHandlers
                                     // A sibling id that isn't a number becomes 0 through
                                     // ToIntOrZero. The current version's tags and scenario are
                                     // carried over to the target process.
-                                    var result = await ConnectToExisting(context, siblingsForm.TargetFilebox.name, siblingsForm.TargetFilebox.id.ToIntOrZero(), context.File.DocumentVersion.tags, context.File.Document.Scenario);
+                                    var result = await ConnectToExisting(context, siblingsForm.TargetFilebox.name, siblingsForm.TargetFilebox.id.ToIntOrZero(), context.File.DocumentVersion.tags, context.File.Document.Scenario, Analytics(context));
                                     if (!result)
                                     {
                                         Ctrl.Alerts.ErrorMessage("Failed to upload file.");
