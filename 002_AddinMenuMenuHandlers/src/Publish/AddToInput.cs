@@ -110,10 +110,10 @@ namespace AddinMenu.MenuHandlers.Publish
                         {
                             // Cells whose name already contains the prefix (case-insensitive) are
                             // skipped, so running the command again does not add duplicates.
-                            if (!cell.TryGetName().ContainsNoCase(InputConstant.INPUT_PREFIX))
+                            if (!cell.TryGetName().ContainsNoCase(InputNames.InputPrefix))
                             {
                                 LogHelper.Info($@"Set name for {cell.TryGetAddress()}");
-                                var name = $@"{InputConstant.INPUT_PREFIX}{nameId++}";
+                                var name = $@"{InputNames.InputPrefix}{nameId++}";
                                 cell.TrySetName(name);
                                 newObjs.Add(new InputObject { Type = type.Value, Name = name });
                             }
@@ -127,14 +127,14 @@ namespace AddinMenu.MenuHandlers.Publish
                     }
                     else
                     {
-                        if (!range.TryGetName().ContainsNoCase(InputConstant.INPUT_PREFIX))
+                        if (!range.TryGetName().ContainsNoCase(InputNames.InputPrefix))
                         {
                             // Existing workbook names are passed to the dialog so it can reject a
                             // name that is already in use.
                             IEnumerable<string> allNames = Ctrl.NameRangesManager.GetAllWorkbookNameValues(context.RunningApp.Document.AsWorkbook());
                             var dlg = new ConfigureInputObject
                             {
-                                Prefix = InputConstant.INPUT_PREFIX,
+                                Prefix = InputNames.InputPrefix,
                                 Context = context,
                                 ValidateName = true,
                                 NewTitle = "Input Range",
