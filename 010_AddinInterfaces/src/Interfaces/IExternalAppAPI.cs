@@ -23,12 +23,21 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> OpenConfirmationDialog(ConfirmationDialogModel data, CancellationToken ct);
         Task<WidgetExternalInfo> OpenJsMigrationInvite(JsMigrationInviteModel data, CancellationToken ct);
 
+        Task<Models.Electron.EmbeddedRange.CreatePublishItemElectronResultModel> OpenCreatePublishItem(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.EmbeddedItemsManagementResultModel> OpenManageEmbeddedRanges(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.ReminderEmbeddedRangeResultModel> OpenEmbeddedRangesReminder(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.EmbeddedRangeWelcomeScreenResultModel> OpenEmbeddedRangeWelcomeScreen(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.EmbeddedRangeFailureResult> OpenEmbeddedRangeFailureScreen(ElectronModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenEmbeddedRangeSuccessScreen(ElectronModel data, CancellationToken ct);
+
         Task<WidgetExternalInfo> GetSubmitScanConfirmation(SubmitScanConfirmationModel data, CancellationToken ct);
 
         /// <summary>
         /// Not awaited: it returns void and takes no cancellation token.
         /// </summary>
         void GetDataExplorer(ElectronModel data);
+
+        void OpenScanProgress(ScanProgressModel data);
 
         Task<WidgetExternalInfo> GetDataExplorerExcelTable( ElectronModel data, CancellationToken ct);
         
