@@ -287,6 +287,42 @@ namespace AddinInterfaces
         }
 
         /// <summary>
+        /// Sets up a call that no worksheet cell makes (an agent's evaluation): the widget is given
+        /// instead of resolved from a workbook name, and the parameters come as name/value pairs.
+        /// They are normalised and sorted as Init does, and the query parameters are built from them.
+        /// </summary>
+        public void InitDetached(string aggType, Widget widget, IList<KeyValuePair<string, object>> pairs)
+        {
+            Clear();
+            _controlObjects = null;
+            // No calling cell: the lazy caller lookups are answered here so they never ask a provider.
+            _cell = string.Empty;
+            _sheetName = string.Empty;
+            _fileName = widget?.FilePath ?? string.Empty;
+            _showEmptyCellsDataErrors = false;
+            ShouldReturnCachedValue = false;
+            AggType = aggType ?? DataProcessingExtensions.DefaultAgg;
+            Widget = widget;
+            WidgetKey = widget?.Key;
+            QueryId = WidgetKey;
+
+            int count = Math.Min(pairs?.Count ?? 0, ParamNames.Length);
+            for (int i = 0; i < count; i++)
+            {
+                ParamNames[i] = pairs[i].Key;
+                ParamValues[i] = pairs[i].Value;
+            }
+            CallError = Models.Functions.FunctionParamRules.FindCallError(ParamValues);
+
+            if (Widget?.Schema != null)
+            {
+                NewFunctionHelpers.NormalizeParams(this, Widget.Schema);
+            }
+            DotNetUtils.CollectionUtils.Sort2ArraysIgnoreEmpty(ParamNames, ParamValues);
+            Models.Functions.FunctionDataQueries.BuildFromParameters(this);
+        }
+
+        /// <summary>
         /// A null setting counts as "use cached values", so cached values are returned unless the
         /// setting is explicitly false.
         /// </summary>

@@ -98,7 +98,7 @@ namespace AddinMenu.MenuHandlers.Agent
             string typedError = null;
             // The metric cell's own query + its row-member queries, taken from the
             // metric widget that hosts this cell.
-            if (cell != null && Ctrl?.AddinTasks != null && MetricFunctions.CallsMetric(formula))
+            if (cell != null && Ctrl?.AddinTasks != null && MetricFunctions.HasMetricCallOutsideText(formula))
             {
                 var metricWidgets = Ctrl.AddinTasks.GetCurrentWidgets(context.FilePath, cell, 10, true)?.WidgetsWrap;
                 var metric = metricWidgets?.FirstOrDefault(w => w.Widget?.Config != null && WidgetHelpers.IsMetric(w.Widget.Config))?.Widget;
@@ -107,7 +107,7 @@ namespace AddinMenu.MenuHandlers.Agent
                     : await CaptureClientKeysAsync(context, metric, cell);
 
                 var failures = metric == null
-                    ? new List<FetchFailure>()
+                    ? new List<QueryFetchFailure>()
                     : MetricCellEvaluation.FailuresOf(metric.FailedQueries, keys);
                 // Widget-wide metric failure first, then the failures of the
                 // cell's own queries.
@@ -219,7 +219,7 @@ namespace AddinMenu.MenuHandlers.Agent
                     // Direct per-widget fetch.
                     result = await Ctrl.WP.GetWidgetData(context, widget, FunctionFetchScope.Test);
                     if (result != null)
-                        widget.BuildFlatData(context, result, false);
+                        widget.BuildFlatData(result);
                 }
                 catch (Exception ex)
                 {
@@ -452,7 +452,7 @@ namespace AddinMenu.MenuHandlers.Agent
 
         // Read the value for a (fieldName, rowMember, dimField=dimValue) line from a
         // widget's flat data cache: clientKey selects the entry, valKey the row.
-        private static object ReadFromFlatData(NewFunctionData flatData, string fieldName, string rowMember, string dimField, string dimValue)
+        private static object ReadFromFlatData(Dictionary<string, FlatDataCaseSensitive> flatData, string fieldName, string rowMember, string dimField, string dimValue)
         {
             if (flatData == null)
                 return null;

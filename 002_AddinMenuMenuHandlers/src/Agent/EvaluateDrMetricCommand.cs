@@ -169,7 +169,7 @@ namespace AddinMenu.MenuHandlers.Agent
                 {
                     // Flat data is built only for a non-null response. A null response becomes
                     // INTERNAL_ERROR below.
-                    metric.BuildFlatData(context, processed, withRefresh: false);
+                    metric.BuildFlatData(processed);
                 }
             }
             catch (OperationCanceledException)
@@ -186,7 +186,7 @@ namespace AddinMenu.MenuHandlers.Agent
             }
 
             // Any failed block under the client key fails the call.
-            List<FetchFailure> failures = MetricCellEvaluation.FailuresOf(metric.FailedQueries, new[] { ClientKey });
+            List<QueryFetchFailure> failures = MetricCellEvaluation.FailuresOf(metric.FailedQueries, new[] { ClientKey });
             // Which failure code wins: the widget's own metric error code, then a failed query's
             // code, then INTERNAL_ERROR when the fetch returned nothing. A rejection is read only
             // when no code was found.
@@ -253,7 +253,7 @@ namespace AddinMenu.MenuHandlers.Agent
         /// <param name="exactKeyOnly">
         /// When set, the single-value shortcut is not taken and only the call's own key is read.
         /// </param>
-        internal static (object Value, bool NoData) ReadValue(NewFunctionData flatData, string valueKey, bool exactKeyOnly = false)
+        internal static (object Value, bool NoData) ReadValue(Dictionary<string, FlatDataCaseSensitive> flatData, string valueKey, bool exactKeyOnly = false)
         {
             if (flatData == null || !flatData.TryGetValue(ClientKey, out FlatDataCaseSensitive results) || results == null || results.Count == 0)
             {

@@ -57,6 +57,8 @@ namespace AddinInterfaces.Interfaces
         Task<bool> RefreshSchemas(ICallContext context, AnalyticsData analytics = null);
         Task<bool> RefreshTablesAndFunctions(ICallContext context, AnalyticsData analytics = null);
         Task<WidgetProcessedData> GetWidgetData(ICallContext context, Widget widget, Widgets validWidgets = null);
+        /// <summary>The function's data asked for on behalf of <paramref name="scope"/> (a tab refresh, a test ...).</summary>
+        Task<WidgetProcessedData> GetWidgetData(ICallContext context, Widget widget, FunctionFetchScope scope, Widgets validWidgets = null);
         Task ClearAllCacheAndData(ICallContext context, bool recalculate);
         void AddLastRefreshNow(ICallContext c);
         void BeginRefresh(ICallContext context);
