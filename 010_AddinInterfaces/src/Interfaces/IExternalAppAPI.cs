@@ -53,6 +53,12 @@ namespace AddinInterfaces.Interfaces
 
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
 
+        Task<WidgetExternalInfo> GetDatePicker(DatePickerModel data, CancellationToken ct);
+
+        Task<UpdateFilterElectronResponse> GetSpecificFilters(ElectronModel data, CancellationToken ct);
+
+        Task<UnifiedFiltersInfo> GetUnifiedFilters(ElectronModel data, CancellationToken ct);
+
         Task<RefreshExternalInfo> OpenRefreshWindow(ElectronModel data, CancellationToken ct);
 
         Task<FxConversionExternalInfo> OpenFxConversion(FxConversionModel data, CancellationToken ct);
