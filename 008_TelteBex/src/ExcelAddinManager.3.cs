@@ -227,7 +227,7 @@ namespace TelteBex
 
                 // Base cleanup runs before the Excel application COM object is released.
                 base.OnClose();
-                DotNetUtils.MarshalHelpers.ReleaseComObject(_app);
+                Talvezo.DotNet.WinUtils.MarshalHelpers.ReleaseComObject(_app);
             }
             catch
             {
@@ -428,7 +428,7 @@ namespace TelteBex
 
                 // Raised only when ShouldEnd is false. A failure here is logged and never fails
                 // the refresh that has already completed.
-                GlobalEventsPublisher.RaiseRefreshEnded(context, isUiOperation: context.UITriggered);
+                GlobalEventsPublisher.RaiseRefreshEnded(context, uiTriggered: context.UITriggered);
             }
             catch (Exception ex)
             {

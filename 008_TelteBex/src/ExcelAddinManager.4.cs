@@ -53,7 +53,7 @@ namespace TelteBex
         {
             if (table)
             {
-                var addOrUpdateAsync = await ControlObjects.TablesData.AddOrUpdate(context, id, true).ConfigureAwait(false);
+                var addOrUpdateAsync = await ControlObjects.TablesData.AddOrUpdate(context, id.ToIntOrZero(), true).ConfigureAwait(false);
                 var widget = addOrUpdateAsync;
                 // The ConfigureAwait(false) above leaves this method on a pool thread. This await
                 // goes back to the UI context before the workbook is touched.
@@ -79,7 +79,7 @@ namespace TelteBex
             // stale callers.
             ControlObjects.CallerInfoProvider?.ClearCache();
 
-            var addOrUpdate2Async = await ControlObjects.FunctionsData.AddOrUpdate(context, id, false).ConfigureAwait(false);
+            var addOrUpdate2Async = await ControlObjects.FunctionsData.AddOrUpdate(context, id.ToIntOrZero(), false).ConfigureAwait(false);
             var function = addOrUpdate2Async;
             await ControlObjects.UI.SynchronizationContext;
 

@@ -96,7 +96,7 @@ namespace TelteBex
                     Workbook wb = context.RunningApp.Document.AsWorkbook();
                     _sheets[filePath] = wb.TryGetWorksheetsNames();
 
-                    Worksheet wsNew = wb.TryGetWorksheetByName(sheetName);
+                    Worksheet wsNew = wb.TryGetWorksheetByName(sheetName) as Worksheet;
                     if (wsNew != null && wsNew.Names.Count > 0)
                     {
                         ControlObjects.NameRangesManager.SyncWorksheetNames(wb, wsNew);
@@ -140,7 +140,7 @@ namespace TelteBex
                             // ToList takes a snapshot first, because removing from wsSheetNames
                             // while the Where over it is still running would break the
                             // enumeration.
-                            foreach (var key in wsSheetNames.Where(key => !wb.Worksheets.Contains(key)).ToList())
+                            foreach (var key in wsSheetNames.Where(key => wb.TryGetWorksheetByName(key) == null).ToList())
                             {
                                 LogHelper.Info($"HandleSheetActivated sheet: {sheetName}  --> removing {key} from sheet list");
                                 wsSheetNames.Remove(key);

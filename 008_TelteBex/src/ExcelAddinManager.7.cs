@@ -124,7 +124,7 @@ namespace TelteBex
 
                             var result = await API.AddinPolling(
                                 Widgets.AllNonFunctionWidgetIds.ToList(),
-                                Widgets.AllFunctionWidgetIds.ToHashSet(),
+                                Widgets.AllFunctionWidgetIds.ToList(),
                                 allOpenedFilesVersionIds, _pollingCts.Token);
 
                             if (result.Item1?.TrackedVersions != null &&

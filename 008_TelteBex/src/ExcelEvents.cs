@@ -156,7 +156,7 @@ public partial class ExcelEvents : IHostAppEvents
         Worksheet? worksheetResolved = null;
         try
         {
-            worksheetResolved = Sh.AsWorksheet();
+            worksheetResolved = Sh.AsWorksheet() as Worksheet;
         }
         catch
         {

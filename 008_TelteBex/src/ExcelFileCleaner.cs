@@ -193,7 +193,7 @@ namespace TelteBex
                 LogHelper.Info($"Deleting {deletedWidgetsCandidates.Count} widgets");
 
                 var fileWidgets = ControlObjects.WP.Widgets.For(context);
-                deletedWidgetsCandidates.ForEach(w => fileWidgets.RemoveWidget(context, w));
+                deletedWidgetsCandidates.ForEach(w => fileWidgets.RemoveWidget(context, w.Key));
             }
             catch (Exception ex)
             {

@@ -1582,7 +1582,7 @@ namespace TelteBex.Functions
             try
             {
                 var wb = context.RunningApp.Document.AsWorkbook();
-                sheet = wb?.TryGetWorksheetByName(sheetName);
+                sheet = wb?.TryGetWorksheetByName(sheetName) as Worksheet;
                 range = sheet != null ? sheet.Range[address] : null;
                 if (range == null || !MetricFunctions.HasMetricCallOutsideText(range.Formula as string))
                 {

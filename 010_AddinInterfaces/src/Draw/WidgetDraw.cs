@@ -158,6 +158,20 @@ namespace AddinInterfaces.Draw
         /// The first header cell of the sheet's table with the given name, or null when the sheet
         /// has no such table.
         /// </summary>
+        /// <summary>The first cell of the workbook's list of that name, looked for on every sheet.</summary>
+        public static Range GetFirstTableCellIfExists(Workbook workbook, string listName)
+        {
+            try
+            {
+                return workbook?.GetListObjectByName(listName)?.Range?.Cells[1, 1];
+            }
+            catch (Exception ex)
+            {
+                ex.LogExceptionWarn($"GetFirstTableCellIfExists list={listName}");
+                return null;
+            }
+        }
+
         public static Range GetFirstTableCellIfExists(_Worksheet worksheet, string listName)
         {
             try

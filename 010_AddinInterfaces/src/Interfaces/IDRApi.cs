@@ -17,6 +17,7 @@ namespace AddinInterfaces.Interfaces
     public interface IDRApi
     {
         ISyncConfigurationProvider ConfigurationProvider { get; }
+        Task<(string Body, MultiParamResultHttp Result)> AddinHeartbeat(List<int> versionIds, CancellationToken cts);
 
         /// <summary>
         /// The version is downloaded to targetFile; cts lets the caller cancel it.

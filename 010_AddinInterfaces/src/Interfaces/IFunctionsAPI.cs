@@ -19,6 +19,7 @@ namespace AddinInterfaces.Interfaces
         Task<(DrillDownModel item1, MultiParamResultHttp item2)> GetFunctionDrillDownData(ICallContext context, Widget schema, Val valuesColumn, List<FilterValues> filter, FilterValuesList globalFilters, List<DrillDownDimensions> drilldownFilters, AnalyticsData analytics);
         Task<(DrillDownModel item1, MultiParamResultHttp item2)> GetFunctionDrillDownDataWithPagination(ICallContext context, Widget schema, Val valuesColumn, List<FilterValues> filter, FilterValuesList globalFilters, List<DrillDownDimensions> drilldownFilters, AnalyticsData analytics);
         Task<(WidgetSchemas item1, MultiParamResultHttp item2)> GetFunctions(ICallContext context);
+        Task<(WidgetSchemas item1, MultiParamResultHttp item2)> GetFunctions(ICallContext context, System.Collections.Generic.List<int> ids);
         Task<(WidgetSchemas item1, MultiParamResultHttp item2)> GetMetrics(ICallContext context);
         Task<(WidgetSchemas item1, MultiParamResultHttp item2)> GetMetrics(ICallContext context, List<int> ids);
         Task<(WidgetSchemas item1, MultiParamResultHttp item2)> GetMetricsQuietly(ICallContext context, List<int> ids = null);

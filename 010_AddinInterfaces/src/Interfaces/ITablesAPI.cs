@@ -12,6 +12,7 @@ namespace AddinInterfaces.Interfaces
     public interface ITablesAPI
     {
         Task<(WidgetSchemas, MultiParamResultHttp)> GetTables(ICallContext context);
+        Task<(WidgetSchemas, MultiParamResultHttp)> GetTables(ICallContext context, System.Collections.Generic.List<int> ids);
         Task<(WidgetProcessedData, MultiParamResultHttp)> GetTableData(ICallContext context, Widget table, FilterValuesList globalFilters, FilterValuesList widgetFilters, AnalyticsData analytics);
         void DeleteTablesCache();
         void DeleteAllCache();

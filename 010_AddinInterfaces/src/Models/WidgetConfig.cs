@@ -32,6 +32,8 @@ namespace AddinInterfaces.Models
 			set { if (value) Kind = Talvezo.DotNet.ServerModels.WidgetKind.Metric; }
 		}
 		public long LastRefresh { get; set; }
+		/// <summary>When the server's data for the widget was last taken in (unix time).</summary>
+		public long ServerUpdateTime { get; set; }
 
 		/// <summary>
 		/// Not unique!!!!!
@@ -121,6 +123,10 @@ namespace AddinInterfaces.Models
         {
 			return IsSameWidget(widget.Key, otherKey);
         }
+
+		/// <summary>Same key, and the same kind unless the config's kind was never set.</summary>
+		public static bool IsSameWidget(this WidgetConfig widget, string otherKey, Talvezo.DotNet.ServerModels.WidgetKind kind)
+			=> widget.IsSameWidget(otherKey) && (widget.Kind == Talvezo.DotNet.ServerModels.WidgetKind.Unset || widget.Kind == kind);
 
 		public static bool IsSameWidget(this WidgetConfig widget, string otherKey)
         {

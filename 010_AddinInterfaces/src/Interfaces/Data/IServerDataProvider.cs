@@ -21,10 +21,10 @@ namespace AddinInterfaces.Interfaces.Data
         Task<Widget> AddOrUpdate(ICallContext context, WidgetConfig config);
         Task<Widget> AddOrUpdate(ICallContext context, WidgetConfig config, WidgetSchema schema);
         Task<Widget> AddOrUpdate(ICallContext context, int id, bool getData, bool ignoreEmptyOrError = false);
-        Task<bool> RefreshData(ICallContext context, bool deleteAndRecalcData, bool refreshPivotsAndConnections, AnalyticsData analytics = null);
+        Task<bool> RefreshData(ICallContext context, bool deleteAndRecalcData = false, bool refreshPivotsAndConnections = false, AnalyticsData analytics = null);
         Task<bool> GetPartialData(ICallContext context, Widget widget, FunctionDataRequest requestParams, AnalyticsData analyticsData,
             IList<Microsoft.Office.Interop.Excel.Range> cellsToRecalc = null);
         List<string> GetSheetNamesWithDeletedPublishItems(ICallContext context);
-        Task<bool> RefreshData(ICallContext context, bool deleteAndRecalcData, Widgets objects, bool refreshPivotsAndConnections, AnalyticsData analytics = null);
+        Task<bool> RefreshData(ICallContext context, bool deleteAndRecalcData, Widgets objects, bool refreshPivotsAndConnections = false, AnalyticsData analytics = null);
     }
 }

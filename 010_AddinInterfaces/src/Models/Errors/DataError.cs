@@ -100,6 +100,11 @@ namespace AddinInterfaces.Models.Errors
             ErrorSource = type.ToDataErrorSource();
         }
 
+        /// <summary>An error of the whole file, with no object id.</summary>
+        public DataError(DataErrorType type, string file) : this(type, file, (string)null)
+        {
+        }
+
         public DataError(DataErrorType type, string file, string id, string sheet = null, string address = null, string customError = null)
         {
             DataErrorType = type;

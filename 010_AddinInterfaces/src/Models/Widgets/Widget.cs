@@ -268,6 +268,8 @@ namespace AddinInterfaces.Models.Widgets
             FlatDataNew.Clear();
         }
 
+        public bool BuildFlatData(ICallContext context, WidgetProcessedData data) => BuildFlatData(data);
+
         public bool BuildFlatData(WidgetProcessedData data, bool append = false)
         {
             if (WidgetHelpers.IsAnyTableVersion(Config))

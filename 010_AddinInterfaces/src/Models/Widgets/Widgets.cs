@@ -36,6 +36,11 @@ namespace AddinInterfaces.Models.Widgets {
             FilePath = filePath;
             InitLoadInfo();
         }
+        public WidgetBaseInfo(string filePath, string key, Talvezo.DotNet.ServerModels.WidgetKind kind)
+            : this(filePath, key, kind == Talvezo.DotNet.ServerModels.WidgetKind.Function || kind == Talvezo.DotNet.ServerModels.WidgetKind.Metric, kind == Talvezo.DotNet.ServerModels.WidgetKind.Table)
+        {
+            Kind = kind;
+        }
         private static readonly Dictionary<string,int> _widgetsRegexResults = new Dictionary<string, int>(128);
 
         private Talvezo.DotNet.ServerModels.WidgetKind? _infoKind;
