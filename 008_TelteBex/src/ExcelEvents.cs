@@ -126,7 +126,7 @@ public partial class ExcelEvents : IHostAppEvents
         {
             file = wb.FullName;
             ControlObjects?.CachedSettingsManager?.SetIsUsingCachedValuesForDrFunctions(file, false);
-            ControlObjects?.WP.SetFileLoading(file, isLoading: false);
+            ControlObjects?.WP.SetFileLoading(file, state: false);
         }
         catch (Exception ex)
         {

@@ -241,6 +241,19 @@ namespace ExcelExtensions
             return ws.TryGetShapes(shapeNames, contains).Count;
         }
 
+        /// <summary>With throwExceptionOnDuplicatedNames, two matched shapes of one name throw instead of being counted.</summary>
+        public static int TryGetShapesCount(this Microsoft.Office.Interop.Excel._Worksheet ws, List<string> shapeNames, bool contains, bool throwExceptionOnDuplicatedNames)
+        {
+            var shapes = ws.TryGetShapes(shapeNames, contains);
+            if (throwExceptionOnDuplicatedNames)
+            {
+                var duplicate = shapes.GroupBy(s => s.Name).FirstOrDefault(g => g.Count() > 1);
+                if (duplicate != null)
+                    throw new System.InvalidOperationException($"Two shapes are named '{duplicate.Key}' on sheet '{ws.Name}'.");
+            }
+            return shapes.Count;
+        }
+
         public static bool TryDeleteShapes(this Microsoft.Office.Interop.Excel._Worksheet ws, List<string> shapeNames, ProtectionHelper protectionHelper, bool contains = false)
         {
             try

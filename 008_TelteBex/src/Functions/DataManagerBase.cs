@@ -148,7 +148,7 @@ namespace TelteBex.Functions
             {
                 // When no cell list is given, every function of the widget is recalculated. Array
                 // formulas are left out.
-                widget.ForceFunctionRecals(context.RunningApp, _ctrl.NameRangesManager, recalcArrays: false);
+                widget.ForceFunctionRecals(context.RunningApp, _ctrl.NameRangesManager, false);
             }
         }
 

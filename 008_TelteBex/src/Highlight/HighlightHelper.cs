@@ -274,7 +274,7 @@ namespace TelteBex.Highlight
             var highlightNames = _ctrl.HighlightObjectsManager.GetAllHighlightNamesPrefixes().ToList();
             // Duplicate marker names make this count throw; the exception reaches
             // HandleSheetProtection's catch, which leaves the sheet unprotected.
-            var relevantObjectsCount = worksheet.TryGetShapesCount(highlightNames, throwExceptionOnDuplicatedNames: true);
+            var relevantObjectsCount = worksheet.TryGetShapesCount(highlightNames, false, throwExceptionOnDuplicatedNames: true);
             Excel.DrawingObjects drawingObjects = worksheet.DrawingObjects(System.Type.Missing);
             // Drawing objects are protected only when at least one marker exists and every drawing
             // on the sheet is a marker. A sheet with no markers, or with any other drawing, stays
@@ -288,7 +288,7 @@ namespace TelteBex.Highlight
         private bool AnyNonDrHighlightShapes(Excel.Worksheet worksheet)
         {
             var highlightNames = _ctrl.HighlightObjectsManager.GetAllHighlightNamesPrefixes().ToList();
-            var relevantObjectsCount = worksheet.TryGetShapesCount(highlightNames, throwExceptionOnDuplicatedNames: true);
+            var relevantObjectsCount = worksheet.TryGetShapesCount(highlightNames, false, throwExceptionOnDuplicatedNames: true);
             Excel.DrawingObjects drawingObjects = worksheet.DrawingObjects(System.Type.Missing);
             // Any drawing beyond the marker count blocks a new marker, so Highlight never adds a
             // marker next to unrelated drawings.

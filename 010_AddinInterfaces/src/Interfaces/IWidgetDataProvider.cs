@@ -49,6 +49,7 @@ namespace AddinInterfaces.Interfaces
         bool IsAutoCalculateMode(ICallContext context);
         bool IsFileLoading(ICallContext context);
         void SetFileLoading(ICallContext context, bool state);
+        void SetFileLoading(string file, bool state);
         void SetFullRefreshNeeded(ICallContext context, bool state);
         bool IsVersionedAndLocationBased(string fileName);
         void RemoveExcelData(string filePath);

@@ -11,6 +11,9 @@ namespace AddinInterfaces.Models
         Max,
         Count,
         UniqueCount,
-        UniqueValues
+        UniqueValues,
+        /// <summary>Aggregation along the row or the column of the calling cell.</summary>
+        row,
+        column
     }
 }

@@ -212,7 +212,7 @@ namespace AddinInterfaces.Models.Widgets
             return text;
         }
 
-        public void ForceFunctionRecals(IRunningAppContextArgs args, INameRangesManager nameRangesManager, bool retry) => ForceFunctionRecals(args, retry);
+        public void ForceFunctionRecals(IRunningAppContextArgs args, INameRangesManager nameRangesManager, bool retry = false) => ForceFunctionRecals(args, retry);
 
         public void ForceFunctionRecals(IRunningAppContextArgs args, bool retry)
         {

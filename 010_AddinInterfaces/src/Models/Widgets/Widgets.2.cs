@@ -43,6 +43,13 @@ namespace AddinInterfaces.Models.Widgets
             Ctrl = ctrl;
         }
 
+        // The widgets split by their error state, each in one group only: a missing currency first,
+        // then a metric error, then a failed fetch; the rest have none.
+        public Widgets CurrencyMissingWidgets => new Widgets(Values.Where(w => w.HasCurrencyMissingError), Ctrl);
+        public Widgets MetricErrorWidgets => new Widgets(Values.Where(w => !w.HasCurrencyMissingError && w.MetricErrorCode != null), Ctrl);
+        public Widgets FetchErrorWidgets => new Widgets(Values.Where(w => !w.HasCurrencyMissingError && w.MetricErrorCode == null && w.HasFetchError), Ctrl);
+        public Widgets NoErrorWidgets => new Widgets(Values.Where(w => !w.HasCurrencyMissingError && w.MetricErrorCode == null && !w.HasFetchError), Ctrl);
+
         /// <summary>The file holding a workbook's accumulated function data, in the app storage folder.</summary>
         private static string AccumulatedDataFile(ControlObjects ctrl, string file) =>
             System.IO.Path.Combine(ctrl.AppContext.AppStoragePath, "AccumulatedData", string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes((file ?? "").ToLowerInvariant())).Select(b => b.ToString("x2"))) + ".json");
