@@ -867,7 +867,7 @@ namespace TelteBex.PublishObjects
                                 {
                                     Name = chartName,
                                     Object = chart,
-                                    Type = PublishSelectorType.Chart,
+                                    Type = PublishSelectorType.chart,
                                     Sheet = sheet.Name,
                                     Address = chart.TryGetChartTitle()
                                 });
@@ -903,7 +903,7 @@ namespace TelteBex.PublishObjects
                                 {
                                     Name = name.Name,
                                     Object = name,
-                                    Type = PublishSelectorType.Range,
+                                    Type = PublishSelectorType.range,
                                     Sheet = worksheetName,
                                     Address = address
                                 });
@@ -988,7 +988,7 @@ namespace TelteBex.PublishObjects
             {
                 switch (publishItem.Type)
                 {
-                    case PublishSelectorType.Range:
+                    case PublishSelectorType.range:
                         string name = publishItem.Name;
                         var rangeDetails = (Microsoft.Office.Interop.Excel.Name)publishItem.Object;
                         var wb = context.RunningApp.Document.AsWorkbook();
@@ -998,7 +998,7 @@ namespace TelteBex.PublishObjects
                         _ctrl.NameRangesManager.SafeDeleteName(wb, startEndNames.Item2, false);
                         break;
 
-                    case PublishSelectorType.Chart:
+                    case PublishSelectorType.chart:
                         ((Microsoft.Office.Interop.Excel.Chart)publishItem.Object).TryRenameChart("Chart");
                         break;
                 }
@@ -1088,7 +1088,7 @@ namespace TelteBex.PublishObjects
                         LogHelper.Info($"Redraw adjust to new range StartCell={currentStartCell.TryGetAddress()} EndCell={currentEndCell.TryGetAddress()}");
                         // The range is rebuilt on the named range's own sheet from the two
                         // boundary addresses.
-                        var newStartEndRange = excelApp.AsRange(range.Worksheet.Range[currentStartCell.TryGetAddress(), currentEndCell.TryGetAddress()]);
+                        var newStartEndRange = range.Worksheet.Range[currentStartCell.TryGetAddress(), currentEndCell.TryGetAddress()].AsRange();
                         newStartEndRange.TrySetName(publishItem.Name);
                         LogHelper.Info($"Redraw After change Name={newStartEndRange.TryGetName()} Address={newStartEndRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1]} Worksheet={newStartEndRange.Worksheet.Name}");
                     }
@@ -1244,7 +1244,7 @@ namespace TelteBex.PublishObjects
                                 {
                                     Name = name.Name,
                                     Object = name,
-                                    Type = PublishSelectorType.Range,
+                                    Type = PublishSelectorType.range,
                                     Sheet = sheet.Name,
                                     Address = rangeAddress
                                 });
@@ -1289,7 +1289,7 @@ namespace TelteBex.PublishObjects
                         {
                             Name = name.Name,
                             Object = name,
-                            Type = PublishSelectorType.Range,
+                            Type = PublishSelectorType.range,
                             Sheet = worksheetRangeBelongsTo,
                             Address = rangeAddress
                         });

@@ -18,6 +18,7 @@ namespace AddinInterfaces.Interfaces
     {
         ISyncConfigurationProvider ConfigurationProvider { get; }
         Task<(string Body, MultiParamResultHttp Result)> AddinHeartbeat(List<int> versionIds, CancellationToken cts);
+        Task<(WidgetSchema widgetSchema, MultiParamResultHttp result)> CloneTableWidget(ICallContext context, int widgetId, string widgetKey, string suffix);
 
         /// <summary>
         /// The version is downloaded to targetFile; cts lets the caller cancel it.

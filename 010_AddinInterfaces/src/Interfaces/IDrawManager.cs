@@ -14,6 +14,7 @@ namespace AddinInterfaces.Interfaces
     public interface IDrawManager
     {
         void Init();
+        void CreateDynamicRange(ICallContext context, DynamicRangeSchema schema, SelectedRange listRange, SelectedRange formulaRange);
         /// <summary>
         /// Places the widget at the given sheet and address.
         /// </summary>

@@ -12,6 +12,7 @@ namespace AddinInterfaces.Interfaces
     /// </summary>
     public interface IDynamicRangesAPI
     {
+        Task<(DynamicRangesSchemas, MultiParamResultHttp)> CloneSchemas(ICallContext context, List<int> ids, AnalyticsData analytics);
         /// <summary>
         /// Schemas are fetched either all at once or by a list of ids.
         /// </summary>
