@@ -779,5 +779,215 @@ namespace AddinInterfaces.Draw
         }
 
 
+    
+        private static string LocalName(string name)
+        {
+            var bang = name?.LastIndexOf('!') ?? -1;
+            return bang >= 0 ? name.Substring(bang + 1) : name;
+        }
+
+        private static int IdOf(string localName, string prefix) =>
+            localName != null && localName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? localName.Substring(prefix.Length).ToIntOrZero() : 0;
+
+        /// <summary>
+        /// The sheet-scoped names of dynamic ranges (a copied sheet brings its own copies of a
+        /// range's names): on the given sheet, or on every sheet.
+        /// </summary>
+        private System.Collections.Generic.List<Name> LocalDynamicRangeNames(Workbook workbook, string sheetName, string prefix)
+        {
+            var result = new System.Collections.Generic.List<Name>();
+            foreach (Name name in workbook.Names)
+            {
+                try
+                {
+                    if (name?.Parent is _Worksheet sheet && (sheetName == null || sheet.Name == sheetName) && IdOf(LocalName(name.Name), prefix) > 0)
+                    {
+                        result.Add(name);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ex.LogExceptionWarn("LocalDynamicRangeNames");
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The dynamic ranges drawn on copied sheets: each sheet-scoped list name gives a schema
+        /// with its id, its list area and (when named on the same sheet) its formula area.
+        /// </summary>
+        public DynamicRangesSchemas GetLocalSheetDynamicRanges(ICallContext context, string sheetName = null)
+        {
+            var result = new DynamicRangesSchemas();
+            try
+            {
+                var workbook = context.RunningApp.Document.AsWorkbook();
+                var formulaNames = LocalDynamicRangeNames(workbook, sheetName, DynamicRangeFormulaNameRange);
+                foreach (var listName in LocalDynamicRangeNames(workbook, sheetName, DynamicRangeListNameRange))
+                {
+                    var sheet = (_Worksheet)listName.Parent;
+                    var id = IdOf(LocalName(listName.Name), DynamicRangeListNameRange);
+                    var formulaName = formulaNames.FirstOrDefault(n => IdOf(LocalName(n.Name), DynamicRangeFormulaNameRange) == id && ((_Worksheet)n.Parent).Name == sheet.Name);
+                    result.Add(new DynamicRangeSchema
+                    {
+                        Id = id,
+                        Name = $"{DynamicRangeListNameRange}{id}",
+                        ListRange = new SelectedRange(listName.RefersToRange),
+                        FormulaRange = formulaName != null ? new SelectedRange(formulaName.RefersToRange) : null
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+                ex.LogExceptionError("GetLocalSheetDynamicRanges");
+            }
+            return result;
+        }
+
+        /// <summary>Deletes the sheet-scoped dynamic-range names of one sheet.</summary>
+        public void RemoveLocalSheetDynamicRangesNames(ICallContext context, string sheetName)
+        {
+            var workbook = context.RunningApp.Document.AsWorkbook();
+            foreach (var name in LocalDynamicRangeNames(workbook, sheetName, DynamicRangeListNameRange)
+                         .Concat(LocalDynamicRangeNames(workbook, sheetName, DynamicRangeFormulaNameRange)))
+            {
+                name.SafeDelete();
+            }
+        }
+
+        /// <summary>
+        /// Deletes the sheet-scoped names of a detached range, on the sheet of its list area;
+        /// true when every such name was deleted.
+        /// </summary>
+        public bool RemoveDetachedDynamicRange(ICallContext context, DynamicRangeSchema schema)
+        {
+            var sheetName = schema?.ListRange?.Range?.Worksheet?.Name;
+            if (sheetName == null)
+            {
+                return false;
+            }
+            var workbook = context.RunningApp.Document.AsWorkbook();
+            var status = true;
+            foreach (var name in LocalDynamicRangeNames(workbook, sheetName, DynamicRangeListNameRange)
+                         .Where(n => IdOf(LocalName(n.Name), DynamicRangeListNameRange) == schema.Id)
+                         .Concat(LocalDynamicRangeNames(workbook, sheetName, DynamicRangeFormulaNameRange)
+                             .Where(n => IdOf(LocalName(n.Name), DynamicRangeFormulaNameRange) == schema.Id)))
+            {
+                status &= name.SafeDelete();
+            }
+            return status;
+        }
+
+        /// <summary>
+        /// Stretches each formula area over the rows of its list area (the list grew or shrank
+        /// while the formula name kept its old rows), keeping its columns.
+        /// </summary>
+        public void RealignFormulaRangeNames(ICallContext context, string sheetName = null)
+        {
+            var app = context.RunningApp.App.AsExcelApp();
+            var workbook = context.RunningApp.Document.AsWorkbook();
+            foreach (Name name in workbook.Names)
+            {
+                try
+                {
+                    if (name?.Parent is _Worksheet)
+                        continue;
+                    var id = IdOf(name.Name, DynamicRangeListNameRange);
+                    if (id <= 0)
+                        continue;
+                    var list = name.RefersToRange;
+                    var formula = app.GetCellByNamedRange($"{DynamicRangeFormulaNameRange}{id}");
+                    if (list == null || formula.IsNullOrEmpty() || (sheetName != null && list.Worksheet.Name != sheetName))
+                        continue;
+                    var firstRow = list.Row;
+                    var lastRow = list.Row + list.Rows.Count - 1;
+                    if (formula.Row == firstRow && formula.Rows.Count == list.Rows.Count)
+                        continue;
+                    var sheet = list.Worksheet;
+                    var realigned = sheet.Range[sheet.Cells[firstRow, formula.Column], sheet.Cells[lastRow, formula.Column + formula.Columns.Count - 1]];
+                    new SelectedRange(realigned).Rename($"{DynamicRangeFormulaNameRange}{id}");
+                }
+                catch (Exception ex)
+                {
+                    ex.LogExceptionWarn("RealignFormulaRangeNames");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Forecast mode: each range is redrawn and its forecast module's names follow its formula area.
+        /// </summary>
+        public bool RedrawAllDynamicRangesForecastMode(ICallContext context, DynamicRangesSchemas dynamicRangesSchemas)
+        {
+            foreach (var drs in dynamicRangesSchemas)
+            {
+                if (context.Cts.IsCancellationRequested)
+                {
+                    return false;
+                }
+                RedrawDynamicRangeV2(context, drs);
+                SelectedRange listRange = null, formulaRange = null;
+                if (GetDynamicRangeInfo(context, drs.Id, ref listRange, ref formulaRange))
+                {
+                    UpdateForecastModuleNameRanges(context, drs, formulaRange?.Range);
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Deletes, per range, the given sheet rows that lie among the rows it drew, bottom row
+        /// first so the row numbers still to delete stay valid.
+        /// </summary>
+        public bool RemoveDynamicRangeAbsoluteRows(ICallContext context, DynamicRangesSchemas schemas,
+            System.Collections.Generic.Dictionary<int, System.Collections.Generic.HashSet<int>> idToRowsToDeleteMap,
+            System.Collections.Generic.IReadOnlyDictionary<int, System.Collections.Generic.HashSet<int>> idToDrawnRowsMap)
+        {
+            var status = true;
+            foreach (var schema in schemas)
+            {
+                try
+                {
+                    if (!idToRowsToDeleteMap.TryGetValue(schema.Id, out var rows) || rows == null)
+                        continue;
+                    SelectedRange listRange = null, formulaRange = null;
+                    if (!GetDynamicRangeInfo(context, schema.Id, ref listRange, ref formulaRange) || listRange?.Range == null)
+                        continue;
+                    var sheet = listRange.Range.Worksheet;
+                    idToDrawnRowsMap.TryGetValue(schema.Id, out var drawn);
+                    foreach (var row in rows.Where(r => drawn == null || drawn.Contains(r)).OrderByDescending(r => r))
+                    {
+                        ((Range)sheet.Rows[row]).EntireRow.Delete();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ex.LogExceptionError("RemoveDynamicRangeAbsoluteRows");
+                    status = false;
+                }
+            }
+            return status;
+        }
+
+        /// <summary>Shows again every row of each range's list area.</summary>
+        public void UnhideDynamicRangeRows(ICallContext context, DynamicRangesSchemas schemas)
+        {
+            foreach (var schema in schemas)
+            {
+                try
+                {
+                    SelectedRange listRange = null, formulaRange = null;
+                    if (GetDynamicRangeInfo(context, schema.Id, ref listRange, ref formulaRange) && listRange?.Range != null)
+                    {
+                        listRange.Range.EntireRow.Hidden = false;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ex.LogExceptionWarn("UnhideDynamicRangeRows");
+                }
+            }
+        }
     }
 }

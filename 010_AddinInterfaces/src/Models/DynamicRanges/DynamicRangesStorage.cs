@@ -162,7 +162,7 @@ namespace AddinInterfaces.Models.DynamicRanges
 
 
     [DataContract]
-    public class DynamicRangeSchema
+    public class DynamicRangeSchema : AddinInterfaces.Interfaces.Repair.IDetachedObject
     {
         /// <summary>
         /// Not a data member, so the loaded data is never serialized with the schema.
@@ -197,6 +197,11 @@ namespace AddinInterfaces.Models.DynamicRanges
         public ForecastModule.ForecastModuleSchema ForecastModuleSchema { get; set; }
 
         public void DoDecode() => Name = Name.HtmlDecode();
+
+        /// <summary>The sheet its list area stands on.</summary>
+        public string WorksheetName => ListRange?.Range?.Worksheet?.Name;
+        public string ObjectType => "dynamic_range";
+        public string Description => $"{ObjectType} '{Name}' ({Id}) on sheet '{WorksheetName}'";
     }
 
     [DataContract]
