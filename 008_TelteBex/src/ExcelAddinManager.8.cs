@@ -257,7 +257,7 @@ namespace TelteBex
                 try
                 {
                     performance =
-                        sw.Serialize(throwErrorOnFailure: true, omitDefaultValues: false, indented: true);
+                        sw.Serialize(indent: true);
                     LogHelper.Info("Refresh Performance Summary:\n" + performance);
                 }
                 catch (Exception e)

@@ -843,7 +843,7 @@ namespace TelteBex
             var summaryData = ControlObjects.PerformanceManager.GetLastSummary(fcp.FileName)?.Refresh?.FunctionRefreshSummary;
             if (summaryData != null && fcp.Widget != null)
             {
-                var funcPerf = summaryData.GetById(fcp.Widget.SchemaId, fcp.Widget.Kind);
+                var funcPerf = summaryData.GetById(fcp.Widget.SchemaId);
                 if (funcPerf != null && funcPerf.TryAddCalculationCount())
                 {
                     funcPerf.AggType = fcp.AggType;

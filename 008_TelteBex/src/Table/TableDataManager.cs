@@ -232,7 +232,7 @@ namespace TelteBex.Table
 
                 var nrsToDelete = new HashSet<string>();
                 var nrManager = _ctrl.NameRangesManager;
-                foreach (var nr in nrManager.GetWorksheetNamesByPredicate(workbook, worksheet, 
+                foreach (var nr in nrManager.GetWorksheetNamesByPredicate(workbook, worksheet as Worksheet, 
                     value => IsTableNameRange(value, clonedWidget.Id)))
                 {
                     try
@@ -246,7 +246,7 @@ namespace TelteBex.Table
                         // by TrySetName on the range rather than being given a sheet qualifier.
                         // When there is no "!", IndexOf returns -1 and the whole name is kept.
                         newName = newName.Substring(newName.IndexOf("!", System.StringComparison.Ordinal) + 1);
-                        var range = worksheet.Range[nr.RefersToRange[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing], Type.Missing];
+                        var range = worksheet.Range[nr.RefersToRange.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), Type.Missing];
                         if (range == null)
                         {
                             LogHelper.Warn($"TableDataManager --> Repair  range is null for {nr.Name}");
@@ -332,7 +332,7 @@ namespace TelteBex.Table
                 LogHelper.Info($"TableDataManager --> Remove  listObject new name:{listObject.Name}");
                 var nrsToDelete = new HashSet<string>();
                 var nrManager = _ctrl.NameRangesManager;
-                foreach (var nr in nrManager.GetWorksheetNamesByPredicate(workbook, worksheet, 
+                foreach (var nr in nrManager.GetWorksheetNamesByPredicate(workbook, worksheet as Worksheet, 
                     value => IsTableNameRange(value, clonedWidget.Id)))
                 {
                     try

@@ -23,6 +23,8 @@ namespace AddinInterfaces.Models
         /// Compression defaults to on when the value is absent from stored configuration.
         /// </summary>
         public bool AllowRestRequestCompression { get; set; } = true;
+        /// <summary>Log every COM add-in of Excel at start (a local diagnostic switch).</summary>
+        public bool PrintAllAddins { get; set; }
 
         public string OneDriveEndPointUri { get; set; } = string.Empty;
         public string OneDriveLocalRootDir { get; set; } = string.Empty;

@@ -60,6 +60,14 @@ namespace AddinInterfaces.Models.DynamicRanges
         /// </summary>
         [DataMember(Name = "DisablePlanningMode")]
         public bool? DisablePlanningMode { get; set; }
+
+        /// <summary>The range's forecast module function as the user wrote it; null when it has none.</summary>
+        [DataMember(Name = "ForecastModule")]
+        public Talvezo.DotNet.Models.ForecastModule.ForecastModuleMetadata ForecastModule { get; set; }
+
+        /// <summary>Other settings of the range, kept as they are (a clone carries them over).</summary>
+        [DataMember(Name = "AdditionalData")]
+        public System.Collections.Generic.Dictionary<string, object> AdditionalData { get; set; }
     }
 
     [DataContract]

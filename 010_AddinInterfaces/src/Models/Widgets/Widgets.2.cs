@@ -38,6 +38,11 @@ namespace AddinInterfaces.Models.Widgets
         {
         }
 
+        public Widgets(Widget w, ControlObjects ctrl) : this(w)
+        {
+            Ctrl = ctrl;
+        }
+
         public Widgets(IEnumerable<Widget> widgets, ControlObjects ctrl) : this(widgets)
         {
             Ctrl = ctrl;
