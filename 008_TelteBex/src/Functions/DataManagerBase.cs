@@ -107,7 +107,7 @@ namespace TelteBex.Functions
             IList<Range> cellsToRecalc = null)
         {
             LogHelper.Info($"FillWidgetPartialData -> Getting widget data schemaId={widget.Key}");
-            var (data, _) = await _ctrl.FunctionsAPI.GetFunctionData(context, widget, requestParams, transpose: false, analyticsData: analyticsData);
+            var (data, _) = await _ctrl.FunctionsAPI.GetFunctionData(context, widget, requestParams, false, analyticsData);
 
             if (data == null)
             {
@@ -274,9 +274,10 @@ namespace TelteBex.Functions
                 widget,
                 widget.RequestDataQueries?.Values.Select(q => q?.ClientKey).ToList(),
                 "The data request for this function did not complete. Refreshing again may fix this.",
-                displayToUser: true,
-                isTimeout: false,
-                isStaleRequest: context?.Cts?.IsCancellationRequested == true);
+                retryable: true,
+                wholeFunction: false,
+                cancelled: context?.Cts?.IsCancellationRequested == true,
+                waitedForReadiness: false);
         }
 
         protected virtual WidgetsPerformanceInfo ForceRecalc(Widgets widgets, ICallContext context, bool retry)
@@ -284,7 +285,9 @@ namespace TelteBex.Functions
             // The caller-info cache is cleared before each recalculation, so functions do not
             // resolve callers from data cached before the fill.
             _ctrl?.CallerInfoProvider?.ClearCache();
-            return widgets.ForceRecalc(context, clearNames: false, pivots: false, null);
+            var performanceInfo = new FunctionPerformanceCalculateInfo { Entities = new FunctionPerformanceSummaryAggregate() };
+            widgets.ForceRecalc(context, retry, pivots: false, performanceInfo);
+            return performanceInfo;
         }
 
         public virtual Task<bool> GetPartialData(

@@ -253,7 +253,7 @@ namespace TelteBex.Table
                             continue;
                         }
                         LogHelper.Info($"TableDataManager --> Repair  found name({nr.Name}) "+
-                            $"range({range[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing]}) "+ 
+                            $"range({range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing)}) "+ 
                             $"worksheet ({range.Worksheet.Name}) - new name {newName}");
                         if (!range.TrySetName(newName))
                         {

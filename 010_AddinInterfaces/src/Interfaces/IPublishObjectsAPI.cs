@@ -13,7 +13,7 @@ namespace AddinInterfaces.Interfaces
     {
         Task<(DownloadedFileData fileData, MultiParamResultHttp result)> GetLogo(ICallContext context, string targetFile);
         Task<(Dashboards, MultiParamResultHttp)> GetDashboards(ICallContext context, AnalyticsData analytics);
-        Task<(WidgetSchemas, MultiParamResultHttp)> GetDashBoardsWidgets(ICallContext context, AnalyticsData analytics);
+        Task<(WidgetSchemas, MultiParamResultHttp)> GetDashBoardsWidgets(ICallContext context, AnalyticsData analytics = null);
         Task<(Dashboard, MultiParamResultHttp)> CreateDashboard(ICallContext context, DashboardInput dashboard, AnalyticsData analytics);
         Task<(WidgetSchema, MultiParamResultHttp)> UpdatePublishedWidget(ICallContext context, int widgetId, WidgetSchema widgetSchema, AnalyticsData analytics);
         Task<(PublishItemWidget, MultiParamResultHttp)> CreatePublishedItemWidget(ICallContext context, int docId, PublishItemWidget input, AnalyticsData analytics);

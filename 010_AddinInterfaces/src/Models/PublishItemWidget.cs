@@ -34,6 +34,13 @@ namespace AddinInterfaces.Models
 
         [DataMember(Name = "widget_id")]
         public int WidgetIdRet { get; set; }
+
+        [DataMember(Name = "dashboard_name")]
+        public string DashboardName { get; set; }
+
+        /// <summary>The workbook's file name the widget was published from.</summary>
+        [DataMember(Name = "source_file")]
+        public string SourceFile { get; set; }
     }
 
     public class LoadFileResult

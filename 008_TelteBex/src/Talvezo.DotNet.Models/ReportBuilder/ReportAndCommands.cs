@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using DotNetUtils;
 
 namespace Talvezo.DotNet.Models.ReportBuilder
 {
@@ -24,6 +26,24 @@ namespace Talvezo.DotNet.Models.ReportBuilder
         public List<AddinInterfaces.Models.Filters.GeneralFilter> GlobalFilters { get; set; } = new List<AddinInterfaces.Models.Filters.GeneralFilter>();
         /// <summary>The functions the report or budget refers to.</summary>
         public List<Talvezo.DotNet.ServerModels.FunctionDataBase> Functions { get; set; } = new List<Talvezo.DotNet.ServerModels.FunctionDataBase>();
+
+        /// <summary>
+        /// The server sends texts HTML-encoded: the cycle name, the function and filter names and
+        /// the text values of the command cells are decoded in place.
+        /// </summary>
+        public void DoDecode()
+        {
+            CycleName = CycleName?.HtmlDecode();
+            Functions?.ForEach(f => { if (f != null) f.Name = f.Name?.HtmlDecode(); });
+            GlobalFilters?.ForEach(f => { if (f != null) f.Name = f.Name?.HtmlDecode(); });
+            foreach (var cell in (Commands ?? new List<ReportCommand>()).Where(c => c?.Cells != null).SelectMany(c => c.Cells))
+            {
+                if (cell?.Value is string text)
+                {
+                    cell.Value = text.HtmlDecode();
+                }
+            }
+        }
     }
 
     /// <summary>
