@@ -41,6 +41,8 @@ namespace AddinMenu
 
         public bool IsRunningOperation { get; private set; }
 
+        public IRefreshPerformanceTrace PerformanceTrace { get; } = new AddinInterfaces.Models.RefreshPerformanceTrace();
+
         public Microsoft.Office.Core.IRibbonUI RibbonUI
         {
             get;

@@ -27,6 +27,18 @@ namespace AddinInterfaces.Models
         /// <summary>
         /// What the ribbon shows, as text: it changes exactly when the scanning set or a progress changes.
         /// </summary>
+        /// <summary>
+        /// The entries whose scan progress is absent, negative or above 100: the ribbon cannot show them.
+        /// </summary>
+        public int MalformedCount => Values.Count(v => v?.ScanProgress == null || v.ScanProgress < 0 || v.ScanProgress > 100);
+
+        /// <summary>
+        /// Malformed entries are worth a warning (when the scan indication is on) only when some
+        /// came and their number differs from the last poll's, so a steady count warns once.
+        /// </summary>
+        public static bool ShouldWarnMalformed(bool scanIndicationOn, int malformedNow, int malformedBefore)
+            => scanIndicationOn && malformedNow > 0 && malformedNow != malformedBefore;
+
         public string DisplaySignature =>
             string.Join(";", Scanning.OrderBy(kv => kv.Key, StringComparer.Ordinal)
                 .Select(kv => kv.Key + ":" + (kv.Value.ScanProgress ?? 0)));

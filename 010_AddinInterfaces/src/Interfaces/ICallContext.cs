@@ -15,6 +15,8 @@ namespace AddinInterfaces.Interfaces
         CancellationTokenSource Cts { get; set; }
         IRunningAppContextArgs RunningApp { get; set; }
         bool UITriggered { get; set; }
+        /// <summary>Tells this call's refresh apart in the refresh trace.</summary>
+        string RefreshId { get; }
         IRibbonControl RibbonControl { get; set; }
         IUIContext UI { get; }
         CallContextParams CallParams { get; set; }

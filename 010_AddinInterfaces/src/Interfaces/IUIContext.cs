@@ -15,6 +15,7 @@ namespace AddinInterfaces.Interfaces
         SynchronizationContext SynchronizationContext { get; set; }
         IMenuManager MenuManager { get; set; }
         bool IsRunningOperation { get; }
+        IRefreshPerformanceTrace PerformanceTrace { get; }
         Icon AppIcon { get; set; }
         void CancelTasks();
         void StartMessageFilter(CancellationTokenSource cancellationSource);

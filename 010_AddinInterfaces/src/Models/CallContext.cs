@@ -22,6 +22,7 @@ namespace AddinInterfaces.Models
         /// Calls count as user-triggered unless this is turned off.
         /// </summary>
         public bool UITriggered { get; set; } = true;
+        public string RefreshId { get; } = System.Guid.NewGuid().ToString("N");
         public IRibbonControl RibbonControl { get; set; }
         public IUIContext UI { get; }
 

@@ -22,6 +22,10 @@ namespace AddinInterfaces.Models
         [DataMember(Name = "latest_release")]
         public LatestRelease LatestRelease { get; set; }
 
+        /// <summary>The scan state of the organisation's table templates, by template id.</summary>
+        [DataMember(Name = "table_templates_statuses")]
+        public TableTemplatesStatuses TableTemplatesStatuses { get; set; }
+
         /// <summary>
         /// Builds a new list on every read. Reports come before functions, and either collection
         /// may be null.
