@@ -20,13 +20,19 @@ namespace ExcelDna.Integration.CustomUI
         void Delete();
     }
 
+    /// <summary>The pane's content as the host hands it out.</summary>
+    public interface ICustomTaskPane
+    {
+        object ContentControl { get; }
+    }
+
     public static class CustomTaskPaneFactory
     {
         public static CustomTaskPane CreateCustomTaskPane(object userControl, string title) => new TaskPane(userControl, title);
     }
 
     /// <summary>A pane of the host: the same object answers as Office's own task pane type, as the host's pane does.</summary>
-    public class TaskPane : CustomTaskPane, Microsoft.Office.Core.CustomTaskPane
+    public class TaskPane : CustomTaskPane, ICustomTaskPane, Microsoft.Office.Core.CustomTaskPane
     {
         private bool _visible;
         private MsoCTPDockPosition _dock = MsoCTPDockPosition.msoCTPDockPositionRight;

@@ -48,6 +48,71 @@ namespace AddinInterfaces.Models.Widgets
             Ctrl = ctrl;
         }
 
+        /// <summary>
+        /// A refresh starts with one more try for every failed query that may pass on a retry.
+        /// </summary>
+        public void StartFetchRetryBudget()
+        {
+            foreach (var widget in Values)
+            {
+                foreach (var failure in widget.FailedQueries.Values)
+                {
+                    if (failure != null)
+                        failure.AskAgainThisRefresh = failure.Retryable;
+                }
+            }
+        }
+
+        /// <summary>
+        /// After a forced recalculation whose per-function timings were left open, they are closed
+        /// for the functions of this collection.
+        /// </summary>
+        public void OnForceRecalcEnded(Performance.WidgetsPerformanceInfo performanceInfo)
+        {
+            if (!(performanceInfo is Performance.FunctionPerformanceCalculateInfo info) || info.StopPerformanceAfterForceFunctionCall || info.Entities == null)
+                return;
+            foreach (var widget in Values)
+            {
+                info.Entities.GetById(widget.SchemaId)?.Stop();
+            }
+        }
+
+        public ulong MissingDataFingerprint()
+        {
+            ulong outstandingKeys = 0, erroredWidgets = 0;
+            return MissingDataFingerprint(ref outstandingKeys, ref erroredWidgets);
+        }
+
+        /// <summary>
+        /// A hash (FNV-1a) of the values still asked for (widget, client key, value key, in order),
+        /// with their number and the number of widgets in error: two equal fingerprints in a row
+        /// mean the data asked for did not change.
+        /// </summary>
+        public ulong MissingDataFingerprint(ref ulong outstandingKeys, ref ulong erroredWidgets)
+        {
+            const ulong offset = 14695981039346656037UL, prime = 1099511628211UL;
+            var hash = offset;
+            outstandingKeys = 0;
+            erroredWidgets = 0;
+            foreach (var widget in Values.OrderBy(w => w.Key, StringComparer.Ordinal))
+            {
+                if (widget.HasFetchError || widget.HasLastError)
+                    erroredWidgets++;
+                foreach (var missing in widget.ClientKeyToMissingValues.OrderBy(m => m.Key, StringComparer.Ordinal))
+                {
+                    foreach (var valueKey in missing.Value.OrderBy(v => v, StringComparer.Ordinal))
+                    {
+                        outstandingKeys++;
+                        foreach (var c in widget.Key + "\u0001" + missing.Key + "\u0001" + valueKey + "\u0002")
+                        {
+                            hash = (hash ^ c) * prime;
+                        }
+                    }
+                }
+            }
+            return hash;
+        }
+
         // The widgets split by their error state, each in one group only: a missing currency first,
         // then a metric error, then a failed fetch; the rest have none.
         public Widgets CurrencyMissingWidgets => new Widgets(Values.Where(w => w.HasCurrencyMissingError), Ctrl);
