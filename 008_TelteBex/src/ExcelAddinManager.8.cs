@@ -117,7 +117,7 @@ namespace TelteBex
                 // refresh tables
                 LogHelper.Info("Start refresh tables");
                 sw.ExTablesRefreshSummary.Start();
-                await ControlObjects.TablesData.RefreshData(context, processZeroSuppression: false).ConfigureAwait(false);
+                await ControlObjects.TablesData.RefreshData(context).ConfigureAwait(false);
                 sw.ExTablesRefreshSummary.Stop();
                 await ControlObjects.UI.SynchronizationContext;
                 if (ShouldEnd(context))

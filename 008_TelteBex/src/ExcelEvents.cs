@@ -502,10 +502,10 @@ public partial class ExcelEvents : IHostAppEvents
         // Install button + Close only.
         var install = ControlObjects.Alerts.InfoMessage(
             rm.GetString("OfficeJsOrgPopupMessage"),
-            showCloseButton: true,
-            resultButton1Txt: rm.GetString("OfficeJsOrgInstallButton"),
-            resultButton2Txt: null,
-            windowTitle: rm.GetString("OfficeJsOrgPopupTitle"));
+            useCancel: true,
+            okButtonCaption: rm.GetString("OfficeJsOrgInstallButton"),
+            cancelButtonCaption: null,
+            title: rm.GetString("OfficeJsOrgPopupTitle"));
 
         LogHelper.Info($"[OfficeJsOrg] notice shown as MessageBox, install={install}");
 

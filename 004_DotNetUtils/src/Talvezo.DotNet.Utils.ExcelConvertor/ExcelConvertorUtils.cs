@@ -80,6 +80,34 @@ namespace Talvezo.DotNet.Utils.ExcelConvertor
         }
 
         /// <summary>
+        /// The product's web extension part of an unpacked workbook: its file and its root element
+        /// (whose "id" attribute is the add-in's id); (null, null) when there is none.
+        /// </summary>
+        public static (string, System.Xml.XmlElement) GetDrOfficeJsAddinXmlElement(string extractedDir)
+        {
+            try
+            {
+                var folder = Path.Combine(extractedDir, WebExtensionsFolder);
+                if (!Directory.Exists(folder))
+                    return (null, null);
+                foreach (var file in Directory.GetFiles(folder, "webextension*.xml"))
+                {
+                    var text = File.ReadAllText(file);
+                    if (!IsDrOfficeJsExtension(text))
+                        continue;
+                    var doc = new System.Xml.XmlDocument();
+                    doc.LoadXml(text);
+                    return (file, doc.DocumentElement);
+                }
+            }
+            catch (Exception ex)
+            {
+                ex.LogExceptionError("ExcelConvertorUtils.GetDrOfficeJsAddinXmlElement " + extractedDir);
+            }
+            return (null, null);
+        }
+
+        /// <summary>
         /// Removes the product's web extension parts from an unpacked workbook, with the task panes,
         /// relationships and content types that point at them. True when nothing of it is left.
         /// </summary>
