@@ -13,6 +13,7 @@ namespace Tests.AddinInterfaces
             public Task<bool> Validate(ICallContext context, ControlObjects controlObjects) => Task.FromResult(true);
             public Task<bool> TryResolve(ICallContext context, ControlObjects controlObjects, DataError err = null, ConfirmOperation confirmOperation = null) => Task.FromResult(false);
             public ErrorTestResult Result { get; set; }
+            public void ClearResult() => Result = new ErrorTestResult();
             public bool UseCacheForValidate { get; set; }
             public bool NeedPostRefresh => false;
             public bool RunOnFileOpen => false;

@@ -46,6 +46,13 @@ namespace AddinInterfaces.Models
         [DataMember(Name = "template_id")]
         public int? TemplateId { get; set; }
 
+        /// <summary>The dashboard a published widget stands on (the dashboards' widgets list).</summary>
+        [DataMember(Name = "dashboard_id")]
+        public int? DashboardId { get; set; }
+
+        [DataMember(Name = "dashboard_name")]
+        public string DashboardName { get; set; }
+
         [DataMember(Name = "filters")]
         public FilterList Filters;
 

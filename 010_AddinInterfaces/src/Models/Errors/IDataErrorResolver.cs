@@ -20,6 +20,9 @@ namespace AddinInterfaces.Models.Errors
 
         ErrorTestResult Result { get; set; }
 
+        /// <summary>Starts a new Result before a check whose outcome is read afterwards.</summary>
+        void ClearResult();
+
         /// <summary>
         /// When set, Validate reports from what the last full scan found instead of scanning again.
         /// </summary>

@@ -15,6 +15,10 @@ namespace AddinInterfaces.Models.Filters
     {
         public static string FILTER_ALL = "All";
 
+        /// <summary>The filter takes its value from the workbook's date picker.</summary>
+        [DataMember(Name = "is_connected_to_datepicker")]
+        public bool? IsConnectedToDatepicker { get; set; }
+
         public static string FILTER_NAME_RANGE_TEMPLATE = "dr_filter_";
         public static string FILTER_NAME_NAME_RANGE_TEMPLATE = "dr_name_filter_";
 
