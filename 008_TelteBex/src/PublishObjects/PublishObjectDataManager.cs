@@ -958,7 +958,7 @@ namespace TelteBex.PublishObjects
             {
                 var timeStamp = _dateService.GetUtcNow().UnixTimestampLong();
                 var publishItemName = $"{PublishNames.PublishPrefix}_{timeStamp}";
-                var name = selectedObject.CurrentName();
+                var name = selectedObject.Name;
                 var isReCreate = name.ContainsNoCase(PublishNames.PublishPrefix);
                 if (!isReCreate)
                 {
