@@ -127,6 +127,24 @@ namespace AddinInterfaces.Models
         }
 
         /// <summary>
+        /// One server object per global filter of the workbook, the list-only and all-selected ones
+        /// too (a report is told every global filter there is), each with its own exclusion flag.
+        /// </summary>
+        public static object ToServerGlobalFilterObjectIncludeAllFilters(this Filters.FilterValuesList filtersList)
+        {
+            return filtersList.Where(a => a?.Filter != null).Select(g => new
+            {
+                fields = g.Filter.Fields != null
+                    ? g.Filter.Fields.Select(f => new ServerField { template_id = f.TemplateId, id = f.Id }).ToList()
+                    : new List<ServerField> { new ServerField { template_id = g.Filter.TableId, id = g.Filter.Id } },
+                values = g.ValuesForQuery,
+                is_excluded = g.IsExcluded,
+                name = g.Filter.Name,
+                type = g.Filter.Type
+            }).ToList();
+        }
+
+        /// <summary>
         /// Builds one server object per active global filter, listing every field it spans.
         /// </summary>
         public static object ToServerGlobalFilterObject(this Filters.FilterValuesList filtersList, bool isExcluded = false)

@@ -7,6 +7,13 @@ namespace SyncInterfaces.Models
     [DataContract]
     public class Bucket
     {
+        [DataMember(Name = "name")]
+        public string name { get; set; }
+
+        /// <summary>The kind of bucket (a collection process is one).</summary>
+        [DataMember(Name = "type")]
+        public string type { get; set; }
+
         [DataMember(Name = "siblings")]
         public List<BucketSibling> siblings { get; set; }
     }
