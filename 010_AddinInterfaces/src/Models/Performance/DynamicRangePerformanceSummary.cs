@@ -10,6 +10,16 @@ namespace AddinInterfaces.Models.Performance
         /// Single schemas call kept beside the per-range items, not in Items.
         /// </summary>
         public DynamicRangeGetSchemasApiPerformanceSummary GetSchemasApi { get; set; }
+
+        /// <summary>The data calls of the dynamic ranges' refresh, taken together.</summary>
+        public DynamicRangesDataApiSummary DynamicApiSummary { get; set; }
+    }
+
+    /// <summary>How long the dynamic ranges' data calls of one refresh took, and how many there were.</summary>
+    public class DynamicRangesDataApiSummary
+    {
+        public double TotalApiTime { get; set; }
+        public int NumberOfCalls { get; set; }
     }
 
     public class DynamicRangePerformanceSummary : PerformanceSummaryWithApiBase
