@@ -17,6 +17,8 @@ namespace AddinInterfaces.Interfaces
     public interface IDRApi
     {
         ISyncConfigurationProvider ConfigurationProvider { get; }
+        Task<(string Body, MultiParamResultHttp Result)> AddinHeartbeat(List<int> versionIds, CancellationToken cts);
+        Task<(WidgetSchema widgetSchema, MultiParamResultHttp result)> CloneTableWidget(ICallContext context, int widgetId, string widgetKey, string suffix);
 
         /// <summary>The analytics session a desktop-app flow is tied to; null while analytics is off.</summary>
         string AnalyticsSessionId { get; }

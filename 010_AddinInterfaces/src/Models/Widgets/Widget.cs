@@ -212,7 +212,7 @@ namespace AddinInterfaces.Models.Widgets
             return text;
         }
 
-        public void ForceFunctionRecals(IRunningAppContextArgs args, INameRangesManager nameRangesManager, bool retry) => ForceFunctionRecals(args, retry);
+        public void ForceFunctionRecals(IRunningAppContextArgs args, INameRangesManager nameRangesManager, bool retry = false) => ForceFunctionRecals(args, retry);
 
         public void ForceFunctionRecals(IRunningAppContextArgs args, bool retry)
         {
@@ -271,6 +271,8 @@ namespace AddinInterfaces.Models.Widgets
             IndexedColsValues = new Dictionary<int, ValueNode>(128);
             FlatDataNew.Clear();
         }
+
+        public bool BuildFlatData(ICallContext context, WidgetProcessedData data) => BuildFlatData(data);
 
         public bool BuildFlatData(WidgetProcessedData data, bool append = false)
         {
