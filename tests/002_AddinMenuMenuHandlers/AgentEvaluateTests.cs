@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using AddinInterfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
+using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
 using ExcelExtensions.FeatureFlags;
@@ -13,7 +14,7 @@ using Xunit;
 namespace Tests.AddinMenu
 {
     // The agent's evaluate commands: a loaded function's line and a metric call, fetched through the
-    // widget data provider (mocked) when the widget's cache lacks them.
+    // widget data provider (mocked) when the widget's cache lacks them; the dynamic ranges the document stores.
     public partial class MenuHandlerTests
     {
         private static Mock<IWidgetDataProvider> LoadedWidgets(BackendRun run, Widget widget)
@@ -83,6 +84,29 @@ namespace Tests.AddinMenu
                 {
                     MetricFeatureFlags.Initialize(null);
                 }
+            }
+        }
+
+        [Fact]
+        public void ListDynamicRangesFlagsTheRangesWithAForecastModule()
+        {
+            using (var run = new BackendRun())
+            {
+                var context = run.Call();
+                var storage = new Mock<IDataStorage>();
+                storage.Setup(d => d.GetDynamicRanges(context.RunningApp.Document)).Returns(new DynamicRangesStorage
+                {
+                    new DynamicRangeStorage { Id = 1, Name = "Plan", ForecastModule = new Talvezo.DotNet.Models.ForecastModule.ForecastModuleMetadata() },
+                    null,
+                    new DynamicRangeStorage { Id = 2, Name = "Actuals" }
+                });
+                run.Ctrl.DataStorage = storage.Object;
+
+                var result = Run(run, context, "agent.list_dynamic_ranges");
+
+                Assert.Equal(2, (int)result["count"]);
+                Assert.True((bool)result["items"][0]["hasGsheets"]);
+                Assert.False((bool)result["items"][1]["hasGsheets"]);
             }
         }
     }
