@@ -443,7 +443,7 @@ namespace AddinMenu.MenuHandlers
         }
 
         protected Widget GetWidgetFromDialog(ICallContext context, Widgets currentWidgets,
-            bool showFormulas, WidgetSelector.WidgetSelectorMode mode)
+            bool showFormulas, WidgetSelector.WidgetSelectorMode mode = WidgetSelector.WidgetSelectorMode.all)
         {
             using (WidgetSelector dlg = new WidgetSelector {
                 ControlObjects = Ctrl,

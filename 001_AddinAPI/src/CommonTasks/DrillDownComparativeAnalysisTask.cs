@@ -88,7 +88,7 @@ namespace AddinAPI.CommonTasks
             data.CellValues = new Dictionary<string, object>();
             foreach (var r in CellSelections.Select(r => r.Cell))
             {
-                string key = r.TryGetFullAddress(includeSheetName: true);
+                string key = r.TryGetFullAddress();
                 object value = r.Value2;
                 // Indexer assignment means a duplicate address keeps the last value instead of
                 // throwing.

@@ -27,6 +27,13 @@ namespace AddinAPI.CommonTasks
         private readonly IGraphicHighlight _graphicHighlight;
         private readonly ICustomFunctions _customFunctions;
         private readonly NeedWidget _needWidgetCB;
+        private readonly IAddinTasks _tasks;
+        private readonly INameRangesManager _NameRangesManager;
+
+        /// <summary>
+        /// The selection's cells that call widgets, set by Run; the subclasses' checks read it.
+        /// </summary>
+        protected CellSelections CellSelections { get; private set; }
 
         public string ErrorMessage;
 
@@ -60,11 +67,9 @@ namespace AddinAPI.CommonTasks
         public async Task<bool> Run(ICallContext context)
         {
 
-            // maxCells: 1 and resolveAsSingleRange: true limit the selection to a single resolved
-            // cell range, even when it spans sheets.
-            CellSelections = _tasks.GetRelevantCellsAcrossSheets(context, context.RunningApp.App.AsExcelApp(), SelectedCells,
-              maxCells: 1, resolveAsSingleRange: true, resolveContinuousColumnNames: false);
-            Widgets = new Widgets(CellSelections.UniqueWidgets);
+            // The cells that call widgets, across sheets, from the selected cells.
+            CellSelections = _tasks.GetRelevantCellsAcrossSheets(context, context.RunningApp.App.AsExcelApp(), SelectedCells);
+            Widgets = new Widgets(CellSelections.UniqueWidgets());
             if (Widgets.IsNullOrEmpty())
             {
                 ErrorMessage = "No functions found for this operation.";
@@ -143,11 +148,11 @@ namespace AddinAPI.CommonTasks
                 TemplateId = widget.TemplateIdOrZero,
                 WidgetFilters = widget.CustomWidgetFilters.ToServerFilterObject(
                     option.DrillDownDimensions,
-                    allowMultipleValuesForSelectedDims: true),
+                    true),
                 GlobalFilters = _wp.GetMergedGlobalFilters(context.RunningApp.File, widget.TemplateIdOrZero)
                     .ToServerGlobalFilterObject(),
                 DimensionFilters =
-                            option.DrillDownDimensions.Select(item => new SrvModelMultiValues(item.Field, item.SourceValue, item.Name)).ToList()
+                            option.DrillDownDimensions.Select(item => new ModelExtensions.SrvModelMultiValues(item.Field, item.SourceValue, item.Name)).ToList()
             };
 
             // The aggregation type comes only from the first test query, and only when that query
@@ -177,7 +182,7 @@ namespace AddinAPI.CommonTasks
         /// </summary>
         protected virtual void DoCellsFormatting(ICallContext context, IList<Range> cellsForWidget)
         {
-            HashSet<string> cells = CellSelections.AddressesForFirstWidget;
+            HashSet<string> cells = CellSelections.AddressesForFirstWidget();
 
             _graphicHighlight.AddCellsForGraphicalHighlight(context.RunningApp.File, context.RunningApp.Sh.AsWorksheet().Name,
                 cells);

@@ -1,6 +1,5 @@
 using AddinAPI;
 using AddinAPI.CommonTasks;
-using AddinAPI.Interfaces;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.Properties;
@@ -9,7 +8,6 @@ using ExcelExtensions;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
-using UIUtils;
 
 namespace AddinMenu.MenuHandlers.Analysis
 {

@@ -7,7 +7,6 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Functions;
-using AddinInterfaces.Models.Templates;
 using AddinInterfaces.Models.Widgets;
 using DotNetUtils;
 using Talvezo.DotNet.Utils.IO;
@@ -140,22 +139,5 @@ namespace AddinMenu.MenuHandlers.DrillDown
             }
         }
 
-        public async Task AddAnalysisSheetToWorkbook(ICallContext context, DrillDownContext drillDownContext, Workbook wb, string sheetBaseName, DrillDownModel mergedModel, int originalTemplateId, DrillDownDimensions allDimensions)
-        {
-            var drillDownReportData = await SheetCreator.CreateDrillDownReport(
-                    mergedModel, originalTemplateId, allDimensions.Select(di => new KeyValuePair<string, string>(di.FilterId, di.FilterName)))
-                .ConfigureAwait(false);
-
-            // Worksheet access through Excel interop must run on the UI thread, so execution
-            // returns there before reading the sheet names and again before registering the temp
-            // path.
-            await Ctrl.UI.SynchronizationContext;
-            var sheetName = GetUniqueSheetName(wb.Worksheets, sheetBaseName);
-            var filePath = await Ctrl.UI.UtilitiesWindows.AddWorksheetWithData(context.Cts, wb, drillDownReportData, sheetName).ConfigureAwait(false);
-            await Ctrl.UI.SynchronizationContext;
-            // The temporary workbook path is registered with the add-in's workbook events once the
-            // sheet has been added.
-            WorkbookEvents.RegisteringAddinTempWorkbookPath(context.Cts, filePath);
-        }
     }
 }

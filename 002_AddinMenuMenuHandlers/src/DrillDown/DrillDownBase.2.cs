@@ -2,6 +2,7 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.Models.Filters;
+using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Performance;
 using System;
 using System.Collections.Generic;
@@ -21,7 +22,6 @@ using ExcelExtensions;
 
 using Talvezo.DotNet.Models;
 using Timer = System.Threading.Timer;
-using Talvezo.DotNet.Models.ORM;
 using AddinManagers;
 
 using MessageBox = System.Windows.Forms.MessageBox;
@@ -92,7 +92,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
         /// </summary>
         private bool BuildCellsList(ICallContext context, CellSelections cellSelections, Widgets outWidgets)
         {
-            IList<Widget> widgets = cellSelections.UniqueWidgets;
+            IList<Widget> widgets = cellSelections.UniqueWidgets();
             if (widgets.IsNullOrEmpty())
             {
                 List<WidgetWrap> widgetWraps = GetWidgetsUnderSelection(context);
@@ -175,7 +175,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                 drillDownContext.DrillDownDataSheet = wb.AddUniqueSheet(
                     tabName,
                     (_Worksheet)wb.ActiveSheet,
-                    rightAligned: true);
+                    true);
                 WriteDrillHeader(drillDownContext, originalTemplateId, allDimensions);
                 string emptyMsg = Ctrl.RM.GetString("DrillDownNoRecordsWarn");
                 string errorSuffix = $"{Ctrl.RM.GetString("ErrorBuildingDrillDownError")} {Ctrl.RM.GetString("CheckTalveZoRibbonWarn")}";
@@ -248,17 +248,9 @@ namespace AddinMenu.MenuHandlers.DrillDown
 
         public async Task<(DownloadedFileData, MultiParamResultHttp)> HandleDrillDownCsvDownload(ICallContext context, DrillDownReportData reportData, string fileName = null)
         {
-            (var data, var httpResult) = await Ctrl.API.DrillDownDownloadCsv(context, reportData);
-
-            if (data != null)
-            {
-                // A server-side file is fetched only when the response gives a URL and no local
-                // path. Otherwise the data is returned as it is.
-                if (data.Path.IsNullOrEmpty() && !data.Url.IsNullOrEmpty())
-                {
-                    return (await Ctrl.API.DownloadDrillDownFile(context, data.Url, true, true, ShowDrillDownCsvMessageBox, fileName), httpResult);
-                }
-            }
+            // The report's CSV is downloaded by its id (GetDownloadedDrillDownCsv), which also
+            // tells the user the outcome.
+            (var data, var httpResult) = await GetDownloadedDrillDownCsv(context, reportData, fileName);
 
             return (data, httpResult);
         }

@@ -5,11 +5,9 @@ using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Performance;
 using AddinInterfaces.Models.Widgets;
-using AddinManagers.Enums.Performance;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
 using Talvezo.DotNet.Utils.Json;
-using WELRAREX.Telemetry.Entities;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using System;
@@ -36,7 +34,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
             {
                 var workbook = context.RunningApp.Document.AsWorkbook();
 
-                PerformanceSummaryForAnalytics analytics = Analytics(context);
+                AnalyticsData analytics = Analytics(context);
 
                 Ctrl.API.SendTrackAnalytics(Analytics(context), context.Cts.Token);
 

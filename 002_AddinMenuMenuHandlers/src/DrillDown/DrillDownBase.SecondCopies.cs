@@ -392,6 +392,27 @@ namespace AddinMenu.MenuHandlers.DrillDown
 
             return resolved;
         }
+
+        // From DrillDown.cs: an older form of RenderData (same parameters: the analysis sheet of a merged
+        // model added to the workbook, here through a temporary workbook); nothing calls it, and the
+        // SheetCreator / UtilitiesWindows / WorkbookEvents it uses stand nowhere.
+        public async Task AddAnalysisSheetToWorkbook(ICallContext context, DrillDownContext drillDownContext, Workbook wb, string sheetBaseName, DrillDownModel mergedModel, int originalTemplateId, DrillDownDimensions allDimensions)
+        {
+            var drillDownReportData = await SheetCreator.CreateDrillDownReport(
+                    mergedModel, originalTemplateId, allDimensions.Select(di => new KeyValuePair<string, string>(di.FilterId, di.FilterName)))
+                .ConfigureAwait(false);
+
+            // Worksheet access through Excel interop must run on the UI thread, so execution
+            // returns there before reading the sheet names and again before registering the temp
+            // path.
+            await Ctrl.UI.SynchronizationContext;
+            var sheetName = GetUniqueSheetName(wb.Worksheets, sheetBaseName);
+            var filePath = await Ctrl.UI.UtilitiesWindows.AddWorksheetWithData(context.Cts, wb, drillDownReportData, sheetName).ConfigureAwait(false);
+            await Ctrl.UI.SynchronizationContext;
+            // The temporary workbook path is registered with the add-in's workbook events once the
+            // sheet has been added.
+            WorkbookEvents.RegisteringAddinTempWorkbookPath(context.Cts, filePath);
+        }
     }
 
     // From DrillDown.cs: older struct form of DrillDownContext (DrillDownContext.cs holds the class that is built).

@@ -2,26 +2,21 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Linq;
-using AddinCtrl.Model.DrillDown;
 using Microsoft.Office.Interop.Excel;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.MenuHandlers;
-using AddinMenu.Utilities;
-using AddinInterfaces.Models.FilterDialog;
-using AddinInterfaces.Utilities;
 using System;
 using DotNetUtils;
 using ExcelExtensions;
 using System.Threading.Tasks;
-using AddinCtrl;
 using System.Windows.Forms;
 using AddinAPI.CommonTasks;
-using WELRAREX.Helper;
 using Talvezo.DotNet.WinUtils;
 using AddinInterfaces.Models.Errors;
-using Talvezo.DotNet.Models.API.Templates;
+using Talvezo.DotNet.ServerModels;
+using AddinInterfaces.Models.Functions;
 namespace AddinMenu.MenuHandlers.DrillDown
 {
     public abstract partial class DrillDownBase : MenuHandlerBase
@@ -243,6 +238,69 @@ namespace AddinMenu.MenuHandlers.DrillDown
                 Subject = metric.SchemaName,
                 Resolver = Ctrl.DataErrorsTester.GetByName("MetricNotDrillable")
             });
+        }
+
+        // A metric cell of the selection that gives nothing to drill: its build failed or gave no
+        // query. The reason is the build's own text, else the cell's error (its card already
+        // stands in the errors pane), else the catalog's internal error. Null when it can be drilled.
+        protected MetricDrillCellFailure FailureOfMetricCell(AddinInterfaces.Interfaces.ICallContext context, Widget widget,
+            string cellName, bool built, IReadOnlyCollection<string> queryKeys, string customError, bool cellShowsError)
+        {
+            if (built && queryKeys != null && queryKeys.Count > 0)
+            {
+                return null;
+            }
+
+            LogHelper.Info($"DrillDown: metric cell {cellName} of {widget.SafeSchemaName()} not drillable (built={built}, shows error={cellShowsError})");
+            if (!customError.IsNullOrWhiteSpace())
+            {
+                return new MetricDrillCellFailure(null, customError, cellShowsError);
+            }
+
+            return cellShowsError
+                ? new MetricDrillCellFailure(null, Ctrl.RM.GetString("RefreshDrillDownMessage"), true)
+                : new MetricDrillCellFailure("INTERNAL_ERROR", MetricErrorCatalog.Get("INTERNAL_ERROR").Description);
+        }
+
+        // The failed cell's drill entry in the errors pane, unless the cell's own entry shows it.
+        protected void AddMetricCellFailureEntry(AddinInterfaces.Interfaces.ICallContext context, Widget widget,
+            string sheet, string address, MetricDrillCellFailure failure)
+        {
+            if (failure == null || failure.ShownByCellEntry)
+            {
+                return;
+            }
+
+            Ctrl.DataErrorsAPI.Add(new DataError(DataErrorType.DrillDown, context.FilePath, widget.SafeIdName(), sheet, address, failure.Reason)
+            {
+                Subject = widget.SchemaName
+            });
+        }
+
+        // Removes the drill entries an earlier drill-down left on these cells.
+        protected void ClearCellDrillEntries(AddinInterfaces.Interfaces.ICallContext context, IEnumerable<(string Sheet, string Address)> cells)
+        {
+            var wanted = new HashSet<string>(cells.Select(c => c.Sheet + "!" + c.Address), StringComparer.OrdinalIgnoreCase);
+            var tickets = Ctrl.DataErrorsAPI.Get(context.FilePath)?.GetErrorsList()
+                .Where(e => e.DataErrorType == DataErrorType.DrillDown && wanted.Contains(e.Sheet + "!" + e.Address))
+                .Select(e => e.TicketId)
+                .ToList();
+            if (tickets?.Count > 0)
+            {
+                Ctrl.DataErrorsAPI.ClearForIds(context.FilePath, tickets);
+            }
+        }
+
+        // No widget stands under the selection: a cell calling a metric function means its metric
+        // is not loaded, and the user is told to refresh it; any other cell has nothing to drill.
+        protected void ReportMetricCellNotDrillable(AddinInterfaces.Interfaces.ICallContext context, string formula)
+        {
+            var callsMetric = formula.FunctionLookupMatches(@"[A-Za-z_][A-Za-z0-9_.]*\s*\(")
+                .Any(m => AddinInterfaces.Models.Functions.MetricFunctions.IsMetricFunction(m.Value));
+            if (callsMetric)
+            {
+                NotifyOrThrow(context, UnloadedMetricCallsMessage);
+            }
         }
 
         // A drill-down shows one metric. "Distinct schema ids" - not widget

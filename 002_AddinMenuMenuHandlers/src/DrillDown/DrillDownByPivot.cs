@@ -4,11 +4,7 @@ using AddinInterfaces.Models.Functions;
 using AddinInterfaces;
 using AddinInterfaces.AgentChannels;
 using AddinManagers;
-using AddinMenu.Helpers;
-using AddinMenu.Main;
 using AddinMenu.Properties;
-using AddinMenu.Tasks;
-using AddinUI.UIBase;
 using Talvezo.DotNet.Infra;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
@@ -20,13 +16,9 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using AddinAPI;
-using AddinInterfaces.Jobs;
-using AddinMenu.BaseHandler;
 using AddinMenu.MenuHandlers.DrillDown;
 using AddinUI;
-using AddinUI.IUIObjects;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.KeyValueObjects;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using Version = System.Version;
 
@@ -200,6 +192,30 @@ namespace AddinMenu.MenuHandlers.DrillDown
 			dlg.MetricEntries = entries;
 			dlg.MetricSelectedIndex = defaultIndex;
 			return dlg.ShowDialog(AddinManager.CurrentContext().ActiveWin32Window()) == DialogResult.OK;
+		}
+
+		// A metric favorite's saved level picks its entry (metrics table or source table).
+		private void ApplyMetricTarget(DrillDownContext drillDownContext, string target)
+		{
+			var level = MetricDrillLevel.Normalize(target);
+			var entry = BuildMetricPickerEntries(drillDownContext).Entries.FirstOrDefault(e => e.IsMetric && e.MetricLevel == level);
+			if (entry != null)
+			{
+				drillDownContext.ApplyMetricEntry(entry);
+				return;
+			}
+			drillDownContext.MetricLevel = level;
+			drillDownContext.IsTemplateDrillDown = level == MetricDrillLevel.Raw;
+		}
+
+		// The agent's 'level': 'data' is the metric's source table (raw), 'summary' the metrics
+		// table; other values are taken as level names.
+		private static string ResolveAgentMetricLevel(ICallContext context)
+		{
+			var level = AgentParams.Optional(context, "level");
+			if (string.Equals(level, "data", StringComparison.OrdinalIgnoreCase)) return MetricDrillLevel.Raw;
+			if (string.Equals(level, "summary", StringComparison.OrdinalIgnoreCase)) return MetricDrillLevel.Metric;
+			return MetricDrillLevel.Normalize(level);
 		}
 
 		/// <summary>
@@ -450,7 +466,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
 	        // The pivot starts at A5, which leaves rows 1–4 free for the header row copied at line
 	        // 422.
 	        var pivotTable = pivotCache.CreatePivotTable(
-		        drillDownPivotSheet["A5"],
+		        drillDownPivotSheet.Range["A5"],
 		        wb.GetUniquePivotTableName(Ctrl.DrillDownAPI.TablePrefix));
 	        
 	        LogHelper.Info($"DrawPivotFromUserSelection");
@@ -460,7 +476,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
 	        pivotTable.AddDataField(pivotTable.PivotFields(drillDownContext.ValueName), 
 		        System.Type.Missing, drillDownContext.ValueAggregator.ToConsolidationFunction());
 	        
-	        drillDownContext.DrillDownDataSheet["A1"].EntireRow.Copy(drillDownPivotSheet.Cells[1, 1]);
+	        drillDownContext.DrillDownDataSheet.Range["A1"].EntireRow.Copy(drillDownPivotSheet.Cells[1, 1]);
         }
 
         private void DrawPivotFromFavorites(Workbook wb, DrillDownContext drillDownContext)
@@ -496,7 +512,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                 drillDownPivotSheet.SafeSelect();
 
                 LogHelper.Info($"Setting the header of the new sheet");
-                drillDownContext.DrillDownDataSheet["A1"].EntireRow.Copy(drillDownPivotSheet.Cells[1, 1]);
+                drillDownContext.DrillDownDataSheet.Range["A1"].EntireRow.Copy(drillDownPivotSheet.Cells[1, 1]);
             }
             catch (Exception ex)
             {

@@ -1,20 +1,13 @@
-using AddinInterfaces.Constants;
-using AddinInterfaces.Helpers;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
-using AddinManagers.Models;
 using AddinUI;
-using Talvezo.Common.Exceptions;
 using DotNetUtils;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using ExcelExtensions;
-using ExcelExtensions.CacheManagers;
-using AddinInterfaces.Interfaces.Events;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
-using TalveZo.AddinSDK.Enums;
 using AddinAPI;
 
 namespace AddinMenu.MenuHandlers.DrillDown
@@ -67,11 +60,11 @@ namespace AddinMenu.MenuHandlers.DrillDown
                     object cellValue = sheet.Cells[1, 2].Value;
                     favDrillDown.TemplateId = cellValue.ToIntOrZero();
                     cellValue = sheet.Cells[1, 3].Value;
-                    favDrillDown.TemplateName = cellValue.ToStringOrDefault();
+                    favDrillDown.TemplateName = cellValue.ToStringOrNull();
                     cellValue = sheet.Cells[1, 4].Value;
                     favDrillDown.IsTemplateDrillDown = cellValue.ToBoolOrDefault();
                     cellValue = sheet.Cells[1, 5].Value;
-                    DrillDownFavoriteHeader.Apply(favDrillDown, cellValue.ToStringOrDefault());
+                    DrillDownFavoriteHeader.Apply(favDrillDown, cellValue.ToStringOrNull());
 
 
                     favDrillDown.TemplatePivotTableName = pivotTable.Name;

@@ -233,8 +233,8 @@ namespace AddinMenu.MenuHandlers.DrillDown
         {
             var fields = new AddinInterfaces.Models.TemplateFields
             {
-                new AddinInterfaces.Models.TemplateField { Id = -1, Name = MetricDateField, Type = Talvezo.DotNet.Models.Types.DATE_TYPE },
-                new AddinInterfaces.Models.TemplateField { Id = -2, Name = MetricScenarioField, Type = Talvezo.DotNet.Models.Types.TEXT_TYPE }
+                new AddinInterfaces.Models.TemplateField { Id = -1, Name = MetricDateField, Type = AddinInterfaces.Models.Types.DATE_TYPE },
+                new AddinInterfaces.Models.TemplateField { Id = -2, Name = MetricScenarioField, Type = AddinInterfaces.Models.Types.TEXT_TYPE }
             };
             // Virtual field ids are negative (-1, -2, then -3, -4, ...) so they cannot clash with
             // real positive field ids.
@@ -243,7 +243,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
             {
                 // A dimension named like Date or Scenario, or repeated in any casing, is skipped.
                 if (string.IsNullOrWhiteSpace(dimension) || fields.Any(f => _nameComparer.Equals(f.Name, dimension))) continue;
-                fields.Add(new AddinInterfaces.Models.TemplateField { Id = id--, Name = dimension, Type = Talvezo.DotNet.Models.Types.TEXT_TYPE });
+                fields.Add(new AddinInterfaces.Models.TemplateField { Id = id--, Name = dimension, Type = AddinInterfaces.Models.Types.TEXT_TYPE });
             }
             return new AddinInterfaces.Models.TemplateTable
             {

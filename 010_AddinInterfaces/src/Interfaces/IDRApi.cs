@@ -19,6 +19,11 @@ namespace AddinInterfaces.Interfaces
         ISyncConfigurationProvider ConfigurationProvider { get; }
 
         /// <summary>
+        /// A drill-down report's CSV is downloaded to targetFile.
+        /// </summary>
+        Task<(DownloadedFileData Path, MultiParamResultHttp Result)> GetDrillDownCsv(string targetFile, int fileId, CancellationToken cts);
+
+        /// <summary>
         /// The version is downloaded to targetFile; cts lets the caller cancel it.
         /// </summary>
         Task<(DownloadedFileData File, MultiParamResultHttp Result)> GetVersion(int versionId, string targetFile, CancellationToken cts, bool valuesOnly = false);

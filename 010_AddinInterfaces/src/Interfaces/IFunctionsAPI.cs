@@ -18,6 +18,7 @@ namespace AddinInterfaces.Interfaces
         void EmitDeletedFunctionError(ICallContext context, string idName, string errorCode, string schemaName, string cellAddress, MultiParamResultHttp httpResult = null);
         Task<(DrillDownModel item1, MultiParamResultHttp item2)> GetFunctionDrillDownData(ICallContext context, Widget schema, Val valuesColumn, List<FilterValues> filter, FilterValuesList globalFilters, List<DrillDownDimensions> drilldownFilters, AnalyticsData analytics);
         Task<(DrillDownModel item1, MultiParamResultHttp item2)> GetFunctionDrillDownDataWithPagination(ICallContext context, Widget schema, Val valuesColumn, List<FilterValues> filter, FilterValuesList globalFilters, List<DrillDownDimensions> drilldownFilters, AnalyticsData analytics);
+        Task<(DrillDownReportData item1, MultiParamResultHttp item2)> GetFunctionDrillDownReportData(ICallContext context, Widget schema, List<FilterValues> filter, FilterValuesList globalFilters, List<DrillDownDimensions> drilldownFilters, AnalyticsData analytics);
         Task<(WidgetSchemas item1, MultiParamResultHttp item2)> GetFunctions(ICallContext context);
         Task<(WidgetSchemas item1, MultiParamResultHttp item2)> GetMetrics(ICallContext context);
         Task<(WidgetSchemas item1, MultiParamResultHttp item2)> GetMetrics(ICallContext context, List<int> ids);
@@ -25,5 +26,6 @@ namespace AddinInterfaces.Interfaces
         void DeleteFunctionsCache();
         void DeleteAllCache();
         Task<(List<DrillDownModel> item1, MultiParamResultHttp item2)> GetMetricDrillDownData(ICallContext context, Widget metric, string level, FunctionDataQuery query, FilterValuesList globalFilters, AnalyticsData analytics, IReadOnlyCollection<WidgetSchema> operandSchemas = null);
+        Task<(DrillDownReportData item1, MultiParamResultHttp item2)> GetMetricDrillDownReportData(ICallContext context, Widget metric, string level, FunctionDataQuery query, FilterValuesList globalFilters, AnalyticsData analytics);
     }
 }

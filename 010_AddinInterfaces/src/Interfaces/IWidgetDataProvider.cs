@@ -53,6 +53,8 @@ namespace AddinInterfaces.Interfaces
         bool IsVersionedAndLocationBased(string fileName);
         void RemoveExcelData(string filePath);
         void DoLogout(bool deleteSessionFile);
+        /// <summary>The title of the desktop app's analysis window.</summary>
+        string ElectronRuntimeWindowText { get; }
         AddinInterfaces.Models.Filters.FilterValuesList GetMergedGlobalFilters(string file, int sourceTemplateId, Widgets moreWidgets = null);
         Task<bool> RefreshSchemas(ICallContext context, AnalyticsData analytics = null);
         Task<bool> RefreshTablesAndFunctions(ICallContext context, AnalyticsData analytics = null);

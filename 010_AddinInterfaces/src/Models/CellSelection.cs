@@ -54,6 +54,9 @@ namespace AddinInterfaces.Models
         {
             return this.DistinctBy(b => b.Widget.Key).Select(m => m.Widget).ToList();
         }
+        /// <summary>The number of different aggregations (sum, average ...) the selected cells use.</summary>
+        public int AggregationsCount => this.Select(c => c.AggFunction).Where(a => !string.IsNullOrWhiteSpace(a)).Distinct().Count();
+
         public string FirstAgg()
         {
             if (Count == 0) return null;

@@ -25,6 +25,17 @@ namespace AddinInterfaces.Models
         public string TemplateName { get; set; }
 
         public bool IsTemplateDrillDown { get; set; }
+
+        /// <summary>"metric" for a favorite saved from a metric pivot, null for a table one.</summary>
+        public string Kind { get; set; }
+
+        /// <summary>A metric favorite's drill level (metric or raw).</summary>
+        public string Target { get; set; }
+
+        /// <summary>The metric a metric favorite drills (its TemplateId is then 0).</summary>
+        public int? MetricId { get; set; }
+
+        public bool IsMetric => Kind == "metric";
     }
 
     public class FavoriteDrillDowns : List<FavoriteDrillDown>

@@ -133,6 +133,33 @@ namespace AddinInterfaces.Models.Electron
 
         [DataMember(Name = "report_id")]
         public int WidgetId { get; set; }
+
+        /// <summary>The drilled cells' addresses, comma-separated.</summary>
+        [DataMember(Name = "cell_range")]
+        public string CellRange { get; set; }
+
+        /// <summary>The schema id of the widget (function or metric) the cells call.</summary>
+        [DataMember(Name = "widget_or_function_id")]
+        public int WidgetOrFunctionId { get; set; }
+
+        [DataMember(Name = "agg_type")]
+        public string AggType { get; set; }
+
+        /// <summary>The AI tasks' selected cell values, by sheet-qualified address.</summary>
+        [DataMember(Name = "cell_values")]
+        public Dictionary<string, object> CellValues { get; set; }
+    }
+
+    /// <summary>
+    /// A command whose data travels as one serialized JSON text (the AI drill tasks).
+    /// </summary>
+    [DataContract]
+    public class ElectronModelWithPayload : ElectronModel
+    {
+        public ElectronModelWithPayload(string guid) : base(guid) { }
+
+        [DataMember(Name = "payload")]
+        public string Payload { get; set; }
     }
 
     public class LiveGraph : ElectronModel
