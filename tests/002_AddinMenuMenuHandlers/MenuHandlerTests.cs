@@ -7,6 +7,10 @@ using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinManagers.Managers;
+using AddinAPI.Common;
+using AddinAPI.RunningAppContexts;
+using AddinInterfaces.Models.Widgets;
+using AddinMenu.MenuHandlers.DrillDown;
 using AddinMenu.MenuHandlers;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
@@ -144,6 +148,41 @@ namespace Tests.AddinMenu
                 var names = ((Workbook)context.RunningApp.Document).Names.Cast<Name>().Select(n => n.Name).ToList();
                 Assert.Equal(2, names.Count);
                 Assert.All(names, n => Assert.StartsWith(RefreshTriggerNames.TriggerRefreshPrefix + "_", n));
+            }
+        }
+
+        [Fact]
+        public async Task DrillDownListOnAMetricCellWithoutItsMetricTellsTheUserAndAddsNoSheet()
+        {
+            using (var run = new BackendRun())
+            {
+                var wp = new Mock<IWidgetDataProvider>();
+                wp.Setup(w => w.Widgets).Returns(new FileWidgets());
+                var functions = new Mock<ICustomFunctions>();
+                functions.Setup(f => f.DrNewDataFunctions).Returns(new[] { "DR.GET", "DR.METRIC" });
+                var alerts = new Mock<IAlertsManager>();
+                run.Ctrl.WP = wp.Object;
+                run.Ctrl.AddinTasks = new Tasks { WP = wp.Object, CustomFunctionsInterface = functions.Object };
+                run.Ctrl.Alerts = alerts.Object;
+                run.Ctrl.API = new Mock<IDRApi>().Object;
+                run.Ctrl.PerformanceManager = new Mock<IPerformanceSummaryManager>().Object;
+                run.Ctrl.DataStorage = new Mock<IDataStorage>().Object;
+                run.Ctrl.RM = new Mock<IResourceManager>().Object;
+                var events = new Mock<IGlobalEventsPublisher>();
+                run.Ctrl.GlobalEventsPublisher = events.Object;
+                var context = run.Call();
+                var book = (Workbook)context.RunningApp.Document;
+                var cell = ((Worksheet)book.Worksheets[1]).Range["B2"];
+                cell.Formula = "=DR.METRIC(Gross_Margin)";
+                cell.Select();
+                ((ExcelAppContextArgs)context.RunningApp).Cell = cell;
+                var sheets = book.Worksheets.Count;
+
+                await Build(run, context).OnRibbonClick(new Control { Id = "drilldown_list" });
+
+                alerts.Verify(a => a.WarnMessage(DrillDownBase.UnloadedMetricCallsMessage, false, null, null, null), Times.Once);
+                Assert.Equal(sheets, book.Worksheets.Count);
+                events.Verify(e => e.RaiseFileAfterDrillDown(context), Times.Once);
             }
         }
     }
