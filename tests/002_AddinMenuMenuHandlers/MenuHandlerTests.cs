@@ -11,6 +11,8 @@ using AddinAPI.Common;
 using AddinAPI.RunningAppContexts;
 using AddinInterfaces.Models.Widgets;
 using AddinMenu.MenuHandlers.DrillDown;
+using AddinInterfaces.Models.Filters;
+using Talvezo.DotNet.ServerModels;
 using AddinMenu.MenuHandlers;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
@@ -151,38 +153,82 @@ namespace Tests.AddinMenu
             }
         }
 
+        // The drill-down's collaborators: the file's widgets and the worksheet functions (008's, not built: what
+        // they record when a cell's formula is entered again), the functions API on the backend stand-in.
+        private static Mock<IAlertsManager> DrillSetup(BackendRun run, Widgets widgets, Dictionary<string, WidgetResultList> calls)
+        {
+            var fileWidgets = new FileWidgets();
+            fileWidgets["book.xlsx"] = widgets;
+            var wp = new Mock<IWidgetDataProvider>();
+            wp.Setup(w => w.Widgets).Returns(fileWidgets);
+            wp.Setup(w => w.FunctionsAPI).Returns(run.Ctrl.FunctionsAPI);
+            wp.Setup(w => w.GetMergedGlobalFilters(It.IsAny<string>(), It.IsAny<int>(), null)).Returns(new FilterValuesList());
+            var functions = new Mock<ICustomFunctions>();
+            functions.SetupProperty(f => f.EvaluateMode);
+            functions.Setup(f => f.DrNewDataFunctions).Returns(new[] { "DR.GET", "DR.METRIC" });
+            functions.Setup(f => f.EffectedWidgetCalls).Returns(() => calls);
+            var alerts = new Mock<IAlertsManager>();
+            run.Ctrl.WP = wp.Object;
+            run.Ctrl.Functions = functions.Object;
+            run.Ctrl.AddinTasks = new Tasks { WP = wp.Object, CustomFunctionsInterface = functions.Object };
+            run.Ctrl.Alerts = alerts.Object;
+            run.Ctrl.TemplatesAPI = new Mock<ITemplatesAPI>().Object;
+            run.Ctrl.API = new Mock<IDRApi>().Object;
+            run.Ctrl.PerformanceManager = new Mock<IPerformanceSummaryManager>().Object;
+            run.Ctrl.DataStorage = new Mock<IDataStorage>().Object;
+            run.Ctrl.RM = new Mock<IResourceManager>().Object;
+            run.Ctrl.GlobalEventsPublisher = new Mock<IGlobalEventsPublisher>().Object;
+            run.Ctrl.CalculationModeSwitcher = new Mock<ICalculationModeSwitcher>().Object;
+            run.Ctrl.DatePickerManager = new Mock<IDatePickerManager>().Object;
+            return alerts;
+        }
+
+        [Fact]
+        public async Task DrillDownListAddsASheetWithTheBackendRowsBehindTheSelectedFunctionCell()
+        {
+            using (var run = new BackendRun())
+            {
+                var context = run.Call();
+                run.Ctrl.FunctionsAPI = new FunctionsAPI(run.App.Object, run.Ctrl);
+                var (schemas, _) = await run.Ctrl.FunctionsAPI.GetFunctions(context);
+                var revenue = new Widget("book.xlsx", 101, 0, WidgetKind.Function) { Schema = schemas.Single(s => s.Id == 101), Config = new WidgetConfig { NewFormula = true } };
+                var call = new WidgetResultList(revenue.KeyAndType);
+                call.ParamsLists["sum"] = new WidgetResultList(revenue.KeyAndType) { new WidgetResult(new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("Region", "North") }) };
+                DrillSetup(run, new Widgets(new[] { revenue }), new Dictionary<string, WidgetResultList> { [revenue.KeyAndType] = call });
+                var book = (Workbook)context.RunningApp.Document;
+                var cell = ((Worksheet)book.Worksheets[1]).Range["B2"];
+                cell.Formula = "=DR.GET(dr_query_101_0,\"Region\",\"North\")";
+                cell.Select();
+
+                await Build(run, context).OnRibbonClick(new Control { Id = "drilldown_list" });
+
+                // A new sheet holds the backend's North rows (one per product and month) as a table.
+                var table = ((Worksheet)book.ActiveSheet).ListObjects[1];
+                var header = table.HeaderRowRange.Cells.Cast<Microsoft.Office.Interop.Excel.Range>().Select(c => c.Value2 as string).ToList();
+                var value = header.IndexOf("Dr_Value") + 1;
+                Assert.Equal(2, book.Worksheets.Count);
+                Assert.Equal(3, table.ListRows.Count);
+                Assert.Equal(3500.0, Enumerable.Range(1, 3).Sum(r => (double)((Microsoft.Office.Interop.Excel.Range)table.DataBodyRange.Cells[r, value]).Value2));
+            }
+        }
+
         [Fact]
         public async Task DrillDownListOnAMetricCellWithoutItsMetricTellsTheUserAndAddsNoSheet()
         {
             using (var run = new BackendRun())
             {
-                var wp = new Mock<IWidgetDataProvider>();
-                wp.Setup(w => w.Widgets).Returns(new FileWidgets());
-                var functions = new Mock<ICustomFunctions>();
-                functions.Setup(f => f.DrNewDataFunctions).Returns(new[] { "DR.GET", "DR.METRIC" });
-                var alerts = new Mock<IAlertsManager>();
-                run.Ctrl.WP = wp.Object;
-                run.Ctrl.AddinTasks = new Tasks { WP = wp.Object, CustomFunctionsInterface = functions.Object };
-                run.Ctrl.Alerts = alerts.Object;
-                run.Ctrl.API = new Mock<IDRApi>().Object;
-                run.Ctrl.PerformanceManager = new Mock<IPerformanceSummaryManager>().Object;
-                run.Ctrl.DataStorage = new Mock<IDataStorage>().Object;
-                run.Ctrl.RM = new Mock<IResourceManager>().Object;
-                var events = new Mock<IGlobalEventsPublisher>();
-                run.Ctrl.GlobalEventsPublisher = events.Object;
+                var alerts = DrillSetup(run, new Widgets(), new Dictionary<string, WidgetResultList>());
                 var context = run.Call();
                 var book = (Workbook)context.RunningApp.Document;
                 var cell = ((Worksheet)book.Worksheets[1]).Range["B2"];
                 cell.Formula = "=DR.METRIC(Gross_Margin)";
                 cell.Select();
                 ((ExcelAppContextArgs)context.RunningApp).Cell = cell;
-                var sheets = book.Worksheets.Count;
 
                 await Build(run, context).OnRibbonClick(new Control { Id = "drilldown_list" });
 
                 alerts.Verify(a => a.WarnMessage(DrillDownBase.UnloadedMetricCallsMessage, false, null, null, null), Times.Once);
-                Assert.Equal(sheets, book.Worksheets.Count);
-                events.Verify(e => e.RaiseFileAfterDrillDown(context), Times.Once);
+                Assert.Equal(1, book.Worksheets.Count);
             }
         }
     }

@@ -346,19 +346,22 @@ namespace Backend
         }
 
         // Drill-down: rows matching the filters, grouped by the dimensions shown (show_in_graph) or, with none
-        // named, by every text dimension; answered as objects by field name, the header {fields} last.
+        // named, by every text dimension; answered as objects by field name, the header {fields} (the dimensions
+        // and the value field) last.
         Reply DrillDown(JObject schema, JObject req, string page)
         {
             if (schema == null) return Reply.Error(404, "function_not_found", "no such widget");
             var filters = req["table_filters"] is JArray t && t.Count > 0 ? t : req["function_filters"] as JArray ?? new JArray();
-            var rows = Rows(req["global_filters"]).Intersect(Rows(filters, schema)).ToList();
+            var groups = CellGroups(filters);
+            filters = new JArray(groups.SelectMany(g => g));
+            var rows = Rows(req["global_filters"]).Intersect(groups.SelectMany(g => Rows(g, schema)).Distinct()).ToList();
             var dims = filters.Where(f => (bool?)f["show_in_graph"] == true).Select(f => ResolveFilterField(f, schema)).Where(f => f != null).ToList();
             if (req["dimension"] != null) dims.Add(Field(req["dimension"]));
             if (dims.Count == 0) dims = Fields().Where(f => (string)f["type"] == "string").ToList();
             var (fields, data) = Grouped(schema, rows, dims);
             var value = ValueField(schema);
             var objects = new JArray(data.Select(r => { var o = new JObject(); for (int i = 0; i < fields.Count; i++) o[(string)fields[i]["field_name"]] = r[i]; return o; }));
-            objects.Add(new JObject { ["fields"] = new JArray(dims.Select(d => new JObject { ["id"] = d["id"], ["field"] = d["id"], ["name"] = d["name"], ["type"] = d["type"] })), ["empty_fields"] = new JArray(), ["value_field"] = new JObject { ["id"] = value["id"], ["name"] = value["name"], ["type"] = value["type"] } });
+            objects.Add(new JObject { ["fields"] = new JArray(dims.Concat(new[] { value }).Select(d => new JObject { ["id"] = d["id"], ["field"] = d["id"], ["name"] = d["name"], ["type"] = d["type"] })), ["empty_fields"] = new JArray(), ["value_field"] = new JObject { ["id"] = value["id"], ["name"] = value["name"], ["type"] = value["type"] } });
             if (page == null) return Reply.Json(objects);
             return Reply.Json(new JObject { ["page"] = int.Parse(page), ["total_pages"] = 1, ["objects"] = int.Parse(page) == 1 ? objects : new JArray() });
         }
@@ -366,10 +369,15 @@ namespace Backend
         Reply DrillDownExport(JObject schema, JObject req)
         {
             if (schema == null) return Reply.Error(404, "function_not_found", "no such widget");
-            var rows = Rows(req["global_filters"]).Intersect(Rows(req["function_filters"], schema)).ToList();
+            var rows = Rows(req["global_filters"]).Intersect(CellGroups(req["function_filters"] as JArray ?? new JArray()).SelectMany(g => Rows(g, schema)).Distinct()).ToList();
             var doc = Keep("api/exreports/reports", new JObject { ["name"] = schema["name"] + " drill-down", ["widget_id"] = schema["id"], ["filters"] = req["function_filters"] });
             return Reply.Json(new JObject { ["file_id"] = doc["id"], ["rows_count"] = rows.Count, ["status"] = "ready" });
         }
+
+        // A drill's filters come as one list, or (the add-in's function drill) as one list per drilled cell:
+        // the rows of any cell are drilled.
+        static List<JArray> CellGroups(JArray filters)
+            => filters.Count > 0 && filters.All(f => f is JArray) ? filters.Cast<JArray>().ToList() : new List<JArray> { filters };
 
         string Csv(JObject schema, JToken filters)
         {
