@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Tests.AddinAPI
 {
+    [Collection("AddinUtils.AppContext")]
     public class AddinUtilsTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "addinutils-" + Guid.NewGuid().ToString("N"));
