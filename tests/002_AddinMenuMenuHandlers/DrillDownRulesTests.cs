@@ -55,7 +55,7 @@ namespace Tests.AddinMenu
         }
 
         [Fact]
-        public void AnAgentMetricPivotTakesTheEntryOfItsLevelAndNeedsADrillableRowField()
+        public void AMetricPivotTakesTheEntryOfItsLevelAndNeedsADrillableRowField()
         {
             var metric = new WidgetSchema { Id = 7, Name = "Margin", MetricDimensions = new List<string> { "Region" } };
             var source = new TemplateTable { Id = 3, Name = "Sales", Fields = new TemplateFields { new TemplateField { Name = "Product" }, new TemplateField { Name = "row_number" } } };
@@ -64,6 +64,10 @@ namespace Tests.AddinMenu
             var (entry, field) = DrillDownByPivot.ResolveMetricPivotEntryAndField(entries, "raw", "product");
             Assert.Same(source, entry.Template);
             Assert.Equal("Product", field.Name);
+            var context = new DrillDownContext();
+            context.ApplyMetricEntry(entry);
+            Assert.True(context.IsTemplateDrillDown);
+            Assert.Equal(7, context.SelectedTemplateId);
             Assert.Equal("Region", DrillDownByPivot.ResolveMetricPivotEntryAndField(entries, null, "region").field.Name);
             Assert.Throws<AgentRequiredParamException>(() => DrillDownByPivot.ResolveMetricPivotEntryAndField(entries, "raw", "row_number"));
             Assert.Throws<AgentRequiredParamException>(() => DrillDownByPivot.ResolveMetricPivotEntryAndField(entries, "raw", " "));
