@@ -126,7 +126,7 @@ namespace AddinMenu.MenuHandlers
 		private void InitializeGraphHighlight(Microsoft.Office.Interop.Excel.Range? cells, ICallContext context)
 		{
 			LogHelper.Info("Electron opened, start DrillDownVisualTask for " + context.FilePath);
-			DrillDownVisualTask drillDownVisualTask = new DrillDownVisualTask(Ctrl.WP, Ctrl.GraphicHighlight, Ctrl.Functions, Ctrl.AddinTasks, Ctrl.NameRangesManager, (Widgets currentWidgets) => GetWidgetFromDialog(context, currentWidgets, saveChanges: false));
+			DrillDownVisualTask drillDownVisualTask = new DrillDownVisualTask(Ctrl.WP, Ctrl.GraphicHighlight, Ctrl.Functions, Ctrl.AddinTasks, Ctrl.NameRangesManager, (Widgets currentWidgets) => GetWidgetFromDialog(context, currentWidgets, false));
 			drillDownVisualTask.SelectedCells = cells;
 			// Blocks on the task result; this path is synchronous inside the async Do.
 			bool result = drillDownVisualTask.Run(context).Result;

@@ -47,6 +47,7 @@ namespace Tests.AddinAPI
             Ctrl.AppContext = App.Object;
             Ctrl.AddinManager = new Mock<IAddinManager>().Object;
             Ctrl.DataErrorsTester = new Mock<IDataErrorsTester>().Object;
+            Ctrl.GlobalEvents = new Mock<IGlobalEventsSubscriber>().Object;
             Ctrl.DataErrorsAPI = Errors;
             Errors.ControlObjects = Ctrl;
         }

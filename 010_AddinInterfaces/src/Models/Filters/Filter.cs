@@ -76,6 +76,7 @@ namespace AddinInterfaces.Models.Filters
 
         public static FilterBaseInfo GetFilterBaseInfoFromFormula(string file, Range cell, Application app,
 			string oldFormula,
+			string globalFormula,
 			string oldFormulaGlobal,
 			string newFormula,
 			string tableFormula,
@@ -103,6 +104,11 @@ namespace AddinInterfaces.Models.Filters
 			if (StringUtils.IndexNoCase(formula, oldFormula + "(") > -1)
 			{
 				func = oldFormula;
+			}
+			else if (StringUtils.IndexNoCase(formula, globalFormula + "(") > -1)
+			{
+				func = globalFormula;
+				isGlobal = true;
 			}
 			else if (StringUtils.IndexNoCase(formula, oldFormulaGlobal + "(") > -1)
 			{
