@@ -15,7 +15,6 @@ using Application = Microsoft.Office.Interop.Excel.Application;
 using Convert = System.Convert;
 using Filter = AddinInterfaces.Models.Filters.Filter;
 using Microsoft.Extensions.Logging;
-using AddinInterfaces.Interfaces.NameRanges;
 
 // ReSharper disable RedundantIfElseBlock
 
@@ -147,7 +146,7 @@ namespace TelteBex
                     else
                     {
                         summary.AddIfNotExists(widget.SchemaName);
-                        ControlObjects.WP.Widgets.For(context).RemoveWidget(context, kvp);
+                        ControlObjects.WP.Widgets.For(context).RemoveWidget(context, kvp.Key);
                     }
                 }
 
@@ -326,7 +325,7 @@ namespace TelteBex
                         if (!app.IsNamedRangeExists(n))
                             nameMgr.SafeDeleteName(wb, n);
                     }
-                    else if (n.IsFilterNamedRange())
+                    else if (FilterHelpers.IsFilterNamedRange(n))
                     {
                         // drivers and reportFilterControlRg (filter control range - must Refer to a cell)
                         // handle old named ranges with #REF -> refers to invalid range.
@@ -383,7 +382,7 @@ namespace TelteBex
 
                                 if (!key.IsNullOrWhiteSpace())
                                 {
-                                    w = new WidgetBaseInfo(workbookFn, key, true);
+                                    w = new WidgetBaseInfo(workbookFn, key, true, false);
                                 }
                                 else
                                 {
