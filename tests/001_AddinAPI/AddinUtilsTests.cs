@@ -7,10 +7,13 @@ using Xunit;
 
 namespace Tests.AddinAPI
 {
-    [Collection("AddinUtils.AppContext")]
+    // AddinUtils.AppContext is static and the PowerPoint add-in's start sets it too: these tests run apart from
+    // that collection's and put the add-in's context back.
+    [Collection("PowerPoint add-in")]
     public class AddinUtilsTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "addinutils-" + Guid.NewGuid().ToString("N"));
+        readonly IAppContext _previous = AddinUtils.AppContext;
 
         static AddinUtilsTests() => global::DotNetUtils.LogHelper.InitLogger("AddinAPITests", Path.GetTempPath());
 
@@ -22,7 +25,11 @@ namespace Tests.AddinAPI
             AddinUtils.AppContext = app.Object;
         }
 
-        public void Dispose() => Directory.Delete(_dir, true);
+        public void Dispose()
+        {
+            AddinUtils.AppContext = _previous;
+            Directory.Delete(_dir, true);
+        }
 
         [Fact]
         public void GetLocalConfig_MissingFileGivesCurrentDefaultsAndWritesNothing()

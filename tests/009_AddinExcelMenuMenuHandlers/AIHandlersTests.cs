@@ -17,7 +17,8 @@ using Xunit;
 
 namespace Tests.AddinExcelMenu
 {
-    [Collection("AddinUtils.AppContext")]
+    // AddinUtils.AppContext is static and the PowerPoint add-in's start sets it too: run apart from that collection's tests.
+    [Collection("PowerPoint add-in")]
     public class AIHandlersTests
     {
         [Fact]
@@ -27,6 +28,7 @@ namespace Tests.AddinExcelMenu
             var app = new Mock<IAppContext>();
             app.SetupGet(a => a.AppStoragePath).Returns(storage);
             app.SetupGet(a => a.CommandsFile).Returns("commands.txt");
+            var previous = AddinUtils.AppContext;
             AddinUtils.AppContext = app.Object;
             var run = new ExcelMenuRun();
             var revenue = new Widget("a.xlsx", 101, 0, WidgetKind.Function) { Schema = new WidgetSchema { Id = 101, Name = "Revenue" }, Config = new WidgetConfig { NewFormula = true } };
@@ -47,7 +49,8 @@ namespace Tests.AddinExcelMenu
             cell.Formula = "=DR.GET(dr_query_101_0,\"Region\",\"North\")";
             cell.Select();
 
-            await run.Click("ai_explain_menu");
+            try { await run.Click("ai_explain_menu"); }
+            finally { AddinUtils.AppContext = previous; }
 
             var line = File.ReadAllText(Path.Combine(storage, "commands.txt"));
             Directory.Delete(storage, true);
