@@ -69,7 +69,7 @@ namespace AddinAPI.CommonTasks
 
             // The cells that call widgets, across sheets, from the selected cells.
             CellSelections = _tasks.GetRelevantCellsAcrossSheets(context, context.RunningApp.App.AsExcelApp(), SelectedCells);
-            Widgets = new Widgets(CellSelections.UniqueWidgets());
+            Widgets = new Widgets(CellSelections.UniqueWidgets);
             if (Widgets.IsNullOrEmpty())
             {
                 ErrorMessage = "No functions found for this operation.";

@@ -92,7 +92,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
         /// </summary>
         private bool BuildCellsList(ICallContext context, CellSelections cellSelections, Widgets outWidgets)
         {
-            IList<Widget> widgets = cellSelections.UniqueWidgets();
+            IList<Widget> widgets = cellSelections.UniqueWidgets;
             if (widgets.IsNullOrEmpty())
             {
                 List<WidgetWrap> widgetWraps = GetWidgetsUnderSelection(context);

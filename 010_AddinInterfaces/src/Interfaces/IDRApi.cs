@@ -18,6 +18,17 @@ namespace AddinInterfaces.Interfaces
     {
         ISyncConfigurationProvider ConfigurationProvider { get; }
 
+        /// <summary>The analytics session a desktop-app flow is tied to; null while analytics is off.</summary>
+        string AnalyticsSessionId { get; }
+
+        /// <summary>Downloads a generated report's workbook to targetFile.</summary>
+        Task<(DownloadedFileData Path, MultiParamResultHttp Result)> GetReportExcel(string targetFile, int fileId, CancellationToken cts);
+        /// <summary>Downloads a generated budget's workbook to targetFile.</summary>
+        Task<(DownloadedFileData Path, MultiParamResultHttp Result)> GetBudgetExcel(string targetFile, int fileId, CancellationToken cts);
+
+        /// <summary>The organisation's documents (without versions) with their lookup misses; a null result on a failure.</summary>
+        Task<(AddinInterfaces.Models.Lookups.LookupFilesModel File, MultiParamResultHttp Result)> GetDocumentV2Task(ICallContext context);
+
         /// <summary>
         /// A drill-down report's CSV is downloaded to targetFile.
         /// </summary>
@@ -47,6 +58,14 @@ namespace AddinInterfaces.Interfaces
 
        
         Task<(DocumentPassword Data, MultiParamResultHttp Result)> SetDocumentPassword(ICallContext context, DocumentPassword response, AnalyticsData analytics);
+
+        Task<TagConfs> GetDocumentVersionTags(ICallContext context);
+        Task<Models.Filters.HiddenDashboard> GetHiddenDashboard(ICallContext context);
+        Task<Models.Filters.GlobalFilterCreateResult> CreateGlobalFilter(ICallContext context, int dashboardId, Models.Filters.GlobalFilterCreateRequest request);
+        Task<Models.Filebox.DocumentMiniList> GetFileboxTree(ICallContext context);
+        Task<Models.Tables.TemplateCatalog> GetTemplates(ICallContext context);
+
+        Task<(DownloadedFileData file, MultiParamResultHttp result)> ExportAsValues(ICallContext context, string localPath, string outPath, string password, AnalyticsData analytics, CancellationToken cts);
 
         Task<(WidgetSchema widgetSchema, MultiParamResultHttp result)> GetWidgetSchema(ICallContext context, int id, string widgetKey, WidgetKind kind);
 
