@@ -126,7 +126,7 @@ public partial class ExcelEvents : IHostAppEvents
         {
             file = wb.FullName;
             ControlObjects?.CachedSettingsManager?.SetIsUsingCachedValuesForDrFunctions(file, false);
-            ControlObjects?.WP.SetFileLoading(file, isLoading: false);
+            ControlObjects?.WP.SetFileLoading(file, state: false);
         }
         catch (Exception ex)
         {
@@ -156,7 +156,7 @@ public partial class ExcelEvents : IHostAppEvents
         Worksheet? worksheetResolved = null;
         try
         {
-            worksheetResolved = Sh.AsWorksheet();
+            worksheetResolved = Sh.AsWorksheet() as Worksheet;
         }
         catch
         {
@@ -502,10 +502,10 @@ public partial class ExcelEvents : IHostAppEvents
         // Install button + Close only.
         var install = ControlObjects.Alerts.InfoMessage(
             rm.GetString("OfficeJsOrgPopupMessage"),
-            showCloseButton: true,
-            resultButton1Txt: rm.GetString("OfficeJsOrgInstallButton"),
-            resultButton2Txt: null,
-            windowTitle: rm.GetString("OfficeJsOrgPopupTitle"));
+            useCancel: true,
+            okButtonCaption: rm.GetString("OfficeJsOrgInstallButton"),
+            cancelButtonCaption: null,
+            title: rm.GetString("OfficeJsOrgPopupTitle"));
 
         LogHelper.Info($"[OfficeJsOrg] notice shown as MessageBox, install={install}");
 

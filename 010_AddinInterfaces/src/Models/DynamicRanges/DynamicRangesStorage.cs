@@ -60,6 +60,14 @@ namespace AddinInterfaces.Models.DynamicRanges
         /// </summary>
         [DataMember(Name = "DisablePlanningMode")]
         public bool? DisablePlanningMode { get; set; }
+
+        /// <summary>The range's forecast module function as the user wrote it; null when it has none.</summary>
+        [DataMember(Name = "ForecastModule")]
+        public Talvezo.DotNet.Models.ForecastModule.ForecastModuleMetadata ForecastModule { get; set; }
+
+        /// <summary>Other settings of the range, kept as they are (a clone carries them over).</summary>
+        [DataMember(Name = "AdditionalData")]
+        public System.Collections.Generic.Dictionary<string, object> AdditionalData { get; set; }
     }
 
     [DataContract]
@@ -193,7 +201,7 @@ namespace AddinInterfaces.Models.DynamicRanges
 
 
     [DataContract]
-    public class DynamicRangeSchema
+    public class DynamicRangeSchema : AddinInterfaces.Interfaces.Repair.IDetachedObject
     {
         /// <summary>
         /// Not a data member, so the loaded data is never serialized with the schema.
@@ -228,6 +236,11 @@ namespace AddinInterfaces.Models.DynamicRanges
         public ForecastModule.ForecastModuleSchema ForecastModuleSchema { get; set; }
 
         public void DoDecode() => Name = Name.HtmlDecode();
+
+        /// <summary>The sheet its list area stands on.</summary>
+        public string WorksheetName => ListRange?.Range?.Worksheet?.Name;
+        public string ObjectType => "dynamic_range";
+        public string Description => $"{ObjectType} '{Name}' ({Id}) on sheet '{WorksheetName}'";
     }
 
     [DataContract]
