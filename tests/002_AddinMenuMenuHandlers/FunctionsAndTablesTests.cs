@@ -22,7 +22,8 @@ namespace Tests.AddinMenu
 {
     // The function and table handlers as the add-in reaches them: built by the menu manager, clicked
     // on a stand-in workbook; the desktop app's window is answered through its command and reply files.
-    [Collection("AddinUtils.AppContext")]
+    // AddinUtils.AppContext is static and the PowerPoint add-in's start sets it too: run apart from that collection's tests.
+    [Collection("PowerPoint add-in")]
     public class FunctionsAndTablesTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "addinmenu-" + Guid.NewGuid().ToString("N"));
@@ -30,6 +31,7 @@ namespace Tests.AddinMenu
         private readonly Mock<IWidgetDataProvider> _wp = new Mock<IWidgetDataProvider>();
         private readonly ICallContext _context;
         private readonly MenuManager _menu;
+        private readonly SyncInterfaces.Interfaces.IAppContext _previous = AddinUtils.AppContext;
 
         private sealed class Menu : MenuManager
         {
@@ -72,6 +74,7 @@ namespace Tests.AddinMenu
 
         public void Dispose()
         {
+            AddinUtils.AppContext = _previous;
             _run.Dispose();
             Directory.Delete(_dir, true);
         }

@@ -80,6 +80,7 @@ namespace AddinInterfaces.Models.Filters
 
         public static FilterBaseInfo GetFilterBaseInfoFromFormula(string file, Range cell, Application app,
 			string oldFormula,
+			string globalFormula,
 			string oldFormulaGlobal,
 			string newFormula,
 			string tableFormula,
@@ -107,6 +108,11 @@ namespace AddinInterfaces.Models.Filters
 			if (StringUtils.IndexNoCase(formula, oldFormula + "(") > -1)
 			{
 				func = oldFormula;
+			}
+			else if (StringUtils.IndexNoCase(formula, globalFormula + "(") > -1)
+			{
+				func = globalFormula;
+				isGlobal = true;
 			}
 			else if (StringUtils.IndexNoCase(formula, oldFormulaGlobal + "(") > -1)
 			{
