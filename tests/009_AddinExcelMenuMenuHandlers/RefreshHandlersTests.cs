@@ -32,6 +32,7 @@ namespace Tests.AddinExcelMenu
         public readonly Mock<IAddinManager> Addin = new Mock<IAddinManager>();
         public readonly ControlObjects Ctrl;
         public readonly Manager Menu;
+        public readonly ManagedFileServerData File = new ManagedFileServerData(null);
 
         public sealed class Control : IRibbonControl
         {
@@ -45,7 +46,7 @@ namespace Tests.AddinExcelMenu
             public ExcelMenuRun Run;
             public override bool SupportsBeforeDo => true;
             public override ICallContext CurrentCallingContext(IRibbonControl control) =>
-                new CallContext(new ManagedFileServerData(null) { FilePath = Run.Host.File }, Run.UI.Object)
+                new CallContext(Run.FileAt(Run.Host.File), Run.UI.Object)
                 { RunningApp = Run.Host, RibbonControl = control, Cts = new CancellationTokenSource() };
             public override ICallContext CallingContextFromDocument(object document) => null;
         }
@@ -58,17 +59,24 @@ namespace Tests.AddinExcelMenu
             var addin = Addin;
             addin.SetupProperty(a => a.LockUI);
             addin.Setup(a => a.UiContext).Returns(UI.Object);
+            var events = new EventsManager();
             Ctrl = new ControlObjects
             {
                 UI = UI.Object, WP = WP.Object, DataStorage = Storage.Object, Alerts = Alerts.Object, RM = rm.Object,
                 TablesData = Tables.Object, FunctionsData = Functions.Object, API = new Mock<IDRApi>().Object,
-                DynamicRangeEventsSubscriber = new Mock<IDynamicRangeEventsSubscriber>().Object, GlobalEvents = new EventsManager(), FilterEvents = new Mock<IFilterEventsSubscriber>().Object
+                DynamicRangeEventsSubscriber = new Mock<IDynamicRangeEventsSubscriber>().Object, GlobalEvents = events, GlobalEventsPublisher = events, FilterEvents = new Mock<IFilterEventsSubscriber>().Object
             };
             Menu = new Manager { Run = this, AddinManager = addin.Object, Ctrl = Ctrl };
             Menu.BuildMenuHandlers(new[] { typeof(RefreshTables).Assembly });
         }
 
         public Task Click(string id) => Menu.OnRibbonClick(new Control { Id = id });
+
+        private ManagedFileServerData FileAt(string path)
+        {
+            File.FilePath = path;
+            return File;
+        }
     }
 
     public class RefreshHandlersTests
