@@ -70,7 +70,7 @@ namespace Tests.AddinExcelMenu
             Menu.BuildMenuHandlers(new[] { typeof(RefreshTables).Assembly });
         }
 
-        public Task Click(string id) => Menu.OnRibbonClick(new Control { Id = id });
+        public Task Click(string id, string tag = null) => Menu.OnRibbonClick(new Control { Id = id, Tag = tag });
 
         private ManagedFileServerData FileAt(string path)
         {
