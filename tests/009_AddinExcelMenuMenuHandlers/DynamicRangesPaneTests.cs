@@ -22,6 +22,7 @@ namespace Tests.AddinExcelMenu
     /// The dynamic ranges pane as its ribbon button opens it: the page (WebView2 stand-in) picks a range and presses Done,
     /// and the pane creates the dynamic range on the ranges the schema holds. Needs a display (xvfb-run).
     /// </summary>
+    [Collection("Excel menu windows")]
     public class DynamicRangesPaneTests
     {
         private static void Pump(Func<bool> done)
@@ -86,6 +87,55 @@ namespace Tests.AddinExcelMenu
             data.Verify(d => d.CreateDynamicRange(It.IsAny<ICallContext>(), schema,
                 It.Is<SelectedRange>(l => l.Range.Address == "$A$2:$A$3"), It.Is<SelectedRange>(f => f.Range.Address == "$B$2:$C$3"), true), Times.Once);
             Assert.Equal("DynamicRangeCreation", origin);
+        }
+
+        // "dynamic_ranges_recover_ribbon": the dialog lists the file's ranges the server knows; the one picked is
+        // added in the pane as a new range under its name (kept in the rename dialog), which replaces it once created.
+        [Fact]
+        public void ARecoveredRangeIsAddedAgainUnderItsName()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var run = new ExcelMenuRun();
+            run.UI.Object.SynchronizationContext = SynchronizationContext.Current;
+            var app = new Mock<IAppContext>();
+            app.Setup(a => a.AppStoragePath).Returns(System.IO.Path.GetTempPath());
+            app.Setup(a => a.ConfigSettings).Returns(new ConfigSettings());
+            run.Ctrl.AppContext = app.Object;
+            run.Ctrl.AddinManager = run.Addin.Object;
+            run.Addin.Setup(a => a.AppContext).Returns(app.Object);
+            run.Addin.Setup(a => a.GetOrCreateTaskPane(It.IsAny<ICallContext>(), "Dynamic Ranges", It.IsAny<string>(), It.IsAny<object>()))
+                     .Returns<ICallContext, string, string, object>((c, n, t, control) => Mock.Of<Microsoft.Office.Core.CustomTaskPane>(p => p.ContentControl == control));
+            var lost = new DynamicRangesSchemas { new DynamicRangeSchema { Id = 5, Name = "Accounts" } };
+            var data = new Mock<IServerDynamicRangesDataProvider>();
+            data.Setup(d => d.GetSchemas(It.IsAny<ICallContext>(), true, true)).ReturnsAsync(lost);
+            data.Setup(d => d.For(It.IsAny<ICallContext>())).Returns(lost);
+            DynamicRangeSchema added = null;
+            data.Setup(d => d.Add(It.IsAny<ICallContext>(), It.IsAny<DynamicRangeSchema>(), null))
+                .Returns<ICallContext, DynamicRangeSchema, AnalyticsData>((c, s, a) => Task.FromResult((added = s, new global::DotNetUtils.MultiParamResultHttp { Success = true })));
+            run.Ctrl.DynamicRangesData = data.Object;
+            using (var user = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                user.Tick += (s, e) =>
+                {
+                    var forms = Application.OpenForms.Cast<Form>().ToList();
+                    var pick = forms.OfType<global::AddinExcelMenu.AddinForms.DynamicRanges.Recovery.RecoverDynamicRange>().FirstOrDefault();
+                    var list = pick?.Controls.OfType<ListBox>().First();
+                    if (list?.Items.Count > 0)
+                    {
+                        list.SelectedIndex = 0;
+                        pick.Controls.OfType<Button>().First().PerformClick();
+                    }
+                    var rename = forms.OfType<RenameDynamicRangeHtml>().FirstOrDefault(f => f.Model != null);
+                    rename?.Controls.OfType<global::AddinUI.AddinWebView2>().First().CoreWebView2.DeliverWebMessage("{\"messageType\":\"form_close\",\"dialogResult\":\"ok\"}");
+                };
+                user.Start();
+                var click = run.Click("dynamic_ranges_recover_ribbon");
+                Pump(() => click.IsCompleted && added != null);
+            }
+
+            Assert.Equal("Accounts", added.Name);
+            Assert.Equal(5, added.RecoveredId);
+            Assert.Equal(0, added.Id);
         }
     }
 }

@@ -11,6 +11,7 @@ namespace Tests.AddinExcelMenu
     /// The "refresh_dynamic_ranges" ribbon check box: ticking it tells the user what it does (the message is closed
     /// here as the user would), invalidates the ribbon and stores the choice in the workbook. Needs a display (xvfb-run).
     /// </summary>
+    [Collection("Excel menu windows")]
     public class RefreshDynamicRangesTests
     {
         [Fact]
