@@ -23,12 +23,21 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> OpenConfirmationDialog(ConfirmationDialogModel data, CancellationToken ct);
         Task<WidgetExternalInfo> OpenJsMigrationInvite(JsMigrationInviteModel data, CancellationToken ct);
 
+        Task<Models.Electron.EmbeddedRange.CreatePublishItemElectronResultModel> OpenCreatePublishItem(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.EmbeddedItemsManagementResultModel> OpenManageEmbeddedRanges(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.ReminderEmbeddedRangeResultModel> OpenEmbeddedRangesReminder(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.EmbeddedRangeWelcomeScreenResultModel> OpenEmbeddedRangeWelcomeScreen(ElectronModel data, CancellationToken ct);
+        Task<Models.Electron.EmbeddedRange.EmbeddedRangeFailureResult> OpenEmbeddedRangeFailureScreen(ElectronModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenEmbeddedRangeSuccessScreen(ElectronModel data, CancellationToken ct);
+
         Task<WidgetExternalInfo> GetSubmitScanConfirmation(SubmitScanConfirmationModel data, CancellationToken ct);
 
         /// <summary>
         /// Not awaited: it returns void and takes no cancellation token.
         /// </summary>
         void GetDataExplorer(ElectronModel data);
+
+        void OpenScanProgress(ScanProgressModel data);
 
         Task<WidgetExternalInfo> GetDataExplorerExcelTable( ElectronModel data, CancellationToken ct);
         
@@ -50,6 +59,19 @@ namespace AddinInterfaces.Interfaces
         /// range.
         /// </summary>
         Task<WidgetExternalInfo> GetElectronManageDynamicRange(int? tableId, int? templateId, int numberOfColumns, string suggestedName, CancellationToken ct, long? referenceDate = null);
+
+        /// <summary>The data builder's first screen; its reply says what to do (write a formula, draw a table, export a report).</summary>
+        Task<DataBuilder> GetDataBuilder(BuilderModel data, CancellationToken ct);
+        /// <summary>The formula builder opened on a cell's formula; its reply carries the built formula.</summary>
+        Task<DataBuilder> OpenFormulaBuilder(BuilderModel data, CancellationToken ct);
+
+        Task<WidgetExternalInfo> OpenFunctionsManagement(ElectronModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> OpenLookupsConnect(ElectronModel data, CancellationToken ct);
+
+        /// <summary>The report builder management; its reply names the report to export or remove.</summary>
+        Task<Models.Reports.ReportExternalInfo> GetElectronReportData(ManageReportsModel data, CancellationToken ct);
+        /// <summary>The budget builder management; its reply names the budget to export or remove.</summary>
+        Task<Models.Reports.ReportExternalInfo> GetElectronBudgetData(ManageBudgetsModel data, CancellationToken ct);
 
         Task<ForecastModuleElectronModelResult> OpenForecastModuleDesign(ForecastModuleElectronModel data, CancellationToken ct);
 
