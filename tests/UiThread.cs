@@ -1,6 +1,10 @@
 using System.Threading;
 using System.Windows.Forms;
 
+// The add-ins keep process-wide state (AddinUtils.AppContext, the session files) and libgdiplus can't draw on two threads
+// at once: the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>Lets the compiler emit a module initializer for net48, which lacks this attribute.</summary>
