@@ -504,12 +504,8 @@ namespace TelteBex
                 OpenFiles().Any(file =>
                 {
                     var ctx = ContextFor(file);
-                    var serverData = ctx.File;
-                    return serverData.DrSheets?.Any(s =>
-                        _manager.WidgetManager_GetWidgetsByFilenameAndType(ctx, file, "All").Any(w =>
-                            w.Value.Config.Source == WidgetSource.Schema.ToString() &&
-                            w.Value.Config.SourceIdAsInt == templateId &&
-                            w.Value.Config.DrSheet == s.name)) == true;
+                    return _manager.WidgetManager_GetWidgetsByFilenameAndType(ctx, file, "All").Any(w =>
+                            w.Value.Schema?.TemplateId == templateId);
                 });
 
             public bool IsTemplateScanning(int templateId)
@@ -697,23 +693,18 @@ namespace TelteBex
             if (!HasAddinFunctionPermission())
             {
                 DotNetUtils.LogHelper.Info(
-                    $"TryAddMissingObject skipped - function-insert permission not granted. file={context.FilePath} name={item.Name} operator={item.Operator} siteId={item.SiteId}");
+                    $"TryAddMissingObject skipped - function-insert permission not granted. file={context.FilePath} key={item.Key} table={item.Table} schemaId={item.SchemaId}");
                 return null;
             }
 
 
             // A non-numeric site id or an unknown type yields null with nothing added.
-            if (int.TryParse(item.SiteId, out int id))
+            var id = item.Widget?.SchemaId ?? item.SchemaId;
+            if (id > 0)
             {
-                switch (item.Type)
-                {
-                    case WidgetMissingItem.TypeMetric:
-                        return await AddMetric(context, item, id);
-                    case WidgetMissingItem.TypeTable:
-                        return await AddFunction(context, id, true);
-                    case WidgetMissingItem.TypeWidget:
-                        return await AddFunction(context, id, false);
-                }
+                if (item.Widget?.Config?.IsMetric() == true)
+                    return await AddMetric(context, item, id);
+                return await AddFunction(context, id, item.Table);
             }
             return null;
 
@@ -723,7 +714,7 @@ namespace TelteBex
         {
             try
             {
-                var count = await context.ControlObjects.DrFunctions.CreateFunctionDocuments(context, new UniqueId<int>() { Id = id }, !table, true);
+                return await (table ? ControlObjects.TablesData : ControlObjects.FunctionsData).AddOrUpdate(context, id, true);
             }
             catch (Exception e)
             {
@@ -732,8 +723,16 @@ namespace TelteBex
                 return null;
             }
 
-            // Null is returned even on success; the created document count is not used.
             return null;
+        }
+
+        // A missing metric is inserted as the metric catalog has it; a refused insert adds nothing.
+        private async Task<Widget> AddMetric(ICallContext context, WidgetMissingItem item, int id)
+        {
+            var result = await ControlObjects.FunctionsData.AddOrUpdateMetric(context, id);
+            if (!result.Success)
+                DotNetUtils.LogHelper.Info($"TryAddMissingObject - metric {item.Key} not added: {result.Message}");
+            return result.Success ? result.Widget : null;
         }
 
         protected override string ResourceBaseName => "TelteBex.Properties.Resources-";

@@ -546,6 +546,32 @@ namespace TelteBex
         }
 
         /// <summary>
+        /// The scan-in-progress indication for a load: the loaded tables and functions (metrics left
+        /// out) whose template the server is scanning now are logged, and the ribbon is invalidated so
+        /// its scan indication shows them.
+        /// </summary>
+        private async Task ScanApiPerformanceIndication(ICallContext context, WidgetConfigs allConfigs, WidgetSchemas allBackendSchemas)
+        {
+            await SynchronizationContext;
+            var ids = new HashSet<int>((allConfigs ?? new WidgetConfigs()).Where(c => !c.IsMetric()).Select(c => c.Id));
+            var templateIds = (allBackendSchemas ?? new WidgetSchemas()).Where(s => s != null && ids.Contains(s.Id) && s.TemplateId != null)
+                .Select(s => s.TemplateId.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)).Distinct().ToList();
+            List<string> scanning;
+            lock (_scanStateGate)
+            {
+                scanning = TableTemplatesStatuses?.Scanning?.Select(s => s.Key).Where(templateIds.Contains).ToList() ?? new List<string>();
+            }
+
+            if (scanning.Count == 0)
+            {
+                return;
+            }
+
+            LogHelper.Info($"LoadTablesAndFunctions -> {context.FilePath}: template(s) {string.Join(", ", scanning)} still scanning");
+            UiContext?.InvalidateRibbon();
+        }
+
+        /// <summary>
         /// Refreshes the scan progress analytics flags and then the scan indication flag.
         /// </summary>
         /// <param name="refreshScanIndication">Refreshes and returns the scan indication flag</param>

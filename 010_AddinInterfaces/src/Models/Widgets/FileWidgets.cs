@@ -39,6 +39,16 @@ namespace AddinInterfaces.Models.Widgets
             return this[file];
         }
 
+        /// <summary>
+        /// The widgets kept apart for one sheet of a file, under "file|sheet"; widgets are kept per
+        /// file, and nothing keeps a sheet's apart yet.
+        /// </summary>
+        public ConcurrentDictionary<string, Widgets> SheetWidgets { get; } = new ConcurrentDictionary<string, Widgets>(System.StringComparer.InvariantCultureIgnoreCase);
+
+        /// <summary>The widgets kept for that sheet of the file; null when the sheet has none.</summary>
+        public Widgets For(string file, string sheetName) =>
+            SheetWidgets.TryGetValue(file + "|" + sheetName, out var widgets) ? widgets : null;
+
         public void CleanAllData()
         {
             foreach (var widgets in Values)

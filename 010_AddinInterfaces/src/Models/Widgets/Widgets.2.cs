@@ -246,6 +246,11 @@ namespace AddinInterfaces.Models.Widgets
             }
         }
 
+        /// <summary>When the sheet these widgets are kept for was last activated (UTC).</summary>
+        public System.DateTime? LastSheetActivation { get; private set; }
+
+        public void SheetActivated() => LastSheetActivation = System.DateTime.UtcNow;
+
         public void CleanMissingData()
         {
             foreach (var widget in Values)
