@@ -198,7 +198,7 @@ namespace TelteBex
         {
             // Files created from a split with restrictions must keep their file box value, so it
             // is not overwritten here.
-            if (context.IsSplitFileWithRestrictions(ControlObjects))
+            if (SplitFileHelper.IsSplitFileWithRestrictions(context, ControlObjects))
             {
                 LogHelper.Info("TrySetFileBoxNameRange blocked - file created from split");
                 return false;

@@ -396,7 +396,7 @@ namespace TelteBex.Functions
                     _ctrl.CallerInfoProvider?.ClearCache();
                     // Recalculating with clearNames true runs before the fill, so old values are
                     // cleared first when deleteAndRecalcData is set.
-                    objects.ForceRecalc(context, clearNames: true, pivots: false, null);
+                    objects.ForceRecalc(context, retry: true, pivots: false, null);
                 }
                 LogHelper.Info("RefreshData -> " + context.FilePath);
                 await _ctrl.UI.SynchronizationContext;

@@ -1672,7 +1672,7 @@ namespace TelteBex.Functions
                 {
                     new KeyValuePair<string, object>(NewFunctionHelpers.AllValues, NewFunctionHelpers.AllValues)
                 },
-                filters: null, singleValue: null);
+                address: null, aggType: null);
             return new FunctionDataRequest { Queries = new FunctionDataQueriesList(probeQueries.Values) };
         }
 

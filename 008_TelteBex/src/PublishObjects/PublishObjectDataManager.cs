@@ -297,13 +297,13 @@ namespace TelteBex.PublishObjects
                         _ctrl.UI.SetLabelText(_ctrl.RM.GetString(publishRangeParams.UploadingFileText));
                     }
 
-                    var uploadResult = await handler.SubmitFile(context, null, null, false, analytics, skipWidgets: true, fileBoxPassword: newFileUploadResult.Item2)
+                    var uploadResult = await handler.SubmitFile(context, null, null, false, analytics, password: newFileUploadResult.Item2)
                         .ConfigureAwait(false);
                     await _ctrl.UI.SynchronizationContext;
 
                     if (uploadResult == null || !uploadResult.Success)
                     {
-                        var reason = uploadResult?.Reason ?? SubmitFailureReason.Unknown;
+                        var reason = uploadResult?.FailureReason ?? SubmitFailureReason.Unknown;
                         // Server lock failures are returned without a generic error message.
                         if (!reason.IsServerLock())
                         {
@@ -312,7 +312,7 @@ namespace TelteBex.PublishObjects
                         return new PublishRangeAndSubmitResult
                         {
                             FailureReason = reason,
-                            FailureMessage = uploadResult?.Message
+                            FailureMessage = uploadResult?.FailureMessage
                         };
                     }
 
@@ -383,7 +383,7 @@ namespace TelteBex.PublishObjects
             {
                 _ctrl.UI.SetLabelText(_ctrl.RM.GetString(publishRangeParams.UploadingFileText));
             }
-            var uploadResult = await handler.SubmitFile(context, null, null, false, analytics, skipWidgets: true, fileBoxPassword: newFileBoxPassword)
+            var uploadResult = await handler.SubmitFile(context, null, null, false, analytics, password: newFileBoxPassword)
                 .ConfigureAwait(false);
 
             await _ctrl.UI.SynchronizationContext;

@@ -188,13 +188,10 @@ namespace TelteBex.Reports
                 null,
                 globalFilter,
                 values: globalStorageFilter.Values,
-                existingFilter: null,
-                allValues: globalStorageFilter.AllValues,
+                allValues: null,
+                allCachedValues: globalStorageFilter.AllValues,
                 listOnly: globalStorageFilter.ListOnly,
-                includeNullValues: globalStorageFilter.IncludeNullValues,
-                selectAll: null,
-                @switch: false,
-                fromList4Static: false);
+                includeNullValues: globalStorageFilter.IncludeNullValues);
 
             // Only ADD goes through AddOrReplaceFilter; every other instruction replaces the
             // values of the filter that is already there.

@@ -22,5 +22,7 @@ namespace AddinInterfaces.Models
         public bool ShowErrorsToTheUser { get; set; } = true;
         public bool UploadBeforeWidget { get; set; }
         public bool UploadAlreadySucceeded { get; set; }
+        /// <summary>The range is a drawn table widget's data; it is published as a <see cref="Talvezo.DotNet.Models.PublishItems.TableDataRange"/>.</summary>
+        public bool IsTableWidget { get; set; }
     }
 }

@@ -153,6 +153,10 @@ namespace AddinInterfaces.Models
         [DataMember(Name = "updated_at")]
         public string MetricUpdatedAt { get; set; }
 
+        /// <summary>The number format a metric was created with ("number", "integer", "percent" ...).</summary>
+        [DataMember(Name = "number_format")]
+        public string MetricNumberFormat { get; set; }
+
         /// <summary>
         /// Cols and Rows may be null; a null axis counts as zero.
         /// </summary>
