@@ -160,6 +160,8 @@ namespace TelteBex
             try
             {
                 var manager = (ExcelAddinManager)_controlObjects.AddinManager;
+                // OnBegin dropped the API caches; the schemas read their templates from the templates cache.
+                await _controlObjects.TemplatesAPI.GetSchemas(_context).ConfigureAwait(false);
                 var schemas = await manager.GetWidgetSchemasAsync(_context, allConfigs).ConfigureAwait(false);
                 await manager.SynchronizationContext;
                 onBackendSchemas?.Invoke(schemas);

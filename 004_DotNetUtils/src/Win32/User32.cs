@@ -31,7 +31,7 @@ public static class User32
 		{
 			return windowTitles.Exists(t => !string.IsNullOrEmpty(t) && FindWindow(null, t) != IntPtr.Zero);
 		}
-		catch (DllNotFoundException)
+		catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
 		{
 			return false;
 		}

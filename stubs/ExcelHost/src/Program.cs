@@ -171,6 +171,37 @@ namespace ExcelHost
             finally { XlCall.Caller = null; }
         }
 
+        /// <summary>The values the host last calculated for the workbook's worksheet-function cells, by address.</summary>
+        public static readonly System.Collections.Generic.Dictionary<string, object> Calculated = new System.Collections.Generic.Dictionary<string, object>();
+
+        /// <summary>
+        /// Excel's recalculation: each cell whose formula calls a worksheet function of the add-in is calculated with
+        /// that cell as the caller (the formula is left as it is); the values are kept in <see cref="Calculated"/>.
+        /// </summary>
+        public static void Recalculate(ApplicationClass app)
+        {
+            foreach (Worksheet sheet in app.ActiveWorkbook.Worksheets)
+                foreach (Range cell in sheet.UsedRange.Cells)
+                {
+                    var formula = (bool)cell.HasFormula ? Convert.ToString(cell.Formula) : "";
+                    var call = Regex.Match(formula, @"^=([\w.]+)\(");
+                    if (!call.Success || Function(call.Groups[1].Value) == null)
+                        continue;
+                    XlCall.Caller = new ExcelReference(cell);
+                    try { Calculated[$"{sheet.Name}!{cell.get_Address(false, false)}"] = Evaluate(app, formula.Substring(1)); }
+                    finally { XlCall.Caller = null; }
+                }
+        }
+
+        /// <summary>A workbook name that holds a constant (as the add-in's control names do) gives that constant, as in Excel.</summary>
+        private static object NameConstant(ApplicationClass app, string text)
+        {
+            foreach (Name name in app.ActiveWorkbook.Names)
+                if (string.Equals(name.Name, text, StringComparison.OrdinalIgnoreCase))
+                    return Convert.ToString(name.RefersTo).TrimStart('=').Trim('"');
+            return null;
+        }
+
         private static object Evaluate(ApplicationClass app, string text)
         {
             text = text.Trim();
@@ -200,7 +231,7 @@ namespace ExcelHost
                 }
             }
             var found = app.Evaluate(text);
-            if (!(found is Range range)) return ExcelError.ExcelErrorName;
+            if (!(found is Range range)) return NameConstant(app, text) ?? ExcelError.ExcelErrorName;
             if (range.Count == 1) return CellValue(range.Value2);
             var values = new object[range.Rows.Count, range.Columns.Count];
             for (int r = 0; r < values.GetLength(0); r++)
@@ -270,8 +301,14 @@ namespace ExcelHost
             Console.WriteLine($"backend: {backend}");
 
             var app = new ApplicationClass();
-            var book = Host.MakeWorkbook(app);
+            // The saved workbook is opened once the add-in is loaded, as a user opens it in Excel.
+            var saved = Host.MakeWorkbook(app);
+            var path = saved.FullName;
+            saved.Close(false);
             var ribbon = Host.Load(app, out var addIn, out var xml);
+            var book = app.Workbooks.Open(path);
+            Host.Pump();
+            app.Recalculating += () => Host.Recalculate(app);
             var stopDesktop = new CancellationTokenSource();
             Host.AnswerDesktopApp(stopDesktop);
             Console.WriteLine($"ribbon XML: {xml.Length} chars");
@@ -310,7 +347,8 @@ namespace ExcelHost
                 foreach (Range cell in sheet.UsedRange.Cells)
                 {
                     if ((bool)cell.HasFormula || cell.Value2 != null)
-                        Console.WriteLine($"    {cell.get_Address(false, false)} {((bool)cell.HasFormula ? cell.Formula : Host.Show(cell.Value2))}");
+                        Console.WriteLine($"    {cell.get_Address(false, false)} {((bool)cell.HasFormula ? cell.Formula : Host.Show(cell.Value2))}"
+                            + (Host.Calculated.TryGetValue($"{sheet.Name}!{cell.get_Address(false, false)}", out var value) ? $" -> {Host.Show(value)}" : ""));
                 }
             }
             foreach (Name name in book.Names)

@@ -75,7 +75,23 @@ namespace Microsoft.Office.Interop.Excel
         public AddIns AddIns { get; } = new AddInsObject();
         public COMAddIns COMAddIns { get; } = new COMAddInsObject();
         public bool AskToUpdateLinks { get; set; } = true;
-        public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
+        private XlCalculation _calculation = XlCalculation.xlCalculationAutomatic;
+
+        /// <summary>Going back to automatic, Excel recalculates the formulas: a host program that calculates them does so on <see cref="Recalculating"/>.</summary>
+        public XlCalculation Calculation
+        {
+            get => _calculation;
+            set
+            {
+                var was = _calculation;
+                _calculation = value;
+                if (value == XlCalculation.xlCalculationAutomatic && was != value)
+                    Recalculating?.Invoke();
+            }
+        }
+
+        /// <summary>Raised where Excel would recalculate (calculation set back to automatic); no formula is evaluated here.</summary>
+        public event Action Recalculating;
         public XlMousePointer Cursor { get; set; } = XlMousePointer.xlDefault;
         public bool DisplayAlerts { get; set; } = true;
         public bool EnableEvents { get; set; } = true;
