@@ -106,7 +106,7 @@ namespace AddinManagers.Managers
                 var nextRange = move(range);
                 // The autofill target spans from the original range's top row to the column of the
                 // moved range, so it covers both the source and the new period's cells.
-                var newRange = sheet.Range[sheet.Cells[range.Row, nextRange.Column], range];
+                Range newRange = sheet.Range[sheet.Cells[range.Row, nextRange.Column], range];
                 LogHelper.Info($"Range is {range.TryGetAddress()}, next is {nextRange.TryGetAddress()}, new is {newRange.TryGetAddress()}");
                 
                 range.AutoFill(newRange);
