@@ -6,13 +6,14 @@ using AddinInterfaces.Models;
 using AddinManagers.Managers;
 using Microsoft.Office.Interop.Excel;
 using Moq;
+using SyncInterfaces.Helpers;
 using SyncInterfaces.Models;
 using Tests.AddinAPI;
 using Xunit;
 
 namespace Tests.AddinMenu
 {
-    // Options, export and roll-forward handlers of AddinMenu, built by the menu manager and
+    // Options, export, roll-forward and submit handlers of AddinMenu, built by the menu manager and
     // clicked on a workbook of the Excel stand-in.
     public partial class MenuHandlerTests
     {
@@ -93,6 +94,28 @@ namespace Tests.AddinMenu
                 Assert.Equal("C2", book.Names.Item(RollforwardNames.RollforwardPrefix + "1").RefersToRange.Address[false, false]);
                 files.Verify(f => f.SubmitFile(context, It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true), Times.Once);
                 Mock.Get(run.Ctrl.WP).Verify(w => w.RefreshTablesAndFunctions(context, null));
+            }
+        }
+    
+        [Fact]
+        public async Task SubmitFinalSendsTheFileWithItsStatusTagSetToFinalAndTheOtherTagsKept()
+        {
+            using (var run = new BackendRun())
+            {
+                Collaborators(run);
+                TagValuesResolver resolver = null;
+                var files = new Mock<IFilesManager>();
+                files.Setup(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), It.IsAny<AnalyticsData>(), true))
+                    .Callback<ICallContext, TagValuesResolver, int?, bool, string, string, AnalyticsData, bool>((c, r, v, a, p, s, d, b) => resolver = r)
+                    .ReturnsAsync(SubmitFileResult.Fail(SubmitFailureReason.Unhandled, null));
+                run.Ctrl.FilesManager = files.Object;
+                var context = run.Call();
+
+                await Build(run, context).OnRibbonClick(new Control { Id = "submit_file_status_final" });
+
+                var sent = resolver(new TagsValues { new TagValue { name = CommonTagNames.FILE_STATUS, value = "Draft" }, new TagValue { name = "Region", value = "EU" } });
+                Assert.Equal("Final", sent.GetByName(CommonTagNames.FILE_STATUS).value);
+                Assert.Equal("EU", sent.GetByName("Region").value);
             }
         }
     }
