@@ -300,7 +300,8 @@ namespace Backend
             var results = new JArray();
             foreach (var q in req["queries"] as JArray ?? new JArray())
             {
-                var qFields = (q["fields"] as JArray ?? new JArray()).ToList();
+                // A field named "*" asks for all values (the add-in's query of a call without parameters): no field of its own.
+                var qFields = (q["fields"] as JArray ?? new JArray()).Where(f => (string)f["name"] != "*").ToList();
                 var resolved = qFields.Select(f => ResolveFilterField(f, schema)).ToList();
                 var result = new JObject { ["client_key"] = q["client_key"], ["res"] = new JArray() };
                 var unknown = qFields.Where((f, i) => resolved[i] == null).Select(f => (string)f["name"]).FirstOrDefault();
