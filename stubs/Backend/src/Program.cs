@@ -300,17 +300,19 @@ namespace Backend
             var results = new JArray();
             foreach (var q in req["queries"] as JArray ?? new JArray())
             {
-                // A field named "*" asks for all values (the add-in's query of a call without parameters): no field of its own.
-                var qFields = (q["fields"] as JArray ?? new JArray()).Where(f => (string)f["name"] != "*").ToList();
-                var resolved = qFields.Select(f => ResolveFilterField(f, schema)).ToList();
+                // A field named "*" asks for all values (the add-in's query of a call without parameters): it filters
+                // nothing and its key is "*", the total marker.
+                var qFields = (q["fields"] as JArray ?? new JArray()).ToList();
+                var star = qFields.Select(f => (string)f["name"] == "*").ToList();
+                var resolved = qFields.Select((f, i) => star[i] ? null : ResolveFilterField(f, schema)).ToList();
                 var result = new JObject { ["client_key"] = q["client_key"], ["res"] = new JArray() };
-                var unknown = qFields.Where((f, i) => resolved[i] == null).Select(f => (string)f["name"]).FirstOrDefault();
+                var unknown = qFields.Where((f, i) => resolved[i] == null && !star[i]).Select(f => (string)f["name"]).FirstOrDefault();
                 if (unknown != null) { result["error"] = new JObject { ["Msg"] = $"Unknown field {unknown}" }; results.Add(result); continue; }
-                var rows = baseRows.Where(r => qFields.Select((f, i) => (f, i)).All(x =>
+                var rows = baseRows.Where(r => qFields.Select((f, i) => (f, i)).All(x => star[x.i] ||
                     !(x.f["values"] is JArray vs) || vs.Count == 0 || vs.Select(Str).Contains(Str(r[Col(resolved[x.i])])))).ToList();
                 var agg = (string)q["agg_type"] ?? (string)schema["aggfun"];
-                foreach (var g in rows.GroupBy(r => string.Join("\u0001", resolved.Select(f => Str(r[Col(f)])))))
-                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select(f => g.First()[Col(f)])), ["v"] = JToken.FromObject(Aggregate(g.Select(r => r[valueCol]), agg)) });
+                foreach (var g in rows.GroupBy(r => string.Join("\u0001", resolved.Select(f => f == null ? "*" : Str(r[Col(f)])))))
+                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select(f => f == null ? "*" : g.First()[Col(f)])), ["v"] = JToken.FromObject(Aggregate(g.Select(r => r[valueCol]), agg)) });
                 results.Add(result);
             }
             return Reply.Json(new JObject { ["query_results"] = results });
