@@ -21,20 +21,6 @@ using TelteBex;
 
 namespace ExcelHost
 {
-    public class Control : IRibbonControl
-    {
-        public string Id { get; set; }
-        public string Tag { get; set; }
-        public object Context { get; set; }
-    }
-
-    public class RibbonUI : IRibbonUI
-    {
-        public void Invalidate() { }
-        public void InvalidateControl(string ControlID) { }
-        public void ActivateTab(string ControlID) { }
-    }
-
     /// <summary>Excel's part, step by step; the tests start the add-in through these too.</summary>
     public static class Host
     {
@@ -43,13 +29,7 @@ namespace ExcelHost
         /// name is started that only waits (a copy of sleep), and ended by the caller.
         /// </summary>
         public static Process StartDesktopApp()
-        {
-            if (Process.GetProcessesByName("TalveZoSync").Length > 0 || Environment.OSVersion.Platform != PlatformID.Unix)
-                return null;
-            var exe = Path.Combine(Path.GetTempPath(), "TalveZoSync");
-            File.Copy("/bin/sleep", exe, true);
-            return Process.Start(new ProcessStartInfo(exe, "3600") { UseShellExecute = false });
-        }
+            => Hosts.Session.StartDesktopApp();
 
         /// <summary>
         /// The desktop app's part for the commands the add-in writes (commands file in its storage folder): a
@@ -86,13 +66,7 @@ namespace ExcelHost
 
         /// <summary>The desktop app writes these at sign-in; here they point the add-in at the backend stand-in.</summary>
         public static void WriteSession(string backend)
-        {
-            var session = AddinUtils.GetSessionFilePath();
-            Directory.CreateDirectory(Path.GetDirectoryName(session));
-            File.WriteAllText(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
-            File.WriteAllText(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
-                "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\"}");
-        }
+            => Hosts.Session.Write(backend);
 
         /// <summary>A saved workbook (its full name keys the add-in's file data): regions in column A, B2 selected.</summary>
         public static Workbook MakeWorkbook(ApplicationClass app, string name = "Quarterly.xlsx")
@@ -118,14 +92,14 @@ namespace ExcelHost
             addIn.AutoOpen();
             var ribbon = new RibbonControllerDr();
             ribbonXml = ribbon.GetCustomUI("Microsoft.Excel.Workbook");
-            ribbon.OnLoad(new RibbonUI());
+            ribbon.OnLoad(new Hosts.RibbonUI());
             Pump();
             return ribbon;
         }
 
         /// <summary>A control of the ribbon XML with its tag; the window is its context, as in Excel.</summary>
         public static IRibbonControl Control(ApplicationClass app, string ribbonXml, string id) =>
-            new Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value, Context = app.ActiveWindow };
+            new Hosts.Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value, Context = app.ActiveWindow };
 
         /// <summary>A button calls OnRibbonClick, a toggle button OnRibbonCheckboxDo with its new state; then the UI thread is pumped.</summary>
         public static void Press(RibbonControllerDr ribbon, string ribbonXml, IRibbonControl control)

@@ -32,20 +32,6 @@ namespace PowerPointHost
         public object GetService(Type serviceType) => serviceType.IsInstanceOfType(_app) ? _app : null;
     }
 
-    public class Control : IRibbonControl
-    {
-        public string Id { get; set; }
-        public string Tag { get; set; }
-        public object Context { get; set; }
-    }
-
-    public class RibbonUI : IRibbonUI
-    {
-        public void Invalidate() { }
-        public void InvalidateControl(string ControlID) { }
-        public void ActivateTab(string ControlID) { }
-    }
-
     /// <summary>PowerPoint's part, step by step; the tests start the add-in through these too.</summary>
     public static class Host
     {
@@ -54,23 +40,11 @@ namespace PowerPointHost
         /// name is started that only waits (a copy of sleep), and ended by the caller.
         /// </summary>
         public static Process StartDesktopApp()
-        {
-            if (Process.GetProcessesByName("TalveZoSync").Length > 0 || Environment.OSVersion.Platform != PlatformID.Unix)
-                return null;
-            var exe = Path.Combine(Path.GetTempPath(), "TalveZoSync");
-            File.Copy("/bin/sleep", exe, true);
-            return Process.Start(new ProcessStartInfo(exe, "3600") { UseShellExecute = false });
-        }
+            => Hosts.Session.StartDesktopApp();
 
         /// <summary>The desktop app writes these at sign-in; here they point the add-in at the backend stand-in.</summary>
         public static void WriteSession(string backend)
-        {
-            var session = AddinUtils.GetSessionFilePath();
-            Directory.CreateDirectory(Path.GetDirectoryName(session));
-            File.WriteAllText(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
-            File.WriteAllText(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
-                "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\"}");
-        }
+            => Hosts.Session.Write(backend);
 
         /// <summary>
         /// A saved presentation (its full name keys the add-in's file data) with one slide: a title, a chart link,
@@ -104,13 +78,13 @@ namespace PowerPointHost
             entry.OnStartup();
             var ribbon = (RibbonController)addIn.RequestService(typeof(IRibbonExtensibility).GUID);
             ribbonXml = ribbon.GetCustomUI("Microsoft.PowerPoint.Presentation");
-            ribbon.OnLoad(new RibbonUI());
+            ribbon.OnLoad(new Hosts.RibbonUI());
             return ribbon;
         }
 
         /// <summary>A control of the ribbon XML with its tag; pressing it calls OnRibbonClick and pumps the UI thread.</summary>
         public static IRibbonControl Control(string ribbonXml, string id) =>
-            new Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value };
+            new Hosts.Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value };
 
         public static void Press(RibbonController ribbon, IRibbonControl control)
         {

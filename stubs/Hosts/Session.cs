@@ -1,0 +1,51 @@
+// Stand-in pieces both host programs (stubs/ExcelHost, stubs/PowerPointHost) share: the desktop app's part at sign-in
+// and the ribbon objects Office hands an add-in. Linked into each host project.
+using System;
+using System.Diagnostics;
+using System.IO;
+using AddinAPI;
+using DotNetUtils;
+using Microsoft.Office.Core;
+
+namespace Hosts
+{
+    internal class Control : IRibbonControl
+    {
+        public string Id { get; set; }
+        public string Tag { get; set; }
+        public object Context { get; set; }
+    }
+
+    internal class RibbonUI : IRibbonUI
+    {
+        public void Invalidate() { }
+        public void InvalidateControl(string ControlID) { }
+        public void ActivateTab(string ControlID) { }
+    }
+
+    internal static class Session
+    {
+        /// <summary>
+        /// The add-in counts a session only while the desktop app (TalveZoSync) runs: unless it does, a process of that
+        /// name is started that only waits (a copy of sleep), and ended by the caller.
+        /// </summary>
+        public static Process StartDesktopApp()
+        {
+            if (Process.GetProcessesByName("TalveZoSync").Length > 0 || Environment.OSVersion.Platform != PlatformID.Unix)
+                return null;
+            var exe = Path.Combine(Path.GetTempPath(), "TalveZoSync");
+            File.Copy("/bin/sleep", exe, true);
+            return Process.Start(new ProcessStartInfo(exe, "3600") { UseShellExecute = false });
+        }
+
+        /// <summary>The desktop app writes these at sign-in; here they point the add-in at the backend stand-in.</summary>
+        public static void Write(string backend)
+        {
+            var session = AddinUtils.GetSessionFilePath();
+            Directory.CreateDirectory(Path.GetDirectoryName(session));
+            File.WriteAllText(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
+            File.WriteAllText(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
+                "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\"}");
+        }
+    }
+}
