@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -18,30 +19,12 @@ namespace Tests.TelteBex
         [Fact]
         public void RibbonIsBuiltAndRefreshClickRefreshesTheOpenWorkbook()
         {
-            global::DotNetUtils.LogHelper.InitLogger("Tests", Path.GetTempPath());
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            using (var backend = new Backend.BackendServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json")))
+            using (var backend = StartBackend())
             {
-                backend.Start();
                 var desktopApp = ExcelHost.Host.StartDesktopApp();
                 try
                 {
-                    ExcelHost.Host.WriteSession(backend.BaseAddress);
-                    var app = new ApplicationClass();
-                    string xml = null;
-                    global::TelteBex.RibbonControllerDr ribbon = null;
-                    Workbook book = null;
-                    UiThread.Context.Send(_ =>
-                    {
-                        var saved = ExcelHost.Host.MakeWorkbook(app, "Start.xlsx");
-                        var path = saved.FullName;
-                        saved.Close(false);
-                        ribbon = ExcelHost.Host.Load(app, out var _, out xml);
-                        book = app.Workbooks.Open(path);
-                    }, null);
+                    var ribbon = Start(backend, out var app, out var book, out var xml);
                     Assert.Contains("id='refresh_ribbon'", xml);
 
                     var control = ExcelHost.Host.Control(app, xml, "refresh_ribbon");
@@ -63,6 +46,68 @@ namespace Tests.TelteBex
                     desktopApp?.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal()
+        {
+            using (var backend = StartBackend())
+            using (var stop = new CancellationTokenSource())
+            {
+                var desktopApp = ExcelHost.Host.StartDesktopApp();
+                try
+                {
+                    var ribbon = Start(backend, out var app, out var book, out var xml);
+                    app.Recalculating += () => ExcelHost.Host.Recalculate(app); // Excel recalculates where the add-in asks
+                    ExcelHost.Host.AnswerDesktopApp(stop); // the user picks the backend's first function, Revenue
+                    foreach (var id in new[] { "refresh_ribbon", "add_function_ribbon", "refresh_ribbon" })
+                        UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null);
+                    // Excel calls each DR.GET cell with that cell as the caller: Revenue summed over the stand-in's rows.
+                    Assert.True(Wait(() =>
+                    {
+                        UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
+                        return ExcelHost.Host.Calculated.Values.Contains(6950.0);
+                    }));
+                }
+                finally
+                {
+                    stop.Cancel();
+                    desktopApp?.Kill();
+                }
+            }
+        }
+
+        private static Backend.BackendServer StartBackend()
+        {
+            global::DotNetUtils.LogHelper.InitLogger("Tests", Path.GetTempPath());
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var backend = new Backend.BackendServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+            backend.Start();
+            return backend;
+        }
+
+        /// <summary>ExcelHost's steps on the UI thread: session, a saved workbook, the add-in loaded, the workbook opened.</summary>
+        private static global::TelteBex.RibbonControllerDr Start(Backend.BackendServer backend, out ApplicationClass app, out Workbook book, out string xml)
+        {
+            ExcelHost.Host.WriteSession(backend.BaseAddress);
+            var excel = app = new ApplicationClass();
+            string ribbonXml = null;
+            global::TelteBex.RibbonControllerDr ribbon = null;
+            Workbook opened = null;
+            UiThread.Context.Send(_ =>
+            {
+                var saved = ExcelHost.Host.MakeWorkbook(excel, "Start.xlsx");
+                var path = saved.FullName;
+                saved.Close(false);
+                ribbon = ExcelHost.Host.Load(excel, out var _, out ribbonXml);
+                opened = excel.Workbooks.Open(path);
+            }, null);
+            book = opened;
+            xml = ribbonXml;
+            return ribbon;
         }
 
         private static bool Wait(Func<bool> done)
