@@ -33,21 +33,6 @@ namespace Tests.AddinMenu
         private readonly MenuManager _menu;
         private readonly SyncInterfaces.Interfaces.IAppContext _previous = AddinUtils.AppContext;
 
-        private sealed class Menu : MenuManager
-        {
-            public ICallContext Context;
-            public override bool SupportsBeforeDo => true;
-            public override ICallContext CurrentCallingContext(IRibbonControl control) => Context;
-            public override ICallContext CallingContextFromDocument(object document) => null;
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public string Id { get; set; }
-            public string Tag { get; set; }
-            public object Context => null;
-        }
-
         public FunctionsAndTablesTests()
         {
             Directory.CreateDirectory(_dir);
@@ -68,7 +53,7 @@ namespace Tests.AddinMenu
             _context.Cts.CancelAfter(TimeSpan.FromSeconds(20));
             var addin = new Mock<IAddinManager>();
             addin.Setup(a => a.UiContext).Returns(_run.Ctrl.UI);
-            _menu = new Menu { AddinManager = addin.Object, Ctrl = _run.Ctrl, Context = _context };
+            _menu = new MenuHandlerTests.Menu { AddinManager = addin.Object, Ctrl = _run.Ctrl, Context = _context };
             _menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
         }
 
@@ -106,7 +91,7 @@ namespace Tests.AddinMenu
             _context.RunningApp.Cell = Sheet.Range["B2"];
 
             var desktop = Answer("manage_functions", "selectFunction", "{\"id\":101,\"name\":\"Revenue\"}");
-            await _menu.OnRibbonClick(new Control { Id = "add_function_ribbon" });
+            await _menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "add_function_ribbon" });
             await desktop;
 
             Assert.Equal("=DR.GET(Revenue)", Sheet.Range["B3"].Formula);
@@ -127,7 +112,7 @@ namespace Tests.AddinMenu
             _wp.SetupGet(w => w.ActiveCell).Returns(() => (Microsoft.Office.Interop.Excel.Range)((Worksheet)((Workbook)_context.RunningApp.Document).ActiveSheet).Range["A1"]);
 
             var desktop = Answer("manage_tables", "selectTable", "{\"id\":201,\"name\":\"Sales\"}");
-            await _menu.OnRibbonClick(new Control { Id = "manage_tables_ribbon" });
+            await _menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "manage_tables_ribbon" });
             await desktop;
 
             Assert.Equal("Table", Sheet.Name);

@@ -41,13 +41,6 @@ namespace Tests.AddinMenu.Filters
             public override ICallContext CallingContextFromDocument(object document) => null;
         }
 
-        private sealed class Control : IRibbonControl
-        {
-            public string Id { get; set; }
-            public string Tag { get; set; }
-            public object Context => null;
-        }
-
         [Fact]
         public async Task AddGlobalFilterWritesItsCellsAndRibbonEntryAndRemoveTakesItOut()
         {
@@ -96,7 +89,7 @@ namespace Tests.AddinMenu.Filters
 
                 picker.Setup(p => p.GetFiltersExternalInfo(It.IsAny<ElectronModel>(), It.IsAny<CancellationToken>()))
                     .ReturnsAsync(new WidgetExternalInfo { Command = "addGlobalFilter", __Id = id });
-                await menu.OnRibbonClick(new Control { Id = "add_global_filter" });
+                await menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "add_global_filter" });
 
                 Assert.Equal("Region", storage.For(context.FilePath).FindById(id).Filter.Name);
                 Assert.Single(context.File.RibbonFilters);
@@ -108,7 +101,7 @@ namespace Tests.AddinMenu.Filters
 
                 picker.Setup(p => p.GetFiltersExternalInfo(It.IsAny<ElectronModel>(), It.IsAny<CancellationToken>()))
                     .ReturnsAsync(new WidgetExternalInfo { Command = "removeGlobalFilter", __Id = id });
-                await menu.OnRibbonClick(new Control { Id = "add_global_filter" });
+                await menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "add_global_filter" });
 
                 Assert.Null(storage.For(context.FilePath).FindById(id));
                 wp.Verify(w => w.RefreshSchemasAndData(context, null), Times.Once);

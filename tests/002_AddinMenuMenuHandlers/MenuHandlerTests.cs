@@ -27,7 +27,7 @@ namespace Tests.AddinMenu
     // assembly, run on a workbook of the Excel stand-in with the backend stand-in behind the API.
     public partial class MenuHandlerTests
     {
-        private sealed class Menu : MenuManager
+        internal sealed class Menu : MenuManager
         {
             public ICallContext Context;
             public override bool SupportsBeforeDo => true;
@@ -35,7 +35,7 @@ namespace Tests.AddinMenu
             public override ICallContext CallingContextFromDocument(object document) => null;
         }
 
-        private sealed class Control : IRibbonControl
+        internal sealed class Control : IRibbonControl
         {
             public string Id { get; set; }
             public string Tag { get; set; }
