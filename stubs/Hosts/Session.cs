@@ -1,8 +1,10 @@
-// Stand-in pieces both host programs (stubs/ExcelHost, stubs/PowerPointHost) share: the desktop app's part at sign-in
-// and the ribbon objects Office hands an add-in. Linked into each host project.
+// Stand-in pieces both host programs (stubs/ExcelHost, stubs/PowerPointHost) share: the backend's address (or the
+// backend stand-in started), the desktop app's part at sign-in and the ribbon objects Office hands an add-in. Linked
+// into each host project.
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using AddinAPI;
 using DotNetUtils;
 using Microsoft.Office.Core;
@@ -36,6 +38,22 @@ namespace Hosts
             var exe = Path.Combine(Path.GetTempPath(), "TalveZoSync");
             File.Copy("/bin/sleep", exe, true);
             return Process.Start(new ProcessStartInfo(exe, "3600") { UseShellExecute = false });
+        }
+
+        /// <summary>
+        /// The backend's address: the one given on the command line, else BACKEND_URL; without one the backend
+        /// stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081, and handed back as server.
+        /// </summary>
+        public static string BackendAddress(string[] args, out Backend.BackendServer server)
+        {
+            server = null;
+            var backend = args.FirstOrDefault(a => a.StartsWith("http")) ?? Environment.GetEnvironmentVariable("BACKEND_URL");
+            if (backend != null)
+                return backend;
+            server = new Backend.BackendServer(int.TryParse(Environment.GetEnvironmentVariable("BACKEND_PORT"), out var port) ? port : 5081,
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+            server.Start();
+            return server.BaseAddress;
         }
 
         /// <summary>The desktop app writes these at sign-in; here they point the add-in at the backend stand-in.</summary>

@@ -118,15 +118,7 @@ namespace PowerPointHost
         {
             LogHelper.InitLogger("PowerPointHost", Path.GetTempPath());
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var backend = args.FirstOrDefault(a => a.StartsWith("http")) ?? Environment.GetEnvironmentVariable("BACKEND_URL");
-            Backend.BackendServer server = null;
-            if (backend == null)
-            {
-                server = new Backend.BackendServer(int.TryParse(Environment.GetEnvironmentVariable("BACKEND_PORT"), out var port) ? port : 5081,
-                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
-                server.Start();
-                backend = server.BaseAddress;
-            }
+            var backend = Hosts.Session.BackendAddress(args, out var server);
             var desktopApp = Host.StartDesktopApp();
             Host.WriteSession(backend);
             Console.WriteLine($"backend: {backend}");
