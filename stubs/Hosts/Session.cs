@@ -56,14 +56,20 @@ namespace Hosts
             return server.BaseAddress;
         }
 
-        /// <summary>The desktop app writes these at sign-in; here they point the add-in at the backend stand-in.</summary>
+        /// <summary>
+        /// The desktop app writes these at sign-in; here they point the add-in at the backend stand-in, with the features
+        /// named in ADDIN_FEATURES (comma-separated; none without it).
+        /// </summary>
         public static void Write(string backend)
         {
+            var features = (Environment.GetEnvironmentVariable("ADDIN_FEATURES") ?? "")
+                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(f => $"\"{f.Trim()}\"");
             var session = AddinUtils.GetSessionFilePath();
             Directory.CreateDirectory(Path.GetDirectoryName(session));
             File.WriteAllText(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
             File.WriteAllText(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
-                "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\"}");
+                "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\","
+                + $"\"Features\":[{string.Join(",", features)}]}}");
         }
     }
 }
