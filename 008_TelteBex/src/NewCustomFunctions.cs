@@ -2139,8 +2139,8 @@ namespace TelteBex
                 var queryId = AIQueryData.GenerateQueryId(combinedStringForHash);
 
                 // Get server data for storing the AI query
-                var fileName = _fcp.FileName;
-                var cellAddress = _fcp.Cell;
+                var fileName = ControlObjects?.CallerInfoProvider?.TryGetCallingFileName();
+                var cellAddress = ControlObjects?.CallerInfoProvider?.TryGetCallingCell();
 
                 if (fileName.IsNullOrWhiteSpace())
                 {
@@ -2328,8 +2328,8 @@ namespace TelteBex
                 var cols = inputArray.GetLength(1);
 
                 // Get server data for storing the AI query
-                var fileName = _fcp.FileName;
-                var cellAddress = _fcp.Cell;
+                var fileName = ControlObjects?.CallerInfoProvider?.TryGetCallingFileName();
+                var cellAddress = ControlObjects?.CallerInfoProvider?.TryGetCallingCell();
 
                 if (fileName.IsNullOrWhiteSpace())
                 {

@@ -255,11 +255,14 @@ namespace AddinInterfaces
 
             // The widget key comes from QueryId; a blank key leaves Widget null, and the schema
             // normalisation below is skipped.
-            WidgetKey = WidgetBaseInfo.GetWidgetKeyFromNameRangeFunctionValue(QueryId);
+            // A metric's control value ("widget_metric_{key}_tt_{tick}") names a metric widget.
+            var metric = WidgetBaseInfo.ParseNameRangeValue(QueryId, out var metricKey) == Talvezo.DotNet.ServerModels.WidgetKind.Metric;
+            WidgetKey = metric ? metricKey : WidgetBaseInfo.GetWidgetKeyFromNameRangeFunctionValue(QueryId);
 
             if (!DotNetUtils.StringUtils.IsNullOrWhiteSpace(WidgetKey))
             {
-                Widget = _controlObjects?.WP?.Widgets.For(FileName).GetWidgetByKey(WidgetKey);
+                Widget = metric ? _controlObjects?.WP?.Widgets.For(FileName).GetWidgetByKey(WidgetKey, Talvezo.DotNet.ServerModels.WidgetKind.Metric)
+                    : _controlObjects?.WP?.Widgets.For(FileName).GetWidgetByKey(WidgetKey);
             }
 
             // Normalisation needs the widget schema, so parameters of calls without a resolved

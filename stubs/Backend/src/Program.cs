@@ -108,6 +108,11 @@ namespace Backend
             {
                 case "api/version": return Reply.Json(new JObject { ["version"] = _data["version"] });
                 case "api/organization": return Reply.Json(_data["organization"]);
+                // The LLM service (ai-service): no language model runs here. Its token is a fresh id; an answer is computed from
+                // the prompt and the data rows sent (AiAnswer), a forecast continues the series sent by its linear trend (Forecast).
+                case "api/ai-service/v1/Authentication/authenticate": return Reply.Json(new JObject { ["token"] = Guid.NewGuid().ToString("N") });
+                case "ai-service/external/v3/addin/run_ai_model": return string.IsNullOrWhiteSpace((string)req["ui_prompt"]) ? Reply.Error(400, "empty_prompt", "no prompt") : Reply.Json(new JObject { ["response"] = AiAnswer(req), ["model"] = "stand-in" });
+                case "ai-service/external/v3/addin/run_forecast_model": return Reply.Json(Forecast(req));
                 case "api/user": return Reply.Json(_data["user"]);
                 case "api/organization/logo": return Reply.File(BlankPng, "image/png");
                 case "api/addin/polling": Keep("api/addin/polling", req); return Reply.Json(new JObject { ["messages"] = new JArray() });
@@ -308,14 +313,38 @@ namespace Backend
                 var result = new JObject { ["client_key"] = q["client_key"], ["res"] = new JArray() };
                 var unknown = qFields.Where((f, i) => resolved[i] == null && !star[i]).Select(f => (string)f["name"]).FirstOrDefault();
                 if (unknown != null) { result["error"] = new JObject { ["Msg"] = $"Unknown field {unknown}" }; results.Add(result); continue; }
-                var rows = baseRows.Where(r => qFields.Select((f, i) => (f, i)).All(x => star[x.i] ||
-                    !(x.f["values"] is JArray vs) || vs.Count == 0 || vs.Select(Str).Contains(Str(r[Col(resolved[x.i])])))).ToList();
-                var agg = (string)q["agg_type"] ?? (string)schema["aggfun"];
-                foreach (var g in rows.GroupBy(r => string.Join("\u0001", resolved.Select(f => f == null ? "*" : Str(r[Col(f)])))))
-                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select(f => f == null ? "*" : g.First()[Col(f)])), ["v"] = JToken.FromObject(Aggregate(g.Select(r => r[valueCol]), agg)) });
+                // A period window (the metric functions' MTD, QTD, YTD, MTG, QTG, YTG, RM = 12 months, SA = all up to) takes
+                // the rows of the months in the window of a month asked ("2024-02"), keyed by it; a window and "DEFAULT" use
+                // the function's own aggregation.
+                var window = new[] { "MTD", "QTD", "YTD", "MTG", "QTG", "YTG", "RM", "SA" }.Contains((string)q["agg_type"]) ? (string)q["agg_type"] : null;
+                string At(int i, JArray r) => star[i] ? "*" : !(qFields[i]["values"] is JArray vs) || vs.Count == 0 ? Str(r[Col(resolved[i])])
+                    : vs.Select(Str).FirstOrDefault(v => InWindow(window, v, Str(r[Col(resolved[i])])));
+                var rows = baseRows.Where(r => qFields.Select((f, i) => At(i, r)).All(k => k != null)).ToList();
+                var agg = window != null || (string)q["agg_type"] == "DEFAULT" ? (string)schema["aggfun"] : (string)q["agg_type"] ?? (string)schema["aggfun"];
+                foreach (var g in rows.GroupBy(r => string.Join("\u0001", resolved.Select((f, i) => At(i, r)))))
+                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select((f, i) => f == null ? "*" : window != null ? At(i, g.First()) : g.First()[Col(f)])), ["v"] = JToken.FromObject(Aggregate(g.Select(r => r[valueCol]), agg)) });
                 results.Add(result);
             }
             return Reply.Json(new JObject { ["query_results"] = results });
+        }
+
+        // Whether a row's month ("2024-01") falls in the window of the month asked; without a window (or months), the same value.
+        static bool InWindow(string window, string asked, string month)
+        {
+            if (window == null || !DateTime.TryParseExact(asked, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var a)
+                || !DateTime.TryParseExact(month, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var m))
+                return asked == month;
+            bool sameQuarter = m.Year == a.Year && (m.Month - 1) / 3 == (a.Month - 1) / 3;
+            switch (window)
+            {
+                case "QTD": return sameQuarter && m <= a;
+                case "QTG": return sameQuarter && m >= a;
+                case "YTD": return m.Year == a.Year && m <= a;
+                case "YTG": return m.Year == a.Year && m >= a;
+                case "RM": return m <= a && m > a.AddMonths(-12);
+                case "SA": return m <= a;
+                default: return m == a; // MTD, MTG: the month itself
+            }
         }
 
         // PUT .../filter_values {fields:[names]} -> [{name, values}]
@@ -393,6 +422,25 @@ namespace Backend
             var sb = new StringBuilder(string.Join(",", fields.Select(f => (string)f["field_name"])) + "\n");
             foreach (JArray r in data) sb.Append(string.Join(",", r.Select(Str))).Append('\n');
             return sb.ToString();
+        }
+
+        // The rows of the data sent (tab-separated lines): how many, and the count, sum and average of their numbers.
+        static string AiAnswer(JObject req)
+        {
+            var rows = (req["contexts"] as JArray ?? new JArray()).SelectMany(c => ((string)c ?? "").Split('\n')).Where(l => l.Trim().Length > 0).ToList();
+            var nums = rows.SelectMany(r => r.Split('\t')).Select(v => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? (double?)d : null).Where(d => d != null).Select(d => d.Value).ToList();
+            var text = $"{req["ui_prompt"]}: {rows.Count} data row(s)";
+            return nums.Count == 0 ? text + "." : text + $", {nums.Count} number(s), sum {nums.Sum().ToString(CultureInfo.InvariantCulture)}, average {Math.Round(nums.Average(), 4).ToString(CultureInfo.InvariantCulture)}.";
+        }
+
+        // The least-squares line through historical_data, continued for forecast_points points.
+        static JObject Forecast(JObject req)
+        {
+            var ys = (req["historical_data"] as JArray ?? new JArray()).Select(v => (double)v).ToList();
+            int n = ys.Count, points = (int?)req["forecast_points"] ?? 1;
+            double mx = (n - 1) / 2.0, my = n == 0 ? 0 : ys.Average();
+            double sxx = Enumerable.Range(0, n).Sum(i => (i - mx) * (i - mx)), slope = sxx == 0 ? 0 : Enumerable.Range(0, n).Sum(i => (i - mx) * (ys[i] - my)) / sxx;
+            return new JObject { ["forecast_data"] = new JArray(Enumerable.Range(n, points).Select(x => Math.Round(my + slope * (x - mx), 4))), ["forecast_points"] = points, ["method"] = "linear_trend" };
         }
 
         JObject DynamicRangeData(JObject dr, JObject req)

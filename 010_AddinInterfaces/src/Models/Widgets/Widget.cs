@@ -133,7 +133,8 @@ namespace AddinInterfaces.Models.Widgets
         /// timestamp. Either way the value changes on each read, which is what makes dependent
         /// cells recalculate.
         /// </summary>
-        public string WidgetControlTick => WidgetHelpers.IsNewFormula(Config) ? NewFormulaTick(Key) : DateUtils.UnixTimestampMilliseconds(DateTime.UtcNow).ToString();
+        public string WidgetControlTick => Kind == WidgetKind.Metric ? string.Format(NEW_CONTROL_NAMED_RANGE_TEMPLATE, "metric_" + Key, DateUtils.UnixTimestampMilliseconds(DateTime.UtcNow))
+            : WidgetHelpers.IsNewFormula(Config) ? NewFormulaTick(Key) : DateUtils.UnixTimestampMilliseconds(DateTime.UtcNow).ToString();
 
         public static string NewFormulaTick(string key) => string.Format(NEW_CONTROL_NAMED_RANGE_TEMPLATE, key, DateUtils.UnixTimestampMilliseconds(DateTime.UtcNow));
 
@@ -150,7 +151,8 @@ namespace AddinInterfaces.Models.Widgets
                     return GenerateWidgetTableControlNameRange(SchemaId, Index);
                 }
 
-                if (WidgetHelpers.IsNewFormula(Config))
+                // A metric's control name is the name its formulas call it by (its token).
+                if (WidgetHelpers.IsNewFormula(Config) || WidgetHelpers.IsMetric(Config))
                 {
                     return Config.WidgetName;
                 }

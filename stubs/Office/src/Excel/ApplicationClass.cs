@@ -90,8 +90,20 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        /// <summary>Raised where Excel would recalculate (calculation set back to automatic); no formula is evaluated here.</summary>
+        /// <summary>Raised where Excel would recalculate (calculation set back to automatic, a name used by a formula changed); no formula is evaluated here.</summary>
         public event Action Recalculating;
+        private bool _nameRecalc;
+
+        /// <summary>In automatic mode Excel recalculates the formulas that use a name whose value changed.</summary>
+        internal void NameChanged(WorkbookClass wb, string name)
+        {
+            if (_calculation != XlCalculation.xlCalculationAutomatic || _nameRecalc || Recalculating == null) return;
+            var use = new System.Text.RegularExpressions.Regex($@"(?<![\w.""!]){System.Text.RegularExpressions.Regex.Escape(name)}(?![\w.(])", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (!wb.SheetList.Any(s => s.CellMap.Values.Any(c => c.Formula != null && use.IsMatch(c.Formula)))) return;
+            _nameRecalc = true;
+            try { Recalculating(); }
+            finally { _nameRecalc = false; }
+        }
         public XlMousePointer Cursor { get; set; } = XlMousePointer.xlDefault;
         public bool DisplayAlerts { get; set; } = true;
         public bool EnableEvents { get; set; } = true;

@@ -72,14 +72,22 @@ namespace Microsoft.Office.Interop.Excel
             get => Scope == null ? LocalName : Reference.Quote(Scope.Name) + "!" + LocalName;
             set => LocalName = value.Contains("!") ? value.Substring(value.LastIndexOf('!') + 1) : value;
         }
-        public dynamic RefersTo { get => RefersToText; set => RefersToText = Text(value); }
+        public dynamic RefersTo { get => RefersToText; set => Set(Text(value)); }
         public dynamic RefersToR1C1
         {
             get => RefersToRangeOrNull() is RangeObject r ? "=" + Reference.Quote(r.Sheet.Name) + "!" + r.get_Address(ReferenceStyle: XlReferenceStyle.xlR1C1) : RefersToText;
-            set => RefersToText = Text(value);
+            set => Set(Text(value));
         }
         public Range RefersToRange => RefersToRangeOrNull() ?? throw Com.Error("Application-defined or object-defined error");
-        public string Value { get => RefersToText; set => RefersToText = Text(value); }
+        public string Value { get => RefersToText; set => Set(Text(value)); }
+
+        /// <summary>A new value: the formulas that use the name are recalculated, as in Excel.</summary>
+        internal void Set(string refersTo)
+        {
+            var changed = refersTo != RefersToText;
+            RefersToText = refersTo;
+            if (changed) _wb.App.NameChanged(_wb, LocalName);
+        }
         public string Comment { get; set; } = "";
         public bool Visible { get; set; } = true;
         public void Delete() => _wb.NameList.Remove(this);
@@ -123,8 +131,8 @@ namespace Microsoft.Office.Interop.Excel
                 throw Com.Error("The syntax of this name isn't correct.");
             var refersTo = NameObject.Text(!Com.Missing(RefersTo) ? RefersTo : !Com.Missing(RefersToR1C1) ? RefersToR1C1 : RefersToLocal);
             var name = _wb.NameList.FirstOrDefault(n => n.Scope == scope && string.Equals(n.LocalName, local, StringComparison.OrdinalIgnoreCase));
-            if (name == null) _wb.NameList.Add(name = new NameObject(_wb, scope, local, refersTo));
-            else name.RefersToText = refersTo;
+            if (name == null) { _wb.NameList.Add(name = new NameObject(_wb, scope, local, refersTo)); _wb.App.NameChanged(_wb, local); }
+            else name.Set(refersTo);
             name.Visible = Com.Bool(Visible, true);
             _wb.Saved = false;
             return name;
