@@ -40,8 +40,10 @@ namespace Backend
         {
             Port = port;
             _data = JObject.Parse(System.IO.File.ReadAllText(dataFile));
-            foreach (var kind in new[] { "functions", "metrics", "extables", "templates" })
+            foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters" })
                 _store["api/" + kind] = (_data[kind] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
+            // a template carries its fields (TemplateTable.Fields, TemplateItem.Fields)
+            foreach (var t in List("api/templates")) t["fields"] = new JArray(Fields().Where(f => Str(f["template_id"]) == Str(t["id"])));
             _listener.Prefixes.Add(BaseAddress);
         }
 
@@ -125,8 +127,10 @@ namespace Backend
                 case "api/metrics/{}/drilldown/export": return DrillDownExport(FindWidget(id), req);
                 case "api/extables/{}/data": return TableData(id, req);
                 case "api/extables/{}/clone": return Clone("api/extables", id, " " + (query["suffix"] ?? "copy"));
-                case "api/extables/catalog":
-                case "api/templates/catalog": return Reply.Json(new JObject { ["items"] = new JArray(List("api/" + seg[1]).Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"] })) });
+                case "api/templates/catalog": return Reply.Json(new JArray(List("api/templates"))); // the list TemplateCatalog reads, as api/templates
+                case "api/extables/catalog": // the list ExTableCatalog reads: each table with its template and its first row field
+                    return Reply.Json(new JArray(List("api/extables").Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"], ["templateId"] = o["template_id"],
+                        ["dimensionField"] = FieldOf((o["rows"] as JArray)?.FirstOrDefault()) })));
                 case "api/widgets/{}": return FindWidget(id) is JObject w ? Reply.Json(w) : Reply.Error(404, "function_not_found", "no widget " + id);
                 case "api/templates/{}/execution_graph": return Reply.Json(new JObject { ["template_id"] = id, ["nodes"] = new JArray(Fields().Where(f => (int?)f["template_id"] == id).Select(f => f["name"])) });
                 case "api/filters/{}/values":
@@ -170,7 +174,11 @@ namespace Backend
                 case "api/documents/version_tags":
                     return Reply.Json(new JArray(List("api/documents" + (seg[2] == "tags" ? "" : "/versions")).SelectMany(o => o["tags"] as JArray ?? new JArray()).Distinct(JToken.EqualityComparer)));
                 case "api/dashboards/hidden":
-                    return Reply.Json(List("api/dashboards").FirstOrDefault(o => (bool?)o["hidden"] == true) ?? Keep("api/dashboards", new JObject { ["name"] = "Hidden", ["hidden"] = true, ["widgets"] = new JArray() }));
+                    var hidden = List("api/dashboards").FirstOrDefault(o => (bool?)o["hidden"] == true) ?? Keep("api/dashboards", new JObject { ["name"] = "Hidden", ["hidden"] = true, ["widgets"] = new JArray() });
+                    // its filters (HiddenDashboard.Filters): the global filters kept, each with the fields it filters
+                    hidden["filters"] = new JArray(List("api/global_filters").Select(g => new JObject { ["id"] = g["id"], ["name"] = g["name"], ["type"] = g["type"],
+                        ["fields"] = new JArray((g["fields"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).Select(f => new JObject { ["id"] = f["id"], ["name"] = f["name"] })) }));
+                    return Reply.Json(hidden);
             }
             return Generic(method, p, seg, ids, query, req);
         }
@@ -345,7 +353,7 @@ namespace Backend
             dims = dims ?? ((schema["rows"] as JArray ?? new JArray()).Concat(schema["cols"] as JArray ?? new JArray())).Select(FieldOf).Where(f => f != null).ToList();
             var vals = (schema["vals"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).ToList();
             if (vals.Count == 0) vals.Add(ValueField(schema));
-            var fields = new JArray(dims.Concat(vals).Select(f => new JObject { ["field"] = f["id"], ["field_name"] = f["name"], ["type"] = f["type"], ["is_pivot"] = false }));
+            var fields = new JArray(dims.Concat(vals).Select(f => new JObject { ["field"] = f["id"], ["field_name"] = f["name"], ["type"] = f["type"], ["value"] = f["name"], ["is_pivot"] = false }));
             var data = new JArray(rows.GroupBy(r => string.Join("\u0001", dims.Select(d => Str(r[Col(d)])))).OrderBy(g => g.Key)
                 .Select(g => new JArray(dims.Select(d => g.First()[Col(d)]).Concat(vals.Select(v => JToken.FromObject(Aggregate(g.Select(r => r[Col(v)]), (string)schema["aggfun"])))))));
             return (fields, data);
