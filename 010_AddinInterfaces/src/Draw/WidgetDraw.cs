@@ -112,6 +112,13 @@ namespace AddinInterfaces.Draw
                     return false;
                 }
 
+                // A widget not yet on the sheet starts at the cell the call points at: the table
+                // renderers find their anchor by the start name.
+                if (_worksheet.GetCell(Widget.StartWidgetNamedRange) == null)
+                {
+                    (_contextArgs.Cell as Range)?.TrySetName(Widget.StartWidgetNamedRange);
+                }
+
                 InitPivotCell();
                 if (_pivotCell == null || Cts.IsCancellationRequested)
                 {
