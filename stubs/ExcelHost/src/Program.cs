@@ -1,7 +1,8 @@
 // Stand-in for Excel loading the add-in through Excel-DNA: writes the session file pointing at the backend stand-in,
 // builds the stand-in Excel with a saved workbook, calls ValsaNix.AutoOpen, reads RibbonControllerDr's GetCustomUI,
 // calls OnLoad, presses each control id given on the command line, calls each worksheet function given there
-// (=NAME(args)) as Excel would, and prints the workbook's cells.
+// (=NAME(args)) as Excel would, types each value given there into its cell (cell=value) and adds each sheet named
+// there (sheet:NAME), as a user does, and prints the workbook's cells.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -145,6 +146,17 @@ namespace ExcelHost
             finally { XlCall.Caller = null; }
         }
 
+        /// <summary>A sheet added after the last one under this name, as a user (or an agent) adds one; Excel activates it.</summary>
+        public static Worksheet AddSheet(Workbook book, string name)
+        {
+            Worksheet sheet = book.Worksheets.Add(After: book.Worksheets[book.Worksheets.Count]);
+            sheet.Name = name;
+            return sheet;
+        }
+
+        /// <summary>A value typed into a cell ("Sheet!A2" or "A2"): Excel raises SheetChange, as when a user types it.</summary>
+        public static void Type(ApplicationClass app, string cell, string value) => app.Range[cell].Value2 = value;
+
         /// <summary>The values the host last calculated for the workbook's worksheet-function cells, by address.</summary>
         public static readonly System.Collections.Generic.Dictionary<string, object> Calculated = new System.Collections.Generic.Dictionary<string, object>();
 
@@ -253,7 +265,8 @@ namespace ExcelHost
     static class Program
     {
         /// <summary>
-        /// Usage: ExcelHost [backend base address] (control-id | [cell]=NAME(args)) ...  The address defaults to
+        /// Usage: ExcelHost [backend base address] (control-id | [cell]=NAME(args) | cell=value | sheet:NAME) ...  A value
+        /// (anything but NAME(args)) is typed into the cell ("Sheet!A2"); sheet:NAME adds a sheet of that name.  The address defaults to
         /// BACKEND_URL; without one the backend stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081.
         /// </summary>
         [STAThread]
@@ -281,6 +294,22 @@ namespace ExcelHost
 
             foreach (var arg in args.Where(a => !a.StartsWith("http")))
             {
+                if (arg.StartsWith("sheet:"))
+                {
+                    Host.AddSheet(book, arg.Substring(6));
+                    Host.Pump();
+                    Console.WriteLine($"sheet {arg.Substring(6)} added");
+                    continue;
+                }
+                var typed = Regex.Match(arg, @"^([^=]+)=(?![\w.]+\()(.*)$", RegexOptions.Singleline);
+                if (typed.Success)
+                {
+                    // Anything but a worksheet function is typed into the cell as a value; the add-in's answers come in the pump.
+                    Host.Type(app, typed.Groups[1].Value, typed.Groups[2].Value);
+                    Host.Pump();
+                    Console.WriteLine($"typed into {typed.Groups[1].Value}: {typed.Groups[2].Value}");
+                    continue;
+                }
                 if (arg.Contains("="))
                 {
                     // Excel calls the function again once the add-in has its data and recalculates.
