@@ -77,7 +77,7 @@ namespace Tests.TelteBex
             }
         }
 
-        private static Backend.BackendServer StartBackend()
+        internal static Backend.BackendServer StartBackend()
         {
             global::DotNetUtils.LogHelper.InitLogger("Tests", Path.GetTempPath());
             var free = new TcpListener(IPAddress.Loopback, 0);
@@ -90,7 +90,7 @@ namespace Tests.TelteBex
         }
 
         /// <summary>ExcelHost's steps on the UI thread: session, a saved workbook, the add-in loaded, the workbook opened.</summary>
-        private static global::TelteBex.RibbonControllerDr Start(Backend.BackendServer backend, out ApplicationClass app, out Workbook book, out string xml)
+        internal static global::TelteBex.RibbonControllerDr Start(Backend.BackendServer backend, out ApplicationClass app, out Workbook book, out string xml)
         {
             ExcelHost.Host.WriteSession(backend.BaseAddress);
             var excel = app = new ApplicationClass();
@@ -110,7 +110,7 @@ namespace Tests.TelteBex
             return ribbon;
         }
 
-        private static bool Wait(Func<bool> done)
+        internal static bool Wait(Func<bool> done)
         {
             var watch = Stopwatch.StartNew();
             while (!done() && watch.ElapsedMilliseconds < 20000) Thread.Sleep(50);

@@ -1,0 +1,48 @@
+using System;
+using Microsoft.Office.Interop.Excel;
+using Xunit;
+
+namespace Tests.TelteBex
+{
+    /// <summary>
+    /// The agent channel from the Excel add-in's start, with the desktop app's feature enable_addin_excel_agent on: an
+    /// agent adds the __dr_agent sheet and types requests into its inbox; the answers come in the outbox and status.
+    /// </summary>
+    public class AgentChannelTests
+    {
+        [Fact]
+        public void RequestTypedIntoTheInboxIsAnsweredDoneFromTheBackendAndOneNotJsonFailed()
+        {
+            Environment.SetEnvironmentVariable("ADDIN_FEATURES", "enable_addin_excel_agent");
+            using (var backend = ExcelAddinTests.StartBackend())
+            {
+                var desktopApp = ExcelHost.Host.StartDesktopApp();
+                global::TelteBex.RibbonControllerDr ribbon = null;
+                try
+                {
+                    ribbon = ExcelAddinTests.Start(backend, out var app, out var book, out _);
+                    Func<string, string> cell = address => { string v = null; UiThread.Context.Send(_ => v = Convert.ToString(app.Range[address].Value2), null); return v; };
+                    UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "__dr_agent"), null);
+                    // The listener lays the sheet out (its names) before it reads the inbox.
+                    Assert.True(ExcelAddinTests.Wait(() => { var laid = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) laid |= n.Name == "dr_agent_inbox"; }, null); return laid; }));
+                    UiThread.Context.Send(_ =>
+                    {
+                        ExcelHost.Host.Type(app, "__dr_agent!A2", "{\"requestId\":\"t1\",\"commandId\":\"agent.list_available_tables\",\"params\":{}}");
+                        ExcelHost.Host.Type(app, "__dr_agent!A3", "not json");
+                    }, null);
+
+                    Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C2") == "done" && cell("__dr_agent!C3") == "failed"));
+                    Assert.Contains("{\"id\":201,\"name\":\"Revenue by region\",\"templateId\":1,\"dimension\":\"Region\"}", cell("__dr_agent!B2"));
+                    Assert.Contains("Invalid JSON", cell("__dr_agent!B3"));
+                }
+                finally
+                {
+                    Array custom = new object[0];
+                    UiThread.Context.Send(_ => ribbon?.OnBeginShutdown(ref custom), null);
+                    desktopApp?.Kill();
+                    Environment.SetEnvironmentVariable("ADDIN_FEATURES", null);
+                }
+            }
+        }
+    }
+}
