@@ -69,7 +69,7 @@ namespace Tests.TelteBex
                     ExcelAddinTests.Wait(() =>
                     {
                         UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
-                        return done(cell = ExcelHost.Host.Calculated["Sheet1!B2"]);
+                        return ExcelHost.Host.Calculated.TryGetValue("Sheet1!B2", out cell) && done(cell);
                     });
                     return cell;
                 }
