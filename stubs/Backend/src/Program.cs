@@ -33,6 +33,8 @@ namespace Backend
         readonly Dictionary<string, List<JObject>> _store = new Dictionary<string, List<JObject>>();
         readonly object _lock = new object();
         int _nextId = 1000;
+        readonly Dictionary<string, long> _changedAt = new Dictionary<string, long>(); // "coll/id" -> unix seconds of its last PUT/POST
+        const int PageRows = 5; // rows of a drill-down page
         public int Port { get; }
         public string BaseAddress => $"http://127.0.0.1:{Port}/";
 
@@ -110,7 +112,7 @@ namespace Backend
                 case "api/organization": return Reply.Json(_data["organization"]);
                 case "api/user": return Reply.Json(_data["user"]);
                 case "api/organization/logo": return Reply.File(BlankPng, "image/png");
-                case "api/addin/polling": Keep("api/addin/polling", req); return Reply.Json(new JObject { ["messages"] = new JArray() });
+                case "api/addin/polling": return Polling(req);
                 case "api/functions/{}/data":
                 case "api/metrics/{}/data": return FunctionData(Kind(seg[1]), id, req);
                 case "api/functions/{}/filter_values":
@@ -140,19 +142,25 @@ namespace Backend
                 case "api/published_items/widget_id":
                     var item = List("api/documents/publish/create_widget").FirstOrDefault(o => (string)o["name"] == query["name"] && (int?)o["doc_id"] == int.Parse(query["doc_id"] ?? "0"));
                     return item != null ? Reply.Json(item) : Reply.Error(404, "not_found", "no published item " + query["name"]);
-                case "api/documents/publish/create_widget":
-                    req["doc_id"] = id; break;
+                case "api/documents/{}/publish/create_widget":
+                    // Kept with its document (api/published_items/widget_id finds it) and standing on its dashboard as a
+                    // widget, which widget_id names and whose published_item it is (the dashboards' widgets list).
+                    var published = Keep("api/dashboards/widgets", new JObject { ["name"] = req["widget_name"], ["dashboard_id"] = req["dashboard_id"], ["dashboard_name"] = req["dashboard_name"] });
+                    req["doc_id"] = id; req["widget_id"] = published["id"]; published["published_item"] = req;
+                    return Reply.Json(Keep("api/documents/publish/create_widget", req));
                 case "api/dashboards/widgets/{}/data": return WidgetData(id, req);
                 case "api/dashboards/widgets/{}/image": return FindWidget(id) == null ? Reply.Error(404, "not_found", "no widget " + id) : Reply.File(Encoding.ASCII.GetBytes(Convert.ToBase64String(BlankPng)), "text/plain");
-                case "api/dashboards/widgets/{}/image_ai_text": return Reply.Json(new JObject { ["image"] = Convert.ToBase64String(BlankPng), ["text"] = new JObject { ["title"] = FindWidget(id)?["name"], ["description"] = Describe(id, req) } });
+                case "api/dashboards/widgets/{}/image_ai_text": return FindWidget(id) is JObject aw ? Reply.Json(new JObject { ["image"] = Convert.ToBase64String(BlankPng), ["text"] = new JObject { ["title"] = aw["name"], ["description"] = Describe(id, req) } }) : Reply.Error(404, "widget_not_found", "no widget " + id);
                 case "api/dashboards/widgets/images/prepare":
-                case "api/dashboards/widgets/images/prepare_ai_text": return Reply.Json(new JObject { ["status"] = "ready", ["widgets"] = req["widgets"] ?? new JArray() });
+                case "api/dashboards/widgets/images/prepare_ai_text": // WidgetIds, or widgets [{id, generate_image, ...}]
+                    var asked = (req["WidgetIds"] as JArray ?? new JArray((req["widgets"] as JArray ?? new JArray()).Select(w => w["id"]))).Select(t => (int)t).ToList();
+                    var unknown = asked.Where(i => FindWidget(i) == null).ToList();
+                    return unknown.Count > 0 ? Reply.Error(404, "widget_not_found", "no widget " + string.Join(",", unknown)) : Reply.Json(new JObject { ["widgets"] = new JArray(asked) });
                 case "api/documents/check":
                     var doc = List("api/documents").FirstOrDefault(o => (string)o["name"] == query["name"]);
-                    return Reply.Json(new JObject { ["documents"] = doc != null ? new JArray(doc) : new JArray() }); // the list DrAPI.CheckDocument reads
-                case "api/documents/check_by_location":
-                    var byLoc = List("api/documents").FirstOrDefault(o => (string)o["location_uuid"] == (string)req["location_uuid"]);
-                    return Reply.Json(byLoc ?? new JObject { ["exists"] = false });
+                    return Reply.Json(new JObject { ["documents"] = doc != null ? new JArray(DocAnswer(doc)) : new JArray() }); // the list DrAPI.CheckDocument reads
+                case "api/documents/check_by_location": // {filename, layout_uuid}: the documents of that name at that location
+                    return Reply.Json(new JObject { ["documents"] = new JArray(List("api/documents").Where(o => (string)o["name"] == (string)req["filename"] && (string)o["location_uuid"] == (string)req["layout_uuid"]).Select(o => DocAnswer(o))) });
                 case "api/documents/{}/latest":
                     var latest = List("api/documents/versions").Where(v => (int?)v["parent_id"] == id).LastOrDefault();
                     return latest != null ? Reply.Json(latest) : Reply.Error(404, "not_found", "no version of document " + id);
@@ -203,6 +211,7 @@ namespace Backend
                     var n = List(coll).RemoveAll(x => (int?)x["id"] == id);
                     return n > 0 ? Reply.Json(new JObject { ["deleted"] = id }) : Reply.Error(404, "not_found", $"{coll} {id}");
                 default: // PUT or POST on an id
+                    _changedAt[$"{coll}/{id}"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     var existing = Get(coll, id);
                     if (existing == null) { req["id"] = id; return Reply.Json(Keep(coll, req, false)); }
                     existing.Merge(req, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
@@ -369,15 +378,47 @@ namespace Backend
             var objects = new JArray(data.Select(r => { var o = new JObject(); for (int i = 0; i < fields.Count; i++) o[(string)fields[i]["field_name"]] = r[i]; return o; }));
             objects.Add(new JObject { ["fields"] = new JArray(dims.Concat(new[] { value }).Select(d => new JObject { ["id"] = d["id"], ["field"] = d["id"], ["name"] = d["name"], ["type"] = d["type"] })), ["empty_fields"] = new JArray(), ["value_field"] = new JObject { ["id"] = value["id"], ["name"] = value["name"], ["type"] = value["type"] } });
             if (page == null) return Reply.Json(objects);
-            return Reply.Json(new JObject { ["page"] = int.Parse(page), ["total_pages"] = 1, ["objects"] = int.Parse(page) == 1 ? objects : new JArray() });
+            // PageRows rows a page; the last page ends with the header.
+            int n = int.Parse(page), pages = Math.Max(1, (data.Count + PageRows - 1) / PageRows);
+            var onPage = new JArray(objects.Take(data.Count).Skip((n - 1) * PageRows).Take(PageRows));
+            if (n == pages) onPage.Add(objects.Last);
+            return Reply.Json(new JObject { ["page"] = n, ["total_pages"] = pages, ["objects"] = onPage });
         }
 
         Reply DrillDownExport(JObject schema, JObject req)
         {
             if (schema == null) return Reply.Error(404, "function_not_found", "no such widget");
-            var rows = Rows(req["global_filters"]).Intersect(CellGroups(req["function_filters"] as JArray ?? new JArray()).SelectMany(g => Rows(g, schema)).Distinct()).ToList();
             var doc = Keep("api/exreports/reports", new JObject { ["name"] = schema["name"] + " drill-down", ["widget_id"] = schema["id"], ["filters"] = req["function_filters"] });
-            return Reply.Json(new JObject { ["file_id"] = doc["id"], ["rows_count"] = rows.Count, ["status"] = "ready" });
+            return Reply.Json(new JObject { ["report_id"] = doc["id"] }); // what DrillDownReportData reads
+        }
+
+        // The add-in's poll {function_ids, widget_ids, version_ids}, answered as PollingResponseAddin reads it: each
+        // tracked function (metric) or other widget changed here (a PUT or POST on its id) with the time of its last
+        // change, which the add-in compares with its last refresh; each opened version with its document as it stands
+        // now (a newer version uploaded makes it not the latest). Only this user opens documents here.
+        Reply Polling(JObject req)
+        {
+            JArray Changed(string key, params string[] colls) => new JArray((req[key] as JArray ?? new JArray()).Select(t => (int)t)
+                .Select(i => new JObject { ["id"] = i, ["update_time"] = colls.Select(c => _changedAt.TryGetValue($"{c}/{i}", out var at) ? at : (long?)null).Max() })
+                .Where(o => o["update_time"].Type != JTokenType.Null));
+            var versions = (req["version_ids"] as JArray ?? new JArray()).Select(t => Get("api/documents/versions", (int)t))
+                .Where(v => v != null && Get("api/documents", (int?)v["parent_id"] ?? 0) != null)
+                .Select(v => { var d = DocAnswer(Get("api/documents", (int)v["parent_id"]), v); d["document_version_id"] = v["id"]; d["opened_by"] = new JArray(); return d; });
+            return Reply.Json(new JObject { ["tracked_reports"] = Changed("widget_ids", "api/extables", "api/dashboards/widgets", "api/templates"),
+                ["tracked_functions"] = Changed("function_ids", "api/functions", "api/metrics"), ["tracked_versions"] = new JArray(versions) });
+        }
+
+        // A kept document as the add-in reads it (CreateDocumentResponse): as kept when kept in that form, else
+        // {document (with its latest version's id), document_version (the one given, else the latest)}, without file content.
+        JObject DocAnswer(JObject doc, JObject version = null)
+        {
+            if (doc["document"] != null) return (JObject)doc.DeepClone();
+            var latest = List("api/documents/versions").LastOrDefault(v => (int?)v["parent_id"] == (int?)doc["id"]);
+            var d = (JObject)doc.DeepClone();
+            var dv = (JObject)(version ?? latest)?.DeepClone();
+            d.Remove("content"); dv?.Remove("content");
+            d["latest_version_id"] = latest?["id"];
+            return new JObject { ["document"] = d, ["document_version"] = dv };
         }
 
         // A drill's filters come as one list, or (the add-in's function drill) as one list per drilled cell:
@@ -421,7 +462,7 @@ namespace Backend
         {
             var w = FindWidget(id);
             if (w == null) return "";
-            var (fields, data) = Grouped(w, Rows(req["global_filters"], w), null);
+            var (fields, data) = Grouped(w, Rows(req["global_filters"] ?? req["GlobalFilter"], w), null);
             return $"{w["name"]}: {data.Count} rows; total {data.Sum(r => r.Last.Type == JTokenType.Float || r.Last.Type == JTokenType.Integer ? (double)r.Last : 0).ToString(CultureInfo.InvariantCulture)}.";
         }
 
