@@ -56,12 +56,16 @@ namespace Tests.AddinAPI
         /// <summary>
         /// A call on a new workbook of the Excel stand-in, as the add-in starts one.
         /// </summary>
-        public ICallContext Call()
+        public ICallContext Call() =>
+            new CallContext(new ManagedFileServerData(null) { FilePath = "book.xlsx" }, Ctrl.UI) { RunningApp = Excel(), Cts = new CancellationTokenSource() };
+
+        /// <summary>The running app of a new workbook of the Excel stand-in, on its first sheet.</summary>
+        public static ExcelAppContextArgs Excel(string file = null)
         {
             var excel = new ApplicationClass();
-            var args = new ExcelAppContextArgs(excel) { Document = excel.Workbooks.Add() };
+            var args = new ExcelAppContextArgs(excel) { Document = excel.Workbooks.Add(), File = file };
             args.Sh = ((Workbook)args.Document).Worksheets[1];
-            return new CallContext(new ManagedFileServerData(null) { FilePath = "book.xlsx" }, Ctrl.UI) { RunningApp = args, Cts = new CancellationTokenSource() };
+            return args;
         }
 
         public void Dispose() => Server.Dispose();

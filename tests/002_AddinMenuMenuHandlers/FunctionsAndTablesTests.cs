@@ -50,11 +50,7 @@ namespace Tests.AddinMenu
             _run.Ctrl.DatePickerManager = new Mock<IDatePickerManager>().Object;
             _run.Ctrl.ExternalAppAPI = new ExternalAppAPI();
             _context = _run.Call();
-            _context.Cts.CancelAfter(TimeSpan.FromSeconds(20));
-            var addin = new Mock<IAddinManager>();
-            addin.Setup(a => a.UiContext).Returns(_run.Ctrl.UI);
-            _menu = new MenuHandlerTests.Menu { AddinManager = addin.Object, Ctrl = _run.Ctrl, Context = _context };
-            _menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
+            _menu = MenuHandlerTests.Build(_run.Ctrl, _context);
         }
 
         public void Dispose()
@@ -82,7 +78,7 @@ namespace Tests.AddinMenu
         {
             var functions = new Mock<IServerDataProvider>();
             var widget = new Widget("book.xlsx", 101, 0) { Config = new WidgetConfig { WidgetName = "Revenue" } };
-            functions.Setup(f => f.AddOrUpdate(_context, 101, false, true)).ReturnsAsync(widget);
+            functions.Setup(f => f.AddOrUpdate(It.IsAny<ICallContext>(), 101, false, true)).ReturnsAsync(widget);
             _run.Ctrl.FunctionsData = functions.Object;
             var custom = new Mock<ICustomFunctions>();
             custom.SetupGet(c => c.DataFormulaNew).Returns("DR.GET");
@@ -91,11 +87,11 @@ namespace Tests.AddinMenu
             _context.RunningApp.Cell = Sheet.Range["B2"];
 
             var desktop = Answer("manage_functions", "selectFunction", "{\"id\":101,\"name\":\"Revenue\"}");
-            await _menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "add_function_ribbon" });
+            await _menu.OnRibbonClick(new Hosts.Control { Id = "add_function_ribbon" });
             await desktop;
 
             Assert.Equal("=DR.GET(Revenue)", Sheet.Range["B3"].Formula);
-            functions.Verify(f => f.RefreshData(_context, true, true, null), Times.Once);
+            functions.Verify(f => f.RefreshData(It.IsAny<ICallContext>(), true, true, null), Times.Once);
         }
 
         [Fact]
@@ -105,18 +101,18 @@ namespace Tests.AddinMenu
             var widget = new Widget("book.xlsx", 201, 0, true);
             widget.WidgetDataForTable.Fields.Add(new WidgetTableField());
             widget.WidgetDataForTable.Data = new DataRowsList { new DataObjectList() };
-            tables.Setup(t => t.AddOrUpdate(_context, 201, true, false)).ReturnsAsync(widget);
+            tables.Setup(t => t.AddOrUpdate(It.IsAny<ICallContext>(), 201, true, false)).ReturnsAsync(widget);
             _run.Ctrl.TablesData = tables.Object;
             var draw = new Mock<IDrawManager>();
             _run.Ctrl.Draw = draw.Object;
             _wp.SetupGet(w => w.ActiveCell).Returns(() => (Microsoft.Office.Interop.Excel.Range)((Worksheet)((Workbook)_context.RunningApp.Document).ActiveSheet).Range["A1"]);
 
             var desktop = Answer("manage_tables", "selectTable", "{\"id\":201,\"name\":\"Sales\"}");
-            await _menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "manage_tables_ribbon" });
+            await _menu.OnRibbonClick(new Hosts.Control { Id = "manage_tables_ribbon" });
             await desktop;
 
             Assert.Equal("Table", Sheet.Name);
-            draw.Verify(d => d.Draw(_context, widget, "Table", "[Book1]Table!A1"), Times.Once);
+            draw.Verify(d => d.Draw(It.IsAny<ICallContext>(), widget, "Table", "[Book1]Table!A1"), Times.Once);
         }
     }
 }

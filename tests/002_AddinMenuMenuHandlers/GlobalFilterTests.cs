@@ -28,19 +28,6 @@ namespace Tests.AddinMenu.Filters
     // answers through its API.
     public class GlobalFilterTests
     {
-        private sealed class Menu : MenuManager
-        {
-            public ICallContext Context;
-            public override bool SupportsBeforeDo => true;
-            // Each click gets its own token source, as the add-in's contexts do (the click disposes it).
-            public override ICallContext CurrentCallingContext(IRibbonControl control)
-            {
-                Context.Cts = new CancellationTokenSource();
-                return Context;
-            }
-            public override ICallContext CallingContextFromDocument(object document) => null;
-        }
-
         [Fact]
         public async Task AddGlobalFilterWritesItsCellsAndRibbonEntryAndRemoveTakesItOut()
         {
@@ -82,14 +69,11 @@ namespace Tests.AddinMenu.Filters
                 var sheet = (Worksheet)((Workbook)context.RunningApp.Document).Worksheets[1];
                 ((ExcelAppContextArgs)context.RunningApp).Cell = sheet.Range["B2"];
                 ((ExcelAppContextArgs)context.RunningApp).File = context.FilePath;
-                var addin = new Mock<IAddinManager>();
-                addin.Setup(a => a.UiContext).Returns(ctrl.UI);
-                var menu = new Menu { AddinManager = addin.Object, Ctrl = ctrl, Context = context };
-                menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
+                var menu = MenuHandlerTests.Build(ctrl, context);
 
                 picker.Setup(p => p.GetFiltersExternalInfo(It.IsAny<ElectronModel>(), It.IsAny<CancellationToken>()))
                     .ReturnsAsync(new WidgetExternalInfo { Command = "addGlobalFilter", __Id = id });
-                await menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "add_global_filter" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "add_global_filter" });
 
                 Assert.Equal("Region", storage.For(context.FilePath).FindById(id).Filter.Name);
                 Assert.Single(context.File.RibbonFilters);
@@ -101,10 +85,10 @@ namespace Tests.AddinMenu.Filters
 
                 picker.Setup(p => p.GetFiltersExternalInfo(It.IsAny<ElectronModel>(), It.IsAny<CancellationToken>()))
                     .ReturnsAsync(new WidgetExternalInfo { Command = "removeGlobalFilter", __Id = id });
-                await menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "add_global_filter" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "add_global_filter" });
 
                 Assert.Null(storage.For(context.FilePath).FindById(id));
-                wp.Verify(w => w.RefreshSchemasAndData(context, null), Times.Once);
+                wp.Verify(w => w.RefreshSchemasAndData(It.IsAny<ICallContext>(), null), Times.Once);
             }
         }
     }

@@ -27,30 +27,22 @@ namespace Tests.AddinMenu
     // assembly, run on a workbook of the Excel stand-in with the backend stand-in behind the API.
     public partial class MenuHandlerTests
     {
-        internal sealed class Menu : MenuManager
-        {
-            public ICallContext Context;
-            public override bool SupportsBeforeDo => true;
-            public override ICallContext CurrentCallingContext(IRibbonControl control) => Context;
-            public override ICallContext CallingContextFromDocument(object document) => null;
-        }
-
-        internal sealed class Control : IRibbonControl
-        {
-            public string Id { get; set; }
-            public string Tag { get; set; }
-            public object Context => null;
-        }
-
-        private static Menu Build(BackendRun run, ICallContext context)
+        // 008's menu manager, built as the add-in's start builds it, with the handlers of AddinMenu (or of the
+        // assembly given); its add-in manager hands it the context's file and workbook.
+        internal static global::TelteBex.ExcelMenuManager Build(ControlObjects ctrl, ICallContext context, System.Reflection.Assembly handlers = null)
         {
             var addin = new Mock<IAddinManager>();
             addin.SetupProperty(a => a.LockUI);
-            addin.Setup(a => a.UiContext).Returns(run.Ctrl.UI);
-            var menu = new Menu { AddinManager = addin.Object, Ctrl = run.Ctrl, Context = context };
-            menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
+            addin.Setup(a => a.UiContext).Returns(context.UI);
+            addin.Setup(a => a.WidgetDataProvider.UiContext).Returns(context.UI);
+            addin.Setup(a => a.WidgetDataProvider.GetOrCreateActiveFileServerData()).Returns(() => context.File);
+            addin.Setup(a => a.CurrentContext()).Returns(() => context.RunningApp);
+            var menu = new global::TelteBex.ExcelMenuManager { AddinManager = addin.Object, Ctrl = ctrl };
+            menu.BuildMenuHandlers(new[] { handlers ?? typeof(MenuHandlerBase).Assembly });
             return menu;
         }
+
+        private static global::TelteBex.ExcelMenuManager Build(BackendRun run, ICallContext context) => Build(run.Ctrl, context);
 
         private static JObject Run(BackendRun run, ICallContext context, string name, Dictionary<string, string> args = null)
         {
@@ -122,11 +114,11 @@ namespace Tests.AddinMenu
                 template.Name = "Dr_Pivot_Template1";
                 var menu = Build(run, context);
 
-                await menu.OnRibbonClick(new Control { Id = "toggle_drill_down_favorites" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "toggle_drill_down_favorites" });
                 Assert.Equal(XlSheetVisibility.xlSheetVeryHidden, template.Visible);
                 Assert.Equal(XlSheetVisibility.xlSheetVisible, ((Worksheet)book.Worksheets[2]).Visible);
 
-                await menu.OnRibbonClick(new Control { Id = "toggle_drill_down_favorites" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "toggle_drill_down_favorites" });
                 Assert.Equal(XlSheetVisibility.xlSheetHidden, template.Visible);
             }
         }
@@ -144,8 +136,8 @@ namespace Tests.AddinMenu
                 sheet.Range["B2:C2"].Select();
                 var menu = Build(run, context);
 
-                await menu.OnRibbonClick(new Control { Id = "add_to_refresh_trigger_menu" });
-                await menu.OnRibbonClick(new Control { Id = "add_to_refresh_trigger_menu" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "add_to_refresh_trigger_menu" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "add_to_refresh_trigger_menu" });
 
                 var names = ((Workbook)context.RunningApp.Document).Names.Cast<Name>().Select(n => n.Name).ToList();
                 Assert.Equal(2, names.Count);
@@ -200,7 +192,7 @@ namespace Tests.AddinMenu
                 cell.Formula = "=DR.GET(dr_query_101_0,\"Region\",\"North\")";
                 cell.Select();
 
-                await Build(run, context).OnRibbonClick(new Control { Id = "drilldown_list" });
+                await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "drilldown_list" });
 
                 // A new sheet holds the backend's North rows (one per product and month) as a table.
                 var table = ((Worksheet)book.ActiveSheet).ListObjects[1];
@@ -225,7 +217,7 @@ namespace Tests.AddinMenu
                 cell.Select();
                 ((ExcelAppContextArgs)context.RunningApp).Cell = cell;
 
-                await Build(run, context).OnRibbonClick(new Control { Id = "drilldown_list" });
+                await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "drilldown_list" });
 
                 alerts.Verify(a => a.WarnMessage(DrillDownBase.UnloadedMetricCallsMessage, false, null, null, null), Times.Once);
                 Assert.Equal(1, book.Worksheets.Count);

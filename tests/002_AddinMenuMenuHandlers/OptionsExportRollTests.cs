@@ -40,12 +40,11 @@ namespace Tests.AddinMenu
                 ((Worksheet)book.Worksheets[2]).Activate();
                 var menu = Build(run, context);
 
-                await menu.OnRibbonClick(new Control { Id = "toggle_dr_control" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "toggle_dr_control" });
                 Assert.Equal(XlSheetVisibility.xlSheetVisible, control.Visible);
                 Assert.Equal("DR_Control", ((Worksheet)book.ActiveSheet).Name);
 
-                context.Cts = new System.Threading.CancellationTokenSource();
-                await menu.OnRibbonClick(new Control { Id = "toggle_dr_control" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "toggle_dr_control" });
                 Assert.Equal(XlSheetVisibility.xlSheetVeryHidden, control.Visible);
             }
         }
@@ -62,7 +61,7 @@ namespace Tests.AddinMenu
                 File.WriteAllText(Path.Combine(dir, "book.pdf"), "earlier");
                 ((Worksheet)((Workbook)context.RunningApp.Document).Worksheets[1]).Range["A1"].Value2 = "Revenue";
 
-                await Build(run, context).OnRibbonClick(new Control { Id = "export_as_pdf" });
+                await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "export_as_pdf" });
 
                 Assert.Equal("earlier", File.ReadAllText(Path.Combine(dir, "book.pdf")));
                 var exported = Directory.GetFiles(dir, "*.pdf").Single(f => Path.GetFileName(f) != "book.pdf");
@@ -88,12 +87,12 @@ namespace Tests.AddinMenu
                 sheet.Range["B2"].Formula = "=1+2";
                 book.Names.Add(RollforwardNames.RollforwardPrefix + "1", sheet.Range["B2"]);
 
-                await Build(run, context).OnRibbonClick(new Control { Id = "rollforward_do_ribbon" });
+                await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "rollforward_do_ribbon" });
 
                 Assert.Equal("=1+2", (string)sheet.Range["C2"].Formula);
                 Assert.Equal("C2", book.Names.Item(RollforwardNames.RollforwardPrefix + "1").RefersToRange.Address[false, false]);
-                files.Verify(f => f.SubmitFile(context, It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true), Times.Once);
-                Mock.Get(run.Ctrl.WP).Verify(w => w.RefreshTablesAndFunctions(context, null));
+                files.Verify(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true), Times.Once);
+                Mock.Get(run.Ctrl.WP).Verify(w => w.RefreshTablesAndFunctions(It.IsAny<ICallContext>(), null));
             }
         }
     
@@ -111,7 +110,7 @@ namespace Tests.AddinMenu
                 run.Ctrl.FilesManager = files.Object;
                 var context = run.Call();
 
-                await Build(run, context).OnRibbonClick(new Control { Id = "submit_file_status_final" });
+                await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "submit_file_status_final" });
 
                 var sent = resolver(new TagsValues { new TagValue { name = CommonTagNames.FILE_STATUS, value = "Draft" }, new TagValue { name = "Region", value = "EU" } });
                 Assert.Equal("Final", sent.GetByName(CommonTagNames.FILE_STATUS).value);

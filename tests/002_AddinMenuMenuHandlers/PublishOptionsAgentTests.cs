@@ -71,7 +71,7 @@ namespace Tests.AddinMenu
                 ScanIndicationFeatureFlags.Initialize(flag => flag == "scan_in_progress_indication");
                 try
                 {
-                    await menu.OnRibbonClick(new Control { Id = "scan_status_ribbon" });
+                    await menu.OnRibbonClick(new Hosts.Control { Id = "scan_status_ribbon" });
                 }
                 finally
                 {

@@ -137,10 +137,10 @@ namespace AddinUITests
             using (var form = Open())
             {
                 form.View.CoreWebView2.DeliverWebMessage("{\"messageType\":\"user_operation\",\"action\":");
-                Application.DoEvents();
+                Pump(() => _log.Errors.Count > 0);
+                Assert.Contains(_log.Errors, e => e.Contains("CoreWebView2OnWebMessageReceived"));
                 Assert.Null(form.UserOperation);
                 Assert.Null(form.ClosedWith);
-                Assert.Contains(_log.Errors, e => e.Contains("CoreWebView2OnWebMessageReceived"));
             }
         }
 

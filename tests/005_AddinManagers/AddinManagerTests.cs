@@ -26,9 +26,10 @@ namespace Tests.AddinManagers
             app.SetupGet(a => a.AppStoragePath).Returns(Path.Combine(Path.GetTempPath(), "p7-" + Guid.NewGuid().ToString("N")));
             var ui = new Mock<IUIContext>();
             ui.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
-            var manager = new Mock<AddinManager>(app.Object, ui.Object) { CallBase = true }.Object;
+            var manager = new global::TelteBex.ExcelAddinManager(app.Object, ui.Object, new Microsoft.Office.Interop.Excel.ApplicationClass());
             var ctrl = new ControlObjects { AppContext = app.Object, UI = ui.Object };
             manager.ControlObjects = ctrl;
+            manager.DataErrorsAPI = new global::AddinAPI.API.DataErrorsAPI();
             var context = new CallContext(new ManagedFileServerData(null) { FilePath = "book.xlsx" }, ui.Object);
 
             Widget NewFunction()
@@ -59,10 +60,11 @@ namespace Tests.AddinManagers
             {
                 run.App.Object.RestClient.Execute(new RestSharp.RestRequest("api/documents", RestSharp.Method.POST)
                     .AddJsonBody(new { name = "book.xlsx", document = new { id = 7, name = "book.xlsx" }, document_version = new { id = 9 } }));
-                var manager = new Mock<AddinManager>(run.App.Object, run.Ctrl.UI) { CallBase = true }.Object;
+                var manager = new global::RenviVex.PowerPointAddinManager(run.App.Object, run.Ctrl.UI, new Microsoft.Office.Interop.PowerPoint.ApplicationClass());
                 run.App.SetupGet(a => a.LogPath).Returns(Path.GetTempPath());
                 run.App.SetupGet(a => a.LogFileName).Returns("AddinManagerTests.log");
                 run.App.SetupGet(a => a.AppStoragePath).Returns(Path.GetTempPath());
+                global::AddinAPI.AddinUtils.AppContext = run.App.Object;
                 manager.Init();
                 var data = manager.GetOrCreateServerData("book.xlsx");
                 data.DocumentGuid = "7";

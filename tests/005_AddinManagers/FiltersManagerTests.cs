@@ -27,7 +27,8 @@ namespace Tests.AddinManagers
                 run.App.SetupGet(a => a.LogPath).Returns(Path.GetTempPath());
                 run.App.SetupGet(a => a.LogFileName).Returns("FiltersManagerTests.log");
                 run.App.SetupGet(a => a.AppStoragePath).Returns(Path.GetTempPath());
-                var manager = new Mock<AddinManager>(run.App.Object, run.Ctrl.UI) { CallBase = true }.Object;
+                var manager = new global::RenviVex.PowerPointAddinManager(run.App.Object, run.Ctrl.UI, new Microsoft.Office.Interop.PowerPoint.ApplicationClass());
+                global::AddinAPI.AddinUtils.AppContext = run.App.Object;
                 manager.Init();
                 var ctrl = manager.ControlObjects;
                 var saved = new List<string>();

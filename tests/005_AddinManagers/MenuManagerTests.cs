@@ -43,13 +43,6 @@ namespace Tests.AddinManagers
     {
         static MenuManagerTests() => global::DotNetUtils.LogHelper.InitLogger("Tests", System.IO.Path.GetTempPath());
 
-        private sealed class Control : IRibbonControl
-        {
-            public string Id { get; set; }
-            public string Tag { get; set; }
-            public object Context => null;
-        }
-
         private sealed class TestMenuManager : MenuManager
         {
             public override bool SupportsBeforeDo => true;
@@ -71,11 +64,11 @@ namespace Tests.AddinManagers
 
             manager.BuildMenuHandlers(new[] { typeof(RecordingHandler).Assembly });
             Assert.Same(manager.TryGetHandler("t_open"), manager.TryGetHandler("t_open_too"));
-            Assert.Equal("Open sheet2", manager.OnRibbonGetLabel(new Control { Id = "t_open_too", Tag = "sheet2" }));
+            Assert.Equal("Open sheet2", manager.OnRibbonGetLabel(new Hosts.Control { Id = "t_open_too", Tag = "sheet2" }));
 
             RecordingHandler.Calls.Clear();
-            await manager.OnRibbonClick(new Control { Id = "t_open", Tag = "sheet1" });
-            await manager.OnRibbonClick(new Control { Id = "no_such_control", Tag = "x" });
+            await manager.OnRibbonClick(new Hosts.Control { Id = "t_open", Tag = "sheet1" });
+            await manager.OnRibbonClick(new Hosts.Control { Id = "no_such_control", Tag = "x" });
             Assert.Equal(new[] { "do t_open sheet1 locked=True", "after locked=False" }, RecordingHandler.Calls);
             ui.Verify(u => u.InvalidateRibbon(), Times.Exactly(2));
         }
@@ -93,7 +86,7 @@ namespace Tests.AddinManagers
             RecordingHandler.Proceed = false;
             try
             {
-                await manager.OnRibbonClick(new Control { Id = "t_open", Tag = "sheet1" });
+                await manager.OnRibbonClick(new Hosts.Control { Id = "t_open", Tag = "sheet1" });
             }
             finally
             {

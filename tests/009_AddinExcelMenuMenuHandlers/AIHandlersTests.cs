@@ -45,7 +45,7 @@ namespace Tests.AddinExcelMenu
             functions.Setup(f => f.EffectedWidgetCalls).Returns(() => new Dictionary<string, WidgetResultList> { [revenue.KeyAndType] = call });
             run.Ctrl.Functions = functions.Object;
             run.Ctrl.AddinTasks = new Tasks { WP = run.WP.Object, CustomFunctionsInterface = functions.Object };
-            var cell = run.Host.Sheet.Range["B2"];
+            var cell = run.Sheet.Range["B2"];
             cell.Formula = "=DR.GET(dr_query_101_0,\"Region\",\"North\")";
             cell.Select();
 

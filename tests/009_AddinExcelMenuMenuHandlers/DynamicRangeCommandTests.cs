@@ -56,7 +56,7 @@ namespace Tests.AddinExcelMenu
         {
             var context = await Create(stored: true);
 
-            var sheet = _run.Host.Sheet;
+            var sheet = _run.Sheet;
             Assert.Equal("Jan", (string)sheet.Range["B1"].Value2);
             Assert.Equal("Feb", (string)sheet.Range["C1"].Value2);
             Assert.Equal("=@DR.GET(Sales,\"[Account]\",$A2,\"[Month]\",C$1)", (string)sheet.Range["C2"].Formula);
@@ -71,7 +71,7 @@ namespace Tests.AddinExcelMenu
         {
             var context = await Create(stored: false);
 
-            var sheet = _run.Host.Sheet;
+            var sheet = _run.Sheet;
             Assert.Null(sheet.Range["B1"].Value2);
             Assert.True(string.IsNullOrEmpty((string)sheet.Range["B2"].Formula));
             _data.Verify(d => d.CreateDynamicRange(It.IsAny<ICallContext>(), It.IsAny<DynamicRangeSchema>(), It.IsAny<global::ExcelExtensions.SelectedRange>(), It.IsAny<global::ExcelExtensions.SelectedRange>(), It.IsAny<bool>()), Times.Never);

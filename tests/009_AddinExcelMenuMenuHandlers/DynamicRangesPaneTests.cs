@@ -49,15 +49,13 @@ namespace Tests.AddinExcelMenu
             run.Ctrl.Draw = new Mock<IDrawManager>().Object;
             run.Ctrl.DetachedObjectsEventsSubscriber = new Mock<IDetachedObjectsEventsSubscriber>().Object;
             run.Addin.Setup(a => a.AppContext).Returns(app.Object);
-            run.Addin.Setup(a => a.CurrentContext()).Returns(run.Host);
-            run.Addin.Setup(a => a.WidgetDataProvider).Returns(run.WP.Object);
             run.WP.Setup(w => w.UiContext).Returns(run.UI.Object);
             run.WP.Setup(w => w.GetOrCreateServerData(It.IsAny<string>())).Returns(new ManagedFileServerData(null) { FilePath = run.Host.File });
             object pane = null;
             run.Addin.Setup(a => a.GetOrCreateTaskPane(It.IsAny<ICallContext>(), "Dynamic Ranges", It.IsAny<string>(), It.IsAny<object>()))
                      .Returns<ICallContext, string, string, object>((c, n, t, control) => pane = control);
 
-            var sheet = run.Host.Sheet;
+            var sheet = run.Sheet;
             var schema = new DynamicRangeSchema { Id = 5, Name = "Accounts", Fields = new AxisList { new Axis { Name = "Account" } },
                 ListRange = new SelectedRange(sheet.Range["A2:A3"]), FormulaRange = new SelectedRange(sheet.Range["B2:C3"]) };
             var data = new Mock<IServerDynamicRangesDataProvider>();

@@ -8,7 +8,8 @@ using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using Moq;
-using Tests.AddinInterfaces;
+using Microsoft.Office.Interop.Excel;
+using Tests.AddinAPI;
 using Xunit;
 
 namespace Tests.AddinExcelMenu
@@ -23,7 +24,8 @@ namespace Tests.AddinExcelMenu
         [Fact]
         public async Task PaneOperationRunsTheErrorsResolutionInsideAnOperation()
         {
-            var host = new ExcelRunningApp();
+            var host = BackendRun.Excel("a.xlsx");
+            var sheet = (Worksheet)host.Sh;
             var ui = new Mock<IUIContext>();
             ui.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
             var context = new CallContext(new ManagedFileServerData(null) { FilePath = host.File }, ui.Object) { RunningApp = host, Cts = new CancellationTokenSource() };
@@ -33,14 +35,14 @@ namespace Tests.AddinExcelMenu
             var tester = new DataErrorsTester(ctrl);
             Assert.True(tester.Load());
             var sep = global::ExcelExtensions.ExcelExtensions.GetFunctionsSeparator();
-            host.Sheet.Range["C3"].Formula = $"=DR.GET(4{sep}{sep}5)";
-            var error = new DataError(DataErrorType.FunctionSyntax, context.FilePath, "4", host.Sheet.Name, "C3") { Resolver = tester.GetByName("FunctionSyntax") };
+            sheet.Range["C3"].Formula = $"=DR.GET(4{sep}{sep}5)";
+            var error = new DataError(DataErrorType.FunctionSyntax, context.FilePath, "4", sheet.Name, "C3") { Resolver = tester.GetByName("FunctionSyntax") };
             errors.Add(error);
 
             var result = await new ErrorsHandler(ctrl).DoMissingFunctionsOperation(context, error, useCacheForValidate: true);
 
             Assert.True(result.Success);
-            Assert.Equal($"=DR.GET(4{sep}5)", (string)host.Sheet.Range["C3"].Formula);
+            Assert.Equal($"=DR.GET(4{sep}5)", (string)sheet.Range["C3"].Formula);
             Assert.Empty(errors.Get(context.FilePath));
             Assert.False(error.Resolver.UseCacheForValidate);
             ui.Verify(u => u.EndOperation(), Times.Once);

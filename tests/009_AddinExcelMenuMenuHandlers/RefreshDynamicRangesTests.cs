@@ -28,7 +28,7 @@ namespace Tests.AddinExcelMenu
                     box?.Close();
                 };
                 closer.Start();
-                var click = run.Menu.OnCheckBoxDo(new ExcelMenuRun.Control { Id = "refresh_dynamic_ranges" }, true);
+                var click = run.Menu.OnCheckBoxDo(new Hosts.Control { Id = "refresh_dynamic_ranges" }, true);
                 var end = DateTime.UtcNow.AddSeconds(10);
                 while (!click.IsCompleted && DateTime.UtcNow < end)
                 {

@@ -8,57 +8,41 @@ using AddinInterfaces.AgentChannels;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Managers;
-using Microsoft.Office.Core;
 using Moq;
-using Tests.AddinInterfaces;
+using AddinAPI.RunningAppContexts;
+using Microsoft.Office.Interop.Excel;
+using Tests.AddinAPI;
+using Tests.AddinMenu;
 using Xunit;
 
 namespace Tests.AddinExcelMenu
 {
     /// <summary>
-    /// The Excel menu as the add-in builds it: AddinExcelMenu scanned by the menu manager, a ribbon click on a stand-in workbook.
+    /// The Excel menu as the add-in builds it (008's menu manager), a ribbon click on a stand-in workbook.
     /// </summary>
     internal class ExcelMenuRun
     {
         static ExcelMenuRun() => global::DotNetUtils.LogHelper.InitLogger("AddinExcelMenuTests", System.IO.Path.GetTempPath());
 
-        public readonly ExcelRunningApp Host = new ExcelRunningApp();
+        public readonly ExcelAppContextArgs Host = BackendRun.Excel("a.xlsx");
         public readonly Mock<IUIContext> UI = new Mock<IUIContext>();
         public readonly Mock<IWidgetDataProvider> WP = new Mock<IWidgetDataProvider>();
         public readonly Mock<IDataStorage> Storage = new Mock<IDataStorage>();
         public readonly Mock<IAlertsManager> Alerts = new Mock<IAlertsManager>();
         public readonly Mock<IServerDataProvider> Tables = new Mock<IServerDataProvider>();
         public readonly Mock<IServerDataProvider> Functions = new Mock<IServerDataProvider>();
-        public readonly Mock<IAddinManager> Addin = new Mock<IAddinManager>();
+        public readonly Mock<IAddinManager> Addin;
         public readonly ControlObjects Ctrl;
-        public readonly Manager Menu;
+        public readonly global::TelteBex.ExcelMenuManager Menu;
         public readonly ManagedFileServerData File = new ManagedFileServerData(null);
 
-        public sealed class Control : IRibbonControl
-        {
-            public string Id { get; set; }
-            public string Tag { get; set; }
-            public object Context => null;
-        }
-
-        public sealed class Manager : MenuManager
-        {
-            public ExcelMenuRun Run;
-            public override bool SupportsBeforeDo => true;
-            public override ICallContext CurrentCallingContext(IRibbonControl control) =>
-                new CallContext(Run.FileAt(Run.Host.File), Run.UI.Object)
-                { RunningApp = Run.Host, RibbonControl = control, Cts = new CancellationTokenSource() };
-            public override ICallContext CallingContextFromDocument(object document) => null;
-        }
+        public Worksheet Sheet => (Worksheet)Host.Sh;
 
         public ExcelMenuRun()
         {
             UI.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
             var rm = new Mock<IResourceManager>();
             rm.Setup(r => r.GetString(It.IsAny<string>())).Returns<string>(s => s);
-            var addin = Addin;
-            addin.SetupProperty(a => a.LockUI);
-            addin.Setup(a => a.UiContext).Returns(UI.Object);
             var events = new EventsManager();
             Ctrl = new ControlObjects
             {
@@ -66,17 +50,14 @@ namespace Tests.AddinExcelMenu
                 TablesData = Tables.Object, FunctionsData = Functions.Object, API = new Mock<IDRApi>().Object,
                 DynamicRangeEventsSubscriber = new Mock<IDynamicRangeEventsSubscriber>().Object, GlobalEvents = events, GlobalEventsPublisher = events, FilterEvents = new Mock<IFilterEventsSubscriber>().Object
             };
-            Menu = new Manager { Run = this, AddinManager = addin.Object, Ctrl = Ctrl };
-            Menu.BuildMenuHandlers(new[] { typeof(RefreshTables).Assembly });
+            Menu = MenuHandlerTests.Build(Ctrl, new CallContext(File, UI.Object) { RunningApp = Host }, typeof(RefreshTables).Assembly);
+            Addin = Mock.Get(Menu.AddinManager);
+            Addin.Setup(a => a.WidgetDataProvider).Returns(WP.Object);
+            WP.Setup(w => w.UiContext).Returns(UI.Object);
+            WP.Setup(w => w.GetOrCreateActiveFileServerData()).Returns(() => { File.FilePath = Host.File; return File; });
         }
 
-        public Task Click(string id, string tag = null) => Menu.OnRibbonClick(new Control { Id = id, Tag = tag });
-
-        private ManagedFileServerData FileAt(string path)
-        {
-            File.FilePath = path;
-            return File;
-        }
+        public Task Click(string id, string tag = null) => Menu.OnRibbonClick(new Hosts.Control { Id = id, Tag = tag });
     }
 
     public class RefreshHandlersTests

@@ -1,11 +1,14 @@
 using System.Collections.Generic;
+using AddinAPI.RunningAppContexts;
 using AddinInterfaces.Draw;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Widgets;
 using ExcelExtensions;
+using Microsoft.Office.Interop.Excel;
 using Moq;
+using Tests.AddinAPI;
 using Xunit;
 
 namespace Tests.AddinInterfaces
@@ -17,12 +20,13 @@ namespace Tests.AddinInterfaces
         [Fact]
         public void DynamicRangeIsNamedAndFoundAgain()
         {
-            var host = new ExcelRunningApp();
-            var context = host.Context();
+            var host = BackendRun.Excel("a.xlsx");
+            var sheet = (Worksheet)host.Sh;
+            var context = new CallContext(new ManagedFileServerData(null), null) { RunningApp = host };
             var draw = new DynamicRangeDraw(null, null);
 
             Assert.True(draw.CreateDynamicRange(context, new DynamicRangeSchema { Id = 7 },
-                new SelectedRange(host.Sheet.Range["A2:C4"]), new SelectedRange(host.Sheet.Range["D2:D4"])));
+                new SelectedRange(sheet.Range["A2:C4"]), new SelectedRange(sheet.Range["D2:D4"])));
 
             SelectedRange list = null, formula = null;
             Assert.True(draw.GetDynamicRangeInfo(context, 7, ref list, ref formula));
@@ -33,11 +37,12 @@ namespace Tests.AddinInterfaces
         [Fact]
         public void UnknownDynamicRangeIsNotFound()
         {
-            var host = new ExcelRunningApp();
+            var host = BackendRun.Excel("a.xlsx");
+            var sheet = (Worksheet)host.Sh;
             var draw = new DynamicRangeDraw(null, null);
-            SelectedRange list = new SelectedRange(host.Sheet.Range["A1"]), formula = list;
+            SelectedRange list = new SelectedRange(sheet.Range["A1"]), formula = list;
 
-            Assert.False(draw.GetDynamicRangeInfo(host.Context(), 8, ref list, ref formula));
+            Assert.False(draw.GetDynamicRangeInfo(new CallContext(new ManagedFileServerData(null), null) { RunningApp = host }, 8, ref list, ref formula));
             Assert.Null(list);
             Assert.Null(formula);
         }
@@ -59,7 +64,8 @@ namespace Tests.AddinInterfaces
         [Fact]
         public void NewTableWritesHeaderAndRowsIntoTheSheet()
         {
-            var host = new ExcelRunningApp();
+            var host = BackendRun.Excel("a.xlsx");
+            var sheet = (Worksheet)host.Sh;
             var context = new CallContext(new ManagedFileServerData(null), new Mock<IUIContext>().Object) { RunningApp = host };
             var draw = WidgetDraw.Create(new Mock<IUIContext>().Object, new Mock<ICustomFunctions>().Object, host,
                 new Mock<IAddinTasks>().Object, new Mock<IDataStorage>().Object, null, false, true, TableVersion.NewImpl);
@@ -67,7 +73,6 @@ namespace Tests.AddinInterfaces
 
             Assert.True(draw.Draw());
 
-            var sheet = host.Sheet;
             Assert.Equal("Region", sheet.Range["A1"].Value2);
             Assert.Equal("Amount", sheet.Range["B1"].Value2);
             Assert.Equal("South", sheet.Range["A3"].Value2);
@@ -75,14 +80,15 @@ namespace Tests.AddinInterfaces
             Assert.Equal(draw.Widget.ListName, sheet.ListObjects[1].Name);
         }
 
-        private static WidgetDraw NewTableDraw(ExcelRunningApp host) =>
+        private static WidgetDraw NewTableDraw(ExcelAppContextArgs host) =>
             WidgetDraw.Create(new Mock<IUIContext>().Object, new Mock<ICustomFunctions>().Object, host,
                 new Mock<IAddinTasks>().Object, new Mock<IDataStorage>().Object, null, false, true, TableVersion.NewImpl);
 
         [Fact]
         public void EmptyResultShrinksTheDrawnTableAndClearsItsRows()
         {
-            var host = new ExcelRunningApp();
+            var host = BackendRun.Excel("a.xlsx");
+            var sheet = (Worksheet)host.Sh;
             var context = new CallContext(new ManagedFileServerData(null), new Mock<IUIContext>().Object) { RunningApp = host };
             var first = NewTableDraw(host);
             first.Widget = Table(context, TableJson);
@@ -92,10 +98,10 @@ namespace Tests.AddinInterfaces
             redraw.Widget = Table(context, "[]");
             Assert.True(redraw.Draw());
 
-            Assert.Equal("Region", host.Sheet.Range["A1"].Value2);
-            Assert.Equal("", host.Sheet.Range["A2"].Text);
-            Assert.Null(host.Sheet.Range["A3"].Value2);
-            Assert.Equal(2, host.Sheet.ListObjects[1].Range.Rows.Count);
+            Assert.Equal("Region", sheet.Range["A1"].Value2);
+            Assert.Equal("", sheet.Range["A2"].Text);
+            Assert.Null(sheet.Range["A3"].Value2);
+            Assert.Equal(2, sheet.ListObjects[1].Range.Rows.Count);
         }
     }
 }

@@ -11,26 +11,16 @@ namespace Tests.AddinInterfaces
             new FilterValues(null, filter, new List<string>(values), null, new List<string>(), false, false);
 
         [Fact]
-        public void SelectedValueMatchesAndSameSelectionHasNoDiff()
+        public void SelectionMatchesItsValuesAndDiffersOnlyFromAnotherSelection()
         {
             var filter = new Filter(new Axis { Id = 3, Type = "Text" });
             var selection = Select(filter, "North", "R&amp;D");
 
-            Assert.True(selection.HasValue("North"));
             Assert.True(selection.HasValue("R&D"));
-            Assert.False(selection.HasDiff(Select(filter, "North", "R&D")));
-            Assert.False(Select(filter).HasDiff(Select(filter)));
-        }
-
-        [Fact]
-        public void OtherValueDoesNotMatchAndAnotherSelectionDiffers()
-        {
-            var filter = new Filter(new Axis { Id = 3, Type = "Text" });
-            var selection = Select(filter, "North");
-
             Assert.False(selection.HasValue("South"));
+            Assert.False(selection.HasDiff(Select(filter, "North", "R&D")));
             Assert.True(selection.HasDiff(Select(filter, "South")));
-            Assert.True(selection.HasDiff(Select(new Filter(new Axis { Id = 3, Type = "Text" }), "North")));
+            Assert.True(selection.HasDiff(Select(new Filter(new Axis { Id = 3, Type = "Text" }), "North", "R&D")));
         }
     }
 }

@@ -145,7 +145,8 @@ namespace Tests.LormeVio
             var sent = JArray.Parse(post.body).Single(t => (string) t["filename"] == _f.Sheet);
             Assert.Equal(_f.Folder, (string) sent["location_uuid"]);
             // Windows sends the file's ACL; where there is none (Mono on Linux) the entry says why.
-            Assert.True(sent["connection_permissions"] != null || (bool) sent["has_error"]);
+            Assert.Equal(Environment.OSVersion.Platform == PlatformID.Unix, (bool) sent["has_error"]);
+            Assert.NotEmpty((string) sent[(bool) sent["has_error"] ? "error_info" : "connection_permissions"]);
         }
 
         [Fact]

@@ -18,12 +18,14 @@ namespace Tests.AddinErrorsManager
         {
             _wp.Setup(w => w.RefreshSchemasAndData(_context, null)).ReturnsAsync(true);
             var resolver = _tester.GetByName("ExcelGeneralError");
+            ((Microsoft.Office.Interop.Excel.Workbook)_host.Document).Saved = false;
 
             Assert.True(await resolver.TryResolve(_context, _ctrl));
 
             _wp.Verify(w => w.RefreshSchemasAndData(_context, null), Times.Once);
             Assert.False(((RefreshContextParams)_context.Param).AddMissingFunctions);
             Assert.True(resolver.Result.Success);
+            Assert.True(((Microsoft.Office.Interop.Excel.Workbook)_host.Document).Saved);
         }
     }
 }

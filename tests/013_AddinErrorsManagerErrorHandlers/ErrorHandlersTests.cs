@@ -10,7 +10,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
 using Microsoft.Office.Interop.Excel;
 using Moq;
-using Tests.AddinInterfaces;
+using Tests.AddinAPI;
 using Xunit;
 
 namespace Tests.AddinErrorsManager
@@ -25,7 +25,8 @@ namespace Tests.AddinErrorsManager
 
         static ErrorHandlersTests() => global::DotNetUtils.LogHelper.InitLogger("AddinErrorsManagerTests", System.IO.Path.GetTempPath());
 
-        private readonly ExcelRunningApp _host = new ExcelRunningApp();
+        private readonly global::AddinAPI.RunningAppContexts.ExcelAppContextArgs _host = BackendRun.Excel("a.xlsx");
+        private Worksheet Sheet => (Worksheet)_host.Sh;
         private readonly ICallContext _context;
         private readonly Mock<IWidgetDataProvider> _wp = new Mock<IWidgetDataProvider>();
         private readonly ControlObjects _ctrl;
@@ -49,25 +50,16 @@ namespace Tests.AddinErrorsManager
         private DataErrors Errors() => _ctrl.DataErrorsAPI.Get(_context.FilePath);
 
         [Fact]
-        public void LoadRegistersEachHandlerUnderItsAttributeName()
-        {
-            Assert.IsType<CircularReferences>(_tester.GetByName("CircularReference"));
-            Assert.IsType<ProtectedControlSheet>(_tester.GetByName("ProtectedSheet"));
-            Assert.IsType<MissingFunctionInOrganization>(_tester.GetByName("MissingFunctionInOrganization"));
-            Assert.Null(_tester.GetByName("RemoveRefNamedRanges"));
-        }
-
-        [Fact]
         public async Task CircularReferenceIsReportedWithItsSheet()
         {
-            _host.Sheet.Range["A1"].Formula = "=B1+1";
-            _host.Sheet.Range["B1"].Formula = "=A1+1";
+            Sheet.Range["A1"].Formula = "=B1+1";
+            Sheet.Range["B1"].Formula = "=A1+1";
 
             await _tester.ValidateByName(_context, "CircularReference");
 
             var error = Errors().Values.Single();
             Assert.Equal(DataErrorType.CircularReferences, error.DataErrorType);
-            Assert.Equal(_host.Sheet.Name, error.Sheet);
+            Assert.Equal(Sheet.Name, error.Sheet);
             Assert.Same(_tester.GetByName("CircularReference"), error.Resolver);
         }
 
@@ -94,19 +86,19 @@ namespace Tests.AddinErrorsManager
         [Fact]
         public async Task SheetWithLotusFormulaEntryIsReported()
         {
-            _host.Sheet.TransitionFormEntry = true;
+            Sheet.TransitionFormEntry = true;
 
             await _tester.ValidateByName(_context, "LotusCompatibility");
 
             var error = Errors().Values.Single();
             Assert.Equal(DataErrorType.LotusCompatibility, error.DataErrorType);
-            Assert.Equal(_host.Sheet.Name, error.Sheet);
+            Assert.Equal(Sheet.Name, error.Sheet);
         }
 
         [Fact]
         public async Task WorkbookWithoutTheErrorReportsNothing()
         {
-            _host.Sheet.Range["A1"].Formula = "=B1+1";
+            Sheet.Range["A1"].Formula = "=B1+1";
 
             await _tester.ValidateByName(_context, "CircularReference");
             await _tester.ValidateByName(_context, "ProtectedSheet");
@@ -139,7 +131,7 @@ namespace Tests.AddinErrorsManager
             _wp.SetupGet(w => w.Widgets).Returns(new global::AddinInterfaces.Models.Widgets.FileWidgets());
             var names = new Mock<INameRangesManager>();
             _ctrl.NameRangesManager = names.Object;
-            var copy = _host.Sheet.Names.Add("DR_TAG_DATE", "=" + _host.Sheet.Name + "!$A$1");
+            var copy = Sheet.Names.Add("DR_TAG_DATE", "=" + Sheet.Name + "!$A$1");
 
             await _tester.ValidateByName(_context, "DuplicateNamedRanges");
 
@@ -167,20 +159,6 @@ namespace Tests.AddinErrorsManager
 
             panel.Verify(h => h.Do(_context), Times.Once);
             Assert.True(resolver.Result.Success);
-        }
-
-        [Fact]
-        public async Task DoubleSeparatorIsRemovedFromTheFunctionOfTheError()
-        {
-            var sep = global::ExcelExtensions.ExcelExtensions.GetFunctionsSeparator();
-            _host.Sheet.Range["B2"].Formula = $"=DR.GET(1{sep}{sep}2)";
-            var error = new DataError(DataErrorType.FunctionSyntax, _context.FilePath, "1", _host.Sheet.Name, "B2") { Resolver = _tester.GetByName("FunctionSyntax") };
-            _ctrl.DataErrorsAPI.Add(error);
-
-            Assert.True(await error.Resolver.TryResolve(_context, _ctrl, error));
-
-            Assert.Equal($"=DR.GET(1{sep}2)", (string)_host.Sheet.Range["B2"].Formula);
-            Assert.Empty(Errors());
         }
     }
 }

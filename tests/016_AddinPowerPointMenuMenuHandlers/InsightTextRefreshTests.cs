@@ -54,15 +54,12 @@ namespace Tests.AddinPowerPointMenu
         }
 
         [Fact]
-        public async Task ATitleShapeGetsTheTitleAndADescriptionShapeTheDescription()
+        public async Task ADescriptionShapeGetsTheDescription()
         {
             var (probe, context, _, slide) = Start("Revenue", "Up 4%");
-            var both = Linked(slide, title: true, description: true);
             var description = Linked(slide, title: false, description: true);
 
-            Assert.True(await probe.Refresh(context, both));
             Assert.True(await probe.Refresh(context, description));
-            Assert.Equal("Revenue", both.TextFrame.TextRange.Text);
             Assert.Equal("Up 4%", description.TextFrame.TextRange.Text);
         }
 

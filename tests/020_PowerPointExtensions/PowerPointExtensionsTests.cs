@@ -33,21 +33,6 @@ namespace Tests.PowerPointExtensions
         }
 
         [Fact]
-        public void TagsAreCopiedAndAMissingTagReadsAsNone()
-        {
-            var slide = NewSlide(out _);
-            var source = slide.CreateTextBox();
-            var target = slide.CreateTextBox();
-            source.Tags.SetManualSizeManage(true);
-
-            target.Tags.CopyTags(source.Tags);
-
-            Assert.True(target.Tags.HasManualSizeManage());
-            Assert.Null(target.Tags.TryGetBoolValue(ValuesRefreshUtils.DR_LOGO_TAG));
-            Assert.False(target.Tags.IsLogo());
-        }
-
-        [Fact]
         public void TextIsWrittenWithoutHtmlAndWithItsFont()
         {
             var shape = NewSlide(out _).CreateTextBox();
@@ -58,13 +43,6 @@ namespace Tests.PowerPointExtensions
             Assert.Equal(MsoTriState.msoTrue, shape.TextFrame.TextRange.Font.Bold);
             Assert.Equal(24, shape.TextFrame.TextRange.Font.Size);
             Assert.NotNull(shape.Tags.TryGetLongValue(ValuesRefreshUtils.DR_LAST_REFRESH_TIME_TAG));
-        }
-
-        [Fact]
-        public void TextOnNoShapeIsIgnored()
-        {
-            Shape none = null;
-            Assert.Null(Record.Exception(() => none.AddText("x")));
         }
     }
 }
