@@ -11,8 +11,6 @@ using AddinInterfaces.Interfaces.Data;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Managers;
-using AddinMenu.MenuHandlers;
-using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using Moq;
 using Tests.AddinAPI;

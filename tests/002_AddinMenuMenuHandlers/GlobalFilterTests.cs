@@ -13,8 +13,6 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Widgets;
 using AddinManagers.Managers;
-using AddinMenu.MenuHandlers;
-using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using Moq;
 using Newtonsoft.Json.Linq;

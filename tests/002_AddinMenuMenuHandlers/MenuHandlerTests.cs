@@ -14,7 +14,6 @@ using AddinMenu.MenuHandlers.DrillDown;
 using AddinInterfaces.Models.Filters;
 using Talvezo.DotNet.ServerModels;
 using AddinMenu.MenuHandlers;
-using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using Moq;
 using Newtonsoft.Json.Linq;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Widgets;
-using AddinManagers;
 using Moq;
 using SyncInterfaces.Interfaces;
 using Talvezo.DotNet.ServerModels;

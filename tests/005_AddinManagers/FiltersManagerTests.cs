@@ -7,7 +7,6 @@ using AddinAPI.RunningAppContexts;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
-using AddinManagers;
 using AddinManagers.Managers;
 using Microsoft.Office.Interop.Excel;
 using Moq;

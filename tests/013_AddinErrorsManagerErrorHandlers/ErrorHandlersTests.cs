@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using AddinAPI.API;
 using AddinAPI.Password;
 using AddinErrorsManager;
-using AddinErrorsManager.ErrorHandlers;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Errors;
