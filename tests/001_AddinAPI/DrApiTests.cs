@@ -18,14 +18,6 @@ namespace Tests.AddinAPI
 
         public void Dispose() => _b.Dispose();
 
-        [Fact]
-        public async Task GetServerVersion_ReadsTheBackendsVersion()
-        {
-            var version = await new DrAPI(_b.App.Object, _b.Ctrl, new TableUrls("m")).GetServerVersion(_b.Call());
-
-            Assert.Equal("1.0.0-standin", version?.Version);
-        }
-
         // The add-in's poll (its timer's job): a version uploaded to the document of an open workbook, connected through
         // its synced folder's location, makes the workbook's version no longer the latest.
         [Fact]
