@@ -7,7 +7,6 @@ using AddinAPI.RunningAppContexts;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Filters;
-using AddinManagers;
 using AddinManagers.Managers;
 using Microsoft.Office.Interop.Excel;
 using Moq;
@@ -27,7 +26,8 @@ namespace Tests.AddinManagers
                 run.App.SetupGet(a => a.LogPath).Returns(Path.GetTempPath());
                 run.App.SetupGet(a => a.LogFileName).Returns("FiltersManagerTests.log");
                 run.App.SetupGet(a => a.AppStoragePath).Returns(Path.GetTempPath());
-                var manager = new Mock<AddinManager>(run.App.Object, run.Ctrl.UI) { CallBase = true }.Object;
+                var manager = new global::RenviVex.PowerPointAddinManager(run.App.Object, run.Ctrl.UI, new Microsoft.Office.Interop.PowerPoint.ApplicationClass());
+                global::AddinAPI.AddinUtils.AppContext = run.App.Object;
                 manager.Init();
                 var ctrl = manager.ControlObjects;
                 var saved = new List<string>();
