@@ -4,6 +4,7 @@ using AddinInterfaces.Interfaces.Reports;
 using AddinInterfaces.Models.Electron;
 using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Widgets;
+using AddinAPI;
 using AddinMenu.Properties;
 using DotNetUtils;
 using Talvezo.DotNet.WinUtils;
@@ -21,6 +22,7 @@ namespace AddinMenu.MenuHandlers
     /// <summary>
     /// Handlers for the Widget menu Connect button - opens the WebView window with the Builder 
     /// </summary>
+    [MenuHandler(Names = new[] { ConnectHandlerName })]
     public class GetDataBase : MenuHandlerBase
     {
         public const string ConnectHandlerName = "get_data_connect";

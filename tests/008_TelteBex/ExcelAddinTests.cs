@@ -77,6 +77,42 @@ namespace Tests.TelteBex
             }
         }
 
+        [Fact]
+        public void DeletingTheSheetOfAFunctionDropsItsData()
+        {
+            using (var backend = StartBackend())
+            using (var stop = new CancellationTokenSource())
+            {
+                var desktopApp = ExcelHost.Host.StartDesktopApp();
+                try
+                {
+                    var ribbon = Start(backend, out var app, out var book, out var xml);
+                    app.Recalculating += () => ExcelHost.Host.Recalculate(app);
+                    ExcelHost.Host.AnswerDesktopApp(stop);
+                    ExcelHost.Host.Calculated.Clear();
+                    foreach (var id in new[] { "refresh_ribbon", "add_function_ribbon", "refresh_ribbon" })
+                        UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null);
+                    Assert.True(Wait(() =>
+                    {
+                        UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
+                        return ExcelHost.Host.Calculated.Values.Contains(6950.0);
+                    }));
+                    Worksheet first = null, other = null;
+                    UiThread.Context.Send(_ => { first = (Worksheet)book.ActiveSheet; other = (Worksheet)book.Worksheets.Add(After: first); }, null);
+                    Func<object> total = () => { object v = null; UiThread.Context.Send(_ => v = ExcelHost.Host.Calculate(app, other.Name + "!A1=DR.GET(Revenue)"), null); return v; };
+                    Assert.Equal(6950.0, total());
+                    // The sheet the add-in wrote the function on goes: the function's data goes with it.
+                    UiThread.Context.Send(_ => first.Delete(), null);
+                    Assert.NotEqual(6950.0, total());
+                }
+                finally
+                {
+                    stop.Cancel();
+                    desktopApp?.Kill();
+                }
+            }
+        }
+
         private static Backend.BackendServer StartBackend()
         {
             global::DotNetUtils.LogHelper.InitLogger("Tests", Path.GetTempPath());

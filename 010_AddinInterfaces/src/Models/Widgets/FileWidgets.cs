@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using AddinInterfaces.Interfaces;
+using ExcelExtensions;
+using Microsoft.Office.Interop.Excel;
 
 namespace AddinInterfaces.Models.Widgets
 {
@@ -40,14 +42,27 @@ namespace AddinInterfaces.Models.Widgets
         }
 
         /// <summary>
-        /// The widgets kept apart for one sheet of a file, under "file|sheet"; widgets are kept per
-        /// file, and nothing keeps a sheet's apart yet.
+        /// The widgets of one sheet of a file, under "file|sheet", as <see cref="For(string, string)"/> last found them.
         /// </summary>
         public ConcurrentDictionary<string, Widgets> SheetWidgets { get; } = new ConcurrentDictionary<string, Widgets>(System.StringComparer.InvariantCultureIgnoreCase);
 
-        /// <summary>The widgets kept for that sheet of the file; null when the sheet has none.</summary>
-        public Widgets For(string file, string sheetName) =>
-            SheetWidgets.TryGetValue(file + "|" + sheetName, out var widgets) ? widgets : null;
+        /// <summary>
+        /// The file's widgets whose formulas stand in that sheet's cells, found anew in the open workbook of that
+        /// path (one instance per sheet); null when no open workbook of that path has the sheet.
+        /// </summary>
+        public Widgets For(string file, string sheetName)
+        {
+            var book = Ctrl?.WP?.ActiveWorkBook?.Application.Workbooks.Cast<Workbook>()
+                .FirstOrDefault(b => string.Equals(b.FullName, file, System.StringComparison.OrdinalIgnoreCase));
+            if (!(book?.TryGetWorksheetByName(sheetName) is _Worksheet sheet))
+            {
+                return null;
+            }
+            var widgets = SheetWidgets.GetOrAdd(file + "|" + sheetName, _ => new Widgets { Ctrl = Ctrl });
+            widgets.Clear();
+            widgets.AddRange(Ctrl.AddinTasks.GetCurrentWidgets(file, sheet.UsedRange, int.MaxValue, true).WidgetsWrap.Select(w => w.Widget));
+            return widgets;
+        }
 
         public void CleanAllData()
         {

@@ -131,15 +131,15 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         private class Saved_ { public List<SavedSheet> Sheets = new List<SavedSheet>(); public List<string[]> Names = new List<string[]>(); }
-        private class SavedSheet { public string Name; public int Visible; public List<object[]> Cells = new List<object[]>(); }
+        private class SavedSheet { public string Name; public int Visible; public string Selection; public List<object[]> Cells = new List<object[]>(); }
 
-        /// <summary>The stand-in's own file: the sheets' values, formulas and number formats, and the names (JSON).</summary>
+        /// <summary>The stand-in's own file: the sheets' values, formulas, number formats and selections, and the names (JSON).</summary>
         private void Write(string path)
         {
             var saved = new Saved_();
             foreach (var s in SheetList)
             {
-                var ss = new SavedSheet { Name = s.Name, Visible = (int)s.Visible };
+                var ss = new SavedSheet { Name = s.Name, Visible = (int)s.Visible, Selection = s.SelectionRange.get_Address(false, false) };
                 foreach (var kv in s.CellMap.Where(kv => kv.Value.HasContent))
                     ss.Cells.Add(new[] { kv.Key.Item1, kv.Key.Item2, kv.Value.Value, kv.Value.Formula, kv.Value.Get("NumberFormat") });
                 saved.Sheets.Add(ss);
@@ -158,6 +158,7 @@ namespace Microsoft.Office.Interop.Excel
             {
                 var sheet = new WorksheetClass(wb, ss.Name) { Visible = (XlSheetVisibility)ss.Visible };
                 wb.SheetList.Add(sheet);
+                if (ss.Selection != null) sheet.SelectionRange = (RangeObject)sheet.Range[ss.Selection];
                 foreach (var c in ss.Cells)
                 {
                     var cell = sheet.Cell(Convert.ToInt32(c[0]), Convert.ToInt32(c[1]));
