@@ -677,7 +677,7 @@ namespace AddinMenu.MenuHandlers
         }
 
         public async Task<SubmitFileResult> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver = null,
-            int? currentVersionId = null, bool refreshAfterTagChange = false, AnalyticsData analytics = null, bool showInDashboard = true, string password=null)
+            int? currentVersionId = null, bool refreshAfterTagChange = false, AnalyticsData analytics = null, bool showInDashboard = true, string password=null, bool skipWidgets = false)
         {
             // When the org policy blocks the COM add-in, the upload fails at once with a message,
             // before analytics or any dialog.
@@ -704,7 +704,8 @@ namespace AddinMenu.MenuHandlers
                     password, 
                     context.File?.Document?.Scenario, 
                     analytics, 
-                    showInDashboard).ConfigureAwait(false);
+                    showInDashboard,
+                    skipWidgets).ConfigureAwait(false);
                 await context.UI.SynchronizationContext;
                 if (res)
                 {

@@ -78,7 +78,7 @@ namespace Tests.AddinMenu
             {
                 Collaborators(run);
                 var files = new Mock<IFilesManager>();
-                files.Setup(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true))
+                files.Setup(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true, false))
                     .ReturnsAsync(SubmitFileResult.Fail(SubmitFailureReason.Unhandled, null));
                 run.Ctrl.FilesManager = files.Object;
                 run.Ctrl.RollForwardManager = new RollForwardManager(run.Ctrl);
@@ -92,7 +92,7 @@ namespace Tests.AddinMenu
 
                 Assert.Equal("=1+2", (string)sheet.Range["C2"].Formula);
                 Assert.Equal("C2", book.Names.Item(RollforwardNames.RollforwardPrefix + "1").RefersToRange.Address[false, false]);
-                files.Verify(f => f.SubmitFile(context, It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true), Times.Once);
+                files.Verify(f => f.SubmitFile(context, It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true, false), Times.Once);
                 Mock.Get(run.Ctrl.WP).Verify(w => w.RefreshTablesAndFunctions(context, null));
             }
         }
@@ -105,8 +105,8 @@ namespace Tests.AddinMenu
                 Collaborators(run);
                 TagValuesResolver resolver = null;
                 var files = new Mock<IFilesManager>();
-                files.Setup(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), It.IsAny<AnalyticsData>(), true))
-                    .Callback<ICallContext, TagValuesResolver, int?, bool, string, string, AnalyticsData, bool>((c, r, v, a, p, s, d, b) => resolver = r)
+                files.Setup(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), It.IsAny<AnalyticsData>(), true, false))
+                    .Callback<ICallContext, TagValuesResolver, int?, bool, string, string, AnalyticsData, bool, bool>((c, r, v, a, p, s, d, b, w) => resolver = r)
                     .ReturnsAsync(SubmitFileResult.Fail(SubmitFailureReason.Unhandled, null));
                 run.Ctrl.FilesManager = files.Object;
                 var context = run.Call();

@@ -64,5 +64,34 @@ namespace Tests.AddinManagers
                 ScanIndicationFeatureFlags.Initialize(null);
             }
         }
+
+        // A workbook without data on submit: the publish flow's submit (skipWidgets) leaves the functions' values in the saved file.
+        [Fact]
+        public async Task SubmitFile_SkippingWidgetsSavesWithoutEmptyingTheFunctions()
+        {
+            var storage = new Mock<IDataStorage>();
+            storage.Setup(s => s.IsNoDataOnSubmit(It.IsAny<object>())).Returns(true);
+            var wp = new Mock<IWidgetDataProvider>();
+            wp.Setup(w => w.IsVersioned("Book.xlsx")).Returns(true);
+            var functions = new Mock<ICustomFunctions>();
+            var rm = new Mock<IResourceManager>();
+            var ctrl = new ControlObjects
+            {
+                AddinManager = new Mock<IAddinManager>().Object, WP = wp.Object, DataStorage = storage.Object, Functions = functions.Object,
+                GlobalEventsPublisher = new Mock<IGlobalEventsPublisher>().Object, Alerts = new Mock<IAlertsManager>().Object, RM = rm.Object
+            };
+            var app = new Mock<IRunningAppContextArgs>();
+            app.SetupGet(a => a.File).Returns("Book.xlsx");
+            var context = new Mock<ICallContext>();
+            context.SetupGet(c => c.Cts).Returns(new CancellationTokenSource());
+            context.SetupGet(c => c.RunningApp).Returns(app.Object);
+            context.SetupGet(c => c.File).Returns(new ManagedFileServerData(null));
+
+            var result = await new FilesManager(ctrl).SubmitFile(context.Object, null, null, false, null, null, null, skipWidgets: true);
+
+            app.Verify(a => a.Save(), Times.Once()); // the stand-in refuses the save: the submit ends there
+            Assert.False(result.Success);
+            functions.VerifySet(f => f.ReturnEmptyData = It.IsAny<bool>(), Times.Never());
+        }
     }
 }

@@ -292,9 +292,10 @@ namespace AddinManagers.Managers
         /// <param name="currentVersionId">The version the submit is based on, passed on to the upload.</param>
         /// <param name="refreshAfterTagChange">Refresh the document after the tag committed.</param>
         /// <param name="showInDashboard">Passed on to the upload.</param>
+        /// <param name="skipWidgets">The functions and tables are left as they stand around the save: a file without data on submit is uploaded with their values (a published range's upload).</param>
         /// <returns>The result of the submit.</returns>
         public async Task<SubmitFileResult> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver, int? currentVersionId,
-            bool refreshAfterTagChange, string password, string scenario, AnalyticsData analytics, bool showInDashboard = true)
+            bool refreshAfterTagChange, string password, string scenario, AnalyticsData analytics, bool showInDashboard = true, bool skipWidgets = false)
         {
             bool succeeded = true;
 
@@ -383,7 +384,7 @@ namespace AddinManagers.Managers
                 ControlObjects.GlobalEventsPublisher.RaiseFileBeforeSubmit(context, context.File.Document?.tags_config, newTags, context.File.DocumentVersion?.CycleValues);
                 // With no-data-on-submit enabled, functions return empty data during the save and
                 // are reset in the finally block.
-                BeforeAfterSubmitSave(context, setZero: true);
+                if (!skipWidgets) BeforeAfterSubmitSave(context, setZero: true);
                 if (!context.RunningApp.Save())
                 {
                     ControlObjects.Alerts.ErrorMessage(ControlObjects.RM.GetString("SaveFailed"));
@@ -479,9 +480,9 @@ namespace AddinManagers.Managers
                 {
                     RestoreOnFailure(context, saved, prevDocVersionGuid);
                 }
-                // Always runs, even after an early return, so ReturnEmptyData never stays on after
-                // a submit.
-                BeforeAfterSubmitSave(context, setZero: false);
+                // Runs on every exit (even an early return) of a submit that emptied the widgets, so
+                // ReturnEmptyData never stays on after a submit.
+                if (!skipWidgets) BeforeAfterSubmitSave(context, setZero: false);
             }
 
             LogHelper.Info("End SubmitFile");

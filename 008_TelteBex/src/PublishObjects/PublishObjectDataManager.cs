@@ -297,7 +297,7 @@ namespace TelteBex.PublishObjects
                         _ctrl.UI.SetLabelText(_ctrl.RM.GetString(publishRangeParams.UploadingFileText));
                     }
 
-                    var uploadResult = await handler.SubmitFile(context, null, null, false, analytics, password: newFileUploadResult.Item2)
+                    var uploadResult = await handler.SubmitFile(context, null, null, false, analytics, password: newFileUploadResult.Item2, skipWidgets: true)
                         .ConfigureAwait(false);
                     await _ctrl.UI.SynchronizationContext;
 
@@ -383,7 +383,7 @@ namespace TelteBex.PublishObjects
             {
                 _ctrl.UI.SetLabelText(_ctrl.RM.GetString(publishRangeParams.UploadingFileText));
             }
-            var uploadResult = await handler.SubmitFile(context, null, null, false, analytics, password: newFileBoxPassword)
+            var uploadResult = await handler.SubmitFile(context, null, null, false, analytics, password: newFileBoxPassword, skipWidgets: true)
                 .ConfigureAwait(false);
 
             await _ctrl.UI.SynchronizationContext;

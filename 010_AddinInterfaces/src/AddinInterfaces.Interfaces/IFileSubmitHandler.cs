@@ -12,7 +12,7 @@ namespace AddinInterfaces.Interfaces
     {
         Task<SubmitFileResult> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver = null,
             int? currentVersionId = null, bool refreshAfterTagChange = false, AnalyticsData analytics = null,
-            bool showInDashboard = true, string password = null);
+            bool showInDashboard = true, string password = null, bool skipWidgets = false);
 
         string ExtractUserPassword(ICallContext context);
     }

@@ -10,10 +10,10 @@ namespace AddinInterfaces.Interfaces
     {
         /// <summary>
         /// currentVersionId is nullable; refreshAfterTagChange controls a refresh after tag values
-        /// change.
+        /// change; skipWidgets leaves the functions and tables as they stand around the save.
         /// </summary>
         Task<SubmitFileResult> SubmitFile(ICallContext context, TagValuesResolver tagValuesResolver, int? currentVersionId, bool refreshAfterTagChange,
-            string password, string scenario, AnalyticsData analytics, bool showInDashboard = true);
+            string password, string scenario, AnalyticsData analytics, bool showInDashboard = true, bool skipWidgets = false);
 
         Task<bool> ConnectFile(ICallContext context, string password, AnalyticsData analytics);
 
