@@ -21,7 +21,6 @@ namespace Hosts
     internal class RibbonUI : IRibbonUI
     {
         public void Invalidate() { }
-        public void InvalidateControl(string ControlID) { }
         public void ActivateTab(string ControlID) { }
     }
 

@@ -3,14 +3,13 @@ using System;
 
 namespace ExcelDna.Integration.CustomUI
 {
-    public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionTop = 1, msoCTPDockPositionRight = 2, msoCTPDockPositionBottom = 3, msoCTPDockPositionFloating = 4 }
+    public enum MsoCTPDockPosition { msoCTPDockPositionRight = 2 }
 
     public delegate void CTPVisibleStateChangeEventHandler(CustomTaskPane CustomTaskPaneInst);
     public delegate void CTPDockPositionStateChangeEventHandler(CustomTaskPane CustomTaskPaneInst);
 
     public interface CustomTaskPane
     {
-        string Title { get; }
         object ContentControl { get; }
         bool Visible { get; set; }
         int Width { get; set; }
@@ -37,12 +36,10 @@ namespace ExcelDna.Integration.CustomUI
         private bool _visible;
         private MsoCTPDockPosition _dock = MsoCTPDockPosition.msoCTPDockPositionRight;
 
-        public TaskPane(object control, string title) { ContentControl = control; Title = title; }
+        public TaskPane(object control, string title) { ContentControl = control; }
 
-        public string Title { get; }
         public object ContentControl { get; }
         public int Width { get; set; } = 300;
-        public bool IsDeleted { get; private set; }
         public event CTPVisibleStateChangeEventHandler VisibleStateChange;
         public event CTPDockPositionStateChangeEventHandler DockPositionStateChange;
 
@@ -58,12 +55,6 @@ namespace ExcelDna.Integration.CustomUI
             set { if (_dock == value) return; _dock = value; DockPositionStateChange?.Invoke(this); }
         }
 
-        Microsoft.Office.Core.MsoCTPDockPosition Microsoft.Office.Core.CustomTaskPane.DockPosition
-        {
-            get => (Microsoft.Office.Core.MsoCTPDockPosition)_dock;
-            set => DockPosition = (MsoCTPDockPosition)value;
-        }
-
-        public void Delete() { Visible = false; IsDeleted = true; }
+        public void Delete() => Visible = false;
     }
 }

@@ -18,7 +18,6 @@ namespace Microsoft.Office.Core
     public interface IRibbonUI
     {
         void Invalidate();
-        void InvalidateControl(string ControlID);
         void ActivateTab(string ControlID);
     }
 
@@ -29,12 +28,7 @@ namespace Microsoft.Office.Core
 
     public interface CustomTaskPane
     {
-        string Title { get; }
         object ContentControl { get; }
-        bool Visible { get; set; }
-        int Width { get; set; }
-        MsoCTPDockPosition DockPosition { get; set; }
-        void Delete();
     }
 
     public interface FileDialog
@@ -68,11 +62,10 @@ namespace Microsoft.Office.Core
     }
 
     public enum MsoAutoShapeType { msoShapeRectangle = 1 }
-    public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionTop = 1, msoCTPDockPositionRight = 2, msoCTPDockPositionBottom = 3, msoCTPDockPositionFloating = 4 }
-    public enum MsoFileDialogType { msoFileDialogOpen = 1, msoFileDialogSaveAs = 2, msoFileDialogFilePicker = 3, msoFileDialogFolderPicker = 4 }
+    public enum MsoFileDialogType { msoFileDialogSaveAs = 2 }
     public enum MsoTextOrientation { msoTextOrientationHorizontal = 1 }
-    public enum MsoShapeType { msoAutoShape = 1, msoChart = 3, msoPicture = 13, msoPlaceholder = 14, msoTextBox = 17 }
-    public enum MsoLineDashStyle { msoLineSolid = 1, msoLineSquareDot = 2, msoLineRoundDot = 3, msoLineDash = 4, msoLineDashDot = 5, msoLineDashDotDot = 6, msoLineLongDash = 7, msoLineLongDashDot = 8 }
+    public enum MsoShapeType { msoAutoShape = 1, msoTextBox = 17 }
+    public enum MsoLineDashStyle { msoLineSolid = 1, msoLineDash = 4 }
 
     /// <summary>A file dialog under a host that shows none: every dialog is cancelled (Show returns 0).</summary>
     public class FileDialogObject : FileDialog, FileDialogSelectedItems

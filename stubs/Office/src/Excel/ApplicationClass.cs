@@ -16,8 +16,6 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>The arguments of the last Range.Find, used by FindNext.</summary>
         internal (object What, object LookIn, object LookAt, object SearchOrder, object MatchCase)? LastFind;
         private readonly WorkbooksObject _workbooks;
-        /// <summary>Keys passed to SendKeys, in order.</summary>
-        public readonly List<string> SentKeys = new List<string>();
 
         public ApplicationClass() { _workbooks = new WorkbooksObject(this); }
 
@@ -107,7 +105,8 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>No dialog is shown here: the Save As dialog is cancelled (false), as Excel returns then.</summary>
         public dynamic GetSaveAsFilename(object InitialFilename = null, object FileFilter = null, object FilterIndex = null, object Title = null, object ButtonText = null) => false;
 
-        public void SendKeys(object Keys, object Wait = null) => SentKeys.Add(Convert.ToString(Keys));
+        /// <summary>No window takes keys here.</summary>
+        public void SendKeys(object Keys, object Wait = null) { }
 
         /// <summary>No formula is evaluated: a reference or a name gives its range, a number or a quoted text itself, anything else #NAME?.</summary>
         public dynamic Evaluate(object Name)

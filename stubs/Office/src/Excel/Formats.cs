@@ -105,7 +105,6 @@ namespace Microsoft.Office.Interop.Excel
         private readonly CellData _props = new CellData();
         internal readonly RangeObject Target;
         public FormatConditionObject(RangeObject target, object formula1) { Target = target; Formula1 = formula1; }
-        public Range AppliesTo => Target;
         public dynamic Formula1 { get; }
         public Interior Interior => new InteriorObject(_props.Get, _props.Set, "Interior.");
         public Font Font => new FontObject(_props.Get, _props.Set, "Font.");

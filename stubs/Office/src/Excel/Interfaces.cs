@@ -219,7 +219,6 @@ namespace Microsoft.Office.Interop.Excel
         string get_Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null);
         dynamic get_Value(object RangeValueDataType = null);
         dynamic Select();
-        dynamic Activate();
         dynamic Calculate();
         void Dirty();
         dynamic Clear();
@@ -237,7 +236,6 @@ namespace Microsoft.Office.Interop.Excel
         dynamic AutoFilter(object Field = null, object Criteria1 = null, object Operator = null, object Criteria2 = null, object VisibleDropDown = null);
         dynamic AutoFit();
         Range SpecialCells(XlCellType Type, object Value = null);
-        Comment AddComment(object Text = null);
         dynamic NavigateArrow(object TowardPrecedent = null, object ArrowNumber = null, object LinkNumber = null);
         dynamic ShowPrecedents(object Remove = null);
     }
@@ -246,8 +244,6 @@ namespace Microsoft.Office.Interop.Excel
     public interface Validation
     {
         dynamic Type { get; }
-        string Formula1 { get; }
-        void Add(XlDVType Type, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null);
         void Delete();
     }
 
@@ -336,7 +332,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public interface FormatCondition
     {
-        Range AppliesTo { get; }
         dynamic Formula1 { get; }
         Interior Interior { get; }
         Font Font { get; }

@@ -36,7 +36,6 @@ namespace Microsoft.Office.Interop.Excel
         string Title { get; set; }
         FillFormat Fill { get; }
         LineFormat Line { get; }
-        TextFrame TextFrame { get; }
         Range TopLeftCell { get; }
         OLEFormat OLEFormat { get; }
         Chart Chart { get; }
@@ -61,16 +60,6 @@ namespace Microsoft.Office.Interop.Excel
     public interface ColorFormat
     {
         int RGB { get; set; }
-    }
-
-    public interface TextFrame
-    {
-        Characters Characters(object Start = null, object Length = null);
-    }
-
-    public interface Characters
-    {
-        string Text { get; set; }
     }
 
     public interface OLEFormat
@@ -152,7 +141,7 @@ namespace Microsoft.Office.Interop.Excel
     {
         string Name { get; set; }
         dynamic SourceData { get; set; }
-        Range TableRange1 { get; }
+        Range TableRange2 { get; }
         PivotCache PivotCache();
         PivotField PivotFields(object Index);
         dynamic AddFields(object RowFields = null, object ColumnFields = null, object PageFields = null, object AddToTable = null);
@@ -209,7 +198,7 @@ namespace Microsoft.Office.Interop.Excel
         public IEnumerator GetEnumerator() => _sheet.ShapeList.ToList().GetEnumerator();
     }
 
-    public class ShapeObject : Shape, TextFrame, Characters
+    public class ShapeObject : Shape
     {
         private readonly WorksheetClass _sheet;
         public ShapeObject(WorksheetClass sheet, string name, MsoShapeType type) { _sheet = sheet; Name = name; Type = type; }
@@ -225,15 +214,11 @@ namespace Microsoft.Office.Interop.Excel
         public string Title { get; set; } = "";
         public FillFormat Fill { get; } = new FillObject();
         public LineFormat Line { get; } = new LineObject();
-        public TextFrame TextFrame => this;
         /// <summary>The cell under the shape's top left corner.</summary>
         public Range TopLeftCell => new RangeObject(_sheet, new Rect(_sheet.RowAt(Top), _sheet.ColumnAt(Left), _sheet.RowAt(Top), _sheet.ColumnAt(Left)));
         public OLEFormat OLEFormat => null;
         public Chart Chart => null;
         public void Delete() => _sheet.ShapeList.Remove(this);
-
-        public Characters Characters(object Start = null, object Length = null) => this;
-        public string Text { get; set; } = "";
     }
 
     public class FillObject : FillFormat
@@ -447,7 +432,8 @@ namespace Microsoft.Office.Interop.Excel
         public PivotTableObject(RangeObject at, string name, PivotCacheObject cache) { _at = at; Name = name; _cache = cache; }
         public string Name { get; set; }
         public dynamic SourceData { get => _cache.SourceData; set => _cache = new PivotCacheObject(_at.Sheet.Book, value); }
-        public Range TableRange1 => _at.TopLeft();
+        /// <summary>No pivot layout is computed here: the whole table (page fields included) is its top-left cell.</summary>
+        public Range TableRange2 => _at.TopLeft();
         public PivotCache PivotCache() => _cache;
         /// <summary>The fields placed as rows, columns, pages and data, by name.</summary>
         public readonly List<string> RowFields = new List<string>(), ColumnFields = new List<string>(), PageFields = new List<string>(), DataFields = new List<string>();
@@ -497,23 +483,4 @@ namespace Microsoft.Office.Interop.Excel
         public IEnumerator GetEnumerator() => _sheet.Charts.ToList().GetEnumerator();
     }
 
-    /// <summary>A chart placed on a sheet (by the host program); nothing is drawn.</summary>
-    public class ChartObjectObject : ChartObject
-    {
-        private readonly WorksheetClass _sheet;
-        public ChartObjectObject(WorksheetClass sheet, string name) { _sheet = sheet; Name = name; Chart = new ChartClass(this); }
-        public string Name { get; set; }
-        public Chart Chart { get; }
-        public dynamic Parent => _sheet;
-        public dynamic Activate() { _sheet.Activate(); return true; }
-        public dynamic Select(object Replace = null) => Activate();
-    }
-
-    public class ChartClass : Chart
-    {
-        private readonly ChartObjectObject _holder;
-        public ChartClass(ChartObjectObject holder) { _holder = holder; }
-        public string Name => _holder.Name;
-        public dynamic Parent => _holder;
-    }
 }

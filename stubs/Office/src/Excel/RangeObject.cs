@@ -226,14 +226,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public Comment Comment => Sheet.Get(First.R1, First.C1)?.Comment is string ? new CommentObject(Sheet.Cell(First.R1, First.C1)) : null;
 
-        public Comment AddComment(object Text = null)
-        {
-            var cell = Sheet.Cell(First.R1, First.C1);
-            if (cell.Comment != null) throw Com.Error("Application-defined or object-defined error");
-            cell.Comment = Com.Missing(Text) ? "" : Convert.ToString(Text);
-            return new CommentObject(cell);
-        }
-
         // ---- rows and columns
 
         private bool ByColumns => First.WholeColumns || Mode == RangeMode.Columns && !First.WholeRows;
@@ -291,8 +283,6 @@ namespace Microsoft.Office.Interop.Excel
             App.OnSheetSelectionChange(Sheet, this);
             return true;
         }
-
-        public dynamic Activate() => Select();
 
         /// <summary>No formula is evaluated here.</summary>
         public dynamic Calculate() => true;
@@ -532,23 +522,16 @@ namespace Microsoft.Office.Interop.Excel
 
         public Validation Validation => new ValidationObject(this);
 
-        /// <summary>Kept in the cells' formats ("Validation.Type", "Validation.Formula1").</summary>
+        /// <summary>Kept in the cells' formats ("Validation.Type").</summary>
         public class ValidationObject : Validation
         {
             private readonly RangeObject _range;
             public ValidationObject(RangeObject range) { _range = range; }
             public dynamic Type => _range.GetProp("Validation.Type") ?? throw Com.Error("Application-defined or object-defined error");
-            public string Formula1 => (string)_range.GetProp("Validation.Formula1");
-
-            public void Add(XlDVType Type, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null)
-            {
-                _range.SetProp("Validation.Type", (int)Type);
-                _range.SetProp("Validation.Formula1", Com.Missing(Formula1) ? null : Convert.ToString(Formula1));
-            }
 
             public void Delete()
             {
-                foreach (var k in _range.CellKeys().ToList()) { var c = _range.Sheet.Get(k.r, k.c); c?.Props.Remove("Validation.Type"); c?.Props.Remove("Validation.Formula1"); }
+                foreach (var k in _range.CellKeys().ToList()) { var c = _range.Sheet.Get(k.r, k.c); c?.Props.Remove("Validation.Type"); }
             }
         }
 

@@ -55,7 +55,8 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly List<ListObjectObject> Tables = new List<ListObjectObject>();
         internal readonly List<PivotTableObject> Pivots = new List<PivotTableObject>();
         internal readonly List<FormatConditionObject> Conditions = new List<FormatConditionObject>();
-        internal readonly List<ChartObjectObject> Charts = new List<ChartObjectObject>();
+        /// <summary>The add-in adds no chart and the host places none: always empty.</summary>
+        internal readonly List<ChartObject> Charts = new List<ChartObject>();
         internal RangeObject SelectionRange;
         private ProtectionObject _protection;
 

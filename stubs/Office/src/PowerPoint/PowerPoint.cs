@@ -8,8 +8,8 @@ using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.PowerPoint
 {
-    public enum PpSaveAsFileType { ppSaveAsPresentation = 1, ppSaveAsDefault = 11 }
-    public enum PpSelectionType { ppSelectionNone = 0, ppSelectionSlides = 1, ppSelectionShapes = 2, ppSelectionText = 3 }
+    public enum PpSaveAsFileType { ppSaveAsDefault = 11 }
+    public enum PpSelectionType { ppSelectionNone = 0, ppSelectionShapes = 2 }
 
     public delegate void EApplication_WindowActivateEventHandler(Presentation Pres, DocumentWindow Wn);
     public delegate void EApplication_WindowDeactivateEventHandler(Presentation Pres, DocumentWindow Wn);
@@ -213,8 +213,8 @@ namespace Microsoft.Office.Interop.PowerPoint
         PpColorSchemeIndex SchemeColor { get; set; }
     }
 
-    public enum MsoThemeColorIndex { msoNotThemeColor = 0 }
-    public enum PpColorSchemeIndex { ppSchemeColorMixed = -2, ppNotSchemeColor = 0 }
+    public enum MsoThemeColorIndex { }
+    public enum PpColorSchemeIndex { ppNotSchemeColor = 0 }
 
     /// <summary>Tags: names are kept in capitals and found whatever their case; a missing tag reads "".</summary>
     public interface Tags

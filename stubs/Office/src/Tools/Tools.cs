@@ -36,11 +36,9 @@ namespace Microsoft.Office.Tools
         {
             Factory = factory;
             _services = serviceProvider;
-            Identifier = identifier;
         }
 
         public Factory Factory { get; }
-        public string Identifier { get; }
         public event EventHandler Startup;
         public event EventHandler Shutdown;
 

@@ -18,11 +18,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2(CoreWebView2Environment environment, Control view)
         {
-            Environment = environment;
             _view = view;
         }
-
-        public CoreWebView2Environment Environment { get; }
 
         /// <summary>The address last navigated to.</summary>
         public string Source { get; private set; } = "about:blank";
@@ -86,11 +83,6 @@ namespace Microsoft.Web.WebView2.Core
         public void DeliverDOMContentLoaded()
         {
             DOMContentLoaded?.Invoke(this, new CoreWebView2DOMContentLoadedEventArgs());
-        }
-
-        public void DeliverProcessFailed(CoreWebView2ProcessFailedKind kind, CoreWebView2ProcessFailedReason reason, int exitCode)
-        {
-            ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs(kind, reason, exitCode));
         }
     }
 }

@@ -6,16 +6,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
-        private CoreWebView2Environment(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options)
-        {
-            BrowserExecutableFolder = browserExecutableFolder;
-            UserDataFolder = userDataFolder;
-            Options = options ?? new CoreWebView2EnvironmentOptions();
-        }
-
-        public string BrowserExecutableFolder { get; }
-        public string UserDataFolder { get; }
-        public CoreWebView2EnvironmentOptions Options { get; }
+        private CoreWebView2Environment() { }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
@@ -24,24 +15,15 @@ namespace Microsoft.Web.WebView2.Core
             {
                 Directory.CreateDirectory(userDataFolder);
             }
-            return Task.FromResult(new CoreWebView2Environment(browserExecutableFolder, userDataFolder, options));
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null)
-        {
-            AdditionalBrowserArguments = additionalBrowserArguments;
-        }
-
-        public string AdditionalBrowserArguments { get; set; }
+        /// <summary>No browser runs here to take the arguments.</summary>
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { }
     }
 
-    public class CoreWebView2CreationProperties
-    {
-        public string BrowserExecutableFolder { get; set; }
-        public string UserDataFolder { get; set; }
-        public string AdditionalBrowserArguments { get; set; }
-    }
+    public class CoreWebView2CreationProperties { }
 }

@@ -34,22 +34,9 @@ namespace Microsoft.Web.WebView2.Core
         public Exception InitializationException { get; }
     }
 
-    public enum CoreWebView2ProcessFailedKind
-    {
-        BrowserProcessExited,
-        RenderProcessExited,
-        RenderProcessUnresponsive,
-    }
+    public enum CoreWebView2ProcessFailedKind { }
 
-    public enum CoreWebView2ProcessFailedReason
-    {
-        Unexpected,
-        Unresponsive,
-        Terminated,
-        Crashed,
-        LaunchFailed,
-        OutOfMemory,
-    }
+    public enum CoreWebView2ProcessFailedReason { }
 
     public class CoreWebView2ProcessFailedEventArgs : EventArgs
     {
