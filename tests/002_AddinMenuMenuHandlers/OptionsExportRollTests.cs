@@ -77,7 +77,7 @@ namespace Tests.AddinMenu
             {
                 Collaborators(run);
                 var files = new Mock<IFilesManager>();
-                files.Setup(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true))
+                files.Setup(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true, false))
                     .ReturnsAsync(SubmitFileResult.Fail(SubmitFailureReason.Unhandled, null));
                 run.Ctrl.FilesManager = files.Object;
                 run.Ctrl.RollForwardManager = new RollForwardManager(run.Ctrl);
@@ -91,8 +91,13 @@ namespace Tests.AddinMenu
 
                 Assert.Equal("=1+2", (string)sheet.Range["C2"].Formula);
                 Assert.Equal("C2", book.Names.Item(RollforwardNames.RollforwardPrefix + "1").RefersToRange.Address[false, false]);
+<<<<<<< HEAD
                 files.Verify(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true), Times.Once);
                 Mock.Get(run.Ctrl.WP).Verify(w => w.RefreshTablesAndFunctions(It.IsAny<ICallContext>(), null));
+=======
+                files.Verify(f => f.SubmitFile(context, It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true, false), Times.Once);
+                Mock.Get(run.Ctrl.WP).Verify(w => w.RefreshTablesAndFunctions(context, null));
+>>>>>>> h21
             }
         }
     
@@ -104,8 +109,8 @@ namespace Tests.AddinMenu
                 Collaborators(run);
                 TagValuesResolver resolver = null;
                 var files = new Mock<IFilesManager>();
-                files.Setup(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), It.IsAny<AnalyticsData>(), true))
-                    .Callback<ICallContext, TagValuesResolver, int?, bool, string, string, AnalyticsData, bool>((c, r, v, a, p, s, d, b) => resolver = r)
+                files.Setup(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), It.IsAny<AnalyticsData>(), true, false))
+                    .Callback<ICallContext, TagValuesResolver, int?, bool, string, string, AnalyticsData, bool, bool>((c, r, v, a, p, s, d, b, w) => resolver = r)
                     .ReturnsAsync(SubmitFileResult.Fail(SubmitFailureReason.Unhandled, null));
                 run.Ctrl.FilesManager = files.Object;
                 var context = run.Call();
