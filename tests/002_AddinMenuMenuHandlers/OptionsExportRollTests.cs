@@ -91,13 +91,8 @@ namespace Tests.AddinMenu
 
                 Assert.Equal("=1+2", (string)sheet.Range["C2"].Formula);
                 Assert.Equal("C2", book.Names.Item(RollforwardNames.RollforwardPrefix + "1").RefersToRange.Address[false, false]);
-<<<<<<< HEAD
-                files.Verify(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true), Times.Once);
+                files.Verify(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true, false), Times.Once);
                 Mock.Get(run.Ctrl.WP).Verify(w => w.RefreshTablesAndFunctions(It.IsAny<ICallContext>(), null));
-=======
-                files.Verify(f => f.SubmitFile(context, It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true, false), Times.Once);
-                Mock.Get(run.Ctrl.WP).Verify(w => w.RefreshTablesAndFunctions(context, null));
->>>>>>> h21
             }
         }
     
