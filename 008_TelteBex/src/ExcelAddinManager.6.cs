@@ -166,20 +166,6 @@ namespace TelteBex
 
             return false;
         }
-#if SECOND_COPIES // left out of the build: another form of LoadFileDataFromServer; the one built is 005's AddinManager.LoadFileDataFromServer
-        private async Task<LoadFileResult> LoadFileDataFromServer(IAddinContext context, bool analytics)
-        {
-            // The server call runs without the captured context, and execution then moves back to
-            // the UI context before the load event is raised.
-            var res = await this.GetFile(context, analytics).ConfigureAwait(false);
-            await context.UI.SynchronizationContext.GetAwaiter();
-
-            GlobalEventsPublisher.RaiseFileAfterLoadDocument(context, res.Success);
-            LogHelper.Info($"LoadFileDataFromServer done. success={res.Success}");
-
-            return res;
-        }
-#endif
 
         /// <summary>
         /// Function schemas are loaded first, then table schemas, then metrics. ShouldEnd is

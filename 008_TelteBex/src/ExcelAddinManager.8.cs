@@ -279,31 +279,6 @@ namespace TelteBex
 
             return false;
         }
-#if SECOND_COPIES // left out of the build: another form of the presence heartbeat sender (built: SendPresenceHeartbeatAsync in ExcelAddinManager.cs); its IDrCancellationToken stands nowhere
-        public async Task<HeartbeatResponse> DoHeartbeat(IEnumerable<int> versions, IDrCancellationToken cancellationToken)
-        {
-            // With no login, no server call is made and both status and opened-by are null.
-            if (!IsLoggedIn())
-                return new HeartbeatResponse(null, null);
-
-            var (rawContent, response) = await API
-                .AddinHeartbeat(versions.ToList(), cancellationToken)
-                .ConfigureAwait(false);
-
-            // Any raw content counts as success and is parsed for who has the files open.
-            if (rawContent != null)
-            {
-                return new HeartbeatResponse(HttpStatusCode.OK, PresenceHeartbeat.ParseOpenedBy(rawContent));
-            }
-
-            // A missing response or HttpCode 0 gives a null status, which separates "no answer"
-            // from a real HTTP error code.
-            var statusCode = response?.HttpCode ?? 0;
-            return new HeartbeatResponse(
-                statusCode == 0 ? (HttpStatusCode?)null : statusCode,
-                null);
-        }
-#endif
 
     }
 }

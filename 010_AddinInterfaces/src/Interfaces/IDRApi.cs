@@ -16,9 +16,6 @@ namespace AddinInterfaces.Interfaces
     /// </summary>
     public interface IDRApi
     {
-#if SECOND_COPIES // left out of the build: IDRApi.GetOldWidgetSchemas as the first commit declared it: nothing calls it through IDRApi and nothing implements it
-        Task<(WidgetSchemas, MultiParamResultHttp)> GetOldWidgetSchemas(ICallContext context, WidgetConfigs configs);
-#endif
         ISyncConfigurationProvider ConfigurationProvider { get; }
         Task<(string Body, MultiParamResultHttp Result)> AddinHeartbeat(List<int> versionIds, CancellationToken cts);
         Task<(WidgetSchema widgetSchema, MultiParamResultHttp result)> CloneTableWidget(ICallContext context, int widgetId, string widgetKey, string suffix);
@@ -60,18 +57,6 @@ namespace AddinInterfaces.Interfaces
 
         Task<(CreateDocumentResponse, MultiParamResultHttp)> GetDocumentData(ICallContext context, string fileNameOnly, string fileGuid, string versionGuid,
             SyncFileConfig syncFileConfig, AnalyticsData analyticsData);
-#if SECOND_COPIES // left out of the build: IDRApi.GetWidgetData as the first commit declared it: nothing calls it through IDRApi and nothing implements it
-        /// <summary>
-        /// Global filters and widget filters are passed separately, together with the active
-        /// selector value.
-        /// </summary>
-        Task<(WidgetProcessedData, MultiParamResultHttp)> GetWidgetData(ICallContext context,
-                                                                            Widget widget,
-                                                                            FilterValuesList globalFilters,
-                                                                            FilterValuesList widgetFilters,
-                                                                            Val selector,
-                                                                            AnalyticsData analytics);
-#endif
 
        
         Task<(DocumentPassword Data, MultiParamResultHttp Result)> SetDocumentPassword(ICallContext context, DocumentPassword response, AnalyticsData analytics);
@@ -100,17 +85,11 @@ namespace AddinInterfaces.Interfaces
             DrillDownDimensions drilldownFilter,
             AnalyticsData analytics
         );
-#if SECOND_COPIES // left out of the build: IDRApi.GetLogicalId as the first commit declared it: nothing calls it through IDRApi and nothing implements it
-        Task<(LogicalId, MultiParamResultHttp)> GetLogicalId(ICallContext context, int documentVersionId, string sheetName, string coordinate);
-#endif
 
         /// <summary>
         /// Polls by report, function and version ids, so callers can detect changes on the server.
         /// </summary>
         Task<(PollingResponseAddin, MultiParamResultHttp)> AddinPolling(List<int> reportIds, List<int> functionIds, List<int> versionIds, CancellationToken cts);
-#if SECOND_COPIES // left out of the build: IDRApi.GetDataSelectors as the first commit declared it: nothing calls it through IDRApi and nothing implements it
-        Task<(DataSelectors, MultiParamResultHttp)> GetDataSelectors(ICallContext context);
-#endif
 
        /// <summary>
        /// timeTagValue is optional and may be null.

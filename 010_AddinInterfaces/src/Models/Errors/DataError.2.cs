@@ -7,22 +7,9 @@ namespace AddinInterfaces.Models.Errors
     /// </summary>
     public partial class DataError
     {
-#if SECOND_COPIES // left out of the build: second copy of DataError.File; the one built is in DataError.cs
-        /// <summary>
-        /// Errors are grouped by this file name.
-        /// </summary>
-        public string File { get; set; }
-#endif
 
 
         public string Description { get; set; }
-#if SECOND_COPIES // left out of the build: second copy of DataError.Id; the one built is in DataError.cs
-        /// <summary>
-        /// Generic convinence parameter to pass additional information per source.
-        /// E.G For broken widget link, TableId parameter is passed. 
-        /// </summary>
-        public int Id { get; set; }
-#endif
 
         /// <summary>What the card is about (a metric's or operand's name), shown beside its text.</summary>
         public string Subject { get; set; }
@@ -36,9 +23,6 @@ namespace AddinInterfaces.Models.Errors
         /// Source, Severity and Type are the fields the IDataErrorsAPI clear methods filter on.
         /// </summary>
         public DataErrorSource Source { get; set; }
-#if SECOND_COPIES // left out of the build: second copy of DataError.Severity; the one built is in DataError.cs
-        public DataErrorSeverity Severity { get; set; }
-#endif
 
         public DataErrorType Type { get; set; }
 

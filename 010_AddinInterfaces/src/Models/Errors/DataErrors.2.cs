@@ -8,16 +8,6 @@ namespace AddinInterfaces.Models.Errors
     /// </summary>
     public partial class DataErrors
     {
-#if SECOND_COPIES // left out of the build: the first form of DataErrors.errors and its constructor; the class built is the Dictionary<string, DataError> of DataErrors.cs
-        /// <summary>
-        /// Errors Sequence for a specific file to remove and add.
-        /// </summary>
-        Dictionary<DataError, bool> errors { get; set; }
-        public DataErrors()
-        {
-            errors = new Dictionary<DataError, bool>();
-        }
-#endif
         public void Add(DataError dataError)
         {
             // Adding an error whose key is already stored throws ArgumentException.
