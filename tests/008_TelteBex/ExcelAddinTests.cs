@@ -59,7 +59,7 @@ namespace Tests.TelteBex
                 {
                     var ribbon = Start(backend, out var app, out var book, out var xml);
                     app.Recalculating += () => ExcelHost.Host.Recalculate(app); // Excel recalculates where the add-in asks
-                    ExcelHost.Host.AnswerDesktopApp(stop); // the user picks the backend's first function, Revenue
+                    ExcelHost.Host.AnswerDesktopApp(stop, backend.BaseAddress); // the user picks the backend's first function, Revenue
                     foreach (var id in new[] { "refresh_ribbon", "add_function_ribbon", "refresh_ribbon" })
                         UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null);
                     // Excel calls each DR.GET cell with that cell as the caller: Revenue summed over the stand-in's rows.

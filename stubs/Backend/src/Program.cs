@@ -40,8 +40,10 @@ namespace Backend
         {
             Port = port;
             _data = JObject.Parse(System.IO.File.ReadAllText(dataFile));
-            foreach (var kind in new[] { "functions", "metrics", "extables", "templates" })
+            foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters", "dashboards" })
                 _store["api/" + kind] = (_data[kind] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
+            // a template is answered with its fields, as the add-in's template schemas read them
+            foreach (var t in _store["api/templates"]) t["fields"] = new JArray(_data["fields"].Where(f => (int?)f["template_id"] == (int?)t["id"]));
             _listener.Prefixes.Add(BaseAddress);
         }
 
@@ -345,7 +347,7 @@ namespace Backend
             dims = dims ?? ((schema["rows"] as JArray ?? new JArray()).Concat(schema["cols"] as JArray ?? new JArray())).Select(FieldOf).Where(f => f != null).ToList();
             var vals = (schema["vals"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).ToList();
             if (vals.Count == 0) vals.Add(ValueField(schema));
-            var fields = new JArray(dims.Concat(vals).Select(f => new JObject { ["field"] = f["id"], ["field_name"] = f["name"], ["type"] = f["type"], ["is_pivot"] = false }));
+            var fields = new JArray(dims.Concat(vals).Select(f => new JObject { ["field"] = f["id"], ["field_name"] = f["name"], ["value"] = f["name"], ["type"] = f["type"], ["is_pivot"] = false }));
             var data = new JArray(rows.GroupBy(r => string.Join("\u0001", dims.Select(d => Str(r[Col(d)])))).OrderBy(g => g.Key)
                 .Select(g => new JArray(dims.Select(d => g.First()[Col(d)]).Concat(vals.Select(v => JToken.FromObject(Aggregate(g.Select(r => r[Col(v)]), (string)schema["aggfun"])))))));
             return (fields, data);

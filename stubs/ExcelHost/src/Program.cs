@@ -32,36 +32,13 @@ namespace ExcelHost
             => Hosts.Session.StartDesktopApp();
 
         /// <summary>
-        /// The desktop app's part for the commands the add-in writes (commands file in its storage folder): a
-        /// manage_functions command (the add function button) is answered in replies/reply_{addinGuid}.txt with the
-        /// backend stand-in's first function chosen, as a user picking it in the app's list. Runs until stopped.
+        /// The desktop app's part for the commands the add-in writes (stubs/Hosts/DesktopApp.cs): each one the add-in
+        /// waits on is answered as a user taking the first offer, from this backend's data. Runs until stopped.
         /// </summary>
-        public static Thread AnswerDesktopApp(CancellationTokenSource stop)
+        public static void AnswerDesktopApp(CancellationTokenSource stop, string backend)
         {
-            var data = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json")));
-            var function = data["functions"]?.First;
-            var commandsAtStart = Path.Combine(AddinUtils.AppContext.AppStoragePath, AddinUtils.AppContext.CommandsFile);
-            // A command left from an earlier run is not this run's to answer.
-            var answered = File.Exists(commandsAtStart) ? Regex.Match(File.ReadAllText(commandsAtStart), "\"addinGuid\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value : "";
-            var thread = new Thread(() =>
-            {
-                while (!stop.IsCancellationRequested)
-                {
-                    Thread.Sleep(100);
-                    var commands = Path.Combine(AddinUtils.AppContext.AppStoragePath, AddinUtils.AppContext.CommandsFile);
-                    var text = File.Exists(commands) ? File.ReadAllText(commands) : "";
-                    var guid = Regex.Match(text, "\"addinGuid\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
-                    if (!text.StartsWith("manage_functions ") || guid.Length == 0 || guid == answered || function == null)
-                        continue;
-                    answered = guid;
-                    var replies = Directory.CreateDirectory(Path.Combine(AddinUtils.AppContext.AppStoragePath, "replies")).FullName;
-                    var choice = new Newtonsoft.Json.Linq.JObject { ["id"] = function["id"], ["name"] = function["name"] };
-                    File.WriteAllText(Path.Combine(replies, $"reply_{guid}.txt"), $"selectFunction talvezo-delimiter {choice.ToString(Newtonsoft.Json.Formatting.None)}-eol$\n\r");
-                    Console.WriteLine($"desktop app: manage_functions answered selectFunction {choice.ToString(Newtonsoft.Json.Formatting.None)}");
-                }
-            }) { IsBackground = true };
-            thread.Start();
-            return thread;
+            var app = new Hosts.DesktopApp(AddinUtils.AppContext.AppStoragePath, backend);
+            stop.Token.Register(app.Dispose);
         }
 
         /// <summary>The desktop app writes these at sign-in; here they point the add-in at the backend stand-in.</summary>
@@ -276,7 +253,7 @@ namespace ExcelHost
             Host.Pump();
             app.Recalculating += () => Host.Recalculate(app);
             var stopDesktop = new CancellationTokenSource();
-            Host.AnswerDesktopApp(stopDesktop);
+            Host.AnswerDesktopApp(stopDesktop, backend);
             Console.WriteLine($"ribbon XML: {xml.Length} chars");
 
             foreach (var arg in args.Where(a => !a.StartsWith("http")))

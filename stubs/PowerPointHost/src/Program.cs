@@ -1,6 +1,6 @@
 // Stand-in for PowerPoint loading the add-in: writes the session file pointing at the backend stand-in, builds the
 // stand-in PowerPoint with a presentation, starts ThisAddIn as the VSTO runtime does, reads GetCustomUI, calls OnLoad,
-// presses each control id given on the command line and prints the presentation's shapes and tags.
+// answers the add-in's commands as the desktop app (stubs/Hosts/DesktopApp.cs), presses each control id given on the command line and prints the presentation's shapes and tags.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -126,6 +126,7 @@ namespace PowerPointHost
             var app = new ApplicationClass();
             var pres = Host.MakePresentation(app);
             var ribbon = Host.Load(app, out var entry, out var xml);
+            var desktop = new Hosts.DesktopApp(AddinUtils.AppContext.AppStoragePath, backend);
             Console.WriteLine($"ribbon XML: {xml.Length} chars");
 
             foreach (var id in args.Where(a => !a.StartsWith("http")))
@@ -137,6 +138,7 @@ namespace PowerPointHost
 
             Print(pres);
             entry.OnShutdown();
+            desktop.Dispose();
             server?.Dispose();
             desktopApp?.Kill();
             return 0;

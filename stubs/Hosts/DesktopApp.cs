@@ -1,0 +1,131 @@
+// Stand-in for the desktop app (TalveZoSync) while an add-in runs: it reads each command the add-in's ExternalAppAPI
+// writes to the commands file in the add-in's storage folder and, where the add-in waits for a reply, answers in
+// replies/reply_{addinGuid}.txt as a user who takes the first offer: the first function, table, global filter, filter
+// value, dashboard or widget that the command carries or the backend offers (asked over HTTP, as the app asks), the
+// date DESKTOP_APP_DATE (yyyy-MM-dd) or else today, yes to a confirmation, the organization's currency. A command with
+// nothing to offer is closed, as a user closes the window; one the add-in waits on for nothing is only read.
+// Linked into stubs/ExcelHost, stubs/PowerPointHost and the tests.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Hosts
+{
+    internal sealed class DesktopApp : IDisposable
+    {
+        private readonly string _storage, _backend;
+        private volatile bool _stopped;
+
+        /// <summary>Each command read, with its data, in order.</summary>
+        public readonly List<KeyValuePair<string, JObject>> Read = new List<KeyValuePair<string, JObject>>();
+
+        /// <summary>Replies a user gives instead of the first offer, taken in turn by the commands that wait on them.</summary>
+        public readonly Queue<string> Choices = new Queue<string>();
+
+        public DesktopApp(string storage, string backend)
+        {
+            _storage = storage;
+            _backend = backend.TrimEnd('/') + "/";
+            var commands = Path.Combine(storage, "commands.txt");
+            // A command left from an earlier run is not this run's to answer.
+            var answered = File.Exists(commands) ? File.ReadAllText(commands) : "";
+            new Thread(() =>
+            {
+                while (!_stopped)
+                {
+                    Thread.Sleep(50);
+                    var text = File.Exists(commands) ? File.ReadAllText(commands) : "";
+                    var line = Regex.Match(text, @"^(\S+) talvezo-delimiter (.*) -eol\$", RegexOptions.Singleline);
+                    if (text == answered || !line.Success)
+                        continue;
+                    answered = text;
+                    var data = JObject.Parse(line.Groups[2].Value);
+                    lock (Read) Read.Add(new KeyValuePair<string, JObject>(line.Groups[1].Value, data));
+                    try { Answer(line.Groups[1].Value, data); }
+                    catch (Exception e) { Console.WriteLine($"desktop app: {line.Groups[1].Value} not answered: {e.Message}"); }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() => _stopped = true;
+
+        private JToken Get(string path) => JToken.Parse(new WebClient { Encoding = System.Text.Encoding.UTF8 }.DownloadString(_backend + path));
+
+        /// <summary>The first of the backend's items whose id is not among those the command says are taken.</summary>
+        private JToken First(string path, JToken taken = null) =>
+            Get(path).FirstOrDefault(o => taken?.Any(t => (int)t == (int)o["id"]) != true);
+
+        private static JObject Item(JToken item) => item == null ? null : new JObject { ["id"] = item["id"], ["name"] = item["name"] };
+
+        private void Answer(string command, JObject data)
+        {
+            string reply = null;
+            JToken body = null;
+            switch (command)
+            {
+                case "manage_functions":
+                    reply = "selectFunction"; body = Item(First("api/functions")); break;
+                case "manage_tables":
+                    reply = "selectTable"; body = Item(First("api/extables", data["usedTables"])); break;
+                case "globalFilters":
+                    reply = Choose("addGlobalFilter", "removeGlobalFilter");
+                    body = reply == "addGlobalFilter" ? Item(First("api/global_filters", data["filterIds"]))
+                        : data["filterIds"].Any() ? new JObject { ["id"] = data["filterIds"][0] } : null;
+                    break;
+                case "open_filter_values":
+                    var filter = (int)data["activeFilterId"];
+                    var value = Get($"api/global_filters/{filter}/values").FirstOrDefault();
+                    reply = "updateFilterValues";
+                    body = value == null ? null : new JObject { ["filterId"] = filter, ["values"] = new JArray(value) };
+                    break;
+                case "open_date_picker":
+                    var date = DateTime.TryParse(Environment.GetEnvironmentVariable("DESKTOP_APP_DATE"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var set) ? set : DateTime.UtcNow.Date;
+                    reply = "datePickerResult";
+                    body = new JObject { ["currentDate"] = ((long)(date.AddHours(12) - new DateTime(1970, 1, 1)).TotalSeconds).ToString(), ["format"] = data["format"] };
+                    break;
+                case "fx_conversion":
+                    reply = "fxResult"; body = new JObject { ["currencyCode"] = Get("api/organization")["currency"] }; break;
+                case "open_import_widget":
+                    var widget = First("api/metrics", data["existingWidgets"]);
+                    reply = "importWidget";
+                    body = widget == null ? null : new JObject { ["widgetLink"] = $"dr_chart:{widget["id"]}", ["isWithInsights"] = data["insightsEnabled"] };
+                    break;
+                case "open_embed_range_in_dashboard":
+                    var dashboard = data["dashboards"].FirstOrDefault();
+                    reply = "embedRangeInDashboard";
+                    body = dashboard == null ? null : new JObject { ["selectedDashboard"] = dashboard, ["selectedWidget"] = new JObject { ["name"] = (string)data["address"] } };
+                    break;
+                case "open_welcome_new_embedded_range":
+                    reply = "welcomeEmbeddedRange"; body = new JObject { ["selectRange"] = true }; break;
+                // The confirmations, answered yes (their replies carry no body).
+                case "open_confirmation_dialog": reply = Choose("confirmationDialogOpened"); body = ""; break;
+                case "open_submit_scan_confirmation": reply = Choose("submitScanAnyway", "submitScanCancel"); body = ""; break;
+                case "open_agent_announcement": reply = Choose("agentAnnouncementShown", "agentAnnouncementUnavailable"); body = ""; break;
+                default: return;
+            }
+            Write((string)data["addinGuid"], body == null ? "updateState" : reply, body ?? new JObject { ["action"] = "webClientClosed_byUser" });
+        }
+
+        /// <summary>The first offer, unless the next choice queued is one of this command's replies.</summary>
+        private string Choose(params string[] replies)
+        {
+            lock (Choices)
+                return Choices.Count > 0 && replies.Contains(Choices.Peek()) ? Choices.Dequeue() : replies[0];
+        }
+
+        private void Write(string guid, string reply, JToken body)
+        {
+            var replies = Directory.CreateDirectory(Path.Combine(_storage, "replies")).FullName;
+            var json = body.Type == JTokenType.String ? (string)body : body.ToString(Formatting.None);
+            File.WriteAllText(Path.Combine(replies, $"reply_{guid}.txt"), $"{reply} talvezo-delimiter {json}-eol$\n\r");
+            Console.WriteLine($"desktop app: answered {reply} {json}");
+        }
+    }
+}
