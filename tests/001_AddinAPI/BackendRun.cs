@@ -64,6 +64,33 @@ namespace Tests.AddinAPI
             return new CallContext(new ManagedFileServerData(null) { FilePath = "book.xlsx" }, Ctrl.UI) { RunningApp = args, Cts = new CancellationTokenSource() };
         }
 
-        public void Dispose() => Server.Dispose();
+        private Hosts.DesktopApp _desktop;
+        private IAppContext _previous;
+
+        /// <summary>
+        /// The desktop app's stand-in (stubs/Hosts/DesktopApp.cs), answering from this backend the commands that the
+        /// add-in's ExternalAppAPI (set in Ctrl) writes in a storage folder of this run's; AddinUtils.AppContext is
+        /// this run's until it is disposed.
+        /// </summary>
+        internal Hosts.DesktopApp DesktopApp()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "desktopapp-" + Guid.NewGuid().ToString("N"))).FullName;
+            App.SetupGet(a => a.AppStoragePath).Returns(dir);
+            App.SetupGet(a => a.CommandsFile).Returns("commands.txt");
+            _previous = global::AddinAPI.AddinUtils.AppContext;
+            global::AddinAPI.AddinUtils.AppContext = App.Object;
+            Ctrl.ExternalAppAPI = new global::AddinAPI.API.ExternalAppAPI();
+            return _desktop = new Hosts.DesktopApp(dir, Server.BaseAddress);
+        }
+
+        public void Dispose()
+        {
+            if (_desktop != null)
+            {
+                _desktop.Dispose();
+                global::AddinAPI.AddinUtils.AppContext = _previous;
+            }
+            Server.Dispose();
+        }
     }
 }

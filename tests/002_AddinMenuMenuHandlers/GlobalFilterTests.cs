@@ -24,8 +24,8 @@ using Xunit;
 namespace Tests.AddinMenu.Filters
 {
     // The global filter button as the add-in reaches it: built by the menu manager, clicked on a
-    // stand-in workbook; the filter comes from the backend stand-in and the desktop app's picker
-    // answers through its API.
+    // stand-in workbook; the filter comes from the backend stand-in and the desktop app's stand-in
+    // answers the picker's command.
     public class GlobalFilterTests
     {
         private sealed class Menu : MenuManager
@@ -46,10 +46,8 @@ namespace Tests.AddinMenu.Filters
         {
             using (var run = new BackendRun())
             {
-                var posted = run.Server.Handle("POST", "/api/global_filters", new NameValueCollection(),
-                    "{\"name\":\"Region\",\"type\":\"string\",\"fields\":[{\"id\":1,\"template_id\":1}]}");
-                var id = (int)JObject.Parse(Encoding.UTF8.GetString(posted.Body))["id"];
-
+                const int id = 501; // the backend's first global filter, Region
+                var desktop = run.DesktopApp();
                 var ctrl = run.Ctrl;
                 var filters = new FiltersManager("filter", "list") { ControlObjects = ctrl };
                 var storage = new GlobalFilterStorage { ControlObjects = ctrl };
@@ -61,7 +59,6 @@ namespace Tests.AddinMenu.Filters
                 functions.SetupGet(f => f.GlobalFilterFunction).Returns("DR.GLOBALFILTER");
                 var budgets = new Mock<IBudgetsManager>();
                 budgets.Setup(b => b.CheckAndHandleFiltersAvailability(It.IsAny<ICallContext>())).Returns(true);
-                var picker = new Mock<IExternalAppAPI>();
                 ctrl.GlobalFiltersAPI = new GlobalFiltersAPI(run.App.Object, ctrl);
                 ctrl.GlobalFilters = storage;
                 ctrl.Filters = filters;
@@ -69,7 +66,6 @@ namespace Tests.AddinMenu.Filters
                 ctrl.WP = wp.Object;
                 ctrl.Functions = functions.Object;
                 ctrl.BudgetsManager = budgets.Object;
-                ctrl.ExternalAppAPI = picker.Object;
                 ctrl.AddinTasks = new Tasks { WP = wp.Object, CustomFunctionsInterface = functions.Object };
                 ctrl.API = new Mock<IDRApi>().Object;
                 ctrl.DataStorage = new Mock<IDataStorage>().Object;
@@ -87,8 +83,6 @@ namespace Tests.AddinMenu.Filters
                 var menu = new Menu { AddinManager = addin.Object, Ctrl = ctrl, Context = context };
                 menu.BuildMenuHandlers(new[] { typeof(MenuHandlerBase).Assembly });
 
-                picker.Setup(p => p.GetFiltersExternalInfo(It.IsAny<ElectronModel>(), It.IsAny<CancellationToken>()))
-                    .ReturnsAsync(new WidgetExternalInfo { Command = "addGlobalFilter", __Id = id });
                 await menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "add_global_filter" });
 
                 Assert.Equal("Region", storage.For(context.FilePath).FindById(id).Filter.Name);
@@ -99,8 +93,7 @@ namespace Tests.AddinMenu.Filters
                 Assert.StartsWith("=DR.GLOBALFILTER(", formulas[1]);
                 Assert.EndsWith($", {id}, \"Region\")", formulas[1]);
 
-                picker.Setup(p => p.GetFiltersExternalInfo(It.IsAny<ElectronModel>(), It.IsAny<CancellationToken>()))
-                    .ReturnsAsync(new WidgetExternalInfo { Command = "removeGlobalFilter", __Id = id });
+                desktop.Choices.Enqueue("removeGlobalFilter");
                 await menu.OnRibbonClick(new MenuHandlerTests.Control { Id = "add_global_filter" });
 
                 Assert.Null(storage.For(context.FilePath).FindById(id));

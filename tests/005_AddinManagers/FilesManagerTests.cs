@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
@@ -29,17 +30,15 @@ namespace Tests.AddinManagers
                     ["7"] = new TableTemplateStatus { ScanProgress = 40 },
                     ["8"] = new TableTemplateStatus { ScanProgress = 100 }
                 });
-                var external = new Mock<IExternalAppAPI>();
-                SubmitScanConfirmationModel asked = null;
-                external.Setup(e => e.GetSubmitScanConfirmation(It.IsAny<SubmitScanConfirmationModel>(), It.IsAny<CancellationToken>()))
-                    .Callback<SubmitScanConfirmationModel, CancellationToken>((m, _) => asked = m)
-                    .ReturnsAsync(new WidgetExternalInfo { Command = answer });
+                using var backend = new Tests.AddinAPI.BackendRun();
+                var desktop = backend.DesktopApp();
+                desktop.Choices.Enqueue(answer);
                 var alerts = new Mock<IAlertsManager>();
                 var rm = new Mock<IResourceManager>();
                 rm.Setup(r => r.GetString(It.IsAny<string>())).Returns<string>(n => n);
                 var ctrl = new ControlObjects
                 {
-                    AddinManager = addin.Object, ExternalAppAPI = external.Object, Alerts = alerts.Object, RM = rm.Object,
+                    AddinManager = addin.Object, ExternalAppAPI = backend.Ctrl.ExternalAppAPI, Alerts = alerts.Object, RM = rm.Object,
                     TemplatesAPI = new Mock<ITemplatesAPI>().Object, DataStorage = new Mock<IDataStorage>().Object
                 };
                 var app = new Mock<IRunningAppContextArgs>();
@@ -51,10 +50,11 @@ namespace Tests.AddinManagers
 
                 var result = await new FilesManager(ctrl).SubmitFile(context.Object, null, null, false, null, null, null);
 
+                var asked = desktop.Read.Single(c => c.Key == "open_submit_scan_confirmation").Value;
                 Assert.False(result.Success);
-                Assert.Equal("7", asked.TemplateId);
-                Assert.Equal(40, asked.Progress);
-                Assert.Equal(1, asked.Tables);
+                Assert.Equal("7", (string)asked["templateId"]);
+                Assert.Equal(40, (int)asked["progress"]);
+                Assert.Equal(1, (int)asked["tables"]);
                 // Going on, the submit reaches the open-file check (no file here); refused, it stops before it.
                 alerts.Verify(a => a.ErrorMessage("NoFilesOpened", It.IsAny<bool>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>()), goesOn ? Times.Once() : Times.Never());
                 app.Verify(a => a.Save(), Times.Never());

@@ -74,14 +74,7 @@ namespace Tests.AddinManagers
     /// <summary>The agent announcement check, with the seen mark in the personal configuration of the backend stand-in.</summary>
     public class AgentAnnouncementCheckTests
     {
-        private static Mock<IExternalAppAPI> DesktopApp(params string[] replies)
-        {
-            var app = new Mock<IExternalAppAPI>();
-            var answers = app.SetupSequence(a => a.OpenAgentAnnouncement(It.IsAny<AgentAnnouncementModel>(), It.IsAny<CancellationToken>()));
-            foreach (var reply in replies)
-                answers = answers.ReturnsAsync(new WidgetExternalInfo { Command = reply });
-            return app;
-        }
+        private static int Opened(Hosts.DesktopApp app) => app.Read.Count(c => c.Key == "open_agent_announcement");
 
         // The announcement opens while the seen mark is unset, once more after a wait while the desktop app
         // answers it unavailable, and not at all once the mark is set.
@@ -91,15 +84,16 @@ namespace Tests.AddinManagers
             using (var run = new Tests.AddinAPI.BackendRun())
             {
                 var config = new PersonalConfigManager(run.App.Object);
-                var app = DesktopApp("agentAnnouncementUnavailable", "agentAnnouncementShown");
+                var app = run.DesktopApp();
+                app.Choices.Enqueue("agentAnnouncementUnavailable"); // then shown, the first offer
                 var waits = 0;
                 Func<TimeSpan, Task> delay = _ => { waits++; return Task.CompletedTask; };
 
-                Assert.True(await AgentAnnouncementCheck.RunAsync(() => true, config, app.Object, TimeSpan.FromSeconds(5), null, delay));
+                Assert.True(await AgentAnnouncementCheck.RunAsync(() => true, config, run.Ctrl.ExternalAppAPI, TimeSpan.FromSeconds(5), null, delay));
                 Assert.Equal(1, waits);
                 config.AddOrUpdate("dr_addin_agent_announcement_seen", "1");
-                Assert.False(await AgentAnnouncementCheck.RunAsync(() => true, config, app.Object, TimeSpan.FromSeconds(5), null, delay));
-                app.Verify(a => a.OpenAgentAnnouncement(It.IsAny<AgentAnnouncementModel>(), It.IsAny<CancellationToken>()), Times.Exactly(2));
+                Assert.False(await AgentAnnouncementCheck.RunAsync(() => true, config, run.Ctrl.ExternalAppAPI, TimeSpan.FromSeconds(5), null, delay));
+                Assert.Equal(2, Opened(app));
             }
         }
 
@@ -112,11 +106,12 @@ namespace Tests.AddinManagers
                 var guard = new AgentAnnouncementSessionGuard();
                 Assert.True(guard.ShouldCheck(true, false));
                 var session = guard.SessionNumber;
-                var app = DesktopApp("agentAnnouncementUnavailable", "agentAnnouncementUnavailable");
+                var app = run.DesktopApp();
+                app.Choices.Enqueue("agentAnnouncementUnavailable");
 
-                Assert.True(await AgentAnnouncementCheck.RunAsync(() => true, new PersonalConfigManager(run.App.Object), app.Object,
+                Assert.True(await AgentAnnouncementCheck.RunAsync(() => true, new PersonalConfigManager(run.App.Object), run.Ctrl.ExternalAppAPI,
                     TimeSpan.FromSeconds(5), () => guard.SessionNumber == session, _ => { guard.Logout(); return Task.CompletedTask; }));
-                app.Verify(a => a.OpenAgentAnnouncement(It.IsAny<AgentAnnouncementModel>(), It.IsAny<CancellationToken>()), Times.Once);
+                Assert.Equal(1, Opened(app));
             }
         }
     }

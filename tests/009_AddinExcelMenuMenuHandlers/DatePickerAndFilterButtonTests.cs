@@ -20,29 +20,26 @@ namespace Tests.AddinExcelMenu.Filters
     public class DatePickerAndFilterButtonTests
     {
         // With no date set, the picker opens on today at midday UTC in the default format; the
-        // date it answers is stored as a date-only UTC value with the chosen format, then the
-        // tables and functions are refreshed.
+        // date it answers (today, in that format) is stored as a date-only UTC value with the
+        // format, then the tables and functions are refreshed.
         [Fact]
         public async Task DatePickerOpensOnTodayAndStoresTheChosenDateBeforeRefreshing()
         {
             var run = new ExcelMenuRun();
-            var picker = new Mock<IExternalAppAPI>();
+            using var backend = new Tests.AddinAPI.BackendRun();
+            var picker = backend.DesktopApp();
             var dates = new Mock<IDatePickerManager>();
-            run.Ctrl.ExternalAppAPI = picker.Object;
+            run.Ctrl.ExternalAppAPI = backend.Ctrl.ExternalAppAPI;
             run.Ctrl.DatePickerManager = dates.Object;
             dates.Setup(d => d.GetDatePickerValue(It.IsAny<ICallContext>())).Returns(DateTime.MinValue);
-            DatePickerModel sent = null;
-            var chosen = new DateTime(2024, 3, 15, 18, 30, 0, DateTimeKind.Utc);
-            picker.Setup(p => p.GetDatePicker(It.IsAny<DatePickerModel>(), It.IsAny<CancellationToken>()))
-                .Callback<DatePickerModel, CancellationToken>((m, _) => sent = m)
-                .ReturnsAsync(new WidgetExternalInfo { Command = "datePickerResult", Format = "dd/MM/yyyy", CurrentDate = chosen.UnixTimestampLong().ToString() });
 
             await run.Click("date_picker");
 
-            Assert.Equal("MM/yyyy", sent.Format);
-            Assert.Equal(DateTime.UtcNow.ToMidDayUtc().UnixTimestampLong(), sent.CurrentDate);
-            run.Storage.Verify(s => s.SetDatePickerSettings(It.IsAny<object>(), It.Is<Talvezo.DotNet.Models.DatePickerSettings>(d => d.Format == "dd/MM/yyyy")));
-            dates.Verify(d => d.SetDatePickerValue(It.IsAny<ICallContext>(), new DateTime(2024, 3, 15, 0, 0, 0, DateTimeKind.Utc)));
+            var sent = picker.Read.Single(c => c.Key == "open_date_picker").Value;
+            Assert.Equal("MM/yyyy", (string)sent["format"]);
+            Assert.Equal(DateTime.UtcNow.ToMidDayUtc().UnixTimestampLong(), (long)sent["currentDate"]);
+            run.Storage.Verify(s => s.SetDatePickerSettings(It.IsAny<object>(), It.Is<Talvezo.DotNet.Models.DatePickerSettings>(d => d.Format == "MM/yyyy")));
+            dates.Verify(d => d.SetDatePickerValue(It.IsAny<ICallContext>(), DateTime.UtcNow.Date));
             run.WP.Verify(w => w.RefreshTablesAndFunctions(It.IsAny<ICallContext>(), null), Times.Once);
         }
 
@@ -59,22 +56,23 @@ namespace Tests.AddinExcelMenu.Filters
         }
 
         // A list on the ribbon (list_1), with the pop-up filters on: the desktop app is sent the global filters with
-        // this one active, and the values it answers are applied, the list kept on the ribbon; a list then clears its
+        // this one active, and the values it answers (the backend's first, East) are applied, the list kept on the ribbon; a list then clears its
         // data errors and fetches the functions again.
         [Fact]
         public async Task AListButtonAppliesTheValuesThePopUpAnswersAndRefetchesTheFunctions()
         {
             var run = new ExcelMenuRun();
-            var region = new FilterValues(null, new GlobalFilter { id = 4, Name = "Region", Type = "Text", IsNewListOnly = true }, new List<string> { "Americas" });
-            run.File.RibbonFilters["0_4"] = new RibbonGlobalFilter(region) { IndexOnRibbon = 1 };
+            var region = new FilterValues(null, new GlobalFilter { id = 501, Name = "Region", Type = "Text", IsNewListOnly = true }, new List<string> { "North" });
+            run.File.RibbonFilters["0_501"] = new RibbonGlobalFilter(region) { IndexOnRibbon = 1 };
             var filters = new Mock<IFilters>();
-            filters.Setup(f => f.GetFilter(run.Host.File, It.Is<FilterBaseInfo>(i => i.Field == 4))).Returns(region);
+            filters.Setup(f => f.GetFilter(run.Host.File, It.Is<FilterBaseInfo>(i => i.Field == 501))).Returns(region);
             var globals = new Mock<IFilterStorage>();
             globals.Setup(g => g.For(run.Host.File)).Returns(new FilterValuesList { region });
-            var desktop = new Mock<IExternalAppAPI>();
+            using var backend = new Tests.AddinAPI.BackendRun();
+            var desktop = backend.DesktopApp();
             var errors = new Mock<IDataErrorsAPI>();
             run.Ctrl.Filters = run.File.Filters = filters.Object;
-            run.Ctrl.ExternalAppAPI = desktop.Object;
+            run.Ctrl.ExternalAppAPI = backend.Ctrl.ExternalAppAPI;
             run.Ctrl.DatePickerManager = new Mock<IDatePickerManager>().Object;
             run.Ctrl.DataErrorsAPI = errors.Object;
             run.WP.Setup(w => w.GlobalFilterStorage).Returns(globals.Object);
@@ -82,15 +80,11 @@ namespace Tests.AddinExcelMenu.Filters
             run.UI.Setup(u => u.AddinManager).Returns(run.Addin.Object);
             run.WP.Setup(w => w.IsAutoCalculateMode(It.IsAny<ICallContext>())).Returns(true);
             run.Addin.Setup(a => a.HasFeatureFlag("unified_filters_excel")).Returns(true);
-            GlobalFiltersElectronModel sent = null;
-            desktop.Setup(d => d.GetSpecificFilters(It.IsAny<ElectronModel>(), It.IsAny<CancellationToken>()))
-                   .Callback<ElectronModel, CancellationToken>((m, t) => sent = (GlobalFiltersElectronModel)m)
-                   .ReturnsAsync(new UpdateFilterElectronResponse { Command = "updateFilterValues", FilterId = 4, Values = JArray.Parse("[\"Europe\"]") });
 
             await run.Click("list_1", "1");
 
-            Assert.Equal(4, sent.ActiveFilterId);
-            filters.Verify(f => f.UpdateValues_Async(It.IsAny<ICallContext>(), It.Is<FilterValues>(v => v.Values.Single() == "Europe"), true), Times.Once);
+            Assert.Equal(501, (int)desktop.Read.Single(c => c.Key == "open_filter_values").Value["activeFilterId"]);
+            filters.Verify(f => f.UpdateValues_Async(It.IsAny<ICallContext>(), It.Is<FilterValues>(v => v.Values.Single() == "East"), true), Times.Once);
             Assert.Single(run.File.GetRibbonLists());
             errors.Verify(e => e.ClearAllForSource(run.Host.File, DataErrorSource.List));
             run.Functions.Verify(f => f.RefreshData(It.IsAny<ICallContext>(), false, false, null), Times.Once);

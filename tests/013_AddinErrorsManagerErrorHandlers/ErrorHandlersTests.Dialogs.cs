@@ -54,15 +54,17 @@ namespace Tests.AddinErrorsManager
         public async Task FunctionAggregationResolutionOpensTheFunctionInTheDesktopAppsEditor()
         {
             _wp.SetupGet(w => w.Widgets).Returns(new global::AddinInterfaces.Models.Widgets.FileWidgets());
-            var desktopApp = new Mock<IExternalAppAPI>();
-            desktopApp.Setup(a => a.GetElectronManageFunctions(It.IsAny<List<int>>(), 42, It.IsAny<CancellationToken>())).ReturnsAsync(new WidgetExternalInfo());
-            _ctrl.ExternalAppAPI = desktopApp.Object;
-            var error = new DataError(DataErrorType.Generic, _context.FilePath, "42 Revenue");
+            using (var backend = new Tests.AddinAPI.BackendRun())
+            {
+                var desktopApp = backend.DesktopApp();
+                _ctrl.ExternalAppAPI = backend.Ctrl.ExternalAppAPI;
+                var error = new DataError(DataErrorType.Generic, _context.FilePath, "42 Revenue");
 
-            Answer<FunctionErrorHandling>(ClickLink);
-            await _tester.GetByName("FunctionAggregation").TryResolve(_context, _ctrl, error);
+                Answer<FunctionErrorHandling>(ClickLink);
+                await _tester.GetByName("FunctionAggregation").TryResolve(_context, _ctrl, error);
 
-            desktopApp.Verify(a => a.GetElectronManageFunctions(It.IsAny<List<int>>(), 42, It.IsAny<CancellationToken>()), Times.Once);
+                Assert.Equal(42, (int)desktopApp.Read.Single(c => c.Key == "manage_functions").Value["functionId"]);
+            }
         }
 
         [Fact]

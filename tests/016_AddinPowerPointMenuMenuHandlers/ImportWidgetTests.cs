@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Tests.AddinPowerPointMenu
 {
-    /// <summary>Import widget on the PowerPoint stand-in: the desktop app's pick and the server's image and texts given.</summary>
+    /// <summary>Import widget on the PowerPoint stand-in: the desktop app's stand-in picks, the server's image and texts given.</summary>
     public class ImportWidgetTests
     {
         static ImportWidgetTests() => LogHelper.InitLogger("Tests", Path.GetTempPath());
@@ -30,9 +30,8 @@ namespace Tests.AddinPowerPointMenu
             var ui = new Mock<IUIContext>();
             ui.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
             var wp = Mock.Of<IWidgetDataProvider>(w => w.UiContext == ui.Object);
-            var external = new Mock<IExternalAppAPI>();
-            external.Setup(e => e.GetPowerPointWidgetInfo(It.IsAny<PowerPointWidgetModel>(), It.IsAny<CancellationToken>()))
-                .ReturnsAsync(new PowerPointWidgetInfo { Command = "importWidget", WidgetLink = "dr_chart:301", IsWithInsights = true });
+            using var backend = new Tests.AddinAPI.BackendRun();
+            backend.DesktopApp(); // the user picks the backend's first widget, 301
             byte[] png;
             using (var bitmap = new Bitmap(40, 20))
             using (var stream = new MemoryStream())
@@ -47,7 +46,7 @@ namespace Tests.AddinPowerPointMenu
             {
                 Ctrl = new ControlObjects
                 {
-                    UI = ui.Object, WP = wp, ExternalAppAPI = external.Object, PublishObjectsAPI = api.Object, API = Mock.Of<IDRApi>(), Alerts = Mock.Of<IAlertsManager>(), RM = Mock.Of<IResourceManager>(),
+                    UI = ui.Object, WP = wp, ExternalAppAPI = backend.Ctrl.ExternalAppAPI, PublishObjectsAPI = api.Object, API = Mock.Of<IDRApi>(), Alerts = Mock.Of<IAlertsManager>(), RM = Mock.Of<IResourceManager>(),
                     GlobalFilters = Mock.Of<IFilterStorage>(), NameRangesManager = Mock.Of<INameRangesManager>(), DataStorage = Mock.Of<IDataStorage>()
                 }
             };
