@@ -1,7 +1,7 @@
 // Stand-in for the desktop app (TalveZoSync) while an add-in runs: it reads each command the add-in's ExternalAppAPI
 // writes to the commands file in the add-in's storage folder and, where the add-in waits for a reply, answers in
 // replies/reply_{addinGuid}.txt as a user who takes the first offer: the first function, table, global filter, filter
-// value, dashboard or widget that the command carries or the backend offers (asked over HTTP, as the app asks), the
+// value, report, dashboard or widget that the command carries or the backend offers (asked over HTTP, as the app asks), the
 // date DESKTOP_APP_DATE (yyyy-MM-dd) or else today, yes to a confirmation, the organization's currency. A command with
 // nothing to offer is closed, as a user closes the window; one the add-in waits on for nothing is only read.
 // Linked into stubs/ExcelHost, stubs/PowerPointHost and the tests.
@@ -75,9 +75,17 @@ namespace Hosts
                 case "manage_tables":
                     reply = "selectTable"; body = Item(First("api/extables", data["usedTables"])); break;
                 case "globalFilters":
-                    reply = Choose("addGlobalFilter", "removeGlobalFilter");
-                    body = reply == "addGlobalFilter" ? Item(First("api/global_filters", data["filterIds"]))
+                case "open_unified_filters":
+                    var kind = command == "globalFilters" ? "GlobalFilter" : "UnifiedFilter";
+                    reply = Choose("add" + kind, "remove" + kind);
+                    body = reply.StartsWith("add") ? Item(First("api/global_filters", data["filterIds"]))
                         : data["filterIds"].Any() ? new JObject { ["id"] = data["filterIds"][0] } : null;
+                    break;
+                case "manage_report_builder":
+                case "manage_budget_builder":
+                    var report = First("api/exreports/reports", data["usedReports"] ?? data["usedBudgets"]);
+                    reply = command == "manage_report_builder" ? "exportReportBuilder" : "exportBudgetBuilder";
+                    body = report == null ? null : new JObject { ["reportId"] = report["id"], ["generatedReportId"] = report["id"] };
                     break;
                 case "open_filter_values":
                     var filter = (int)data["activeFilterId"];
@@ -104,6 +112,8 @@ namespace Hosts
                     break;
                 case "open_welcome_new_embedded_range":
                     reply = "welcomeEmbeddedRange"; body = new JObject { ["selectRange"] = true }; break;
+                case "open_embed_range_success":
+                    reply = "embedRangeSuccess"; body = new JObject(); break;
                 // The confirmations, answered yes (their replies carry no body).
                 case "open_confirmation_dialog": reply = Choose("confirmationDialogOpened"); body = ""; break;
                 case "open_submit_scan_confirmation": reply = Choose("submitScanAnyway", "submitScanCancel"); body = ""; break;

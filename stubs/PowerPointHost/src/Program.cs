@@ -1,6 +1,6 @@
 // Stand-in for PowerPoint loading the add-in: writes the session file pointing at the backend stand-in, builds the
 // stand-in PowerPoint with a presentation, starts ThisAddIn as the VSTO runtime does, reads GetCustomUI, calls OnLoad,
-// answers the add-in's commands as the desktop app (stubs/Hosts/DesktopApp.cs), presses each control id given on the command line and prints the presentation's shapes and tags.
+// answers the add-in's commands as the desktop app (stubs/Hosts/DesktopApp.cs), presses each control id given on the command line and prints the presentation's shapes, tags and custom XML parts.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -147,6 +147,8 @@ namespace PowerPointHost
         static void Print(Presentation pres)
         {
             PrintTags("presentation", pres.Tags);
+            foreach (CustomXMLPart part in pres.CustomXMLParts)
+                Console.WriteLine($"    xml {part.XML}");
             foreach (Slide s in pres.Slides)
             {
                 PrintTags($"slide {s.SlideIndex} {s.Name}", s.Tags);
