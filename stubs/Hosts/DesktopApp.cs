@@ -41,15 +41,18 @@ namespace Hosts
                 while (!_stopped)
                 {
                     Thread.Sleep(50);
-                    var text = File.Exists(commands) ? File.ReadAllText(commands) : "";
-                    var line = Regex.Match(text, @"^(\S+) talvezo-delimiter (.*) -eol\$", RegexOptions.Singleline);
-                    if (text == answered || !line.Success)
-                        continue;
-                    answered = text;
-                    var data = JObject.Parse(line.Groups[2].Value);
-                    lock (Read) Read.Add(new KeyValuePair<string, JObject>(line.Groups[1].Value, data));
-                    try { Answer(line.Groups[1].Value, data); }
-                    catch (Exception e) { Console.WriteLine($"desktop app: {line.Groups[1].Value} not answered: {e.Message}"); }
+                    try
+                    {
+                        var text = File.Exists(commands) ? File.ReadAllText(commands) : "";
+                        var line = Regex.Match(text, @"^(\S+) talvezo-delimiter (.*) -eol\$", RegexOptions.Singleline);
+                        if (text == answered || !line.Success)
+                            continue;
+                        answered = text;
+                        var data = JObject.Parse(line.Groups[2].Value);
+                        lock (Read) Read.Add(new KeyValuePair<string, JObject>(line.Groups[1].Value, data));
+                        Answer(line.Groups[1].Value, data);
+                    }
+                    catch (Exception e) { Console.WriteLine($"desktop app: a command not answered: {e.Message}"); }
                 }
             }) { IsBackground = true }.Start();
         }
@@ -115,7 +118,7 @@ namespace Hosts
                 case "open_embed_range_success":
                     reply = "embedRangeSuccess"; body = new JObject(); break;
                 // The confirmations, answered yes (their replies carry no body).
-                case "open_confirmation_dialog": reply = Choose("confirmationDialogOpened"); body = ""; break;
+                case "open_confirmation_dialog": reply = Choose("confirmationDialogOpened", "confirmationDialogUnavailable"); body = ""; break;
                 case "open_submit_scan_confirmation": reply = Choose("submitScanAnyway", "submitScanCancel"); body = ""; break;
                 case "open_agent_announcement": reply = Choose("agentAnnouncementShown", "agentAnnouncementUnavailable"); body = ""; break;
                 default: return;
