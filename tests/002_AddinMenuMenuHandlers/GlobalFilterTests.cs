@@ -46,7 +46,7 @@ namespace Tests.AddinMenu.Filters
         {
             using (var run = new BackendRun())
             {
-                const int id = 501; // the backend's first global filter, Region
+                const int id = 401; // the backend's first global filter, Region
                 var desktop = run.DesktopApp();
                 var ctrl = run.Ctrl;
                 var filters = new FiltersManager("filter", "list") { ControlObjects = ctrl };

@@ -62,10 +62,10 @@ namespace Tests.AddinExcelMenu.Filters
         public async Task AListButtonAppliesTheValuesThePopUpAnswersAndRefetchesTheFunctions()
         {
             var run = new ExcelMenuRun();
-            var region = new FilterValues(null, new GlobalFilter { id = 501, Name = "Region", Type = "Text", IsNewListOnly = true }, new List<string> { "North" });
-            run.File.RibbonFilters["0_501"] = new RibbonGlobalFilter(region) { IndexOnRibbon = 1 };
+            var region = new FilterValues(null, new GlobalFilter { id = 401, Name = "Region", Type = "Text", IsNewListOnly = true }, new List<string> { "North" });
+            run.File.RibbonFilters["0_401"] = new RibbonGlobalFilter(region) { IndexOnRibbon = 1 };
             var filters = new Mock<IFilters>();
-            filters.Setup(f => f.GetFilter(run.Host.File, It.Is<FilterBaseInfo>(i => i.Field == 501))).Returns(region);
+            filters.Setup(f => f.GetFilter(run.Host.File, It.Is<FilterBaseInfo>(i => i.Field == 401))).Returns(region);
             var globals = new Mock<IFilterStorage>();
             globals.Setup(g => g.For(run.Host.File)).Returns(new FilterValuesList { region });
             using var backend = new Tests.AddinAPI.BackendRun();
@@ -83,7 +83,7 @@ namespace Tests.AddinExcelMenu.Filters
 
             await run.Click("list_1", "1");
 
-            Assert.Equal(501, (int)desktop.Read.Single(c => c.Key == "open_filter_values").Value["activeFilterId"]);
+            Assert.Equal(401, (int)desktop.Read.Single(c => c.Key == "open_filter_values").Value["activeFilterId"]);
             filters.Verify(f => f.UpdateValues_Async(It.IsAny<ICallContext>(), It.Is<FilterValues>(v => v.Values.Single() == "East"), true), Times.Once);
             Assert.Single(run.File.GetRibbonLists());
             errors.Verify(e => e.ClearAllForSource(run.Host.File, DataErrorSource.List));
