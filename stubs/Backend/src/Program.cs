@@ -42,7 +42,7 @@ namespace Backend
         {
             Port = port;
             _data = JObject.Parse(System.IO.File.ReadAllText(dataFile));
-            foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters" })
+            foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters", "dashboards" })
                 _store["api/" + kind] = (_data[kind] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
             // a template carries its fields (TemplateTable.Fields, TemplateItem.Fields)
             foreach (var t in List("api/templates")) t["fields"] = new JArray(Fields().Where(f => Str(f["template_id"]) == Str(t["id"])));
