@@ -19,8 +19,9 @@ namespace AddinManagers.Managers
         }
         public string GetString(string name)
         {
-            // A missing key is logged and null is returned, so callers must handle null.
-            if (!_stringKeys.TryGetValue(name, out var val))
+            // A missing key (none given too) is logged and null is returned, so callers must handle null.
+            string val = null;
+            if (name == null || !_stringKeys.TryGetValue(name, out val))
             {
                 LogHelper.Warn("Can't find resource " + name);
             }

@@ -20,7 +20,7 @@ namespace LormeVio
 
         public string CopyToCache(string filePath)
         {
-            var copy = Path.Combine(AppContext.CacheDir, Guid.NewGuid().ToString("N") + Path.GetExtension(filePath));
+            var copy = Path.Combine(Directory.CreateDirectory(AppContext.CacheDir).FullName, Guid.NewGuid().ToString("N") + Path.GetExtension(filePath));
             File.Copy(filePath, copy, true);
             return copy;
         }
