@@ -41,6 +41,7 @@ namespace Tests.AddinAPI
             App.SetupProperty(a => a.RequestSettings, new RestRequestSettings { RestRequestTraceFormat = "test-{0}" });
             App.SetupProperty(a => a.ConfigSettings, new ConfigSettings { SessionId = "s1", Host = Server.BaseAddress });
             App.SetupGet(a => a.Urls).Returns(new Urls("m", Server.BaseAddress));
+            App.SetupGet(a => a.CacheDir).Returns(Path.GetTempPath());
             var ui = new Mock<IUIContext>();
             ui.SetupProperty(u => u.SynchronizationContext, new SynchronizationContext());
             Ctrl.UI = ui.Object;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -8,6 +9,7 @@ using AddinAPI.API;
 using AddinAPI.Urls;
 using AddinInterfaces.Models;
 using Newtonsoft.Json.Linq;
+using SyncInterfaces.Models;
 using Xunit;
 
 namespace Tests.AddinAPI
@@ -45,6 +47,29 @@ namespace Tests.AddinAPI
 
             Assert.True(files.LoadFromOpenFilesReports(polled.TrackedVersions));
             Assert.False(context.File.IsLatestVersion);
+        }
+
+        // Submitting and publishing upload the workbook as a file (RestSharp multipart): a new filebox (CreateFileBox),
+        // then a new version of it (UploadFile), each answered as the document and the version made, holding the file sent.
+        [Fact]
+        public async Task Uploads_MakeADocumentThenANewVersionHoldingTheFileSent()
+        {
+            var api = new DrAPI(_b.App.Object, _b.Ctrl, new TableUrls("m"));
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+            File.WriteAllBytes(file, new byte[] { 0x50, 0x4B, 3, 4 });
+            var (created, _) = await api.CreateFileBox(file, "v1", "Budget", null, null, true, null, null, null, null, null, null, CancellationToken.None);
+            File.WriteAllBytes(file, new byte[] { 0x50, 0x4B, 0xFF, 13, 10, 0x2D, 0x2D, 0 });
+            var tags = new TagsValues { new TagValue { name = "Status", value = "Final" } };
+            var (next, result) = await api.UploadFile(_b.Call(), file, created.GetSafeDocumentId(), "v2", tags, true, created.GetSafeDocumentVersionId(), null, null, null, CancellationToken.None);
+            await api.GetVersion(next.GetSafeDocumentVersionId(), file + ".got", CancellationToken.None);
+
+            Assert.True(result.Success);
+            Assert.Equal("Budget", created.document.name);
+            Assert.Equal(created.document.id, next.document.id);
+            Assert.True(next.GetSafeDocumentVersionId() > created.GetSafeDocumentVersionId());
+            Assert.Equal(next.GetSafeDocumentVersionId(), next.document.latest_version_id);
+            Assert.Equal("Final", next.document_version.tags.GetByName("Status").value);
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(file + ".got"));
         }
     }
 }

@@ -91,12 +91,34 @@ namespace Backend
             catch { }
         }
 
-        // A body that is not JSON (a file upload) is kept as base64 under "content".
+        // A body that is not JSON (a file upload) is kept as base64 under "content"; a multipart one (the add-in's
+        // uploads) as its form fields, with the file part's bytes under "content".
         static JObject ParseBody(string body, byte[] raw)
         {
             if (string.IsNullOrWhiteSpace(body)) return new JObject();
+            if (body.StartsWith("--")) return Multipart(raw ?? Encoding.UTF8.GetBytes(body));
             try { var t = JToken.Parse(body); return t as JObject ?? new JObject { ["items"] = t }; }
             catch (JsonReaderException) { return new JObject { ["content"] = Convert.ToBase64String(raw ?? Encoding.UTF8.GetBytes(body)) }; }
+        }
+
+        // multipart/form-data: parts between "--boundary" lines, each its headers, a blank line and its value. A field
+        // that holds JSON (tags, tags_config, kinds) is kept as that JSON.
+        static JObject Multipart(byte[] raw)
+        {
+            var latin1 = Encoding.GetEncoding(28591); // a char a byte, so the file's bytes come back as sent
+            var text = latin1.GetString(raw);
+            var o = new JObject();
+            foreach (var part in text.Split(new[] { text.Substring(0, text.IndexOf("\r\n")) }, StringSplitOptions.None))
+            {
+                var start = part.IndexOf("\r\n\r\n");
+                if (start < 0) continue;
+                var value = latin1.GetBytes(part.Substring(start + 4, Math.Max(0, part.Length - start - 6))); // up to the line break before the next boundary
+                var name = System.Text.RegularExpressions.Regex.Match(part.Substring(0, start), "; name=\"([^\"]*)\"(; filename=)?");
+                var field = Encoding.UTF8.GetString(value);
+                o[name.Groups[2].Success ? "content" : name.Groups[1].Value] = name.Groups[2].Success ? Convert.ToBase64String(value)
+                    : field.StartsWith("[") || field.StartsWith("{") ? JToken.Parse(field) : (JToken)field;
+            }
+            return o;
         }
 
         public Reply Handle(string method, string path, System.Collections.Specialized.NameValueCollection query, string body, byte[] raw = null)
@@ -160,9 +182,21 @@ namespace Backend
                     var asked = (req["WidgetIds"] as JArray ?? new JArray((req["widgets"] as JArray ?? new JArray()).Select(w => w["id"]))).Select(t => (int)t).ToList();
                     var unknown = asked.Where(i => FindWidget(i) == null).ToList();
                     return unknown.Count > 0 ? Reply.Error(404, "widget_not_found", "no widget " + string.Join(",", unknown)) : Reply.Json(new JObject { ["widgets"] = new JArray(asked) });
-                case "api/documents/check":
-                    var doc = List("api/documents").FirstOrDefault(o => (string)o["name"] == query["name"]);
-                    return Reply.Json(new JObject { ["documents"] = doc != null ? new JArray(DocAnswer(doc)) : new JArray() }); // the list DrAPI.CheckDocument reads
+                case "api/documents" when method == "POST" && body.StartsWith("--"):
+                case "api/documents/{}/versions" when method == "POST" && body.StartsWith("--"):
+                    // An upload (the add-in's multipart: the file and its fields): a new document, named by the query, with
+                    // the file as its first version, or a new version of the document; the version keeps the file, its
+                    // guid and tags, the document the rest. Answered as the document and that version (CreateDocumentResponse).
+                    // A JSON body is kept as sent (Generic).
+                    var versionFields = new[] { "content", "version_uuid", "tags", "current_version_id", "document_id" };
+                    var uploaded = id > 0 ? Get("api/documents", id) : Keep("api/documents", new JObject(req.Properties().Where(f => !versionFields.Contains(f.Name)))
+                        { ["name"] = query["name"] ?? req["name"], ["file_name"] = query["file_name"], ["owner_id"] = _data["user"]["id"] });
+                    if (uploaded == null) return Reply.Error(404, "document_not_found", "no document " + id);
+                    return Reply.Json(DocAnswer(uploaded, Keep("api/documents/versions", new JObject(req.Properties().Where(f => versionFields.Contains(f.Name))) { ["parent_id"] = uploaded["id"] })));
+                case "api/documents/check": // {fileGuid, versionGuid}: the version the file stands for (its guid, sent at upload), else the document of that name
+                    var byGuid = List("api/documents/versions").LastOrDefault(v => v["version_uuid"] != null && (string)v["version_uuid"] == (string)req["versionGuid"]);
+                    var doc = byGuid != null ? Get("api/documents", (int)byGuid["parent_id"]) : List("api/documents").FirstOrDefault(o => (string)o["name"] == query["name"]);
+                    return Reply.Json(new JObject { ["documents"] = doc != null ? new JArray(DocAnswer(doc, byGuid)) : new JArray() }); // the list DrAPI.CheckDocument reads
                 case "api/documents/check_by_location": // {filename, layout_uuid}: the documents of that name at that location
                     return Reply.Json(new JObject { ["documents"] = new JArray(List("api/documents").Where(o => (string)o["name"] == (string)req["filename"] && (string)o["location_uuid"] == (string)req["layout_uuid"]).Select(o => DocAnswer(o))) });
                 case "api/documents/{}/latest":
@@ -426,6 +460,7 @@ namespace Backend
             var dv = (JObject)(version ?? latest)?.DeepClone();
             d.Remove("content"); dv?.Remove("content");
             d["latest_version_id"] = latest?["id"];
+            d["is_owner"] = d["can_submit"] = d["owner_id"] != null && (int)d["owner_id"] == (int)_data["user"]["id"]; // who uploaded it (the signed-in user)
             return new JObject { ["document"] = d, ["document_version"] = dv };
         }
 
