@@ -119,7 +119,7 @@ namespace ExcelHost
             var formula = entry.Substring(at);
             cell.Formula = formula;
             XlCall.Caller = new ExcelReference(cell);
-            try { return Evaluate(app, formula.Substring(1)); }
+            try { return Evaluate(app, formula.Substring(1), cell.Worksheet.Name); }
             finally { XlCall.Caller = null; }
         }
 
@@ -151,7 +151,7 @@ namespace ExcelHost
                     if (!call.Success || Function(call.Groups[1].Value) == null)
                         continue;
                     XlCall.Caller = new ExcelReference(cell);
-                    try { Calculated[$"{sheet.Name}!{cell.get_Address(false, false)}"] = Evaluate(app, formula.Substring(1)); }
+                    try { Calculated[$"{sheet.Name}!{cell.get_Address(false, false)}"] = Evaluate(app, formula.Substring(1), sheet.Name); }
                     finally { XlCall.Caller = null; }
                 }
         }
@@ -165,7 +165,8 @@ namespace ExcelHost
             return null;
         }
 
-        private static object Evaluate(ApplicationClass app, string text)
+        /// <summary>A reference without a sheet stands on the caller's sheet (sheetName), as in Excel.</summary>
+        private static object Evaluate(ApplicationClass app, string text, string sheetName)
         {
             text = text.Trim();
             if (text.Length == 0) return ExcelMissing.Value;
@@ -178,7 +179,7 @@ namespace ExcelHost
                 var method = Function(call.Groups[1].Value);
                 if (method == null) return ExcelError.ExcelErrorName;
                 var ps = method.GetParameters();
-                var args = Split(call.Groups[2].Value).Select(a => Evaluate(app, a)).ToList();
+                var args = Split(call.Groups[2].Value).Select(a => Evaluate(app, a, sheetName)).ToList();
                 try
                 {
                     return method.Invoke(null, ps.Select((p, i) => Coerce(i < args.Count ? args[i] : ExcelMissing.Value, p.ParameterType)).ToArray());
@@ -193,7 +194,7 @@ namespace ExcelHost
                     return ExcelError.ExcelErrorValue;
                 }
             }
-            var found = app.Evaluate(text);
+            var found = app.Evaluate(Regex.IsMatch(text, @"^\$?[A-Za-z]{1,3}\$?\d+(:\$?[A-Za-z]{1,3}\$?\d+)?$") ? $"'{sheetName}'!{text}" : text);
             if (!(found is Range range)) return NameConstant(app, text) ?? ExcelError.ExcelErrorName;
             if (range.Count == 1) return CellValue(range.Value2);
             var values = new object[range.Rows.Count, range.Columns.Count];
