@@ -49,7 +49,26 @@ namespace Tests.TelteBex
         }
 
         [Fact]
-        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal()
+        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book) => { });
+
+        [Fact]
+        public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book) =>
+        {
+            Worksheet first = null, other = null;
+            UiThread.Context.Send(_ => { first = (Worksheet)book.ActiveSheet; other = (Worksheet)book.Worksheets.Add(After: first); }, null);
+            Func<object> total = () => { object v = null; UiThread.Context.Send(_ => v = ExcelHost.Host.Calculate(app, other.Name + "!A1=DR.GET(Revenue)"), null); return v; };
+            Assert.Equal(6950.0, total());
+            // The sheet the add-in wrote the function on goes: the function's data goes with it.
+            UiThread.Context.Send(_ => first.Delete(), null);
+            Assert.NotEqual(6950.0, total());
+        });
+
+        /// <summary>
+        /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
+        /// function, Revenue) between two refreshes; Excel calls each DR.GET cell with that cell as the caller, which
+        /// gives Revenue summed over the stand-in's rows. Then the rest of the test.
+        /// </summary>
+        private static void WithAddedFunction(Action<ApplicationClass, Workbook> then)
         {
             using (var backend = StartBackend())
             using (var stop = new CancellationTokenSource())
@@ -59,35 +78,6 @@ namespace Tests.TelteBex
                 {
                     var ribbon = Start(backend, out var app, out var book, out var xml);
                     app.Recalculating += () => ExcelHost.Host.Recalculate(app); // Excel recalculates where the add-in asks
-                    ExcelHost.Host.AnswerDesktopApp(stop, backend.BaseAddress); // the user picks the backend's first function, Revenue
-                    foreach (var id in new[] { "refresh_ribbon", "add_function_ribbon", "refresh_ribbon" })
-                        UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null);
-                    // Excel calls each DR.GET cell with that cell as the caller: Revenue summed over the stand-in's rows.
-                    Assert.True(Wait(() =>
-                    {
-                        UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
-                        return ExcelHost.Host.Calculated.Values.Contains(6950.0);
-                    }));
-                }
-                finally
-                {
-                    stop.Cancel();
-                    desktopApp?.Kill();
-                }
-            }
-        }
-
-        [Fact]
-        public void DeletingTheSheetOfAFunctionDropsItsData()
-        {
-            using (var backend = StartBackend())
-            using (var stop = new CancellationTokenSource())
-            {
-                var desktopApp = ExcelHost.Host.StartDesktopApp();
-                try
-                {
-                    var ribbon = Start(backend, out var app, out var book, out var xml);
-                    app.Recalculating += () => ExcelHost.Host.Recalculate(app);
                     ExcelHost.Host.AnswerDesktopApp(stop, backend.BaseAddress);
                     ExcelHost.Host.Calculated.Clear();
                     foreach (var id in new[] { "refresh_ribbon", "add_function_ribbon", "refresh_ribbon" })
@@ -97,13 +87,7 @@ namespace Tests.TelteBex
                         UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
                         return ExcelHost.Host.Calculated.Values.Contains(6950.0);
                     }));
-                    Worksheet first = null, other = null;
-                    UiThread.Context.Send(_ => { first = (Worksheet)book.ActiveSheet; other = (Worksheet)book.Worksheets.Add(After: first); }, null);
-                    Func<object> total = () => { object v = null; UiThread.Context.Send(_ => v = ExcelHost.Host.Calculate(app, other.Name + "!A1=DR.GET(Revenue)"), null); return v; };
-                    Assert.Equal(6950.0, total());
-                    // The sheet the add-in wrote the function on goes: the function's data goes with it.
-                    UiThread.Context.Send(_ => first.Delete(), null);
-                    Assert.NotEqual(6950.0, total());
+                    then(app, book);
                 }
                 finally
                 {
