@@ -35,8 +35,8 @@ namespace Tests.AddinExcelMenu
             }
         }
 
-        [Fact]
-        public void DoneOnThePageCreatesTheSelectedDynamicRange()
+        /// <summary>The menu run on this thread's UI context, with the add-in's app context (its storage in the temp folder).</summary>
+        private static ExcelMenuRun PaneRun()
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var run = new ExcelMenuRun();
@@ -46,9 +46,16 @@ namespace Tests.AddinExcelMenu
             app.Setup(a => a.ConfigSettings).Returns(new ConfigSettings());
             run.Ctrl.AppContext = app.Object;
             run.Ctrl.AddinManager = run.Addin.Object;
+            run.Addin.Setup(a => a.AppContext).Returns(app.Object);
+            return run;
+        }
+
+        [Fact]
+        public void DoneOnThePageCreatesTheSelectedDynamicRange()
+        {
+            var run = PaneRun();
             run.Ctrl.Draw = new Mock<IDrawManager>().Object;
             run.Ctrl.DetachedObjectsEventsSubscriber = new Mock<IDetachedObjectsEventsSubscriber>().Object;
-            run.Addin.Setup(a => a.AppContext).Returns(app.Object);
             run.WP.Setup(w => w.UiContext).Returns(run.UI.Object);
             run.WP.Setup(w => w.GetOrCreateServerData(It.IsAny<string>())).Returns(new ManagedFileServerData(null) { FilePath = run.Host.File });
             object pane = null;
@@ -92,15 +99,7 @@ namespace Tests.AddinExcelMenu
         [Fact]
         public void ARecoveredRangeIsAddedAgainUnderItsName()
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var run = new ExcelMenuRun();
-            run.UI.Object.SynchronizationContext = SynchronizationContext.Current;
-            var app = new Mock<IAppContext>();
-            app.Setup(a => a.AppStoragePath).Returns(System.IO.Path.GetTempPath());
-            app.Setup(a => a.ConfigSettings).Returns(new ConfigSettings());
-            run.Ctrl.AppContext = app.Object;
-            run.Ctrl.AddinManager = run.Addin.Object;
-            run.Addin.Setup(a => a.AppContext).Returns(app.Object);
+            var run = PaneRun();
             run.Addin.Setup(a => a.GetOrCreateTaskPane(It.IsAny<ICallContext>(), "Dynamic Ranges", It.IsAny<string>(), It.IsAny<object>()))
                      .Returns<ICallContext, string, string, object>((c, n, t, control) => Mock.Of<Microsoft.Office.Core.CustomTaskPane>(p => p.ContentControl == control));
             var lost = new DynamicRangesSchemas { new DynamicRangeSchema { Id = 5, Name = "Accounts" } };
