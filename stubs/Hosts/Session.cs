@@ -65,10 +65,21 @@ namespace Hosts
                 .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(f => $"\"{f.Trim()}\"");
             var session = AddinUtils.GetSessionFilePath();
             Directory.CreateDirectory(Path.GetDirectoryName(session));
-            File.WriteAllText(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
-            File.WriteAllText(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
+            WriteWhenFree(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
+            WriteWhenFree(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
                 "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\","
                 + $"\"Features\":[{string.Join(",", features)}]}}");
+        }
+
+        /// <summary>
+        /// A running add-in reads these files now and then (its session check): while it has one open the write meets a
+        /// sharing violation, and the app writes again a moment later.
+        /// </summary>
+        private static void WriteWhenFree(string path, string text)
+        {
+            for (var tries = 0; ; tries++)
+                try { File.WriteAllText(path, text); return; }
+                catch (IOException) when (tries < 20) { System.Threading.Thread.Sleep(50); }
         }
     }
 }
