@@ -663,9 +663,11 @@ namespace DotNetUtils
             return s.IndexOf(value, index, StringComparison.Ordinal);
         }
 
-        /// <summary>The text from first to last, both included.</summary>
+        /// <summary>The text from first to last, both included; null when they mark no text of s (an index not found).</summary>
         public static string GetSubstringByIndices(this string s, int first, int last)
         {
+            if (first < 0 || last < first || last >= s.Length)
+                return null;
             return s.Substring(first, last - first + 1);
         }
 

@@ -41,7 +41,7 @@ namespace Talvezo.DotNet.WinUtils
             {
                 _hook = SetWindowsHookEx(WH_CBT, _hookProc, IntPtr.Zero, GetCurrentThreadId());
             }
-            catch (DllNotFoundException e)
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
             {
                 LogHelper.Warn($"MessageBoxManager.Register -> captions stay the system's: {e.Message}");
             }

@@ -101,6 +101,20 @@ namespace Backend
             catch (JsonReaderException) { return new JObject { ["content"] = Convert.ToBase64String(raw ?? Encoding.UTF8.GetBytes(body)) }; }
         }
 
+        // Export as values: the Office stand-in's saved workbook (base64 of its JSON, each cell [row, col, value, formula,
+        // format]) with every formula dropped and its value kept; another file is sent back as it came.
+        static string ValuesOnly(string content)
+        {
+            try
+            {
+                var book = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(content)));
+                foreach (var cell in book["Sheets"]?.SelectMany(sheet => sheet["Cells"] as JArray ?? new JArray()) ?? Enumerable.Empty<JToken>())
+                    cell[3] = null;
+                return Convert.ToBase64String(Encoding.UTF8.GetBytes(book.ToString(Formatting.None)));
+            }
+            catch (JsonReaderException) { return content; }
+        }
+
         // multipart/form-data: parts between "--boundary" lines, each its headers, a blank line and its value. A field
         // that holds JSON (tags, tags_config, kinds) is kept as that JSON.
         static JObject Multipart(byte[] raw)
@@ -198,6 +212,7 @@ namespace Backend
                         { ["name"] = query["name"] ?? req["name"], ["file_name"] = query["file_name"], ["owner_id"] = _data["user"]["id"] });
                     if (uploaded == null) return Reply.Error(404, "document_not_found", "no document " + id);
                     return Reply.Json(DocAnswer(uploaded, Keep("api/documents/versions", new JObject(req.Properties().Where(f => versionFields.Contains(f.Name))) { ["parent_id"] = uploaded["id"] })));
+                case "api/documents/{}/export_values": return req["content"] != null ? Reply.File(Encoding.ASCII.GetBytes(ValuesOnly((string)req["content"])), "text/plain") : Reply.Error(400, "no_file", "no file");
                 case "api/documents/check": // {fileGuid, versionGuid}: the version the file stands for (its guid, sent at upload), else the document of that name
                     var byGuid = List("api/documents/versions").LastOrDefault(v => v["version_uuid"] != null && (string)v["version_uuid"] == (string)req["versionGuid"]);
                     var doc = byGuid != null ? Get("api/documents", (int)byGuid["parent_id"]) : List("api/documents").FirstOrDefault(o => (string)o["name"] == query["name"]);

@@ -75,6 +75,21 @@ namespace ExcelHost
             return ribbon;
         }
 
+        /// <summary>
+        /// Excel's main window, whose handle is the application's Hwnd (made on this thread unless made already), and the
+        /// person at the add-in's windows (stubs/Hosts/Windows.cs); a select: reply selects the range as a user does.
+        /// </summary>
+        public static void MakeMainWindow(ApplicationClass app)
+        {
+            app.Hwnd = Hosts.Windows.Main == null ? Hosts.Windows.Start("Excel") : Hosts.Windows.Main.Handle.ToInt32();
+            Hosts.Windows.Select = address =>
+            {
+                Range range = app.Range[address];
+                ((Worksheet)range.Worksheet).Activate();
+                range.Select();
+            };
+        }
+
         /// <summary>A control of the ribbon XML with its tag; the window is its context, as in Excel.</summary>
         public static IRibbonControl Control(ApplicationClass app, string ribbonXml, string id) =>
             new Hosts.Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value, Context = app.ActiveWindow };
@@ -243,8 +258,9 @@ namespace ExcelHost
     static class Program
     {
         /// <summary>
-        /// Usage: ExcelHost [backend base address] (control-id | [cell]=NAME(args) | cell=value | sheet:NAME) ...  A value
-        /// (anything but NAME(args)) is typed into the cell ("Sheet!A2"); sheet:NAME adds a sheet of that name.  The address defaults to
+        /// Usage: ExcelHost [backend base address] (control-id | [cell]=NAME(args) | cell=value | sheet:NAME) [window:A,B | select:RANGE] ...  A value
+        /// (anything but NAME(args)) is typed into the cell ("Sheet!A2"); sheet:NAME adds a sheet of that name; window: and select: answer the windows
+        /// the argument before them opens (stubs/Hosts/Windows.cs).  The address defaults to
         /// BACKEND_URL; without one the backend stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081.
         /// </summary>
         [STAThread]
@@ -258,6 +274,7 @@ namespace ExcelHost
             Console.WriteLine($"backend: {backend}");
 
             var app = new ApplicationClass();
+            Host.MakeMainWindow(app);
             // The saved workbook is opened once the add-in is loaded, as a user opens it in Excel.
             var saved = Host.MakeWorkbook(app);
             var path = saved.FullName;
@@ -270,7 +287,8 @@ namespace ExcelHost
             Host.AnswerDesktopApp(stopDesktop, backend);
             Console.WriteLine($"ribbon XML: {xml.Length} chars");
 
-            foreach (var arg in args.Where(a => !a.StartsWith("http")))
+            // window:… and select:… answer the add-in's windows opened by the argument before them.
+            foreach (var arg in Hosts.Windows.Steps(args.Where(a => !a.StartsWith("http")).ToList()))
             {
                 if (arg.StartsWith("sheet:"))
                 {

@@ -82,6 +82,13 @@ namespace PowerPointHost
             return ribbon;
         }
 
+        /// <summary>
+        /// PowerPoint's main window, whose handle is the application's HWND (made on this thread unless made already), and
+        /// the person at the add-in's windows (stubs/Hosts/Windows.cs).
+        /// </summary>
+        public static void MakeMainWindow(ApplicationClass app)
+            => app.HWND = Hosts.Windows.Main == null ? Hosts.Windows.Start("PowerPoint") : Hosts.Windows.Main.Handle.ToInt32();
+
         /// <summary>A control of the ribbon XML with its tag; pressing it calls OnRibbonClick and pumps the UI thread.</summary>
         public static IRibbonControl Control(string ribbonXml, string id) =>
             new Hosts.Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value };
@@ -110,7 +117,7 @@ namespace PowerPointHost
     static class Program
     {
         /// <summary>
-        /// Usage: PowerPointHost [backend base address] control-id ...  The address defaults to BACKEND_URL; without
+        /// Usage: PowerPointHost [backend base address] (control-id [window:A,B]) ...  The address defaults to BACKEND_URL; without
         /// one the backend stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081.
         /// </summary>
         [STAThread]
@@ -124,12 +131,14 @@ namespace PowerPointHost
             Console.WriteLine($"backend: {backend}");
 
             var app = new ApplicationClass();
+            Host.MakeMainWindow(app);
             var pres = Host.MakePresentation(app);
             var ribbon = Host.Load(app, out var entry, out var xml);
             var desktop = new Hosts.DesktopApp(AddinUtils.AppContext.AppStoragePath, backend);
             Console.WriteLine($"ribbon XML: {xml.Length} chars");
 
-            foreach (var id in args.Where(a => !a.StartsWith("http")))
+            // window:… answers the add-in's windows opened by the control id before it.
+            foreach (var id in Hosts.Windows.Steps(args.Where(a => !a.StartsWith("http")).ToList()))
             {
                 var control = Host.Control(xml, id);
                 Console.WriteLine($"press {id}: label '{ribbon.OnRibbonGetLabel(control)}', enabled {ribbon.OnRibbonEnabled(control)}");

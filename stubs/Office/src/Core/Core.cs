@@ -67,17 +67,31 @@ namespace Microsoft.Office.Core
     public enum MsoShapeType { msoAutoShape = 1, msoTextBox = 17 }
     public enum MsoLineDashStyle { msoLineSolid = 1, msoLineDash = 4 }
 
-    /// <summary>A file dialog under a host that shows none: every dialog is cancelled (Show returns 0).</summary>
+    /// <summary>
+    /// A file dialog: Show answers OK (-1) with the folder or name it offers (its InitialFileName, else the document's
+    /// folder or name the application gives), unless the person at it (Person, set by the host) cancels (0).
+    /// </summary>
     public class FileDialogObject : FileDialog, FileDialogSelectedItems
     {
+        /// <summary>The person at the dialog: handed the title and the offered path, true for OK. Without one, OK.</summary>
+        public static Func<string, string, bool> Person;
+        private readonly string _offered;
+        private string _chosen;
+        public FileDialogObject(string offered = null) { _offered = offered; }
         public string Title { get; set; }
         public string InitialFileName { get; set; }
         public bool AllowMultiSelect { get; set; }
         public FileDialogSelectedItems SelectedItems => this;
-        public int Show() => 0;
-        public int Count => 0;
-        public string Item(int Index) => throw new ArgumentOutOfRangeException(nameof(Index));
-        public IEnumerator GetEnumerator() => Enumerable.Empty<string>().GetEnumerator();
+        public int Show()
+        {
+            // A folder's trailing separator only opens the dialog inside it; the chosen folder comes without it.
+            var offered = string.IsNullOrEmpty(InitialFileName) ? _offered : InitialFileName.TrimEnd('\\', '/');
+            _chosen = Person?.Invoke(Title, offered) == false ? null : offered;
+            return _chosen == null ? 0 : -1;
+        }
+        public int Count => _chosen == null ? 0 : 1;
+        public string Item(int Index) => Index == 1 && _chosen != null ? _chosen : throw new ArgumentOutOfRangeException(nameof(Index));
+        public IEnumerator GetEnumerator() => (_chosen == null ? Enumerable.Empty<string>() : new[] { _chosen }).GetEnumerator();
     }
 
     /// <summary>A document's custom properties, kept in memory.</summary>

@@ -109,10 +109,11 @@ namespace Microsoft.Office.Interop.Excel
         public bool ScreenUpdating { get; set; } = true;
         public XlReferenceStyle ReferenceStyle { get; set; } = XlReferenceStyle.xlA1;
         public string Version => "16.0";
-        public int Hwnd => 0;
+        /// <summary>The handle of Excel's main window: the host sets it to the window it makes (0 without one).</summary>
+        public int Hwnd { get; set; }
 
-        /// <summary>No dialog is shown here: every file dialog is cancelled.</summary>
-        public Indexed<FileDialog> FileDialog => new Indexed<FileDialog>((type, _) => new FileDialogObject());
+        /// <summary>A file dialog offering the active workbook's folder, unless its InitialFileName names another.</summary>
+        public Indexed<FileDialog> FileDialog => new Indexed<FileDialog>((type, _) => new FileDialogObject(Active?.Path));
 
         /// <summary>No dialog is shown here: the Save As dialog is cancelled (false), as Excel returns then.</summary>
         public dynamic GetSaveAsFilename(object InitialFilename = null, object FileFilter = null, object FilterIndex = null, object Title = null, object ButtonText = null) => false;

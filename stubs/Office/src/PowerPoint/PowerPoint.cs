@@ -269,10 +269,11 @@ namespace Microsoft.Office.Interop.PowerPoint
         public Presentation ActivePresentation => Active ?? throw new System.Runtime.InteropServices.COMException("No presentation is open.");
         public DocumentWindow ActiveWindow => Active == null ? null : this;
         public Presentations Presentations => this;
-        public int HWND => 0;
+        /// <summary>The handle of PowerPoint's main window: the host sets it to the window it makes (0 without one).</summary>
+        public int HWND { get; set; }
         public string Version => "16.0";
-        /// <summary>No dialog is shown here: every file dialog is cancelled.</summary>
-        public Indexed<FileDialog> FileDialog => new Indexed<FileDialog>(type => new FileDialogObject());
+        /// <summary>A file dialog offering the active presentation's full name, unless its InitialFileName names another.</summary>
+        public Indexed<FileDialog> FileDialog => new Indexed<FileDialog>(type => new FileDialogObject(Active?.FullName));
 
         public Selection Selection => new SelectionObject(Selected);
         public View View => this;
