@@ -18,7 +18,8 @@ namespace Tests
     /// Mono's WindowsFormsSynchronizationContext sends and posts every call through one control, made on the thread that
     /// first touches the type. Before any test runs, that thread is made here and pumps messages for the whole run, as
     /// an Office host's UI thread does; otherwise it would be a test's thread that stops pumping when its test ends.
-    /// Needs a display (xvfb-run).
+    /// The application's main window is made there too, and the person answering the add-in's windows
+    /// (stubs/Hosts/Windows.cs, as in the host programs), so that no window is left waiting. Needs a display (xvfb-run).
     /// </summary>
     public static class UiThread
     {
@@ -31,6 +32,7 @@ namespace Tests
             var thread = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(Context = new WindowsFormsSynchronizationContext());
+                Hosts.Windows.Start("Excel");
                 ready.Set();
                 Application.Run();
             }) { IsBackground = true };

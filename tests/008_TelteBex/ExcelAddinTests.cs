@@ -49,10 +49,10 @@ namespace Tests.TelteBex
         }
 
         [Fact]
-        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book) => { });
+        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book, press) => { });
 
         [Fact]
-        public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book) =>
+        public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book, press) =>
         {
             Worksheet first = null, other = null;
             UiThread.Context.Send(_ => { first = (Worksheet)book.ActiveSheet; other = (Worksheet)book.Worksheets.Add(After: first); }, null);
@@ -63,12 +63,35 @@ namespace Tests.TelteBex
             Assert.NotEqual(6950.0, total());
         });
 
+        [Fact]
+        public void FilterWindowsTickedValuesFilterTheFunction() => WithAddedFunction((app, book, press) =>
+        {
+            // The desktop app adds the backend's global filter (Region); the user ticks North in its window and presses OK.
+            press("add_global_filter");
+            Hosts.Windows.Reply("window:North,OK");
+            press("filter_1");
+            Assert.True(Wait(() =>
+            {
+                UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
+                return ExcelHost.Host.Calculated.Values.Contains(3500.0);
+            }));
+        });
+
+        [Fact]
+        public void UnsupportedFunctionsAlertReachesTheUser() => WithAddedFunction((app, book, press) =>
+        {
+            var shown = Hosts.Windows.Shown.Count;
+            UiThread.Context.Send(_ => ((Worksheet)book.ActiveSheet).Range["E2"].Formula = "=WEBSERVICE(\"x\")", null);
+            press("unsupported_functions");
+            Assert.True(Wait(() => Hosts.Windows.Shown.Skip(shown).Any(w => w.Contains("MessageBoxForm") && w.Contains("Unsupported Functions Found!"))));
+        });
+
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
         /// function, Revenue) between two refreshes; Excel calls each DR.GET cell with that cell as the caller, which
-        /// gives Revenue summed over the stand-in's rows. Then the rest of the test.
+        /// gives Revenue summed over the stand-in's rows. Then the rest of the test, which may press more controls.
         /// </summary>
-        private static void WithAddedFunction(Action<ApplicationClass, Workbook> then)
+        private static void WithAddedFunction(Action<ApplicationClass, Workbook, Action<string>> then)
         {
             using (var backend = StartBackend())
             using (var stop = new CancellationTokenSource())
@@ -87,7 +110,7 @@ namespace Tests.TelteBex
                         UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
                         return ExcelHost.Host.Calculated.Values.Contains(6950.0);
                     }));
-                    then(app, book);
+                    then(app, book, id => UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null));
                 }
                 finally
                 {
@@ -119,6 +142,7 @@ namespace Tests.TelteBex
             Workbook opened = null;
             UiThread.Context.Send(_ =>
             {
+                ExcelHost.Host.MakeMainWindow(excel);
                 var saved = ExcelHost.Host.MakeWorkbook(excel, "Start.xlsx");
                 var path = saved.FullName;
                 saved.Close(false);

@@ -177,7 +177,8 @@ namespace Backend
                 case "api/widgets/{}": return FindWidget(id) is JObject w ? Reply.Json(w) : Reply.Error(404, "function_not_found", "no widget " + id);
                 case "api/templates/{}/execution_graph": return Reply.Json(new JObject { ["template_id"] = id, ["nodes"] = new JArray(Fields().Where(f => (int?)f["template_id"] == id).Select(f => f["name"])) });
                 case "api/filters/{}/values":
-                case "api/global_filters/{}/values": return Reply.Json(new JArray(DistinctValues(FieldOfFilter(p.StartsWith("api/global") ? Get("api/global_filters", id) : null, id), Rows(req["filter"]))));
+                case "api/global_filters/{}/values": // a filter id that names no field is a global filter's (the add-in asks api/filters for those too)
+                    return Reply.Json(new JArray(DistinctValues(FieldOfFilter(p.StartsWith("api/global") || Field(id) == null ? Get("api/global_filters", id) : null, id), Rows(req["filter"]))));
                 case "api/templates/dynamic_range/data":
                     return Reply.Json(new JArray(IdsOf(query).Select(i => DynamicRangeData(Get("api/templates/dynamic_range", i), null)).Where(d => d != null)));
                 case "api/templates/{}/dynamic_range/{}/data":
