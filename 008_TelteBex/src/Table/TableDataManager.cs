@@ -132,6 +132,7 @@ namespace TelteBex.Table
 
                     NewFormula = false,
                     NewTable = true,
+                    Kind = WidgetKind.Table,
                     WidgetName = widget.Schema.Name,
                     TableVersion = TableVersion.old
                 };
@@ -281,6 +282,7 @@ namespace TelteBex.Table
 
                     NewFormula = false,
                     NewTable = true,
+                    Kind = WidgetKind.Table,
                     WidgetName = widget.Schema.Name,
                     TableVersion = TableVersion.old
                 };
