@@ -11,7 +11,7 @@ namespace TelteBex
         /// <summary>
         /// The schemas-only refresh: the templates' schemas are fetched again and the workbook's
         /// tables and functions are loaded from them; the file's data is not loaded from the
-        /// server (the open pipeline's schema steps, without the file load).
+        /// server (the open pipeline's schema and filter steps, without the file load).
         /// </summary>
         private static class SchemaRefreshHelper
         {
@@ -27,6 +27,13 @@ namespace TelteBex
                 var workbook = context.RunningApp.Document.AsWorkbook();
                 var widgetConfigs = manager.DataStorage.LoadWidgetConfigs(workbook);
                 await manager.LoadTablesAndFunctions(context, widgetConfigs).ConfigureAwait(false);
+                await manager.SynchronizationContext;
+
+                // Loading tables and functions cleared the filter storages; the workbook's table
+                // and global filters are loaded again as the open pipeline does.
+                await manager.TableFilterStorage.LoadFilters(context, manager.TemplatesAPI.GetSchemasFromCache()).ConfigureAwait(false);
+                await manager.SynchronizationContext;
+                await manager.GlobalFilterStorage.LoadFilters(context, manager.TemplatesAPI.GetSchemasFromCache()).ConfigureAwait(false);
                 await manager.SynchronizationContext;
             }
         }
