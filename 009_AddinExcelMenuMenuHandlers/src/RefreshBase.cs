@@ -124,7 +124,7 @@ namespace AddinExcelMenu.MenuHandlers
                     long lastRefresh = Ctrl.DataStorage.GetLastRefresh(context.RunningApp.Document);
                     if (lastRefresh != 0)
                     {
-                        return Ctrl.RM.GetString("LastRefreshedTooltip") + " " + ((long?)lastRefresh).ToDisplayDate();
+                        return string.Format(Ctrl.RM.GetString("LastRefreshedTooltip"), ((long?)lastRefresh).ToDisplayDate());
                     }
                 }
             }
