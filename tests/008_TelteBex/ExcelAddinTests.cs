@@ -30,12 +30,7 @@ namespace Tests.TelteBex
                     var control = ExcelHost.Host.Control(app, xml, "refresh_ribbon");
                     Func<bool> enabled = () => { var on = false; UiThread.Context.Send(_ => on = ribbon.OnRibbonEnabled(control), null); return on; };
                     Assert.True(Wait(enabled));
-                    Func<string> lastRefresh = () =>
-                    {
-                        string value = null;
-                        UiThread.Context.Send(_ => { foreach (Name n in book.Names) if (n.Name == "DR_LAST_REFRESH_ALL") value = Convert.ToString(n.RefersTo); }, null);
-                        return value;
-                    };
+                    Func<string> lastRefresh = () => LastRefresh(book);
                     var before = lastRefresh();
                     Thread.Sleep(1100); // the stamp is a time: a refresh after this shows another one
                     UiThread.Context.Send(_ => ribbon.OnRibbonClick(control), null);
@@ -49,10 +44,10 @@ namespace Tests.TelteBex
         }
 
         [Fact]
-        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book) => { });
+        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book, press) => { });
 
         [Fact]
-        public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book) =>
+        public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book, press) =>
         {
             Worksheet first = null, other = null;
             UiThread.Context.Send(_ => { first = (Worksheet)book.ActiveSheet; other = (Worksheet)book.Worksheets.Add(After: first); }, null);
@@ -63,12 +58,60 @@ namespace Tests.TelteBex
             Assert.NotEqual(6950.0, total());
         });
 
+        [Fact]
+        public void AddedTableKeepsItsRowsThroughARefresh() => WithAddedFunction((app, book, press) =>
+        {
+            const string rows = "East 1000 North 3500 South 2450";
+            Func<string> table = () =>
+            {
+                string text = null;
+                UiThread.Context.Send(_ =>
+                {
+                    foreach (Worksheet sheet in book.Worksheets)
+                        if (sheet.Name == "Table")
+                            text = string.Join(" ", new[] { "A2", "B2", "A3", "B3", "A4", "B4" }.Select(c => Convert.ToString(sheet.Range[c].Value2)));
+                }, null);
+                return text;
+            };
+            // the desktop app picks the backend's first table (201, revenue by region), drawn on a new sheet "Table"
+            press("manage_tables_ribbon");
+            Assert.True(Wait(() => table() == rows));
+            Assert.True(Refreshed(book, press));
+            Assert.Equal(rows, table());
+        });
+
+        [Fact]
+        public void GlobalFilterValueStillFiltersTheFunctionAfterARefresh()
+        {
+            Environment.SetEnvironmentVariable("ADDIN_FEATURES", "enable_addin_excel_agent");
+            try
+            {
+                WithAddedFunction((app, book, press) =>
+                {
+                    Func<object> total = () => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); v = ExcelHost.Host.Calculated["Sheet1!B2"]; }, null); return v; };
+                    // the desktop app picks the backend's first global filter (401, Region); an agent sets it to East
+                    press("add_global_filter");
+                    UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "__dr_agent"), null);
+                    Assert.True(Wait(() => { var laid = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) laid |= n.Name == "dr_agent_inbox"; }, null); return laid; }));
+                    UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A2", "{\"requestId\":\"g1\",\"commandId\":\"agent.set_global_filter\",\"params\":{\"filterId\":401,\"values\":[\"East\"]}}"), null);
+                    Assert.True(Wait(() => 1000.0.Equals(total())));
+
+                    Assert.True(Refreshed(book, press));
+                    Assert.Equal(1000.0, total());
+                });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ADDIN_FEATURES", null);
+            }
+        }
+
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
         /// function, Revenue) between two refreshes; Excel calls each DR.GET cell with that cell as the caller, which
         /// gives Revenue summed over the stand-in's rows. Then the rest of the test.
         /// </summary>
-        private static void WithAddedFunction(Action<ApplicationClass, Workbook> then)
+        private static void WithAddedFunction(Action<ApplicationClass, Workbook, Action<string>> then)
         {
             using (var backend = StartBackend())
             using (var stop = new CancellationTokenSource())
@@ -80,14 +123,15 @@ namespace Tests.TelteBex
                     app.Recalculating += () => ExcelHost.Host.Recalculate(app); // Excel recalculates where the add-in asks
                     ExcelHost.Host.AnswerDesktopApp(stop, backend.BaseAddress);
                     ExcelHost.Host.Calculated.Clear();
+                    Action<string> press = id => UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null);
                     foreach (var id in new[] { "refresh_ribbon", "add_function_ribbon", "refresh_ribbon" })
-                        UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null);
+                        press(id);
                     Assert.True(Wait(() =>
                     {
                         UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
                         return ExcelHost.Host.Calculated.Values.Contains(6950.0);
                     }));
-                    then(app, book);
+                    then(app, book, press);
                 }
                 finally
                 {
@@ -128,6 +172,23 @@ namespace Tests.TelteBex
             book = opened;
             xml = ribbonXml;
             return ribbon;
+        }
+
+        /// <summary>The workbook's last-refresh stamp (a time: each refresh writes another one).</summary>
+        private static string LastRefresh(Workbook book)
+        {
+            string value = null;
+            UiThread.Context.Send(_ => { foreach (Name n in book.Names) if (n.Name == "DR_LAST_REFRESH_ALL") value = Convert.ToString(n.RefersTo); }, null);
+            return value;
+        }
+
+        /// <summary>The refresh button pressed; true once the refresh wrote its stamp.</summary>
+        private static bool Refreshed(Workbook book, Action<string> press)
+        {
+            var before = LastRefresh(book);
+            Thread.Sleep(1100); // the stamp is a time: a refresh after this shows another one
+            press("refresh_ribbon");
+            return Wait(() => LastRefresh(book) != before);
         }
 
         internal static bool Wait(Func<bool> done)
