@@ -65,6 +65,9 @@ namespace Hosts
         private JToken First(string path, JToken taken = null) =>
             Get(path).FirstOrDefault(o => taken?.Any(t => (int)t == (int)o["id"]) != true);
 
+        private JToken Post(string path, JObject item) =>
+            JToken.Parse(new WebClient { Encoding = System.Text.Encoding.UTF8, Headers = { [HttpRequestHeader.ContentType] = "application/json" } }.UploadString(_backend + path, item.ToString(Formatting.None)));
+
         private static JObject Item(JToken item) => item == null ? null : new JObject { ["id"] = item["id"], ["name"] = item["name"] };
 
         private void Answer(string command, JObject data)
@@ -76,13 +79,21 @@ namespace Hosts
                 case "manage_functions":
                     reply = "selectFunction"; body = Item(First("api/functions")); break;
                 case "manage_tables":
-                    reply = "selectTable"; body = Item(First("api/extables", data["usedTables"])); break;
+                    // The ribbon's manage window offers a table to add (selectTable); the add window (tableId -1) and the
+                    // edit window (the table under the selection) answer editTable, for the table named or the first not in use.
+                    var named = (int?)data["tableId"] ?? 0;
+                    reply = data["tableId"]?.Type == JTokenType.Integer ? "editTable" : "selectTable";
+                    body = Item(named > 0 ? Get("api/extables").FirstOrDefault(t => (int)t["id"] == named) : First("api/extables", data["usedTables"]));
+                    break;
                 case "globalFilters":
                 case "open_unified_filters":
                     var kind = command == "globalFilters" ? "GlobalFilter" : "UnifiedFilter";
                     reply = Choose("add" + kind, "remove" + kind);
                     body = reply.StartsWith("add") ? Item(First("api/global_filters", data["filterIds"]))
                         : data["filterIds"].Any() ? new JObject { ["id"] = data["filterIds"][0] } : null;
+                    // The unified window also answers the filters' order after the change.
+                    if (body != null && kind == "UnifiedFilter")
+                        body["filters"] = new JArray(data["filterIds"].Where(f => (int)f != (int)body["id"]).Concat(reply.StartsWith("add") ? new[] { body["id"] } : new JToken[0]));
                     break;
                 case "manage_report_builder":
                 case "manage_budget_builder":
@@ -117,10 +128,64 @@ namespace Hosts
                     reply = "welcomeEmbeddedRange"; body = new JObject { ["selectRange"] = true }; break;
                 case "open_embed_range_success":
                     reply = "embedRangeSuccess"; body = new JObject(); break;
+                case "get_connect_params":
+                    // A new filebox (id 0) named after the file, with the backend's tag configuration, each tag at its first value.
+                    var configs = Get("api/documents/version_tags").Where(t => t["values"] is JArray).ToList();
+                    reply = "connectedFilebox";
+                    body = new JObject
+                    {
+                        ["id"] = 0, ["document_name"] = Path.GetFileNameWithoutExtension((string)data["filePath"]),
+                        ["tags_config_str"] = new JArray(configs).ToString(Formatting.None),
+                        ["tags"] = new JArray(configs.Select(c => new JObject { ["id"] = c["id"], ["name"] = c["name"], ["value"] = c["values"].FirstOrDefault() }))
+                    };
+                    break;
+                case "fileInfo":
+                    // The version's document, its tags kept as they are.
+                    var version = data["versionId"]?.Type == JTokenType.Integer ? Get($"api/documents/versions/{data["versionId"]}") : null;
+                    reply = "tagsChanged";
+                    body = version == null ? null : new JObject { ["id"] = version["parent_id"], ["tags"] = version["tags"] ?? new JArray() };
+                    break;
+                case "open_get_data_first_screen":
+                case "open_excel_connect_formula_builder":
+                    // The backend's first function, called by its name in the workbook.
+                    var function = First("api/functions");
+                    reply = "sendBuildedFormula";
+                    body = function == null ? null : new JObject { ["functionId"] = function["id"].ToString(), ["formula"] = $"=DR.GET({Regex.Replace((string)function["name"], @"\W", "_")})" };
+                    break;
+                case "open_refresh_connect":
+                    reply = "sendRefresh"; body = new JObject { ["isRefresh"] = true }; break;
+                case "dynamic_range_add_edit":
+                    // The range edited, else a new one on the template (the backend's first) made on the backend, as the app does.
+                    var range = (int?)data["tableId"] > 0 ? Get($"api/templates/dynamic_range/{data["tableId"]}")
+                        : Post("api/templates/dynamic_range", new JObject { ["name"] = data["dynamicRangeName"], ["template_id"] = data["templateId"].Type == JTokenType.Integer ? data["templateId"] : First("api/templates")?["id"] });
+                    reply = "addEditDynamicRange"; body = Item(range); break;
+                case "open_forecast_module_design":
+                    // The columns already chosen, else the range's first column; the formula and its scope kept.
+                    reply = "forecastModuleDesign";
+                    body = new JObject { ["columns"] = data["columns"] is JArray { Count: > 0 } columns ? columns : new JArray(data["columnsRange"]?["startColumn"] ?? data["columnsRange"]?["StartColumn"]), ["formula"] = data["formula"], ["applyTo"] = data["applyTo"] };
+                    break;
+                case "open_manage_embedded_ranges":
+                    reply = "manageEmbeddedRanges"; body = new JObject { ["commands"] = new JArray() }; break; // the list kept as it is
+                case "open_reminder_new_embedded_range":
+                    reply = "reminderEmbeddedRange"; body = new JObject { ["showAgain"] = true }; break;
+                case "open_embed_range_failure":
+                    reply = "embedRangeFailure"; body = new JObject { ["tryAgain"] = false }; break;
+                case "open_new_version":
+                    reply = "downloadNewVersion"; body = new JObject(); break;
+                case "open_formula_data_explorer":
+                    var explored = First("api/functions");
+                    reply = "exportTable"; body = explored == null ? null : new JObject { ["function"] = Item(explored) }; break;
+                // Windows that only close.
+                case "open_sync_connect":
+                case "open_connect_lookups":
+                case "open_functions_management":
+                    break;
                 // The confirmations, answered yes (their replies carry no body).
                 case "open_confirmation_dialog": reply = Choose("confirmationDialogOpened", "confirmationDialogUnavailable"); body = ""; break;
                 case "open_submit_scan_confirmation": reply = Choose("submitScanAnyway", "submitScanCancel"); body = ""; break;
                 case "open_agent_announcement": reply = Choose("agentAnnouncementShown", "agentAnnouncementUnavailable"); body = ""; break;
+                // The invite answered "later": switching now opens a web page, which a stand-in does not.
+                case "open_js_migration_invite": reply = Choose("jsMigrationSwitchLater", "jsMigrationSwitchNow", "jsMigrationInviteUnavailable"); body = ""; break;
                 default: return;
             }
             Write((string)data["addinGuid"], body == null ? "updateState" : reply, body ?? new JObject { ["action"] = "webClientClosed_byUser" });

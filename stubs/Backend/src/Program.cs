@@ -217,7 +217,7 @@ namespace Backend
                 case "api/documents/mini":
                 case "api/dashboards/mini":
                     return Reply.Json(new JArray(List("api/" + seg[1]).Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"] })));
-                case "api/documents/tags":
+                case "api/documents/tags" when method == "GET": // a PUT (the scenario's cycle values) is kept as sent (Generic)
                 case "api/documents/version_tags":
                     return Reply.Json(new JArray(List("api/documents" + (seg[2] == "tags" ? "" : "/versions")).SelectMany(o => o["tags"] as JArray ?? new JArray()).Distinct(JToken.EqualityComparer)));
                 case "api/dashboards/hidden":
