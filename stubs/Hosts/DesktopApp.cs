@@ -1,9 +1,10 @@
 // Stand-in for the desktop app (TalveZoSync) while an add-in runs: it reads each command the add-in's ExternalAppAPI
 // writes to the commands file in the add-in's storage folder and, where the add-in waits for a reply, answers in
 // replies/reply_{addinGuid}.txt as a user who takes the first offer: the first function, table, global filter, filter
-// value, report, dashboard or widget that the command carries or the backend offers (asked over HTTP, as the app asks), the
-// date DESKTOP_APP_DATE (yyyy-MM-dd) or else today, yes to a confirmation, the organization's currency. A command with
-// nothing to offer is closed, as a user closes the window; one the add-in waits on for nothing is only read.
+// value, report, dashboard or widget that the command carries or the backend offers (asked over HTTP, as the app asks), a
+// new filebox named after the file, the document's tags, a formula of the first function, the date DESKTOP_APP_DATE
+// (yyyy-MM-dd) or else today, yes to a confirmation, the organization's currency. A command with nothing to offer, or a
+// window that only closes, is closed as a user closes it; one the add-in waits on for nothing is only read.
 // Linked into stubs/ExcelHost, stubs/PowerPointHost and the tests.
 using System;
 using System.Collections.Generic;
@@ -29,6 +30,19 @@ namespace Hosts
         /// <summary>Replies a user gives instead of the first offer, taken in turn by the commands that wait on them.</summary>
         public readonly Queue<string> Choices = new Queue<string>();
 
+        /// <summary>
+        /// In tests: how long a command may stay unread. Past it the window is closed (updateState), which ends the
+        /// add-in's wait; a command the add-in was waiting on (it reads the close) is named in <see cref="TimedOut"/>.
+        /// </summary>
+        public TimeSpan? Timeout;
+
+        /// <summary>The commands the add-in waited on past <see cref="Timeout"/>: not answered, or answered in a reply it does not read.</summary>
+        public readonly List<string> TimedOut = new List<string>();
+
+        private readonly List<Pending> _pending = new List<Pending>();
+
+        private sealed class Pending { public string Guid, Command; public DateTime Until; public bool Answered, Closed; }
+
         public DesktopApp(string storage, string backend)
         {
             _storage = storage;
@@ -43,6 +57,7 @@ namespace Hosts
                     Thread.Sleep(50);
                     try
                     {
+                        Watch();
                         var text = File.Exists(commands) ? File.ReadAllText(commands) : "";
                         var line = Regex.Match(text, @"^(\S+) talvezo-delimiter (.*) -eol\$", RegexOptions.Singleline);
                         if (text == answered || !line.Success)
@@ -50,7 +65,9 @@ namespace Hosts
                         answered = text;
                         var data = JObject.Parse(line.Groups[2].Value);
                         lock (Read) Read.Add(new KeyValuePair<string, JObject>(line.Groups[1].Value, data));
-                        Answer(line.Groups[1].Value, data);
+                        var replied = Answer(line.Groups[1].Value, data);
+                        if (Timeout != null)
+                            _pending.Add(new Pending { Guid = (string)data["addinGuid"], Command = line.Groups[1].Value, Until = DateTime.UtcNow + Timeout.Value, Answered = replied });
                     }
                     catch (Exception e) { Console.WriteLine($"desktop app: a command not answered: {e.Message}"); }
                 }
@@ -58,6 +75,32 @@ namespace Hosts
         }
 
         public void Dispose() => _stopped = true;
+
+        /// <summary>
+        /// A reply read by the add-in ends its watch; a command unread past the time-out gets the close, and if the
+        /// add-in reads that (it was waiting), the command timed out. A command nothing waits on leaves its close unread.
+        /// </summary>
+        private void Watch()
+        {
+            foreach (var p in _pending.ToList())
+            {
+                var unread = File.Exists(Path.Combine(_storage, "replies", $"reply_{p.Guid}.txt"));
+                if (!unread && (p.Answered || p.Closed))
+                {
+                    _pending.Remove(p);
+                    if (p.Closed)
+                        lock (TimedOut) TimedOut.Add(p.Command);
+                }
+                else if (DateTime.UtcNow >= p.Until && p.Closed)
+                    _pending.Remove(p);
+                else if (DateTime.UtcNow >= p.Until)
+                {
+                    Write(p.Guid, "updateState", new JObject { ["action"] = "webClientClosed_byUser" });
+                    p.Closed = true;
+                    p.Until = DateTime.UtcNow.AddSeconds(3);
+                }
+            }
+        }
 
         private JToken Get(string path) => JToken.Parse(new WebClient { Encoding = System.Text.Encoding.UTF8 }.DownloadString(_backend + path));
 
@@ -70,7 +113,7 @@ namespace Hosts
 
         private static JObject Item(JToken item) => item == null ? null : new JObject { ["id"] = item["id"], ["name"] = item["name"] };
 
-        private void Answer(string command, JObject data)
+        private bool Answer(string command, JObject data)
         {
             string reply = null;
             JToken body = null;
@@ -186,9 +229,10 @@ namespace Hosts
                 case "open_agent_announcement": reply = Choose("agentAnnouncementShown", "agentAnnouncementUnavailable"); body = ""; break;
                 // The invite answered "later": switching now opens a web page, which a stand-in does not.
                 case "open_js_migration_invite": reply = Choose("jsMigrationSwitchLater", "jsMigrationSwitchNow", "jsMigrationInviteUnavailable"); body = ""; break;
-                default: return;
+                default: return false;
             }
             Write((string)data["addinGuid"], body == null ? "updateState" : reply, body ?? new JObject { ["action"] = "webClientClosed_byUser" });
+            return true;
         }
 
         /// <summary>The first offer, unless the next choice queued is one of this command's replies.</summary>

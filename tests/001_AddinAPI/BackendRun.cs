@@ -75,7 +75,8 @@ namespace Tests.AddinAPI
         /// <summary>
         /// The desktop app's stand-in (stubs/Hosts/DesktopApp.cs), answering from this backend the commands that the
         /// add-in's ExternalAppAPI (set in Ctrl) writes in a storage folder of this run's; AddinUtils.AppContext is
-        /// this run's until it is disposed.
+        /// this run's until it is disposed. A command the add-in waits on unanswered (or answered in a reply it does not
+        /// read) for 30 s is closed, which ends the wait, and fails the test when the run is disposed.
         /// </summary>
         internal Hosts.DesktopApp DesktopApp()
         {
@@ -85,7 +86,7 @@ namespace Tests.AddinAPI
             _previous = global::AddinAPI.AddinUtils.AppContext;
             global::AddinAPI.AddinUtils.AppContext = App.Object;
             Ctrl.ExternalAppAPI = new global::AddinAPI.API.ExternalAppAPI();
-            return _desktop = new Hosts.DesktopApp(dir, Server.BaseAddress);
+            return _desktop = new Hosts.DesktopApp(dir, Server.BaseAddress) { Timeout = TimeSpan.FromSeconds(30) };
         }
 
         public void Dispose()
@@ -96,6 +97,7 @@ namespace Tests.AddinAPI
                 global::AddinAPI.AddinUtils.AppContext = _previous;
             }
             Server.Dispose();
+            Xunit.Assert.True(_desktop == null || _desktop.TimedOut.Count == 0, $"the desktop app's answer was waited on past the time-out: {string.Join(", ", _desktop?.TimedOut ?? new System.Collections.Generic.List<string>())}");
         }
     }
 }
