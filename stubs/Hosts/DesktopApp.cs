@@ -184,7 +184,7 @@ namespace Hosts
                     break;
                 case "fileInfo":
                     // The version's document, its tags kept as they are.
-                    var version = data["versionId"]?.Type == JTokenType.Integer ? Get($"api/documents/versions/{data["versionId"]}") : null;
+                    var version = Get("api/documents/versions").FirstOrDefault(v => (int)v["id"] == ((int?)data["versionId"] ?? 0));
                     reply = "tagsChanged";
                     body = version == null ? null : new JObject { ["id"] = version["parent_id"], ["tags"] = version["tags"] ?? new JArray() };
                     break;
@@ -199,7 +199,7 @@ namespace Hosts
                     reply = "sendRefresh"; body = new JObject { ["isRefresh"] = true }; break;
                 case "dynamic_range_add_edit":
                     // The range edited, else a new one on the template (the backend's first) made on the backend, as the app does.
-                    var range = (int?)data["tableId"] > 0 ? Get($"api/templates/dynamic_range/{data["tableId"]}")
+                    var range = (int?)data["tableId"] > 0 ? Get("api/templates/dynamic_range").FirstOrDefault(r => (int)r["id"] == (int)data["tableId"])
                         : Post("api/templates/dynamic_range", new JObject { ["name"] = data["dynamicRangeName"], ["template_id"] = data["templateId"].Type == JTokenType.Integer ? data["templateId"] : First("api/templates")?["id"] });
                     reply = "addEditDynamicRange"; body = Item(range); break;
                 case "open_forecast_module_design":

@@ -33,37 +33,8 @@ namespace Tests.AddinMenu.Filters
             {
                 const int id = 401; // the backend's first global filter, Region
                 var desktop = run.DesktopApp();
-                var ctrl = run.Ctrl;
-                var filters = new FiltersManager("filter", "list") { ControlObjects = ctrl };
-                var storage = new GlobalFilterStorage { ControlObjects = ctrl };
-                var wp = new Mock<IWidgetDataProvider>();
-                wp.SetupGet(w => w.Widgets).Returns(new FileWidgets { Ctrl = ctrl });
-                wp.SetupGet(w => w.GlobalFilterStorage).Returns(storage);
-                var functions = new Mock<ICustomFunctions>();
-                functions.SetupGet(f => f.GlobalFilterNameFunction).Returns("DR.GLOBALFILTERNAME");
-                functions.SetupGet(f => f.GlobalFilterFunction).Returns("DR.GLOBALFILTER");
-                var budgets = new Mock<IBudgetsManager>();
-                budgets.Setup(b => b.CheckAndHandleFiltersAvailability(It.IsAny<ICallContext>())).Returns(true);
-                ctrl.GlobalFiltersAPI = new GlobalFiltersAPI(run.App.Object, ctrl);
-                ctrl.GlobalFilters = storage;
-                ctrl.Filters = filters;
-                ctrl.FilterPublishEvents = filters;
-                ctrl.WP = wp.Object;
-                ctrl.Functions = functions.Object;
-                ctrl.BudgetsManager = budgets.Object;
-                ctrl.AddinTasks = new Tasks { WP = wp.Object, CustomFunctionsInterface = functions.Object };
-                ctrl.API = new Mock<IDRApi>().Object;
-                ctrl.DataStorage = new Mock<IDataStorage>().Object;
-                ctrl.NameRangesManager = new Mock<INameRangesManager>().Object;
-                ctrl.Alerts = new Mock<IAlertsManager>().Object;
-
-                var context = run.Call();
-                context.File.Filters = filters;
-                context.File.FilterEventsPublisher = filters;
+                var (menu, storage, context, wp) = Start(run);
                 var sheet = (Worksheet)((Workbook)context.RunningApp.Document).Worksheets[1];
-                ((ExcelAppContextArgs)context.RunningApp).Cell = sheet.Range["B2"];
-                ((ExcelAppContextArgs)context.RunningApp).File = context.FilePath;
-                var menu = MenuHandlerTests.Build(ctrl, context);
 
                 await menu.OnRibbonClick(new Hosts.Control { Id = "add_global_filter" });
 
@@ -81,6 +52,60 @@ namespace Tests.AddinMenu.Filters
                 Assert.Null(storage.For(context.FilePath).FindById(id));
                 wp.Verify(w => w.RefreshSchemasAndData(It.IsAny<ICallContext>(), null), Times.Once);
             }
+        }
+
+        // The unified filters window answers the filter added and the filters' new order: the filter stands first on the
+        // ribbon and the workbook is refreshed.
+        [Fact]
+        public async Task UnifiedFiltersAddsTheFilterInTheOrderAnsweredAndRefreshes()
+        {
+            using (var run = new BackendRun())
+            {
+                run.DesktopApp();
+                var (menu, storage, context, wp) = Start(run);
+
+                await menu.OnRibbonClick(new Hosts.Control { Id = "unified_manage_filters" });
+
+                Assert.Equal("Region", storage.For(context.FilePath).FindById(401).Filter.Name);
+                Assert.Equal(1, context.File.RibbonFilters.Single().Value.CustomOrderOnRibbon);
+                wp.Verify(w => w.RefreshSchemasAndData(It.IsAny<ICallContext>(), null), Times.Once);
+            }
+        }
+
+        /// <summary>The menu on a stand-in workbook with B2 active, the global filters kept in the workbook.</summary>
+        private static (global::TelteBex.ExcelMenuManager, GlobalFilterStorage, ICallContext, Mock<IWidgetDataProvider>) Start(BackendRun run)
+        {
+            var ctrl = run.Ctrl;
+            var filters = new FiltersManager("filter", "list") { ControlObjects = ctrl };
+            var storage = new GlobalFilterStorage { ControlObjects = ctrl };
+            var wp = new Mock<IWidgetDataProvider>();
+            wp.SetupGet(w => w.Widgets).Returns(new FileWidgets { Ctrl = ctrl });
+            wp.SetupGet(w => w.GlobalFilterStorage).Returns(storage);
+            var functions = new Mock<ICustomFunctions>();
+            functions.SetupGet(f => f.GlobalFilterNameFunction).Returns("DR.GLOBALFILTERNAME");
+            functions.SetupGet(f => f.GlobalFilterFunction).Returns("DR.GLOBALFILTER");
+            var budgets = new Mock<IBudgetsManager>();
+            budgets.Setup(b => b.CheckAndHandleFiltersAvailability(It.IsAny<ICallContext>())).Returns(true);
+            ctrl.GlobalFiltersAPI = new GlobalFiltersAPI(run.App.Object, ctrl);
+            ctrl.GlobalFilters = storage;
+            ctrl.Filters = filters;
+            ctrl.FilterPublishEvents = filters;
+            ctrl.WP = wp.Object;
+            ctrl.Functions = functions.Object;
+            ctrl.BudgetsManager = budgets.Object;
+            ctrl.AddinTasks = new Tasks { WP = wp.Object, CustomFunctionsInterface = functions.Object };
+            ctrl.API = new Mock<IDRApi>().Object;
+            ctrl.DataStorage = new Mock<IDataStorage>().Object;
+            ctrl.NameRangesManager = new Mock<INameRangesManager>().Object;
+            ctrl.Alerts = new Mock<IAlertsManager>().Object;
+
+            var context = run.Call();
+            context.File.Filters = filters;
+            context.File.FilterEventsPublisher = filters;
+            var sheet = (Worksheet)((Workbook)context.RunningApp.Document).Worksheets[1];
+            ((ExcelAppContextArgs)context.RunningApp).Cell = sheet.Range["B2"];
+            ((ExcelAppContextArgs)context.RunningApp).File = context.FilePath;
+            return (MenuHandlerTests.Build(ctrl, context), storage, context, wp);
         }
     }
 }
