@@ -19,24 +19,19 @@ using Xunit;
 namespace Tests.AddinMenu
 {
     // The function and table handlers as the add-in reaches them: built by the menu manager, clicked
-    // on a stand-in workbook; the desktop app's window is answered through its command and reply files.
+    // on a stand-in workbook; the desktop app's stand-in answers its window from the backend stand-in.
     // AddinUtils.AppContext is static and the PowerPoint add-in's start sets it too: run apart from that collection's tests.
     [Collection("PowerPoint add-in")]
     public class FunctionsAndTablesTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "addinmenu-" + Guid.NewGuid().ToString("N"));
         private readonly BackendRun _run = new BackendRun();
         private readonly Mock<IWidgetDataProvider> _wp = new Mock<IWidgetDataProvider>();
         private readonly ICallContext _context;
         private readonly MenuManager _menu;
-        private readonly SyncInterfaces.Interfaces.IAppContext _previous = AddinUtils.AppContext;
 
         public FunctionsAndTablesTests()
         {
-            Directory.CreateDirectory(_dir);
-            _run.App.SetupGet(a => a.AppStoragePath).Returns(_dir);
-            _run.App.SetupGet(a => a.CommandsFile).Returns("commands.txt");
-            AddinUtils.AppContext = _run.App.Object;
+            _run.DesktopApp(); // the user picks the backend's first function (Revenue, 101) or table (201)
             var rm = new Mock<IResourceManager>();
             rm.Setup(r => r.GetString(It.IsAny<string>())).Returns<string>(s => s + " {0}");
             _wp.SetupGet(w => w.Widgets).Returns(new FileWidgets { Ctrl = _run.Ctrl });
@@ -46,30 +41,13 @@ namespace Tests.AddinMenu
             _run.Ctrl.Alerts = new Mock<IAlertsManager>().Object;
             _run.Ctrl.DataStorage = new Mock<IDataStorage>().Object;
             _run.Ctrl.DatePickerManager = new Mock<IDatePickerManager>().Object;
-            _run.Ctrl.ExternalAppAPI = new ExternalAppAPI();
             _context = _run.Call();
             _menu = MenuHandlerTests.Build(_run.Ctrl, _context);
         }
 
-        public void Dispose()
-        {
-            AddinUtils.AppContext = _previous;
-            _run.Dispose();
-            Directory.Delete(_dir, true);
-        }
+        public void Dispose() => _run.Dispose();
 
         private Worksheet Sheet => (Worksheet)((Workbook)_context.RunningApp.Document).ActiveSheet;
-
-        // The desktop app's part: waits for the command the add-in writes and answers it in the reply file.
-        private Task Answer(string command, string reply, string json) => Task.Run(async () =>
-        {
-            var commands = Path.Combine(_dir, "commands.txt");
-            while (!File.Exists(commands) || !File.ReadAllText(commands).StartsWith(command + " "))
-                await Task.Delay(50);
-            var guid = Regex.Match(File.ReadAllText(commands), "\"addinGuid\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
-            Directory.CreateDirectory(Path.Combine(_dir, "replies"));
-            File.WriteAllText(Path.Combine(_dir, "replies", $"reply_{guid}.txt"), $"{reply} talvezo-delimiter {json}-eol$\n\r");
-        });
 
         [Fact]
         public async Task AddFunctionWritesTheChosenFunctionBelowTheActiveCellAndRefreshes()
@@ -84,16 +62,17 @@ namespace Tests.AddinMenu
             Sheet.Range["B2"].Value2 = "taken";
             _context.RunningApp.Cell = Sheet.Range["B2"];
 
-            var desktop = Answer("manage_functions", "selectFunction", "{\"id\":101,\"name\":\"Revenue\"}");
             await _menu.OnRibbonClick(new Hosts.Control { Id = "add_function_ribbon" });
-            await desktop;
 
             Assert.Equal("=DR.GET(Revenue)", Sheet.Range["B3"].Formula);
             functions.Verify(f => f.RefreshData(It.IsAny<ICallContext>(), true, true, null), Times.Once);
         }
 
-        [Fact]
-        public async Task ManageTablesDrawsTheChosenTableOnANewTableSheet()
+        // The manage window answers the table picked (selectTable), the add window the table to edit in (editTable).
+        [Theory]
+        [InlineData("manage_tables_ribbon")]
+        [InlineData("add_table_ribbon")]
+        public async Task ManageAndAddTableDrawTheChosenTableOnANewTableSheet(string button)
         {
             var tables = new Mock<IServerDataProvider>();
             var widget = new Widget("book.xlsx", 201, 0, true);
@@ -105,9 +84,7 @@ namespace Tests.AddinMenu
             _run.Ctrl.Draw = draw.Object;
             _wp.SetupGet(w => w.ActiveCell).Returns(() => (Microsoft.Office.Interop.Excel.Range)((Worksheet)((Workbook)_context.RunningApp.Document).ActiveSheet).Range["A1"]);
 
-            var desktop = Answer("manage_tables", "selectTable", "{\"id\":201,\"name\":\"Sales\"}");
-            await _menu.OnRibbonClick(new Hosts.Control { Id = "manage_tables_ribbon" });
-            await desktop;
+            await _menu.OnRibbonClick(new Hosts.Control { Id = button });
 
             Assert.Equal("Table", Sheet.Name);
             draw.Verify(d => d.Draw(It.IsAny<ICallContext>(), widget, "Table", "[Book1]Table!A1"), Times.Once);
