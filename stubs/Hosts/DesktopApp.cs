@@ -200,7 +200,7 @@ namespace Hosts
                 case "dynamic_range_add_edit":
                     // The range edited, else a new one on the template (the backend's first) made on the backend, as the app does.
                     var range = (int?)data["tableId"] > 0 ? Get("api/templates/dynamic_range").FirstOrDefault(r => (int)r["id"] == (int)data["tableId"])
-                        : Post("api/templates/dynamic_range", new JObject { ["name"] = data["dynamicRangeName"], ["template_id"] = data["templateId"].Type == JTokenType.Integer ? data["templateId"] : First("api/templates")?["id"] });
+                        : Post("api/templates/dynamic_range", new JObject { ["name"] = data["dynamicRangeName"], ["template_id"] = data["templateId"]?.Type == JTokenType.Integer ? data["templateId"] : First("api/templates")?["id"] });
                     reply = "addEditDynamicRange"; body = Item(range); break;
                 case "open_forecast_module_design":
                     // The columns already chosen, else the range's first column; the formula and its scope kept.

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Specialized;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -12,6 +14,7 @@ using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Refresh;
 using ExcelExtensions;
 using Moq;
+using Newtonsoft.Json.Linq;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
 using Xunit;
@@ -54,6 +57,48 @@ namespace Tests.AddinExcelMenu
         public void DoneOnThePageCreatesTheSelectedDynamicRange()
         {
             var run = PaneRun();
+            var sheet = run.Sheet;
+            var schema = new DynamicRangeSchema { Id = 5, Name = "Accounts", Fields = new AxisList { new Axis { Name = "Account" } },
+                ListRange = new SelectedRange(sheet.Range["A2:A3"]), FormulaRange = new SelectedRange(sheet.Range["B2:C3"]) };
+            var data = new Mock<IServerDynamicRangesDataProvider>();
+            string origin = null;
+            data.Setup(d => d.CreateDynamicRange(It.IsAny<ICallContext>(), schema, It.IsAny<SelectedRange>(), It.IsAny<SelectedRange>(), true))
+                .Callback<ICallContext, DynamicRangeSchema, SelectedRange, SelectedRange, bool>((c, s, l, f, r) => origin = ((RefreshContextParams)c.Param).RefreshOrigin)
+                .Returns(Task.CompletedTask);
+
+            OnThePane(run, schema, data, "doneBtnClicked\",\"controlId\":\"doneBtn", () => origin != null);
+
+            data.Verify(d => d.CreateDynamicRange(It.IsAny<ICallContext>(), schema,
+                It.Is<SelectedRange>(l => l.Range.Address == "$A$2:$A$3"), It.Is<SelectedRange>(f => f.Range.Address == "$B$2:$C$3"), true), Times.Once);
+            Assert.Equal("DynamicRangeCreation", origin);
+        }
+
+        // The field selector: the desktop app answers the range edited (kept on the backend), which the pane stores.
+        [Fact]
+        public void SelectFieldsStoresTheRangeTheDesktopAppAnswers()
+        {
+            using (var backend = new Tests.AddinAPI.BackendRun())
+            {
+                var kept = JObject.Parse(Encoding.UTF8.GetString(backend.Server.Handle("POST", "api/templates/dynamic_range", new NameValueCollection(), "{\"name\":\"Accounts\",\"template_id\":1}").Body));
+                backend.DesktopApp();
+                var run = PaneRun();
+                run.Ctrl.ExternalAppAPI = backend.Ctrl.ExternalAppAPI;
+                run.Ctrl.DatePickerManager = new Mock<IDatePickerManager>().Object;
+                var schema = new DynamicRangeSchema { Id = (int)kept["id"], TemplateId = 1, Name = "Accounts", Fields = new AxisList { new Axis { Name = "Account" } } };
+                var data = new Mock<IServerDynamicRangesDataProvider>();
+                DynamicRangeSchema stored = null;
+                data.Setup(d => d.Update(It.IsAny<ICallContext>(), It.IsAny<DynamicRangeSchema>(), It.IsAny<AnalyticsData>(), false))
+                    .Returns<ICallContext, DynamicRangeSchema, AnalyticsData, bool>((c, s, a, n) => Task.FromResult((stored = s, new global::DotNetUtils.MultiParamResultHttp { Success = true })));
+
+                OnThePane(run, schema, data, "selectBtnClicked\",\"controlId\":\"fieldSelectorBtn", () => stored != null);
+
+                Assert.Equal((int)kept["id"], stored?.Id);
+            }
+        }
+
+        /// <summary>The pane opened from its ribbon button on the schema given, which the page selects; then the page's user operation.</summary>
+        private static void OnThePane(ExcelMenuRun run, DynamicRangeSchema schema, Mock<IServerDynamicRangesDataProvider> data, string operation, Func<bool> done)
+        {
             run.Ctrl.Draw = new Mock<IDrawManager>().Object;
             run.Ctrl.DetachedObjectsEventsSubscriber = new Mock<IDetachedObjectsEventsSubscriber>().Object;
             run.WP.Setup(w => w.UiContext).Returns(run.UI.Object);
@@ -61,17 +106,8 @@ namespace Tests.AddinExcelMenu
             object pane = null;
             run.Addin.Setup(a => a.GetOrCreateTaskPane(It.IsAny<ICallContext>(), "Dynamic Ranges", It.IsAny<string>(), It.IsAny<object>()))
                      .Returns<ICallContext, string, string, object>((c, n, t, control) => pane = control);
-
-            var sheet = run.Sheet;
-            var schema = new DynamicRangeSchema { Id = 5, Name = "Accounts", Fields = new AxisList { new Axis { Name = "Account" } },
-                ListRange = new SelectedRange(sheet.Range["A2:A3"]), FormulaRange = new SelectedRange(sheet.Range["B2:C3"]) };
-            var data = new Mock<IServerDynamicRangesDataProvider>();
             data.Setup(d => d.GetSchemas(It.IsAny<ICallContext>(), false, true)).ReturnsAsync(new DynamicRangesSchemas { schema });
             data.Setup(d => d.For(It.IsAny<string>())).Returns(new DynamicRangesSchemas { schema });
-            string origin = null;
-            data.Setup(d => d.CreateDynamicRange(It.IsAny<ICallContext>(), schema, It.IsAny<SelectedRange>(), It.IsAny<SelectedRange>(), true))
-                .Callback<ICallContext, DynamicRangeSchema, SelectedRange, SelectedRange, bool>((c, s, l, f, r) => origin = ((RefreshContextParams)c.Param).RefreshOrigin)
-                .Returns(Task.CompletedTask);
             run.Ctrl.DynamicRangesData = data.Object;
 
             var click = run.Click("dynamic_ranges_manage_html_ribbon");
@@ -82,16 +118,12 @@ namespace Tests.AddinExcelMenu
                 form.Controls.Add(control);
                 form.Show();
                 Pump(() => control.Model?.DynamicRangeSelect.Items.Count > 1);
-                var id = control.Model.DynamicRangeSelect.Items.First(i => i.Name == "Accounts").Id;
+                var id = control.Model.DynamicRangeSelect.Items.First(i => i.Name == schema.Name).Id;
                 var page = control.WebView2.CoreWebView2;
                 page.DeliverWebMessage("{\"messageType\":\"user_operation\",\"action\":\"selectionChanged\",\"controlId\":\"dynamicRangeSelect\",\"data\":\"" + id + "\"}");
-                page.DeliverWebMessage("{\"messageType\":\"user_operation\",\"action\":\"doneBtnClicked\",\"controlId\":\"doneBtn\"}");
-                Pump(() => origin != null);
+                page.DeliverWebMessage("{\"messageType\":\"user_operation\",\"action\":\"" + operation + "\"}");
+                Pump(done);
             }
-
-            data.Verify(d => d.CreateDynamicRange(It.IsAny<ICallContext>(), schema,
-                It.Is<SelectedRange>(l => l.Range.Address == "$A$2:$A$3"), It.Is<SelectedRange>(f => f.Range.Address == "$B$2:$C$3"), true), Times.Once);
-            Assert.Equal("DynamicRangeCreation", origin);
         }
 
         // "dynamic_ranges_recover_ribbon": the dialog lists the file's ranges the server knows; the one picked is
