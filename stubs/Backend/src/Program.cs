@@ -158,14 +158,26 @@ namespace Backend
                 case "api/extables/{}/clone": return Clone("api/extables", id, " " + (query["suffix"] ?? "copy"));
                 case "api/templates/catalog": return Reply.Json(new JArray(List("api/templates"))); // the list TemplateCatalog reads, as api/templates
                 case "api/extables/catalog": // the list ExTableCatalog reads: each table with its template and its first row field
-                    return Reply.Json(new JArray(List("api/extables").Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"], ["templateId"] = o["template_id"],
-                        ["dimensionField"] = FieldOf((o["rows"] as JArray)?.FirstOrDefault()) })));
+                    return Reply.Json(new JArray(List("api/extables").Select(CatalogItem)));
+                case "api/extables" when method == "POST": // ExTableCreateRequest: kept as the tables of data.json, answered as a catalog item
+                    var vals = (req["ExTableVals"] as JArray ?? new JArray()).Select(v => (JObject)Field(v["Field"])?.DeepClone()).Where(f => f != null).ToList();
+                    var tableFields = (req["Fields"] as JArray ?? new JArray()).Select(f => Field(f["Id"])).Where(f => f != null).ToList();
+                    var rowFields = req["DimensionField"]?.Type == JTokenType.Integer ? tableFields.Where(f => Str(f["id"]) == Str(req["DimensionField"])) : tableFields.Except(vals, JToken.EqualityComparer).Cast<JObject>();
+                    JArray Axis(IEnumerable<JObject> fs) => new JArray(fs.Select(f => new JObject { ["id"] = f["id"], ["field"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] }));
+                    return Reply.Json(CatalogItem(Keep("api/extables", new JObject { ["name"] = req["Name"], ["template_id"] = req["Template"],
+                        ["aggfun"] = ((string)req["ExTableVals"]?.FirstOrDefault()?["Aggregator"] ?? "sum").ToLowerInvariant(), ["rows"] = Axis(rowFields), ["cols"] = new JArray(),
+                        ["vals"] = Axis(vals), ["fields"] = new JArray(tableFields.Select(f => new JObject { ["id"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] })), ["filters"] = new JArray() })));
                 case "api/widgets/{}": return FindWidget(id) is JObject w ? Reply.Json(w) : Reply.Error(404, "function_not_found", "no widget " + id);
                 case "api/templates/{}/execution_graph": return Reply.Json(new JObject { ["template_id"] = id, ["nodes"] = new JArray(Fields().Where(f => (int?)f["template_id"] == id).Select(f => f["name"])) });
                 case "api/filters/{}/values":
                 case "api/global_filters/{}/values": return Reply.Json(new JArray(DistinctValues(FieldOfFilter(p.StartsWith("api/global") ? Get("api/global_filters", id) : null, id), Rows(req["filter"]))));
                 case "api/templates/dynamic_range/data":
-                    return Reply.Json(new JArray(IdsOf(query).Select(i => DynamicRangeData(Get("api/templates/dynamic_range", i), null)).Where(d => d != null)));
+                    return Reply.Json(new JArray(IdsOf(query).Select(i => DynamicRangeData(Get("api/templates/dynamic_range", i), req)).Where(d => d != null)));
+                case "api/templates/{}/dynamic_range" when method == "POST": // CreateDynamicRangeSchema: kept with its fields as axes (by index), as the ranges are read
+                    req["fields"] = new JArray((req["fields"] as JArray ?? new JArray()).OrderBy(f => (int?)f["index"] ?? 0).Select(f => Field(f["field"])).Where(f => f != null)
+                        .Select(f => new JObject { ["id"] = f["id"], ["field"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] }));
+                    req["table_id"] = id;
+                    return Reply.Json(Keep("api/templates/dynamic_range", req));
                 case "api/templates/{}/dynamic_range/{}/data":
                     return Get("api/templates/dynamic_range", id) is JObject dr ? Reply.Json(DynamicRangeData(dr, req)) : Reply.Error(404, "not_found", "no dynamic range " + id);
                 case "api/templates/dynamic_range/clone":
@@ -279,6 +291,8 @@ namespace Backend
         static string Kind(string s) => "api/" + s;
         JObject FindWidget(int id) => new[] { "api/functions", "api/metrics", "api/extables", "api/dashboards/widgets", "api/templates" }.Select(c => Get(c, id)).FirstOrDefault(o => o != null);
 
+        JObject CatalogItem(JObject o) => new JObject { ["id"] = o["id"], ["name"] = o["name"], ["templateId"] = o["template_id"], ["dimensionField"] = FieldOf((o["rows"] as JArray)?.FirstOrDefault()) };
+
         Reply Clone(string coll, int id, string suffix)
         {
             var src = Get(coll, id);
@@ -360,7 +374,9 @@ namespace Backend
                 // nothing and its key is "*", the total marker.
                 var qFields = (q["fields"] as JArray ?? new JArray()).ToList();
                 var star = qFields.Select(f => (string)f["name"] == "*").ToList();
-                var resolved = qFields.Select((f, i) => star[i] ? null : ResolveFilterField(f, schema)).ToList();
+                // The date parameters (date, dateFrom, dateTo) stand for the template's date field (its date_field), compared by month.
+                var dateParam = qFields.Select(f => ((string)f["name"] ?? "").ToLowerInvariant()).Select(n => n == "date" || n == "datefrom" || n == "dateto" ? n : null).ToList();
+                var resolved = qFields.Select((f, i) => star[i] ? null : dateParam[i] != null ? Field(Get("api/templates", (int?)schema["template_id"] ?? 0)?["date_field"]) : ResolveFilterField(f, schema)).ToList();
                 var result = new JObject { ["client_key"] = q["client_key"], ["res"] = new JArray() };
                 var unknown = qFields.Where((f, i) => resolved[i] == null && !star[i]).Select(f => (string)f["name"]).FirstOrDefault();
                 if (unknown != null) { result["error"] = new JObject { ["Msg"] = $"Unknown field {unknown}" }; results.Add(result); continue; }
@@ -369,15 +385,21 @@ namespace Backend
                 // the function's own aggregation.
                 var window = new[] { "MTD", "QTD", "YTD", "MTG", "QTG", "YTG", "RM", "SA" }.Contains((string)q["agg_type"]) ? (string)q["agg_type"] : null;
                 string At(int i, JArray r) => star[i] ? "*" : !(qFields[i]["values"] is JArray vs) || vs.Count == 0 ? Str(r[Col(resolved[i])])
-                    : vs.Select(Str).FirstOrDefault(v => InWindow(window, v, Str(r[Col(resolved[i])])));
+                    : vs.Select(Str).FirstOrDefault(v => dateParam[i] == "datefrom" ? string.CompareOrdinal(Str(r[Col(resolved[i])]), Month(v)) >= 0
+                        : dateParam[i] == "dateto" ? string.CompareOrdinal(Str(r[Col(resolved[i])]), Month(v)) <= 0
+                        : InWindow(window, dateParam[i] != null ? Month(v) : v, Str(r[Col(resolved[i])])));
                 var rows = baseRows.Where(r => qFields.Select((f, i) => At(i, r)).All(k => k != null)).ToList();
                 var agg = window != null || (string)q["agg_type"] == "DEFAULT" ? (string)schema["aggfun"] : (string)q["agg_type"] ?? (string)schema["aggfun"];
                 foreach (var g in rows.GroupBy(r => string.Join("\u0001", resolved.Select((f, i) => At(i, r)))))
-                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select((f, i) => f == null ? "*" : window != null ? At(i, g.First()) : g.First()[Col(f)])), ["v"] = JToken.FromObject(Aggregate(g.Select(r => r[valueCol]), agg)) });
+                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select((f, i) => f == null ? "*" : window != null || dateParam[i] != null ? At(i, g.First()) : g.First()[Col(f)])), ["v"] = JToken.FromObject(Aggregate(g.Select(r => r[valueCol]), agg)) });
                 results.Add(result);
             }
             return Reply.Json(new JObject { ["query_results"] = results });
         }
+
+        // A date asked ("2024-01", "2024-01-15", "1/15/2024") as its month "yyyy-MM".
+        static string Month(string v) => DateTime.TryParseExact(v, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+            || DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out d) ? d.ToString("yyyy-MM") : v;
 
         // Whether a row's month ("2024-01") falls in the window of the month asked; without a window (or months), the same value.
         static bool InWindow(string window, string asked, string month)
@@ -527,14 +549,14 @@ namespace Backend
             return new JObject { ["forecast_data"] = new JArray(Enumerable.Range(n, points).Select(x => Math.Round(my + slope * (x - mx), 4))), ["forecast_points"] = points, ["method"] = "linear_trend" };
         }
 
-        JObject DynamicRangeData(JObject dr, JObject req)
+        // A dynamic range's data (DynamicRangeData): its rows, one a distinct combination of its fields' values among the
+        // rows its filters and the global filters let through.
+        JArray DynamicRangeData(JObject dr, JObject req)
         {
             if (dr == null) return null;
-            var template = (int?)dr["parent_id"] ?? (int?)dr["template_id"] ?? 0;
-            var dims = Fields().Where(f => (int?)f["template_id"] == template && (string)f["type"] == "string")
-                .Where(f => dr["field"] == null || Str(dr["field"]) == Str(f["id"]) || Str(dr["field"]) == (string)f["name"]).Take(1).ToList();
-            var values = dims.SelectMany(d => DistinctValues(d, Rows(req?["global_filters"] ?? dr["filters"]))).ToList();
-            return new JObject { ["id"] = dr["id"], ["template_id"] = template, ["values"] = new JArray(values) };
+            var fields = (dr["fields"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).ToList();
+            return new JArray(Rows(req?["global_filters"]).Intersect(Rows(dr["filters"])).Select(r => new JArray(fields.Select(f => r[Col(f)])))
+                .Distinct(JToken.EqualityComparer).OrderBy(r => string.Join("\u0001", r.Select(Str))));
         }
 
         Reply WidgetData(int id, JObject req)
