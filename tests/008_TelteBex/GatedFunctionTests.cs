@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using AddinInterfaces.Models.Errors;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using Xunit;
@@ -23,16 +25,28 @@ namespace Tests.TelteBex
             var toggles = Path.Combine(Path.GetTempPath(), "feature-toggles.txt");
             File.WriteAllText(toggles, flagOn ? "excel_metric_functions org=1\n" : "other_flag\n");
             var cell = Run("FEATURE_TOGGLES", toggles, "=DR.METRIC(Average_revenue,\"Month\",\"2024-01\")", registerMetric: true,
-                done: value => flagOn ? value is double : value is ExcelError);
+                done: (value, _) => flagOn ? value is double : value is ExcelError);
             // metric 301: the average revenue of the stand-in's 2024-01 rows (1200, 800, 950)
             Assert.Equal(flagOn ? (object)((1200.0 + 800 + 950) / 3) : ExcelError.ExcelErrorName, cell);
+        }
+
+        /// <summary>The backend's code on the failed query (INVALID_DIMENSION) raises the catalog's card, by its resolver.</summary>
+        [Fact]
+        public void MetricCellOnADimensionTheMetricLacksRaisesTheInvalidDimensionCard()
+        {
+            var toggles = Path.Combine(Path.GetTempPath(), "feature-toggles.txt");
+            File.WriteAllText(toggles, "excel_metric_functions\n");
+            DataError card = null;
+            Run("FEATURE_TOGGLES", toggles, "=DR.METRIC(Average_revenue,\"Colour\",\"Red\")", registerMetric: true,
+                done: (_, errors) => (card = errors.Values.FirstOrDefault(e => e.DataErrorType == DataErrorType.MetricErrored)) != null);
+            Assert.Equal("MetricInvalidDimension", card?.Resolver?.GetType().Name);
         }
 
         [Fact]
         public void AiCellShowsTheServicesAnswerAfterARefresh()
         {
             var cell = Run("ADDIN_FEATURES", "addin_ai_features", "=DR.AI(AI_PROMPT,\"Regions\",A2:A4)", registerMetric: false,
-                done: value => value is string s && s.StartsWith("Regions:"));
+                done: (value, _) => value is string s && s.StartsWith("Regions:"));
             Assert.Equal("Regions: 3 data row(s).", cell);
         }
 
@@ -40,7 +54,7 @@ namespace Tests.TelteBex
         /// The add-in started with the setting, the formula entered in B2 (after metric 301 is registered as the formula
         /// builder does when the user picks it), refresh pressed: B2's value as Excel calculates it, once done says so.
         /// </summary>
-        private static object Run(string setting, string value, string formula, bool registerMetric, Func<object, bool> done)
+        private static object Run(string setting, string value, string formula, bool registerMetric, Func<object, DataErrors, bool> done)
         {
             var was = Environment.GetEnvironmentVariable(setting);
             Environment.SetEnvironmentVariable(setting, value);
@@ -50,6 +64,8 @@ namespace Tests.TelteBex
                 using (var backend = ExcelAddinTests.StartBackend())
                 {
                     var ribbon = ExcelAddinTests.Start(backend, out var app, out var book, out var xml);
+                    var menu = (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
+                        .GetField("_menuManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ribbon);
                     app.Recalculating += () => ExcelHost.Host.Recalculate(app);
                     var refresh = ExcelHost.Host.Control(app, xml, "refresh_ribbon");
                     Assert.True(ExcelAddinTests.Wait(() => { var on = false; UiThread.Context.Send(_ => on = ribbon.OnRibbonEnabled(refresh), null); return on; }));
@@ -57,19 +73,20 @@ namespace Tests.TelteBex
                     {
                         // the workbook holds metric 301 under its name (as saved where the flag was on); the user picks it in the builder
                         UiThread.Context.Send(_ => book.Names.Add("Average_revenue", "widget_metric_301_0_tt_1"), null);
-                        var menu = (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
-                            .GetField("_menuManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ribbon);
                         Task added = null;
                         UiThread.Context.Send(_ => added = menu.Ctrl.FunctionsData.AddOrUpdateMetric(menu.CurrentCallingContext(refresh), 301), null);
                         Assert.True(ExcelAddinTests.Wait(() => added.IsCompleted));
                     }
                     UiThread.Context.Send(_ => ((Worksheet)book.ActiveSheet).Range["B2"].Formula = formula, null);
                     UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, refresh), null);
+                    string file = null;
+                    UiThread.Context.Send(_ => file = menu.CurrentCallingContext(refresh).FilePath, null);
                     object cell = null;
                     ExcelAddinTests.Wait(() =>
                     {
                         UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
-                        return ExcelHost.Host.Calculated.TryGetValue("Sheet1!B2", out cell) && done(cell);
+                        return ExcelHost.Host.Calculated.TryGetValue("Sheet1!B2", out cell)
+                            && done(cell, menu.Ctrl.DataErrorsAPI.Get(file));
                     });
                     return cell;
                 }

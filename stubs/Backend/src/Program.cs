@@ -159,7 +159,7 @@ namespace Backend
                 case "api/templates/catalog": return Reply.Json(new JArray(List("api/templates"))); // the list TemplateCatalog reads, as api/templates
                 case "api/extables/catalog": // the list ExTableCatalog reads: each table with its template and its first row field
                     return Reply.Json(new JArray(List("api/extables").Select(CatalogItem)));
-                case "api/extables" when method == "POST": // ExTableCreateRequest: kept as the tables of data.json, answered as a catalog item
+                case "api/extables" when method == "POST" && req["Template"] != null: // ExTableCreateRequest: kept as the tables of data.json, answered as a catalog item
                     var vals = (req["ExTableVals"] as JArray ?? new JArray()).Select(v => (JObject)Field(v["Field"])?.DeepClone()).Where(f => f != null).ToList();
                     var tableFields = (req["Fields"] as JArray ?? new JArray()).Select(f => Field(f["Id"])).Where(f => f != null).ToList();
                     var rowFields = req["DimensionField"]?.Type == JTokenType.Integer ? tableFields.Where(f => Str(f["id"]) == Str(req["DimensionField"])) : tableFields.Except(vals, JToken.EqualityComparer).Cast<JObject>();
@@ -364,7 +364,10 @@ namespace Backend
         Reply FunctionData(string coll, int id, JObject req)
         {
             var schema = Get(coll, id);
-            if (schema == null) return Reply.Error(404, coll.EndsWith("metrics") ? "metric_not_found" : "function_not_found", $"no {coll} {id}");
+            if (schema == null) return Reply.Error(404, coll.EndsWith("metrics") ? "METRIC_NOT_FOUND" : "function_not_found", $"no {coll} {id}");
+            var rate = Rate(req);
+            if (rate == null) return Reply.Error(400, "currency_missing", $"no rate for {req["currency_code"]}"); // a whole failure, no query_results
+            var dateField = Field(Get("api/templates", (int?)schema["template_id"] ?? 0)?["date_field"]);
             var valueCol = Col(ValueField(schema));
             var baseRows = Rows(req["global_filters"]).Intersect(Rows(req["function_filters"], schema)).ToList();
             var results = new JArray();
@@ -376,26 +379,47 @@ namespace Backend
                 var star = qFields.Select(f => (string)f["name"] == "*").ToList();
                 // The date parameters (date, dateFrom, dateTo) stand for the template's date field (its date_field), compared by month.
                 var dateParam = qFields.Select(f => ((string)f["name"] ?? "").ToLowerInvariant()).Select(n => n == "date" || n == "datefrom" || n == "dateto" ? n : null).ToList();
-                var resolved = qFields.Select((f, i) => star[i] ? null : dateParam[i] != null ? Field(Get("api/templates", (int?)schema["template_id"] ?? 0)?["date_field"]) : ResolveFilterField(f, schema)).ToList();
+                var resolved = qFields.Select((f, i) => star[i] ? null : dateParam[i] != null ? dateField : ResolveFilterField(f, schema)).ToList();
                 var result = new JObject { ["client_key"] = q["client_key"], ["res"] = new JArray() };
+                // A date aggregation (DateAggField, DateAggBy ...) needs a date field: the one DateAggField names must be the
+                // template's date field, and without one named the template must have one; either fault fails the request (400).
+                // Those parameters filter nothing and are keyed by the value asked.
+                var dateAgg = qFields.Select(f => ((string)f["name"] ?? "").StartsWith("DateAgg", StringComparison.OrdinalIgnoreCase)).ToList();
+                var aggField = qFields.FirstOrDefault(f => string.Equals((string)f["name"], "DateAggField", StringComparison.OrdinalIgnoreCase))?["values"]?.FirstOrDefault();
+                var aggError = !dateAgg.Contains(true) ? null : aggField != null && Field(aggField) != dateField ? $"DateAgg: field {aggField} is invalid, {schema["name"]} has no default aggregation date field of that name"
+                    : dateField == null ? $"DateAgg: no aggregation date field is set for {schema["name"]}" : null;
+                if (aggError != null) { result["error"] = new JObject { ["Msg"] = aggError }; return Reply.Json(new JObject { ["query_results"] = new JArray(result) }, 400); }
+                for (int i = 0; i < resolved.Count; i++) if (dateAgg[i]) { star[i] = true; resolved[i] = dateField; }
+                // A dimension the schema lacks fails its query; a metric's carries the catalog's code INVALID_DIMENSION instead of a text.
                 var unknown = qFields.Where((f, i) => resolved[i] == null && !star[i]).Select(f => (string)f["name"]).FirstOrDefault();
+                if (unknown != null && coll == "api/metrics") { result["error"] = new JObject { ["Msg"] = "" }; result["error_code"] = "INVALID_DIMENSION"; results.Add(result); continue; }
                 if (unknown != null) { result["error"] = new JObject { ["Msg"] = $"Unknown field {unknown}" }; results.Add(result); continue; }
                 // A period window (the metric functions' MTD, QTD, YTD, MTG, QTG, YTG, RM = 12 months, SA = all up to) takes
                 // the rows of the months in the window of a month asked ("2024-02"), keyed by it; a window and "DEFAULT" use
                 // the function's own aggregation.
                 var window = new[] { "MTD", "QTD", "YTD", "MTG", "QTG", "YTG", "RM", "SA" }.Contains((string)q["agg_type"]) ? (string)q["agg_type"] : null;
-                string At(int i, JArray r) => star[i] ? "*" : !(qFields[i]["values"] is JArray vs) || vs.Count == 0 ? Str(r[Col(resolved[i])])
+                string At(int i, JArray r) => star[i] ? (dateAgg[i] ? Str(qFields[i]["values"]?.FirstOrDefault()) : "*") : !(qFields[i]["values"] is JArray vs) || vs.Count == 0 ? Str(r[Col(resolved[i])])
                     : vs.Select(Str).FirstOrDefault(v => dateParam[i] == "datefrom" ? string.CompareOrdinal(Str(r[Col(resolved[i])]), Month(v)) >= 0
                         : dateParam[i] == "dateto" ? string.CompareOrdinal(Str(r[Col(resolved[i])]), Month(v)) <= 0
                         : InWindow(window, dateParam[i] != null ? Month(v) : v, Str(r[Col(resolved[i])])));
                 var rows = baseRows.Where(r => qFields.Select((f, i) => At(i, r)).All(k => k != null)).ToList();
                 var agg = window != null || (string)q["agg_type"] == "DEFAULT" ? (string)schema["aggfun"] : (string)q["agg_type"] ?? (string)schema["aggfun"];
                 foreach (var g in rows.GroupBy(r => string.Join("\u0001", resolved.Select((f, i) => At(i, r)))))
-                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select((f, i) => f == null ? "*" : window != null || dateParam[i] != null ? At(i, g.First()) : g.First()[Col(f)])), ["v"] = JToken.FromObject(Aggregate(g.Select(r => r[valueCol]), agg)) });
+                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select((f, i) => f == null ? "*" : window != null || dateParam[i] != null || dateAgg[i] ? At(i, g.First()) : g.First()[Col(f)])), ["v"] = JToken.FromObject(Converted(Aggregate(g.Select(r => r[valueCol]), agg), rate.Value)) });
                 results.Add(result);
             }
             return Reply.Json(new JObject { ["query_results"] = results });
         }
+
+        // The rate of the currency asked (currency_code) from the organisation's currency, by data.json's fx_rates; null without one.
+        double? Rate(JObject req)
+        {
+            var code = (string)req["currency_code"];
+            return string.IsNullOrEmpty(code) || code == (string)_data["organization"]["currency"] ? 1 : (double?)_data["fx_rates"]?[code];
+        }
+
+        // An amount (not a count) in the currency asked.
+        static object Converted(object value, double rate) => value is double d ? d * rate : value;
 
         // A date asked ("2024-01", "2024-01-15", "1/15/2024") as its month "yyyy-MM".
         static string Month(string v) => DateTime.TryParseExact(v, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
