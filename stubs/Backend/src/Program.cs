@@ -44,6 +44,7 @@ namespace Backend
             _data = JObject.Parse(System.IO.File.ReadAllText(dataFile));
             foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters", "dashboards" })
                 _store["api/" + kind] = (_data[kind] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
+            _store["api/exreports/reports"] = (_data["reports"] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
             // a template carries its fields (TemplateTable.Fields, TemplateItem.Fields)
             foreach (var t in List("api/templates")) t["fields"] = new JArray(Fields().Where(f => Str(f["template_id"]) == Str(t["id"])));
             _listener.Prefixes.Add(BaseAddress);
@@ -223,9 +224,15 @@ namespace Backend
                 case "api/versions/{}/file":
                     var v1 = p.StartsWith("api/doc") ? List("api/documents/versions").LastOrDefault(v => (int?)v["parent_id"] == id) : Get("api/documents/versions", id);
                     return v1?["content"] != null ? Reply.File(Convert.FromBase64String((string)v1["content"]), "application/octet-stream") : Reply.Error(404, "not_found", "no file");
+                case "api/exreports/reports/{}/commands": // ReportAndCommands: a kept report changes nothing of the sheet drawn (no commands)
+                    return Get("api/exreports/reports", id) == null ? Reply.Error(404, "not_found", "no report " + id) : Reply.Json(new JObject { ["Id"] = id, ["Commands"] = new JArray() });
                 case "api/files/{}/csv":
-                case "api/files/{}/excel":
                     return Reply.File(Encoding.UTF8.GetBytes(Csv(Get("api/exreports/reports", id) ?? FindWidget(id), null)), "text/csv");
+                case "api/files/{}/excel": // a workbook as the Office stand-in saves one: the report's own file, else a sheet of its rows
+                    var report = Get("api/exreports/reports", id) ?? FindWidget(id);
+                    var book = report?["file"] ?? new JObject { ["Sheets"] = new JArray(new JObject { ["Name"] = "report_builder", ["Visible"] = -1, ["Cells"] = new JArray(Csv(report, null)
+                        .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).SelectMany((line, r) => line.Split(',').Select((v, c) => new JArray(r + 1, c + 1, v, null, null)))) }) };
+                    return Reply.File(Encoding.UTF8.GetBytes(book.ToString(Formatting.None)), "application/octet-stream");
                 case "api/documents/mini":
                 case "api/dashboards/mini":
                     return Reply.Json(new JArray(List("api/" + seg[1]).Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"] })));
