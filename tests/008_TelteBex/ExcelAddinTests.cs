@@ -64,6 +64,45 @@ namespace Tests.TelteBex
         });
 
         /// <summary>
+        /// The report builder's export (the desktop app picks the backend's first report): the report's workbook is
+        /// downloaded and opened, its sheet copied into a new sheet under the report's name, with the report's names on it.
+        /// </summary>
+        [Fact]
+        public void ReportFromTheBuilderIsAddedAsASheetOfTheWorkbook()
+        {
+            using (var backend = StartBackend())
+            using (var stop = new CancellationTokenSource())
+            {
+                var desktopApp = ExcelHost.Host.StartDesktopApp();
+                try
+                {
+                    var ribbon = Start(backend, out var app, out var book, out var xml);
+                    ExcelHost.Host.AnswerDesktopApp(stop, backend.BaseAddress);
+                    var builder = ExcelHost.Host.Control(app, xml, "report_builder_ribbon");
+                    Assert.True(Wait(() => { var on = false; UiThread.Context.Send(_ => on = ribbon.OnRibbonEnabled(builder), null); return on; }));
+                    UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, builder), null);
+                    Func<string> reportRows = () =>
+                    {
+                        string rows = null;
+                        UiThread.Context.Send(_ =>
+                        {
+                            foreach (Name n in book.Names)
+                                if (n.Name == "dr_report_501_rows") rows = n.RefersToRange.Worksheet.Name + "!" + n.RefersToRange.Address + "=" + n.RefersToRange.Worksheet.Range["B2"].Value;
+                        }, null);
+                        return rows;
+                    };
+                    Assert.True(Wait(() => reportRows() != null));
+                    Assert.Equal("Sales report!$A$2:$A$4=3500", reportRows());
+                }
+                finally
+                {
+                    stop.Cancel();
+                    desktopApp?.Kill();
+                }
+            }
+        }
+
+        /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
         /// function, Revenue) between two refreshes; Excel calls each DR.GET cell with that cell as the caller, which
         /// gives Revenue summed over the stand-in's rows. Then the rest of the test.
