@@ -210,7 +210,11 @@ namespace Backend
                     var uploaded = id > 0 ? Get("api/documents", id) : Keep("api/documents", new JObject(req.Properties().Where(f => !versionFields.Contains(f.Name)))
                         { ["name"] = query["name"] ?? req["name"], ["file_name"] = query["file_name"], ["owner_id"] = _data["user"]["id"] });
                     if (uploaded == null) return Reply.Error(404, "document_not_found", "no document " + id);
-                    return Reply.Json(DocAnswer(uploaded, Keep("api/documents/versions", new JObject(req.Properties().Where(f => versionFields.Contains(f.Name))) { ["parent_id"] = uploaded["id"] })));
+                    // A DATE tag (unix seconds) sent without a label is labelled by its month, as the period shows.
+                    foreach (var tag in (req["tags"] as JArray ?? new JArray()).Where(t => t["label"]?.Type is null or JTokenType.Null && long.TryParse(Str(t["value"]), out _)
+                        && (uploaded["tags_config"] ?? _data["tags_config"])?.Any(c => Str(c["id"]) == Str(t["id"]) && (string)c["type"] == "DATE") == true))
+                        tag["label"] = DateTimeOffset.FromUnixTimeSeconds(long.Parse(Str(tag["value"]))).ToString("MMM yyyy", CultureInfo.InvariantCulture);
+                    return Reply.Json(DocAnswer(uploaded, Keep("api/documents/versions", new JObject(req.Properties().Where(f => versionFields.Contains(f.Name))) { ["parent_id"] = uploaded["id"], ["create_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() })));
                 case "api/documents/check": // {fileGuid, versionGuid}: the version the file stands for (its guid, sent at upload), else the document of that name
                     var byGuid = List("api/documents/versions").LastOrDefault(v => v["version_uuid"] != null && (string)v["version_uuid"] == (string)req["versionGuid"]);
                     var doc = byGuid != null ? Get("api/documents", (int)byGuid["parent_id"]) : List("api/documents").FirstOrDefault(o => (string)o["name"] == query["name"]);
@@ -236,9 +240,12 @@ namespace Backend
                 case "api/documents/mini":
                 case "api/dashboards/mini":
                     return Reply.Json(new JArray(List("api/" + seg[1]).Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"] })));
-                case "api/documents/tags":
-                case "api/documents/version_tags":
-                    return Reply.Json(new JArray(List("api/documents" + (seg[2] == "tags" ? "" : "/versions")).SelectMany(o => o["tags"] as JArray ?? new JArray()).Distinct(JToken.EqualityComparer)));
+                case "api/documents/version_tags": return Reply.Json(_data["tags_config"] ?? new JArray()); // the tag configuration (TagConfs)
+                case "api/documents/tags": // {tags (JSON of the version's tags), scenario} -> CycleTagResponse: the cycle a forecast label ("4+8") names
+                    var cycle = ((string)req["tags"] ?? "").Length > 0 ? JArray.Parse((string)req["tags"]).Select(t => System.Text.RegularExpressions.Regex.Match((string)t["label"] ?? "", @"(\d+)\+(\d+)"))
+                        .FirstOrDefault(m => m.Success) : null;
+                    return Reply.Json(new JObject { ["ScenarioCycleValues"] = new JObject { ["scenario_cycle"] = cycle?.Value, ["planning_scenario"] = req["scenario"],
+                        ["prev_scenario_cycle"] = cycle == null ? null : $"{int.Parse(cycle.Groups[1].Value) - 1}+{int.Parse(cycle.Groups[2].Value) + 1}" } });
                 case "api/dashboards/hidden":
                     var hidden = List("api/dashboards").FirstOrDefault(o => (bool?)o["hidden"] == true) ?? Keep("api/dashboards", new JObject { ["name"] = "Hidden", ["hidden"] = true, ["widgets"] = new JArray() });
                     // its filters (HiddenDashboard.Filters): the global filters kept, each with the fields it filters

@@ -297,7 +297,7 @@ namespace ExcelHost
                     continue;
                 }
                 var control = Host.Control(app, xml, arg);
-                Console.WriteLine($"press {arg}: label '{ribbon.OnRibbonGetLabel(control)}', enabled {ribbon.OnRibbonEnabled(control)}");
+                Console.WriteLine($"press {arg}: label '{ribbon.OnRibbonGetLabel(control)}', enabled {ribbon.OnRibbonEnabled(control)}, visible {ribbon.OnRibbonVisible(control)}");
                 Host.Press(ribbon, xml, control);
             }
 
