@@ -90,14 +90,12 @@ namespace Tests.AddinMenu
             {
                 run.Ctrl.API = new DrAPI(run.App.Object, run.Ctrl, new TableUrls("m"));
                 run.Server.Handle("POST", "api/documents", new System.Collections.Specialized.NameValueCollection(), "{\"name\":\"Budget 2024\"}");
-                run.Server.Handle("POST", "api/documents/versions", new System.Collections.Specialized.NameValueCollection(),
-                    "{\"tags\":[{\"id\":5,\"name\":\"Region\",\"type\":\"TEXT\",\"values\":[\"EU\",\"US\"]}]}");
 
                 var result = Run(run, run.Call(), "agent.list_filebox_options");
 
                 Assert.Equal("Budget 2024", (string)result["fileboxes"][0]["name"]);
-                Assert.Equal("Region", (string)result["tags"][0]["name"]);
-                Assert.Equal(new[] { "EU", "US" }, result["tags"][0]["values"].Select(v => (string)v));
+                Assert.Equal("File Status", (string)result["tags"][0]["name"]); // the backend's tag configuration (data.json)
+                Assert.Equal(new[] { "Draft", "Final" }, result["tags"][0]["values"].Select(v => (string)v));
             }
         }
     }
