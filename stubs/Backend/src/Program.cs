@@ -44,6 +44,7 @@ namespace Backend
             _data = JObject.Parse(System.IO.File.ReadAllText(dataFile));
             foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters", "dashboards" })
                 _store["api/" + kind] = (_data[kind] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
+            _store["api/exreports/reports"] = (_data["reports"] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
             // a template carries its fields (TemplateTable.Fields, TemplateItem.Fields)
             foreach (var t in List("api/templates")) t["fields"] = new JArray(Fields().Where(f => Str(f["template_id"]) == Str(t["id"])));
             _listener.Prefixes.Add(BaseAddress);
@@ -172,15 +173,27 @@ namespace Backend
                 case "api/extables/{}/clone": return Clone("api/extables", id, " " + (query["suffix"] ?? "copy"));
                 case "api/templates/catalog": return Reply.Json(new JArray(List("api/templates"))); // the list TemplateCatalog reads, as api/templates
                 case "api/extables/catalog": // the list ExTableCatalog reads: each table with its template and its first row field
-                    return Reply.Json(new JArray(List("api/extables").Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"], ["templateId"] = o["template_id"],
-                        ["dimensionField"] = FieldOf((o["rows"] as JArray)?.FirstOrDefault()) })));
+                    return Reply.Json(new JArray(List("api/extables").Select(CatalogItem)));
+                case "api/extables" when method == "POST" && req["Template"] != null: // ExTableCreateRequest: kept as the tables of data.json, answered as a catalog item
+                    var vals = (req["ExTableVals"] as JArray ?? new JArray()).Select(v => (JObject)Field(v["Field"])?.DeepClone()).Where(f => f != null).ToList();
+                    var tableFields = (req["Fields"] as JArray ?? new JArray()).Select(f => Field(f["Id"])).Where(f => f != null).ToList();
+                    var rowFields = req["DimensionField"]?.Type == JTokenType.Integer ? tableFields.Where(f => Str(f["id"]) == Str(req["DimensionField"])) : tableFields.Except(vals, JToken.EqualityComparer).Cast<JObject>();
+                    JArray Axis(IEnumerable<JObject> fs) => new JArray(fs.Select(f => new JObject { ["id"] = f["id"], ["field"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] }));
+                    return Reply.Json(CatalogItem(Keep("api/extables", new JObject { ["name"] = req["Name"], ["template_id"] = req["Template"],
+                        ["aggfun"] = ((string)req["ExTableVals"]?.FirstOrDefault()?["Aggregator"] ?? "sum").ToLowerInvariant(), ["rows"] = Axis(rowFields), ["cols"] = new JArray(),
+                        ["vals"] = Axis(vals), ["fields"] = new JArray(tableFields.Select(f => new JObject { ["id"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] })), ["filters"] = new JArray() })));
                 case "api/widgets/{}": return FindWidget(id) is JObject w ? Reply.Json(w) : Reply.Error(404, "function_not_found", "no widget " + id);
                 case "api/templates/{}/execution_graph": return Reply.Json(new JObject { ["template_id"] = id, ["nodes"] = new JArray(Fields().Where(f => (int?)f["template_id"] == id).Select(f => f["name"])) });
                 case "api/filters/{}/values":
                 case "api/global_filters/{}/values": // a filter id that names no field is a global filter's (the add-in asks api/filters for those too)
                     return Reply.Json(new JArray(DistinctValues(FieldOfFilter(p.StartsWith("api/global") || Field(id) == null ? Get("api/global_filters", id) : null, id), Rows(req["filter"]))));
                 case "api/templates/dynamic_range/data":
-                    return Reply.Json(new JArray(IdsOf(query).Select(i => DynamicRangeData(Get("api/templates/dynamic_range", i), null)).Where(d => d != null)));
+                    return Reply.Json(new JArray(IdsOf(query).Select(i => DynamicRangeData(Get("api/templates/dynamic_range", i), req)).Where(d => d != null)));
+                case "api/templates/{}/dynamic_range" when method == "POST": // CreateDynamicRangeSchema: kept with its fields as axes (by index), as the ranges are read
+                    req["fields"] = new JArray((req["fields"] as JArray ?? new JArray()).OrderBy(f => (int?)f["index"] ?? 0).Select(f => Field(f["field"])).Where(f => f != null)
+                        .Select(f => new JObject { ["id"] = f["id"], ["field"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] }));
+                    req["table_id"] = id;
+                    return Reply.Json(Keep("api/templates/dynamic_range", req));
                 case "api/templates/{}/dynamic_range/{}/data":
                     return Get("api/templates/dynamic_range", id) is JObject dr ? Reply.Json(DynamicRangeData(dr, req)) : Reply.Error(404, "not_found", "no dynamic range " + id);
                 case "api/templates/dynamic_range/clone":
@@ -212,7 +225,11 @@ namespace Backend
                     var uploaded = id > 0 ? Get("api/documents", id) : Keep("api/documents", new JObject(req.Properties().Where(f => !versionFields.Contains(f.Name)))
                         { ["name"] = query["name"] ?? req["name"], ["file_name"] = query["file_name"], ["owner_id"] = _data["user"]["id"] });
                     if (uploaded == null) return Reply.Error(404, "document_not_found", "no document " + id);
-                    return Reply.Json(DocAnswer(uploaded, Keep("api/documents/versions", new JObject(req.Properties().Where(f => versionFields.Contains(f.Name))) { ["parent_id"] = uploaded["id"] })));
+                    // A DATE tag (unix seconds) sent without a label is labelled by its month, as the period shows.
+                    foreach (var tag in (req["tags"] as JArray ?? new JArray()).Where(t => t["label"]?.Type is null or JTokenType.Null && long.TryParse(Str(t["value"]), out _)
+                        && (uploaded["tags_config"] ?? _data["tags_config"])?.Any(c => Str(c["id"]) == Str(t["id"]) && (string)c["type"] == "DATE") == true))
+                        tag["label"] = DateTimeOffset.FromUnixTimeSeconds(long.Parse(Str(tag["value"]))).ToString("MMM yyyy", CultureInfo.InvariantCulture);
+                    return Reply.Json(DocAnswer(uploaded, Keep("api/documents/versions", new JObject(req.Properties().Where(f => versionFields.Contains(f.Name))) { ["parent_id"] = uploaded["id"], ["create_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() })));
                 case "api/documents/{}/export_values": return req["content"] != null ? Reply.File(Encoding.ASCII.GetBytes(ValuesOnly((string)req["content"])), "text/plain") : Reply.Error(400, "no_file", "no file");
                 case "api/documents/check": // {fileGuid, versionGuid}: the version the file stands for (its guid, sent at upload), else the document of that name
                     var byGuid = List("api/documents/versions").LastOrDefault(v => v["version_uuid"] != null && (string)v["version_uuid"] == (string)req["versionGuid"]);
@@ -227,15 +244,24 @@ namespace Backend
                 case "api/versions/{}/file":
                     var v1 = p.StartsWith("api/doc") ? List("api/documents/versions").LastOrDefault(v => (int?)v["parent_id"] == id) : Get("api/documents/versions", id);
                     return v1?["content"] != null ? Reply.File(Convert.FromBase64String((string)v1["content"]), "application/octet-stream") : Reply.Error(404, "not_found", "no file");
+                case "api/exreports/reports/{}/commands": // ReportAndCommands: a kept report changes nothing of the sheet drawn (no commands)
+                    return Get("api/exreports/reports", id) == null ? Reply.Error(404, "not_found", "no report " + id) : Reply.Json(new JObject { ["Id"] = id, ["Commands"] = new JArray() });
                 case "api/files/{}/csv":
-                case "api/files/{}/excel":
                     return Reply.File(Encoding.UTF8.GetBytes(Csv(Get("api/exreports/reports", id) ?? FindWidget(id), null)), "text/csv");
+                case "api/files/{}/excel": // a workbook as the Office stand-in saves one: the report's own file, else a sheet of its rows
+                    var report = Get("api/exreports/reports", id) ?? FindWidget(id);
+                    var book = report?["file"] ?? new JObject { ["Sheets"] = new JArray(new JObject { ["Name"] = "report_builder", ["Visible"] = -1, ["Cells"] = new JArray(Csv(report, null)
+                        .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).SelectMany((line, r) => line.Split(',').Select((v, c) => new JArray(r + 1, c + 1, v, null, null)))) }) };
+                    return Reply.File(Encoding.UTF8.GetBytes(book.ToString(Formatting.None)), "application/octet-stream");
                 case "api/documents/mini":
                 case "api/dashboards/mini":
                     return Reply.Json(new JArray(List("api/" + seg[1]).Select(o => new JObject { ["id"] = o["id"], ["name"] = o["name"] })));
-                case "api/documents/tags" when method == "GET": // a PUT (the scenario's cycle values) is kept as sent (Generic)
-                case "api/documents/version_tags":
-                    return Reply.Json(new JArray(List("api/documents" + (seg[2] == "tags" ? "" : "/versions")).SelectMany(o => o["tags"] as JArray ?? new JArray()).Distinct(JToken.EqualityComparer)));
+                case "api/documents/version_tags": return Reply.Json(_data["tags_config"] ?? new JArray()); // the tag configuration (TagConfs)
+                case "api/documents/tags": // {tags (JSON of the version's tags), scenario} -> CycleTagResponse: the cycle a forecast label ("4+8") names
+                    var cycle = ((string)req["tags"] ?? "").Length > 0 ? JArray.Parse((string)req["tags"]).Select(t => System.Text.RegularExpressions.Regex.Match((string)t["label"] ?? "", @"(\d+)\+(\d+)"))
+                        .FirstOrDefault(m => m.Success) : null;
+                    return Reply.Json(new JObject { ["ScenarioCycleValues"] = new JObject { ["scenario_cycle"] = cycle?.Value, ["planning_scenario"] = req["scenario"],
+                        ["prev_scenario_cycle"] = cycle == null ? null : $"{int.Parse(cycle.Groups[1].Value) - 1}+{int.Parse(cycle.Groups[2].Value) + 1}" } });
                 case "api/dashboards/hidden":
                     var hidden = List("api/dashboards").FirstOrDefault(o => (bool?)o["hidden"] == true) ?? Keep("api/dashboards", new JObject { ["name"] = "Hidden", ["hidden"] = true, ["widgets"] = new JArray() });
                     // its filters (HiddenDashboard.Filters): the global filters kept, each with the fields it filters
@@ -294,6 +320,8 @@ namespace Backend
             (q.GetValues("id") ?? new string[0]).SelectMany(v => v.Split(',')).Where(v => int.TryParse(v, out _)).Select(int.Parse).ToList();
         static string Kind(string s) => "api/" + s;
         JObject FindWidget(int id) => new[] { "api/functions", "api/metrics", "api/extables", "api/dashboards/widgets", "api/templates" }.Select(c => Get(c, id)).FirstOrDefault(o => o != null);
+
+        JObject CatalogItem(JObject o) => new JObject { ["id"] = o["id"], ["name"] = o["name"], ["templateId"] = o["template_id"], ["dimensionField"] = FieldOf((o["rows"] as JArray)?.FirstOrDefault()) };
 
         Reply Clone(string coll, int id, string suffix)
         {
@@ -366,7 +394,10 @@ namespace Backend
         Reply FunctionData(string coll, int id, JObject req)
         {
             var schema = Get(coll, id);
-            if (schema == null) return Reply.Error(404, coll.EndsWith("metrics") ? "metric_not_found" : "function_not_found", $"no {coll} {id}");
+            if (schema == null) return Reply.Error(404, coll.EndsWith("metrics") ? "METRIC_NOT_FOUND" : "function_not_found", $"no {coll} {id}");
+            var rate = Rate(req);
+            if (rate == null) return Reply.Error(400, "currency_missing", $"no rate for {req["currency_code"]}"); // a whole failure, no query_results
+            var dateField = Field(Get("api/templates", (int?)schema["template_id"] ?? 0)?["date_field"]);
             var valueCol = Col(ValueField(schema));
             var baseRows = Rows(req["global_filters"]).Intersect(Rows(req["function_filters"], schema)).ToList();
             var results = new JArray();
@@ -376,24 +407,53 @@ namespace Backend
                 // nothing and its key is "*", the total marker.
                 var qFields = (q["fields"] as JArray ?? new JArray()).ToList();
                 var star = qFields.Select(f => (string)f["name"] == "*").ToList();
-                var resolved = qFields.Select((f, i) => star[i] ? null : ResolveFilterField(f, schema)).ToList();
+                // The date parameters (date, dateFrom, dateTo) stand for the template's date field (its date_field), compared by month.
+                var dateParam = qFields.Select(f => ((string)f["name"] ?? "").ToLowerInvariant()).Select(n => n == "date" || n == "datefrom" || n == "dateto" ? n : null).ToList();
+                var resolved = qFields.Select((f, i) => star[i] ? null : dateParam[i] != null ? dateField : ResolveFilterField(f, schema)).ToList();
                 var result = new JObject { ["client_key"] = q["client_key"], ["res"] = new JArray() };
+                // A date aggregation (DateAggField, DateAggBy ...) needs a date field: the one DateAggField names must be the
+                // template's date field, and without one named the template must have one; either fault fails the request (400).
+                // Those parameters filter nothing and are keyed by the value asked.
+                var dateAgg = qFields.Select(f => ((string)f["name"] ?? "").StartsWith("DateAgg", StringComparison.OrdinalIgnoreCase)).ToList();
+                var aggField = qFields.FirstOrDefault(f => string.Equals((string)f["name"], "DateAggField", StringComparison.OrdinalIgnoreCase))?["values"]?.FirstOrDefault();
+                var aggError = !dateAgg.Contains(true) ? null : aggField != null && Field(aggField) != dateField ? $"DateAgg: field {aggField} is invalid, {schema["name"]} has no default aggregation date field of that name"
+                    : dateField == null ? $"DateAgg: no aggregation date field is set for {schema["name"]}" : null;
+                if (aggError != null) { result["error"] = new JObject { ["Msg"] = aggError }; return Reply.Json(new JObject { ["query_results"] = new JArray(result) }, 400); }
+                for (int i = 0; i < resolved.Count; i++) if (dateAgg[i]) { star[i] = true; resolved[i] = dateField; }
+                // A dimension the schema lacks fails its query; a metric's carries the catalog's code INVALID_DIMENSION instead of a text.
                 var unknown = qFields.Where((f, i) => resolved[i] == null && !star[i]).Select(f => (string)f["name"]).FirstOrDefault();
+                if (unknown != null && coll == "api/metrics") { result["error"] = new JObject { ["Msg"] = "" }; result["error_code"] = "INVALID_DIMENSION"; results.Add(result); continue; }
                 if (unknown != null) { result["error"] = new JObject { ["Msg"] = $"Unknown field {unknown}" }; results.Add(result); continue; }
                 // A period window (the metric functions' MTD, QTD, YTD, MTG, QTG, YTG, RM = 12 months, SA = all up to) takes
                 // the rows of the months in the window of a month asked ("2024-02"), keyed by it; a window and "DEFAULT" use
                 // the function's own aggregation.
                 var window = new[] { "MTD", "QTD", "YTD", "MTG", "QTG", "YTG", "RM", "SA" }.Contains((string)q["agg_type"]) ? (string)q["agg_type"] : null;
-                string At(int i, JArray r) => star[i] ? "*" : !(qFields[i]["values"] is JArray vs) || vs.Count == 0 ? Str(r[Col(resolved[i])])
-                    : vs.Select(Str).FirstOrDefault(v => InWindow(window, v, Str(r[Col(resolved[i])])));
+                string At(int i, JArray r) => star[i] ? (dateAgg[i] ? Str(qFields[i]["values"]?.FirstOrDefault()) : "*") : !(qFields[i]["values"] is JArray vs) || vs.Count == 0 ? Str(r[Col(resolved[i])])
+                    : vs.Select(Str).FirstOrDefault(v => dateParam[i] == "datefrom" ? string.CompareOrdinal(Str(r[Col(resolved[i])]), Month(v)) >= 0
+                        : dateParam[i] == "dateto" ? string.CompareOrdinal(Str(r[Col(resolved[i])]), Month(v)) <= 0
+                        : InWindow(window, dateParam[i] != null ? Month(v) : v, Str(r[Col(resolved[i])])));
                 var rows = baseRows.Where(r => qFields.Select((f, i) => At(i, r)).All(k => k != null)).ToList();
                 var agg = window != null || (string)q["agg_type"] == "DEFAULT" ? (string)schema["aggfun"] : (string)q["agg_type"] ?? (string)schema["aggfun"];
                 foreach (var g in rows.GroupBy(r => string.Join("\u0001", resolved.Select((f, i) => At(i, r)))))
-                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select((f, i) => f == null ? "*" : window != null ? At(i, g.First()) : g.First()[Col(f)])), ["v"] = JToken.FromObject(Aggregate(g.Select(r => r[valueCol]), agg)) });
+                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select((f, i) => f == null ? "*" : window != null || dateParam[i] != null || dateAgg[i] ? At(i, g.First()) : g.First()[Col(f)])), ["v"] = JToken.FromObject(Converted(Aggregate(g.Select(r => r[valueCol]), agg), rate.Value)) });
                 results.Add(result);
             }
             return Reply.Json(new JObject { ["query_results"] = results });
         }
+
+        // The rate of the currency asked (currency_code) from the organisation's currency, by data.json's fx_rates; null without one.
+        double? Rate(JObject req)
+        {
+            var code = (string)req["currency_code"];
+            return string.IsNullOrEmpty(code) || code == (string)_data["organization"]["currency"] ? 1 : (double?)_data["fx_rates"]?[code];
+        }
+
+        // An amount (not a count) in the currency asked.
+        static object Converted(object value, double rate) => value is double d ? d * rate : value;
+
+        // A date asked ("2024-01", "2024-01-15", "1/15/2024") as its month "yyyy-MM".
+        static string Month(string v) => DateTime.TryParseExact(v, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+            || DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out d) ? d.ToString("yyyy-MM") : v;
 
         // Whether a row's month ("2024-01") falls in the window of the month asked; without a window (or months), the same value.
         static bool InWindow(string window, string asked, string month)
@@ -543,14 +603,14 @@ namespace Backend
             return new JObject { ["forecast_data"] = new JArray(Enumerable.Range(n, points).Select(x => Math.Round(my + slope * (x - mx), 4))), ["forecast_points"] = points, ["method"] = "linear_trend" };
         }
 
-        JObject DynamicRangeData(JObject dr, JObject req)
+        // A dynamic range's data (DynamicRangeData): its rows, one a distinct combination of its fields' values among the
+        // rows its filters and the global filters let through.
+        JArray DynamicRangeData(JObject dr, JObject req)
         {
             if (dr == null) return null;
-            var template = (int?)dr["parent_id"] ?? (int?)dr["template_id"] ?? 0;
-            var dims = Fields().Where(f => (int?)f["template_id"] == template && (string)f["type"] == "string")
-                .Where(f => dr["field"] == null || Str(dr["field"]) == Str(f["id"]) || Str(dr["field"]) == (string)f["name"]).Take(1).ToList();
-            var values = dims.SelectMany(d => DistinctValues(d, Rows(req?["global_filters"] ?? dr["filters"]))).ToList();
-            return new JObject { ["id"] = dr["id"], ["template_id"] = template, ["values"] = new JArray(values) };
+            var fields = (dr["fields"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).ToList();
+            return new JArray(Rows(req?["global_filters"]).Intersect(Rows(dr["filters"])).Select(r => new JArray(fields.Select(f => r[Col(f)])))
+                .Distinct(JToken.EqualityComparer).OrderBy(r => string.Join("\u0001", r.Select(Str))));
         }
 
         Reply WidgetData(int id, JObject req)
