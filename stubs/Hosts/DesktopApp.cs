@@ -140,8 +140,11 @@ namespace Hosts
                     break;
                 case "manage_report_builder":
                 case "manage_budget_builder":
-                    var report = First("api/exreports/reports", data["usedReports"] ?? data["usedBudgets"]);
-                    reply = command == "manage_report_builder" ? "exportReportBuilder" : "exportBudgetBuilder";
+                    // The first report (or budget, by its kind) not already in the workbook.
+                    var builder = command == "manage_report_builder" ? "report" : "budget";
+                    var used = data["usedReports"] ?? data["usedBudgets"];
+                    var report = Get("api/exreports/reports").FirstOrDefault(o => ((string)o["kind"] ?? "report") == builder && used?.Any(t => (int)t == (int)o["id"]) != true);
+                    reply = builder == "report" ? "exportReportBuilder" : "exportBudgetBuilder";
                     body = report == null ? null : new JObject { ["reportId"] = report["id"], ["generatedReportId"] = report["id"] };
                     break;
                 case "open_filter_values":
