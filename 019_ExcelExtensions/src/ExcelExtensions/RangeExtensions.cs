@@ -32,7 +32,7 @@ namespace ExcelExtensions
         {
             try
             {
-                return range?.get_Address(false, false, XlReferenceStyle.xlA1, true);
+                return range?.get_Address();
             }
             catch (Exception e)
             {
@@ -42,7 +42,7 @@ namespace ExcelExtensions
         }
 
         /// <summary>
-        /// The addresses of every cell of the range, sheet-qualified.
+        /// The addresses of every cell of the range, as Range.Address gives them ("$A$1").
         /// </summary>
         public static HashSet<string> TryGetAddresses(this Range range)
         {
