@@ -509,7 +509,7 @@ namespace TelteBex
                         new WidgetDataPresenceSource(_addinManager.WidgetDataProvider));
                     // Work is marshalled through the WinForms sync context, so commands reach
                     // Excel on the UI thread.
-                    _agentDispatcher = new CommandDispatcher(_menuManager, _addinManager, resolver, ValsaNix.WinFormsSyncContext);
+                    _agentDispatcher = new CommandDispatcher(_menuManager, resolver, ValsaNix.WinFormsSyncContext);
                     _agentSheetListener = new SheetCommandListener(
                         (Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application,
                         _agentDispatcher,

@@ -19,14 +19,12 @@ namespace TelteBex.AgentChannels
     public class CommandDispatcher : ICommandDispatcher
     {
         private readonly IMenuManager _menuManager;
-        private readonly IAddinManager _addinManager;
         private readonly IWorkbookResolver _resolver;
         private readonly SynchronizationContext _uiContext;
 
-        public CommandDispatcher(IMenuManager menuManager, IAddinManager addinManager, IWorkbookResolver resolver, SynchronizationContext uiContext)
+        public CommandDispatcher(IMenuManager menuManager, IWorkbookResolver resolver, SynchronizationContext uiContext)
         {
             _menuManager = menuManager ?? throw new ArgumentNullException(nameof(menuManager));
-            _addinManager = addinManager;
             _resolver = resolver ?? throw new ArgumentNullException(nameof(resolver));
             _uiContext = uiContext;
         }
@@ -98,11 +96,6 @@ namespace TelteBex.AgentChannels
             using (context.Cts)
             using (cancellationToken.Register(() => { try { context.Cts.Cancel(); } catch (ObjectDisposedException) { } }))
             {
-                if (handler.LockUI && _addinManager != null)
-                {
-                    _addinManager.LockUI = true;
-                    _addinManager.UiContext?.InvalidateRibbon();
-                }
                 try
                 {
                     if (!handler.BeforeDo(context))
@@ -124,11 +117,6 @@ namespace TelteBex.AgentChannels
                 }
                 finally
                 {
-                    if (handler.LockUI && _addinManager != null)
-                    {
-                        _addinManager.LockUI = false;
-                        _addinManager.UiContext?.InvalidateRibbon();
-                    }
                     handler.AfterDo(context);
                 }
             }
