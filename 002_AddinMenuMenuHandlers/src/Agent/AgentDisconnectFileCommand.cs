@@ -69,9 +69,10 @@ namespace AddinMenu.MenuHandlers.Agent
                 // the unconnected one and not the cached tracked data.
                 context.ReInitFile(Ctrl.WP.GetOrCreateServerData(context.FilePath));
 
-                // HandleDocumentOpen re-evaluates the connection; a true result means the
-                // disconnect did not take effect, which is reported as ok = false.
-                bool connected = await Ctrl.WP.HandleDocumentOpen(context, null).ConfigureAwait(true);
+                // HandleDocumentOpen re-evaluates the connection; a file still versioned after it
+                // means the disconnect did not take effect, which is reported as ok = false.
+                await Ctrl.WP.HandleDocumentOpen(context, null).ConfigureAwait(true);
+                bool connected = IsWorkbookConnectedToFilebox(context, false);
                 // The connection-changed event is raised only when the re-open confirms the file
                 // is now unconnected.
                 if (!connected)
