@@ -56,7 +56,7 @@ namespace AddinAPI
             {
                 _configSettings = value;
                 var host = value?.Host;
-                Urls = host.IsNullOrWhiteSpace() ? null : new SyncInterfaces.Models.Urls(host);
+                Urls = host.IsNullOrWhiteSpace() ? null : new SyncInterfaces.Models.Urls(MachineKey, host);
                 RestClient = host.IsNullOrWhiteSpace() ? null : new RestClientEx(host);
             }
         }
