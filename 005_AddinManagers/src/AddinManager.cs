@@ -555,7 +555,7 @@ namespace AddinManagers
                 // desktop app window state is left alone for this tick.
                 bool debug = current != cache;
 
-                // Reference comparison: this branch runs only when the configuration object has
+                // Value comparison (ConfigSettings ==): this branch runs only when the session has
                 // changed since the last tick, not on every poll. ConfigSettings is replaced
                 // before the login events are raised, so handlers see the new settings.
                 if (ConfigSettings != config)

@@ -67,5 +67,19 @@ namespace SyncInterfaces.Models {
                                        && !(string.IsNullOrWhiteSpace(Host) && string.IsNullOrWhiteSpace(ServerUrl));
 
         public string GetEnvironment() => string.IsNullOrWhiteSpace(Environment) ? "production" : Environment;
+
+        /// <summary>
+        /// The same session: the session file's id, token and server, and the same user. What the
+        /// add-in changes at run time (Role, Features, IsSupportUser, JwtToken) is not compared.
+        /// </summary>
+        public override bool Equals(object obj) => obj is ConfigSettings o && SessionId == o.SessionId && CsrfToken == o.CsrfToken
+                                                   && Host == o.Host && ServerUrl == o.ServerUrl && UserName == o.UserName
+                                                   && UserId == o.UserId && OrganizationId == o.OrganizationId;
+
+        public override int GetHashCode() => (SessionId, UserName).GetHashCode();
+
+        public static bool operator ==(ConfigSettings a, ConfigSettings b) => a is null ? b is null : a.Equals(b);
+
+        public static bool operator !=(ConfigSettings a, ConfigSettings b) => !(a == b);
     }
 }
