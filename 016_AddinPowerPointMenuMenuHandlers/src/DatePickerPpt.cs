@@ -12,9 +12,11 @@ namespace AddinPowerPointMenu.MenuHandlers
 {
     /// <summary>
     /// Date picker that stores the report date in the file under a fixed key as a Unix timestamp.
+    /// It is also the add-in's date picker manager (ControlObjects.DatePickerManager); a presentation
+    /// has no date formulas, and its date is never cleared.
     /// </summary>
     [MenuHandler(Names = new[] { "date_picker_pp", "date_picker_pp_ribbon" })]
-    public class DatePickerPpt : DatePickerBase
+    public class DatePickerPpt : DatePickerBase, IDatePickerManager
     {
         private readonly string _customXmlDatePickerValue = "DR_DATE_PICKER";
 
@@ -49,6 +51,13 @@ namespace AddinPowerPointMenu.MenuHandlers
                 Ctrl.NameRangesManager.TrySetValue(context, _customXmlDatePickerValue, currentDateTimestamp);
             }
         }
+
+        public bool IsDatePickerValueExists(ICallContext context) => GetDatePickerValue(context) != DateTime.MinValue;
+        public long GetDatePickerValueAsUnixTimestampLong(ICallContext context) => Ctrl.NameRangesManager.GetValue<long>(context, _customXmlDatePickerValue);
+        public bool IsDatePickerFormula(string formula) => false;
+        DateTime IDatePickerManager.GetDatePickerValue(ICallContext context) => GetDatePickerValue(context);
+        public bool ClearDatePickerValue(ICallContext context) => false;
+        public void SetDatePickerValue(ICallContext context, DateTime? datePickerValue) => TrySetDatePickerValue(context, datePickerValue);
 
         public override string GetToolTip(ICallContext context)
         {

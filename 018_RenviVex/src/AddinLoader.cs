@@ -376,6 +376,7 @@ namespace RenviVex
             // The menu manager is published on the UI context only after its handlers are built,
             // so code that reaches it through the context sees a ready instance.
             _menuManager.BuildMenuHandlers(assemblies.ToArray());
+            _menuManager.Ctrl.DatePickerManager = _menuManager.TryGetHandler("date_picker_pp") as IDatePickerManager;
             _uiContext.MenuManager = _menuManager;
         }
         /// <summary>
