@@ -109,10 +109,11 @@ namespace TelteBex
             UDFCntx.ClearCallParams();
         }
 
+        /// <summary>Turned on, a new evaluation starts: it records only the calls made during it.</summary>
         public bool EvaluateMode
         {
             get => UDFCntx._evaluateMode;
-            set => UDFCntx._evaluateMode = value;
+            set { if (value) UDFCntx._effectedWidgetCalls.Clear(); UDFCntx._evaluateMode = value; }
         }
 
         public string TargetDrillDownAddress

@@ -274,7 +274,8 @@ namespace AddinInterfaces.Models.Widgets
             FlatDataNew.Clear();
         }
 
-        public bool BuildFlatData(ICallContext context, WidgetProcessedData data) => BuildFlatData(data);
+        /// <summary>A fetch's data joins what the widget holds: each fetch asks only for the values still missing.</summary>
+        public bool BuildFlatData(ICallContext context, WidgetProcessedData data) => BuildFlatData(data, true);
 
         public bool BuildFlatData(WidgetProcessedData data, bool append = false)
         {

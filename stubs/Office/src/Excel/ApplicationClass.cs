@@ -88,7 +88,7 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        /// <summary>Raised where Excel would recalculate (calculation set back to automatic, a name used by a formula changed); no formula is evaluated here.</summary>
+        /// <summary>Raised where Excel would recalculate (calculation set back to automatic, a name used by a formula changed, a formula entered); no formula is evaluated here.</summary>
         public event Action Recalculating;
         private bool _nameRecalc;
 
@@ -98,6 +98,13 @@ namespace Microsoft.Office.Interop.Excel
             if (_calculation != XlCalculation.xlCalculationAutomatic || _nameRecalc || Recalculating == null) return;
             var use = new System.Text.RegularExpressions.Regex($@"(?<![\w.""!]){System.Text.RegularExpressions.Regex.Escape(name)}(?![\w.(])", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             if (!wb.SheetList.Any(s => s.CellMap.Values.Any(c => c.Formula != null && use.IsMatch(c.Formula)))) return;
+            FormulaEntered();
+        }
+
+        /// <summary>In automatic mode Excel calculates a formula as it is entered.</summary>
+        internal void FormulaEntered()
+        {
+            if (_calculation != XlCalculation.xlCalculationAutomatic || _nameRecalc || Recalculating == null) return;
             _nameRecalc = true;
             try { Recalculating(); }
             finally { _nameRecalc = false; }

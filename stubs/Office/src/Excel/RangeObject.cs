@@ -162,6 +162,7 @@ namespace Microsoft.Office.Interop.Excel
             }
             else foreach (var (r, c) in CellKeys().ToList()) set(Sheet.Cell(r, c), value);
             Changed();
+            if (value is string f && f.StartsWith("=") && f.Length > 1) App.FormulaEntered();
         }
 
         internal void Changed()
