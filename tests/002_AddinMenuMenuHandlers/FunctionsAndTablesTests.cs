@@ -110,7 +110,7 @@ namespace Tests.AddinMenu
             await desktop;
 
             Assert.Equal("Table", Sheet.Name);
-            draw.Verify(d => d.Draw(It.IsAny<ICallContext>(), widget, "Table", "[Book1]Table!A1"), Times.Once);
+            draw.Verify(d => d.Draw(It.IsAny<ICallContext>(), widget, "Table", "$A$1"), Times.Once);
         }
     }
 }

@@ -11,7 +11,55 @@ namespace Tests.TelteBex
     public class AgentChannelTests
     {
         [Fact]
-        public void RequestTypedIntoTheInboxIsAnsweredDoneFromTheBackendAndOneNotJsonFailed()
+        public void RequestTypedIntoTheInboxIsAnsweredDoneFromTheBackendAndOneNotJsonFailed() => WithAgentSheet((backend, app, cell) =>
+        {
+            UiThread.Context.Send(_ =>
+            {
+                ExcelHost.Host.Type(app, "__dr_agent!A2", "{\"requestId\":\"t1\",\"commandId\":\"agent.list_available_tables\",\"params\":{}}");
+                ExcelHost.Host.Type(app, "__dr_agent!A3", "not json");
+            }, null);
+
+            Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C2") == "done" && cell("__dr_agent!C3") == "failed"));
+            Assert.Contains("{\"id\":201,\"name\":\"Revenue by region\",\"templateId\":1,\"dimension\":\"Region\"}", cell("__dr_agent!B2"));
+            Assert.Contains("Invalid JSON", cell("__dr_agent!B3"));
+        });
+
+        // Connected by the agent, the workbook is submitted and disconnected by it; the connection info names the backend.
+        [Fact]
+        public void AgentSubmitsAndDisconnectsTheWorkbookItConnected() => WithAgentSheet((backend, app, cell) =>
+        {
+            var row = 1;
+            Func<string, string, string> ask = (command, parameters) =>
+            {
+                string answer;
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                do
+                {
+                    row++;
+                    UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A" + row,
+                        "{\"requestId\":\"r" + row + "\",\"commandId\":\"" + command + "\",\"params\":{" + parameters + "}}"), null);
+                    Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C" + row) == "done"));
+                    answer = cell("__dr_agent!B" + row);
+                    // While the add-in still loads the workbook it answers busy: asked again shortly, as the answer says.
+                } while (answer.Contains("\"errorCode\":\"Busy\"") && watch.ElapsedMilliseconds < 20000 && Sleep(500));
+                return answer;
+            };
+            Assert.Contains("\"connected\":true", ask("agent.connect_file", "\"documentName\":\"Start\""));
+            Assert.Contains("\"success\":true", ask("agent.submit", ""));
+            Assert.Contains("\"ok\":true", ask("agent.disconnect_file", ""));
+            var info = ask("agent.get_connection_info", "");
+            Assert.Contains("\"isRegisteredToFileBox\":false", info);
+            Assert.Contains("\"host\":\"" + backend.BaseAddress + "\"", info);
+        });
+
+        private static bool Sleep(int ms)
+        {
+            System.Threading.Thread.Sleep(ms);
+            return true;
+        }
+
+        /// <summary>The add-in started with the agent feature and the agent's sheet added and laid out; then the test.</summary>
+        private static void WithAgentSheet(Action<Backend.BackendServer, ApplicationClass, Func<string, string>> then)
         {
             Environment.SetEnvironmentVariable("ADDIN_FEATURES", "enable_addin_excel_agent");
             using (var backend = ExcelAddinTests.StartBackend())
@@ -25,15 +73,7 @@ namespace Tests.TelteBex
                     UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "__dr_agent"), null);
                     // The listener lays the sheet out (its names) before it reads the inbox.
                     Assert.True(ExcelAddinTests.Wait(() => { var laid = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) laid |= n.Name == "dr_agent_inbox"; }, null); return laid; }));
-                    UiThread.Context.Send(_ =>
-                    {
-                        ExcelHost.Host.Type(app, "__dr_agent!A2", "{\"requestId\":\"t1\",\"commandId\":\"agent.list_available_tables\",\"params\":{}}");
-                        ExcelHost.Host.Type(app, "__dr_agent!A3", "not json");
-                    }, null);
-
-                    Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C2") == "done" && cell("__dr_agent!C3") == "failed"));
-                    Assert.Contains("{\"id\":201,\"name\":\"Revenue by region\",\"templateId\":1,\"dimension\":\"Region\"}", cell("__dr_agent!B2"));
-                    Assert.Contains("Invalid JSON", cell("__dr_agent!B3"));
+                    then(backend, app, cell);
                 }
                 finally
                 {

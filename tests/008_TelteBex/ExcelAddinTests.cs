@@ -49,10 +49,62 @@ namespace Tests.TelteBex
         }
 
         [Fact]
-        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book) => { });
+        public void LoadTimerTicksOnUnchangedSessionFilesRaiseNoNewLogin()
+        {
+            using (var backend = StartBackend())
+            {
+                var desktopApp = ExcelHost.Host.StartDesktopApp();
+                try
+                {
+                    Start(backend, out _, out _, out _);
+                    Func<object> session = () => global::AddinAPI.AddinUtils.AppContext.ConfigSettings;
+                    Assert.True(Wait(() => session() != null));
+                    Thread.Sleep(2500); // the load timer's first tick (every 2 s) takes the session in
+                    var first = session();
+                    Thread.Sleep(4500);
+                    // A login re-inits the application context with the session files' settings.
+                    Assert.Same(first, session());
+                }
+                finally
+                {
+                    desktopApp?.Kill();
+                }
+            }
+        }
 
         [Fact]
-        public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book) =>
+        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book, press) => { });
+
+        // A function cell by the region in A2 (North): with South typed there, refreshing the cell as the selection
+        // fetches South's total, and the list drill-down from it adds a sheet with South's rows.
+        [Fact]
+        public void SelectedFunctionCellRefreshesAndDrillsDownToItsRows() => WithAddedFunction((app, book, press) =>
+        {
+            Func<object> c3 = () => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); ExcelHost.Host.Calculated.TryGetValue("Sheet1!C3", out v); }, null); return v; };
+            UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Region\",A2)"), null);
+            press("refresh_ribbon");
+            Assert.True(Wait(() => Equals(c3(), 3500.0)));
+            UiThread.Context.Send(_ => { ExcelHost.Host.Type(app, "A2", "South"); app.Range["C3"].Select(); }, null);
+            press("refresh_selected_cells_ribbon");
+            Assert.Equal(2450.0, c3());
+
+            press("drilldown_list");
+            Func<Worksheet> drill = () => { Worksheet w = null; UiThread.Context.Send(_ => w = book.Worksheets.Cast<Worksheet>().FirstOrDefault(s => s.Name.StartsWith("DrillDown")), null); return w; };
+            Assert.True(Wait(() => drill() != null));
+            var sheet = drill();
+            var rows = new System.Collections.Generic.List<(string, double)>();
+            UiThread.Context.Send(_ =>
+            {
+                for (var r = 4; sheet.Range["B" + r].Value2 != null; r++)
+                    rows.Add((Convert.ToString(sheet.Range["B" + r].Value2), Convert.ToDouble(sheet.Range["E" + r].Value2)));
+            }, null);
+            Assert.Equal(3, rows.Count);
+            Assert.All(rows, row => Assert.Equal("South", row.Item1));
+            Assert.Equal(2450.0, rows.Sum(row => row.Item2));
+        });
+
+        [Fact]
+        public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book, press) =>
         {
             Worksheet first = null, other = null;
             UiThread.Context.Send(_ => { first = (Worksheet)book.ActiveSheet; other = (Worksheet)book.Worksheets.Add(After: first); }, null);
@@ -66,9 +118,9 @@ namespace Tests.TelteBex
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
         /// function, Revenue) between two refreshes; Excel calls each DR.GET cell with that cell as the caller, which
-        /// gives Revenue summed over the stand-in's rows. Then the rest of the test.
+        /// gives Revenue summed over the stand-in's rows. Then the rest of the test, which can press more controls.
         /// </summary>
-        private static void WithAddedFunction(Action<ApplicationClass, Workbook> then)
+        private static void WithAddedFunction(Action<ApplicationClass, Workbook, Action<string>> then)
         {
             using (var backend = StartBackend())
             using (var stop = new CancellationTokenSource())
@@ -80,14 +132,15 @@ namespace Tests.TelteBex
                     app.Recalculating += () => ExcelHost.Host.Recalculate(app); // Excel recalculates where the add-in asks
                     ExcelHost.Host.AnswerDesktopApp(stop, backend.BaseAddress);
                     ExcelHost.Host.Calculated.Clear();
+                    Action<string> press = id => UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null);
                     foreach (var id in new[] { "refresh_ribbon", "add_function_ribbon", "refresh_ribbon" })
-                        UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null);
+                        press(id);
                     Assert.True(Wait(() =>
                     {
                         UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
                         return ExcelHost.Host.Calculated.Values.Contains(6950.0);
                     }));
-                    then(app, book);
+                    then(app, book, press);
                 }
                 finally
                 {

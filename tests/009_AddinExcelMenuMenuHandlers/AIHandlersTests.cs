@@ -58,7 +58,7 @@ namespace Tests.AddinExcelMenu
             var json = line.Substring("ai_explain talvezo-delimiter ".Length);
             var payload = JObject.Parse((string)JObject.Parse(json.Substring(0, json.LastIndexOf(" -eol$", StringComparison.Ordinal)))["payload"]);
             Assert.Equal(101, (int)payload["widget_or_function_id"]);
-            Assert.Equal("[Book1]Sheet1!B2", (string)payload["cell_range"]);
+            Assert.Equal("$B$2", (string)payload["cell_range"]);
             Assert.Single((JObject)payload["cell_values"]);
         }
     }
