@@ -87,7 +87,7 @@ namespace Tests.AddinMenu
             await _menu.OnRibbonClick(new Hosts.Control { Id = button });
 
             Assert.Equal("Table", Sheet.Name);
-            draw.Verify(d => d.Draw(It.IsAny<ICallContext>(), widget, "Table", "[Book1]Table!A1"), Times.Once);
+            draw.Verify(d => d.Draw(It.IsAny<ICallContext>(), widget, "Table", "$A$1"), Times.Once);
         }
     }
 }

@@ -44,7 +44,59 @@ namespace Tests.TelteBex
         }
 
         [Fact]
+        public void LoadTimerTicksOnUnchangedSessionFilesRaiseNoNewLogin()
+        {
+            using (var backend = StartBackend())
+            {
+                var desktopApp = ExcelHost.Host.StartDesktopApp();
+                try
+                {
+                    Start(backend, out _, out _, out _);
+                    Func<object> session = () => global::AddinAPI.AddinUtils.AppContext.ConfigSettings;
+                    Assert.True(Wait(() => session() != null));
+                    Thread.Sleep(2500); // the load timer's first tick (every 2 s) takes the session in
+                    var first = session();
+                    Thread.Sleep(4500);
+                    // A login re-inits the application context with the session files' settings.
+                    Assert.Same(first, session());
+                }
+                finally
+                {
+                    desktopApp?.Kill();
+                }
+            }
+        }
+
+        [Fact]
         public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book, press) => { });
+
+        // A function cell by the region in A2 (North): with South typed there, refreshing the cell as the selection
+        // fetches South's total, and the list drill-down from it adds a sheet with South's rows.
+        [Fact]
+        public void SelectedFunctionCellRefreshesAndDrillsDownToItsRows() => WithAddedFunction((app, book, press) =>
+        {
+            Func<object> c3 = () => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); ExcelHost.Host.Calculated.TryGetValue("Sheet1!C3", out v); }, null); return v; };
+            UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Region\",A2)"), null);
+            press("refresh_ribbon");
+            Assert.True(Wait(() => Equals(c3(), 3500.0)));
+            UiThread.Context.Send(_ => { ExcelHost.Host.Type(app, "A2", "South"); app.Range["C3"].Select(); }, null);
+            press("refresh_selected_cells_ribbon");
+            Assert.Equal(2450.0, c3());
+
+            press("drilldown_list");
+            Func<Worksheet> drill = () => { Worksheet w = null; UiThread.Context.Send(_ => w = book.Worksheets.Cast<Worksheet>().FirstOrDefault(s => s.Name.StartsWith("DrillDown")), null); return w; };
+            Assert.True(Wait(() => drill() != null));
+            var sheet = drill();
+            var rows = new System.Collections.Generic.List<(string, double)>();
+            UiThread.Context.Send(_ =>
+            {
+                for (var r = 4; sheet.Range["B" + r].Value2 != null; r++)
+                    rows.Add((Convert.ToString(sheet.Range["B" + r].Value2), Convert.ToDouble(sheet.Range["E" + r].Value2)));
+            }, null);
+            Assert.Equal(3, rows.Count);
+            Assert.All(rows, row => Assert.Equal("South", row.Item1));
+            Assert.Equal(2450.0, rows.Sum(row => row.Item2));
+        });
 
         [Fact]
         public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book, press) =>
