@@ -48,6 +48,47 @@ namespace Tests.TelteBex
             }
         }
 
+        /// <summary>
+        /// What Excel would show (the getVisible of a control and of each group and menu above it): connect and refresh
+        /// for a signed-in user, submit once the file is connected (here by the agent's command: the desktop app
+        /// doesn't answer the connect window), and for a dr_connect_customer user the Connect groups instead.
+        /// </summary>
+        [Fact]
+        public void RibbonShowsConnectSubmitAndRefreshInTheirGroupsAndTheConnectGroupsToAConnectUser()
+        {
+            Environment.SetEnvironmentVariable("ADDIN_FEATURES", "enable_addin_excel_agent");
+            using (var backend = StartBackend())
+            {
+                var desktopApp = ExcelHost.Host.StartDesktopApp();
+                global::TelteBex.RibbonControllerDr ribbon = null;
+                try
+                {
+                    ribbon = Start(backend, out var app, out var book, out var xml);
+                    Func<string, bool> shown = id => { var all = false; UiThread.Context.Send(_ => all = ExcelHost.Host.Visibility(ribbon, app, xml, id).All(v => v.Visible), null); return all; };
+                    Assert.True(Wait(() => shown("connect_file") && shown("refresh_ribbon")));
+                    Assert.False(shown("get_data_connect"));
+
+                    UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "__dr_agent"), null);
+                    Assert.True(Wait(() => { var laid = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) laid |= n.Name == "dr_agent_inbox"; }, null); return laid; }));
+                    // connected once the file's load is done (before that the command answers busy)
+                    Assert.True(Wait(() => { var on = false; UiThread.Context.Send(_ => on = ribbon.OnRibbonEnabled(ExcelHost.Host.Control(app, xml, "connect_file")), null); return on; }));
+                    UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A2", "{\"requestId\":\"c1\",\"commandId\":\"agent.connect_file\",\"params\":{\"documentName\":\"Start\"}}"), null);
+                    Assert.True(Wait(() => shown("submit")));
+
+                    Environment.SetEnvironmentVariable("ADDIN_FEATURES", "dr_connect_customer");
+                    ExcelHost.Host.WriteSession(backend.BaseAddress);
+                    Assert.True(Wait(() => shown("get_data_connect") && !shown("submit")));
+                }
+                finally
+                {
+                    Array custom = new object[0];
+                    UiThread.Context.Send(_ => ribbon?.OnBeginShutdown(ref custom), null);
+                    desktopApp?.Kill();
+                    Environment.SetEnvironmentVariable("ADDIN_FEATURES", null);
+                }
+            }
+        }
+
         [Fact]
         public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book) => { });
 

@@ -25,6 +25,7 @@ namespace Tests.RenviVex
         public static readonly ApplicationClass App = new ApplicationClass();
         public static RibbonController Ribbon;
         public static string Xml;
+        public static string Backend;
         private static SynchronizationContext _ui;
 
         static Started()
@@ -38,7 +39,7 @@ namespace Tests.RenviVex
             backend.Start();
             var desktopApp = Host.StartDesktopApp();
             StartedEnd.Stop = () => { backend.Dispose(); desktopApp?.Kill(); };
-            Host.WriteSession(backend.BaseAddress);
+            Host.WriteSession(Backend = backend.BaseAddress);
             // the add-in runs on the test run's UI thread (UiThread), as on PowerPoint's
             var app = App;
             RibbonController ribbon = null;
@@ -103,6 +104,30 @@ namespace Tests.RenviVex
         {
             Assert.Contains("id='pp_refresh_all_slides_connect'", Started.Xml);
             Assert.True(Started.Ui(() => Started.Ribbon.OnRibbonEnabled(Host.Control(Started.Xml, "pp_refresh_slide_connect"))));
+        }
+
+        /// <summary>
+        /// What PowerPoint would show (the getVisible of a control and of each group above it): refresh and import for a
+        /// signed-in user, and for a dr_connect_customer user (the desktop app's features at sign-in) their Connect groups.
+        /// </summary>
+        [Fact]
+        public void RibbonShowsRefreshAndImportInTheirGroupsAndTheConnectGroupsToAConnectUser()
+        {
+            Func<string, bool> shown = id => Started.Ui(() => Host.Visibility(Started.Ribbon, Started.Xml, id).All(v => v.Visible));
+            Assert.True(Started.Wait(() => shown("pp_refresh_all_slides") && shown("import_widget_pp")));
+            Assert.False(shown("pp_import_widget_connect"));
+            try
+            {
+                Environment.SetEnvironmentVariable("ADDIN_FEATURES", "dr_connect_customer");
+                Host.WriteSession(Started.Backend);
+                Assert.True(Started.Wait(() => shown("pp_refresh_all_slides_connect") && shown("pp_import_widget_connect") && !shown("pp_refresh_all_slides")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ADDIN_FEATURES", null);
+                Host.WriteSession(Started.Backend);
+                Started.Wait(() => shown("pp_refresh_all_slides"));
+            }
         }
 
         [Fact]
