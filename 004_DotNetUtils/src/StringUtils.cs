@@ -663,9 +663,11 @@ namespace DotNetUtils
             return s.IndexOf(value, index, StringComparison.Ordinal);
         }
 
-        /// <summary>The text from first to last, both included.</summary>
+        /// <summary>The text from first to last, both included; null when those indices stand outside the text.</summary>
         public static string GetSubstringByIndices(this string s, int first, int last)
         {
+            if (s == null || first < 0 || last < first || last >= s.Length)
+                return null;
             return s.Substring(first, last - first + 1);
         }
 

@@ -36,15 +36,15 @@ namespace TelteBex
         void WidgetEvents_AfterWidgetDelete(ICallContext context, AddinInterfaces.Models.Widgets.Widget widget)
         {
             LogHelper.Info($"After widget delete {widget.Key}");
-            // The gate is a nullable flag, and only an explicit true takes the targeted removal.
-            // False and unresolved both rebuild the whole stored set from the widgets in memory,
-            // without merging.
+            // The gate is a nullable flag: true and unresolved take the targeted removal (the
+            // caller's direct path); only an explicit false rebuilds the whole stored set from the
+            // widgets in memory, without merging.
             var gate = _ctrl.WidgetRegistryGate.IsTargetedDeleteEnabled;
-            if (gate == true)
+            if (gate != false)
                 RemoveWidgetFromStorage(context, widget);
             else
             {
-                LogHelper.Warn($"Rebuilding widget configs from the in-memory set on delete of {widget.Key} ({(gate.HasValue ? "flag off" : "flag unresolved")})");
+                LogHelper.Warn($"Rebuilding widget configs from the in-memory set on delete of {widget.Key} (flag off)");
                 CommitWidgetsToStorage(context, false);
             }
         }

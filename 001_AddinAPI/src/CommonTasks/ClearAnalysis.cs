@@ -28,8 +28,10 @@ namespace AddinAPI.CommonTasks
             var ws = context.RunningApp.Sh.AsWorksheet();
             var workbook = context.RunningApp.Document.AsWorkbook();
             // ToList takes a snapshot first, because deleting columns and names while enumerating
-            // the live collection would change it under the loop.
-            foreach (var drDefNames in _NameRangesManager.GetWorksheetNamesByPrefix(workbook, ws, ExcelExtensions.Analysis._dr_analysis).ToList())
+            // the live collection would change it under the loop. The analysis names are workbook
+            // names (MenuHandlerBase.AddAnalysisColumnIfNeeded): those that refer to this sheet.
+            foreach (var drDefNames in _NameRangesManager.GetNamesByPredicate(workbook, n => n.Contains(ExcelExtensions.Analysis._dr_analysis))
+                         .Where(n => { try { return n.RefersToRange.Worksheet.Name == ws.Name; } catch { return false; } }).ToList())
             {
                 try
                 {

@@ -473,7 +473,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
         }
 
         // The base name of every drill-down sheet; operand tabs add the operand's name to it.
-        protected const string _drillDownPrefix = "DrillDown";
+        protected const string _drillDownPrefix = "Drill Down";
         protected static readonly Random _random = new Random();
         // Header row of the drill-down table: white text on the add-in's blue.
         protected static readonly int _drColor = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(99, 142, 198));

@@ -59,6 +59,13 @@ namespace AddinMenu.MenuHandlers.Options
             imgList.Images.Add(Resources.icon_fail);
 
             listViewEvents.SmallImageList = imgList;
+
+            // One row per widget of the file, tagged with its load info (the status column sorts by it).
+            foreach (var widget in ControlObjects.WP.Widgets.For(Context).Values)
+            {
+                listViewEvents.Items.Add(new ListViewItem(new[] { "", widget.Schema?.Name ?? widget.Key, widget.SchemaId.ToString(), widget.FetchErrorReason ?? "", "", "", "" },
+                    widget.LoadInfo.Success ? 0 : 1) { Tag = widget.LoadInfo });
+            }
         }
 
         #endregion
@@ -91,6 +98,23 @@ namespace AddinMenu.MenuHandlers.Options
             listViewEvents.Sort();
 
 
+        }
+
+        private void buttonCopySelected_Click(object sender, EventArgs e) => CopyRows(listViewEvents.SelectedItems);
+
+        private void buttonCopyAll_Click(object sender, EventArgs e) => CopyRows(listViewEvents.Items);
+
+        // The rows go to the clipboard as tab-separated lines, the status column as the load result.
+        private void CopyRows(System.Collections.IEnumerable rows)
+        {
+            var text = new System.Text.StringBuilder();
+            foreach (ListViewItem item in rows)
+            {
+                var cells = new List<string> { (item.Tag as LoadInfo)!.Success.ToString() };
+                for (int i = 1; i < item.SubItems.Count; i++) cells.Add(item.SubItems[i].Text);
+                text.AppendLine(string.Join("\t", cells));
+            }
+            if (text.Length > 0) Clipboard.SetText(text.ToString());
         }
 
         private void buttonOpenLogs_Click(object sender, EventArgs e)
@@ -264,6 +288,7 @@ namespace AddinMenu.MenuHandlers.Options
             buttonCopySelected.TabIndex = 1;
             buttonCopySelected.Text = "Copy";
             buttonCopySelected.UseVisualStyleBackColor = true;
+            buttonCopySelected.Click += buttonCopySelected_Click;
             // 
             // buttonCopyAll
             // 
@@ -275,6 +300,7 @@ namespace AddinMenu.MenuHandlers.Options
             buttonCopyAll.TabIndex = 2;
             buttonCopyAll.Text = "Copy All";
             buttonCopyAll.UseVisualStyleBackColor = true;
+            buttonCopyAll.Click += buttonCopyAll_Click;
             // 
             // buttonZipLogs
             // 
