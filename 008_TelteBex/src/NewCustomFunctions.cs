@@ -1080,7 +1080,7 @@ namespace TelteBex
                 // Don't report an error on the bulk-read probe; the retry will catch it on real cells.
                 if (UDFCntx._reportBulkFunctionErrors && !UDFCntx._returnZeroOnMissingField)
                 {
-                    ControlObjects?.DataErrorsAPI?.Add(new DataError(DataErrorType.MissingFunction, functionCallParams.FileName, functionCallParams.QueryId, "", functionCallParams.Cell)
+                    ControlObjects?.DataErrorsAPI?.Add(new DataError(DataErrorType.MissingFunction, functionCallParams.FileName, functionCallParams.WidgetKey, "", functionCallParams.Cell)
                     {
                         Resolver = ControlObjects.DataErrorsTester.GetByName("MissingFunction"),
                     });

@@ -49,8 +49,9 @@ namespace AddinErrorsManager.ErrorHandlers
 
         public override string HelpString(DataError err)
         {
-            // The error Id is included so the user can tell which filter is meant.
-            return $"(Id:{err.Id}). Filter can’t be found. It may have been deleted or you don’t have permission for it. Click “resolve” to remove it from the ribbon.";
+            // The error Id is included so the user can tell which filter is meant. The error offers
+            // no resolve (CanTryResolve), so the user is pointed at Manage Filters.
+            return $"(Id:{err.Id}). Filter can’t be found. It may have been deleted or you don’t have permission for it. Remove it from the ribbon in Manage Filters.";
         }
 
         public override string FriendlyCode(DataError err)

@@ -47,7 +47,7 @@ namespace AddinMenu.MenuHandlers.Options
                 if (SetDocPasswordResponse.Item2.Success)
                 {
                     Ctrl.DataStorage.SetIsWorkbookPasswordSet(context.RunningApp.Document, false);
-                    Ctrl.Alerts.InfoMessage(Ctrl.RM.GetString("DocumentPasswordPromptMessage"));
+                    Ctrl.Alerts.InfoMessage("Document password was reset.");
                 }
                 else
                 {
