@@ -200,6 +200,52 @@ namespace Tests.AddinMenu
                 Assert.Equal(2, book.Worksheets.Count);
                 Assert.Equal(3, table.ListRows.Count);
                 Assert.Equal(3500.0, Enumerable.Range(1, 3).Sum(r => (double)((Microsoft.Office.Interop.Excel.Range)table.DataBodyRange.Cells[r, value]).Value2));
+
+                // Cleaning drill-downs asks (the user says yes) and deletes that sheet.
+                run.Ctrl.RM = AddinResources();
+                run.Ctrl.DrillDownAPI = new DrillDownAPI();
+                Tests.AddinErrorsManager.ErrorHandlersTests.Answer<System.Windows.Forms.Form>(box => box.DialogResult = System.Windows.Forms.DialogResult.Yes,
+                    f => f.GetType().Name == "MessageBoxForm");
+                await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "drilldown_clean" });
+                Assert.Equal(1, book.Worksheets.Count);
+            }
+        }
+
+        // The Excel add-in's strings (008's resources), as its add-in manager loads them.
+        internal static IResourceManager AddinResources()
+        {
+            var rm = new ResourceManagerImpl("TelteBex.Properties.Resources-");
+            rm.LoadResources(new System.Globalization.CultureInfo("en-US"), System.Globalization.CultureInfo.InvariantCulture, typeof(global::TelteBex.RibbonControllerDr).Assembly);
+            return rm;
+        }
+
+        [Fact]
+        public async Task AnalysisOffRemovesTheVerticalAnalysisColumnAndItsName()
+        {
+            using (var run = new BackendRun())
+            {
+                DrillSetup(run, new Widgets(), new Dictionary<string, WidgetResultList>());
+                run.Ctrl.NameRangesManager = new global::TelteBex.NameRanges.NameRangeCache.NameRangesManager();
+                run.Ctrl.GraphicHighlight = new Mock<IGraphicHighlight>().Object;
+                run.Ctrl.AddinTasks = new Mock<IAddinTasks>().Object;
+                var context = run.Call();
+                var book = (Workbook)context.RunningApp.Document;
+                var sheet = (Worksheet)book.Worksheets[1];
+                sheet.Range["B2"].Value2 = 10.0;
+                sheet.Range["B3"].Value2 = 20.0;
+                sheet.Range["B4"].Value2 = 30.0;
+                sheet.Range["D2"].Value2 = "Note";
+                sheet.Range["B2:B4"].Select();
+                ((ExcelAppContextArgs)context.RunningApp).Cell = sheet.Range["B2"];
+                var menu = Build(run, context);
+
+                await menu.OnRibbonClick(new Hosts.Control { Id = "vertical_analysis_abs" });
+                Assert.Equal("Note", (string)sheet.Range["E2"].Value2);
+                Assert.Contains(book.Names.Cast<Name>(), n => n.Name.Contains(global::ExcelExtensions.Analysis._dr_analysis));
+
+                await menu.OnRibbonClick(new Hosts.Control { Id = "analysis_off" });
+                Assert.Equal("Note", (string)sheet.Range["D2"].Value2);
+                Assert.DoesNotContain(book.Names.Cast<Name>(), n => n.Name.Contains(global::ExcelExtensions.Analysis._dr_analysis));
             }
         }
 

@@ -1,6 +1,10 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using AddinInterfaces.Models.Widgets;
+using AddinMenu.MenuHandlers.Options;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
 using AddinManagers.Managers;
@@ -8,12 +12,13 @@ using Microsoft.Office.Interop.Excel;
 using Moq;
 using SyncInterfaces.Helpers;
 using SyncInterfaces.Models;
+using Talvezo.DotNet.ServerModels;
 using Tests.AddinAPI;
 using Xunit;
 
 namespace Tests.AddinMenu
 {
-    // Options, export, roll-forward and submit handlers of AddinMenu, built by the menu manager and
+    // Options (unsupported functions, events log), export, roll-forward and submit handlers of AddinMenu, built by the menu manager and
     // clicked on a workbook of the Excel stand-in.
     public partial class MenuHandlerTests
     {
@@ -71,7 +76,49 @@ namespace Tests.AddinMenu
         }
 
         [Fact]
-        public async Task RollForwardFillsTheNextColumnMovesTheNameAndSubmits()
+        public void UnsupportedFunctionsNamesAFunctionOutsideTheSupportedListOnly()
+        {
+            using (var run = new BackendRun())
+            {
+                Collaborators(run);
+                var context = run.Call();
+                var sheet = (Worksheet)((Workbook)context.RunningApp.Document).Worksheets[1];
+                sheet.Range["B2"].Formula = "=SUM(A1:A3)";
+                sheet.Range["E2"].Formula = "=WEBSERVICE(\"x\")";
+
+                var handler = (FindUnsupportedMethodsMenu)Build(run, context).TryGetHandler("unsupported_functions");
+
+                Assert.Equal(new[] { "WEBSERVICE" }, handler.GetUnsupportedFunctions(context));
+            }
+        }
+
+        [Fact]
+        public async Task EventsLogListsTheFilesWidgetsByTheirLoadResult()
+        {
+            using (var run = new BackendRun())
+            {
+                Collaborators(run);
+                var context = run.Call();
+                var failed = new Widget("book.xlsx", 102, 0, WidgetKind.Function);
+                failed.LoadInfo.Success = false;
+                var widgets = new FileWidgets { ["book.xlsx"] = new Widgets(new[] { new Widget("book.xlsx", 101, 0, WidgetKind.Function), failed }) };
+                Mock.Get(run.Ctrl.WP).Setup(w => w.Widgets).Returns(widgets);
+                List<string> rows = null;
+                Tests.AddinErrorsManager.ErrorHandlersTests.Answer<Events>(form =>
+                {
+                    rows = ((ListView)form.Controls.Find("listViewEvents", true)[0]).Items.Cast<ListViewItem>()
+                        .Select(i => i.SubItems[2].Text + ":" + i.ImageIndex).OrderBy(r => r).ToList();
+                    form.Close();
+                });
+
+                await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "events_log_ribbon" });
+
+                Assert.Equal(new[] { "101:0", "102:1" }, rows);
+            }
+        }
+
+        [Fact]
+        public async Task RollForwardAddNamesTheSelectionWhichTheRollMovesToTheNextColumnAndSubmits()
         {
             using (var run = new BackendRun())
             {
@@ -85,12 +132,15 @@ namespace Tests.AddinMenu
                 var book = (Workbook)context.RunningApp.Document;
                 var sheet = (Worksheet)book.Worksheets[1];
                 sheet.Range["B2"].Formula = "=1+2";
-                book.Names.Add(RollforwardNames.RollforwardPrefix + "1", sheet.Range["B2"]);
+                sheet.Range["B2"].Select();
+                var menu = Build(run, context);
 
-                await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "rollforward_do_ribbon" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "rollforward_add_ribbon" });
+                await menu.OnRibbonClick(new Hosts.Control { Id = "rollforward_do_ribbon" });
 
                 Assert.Equal("=1+2", (string)sheet.Range["C2"].Formula);
-                Assert.Equal("C2", book.Names.Item(RollforwardNames.RollforwardPrefix + "1").RefersToRange.Address[false, false]);
+                var name = book.Names.Cast<Name>().Single(n => n.Name.StartsWith(RollforwardNames.RollforwardPrefix));
+                Assert.Equal("C2", name.RefersToRange.Address[false, false]);
                 files.Verify(f => f.SubmitFile(It.IsAny<ICallContext>(), It.IsAny<TagValuesResolver>(), null, false, null, It.IsAny<string>(), null, true, false), Times.Once);
                 Mock.Get(run.Ctrl.WP).Verify(w => w.RefreshTablesAndFunctions(It.IsAny<ICallContext>(), null));
             }

@@ -20,15 +20,15 @@ namespace Tests.AddinErrorsManager
     /// </summary>
     public partial class ErrorHandlersTests
     {
-        /// <summary>Answers the first dialog of type T shown within 20 s, on the thread that shows it.</summary>
-        private static void Answer<T>(Action<T> answer) where T : Form
+        /// <summary>Answers the first dialog of type T (that <paramref name="which"/> takes) shown within 20 s, on the thread that shows it.</summary>
+        internal static void Answer<T>(Action<T> answer, Func<T, bool> which = null) where T : Form
         {
             new Thread(() =>
             {
                 var watch = Stopwatch.StartNew();
                 while (watch.ElapsedMilliseconds < 20000)
                 {
-                    var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                    var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (which == null || which(f)));
                     if (form != null)
                     {
                         form.BeginInvoke((Action)(() => answer(form)));
