@@ -125,7 +125,7 @@ namespace Tests.TelteBex
             Assert.Equal(2450.0, c3());
 
             press("drilldown_list");
-            Func<Worksheet> drill = () => { Worksheet w = null; UiThread.Context.Send(_ => w = book.Worksheets.Cast<Worksheet>().FirstOrDefault(s => s.Name.StartsWith("DrillDown")), null); return w; };
+            Func<Worksheet> drill = () => { Worksheet w = null; UiThread.Context.Send(_ => w = book.Worksheets.Cast<Worksheet>().FirstOrDefault(s => s.Name.StartsWith("Drill Down")), null); return w; };
             Assert.True(Wait(() => drill() != null));
             var sheet = drill();
             var rows = new System.Collections.Generic.List<(string, double)>();
