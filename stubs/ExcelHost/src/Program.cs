@@ -119,7 +119,7 @@ namespace ExcelHost
             var formula = entry.Substring(at);
             cell.Formula = formula;
             XlCall.Caller = new ExcelReference(cell);
-            try { return Evaluate(app, formula.Substring(1), cell.Worksheet.Name); }
+            try { return Keep(cell, Evaluate(app, formula.Substring(1), cell.Worksheet.Name)); }
             finally { XlCall.Caller = null; }
         }
 
@@ -139,7 +139,7 @@ namespace ExcelHost
 
         /// <summary>
         /// Excel's recalculation: each cell whose formula calls a worksheet function of the add-in is calculated with
-        /// that cell as the caller (the formula is left as it is); the values are kept in <see cref="Calculated"/>.
+        /// that cell as the caller (the formula is left as it is); each value is kept in its cell and in <see cref="Calculated"/>.
         /// </summary>
         public static void Recalculate(ApplicationClass app)
         {
@@ -151,10 +151,26 @@ namespace ExcelHost
                     if (!call.Success || Function(call.Groups[1].Value) == null)
                         continue;
                     XlCall.Caller = new ExcelReference(cell);
-                    try { Calculated[$"{sheet.Name}!{cell.get_Address(false, false)}"] = Evaluate(app, formula.Substring(1), sheet.Name); }
+                    try { Calculated[$"{sheet.Name}!{cell.get_Address(false, false)}"] = Keep(cell, Evaluate(app, formula.Substring(1), sheet.Name)); }
                     finally { XlCall.Caller = null; }
                 }
         }
+
+        /// <summary>
+        /// Excel keeps a function's result in its cell, as Excel-DNA hands it over: an error as its error value, a number
+        /// as a double, an array's first element, nothing as 0.
+        /// </summary>
+        private static object Keep(Range cell, object value)
+        {
+            ((RangeObject)cell).SetCalculated(Held(value));
+            return value;
+        }
+
+        private static object Held(object value) =>
+            value is Array a ? Held(a.Cast<object>().FirstOrDefault())
+            : value is ExcelError e ? (int)e - 2146826288
+            : value == null || value is ExcelEmpty || value is ExcelMissing ? 0.0
+            : value is int || value is long || value is short || value is float || value is decimal ? Convert.ToDouble(value) : value;
 
         /// <summary>A workbook name that holds a constant (as the add-in's control names do) gives that constant, as in Excel.</summary>
         private static object NameConstant(ApplicationClass app, string text)

@@ -154,6 +154,9 @@ namespace Microsoft.Office.Interop.Excel
     {
         public const int Null = -2146826288, Div0 = -2146826281, Value = -2146826273, Ref = -2146826265, Name = -2146826259, Num = -2146826252, NA = -2146826246;
         public static bool Is(object value) => value is int i && i >= Null && i <= NA;
+        /// <summary>What the cell shows for the error value.</summary>
+        public static string Text(int value) =>
+            value == Null ? "#NULL!" : value == Div0 ? "#DIV/0!" : value == Value ? "#VALUE!" : value == Ref ? "#REF!" : value == Name ? "#NAME?" : value == Num ? "#NUM!" : "#N/A";
     }
 
     public class WorkbooksObject : Workbooks

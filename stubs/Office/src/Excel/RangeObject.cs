@@ -134,7 +134,7 @@ namespace Microsoft.Office.Interop.Excel
             return Com.Bool(External, false) ? $"[{Sheet.Book.Name}]{Reference.Quote(Sheet.Name)}!{text}" : text;
         }
 
-        // ---- values and formulas (a formula is kept as text, never evaluated)
+        // ---- values and formulas (a formula is kept as text, never evaluated; its cell holds the value the host last calculated)
 
         private object Read(Func<CellData, object> cellValue)
         {
@@ -183,7 +183,17 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic get_Value(object RangeValueDataType = null) => Value;
         public dynamic Formula { get => Read(c => c == null ? "" : c.Formula ?? Convert.ToString(c.Value, CultureInfo.InvariantCulture)); set => Write((object)value, SetValue); }
         public dynamic FormulaArray { get => Formula; set => Formula = value; }
-        public dynamic Text => Read(c => c == null ? "" : Convert.ToString(c.Value, CultureInfo.CurrentCulture));
+        public dynamic Text => Read(c => c == null ? "" : CellErrors.Is(c.Value) ? CellErrors.Text((int)c.Value) : Convert.ToString(c.Value, CultureInfo.CurrentCulture));
+
+        /// <summary>
+        /// The host's part of Excel's calculation: each formula cell of the range holds the value its formula gave (an
+        /// error as its <see cref="CellErrors"/> value), as Excel keeps it; no event is raised, as for a recalculation.
+        /// </summary>
+        public void SetCalculated(object value)
+        {
+            foreach (var (r, c) in CellKeys().ToList())
+                if (Sheet.Get(r, c) is CellData cell && cell.Formula != null) cell.Value = value;
+        }
 
         public dynamic HasFormula
         {

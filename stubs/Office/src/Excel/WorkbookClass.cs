@@ -162,7 +162,7 @@ namespace Microsoft.Office.Interop.Excel
                 foreach (var c in ss.Cells)
                 {
                     var cell = sheet.Cell(Convert.ToInt32(c[0]), Convert.ToInt32(c[1]));
-                    cell.Value = c[2];
+                    cell.Value = c[2] is long error ? (object)(int)error : c[2]; // values are kept as doubles: a whole number is an error value
                     cell.Formula = (string)c[3];
                     if (c[4] != null) cell.Set("NumberFormat", c[4]);
                 }
