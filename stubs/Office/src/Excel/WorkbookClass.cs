@@ -130,16 +130,20 @@ namespace Microsoft.Office.Interop.Excel
             File.WriteAllLines(Convert.ToString(Filename), lines);
         }
 
-        private class Saved_ { public List<SavedSheet> Sheets = new List<SavedSheet>(); public List<string[]> Names = new List<string[]>(); }
-        private class SavedSheet { public string Name; public int Visible; public string Selection; public List<object[]> Cells = new List<object[]>(); }
+        private class Saved_ { public List<SavedSheet> Sheets = new List<SavedSheet>(); public List<string[]> Names = new List<string[]>(); public string ProtectedWith; public bool HasPassword; }
+        private class SavedSheet { public string Name; public int Visible; public string Selection; public List<object[]> Cells = new List<object[]>(); public ProtectionObject Protection; public bool TransitionExpEval, TransitionFormEntry; }
 
-        /// <summary>The stand-in's own file: the sheets' values, formulas, number formats and selections, and the names (JSON).</summary>
+        /// <summary>
+        /// The stand-in's own file: the sheets' values, formulas, number formats, selections, protection and Lotus options,
+        /// the names and the workbook's protection (JSON).
+        /// </summary>
         private void Write(string path)
         {
-            var saved = new Saved_();
+            var saved = new Saved_ { ProtectedWith = _protectedWith, HasPassword = HasPassword };
             foreach (var s in SheetList)
             {
-                var ss = new SavedSheet { Name = s.Name, Visible = (int)s.Visible, Selection = s.SelectionRange.get_Address(false, false) };
+                var ss = new SavedSheet { Name = s.Name, Visible = (int)s.Visible, Selection = s.SelectionRange.get_Address(false, false),
+                    Protection = s._protection, TransitionExpEval = s.TransitionExpEval, TransitionFormEntry = s.TransitionFormEntry };
                 foreach (var kv in s.CellMap.Where(kv => kv.Value.HasContent))
                     ss.Cells.Add(new[] { kv.Key.Item1, kv.Key.Item2, kv.Value.Value, kv.Value.Formula, kv.Value.Get("NumberFormat") });
                 saved.Sheets.Add(ss);
@@ -154,9 +158,12 @@ namespace Microsoft.Office.Interop.Excel
             Saved_ saved;
             try { saved = JsonConvert.DeserializeObject<Saved_>(File.ReadAllText(path)); }
             catch (Exception ex) { throw Com.Error($"Excel cannot open the file '{wb.Name}': {ex.Message}"); }
+            wb._protectedWith = saved?.ProtectedWith;
+            wb.HasPassword = saved?.HasPassword ?? false;
             foreach (var ss in saved?.Sheets ?? new List<SavedSheet>())
             {
-                var sheet = new WorksheetClass(wb, ss.Name) { Visible = (XlSheetVisibility)ss.Visible };
+                var sheet = new WorksheetClass(wb, ss.Name) { Visible = (XlSheetVisibility)ss.Visible, _protection = ss.Protection,
+                    TransitionExpEval = ss.TransitionExpEval, TransitionFormEntry = ss.TransitionFormEntry };
                 wb.SheetList.Add(sheet);
                 if (ss.Selection != null) sheet.SelectionRange = (RangeObject)sheet.Range[ss.Selection];
                 foreach (var c in ss.Cells)

@@ -58,7 +58,7 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>The add-in adds no chart and the host places none: always empty.</summary>
         internal readonly List<ChartObject> Charts = new List<ChartObject>();
         internal RangeObject SelectionRange;
-        private ProtectionObject _protection;
+        internal ProtectionObject _protection;
 
         public WorksheetClass(WorkbookClass book, string name)
         {
@@ -266,11 +266,13 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Color { get; set; } = false;
     }
 
+    /// <summary>Saved with its sheet, all but UserInterfaceOnly, which Excel does not keep in the file.</summary>
     public class ProtectionObject : Protection
     {
         public ProtectionObject(string password) { Password = password; }
-        internal readonly string Password;
-        internal bool DrawingObjects, Contents, Scenarios, UserInterfaceOnly;
+        [Newtonsoft.Json.JsonProperty] internal readonly string Password;
+        [Newtonsoft.Json.JsonProperty] internal bool DrawingObjects, Contents, Scenarios;
+        internal bool UserInterfaceOnly;
         public bool AllowFormattingCells { get; set; }
         public bool AllowFormattingColumns { get; set; }
         public bool AllowFormattingRows { get; set; }
