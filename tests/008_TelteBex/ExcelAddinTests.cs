@@ -49,10 +49,10 @@ namespace Tests.TelteBex
         }
 
         [Fact]
-        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book) => { });
+        public void AddedFunctionCalledFromItsCellGivesTheBackendsTotal() => WithAddedFunction((app, book, ribbon) => { });
 
         [Fact]
-        public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book) =>
+        public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book, ribbon) =>
         {
             Worksheet first = null, other = null;
             UiThread.Context.Send(_ => { first = (Worksheet)book.ActiveSheet; other = (Worksheet)book.Worksheets.Add(After: first); }, null);
@@ -63,12 +63,34 @@ namespace Tests.TelteBex
             Assert.NotEqual(6950.0, total());
         });
 
+        [Fact]
+        public void MissingFunctionCardAddsBackTheFunctionItsErrorCellCalls() => WithAddedFunction((app, book, ribbon) =>
+        {
+            // The user deletes the function's name: Excel gives its DR.GET cell an error, which the cell keeps.
+            var menu = (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
+                .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
+            Func<object> b2 = () => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); v = ((Worksheet)book.Worksheets["Sheet1"]).Range["B2"].Value2; }, null); return v; };
+            UiThread.Context.Send(_ => book.Names.Item("Revenue").Delete(), null);
+            Assert.NotEqual(6950.0, b2());
+
+            // The errors pane resolves the card: the rescan finds the error cell's function, the user adds it in the window.
+            var card = new global::AddinInterfaces.Models.Errors.DataError(global::AddinInterfaces.Models.Errors.DataErrorType.MissingFunction, book.FullName, "Revenue")
+            { Resolver = menu.Ctrl.DataErrorsTester.GetByName("MissingFunction") };
+            Tests.AddinErrorsManager.ErrorHandlersTests.Answer<global::AddinMenu.MenuHandlers.WidgetViewer>(viewer =>
+                Tests.AddinErrorsManager.ErrorHandlersTests.Descendants(viewer).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Add").PerformClick());
+            System.Threading.Tasks.Task<global::AddinInterfaces.Models.Errors.ErrorTestResult> resolved = null;
+            UiThread.Context.Send(_ => resolved = new global::AddinExcelMenu.MenuHandlers.Errors.Services.ErrorsHandler(menu.Ctrl)
+                .DoMissingFunctionsOperation(menu.CurrentCallingContext(ExcelHost.Host.Control(app, "", "refresh_ribbon")), card), null);
+            Assert.True(Wait(() => resolved.IsCompleted) && resolved.Result.Success);
+            Assert.True(Wait(() => Equals(b2(), 6950.0)));
+        });
+
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
         /// function, Revenue) between two refreshes; Excel calls each DR.GET cell with that cell as the caller, which
         /// gives Revenue summed over the stand-in's rows. Then the rest of the test.
         /// </summary>
-        private static void WithAddedFunction(Action<ApplicationClass, Workbook> then)
+        private static void WithAddedFunction(Action<ApplicationClass, Workbook, global::TelteBex.RibbonControllerDr> then)
         {
             using (var backend = StartBackend())
             using (var stop = new CancellationTokenSource())
@@ -87,7 +109,7 @@ namespace Tests.TelteBex
                         UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
                         return ExcelHost.Host.Calculated.Values.Contains(6950.0);
                     }));
-                    then(app, book);
+                    then(app, book, ribbon);
                 }
                 finally
                 {

@@ -22,8 +22,10 @@ namespace Tests.TelteBex
         {
             var toggles = Path.Combine(Path.GetTempPath(), "feature-toggles.txt");
             File.WriteAllText(toggles, flagOn ? "excel_metric_functions org=1\n" : "other_flag\n");
+            // With the flag off the cell's #NAME? names no function of the organization: the add-in says so, the user closes its window.
             var cell = Run("FEATURE_TOGGLES", toggles, "=DR.METRIC(Average_revenue,\"Month\",\"2024-01\")", registerMetric: true,
-                done: value => flagOn ? value is double : value is ExcelError);
+                done: value => flagOn ? value is double : value is ExcelError,
+                beforeRefresh: flagOn ? (Action)null : () => Tests.AddinErrorsManager.ErrorHandlersTests.Answer<global::AddinAPI.Functions.FunctionNotInOrgErrorHandling>(w => w.Close()));
             // metric 301: the average revenue of the stand-in's 2024-01 rows (1200, 800, 950)
             Assert.Equal(flagOn ? (object)((1200.0 + 800 + 950) / 3) : ExcelError.ExcelErrorName, cell);
         }
@@ -40,7 +42,7 @@ namespace Tests.TelteBex
         /// The add-in started with the setting, the formula entered in B2 (after metric 301 is registered as the formula
         /// builder does when the user picks it), refresh pressed: B2's value as Excel calculates it, once done says so.
         /// </summary>
-        private static object Run(string setting, string value, string formula, bool registerMetric, Func<object, bool> done)
+        private static object Run(string setting, string value, string formula, bool registerMetric, Func<object, bool> done, Action beforeRefresh = null)
         {
             var was = Environment.GetEnvironmentVariable(setting);
             Environment.SetEnvironmentVariable(setting, value);
@@ -64,6 +66,7 @@ namespace Tests.TelteBex
                         Assert.True(ExcelAddinTests.Wait(() => added.IsCompleted));
                     }
                     UiThread.Context.Send(_ => ((Worksheet)book.ActiveSheet).Range["B2"].Formula = formula, null);
+                    beforeRefresh?.Invoke();
                     UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, refresh), null);
                     object cell = null;
                     ExcelAddinTests.Wait(() =>

@@ -21,7 +21,7 @@ namespace Tests.AddinErrorsManager
     public partial class ErrorHandlersTests
     {
         /// <summary>Answers the first dialog of type T shown within 20 s, on the thread that shows it.</summary>
-        private static void Answer<T>(Action<T> answer) where T : Form
+        internal static void Answer<T>(Action<T> answer) where T : Form
         {
             new Thread(() =>
             {
@@ -39,7 +39,7 @@ namespace Tests.AddinErrorsManager
             }) { IsBackground = true }.Start();
         }
 
-        private static IEnumerable<Control> Descendants(Control control) =>
+        internal static IEnumerable<Control> Descendants(Control control) =>
             control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
         /// <summary>A click on the dialog's link.</summary>
