@@ -39,7 +39,7 @@ namespace Tests.AddinErrorsManager
             }) { IsBackground = true }.Start();
         }
 
-        private static IEnumerable<Control> Descendants(Control control) =>
+        internal static IEnumerable<Control> Descendants(Control control) =>
             control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
         /// <summary>A click on the dialog's link.</summary>
