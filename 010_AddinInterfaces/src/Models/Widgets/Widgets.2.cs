@@ -125,8 +125,21 @@ namespace AddinInterfaces.Models.Widgets
             System.IO.Path.Combine(ctrl.AppContext.AppStoragePath, "AccumulatedData", string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes((file ?? "").ToLowerInvariant())).Select(b => b.ToString("x2"))) + ".json");
 
         /// <summary>
-        /// Writes the widgets' accumulated function data (by widget key), one JSON file per workbook,
-        /// replacing what the file holds for them (an emptied widget empties its entry).
+        /// The filter state a widget's data is fetched under: the global and function filters a
+        /// function-data request sends. The dumped data is kept per state, so a filter change
+        /// reloads what was fetched under the new state, never the old state's values.
+        /// </summary>
+        private static string FilterState(ControlObjects ctrl, Widget widget) =>
+            Newtonsoft.Json.JsonConvert.SerializeObject(new object[]
+            {
+                ctrl.WP?.GetMergedGlobalFilters(widget.FilePath, widget.TemplateIdOrZero).ToServerGlobalFilterObject(),
+                widget.FunctionFiltersForRequest.ToServerFilterObject()
+            });
+
+        /// <summary>
+        /// Writes the widgets' accumulated function data (by widget key and filter state), one JSON
+        /// file per workbook, replacing what the file holds for them under the current filter state
+        /// (an emptied widget empties its entry, for every state).
         /// </summary>
         public void DumpAccumulatedData(ControlObjects ctrl)
         {
@@ -136,20 +149,28 @@ namespace AddinInterfaces.Models.Widgets
                 var stored = ReadAccumulatedData(path);
                 foreach (var widget in byFile)
                 {
-                    stored[widget.Key] = widget.FlatDataNew ?? new Dictionary<string, FlatDataCaseSensitive>();
+                    if (widget.FlatDataNew == null || widget.FlatDataNew.Count == 0)
+                    {
+                        stored.Remove(widget.Key);
+                        continue;
+                    }
+                    if (!stored.TryGetValue(widget.Key, out var byState) || byState == null)
+                        stored[widget.Key] = byState = new Dictionary<string, Dictionary<string, FlatDataCaseSensitive>>();
+                    byState[FilterState(ctrl, widget)] = widget.FlatDataNew;
                 }
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
                 System.IO.File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(stored));
             }
         }
 
-        /// <summary>Puts the dumped data of the file's widgets back into them (under what they hold now).</summary>
+        /// <summary>Puts the data dumped under the current filter state back into the file's widgets (under what they hold now).</summary>
         public Task ReloadAccumulatedData(ControlObjects ctrl, ICallContext context)
         {
             var stored = ReadAccumulatedData(AccumulatedDataFile(ctrl, context.FilePath));
             foreach (var widget in Values)
             {
-                if (!stored.TryGetValue(widget.Key, out var data) || data == null) continue;
+                if (!stored.TryGetValue(widget.Key, out var byState) || byState == null
+                    || !byState.TryGetValue(FilterState(ctrl, widget), out var data) || data == null) continue;
                 foreach (var row in data)
                 {
                     widget.FlatDataNew[row.Key] = widget.FlatDataNew.TryGetValue(row.Key, out var now) ? row.Value.MergeLeft(now) : row.Value;
@@ -167,9 +188,9 @@ namespace AddinInterfaces.Models.Widgets
             }
         }
 
-        private static Dictionary<string, Dictionary<string, FlatDataCaseSensitive>> ReadAccumulatedData(string path) =>
-            (System.IO.File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, FlatDataCaseSensitive>>>(System.IO.File.ReadAllText(path)) : null)
-            ?? new Dictionary<string, Dictionary<string, FlatDataCaseSensitive>>();
+        private static Dictionary<string, Dictionary<string, Dictionary<string, FlatDataCaseSensitive>>> ReadAccumulatedData(string path) =>
+            (System.IO.File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, Dictionary<string, FlatDataCaseSensitive>>>>(System.IO.File.ReadAllText(path)) : null)
+            ?? new Dictionary<string, Dictionary<string, Dictionary<string, FlatDataCaseSensitive>>>();
 
         public ControlObjects Ctrl { get; set; }
 
