@@ -56,8 +56,8 @@ namespace Hosts
         }
 
         /// <summary>
-        /// The desktop app writes these at sign-in; here they point the add-in at the backend stand-in, with the features
-        /// named in ADDIN_FEATURES (comma-separated; none without it).
+        /// The desktop app writes these at sign-in (each sign-in a new session); here they point the add-in at the backend
+        /// stand-in, with the features named in ADDIN_FEATURES (comma-separated; none without it).
         /// </summary>
         public static void Write(string backend)
         {
@@ -65,7 +65,7 @@ namespace Hosts
                 .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(f => $"\"{f.Trim()}\"");
             var session = AddinUtils.GetSessionFilePath();
             Directory.CreateDirectory(Path.GetDirectoryName(session));
-            WriteWhenFree(session, $"{{\"SessionId\":\"s1\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
+            WriteWhenFree(session, $"{{\"SessionId\":\"{Guid.NewGuid():N}\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
             WriteWhenFree(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
                 "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\","
                 + $"\"Features\":[{string.Join(",", features)}]}}");

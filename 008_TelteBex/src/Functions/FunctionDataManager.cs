@@ -1851,6 +1851,7 @@ namespace TelteBex.Functions
                 Config = new WidgetConfig
                 {
                     NewFormula = true,
+                    Kind = WidgetKind.Function,
                     WidgetName = schema.Name,
                     TableMode = false,
                 }
