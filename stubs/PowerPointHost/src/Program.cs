@@ -1,5 +1,6 @@
 // Stand-in for PowerPoint loading the add-in: writes the session file pointing at the backend stand-in, builds the
-// stand-in PowerPoint with a presentation, starts ThisAddIn as the VSTO runtime does, reads GetCustomUI, calls OnLoad,
+// stand-in PowerPoint with a saved presentation, starts ThisAddIn as the VSTO runtime does, reads GetCustomUI, calls OnLoad,
+// opens the presentation (its open event reaches the add-in),
 // answers the add-in's commands as the desktop app (stubs/Hosts/DesktopApp.cs), presses each control id given on the command line and prints the presentation's shapes, tags and custom XML parts.
 using System;
 using System.Diagnostics;
@@ -141,8 +142,12 @@ namespace PowerPointHost
 
             var app = new ApplicationClass();
             Host.MakeMainWindow(app);
-            var pres = Host.MakePresentation(app);
+            var path = Host.MakePresentation(app).FullName;
             var ribbon = Host.Load(app, out var entry, out var xml);
+            // PowerPoint opens the saved presentation once the add-in has started: the add-in handles its open event.
+            app.ActivePresentation.Close();
+            var pres = app.Presentations.Open(path);
+            Host.Pump();
             var desktop = new Hosts.DesktopApp(AddinUtils.AppContext.AppStoragePath, backend);
             Console.WriteLine($"ribbon XML: {xml.Length} chars");
 
