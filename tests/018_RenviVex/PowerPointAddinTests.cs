@@ -46,6 +46,7 @@ namespace Tests.RenviVex
             string xml = null;
             UiThread.Context.Send(_ =>
             {
+                Host.MakeMainWindow(app);
                 Host.MakePresentation(app, "Start.pptx");
                 ribbon = Host.Load(app, out var _, out xml);
             }, null);
