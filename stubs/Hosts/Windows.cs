@@ -226,7 +226,7 @@ namespace Hosts
                 case ComboBox c:
                     return c.Items.Cast<object>().Select((o, i) => (c.GetItemText(o), c.SelectedIndex == i)).ToList();
                 case ListView v:
-                    return v.Items.Cast<ListViewItem>().Select(i => (i.Text, v.CheckBoxes ? i.Checked : i.Selected)).ToList();
+                    return v.Items.Cast<ListViewItem>().Select(i => (RowText(i), v.CheckBoxes ? i.Checked : i.Selected)).ToList();
                 case DataGridView g:
                     return g.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow && r.Visible).Select(r => (RowText(r), Check(r)?.Value as bool? ?? r.Selected)).ToList();
                 default:
@@ -236,6 +236,10 @@ namespace Hosts
 
         private static string RowText(DataGridViewRow row) =>
             row.Cells.Cast<DataGridViewCell>().Where(c => c.OwningColumn.Visible && !(c is DataGridViewCheckBoxCell)).Select(c => Convert.ToString(c.Value)).FirstOrDefault() ?? "";
+
+        /// <summary>A list view row's text: its first column that holds any (an icon column holds none).</summary>
+        private static string RowText(ListViewItem item) =>
+            item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text).FirstOrDefault(t => !string.IsNullOrEmpty(t)) ?? "";
 
         private static DataGridViewCell Check(DataGridViewRow row) =>
             row.Cells.Cast<DataGridViewCell>().FirstOrDefault(c => c.OwningColumn.Visible && c is DataGridViewCheckBoxCell);
@@ -318,8 +322,8 @@ namespace Hosts
                     break;
                 case ListView v:
                     foreach (ListViewItem i in v.Items)
-                        if (v.CheckBoxes) i.Checked = named.Contains(i.Text);
-                        else i.Selected = named.Contains(i.Text);
+                        if (v.CheckBoxes) i.Checked = named.Contains(RowText(i));
+                        else i.Selected = named.Contains(RowText(i));
                     break;
                 case DataGridView g:
                     foreach (var row in g.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow && r.Visible).ToList())
