@@ -40,6 +40,19 @@ namespace Hosts
         }
 
         /// <summary>
+        /// What Office would show of a ribbon control: the control and each container above it in the ribbon XML that has a
+        /// getVisible, innermost first, with the ribbon's answer for each id (a hidden container hides all inside it).
+        /// </summary>
+        public static (string Id, bool Visible)[] Visibility(string ribbonXml, string id, Func<string, bool> visible) =>
+            System.Xml.Linq.XDocument.Parse(ribbonXml).Descendants().Where(e => (string)e.Attribute("id") == id).Take(1)
+                .SelectMany(e => e.AncestorsAndSelf()).Where(e => e.Attribute("getVisible") != null)
+                .Select(e => ((string)e.Attribute("id"), visible((string)e.Attribute("id")))).ToArray();
+
+        /// <summary>The visibility as the host programs print it after a press: "id visible, group hidden, …".</summary>
+        public static string Shown((string Id, bool Visible)[] visibility) =>
+            string.Join(", ", visibility.Select(v => $"{v.Id} {(v.Visible ? "visible" : "hidden")}"));
+
+        /// <summary>
         /// The backend's address: the one given on the command line, else BACKEND_URL; without one the backend
         /// stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081, and handed back as server.
         /// </summary>

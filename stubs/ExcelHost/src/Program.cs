@@ -94,14 +94,9 @@ namespace ExcelHost
         public static IRibbonControl Control(ApplicationClass app, string ribbonXml, string id) =>
             new Hosts.Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value, Context = app.ActiveWindow };
 
-        /// <summary>
-        /// What Office would show: the control and each container above it in the ribbon XML that has a getVisible,
-        /// innermost first, with the ribbon's answer (a hidden container hides all inside it).
-        /// </summary>
+        /// <summary>What Office would show of the control: it and each container above it that has a getVisible, with the ribbon's answer.</summary>
         public static (string Id, bool Visible)[] Visibility(RibbonControllerDr ribbon, ApplicationClass app, string ribbonXml, string id) =>
-            System.Xml.Linq.XDocument.Parse(ribbonXml).Descendants().Where(e => (string)e.Attribute("id") == id).Take(1)
-                .SelectMany(e => e.AncestorsAndSelf()).Where(e => e.Attribute("getVisible") != null)
-                .Select(e => ((string)e.Attribute("id"), ribbon.OnRibbonVisible(Control(app, ribbonXml, (string)e.Attribute("id"))))).ToArray();
+            Hosts.Session.Visibility(ribbonXml, id, c => ribbon.OnRibbonVisible(Control(app, ribbonXml, c)));
 
         /// <summary>A button calls OnRibbonClick, a toggle button OnRibbonCheckboxDo with its new state; then the UI thread is pumped.</summary>
         public static void Press(RibbonControllerDr ribbon, string ribbonXml, IRibbonControl control)
@@ -341,7 +336,7 @@ namespace ExcelHost
                 }
                 var control = Host.Control(app, xml, arg);
                 Console.WriteLine($"press {arg}: label '{ribbon.OnRibbonGetLabel(control)}', enabled {ribbon.OnRibbonEnabled(control)}, "
-                    + string.Join(", ", Host.Visibility(ribbon, app, xml, arg).Select(v => $"{v.Id} {(v.Visible ? "visible" : "hidden")}")));
+                    + Hosts.Session.Shown(Host.Visibility(ribbon, app, xml, arg)));
                 Host.Press(ribbon, xml, control);
             }
 

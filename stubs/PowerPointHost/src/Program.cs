@@ -94,14 +94,9 @@ namespace PowerPointHost
         public static IRibbonControl Control(string ribbonXml, string id) =>
             new Hosts.Control { Id = id, Tag = Regex.Match(ribbonXml, $"id='{Regex.Escape(id)}'[^>]*?tag='([^']*)'").Groups[1].Value };
 
-        /// <summary>
-        /// What PowerPoint would show: the control and each container above it in the ribbon XML that has a getVisible,
-        /// innermost first, with the ribbon's answer (a hidden container hides all inside it).
-        /// </summary>
+        /// <summary>What PowerPoint would show of the control: it and each container above it that has a getVisible, with the ribbon's answer.</summary>
         public static (string Id, bool Visible)[] Visibility(RibbonController ribbon, string ribbonXml, string id) =>
-            System.Xml.Linq.XDocument.Parse(ribbonXml).Descendants().Where(e => (string)e.Attribute("id") == id).Take(1)
-                .SelectMany(e => e.AncestorsAndSelf()).Where(e => e.Attribute("getVisible") != null)
-                .Select(e => ((string)e.Attribute("id"), ribbon.OnRibbonVisible(Control(ribbonXml, (string)e.Attribute("id"))))).ToArray();
+            Hosts.Session.Visibility(ribbonXml, id, c => ribbon.OnRibbonVisible(Control(ribbonXml, c)));
 
         public static void Press(RibbonController ribbon, IRibbonControl control)
         {
@@ -156,7 +151,7 @@ namespace PowerPointHost
             {
                 var control = Host.Control(xml, id);
                 Console.WriteLine($"press {id}: label '{ribbon.OnRibbonGetLabel(control)}', enabled {ribbon.OnRibbonEnabled(control)}, "
-                    + string.Join(", ", Host.Visibility(ribbon, xml, id).Select(v => $"{v.Id} {(v.Visible ? "visible" : "hidden")}")));
+                    + Hosts.Session.Shown(Host.Visibility(ribbon, xml, id)));
                 Host.Press(ribbon, control);
             }
 
