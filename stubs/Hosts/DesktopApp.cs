@@ -104,9 +104,9 @@ namespace Hosts
 
         private JToken Get(string path) => JToken.Parse(new WebClient { Encoding = System.Text.Encoding.UTF8 }.DownloadString(_backend + path));
 
-        /// <summary>The first of the backend's items whose id is not among those the command says are taken.</summary>
-        private JToken First(string path, JToken taken = null) =>
-            Get(path).FirstOrDefault(o => taken?.Any(t => (int)t == (int)o["id"]) != true);
+        /// <summary>The first of the backend's items (of those <paramref name="which"/> takes) whose id is not among those the command says are taken.</summary>
+        private JToken First(string path, JToken taken = null, Func<JToken, bool> which = null) =>
+            Get(path).FirstOrDefault(o => (which == null || which(o)) && taken?.Any(t => (int)t == (int)o["id"]) != true);
 
         private JToken Post(string path, JObject item) =>
             JToken.Parse(new WebClient { Encoding = System.Text.Encoding.UTF8, Headers = { [HttpRequestHeader.ContentType] = "application/json" } }.UploadString(_backend + path, item.ToString(Formatting.None)));
@@ -142,8 +142,7 @@ namespace Hosts
                 case "manage_budget_builder":
                     // The first report (or budget, by its kind) not already in the workbook.
                     var builder = command == "manage_report_builder" ? "report" : "budget";
-                    var used = data["usedReports"] ?? data["usedBudgets"];
-                    var report = Get("api/exreports/reports").FirstOrDefault(o => ((string)o["kind"] ?? "report") == builder && used?.Any(t => (int)t == (int)o["id"]) != true);
+                    var report = First("api/exreports/reports", data["usedReports"] ?? data["usedBudgets"], o => ((string)o["kind"] ?? "report") == builder);
                     reply = builder == "report" ? "exportReportBuilder" : "exportBudgetBuilder";
                     body = report == null ? null : new JObject { ["reportId"] = report["id"], ["generatedReportId"] = report["id"] };
                     break;
