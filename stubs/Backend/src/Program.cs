@@ -178,7 +178,6 @@ namespace Backend
                     var vals = (req["ExTableVals"] as JArray ?? new JArray()).Select(v => (JObject)Field(v["Field"])?.DeepClone()).Where(f => f != null).ToList();
                     var tableFields = (req["Fields"] as JArray ?? new JArray()).Select(f => Field(f["Id"])).Where(f => f != null).ToList();
                     var rowFields = req["DimensionField"]?.Type == JTokenType.Integer ? tableFields.Where(f => Str(f["id"]) == Str(req["DimensionField"])) : tableFields.Except(vals, JToken.EqualityComparer).Cast<JObject>();
-                    JArray Axis(IEnumerable<JObject> fs) => new JArray(fs.Select(f => new JObject { ["id"] = f["id"], ["field"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] }));
                     return Reply.Json(CatalogItem(Keep("api/extables", new JObject { ["name"] = req["Name"], ["template_id"] = req["Template"],
                         ["aggfun"] = ((string)req["ExTableVals"]?.FirstOrDefault()?["Aggregator"] ?? "sum").ToLowerInvariant(), ["rows"] = Axis(rowFields), ["cols"] = new JArray(),
                         ["vals"] = Axis(vals), ["fields"] = new JArray(tableFields.Select(f => new JObject { ["id"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] })), ["filters"] = new JArray() })));
@@ -190,8 +189,7 @@ namespace Backend
                 case "api/templates/dynamic_range/data":
                     return Reply.Json(new JArray(IdsOf(query).Select(i => DynamicRangeData(Get("api/templates/dynamic_range", i), req)).Where(d => d != null)));
                 case "api/templates/{}/dynamic_range" when method == "POST": // CreateDynamicRangeSchema: kept with its fields as axes (by index), as the ranges are read
-                    req["fields"] = new JArray((req["fields"] as JArray ?? new JArray()).OrderBy(f => (int?)f["index"] ?? 0).Select(f => Field(f["field"])).Where(f => f != null)
-                        .Select(f => new JObject { ["id"] = f["id"], ["field"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] }));
+                    req["fields"] = Axis((req["fields"] as JArray ?? new JArray()).OrderBy(f => (int?)f["index"] ?? 0).Select(f => Field(f["field"])).Where(f => f != null));
                     req["table_id"] = id;
                     return Reply.Json(Keep("api/templates/dynamic_range", req));
                 case "api/templates/{}/dynamic_range/{}/data":
@@ -320,6 +318,9 @@ namespace Backend
             (q.GetValues("id") ?? new string[0]).SelectMany(v => v.Split(',')).Where(v => int.TryParse(v, out _)).Select(int.Parse).ToList();
         static string Kind(string s) => "api/" + s;
         JObject FindWidget(int id) => new[] { "api/functions", "api/metrics", "api/extables", "api/dashboards/widgets", "api/templates" }.Select(c => Get(c, id)).FirstOrDefault(o => o != null);
+
+        // Fields as a table's or range's axis (rows, vals, a dynamic range's fields): each by its id, as a field entry.
+        static JArray Axis(IEnumerable<JToken> fields) => new JArray(fields.Select(f => new JObject { ["id"] = f["id"], ["field"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] }));
 
         JObject CatalogItem(JObject o) => new JObject { ["id"] = o["id"], ["name"] = o["name"], ["templateId"] = o["template_id"], ["dimensionField"] = FieldOf((o["rows"] as JArray)?.FirstOrDefault()) };
 
