@@ -187,7 +187,7 @@ namespace ExcelHost
 
         private static object Held(object value) =>
             value is Array a ? Held(a.Cast<object>().FirstOrDefault())
-            : value is ExcelError e ? (int)e - 2146826288
+            : value is ExcelError e ? CellErrors.Null + (int)e
             : value == null || value is ExcelEmpty || value is ExcelMissing ? 0.0
             : value is int || value is long || value is short || value is float || value is decimal ? Convert.ToDouble(value) : value;
 
