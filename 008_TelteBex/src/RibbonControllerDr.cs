@@ -267,7 +267,7 @@ namespace TelteBex
 				<group id='group_info' " + _defaultRibbonGroupMenuHandler + _defaultVisibilityHandler + @">
 					<button id='process_name' " + _defaultMenuHandlers + _defaultTooltipHandler + @"/>
 					<button id='period_name' " + _defaultMenuHandlers + _defaultTooltipHandler + @"/>
-					<button id='dimension_1' " + _defaultMenuHandlers + @"/>
+					<button id='dimension_1' tag='1' " + _defaultMenuHandlers + @"/>
 					<button id='latest_not_latest' " + _defaultMenuHandlers + _defaultTooltipHandler + @"/>
 					<button id='open_status_ribbon' " + _defaultMenuHandlers + _defaultTooltipHandler + @"/>
                     <button id='show_data_errors' " + _defaultMenuHandlers + _defaultTooltipHandler + @"/>

@@ -31,6 +31,26 @@ namespace Tests.TelteBex
             Assert.True(ExcelAddinTests.Wait(() => Versions(backend, document).Length == 2));
         });
 
+        // The version label: connected, the workbook is its document's latest version; once another version of the document
+        // is added on the backend, the poll makes it not the latest.
+        [Fact]
+        public void LatestNotLatestReadsTheVersionStateThePollKeeps() => Run(null, (backend, press, label) =>
+        {
+            press("connect_file");
+            Assert.True(ExcelAddinTests.Wait(() => label("latest_not_latest") == "Latest version"));
+            backend.Handle("POST", $"api/documents/{Get(backend, "api/documents").Single()["id"]}/versions", new NameValueCollection(), "{}");
+            Assert.True(ExcelAddinTests.Wait(() => label("latest_not_latest") == "Not the latest version"));
+        });
+
+        // Dimension: the connected document's dimension tag (the backend's LIST tag Region, which the connect window sets to
+        // its first value) shows on dimension_1, whose handler takes its index from the control's tag.
+        [Fact]
+        public void DimensionShowsTheConnectedDocumentsDimensionTag() => Run(null, (backend, press, label) =>
+        {
+            press("connect_file");
+            Assert.True(ExcelAddinTests.Wait(() => label("dimension_1") == "Region: North"));
+        });
+
         // Get data: the builder's formula of the backend's first function is written in the selected cell and filled
         // (Revenue's total); refresh-connect's window answers refresh, and the workbook is refreshed.
         [Fact]

@@ -225,7 +225,7 @@ namespace Backend
                     if (uploaded == null) return Reply.Error(404, "document_not_found", "no document " + id);
                     // A DATE tag (unix seconds) sent without a label is labelled by its month, as the period shows.
                     foreach (var tag in (req["tags"] as JArray ?? new JArray()).Where(t => t["label"]?.Type is null or JTokenType.Null && long.TryParse(Str(t["value"]), out _)
-                        && (uploaded["tags_config"] ?? _data["tags_config"])?.Any(c => Str(c["id"]) == Str(t["id"]) && (string)c["type"] == "DATE") == true))
+                        && (string)TagConf(uploaded, t)?["type"] == "DATE"))
                         tag["label"] = DateTimeOffset.FromUnixTimeSeconds(long.Parse(Str(tag["value"]))).ToString("MMM yyyy", CultureInfo.InvariantCulture);
                     return Reply.Json(DocAnswer(uploaded, Keep("api/documents/versions", new JObject(req.Properties().Where(f => versionFields.Contains(f.Name))) { ["parent_id"] = uploaded["id"], ["create_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() })));
                 case "api/documents/{}/export_values": return req["content"] != null ? Reply.File(Encoding.ASCII.GetBytes(ValuesOnly((string)req["content"])), "text/plain") : Reply.Error(400, "no_file", "no file");
@@ -566,9 +566,15 @@ namespace Backend
             var dv = (JObject)(version ?? latest)?.DeepClone();
             d.Remove("content"); dv?.Remove("content");
             d["latest_version_id"] = latest?["id"];
+            // Its dimension tags: the version's LIST tags but File Status (which has a button of its own), as {name, value}.
+            d["dimension_tags"] = new JArray((dv?["tags"] as JArray ?? new JArray()).Where(t => (string)TagConf(d, t)?["type"] == "LIST" && (string)t["name"] != "File Status")
+                .Select(t => new JObject { ["name"] = t["name"], ["value"] = Str(t["value"]) }));
             d["is_owner"] = d["can_submit"] = d["owner_id"] != null && (int)d["owner_id"] == (int)_data["user"]["id"]; // who uploaded it (the signed-in user)
             return new JObject { ["document"] = d, ["document_version"] = dv };
         }
+
+        // A version tag's configuration: the document's own (sent at its upload), else data.json's.
+        JToken TagConf(JToken doc, JToken tag) => (doc["tags_config"] ?? _data["tags_config"])?.FirstOrDefault(c => Str(c["id"]) == Str(tag["id"]));
 
         // A drill's filters come as one list, or (the add-in's function drill) as one list per drilled cell:
         // the rows of any cell are drilled.
