@@ -224,6 +224,8 @@ namespace Hosts
                 case "open_sync_connect":
                 case "open_connect_lookups":
                 case "open_functions_management":
+                case "open_gift_modal":
+                case "invite_user": // no one to invite: the backend lists no users
                     break;
                 // The confirmations, answered yes (their replies carry no body).
                 case "open_confirmation_dialog": reply = Choose("confirmationDialogOpened", "confirmationDialogUnavailable"); body = ""; break;

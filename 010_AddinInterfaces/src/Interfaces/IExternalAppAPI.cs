@@ -18,6 +18,8 @@ namespace AddinInterfaces.Interfaces
         Task<WidgetExternalInfo> GetFiltersExternalInfo(ElectronModel data, CancellationToken ct);
         Task<WidgetExternalInfo> GetElectronNewVersion(ElectronModel data, CancellationToken ct);
         Task<WidgetExternalInfo> OpenSyncConnect(ElectronModel data, CancellationToken ct);
+        Task<GiftInfo> OpenGiftModal(ElectronModel data, CancellationToken ct);
+        Task<WidgetExternalInfo> CreateUserInvitation(ElectronModel data, CancellationToken ct);
 
         Task<WidgetExternalInfo> OpenAgentAnnouncement(AgentAnnouncementModel data, CancellationToken ct);
         Task<WidgetExternalInfo> OpenConfirmationDialog(ConfirmationDialogModel data, CancellationToken ct);
