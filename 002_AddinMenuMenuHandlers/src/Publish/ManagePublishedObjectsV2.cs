@@ -7,8 +7,9 @@ namespace AddinMenu.MenuHandlers.Publish
 {
     /// <summary>
     /// The new-design manager takes its behaviour from ManageEmbeddedItemsBase. It uses the same
-    /// label and analytics event as the older design.
+    /// label and analytics event as the older design. Connect's menu item opens it too.
     /// </summary>
+    [MenuHandler(Names = new[] { "manage_embedded_ranges_connect" })]
     public class ManagePublishedObjectsV2 : ManageEmbeddedItemsBase
     {
         public override Bitmap GetBitmap(ICallContext context)
