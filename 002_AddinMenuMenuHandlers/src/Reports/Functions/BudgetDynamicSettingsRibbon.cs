@@ -3,7 +3,10 @@ using AddinInterfaces.Interfaces;
 using AddinManagers.Helpers;
 using DotNetUtils;
 using ExcelExtensions;
+using AddinInterfaces.Models.Reports;
+using Microsoft.Office.Interop.Excel;
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
@@ -39,19 +42,19 @@ public class BudgetDynamicSettingsRibbon : FunctionBase
         try
         {
             // Track analytics
-            SendTrackAnalytics(context, AnalyticsConstants.OPEN_BUDGET_BUILDER_DYNAMIC_SETTINGS);
+            SendTrackAnalytics(context, OpenAction);
 
             var currentWb = context.RunningApp.Document.AsWorkbook();
-            // The dialog edits a flat list of the current per-budget settings taken from the
+            // The dialog edits a flat list of the current per-budget (or per-report) settings taken from the
             // workbook.
-            var currentList = Ctrl.BudgetsManager.GetBudgetsSettings(currentWb).Values.ToList();
+            var currentList = GetSettings(currentWb).Values.ToList();
 
             using var dlg = new ReportDynamicSettingsDlg
             {
                 Context = context,
                 ControlObjects = Ctrl,
                 ReportsSettings = currentList,
-                ReportKind = "budegt"
+                ReportKind = Kind
             };
 
             // The workbook is only written when the user confirms with OK; cancelling leaves the
@@ -61,7 +64,7 @@ public class BudgetDynamicSettingsRibbon : FunctionBase
                 // Settings are keyed back by ReportId; duplicate ids in the edited list would make
                 // ToDictionary throw, and that is caught below.
                 var newList = dlg.ReportsSettings.ToDictionary(rm => rm.ReportId, rm => rm);
-                Ctrl.BudgetsManager.UpdateBudgetsSettings(currentWb, newList);
+                UpdateSettings(currentWb, newList);
             }
 
         }
@@ -73,6 +76,12 @@ public class BudgetDynamicSettingsRibbon : FunctionBase
 
         return Task.CompletedTask;
     }
+
+    // The kind whose settings the dialog edits; ReportDynamicSettingsRibbon answers the reports'.
+    protected virtual string Kind => "budegt";
+    protected virtual string OpenAction => AnalyticsConstants.OPEN_BUDGET_BUILDER_DYNAMIC_SETTINGS;
+    protected virtual Dictionary<int, ReportSettingsModel> GetSettings(Workbook workbook) => Ctrl.BudgetsManager.GetBudgetsSettings(workbook);
+    protected virtual void UpdateSettings(Workbook workbook, Dictionary<int, ReportSettingsModel> settings) => Ctrl.BudgetsManager.UpdateBudgetsSettings(workbook, settings);
 
     public override Bitmap? GetBitmap(ICallContext context) => null;
 
