@@ -54,6 +54,65 @@ namespace Tests.TelteBex
             Assert.True(ExcelAddinTests.Wait(() => lastRefresh() != null && lastRefresh() != before));
         });
 
+        // Gift and invite: each Connect button, labelled from its resource, opens its window in the desktop app.
+        [Fact]
+        public void GiftAndInviteOpenTheirDesktopAppWindows() => Run("dr_connect_customer", (backend, press, label) =>
+        {
+            Assert.Equal("Give Feedback", label("gift_connect"));
+            press("gift_connect");
+            Assert.True(ExcelAddinTests.Wait(() => Sent().StartsWith("open_gift_modal ")));
+            Assert.Equal("Invite", label("invite_user_connect"));
+            press("invite_user_connect");
+            Assert.True(ExcelAddinTests.Wait(() => Sent().StartsWith("invite_user ")));
+        });
+
+        // Manage embedded ranges (Connect): the desktop app's management window is opened with the file's embedded ranges,
+        // none at first, then the range the agent publishes on the connected file.
+        [Fact]
+        public void ManageEmbeddedRangesOpensTheDesktopAppsManagementWithThePublishedRange() => Run("dr_connect_customer,enable_addin_excel_agent", (backend, press, label) =>
+        {
+            var app = (ApplicationClass)ExcelDna.Integration.ExcelDnaUtil.Application;
+            press("manage_embedded_ranges_connect");
+            Assert.True(ExcelAddinTests.Wait(() => Sent().StartsWith("open_manage_embedded_ranges talvezo-delimiter {\"items\":[]")));
+
+            UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(app.ActiveWorkbook, "__dr_agent"), null);
+            Assert.True(ExcelAddinTests.Wait(() => { var laid = false; UiThread.Context.Send(_ => { foreach (Name n in app.ActiveWorkbook.Names) laid |= n.Name == "dr_agent_inbox"; }, null); return laid; }));
+            Func<string, string, bool> agent = (row, command) =>
+            {
+                UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A" + row, command), null);
+                return ExcelAddinTests.Wait(() => { object done = null; UiThread.Context.Send(_ => done = app.Range["__dr_agent!C" + row].Value2, null); return Equals(done, "done"); });
+            };
+            Assert.True(agent("2", "{\"requestId\":\"c1\",\"commandId\":\"agent.connect_file\",\"params\":{\"documentName\":\"Start\"}}"));
+            Assert.True(agent("3", "{\"requestId\":\"p1\",\"commandId\":\"publish_to_dashboard\",\"params\":{\"sheetName\":\"Sheet1\",\"rangeAddress\":\"A1:B4\",\"dashboardName\":\"Board\"}}"));
+
+            press("manage_embedded_ranges_connect");
+            Assert.True(ExcelAddinTests.Wait(() => Sent().StartsWith("open_manage_embedded_ranges talvezo-delimiter {\"items\":[{\"range\":\"$A$1:$B$4\"")));
+        });
+
+        // Report dynamic settings: after the builder adds the backend's report, its window lists it; ticked and OK'd, the
+        // report is stored as dynamic among the workbook's reports (dr_control).
+        [Fact]
+        public void ReportDynamicSettingsListsTheAddedReportAndStoresItsSetting() => Run(null, (backend, press, label) =>
+        {
+            var book = ((ApplicationClass)ExcelDna.Integration.ExcelDnaUtil.Application).ActiveWorkbook;
+            press("report_builder_ribbon");
+            Func<bool> added = () => { var has = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) has |= n.Name == "dr_report_501_rows"; }, null); return has; };
+            Assert.True(ExcelAddinTests.Wait(added));
+            // The settings go by the report's whole range, dr_report_{id}: named here as a report's workbook names it (the
+            // backend stand-in's report file names its rows only).
+            UiThread.Context.Send(_ => book.Names.Add("dr_report_501", "='Sales report'!$A$1:$B$4"), null);
+
+            var shown = Hosts.Windows.Shown.Count;
+            Hosts.Windows.Reply("window:Sales report (Sales report),OK");
+            press("report_dynamic_settings_ribbon");
+            Assert.Contains(Hosts.Windows.Shown.Skip(shown), w => w.Contains("ReportDynamicSettingsDlg") && w.Contains("[ ] Sales report (Sales report)"));
+            Func<string> reports = () => { string v = null; UiThread.Context.Send(_ => v = Convert.ToString(((Worksheet)book.Worksheets["dr_control"]).Range["B308"].Value2), null); return v; };
+            Assert.True(ExcelAddinTests.Wait(() => reports().Contains("\"Name\":\"Sales report\",\"IsDynamic\":true")));
+        });
+
+        /// <summary>The last command the add-in wrote for the desktop app, with its data.</summary>
+        private static string Sent() => System.IO.File.ReadAllText(System.IO.Path.Combine(global::AddinAPI.AddinUtils.AppContext.AppStoragePath, global::AddinAPI.AddinUtils.AppContext.CommandsFile));
+
         private static void Run(string features, Action<Backend.BackendServer, Action<string>, Func<string, string>> test)
         {
             Environment.SetEnvironmentVariable("ADDIN_FEATURES", features);
