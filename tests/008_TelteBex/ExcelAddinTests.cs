@@ -158,11 +158,18 @@ namespace Tests.TelteBex
             press("add_global_filter");
             Hosts.Windows.Reply("window:North,OK");
             press("filter_1");
-            Assert.True(Wait(() =>
+            Func<bool> north = () =>
             {
                 UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
-                return ExcelHost.Host.Calculated.Values.Contains(3500.0);
-            }));
+                return Equals(ExcelHost.Host.Calculated["Sheet1!B2"], 3500.0);
+            };
+            Assert.True(Wait(north));
+            // Opened again, the window lists every value with North ticked (its own selection narrows nothing); OK keeps North.
+            var shown = Hosts.Windows.Shown.Count;
+            Hosts.Windows.Reply("window:OK");
+            press("filter_1");
+            Assert.True(Wait(() => Hosts.Windows.Shown.Skip(shown).Any(w => w.Contains("items: [ ] East, [x] North, [ ] South"))));
+            Assert.True(Refreshed(book, press) && north());
         });
 
         [Fact]
@@ -178,22 +185,31 @@ namespace Tests.TelteBex
         public void AddedTableKeepsItsRowsThroughARefresh() => WithAddedFunction((app, book, press) =>
         {
             const string rows = "East 1000 North 3500 South 2450";
-            Func<string> table = () =>
-            {
-                string text = null;
-                UiThread.Context.Send(_ =>
-                {
-                    foreach (Worksheet sheet in book.Worksheets)
-                        if (sheet.Name == "Table")
-                            text = string.Join(" ", new[] { "A2", "B2", "A3", "B3", "A4", "B4" }.Select(c => Convert.ToString(sheet.Range[c].Value2)));
-                }, null);
-                return text;
-            };
             // the desktop app picks the backend's first table (201, revenue by region), drawn on a new sheet "Table"
             press("manage_tables_ribbon");
-            Assert.True(Wait(() => table() == rows));
+            Assert.True(Wait(() => Table(book) == rows));
             Assert.True(Refreshed(book, press));
-            Assert.Equal(rows, table());
+            Assert.Equal(rows, Table(book));
+        });
+
+        [Fact]
+        public void TableFilterWindowListsTheFieldsValuesAndTheTickedOneFiltersTheTable() => WithAddedFunction((app, book, press, ribbon) =>
+        {
+            press("manage_tables_ribbon");
+            Assert.True(Wait(() => Table(book) == "East 1000 North 3500 South 2450"));
+            // What Manage Filters' Add does with the template's first field (Region) as a table filter shown on the ribbon.
+            var menu = Menu(ribbon);
+            global::AddinInterfaces.Interfaces.ICallContext context = null;
+            UiThread.Context.Send(_ => context = menu.CurrentCallingContext(ExcelHost.Host.Control(app, "", "refresh_ribbon")), null);
+            var template = menu.Ctrl.TemplatesAPI.GetSchemas(context).Result.dataTable.Single();
+            var field = template.Fields.First();
+            field.TableId = template.Id;
+            UiThread.Context.Send(_ => context.File.AddRibbonFilter(context, new global::AddinInterfaces.Models.RibbonTableFilter(
+                menu.Ctrl.TableFilters.AddOrReplaceFilter(context, new global::AddinInterfaces.Models.Filters.TableFilter(field, false), null), "Region", 0)), null);
+
+            Hosts.Windows.Reply("window:North,OK");
+            press("filter_1");
+            Assert.True(Wait(() => Table(book) == "North 3500    "));
         });
 
         [Fact]
@@ -265,8 +281,7 @@ namespace Tests.TelteBex
         public void MissingFunctionCardAddsBackTheFunctionItsErrorCellCalls() => WithAddedFunction((app, book, press, ribbon) =>
         {
             // The user deletes the function's name: Excel gives its DR.GET cell an error, which the cell keeps.
-            var menu = (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
-                .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
+            var menu = Menu(ribbon);
             Func<object> b2 = () => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); v = ((Worksheet)book.Worksheets["Sheet1"]).Range["B2"].Value2; }, null); return v; };
             UiThread.Context.Send(_ => book.Names.Item("Revenue").Delete(), null);
             Assert.NotEqual(6950.0, b2());
@@ -353,6 +368,24 @@ namespace Tests.TelteBex
             book = opened;
             xml = ribbonXml;
             return ribbon;
+        }
+
+        /// <summary>The add-in's menu manager, which the ribbon keeps.</summary>
+        private static global::TelteBex.ExcelMenuManager Menu(global::TelteBex.RibbonControllerDr ribbon) =>
+            (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
+                .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
+
+        /// <summary>Rows 2 to 4 of the sheet "Table" (an added table's), their cells joined by spaces; null without the sheet.</summary>
+        private static string Table(Workbook book)
+        {
+            string text = null;
+            UiThread.Context.Send(_ =>
+            {
+                foreach (Worksheet sheet in book.Worksheets)
+                    if (sheet.Name == "Table")
+                        text = string.Join(" ", new[] { "A2", "B2", "A3", "B3", "A4", "B4" }.Select(c => Convert.ToString(sheet.Range[c].Value2)));
+            }, null);
+            return text;
         }
 
         /// <summary>The workbook's last-refresh stamp (a time: each refresh writes another one).</summary>

@@ -99,7 +99,10 @@ namespace AddinMenu.MenuHandlers.FilterSelectors
             try
             {
                 var widget = CurrentFilterSelectionValues?.Widget;
-                var (values, result) = await ControlObjects.API.GetWidgetFilterValues(Context, widget, CurrentFilter, GlobalFilters, true);
+                // The other global filters narrow the values, not this filter's own selection (table
+                // and function filters are given none).
+                var globalFilters = new FilterValuesList((GlobalFilters ?? new FilterValuesList()).Where(f => f.Filter?.Id != CurrentFilter.Id));
+                var (values, result) = await ControlObjects.API.GetWidgetFilterValues(Context, widget, CurrentFilter, globalFilters, true);
                 if (IsDisposed)
                 {
                     return;
