@@ -131,6 +131,35 @@ namespace Tests.RenviVex
             }
         }
 
+        /// <summary>
+        /// A connected, filtered presentation saved and opened again (a copy: no file data of its path is held yet) is
+        /// connected and filtered from its open on: its document properties and custom XML parts were saved, and the
+        /// open handling read the opened presentation.
+        /// </summary>
+        [Fact]
+        public void AReopenedSavedPresentationKeepsItsProcessAndFilter()
+        {
+            var pres = Started.NewPresentation("Reopened.pptx");
+            Func<string, Presentation> reopen = file => Started.Ui(() =>
+            {
+                pres.Save();
+                pres.Close();
+                if (file != pres.FullName) File.Copy(pres.FullName, file, true);
+                return Started.App.Presentations.Open(file);
+            });
+            Func<string, string> label = id => Started.Ui(() => Started.Ribbon.OnRibbonGetLabel(Host.Control(Started.Xml, id)));
+            pres = reopen(pres.FullName); // opened once the add-in has started, as PowerPoint opens it
+            using (new Hosts.DesktopApp(global::AddinAPI.AddinUtils.AppContext.AppStoragePath, Started.Backend) { Timeout = TimeSpan.FromSeconds(30) })
+            {
+                Assert.True(Started.Wait(() => Started.Ui(() => Started.Ribbon.OnRibbonEnabled(Host.Control(Started.Xml, "connect_file_pp")))));
+                Started.Ui(() => { Started.Ribbon.OnRibbonClick(Host.Control(Started.Xml, "connect_file_pp")); return 0; }); // once connected, it is disabled
+                Assert.True(Started.Wait(() => label("process_name") == "PROCESS: Reopened"));
+                Assert.True(Started.Press("add_global_filter_pp", () => label("filter_1") == "Region"));
+            }
+            reopen(Path.Combine(pres.Path, "Reopened copy.pptx"));
+            Assert.True(Started.Wait(() => label("process_name") == "PROCESS: Reopened" && label("filter_1") == "Region"));
+        }
+
         [Fact]
         public void DocumentSettingsAreKeptInThePresentationAndOnlyOncePerName()
         {

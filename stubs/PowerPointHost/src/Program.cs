@@ -1,7 +1,7 @@
 // Stand-in for PowerPoint loading the add-in: writes the session file pointing at the backend stand-in, builds the
-// stand-in PowerPoint with a saved presentation, starts ThisAddIn as the VSTO runtime does, reads GetCustomUI, calls OnLoad,
+// stand-in PowerPoint with a saved presentation (or takes one given), starts ThisAddIn as the VSTO runtime does, reads GetCustomUI, calls OnLoad,
 // opens the presentation (its open event reaches the add-in),
-// answers the add-in's commands as the desktop app (stubs/Hosts/DesktopApp.cs), presses each control id given on the command line and prints the presentation's shapes, tags and custom XML parts.
+// answers the add-in's commands as the desktop app (stubs/Hosts/DesktopApp.cs), presses each control id given on the command line, prints the presentation's shapes, tags and custom XML parts and saves it.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -122,7 +122,7 @@ namespace PowerPointHost
     static class Program
     {
         /// <summary>
-        /// Usage: PowerPointHost [backend base address] (control-id [window:A,B]) ...  The address defaults to BACKEND_URL; without
+        /// Usage: PowerPointHost [backend base address] [saved .pptx] (control-id [window:A,B]) ...  The address defaults to BACKEND_URL; without
         /// one the backend stand-in (stubs/Backend) is started in this process on BACKEND_PORT, else 5081.
         /// </summary>
         [STAThread]
@@ -137,17 +137,19 @@ namespace PowerPointHost
 
             var app = new ApplicationClass();
             Host.MakeMainWindow(app);
-            var path = Host.MakePresentation(app).FullName;
+            // a saved presentation given (a .pptx this host saved) is opened instead of a new one
+            var given = args.FirstOrDefault(a => a.EndsWith(".pptx") && File.Exists(a));
+            var path = given ?? Host.MakePresentation(app).FullName;
             var ribbon = Host.Load(app, out var entry, out var xml);
             // PowerPoint opens the saved presentation once the add-in has started: the add-in handles its open event.
-            app.ActivePresentation.Close();
+            if (given == null) app.ActivePresentation.Close();
             var pres = app.Presentations.Open(path);
             Host.Pump();
             var desktop = new Hosts.DesktopApp(AddinUtils.AppContext.AppStoragePath, backend);
             Console.WriteLine($"ribbon XML: {xml.Length} chars");
 
             // window:… answers the add-in's windows opened by the control id before it.
-            foreach (var id in Hosts.Windows.Steps(args.Where(a => !a.StartsWith("http")).ToList()))
+            foreach (var id in Hosts.Windows.Steps(args.Where(a => !a.StartsWith("http") && a != path).ToList()))
             {
                 var control = Host.Control(xml, id);
                 Console.WriteLine($"press {id}: label '{ribbon.OnRibbonGetLabel(control)}', enabled {ribbon.OnRibbonEnabled(control)}, "
@@ -156,6 +158,9 @@ namespace PowerPointHost
             }
 
             Print(pres);
+            // the person saves the presentation as PowerPoint closes
+            pres.Save();
+            Console.WriteLine($"saved {pres.FullName}");
             entry.OnShutdown();
             desktop.Dispose();
             server?.Dispose();

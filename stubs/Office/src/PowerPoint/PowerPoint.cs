@@ -299,8 +299,8 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             var p = PresentationClass.Load(this, System.IO.Path.GetFullPath(FileName));
             List.Add(p);
-            PresentationOpen?.Invoke(p);
             Activate(p);
+            PresentationOpen?.Invoke(p);
             return p;
         }
 
@@ -338,11 +338,12 @@ namespace Microsoft.Office.Interop.PowerPoint
         public float SlideWidth { get; set; } = 960;
         public float SlideHeight { get; set; } = 540;
 
-        /// <summary>Writes the slides and their text boxes (place, text, tags), the stand-in's own file (JSON).</summary>
+        /// <summary>Writes the slides and their text boxes (place, text, tags), the custom XML parts and document properties, the stand-in's own file (JSON).</summary>
         public void Save()
         {
             if (_fullName == null) return;
-            var saved = SlideList.Select(s => new { s.Name, Shapes = s.ShapeList.Select(sh => new { sh.Name, sh.Left, sh.Top, sh.Width, sh.Height, sh.Text, Tags = ((TagsObject)sh.Tags).Pairs }) });
+            var saved = new { Slides = SlideList.Select(s => new { s.Name, Shapes = s.ShapeList.Select(sh => new { sh.Name, sh.Left, sh.Top, sh.Width, sh.Height, sh.Text, Tags = ((TagsObject)sh.Tags).Pairs }) }),
+                Parts = CustomXMLParts.Cast<CustomXMLPart>().Select(x => x.XML), Properties = ((DocumentPropertiesObject)CustomDocumentProperties).Cast<DocumentProperty>() };
             System.IO.File.WriteAllText(_fullName, Newtonsoft.Json.JsonConvert.SerializeObject(saved));
             Saved = MsoTriState.msoTrue;
             App.OnSave(this);
@@ -351,7 +352,10 @@ namespace Microsoft.Office.Interop.PowerPoint
         internal static PresentationClass Load(ApplicationClass app, string path)
         {
             var p = new PresentationClass(app, System.IO.Path.GetFileName(path)) { _fullName = path };
-            foreach (var s in Newtonsoft.Json.Linq.JArray.Parse(System.IO.File.ReadAllText(path)))
+            var saved = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(path));
+            foreach (var x in saved["Parts"]) p.CustomXMLParts.Add((string)x);
+            foreach (var d in saved["Properties"]) ((DocumentPropertiesObject)p.CustomDocumentProperties).Add((string)d["Name"], false, (MsoDocProperties)(int)d["Type"], ((Newtonsoft.Json.Linq.JValue)d["Value"]).Value);
+            foreach (var s in saved["Slides"])
             {
                 var slide = (SlideClass)p.Add(p.SlideList.Count + 1, 12);
                 slide.Name = (string)s["Name"];
