@@ -84,6 +84,29 @@ namespace Tests.TelteBex
             }
         }
 
+        /// <summary>The first poll (10 s after the start) brings the backend's latest release, newer than the add-in's version: upgrade_version shows.</summary>
+        [Fact]
+        public void UpgradeVersionShowsOnceThePollBringsANewerRelease()
+        {
+            using (var backend = StartBackend())
+            {
+                var desktopApp = ExcelHost.Host.StartDesktopApp();
+                global::TelteBex.RibbonControllerDr ribbon = null;
+                try
+                {
+                    ribbon = Start(backend, out var app, out _, out var xml);
+                    Func<bool> shown = () => { var all = false; UiThread.Context.Send(_ => all = ExcelHost.Host.Visibility(ribbon, app, xml, "upgrade_version").All(v => v.Visible), null); return all; };
+                    Assert.True(Wait(shown));
+                }
+                finally
+                {
+                    Array custom = new object[0];
+                    UiThread.Context.Send(_ => ribbon?.OnBeginShutdown(ref custom), null);
+                    desktopApp?.Kill();
+                }
+            }
+        }
+
         [Fact]
         public void LoadTimerTicksOnUnchangedSessionFilesRaiseNoNewLogin()
         {

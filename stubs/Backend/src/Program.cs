@@ -543,7 +543,7 @@ namespace Backend
         // The add-in's poll {function_ids, widget_ids, version_ids}, answered as PollingResponseAddin reads it: each
         // tracked function (metric) or other widget changed here (a PUT or POST on its id) with the time of its last
         // change, which the add-in compares with its last refresh; each opened version with its document as it stands
-        // now (a newer version uploaded makes it not the latest). Only this user opens documents here.
+        // now (a newer version uploaded makes it not the latest), and data.json's latest release of the add-in. Only this user opens documents here.
         Reply Polling(JObject req)
         {
             JArray Changed(string key, params string[] colls) => new JArray((req[key] as JArray ?? new JArray()).Select(t => (int)t)
@@ -553,7 +553,8 @@ namespace Backend
                 .Where(v => v != null && Get("api/documents", (int?)v["parent_id"] ?? 0) != null)
                 .Select(v => { var d = DocAnswer(Get("api/documents", (int)v["parent_id"]), v); d["document_version_id"] = v["id"]; d["opened_by"] = new JArray(); return d; });
             return Reply.Json(new JObject { ["tracked_reports"] = Changed("widget_ids", "api/extables", "api/dashboards/widgets", "api/templates"),
-                ["tracked_functions"] = Changed("function_ids", "api/functions", "api/metrics"), ["tracked_versions"] = new JArray(versions) });
+                ["tracked_functions"] = Changed("function_ids", "api/functions", "api/metrics"), ["tracked_versions"] = new JArray(versions),
+                ["latest_release"] = _data["latest_release"] });
         }
 
         // A kept document as the add-in reads it (CreateDocumentResponse): as kept when kept in that form, else
