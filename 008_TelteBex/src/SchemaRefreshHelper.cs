@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using AddinInterfaces.Interfaces;
 using AddinManagers;
@@ -26,6 +27,10 @@ namespace TelteBex
 
                 var workbook = context.RunningApp.Document.AsWorkbook();
                 var widgetConfigs = manager.DataStorage.LoadWidgetConfigs(workbook);
+                // Loading tables and functions clears the functions' fetched values, and nothing here
+                // fetches them again: the reloaded functions get them back and are recalculated (below).
+                var values = manager.Widgets.For(context).GetFunctionWidgetsByFileName(context.FilePath, true).Values
+                    .ToDictionary(w => w.Key, w => w.FlatDataNew.ToList());
                 await manager.LoadTablesAndFunctions(context, widgetConfigs).ConfigureAwait(false);
                 await manager.SynchronizationContext;
 
@@ -35,6 +40,11 @@ namespace TelteBex
                 await manager.SynchronizationContext;
                 await manager.GlobalFilterStorage.LoadFilters(context, manager.TemplatesAPI.GetSchemasFromCache()).ConfigureAwait(false);
                 await manager.SynchronizationContext;
+
+                var functions = manager.Widgets.For(context).GetFunctionWidgetsByFileName(context.FilePath, true);
+                foreach (var widget in functions.Values.Where(w => values.ContainsKey(w.Key)))
+                    values[widget.Key].ForEach(row => widget.FlatDataNew[row.Key] = row.Value);
+                functions.ForceRecalc(context, true);
             }
         }
     }

@@ -265,8 +265,7 @@ namespace Tests.TelteBex
         public void MissingFunctionCardAddsBackTheFunctionItsErrorCellCalls() => WithAddedFunction((app, book, press, ribbon) =>
         {
             // The user deletes the function's name: Excel gives its DR.GET cell an error, which the cell keeps.
-            var menu = (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
-                .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
+            var menu = Menu(ribbon);
             Func<object> b2 = () => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); v = ((Worksheet)book.Worksheets["Sheet1"]).Range["B2"].Value2; }, null); return v; };
             UiThread.Context.Send(_ => book.Names.Item("Revenue").Delete(), null);
             Assert.NotEqual(6950.0, b2());
@@ -282,6 +281,23 @@ namespace Tests.TelteBex
             Assert.True(Wait(() => resolved.IsCompleted) && resolved.Result.Success);
             Assert.True(Wait(() => Equals(b2(), 6950.0)));
         });
+
+        // The desktop app answers the connect window with a new filebox; the workbook is loaded again as connected
+        // (its schemas only), and its function cell keeps the value it had.
+        [Fact]
+        public void ConnectingTheWorkbookKeepsItsFunctionsValue() => WithAddedFunction((app, book, press, ribbon) =>
+        {
+            var ctrl = Menu(ribbon).Ctrl;
+            press("connect_file");
+            Assert.True(Wait(() => { var done = false; UiThread.Context.Send(_ => done = ctrl.WP.IsVersioned(book.FullName) && !ctrl.UI.IsRunningOperation, null); return done; }));
+            object b2 = null;
+            UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); b2 = ((Worksheet)book.Worksheets["Sheet1"]).Range["B2"].Value2; }, null);
+            Assert.Equal(6950.0, b2);
+        });
+
+        private static global::TelteBex.ExcelMenuManager Menu(global::TelteBex.RibbonControllerDr ribbon) =>
+            (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
+                .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
 
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
