@@ -295,6 +295,22 @@ namespace Tests.TelteBex
             Assert.Equal(6950.0, b2);
         });
 
+        // A refresh that fetches a new cell's value: the performance summary's item of its function holds the
+        // request's time, and no item's time passes the refresh's own.
+        [Fact]
+        public void PerformanceSummaryTimesLieWithinTheRefresh() => WithAddedFunction((app, book, press, ribbon) =>
+        {
+            UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Region\",A2)"), null);
+            Assert.True(Refreshed(book, press));
+            Func<global::AddinInterfaces.Models.Performance.RefreshPerformanceSummary> refresh = () => Menu(ribbon).Ctrl.PerformanceManager.GetLastSummary(book.FullName)?.Refresh;
+            Assert.True(Wait(() => refresh()?.TotalTime != null && refresh().FunctionRefreshSummary.Items.Any(i => i.Id == 101 && i.ApiTime != null)));
+            Assert.All(refresh().FunctionRefreshSummary.Items, i =>
+            {
+                Assert.InRange(i.TotalTime ?? 0, 0, refresh().TotalTime.Value);
+                Assert.InRange(i.ApiTime ?? 0, 0, refresh().TotalTime.Value);
+            });
+        });
+
         private static global::TelteBex.ExcelMenuManager Menu(global::TelteBex.RibbonControllerDr ribbon) =>
             (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
                 .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);

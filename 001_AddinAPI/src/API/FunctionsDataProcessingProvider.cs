@@ -41,6 +41,9 @@ namespace AddinAPI.API
             }
             var totalSent = performance.ClientKeys.Sum(k => (long)k.NumOfCalculatedResultsSent);
             performance.UsedDataPercentage = totalSent == 0 ? 0 : 100.0 * performance.ClientKeys.Sum(k => (long)k.NumOfCalculatedResultsReceived) / totalSent;
+            // The refresh's summary keeps the first item of a function's id (the recalculation's):
+            // this request's times and keys go into it.
+            performanceParams.aggregateDict?.AddOrUpdate(performance);
         }
     }
 }

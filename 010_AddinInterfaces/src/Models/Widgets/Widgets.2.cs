@@ -65,7 +65,8 @@ namespace AddinInterfaces.Models.Widgets
 
         /// <summary>
         /// After a forced recalculation whose per-function timings were left open, they are closed
-        /// for the functions of this collection.
+        /// for the functions of this collection: each total is summed from its request's and
+        /// recalculations' times (a Stop would time it from a Start the recalculation's item never had).
         /// </summary>
         public void OnForceRecalcEnded(Performance.WidgetsPerformanceInfo performanceInfo)
         {
@@ -73,7 +74,7 @@ namespace AddinInterfaces.Models.Widgets
                 return;
             foreach (var widget in Values)
             {
-                info.Entities.GetById(widget.SchemaId)?.Stop();
+                info.Entities.GetById(widget.SchemaId)?.SetTotal();
             }
         }
 
