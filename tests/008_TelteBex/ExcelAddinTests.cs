@@ -321,6 +321,39 @@ namespace Tests.TelteBex
             Assert.True(Wait(() => Equals(b2(), 6950.0)));
         });
 
+        // The desktop app answers the connect window with a new filebox; the workbook is loaded again as connected
+        // (its schemas only), and its function cell keeps the value it had.
+        [Fact]
+        public void ConnectingTheWorkbookKeepsItsFunctionsValue() => WithAddedFunction((app, book, press, ribbon) =>
+        {
+            var ctrl = Menu(ribbon).Ctrl;
+            press("connect_file");
+            Assert.True(Wait(() => { var done = false; UiThread.Context.Send(_ => done = ctrl.WP.IsVersioned(book.FullName) && !ctrl.UI.IsRunningOperation, null); return done; }));
+            object b2 = null;
+            UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); b2 = ((Worksheet)book.Worksheets["Sheet1"]).Range["B2"].Value2; }, null);
+            Assert.Equal(6950.0, b2);
+        });
+
+        // A refresh that fetches a new cell's value: the performance summary's item of its function holds the
+        // request's time, and no item's time passes the refresh's own.
+        [Fact]
+        public void PerformanceSummaryTimesLieWithinTheRefresh() => WithAddedFunction((app, book, press, ribbon) =>
+        {
+            UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Region\",A2)"), null);
+            Assert.True(Refreshed(book, press));
+            Func<global::AddinInterfaces.Models.Performance.RefreshPerformanceSummary> refresh = () => Menu(ribbon).Ctrl.PerformanceManager.GetLastSummary(book.FullName)?.Refresh;
+            Assert.True(Wait(() => refresh()?.TotalTime != null && refresh().FunctionRefreshSummary.Items.Any(i => i.Id == 101 && i.ApiTime != null)));
+            Assert.All(refresh().FunctionRefreshSummary.Items, i =>
+            {
+                Assert.InRange(i.TotalTime ?? 0, 0, refresh().TotalTime.Value);
+                Assert.InRange(i.ApiTime ?? 0, 0, refresh().TotalTime.Value);
+            });
+        });
+
+        private static global::TelteBex.ExcelMenuManager Menu(global::TelteBex.RibbonControllerDr ribbon) =>
+            (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
+                .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
+
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
         /// function, Revenue) between two refreshes; Excel calls each DR.GET cell with that cell as the caller, which
