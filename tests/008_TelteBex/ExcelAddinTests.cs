@@ -350,10 +350,6 @@ namespace Tests.TelteBex
             });
         });
 
-        private static global::TelteBex.ExcelMenuManager Menu(global::TelteBex.RibbonControllerDr ribbon) =>
-            (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
-                .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
-
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
         /// function, Revenue) between two refreshes; Excel calls each DR.GET cell with that cell as the caller, which
