@@ -192,6 +192,10 @@ namespace Tests.TelteBex
             // the desktop app picks the backend's first table (201, revenue by region), drawn on a new sheet "Table"
             press("manage_tables_ribbon");
             Assert.True(Wait(() => table() == rows));
+            // Excel names the new table's empty header cells (Column1, Column2), where the add-in finds its two columns
+            string area = null;
+            UiThread.Context.Send(_ => area = ((Worksheet)book.Worksheets["Table"]).ListObjects[1].Range.Address, null);
+            Assert.Equal("$A$1:$B$4", area);
             Assert.True(Refreshed(book, press));
             Assert.Equal(rows, table());
         });

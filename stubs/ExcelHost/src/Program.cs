@@ -166,7 +166,7 @@ namespace ExcelHost
                 foreach (Range cell in sheet.UsedRange.Cells)
                 {
                     var formula = (bool)cell.HasFormula ? Convert.ToString(cell.Formula) : "";
-                    var call = Regex.Match(formula, @"^=([\w.]+)\(");
+                    var call = Regex.Match(formula, @"^=@?([\w.]+)\(");
                     if (!call.Success || Function(call.Groups[1].Value) == null)
                         continue;
                     XlCall.Caller = new ExcelReference(cell);
@@ -208,7 +208,7 @@ namespace ExcelHost
             if (text.StartsWith("\"")) return text.Substring(1, text.Length - 2).Replace("\"\"", "\"");
             if (bool.TryParse(text, out var b)) return b;
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
-            var call = Regex.Match(text, @"^([\w.]+)\((.*)\)$", RegexOptions.Singleline);
+            var call = Regex.Match(text, @"^@?([\w.]+)\((.*)\)$", RegexOptions.Singleline);
             if (call.Success)
             {
                 var method = Function(call.Groups[1].Value);

@@ -249,7 +249,7 @@ namespace Microsoft.Office.Interop.Excel
             ? _sheet.Tables.FirstOrDefault(t => string.Equals(t.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw Com.Error("Subscript out of range")
             : _sheet.Tables.ElementAtOrDefault(Convert.ToInt32(Index) - 1) ?? throw Com.Error("Subscript out of range");
 
-        /// <summary>Makes a table of the source range; without headers a header row is inserted above it, as Excel does.</summary>
+        /// <summary>Makes a table of the source range; without headers a header row is inserted above it, and empty header cells are named Column1, Column2 …, as Excel does.</summary>
         public ListObject Add(XlListObjectSourceType SourceType = XlListObjectSourceType.xlSrcRange, object Source = null, object LinkSource = null, XlYesNoGuess XlListObjectHasHeaders = XlYesNoGuess.xlGuess, object Destination = null, object TableStyleName = null)
         {
             var source = Source as RangeObject ?? throw Com.Error("A table cannot overlap a range that contains a PivotTable report, query results, protected cells or another table.");
@@ -259,8 +259,8 @@ namespace Microsoft.Office.Interop.Excel
             {
                 _sheet.Shift(new Rect(a.R1, a.C1, a.R1, a.C2), true, true);
                 a = new Rect(a.R1, a.C1, a.R2 + 1, a.C2);
-                for (int c = a.C1; c <= a.C2; c++) _sheet.Cell(a.R1, c).Value = "Column" + (c - a.C1 + 1);
             }
+            for (int c = a.C1, k = 1; c <= a.C2; c++) if (_sheet.Get(a.R1, c)?.HasContent != true) _sheet.Cell(a.R1, c).Value = "Column" + k++;
             int n = 1;
             while (_sheet.Book.SheetList.Any(s => s.Tables.Any(t => t.Name == "Table" + n))) n++;
             var table = new ListObjectObject(_sheet, "Table" + n, a);

@@ -322,11 +322,11 @@ namespace Microsoft.Office.Interop.Excel
             return true;
         }
 
-        /// <summary>Copies values, formulas and formats to the destination's first cell; without one, keeps the range for a later paste.</summary>
+        /// <summary>Copies values, formulas (relative references moved) and formats to the destination's first cell; without one, keeps the range for a later paste.</summary>
         public dynamic Copy(object Destination = null)
         {
             if (!(Destination is RangeObject dest)) { App.CutRange = null; return true; }
-            var cells = CellKeys().Select(k => (k.r - First.R1, k.c - First.C1, Sheet.Get(k.r, k.c)?.Clone())).ToList();
+            var cells = CellKeys().Select(k => (k.r - First.R1, k.c - First.C1, Sheet.Get(k.r, k.c)?.Clone(dest.First.R1 - First.R1, dest.First.C1 - First.C1))).ToList();
             dest.Sheet.CheckWritable(cells.Select(x => (dest.First.R1 + x.Item1, dest.First.C1 + x.Item2)));
             foreach (var (dr, dc, cell) in cells)
                 if (cell == null) dest.Sheet.CellMap.Remove((dest.First.R1 + dr, dest.First.C1 + dc));
@@ -387,7 +387,7 @@ namespace Microsoft.Office.Interop.Excel
             return true;
         }
 
-        /// <summary>Repeats the range's cells over the destination (formulas are copied as they are).</summary>
+        /// <summary>Repeats the range's cells over the destination (formulas with their relative references moved).</summary>
         public dynamic AutoFill(Range Destination, XlAutoFillType Type = XlAutoFillType.xlFillDefault)
         {
             var dest = (RangeObject)Destination;
@@ -395,8 +395,9 @@ namespace Microsoft.Office.Interop.Excel
             for (int r = d.R1; r <= d.R2; r++)
                 for (int c = d.C1; c <= d.C2; c++)
                 {
-                    var src = Sheet.Get(First.R1 + (r - d.R1) % First.Rows, First.C1 + (c - d.C1) % First.Columns);
-                    if (src == null) dest.Sheet.CellMap.Remove((r, c)); else dest.Sheet.CellMap[(r, c)] = src.Clone();
+                    int sr = First.R1 + (r - d.R1) % First.Rows, sc = First.C1 + (c - d.C1) % First.Columns;
+                    var src = Sheet.Get(sr, sc);
+                    if (src == null) dest.Sheet.CellMap.Remove((r, c)); else dest.Sheet.CellMap[(r, c)] = src.Clone(r - sr, c - sc);
                 }
             dest.Changed();
             return true;
@@ -484,6 +485,16 @@ namespace Microsoft.Office.Interop.Excel
         // ---- precedents: the references written in the formula text
 
         private static readonly Regex RefPattern = new Regex(@"(?<![\w.])(?:('(?:[^']|'')+'|[A-Za-z_][\w.]*)!)?(\$?[A-Za-z]{1,3}\$?\d+(?::\$?[A-Za-z]{1,3}\$?\d+)?)(?![\w.(!])");
+
+        private static readonly Regex Moving = new Regex("\"(?:[^\"]|\"\")*\"|" + RefPattern);
+
+        /// <summary>The formula with its relative references moved by rows and columns, as Excel's fill and copy move them; one moved off the sheet is #REF!.</summary>
+        internal static string Moved(string formula, int rows, int columns) => formula == null || rows == 0 && columns == 0 ? formula
+            : Moving.Replace(formula, m => m.Groups[2].Success ? m.Value.Substring(0, m.Groups[2].Index - m.Index) + Regex.Replace(m.Groups[2].Value, @"(\$?)([A-Za-z]+)(\$?)(\d+)", p =>
+            {
+                int c = Rect.ColumnNumber(p.Groups[2].Value) + (p.Groups[1].Length > 0 ? 0 : columns), r = int.Parse(p.Groups[4].Value) + (p.Groups[3].Length > 0 ? 0 : rows);
+                return c < 1 || r < 1 || c > Rect.MaxColumns || r > Rect.MaxRows ? "#REF!" : p.Groups[1].Value + Rect.ColumnName(c) + p.Groups[3].Value + r;
+            }) : m.Value);
 
         internal List<RangeObject> Precedents()
         {

@@ -37,9 +37,10 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Set(string key, object value) => Props[key] = value;
 
-        public CellData Clone()
+        /// <summary>A copy; one placed rows and columns away has its formula's relative references moved that far.</summary>
+        public CellData Clone(int rows = 0, int columns = 0)
         {
-            var c = new CellData { Value = Value, Formula = Formula, Comment = Comment };
+            var c = new CellData { Value = Value, Formula = RangeObject.Moved(Formula, rows, columns), Comment = Comment };
             foreach (var kv in Props) c.Props[kv.Key] = kv.Value;
             return c;
         }
