@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using Xunit;
 
@@ -50,6 +51,30 @@ namespace Tests.TelteBex
             var info = ask("agent.get_connection_info", "");
             Assert.Contains("\"isRegisteredToFileBox\":false", info);
             Assert.Contains("\"host\":\"" + backend.BaseAddress + "\"", info);
+        });
+
+        // A dynamic range on a one-row list (D2) and formula row (E2, made by the agent): the backend's three regions
+        // each get the formula moved to their own row and, calculated, that region's revenue of 2024-01.
+        [Fact]
+        public void AgentsDynamicRangeGivesEachRowItsOwnFormulaAndValue() => WithAgentSheet((backend, app, cell) =>
+        {
+            app.Recalculating += () => ExcelHost.Host.Recalculate(app); // Excel recalculates where the add-in asks
+            UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A2", "{\"requestId\":\"s1\",\"commandId\":\"agent.create_dynamic_range_schema\",\"params\":{\"name\":\"Regions\",\"templateId\":\"1\",\"fieldIds\":\"[\\\"1\\\"]\"}}"), null);
+            Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C2") == "done"));
+            UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A3", "{\"requestId\":\"d1\",\"commandId\":\"create_dynamic_range\",\"params\":{\"dynamicRangeName\":\"Regions\",\"listRange\":\"Sheet1!D2\","
+                + "\"formulaRange\":\"Sheet1!E2\",\"formulaFunctionName\":\"Revenue\",\"formulaDimensionField\":\"Month\",\"formulaDimensionValues\":\"2024-01\"}}"), null);
+            Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C3") == "done"));
+
+            const string expected = "East =@DR.GET(Revenue,\"[Region]\",$D2,\"[Month]\",E$1) 0 North =@DR.GET(Revenue,\"[Region]\",$D3,\"[Month]\",E$1) 2000 "
+                + "South =@DR.GET(Revenue,\"[Region]\",$D4,\"[Month]\",E$1) 950";
+            string rows = null;
+            ExcelAddinTests.Wait(() =>
+            {
+                UiThread.Context.Send(_ => rows = string.Join(" ", new[] { 2, 3, 4 }.Select(r =>
+                    $"{app.Range["Sheet1!D" + r].Value2} {app.Range["Sheet1!E" + r].Formula} {app.Range["Sheet1!E" + r].Value2}")), null);
+                return rows == expected;
+            });
+            Assert.Equal(expected, rows);
         });
 
         private static bool Sleep(int ms)

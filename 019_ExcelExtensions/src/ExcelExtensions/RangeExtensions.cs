@@ -327,7 +327,9 @@ namespace ExcelExtensions
 
         /// <summary>
         /// Grows or shrinks the area to the given number of rows (at least one) by inserting or
-        /// deleting whole sheet rows at its end, points the name at the new area and returns it.
+        /// deleting its own cells at its end (a list and the formula area beside it grow apart),
+        /// points the name at the new area and returns it. A grown area's last row is copied to
+        /// its new end (relative references moved), where the caller spreads it from.
         /// </summary>
         public static Range AdjustRangeRows(this Range range, string name, int rows)
         {
@@ -338,11 +340,12 @@ namespace ExcelExtensions
                 int current = range.Rows.Count;
                 if (rows > current)
                 {
-                    range.Rows[current].Offset[1, 0].Resize[rows - current].EntireRow.Insert(XlInsertShiftDirection.xlShiftDown);
+                    range.Rows[current].Offset[1, 0].Resize[rows - current].Insert(XlInsertShiftDirection.xlShiftDown);
+                    range.Rows[current].Copy(range.Rows[current].Offset[rows - current, 0]);
                 }
                 else if (rows < current)
                 {
-                    range.Rows[rows + 1].Resize[current - rows].EntireRow.Delete(XlDeleteShiftDirection.xlShiftUp);
+                    range.Rows[rows + 1].Resize[current - rows].Delete(XlDeleteShiftDirection.xlShiftUp);
                 }
 
                 var adjusted = range.Cells[1, 1].Resize[rows, range.Columns.Count];
