@@ -246,9 +246,9 @@ namespace Backend
                     return Get("api/exreports/reports", id) == null ? Reply.Error(404, "not_found", "no report " + id) : Reply.Json(new JObject { ["Id"] = id, ["Commands"] = new JArray() });
                 case "api/files/{}/csv":
                     return Reply.File(Encoding.UTF8.GetBytes(Csv(Get("api/exreports/reports", id) ?? FindWidget(id), null)), "text/csv");
-                case "api/files/{}/excel": // a workbook as the Office stand-in saves one: the report's own file, else a sheet of its rows
+                case "api/files/{}/excel": // a workbook as the Office stand-in saves one: the report's own file (named as the add-in finds it), else a sheet of its rows
                     var report = Get("api/exreports/reports", id) ?? FindWidget(id);
-                    var book = report?["file"] ?? new JObject { ["Sheets"] = new JArray(new JObject { ["Name"] = "report_builder", ["Visible"] = -1, ["Cells"] = new JArray(Csv(report, null)
+                    var book = report?["file"] != null ? Named((JObject)report["file"].DeepClone(), report) : new JObject { ["Sheets"] = new JArray(new JObject { ["Name"] = "report_builder", ["Visible"] = -1, ["Cells"] = new JArray(Csv(report, null)
                         .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).SelectMany((line, r) => line.Split(',').Select((v, c) => new JArray(r + 1, c + 1, v, null, null)))) }) };
                     return Reply.File(Encoding.UTF8.GetBytes(book.ToString(Formatting.None)), "application/octet-stream");
                 case "api/documents/mini":
@@ -323,6 +323,16 @@ namespace Backend
         static JArray Axis(IEnumerable<JToken> fields) => new JArray(fields.Select(f => new JObject { ["id"] = f["id"], ["field"] = f["id"], ["name"] = f["name"], ["type"] = f["type"] }));
 
         JObject CatalogItem(JObject o) => new JObject { ["id"] = o["id"], ["name"] = o["name"], ["templateId"] = o["template_id"], ["dimensionField"] = FieldOf((o["rows"] as JArray)?.FirstOrDefault()) };
+
+        // A report's (budget's) file with the name the add-in finds it by, dr_<kind>_<id>: its own sheet's cells, first to last.
+        static JObject Named(JObject book, JObject report)
+        {
+            var cells = book["Sheets"].First(s => (string)s["Name"] == (string)report["name"])["Cells"].ToList();
+            string Letters(int c) => c == 0 ? "" : Letters((c - 1) / 26) + (char)('A' + (c - 1) % 26);
+            string At(Func<IEnumerable<int>, int> end) => $"${Letters(end(cells.Select(c => (int)c[1])))}${end(cells.Select(c => (int)c[0]))}";
+            ((JArray)book["Names"]).Add(new JArray(null, $"dr_{report["kind"]}_{report["id"]}", $"='{report["name"]}'!{At(Enumerable.Min)}:{At(Enumerable.Max)}"));
+            return book;
+        }
 
         Reply Clone(string coll, int id, string suffix)
         {
