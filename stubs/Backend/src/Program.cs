@@ -166,7 +166,7 @@ namespace Backend
                 case "api/extables/{}/drilldown":
                 case "api/widgets/{}/drilldown":
                 case "api/templates/{}/drilldown":
-                    return DrillDown(FindWidget(id), req, query["page"]);
+                    return DrillDown(FindWidget(id), req, query["page"], p.StartsWith("api/extables"));
                 case "api/functions/{}/drilldown/export":
                 case "api/metrics/{}/drilldown/export": return DrillDownExport(FindWidget(id), req);
                 case "api/extables/{}/data": return TableData(id, req);
@@ -512,7 +512,7 @@ namespace Backend
             dims = dims ?? ((schema["rows"] as JArray ?? new JArray()).Concat(schema["cols"] as JArray ?? new JArray())).Select(FieldOf).Where(f => f != null).ToList();
             var vals = (schema["vals"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).ToList();
             if (vals.Count == 0) vals.Add(ValueField(schema));
-            var fields = new JArray(dims.Concat(vals).Select(f => new JObject { ["field"] = f["id"], ["field_name"] = f["name"], ["type"] = f["type"], ["value"] = f["name"], ["is_pivot"] = false }));
+            var fields = new JArray(dims.Concat(vals).Select(f => new JObject { ["field"] = f["id"], ["field_name"] = f["name"], ["type"] = f["type"], ["value"] = f["name"], ["is_pivot"] = (schema["vals"] as JArray)?.Any(r => FieldOf(r) == f) == true }));
             var data = new JArray(rows.GroupBy(r => string.Join("\u0001", dims.Select(d => Str(r[Col(d)])))).OrderBy(g => g.Key)
                 .Select(g => new JArray(dims.Select(d => g.First()[Col(d)]).Concat(vals.Select(v => JToken.FromObject(Aggregate(g.Select(r => r[Col(v)]), (string)schema["aggfun"])))))));
             return (fields, data);
@@ -520,12 +520,12 @@ namespace Backend
 
         // Drill-down: rows matching the filters, grouped by the dimensions shown (show_in_graph) or, with none
         // named, by every text dimension; answered as objects by field name, the header {fields} (the dimensions
-        // and the value field) last.
-        Reply DrillDown(JObject schema, JObject req, string page)
+        // and the value field) last; a table's as that header with the objects under data.
+        Reply DrillDown(JObject schema, JObject req, string page, bool table = false)
         {
             if (schema == null) return Reply.Error(404, "function_not_found", "no such widget");
             var filters = req["table_filters"] is JArray t && t.Count > 0 ? t : req["function_filters"] as JArray ?? new JArray();
-            var groups = CellGroups(filters);
+            var groups = CellGroups(filters).Select(g => new JArray(g.Where(f => FieldOf(f) != ValueField(schema)))).ToList(); // a table's value column drilled names no rows
             filters = new JArray(groups.SelectMany(g => g));
             var rows = Rows(req["global_filters"]).Intersect(groups.SelectMany(g => Rows(g, schema)).Distinct()).ToList();
             var dims = filters.Where(f => (bool?)f["show_in_graph"] == true).Select(f => ResolveFilterField(f, schema)).Where(f => f != null).ToList();
@@ -535,6 +535,7 @@ namespace Backend
             var value = ValueField(schema);
             var objects = new JArray(data.Select(r => { var o = new JObject(); for (int i = 0; i < fields.Count; i++) o[(string)fields[i]["field_name"]] = r[i]; return o; }));
             objects.Add(new JObject { ["fields"] = new JArray(dims.Concat(new[] { value }).Select(d => new JObject { ["id"] = d["id"], ["field"] = d["id"], ["name"] = d["name"], ["type"] = d["type"] })), ["empty_fields"] = new JArray(), ["value_field"] = new JObject { ["id"] = value["id"], ["name"] = value["name"], ["type"] = value["type"] } });
+            if (table) { objects.Last["data"] = new JArray(objects.Take(data.Count)); return Reply.Json(objects.Last); }
             if (page == null) return Reply.Json(objects);
             // PageRows rows a page; the last page ends with the header.
             int n = int.Parse(page), pages = Math.Max(1, (data.Count + PageRows - 1) / PageRows);
