@@ -354,9 +354,10 @@ namespace Backend
         int Col(JObject field) => Fields().FindIndex(f => (int)f["id"] == (int)field["id"]);
         static string Str(JToken t) => t == null || t.Type == JTokenType.Null ? "" : t.Type == JTokenType.Float ? ((double)t).ToString(CultureInfo.InvariantCulture) : t.ToString();
 
-        // The field an axis or filter of a schema stands for: its "field", else its "id".
-        JObject FieldOf(JToken axis) => axis == null ? null : Field(axis["field"] ?? axis["id"]) ?? Field(axis["name"]);
-        JObject FieldOfFilter(JObject filter, int id) => filter != null ? (FieldOf(filter["fields"]?.FirstOrDefault()) ?? FieldOf(filter)) : Field(id);
+        // The field an axis or filter of a schema stands for: its "field", else its "id" (a global filter the add-in
+        // creates is kept as it sends it: "Fields":[{"Id"}]).
+        JObject FieldOf(JToken axis) => axis == null ? null : Field(axis["field"] ?? axis["id"] ?? axis["Id"]) ?? Field(axis["name"]);
+        JObject FieldOfFilter(JObject filter, int id) => filter != null ? (FieldOf((filter["fields"] ?? filter["Fields"])?.FirstOrDefault()) ?? FieldOf(filter)) : Field(id);
 
         // Rows that pass every filter given: [{fields:[{id}], values, is_excluded}] or [{field, name, values}].
         List<JArray> Rows(JToken filters, JObject schema = null)
