@@ -5,9 +5,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using AddinAPI;
 using DotNetUtils;
 using Microsoft.Office.Core;
+using Newtonsoft.Json.Linq;
 
 namespace Hosts
 {
@@ -70,18 +72,21 @@ namespace Hosts
 
         /// <summary>
         /// The desktop app writes these at sign-in (each sign-in a new session); here they point the add-in at the backend
-        /// stand-in, with the features named in ADDIN_FEATURES (comma-separated; none without it).
+        /// stand-in, with the features named in ADDIN_FEATURES (comma-separated; none without it); a Connect user
+        /// (dr_connect_customer) gets the backend's first folder as the parent of the fileboxes the add-in makes.
         /// </summary>
         public static void Write(string backend)
         {
             var features = (Environment.GetEnvironmentVariable("ADDIN_FEATURES") ?? "")
-                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(f => $"\"{f.Trim()}\"");
+                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(f => $"\"{f.Trim()}\"").ToList();
+            var folders = features.Contains("\"dr_connect_customer\"") ? JArray.Parse(new WebClient().DownloadString(backend.TrimEnd('/') + "/api/folders")) : null;
+            var parent = folders?.Count > 0 ? $",\"ConnectFileBoxParentId\":{folders[0]["id"]}" : "";
             var session = AddinUtils.GetSessionFilePath();
             Directory.CreateDirectory(Path.GetDirectoryName(session));
             WriteWhenFree(session, $"{{\"SessionId\":\"{Guid.NewGuid():N}\",\"CsrfToken\":\"t1\",\"Host\":\"{backend}\"}}");
             WriteWhenFree(Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync\\storage\\addinParams.json"),
                 "{\"UserName\":\"analyst@demo.local\",\"UserId\":7,\"OrganizationId\":1,\"OrganizationName\":\"Demo Trading Ltd\","
-                + $"\"Features\":[{string.Join(",", features)}]}}");
+                + $"\"Features\":[{string.Join(",", features)}]{parent}}}");
         }
 
         /// <summary>

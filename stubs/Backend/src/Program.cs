@@ -42,7 +42,7 @@ namespace Backend
         {
             Port = port;
             _data = JObject.Parse(System.IO.File.ReadAllText(dataFile));
-            foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters", "dashboards" })
+            foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters", "dashboards", "folders" })
                 _store["api/" + kind] = (_data[kind] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
             _store["api/exreports/reports"] = (_data["reports"] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
             // a template carries its fields (TemplateTable.Fields, TemplateItem.Fields)
