@@ -125,6 +125,15 @@ namespace Tests.TelteBex
             Assert.Equal(2450.0, c3());
 
             press("drilldown_list");
+            var rows = DrilledRows(book);
+            Assert.Equal(3, rows.Count);
+            Assert.All(rows, row => Assert.Equal("South", row.Item1));
+            Assert.Equal(2450.0, rows.Sum(row => row.Item2));
+        });
+
+        // The drill-down sheet's rows (region, value), once the add-in has added it.
+        private static System.Collections.Generic.List<(string, double)> DrilledRows(Workbook book)
+        {
             Func<Worksheet> drill = () => { Worksheet w = null; UiThread.Context.Send(_ => w = book.Worksheets.Cast<Worksheet>().FirstOrDefault(s => s.Name.StartsWith("Drill Down")), null); return w; };
             Assert.True(Wait(() => drill() != null));
             var sheet = drill();
@@ -134,10 +143,8 @@ namespace Tests.TelteBex
                 for (var r = 4; sheet.Range["B" + r].Value2 != null; r++)
                     rows.Add((Convert.ToString(sheet.Range["B" + r].Value2), Convert.ToDouble(sheet.Range["E" + r].Value2)));
             }, null);
-            Assert.Equal(3, rows.Count);
-            Assert.All(rows, row => Assert.Equal("South", row.Item1));
-            Assert.Equal(2450.0, rows.Sum(row => row.Item2));
-        });
+            return rows;
+        }
 
         [Fact]
         public void DeletingTheSheetOfAFunctionDropsItsData() => WithAddedFunction((app, book, press) =>
@@ -196,6 +203,21 @@ namespace Tests.TelteBex
             Assert.Equal(rows, table());
         });
 
+        // The table's cell of North's revenue (its value column is the pivot the drill starts on): the list drill-down
+        // adds a sheet with North's rows.
+        [Fact]
+        public void TableCellDrillsDownToItsRegionsRows() => WithAddedFunction((app, book, press) =>
+        {
+            press("manage_tables_ribbon");
+            Assert.True(Wait(() => { var north = false; UiThread.Context.Send(_ => north = book.Worksheets.Cast<Worksheet>().Any(s => s.Name == "Table" && Equals(s.Range["A3"].Value2, "North")), null); return north; }));
+            UiThread.Context.Send(_ => ((Worksheet)book.Worksheets["Table"]).Range["B3"].Select(), null);
+            press("drilldown_list_table_menu");
+            var rows = DrilledRows(book);
+            Assert.Equal(3, rows.Count);
+            Assert.All(rows, row => Assert.Equal("North", row.Item1));
+            Assert.Equal(3500.0, rows.Sum(row => row.Item2));
+        });
+
         [Fact]
         public void GlobalFilterValueStillFiltersTheFunctionAfterARefresh()
         {
@@ -222,12 +244,88 @@ namespace Tests.TelteBex
             }
         }
 
+        // A global filter the agent creates on the Product field: its ribbon window lists that field's values.
+        [Fact]
+        public void AgentMadeGlobalFilterWindowListsItsFieldsValues()
+        {
+            Environment.SetEnvironmentVariable("ADDIN_FEATURES", "enable_addin_excel_agent");
+            try
+            {
+                WithAddedFunction((app, book, press) =>
+                {
+                    UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "__dr_agent"), null);
+                    Assert.True(Wait(() => { var laid = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) laid |= n.Name == "dr_agent_inbox"; }, null); return laid; }));
+                    UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A2", "{\"requestId\":\"f1\",\"commandId\":\"agent.create_global_filter\",\"params\":{\"name\":\"Product filter\",\"fieldIds\":[2],\"values\":[\"Widget\"]}}"), null);
+                    Assert.True(Wait(() => { object done = null; UiThread.Context.Send(_ => done = app.Range["__dr_agent!C2"].Value2, null); return Equals(done, "done"); }));
+                    var shown = Hosts.Windows.Shown.Count;
+                    press("filter_1");
+                    Assert.Contains(Hosts.Windows.Shown.Skip(shown), w => w.StartsWith("window 'Product filter'") && w.Contains("items: [x] Gadget, [x] Widget"));
+                });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ADDIN_FEATURES", null);
+            }
+        }
+
         /// <summary>
         /// The report builder's export (the desktop app picks the backend's first report): the report's workbook is
-        /// downloaded and opened, its sheet copied into a new sheet under the report's name, with the report's names on it.
+        /// downloaded and opened, its sheet copied into a new sheet under the report's name, with the report's names on it;
+        /// a refresh keeps it (the add-in finds it by its name dr_report_501, which came with the file).
         /// </summary>
         [Fact]
-        public void ReportFromTheBuilderIsAddedAsASheetOfTheWorkbook()
+        public void ReportFromTheBuilderIsAddedAsASheetOfTheWorkbook() => WithDesktopApp((backend, app, book, press, ribbon) =>
+        {
+            press("report_builder_ribbon");
+            Func<string> reportRows = () =>
+            {
+                string rows = null;
+                UiThread.Context.Send(_ =>
+                {
+                    foreach (Name n in book.Names)
+                        if (n.Name == "dr_report_501_rows") rows = n.RefersToRange.Worksheet.Name + "!" + n.RefersToRange.Address + "=" + n.RefersToRange.Worksheet.Range["B2"].Value;
+                }, null);
+                return rows;
+            };
+            Assert.True(Wait(() => reportRows() != null));
+            Assert.Equal("Sales report!$A$2:$A$4=3500", reportRows());
+
+            Assert.True(Refreshed(book, press));
+            var menu = (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
+                .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
+            global::Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata kept = null;
+            UiThread.Context.Send(_ => kept = menu.Ctrl.ReportsManager.MetadataHandler.GetReportsMetadataFromStorage(book), null);
+            Assert.Contains(kept, r => r.Id == 501);
+        });
+
+        /// <summary>
+        /// A Connect user embeds the active cell of a workbook not yet connected: the add-in makes its filebox (a document
+        /// in the folder the desktop app named at sign-in) and the range stands embedded.
+        /// </summary>
+        [Fact]
+        public void ConnectEmbedInANewWorkbookMakesItsDocument()
+        {
+            Environment.SetEnvironmentVariable("ADDIN_FEATURES", "dr_connect_customer");
+            try
+            {
+                WithDesktopApp((backend, app, book, press, ribbon) =>
+                {
+                    press("embed_new_no_items_connect");
+                    Assert.True(Wait(() => { var embedded = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) embedded |= n.Name.StartsWith("DR_PUBv2_"); }, null); return embedded; }));
+                    var documents = Newtonsoft.Json.Linq.JArray.Parse(new WebClient().DownloadString(backend.BaseAddress + "api/documents"));
+                    Assert.Contains(documents, d => (string)d["name"] == "Start" && (string)d["parent"] == "701");
+                });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ADDIN_FEATURES", null);
+            }
+        }
+
+        /// <summary>
+        /// The add-in started with the desktop app answering; each control pressed once the add-in enables it. Then the test.
+        /// </summary>
+        private static void WithDesktopApp(Action<Backend.BackendServer, ApplicationClass, Workbook, Action<string>, global::TelteBex.RibbonControllerDr> then)
         {
             using (var backend = StartBackend())
             using (var stop = new CancellationTokenSource())
@@ -237,21 +335,12 @@ namespace Tests.TelteBex
                 {
                     var ribbon = Start(backend, out var app, out var book, out var xml);
                     ExcelHost.Host.AnswerDesktopApp(stop, backend.BaseAddress);
-                    var builder = ExcelHost.Host.Control(app, xml, "report_builder_ribbon");
-                    Assert.True(Wait(() => { var on = false; UiThread.Context.Send(_ => on = ribbon.OnRibbonEnabled(builder), null); return on; }));
-                    UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, builder), null);
-                    Func<string> reportRows = () =>
+                    then(backend, app, book, id =>
                     {
-                        string rows = null;
-                        UiThread.Context.Send(_ =>
-                        {
-                            foreach (Name n in book.Names)
-                                if (n.Name == "dr_report_501_rows") rows = n.RefersToRange.Worksheet.Name + "!" + n.RefersToRange.Address + "=" + n.RefersToRange.Worksheet.Range["B2"].Value;
-                        }, null);
-                        return rows;
-                    };
-                    Assert.True(Wait(() => reportRows() != null));
-                    Assert.Equal("Sales report!$A$2:$A$4=3500", reportRows());
+                        var control = ExcelHost.Host.Control(app, xml, id);
+                        Assert.True(Wait(() => { var on = false; UiThread.Context.Send(_ => on = ribbon.OnRibbonEnabled(control), null); return on; }));
+                        UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, control), null);
+                    }, ribbon);
                 }
                 finally
                 {
