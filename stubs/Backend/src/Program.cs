@@ -42,7 +42,7 @@ namespace Backend
         {
             Port = port;
             _data = JObject.Parse(System.IO.File.ReadAllText(dataFile));
-            foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters", "dashboards" })
+            foreach (var kind in new[] { "functions", "metrics", "extables", "templates", "global_filters", "dashboards", "folders" })
                 _store["api/" + kind] = (_data[kind] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
             _store["api/exreports/reports"] = (_data["reports"] as JArray ?? new JArray()).Cast<JObject>().Select(o => (JObject)o.DeepClone()).ToList();
             // a template carries its fields (TemplateTable.Fields, TemplateItem.Fields)
@@ -166,7 +166,7 @@ namespace Backend
                 case "api/extables/{}/drilldown":
                 case "api/widgets/{}/drilldown":
                 case "api/templates/{}/drilldown":
-                    return DrillDown(FindWidget(id), req, query["page"]);
+                    return DrillDown(FindWidget(id), req, query["page"], p.StartsWith("api/extables"));
                 case "api/functions/{}/drilldown/export":
                 case "api/metrics/{}/drilldown/export": return DrillDownExport(FindWidget(id), req);
                 case "api/extables/{}/data": return TableData(id, req);
@@ -246,9 +246,9 @@ namespace Backend
                     return Get("api/exreports/reports", id) == null ? Reply.Error(404, "not_found", "no report " + id) : Reply.Json(new JObject { ["Id"] = id, ["Commands"] = new JArray() });
                 case "api/files/{}/csv":
                     return Reply.File(Encoding.UTF8.GetBytes(Csv(Get("api/exreports/reports", id) ?? FindWidget(id), null)), "text/csv");
-                case "api/files/{}/excel": // a workbook as the Office stand-in saves one: the report's own file, else a sheet of its rows
+                case "api/files/{}/excel": // a workbook as the Office stand-in saves one: the report's own file (named as the add-in finds it), else a sheet of its rows
                     var report = Get("api/exreports/reports", id) ?? FindWidget(id);
-                    var book = report?["file"] ?? new JObject { ["Sheets"] = new JArray(new JObject { ["Name"] = "report_builder", ["Visible"] = -1, ["Cells"] = new JArray(Csv(report, null)
+                    var book = report?["file"] != null ? Named((JObject)report["file"].DeepClone(), report) : new JObject { ["Sheets"] = new JArray(new JObject { ["Name"] = "report_builder", ["Visible"] = -1, ["Cells"] = new JArray(Csv(report, null)
                         .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).SelectMany((line, r) => line.Split(',').Select((v, c) => new JArray(r + 1, c + 1, v, null, null)))) }) };
                     return Reply.File(Encoding.UTF8.GetBytes(book.ToString(Formatting.None)), "application/octet-stream");
                 case "api/documents/mini":
@@ -324,6 +324,16 @@ namespace Backend
 
         JObject CatalogItem(JObject o) => new JObject { ["id"] = o["id"], ["name"] = o["name"], ["templateId"] = o["template_id"], ["dimensionField"] = FieldOf((o["rows"] as JArray)?.FirstOrDefault()) };
 
+        // A report's (budget's) file with the name the add-in finds it by, dr_<kind>_<id>: its own sheet's cells, first to last.
+        static JObject Named(JObject book, JObject report)
+        {
+            var cells = book["Sheets"].First(s => (string)s["Name"] == (string)report["name"])["Cells"].ToList();
+            string Letters(int c) => c == 0 ? "" : Letters((c - 1) / 26) + (char)('A' + (c - 1) % 26);
+            string At(Func<IEnumerable<int>, int> end) => $"${Letters(end(cells.Select(c => (int)c[1])))}${end(cells.Select(c => (int)c[0]))}";
+            ((JArray)book["Names"]).Add(new JArray(null, $"dr_{report["kind"]}_{report["id"]}", $"='{report["name"]}'!{At(Enumerable.Min)}:{At(Enumerable.Max)}"));
+            return book;
+        }
+
         Reply Clone(string coll, int id, string suffix)
         {
             var src = Get(coll, id);
@@ -344,9 +354,10 @@ namespace Backend
         int Col(JObject field) => Fields().FindIndex(f => (int)f["id"] == (int)field["id"]);
         static string Str(JToken t) => t == null || t.Type == JTokenType.Null ? "" : t.Type == JTokenType.Float ? ((double)t).ToString(CultureInfo.InvariantCulture) : t.ToString();
 
-        // The field an axis or filter of a schema stands for: its "field", else its "id".
-        JObject FieldOf(JToken axis) => axis == null ? null : Field(axis["field"] ?? axis["id"]) ?? Field(axis["name"]);
-        JObject FieldOfFilter(JObject filter, int id) => filter != null ? (FieldOf(filter["fields"]?.FirstOrDefault()) ?? FieldOf(filter)) : Field(id);
+        // The field an axis or filter of a schema stands for: its "field", else its "id" (a global filter the add-in
+        // creates is kept as it sends it: "Fields":[{"Id"}]).
+        JObject FieldOf(JToken axis) => axis == null ? null : Field(axis["field"] ?? axis["id"] ?? axis["Id"]) ?? Field(axis["name"]);
+        JObject FieldOfFilter(JObject filter, int id) => filter != null ? (FieldOf((filter["fields"] ?? filter["Fields"])?.FirstOrDefault()) ?? FieldOf(filter)) : Field(id);
 
         // Rows that pass every filter given: [{fields:[{id}], values, is_excluded}] or [{field, name, values}].
         List<JArray> Rows(JToken filters, JObject schema = null)
@@ -502,7 +513,7 @@ namespace Backend
             dims = dims ?? ((schema["rows"] as JArray ?? new JArray()).Concat(schema["cols"] as JArray ?? new JArray())).Select(FieldOf).Where(f => f != null).ToList();
             var vals = (schema["vals"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).ToList();
             if (vals.Count == 0) vals.Add(ValueField(schema));
-            var fields = new JArray(dims.Concat(vals).Select(f => new JObject { ["field"] = f["id"], ["field_name"] = f["name"], ["type"] = f["type"], ["value"] = f["name"], ["is_pivot"] = false }));
+            var fields = new JArray(dims.Concat(vals).Select(f => new JObject { ["field"] = f["id"], ["field_name"] = f["name"], ["type"] = f["type"], ["value"] = f["name"], ["is_pivot"] = (schema["vals"] as JArray)?.Any(r => FieldOf(r) == f) == true }));
             var data = new JArray(rows.GroupBy(r => string.Join("\u0001", dims.Select(d => Str(r[Col(d)])))).OrderBy(g => g.Key)
                 .Select(g => new JArray(dims.Select(d => g.First()[Col(d)]).Concat(vals.Select(v => JToken.FromObject(Aggregate(g.Select(r => r[Col(v)]), (string)schema["aggfun"])))))));
             return (fields, data);
@@ -510,12 +521,12 @@ namespace Backend
 
         // Drill-down: rows matching the filters, grouped by the dimensions shown (show_in_graph) or, with none
         // named, by every text dimension; answered as objects by field name, the header {fields} (the dimensions
-        // and the value field) last.
-        Reply DrillDown(JObject schema, JObject req, string page)
+        // and the value field) last; a table's as that header with the objects under data.
+        Reply DrillDown(JObject schema, JObject req, string page, bool table = false)
         {
             if (schema == null) return Reply.Error(404, "function_not_found", "no such widget");
             var filters = req["table_filters"] is JArray t && t.Count > 0 ? t : req["function_filters"] as JArray ?? new JArray();
-            var groups = CellGroups(filters);
+            var groups = CellGroups(filters).Select(g => new JArray(g.Where(f => FieldOf(f) != ValueField(schema)))).ToList(); // a table's value column drilled names no rows
             filters = new JArray(groups.SelectMany(g => g));
             var rows = Rows(req["global_filters"]).Intersect(groups.SelectMany(g => Rows(g, schema)).Distinct()).ToList();
             var dims = filters.Where(f => (bool?)f["show_in_graph"] == true).Select(f => ResolveFilterField(f, schema)).Where(f => f != null).ToList();
@@ -525,6 +536,7 @@ namespace Backend
             var value = ValueField(schema);
             var objects = new JArray(data.Select(r => { var o = new JObject(); for (int i = 0; i < fields.Count; i++) o[(string)fields[i]["field_name"]] = r[i]; return o; }));
             objects.Add(new JObject { ["fields"] = new JArray(dims.Concat(new[] { value }).Select(d => new JObject { ["id"] = d["id"], ["field"] = d["id"], ["name"] = d["name"], ["type"] = d["type"] })), ["empty_fields"] = new JArray(), ["value_field"] = new JObject { ["id"] = value["id"], ["name"] = value["name"], ["type"] = value["type"] } });
+            if (table) { objects.Last["data"] = new JArray(objects.Take(data.Count)); return Reply.Json(objects.Last); }
             if (page == null) return Reply.Json(objects);
             // PageRows rows a page; the last page ends with the header.
             int n = int.Parse(page), pages = Math.Max(1, (data.Count + PageRows - 1) / PageRows);
