@@ -116,12 +116,8 @@ namespace Tests.TelteBex
         {
             var book = ((ApplicationClass)ExcelDna.Integration.ExcelDnaUtil.Application).ActiveWorkbook;
             press("report_builder_ribbon");
-            Func<bool> added = () => { var has = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) has |= n.Name == "dr_report_501_rows"; }, null); return has; };
+            Func<bool> added = () => { var has = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) has |= n.Name == "dr_report_501"; }, null); return has; };
             Assert.True(ExcelAddinTests.Wait(added));
-            // The settings go by the report's whole range, dr_report_{id}: named here as a report's workbook names it (the
-            // backend stand-in's report file names its rows only).
-            UiThread.Context.Send(_ => book.Names.Add("dr_report_501", "='Sales report'!$A$1:$B$4"), null);
-
             var shown = Hosts.Windows.Shown.Count;
             Hosts.Windows.Reply("window:Sales report (Sales report),OK");
             press("report_dynamic_settings_ribbon");
