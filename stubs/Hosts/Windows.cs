@@ -142,6 +142,9 @@ namespace Hosts
             var now = DateTime.Now;
             if (seen.Done)
             {
+                // A modeless window stays open after its answer: it is printed again each time it has changed.
+                if (!form.Modal && seen.Answered < DateTime.MaxValue && Describe(form) is var again && again != seen.Text)
+                    Print(seen.Text = again);
                 // A modal window still open after its answer, with none opened since: the user closes it.
                 if (form.Modal && now - seen.Answered > GiveUp && !Open.Values.Any(o => o.First > seen.First))
                 {
@@ -162,15 +165,16 @@ namespace Hosts
             if (now - seen.Changed < Settle)
                 return;
             seen.Done = true;
-            // A window a user can't answer (a progress window) is only printed.
-            if (!form.Modal && Accept(form) == null)
-            {
-                Print(text);
-                return;
-            }
             string[] items = null;
             lock (Replies)
             {
+                // A modeless window with nothing to press but Cancel (a progress window), or with no reply given and no
+                // accept button (a task pane, a list to pick from), is only printed.
+                if (!form.Modal && (Names(form).All(n => n == "Cancel") || Replies.Count == 0 && Accept(form) == null))
+                {
+                    Print(text);
+                    return;
+                }
                 if (Replies.Count > 0 && Replies.Peek().StartsWith("select:"))
                 {
                     // The range is selected while the window is open; the window is read again before it is answered.
@@ -196,13 +200,11 @@ namespace Hosts
             OnThread(form, () => Answer(form, items));
         }
 
-        private static void OnThread(Form form, Action action)
-        {
-            if (form.InvokeRequired)
-                form.BeginInvoke(action);
-            else
-                action();
-        }
+        /// <summary>
+        /// Posted to the window's thread, to run after this tick: a window the action opens (a click's modal window) is
+        /// then read and answered by the ticks that go on while it is open.
+        /// </summary>
+        private static void OnThread(Form form, Action action) => form.BeginInvoke(action);
 
         private static string Clean(string text) => text?.Replace("&", "").Trim();
 
@@ -267,7 +269,8 @@ namespace Hosts
 
         /// <summary>
         /// The reply's items in order: a button is clicked, a check box or option clicked; list items named are the ones
-        /// ticked (or selected) in their list, the others not. No reply: the accept button, else the window is closed.
+        /// ticked (or selected) in their list, the others not, and one named twice is double-clicked. No reply: the accept
+        /// button, else the window is closed.
         /// </summary>
         private static void Answer(Form form, string[] items)
         {
@@ -294,8 +297,11 @@ namespace Hosts
                 {
                     if (!ticked.TryGetValue(list, out var named))
                         ticked[list] = named = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    named.Add(item);
-                    Tick(list, named);
+                    // An item named again is double-clicked, as a pane's row is.
+                    if (named.Add(item))
+                        Tick(list, named);
+                    else
+                        typeof(System.Windows.Forms.Control).GetMethod("OnDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new object[] { EventArgs.Empty });
                 }
                 else
                     Print($"  no '{item}' in window '{form.Text}'");

@@ -54,6 +54,19 @@ namespace Tests.TelteBex
             Assert.True(ExcelAddinTests.Wait(() => lastRefresh() != null && lastRefresh() != before));
         });
 
+        // Dashboards window (modeless): the user selects the range while it is open, ticks the backend's dashboard and
+        // publishes; the range stands on that dashboard as a widget of the document.
+        [Fact]
+        public void DashboardsWindowPublishesTheSelectedRangeToTheTickedDashboard() => Run(null, (backend, press, label) =>
+        {
+            press("connect_file");
+            Assert.True(ExcelAddinTests.Wait(() => label("process_name") == "PROCESS: Start"));
+            Hosts.Windows.Reply("select:Sheet1!A1:B4", "window:Sales overview,Publish to Dashboard");
+            press("published_objects_dashboards");
+            var document = (int)Get(backend, "api/documents").Single()["id"];
+            Assert.True(ExcelAddinTests.Wait(() => Get(backend, "api/dashboards/widgets").Any(w => (int)w["dashboard_id"] == 601 && (int)w["published_item"]["doc_id"] == document)));
+        });
+
         private static void Run(string features, Action<Backend.BackendServer, Action<string>, Func<string, string>> test)
         {
             Environment.SetEnvironmentVariable("ADDIN_FEATURES", features);

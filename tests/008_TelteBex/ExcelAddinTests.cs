@@ -283,6 +283,31 @@ namespace Tests.TelteBex
             Assert.True(Wait(() => Equals(b2(), 6950.0)));
         });
 
+        // Manage Filters' Add (the reply) opens the filter window over it, which the user accepts: a table filter is added.
+        // Posted: the filters window is modal, and its press returns once it closes.
+        [Fact]
+        public void WindowOpenedByAnAnsweredWindowIsAnsweredInTurn() => WithAddedFunction((app, book, press, ribbon) =>
+        {
+            Hosts.Windows.Reply("window:Add");
+            UiThread.Context.Post(_ => ribbon.OnRibbonClick(ExcelHost.Host.Control(app, "", "manage_filters_function_ribbon")), null);
+            Assert.True(Wait(() => { var named = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) named |= n.Name == "dr_table_filter_1"; }, null); return named; }));
+        });
+
+        // A refresh whose query fails opens the errors pane with its row; the user double-clicks the row: its help text
+        // shows and its cell is selected (the server error's handler selects, it can't resolve).
+        [Fact]
+        public void ErrorsPaneRowDoubleClickedSelectsItsCellAndShowsItsHelp() => WithAddedFunction((app, book, press) =>
+        {
+            var shown = Hosts.Windows.Shown.Count;
+            UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Colour\",\"Red\")"), null);
+            Hosts.Windows.Reply("window:Server,Server");
+            press("refresh_ribbon");
+            Func<string> active = () => { string a = null; UiThread.Context.Send(_ => a = app.ActiveCell.get_Address(false, false), null); return a; };
+            Assert.True(Wait(() => active() == "C3"));
+            Assert.Contains(Hosts.Windows.Shown.Skip(shown).ToList(), w => w.StartsWith("window 'Errors && Notification'") && w.Contains("unable to retrieve the result"));
+            press("show_data_errors");
+        });
+
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
         /// function, Revenue) between two refreshes; Excel calls each DR.GET cell with that cell as the caller, which

@@ -2,6 +2,8 @@ using AddinExcelMenu.MenuHandlers.Errors.Abstracts;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Errors;
 using AddinMenu.MenuHandlers;
+using DotNetUtils;
+using ExcelExtensions;
 using System;
 using System.Linq;
 using System.Windows.Forms;
@@ -9,13 +11,14 @@ using System.Windows.Forms;
 namespace AddinExcelMenu.MenuHandlers.Errors
 {
     /// <summary>
-    /// Content of the errors pane: lists the errors stored for its file and runs the resolver of
-    /// the one the user double-clicks.
+    /// Content of the errors pane: lists the errors stored for its file with the selected one's help text;
+    /// a double-click selects the error's cell when its handler is selectable, and runs its resolver when it can resolve.
     /// </summary>
     public class ErrorsUserControl : PaneBaseUserControl
     {
         private readonly IErrorsHandler _errorsHandler;
         private readonly ListView _list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false };
+        private readonly Label _help = new Label { Dock = DockStyle.Bottom, Height = 60 };
         private bool _registered;
 
         public ErrorsUserControl(IErrorsHandler errorsHandler)
@@ -25,7 +28,9 @@ namespace AddinExcelMenu.MenuHandlers.Errors
             _list.Columns.Add("Location", 120);
             _list.Columns.Add("Info", 240);
             _list.DoubleClick += List_DoubleClick;
+            _list.SelectedIndexChanged += (s, e) => _help.Text = Selected is DataError err ? err.Resolver?.HelpString(err) : "";
             Controls.Add(_list);
+            Controls.Add(_help);
             Load += (s, e) => { RegisterToErrorsChanges(); ShowErrors(); };
         }
 
@@ -76,11 +81,21 @@ namespace AddinExcelMenu.MenuHandlers.Errors
                 _list.Items.Add(new ListViewItem(new[] { err.DataErrorType.ToString(), err.Location, err.ErrorInfo }) { Tag = err });
             }
             _list.EndUpdate();
+            _help.Text = "";
         }
+
+        private DataError Selected => _list.SelectedItems.Cast<ListViewItem>().FirstOrDefault()?.Tag as DataError;
 
         private async void List_DoubleClick(object sender, EventArgs e)
         {
-            if (!(_list.SelectedItems.Cast<ListViewItem>().FirstOrDefault()?.Tag is DataError err) || err.Resolver == null)
+            if (!(Selected is DataError err) || err.Resolver == null)
+                return;
+            if (err.Resolver.IsSelectable && !err.Address.IsNullOrWhiteSpace() && CurrentRunningApp.Document.AsWorkbook().GetSheet(err.Sheet) is Microsoft.Office.Interop.Excel.Worksheet sheet)
+            {
+                sheet.Activate();
+                sheet.Range[err.Address].Select();
+            }
+            if (!err.Resolver.CanTryResolve(err))
                 return;
             await _errorsHandler.DoMissingFunctionsOperation(CurrentContext(), err);
             ShowErrors();

@@ -1,5 +1,7 @@
-// Stand-in for the Excel-DNA host library (ExcelDna.Integration.CustomUI): task panes holding a control; nothing is drawn.
+// Stand-in for the Excel-DNA host library (ExcelDna.Integration.CustomUI): task panes holding a control, shown as a window
+// owned by the application's main window.
 using System;
+using System.Windows.Forms;
 
 namespace ExcelDna.Integration.CustomUI
 {
@@ -30,13 +32,18 @@ namespace ExcelDna.Integration.CustomUI
         public static CustomTaskPane CreateCustomTaskPane(object userControl, string title) => new TaskPane(userControl, title);
     }
 
-    /// <summary>A pane of the host: the same object answers as Office's own task pane type, as the host's pane does.</summary>
+    /// <summary>
+    /// A pane of the host: the same object answers as Office's own task pane type, as the host's pane does. While visible,
+    /// its control is shown in a window owned by the application's main window (its Hwnd); closing that window hides the pane.
+    /// </summary>
     public class TaskPane : CustomTaskPane, ICustomTaskPane, Microsoft.Office.Core.CustomTaskPane
     {
         private bool _visible;
         private MsoCTPDockPosition _dock = MsoCTPDockPosition.msoCTPDockPositionRight;
+        private readonly string _title;
+        private Form _window;
 
-        public TaskPane(object control, string title) { ContentControl = control; }
+        public TaskPane(object control, string title) { ContentControl = control; _title = title; }
 
         public object ContentControl { get; }
         public int Width { get; set; } = 300;
@@ -46,7 +53,22 @@ namespace ExcelDna.Integration.CustomUI
         public bool Visible
         {
             get => _visible;
-            set { if (_visible == value) return; _visible = value; VisibleStateChange?.Invoke(this); }
+            set { if (_visible == value) return; _visible = value; Show(); VisibleStateChange?.Invoke(this); }
+        }
+
+        private void Show()
+        {
+            if (_window == null && ContentControl is Control control)
+            {
+                _window = new Form { Text = _title, Width = Width, ShowInTaskbar = false };
+                control.Dock = DockStyle.Fill;
+                _window.Controls.Add(control);
+                _window.FormClosing += (s, e) => { e.Cancel = true; Visible = false; };
+            }
+            if (_visible)
+                _window?.Show(Control.FromHandle(new IntPtr(((Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application).Hwnd)));
+            else
+                _window?.Hide();
         }
 
         public MsoCTPDockPosition DockPosition

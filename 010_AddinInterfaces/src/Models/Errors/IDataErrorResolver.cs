@@ -42,5 +42,11 @@ namespace AddinInterfaces.Models.Errors
         /// The text that tells the user what the error means and how to fix it.
         /// </summary>
         string HelpString(DataError err);
+
+        /// <summary>Whether TryResolve can fix this error (the errors pane resolves it on a double-click).</summary>
+        bool CanTryResolve(DataError err);
+
+        /// <summary>Whether the error's cell is selected when the user double-clicks it in the errors pane.</summary>
+        bool IsSelectable { get; }
     }
 }
