@@ -294,9 +294,10 @@ namespace Tests.TelteBex
         });
 
         // A refresh whose query fails opens the errors pane with its row; the user double-clicks the row: its help text
-        // shows and its cell is selected (the server error's handler selects, it can't resolve).
+        // shows and its cell is selected (the server error's handler selects, it can't resolve). A workbook of its own: the
+        // add-in keeps a file's pane for the process, which other tests' refreshes may have opened on theirs.
         [Fact]
-        public void ErrorsPaneRowDoubleClickedSelectsItsCellAndShowsItsHelp() => WithAddedFunction((app, book, press) =>
+        public void ErrorsPaneRowDoubleClickedSelectsItsCellAndShowsItsHelp() => WithAddedFunction((app, book, press, ribbon) =>
         {
             var shown = Hosts.Windows.Shown.Count;
             UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Colour\",\"Red\")"), null);
@@ -306,7 +307,7 @@ namespace Tests.TelteBex
             Assert.True(Wait(() => active() == "C3"));
             Assert.Contains(Hosts.Windows.Shown.Skip(shown).ToList(), w => w.StartsWith("window 'Errors && Notification'") && w.Contains("unable to retrieve the result"));
             press("show_data_errors");
-        });
+        }, "Pane.xlsx");
 
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
@@ -316,7 +317,7 @@ namespace Tests.TelteBex
         private static void WithAddedFunction(Action<ApplicationClass, Workbook, Action<string>> then) =>
             WithAddedFunction((app, book, press, ribbon) => then(app, book, press));
 
-        private static void WithAddedFunction(Action<ApplicationClass, Workbook, Action<string>, global::TelteBex.RibbonControllerDr> then)
+        private static void WithAddedFunction(Action<ApplicationClass, Workbook, Action<string>, global::TelteBex.RibbonControllerDr> then, string name = "Start.xlsx")
         {
             using (var backend = StartBackend())
             using (var stop = new CancellationTokenSource())
@@ -324,7 +325,7 @@ namespace Tests.TelteBex
                 var desktopApp = ExcelHost.Host.StartDesktopApp();
                 try
                 {
-                    var ribbon = Start(backend, out var app, out var book, out var xml);
+                    var ribbon = Start(backend, out var app, out var book, out var xml, name);
                     app.Recalculating += () => ExcelHost.Host.Recalculate(app); // Excel recalculates where the add-in asks
                     ExcelHost.Host.AnswerDesktopApp(stop, backend.BaseAddress);
                     ExcelHost.Host.Calculated.Clear();
@@ -359,7 +360,7 @@ namespace Tests.TelteBex
         }
 
         /// <summary>ExcelHost's steps on the UI thread: session, a saved workbook, the add-in loaded, the workbook opened.</summary>
-        internal static global::TelteBex.RibbonControllerDr Start(Backend.BackendServer backend, out ApplicationClass app, out Workbook book, out string xml)
+        internal static global::TelteBex.RibbonControllerDr Start(Backend.BackendServer backend, out ApplicationClass app, out Workbook book, out string xml, string name = "Start.xlsx")
         {
             ExcelHost.Host.WriteSession(backend.BaseAddress);
             var excel = app = new ApplicationClass();
@@ -369,7 +370,7 @@ namespace Tests.TelteBex
             UiThread.Context.Send(_ =>
             {
                 ExcelHost.Host.MakeMainWindow(excel);
-                var saved = ExcelHost.Host.MakeWorkbook(excel, "Start.xlsx");
+                var saved = ExcelHost.Host.MakeWorkbook(excel, name);
                 var path = saved.FullName;
                 saved.Close(false);
                 ribbon = ExcelHost.Host.Load(excel, out var _, out ribbonXml);
