@@ -442,6 +442,31 @@ namespace Tests.TelteBex
                 Assert.InRange(i.ApiTime ?? 0, 0, refresh().TotalTime.Value);
             });
         });
+        // Manage Filters' Add (the reply) opens the filter window over it, which the user accepts: a table filter is added.
+        // Posted: the filters window is modal, and its press returns once it closes.
+        [Fact]
+        public void WindowOpenedByAnAnsweredWindowIsAnsweredInTurn() => WithAddedFunction((app, book, press, ribbon) =>
+        {
+            Hosts.Windows.Reply("window:Add");
+            UiThread.Context.Post(_ => ribbon.OnRibbonClick(ExcelHost.Host.Control(app, "", "manage_filters_function_ribbon")), null);
+            Assert.True(Wait(() => { var named = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) named |= n.Name == "dr_table_filter_1"; }, null); return named; }));
+        });
+
+        // A refresh whose query fails opens the errors pane with its row; the user double-clicks the row: its help text
+        // shows and its cell is selected (the server error's handler selects, it can't resolve). A workbook of its own: the
+        // add-in keeps a file's pane for the process, which other tests' refreshes may have opened on theirs.
+        [Fact]
+        public void ErrorsPaneRowDoubleClickedSelectsItsCellAndShowsItsHelp() => WithAddedFunction((app, book, press, ribbon) =>
+        {
+            var shown = Hosts.Windows.Shown.Count;
+            UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Colour\",\"Red\")"), null);
+            Hosts.Windows.Reply("window:Server,Server");
+            press("refresh_ribbon");
+            Func<string> active = () => { string a = null; UiThread.Context.Send(_ => a = app.ActiveCell.get_Address(false, false), null); return a; };
+            Assert.True(Wait(() => active() == "C3"));
+            Assert.Contains(Hosts.Windows.Shown.Skip(shown).ToList(), w => w.StartsWith("window 'Errors && Notification'") && w.Contains("unable to retrieve the result"));
+            press("show_data_errors");
+        }, "Pane.xlsx");
 
         /// <summary>
         /// The add-in started, the user adding a function through the desktop app (which picks the backend's first
@@ -451,7 +476,7 @@ namespace Tests.TelteBex
         private static void WithAddedFunction(Action<ApplicationClass, Workbook, Action<string>> then) =>
             WithAddedFunction((app, book, press, ribbon) => then(app, book, press));
 
-        private static void WithAddedFunction(Action<ApplicationClass, Workbook, Action<string>, global::TelteBex.RibbonControllerDr> then)
+        private static void WithAddedFunction(Action<ApplicationClass, Workbook, Action<string>, global::TelteBex.RibbonControllerDr> then, string name = "Start.xlsx")
         {
             using (var backend = StartBackend())
             using (var stop = new CancellationTokenSource())
@@ -459,7 +484,7 @@ namespace Tests.TelteBex
                 var desktopApp = ExcelHost.Host.StartDesktopApp();
                 try
                 {
-                    var ribbon = Start(backend, out var app, out var book, out var xml);
+                    var ribbon = Start(backend, out var app, out var book, out var xml, name);
                     app.Recalculating += () => ExcelHost.Host.Recalculate(app); // Excel recalculates where the add-in asks
                     ExcelHost.Host.AnswerDesktopApp(stop, backend.BaseAddress);
                     ExcelHost.Host.Calculated.Clear();
@@ -494,7 +519,7 @@ namespace Tests.TelteBex
         }
 
         /// <summary>ExcelHost's steps on the UI thread: session, a saved workbook, the add-in loaded, the workbook opened.</summary>
-        internal static global::TelteBex.RibbonControllerDr Start(Backend.BackendServer backend, out ApplicationClass app, out Workbook book, out string xml)
+        internal static global::TelteBex.RibbonControllerDr Start(Backend.BackendServer backend, out ApplicationClass app, out Workbook book, out string xml, string name = "Start.xlsx")
         {
             ExcelHost.Host.WriteSession(backend.BaseAddress);
             var excel = app = new ApplicationClass();
@@ -504,7 +529,7 @@ namespace Tests.TelteBex
             UiThread.Context.Send(_ =>
             {
                 ExcelHost.Host.MakeMainWindow(excel);
-                var saved = ExcelHost.Host.MakeWorkbook(excel, "Start.xlsx");
+                var saved = ExcelHost.Host.MakeWorkbook(excel, name);
                 var path = saved.FullName;
                 saved.Close(false);
                 ribbon = ExcelHost.Host.Load(excel, out var _, out ribbonXml);
