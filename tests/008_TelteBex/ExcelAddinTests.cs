@@ -252,7 +252,7 @@ namespace Tests.TelteBex
         public void TableCellDrillsDownToItsRegionsRows() => WithAddedFunction((app, book, press) =>
         {
             press("manage_tables_ribbon");
-            Assert.True(Wait(() => { var north = false; UiThread.Context.Send(_ => north = book.Worksheets.Cast<Worksheet>().Any(s => s.Name == "Table" && Equals(s.Range["A3"].Value2, "North")), null); return north; }));
+            Assert.True(Wait(() => Table(book) == "East 1000 North 3500 South 2450"));
             UiThread.Context.Send(_ => ((Worksheet)book.Worksheets["Table"]).Range["B3"].Select(), null);
             press("drilldown_list_table_menu");
             var rows = DrilledRows(book);
@@ -334,8 +334,7 @@ namespace Tests.TelteBex
             Assert.Equal("Sales report!$A$2:$A$4=3500", reportRows());
 
             Assert.True(Refreshed(book, press));
-            var menu = (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
-                .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
+            var menu = Menu(ribbon);
             global::Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata kept = null;
             UiThread.Context.Send(_ => kept = menu.Ctrl.ReportsManager.MetadataHandler.GetReportsMetadataFromStorage(book), null);
             Assert.Contains(kept, r => r.Id == 501);
@@ -442,6 +441,7 @@ namespace Tests.TelteBex
                 Assert.InRange(i.ApiTime ?? 0, 0, refresh().TotalTime.Value);
             });
         });
+
         // Manage Filters' Add (the reply) opens the filter window over it, which the user accepts: a table filter is added.
         // Posted: the filters window is modal, and its press returns once it closes.
         [Fact]
@@ -541,7 +541,7 @@ namespace Tests.TelteBex
         }
 
         /// <summary>The add-in's menu manager, which the ribbon keeps.</summary>
-        private static global::TelteBex.ExcelMenuManager Menu(global::TelteBex.RibbonControllerDr ribbon) =>
+        internal static global::TelteBex.ExcelMenuManager Menu(global::TelteBex.RibbonControllerDr ribbon) =>
             (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
                 .GetField("_menuManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ribbon);
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using AddinInterfaces.Models.Errors;
@@ -66,8 +65,7 @@ namespace Tests.TelteBex
                 using (var backend = ExcelAddinTests.StartBackend())
                 {
                     var ribbon = ExcelAddinTests.Start(backend, out var app, out var book, out var xml);
-                    var menu = (global::TelteBex.ExcelMenuManager)typeof(global::TelteBex.RibbonControllerDr)
-                        .GetField("_menuManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ribbon);
+                    var menu = ExcelAddinTests.Menu(ribbon);
                     app.Recalculating += () => ExcelHost.Host.Recalculate(app);
                     var refresh = ExcelHost.Host.Control(app, xml, "refresh_ribbon");
                     Assert.True(ExcelAddinTests.Wait(() => { var on = false; UiThread.Context.Send(_ => on = ribbon.OnRibbonEnabled(refresh), null); return on; }));
