@@ -49,7 +49,7 @@ namespace Hosts
             _backend = backend.TrimEnd('/') + "/";
             var commands = Path.Combine(storage, "commands.txt");
             // A command left from an earlier run is not this run's to answer.
-            var answered = File.Exists(commands) ? File.ReadAllText(commands) : "";
+            var answered = ReadShared(commands);
             new Thread(() =>
             {
                 while (!_stopped)
@@ -58,7 +58,7 @@ namespace Hosts
                     try
                     {
                         Watch();
-                        var text = File.Exists(commands) ? File.ReadAllText(commands) : "";
+                        var text = ReadShared(commands);
                         var line = Regex.Match(text, @"^(\S+) talvezo-delimiter (.*) -eol\$", RegexOptions.Singleline);
                         if (text == answered || !line.Success)
                             continue;
@@ -75,6 +75,17 @@ namespace Hosts
         }
 
         public void Dispose() => _stopped = true;
+
+        /// <summary>
+        /// The file's text, read as a watcher reads it: shared for writing, so that the add-in's write of its next command
+        /// is never refused while the file is being read ("" when there is no file).
+        /// </summary>
+        internal static string ReadShared(string path)
+        {
+            if (!File.Exists(path)) return "";
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                return reader.ReadToEnd();
+        }
 
         /// <summary>
         /// A reply read by the add-in ends its watch; a command unread past the time-out gets the close, and if the

@@ -127,7 +127,7 @@ namespace Tests.TelteBex
         });
 
         /// <summary>The last command the add-in wrote for the desktop app, with its data.</summary>
-        private static string Sent() => System.IO.File.ReadAllText(System.IO.Path.Combine(global::AddinAPI.AddinUtils.AppContext.AppStoragePath, global::AddinAPI.AddinUtils.AppContext.CommandsFile));
+        private static string Sent() => Hosts.DesktopApp.ReadShared(System.IO.Path.Combine(global::AddinAPI.AddinUtils.AppContext.AppStoragePath, global::AddinAPI.AddinUtils.AppContext.CommandsFile));
 
         // Dashboards window (modeless): the user selects the range while it is open, ticks the backend's dashboard and
         // publishes; the range stands on that dashboard as a widget of the document.
