@@ -264,9 +264,9 @@ namespace RenviVex
                <button id='process_name'   getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage' />
                <button id='file_status_name'   getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage' />               
                <button id='period_name_pp'   getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage' />
-               <button id='dimension_1'   getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage' />
-               <button id='dimension_2'   getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage' />
-               <button id='dimension_3'   getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage' />
+               <button id='dimension_1' tag='1'  getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage' />
+               <button id='dimension_2' tag='2'  getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage' />
+               <button id='dimension_3' tag='3'  getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage' />
                <button id='latest_not_latest_pp'   getLabel='OnRibbonGetLabel' onAction='OnRibbonClick' getVisible='OnRibbonVisible' getEnabled='OnRibbonEnabled' getImage='OnRibbonGetImage'    getScreentip='OnRibbonGetTooltip'/>
                <button id='last_data_refresh' getLabel='OnRibbonGetLabel'  getVisible='OnRibbonVisible' />
             </group>

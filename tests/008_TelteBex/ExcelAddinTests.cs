@@ -314,7 +314,8 @@ namespace Tests.TelteBex
         /// <summary>
         /// The report builder's export (the desktop app picks the backend's first report): the report's workbook is
         /// downloaded and opened, its sheet copied into a new sheet under the report's name, with the report's names on it;
-        /// a refresh keeps it (the add-in finds it by its name dr_report_501, which came with the file).
+        /// a refresh keeps it (the add-in finds it by its name dr_report_501, which came with the file); made dynamic, its
+        /// refresh (which reads its rows and columns from the names on its sheet) succeeds.
         /// </summary>
         [Fact]
         public void ReportFromTheBuilderIsAddedAsASheetOfTheWorkbook() => WithDesktopApp((backend, app, book, press, ribbon) =>
@@ -338,6 +339,15 @@ namespace Tests.TelteBex
             global::Talvezo.DotNet.Models.ReportBuilder.ReportsMetadata kept = null;
             UiThread.Context.Send(_ => kept = menu.Ctrl.ReportsManager.MetadataHandler.GetReportsMetadataFromStorage(book), null);
             Assert.Contains(kept, r => r.Id == 501);
+
+            System.Threading.Tasks.Task<bool> refreshed = null;
+            UiThread.Context.Send(_ =>
+            {
+                kept.ForEach(r => r.IsDynamic = true);
+                menu.Ctrl.ReportsManager.MetadataHandler.SaveReportsMetadataInStorage(book, kept);
+                refreshed = menu.Ctrl.ReportsManager.RefreshReports(menu.CallingContextFromDocument(book), false);
+            }, null);
+            Assert.True(refreshed.Result);
         });
 
         /// <summary>

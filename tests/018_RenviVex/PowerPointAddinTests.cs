@@ -134,7 +134,8 @@ namespace Tests.RenviVex
         /// <summary>
         /// A connected, filtered presentation saved and opened again (a copy: no file data of its path is held yet) is
         /// connected and filtered from its open on: its document properties and custom XML parts were saved, and the
-        /// open handling read the opened presentation.
+        /// open handling read the opened presentation. Connected, its dimension tag (Region, at its first value) shows on
+        /// dimension_1, whose index is the control's tag.
         /// </summary>
         [Fact]
         public void AReopenedSavedPresentationKeepsItsProcessAndFilter()
@@ -153,7 +154,7 @@ namespace Tests.RenviVex
             {
                 Assert.True(Started.Wait(() => Started.Ui(() => Started.Ribbon.OnRibbonEnabled(Host.Control(Started.Xml, "connect_file_pp")))));
                 Started.Ui(() => { Started.Ribbon.OnRibbonClick(Host.Control(Started.Xml, "connect_file_pp")); return 0; }); // once connected, it is disabled
-                Assert.True(Started.Wait(() => label("process_name") == "PROCESS: Reopened"));
+                Assert.True(Started.Wait(() => label("process_name") == "PROCESS: Reopened" && label("dimension_1") == "Region: North"));
                 Assert.True(Started.Press("add_global_filter_pp", () => label("filter_1") == "Region"));
             }
             reopen(Path.Combine(pres.Path, "Reopened copy.pptx"));

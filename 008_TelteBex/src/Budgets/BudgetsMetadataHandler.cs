@@ -53,8 +53,8 @@ namespace TelteBex.Budgets
       // Ids of zero or below never have named ranges to read, so null is returned.
       if (reportMetadata.Id > 0)
       {
-        var rowIds = GetBudgetObjectIds(sheet.Parent.AsWorkbook(), sheet.Name, reportMetadata.Id, "_row_");
-        var colIds = GetBudgetObjectIds(sheet.Parent.AsWorkbook(), sheet.Name, reportMetadata.Id, "_column_");
+        var rowIds = GetBudgetObjectIds((sheet.Parent as Workbook), sheet.Name, reportMetadata.Id, "_row_");
+        var colIds = GetBudgetObjectIds((sheet.Parent as Workbook), sheet.Name, reportMetadata.Id, "_column_");
         // A report with no rows or no columns on this sheet yields null rather than partial
         // metadata.
         if (rowIds.Count == 0 || colIds.Count == 0)

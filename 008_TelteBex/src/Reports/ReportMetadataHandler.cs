@@ -46,8 +46,8 @@ namespace TelteBex.Reports
             if (reportMetadata.Id <= 0)
                 return null;
 
-            var rowIdsFromSheet = GetReportObjectIds(sheet.Parent.AsWorkbook(), sheet.Name, reportMetadata.Id, "_row_");
-            var columnIdsFromSheet = GetReportObjectIds(sheet.Parent.AsWorkbook(), sheet.Name, reportMetadata.Id, "_column_");
+            var rowIdsFromSheet = GetReportObjectIds((sheet.Parent as Workbook), sheet.Name, reportMetadata.Id, "_row_");
+            var columnIdsFromSheet = GetReportObjectIds((sheet.Parent as Workbook), sheet.Name, reportMetadata.Id, "_column_");
 
             // A report needs both rows and columns; if either is missing, no metadata is rebuilt
             // from the sheet.
