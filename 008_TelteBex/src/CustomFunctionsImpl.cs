@@ -61,8 +61,8 @@ namespace TelteBex
         public string FunctionListNameFunction => NewCustomFunctions.FunctionListNameFunctionNew;
         public string FunctionListDateFunction => NewCustomFunctions.FunctionListDateFunctionNew;
 
-        /// <summary>This add-in registers no graphical-highlight or format worksheet function: none.</summary>
-        public string IsGraphicalHighlightFunction => null;
+        public string IsGraphicalHighlightFunction => NewCustomFunctions.IsGraphicalHighlightFunction;
+        /// <summary>This add-in registers no format worksheet function: none.</summary>
         public string GetFormatFunction => null;
 
         public string DataFormulaNew => NewCustomFunctions.DataFunctionNew;

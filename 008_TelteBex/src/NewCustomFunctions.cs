@@ -53,6 +53,7 @@ namespace TelteBex
         public const string FunctionListDateFunctionNew = "DR.FUNCTIONLISTDATE";
 
         public const string FnGetName = "DR.FNNAME";
+        public const string IsGraphicalHighlightFunction = "DR.ISGRAPHICALHIGHLIGHT";
 
         //DATA FUNCTIONS
         private const string FunctionFamilyAlternation = "GET|YTD|QTD|ROLLINGMONTHS|CUMULATIVE|QTG|YTG|MTD|MTG";
@@ -777,6 +778,10 @@ namespace TelteBex
             _lastFnNameResult = param1;
             return param1;
         }
+
+        [ExcelFunction(Name = IsGraphicalHighlightFunction, Description = "Is the cell among the drilled cells of its file and sheet", IsHidden = true)]
+        public static bool DrIsGraphicalHighlight(string file, string sheet, string address) =>
+            CustomFunctions.GraphicHighlight.IsForGraphicalHighlight(file, sheet, address);
 
         public static object TryGetCachedValue(object defaultValue) => ControlObjects?.CallerInfoProvider?.TryGetCachedValue(defaultValue);
         public static string TryGetCallingFileName() => ControlObjects?.CallerInfoProvider?.TryGetCallingFileName();

@@ -261,6 +261,23 @@ namespace Tests.TelteBex
             Assert.Equal(3500.0, rows.Sum(row => row.Item2));
         });
 
+        // The graphical drill-down from North's function cell: the name its cells' format tests calls the hidden function
+        // on the cell's address, which answers TRUE for the drilled cell and FALSE for another.
+        [Fact]
+        public void VisualDrillDownsNameAnswersTrueForTheDrilledCellOnly() => WithAddedFunction((app, book, press) =>
+        {
+            UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C2=DR.GET(Revenue,\"Region\",\"North\")"), null);
+            press("refresh_ribbon");
+            UiThread.Context.Send(_ => app.Range["C2"].Select(), null);
+            press("drill_down_visual");
+            string fx = null;
+            Assert.True(Wait(() => { UiThread.Context.Send(_ => { foreach (Name n in book.Names) if (n.Name == "dr_graphical_drilldown") fx = Convert.ToString(n.RefersTo); }, null); return fx != null; }));
+            Func<string, object> at = cell => { object v = null; UiThread.Context.Send(_ => v = ExcelHost.Host.Calculate(app, "E2" + fx.Replace("CELL(\"address\",A1)", $"\"{cell}\"")), null); return v; };
+            Assert.StartsWith("=DR.ISGRAPHICALHIGHLIGHT(", fx);
+            Assert.Equal(true, at("$C$2"));
+            Assert.Equal(false, at("$B$2"));
+        });
+
         [Fact]
         public void GlobalFilterValueStillFiltersTheFunctionAfterARefresh()
         {

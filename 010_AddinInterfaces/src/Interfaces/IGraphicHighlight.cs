@@ -9,6 +9,7 @@ namespace AddinInterfaces.Interfaces
     {
         IGlobalEventsSubscriber GlobalEvents { get; set; }
         void Init();
+        bool IsForGraphicalHighlight(string file, string sheet, string address);
         void ClearGraphicalHighlight(string file, string sheet);
         void AddCellsForGraphicalHighlight(string file, string sheet, HashSet<string> addresses);
     }
