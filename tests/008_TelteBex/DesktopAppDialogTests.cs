@@ -142,6 +142,37 @@ namespace Tests.TelteBex
             Assert.True(ExcelAddinTests.Wait(() => Get(backend, "api/dashboards/widgets").Any(w => (int)w["dashboard_id"] == 601 && (int)w["published_item"]["doc_id"] == document)));
         });
 
+        // Dashboards window opened on a range selected before: it shows the range at once and publishes it.
+        [Fact]
+        public void DashboardsWindowPublishesTheRangeSelectedBeforeItOpens() => Run(null, (backend, press, label) =>
+        {
+            press("connect_file");
+            Assert.True(ExcelAddinTests.Wait(() => label("process_name") == "PROCESS: Start"));
+            UiThread.Context.Send(_ => Hosts.Windows.Select("Sheet1!A1:B4"), null);
+            var shown = Hosts.Windows.Shown.Count;
+            Hosts.Windows.Reply("window:Sales overview,Publish to Dashboard");
+            press("published_objects_dashboards");
+            Assert.True(ExcelAddinTests.Wait(() => Get(backend, "api/dashboards/widgets").Any(w => (int)w["dashboard_id"] == 601)));
+            Assert.Contains(Hosts.Windows.Shown.Skip(shown), w => w.Contains("(DashboardSelector): Name: | New Widget | Range: | [Start.xlsx]Sheet1!A1:B4"));
+        });
+
+        // Manage Published Items: Change range points the published item's name at the range selected, on its sheet.
+        [Fact]
+        public void ManagePublishedItemsChangeRangeMovesTheItemToTheSelectedRange() => Run(null, (backend, press, label) =>
+        {
+            var book = ((ApplicationClass)ExcelDna.Integration.ExcelDnaUtil.Application).ActiveWorkbook;
+            press("connect_file");
+            Assert.True(ExcelAddinTests.Wait(() => label("process_name") == "PROCESS: Start"));
+            Hosts.Windows.Reply("select:Sheet1!A1:B4", "window:Sales overview,Publish to Dashboard");
+            press("published_objects_dashboards");
+            Assert.True(ExcelAddinTests.Wait(() => Get(backend, "api/dashboards/widgets").Any()));
+            string name = null, to = null;
+            UiThread.Context.Send(_ => { foreach (Name n in book.Names) if (n.Name.StartsWith("DR_PUBv2_")) (name, to) = (n.Name, Convert.ToString(n.RefersTo)); }, null);
+            Hosts.Windows.Reply("select:Sheet1!A1:B3", $"window:{name} (range {to}),Change range");
+            press("manage_published_objects");
+            Assert.True(ExcelAddinTests.Wait(() => Hosts.Windows.Shown.Any(w => w.Contains($"{name} (range ='Sheet1'!$A$1:$B$3)"))));
+        });
+
         private static void Run(string features, Action<Backend.BackendServer, Action<string>, Func<string, string>> test)
         {
             Environment.SetEnvironmentVariable("ADDIN_FEATURES", features);

@@ -29,6 +29,7 @@ namespace AddinMenu.MenuHandlers.Publish
         {
             _selectionHelper = new SelectionHelper(AppExtensions.AsExcelApp(Context.RunningApp.App), CellsSelectionValidator, AllowedSelectedObjects.RangeOrChart, null);
             _selectionHelper.OnSelectionChangeHandler += UpdateAddressText;
+            UpdateAddressText(_selectionHelper.Address, _selectionHelper.SelectedObject is SelectedChart ? "Chart" : "Range", null, null);
             Init(listBoxDashboards, null);
             // ConfigureAwait(false) lets the load resume off the UI thread; the next await returns
             // to the UI context before the text box is touched.

@@ -70,10 +70,12 @@ namespace AddinMenu.MenuHandlers.Publish
             var item = SelectedObject;
             try
             {
-                if (ControlObjects.PublishObjectData.EditPublishItemRange(Context, item, _selectionHelper.Address,
+                // The name wants the address on the sheet, not the selection's external one.
+                var address = ((SelectedRange)_selectionHelper.SelectedObject).Range.TryGetAddress();
+                if (ControlObjects.PublishObjectData.EditPublishItemRange(Context, item, address,
                         new AnalyticsDataExcel(AnalyticsConstants.OPEN_PUBLISH_MANAGEMENT, Context)))
                 {
-                    item.Address = _selectionHelper.Address;
+                    item.Address = address;
                     ReloadList();
                 }
             }

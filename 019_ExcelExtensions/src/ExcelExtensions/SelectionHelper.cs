@@ -11,6 +11,7 @@ namespace ExcelExtensions
     /// <summary>
     /// Follows the user's selection in Excel while a picker is open: each selection change that
     /// the allowed kinds and the validator accept becomes SelectedObject; a rejected one clears it.
+    /// Given no initial selection, it starts from the application's current one, checked as a change is.
     /// </summary>
     public class SelectionHelper : IDisposable
     {
@@ -29,6 +30,10 @@ namespace ExcelExtensions
             SelectedObject = initialSelection;
             if (_app != null)
             {
+                if (initialSelection == null)
+                {
+                    OnSheetSelectionChange(null, _app.Selection as Range);
+                }
                 _app.SheetSelectionChange += OnSheetSelectionChange;
                 _hooked = true;
             }
