@@ -77,6 +77,29 @@ namespace Tests.TelteBex
             Assert.Equal(expected, rows);
         });
 
+        // The backend fails the query on a dimension metric 301 lacks: the evaluation fails with its code, not a 0 of no data.
+        [Fact]
+        public void AgentsEvaluationOfAQueryTheBackendFailedFailsWithItsCode()
+        {
+            var toggles = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "feature-toggles.txt");
+            System.IO.File.WriteAllText(toggles, "excel_metric_functions\n");
+            Environment.SetEnvironmentVariable("FEATURE_TOGGLES", toggles);
+            try
+            {
+                WithAgentSheet((backend, app, cell) =>
+                {
+                    UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A2", "{\"requestId\":\"e1\",\"commandId\":\"agent.evaluate_drmetric\","
+                        + "\"params\":{\"metricId\":\"301\",\"conditions\":\"{\\\"Nope\\\":\\\"x\\\"}\"}}"), null);
+                    Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C2") == "done"));
+                    Assert.Contains("\"errorCode\":\"INVALID_DIMENSION\"", cell("__dr_agent!B2"));
+                });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("FEATURE_TOGGLES", null);
+            }
+        }
+
         private static bool Sleep(int ms)
         {
             System.Threading.Thread.Sleep(ms);

@@ -341,6 +341,19 @@ namespace AddinAPI.API
             if (result.item1 != null && function.Kind == WidgetKind.Metric)
             {
                 ReportMetricStatus(context, function, result.item1);
+                // each query the response failed is kept under its client key, its code the reason, without the
+                // zeros its asked values were given (they would read as data); an answered one is dropped
+                foreach (var key in keyToAddress?.Keys ?? Enumerable.Empty<string>())
+                {
+                    var code = result.item1.Metric?.ErrorCodeFor(key);
+                    if (code == null)
+                    {
+                        function.FailedQueries.TryRemove(key, out _);
+                        continue;
+                    }
+                    result.item1.FlatDataNew.Remove(key);
+                    function.FailedQueries[key] = new QueryFetchFailure { Reason = code };
+                }
                 // a response that reported no whole-metric failure clears the whole-metric cards earlier responses left
                 if (function.MetricErrorCode == null && !function.LeavesPaneUntouched)
                 {
