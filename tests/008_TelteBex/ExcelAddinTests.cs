@@ -154,6 +154,16 @@ namespace Tests.TelteBex
             Assert.Equal(2450.0, rows.Sum(row => row.Item2));
         });
 
+        // DR.MONTH and DR.QUARTER give a span of two Excel dates: a function asked for one totals the rows of its months.
+        [Fact]
+        public void FunctionAskedForAPeriodTotalsItsMonths() => WithAddedFunction((app, book, press) =>
+        {
+            Func<string, object> at = c => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); ExcelHost.Host.Calculated.TryGetValue(c, out v); }, null); return v; };
+            UiThread.Context.Send(_ => { ExcelHost.Host.Calculate(app, "C2=DR.GET(Revenue,\"Month\",DR.MONTH(\"1/15/2024\"))"); ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Month\",DR.QUARTER(\"2/15/2024\"))"); }, null);
+            press("refresh_ribbon");
+            Assert.True(Wait(() => Equals(at("Sheet1!C2"), 2950.0) && Equals(at("Sheet1!C3"), 6950.0)));
+        });
+
         // The drill-down sheet's rows (region, value), once the add-in has added it.
         private static System.Collections.Generic.List<(string, double)> DrilledRows(Workbook book)
         {
@@ -287,7 +297,7 @@ namespace Tests.TelteBex
             }
         }
 
-        // A global filter the agent creates on the Product field: its ribbon window lists that field's values.
+        // A global filter the agent creates on the Product field: its ribbon window lists that field's values, and set to Widget it filters the function.
         [Fact]
         public void AgentMadeGlobalFilterWindowListsItsFieldsValues()
         {
@@ -303,6 +313,9 @@ namespace Tests.TelteBex
                     var shown = Hosts.Windows.Shown.Count;
                     press("filter_1");
                     Assert.Contains(Hosts.Windows.Shown.Skip(shown), w => w.StartsWith("window 'Product filter'") && w.Contains("items: [x] Gadget, [x] Widget"));
+                    UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A3", "{\"requestId\":\"s1\",\"commandId\":\"agent.set_global_filter\",\"params\":{\"filterId\":"
+                        + System.Text.RegularExpressions.Regex.Match((string)app.Range["__dr_agent!B2"].Value2, "\"filterId\":(\\d+)").Groups[1].Value + ",\"values\":[\"Widget\"]}}"), null);
+                    Assert.True(Wait(() => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); v = ExcelHost.Host.Calculated["Sheet1!B2"]; }, null); return 5450.0.Equals(v); }));
                 });
             }
             finally

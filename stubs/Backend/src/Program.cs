@@ -266,6 +266,10 @@ namespace Backend
                     hidden["filters"] = new JArray(List("api/global_filters").Select(g => new JObject { ["id"] = g["id"], ["name"] = g["name"], ["type"] = g["type"],
                         ["fields"] = new JArray((g["fields"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).Select(f => new JObject { ["id"] = f["id"], ["name"] = f["name"] })) }));
                     return Reply.Json(hidden);
+                case "api/global_filters" when method == "POST": // a created filter's fields carry their field's template (data.json's fields)
+                    req["fields"] = new JArray((req["Fields"] as JArray ?? new JArray()).Select(FieldOf).Where(f => f != null).Select(f => new JObject { ["id"] = f["id"], ["template_id"] = f["template_id"] }));
+                    req.Remove("Fields");
+                    break;
             }
             return Generic(method, p, seg, ids, query, req);
         }
@@ -354,8 +358,7 @@ namespace Backend
         int Col(JObject field) => Fields().FindIndex(f => (int)f["id"] == (int)field["id"]);
         static string Str(JToken t) => t == null || t.Type == JTokenType.Null ? "" : t.Type == JTokenType.Float ? ((double)t).ToString(CultureInfo.InvariantCulture) : t.ToString();
 
-        // The field an axis or filter of a schema stands for: its "field", else its "id" (a global filter the add-in
-        // creates is kept as it sends it: "Fields":[{"Id"}]).
+        // The field an axis or filter of a schema stands for: its "field", else its "id" (the add-in sends "Fields":[{"Id"}]).
         JObject FieldOf(JToken axis) => axis == null ? null : Field(axis["field"] ?? axis["id"] ?? axis["Id"]) ?? Field(axis["name"]);
         JObject FieldOfFilter(JObject filter, int id) => filter != null ? (FieldOf((filter["fields"] ?? filter["Fields"])?.FirstOrDefault()) ?? FieldOf(filter)) : Field(id);
 
@@ -440,14 +443,15 @@ namespace Backend
                 // the rows of the months in the window of a month asked ("2024-02"), keyed by it; a window and "DEFAULT" use
                 // the function's own aggregation.
                 var window = new[] { "MTD", "QTD", "YTD", "MTG", "QTG", "YTG", "RM", "SA" }.Contains((string)q["agg_type"]) ? (string)q["agg_type"] : null;
-                string At(int i, JArray r) => star[i] ? (dateAgg[i] ? Str(qFields[i]["values"]?.FirstOrDefault()) : "*") : !(qFields[i]["values"] is JArray vs) || vs.Count == 0 ? Str(r[Col(resolved[i])])
-                    : vs.Select(Str).FirstOrDefault(v => dateParam[i] == "datefrom" ? string.CompareOrdinal(Str(r[Col(resolved[i])]), Month(v)) >= 0
+                // A row counts under each value asked it matches (spans and windows overlap).
+                IEnumerable<string> At(int i, JArray r) => star[i] ? new[] { dateAgg[i] ? Str(qFields[i]["values"]?.FirstOrDefault()) : "*" } : !(qFields[i]["values"] is JArray vs) || vs.Count == 0 ? new[] { Str(r[Col(resolved[i])]) }
+                    : vs.Select(Str).Where(v => dateParam[i] == "datefrom" ? string.CompareOrdinal(Str(r[Col(resolved[i])]), Month(v)) >= 0
                         : dateParam[i] == "dateto" ? string.CompareOrdinal(Str(r[Col(resolved[i])]), Month(v)) <= 0
                         : InWindow(window, dateParam[i] != null ? Month(v) : v, Str(r[Col(resolved[i])])));
-                var rows = baseRows.Where(r => qFields.Select((f, i) => At(i, r)).All(k => k != null)).ToList();
+                var rows = baseRows.SelectMany(r => qFields.Select((f, i) => At(i, r)).Aggregate(new[] { new string[0] }.AsEnumerable(), (ks, at) => ks.SelectMany(k => at.Select(a => k.Concat(new[] { a }).ToArray()))).Select(k => (r, k))).ToList();
                 var agg = window != null || (string)q["agg_type"] == "DEFAULT" ? (string)schema["aggfun"] : (string)q["agg_type"] ?? (string)schema["aggfun"];
-                foreach (var g in rows.GroupBy(r => string.Join("\u0001", resolved.Select((f, i) => At(i, r)))))
-                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select((f, i) => f == null ? "*" : window != null || dateParam[i] != null || dateAgg[i] ? At(i, g.First()) : g.First()[Col(f)])), ["v"] = JToken.FromObject(Converted(Aggregate(g.Select(r => r[valueCol]), agg), rate.Value)) });
+                foreach (var g in rows.GroupBy(x => string.Join("\u0001", x.k)))
+                    ((JArray)result["res"]).Add(new JObject { ["k"] = new JArray(resolved.Select((f, i) => f == null ? "*" : window != null || dateParam[i] != null || dateAgg[i] || g.First().k[i].Contains("__") ? g.First().k[i] : g.First().r[Col(f)])), ["v"] = JToken.FromObject(Converted(Aggregate(g.Select(x => x.r[valueCol]), agg), rate.Value)) });
                 results.Add(result);
             }
             return Reply.Json(new JObject { ["query_results"] = results });
@@ -468,8 +472,11 @@ namespace Backend
             || DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out d) ? d.ToString("yyyy-MM") : v;
 
         // Whether a row's month ("2024-01") falls in the window of the month asked; without a window (or months), the same value.
+        // A span of two Excel dates ("45292__45322", from DR.MONTH, DR.QUARTER, DR.YEAR) takes the months from the first's to the last's.
         static bool InWindow(string window, string asked, string month)
         {
+            var span = asked.Split(new[] { "__" }, StringSplitOptions.None).Select(s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var x) ? DateTime.FromOADate(x).ToString("yyyy-MM") : null).ToArray();
+            if (span.Length == 2 && !span.Contains(null)) return string.CompareOrdinal(month, span[0]) >= 0 && string.CompareOrdinal(month, span[1]) <= 0;
             if (window == null || !DateTime.TryParseExact(asked, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var a)
                 || !DateTime.TryParseExact(month, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var m))
                 return asked == month;
