@@ -89,8 +89,10 @@ namespace AddinErrorsManager.ErrorHandlers
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
-            // Get the used objects and add them to the _foundFunctions HashSet
-            _foundFunctions.AddIfNotExists(GetUsedObjects(context, controlObjects, matchRegEx));
+            // Get the used objects and add them to the _foundFunctions HashSet; a name one of the workbook's metrics is
+            // registered under (a metric call's first argument) is not missing
+            Widgets metrics = controlObjects.WP.Widgets.For(context).GetMetricWidgetsByFileName(context.FilePath);
+            _foundFunctions.AddIfNotExists(GetUsedObjects(context, controlObjects, matchRegEx).Where(name => !metrics.Values.Any(m => m.WidgetControlNamedRange.CmpNoCase(name))));
                             
             // Log information about the elapsed time
             string msg = $"{GetType().Name}.{nameof(GetUsedObjects)} - altogether took {sw.ElapsedMilliseconds} ms";

@@ -31,16 +31,21 @@ namespace Tests.TelteBex
             Assert.Equal(flagOn ? (object)((1200.0 + 800 + 950) / 3) : ExcelError.ExcelErrorName, cell);
         }
 
-        /// <summary>The backend's code on the failed query (INVALID_DIMENSION) raises the catalog's card, by its resolver.</summary>
+        /// <summary>
+        /// The backend's code on the failed query (INVALID_DIMENSION) raises the catalog's card, by its resolver; the metric the
+        /// error cell calls is in the workbook, so the refresh (waited out) reports no missing function.
+        /// </summary>
         [Fact]
         public void MetricCellOnADimensionTheMetricLacksRaisesTheInvalidDimensionCard()
         {
             var toggles = Path.Combine(Path.GetTempPath(), "feature-toggles.txt");
             File.WriteAllText(toggles, "excel_metric_functions\n");
-            DataError card = null;
+            DataError card = null, missing = null;
             Run("FEATURE_TOGGLES", toggles, "=DR.METRIC(Average_revenue,\"Colour\",\"Red\")", registerMetric: true,
-                done: (_, errors) => (card = errors.Values.FirstOrDefault(e => e.DataErrorType == DataErrorType.MetricErrored)) != null);
+                done: (_, errors) => (card = errors.Values.FirstOrDefault(e => e.DataErrorType == DataErrorType.MetricErrored)) != null
+                    && (missing = errors.Values.FirstOrDefault(e => e.DataErrorType == DataErrorType.MissingFunction)) != null);
             Assert.Equal("MetricInvalidDimension", card?.Resolver?.GetType().Name);
+            Assert.Null(missing);
         }
 
         [Fact]
