@@ -139,7 +139,7 @@ namespace Tests.TelteBex
         [Fact]
         public void SelectedFunctionCellRefreshesAndDrillsDownToItsRows() => WithAddedFunction((app, book, press) =>
         {
-            Func<object> c3 = () => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); ExcelHost.Host.Calculated.TryGetValue("Sheet1!C3", out v); }, null); return v; };
+            Func<object> c3 = () => Recalculated(app, "Sheet1!C3");
             UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Region\",A2)"), null);
             press("refresh_ribbon");
             Assert.True(Wait(() => Equals(c3(), 3500.0)));
@@ -148,24 +148,29 @@ namespace Tests.TelteBex
             Assert.Equal(2450.0, c3());
 
             press("drilldown_list");
-            var rows = DrilledRows(book);
-            Assert.Equal(3, rows.Count);
-            Assert.All(rows, row => Assert.Equal("South", row.Item1));
-            Assert.Equal(2450.0, rows.Sum(row => row.Item2));
+            AssertDrilledRows(book, "South", 2450.0);
         });
 
         // DR.MONTH and DR.QUARTER give a span of two Excel dates: a function asked for one totals the rows of its months.
         [Fact]
         public void FunctionAskedForAPeriodTotalsItsMonths() => WithAddedFunction((app, book, press) =>
         {
-            Func<string, object> at = c => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); ExcelHost.Host.Calculated.TryGetValue(c, out v); }, null); return v; };
             UiThread.Context.Send(_ => { ExcelHost.Host.Calculate(app, "C2=DR.GET(Revenue,\"Month\",DR.MONTH(\"1/15/2024\"))"); ExcelHost.Host.Calculate(app, "C3=DR.GET(Revenue,\"Month\",DR.QUARTER(\"2/15/2024\"))"); }, null);
             press("refresh_ribbon");
-            Assert.True(Wait(() => Equals(at("Sheet1!C2"), 2950.0) && Equals(at("Sheet1!C3"), 6950.0)));
+            Assert.True(Wait(() => Equals(Recalculated(app, "Sheet1!C2"), 2950.0) && Equals(Recalculated(app, "Sheet1!C3"), 6950.0)));
         });
 
         // The drill-down sheet's rows (region, value), once the add-in has added it.
-        private static System.Collections.Generic.List<(string, double)> DrilledRows(Workbook book)
+        // The value the host program last calculated for the cell, after a recalculation.
+        private static object Recalculated(ApplicationClass app, string cell)
+        {
+            object v = null;
+            UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); ExcelHost.Host.Calculated.TryGetValue(cell, out v); }, null);
+            return v;
+        }
+
+        // The drill-down sheet's rows: three, all of the region, totalling its revenue.
+        private static void AssertDrilledRows(Workbook book, string region, double total)
         {
             Func<Worksheet> drill = () => { Worksheet w = null; UiThread.Context.Send(_ => w = book.Worksheets.Cast<Worksheet>().FirstOrDefault(s => s.Name.StartsWith("Drill Down")), null); return w; };
             Assert.True(Wait(() => drill() != null));
@@ -176,7 +181,9 @@ namespace Tests.TelteBex
                 for (var r = 4; sheet.Range["B" + r].Value2 != null; r++)
                     rows.Add((Convert.ToString(sheet.Range["B" + r].Value2), Convert.ToDouble(sheet.Range["E" + r].Value2)));
             }, null);
-            return rows;
+            Assert.Equal(3, rows.Count);
+            Assert.All(rows, row => Assert.Equal(region, row.Item1));
+            Assert.Equal(total, rows.Sum(row => row.Item2));
         }
 
         [Fact]
@@ -265,10 +272,7 @@ namespace Tests.TelteBex
             Assert.True(Wait(() => Table(book) == "East 1000 North 3500 South 2450"));
             UiThread.Context.Send(_ => ((Worksheet)book.Worksheets["Table"]).Range["B3"].Select(), null);
             press("drilldown_list_table_menu");
-            var rows = DrilledRows(book);
-            Assert.Equal(3, rows.Count);
-            Assert.All(rows, row => Assert.Equal("North", row.Item1));
-            Assert.Equal(3500.0, rows.Sum(row => row.Item2));
+            AssertDrilledRows(book, "North", 3500.0);
         });
 
         // The graphical drill-down from North's function cell: the name its cells' format tests calls the hidden function
