@@ -276,9 +276,9 @@ namespace Tests.TelteBex
         });
 
         // The graphical drill-down from North's function cell: the name its cells' format tests calls the hidden function
-        // on the cell's address, which answers TRUE for the drilled cell and FALSE for another.
+        // on the cell's address, which answers TRUE for the drilled cell and FALSE for another; analysis_off removes the cell's format.
         [Fact]
-        public void VisualDrillDownsNameAnswersTrueForTheDrilledCellOnly() => WithAddedFunction((app, book, press) =>
+        public void VisualDrillDownsNameAnswersTrueForTheDrilledCellOnlyUntilAnalysisOff() => WithAddedFunction((app, book, press) =>
         {
             UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "C2=DR.GET(Revenue,\"Region\",\"North\")"), null);
             press("refresh_ribbon");
@@ -290,6 +290,10 @@ namespace Tests.TelteBex
             Assert.StartsWith("=DR.ISGRAPHICALHIGHLIGHT(", fx);
             Assert.Equal(true, at("$C$2"));
             Assert.Equal(false, at("$B$2"));
+            Func<string> formats = () => { var f = ""; UiThread.Context.Send(_ => { foreach (dynamic c in app.Range["C2"].FormatConditions) f += c.Formula1; }, null); return f; };
+            Assert.Equal("=dr_graphical_drilldown", formats());
+            press("analysis_off");
+            Assert.True(Wait(() => formats() == ""));
         });
 
         [Fact]

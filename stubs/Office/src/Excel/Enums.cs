@@ -13,7 +13,7 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlFindLookIn { xlFormulas = -4123, xlValues = -4163 }
     public enum XlFixedFormatType { xlTypePDF = 0 }
     public enum XlFormatConditionOperator { xlEqual = 3 }
-    public enum XlFormatConditionType { xlExpression = 2 }
+    public enum XlFormatConditionType { xlExpression = 2, xlDatabar = 4 }
     public enum XlHAlign { xlHAlignCenter = -4108, xlHAlignCenterAcrossSelection = 7, xlHAlignLeft = -4131, xlHAlignRight = -4152 }
     public enum XlVAlign { xlVAlignBottom = -4107, xlVAlignCenter = -4108, xlVAlignTop = -4160 }
     public enum XlLineStyle { xlContinuous = 1, xlDash = -4115, xlDashDot = 4, xlDashDotDot = 5, xlDot = -4118, xlDouble = -4119, xlLineStyleNone = -4142, xlSlantDashDot = 13 }

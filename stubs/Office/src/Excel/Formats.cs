@@ -104,7 +104,9 @@ namespace Microsoft.Office.Interop.Excel
     {
         private readonly CellData _props = new CellData();
         internal readonly RangeObject Target;
-        public FormatConditionObject(RangeObject target, object formula1) { Target = target; Formula1 = formula1; }
+        public FormatConditionObject(RangeObject target, XlFormatConditionType type, object formula1) { Target = target; Type = (int)type; Formula1 = formula1; }
+        /// <summary>The type it was added as (Excel's XlFormatConditionType, read as a number).</summary>
+        public int Type { get; }
         public dynamic Formula1 { get; }
         public Interior Interior => new InteriorObject(_props.Get, _props.Set, "Interior.");
         public Font Font => new FontObject(_props.Get, _props.Set, "Font.");
@@ -133,12 +135,12 @@ namespace Microsoft.Office.Interop.Excel
 
         public dynamic Add(XlFormatConditionType Type, object Operator = null, object Formula1 = null, object Formula2 = null)
         {
-            var condition = new FormatConditionObject(_range, Formula1);
+            var condition = new FormatConditionObject(_range, Type, Formula1);
             _range.Sheet.Conditions.Add(condition);
             return condition;
         }
 
-        public dynamic AddDatabar() => Add(XlFormatConditionType.xlExpression);
+        public dynamic AddDatabar() => Add(XlFormatConditionType.xlDatabar);
 
         public void Delete()
         {
