@@ -33,6 +33,10 @@ namespace TelteBex
                     .ToDictionary(w => w.Key, w => w.FlatDataNew.ToList());
                 await manager.LoadTablesAndFunctions(context, widgetConfigs).ConfigureAwait(false);
                 await manager.SynchronizationContext;
+                // Loading also dropped the functions registered in memory only at open; they are
+                // registered again as the open pipeline does.
+                await (manager.ControlObjects.FunctionsData?.AutoAddAllFunctions(context) ?? Task.CompletedTask).ConfigureAwait(false);
+                await manager.SynchronizationContext;
 
                 // Loading tables and functions cleared the filter storages; the workbook's table
                 // and global filters are loaded again as the open pipeline does.

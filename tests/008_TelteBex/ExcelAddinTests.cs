@@ -458,7 +458,8 @@ namespace Tests.TelteBex
         });
 
         // The desktop app answers the connect window with a new filebox; the workbook is loaded again as connected
-        // (its schemas only), and its function cell keeps the value it had.
+        // (its schemas only), its function cell keeps the value it had, and a function typed after it (Units,
+        // registered at open in memory only) reads its value at the next refresh.
         [Fact]
         public void ConnectingTheWorkbookKeepsItsFunctionsValue() => WithAddedFunction((app, book, press, ribbon) =>
         {
@@ -468,6 +469,9 @@ namespace Tests.TelteBex
             object b2 = null;
             UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); b2 = ((Worksheet)book.Worksheets["Sheet1"]).Range["B2"].Value2; }, null);
             Assert.Equal(6950.0, b2);
+            UiThread.Context.Send(_ => ExcelHost.Host.Calculate(app, "B3=DR.GET(Units)"), null);
+            Assert.True(Refreshed(book, press));
+            Assert.True(Wait(() => Equals(Recalculated(app, "Sheet1!B3"), 54.0)));
         });
 
         // A refresh that fetches a new cell's value: the performance summary's item of its function holds the
