@@ -69,8 +69,8 @@ namespace TelteBex
         public string DateConvertFunction => NewCustomFunctions.DateConvertFunctionNew;
         public string FnNameFunction => NewCustomFunctions.FnGetName;
 
-        /// <summary>The data functions (DR.GET and its windows) whose calls carry a widget key.</summary>
-        public string[] DrNewDataFunctions => DataFunctions;
+        /// <summary>The data and metric functions whose calls carry a widget key (a metric's through its control name).</summary>
+        public string[] DrNewDataFunctions => DrGetNewFunctionRecognizer;
 
         /// <summary>The data and metric functions a formula may call a widget through.</summary>
         public string[] DrGetNewFunctionRecognizer => DataFunctions.Concat(MetricDataFunctions).ToArray();

@@ -77,7 +77,8 @@ namespace Tests.TelteBex
             Assert.Equal(expected, rows);
         });
 
-        // The backend fails the query on a dimension metric 301 lacks: the evaluation fails with its code, not a 0 of no data.
+        // The backend fails the query on a dimension metric 301 lacks: the evaluation fails with its code, not a 0 of no data;
+        // so does, once refreshed, a workbook cell of that call, from the failure the metric recorded for the cell's query.
         [Fact]
         public void AgentsEvaluationOfAQueryTheBackendFailedFailsWithItsCode()
         {
@@ -86,12 +87,21 @@ namespace Tests.TelteBex
             Environment.SetEnvironmentVariable("FEATURE_TOGGLES", toggles);
             try
             {
-                WithAgentSheet((backend, app, cell) =>
+                WithAgentSheet((backend, app, cell, refreshed) =>
                 {
                     UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A2", "{\"requestId\":\"e1\",\"commandId\":\"agent.evaluate_drmetric\","
                         + "\"params\":{\"metricId\":\"301\",\"conditions\":\"{\\\"Nope\\\":\\\"x\\\"}\"}}"), null);
                     Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C2") == "done"));
                     Assert.Contains("\"errorCode\":\"INVALID_DIMENSION\"", cell("__dr_agent!B2"));
+
+                    app.Recalculating += () => ExcelHost.Host.Recalculate(app);
+                    UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A3", "{\"requestId\":\"m1\",\"commandId\":\"agent.add_metric_by_id\",\"params\":{\"metricId\":301,\"registerOnly\":true}}"), null);
+                    Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C3") == "done"));
+                    UiThread.Context.Send(_ => app.Range["Sheet1!C2"].Formula = "=DR.METRIC(Average_revenue,\"Nope\",\"x\")", null);
+                    Assert.True(refreshed());
+                    UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A4", "{\"requestId\":\"e2\",\"commandId\":\"agent.evaluate_drget\",\"params\":{\"sheetName\":\"Sheet1\",\"cellAddress\":\"C2\"}}"), null);
+                    Assert.True(ExcelAddinTests.Wait(() => cell("__dr_agent!C4") == "done"));
+                    Assert.Contains("\"error_code\":\"INVALID_DIMENSION\"", cell("__dr_agent!B4"));
                 });
             }
             finally
@@ -106,8 +116,14 @@ namespace Tests.TelteBex
             return true;
         }
 
-        /// <summary>The add-in started with the agent feature and the agent's sheet added and laid out; then the test.</summary>
-        private static void WithAgentSheet(Action<Backend.BackendServer, ApplicationClass, Func<string, string>> then)
+        private static void WithAgentSheet(Action<Backend.BackendServer, ApplicationClass, Func<string, string>> then) =>
+            WithAgentSheet((backend, app, cell, refreshed) => then(backend, app, cell));
+
+        /// <summary>
+        /// The add-in started with the agent feature and the agent's sheet added and laid out; then the test, which may
+        /// press refresh (true once the refresh wrote its stamp).
+        /// </summary>
+        private static void WithAgentSheet(Action<Backend.BackendServer, ApplicationClass, Func<string, string>, Func<bool>> then)
         {
             Environment.SetEnvironmentVariable("ADDIN_FEATURES", "enable_addin_excel_agent");
             using (var backend = ExcelAddinTests.StartBackend())
@@ -116,12 +132,12 @@ namespace Tests.TelteBex
                 global::TelteBex.RibbonControllerDr ribbon = null;
                 try
                 {
-                    ribbon = ExcelAddinTests.Start(backend, out var app, out var book, out _);
+                    ribbon = ExcelAddinTests.Start(backend, out var app, out var book, out var xml);
                     Func<string, string> cell = address => { string v = null; UiThread.Context.Send(_ => v = Convert.ToString(app.Range[address].Value2), null); return v; };
                     UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "__dr_agent"), null);
                     // The listener lays the sheet out (its names) before it reads the inbox.
                     Assert.True(ExcelAddinTests.Wait(() => { var laid = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) laid |= n.Name == "dr_agent_inbox"; }, null); return laid; }));
-                    then(backend, app, cell);
+                    then(backend, app, cell, () => ExcelAddinTests.Refreshed(book, id => UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null)));
                 }
                 finally
                 {

@@ -611,7 +611,7 @@ namespace Tests.TelteBex
         }
 
         /// <summary>The refresh button pressed; true once the refresh wrote its stamp.</summary>
-        private static bool Refreshed(Workbook book, Action<string> press)
+        internal static bool Refreshed(Workbook book, Action<string> press)
         {
             var before = LastRefresh(book);
             Thread.Sleep(1100); // the stamp is a time: a refresh after this shows another one
