@@ -288,7 +288,13 @@ namespace Hosts
                 var all = All(form).ToList();
                 var control = all.FirstOrDefault(c => c is ButtonBase && string.Equals(Clean(c.Text), item, StringComparison.OrdinalIgnoreCase));
                 if (control is Button button)
+                {
+                    // A person presses a button a moment (Settle) after what the reply did before it, the window meanwhile handling
+                    // what that started: a filter grid's tick posts its label's update from a timer, which fails once the window is gone.
+                    for (var until = DateTime.Now + (item == items[0] ? TimeSpan.Zero : Settle); DateTime.Now < until; System.Threading.Thread.Sleep(10))
+                        Application.DoEvents();
                     button.PerformClick();
+                }
                 else if (control is CheckBox check)
                     check.Checked = !check.Checked;
                 else if (control is RadioButton option)
