@@ -21,8 +21,8 @@ namespace DotNetUtils
         public static bool DoWithDelay(DelayCallback callback, object param, TimeSpan timeSpan)
         {
             Timer delayTimer = null;
-            // Assigned before the timer can fire only because the delay is positive; a zero delay
-            // could run the callback while delayTimer is still null.
+            // Started only once assigned: a timer started by its constructor can fire (under load, even
+            // after a positive delay) while delayTimer is still null.
             delayTimer = new Timer((obj) =>
             {
                 try
@@ -33,7 +33,8 @@ namespace DotNetUtils
                 {
                     delayTimer.Dispose();
                 }
-            }, null, (int)timeSpan.TotalMilliseconds, -1);
+            }, null, Timeout.Infinite, -1);
+            delayTimer.Change((int)timeSpan.TotalMilliseconds, -1);
             return true;
         }
 
