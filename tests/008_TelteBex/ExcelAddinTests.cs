@@ -205,11 +205,7 @@ namespace Tests.TelteBex
             press("add_global_filter");
             Hosts.Windows.Reply("window:North,OK");
             press("filter_1");
-            Func<bool> north = () =>
-            {
-                UiThread.Context.Send(_ => ExcelHost.Host.Recalculate(app), null);
-                return Equals(ExcelHost.Host.Calculated["Sheet1!B2"], 3500.0);
-            };
+            Func<bool> north = () => Equals(Recalculated(app, "Sheet1!B2"), 3500.0);
             Assert.True(Wait(north));
             // Opened again, the window lists every value with North ticked (its own selection narrows nothing); OK keeps North.
             var shown = Hosts.Windows.Shown.Count;
@@ -304,7 +300,7 @@ namespace Tests.TelteBex
             {
                 WithAddedFunction((app, book, press) =>
                 {
-                    Func<object> total = () => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); v = ExcelHost.Host.Calculated["Sheet1!B2"]; }, null); return v; };
+                    Func<object> total = () => Recalculated(app, "Sheet1!B2");
                     // the desktop app picks the backend's first global filter (401, Region); an agent sets it to East
                     press("add_global_filter");
                     UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "__dr_agent"), null);
@@ -340,7 +336,7 @@ namespace Tests.TelteBex
                     Assert.Contains(Hosts.Windows.Shown.Skip(shown), w => w.StartsWith("window 'Product filter'") && w.Contains("items: [x] Gadget, [x] Widget"));
                     UiThread.Context.Send(_ => ExcelHost.Host.Type(app, "__dr_agent!A3", "{\"requestId\":\"s1\",\"commandId\":\"agent.set_global_filter\",\"params\":{\"filterId\":"
                         + System.Text.RegularExpressions.Regex.Match((string)app.Range["__dr_agent!B2"].Value2, "\"filterId\":(\\d+)").Groups[1].Value + ",\"values\":[\"Widget\"]}}"), null);
-                    Assert.True(Wait(() => { object v = null; UiThread.Context.Send(_ => { ExcelHost.Host.Recalculate(app); v = ExcelHost.Host.Calculated["Sheet1!B2"]; }, null); return 5450.0.Equals(v); }));
+                    Assert.True(Wait(() => Equals(Recalculated(app, "Sheet1!B2"), 5450.0)));
                 });
             }
             finally
