@@ -137,6 +137,8 @@ namespace Tests.TelteBex
                     UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "__dr_agent"), null);
                     // The listener lays the sheet out (its names) before it reads the inbox.
                     Assert.True(ExcelAddinTests.Wait(() => { var laid = false; UiThread.Context.Send(_ => { foreach (Name n in book.Names) laid |= n.Name == "dr_agent_inbox"; }, null); return laid; }));
+                    // The opened workbook's load ends first: a command that a loading add-in refuses as busy would fail.
+                    Assert.True(ExcelAddinTests.Wait(() => { var on = false; UiThread.Context.Send(_ => on = ribbon.OnRibbonEnabled(ExcelHost.Host.Control(app, xml, "refresh_ribbon")), null); return on; }));
                     then(backend, app, cell, () => ExcelAddinTests.Refreshed(book, id => UiThread.Context.Send(_ => ExcelHost.Host.Press(ribbon, xml, ExcelHost.Host.Control(app, xml, id)), null)));
                 }
                 finally
