@@ -113,6 +113,7 @@ namespace AddinAPI.API
 			        Action<string> onSucccess = content =>
 			        {
 				        result.Item1 = true;
+				        result.Item2 = MultiParamResultExtensions.SuccessResult(true).Item2;
 				        success = true;
 			        };
 			
@@ -192,6 +193,7 @@ namespace AddinAPI.API
                         {
                             result.Item1 = (TReturn)customResponseDeserializer(content);
                         }
+                        result.Item2 = MultiParamResultExtensions.SuccessResult(result.Item1).Item2;
                         success = true;
                     };
 
