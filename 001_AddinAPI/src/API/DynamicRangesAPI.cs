@@ -65,8 +65,9 @@ public class DynamicRangesAPI : APIBase, IDynamicRangesAPI
     }
 
     /// <summary>
-    /// With no ids this asks for every range; either way the whole cache is replaced by just the
-    /// returned schemas, so a call for ids 3 and 7 leaves only those two cached.
+    /// With no ids this asks for every range and the whole cache is replaced by the returned
+    /// schemas; with ids only the cached entries for those ids are replaced, in a cache that is
+    /// already filled.
     /// </summary>
     public async Task<(DynamicRangesSchemas?, MultiParamResultHttp)> GetSchemas(ICallContext context, List<int> ids, AnalyticsData? analytics)
     {
@@ -77,7 +78,18 @@ public class DynamicRangesAPI : APIBase, IDynamicRangesAPI
         }
         var res = await GetByParam1<DynamicRangesSchemas>(url, analytics, context);
         res.Item1?.DoDecode();
-        DeleteCache();
+        if (ids.IsNullOrEmpty())
+        {
+            DeleteCache();
+        }
+        else if (_dynamicRangesCache.IsEmpty || res.Item1 == null)
+        {
+            return res;
+        }
+        else
+        {
+            DeleteCache(ids);
+        }
         res.Item1?.ForEach(a => _dynamicRangesCache.TryAdd(a.Id, a));
         return res;
     }
