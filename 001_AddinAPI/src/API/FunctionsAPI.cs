@@ -1013,7 +1013,7 @@ namespace AddinAPI.API
             {
                 var url = AnalyticsHelper.BuildUrl(analytics, AppContext.Urls.GetFunctionDrillDownDataWithPagination(schema.SchemaId, 1));
                 var dictionary = new ConcurrentDictionary<int, DrillDownPaginationModel>();
-                List<Task> tasksList = new List<Task>();
+                var tasksList = new List<Task<(DrillDownPaginationModel item1, MultiParamResultHttp item2)>>();
                 // Page 1 is fetched alone first, because its TotalPages tells how many more pages
                 // to request. A failed page 1 returns at once, and its failure card was already
                 // added by the page call.
@@ -1038,6 +1038,14 @@ namespace AddinAPI.API
                     tasksList.Add(task);
                 }
                 Task.WaitAll(tasksList.ToArray());
+                // A failed later page fails the whole drill-down; its failure card was already
+                // added by the page call.
+                var failedPage = tasksList.Select(t => t.Result.item2).FirstOrDefault(r => !r.Success);
+                if (failedPage != null)
+                {
+                    result.item2 = failedPage;
+                    return result;
+                }
                 var keys = dictionary.Keys.ToList();
                 // The keys are sorted so rows are appended in page order, whatever order the tasks
                 // finished in.
@@ -1217,6 +1225,7 @@ namespace AddinAPI.API
                             var resultData = JsonUtils.Deserialize<DrillDownPaginationModel>(content);
                             resultData?.DoDecode();
                             result.item1 = resultData;
+                            result.item2 = MultiParamResultHttp.CreateSuccess();
                             // TryAdd keeps the first model stored for a page number. A null model
                             // is stored too, and the caller skips it only when the lookup fails.
                             dictionary?.TryAdd(page, resultData);
