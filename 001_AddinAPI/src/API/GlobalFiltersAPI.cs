@@ -90,9 +90,9 @@ namespace AddinAPI.API
                                     gotSuccess = true;
                                     var data = JsonUtils.Deserialize<List<string>>(content);
                                     result.Item1 = new FilterValues(null, filter, data, null, data);
-                                    // The first stored result for a key is kept. A forced refresh
-                                    // returns fresh data but does not overwrite the cached entry.
-                                    if (!_globalFilterDataCache.ContainsKey(cacheKey))
+                                    // The first stored result for a key is kept, except that a
+                                    // forced refresh overwrites the cached entry with fresh data.
+                                    if (!_globalFilterDataCache.ContainsKey(cacheKey) || !useCache)
                                     {
                                         _globalFilterDataCache[cacheKey] = result.Item1;
                                     }
@@ -167,7 +167,7 @@ namespace AddinAPI.API
                                     // The filter is decoded before it is cached, so cache hits
                                     // return the already decoded object.
                                     result.Item1.DoDecode();
-                                    // Unlike the values cache, a fetch made with useCache false
+                                    // As with the values cache, a fetch made with useCache false
                                     // overwrites the cached schema.
                                     if (!_globalFiltersSchemaCache.ContainsKey(id) || !useCache)
                                     {
