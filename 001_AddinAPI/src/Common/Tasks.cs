@@ -80,6 +80,7 @@ namespace AddinAPI.Common {
 							//try to Find this widget by the name inside the named range
 							var newWidget = widgetsInFile.GetFunctionByKey(newKeyValue);
 							//add it to the list of widgets
+							if (newWidget != null)
 							return new WidgetWrap {
 								Widget = newWidget,
 								Cell = cell,
