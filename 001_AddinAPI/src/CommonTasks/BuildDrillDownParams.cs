@@ -65,8 +65,8 @@ namespace AddinAPI.CommonTasks
 
                         var listFuncParams = new List<KeyValuePair<string, object>>();
                         var pivotAdded = false;
-                        var startColumn = tempCell.Column;
-                        // Walks left from the selected column to column 1, collecting one
+                        var startColumn = tempCell.Column - tempCell.ListObject.Range.Column + 1;
+                        // Walks left from the selected column to the table's column 1, collecting one
                         // parameter per table column; stepping stops early if the cell leaves the
                         // table.
                         for (int colIndex = startColumn; colIndex >= 1; colIndex--)
