@@ -39,8 +39,9 @@ namespace AddinAPI
 
             try
             {
-                foreach (dynamic c in workbookCustomProps)
+                for (int i = workbookCustomProps.Count; i >= 1; i--)
                 {
+                    dynamic c = workbookCustomProps[i];
                     if (propertiesNames.Contains(c.Name))
                     {
                         LogHelper.Info($"Deleting custom property {c.Name}");
