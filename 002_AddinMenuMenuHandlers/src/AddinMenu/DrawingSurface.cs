@@ -57,7 +57,7 @@ namespace AddinMenu
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             foreach (var line in Lines)
             {
-                e.Graphics.DrawLines(Pens.Black, line.ToArray());
+                if (line.Count > 1) e.Graphics.DrawLines(Pens.Black, line.ToArray());
             }
         }
 
