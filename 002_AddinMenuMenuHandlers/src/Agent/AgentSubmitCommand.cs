@@ -89,11 +89,11 @@ namespace AddinMenu.MenuHandlers.Agent
             // with a value.
             if (string.Equals(status, "final", StringComparison.OrdinalIgnoreCase))
             {
-                return DocumentVersion.CloneTagsAndSetValue(current, CommonTagNames.FILE_STATUS, "Final");
+                return DocumentVersion.CloneTagsAndSetValue(BuildTags(current), CommonTagNames.FILE_STATUS, "Final");
             }
             if (string.Equals(status, "draft", StringComparison.OrdinalIgnoreCase))
             {
-                return DocumentVersion.CloneTagsAndSetValue(current, CommonTagNames.FILE_STATUS, "Draft");
+                return DocumentVersion.CloneTagsAndSetValue(BuildTags(current), CommonTagNames.FILE_STATUS, "Draft");
             }
             // With no status, the tags are built the same way the base submit builds them, leaving
             // the file status as it was.
