@@ -216,7 +216,7 @@ namespace AddinMenu.MenuHandlers.Agent
                 serverError = result.ServerError,
                 serverErrorCode = result.ServerErrorCode,
                 retrySafe = connected ? (bool?)null : result.RetrySafe,
-                identityRestored = result.IdentityRestoreFailed ? (bool?)true : null,
+                identityRestored = result.IdentityRestoreFailed ? (bool?)false : null,
                 hint = connected ? null : DescribeHint(result, existingFileboxId),
                 sources = connected && id > 0
                     ? (object[])new[] { new AgentCommandSource { Type = "filebox_ref", FileboxId = id, Label = documentName } }
