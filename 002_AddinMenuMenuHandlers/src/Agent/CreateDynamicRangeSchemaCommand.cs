@@ -197,13 +197,13 @@ namespace AddinMenu.MenuHandlers.Agent
             DynamicRangeSchema schema = created;
             // Success with a null schema or a non-positive id is still treated as a failure,
             // because no usable range id can be reported.
-            if (!result.Success || schema == null || schema.Id <= 0)
+            if (result == null || !result.Success || schema == null || schema.Id <= 0)
             {
                 // A failure with no HTTP code reported reaches this line with status null, which
                 // IsRejection treats as "unknown" and never as "rejected".
                 int? status = result == null || result.Success ? (int?)null : (int)result.HttpCode;
                 LogHelper.Error($"CreateDynamicRangeSchemaCommand failed for template " +
-                    $"{request.TemplateId} (success={result.Success}, " +
+                    $"{request.TemplateId} (success={result?.Success}, " +
                     $"status={(status.HasValue ? status.Value.ToString() : "none")}, " +
                     $"id={schema?.Id})");
                 Fail(context, request.TemplateId,
