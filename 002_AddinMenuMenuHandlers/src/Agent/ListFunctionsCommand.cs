@@ -39,6 +39,15 @@ namespace AddinMenu.MenuHandlers.Agent
                 await Ctrl.FunctionsAPI.GetFunctions(context)
                     .ConfigureAwait(false);
 
+            if (Schemas == null)
+            {
+                context.Agent.Result = new
+                {
+                    error = "The functions catalog could not be retrieved."
+                };
+                return;
+            }
+
             // Entries that are null or have an empty name are dropped before counting, so total
             // reflects only listed functions.
             var all = (Schemas ?? new WidgetSchemas())
