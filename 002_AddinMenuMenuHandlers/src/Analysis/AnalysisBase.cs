@@ -219,9 +219,19 @@ namespace AddinMenu.MenuHandlers.Analysis
             var replaced = 0;
             LogHelper.Info($"Used range count is {sh.UsedRange.Count} on {sh.Name} sheet.");
             var cellHashset = new HashSet<string>(5000);
-            foreach (Range range in sh.UsedRange.SpecialCells(XlCellType.xlCellTypeFormulas,
-                XlSpecialCellsValue.xlNumbers | XlSpecialCellsValue.xlTextValues | XlSpecialCellsValue.xlLogical |
-                XlSpecialCellsValue.xlErrors))
+            Range formulaCells;
+            try
+            {
+                formulaCells = sh.UsedRange.SpecialCells(XlCellType.xlCellTypeFormulas,
+                    XlSpecialCellsValue.xlNumbers | XlSpecialCellsValue.xlTextValues | XlSpecialCellsValue.xlLogical |
+                    XlSpecialCellsValue.xlErrors);
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+                // The sheet has no formula cells, so there is nothing to replace.
+                return 0;
+            }
+            foreach (Range range in formulaCells)
             {
                 var rangeAddress = range.TryGetAddress();
                 // A repeated address ends the whole loop, not just this cell.
