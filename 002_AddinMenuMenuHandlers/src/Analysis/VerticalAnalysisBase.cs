@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using AddinInterfaces;
@@ -85,7 +86,10 @@ public abstract class VerticalAnalysisBase : AnalysisBase
             Range selectedRange = selection;
             SumData sumData = null;
             if (isSingleRange)
+            {
                 selectedRange = selection.DirectPrecedents;
+                selectedCell = selectedRange.Cells[1];
+            }
             // Three sums are computed so that both modes can be built in one pass. Example: values
             // 30, -10 give 40, 30 and -10.
             double sumValue = (double)selectedRange.SumRange((num) => Math.Abs(num), context.Cts.Token);
@@ -188,16 +192,16 @@ public abstract class VerticalAnalysisBase : AnalysisBase
                 var value = cell.Value;
                 // ABS keeps shares positive. Example: value -10 with sum 40 gives =ABS(-10/40),
                 // shown as 25%.
-                sumData.AllDataDictionary[address] = $"=ABS({value}/{sumValue})";
+                sumData.AllDataDictionary[address] = string.Format(CultureInfo.InvariantCulture, "=ABS({0}/{1})", value, sumValue);
                 if (value >= 0)
                 {
-                    sumData.PositiveDataDictionary[address] = $"=ABS({value}/{sumValuePositive})";
+                    sumData.PositiveDataDictionary[address] = string.Format(CultureInfo.InvariantCulture, "=ABS({0}/{1})", value, sumValuePositive);
                 }
                 else
                 {
                     // The negative sum is below zero, so ABS turns the ratio positive. Example:
                     // -10 over -10 gives 100%.
-                    sumData.NegativeDataDictionary[address] = $"=ABS({value}/{sumValueNegative})";
+                    sumData.NegativeDataDictionary[address] = string.Format(CultureInfo.InvariantCulture, "=ABS({0}/{1})", value, sumValueNegative);
                 }
             }
             catch (Exception e)
