@@ -170,6 +170,7 @@ namespace AddinMenu.MenuHandlers
                     Ctrl.WP.InitProperties(context.RunningApp);
                     AnalyticsData analyticData = Analytics(context);
                     var result = await Ctrl.WP.LoadFileDataFromServer(context, analyticData).ConfigureAwait(false);
+                    await Ctrl.UI.SynchronizationContext;
                     if (!result.Success)
                     {
                         // A failed load is shown as an informational message, not an error, and
