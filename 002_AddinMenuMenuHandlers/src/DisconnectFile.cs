@@ -68,8 +68,8 @@ namespace AddinMenu.MenuHandlers
 				// The file is set up again from fresh server data and reopened. When it does not
 				// load as a connected document, AfterDo publishes the disconnection.
 				context.ReInitFile(Ctrl.WP.GetOrCreateServerData(context.FilePath));
-				bool isLoaded = await Ctrl.WP.HandleDocumentOpen(context, Analytics(context));
-				_lastFileConnected = !isLoaded;
+				await Ctrl.WP.HandleDocumentOpen(context, Analytics(context));
+				_lastFileConnected = IsWorkbookConnectedToFilebox(context, false);
 			}
 			catch (Exception exception)
 			{
