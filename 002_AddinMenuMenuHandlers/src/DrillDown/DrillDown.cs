@@ -127,6 +127,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
                 var response = await Ctrl.API
                     .GetDrillDownCsv(fileName, reportData.ReportId, context.Cts.Token)
                     .ConfigureAwait(false);
+                await Ctrl.UI.SynchronizationContext;
 
                 HandleDrillDownFileDownloadedResult(context, response.Item1, response.Item2);
 
