@@ -334,6 +334,8 @@ namespace AddinMenu.MenuHandlers.DrillDown
                         drillDownModel = tuple.Item2;
                     }
 
+                    await Ctrl.UI.SynchronizationContext;
+
                     // Analytics goes with the first fetch only; later groups and the CSV request
                     // get null, so one Do is tracked once by the server calls.
                     analytics = null;
