@@ -516,8 +516,9 @@ namespace AddinMenu.MenuHandlers.DrillDown
             }
             catch (Exception ex)
             {
-                // Errors here are only logged, so the caller still reports success.
+                // Errors here are logged and rethrown, so OnAfterDataSheetCreated returns false.
                 ExceptionUtils.LogExceptionError(ex);
+                throw;
             }
         }
 
