@@ -103,6 +103,9 @@ namespace AddinMenu.MenuHandlers.FilterSelectors
                 col_checkbox.Width = col_checkbox.MinimumWidth;
             }
             
+            CellValueChanged -= FilterDataView_CellValueChanged;
+            DataBindingComplete -= FilterDataView_DataBindingComplete;
+            CellMouseClick -= FilterDataView_CellMouseClick;
             CellValueChanged += FilterDataView_CellValueChanged;
             DataBindingComplete += FilterDataView_DataBindingComplete;
             CellMouseClick += FilterDataView_CellMouseClick;
@@ -169,7 +172,7 @@ namespace AddinMenu.MenuHandlers.FilterSelectors
             {
                 var itms = GetCheckedLineItems();
                 var idx = CurrentCell.RowIndex;
-                if (itms.Count > 2)
+                if (itms.Count > MaxSelectedItems.Value)
                 {
                     // The uncheck is posted so it runs after the click has been processed. The
                     // handler is detached while it runs and reattached in finally, even if the
@@ -266,6 +269,10 @@ namespace AddinMenu.MenuHandlers.FilterSelectors
                         catch (Exception ex)
                         {
                             ex.LogExceptionError("FilterDataView->Invoke");
+                        }
+                        finally
+                        {
+                            ResumeLayout();
                         }
 
                     })); // no flicks
