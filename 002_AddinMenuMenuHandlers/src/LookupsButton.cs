@@ -33,7 +33,7 @@ namespace AddinMenu.MenuHandlers
         
 
         // async void because it is an event handler; an exception thrown after the first await is
-        // not caught here.
+        // caught and logged here.
         private async void GlobalEvents_OnGetDocumentV2Task(ICallContext context)
         {
             if (IsRunningOrLoading(context))
@@ -41,16 +41,23 @@ namespace AddinMenu.MenuHandlers
                 return;
             }
 
-            (LookupFilesModel lookupFilesModel, _) = await Ctrl.API.GetDocumentV2Task(context);
-            // One file with LutMissesCount above zero is enough to raise the warning; an empty
-            // model clears it.
-            IsUpdateMappingNeeded = lookupFilesModel.Any(lp => lp.LutMissesCount > 0);
+            try
+            {
+                (LookupFilesModel lookupFilesModel, _) = await Ctrl.API.GetDocumentV2Task(context);
+                // One file with LutMissesCount above zero is enough to raise the warning; an empty
+                // model clears it.
+                IsUpdateMappingNeeded = lookupFilesModel.Any(lp => lp.LutMissesCount > 0);
 
-            LogHelper.Info("Document changed. invalidate lookups button.");
-            // Ribbon invalidation has to run on the UI thread, so execution switches back before
-            // calling it.
-            await Ctrl.UI.SynchronizationContext;
-            Ctrl.UI.InvalidateRibbon();
+                LogHelper.Info("Document changed. invalidate lookups button.");
+                // Ribbon invalidation has to run on the UI thread, so execution switches back before
+                // calling it.
+                await Ctrl.UI.SynchronizationContext;
+                Ctrl.UI.InvalidateRibbon();
+            }
+            catch (Exception e)
+            {
+                e.LogExceptionError("LookupsButton->GlobalEvents_OnGetDocumentV2Task");
+            }
         }
 
         public override async Task Do(ICallContext context)
