@@ -57,8 +57,9 @@ namespace AddinMenu.MenuHandlers
 
                 Bitmap bm;
                 using (var ms = new MemoryStream(Convert.FromBase64String(imageStr)))
+                using (var streamImage = Image.FromStream(ms))
                 {
-                    bm = Image.FromStream(ms) as Bitmap;
+                    bm = new Bitmap(streamImage);
                 }
                 return bm;
             }
@@ -236,11 +237,16 @@ namespace AddinMenu.MenuHandlers
         }
 
         /// <summary>
-        /// Releases the browser when the window handle goes, before Dispose runs.
+        /// Releases the browser when the window handle goes for good (not when it is recreated),
+        /// before Dispose runs.
         /// </summary>
         protected override void OnHandleDestroyed(EventArgs e)
         {
-            DisposeHtml();
+            if (!RecreatingHandle && WebView2 != null)
+            {
+                DisposeHtml();
+            }
+            base.OnHandleDestroyed(e);
         }
 
         /// <summary>
