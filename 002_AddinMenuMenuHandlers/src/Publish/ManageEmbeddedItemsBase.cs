@@ -129,10 +129,9 @@ namespace AddinMenu.MenuHandlers.Publish
 
         private PublishItem GetEmbeddedItemByNameRange(PublishItems items, string nameRange)
         {
-            // Matches by substring, not equality, so the first item whose Name contains the
-            // returned value wins; an empty value matches the first item, and one name contained
-            // in another can select the wrong item.
-            return items.FirstOrDefault(i => i.Name.Contains(nameRange));
+            // Matches by exact name, so the item whose Name equals the returned value is
+            // selected; an empty or partial value selects no item.
+            return items.FirstOrDefault(i => string.Equals(i.Name, nameRange, StringComparison.Ordinal));
         }
 
         private async Task<bool> DeleteUnlinkedEmbeddedRanges(ICallContext context, PublishItems items)
