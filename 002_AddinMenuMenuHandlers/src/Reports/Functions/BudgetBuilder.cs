@@ -161,7 +161,7 @@ public class BudgetBuilder : ReportBuilder
     protected override async Task AddFilters(ICallContext context, List<FiltersStorageValues> externalFilters, Workbook currentWb)
     {
         // A null value list is treated as empty so every incoming filter is flagged as new.
-        var internalFilters = this.Ctrl.DataStorage.LoadGlobalFilters(currentWb).FilterStorageValues ?? new();
+        var internalFilters = this.Ctrl.DataStorage.LoadGlobalFilters(currentWb)?.FilterStorageValues ?? new();
 
         // Each incoming filter is paired with a flag that is true when no equivalent global filter
         // is stored yet.
