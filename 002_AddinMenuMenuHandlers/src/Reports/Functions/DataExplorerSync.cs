@@ -102,14 +102,19 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
 
                     Ctrl.CachedSettingsManager.SetIsUsingCachedValuesForDrFunctions(context.FilePath, false);
                     // The new sheet's name is set only for the duration of RefreshData and reset
-                    // to null afterwards. If RefreshData throws, the reset on the next line does
-                    // not run.
+                    // to null afterwards, even when RefreshData throws or is cancelled.
                     Ctrl.CachedSettingsManager.SetSheetNameForCalculateValue(context.FilePath, sheet.Name);
-                    // Function data errors for this file are cleared before the refresh, so only
-                    // errors raised by this import remain.
-                    Ctrl.DataErrorsAPI.ClearAllForSource(context.FilePath, DataErrorSource.Function);
-                    await Ctrl.FunctionsData.RefreshData(context, true, new Widgets(widget, Ctrl), false, null).ConfigureAwait(false);
-                    Ctrl.CachedSettingsManager.SetSheetNameForCalculateValue(context.FilePath, null);
+                    try
+                    {
+                        // Function data errors for this file are cleared before the refresh, so only
+                        // errors raised by this import remain.
+                        Ctrl.DataErrorsAPI.ClearAllForSource(context.FilePath, DataErrorSource.Function);
+                        await Ctrl.FunctionsData.RefreshData(context, true, new Widgets(widget, Ctrl), false, null).ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        Ctrl.CachedSettingsManager.SetSheetNameForCalculateValue(context.FilePath, null);
+                    }
 
                     await Ctrl.UI.SynchronizationContext;
                     workbook = null;
