@@ -247,7 +247,8 @@ namespace AddinMenu.MenuHandlers.Reports.Functions
         {
             base.EnableDisable();
             var item = SelectedListItem;
-            buttonAddFilter.Enabled = EnableAddEdit;
+            buttonAddFilter.Enabled = EnableAddEdit &&
+                (GlobalFiltersOnly || (_templateTables != null && AllUsedTemplates.Any()));
 
             if (_isLoading)
             {
