@@ -65,6 +65,7 @@ public class UsedFunctionsMenu : UsedObjectsBase, IMissingFunctionsProvider
                     {
                         // Runs even if BeginOperation throws, so EndOperation can be called
                         // without a matching begin.
+                        await Ctrl.UI.SynchronizationContext;
                         Ctrl.UI.EndOperation();
                     }
                 }
