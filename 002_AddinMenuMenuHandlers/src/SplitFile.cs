@@ -322,9 +322,9 @@ namespace AddinMenu.MenuHandlers
         {
             foreach (var savedFile in savedFiles)
             {
-                var targetFilePath = Path.Combine(userTargetDir, Path.GetFileName(savedFile));
+                var targetFilePath = Path.Combine(userTargetDir, Path.GetFileName(savedFile)).NextAvailableFilename();
                 LogHelper.Info("SplitFile -> Copy from " + savedFile + " to " + targetFilePath);
-                // Existing files in the target folder are overwritten; each temp copy is deleted
+                // Each copy gets a name not yet used in the target folder; each temp copy is deleted
                 // after it is copied, then the whole temp folder is removed.
                 File.Copy(savedFile, targetFilePath, true);
 
@@ -385,7 +385,10 @@ namespace AddinMenu.MenuHandlers
                         // Checked after refresh and range removal but before conversion to values,
                         // so a cancelled run stops without saving this file.
                         if (context.Cts.IsCancellationRequested)
+                        {
+                            files.Clear();
                             break;
+                        }
 
                         if (saveAsValues)
                         {
