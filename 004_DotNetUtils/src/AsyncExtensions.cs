@@ -35,7 +35,7 @@ namespace DotNetUtils
 
         public void OnCompleted(Action continuation)
         {
-            _context?.Post(_postCallback, continuation);
+            (_context ?? new SynchronizationContext()).Post(_postCallback, continuation);
         }
 
         public void GetResult()
