@@ -155,12 +155,12 @@ Synchronize
         static extern IntPtr PathAddBackslash([MarshalAs(UnmanagedType.LPTStr)] StringBuilder lpszPath);
 
         /// <summary>
-        /// PathAddBackslash adds a backslash only when one is missing. The extra capacity it needs
-        /// is present because StringBuilder grows in chunks, and the call has no explicit length.
+        /// PathAddBackslash adds a backslash only when one is missing. The buffer is given room for
+        /// the backslash and terminator, because the call has no explicit length.
         /// </summary>
         public static string AddBackslashToPath(string path)
         {
-            StringBuilder s = new StringBuilder(path);
+            StringBuilder s = new StringBuilder(path, path.Length + 2);
             PathAddBackslash(s);
             return s.ToString();
         }
@@ -637,7 +637,7 @@ Synchronize
 
             while (childOfParent.Parent != null)
             {
-                if (childOfParent.Parent.FullName == parentDir.FullName)
+                if (childOfParent.Parent.FullName.TrimEnd(Path.DirectorySeparatorChar) == parentDir.FullName.TrimEnd(Path.DirectorySeparatorChar))
                 {
                     isChild = true;
                     break;
@@ -889,19 +889,21 @@ Synchronize
             if (!File.Exists(path))
                 return path;
 
+            string escaped = path.Replace("{", "{{").Replace("}", "}}");
+
             // If path has extension then insert the number pattern just before the extension and return next filename
             if (Path.HasExtension(path))
-                return GetNextFilename(path.Insert(path.LastIndexOf(Path.GetExtension(path)), numberPattern));
+                return GetNextFilename(escaped.Insert(escaped.LastIndexOf(Path.GetExtension(escaped)), numberPattern));
 
             // Otherwise just append the pattern to the path and return next filename
-            return GetNextFilename(path + numberPattern);
+            return GetNextFilename(escaped + numberPattern);
         }
 
         private static string GetNextFilename(string pattern)
         {
             // A pattern with no {0} formats to itself, so the equality check below detects it.
-            // Braces already in the path, such as "a{x}.txt", make string.Format throw
-            // FormatException first.
+            // Braces already in the path, such as "a{x}.txt", are doubled by the caller so that
+            // string.Format keeps them literal.
             string tmp = string.Format(pattern, 1);
             if (tmp == pattern)
                 throw new System.ArgumentException("The pattern must include an index place-holder", "pattern");
