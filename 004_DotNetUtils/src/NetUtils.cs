@@ -63,8 +63,8 @@ namespace DotNetUtils {
 
 								// The buffer starts with a UNIVERSAL_NAME_INFO pointer of
 								// IntPtr.Size bytes, and the string follows it. bufferSize is a
-								// byte count, so the read may run past the terminator.
-								uniName = Marshal.PtrToStringAuto(new IntPtr(buffer.ToInt64() + IntPtr.Size), bufferSize);
+								// byte count, so the rest of the buffer is read as characters.
+								uniName = Marshal.PtrToStringAuto(new IntPtr(buffer.ToInt64() + IntPtr.Size), (bufferSize - IntPtr.Size) / sizeof(char));
 
 								// Cuts the string at the first null, dropping whatever follows it
 								// in the buffer.
