@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -23,11 +24,12 @@ public class ServerPipe : BasicPipe
 		var security  = onWindows ? new PipeSecurity() : null;
 		security?.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
 												  PipeAccessRights.ReadWrite                                      |
-												  PipeAccessRights.CreateNewInstance                              |
 												  PipeAccessRights.ReadPermissions                                |
 												  PipeAccessRights.WriteAttributes                                |
 												  PipeAccessRights.WriteExtendedAttributes
 												 , AccessControlType.Allow));
+		security?.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!,
+												  PipeAccessRights.FullControl, AccessControlType.Allow));
 		const int buffSize = 2048;
 		// Message mode keeps each client write as one unit; the same buffer size is used for input
 		// and output.
@@ -47,7 +49,14 @@ public class ServerPipe : BasicPipe
 	/// </summary>
 	protected void PipeConnected(IAsyncResult ar)
 	{
-		serverPipeStream.EndWaitForConnection(ar);
+		try
+		{
+			serverPipeStream.EndWaitForConnection(ar);
+		}
+		catch (Exception e) when (e is ObjectDisposedException or IOException or OperationCanceledException)
+		{
+			return;
+		}
 
 		Connected?.Invoke(this, new EventArgs());
 
