@@ -232,7 +232,7 @@ namespace DotNetUtils
                 return value.GetTrimmedAndSpaceNormalizedValue();
             }
 
-            return value.Substring(0, maxCount - 1).GetTrimmedAndSpaceNormalizedValue();
+            return value.Substring(0, maxCount).GetTrimmedAndSpaceNormalizedValue();
         }
 
         public static string CutStringIfNeeded(this string value, int maxCount)
@@ -242,7 +242,7 @@ namespace DotNetUtils
                 return value;
             }
 
-            return value.Substring(0, maxCount - 1);
+            return value.Substring(0, maxCount);
         }
 
         public static string CutStringIfNeededReverse(this string value, int maxCount)
