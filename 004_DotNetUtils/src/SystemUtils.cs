@@ -77,7 +77,7 @@ namespace DotNetUtils
                 int screenWidth = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
                 // WPF reports the width in device-independent units, so the ratio gives the scale
                 // in percent: 2400 physical pixels over 1920 units gives 125.
-                var scale = (int)(100 * screenWidth / SystemParameters.PrimaryScreenWidth);
+                var scale = (int)System.Math.Round(100 * screenWidth / SystemParameters.PrimaryScreenWidth);
                 if (scale <= 100)
                 {
                     _screenDPI = ScreenDPI.screen100;
@@ -101,7 +101,7 @@ namespace DotNetUtils
                 else
                 {
                     _screenDPI = ScreenDPI.screen240;
-                    _screenDPIRatio = 2.4f;
+                    _screenDPIRatio = scale / 100f;
                 }
             }
 
