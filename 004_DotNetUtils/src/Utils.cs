@@ -299,6 +299,7 @@ namespace DotNetUtils
                 }
                 catch (Exception ex)
                 {
+                    (ex as WebException)?.Response?.Close();
                     LogHelper.Warn("{0},e={1}", url, ex.ToString());
                 }
                 finally
