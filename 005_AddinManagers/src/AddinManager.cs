@@ -656,7 +656,7 @@ namespace AddinManagers
             // Only written when logged in with a non-blank name. The first login of a name is
             // recorded with IsFirstAddinLogin true, and later logins set it to false. Times are
             // stored in UTC.
-            if (IsLoggedIn() && !string.IsNullOrWhiteSpace(userName))
+            if (config != null && IsLoggedIn() && !string.IsNullOrWhiteSpace(userName))
             {
                 if (config.UserInfos == null)
                 {
@@ -1358,8 +1358,11 @@ namespace AddinManagers
                     // A failure while deleting the local cache folder is logged and the restart
                     // continues.
                     appData = Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync");
-                    LogHelper.Info("Starting to clear cache at " + appData);
-                    DirectoryUtils.DeleteDirectoryRecursive(appData);
+                    if (clearCache)
+                    {
+                        LogHelper.Info("Starting to clear cache at " + appData);
+                        DirectoryUtils.DeleteDirectoryRecursive(appData);
+                    }
                 }
                 catch (Exception e)
                 {
