@@ -195,10 +195,10 @@ namespace AddinManagers.LLM.Services
                 if (string.IsNullOrEmpty(variable.Key))
                     continue;
 
-                // Keys are matched as raw text with no delimiters, so key "name" also replaces
-                // inside "{{name}}" and "username"; replacements run in dictionary order and later
+                // Keys are matched as "{{key}}" placeholders, so key "name" replaces "{{name}}"
+                // but not "username"; replacements run in dictionary order and later
                 // keys can match text inserted by earlier ones.
-                rendered = ReplaceIgnoreCase(rendered, variable.Key, variable.Value ?? string.Empty);
+                rendered = ReplaceIgnoreCase(rendered, "{{" + variable.Key + "}}", variable.Value ?? string.Empty);
             }
 
             return rendered;
