@@ -158,8 +158,8 @@ namespace AddinManagers.Managers
         }
         public void RaiseWidgetEdited(ICallContext context, Widget widget)
         {
-            // Widget edits are gated by the global switch, unlike the other widget events.
-            if (EnableGlobalEvents == false) return;
+            // Widget edits are gated by the widget switch, like the other widget events.
+            if (EnableWidgetEvents == false) return;
             WidgetEdited?.Invoke(context, widget);
         }
         public void RaiseWidgetAdded(ICallContext context, Widget widget)
