@@ -304,6 +304,7 @@ namespace AddinManagers.Managers
             bool shouldRestore = false; //On failure the document version guid update is undone
             string prevDocVersionGuid = string.Empty;
             bool saved = false;
+            bool committed = false;
             CreateDocumentResponse responseDoc = null;
 
             TagsValues newTags = null;
@@ -431,6 +432,7 @@ namespace AddinManagers.Managers
                 }
 
                 int newVersionId = responseDoc.GetSafeDocumentVersionId();
+                committed = true;
 
                 // The context is reloaded only when the server returned a version different from
                 // the one currently loaded.
@@ -465,7 +467,7 @@ namespace AddinManagers.Managers
             {
                 // The GUID is rolled back only when one was stored before the failure, so an early
                 // exception leaves the properties untouched.
-                if (!string.IsNullOrWhiteSpace(prevDocVersionGuid)) //restore document version guid so not loading from server
+                if (!committed && !string.IsNullOrWhiteSpace(prevDocVersionGuid)) //restore document version guid so not loading from server
                 {
                     shouldRestore = true;
                 }
