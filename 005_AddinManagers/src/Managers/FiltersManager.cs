@@ -267,6 +267,7 @@ namespace AddinManagers.Managers
                         res = false;
                     }
 
+                    await ControlObjects.UI.SynchronizationContext;
                     if (ControlObjects.HighlightObjectsManager != null)
                     {
                         await ControlObjects.HighlightObjectsManager.RefreshHighlights(callContext);
@@ -331,6 +332,7 @@ namespace AddinManagers.Managers
                             res = false;
                         }
 
+                        await ControlObjects.UI.SynchronizationContext;
                         if (ControlObjects.DynamicRangesData != null)
                         {
                             LogHelper.Info("UpdateValues_Async -> suppressing zeros for dynamic ranges");
