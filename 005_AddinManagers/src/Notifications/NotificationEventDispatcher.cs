@@ -192,6 +192,7 @@ namespace AddinManagers.Notifications
             lock (_sync)
             {
                 _pending = null;
+                _generation++;
                 PendingFor(identity).CatchUp = true;
             }
 
