@@ -84,7 +84,7 @@ namespace AddinManagers
 
                     if (!File.Exists(resolved))
                     {
-                        resolved = TryLocalOneDriveCandidates(tryPath);
+                        resolved = TryLocalOneDriveCandidates(tryPath) ?? tryPath;
                     }
                 }
 
