@@ -307,6 +307,25 @@ namespace TelteBex.AgentChannels
 
             ForceClearHeartbeat(wb);
 
+            // Runs once the close has finished; a close cancelled at the save prompt leaves the
+            // workbook open, and its commands and state are kept.
+            ExcelAsyncUtil.QueueAsMacro(() =>
+            {
+            try
+            {
+                foreach (Excel.Workbook stillOpen in _app.Workbooks)
+                {
+                    if (TryWorkbookKey(stillOpen) == key)
+                    {
+                        return;
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is COMException || ex is InvalidComObjectException)
+            {
+                return;
+            }
+
             // Cancel every command still running in the closing workbook and
             // drop its bookkeeping.
             string prefix = key + "|";
@@ -363,6 +382,7 @@ namespace TelteBex.AgentChannels
             }
 
             PruneLayoutStateOfClosedWorkbooks(key);
+            });
         }
 
         private void OnPollTick(object sender, System.Timers.ElapsedEventArgs e)
