@@ -72,7 +72,7 @@ namespace TelteBex.Budgets
                 // sheet is scanned.
                 if (worksheet == null)
                 {
-                    foreach (Microsoft.Office.Interop.Excel._Worksheet sheet in workbook.Sheets)
+                    foreach (Microsoft.Office.Interop.Excel._Worksheet sheet in workbook.Worksheets)
                     {
                         var sheetDynamicRanges = GetLocalSheetReports(context, workbook, sheet);
                         clonedReports.AddRange(sheetDynamicRanges.Cast<ClonedBudget>());
