@@ -82,10 +82,12 @@ namespace TelteBex.Budgets
         var prefixName = $"dr_budget_{reportId}{objectNameRange}";
         // The regex is anchored only at the start, so with report 1 the prefix "dr_budget_1_row_"
         // does not match names for report 12 ("dr_budget_12_row_"), because the underscore follows
-        // the id. The sheet filter is a substring test on RefersTo, so a sheet whose name contains
-        // this sheet's name also matches.
+        // the id. The sheet filter requires RefersTo to begin with this sheet's name, plain or
+        // quoted, followed by "!".
         var allBudgetObjects = _NameRangesManager.GetNamesByNameRegex(workbook,
-          new Regex($"^{prefixName}")).Where(n => n.RefersTo != null && n.RefersTo.ToString().Contains(sheetName)).ToList().OrderBy(n =>
+          new Regex($"^{prefixName}")).Where(n => n.RefersTo != null &&
+            (n.RefersTo.ToString().StartsWith($"={sheetName}!", StringComparison.Ordinal) ||
+             n.RefersTo.ToString().StartsWith($"='{sheetName.Replace("'", "''")}'!", StringComparison.Ordinal))).ToList().OrderBy(n =>
           {
             try
             {
