@@ -17,9 +17,8 @@ namespace TelteBex.CustomTaskPane
 
         public override int GetHashCode()
         {
-            // The hash is case-sensitive while Equals is not, so keys that differ only in case may
-            // land in different buckets and not be found as equal.
-            return (FileName, PaneName).GetHashCode();
+            // The hash ignores case, matching Equals.
+            return (FileName?.ToUpperInvariant(), PaneName?.ToUpperInvariant()).GetHashCode();
         }
 
         public override bool Equals(object obj)
