@@ -162,8 +162,8 @@ namespace TelteBex
     private const int _dr_reporting_currency = 501;
 
         /// <summary>
-        /// Unused function keys. LoadUnusedFunctionKeys passes max + 1 because the read bound is
-        /// exclusive, so rows 461 to 465 are all read.
+        /// Unused function keys. LoadUnusedFunctionKeys passes max because the read bound is
+        /// inclusive, so rows 461 to 465 are all read.
         /// </summary>
         private const int _dr_functions_unused_min = 461;
         private const int _dr_functions_unused_max = 465;
@@ -306,7 +306,7 @@ namespace TelteBex
         }
 
         /// <summary>
-        /// Joins the chunks of a stored value. The upper bounds are exclusive. With indexMax null,
+        /// Joins the chunks of a stored value. The upper bounds are inclusive. With indexMax null,
         /// only row indexMin is read. Reading in each window stops at the first empty cell. Returns
         /// null when the sheet is missing, nothing is stored, or reading throws.
         /// </summary>
@@ -322,9 +322,9 @@ namespace TelteBex
 
                 var value = new StringBuilder(4096);
                 var rangeRow = indexMin;
-                // indexMin + 1 as the default bound reads exactly one row for single-cell
+                // indexMin as the default bound reads exactly one row for single-cell
                 // settings.
-                while (rangeRow < (indexMax ?? indexMin + 1))
+                while (rangeRow <= (indexMax ?? indexMin))
                 {
                         var range = sheet[$"B{rangeRow}"];
                         if (range != null) { 
@@ -348,7 +348,7 @@ namespace TelteBex
                 if (indexMin2 != null && indexMax2 != null)
                 {
                     rangeRow = indexMin2.Value;
-                    while (rangeRow < indexMax2)
+                    while (rangeRow <= indexMax2)
                     {
                         var range = sheet[$"B{rangeRow}"];
                         if (range != null) { 
@@ -863,8 +863,8 @@ namespace TelteBex
         // Persisted set of FunctionDefinitionKeys for function variants the user has explicitly dismissed.
         public List<string> LoadUnusedFunctionKeys(object wb)
         {
-            // The read bound is exclusive, hence max + 1 to cover the same rows the save writes.
-            return Load<List<string>>(wb.AsWorkbook(), _dr_functions_unused_min, _dr_functions_unused_max + 1);
+            // The read bound is inclusive, so max covers the same rows the save writes.
+            return Load<List<string>>(wb.AsWorkbook(), _dr_functions_unused_min, _dr_functions_unused_max);
         }
 
         // TrySave (not SaveValue): a false return on failure, so callers can avoid marking the set as
