@@ -238,7 +238,7 @@ namespace TelteBex
                         var table = tables[key];
                         // Performance tracking is optional: widgets with no matching summary by
                         // SchemaId are redrawn without timing.
-                        redrawPerformance = ControlObjects.PerformanceManager.GetLastSummary(context)?.Refresh?.ExTablesRefreshSummary?.GetById(table.SchemaId);
+                        redrawPerformance = ControlObjects.PerformanceManager?.GetLastSummary(context)?.Refresh?.ExTablesRefreshSummary?.GetById(table.SchemaId);
                         if (redrawPerformance != null)
                         {
                             redrawPerformance.StartRedrawPerformance();
