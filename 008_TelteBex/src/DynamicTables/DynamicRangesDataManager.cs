@@ -677,7 +677,7 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
         LogHelper.Info($"RefreshData for dynamic range elapsed-{stopwatch.ElapsedMilliseconds}");
 
         var performanceSummary = _ctrl?.PerformanceManager?
-            .GetLastSummary(context)?.Refresh.DynamicRangesRefreshSummary;
+            .GetLastSummary(context)?.Refresh?.DynamicRangesRefreshSummary;
 
         if (performanceSummary != null)
         {
@@ -761,6 +761,8 @@ public partial class DynamicRangesDataManager : IServerDynamicRangesDataProvider
                 }
             }
         }
+
+        _calculationModeSwitcher.SwitchToPreviousMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, switcherCaller);
 
         var rangeIdsToCheckForSuppress = fetchedSchemaIds;
 
