@@ -656,7 +656,7 @@ namespace TelteBex
                                         {
                                             ICallContext context = new CallContext(serverData, this.UiContext)
                                                 {
-                                                    Cts = _pollingCts,
+                                                    Cts = new CancellationTokenSource(),
                                                     RibbonControl = null,
                                                     RunningApp = this.CurrentContext(),
                                                 };
