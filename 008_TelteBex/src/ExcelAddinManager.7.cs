@@ -335,6 +335,7 @@ namespace TelteBex
             {
                 if (context.AppEventSource == ApplicationEvents.FileLoadAsync)
                 {
+                    await ControlObjects.UI.SynchronizationContext;
                     ControlObjects.WP.SetFileLoading(context, false);
                     ControlObjects.UI.InvalidateRibbon();
                 }
