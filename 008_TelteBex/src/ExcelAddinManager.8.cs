@@ -164,6 +164,7 @@ namespace TelteBex
                         context.UI.SetLabelText("AI is thinking...");
                         LogHelper.Info($"Start processing {aiQueryCount} AI queries");
                         await _aiQueryProcessor.ProcessAIQueriesAsync(context).ConfigureAwait(false);
+                        await ControlObjects.UI.SynchronizationContext;
                         LogHelper.Info("End processing AI queries");
                         // A second recalculation lets the AI formulas show the answers that were
                         // just processed.
@@ -180,6 +181,7 @@ namespace TelteBex
                         context.UI.SetLabelText("AI forecasting...");
                         LogHelper.Info($"Start processing {aiForecastQueryCount} AI forecast queries");
                         await _aiQueryProcessor.ProcessForecastQueriesAsync(context).ConfigureAwait(false);
+                        await ControlObjects.UI.SynchronizationContext;
                         LogHelper.Info("End processing AI forecast queries");
                         _aiQueryProcessor.ForceAIForecastRecalc(context);
                     }
