@@ -213,6 +213,7 @@ public partial class ExcelAddinManager : AddinManager, IExceptionNotifier
                     //version of files located in the current windows session
                     
                     var shouldSwitchDocumentAccordingToOs = await _manager.SwitchDocumentAccordingToOsIfNeeded(context);
+                    if (shouldSwitchDocumentAccordingToOs) return;
                     // Current versions are reloaded after the OS check, because that check reads
                     // the versions held in this session.
                     await context.RefreshSheetCurrentVersions();
