@@ -104,7 +104,7 @@ namespace TelteBex
                 // Maps the name Excel reported to the open workbook's full name and keeps only its
                 // file part; on any failure the raw name is returned.
                 var raw = _app?.Workbooks[rawFileName];
-                return Path.GetFileName(raw?.FullName);
+                return Path.GetFileName(raw?.FullName) ?? rawFileName;
             }
             catch(Exception ex)
             {
