@@ -70,12 +70,19 @@ namespace TelteBex.Functions
             // widget data is only partly built. SwitchToPreviousMode below restores the earlier
             // mode.
             _calculationModeSwitcher.SwitchToManualMode(context, this._ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, nameof(DataManagerBase) + "." + nameof(GetDataWithDependencies));
-            await this.FillWidgetsData(context, widgets, false, true).ConfigureAwait(false);
-            await _ctrl.UI.SynchronizationContext;
-            this.AfterDataFill(context, widgets);
-            // This runs only when the fill finishes normally. If FillWidgetsData throws, this
-            // method has no handler and the manual mode is never restored here.
-            _calculationModeSwitcher.SwitchToPreviousMode(context, this._ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, nameof(DataManagerBase) + "." + nameof(GetDataWithDependencies));
+            try
+            {
+                await this.FillWidgetsData(context, widgets, false, true).ConfigureAwait(false);
+                await _ctrl.UI.SynchronizationContext;
+                this.AfterDataFill(context, widgets);
+            }
+            finally
+            {
+                // This runs whether the fill finishes normally or throws, so the manual mode is
+                // always restored here.
+                await _ctrl.UI.SynchronizationContext;
+                _calculationModeSwitcher.SwitchToPreviousMode(context, this._ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, nameof(DataManagerBase) + "." + nameof(GetDataWithDependencies));
+            }
             _ctrl.WP.AddLastRefreshNow(context);
 
             LogHelper.Info("Recalculating all global filters");
@@ -401,13 +408,20 @@ namespace TelteBex.Functions
                 LogHelper.Info("RefreshData -> " + context.FilePath);
                 await _ctrl.UI.SynchronizationContext;
                 _calculationModeSwitcher.SwitchToManualMode(context, this._ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, nameof(DataManagerBase) + "." + nameof(RefreshData));
-                this.BeforeDataFill(context, objects);
-                // The fill runs with setLastUpdate true and recalc false. LastRefresh is taken
-                // from each schema's update time, and no recalculation happens inside the fill.
-                await this.FillWidgetsData(context, objects, true, false).ConfigureAwait(false);
-                await _ctrl.UI.SynchronizationContext;
-                this.AfterDataFill(context, objects);
-                _calculationModeSwitcher.SwitchToPreviousMode(context, this._ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, nameof(DataManagerBase) + "." + nameof(RefreshData));
+                try
+                {
+                    this.BeforeDataFill(context, objects);
+                    // The fill runs with setLastUpdate true and recalc false. LastRefresh is taken
+                    // from each schema's update time, and no recalculation happens inside the fill.
+                    await this.FillWidgetsData(context, objects, true, false).ConfigureAwait(false);
+                    await _ctrl.UI.SynchronizationContext;
+                    this.AfterDataFill(context, objects);
+                }
+                finally
+                {
+                    await _ctrl.UI.SynchronizationContext;
+                    _calculationModeSwitcher.SwitchToPreviousMode(context, this._ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, nameof(DataManagerBase) + "." + nameof(RefreshData));
+                }
                 _ctrl.WP.AddLastRefreshNow(context);
 
                 _ctrl.WP.StopAndProcessAfterMessageFilter(context, refreshPivotsAndConnections);
@@ -418,7 +432,7 @@ namespace TelteBex.Functions
             }
             // True is returned even when an exception was logged, so the result shows only that
             // the refresh was attempted while logged in. If the fill throws, the calculation mode
-            // restore after it is skipped.
+            // is still restored.
             return true;
         }
     }
