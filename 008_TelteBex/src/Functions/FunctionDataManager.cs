@@ -2184,11 +2184,18 @@ namespace TelteBex.Functions
                 // Partial refreshes return to the previous calculation mode, not always to
                 // automatic.
                 _calculationModeSwitcher.SwitchToManualMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetPartialData", true);
-                BeforeDataFill(context, new Widgets(widget, _ctrl));
-                await FillWidgetPartialData(context, widget, requestParams, analyticsData, cellsToRecalc).ConfigureAwait(false);
-                await _ctrl.UI.SynchronizationContext;
-                AfterDataFill(context, new Widgets(widget, _ctrl));
-                _calculationModeSwitcher.SwitchToPreviousMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetPartialData");
+                try
+                {
+                    BeforeDataFill(context, new Widgets(widget, _ctrl));
+                    await FillWidgetPartialData(context, widget, requestParams, analyticsData, cellsToRecalc).ConfigureAwait(false);
+                    await _ctrl.UI.SynchronizationContext;
+                    AfterDataFill(context, new Widgets(widget, _ctrl));
+                }
+                finally
+                {
+                    await _ctrl.UI.SynchronizationContext;
+                    _calculationModeSwitcher.SwitchToPreviousMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetPartialData");
+                }
                 if (WidgetHelpers.IsMetric(widget.Config))
                 {
                     // Unreached filter cards are synced only after a metric refresh.
