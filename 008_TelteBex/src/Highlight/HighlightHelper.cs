@@ -202,11 +202,11 @@ namespace TelteBex.Highlight
                     }
                     finally
                     {
-                        // A sheet is unprotected again only when TryDeleteShapes reports it was
-                        // unprotected, which keeps the sheet unprotected after clearing.
+                        // A sheet is protected again, with its own settings, only when
+                        // TryDeleteShapes reports it was unprotected.
                         if (isSheetUnprotected)
                         {
-                            protectionHelper.TryUnprotect();
+                            protectionHelper.TryProtect();
                         }
                     }
                 }
