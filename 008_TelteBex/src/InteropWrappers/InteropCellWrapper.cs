@@ -28,7 +28,7 @@ namespace TelteBex.InteropWrappers
         }
 
         public string GetFullAddress(Range cell) => cell.TryGetFullAddressWithoutExcelName();
-        public bool IsFormula(Range cell) => !string.IsNullOrEmpty(cell.Formula);
+        public bool IsFormula(Range cell) => cell.HasFormula is bool hasFormula && hasFormula;
         public string GetFormula(Range cell) => cell.Formula?.ToString();
 
         public void SetFormula(Range cell, string formula)
