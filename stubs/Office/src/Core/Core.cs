@@ -130,5 +130,6 @@ namespace Microsoft.Office.Core
     {
         public COMAddIn Item(ref object Index) => throw new ArgumentException("Invalid procedure call or argument");
         public IEnumerator GetEnumerator() => Enumerable.Empty<COMAddIn>().GetEnumerator();
+        void COMAddIns._VtblGap1_2() { }
     }
 }

@@ -43,6 +43,8 @@ namespace Microsoft.Office.Core
         [return: MarshalAs(UnmanagedType.Interface)]
         COMAddIn Item([In][MarshalAs(UnmanagedType.Struct)] ref object Index);
 
+        void _VtblGap1_2();
+
         /// <summary>
         /// DispId -4 is the standard enumerator id, and the custom marshaler turns the COM
         /// enumerator into an IEnumerator that foreach can use.
