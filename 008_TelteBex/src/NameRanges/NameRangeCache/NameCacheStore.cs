@@ -705,7 +705,7 @@ namespace TelteBex.NameRanges.NameRangeCache
         /// that does not parse as the kept widget kind; such names can be deleted.
         /// </summary>
         public static bool IsDeletableConstant(string refersTo) =>
-            IsNonReferenceConstant(refersTo) && !(AddinInterfaces.Models.Widgets.WidgetBaseInfo.ParseNameRangeValue(refersTo, out _) == Talvezo.DotNet.ServerModels.WidgetKind.Unset);
+            IsNonReferenceConstant(refersTo) && AddinInterfaces.Models.Widgets.WidgetBaseInfo.ParseNameRangeValue(refersTo, out _) == Talvezo.DotNet.ServerModels.WidgetKind.Unset;
 
         /// <summary>
         /// True when the RefersTo is a literal constant rather than a cell/range/formula:
