@@ -127,6 +127,11 @@ namespace TelteBex.Reports
                 if (breakingPoint == 0)
                     return false;
 
+                // The move clamps the count at the report's last column, so the same count is
+                // taken here before the command column shifts.
+                var commandColumnIndex = GetColumnForCommand( workbook, reportId, columnId )?.Column ?? 0;
+                var movedColumns = Math.Min( numOfColumns, reportLastCell.Column - commandColumnIndex + 1 );
+
                 if (!MoveBulkColumnsInternal( workbook, reportRange, reportId, columnId, breakingPoint, numOfColumns ))
                     return false;
 
@@ -140,10 +145,10 @@ namespace TelteBex.Reports
                 var reportNameRangeLastCell = reportRangeToUse2.LastCell( );
                 var reportWorkSheet = reportRange.Worksheet;
 
-                // The name is extended by numOfColumns columns on the right. For example, A2:F9
-                // with 2 columns becomes A2:H9.
+                // The name is extended on the right by the number of columns actually moved. For
+                // example, A2:F9 with 2 moved columns becomes A2:H9.
                 var reportRangeToUse = reportWorkSheet.Range[reportWorkSheet.Cells[reportNameRangeFirstCell.Row, reportNameRangeFirstCell.Column],
-                    reportWorkSheet.Cells[reportNameRangeLastCell.Row, reportNameRangeLastCell.Column + numOfColumns]];
+                    reportWorkSheet.Cells[reportNameRangeLastCell.Row, reportNameRangeLastCell.Column + movedColumns]];
 
                 return TryApplyNameToRange( workbook, reportRangeToUse, reportRangeToUse2.GetSafeRangeName( ) );
 
