@@ -85,7 +85,7 @@ namespace TelteBex.Reports
 				// The first column is cleared first so nothing from the deleted column is left in
 				// cells the copy does not overwrite.
 				firstColumn.EntireColumn.TryClear();
-				secondColumn.EntireColumn.Copy(firstColumn);
+				secondColumn.EntireColumn.Copy(firstColumn.EntireColumn);
 				secondColumn.EntireColumn.Delete(Type.Missing);
 				// The second column's name is moved onto the first cell, and then the first
 				// column's name is removed. The && means the old name is kept if the new name
