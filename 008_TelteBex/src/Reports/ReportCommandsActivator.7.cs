@@ -265,7 +265,7 @@ namespace TelteBex.Reports
                 int lastColumnIndex = reportRange.LastCell().Column;
                 for (int colIndex = firstColumnIndex; colIndex <= lastColumnIndex; colIndex++)
                 {
-                    var col = (reportRange.Columns[colIndex] as Range)?.EntireColumn;
+                    var col = (reportRange.Columns[colIndex - firstColumnIndex + 1] as Range)?.EntireColumn;
                     
                     if(col == null)
                         continue;
