@@ -83,9 +83,11 @@ namespace TelteBex.Reports
                 // report 345 ("dr_report_345_row_..." does not, since "_row_" must follow "34",
                 // but "dr_report_34_row_" prefixes are exact).
                 var allRangeNames = _NameRangesManager.GetNamesByNameRegex(workbook, new Regex($"^{reportRangeName}"));
-                // The sheet filter is a substring test on RefersTo, so a sheet whose name contains
-                // this sheet's name also matches.
-                foreach (Name name in allRangeNames.Where(n => n.RefersTo != null && n.RefersTo.ToString().Contains(sheetName))
+                // The sheet filter requires RefersTo to start with this sheet's name, plain or
+                // quoted, followed by "!".
+                foreach (Name name in allRangeNames.Where(n => n.RefersTo != null
+                        && (n.RefersTo.ToString().StartsWith($"={sheetName}!", StringComparison.OrdinalIgnoreCase)
+                            || n.RefersTo.ToString().StartsWith($"='{sheetName.Replace("'", "''")}'!", StringComparison.OrdinalIgnoreCase)))
                     .OrderBy(n =>
                     {
                         // Names whose range cannot be read sort by -1, so they come first rather
