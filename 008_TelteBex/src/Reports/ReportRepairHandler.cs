@@ -79,10 +79,9 @@ namespace TelteBex.Reports
                 {
                     LogHelper.Info($"ReportsManager --> Repair  found name:{name.Name}");
                     
-                    // Plain text replace of every occurrence of the old id, so with old id 12 and
-                    // new id 340, "dr_report_12" becomes "dr_report_340", but any other "12" in
-                    // the name changes too.
-                    string repairName = name.Name.Replace($"{clonedReport.Id}", $"{newReportId}");
+                    // Only the report's own name part is replaced, so with old id 12 and new id 340,
+                    // "dr_report_12_row_A12" becomes "dr_report_340_row_A12" and the row id is kept.
+                    string repairName = name.Name.Replace(_reportNameRangesProvider.GetReportNameRange(clonedReport.Id), _reportNameRangesProvider.GetReportNameRange(newReportId));
 
                     // Drops a sheet qualifier such as "Sheet2!" so the new name is set as given to
                     // TrySetName; with no "!" IndexOf returns -1 and the whole name is kept.
@@ -187,14 +186,16 @@ namespace TelteBex.Reports
             {
                 var workbook = context.RunningApp.Document.AsWorkbook();
 
-                // A null worksheet scans every sheet; each sheet object is cast to _Worksheet, so
-                // a non-worksheet sheet throws, and that exception ends the whole scan inside the
-                // surrounding try.
+                // A null worksheet scans every sheet; sheet objects that are not worksheets, such
+                // as chart sheets, are skipped.
                 if (worksheet == null)
                 {
                     foreach (var sheetObject in workbook.Sheets)
                     {
-                        var sheet = (_Worksheet)sheetObject;
+                        if (sheetObject is not _Worksheet sheet)
+                        {
+                            continue;
+                        }
                         result.AddRange(GetLocalSheetReports(context, workbook, sheet));
                     }
                 }
