@@ -211,6 +211,7 @@ namespace TelteBex.Reports
                     var widgets = await _reportFunctionsHandler.GetAndUpdateFunctionsData(context,
                             functions.Cast<FunctionDataBase>().ToList())
                         .ConfigureAwait(false);
+                    await _ctrl.UI.SynchronizationContext;
 
 
                     if (!widgets.IsNullOrEmpty() && refreshWidgets)
