@@ -101,7 +101,7 @@ namespace TelteBex
             // If the deleted widget is a metric, it could also mean that config is for a cube associated with this metric.
             // Don't delete the config in such case.
             // The config kind check accounts for the general case.
-            return widget.Config != null ? (config.Kind == widget.Kind) : !config.IsMetric();
+            return widget.Config != null ? (config.Kind == widget.Kind) : config.IsMetric() == (widget.Kind == Talvezo.DotNet.ServerModels.WidgetKind.Metric);
         }
 
         private void CommitWidgetsToStorage(ICallContext context, bool mergeWithExisting)
