@@ -469,16 +469,15 @@ namespace TelteBex.Table
         }
 
         /// <summary>
-        /// True only when the name carries one of the four table prefixes and also contains the id
-        /// as plain text. The id match is a substring test, so id 12 also matches names built for
-        /// 120 or 312.
+        /// True only when the name carries one of the four table prefixes directly followed by the
+        /// id and "_", so id 12 does not match names built for 120 or 312, nor a field 12 of
+        /// another table.
         /// </summary>
         private bool IsTableNameRange(string name, int tableId) =>
-            (name.Contains(WidgetTableConstants.FIELD_COL_PREFIX)
-             || name.Contains(WidgetTableConstants.FIELD_PIVOT_PREFIX)
-             || name.Contains(WidgetTableConstants.NAMED_RANGE_TABLE_TEMPLATE)
-             || name.Contains(WidgetTableConstants.END_NAMED_RANGE_TABLE_TEMPLATE))
-            && name.Contains($"{tableId}");
+            name.Contains($"{WidgetTableConstants.FIELD_COL_PREFIX}{tableId}_")
+             || name.Contains($"{WidgetTableConstants.FIELD_PIVOT_PREFIX}{tableId}_")
+             || name.Contains($"{WidgetTableConstants.NAMED_RANGE_TABLE_TEMPLATE}{tableId}_")
+             || name.Contains($"{WidgetTableConstants.END_NAMED_RANGE_TABLE_TEMPLATE}{tableId}_");
 
         /// <summary>
         /// Label reported to analytics for this data type.
