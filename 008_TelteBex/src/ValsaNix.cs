@@ -94,7 +94,7 @@ namespace TelteBex
             {
                 foreach (var item in array)
                 {
-                    AddInternal(item);
+                    AddIfNotMissing(item);
                 }
                 return;
             }
