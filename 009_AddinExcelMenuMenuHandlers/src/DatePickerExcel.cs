@@ -178,7 +178,7 @@ namespace AddinExcelMenu.MenuHandlers
             }
 
             var formula = range.Cells.TryGetFormula();
-            var status = formula != null && formula.Contains(_datePickerNameRangeName)
+            var status = formula != null && (formula.Contains(_datePickerNameRangeName) || formula.Contains(_referenceDateNameRangeName))
                 ? DatePickerStatus.Exists
                 : DatePickerStatus.Deleted;
             // When the named cell no longer holds a date picker formula, the leftover name is
