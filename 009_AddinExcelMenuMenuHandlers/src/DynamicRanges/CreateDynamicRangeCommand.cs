@@ -176,6 +176,8 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
                             $"Could not resolve function from id='{formulaFunctionId}' name='{formulaFunctionName}'");
                     }
 
+                    await Ctrl.UI.SynchronizationContext;
+
                     // Write one text-formatted header cell per formula-range column in the row
                     // above the range, before writing the formulas that reference it.
                     var headerRow = formulaExcelRange.Row - 1;
