@@ -1194,7 +1194,7 @@ namespace AddinExcelMenu.MenuHandlers.DynamicRanges
             var selected = false;
             if (item != null)
             {
-                selected = Model.DynamicRangeSelect.Items.FirstOrDefault(i => i.Id == Model.DynamicRangeSelect.SelectedId).Id == item.Id;
+                selected = Model.DynamicRangeSelect.Items.FirstOrDefault(i => i.Id == Model.DynamicRangeSelect.SelectedId)?.Id == item.Id;
                 Model.DynamicRangeSelect.Items.Remove(item);
                 // The dropdown is never left empty. When the last real item goes, the default
                 // placeholder is added back and selected.
