@@ -129,7 +129,7 @@ namespace AddinInterfaces.Draw
 				// Offset by the row count covers the header plus the data rows. For example, 5
 				// rows with 3 columns reach 5 rows below and 2 columns right of the pivot cell.
 				var tableRange = _pivotCell.Offset[rows, _totalCols - 1];
-				var managedRange = _pivotCell.Offset[rows, _numberOfManagedCols-1];
+				var managedRange = _pivotCell.Offset[Math.Max(rows, 1), _numberOfManagedCols-1];
 					
 				Range widgetRange  = _worksheet[_pivotCell, tableRange];
 				_table             = GetOrCreateListForWidgetRange(widgetRange);
