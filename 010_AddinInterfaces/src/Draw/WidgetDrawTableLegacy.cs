@@ -208,9 +208,9 @@ namespace AddinInterfaces.Draw
 
                 _table.Resize(resizedRange);
                 
-                // A single-row table still clears from the third row, so the range is never
+                // A table with zero or one rows still clears from the third row, so the range is never
                 // inverted.
-                var range = _worksheet.Range[_pivotCell.get_Offset(2), _pivotCell.get_Offset(originalRows == 1 ? 2 : originalRows, originalCols)];
+                var range = _worksheet.Range[_pivotCell.get_Offset(2), _pivotCell.get_Offset(originalRows < 2 ? 2 : originalRows, originalCols)];
                 
                 LogHelper.Info($"Try to delete {range.TryGetAddress()}");
                 
