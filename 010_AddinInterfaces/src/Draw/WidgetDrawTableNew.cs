@@ -232,7 +232,10 @@ namespace AddinInterfaces.Draw
 			{
                 LogHelper.Info("Start DrawHeader -> the table is empty.");
 				_table = _worksheet.ListObjects.GetListObjectByName(Widget.ListName);
-				_numberOfManagedCols = GetManagedColumnCount();
+				if (_table != null)
+				{
+					_numberOfManagedCols = GetManagedColumnCount();
+				}
 				return;
 			}
 
@@ -477,7 +480,7 @@ namespace AddinInterfaces.Draw
             try
             {
                 // get the range where we should clean
-                Range toClean = _worksheet[_pivotCell.Offset[2], _pivotCell.Offset[prevRowsCount == 1 ? 2 : prevRowsCount, prevCols]];
+                Range toClean = _worksheet[_pivotCell.Offset[2], _pivotCell.Offset[prevRowsCount == 1 ? 2 : prevRowsCount, prevCols - 1]];
 
                 LogHelper.Info($"Try to delete {toClean.TryGetAddress()}");
                 toClean.TryClearContentAndFormats();
@@ -555,6 +558,7 @@ namespace AddinInterfaces.Draw
 			    // least returnedRows by _numberOfManagedCols so that the indexes below stay in
 			    // range.
 			    _staticBufferArray = GetOrResize(_staticBufferArray, returnedRows, _numberOfManagedCols);
+			    Array.Clear(_staticBufferArray, 0, _staticBufferArray.Length);
 
                 // create pivot dictionary {value, index}
                 Dictionary<string, int> pivotsToIndex = new Dictionary<string, int>();
@@ -630,7 +634,7 @@ namespace AddinInterfaces.Draw
                 if (prevTableRows + 1 > newRowCount)
                 {
                     // get the range where we should clean
-                    Range toClean = _worksheet[_pivotCell.Offset[returnedRows + 1], _pivotCell.Offset[prevTableRows, _totalCols]];
+                    Range toClean = _worksheet[_pivotCell.Offset[returnedRows + 1], _pivotCell.Offset[prevTableRows, _totalCols - 1]];
 
                     LogHelper.Info($"Try to delete {toClean.TryGetAddress()}");
                     toClean.TryClearContentAndFormats();
@@ -668,7 +672,7 @@ namespace AddinInterfaces.Draw
                     // Assigning the whole buffer covers only the managed columns, so the user's
                     // custom columns to the right keep their contents. The buffer may be larger
                     // than the target range, in which case only the matching top-left block is
-                    // written. Cells left over from an earlier, wider draw can remain in it.
+                    // written. The buffer is emptied before each draw, so unwritten cells are empty.
                     managedRerfresh.Value = _staticBufferArray;
                 }
                 SetWidgetEnd(toCreateList);
