@@ -71,9 +71,18 @@ namespace AddinInterfaces.Models
             var other = obj as AddinLocalConfiguration;
 
             
-            // This resolves to the static object.Equals(object, object), which calls back into
-            // this override with the same argument.
-            return other != null && Equals(other);
+            // Compares the stored settings field by field.
+            return other != null
+                && AllowRestRequestCompression == other.AllowRestRequestCompression
+                && OneDriveEndPointUri == other.OneDriveEndPointUri
+                && OneDriveLocalRootDir == other.OneDriveLocalRootDir
+                && (Language == other.Language
+                    || (Language != null && other.Language != null
+                        && Language.CultureName == other.Language.CultureName
+                        && Language.Name == other.Language.Name))
+                && (UserInfos == other.UserInfos
+                    || (UserInfos != null && other.UserInfos != null
+                        && UserInfos.SequenceEqual(other.UserInfos)));
         }
     }
     public static class AddinLocalConfigurationExtensions
