@@ -70,11 +70,11 @@ namespace AddinInterfaces.Models
             {
                 if (_format != null || StringUtils.IsNullOrWhiteSpace(__Format)) return _format;
 
-                // For date axes an upper-case "Y" in the raw format becomes "y", e.g. "YYYY-MM-DD"
-                // gives "yyyy-MM-DD".
+                // For date axes an upper-case "Y" or "D" in the raw format becomes "y" or "d", e.g.
+                // "YYYY-MM-DD" gives "yyyy-MM-dd".
                 if (Types.IsDate(Type))
                 {
-                    _format = __Format.Replace("Y", "y");
+                    _format = __Format.Replace("Y", "y").Replace("D", "d");
                 }
                 else
                 {
