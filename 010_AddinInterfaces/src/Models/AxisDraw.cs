@@ -33,15 +33,17 @@ namespace AddinInterfaces.Models
             var ret = new HashSet<string>();
 
             Excel.Range curCell = rangeName.RefersToRange;
-            // An exception is logged and scanning continues with the next cell; it ends only when
-            // the cursor moves past the end range.
+            // An exception is logged and scanning continues with the next cell; it ends when
+            // the cursor moves past the end range or cannot be moved.
             while (true)
             {
+                var advanced = false;
                 try
                 {
                     curCell = curCell.NextCol();
                     //Break the loop if reached the end of the Widget
                     if (curCell.Column > endWidgetRange) break;
+                    advanced = true;
 
                     var strValue = curCell.StringValue();
                     // Empty cells are skipped, and duplicate headers are collected only once.
@@ -52,6 +54,7 @@ namespace AddinInterfaces.Models
                 catch (Exception ex)
                 {
                     ex.LogExceptionError("GetUniqueCols");
+                    if (!advanced) break;
                 }
             }
 
@@ -76,11 +79,13 @@ namespace AddinInterfaces.Models
             Excel.Range curCell = rangeName.RefersToRange;
             while (true)
             {
+                var advanced = false;
                 try
                 {
                     curCell = curCell.NextRow();
                     //Break the loop if reached the end of the Widget
                     if (curCell.Row > endWidgetRange) break;
+                    advanced = true;
 
                     var strValue = curCell.StringValue();
                     if (strValue == null) continue;
@@ -90,6 +95,7 @@ namespace AddinInterfaces.Models
                 catch (Exception ex)
                 {
                     ex.LogExceptionError("GetUniqueRows");
+                    if (!advanced) break;
                 }
             }
 
