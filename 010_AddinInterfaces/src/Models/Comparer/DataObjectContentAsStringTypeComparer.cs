@@ -9,7 +9,7 @@ namespace AddinInterfaces.Models.Comparer
     {
         /// <summary>
         /// Two null or empty lists are equal. Otherwise the items are compared pairwise as loose
-        /// text, so a null list beside a non-empty one reaches SequenceEqual.
+        /// text. A null list beside a non-empty one is not equal.
         /// </summary>
         public bool Equals(DataObjectList one, DataObjectList two)
         {
@@ -18,16 +18,20 @@ namespace AddinInterfaces.Models.Comparer
                 return true;
             }
 
+            if (one == null || two == null)
+            {
+                return false;
+            }
+
             return two.SequenceEqual(one, new ObjectContentAsStringTypeComparer());
         }
 
         /// <summary>
-        /// Uses the reference hash, so lists that are equal under this comparer can still hash
-        /// differently.
+        /// Uses the item count, so lists that are equal under this comparer hash alike.
         /// </summary>
         public int GetHashCode(DataObjectList item)
         {
-            return item.GetHashCode();
+            return item == null ? 0 : item.Count();
         }
     }
 }
