@@ -1,6 +1,5 @@
 using AddinInterfaces.Interfaces;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
@@ -19,7 +18,6 @@ namespace AddinInterfaces.Models.Filters
 
         [DataMember(Name="schemas")]
         [JsonProperty("schemas")]
-        [JsonConverter(typeof(StringEnumConverter))]
         public List<DataSelector> Schemas { get; set; }
 
         /// <summary>
