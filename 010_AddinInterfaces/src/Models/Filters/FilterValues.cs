@@ -137,10 +137,9 @@ namespace AddinInterfaces.Models.Filters
         }
 
         /// <summary>
-        /// Values.GetHashCode() is the list's reference hash, not its contents, so two lists with
-        /// equal items give different keys.
+        /// The key is built from the current contents of Values, so equal selections share a key.
         /// </summary>
-        public string CacheKey => $"{Filter.Id}_global_{Filter.IsGlobal}_{Values.GetHashCode()}";
+        public string CacheKey => $"{Filter.Id}_global_{Filter.IsGlobal}_{string.Join("|", Values).CalculateMD5()}";
 
         [DataMember]
         public FilterBase Filter { get; private set; }
@@ -439,7 +438,7 @@ namespace AddinInterfaces.Models.Filters
 
         /// <summary>
         /// An empty list yields a null key; otherwise the joined per-filter keys are hashed with
-        /// MD5, so it inherits each item's reference-based key.
+        /// MD5, so it inherits each item's content-based key.
         /// </summary>
         public string CacheKey => Count == 0
                     ? null
