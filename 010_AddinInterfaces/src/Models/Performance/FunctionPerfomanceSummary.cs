@@ -155,11 +155,11 @@ namespace AddinInterfaces.Models.Performance
         public int NumOfCalculatedResultsSent { get; set; }
         public int NumOfCalculatedResultsReceived { get; set; }
         /// <summary>
-        /// Computes sent over received, the reverse of the summary-level ratio.
+        /// Computes received over sent, matching the summary-level ratio.
         /// </summary>
-        public double UsedDataPercentage => NumOfCalculatedResultsReceived == 0
+        public double UsedDataPercentage => NumOfCalculatedResultsSent == 0
             ? 0
-            : NumberUtils.Round(NumOfCalculatedResultsSent * 100.0 / NumOfCalculatedResultsReceived, 2);
+            : NumberUtils.Round(NumOfCalculatedResultsReceived * 100.0 / NumOfCalculatedResultsSent, 2);
         // Should be in the end of json object
         public RequestPerformanceSummary RequestSummary { get; set; }
     }
