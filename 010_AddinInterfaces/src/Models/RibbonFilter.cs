@@ -52,9 +52,9 @@ namespace AddinInterfaces.Models
             {
                 if(filterValues.Widget == null)
                 {
-                    // Only logs; the next line still dereferences Widget and throws when it is
-                    // null.
+                    // Logs and leaves the widget-specific fields unset when Widget is null.
                     LogHelper.Error("filterValues.Widget is null!");
+                    return;
                 }
                 NamedRange = Models.Filters.Filter.GenerateValueNamedRange(filterValues.Widget.Key, filterValues.Filter.Id);
                 WidgetIndex = filterValues.Widget.Index;
