@@ -93,12 +93,13 @@ namespace AddinInterfaces.Models
                     int monVal2 = _monthsVals.IndexOf(val2);
                     if (monVal1 == -1 || monVal2 == -1)
                     {
-                        const string monthRegex = @"([a-zA-Z]{2,4})(?:[-\s])(\d{2}|\d{4})$";
+                        const string monthRegex = @"([a-zA-Z]{2,})(?:[-\s])(\d{2}|\d{4})$";
                         if (val1 == null) return -1;
                         var match1 = Regex.Matches(val1, monthRegex);
-                        // A null or unparsable first value sorts first. An unparsable second value
-                        // sorts after a parsed first value.
-                        if (match1.Count != 1) return -1;
+                        // A null first value sorts first. An unparsable first value sorts before a null or
+                        // parsed second value, and two unparsable values use natural order. An unparsable
+                        // second value sorts after a parsed first value.
+                        if (match1.Count != 1) return val2 == null || Regex.Matches(val2, monthRegex).Count == 1 ? -1 : ShlWapi.StrCmpLogicalW(val1, val2);
                         if (val2 == null) return -1;
                         var match2 = Regex.Matches(val2, monthRegex);
                         if (match2.Count != 1) return 1;
