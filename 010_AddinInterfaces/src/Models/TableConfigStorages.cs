@@ -29,8 +29,9 @@ namespace AddinInterfaces.Models
             {
                 // An existing entry keeps its identity; only its field list is swapped, so
                 // references held elsewhere see the new fields.
+                var fields = tableConfigStorage.Fields.ToList();
                 existing.Fields.Clear();
-                existing.Fields.AddRange(tableConfigStorage.Fields);
+                existing.Fields.AddRange(fields);
             }
         }
     }
