@@ -131,7 +131,7 @@ namespace AddinInterfaces.Models
 			if (node.UniqueValues.Count <= 0)
 				return 1;
 
-			return GetNodesStepCount(node.UniqueValues[0]);
+			return 1 + GetNodesStepCount(node.UniqueValues[0]);
 		}
 
 		private ValueNode GetLastChildUniqueValue(ValueNode val)
