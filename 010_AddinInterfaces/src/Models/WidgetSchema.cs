@@ -289,8 +289,8 @@ namespace AddinInterfaces.Models
             if (ColsAndRows > 0)
             {
                 AllAxises = new AxisList(ColsAndRows);
-                AllAxises.AddRange(Rows);
-                AllAxises.AddRange(Cols);
+                if (Rows != null) AllAxises.AddRange(Rows);
+                if (Cols != null) AllAxises.AddRange(Cols);
             }
             else
             {
