@@ -235,7 +235,7 @@ namespace AddinInterfaces.Models.Widgets {
 
         /// <summary>
         /// Builds the info from the first "a_b" pair in the name. GetKeyMatches returns null when
-        /// no pair exists, so a marker name without digits will fail at matches[0].
+        /// no pair exists, so a marker name without digits gives null.
         /// </summary>
         public static WidgetBaseInfo TryCreateInfoFromNamedRange(string file, string name) {
             if (IsWidgetNamedRange(name) == false)
@@ -243,6 +243,10 @@ namespace AddinInterfaces.Models.Widgets {
                 return null;
             }
             var matches = GetKeyMatches(name);
+            if (matches == null)
+            {
+                return null;
+            }
 
             // Any table marker in the name marks the widget as a table widget. Because of the
             // earlier check, this info is never a function info.
