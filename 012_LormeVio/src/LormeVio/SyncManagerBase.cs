@@ -532,15 +532,19 @@ namespace LormeVio
         }
 
         /// <summary>
-        /// Runs the sync on a pool task and waits up to 15 minutes. After a timeout the task keeps
-        /// running, while the request it shares is read and returned anyway.
+        /// Runs the sync on a pool task and waits up to 15 minutes. After that a warning is logged
+        /// and the wait goes on until the task ends, so the shared request is read only when done.
         /// </summary>
         private SyncItemRequest StartSyncTask(SyncItemRequest r)
         {
             //Create the Task
             var t1 = Task.Factory.StartNew(obj => SyncFile(r), r);
 
-            t1.Wait(900000);
+            if (!t1.Wait(900000))
+            {
+                LogHelper.Warn($"Sync of {r.FilePath} is taking longer than expected, waiting for it to finish.");
+                t1.Wait();
+            }
             SyncItemRequest res = (SyncItemRequest) (t1.AsyncState);
             LogHelper.Info(
                 $"File={res.FilePath} task result={res.Result} document={res.ResultDocumentId} attempts={res.FailedAttempts}");
