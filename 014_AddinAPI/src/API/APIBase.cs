@@ -68,6 +68,7 @@ namespace AddinAPI.API
                 success = res.AfterResponse(content => //On Success
                     {
                         result.success = true;
+                        result.res = MultiParamResultExtensions.SuccessResult(false).Item2;
                         success = true;
                     },
                     res => result.res = res); //on 403 or 408
@@ -126,6 +127,7 @@ namespace AddinAPI.API
                     else
                         result.res = (TReturn)customResponseDeserializer(content);
                         
+                    result.res2 = MultiParamResultExtensions.SuccessResult(false).Item2;
                     success = true;
                 }, res => result.res2 = res, null, clientContextInfo);  //403 or 408
                 
