@@ -60,9 +60,20 @@ public class DynamicRangesAPI : APIBase, IDynamicRangesAPI
         }
         var resultTuple = await GetByParam1<DynamicRangesSchemas>(url, analytics, context);
         resultTuple.Item1?.DoDecode();
-        // Even a fetch filtered by ids replaces the whole cache, so afterwards GetSchemasFromCache
-        // returns only those ids.
-        DeleteCache();
+        // A full fetch replaces the whole cache; a fetch filtered by ids only refreshes those ids
+        // in a cache that is already filled.
+        if (ids.IsNullOrEmpty())
+        {
+            DeleteCache();
+        }
+        else if (_dynamicRangesCache.IsEmpty || resultTuple.Item1 == null)
+        {
+            return resultTuple;
+        }
+        else
+        {
+            DeleteCache(ids);
+        }
         resultTuple.Item1?.ForEach(a => _dynamicRangesCache.TryAdd(a.Id, a));
         return resultTuple;
     }
