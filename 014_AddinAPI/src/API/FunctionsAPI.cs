@@ -331,10 +331,17 @@ namespace AddinAPI.API
                     tasks.Add(task);
                 }
 
-                // Task.WaitAll blocks this thread until every page task finishes. Pages that
-                // failed after their retries leave no entry in the dictionary and are silently
-                // missing from the merge.
+                // Task.WaitAll blocks this thread until every page task finishes. A page that
+                // failed after its retries ends the read with that page's failed result.
                 Task.WaitAll(tasks.ToArray());
+                foreach (var pageTask in tasks.Cast<Task<ValueTuple<DrillDownPaginationModel, MultiParamResultHttp>>>())
+                {
+                    if (!pageTask.Result.Item2.Success)
+                    {
+                        result.Item2 = pageTask.Result.Item2;
+                        return result;
+                    }
+                }
                 var keys = concurrentDictionary.Keys.ToList();
                 keys.Sort();
                 List<object> total = new List<object>();
@@ -497,6 +504,7 @@ namespace AddinAPI.API
                                     var model = JsonUtils.Deserialize<DrillDownPaginationModel>(content);
                                     model?.DoDecode();
                                     result.Item1 = model;
+                                    result.Item2 = MultiParamResultExtensions.SuccessResult<DrillDownPaginationModel>().Item2;
                                     // TryAdd keeps only the first model stored for a page. A null
                                     // model is stored as well. The merge loop then passes it on
                                     // only when it is the final page.
