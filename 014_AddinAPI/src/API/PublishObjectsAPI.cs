@@ -96,6 +96,7 @@ namespace AddinAPI.API
                         // is the widget data call.
                         Extensions.OnHttpSuccess onSuccess = (content) =>
                         {
+                            result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
                             LogHelper.Info($"GetWidgetImage -> saving to {targetFile}");
                             File.WriteAllText(targetFile, content);
                             result.Item1 = new DownloadedFileData { Path = targetFile };
@@ -166,6 +167,7 @@ namespace AddinAPI.API
                         {
                             try
                             {
+                                result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
                                 LogHelper.Info($"GetWidgetImage -> saving to {targetFile}");
                                 // The server sends the image as base64 text. A malformed body
                                 // throws here and is caught below, so a bad payload counts as a
@@ -176,7 +178,7 @@ namespace AddinAPI.API
                             catch (Exception e)
                             {
                                 // Item2 is changed in place rather than replaced, so it still
-                                // refers to the success object created at the start of the method.
+                                // refers to the success object set at the start of the callback.
                                 result.Item2.ErrorMsgHttp = ExceptionUtils.LogExceptionError(e, $"Error saving image");
                                 result.Item2.Success = false;
                             }
@@ -245,6 +247,7 @@ namespace AddinAPI.API
 
                     Extensions.OnHttpSuccess onSuccess = (content) =>
                     {
+                        result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<ImageAndInsightTextModel>().Item2;
                         // A deserialize or base64 failure here is not caught inside the callback,
                         // so it reaches the outer catch and the attempt is retried.
                         var model = content.Deserialize<ImageAndInsightTextResponse>();
@@ -308,6 +311,7 @@ namespace AddinAPI.API
                         {
                             try
                             {
+                                result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
                                 LogHelper.Info($"GetLogo -> saving to {targetFile}");
                                 File.WriteAllBytes(targetFile, Convert.FromBase64String(content));
                                 result.Item1 = new DownloadedFileData { Path = targetFile };
@@ -470,7 +474,10 @@ namespace AddinAPI.API
                         var response = AppContext.RestClient.Execute(request);
 
                         // Only the status matters for prepare calls; the response body is ignored.
-                        Extensions.OnHttpSuccess onSuccess = (content) => { };
+                        Extensions.OnHttpSuccess onSuccess = (content) =>
+                        {
+                            result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<bool>().Item2;
+                        };
                         Extensions.OnHttpForbiddenOrTimeout onCustomHttpError = (res) => { result.Item2 = res; };
                         return response.AfterResponse(onSuccess, onCustomHttpError);
                     }
@@ -533,7 +540,10 @@ namespace AddinAPI.API
                     var response =
                         await Rest.ExecuteTaskAsyncEx(request, context.Cts.Token);
 
-                    Extensions.OnHttpSuccess onSuccess = (content) => { };
+                    Extensions.OnHttpSuccess onSuccess = (content) =>
+                    {
+                        result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<bool>().Item2;
+                    };
                     Extensions.OnHttpForbiddenOrTimeout onCustomHttpError = (res) => { result.Item2 = res; };
                     return response.AfterResponse(onSuccess, onCustomHttpError);
                 }
