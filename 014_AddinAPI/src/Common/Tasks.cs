@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using Range = Microsoft.Office.Interop.Excel.Range;
 
@@ -60,7 +61,7 @@ namespace AddinAPI.Common
                 {
                     LogHelper.Info($"LastFnName={CustomFunctionsInterface.LastFnName}");
                     string key = WidgetBaseInfo.TryGetKeyFromNamedRange(CustomFunctionsInterface.LastFnName);
-                    if (!key.IsNullOrWhiteSpace())
+                    if (!key.IsNullOrWhiteSpace() && widgetsInFile.GetWidgetByKey(key) != null)
                     {
                         FunctionExtractResultList resultFunctions = TryGetFormula(cell);
                         if (!resultFunctions.IsNullOrEmpty())
@@ -388,10 +389,15 @@ namespace AddinAPI.Common
                 }
             }
 
-            GetPrecedents(context, selectionPrecedents, checkedCells, cellsResult, cellsDictionary, 1, 0);
-
-            // Process the selection, then restore the default state for screen updating.
-            app.SafeEnableScreenUpdatingAsync(true);
+            try
+            {
+                GetPrecedents(context, selectionPrecedents, checkedCells, cellsResult, cellsDictionary, 1, 0);
+            }
+            finally
+            {
+                // Process the selection, then restore the default state for screen updating.
+                app.SafeEnableScreenUpdatingAsync(true);
+            }
 
             return cellsResult;
         }
@@ -427,9 +433,16 @@ namespace AddinAPI.Common
                     }
                     else
                     {
-                        // SpecialCells throws when the range has no formula cells. GetPrecedents
-                        // has no handler for that, so the exception reaches the caller.
-                        rngCell = targetCell.SpecialCells(XlCellType.xlCellTypeFormulas);
+                        // SpecialCells throws when the range has no formula cells. Such a range
+                        // has nothing to trace, so it is skipped.
+                        try
+                        {
+                            rngCell = targetCell.SpecialCells(XlCellType.xlCellTypeFormulas);
+                        }
+                        catch (COMException)
+                        {
+                            rngCell = null;
+                        }
                         skipLoop = false;
                     }
                 }
