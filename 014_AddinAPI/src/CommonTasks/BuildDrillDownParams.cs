@@ -74,7 +74,7 @@ namespace AddinAPI.CommonTasks
 
                             List<KeyValuePair<string, object>> slicers = new();
                             bool isPivot = false;
-                            int cellIndex = currentCell.Column;
+                            int cellIndex = currentCell.Column - currentCell.ListObject.Range.Column + 1;
                             // Example: a click in table column 4 visits columns 4, 3, 2, 1, moving
                             // currentCell one column left after each step.
                             for (int col = cellIndex; col >= 1; col--)
