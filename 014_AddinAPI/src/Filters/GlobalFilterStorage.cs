@@ -77,6 +77,8 @@ namespace AddinAPI.Filters
                     filtersForServerMap.TryAdd(a.Id, a);
                 });
                 var allIdsFromServer = filtersForServerMap.Keys;
+                // Entries from an earlier load are dropped before the merged set is added again.
+                _globalFilterValues.ClearForFile(context.FilePath);
                 // Only ids the server returned are visited, so a stored id missing from the result
                 // is neither added nor removed here.
                 foreach (var id in allIdsFromServer)
