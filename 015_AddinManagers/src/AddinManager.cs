@@ -623,7 +623,7 @@ namespace AddinManagers
         protected void UpdateLocalConfigUserInfos(string userName)
         {
             var localConfig = AddinUtils.GetLocalConfig();
-            if (IsLoggedIn() && !string.IsNullOrWhiteSpace(userName))
+            if (localConfig != null && IsLoggedIn() && !string.IsNullOrWhiteSpace(userName))
             {
                 if (localConfig.UserInfos == null)
                 {
@@ -1254,9 +1254,12 @@ namespace AddinManagers
                 try
                 {
                     dir = Path.Combine(DirectoryUtils.CurrentUserFolderPath(), "TalveZoSync");
-                    LogHelper.Info("Starting to clear cache at " + dir);
-                    // A cache deletion failure is logged and the app is still started.
-                    DirectoryUtils.DeleteDirectoryRecursive(dir);
+                    if (clearCache)
+                    {
+                        LogHelper.Info("Starting to clear cache at " + dir);
+                        // A cache deletion failure is logged and the app is still started.
+                        DirectoryUtils.DeleteDirectoryRecursive(dir);
+                    }
                 }
                 catch (Exception ex)
                 {
