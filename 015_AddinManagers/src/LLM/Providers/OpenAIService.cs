@@ -60,7 +60,6 @@ namespace AddinManagers.LLM.Providers
         public async Task<LLMResponse> SendPromptAsync(LLMRequest request, CancellationToken cancellationToken = default)
         {
             var context = new LLMContext();
-            context.AddUserMessage(request.Prompt);
 
             return await SendPromptWithContextAsync(request, context, cancellationToken);
         }
