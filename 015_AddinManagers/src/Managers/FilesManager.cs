@@ -383,6 +383,7 @@ namespace AddinManagers.Managers
 					needRevert = true;
 				}
 				ExceptionUtils.LogExceptionError(ex, "OnButtonCommit");
+				return false;
 			}
 			finally
 			{
@@ -587,8 +588,8 @@ namespace AddinManagers.Managers
 						tagValues, true, null, password, scenario, analytics, context.Cts.Token);
 				}
 
-				// A version id of zero or less means failure. The method still returns true in
-				// that case and after a caught exception; false comes only from the early checks.
+				// A version id of zero or less means failure. The method returns false in that
+				// case and after a caught exception, as it does from the early checks.
 				if (createDocumentResult.Item1.GetSafeDocumentVersionId() > 0)
 				{
 					createDocumentResult.Item1.InitTags();
@@ -599,11 +600,13 @@ namespace AddinManagers.Managers
 				else
 				{
 					UploadErrorMessage(createDocumentResult.Item2);
+					return false;
 				}
 			}
 			catch (Exception ex)
 			{
 				ExceptionUtils.LogExceptionError(ex, "CreateFileBox");
+				return false;
 			}
 
 			return true;
