@@ -24,11 +24,12 @@ namespace AddinPowerPointMenu.MenuHandlers
         {
             LogHelper.Info($"RefreshAllSlideInsightText -> Begin");
 
+            // Skip when another operation is running, so two refreshes never overlap.
+            if (Ctrl.WP.UiContext.IsRunningOperation)
+                return;
+
             try
             {
-                // Skip when another operation is running, so two refreshes never overlap.
-                if (Ctrl.WP.UiContext.IsRunningOperation)
-                    return;
 
                 LogHelper.Info($"RefreshAllSlideInsightText -> {context.File.FilePath}");
 
@@ -52,7 +53,7 @@ namespace AddinPowerPointMenu.MenuHandlers
                     // refreshed.
                     try
                     {
-                        await RefreshSlideInsightText(context, slide).ConfigureAwait(false);
+                        await RefreshSlideInsightText(context, slide);
                     }
                     catch (Exception ex)
                     {
@@ -68,8 +69,7 @@ namespace AddinPowerPointMenu.MenuHandlers
             }
             finally
             {
-                // Runs even on the early return above, so EndOperation may be called without a
-                // matching BeginOperation.
+                // Runs on every exit from the block above, after the busy check has passed.
                 Ctrl.WP.UiContext.EndOperation();
             }
             LogHelper.Info($"RefreshAllSlideInsightText -> End");
