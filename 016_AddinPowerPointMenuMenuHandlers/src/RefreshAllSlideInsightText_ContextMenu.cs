@@ -20,16 +20,16 @@ namespace AddinPowerPointMenu.MenuHandlers
         public override async Task Do(ICallContext context)
         {
             LogHelper.Info($"{nameof(RefreshAllSlideInsightText_ContextMenu)} -> Begin");
+            // Another operation is already in progress; return before BeginOperation. The
+            // finally block is not entered on this path, so EndOperation is not called.
+            if (Ctrl.WP.UiContext.IsRunningOperation)
+            {
+                return;
+            }
             try
             {
                 try
                 {
-                    // Another operation is already in progress; return before BeginOperation. The
-                    // finally block still calls EndOperation on this path.
-                    if (Ctrl.WP.UiContext.IsRunningOperation)
-                    {
-                        return;
-                    }
 
                     LogHelper.Info($"{nameof(RefreshAllSlideInsightText_ContextMenu)} -> {context.File.FilePath}");
 
@@ -44,9 +44,9 @@ namespace AddinPowerPointMenu.MenuHandlers
                     {
                         try
                         {
-                            // ConfigureAwait(false) lets the continuation leave the UI thread, so
-                            // later slides in the loop are not guaranteed to run on it.
-                            await this.RefreshSlideInsightText(context, slide).ConfigureAwait(false);
+                            // The continuation resumes on the UI thread, so later slides in the
+                            // loop run on it.
+                            await this.RefreshSlideInsightText(context, slide);
                         }
                         catch (Exception innerEx)
                         {
