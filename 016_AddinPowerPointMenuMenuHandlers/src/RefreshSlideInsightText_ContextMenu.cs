@@ -24,11 +24,12 @@ namespace AddinPowerPointMenu.MenuHandlers
         public override async Task Do(ICallContext context)
         {
             LogHelper.Info("RefreshSlideInsightText_ContextMenu -> Begin");
+            bool operationStarted = false;
 
             try
             {
-                // Leave if another operation is running; the finally block below still calls
-                // EndOperation.
+                // Leave if another operation is running; the finally block below leaves that
+                // operation running.
                 if (Ctrl.WP.UiContext.IsRunningOperation == true)
                     return;
                 var prApp = (PowerPoint._Application)context.RunningApp.App;
@@ -45,6 +46,7 @@ namespace AddinPowerPointMenu.MenuHandlers
 
                 // The busy message names the slide being refreshed.
                 await Ctrl.WP.UiContext.BeginOperation(true, true, context.Cts, LoadingSlideText(slide.Name));
+                operationStarted = true;
 
                 // Back on the UI thread before COM calls on the slide.
                 await Ctrl.UI.SynchronizationContext;
@@ -59,8 +61,9 @@ namespace AddinPowerPointMenu.MenuHandlers
             }
             finally
             {
-                // Also reached by the early returns, including the no-active-slide case.
-                Ctrl.WP.UiContext.EndOperation();
+                // Also reached by the early returns; only an operation begun here is ended.
+                if (operationStarted)
+                    Ctrl.WP.UiContext.EndOperation();
             }
             LogHelper.Info("RefreshSlideInsightText_ContextMenu -> End");
         }
