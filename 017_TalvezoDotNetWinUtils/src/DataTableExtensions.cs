@@ -97,6 +97,7 @@ namespace Talvezo.DotNet.WinUtils
             catch (Exception e)
             {
                 e.LogExceptionError(nameof(WriteToCsvFile));
+                throw;
             }
         }
 
