@@ -14,7 +14,14 @@ namespace Talvezo.DotNet.WinUtils
 
         public bool Write(string path, string password, string text)
         {
-            EncryptFile(path, password, text);
+            try
+            {
+                EncryptFile(path, password, text);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
             return true;
         }
 
@@ -25,12 +32,13 @@ namespace Talvezo.DotNet.WinUtils
                 UnicodeEncoding uEncode = new UnicodeEncoding();
                 byte[] bytKey = uEncode.GetBytes(password);
 
-                using (FileStream fsOut = new FileStream(outputFile, FileMode.Create))
+                using (RijndaelManaged RMCrypto = new RijndaelManaged())
                 {
-                    using (RijndaelManaged RMCrypto = new RijndaelManaged())
+                    using (ICryptoTransform encryptor = RMCrypto.CreateEncryptor(bytKey, bytKey))
+                    using (FileStream fsOut = new FileStream(outputFile, FileMode.Create))
                     {
                         using (CryptoStream csEncrypt = new CryptoStream(fsOut,
-                            RMCrypto.CreateEncryptor(bytKey, bytKey),
+                            encryptor,
                             CryptoStreamMode.Write))
                         {
                             byte[] buffer = Encoding.UTF8.GetBytes(plainText);
@@ -44,6 +52,7 @@ namespace Talvezo.DotNet.WinUtils
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
