@@ -127,7 +127,25 @@ namespace Talvezo.DotNet.WinUtils.Pipes
                     };
                     LogHelper.Info("Before pipe connect");
                     // Handlers are attached first so the connect event reaches OnAfterConnect.
-                    _clientPipe.Connect();
+                    try
+                    {
+                        _clientPipe.Connect();
+                    }
+                    catch (Exception exp)
+                    {
+                        ExceptionUtils.LogExceptionError(exp, "Error connecting client pipe.", null, true);
+                        var failedPipe = _clientPipe;
+                        _clientPipe = null;
+                        try
+                        {
+                            failedPipe?.Close();
+                        }
+                        catch
+                        {
+                        }
+                        Thread.Sleep(3000);
+                        continue;
+                    }
                     LogHelper.Info("After pipe connect");
 
                 }
