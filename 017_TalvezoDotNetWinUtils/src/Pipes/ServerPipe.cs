@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -51,7 +52,13 @@ namespace Talvezo.DotNet.WinUtils.Pipes
         {
             // Throws if the wait ended without a connection, and then neither Connected nor the
             // reader runs.
-            serverPipeStream.EndWaitForConnection(ar);
+            try
+            {
+                serverPipeStream.EndWaitForConnection(ar);
+            }
+            catch (ObjectDisposedException) { return; }
+            catch (IOException) { return; }
+            catch (OperationCanceledException) { return; }
             Connected?.Invoke(this, EventArgs.Empty);
             // Started after the Connected handlers have returned.
             asyncReaderStart?.Invoke(this);
