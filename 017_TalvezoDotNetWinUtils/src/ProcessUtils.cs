@@ -183,9 +183,6 @@ namespace Talvezo.DotNet.WinUtils
                 LogHelper.Error("RunProcessAndGetExitCode -> Error running process " + startInfo.FileName + ", " + startInfo.Arguments);
                 return -1;
             }
-            // 0 here means only that the process started, not that the command succeeded.
-            if (!wait) return 0;
-
             p.OutputDataReceived += (sender, e) =>
             {
                 Console.WriteLine("output>>" + e.Data);
@@ -199,6 +196,8 @@ namespace Talvezo.DotNet.WinUtils
                 Console.WriteLine("error>>" + e.Data);
             };
             p.BeginErrorReadLine();
+            // 0 here means only that the process started, not that the command succeeded.
+            if (!wait) return 0;
 
             // The parameterless WaitForExit also waits for the async output and error handlers to
             // finish.
@@ -208,8 +207,9 @@ namespace Talvezo.DotNet.WinUtils
 
             LogHelper.Debug($"RunProcessAndGetExitCode -> After run: exit code={p.ExitCode}");
 
+            var exitCode = p.ExitCode;
             p.Close();
-            return p.ExitCode;
+            return exitCode;
         }
         /// <summary>
         /// Returns -1 if no process starts, 0 at once when wait is false, else the exit code.
