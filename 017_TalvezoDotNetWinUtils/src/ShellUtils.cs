@@ -23,8 +23,8 @@ namespace Talvezo.DotNet.WinUtils
                 // Only error dialogs are suppressed; without FOF_NOCONFIRMATION the shell can
                 // still ask before overwriting.
                 fileOp.fFlags = (ushort)FO_Func.FOF_NOERRORUI;
-                fileOp.pFrom = from;
-                fileOp.pTo = to;
+                fileOp.pFrom = from + '\0';
+                fileOp.pTo = to + '\0';
                 return (SHFileOperation(ref fileOp) == 0);
             }, DateUtils.Seconds5, attempts);
         }
