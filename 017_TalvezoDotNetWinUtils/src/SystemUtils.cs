@@ -39,8 +39,8 @@ namespace Talvezo.DotNet.WinUtils
             if (_screenDPI == null)
             {
                 // WinForms pixel width over WPF device-independent width as a percentage, e.g.
-                // 1920 / 1536 -> 125. The cast truncates.
-                var scaling = (int)((100.0 * Screen.PrimaryScreen.Bounds.Width) / System.Windows.SystemParameters.PrimaryScreenWidth);
+                // 1920 / 1536 -> 125. The value is rounded to the nearest whole percentage.
+                var scaling = (int)Math.Round((100.0 * Screen.PrimaryScreen.Bounds.Width) / System.Windows.SystemParameters.PrimaryScreenWidth);
 
                 //https://support.microsoft.com/en-us/help/200100/when-toolbar-icons-do-not-look-correct-with-large-fonts-for-visual-bas
                 if (scaling <= 100)
@@ -68,7 +68,7 @@ namespace Talvezo.DotNet.WinUtils
                 else
                 {
                     _screenDPI = ScreenDPI.screen240;
-                    _screenDPIRatio = 2.4f;
+                    _screenDPIRatio = scaling / 100f;
 
                 }
             }
