@@ -125,7 +125,7 @@ namespace RenviVex
                 FilterEventsPublisher.EnableFilterEvents = true;
                 UiContext.InvalidateRibbon();
             }
-            return true;
+            return false;
         }
 
         public override Task<bool> HandleSheetActivated(ICallContext context, string sheetName,
