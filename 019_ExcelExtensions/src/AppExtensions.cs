@@ -576,7 +576,7 @@ namespace ExcelExtensions
         /// </summary>
         public static bool IsNamedRangeRefersToRangeExists(this Application app, string namedRange)
         {
-            bool found = true;
+            bool found = false;
 
             try
             {
