@@ -325,8 +325,8 @@ namespace ExcelExtensions
         }
         
         /// <summary>
-        /// Each chart is selected before its name is read. A chart whose select fails is logged and
-        /// left out of the list.
+        /// Each chart's name is read before the chart is selected. A chart whose select fails is
+        /// logged and still kept in the list.
         /// </summary>
         public static List<string> GetAllChartNames(this Workbook wb)
         {
@@ -339,8 +339,8 @@ namespace ExcelExtensions
                     {
                         try
                         {
-                            chartObject.Select();
                             allCharts.Add(chartObject.Name);
+                            chartObject.Select();
                         }
                         catch (Exception e)
                         {
@@ -576,14 +576,13 @@ namespace ExcelExtensions
         }
 
         /// <summary>
-        /// The range is passed positionally as the second argument of Names.Add, with refersTo
-        /// third.
+        /// The range is passed to Names.Add as RefersTo, and refersTo is then set on the name.
         /// </summary>
         public static bool AddOrUpdateNamedRangeWithRefersTo(this Workbook wb, Range range, string namedRange, Object refersTo)
         {
             try
             {
-                wb.Names.Add(namedRange, range, refersTo);
+                wb.Names.Add(Name: namedRange, RefersTo: range);
             }
             catch (Exception ex)
             {
