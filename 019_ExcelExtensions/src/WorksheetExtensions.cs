@@ -294,11 +294,17 @@ namespace ExcelExtensions
         public static bool IsPasswordProtected(this Microsoft.Office.Interop.Excel._Worksheet worksheet)
         {
             bool isPasswordProtected = false;
+            ProtectionSettings settings = worksheet.TryGetIsProtected() ? worksheet.TryGetProtectionSettings() : null;
 
             try
             {
                 // Try to unprotect the worksheet without providing a password
                 worksheet.Unprotect("");
+                // The sheet had no password, so its earlier protection is put back
+                if (settings != null)
+                {
+                    worksheet.TrySafeProtect(settings);
+                }
             }
             catch (System.Runtime.InteropServices.COMException)
             {
