@@ -23,7 +23,7 @@ namespace Tests.PowerPointExtensions
             var slide = NewSlide(out var presentation);
             var shape = slide.CreateTextBox();
             shape.Tags.SetTagLinkValue("dr_publish_object:42");
-            shape.Tags.SetIsPicture(ObjectMetaValueType.publishObject);
+            shape.Tags.SetIsPicture(ObjectMetaValueType.picture);
 
             Assert.Equal("dr_publish_object:42", shape.Tags.GetTagLinkValue());
             Assert.True(presentation.DoesLinkExist("dr_publish_object:42", isPicture: true));

@@ -17,6 +17,6 @@ namespace PowerPointExtensions.Common
         Picture = picture,
         Value = publishObject,
         Values = publishObject,
-        Yes = publishObject,
+        Yes = picture,
     }
 }

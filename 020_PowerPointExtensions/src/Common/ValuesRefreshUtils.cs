@@ -146,9 +146,9 @@ namespace PowerPointExtensions.Common
 
         public static bool SetIsPicture(this Tags tags, ObjectMetaValueType type)
         {
-            // The stored flag is true only for publishObject. A picture type therefore stores
-            // false.
-            var ispicture = type == ObjectMetaValueType.publishObject;
+            // The stored flag is false only for publishObject. A picture type therefore stores
+            // true.
+            var ispicture = type != ObjectMetaValueType.publishObject;
             return tags.TrySetValue(DR_PUBLISH_AS_PICTURE_TAG, ispicture.ToString());
         }
 
