@@ -248,6 +248,7 @@ namespace AddinAPI.API
                     // subclasses may override DoDecode.
                     string decodedContent = doDecode ? DoDecode(content) : content;
                     result.Item1 = decodedContent.Deserialize<TReturn>();
+                    result.Item2 = MultiParamResultExtensions.SuccessResult(result.Item1).Item2;
                     success = true;
                 };
 

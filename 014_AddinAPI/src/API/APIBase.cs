@@ -178,6 +178,7 @@ namespace AddinAPI.API
                         // Subclasses can change this through DoDecode.
                         var str = doDecode ? DoDecode(content) : content;                        
                         result.res = str.Deserialize<TReturn>();                            
+                        result.res2 = MultiParamResultExtensions.SuccessResult(false).Item2;
                         success = true;
                     },
                     res => result.res2 = res); //403 or 408
