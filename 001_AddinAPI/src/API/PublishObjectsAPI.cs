@@ -89,6 +89,7 @@ namespace AddinAPI.API
                          {
                              try
                              {
+                                 result.Item2 = MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
                                  LogHelper.Info($"GetWidgetImage -> saving to {targetFile}");
                                  File.WriteAllText(targetFile, content);
                                  result.Item1 = new DownloadedFileData
@@ -172,6 +173,7 @@ namespace AddinAPI.API
                         {
                             try
                             {
+                                result.Item2 = MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
                                 LogHelper.Info($"GetWidgetImage -> saving to {targetFile}");
                                 File.WriteAllBytes(targetFile, Convert.FromBase64String(content));
                                 result.Item1 = new DownloadedFileData
@@ -254,6 +256,7 @@ namespace AddinAPI.API
                     {
                         try
                         {
+                            result.Item2 = MultiParamResultExtensions.SuccessResult<ImageAndInsightTextModel>().Item2;
                             ImageAndInsightTextResponse responseDeserialized = content.Deserialize<ImageAndInsightTextResponse>();
                             result.Item1 = new ImageAndInsightTextModel
                             {
@@ -318,6 +321,7 @@ namespace AddinAPI.API
                         {
                             try
                             {
+                                result.Item2 = MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
                                 LogHelper.Info($"GetLogo -> saving to {targetFile}");
                                 File.WriteAllBytes(targetFile, Convert.FromBase64String(content));
                                 result.Item1 = new DownloadedFileData
@@ -470,7 +474,7 @@ namespace AddinAPI.API
                         traceIdHolder.TraceId = request.TraceId;
                         var response = AppContext.RestClient.Execute(request);
                         // Only success or failure matters here. The response body is ignored.
-                        return response.AfterResponse((content) => { }, (r) =>
+                        return response.AfterResponse((content) => { result.Item2 = MultiParamResultExtensions.SuccessResult<bool>().Item2; }, (r) =>
                         {
                             result.Item2 = r;
                         });
@@ -534,7 +538,7 @@ namespace AddinAPI.API
                         }.Serialize(), ParameterType.RequestBody);
                     traceIdHolder.TraceId = request.TraceId;
                     var response = await Rest.ExecuteTaskAsyncEx(request, context.Cts.Token);
-                    return response.AfterResponse((content) => { }, (r) =>
+                    return response.AfterResponse((content) => { result.Item2 = MultiParamResultExtensions.SuccessResult<bool>().Item2; }, (r) =>
                     {
                         result.Item2 = r;
                     });
