@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading.Tasks;
 using AddinAPI.API;
 using AddinAPI.Urls;
@@ -9,6 +11,7 @@ using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Widgets;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests.AddinAPI
@@ -70,6 +73,21 @@ namespace Tests.AddinAPI
             Assert.Null(filter);
             Assert.False(http.Success);
             Assert.Equal(HttpStatusCode.NotFound, http.HttpCode);
+        }
+
+        [Fact]
+        public async Task GetSchemas_AfterAFetchByIdsStillAnswersEveryRange()
+        {
+            var call = _b.Call();
+            var api = new DynamicRangesAPI(_b.App.Object, _b.Ctrl, new DynamicRangesUrls("m"));
+            var regions = _b.Server.Handle("POST", "api/templates/1/dynamic_range", new NameValueCollection(), "{\"name\":\"Regions\"}");
+            _b.Server.Handle("POST", "api/templates/1/dynamic_range", new NameValueCollection(), "{\"name\":\"Products\"}");
+
+            await api.GetSchemas(call, new List<int> { (int)JObject.Parse(Encoding.UTF8.GetString(regions.Body))["id"] }, null);
+            var (all, http) = await api.GetSchemas(call);
+
+            Assert.True(http.Success);
+            Assert.Equal(new[] { "Products", "Regions" }, all.Select(s => s.Name).OrderBy(n => n));
         }
 
         [Fact]
