@@ -53,5 +53,15 @@ namespace Tests.ExcelExtensions
             Assert.True(sh.UngroupColumns(2, 4));
             Assert.False(sh.IsAnyColumnGrouped(2, 4));
         }
+
+        [Fact]
+        public void ASheetProtectedWithoutAPasswordStaysProtectedAfterTheCheck()
+        {
+            var sh = Sheet(NewBook());
+            sh.Protect();
+
+            Assert.False(sh.IsPasswordProtected());
+            Assert.True(sh.ProtectContents);
+        }
     }
 }
