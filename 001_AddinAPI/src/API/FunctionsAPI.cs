@@ -958,6 +958,7 @@ namespace AddinAPI.API
                         return response.AfterResponse(content =>
                         {
                             gotSuccess = true;
+                            result.item2 = MultiParamResultHttp.CreateSuccess();
                             if (schema.Config.IsNewTable())
                             {
                                 result.item1 = BuildModelForExTable(context, content, schema, valuesColumn);
@@ -1128,6 +1129,7 @@ namespace AddinAPI.API
                         return response.AfterResponse(content =>
                         {
                             gotSuccess = true;
+                            result.item2 = MultiParamResultHttp.CreateSuccess();
                             try
                             {
                                 LogPayload(context, content, $"func_drilldown_csv_res_{schema.SafeSchemaId()}.json");
