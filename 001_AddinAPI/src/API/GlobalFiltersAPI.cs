@@ -88,6 +88,7 @@ namespace AddinAPI.API
                                 (content) =>
                                 {
                                     gotSuccess = true;
+                                    result.Item2 = MultiParamResultHttp.CreateSuccess();
                                     var data = JsonUtils.Deserialize<List<string>>(content);
                                     result.Item1 = new FilterValues(null, filter, data, null, data);
                                     // The first stored result for a key is kept, except that a
@@ -163,6 +164,7 @@ namespace AddinAPI.API
                                 (content) =>
                                 {
                                     gotSuccess = true;
+                                    result.Item2 = MultiParamResultHttp.CreateSuccess();
                                     result.Item1 = JsonUtils.Deserialize<GlobalFilter>(content);
                                     // The filter is decoded before it is cached, so cache hits
                                     // return the already decoded object.
