@@ -147,6 +147,7 @@ namespace AddinAPI.API
                         .AfterResponse(content =>
                         {
                             gotSuccess = true;
+                            result.Item2 = MultiParamResultHttp.CreateSuccess();
                             result.Item1 = context.ToDataTableAndUniqueValuesTableNew(content, table.Schema,
                                 table.Schema.Values.IsNullOrEmpty() ? null : table.Schema.Values.FirstOrSelectedValue());
                             LogPayload(context, content, $"extable_data_res_{table.SchemaId}.json");
