@@ -264,6 +264,7 @@ namespace AddinAPI.API
                         void OnSuccess(string content)
                         {
                             gotSuccess = true;
+                            result.result = MultiParamResultHttp.CreateSuccess();
                             result.widgetSchema = FromJson(widgetKey, content, addFilters);
                             // TryAdd leaves an existing entry in place, so when two calls for the
                             // same key run at once the first stored schema stays cached. A null
@@ -363,6 +364,7 @@ namespace AddinAPI.API
                         void OnSuccess(string content)
                         {
                             gotSuccess = true;
+                            result.result = MultiParamResultHttp.CreateSuccess();
                             result.widgetSchema = FromJson(widgetKey, content, true);
                             // Stored under the widget id passed in, not under any id from the
                             // response. TryAdd keeps an existing entry for that key.
@@ -473,6 +475,7 @@ namespace AddinAPI.API
                             void OnSuccess(string content)
                             {
                                 gotSuccess = true;
+                                result.result = MultiParamResultHttp.CreateSuccess();
                                 try
                                 {
                                     var filterValues = JsonUtils.Deserialize<List<FunctionFilterValuesResponse>>(content);
@@ -544,6 +547,7 @@ namespace AddinAPI.API
                             void OnSuccess(string content)
                             {
                                 gotSuccess = true;
+                                result.result = MultiParamResultHttp.CreateSuccess();
                                 // The response is a plain list of strings, used both as the values
                                 // and as the full value list.
                                 var dummy = JsonUtils.Deserialize<List<string>>(content);
@@ -642,6 +646,7 @@ namespace AddinAPI.API
                         void OnSuccess(string content)
                         {
                             gotSuccess = true;
+                            result.result = MultiParamResultHttp.CreateSuccess();
                             result.drillDownModel = JsonUtils.Deserialize<DrillDownModel>(content);
                             result.drillDownModel.ValuesColumn = valuesColumn;
                             result.drillDownModel.TemplateId = templateId;
@@ -746,6 +751,7 @@ namespace AddinAPI.API
                         void OnSuccess(string content)
                         {
                             gotSuccess = true;
+                            result.result = MultiParamResultHttp.CreateSuccess();
                             var documents = content.Deserialize<CreateDocumentResponseListResponse>();
                             // An empty list leaves document null while the result still reports
                             // success.
@@ -841,6 +847,7 @@ namespace AddinAPI.API
                         void OnSuccess(string content)
                         {
                             gotSuccess = true;
+                            result.result = MultiParamResultHttp.CreateSuccess();
                             var documents = content.Deserialize<CreateDocumentResponseListResponse>();
                             if (documents != null && documents.documents.Any())
                             {
