@@ -146,6 +146,7 @@ namespace AddinAPI.API
                             .Execute(request)
                             .AfterResponse(content => {
                                 gotSuccess = true;
+                                result.data = MultiParamResultHttp.CreateSuccess();
                                 result.dataTable = JsonUtils.Deserialize<DrillDownModel>(content);
                                 // These assignments run before the null check below, so content
                                 // deserializing to null throws here and is caught as a failure
