@@ -66,6 +66,7 @@ namespace AddinAPI.API
                 LogHelper.Info($"Getting data for function id={WidgetHelpers.SafeSchemaId(function)} name={WidgetHelpers.SafeSchemaName(function)}");
                 success = response.AfterResponse(content =>
                 {
+                    result.Item2 = MultiParamResultExtensions.SuccessResult<WidgetProcessedData>().Item2;
                     var data = JsonUtils.Deserialize<FunctionDataResponse>(content);
                     data.DoDecode();
                     result.Item1 = DataProcessingExtensions.BuildFunctionData(context, function, data, keyToAddress);
@@ -266,6 +267,7 @@ namespace AddinAPI.API
                             }
                             return AppContext.RestClient.Execute(req).AfterResponse(content =>
                             {
+                                result.Item2 = MultiParamResultExtensions.SuccessResult<DrillDownModel>().Item2;
                                 if (schema.Config.IsNewTable())
                                 {
                                     result.Item1 = BuildModelForExTable(context, content, schema, valuesColumn);
@@ -433,6 +435,7 @@ namespace AddinAPI.API
 
                             return AppContext.RestClient.Execute(req).AfterResponse(content =>
                                 {
+                                    result.Item2 = MultiParamResultHttp.CreateSuccess();
                                     try
                                     {
                                         LogPayload(context, content, $"func_drilldown_csv_res_{WidgetHelpers.SafeSchemaId(schema)}.json");
