@@ -287,6 +287,7 @@ namespace AddinAPI.API
 
                         return response1.AfterResponse(content =>
                             {
+                                result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 result.Item1 = FromJson(widgetKey, content, addFilters);
 
                                 // First writer wins. A concurrently fetched schema for the same id
@@ -371,6 +372,7 @@ namespace AddinAPI.API
 
                         return response1.AfterResponse(content =>
                             {
+                                result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 result.Item1 = FromJson(widgetKey, content, addFilters);
 
                                 if (!_widgetSchemaCache.ContainsKey(widgetId))
@@ -501,6 +503,7 @@ namespace AddinAPI.API
 
                                 return response.AfterResponse(content =>
                                     {
+                                        result.Item2 = MultiParamResultHttp.CreateSuccess();
                                         try
                                         {
                                             var container =
@@ -573,6 +576,7 @@ namespace AddinAPI.API
 
                                 return response.AfterResponse(content =>
                                     {
+                                        result.Item2 = MultiParamResultHttp.CreateSuccess();
                                         var container = content.Deserialize<List<string>>();
 
                                         result.Item1 = new FilterValues(widget, filter, container, null, container);
@@ -660,6 +664,7 @@ namespace AddinAPI.API
 
                         return response.AfterResponse(content =>
                             {
+                                result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 // ValuesColumn and TemplateId are assigned before the null check
                                 // below, so a body that deserializes to null throws here instead
                                 // of reaching that check.
@@ -772,6 +777,7 @@ namespace AddinAPI.API
 
                         return response.AfterResponse(content =>
                             {
+                                result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 var res = content.Deserialize<CreateDocumentResponseListResponse>();
 
                                 // Only documents[0] is used when several documents match.
@@ -871,6 +877,7 @@ namespace AddinAPI.API
 
                             return response.AfterResponse(content =>
                                 {
+                                    result.Item2 = MultiParamResultHttp.CreateSuccess();
                                     var res = content.Deserialize<CreateDocumentResponseListResponse>();
 
                                     if (res != null && res.documents.Any())
