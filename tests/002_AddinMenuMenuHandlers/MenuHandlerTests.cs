@@ -249,6 +249,64 @@ namespace Tests.AddinMenu
             }
         }
 
+        // A call on a new workbook with what the analysis commands use, the given cells selected.
+        private static ICallContext AnalysisCall(BackendRun run, string selected)
+        {
+            DrillSetup(run, new Widgets(), new Dictionary<string, WidgetResultList>());
+            run.Ctrl.NameRangesManager = new global::TelteBex.NameRanges.NameRangeCache.NameRangesManager();
+            run.Ctrl.GraphicHighlight = new Mock<IGraphicHighlight>().Object;
+            run.Ctrl.AddinTasks = new Mock<IAddinTasks>().Object;
+            var context = run.Call();
+            var range = ((Worksheet)context.RunningApp.Sh).Range[selected];
+            range.Select();
+            ((ExcelAppContextArgs)context.RunningApp).Cell = range.Cells[1];
+            return context;
+        }
+
+        [Fact]
+        public async Task VerticalAnalysisOfATotalCellPutsTheSharesBesideItsPrecedents()
+        {
+            using (var run = new BackendRun())
+            {
+                var context = AnalysisCall(run, "E4");
+                var sheet = (Worksheet)context.RunningApp.Sh;
+                sheet.Range["B2"].Value2 = 10.0;
+                sheet.Range["B3"].Value2 = 30.0;
+                sheet.Range["C2"].Value2 = "Note";
+                sheet.Range["E4"].Formula = "=SUM(B2:B3)";
+
+                await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "vertical_analysis_abs" });
+
+                Assert.Equal("=ABS(10/40)", (string)sheet.Range["C2"].Formula);
+                Assert.Equal("Note", (string)sheet.Range["D2"].Value2);
+            }
+        }
+
+        [Fact]
+        public async Task VerticalAnalysisWritesItsFormulasWithAPointInADecimalCommaCulture()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using (var run = new BackendRun())
+                {
+                    var context = AnalysisCall(run, "B2:B3");
+                    var sheet = (Worksheet)context.RunningApp.Sh;
+                    sheet.Range["B2"].Value2 = 10.5;
+                    sheet.Range["B3"].Value2 = 29.5;
+
+                    await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "vertical_analysis_abs" });
+
+                    Assert.Equal("=ABS(29.5/40)", (string)sheet.Range["C3"].Formula);
+                }
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         [Fact]
         public async Task DrillDownListOnAMetricCellWithoutItsMetricTellsTheUserAndAddsNoSheet()
         {
