@@ -2249,11 +2249,19 @@ namespace TelteBex.Functions
                 LogHelper.Info($"FillWidgetsData -> cycle {cycle}");
                 await _ctrl.UI.SynchronizationContext;
                 _calculationModeSwitcher.SwitchToManualMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetDataWithDependencies", true);
-                BeforeDataFill(context, widgets);
-                var performanceInfo = await FillWidgetsData(context, widgets, false, true).ConfigureAwait(false);
-                await _ctrl.UI.SynchronizationContext;
-                AfterDataFill(context, widgets);
-                _calculationModeSwitcher.SwitchToAutomaticMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetDataWithDependencies");
+                WidgetsPerformanceInfo performanceInfo;
+                try
+                {
+                    BeforeDataFill(context, widgets);
+                    performanceInfo = await FillWidgetsData(context, widgets, false, true).ConfigureAwait(false);
+                    await _ctrl.UI.SynchronizationContext;
+                    AfterDataFill(context, widgets);
+                }
+                finally
+                {
+                    await _ctrl.UI.SynchronizationContext;
+                    _calculationModeSwitcher.SwitchToAutomaticMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetDataWithDependencies");
+                }
                 widgets.OnForceRecalcEnded(performanceInfo);
 
                 cycle++;
