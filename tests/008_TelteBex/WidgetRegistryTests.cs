@@ -46,5 +46,19 @@ namespace Tests.TelteBex
                 Assert.Contains("101_0", run.Ctrl.DataStorage.LoadWidgetConfigs(context.RunningApp.Document).Select(c => c.Key));
             }
         }
+
+        // 1700 configs take all ten rows the workbook keeps them in, the last one part-filled: all of them load back.
+        [Fact]
+        public void WidgetConfigsFillingTheLastRowOfTheirStorageAllLoadBack()
+        {
+            using (var run = new BackendRun())
+            {
+                var storage = new global::TelteBex.DataStorageExcel();
+                var book = run.Call().RunningApp.Document;
+                storage.SaveWidgetConfigs(book, new WidgetConfigs(Enumerable.Range(1, 1700).Select(i => new WidgetConfig { Key = i + "_0", NewFormula = true })), false);
+
+                Assert.Equal(1700, storage.LoadWidgetConfigs(book)?.Count);
+            }
+        }
     }
 }
