@@ -239,10 +239,9 @@ namespace TelteBex.Table
                     try
                     {
                         LogHelper.Info($"TableDataManager --> Repair  found name:{nr.Name}");
-                        // The id is swapped by plain text replacement, so every occurrence of the
-                        // old id in the name is replaced, including ones that are not the table
-                        // id.
-                        var newName = nr.Name.Replace($"{clonedWidget.Id}", $"{widget.SchemaId}");
+                        // Only the first "_{id}_", the one right after the table prefix, is
+                        // swapped, so a field id or value hash holding the same digits is kept.
+                        var newName = new Regex($"(?<=_){clonedWidget.Id}(?=_)").Replace(nr.Name, $"{widget.SchemaId}", 1);
                         // The part up to and including "!" is cut off, so the new name is created
                         // by TrySetName on the range rather than being given a sheet qualifier.
                         // When there is no "!", IndexOf returns -1 and the whole name is kept.
