@@ -144,7 +144,7 @@ namespace ExcelExtensions
                     return sheetNames;
                 }
                 
-                foreach (_Worksheet sheet in wb.Sheets)
+                foreach (_Worksheet sheet in wb.Worksheets)
                 {
                     if (sheet.TryGetIsProtected())
                     {
