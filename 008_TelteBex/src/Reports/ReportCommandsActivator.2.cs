@@ -195,13 +195,18 @@ namespace TelteBex.Reports
                     return false;
                 }
 
+                // The move clamps the count at the report's last column, so the same count is
+                // taken here before the command column shifts.
+                var commandColumnIndex = GetColumnForCommand(workbook, reportId, columnId)?.Column ?? 0;
+                var movedColumns = Math.Min(numOfColumns, (reportRange.LastCell()?.Column ?? 0) - commandColumnIndex + 1);
+
                 if (!MoveBulkColumnsInternal(workbook, reportRange, reportId, columnId, reportFirstVisibleColumn, numOfColumns))
                 {
                     return false;
                 }
 
-                /// Adjust the names ranges of all columns, basically minus numOfColumns fromm each columns that currenly exists
-                return AdjustNameRangesAfterColsToStart(workbook, reportRange, reportId, numOfColumns);
+                /// Adjust the names ranges of all columns, basically minus movedColumns fromm each columns that currenly exists
+                return AdjustNameRangesAfterColsToStart(workbook, reportRange, reportId, movedColumns);
             }
             catch (Exception ex)
             {
