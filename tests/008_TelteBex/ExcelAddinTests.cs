@@ -160,6 +160,17 @@ namespace Tests.TelteBex
             Assert.True(Wait(() => Equals(Recalculated(app, "Sheet1!C2"), 2950.0) && Equals(Recalculated(app, "Sheet1!C3"), 6950.0)));
         });
 
+        // DR.INCLUDE of a range gives its cells' values; an empty cell among them gives none.
+        [Fact]
+        public void IncludeOfARangeWithAnEmptyCellGivesTheOtherCellsValues()
+        {
+            var app = new ApplicationClass();
+            app.Workbooks.Add();
+            app.Range["A2"].Value2 = "North";
+            app.Range["A4"].Value2 = "South";
+            Assert.Equal(new object[] { "North", "South" }, ExcelHost.Host.Calculate(app, "C2=DR.INCLUDE(A2:A4)"));
+        }
+
         // The drill-down sheet's rows (region, value), once the add-in has added it.
         // The value the host program last calculated for the cell, after a recalculation.
         private static object Recalculated(ApplicationClass app, string cell)
