@@ -60,5 +60,19 @@ namespace Tests.TelteBex
                 Assert.Equal(1700, storage.LoadWidgetConfigs(book)?.Count);
             }
         }
+
+        /// <summary>
+        /// The clean-up of a workbook's names (run on opening one that holds many): a metric's name, whose text constant
+        /// registers the metric, is kept; a text constant that registers nothing goes.
+        /// </summary>
+        [Fact]
+        public void NameCleanupKeepsAMetricsNameAndDeletesAConstantOfNoWidget()
+        {
+            var book = new Microsoft.Office.Interop.Excel.ApplicationClass().Workbooks.Add();
+            book.Names.Add("Average_revenue", "=\"widget_metric_301_0_tt_1\"");
+            book.Names.Add("Old_label", "=\"draft\"");
+            new global::TelteBex.NameRanges.NameRangeCache.NameRangesManager().CleanRefNamesAndPrimeCache(book);
+            Assert.Equal(new[] { "Average_revenue" }, book.Names.Cast<Microsoft.Office.Interop.Excel.Name>().Select(n => n.Name));
+        }
     }
 }
