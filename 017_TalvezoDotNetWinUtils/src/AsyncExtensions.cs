@@ -27,7 +27,7 @@ namespace Talvezo.DotNet.WinUtils
 
         public bool IsCompleted => _context == SynchronizationContext.Current;
 
-        public void OnCompleted(Action continuation) => _context?.Post(_postCallback, continuation);
+        public void OnCompleted(Action continuation) => (_context ?? new SynchronizationContext()).Post(_postCallback, continuation);
 
         public void GetResult() { }
 
