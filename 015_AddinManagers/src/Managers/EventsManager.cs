@@ -298,8 +298,8 @@ namespace AddinManagers.Managers
         /// </summary>
         public void RaiseWidgetEdited(ICallContext context, Widget widget)
         {
-            // Gated by the global flag, unlike the other widget Raise methods.
-            if (EnableGlobalEvents == false)
+            // Gated by the widget flag, like the other widget Raise methods.
+            if (EnableWidgetEvents == false)
                 return;
 
             WidgetEdited?.Invoke(context, widget);
