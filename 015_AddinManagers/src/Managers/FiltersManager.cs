@@ -256,6 +256,7 @@ namespace AddinManagers.Managers
                         // matching close.
                         ControlObjects.GlobalEventsPublisher.RaiseBeforeFilterApply(callContext);
                         await DoFilterValuesChangedAsync(callContext, widgets, newValues, true, true).ConfigureAwait(false);
+                        await ControlObjects.UI.SynchronizationContext; // insure UI (STA) thread is used to set the result
                         if (ControlObjects.HighlightObjectsManager != null)
                         {
                             await ControlObjects.HighlightObjectsManager.RefreshHighlights(callContext);
@@ -286,6 +287,7 @@ namespace AddinManagers.Managers
 
                             // This must happen after because the dynamic range update will change the number of rows, causing issues
                             // in some of the widgets,
+                            await ControlObjects.UI.SynchronizationContext; // insure UI (STA) thread is used to set the result
                             if (ControlObjects.DynamicRangesData != null)
                             {
                                 LogHelper.Info("UpdateValues_Async -> suppressing zeros for dynamic ranges");
