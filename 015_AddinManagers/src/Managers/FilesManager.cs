@@ -234,6 +234,7 @@ namespace AddinManagers.Managers
 			var needRevert = false;
 			var uploadSuccess = false;
 			var prevGuidBackup = string.Empty;
+			var committed = false;
 			try
 			{
 				LogHelper.Info("Start SubmitFile");
@@ -352,6 +353,7 @@ namespace AddinManagers.Managers
 				}
 
 				int documentVersionId = createDocumentResponse.GetSafeDocumentVersionId();
+				committed = true;
 				// Reloads from the server only when the version actually changed, then re-syncs
 				// the date picker from the tags the server returned.
 				if (context.File.DocumentVersionId != documentVersionId)
@@ -378,7 +380,7 @@ namespace AddinManagers.Managers
 			{
 				// A revert is only forced here once the backup was taken; an exception before that
 				// point leaves the guids untouched, so there is nothing to roll back.
-				if (!StringUtils.IsNullOrWhiteSpace(prevGuidBackup))
+				if (!committed && !StringUtils.IsNullOrWhiteSpace(prevGuidBackup))
 				{
 					needRevert = true;
 				}
