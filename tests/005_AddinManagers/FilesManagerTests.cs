@@ -7,6 +7,7 @@ using AddinInterfaces.Models.Electron;
 using AddinManagers.Managers;
 using ExcelExtensions.FeatureFlags;
 using Moq;
+using SyncInterfaces.Models;
 using Xunit;
 
 namespace Tests.AddinManagers
@@ -92,6 +93,37 @@ namespace Tests.AddinManagers
             app.Verify(a => a.Save(), Times.Once()); // the stand-in refuses the save: the submit ends there
             Assert.False(result.Success);
             functions.VerifySet(f => f.ReturnEmptyData = It.IsAny<bool>(), Times.Never());
+        }
+
+        // The server took the new version, then reloading it fails: the workbook keeps the new version's GUID.
+        [Fact]
+        public async Task SubmitFile_AFailedReloadAfterTheUploadKeepsTheNewVersionGuid()
+        {
+            var wp = new Mock<IWidgetDataProvider>();
+            wp.Setup(w => w.IsVersioned("Book.xlsx")).Returns(true);
+            wp.Setup(w => w.LoadFileDataFromServer(It.IsAny<ICallContext>(), It.IsAny<AnalyticsData>())).ThrowsAsync(new System.Net.WebException("connection lost"));
+            var api = new Mock<IDRApi>();
+            api.Setup(a => a.UploadFile(It.IsAny<ICallContext>(), It.IsAny<string>(), It.IsAny<int>(), It.IsAny<string>(), It.IsAny<TagsValues>(), It.IsAny<bool>(),
+                    It.IsAny<int?>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<AnalyticsData>(), It.IsAny<CancellationToken>()))
+                .ReturnsAsync((new CreateDocumentResponse { document_version = new DocumentVersion { id = 2 } }, (DotNetUtils.MultiParamResultHttp)null));
+            var ctrl = new ControlObjects
+            {
+                AddinManager = new Mock<IAddinManager>().Object, WP = wp.Object, API = api.Object, DataStorage = new Mock<IDataStorage>().Object,
+                GlobalEventsPublisher = new Mock<IGlobalEventsPublisher>().Object, Alerts = new Mock<IAlertsManager>().Object, RM = new Mock<IResourceManager>().Object
+            };
+            var app = new Mock<IRunningAppContextArgs>();
+            app.SetupGet(a => a.File).Returns("Book.xlsx");
+            app.Setup(a => a.Save()).Returns(true);
+            var file = new ManagedFileServerData(null) { DocumentVersionGuid = "g1", PrevDocumentVersionGuid = "g0" };
+            var context = new Mock<ICallContext>();
+            context.SetupGet(c => c.Cts).Returns(new CancellationTokenSource());
+            context.SetupGet(c => c.RunningApp).Returns(app.Object);
+            context.SetupGet(c => c.File).Returns(file);
+
+            await new FilesManager(ctrl).SubmitFile(context.Object, null, null, false, null, null, null);
+
+            Assert.NotEqual("g1", file.DocumentVersionGuid);
+            app.Verify(a => a.Save(), Times.Once());
         }
     }
 }
