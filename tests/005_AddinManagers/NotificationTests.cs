@@ -43,9 +43,10 @@ namespace Tests.AddinManagers
             public HashSet<int> Scanning = new HashSet<int>();
             public List<int> Finished = new List<int>();
             public int Polls;
+            public Action Checking;
             public object CurrentIdentity() => Identity;
             public bool IsRefreshRunning() => false;
-            public bool IsTemplateInUse(int templateId) => InUse.Contains(templateId);
+            public bool IsTemplateInUse(int templateId) { Checking?.Invoke(); return InUse.Contains(templateId); }
             public bool IsTemplateScanning(int templateId) => Scanning.Contains(templateId);
             public void MarkTemplateScanFinished(int templateId, object identity) => Finished.Add(templateId);
             public string LatestReleaseVersion() => "1.0";
@@ -87,6 +88,17 @@ namespace Tests.AddinManagers
             var dispatcher = new NotificationEventDispatcher(sink, () => { });
             dispatcher.Enqueue(Event("{\"type\":\"data_table_change\",\"template\":{\"id\":5}}"));
             sink.Identity = "u2";
+            await dispatcher.FlushAsync();
+            Assert.Equal(0, sink.Polls);
+        }
+
+        [Fact]
+        public async Task AccountSwitchDuringAFlushDropsTheOldAccountsPoll()
+        {
+            var sink = new Sink { InUse = { 5 } };
+            var dispatcher = new NotificationEventDispatcher(sink, () => { });
+            sink.Checking = () => { sink.Identity = "u2"; dispatcher.OnLoginChanged(); };
+            dispatcher.Enqueue(Event("{\"type\":\"data_table_change\",\"template\":{\"id\":5}}"));
             await dispatcher.FlushAsync();
             Assert.Equal(0, sink.Polls);
         }
