@@ -22,12 +22,11 @@ namespace AddinPowerPointMenu.MenuHandlers
         public override async Task Do(ICallContext context)
         {
             LogHelper.Info("RefreshInsightText_ContextMenu -> Begin");
+            // Leave at once if an operation is already running, so refreshes never overlap.
+            if (Ctrl.WP.UiContext.IsRunningOperation == true)
+                return;
             try
             {
-                // Leave at once if an operation is already running, so refreshes never overlap.
-                if (Ctrl.WP.UiContext.IsRunningOperation == true)
-                    return;
-
                 LogHelper.Info($"RefreshInsightText_ContextMenu -> {context.File.FilePath}");
 
                 await Ctrl.WP.UiContext.BeginOperation(true, true, context.Cts, LoadingSlideText("Insight text"));
