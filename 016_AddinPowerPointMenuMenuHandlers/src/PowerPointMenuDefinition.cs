@@ -22,18 +22,17 @@ namespace AddinPowerPointMenu.MenuHandlers
             return new AnalyticsDataPowerPoint(AnalyticsConstants.PP_REFRESH_ALL, context);
         }
 
-        // Re-entry guard: a second click while any operation runs returns at once, yet the finally
-        // block still calls EndOperation for it.
+        // Re-entry guard: a second click while any operation runs returns at once, before the try
+        // whose finally block calls EndOperation.
         public override async Task Do(ICallContext context)
         {
             LogHelper.Info("OnButtonRefresh -> Begin");
+            if (Ctrl.WP.UiContext.IsRunningOperation)
+            {
+                return;
+            }
             try
             {
-                if (Ctrl.WP.UiContext.IsRunningOperation)
-                {
-                    return;
-                }
-
                 LogHelper.Info("OnButtonRefresh -> " + context.File.FilePath);
                 // The busy indicator starts only after the re-entry check, and it is cancelled
                 // through the command's own token.
@@ -55,8 +54,8 @@ namespace AddinPowerPointMenu.MenuHandlers
             }
             finally
             {
-                // Runs on every exit path, including the early return and a failed BeginOperation,
-                // so the busy indicator is always cleared.
+                // Runs on every exit path of the try, including a failed BeginOperation, so the busy
+                // indicator is always cleared.
                 Ctrl.WP.UiContext.EndOperation();
             }
 
@@ -107,13 +106,12 @@ namespace AddinPowerPointMenu.MenuHandlers
         public override async Task Do(ICallContext context)
         {
             LogHelper.Info("RefreshSlidePowerPoint -> Begin");
+            if (Ctrl.WP.UiContext.IsRunningOperation)
+            {
+                return;
+            }
             try
             {
-                if (Ctrl.WP.UiContext.IsRunningOperation)
-                {
-                    return;
-                }
-
                 // The running application is expected to be a PowerPoint _Application; any other
                 // type throws here and is reported through the catch block.
                 _Application application = (_Application)context.RunningApp.App;
@@ -274,13 +272,12 @@ namespace AddinPowerPointMenu.MenuHandlers
         public override async Task Do(ICallContext context)
         {
             LogHelper.Info("RefreshSlideInsightText -> Begin");
+            if (Ctrl.WP.UiContext.IsRunningOperation)
+            {
+                return;
+            }
             try
             {
-                if (Ctrl.WP.UiContext.IsRunningOperation)
-                {
-                    return;
-                }
-
                 _Application application = (_Application)context.RunningApp.App;
 
                 Slide slide = application.ActiveSlide();
