@@ -27,15 +27,15 @@ namespace AddinPowerPointMenu.MenuHandlers
         {
             LogHelper.Info("InsertLogo -> Begin");
 
+            // Leaves at once while another operation runs, before the try whose finally block
+            // calls EndOperation.
+            if (Ctrl.WP.UiContext.IsRunningOperation)
+            {
+                return;
+            }
+
             try
             {
-                // Leaves at once while another operation runs; the finally block still calls
-                // EndOperation.
-                if (Ctrl.WP.UiContext.IsRunningOperation)
-                {
-                    return;
-                }
-
                 LogHelper.Info($"InsertLogo -> {context.File.FilePath}");
 
                 var slide = ((_Application)context.RunningApp.App).ActiveSlide();
