@@ -25,14 +25,14 @@ namespace AddinPowerPointMenu.MenuHandlers
         public override async Task Do(ICallContext context)
         {
             LogHelper.Info("TagItem -> Begin");
+            // A running operation blocks a second insert; returning here does not reach
+            // EndOperation in the finally block.
+            if (Ctrl.WP.UiContext.IsRunningOperation)
+            {
+                return;
+            }
             try
             {
-                // A running operation blocks a second insert; returning here still reaches
-                // EndOperation in the finally block.
-                if (Ctrl.WP.UiContext.IsRunningOperation)
-                {
-                    return;
-                }
                 // Clipboard text is read up front so a copied tag can prefill the dialog in
                 // SetTagAndRefresh.
                 string clipboardText = Clipboard.GetText();
