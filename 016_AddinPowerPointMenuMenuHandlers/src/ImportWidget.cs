@@ -34,15 +34,14 @@ namespace AddinPowerPointMenu.MenuHandlers
         public override async Task Do(ICallContext context)
         {
             LogHelper.Info("ImportWidget -> Begin");
+            // Returns before the try whose finally runs EndOperation, so an operation already in
+            // progress is left running.
+            if (Ctrl.WP.UiContext.IsRunningOperation)
+            {
+                return;
+            }
             try
             {
-                // Returns before the try's finally runs EndOperation, so an operation already in
-                // progress is ended by this click too.
-                if (Ctrl.WP.UiContext.IsRunningOperation)
-                {
-                    return;
-                }
-
                 Ctrl.API.SendTrackAnalytics(Analytics(context), context.Cts.Token);
 
                 var app = (_Application)context.RunningApp.App;
