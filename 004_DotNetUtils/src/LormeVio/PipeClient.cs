@@ -129,7 +129,18 @@ namespace LormeVio
                 };
 
                 LogHelper.Info("Before pipe connect");
-                _clientPipe.Connect();
+                try
+                {
+                    _clientPipe.Connect();
+                }
+                catch (Exception e)
+                {
+                    LogHelper.Error("Error connecting client pipe " + e.Message);
+                    _clientPipe.Close();
+                    _clientPipe = null;
+                    Thread.Sleep(3000);
+                    continue;
+                }
                 LogHelper.Info("After pipe connect");
             }
 
