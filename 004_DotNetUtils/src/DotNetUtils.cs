@@ -180,11 +180,6 @@ namespace DotNetUtils
                 return -1;
             }
 
-            if (!wait)
-            {
-                return 0;
-            }
-
             // Output and error are read asynchronously before WaitForExit so full pipe buffers
             // cannot block the child.
             proc.OutputDataReceived += (sender, e) => { Console.WriteLine($"output>>{e.Data}"); };
@@ -192,6 +187,11 @@ namespace DotNetUtils
 
             proc.ErrorDataReceived += (sender, e) => { Console.WriteLine($"error>>{e.Data}"); };
             proc.BeginErrorReadLine();
+
+            if (!wait)
+            {
+                return 0;
+            }
 
             proc.WaitForExit();
             int exitCode = proc.ExitCode;
