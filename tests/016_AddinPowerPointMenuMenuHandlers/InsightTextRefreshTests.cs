@@ -76,5 +76,19 @@ namespace Tests.AddinPowerPointMenu
             Assert.Equal("old", untagged.TextFrame.TextRange.Text);
             api.Verify(a => a.GetWidgetImageAndInsightText(It.IsAny<ICallContext>(), It.IsAny<int>(), It.IsAny<FilterValuesList>(), It.IsAny<DatePicker>(), It.IsAny<bool>(), It.IsAny<bool>()), Times.Once);
         }
+
+        [Fact]
+        public async Task ARefreshPressedWhileAnotherOperationRunsLeavesThatOperationRunning()
+        {
+            var ui = new Mock<IUIContext>();
+            ui.Setup(u => u.IsRunningOperation).Returns(true);
+            var ctrl = new ControlObjects { WP = Mock.Of<IWidgetDataProvider>(w => w.UiContext == ui.Object) };
+
+            await new RefreshAllSlideInsightText { Ctrl = ctrl }.Do(Mock.Of<ICallContext>());
+            await new RefreshAllSlideInsightText_ContextMenu { Ctrl = ctrl }.Do(Mock.Of<ICallContext>());
+            await new RefreshSlideInsightText_ContextMenu { Ctrl = ctrl }.Do(Mock.Of<ICallContext>());
+
+            ui.Verify(u => u.EndOperation(), Times.Never);
+        }
     }
 }
