@@ -314,6 +314,7 @@ namespace TelteBex
                 catch (Exception ex2)
                 {
                     ExceptionUtils.LogExceptionError(ex2, message: $"HandleWorkbookOpen file={context.FilePath}");
+                    return false;
                 }
             }
             finally
