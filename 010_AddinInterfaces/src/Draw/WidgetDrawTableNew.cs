@@ -480,7 +480,7 @@ namespace AddinInterfaces.Draw
             try
             {
                 // get the range where we should clean
-                Range toClean = _worksheet[_pivotCell.Offset[2], _pivotCell.Offset[prevRowsCount == 1 ? 2 : prevRowsCount, prevCols - 1]];
+                Range toClean = _worksheet[_pivotCell.Offset[2], _pivotCell.Offset[prevRowsCount < 2 ? 2 : prevRowsCount, prevCols - 1]];
 
                 LogHelper.Info($"Try to delete {toClean.TryGetAddress()}");
                 toClean.TryClearContentAndFormats();
