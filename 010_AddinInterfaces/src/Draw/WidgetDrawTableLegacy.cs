@@ -281,10 +281,10 @@ namespace AddinInterfaces.Draw
                 _table?.ClearTableFilters();
                 _table?.ClearTableSort();
                 
-                // The buffer is shared across draws and only grows, so cells beyond the current
-                // rows and columns can still hold values from an earlier, larger draw; only the
-                // managed range is written from it.
+                // The buffer is shared across draws and only grows; it is emptied before each
+                // draw, and only the managed range is written from it.
                 _staticBufferArray = GetOrResize(_staticBufferArray, rows, _numberOfManagedCols);
+                Array.Clear(_staticBufferArray, 0, _staticBufferArray.Length);
                 
                 var mapAxisValueToIndex = new Dictionary<string, int>();
 
