@@ -210,7 +210,7 @@ namespace AddinInterfaces.Draw
                 
                 // A table with zero or one rows still clears from the third row, so the range is never
                 // inverted.
-                var range = _worksheet.Range[_pivotCell.get_Offset(2), _pivotCell.get_Offset(originalRows < 2 ? 2 : originalRows, originalCols)];
+                var range = _worksheet.Range[_pivotCell.get_Offset(2), _pivotCell.get_Offset(originalRows < 2 ? 2 : originalRows, originalCols - 1)];
                 
                 LogHelper.Info($"Try to delete {range.TryGetAddress()}");
                 
@@ -358,10 +358,10 @@ namespace AddinInterfaces.Draw
                     _table.ListRows.Add();
 
                 // When the table shrank, the rows below the new last row down to the old last row
-                // are cleared, including one column past the widget width.
+                // are cleared across the widget width.
                 if ((originalRows + 1) > resizedHeight)
                 {
-                    Range clear = _worksheet.Range[_pivotCell.get_Offset(rows + 1), _pivotCell.get_Offset(originalRows, _totalCols)];
+                    Range clear = _worksheet.Range[_pivotCell.get_Offset(rows + 1), _pivotCell.get_Offset(originalRows, _totalCols - 1)];
                     LogHelper.Info($"Try to delete {clear.TryGetAddress()}");
                     clear.TryClearContentAndFormats();
                 }
