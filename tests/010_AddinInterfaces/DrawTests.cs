@@ -103,5 +103,24 @@ namespace Tests.AddinInterfaces
             Assert.Null(sheet.Range["A3"].Value2);
             Assert.Equal(2, sheet.ListObjects[1].Range.Rows.Count);
         }
+
+        [Fact]
+        public void ShorterResultKeepsTheUsersCellsBesideTheTable()
+        {
+            var host = BackendRun.Excel("a.xlsx");
+            var sheet = (Worksheet)host.Sh;
+            var context = new CallContext(new ManagedFileServerData(null), new Mock<IUIContext>().Object) { RunningApp = host };
+            var first = NewTableDraw(host);
+            first.Widget = Table(context, TableJson);
+            Assert.True(first.Draw());
+            sheet.Range["C3"].Value2 = "note";
+
+            var redraw = NewTableDraw(host);
+            redraw.Widget = Table(context, TableJson.Replace(@", [""South"", 3.0]", ""));
+            Assert.True(redraw.Draw());
+
+            Assert.Null(sheet.Range["A3"].Value2);
+            Assert.Equal("note", sheet.Range["C3"].Value2);
+        }
     }
 }
