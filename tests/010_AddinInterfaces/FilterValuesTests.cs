@@ -22,5 +22,16 @@ namespace Tests.AddinInterfaces
             Assert.True(selection.HasDiff(Select(filter, "South")));
             Assert.True(selection.HasDiff(Select(new Filter(new Axis { Id = 3, Type = "Text" }), "North", "R&D")));
         }
+
+        [Fact]
+        public void DateStringSortOrdersFullMonthNamesByMonth()
+        {
+            var filter = new Filter(new Axis { Id = 4, Type = "Text" }) { Sorting = new Sorting { Type = "DateString" } };
+            var selection = Select(filter, "September 2024", "March 2024", "January 2024");
+
+            selection.SortValues();
+
+            Assert.Equal(new List<string> { "January 2024", "March 2024", "September 2024" }, selection.Values);
+        }
     }
 }
