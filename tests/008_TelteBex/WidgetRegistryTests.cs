@@ -46,5 +46,33 @@ namespace Tests.TelteBex
                 Assert.Contains("101_0", run.Ctrl.DataStorage.LoadWidgetConfigs(context.RunningApp.Document).Select(c => c.Key));
             }
         }
+
+        // 1700 configs take all ten rows the workbook keeps them in, the last one part-filled: all of them load back.
+        [Fact]
+        public void WidgetConfigsFillingTheLastRowOfTheirStorageAllLoadBack()
+        {
+            using (var run = new BackendRun())
+            {
+                var storage = new global::TelteBex.DataStorageExcel();
+                var book = run.Call().RunningApp.Document;
+                storage.SaveWidgetConfigs(book, new WidgetConfigs(Enumerable.Range(1, 1700).Select(i => new WidgetConfig { Key = i + "_0", NewFormula = true })), false);
+
+                Assert.Equal(1700, storage.LoadWidgetConfigs(book)?.Count);
+            }
+        }
+
+        /// <summary>
+        /// The clean-up of a workbook's names (run on opening one that holds many): a metric's name, whose text constant
+        /// registers the metric, is kept; a text constant that registers nothing goes.
+        /// </summary>
+        [Fact]
+        public void NameCleanupKeepsAMetricsNameAndDeletesAConstantOfNoWidget()
+        {
+            var book = new Microsoft.Office.Interop.Excel.ApplicationClass().Workbooks.Add();
+            book.Names.Add("Average_revenue", "=\"widget_metric_301_0_tt_1\"");
+            book.Names.Add("Old_label", "=\"draft\"");
+            new global::TelteBex.NameRanges.NameRangeCache.NameRangesManager().CleanRefNamesAndPrimeCache(book);
+            Assert.Equal(new[] { "Average_revenue" }, book.Names.Cast<Microsoft.Office.Interop.Excel.Name>().Select(n => n.Name));
+        }
     }
 }

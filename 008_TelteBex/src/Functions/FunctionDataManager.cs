@@ -2184,11 +2184,18 @@ namespace TelteBex.Functions
                 // Partial refreshes return to the previous calculation mode, not always to
                 // automatic.
                 _calculationModeSwitcher.SwitchToManualMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetPartialData", true);
-                BeforeDataFill(context, new Widgets(widget, _ctrl));
-                await FillWidgetPartialData(context, widget, requestParams, analyticsData, cellsToRecalc).ConfigureAwait(false);
-                await _ctrl.UI.SynchronizationContext;
-                AfterDataFill(context, new Widgets(widget, _ctrl));
-                _calculationModeSwitcher.SwitchToPreviousMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetPartialData");
+                try
+                {
+                    BeforeDataFill(context, new Widgets(widget, _ctrl));
+                    await FillWidgetPartialData(context, widget, requestParams, analyticsData, cellsToRecalc).ConfigureAwait(false);
+                    await _ctrl.UI.SynchronizationContext;
+                    AfterDataFill(context, new Widgets(widget, _ctrl));
+                }
+                finally
+                {
+                    await _ctrl.UI.SynchronizationContext;
+                    _calculationModeSwitcher.SwitchToPreviousMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetPartialData");
+                }
                 if (WidgetHelpers.IsMetric(widget.Config))
                 {
                     // Unreached filter cards are synced only after a metric refresh.
@@ -2242,11 +2249,19 @@ namespace TelteBex.Functions
                 LogHelper.Info($"FillWidgetsData -> cycle {cycle}");
                 await _ctrl.UI.SynchronizationContext;
                 _calculationModeSwitcher.SwitchToManualMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetDataWithDependencies", true);
-                BeforeDataFill(context, widgets);
-                var performanceInfo = await FillWidgetsData(context, widgets, false, true).ConfigureAwait(false);
-                await _ctrl.UI.SynchronizationContext;
-                AfterDataFill(context, widgets);
-                _calculationModeSwitcher.SwitchToAutomaticMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetDataWithDependencies");
+                WidgetsPerformanceInfo performanceInfo;
+                try
+                {
+                    BeforeDataFill(context, widgets);
+                    performanceInfo = await FillWidgetsData(context, widgets, false, true).ConfigureAwait(false);
+                    await _ctrl.UI.SynchronizationContext;
+                    AfterDataFill(context, widgets);
+                }
+                finally
+                {
+                    await _ctrl.UI.SynchronizationContext;
+                    _calculationModeSwitcher.SwitchToAutomaticMode(context, _ctrl?.PerformanceManager?.GetLastSummary(context)?.Refresh, "FunctionDataManager.GetDataWithDependencies");
+                }
                 widgets.OnForceRecalcEnded(performanceInfo);
 
                 cycle++;

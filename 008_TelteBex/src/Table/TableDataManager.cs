@@ -239,10 +239,9 @@ namespace TelteBex.Table
                     try
                     {
                         LogHelper.Info($"TableDataManager --> Repair  found name:{nr.Name}");
-                        // The id is swapped by plain text replacement, so every occurrence of the
-                        // old id in the name is replaced, including ones that are not the table
-                        // id.
-                        var newName = nr.Name.Replace($"{clonedWidget.Id}", $"{widget.SchemaId}");
+                        // Only the first "_{id}_", the one right after the table prefix, is
+                        // swapped, so a field id or value hash holding the same digits is kept.
+                        var newName = new Regex($"(?<=_){clonedWidget.Id}(?=_)").Replace(nr.Name, $"{widget.SchemaId}", 1);
                         // The part up to and including "!" is cut off, so the new name is created
                         // by TrySetName on the range rather than being given a sheet qualifier.
                         // When there is no "!", IndexOf returns -1 and the whole name is kept.
@@ -469,16 +468,15 @@ namespace TelteBex.Table
         }
 
         /// <summary>
-        /// True only when the name carries one of the four table prefixes and also contains the id
-        /// as plain text. The id match is a substring test, so id 12 also matches names built for
-        /// 120 or 312.
+        /// True only when the name carries one of the four table prefixes directly followed by the
+        /// id and "_", so id 12 does not match names built for 120 or 312, nor a field 12 of
+        /// another table.
         /// </summary>
         private bool IsTableNameRange(string name, int tableId) =>
-            (name.Contains(WidgetTableConstants.FIELD_COL_PREFIX)
-             || name.Contains(WidgetTableConstants.FIELD_PIVOT_PREFIX)
-             || name.Contains(WidgetTableConstants.NAMED_RANGE_TABLE_TEMPLATE)
-             || name.Contains(WidgetTableConstants.END_NAMED_RANGE_TABLE_TEMPLATE))
-            && name.Contains($"{tableId}");
+            name.Contains($"{WidgetTableConstants.FIELD_COL_PREFIX}{tableId}_")
+             || name.Contains($"{WidgetTableConstants.FIELD_PIVOT_PREFIX}{tableId}_")
+             || name.Contains($"{WidgetTableConstants.NAMED_RANGE_TABLE_TEMPLATE}{tableId}_")
+             || name.Contains($"{WidgetTableConstants.END_NAMED_RANGE_TABLE_TEMPLATE}{tableId}_");
 
         /// <summary>
         /// Label reported to analytics for this data type.

@@ -208,9 +208,9 @@ namespace AddinInterfaces.Draw
 
                 _table.Resize(resizedRange);
                 
-                // A single-row table still clears from the third row, so the range is never
+                // A table with zero or one rows still clears from the third row, so the range is never
                 // inverted.
-                var range = _worksheet.Range[_pivotCell.get_Offset(2), _pivotCell.get_Offset(originalRows == 1 ? 2 : originalRows, originalCols)];
+                var range = _worksheet.Range[_pivotCell.get_Offset(2), _pivotCell.get_Offset(originalRows < 2 ? 2 : originalRows, originalCols - 1)];
                 
                 LogHelper.Info($"Try to delete {range.TryGetAddress()}");
                 
@@ -281,10 +281,10 @@ namespace AddinInterfaces.Draw
                 _table?.ClearTableFilters();
                 _table?.ClearTableSort();
                 
-                // The buffer is shared across draws and only grows, so cells beyond the current
-                // rows and columns can still hold values from an earlier, larger draw; only the
-                // managed range is written from it.
+                // The buffer is shared across draws and only grows; it is emptied before each
+                // draw, and only the managed range is written from it.
                 _staticBufferArray = GetOrResize(_staticBufferArray, rows, _numberOfManagedCols);
+                Array.Clear(_staticBufferArray, 0, _staticBufferArray.Length);
                 
                 var mapAxisValueToIndex = new Dictionary<string, int>();
 
@@ -358,10 +358,10 @@ namespace AddinInterfaces.Draw
                     _table.ListRows.Add();
 
                 // When the table shrank, the rows below the new last row down to the old last row
-                // are cleared, including one column past the widget width.
+                // are cleared across the widget width.
                 if ((originalRows + 1) > resizedHeight)
                 {
-                    Range clear = _worksheet.Range[_pivotCell.get_Offset(rows + 1), _pivotCell.get_Offset(originalRows, _totalCols)];
+                    Range clear = _worksheet.Range[_pivotCell.get_Offset(rows + 1), _pivotCell.get_Offset(originalRows, _totalCols - 1)];
                     LogHelper.Info($"Try to delete {clear.TryGetAddress()}");
                     clear.TryClearContentAndFormats();
                 }

@@ -66,6 +66,7 @@ namespace AddinAPI.API
                 LogHelper.Info($"Getting data for function id={WidgetHelpers.SafeSchemaId(function)} name={WidgetHelpers.SafeSchemaName(function)}");
                 success = response.AfterResponse(content =>
                 {
+                    result.Item2 = MultiParamResultExtensions.SuccessResult<WidgetProcessedData>().Item2;
                     var data = JsonUtils.Deserialize<FunctionDataResponse>(content);
                     data.DoDecode();
                     result.Item1 = DataProcessingExtensions.BuildFunctionData(context, function, data, keyToAddress);
@@ -266,6 +267,7 @@ namespace AddinAPI.API
                             }
                             return AppContext.RestClient.Execute(req).AfterResponse(content =>
                             {
+                                result.Item2 = MultiParamResultExtensions.SuccessResult<DrillDownModel>().Item2;
                                 if (schema.Config.IsNewTable())
                                 {
                                     result.Item1 = BuildModelForExTable(context, content, schema, valuesColumn);
@@ -331,10 +333,17 @@ namespace AddinAPI.API
                     tasks.Add(task);
                 }
 
-                // Task.WaitAll blocks this thread until every page task finishes. Pages that
-                // failed after their retries leave no entry in the dictionary and are silently
-                // missing from the merge.
+                // Task.WaitAll blocks this thread until every page task finishes. A page that
+                // failed after its retries ends the read with that page's failed result.
                 Task.WaitAll(tasks.ToArray());
+                foreach (var pageTask in tasks.Cast<Task<ValueTuple<DrillDownPaginationModel, MultiParamResultHttp>>>())
+                {
+                    if (!pageTask.Result.Item2.Success)
+                    {
+                        result.Item2 = pageTask.Result.Item2;
+                        return result;
+                    }
+                }
                 var keys = concurrentDictionary.Keys.ToList();
                 keys.Sort();
                 List<object> total = new List<object>();
@@ -426,6 +435,7 @@ namespace AddinAPI.API
 
                             return AppContext.RestClient.Execute(req).AfterResponse(content =>
                                 {
+                                    result.Item2 = MultiParamResultHttp.CreateSuccess();
                                     try
                                     {
                                         LogPayload(context, content, $"func_drilldown_csv_res_{WidgetHelpers.SafeSchemaId(schema)}.json");
@@ -497,6 +507,7 @@ namespace AddinAPI.API
                                     var model = JsonUtils.Deserialize<DrillDownPaginationModel>(content);
                                     model?.DoDecode();
                                     result.Item1 = model;
+                                    result.Item2 = MultiParamResultExtensions.SuccessResult<DrillDownPaginationModel>().Item2;
                                     // TryAdd keeps only the first model stored for a page. A null
                                     // model is stored as well. The merge loop then passes it on
                                     // only when it is the final page.

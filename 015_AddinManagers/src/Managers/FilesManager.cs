@@ -234,6 +234,7 @@ namespace AddinManagers.Managers
 			var needRevert = false;
 			var uploadSuccess = false;
 			var prevGuidBackup = string.Empty;
+			var committed = false;
 			try
 			{
 				LogHelper.Info("Start SubmitFile");
@@ -352,6 +353,7 @@ namespace AddinManagers.Managers
 				}
 
 				int documentVersionId = createDocumentResponse.GetSafeDocumentVersionId();
+				committed = true;
 				// Reloads from the server only when the version actually changed, then re-syncs
 				// the date picker from the tags the server returned.
 				if (context.File.DocumentVersionId != documentVersionId)
@@ -378,11 +380,12 @@ namespace AddinManagers.Managers
 			{
 				// A revert is only forced here once the backup was taken; an exception before that
 				// point leaves the guids untouched, so there is nothing to roll back.
-				if (!StringUtils.IsNullOrWhiteSpace(prevGuidBackup))
+				if (!committed && !StringUtils.IsNullOrWhiteSpace(prevGuidBackup))
 				{
 					needRevert = true;
 				}
 				ExceptionUtils.LogExceptionError(ex, "OnButtonCommit");
+				return false;
 			}
 			finally
 			{
@@ -587,8 +590,8 @@ namespace AddinManagers.Managers
 						tagValues, true, null, password, scenario, analytics, context.Cts.Token);
 				}
 
-				// A version id of zero or less means failure. The method still returns true in
-				// that case and after a caught exception; false comes only from the early checks.
+				// A version id of zero or less means failure. The method returns false in that
+				// case and after a caught exception, as it does from the early checks.
 				if (createDocumentResult.Item1.GetSafeDocumentVersionId() > 0)
 				{
 					createDocumentResult.Item1.InitTags();
@@ -599,11 +602,13 @@ namespace AddinManagers.Managers
 				else
 				{
 					UploadErrorMessage(createDocumentResult.Item2);
+					return false;
 				}
 			}
 			catch (Exception ex)
 			{
 				ExceptionUtils.LogExceptionError(ex, "CreateFileBox");
+				return false;
 			}
 
 			return true;
