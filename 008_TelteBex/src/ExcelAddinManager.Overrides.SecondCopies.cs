@@ -1,4 +1,4 @@
-// Second copies from ExcelAddinManager.3.cs, kept out of the build (Compile Remove in the project file): the first commit's
+// Second copies from ExcelAddinManager.Overrides.cs, kept out of the build (Compile Remove in the project file): the first commit's
 // forms of members that another form, or nothing, replaced. Each block says where the built form stands.
 using System;
 using System.Collections;
@@ -45,7 +45,7 @@ namespace TelteBex
 {
     public partial class ExcelAddinManager : AddinManager, IExceptionNotifier
     {
-        // another form of RefreshTablesAndFunctions; the one built is in ExcelAddinManager.8.cs
+        // another form of RefreshTablesAndFunctions; the one built is in ExcelAddinManager.TablesAndFunctions.cs
         public override async Task<bool> RefreshTablesAndFunctions(ICallContext context, AnalyticsData analytics = null)
         {
             var stopwatch = Stopwatch.StartNew();
@@ -84,7 +84,7 @@ namespace TelteBex
                 stopwatch.Stop();
             }
         }
-        // another form of RefreshSchemasAndData; the one built is in ExcelAddinManager.7.cs
+        // another form of RefreshSchemasAndData; the one built is in ExcelAddinManager.Polling.cs
         public override async Task<bool> RefreshSchemasAndData(ICallContext context, AnalyticsData analytics = null)
         {
             var stopwatch = Stopwatch.StartNew();
@@ -133,7 +133,7 @@ namespace TelteBex
     {
         private sealed partial class AddinNotificationSink : INotificationEventSink
         {
-            // another form of RefetchMetricsAsync; the one built is in ExcelAddinManager.9.cs
+            // another form of RefetchMetricsAsync; the one built is in ExcelAddinManager.MetricRefetch.cs
             public async Task<MetricRefetchResult> RefetchMetricsAsync(MetricRefetchRequest request)
             {
                 // A sign-out or user switch between the fetch and the apply discards it.

@@ -1,4 +1,4 @@
-// Second copies from ExcelAddinManager.2.cs, kept out of the build (Compile Remove in the project file): the first commit's
+// Second copies from ExcelAddinManager.Workbooks.cs, kept out of the build (Compile Remove in the project file): the first commit's
 // forms of members that another form, or nothing, replaced. Each block says where the built form stands.
 using System;
 using System.Collections.Generic;
@@ -35,7 +35,7 @@ namespace TelteBex
 {
     public partial class ExcelAddinManager : AddinManager, IExceptionNotifier
     {
-        // another form of HandleDocumentOpen; the one built is in ExcelAddinManager.5.cs
+        // another form of HandleDocumentOpen; the one built is in ExcelAddinManager.DocumentOpen.cs
         /// <summary>
         /// Applies TalveZo custom named formats and loads data table contents into Excel.
         ///
@@ -142,7 +142,7 @@ namespace TelteBex
 
             return true;
         }
-        // other forms of LoadFileDataFromServer (built: 005's AddinManager) and OnTimedEventPolling (built: ExcelAddinManager.7.cs)
+        // other forms of LoadFileDataFromServer (built: 005's AddinManager) and OnTimedEventPolling (built: ExcelAddinManager.Polling.cs)
         public override async Task<LoadFileResult> LoadFileDataFromServer(ICallContext context, AnalyticsData analytics)
         {
             var document = GetCtiDocument(context);

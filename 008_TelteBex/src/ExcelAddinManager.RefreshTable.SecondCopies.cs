@@ -1,4 +1,4 @@
-// Second copies from ExcelAddinManager.4.cs, kept out of the build (Compile Remove in the project file): the first commit's
+// Second copies from ExcelAddinManager.RefreshTable.cs, kept out of the build (Compile Remove in the project file): the first commit's
 // forms of members that another form, or nothing, replaced. Each block says where the built form stands.
 using AddinInterfaces.Draw;
 using AddinInterfaces.Models;

@@ -1,4 +1,4 @@
-// Second copies from ExcelAddinManager.8.cs, kept out of the build (Compile Remove in the project file): the first commit's
+// Second copies from ExcelAddinManager.TablesAndFunctions.cs, kept out of the build (Compile Remove in the project file): the first commit's
 // forms of members that another form, or nothing, replaced. Each block says where the built form stands.
 using TelteBex.DynamicTables;
 using AddinExcelMenu;
