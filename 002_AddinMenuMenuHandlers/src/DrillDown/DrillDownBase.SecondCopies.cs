@@ -27,7 +27,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
 {
     public abstract partial class DrillDownBase : MenuHandlerBase
     {
-        // From DrillDownBase.2.cs: the older form of GetMetricDrillDownModels, called only by the
+        // From DrillDownBase.Rendering.cs: the older form of GetMetricDrillDownModels, called only by the
         // older Do below (widgetData.Widgets, drillDownContext.ParamsForDrillDown).
         /// <summary>
         /// Fetches the models for every widget in sequence and records the total time as a single
@@ -62,7 +62,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
             return (multiParamResult, drillDownModels);
         }
 
-        // From DrillDownBase.2.cs: the older form of Do; DrillDownBase.4.cs holds the Do that is built.
+        // From DrillDownBase.Rendering.cs: the older form of Do; DrillDownBase.Do.cs holds the Do that is built.
         public override async Task Do(ICallContext context)
         {
             var widgets = new Widgets();
@@ -339,7 +339,7 @@ namespace AddinMenu.MenuHandlers.DrillDown
             }
         }
 
-        // From DrillDownBase.6.cs: second copy of ResolveTemplatesAsync (DrillDownBase.cs holds the one built).
+        // From DrillDownBase.MetricsContext.cs: second copy of ResolveTemplatesAsync (DrillDownBase.cs holds the one built).
         /// <summary>
         /// Resolves the per-operand data templates from the in-memory schema
         /// cache, fetching the missing ones through one GetSchemas round trip.
