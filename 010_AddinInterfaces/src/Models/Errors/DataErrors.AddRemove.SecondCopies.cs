@@ -1,4 +1,4 @@
-// Second copies from DataErrors.2.cs, kept out of the build (Compile Remove in the project file): the first commit's
+// Second copies from DataErrors.AddRemove.cs, kept out of the build (Compile Remove in the project file): the first commit's
 // forms of members that another form, or nothing, replaced. Each block says where the built form stands.
 using System.Collections.Generic;
 using System.Linq;
