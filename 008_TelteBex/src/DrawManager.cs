@@ -207,7 +207,7 @@ namespace TelteBex
         public List<WidgetDraw> RedrawObjects(ICallContext context, Widgets tables)
         {
             var app = context.RunningApp.App;
-            // DRDATA-64681: Draw has to take into consideration the pivot cell because after new start point has been chosen
+            // Draw has to take into consideration the pivot cell because after new start point has been chosen
             // there is going to be an offset in the draw location, this is regarding new widgets only. 
             LogHelper.Info($"DrawManager -> {context.RunningApp.File} -> iterate over keys count={tables.Keys.Count}");
 
@@ -257,7 +257,7 @@ namespace TelteBex
                         // and redrawn; others are silently skipped.
                         if (exTable.Init())
                         {
-                            // DRDATA-80819 before the widget is being redrawn, publish the event
+                            // Before the widget is redrawn, publish the event
                             ControlObjects.WidgetEventsPublisher.RaiseBeforeWidgetDraw(context, table);
                             ProtectionHelper p = null;
                             try
@@ -287,13 +287,13 @@ namespace TelteBex
                                 exTableFactory.Cts = context.Cts;
                                 exTableFactory.Draw();
 
-                                // DRDATA-67753 table->list  we need to apply the table quick filters (jason filters which is in memory) to the newly drawn table
+                                // table->list: we need to apply the table quick filters (jason filters which is in memory) to the newly drawn table
                                 context.RunningApp.Document.AsWorkbook().GetListObjectByName(table.ListName, wb)?.ReApplyTableFilter();
                             }
                             finally
                             {
                                 p?.TryProtect();
-                                // DRDATA-80819 ALWAYS publish the event even with protect/cancel issues.
+                                // ALWAYS publish the event, even when protecting or cancelling fails.
                                 ControlObjects.WidgetEventsPublisher.RaiseAfterWidgetDraw(context, table);
                             }
                         }

@@ -92,7 +92,7 @@ namespace TelteBex
                         ExceptionUtils.LogExceptionError(ex2, message: "HandleDocumentOpen --> TryGetWorksheetsNames");
                     }
 
-                    // DR-8055 Cleanup  duplicate names from sheet as soon as possible
+                    // Clean up duplicate names from the sheet as soon as possible
                     var duplicateNameCleanupUserChoice = TryPromptForNameCleanup(context, workbook);
 
                     BeginRefresh(context);
@@ -125,7 +125,7 @@ namespace TelteBex
 
                     try
                     {
-                        ControlObjects.DynamicRangesData?.MigratePreserveStaticValues(context); // DR-45468 MigratePreserveStaticValues on workbook open
+                        ControlObjects.DynamicRangesData?.MigratePreserveStaticValues(context); // a workbook still in the old forecast mode gets PreserveStaticValues on its dynamic ranges, once, on open
                     }
                     catch (Exception ex2)
                     {

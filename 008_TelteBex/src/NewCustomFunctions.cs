@@ -382,7 +382,7 @@ namespace TelteBex
         [ExcelFunction(Name = DrMonthFunction, Description = "Convert string date to month", IsHidden = false)]
         public static string DrMonthConvertFunction(string value, string format = null)
         {
-            // Missing-cell placeholder for the hands-on UI (#1468) — see DrDateConvert.
+            // Missing-cell placeholder for the hands-on UI — see DrDateConvert.
             if (HandsOnPlaceholder(value))
             {
                 return "[Choose from Excel]";
@@ -419,7 +419,7 @@ namespace TelteBex
         [ExcelFunction(Name = DrQuarterFunction, Description = "Convert string date to quarter", IsHidden = false)]
         public static string DrQuarterConvertFunction(string value, string format = null)
         {
-            // Missing-cell placeholder for the hands-on UI (#1468) — see DrDateConvert.
+            // Missing-cell placeholder for the hands-on UI — see DrDateConvert.
             if (HandsOnPlaceholder(value))
             {
                 return "[Choose from Excel]";
@@ -455,7 +455,7 @@ namespace TelteBex
         [ExcelFunction(Name = DrYearFunction, Description = "Convert string date to year", IsHidden = false)]
         public static string DrYearConvertFunction(string value, string format = null)
         {
-            // Missing-cell placeholder for the hands-on UI (#1468) — see DrDateConvert.
+            // Missing-cell placeholder for the hands-on UI — see DrDateConvert.
             if (HandsOnPlaceholder(value))
             {
                 return "[Choose from Excel]";
@@ -578,7 +578,7 @@ namespace TelteBex
         public static string DrRangeFun(object v1, object v2)
         {
             // An empty or missing arg, or a range arg (2D array), would otherwise be dropped
-            // and yield an opaque "0" (#1467). Publish the specific gap instead.
+            // and yield an opaque "0". Publish the specific gap instead.
             if (HasMissingOrRangeArg(v1) || HasMissingOrRangeArg(v2))
             {
                 TryAddDrRangeMissingDateError();
@@ -836,7 +836,7 @@ namespace TelteBex
                 return failed;
             }
 
-            // Placeholder cells (#1468) short-circuit to #N/A before any lookup.
+            // Placeholder cells short-circuit to #N/A before any lookup.
             if (fcp.CallError == FunctionCallError.PLACEHOLDER_NOT_REPLACED)
             {
                 ReportCellError(fcp, "PLACEHOLDER_NOT_REPLACED");

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace AddinErrorsManager.ErrorHandlers
 {
 	/// <summary>
-	/// Handles the scenario where user leaves a function with a syntax error such as i,,e where there is double comma without anything between them (Bug 4924828)
+	/// Handles the scenario where user leaves a function with a syntax error such as i,,e where there is double comma without anything between them
 	/// </summary>
 	[ErrorHandlerAtt(Name = "FunctionSyntax")]
 	public class FunctionSyntax : ErrorHandlerBase

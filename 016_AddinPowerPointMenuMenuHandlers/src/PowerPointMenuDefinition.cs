@@ -38,7 +38,7 @@ namespace AddinPowerPointMenu.MenuHandlers
                 // through the command's own token.
                 await Ctrl.WP.UiContext.BeginOperation(true, true, context.Cts, Ctrl.RM.GetString("RefreshData"));
 
-                // DR-74429 switch to UI thread to avoid effecting UI in awaited methods
+                // switch to the UI thread so that the awaited methods touch the UI from it
                 await Ctrl.UI.SynchronizationContext;
 
                 // ConfigureAwait(false) lets the refresh finish off the UI thread, so the
@@ -127,7 +127,7 @@ namespace AddinPowerPointMenu.MenuHandlers
                 // The busy text names the slide being refreshed.
                 await Ctrl.WP.UiContext.BeginOperation(true, true, context.Cts, LoadingSlideText(slide.Name));
 
-                // DR-74429 switch to UI thread to avoid effecting UI in awaited methods
+                // switch to the UI thread so that the awaited methods touch the UI from it
                 await Ctrl.UI.SynchronizationContext;
 
                 // Analytics is virtual, so the Connect subclass records its own event through this
@@ -290,7 +290,7 @@ namespace AddinPowerPointMenu.MenuHandlers
                 LogHelper.Info("RefreshSlideInsightText -> " + context.File.FilePath);
                 await Ctrl.WP.UiContext.BeginOperation(true, true, context.Cts, LoadingSlideText(slide.Name));
 
-                // DR-74429 switch to UI thread to avoid effecting UI in awaited methods
+                // switch to the UI thread so that the awaited methods touch the UI from it
                 await Ctrl.UI.SynchronizationContext;
 
                 // No ConfigureAwait here, so the data refresh that follows starts on the UI

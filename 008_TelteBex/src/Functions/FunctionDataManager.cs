@@ -211,7 +211,7 @@ namespace TelteBex.Functions
                     // Cells with missing data return zero instead of an error while the bulk
                     // recalc runs. This is switched off again before the dependency fetch and in
                     // the finally block.
-                    _ctrl.Functions.ReturnZeroWhenMissingMode(true); // DRAI-951: silence DR_ERR_MISS_DATA on missing cells during bulk recalc driven by global filter changes.
+                    _ctrl.Functions.ReturnZeroWhenMissingMode(true); // silence DR_ERR_MISS_DATA on missing cells during bulk recalc driven by global filter changes.
                     functions.CleanAllData();
                     FunctionPerformanceCalculateInfo entities = null;
 
@@ -310,7 +310,7 @@ namespace TelteBex.Functions
             }
             finally
             {
-                _ctrl.Functions.ReturnZeroWhenMissingMode(false); // DRAI-951
+                _ctrl.Functions.ReturnZeroWhenMissingMode(false); // back to DR_ERR_MISS_DATA on missing cells
                 // Runs on both success and failure; the widgets are never left marked as
                 // refreshing.
                 functions.SetIsRefreshing(false);            }
