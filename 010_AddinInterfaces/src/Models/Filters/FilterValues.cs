@@ -31,10 +31,9 @@ namespace AddinInterfaces.Models.Filters
         public FilterValues(GlobalFilter filter, object value)
         {
             Filter = filter;
-            List<string> _aFL2 = new List<string>() { value.ToString() };
-            List<string> _aFL = _aFL2;
-            AllCachedValues = _aFL2;
-            Values = _aFL;
+            List<string> values = new List<string>() { value.ToString() };
+            AllCachedValues = values;
+            Values = values;
         }
 
         public FilterValues(FilterBase filter)
@@ -184,42 +183,42 @@ namespace AddinInterfaces.Models.Filters
         {
             get
             {
-                var _rL = new List<object>();
+                var queryValues = new List<object>();
 
                 if (Filter.DataType == DataType.Bool)
                 {
-                    _rL = Values.Select(s => (object)s.ToBoolFromString()).ToList();
+                    queryValues = Values.Select(s => (object)s.ToBoolFromString()).ToList();
                 }
                 else if (Filter.DataType == DataType.Float || Filter.DataType == DataType.Integer)
                 {
-                    _rL = Values.Select(s => (object)s.ToDecimalFromString()).ToList();
+                    queryValues = Values.Select(s => (object)s.ToDecimalFromString()).ToList();
                 }
                 else if (Filter.DataType == DataType.Date
                     || Filter.DataType == DataType.Time)
                 {
-                    _rL = Values.Select(f =>
+                    queryValues = Values.Select(f =>
                     {
-                        var _rO = GetOriginalValue(f);
-                        if (_rO != null)
+                        var originalValue = GetOriginalValue(f);
+                        if (originalValue != null)
                         {
-                            return _rO.IsBlankOrNull() ? _rO : (object)_rO.ToLongOrZero();
+                            return originalValue.IsBlankOrNull() ? originalValue : (object)originalValue.ToLongOrZero();
                         }
                         return f.ToLongOrZero();
                     }).ToList();
                 }
                 else
                 {
-                    _rL = Values.Select(f => (object)f.ToString()).ToList();
+                    queryValues = Values.Select(f => (object)f.ToString()).ToList();
                 }
 
                 // The null marker is added only when at least one value is selected, so an empty
                 // (all) selection stays empty.
-                if (IncludeNullValues && _rL.Count > 0)
+                if (IncludeNullValues && queryValues.Count > 0)
                 {
-                    _rL.Add(DataProcessingExtensions.Null);
+                    queryValues.Add(DataProcessingExtensions.Null);
                 }
 
-                return _rL;
+                return queryValues;
             }
         }
 
