@@ -102,7 +102,6 @@ namespace AddinAPI.API
             await Task.Run(() =>
             {
                 var firstInterval = DateUtils.Zero;
-                var globart = _widgetLongTimeRetries;
                 // Retries continue until the attempt body or cancellation sets ended; the body
                 // always returns false, so stopping depends on this flag and the retry limit.
                 RetryCallback retryCallback = idx => { return !ended; };
@@ -208,7 +207,7 @@ namespace AddinAPI.API
                     }
 
                     return false;
-                }, firstInterval, globart, retryCallback, sleepPeriodCallback, onFinished);
+                }, firstInterval, _widgetLongTimeRetries, retryCallback, sleepPeriodCallback, onFinished);
             });
             ReportAuthOutcome(gotSuccess, result.data, sessionIdAtSend);
             // Failures are added to the data-error list as information only, with the generic API
