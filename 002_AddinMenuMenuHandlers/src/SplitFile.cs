@@ -287,13 +287,13 @@ namespace AddinMenu.MenuHandlers
                     // Output files were already post-processed, so any values-only ones open
                     // without recalculation work.
                     wbex = app.Workbooks.Open(fex); //will be saved to pdf. All values mode makes this operation faster
-                    ExcelAppContextArgs rappex = new ExcelAppContextArgs(null)
+                    ExcelAppContextArgs exportContext = new ExcelAppContextArgs(null)
                     {
                         Document = wbex
                     };
                     var fnamepdf = Path.ChangeExtension(fex, ".pdf").NextAvailableFilename();
                     LogHelper.Info($"New PDF file is {fnamepdf}");
-                    if (!rappex.SaveToPdf(fnamepdf))
+                    if (!exportContext.SaveToPdf(fnamepdf))
                     {
                         Ctrl.Alerts.ErrorMessage($"Failed to save file for filter: {FilesUtils.GetFileNameWithoutExt(fex)}");
                         // A failed PDF is reported and skipped; the remaining files are still
