@@ -53,8 +53,7 @@ namespace TelteBex
         {
             if (table)
             {
-                var addOrUpdateAsync = await ControlObjects.TablesData.AddOrUpdate(context, id.ToIntOrZero(), true).ConfigureAwait(false);
-                var widget = addOrUpdateAsync;
+                var widget = await ControlObjects.TablesData.AddOrUpdate(context, id.ToIntOrZero(), true).ConfigureAwait(false);
                 // The ConfigureAwait(false) above leaves this method on a pool thread. This await
                 // goes back to the UI context before the workbook is touched.
                 await ControlObjects.UI.SynchronizationContext;
@@ -79,8 +78,7 @@ namespace TelteBex
             // stale callers.
             ControlObjects.CallerInfoProvider?.ClearCache();
 
-            var addOrUpdate2Async = await ControlObjects.FunctionsData.AddOrUpdate(context, id.ToIntOrZero(), false).ConfigureAwait(false);
-            var function = addOrUpdate2Async;
+            var function = await ControlObjects.FunctionsData.AddOrUpdate(context, id.ToIntOrZero(), false).ConfigureAwait(false);
             await ControlObjects.UI.SynchronizationContext;
 
             function?.ForceFunctionRecals(context.RunningApp, ControlObjects.NameRangesManager);
