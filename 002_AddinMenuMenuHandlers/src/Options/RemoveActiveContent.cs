@@ -39,12 +39,12 @@ namespace AddinMenu.MenuHandlers.Options
               // stop the scan of the rest of the sheet.
               try
               {
-                Excel.Shape shp = (Excel.Shape)activeSheet.Shapes.Item((object)x);
+                Excel.Shape shp = (Excel.Shape)activeSheet.Shapes.Item(x);
                 // Only shapes carrying OLE format, such as ActiveX controls and embedded objects,
                 // are collected; plain drawings and pictures are kept.
                 if (shp.OLEFormat != null)
                 {
-                  LogHelper.Info($"Found name={shp.Name}, sheet={activeSheet.Name} ole={shp.OLEFormat.progID} x={(object)shp.Left} y={(object)shp.Top} cell={shp.TopLeftCell.TryGetAddress()}");
+                  LogHelper.Info($"Found name={shp.Name}, sheet={activeSheet.Name} ole={shp.OLEFormat.progID} x={shp.Left} y={shp.Top} cell={shp.TopLeftCell.TryGetAddress()}");
                   shapesToDelete.Add(shp);
                   ++nrFound;
                 }
@@ -56,7 +56,7 @@ namespace AddinMenu.MenuHandlers.Options
             }
           }
         }
-        LogHelper.Info($"About to delete {(object)shapesToDelete.Count} objects");
+        LogHelper.Info($"About to delete {shapesToDelete.Count} objects");
         int nrDeleted = 0;
         foreach (Excel.Shape shape in shapesToDelete)
         {
@@ -64,7 +64,7 @@ namespace AddinMenu.MenuHandlers.Options
           // rather than aborting on the first failure.
           try
           {
-            LogHelper.Info($"Deleting name={shape.Name} ole={shape.OLEFormat.progID} x={(object)shape.Left} y={(object)shape.Top} cell={shape.TopLeftCell.TryGetAddress()}");
+            LogHelper.Info($"Deleting name={shape.Name} ole={shape.OLEFormat.progID} x={shape.Left} y={shape.Top} cell={shape.TopLeftCell.TryGetAddress()}");
             shape.Delete();
             ++nrDeleted;
           }
@@ -75,7 +75,7 @@ namespace AddinMenu.MenuHandlers.Options
         }
         // The found and deleted counts can differ when some deletes fail; the details of each
         // failure are in the log.
-        System.Windows.Forms.MessageBox.Show($"{(object)nrFound} shapes found, {(object)nrDeleted} deleted.\r\nCheck log for more info.", Ctrl.RM.GetString("TalveZo"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+        System.Windows.Forms.MessageBox.Show($"{nrFound} shapes found, {nrDeleted} deleted.\r\nCheck log for more info.", Ctrl.RM.GetString("TalveZo"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
       }
       catch (Exception ex)
       {
