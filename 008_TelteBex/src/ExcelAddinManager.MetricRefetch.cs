@@ -63,7 +63,7 @@ namespace TelteBex
 
                 List<int> allDefinitionIds = fileMetrics.Values.SelectMany(
                     fileWidgets => fileWidgets).Select(widget =>
-                    ((WidgetBaseInfo)widget).SchemaId).Distinct().ToList();
+                    widget.SchemaId).Distinct().ToList();
                 // A catch-up covers every definition in open files; a normal event only those
                 // named in the request, so {3,7} open with request {7,9} fetches just 7.
                 List<int> fetchedDefinitionIds = request.CatchUp
@@ -136,13 +136,13 @@ namespace TelteBex
                     System.Collections.Generic.ISet<int> selected =
                         MetricRefetchSelector.Select(request, widgets.Select(
                             widget => new MetricVersionState(
-                                ((WidgetBaseInfo)widget).SchemaId,
+                                widget.SchemaId,
                                 widget.Schema?.MetricDataVersion,
                                 widget.Schema?.MetricUpdatedAt)),
                             catchUpStates);
                     List<Widget> stale = widgets.Where(widget =>
                         selected.Contains(
-                        ((WidgetBaseInfo)widget).SchemaId)).ToList();
+                        widget.SchemaId)).ToList();
                     // Widgets already refreshing are dropped from this pass but mark the result
                     // Deferred, so their newer data is fetched later instead of being lost.
                     if (stale.Any(widget => widget.IsRefreshing))
@@ -155,7 +155,7 @@ namespace TelteBex
                         widget.Schema != null))
                     {
                         if (catalog != null && catalog.TryGetValue(
-                            ((WidgetBaseInfo)widget).SchemaId,
+                            widget.SchemaId,
                             out var catalogSchema))
                             ApplyCatalogFacts(
                                 widget.Schema, catalogSchema);
@@ -179,7 +179,7 @@ namespace TelteBex
                             {
                                 WidgetSchema catalogSchema =
                                     catalog != null && catalog.TryGetValue(
-                                        ((WidgetBaseInfo)widget).SchemaId,
+                                        widget.SchemaId,
                                         out var cs) ? cs : null;
                                 // The version only moves forward after a successful refresh,
                                 // taking the largest of stored, delivered and catalog values, e.g.
