@@ -364,7 +364,7 @@ public class ReportBuilder : DataExplorerBase, IReportMenuHandler
         // The first sheet in workbook order is used whose name is either the fixed extracted name
         // or the report's own name.
         var sheetName =
-            externalWb.Sheets.GetAllSheetNames().FirstOrDefault((Func<string, bool>) (n => n == ExtractedSheetName || n == metadata.Name));
+            externalWb.Sheets.GetAllSheetNames().FirstOrDefault(n => n == ExtractedSheetName || n == metadata.Name);
         return externalWb.Sheets[sheetName] as Worksheet;
     }
 
@@ -411,7 +411,7 @@ public class ReportBuilder : DataExplorerBase, IReportMenuHandler
         // from that file rather than from the open one.
         CallContext callContext = new AddinInterfaces.Models.CallContext(Ctrl.WP.GetOrCreateServerData(externalWbFilePath), Ctrl.UI);
         callContext.Cts = cancellationTokenSource;
-        callContext.RunningApp = AddinManager.CurrentContext((object) workbook, externalWbFilePath);
+        callContext.RunningApp = AddinManager.CurrentContext(workbook, externalWbFilePath);
 
         CallContext context = callContext;
         
