@@ -123,7 +123,7 @@ namespace TelteBex.Table
                 }
 
                 // retrieve last schema
-                var widget = new Widget(context.FilePath, (int)id, 0, true) { Schema = schema };
+                var widget = new Widget(context.FilePath, id, 0, true) { Schema = schema };
                 widget.Config = new WidgetConfig
                 {
                     Key = widget.Key,
