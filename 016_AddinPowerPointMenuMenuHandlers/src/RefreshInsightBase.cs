@@ -59,7 +59,7 @@ namespace AddinPowerPointMenu.MenuHandlers
                 {
                     // A link whose chart value is not a number gives id 0, and the request is
                     // still sent with it.
-                    var idConnectVis = ((string)shpInsightText.Key).GetChartValue().ToIntOrZero();
+                    var idConnectVis = shpInsightText.Key.GetChartValue().ToIntOrZero();
                     var filters = Ctrl.GlobalFilters.For(context.FilePath);
 
                     var datePicker = new DatePicker
