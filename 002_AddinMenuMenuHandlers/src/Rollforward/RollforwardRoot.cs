@@ -36,7 +36,7 @@ namespace AddinMenu.MenuHandlers.Rollforward
             {
                 if (context?.RunningApp == null) return false;
 
-                if (Ctrl.DataStorage == null || !Ctrl.DataStorage.IsForecastModel((object)context.RunningApp.Document))
+                if (Ctrl.DataStorage == null || !Ctrl.DataStorage.IsForecastModel(context.RunningApp.Document))
                 {
                     return false;
                 }
@@ -60,7 +60,7 @@ namespace AddinMenu.MenuHandlers.Rollforward
             {
                 // The running document is cast to a workbook; a failed cast is caught below and
                 // reported as having no ranges.
-                var workbook = ((object)context.RunningApp.Document).AsWorkbook();
+                var workbook = context.RunningApp.Document.AsWorkbook();
                 return Ctrl.NameRangesManager.DoesWorkbookContainName(workbook, RollforwardNames.RollforwardPrefix);
             }
             catch (Exception e)
