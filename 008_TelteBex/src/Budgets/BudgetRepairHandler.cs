@@ -67,7 +67,7 @@ namespace TelteBex.Budgets
             // callers can get a partial or empty list.
             try
             {
-                var workbook = ((object)context.RunningApp.Document).AsWorkbook();
+                var workbook = context.RunningApp.Document.AsWorkbook();
                 // A null sheet name scans every sheet in the workbook; otherwise only the named
                 // sheet is scanned.
                 if (worksheet == null)
@@ -129,7 +129,7 @@ namespace TelteBex.Budgets
                     var reportId = Convert.ToInt32(rangeName.Substring(index + "dr_budget_".Length));
                     // Metadata is read from the running document's workbook, not the workbook
                     // argument.
-                    var reportMetadata = GetReportMetadata(((object)context.RunningApp.Document).AsWorkbook(), reportId);
+                    var reportMetadata = GetReportMetadata(context.RunningApp.Document.AsWorkbook(), reportId);
 
                     var clonedReport = new AddinInterfaces.Models.Budgets.ClonedBudget()
                     {
