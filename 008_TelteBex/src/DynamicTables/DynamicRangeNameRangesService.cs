@@ -66,7 +66,7 @@ namespace TelteBex.DynamicTables
 
         private Workbook GetWorkbook(ICallContext context)
         {
-            return ((object)context.RunningApp.Document).AsWorkbook();
+            return context.RunningApp.Document.AsWorkbook();
         }
     }
 }
