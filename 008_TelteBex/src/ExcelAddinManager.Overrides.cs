@@ -249,9 +249,9 @@ namespace TelteBex
             {
                 // With no workbooks open, or when Workbooks cannot be read, this reports manual
                 // mode (false); only an exception in the checks falls through to true.
-                if (!HasCalculationProperty(((object)context.RunningApp.App).AsExcelApp()))
+                if (!HasCalculationProperty(context.RunningApp.App.AsExcelApp()))
                     return false;
-                var appContext = ((object)context.RunningApp.App).AsExcelApp();
+                var appContext = context.RunningApp.App.AsExcelApp();
                 return appContext.Calculation == XlCalculation.xlCalculationAutomatic;
             }
             catch (Exception e)
@@ -277,7 +277,7 @@ namespace TelteBex
 
         public override void EnableHostAppEvents(ICallContext c)
         {
-            ((object)c.RunningApp.App).AsExcelApp().SafeEnableEventsAndParamsAsync(true);
+            c.RunningApp.App.AsExcelApp().SafeEnableEventsAndParamsAsync(true);
         }
 
         public override void AddLastRefreshNow(ICallContext c)
