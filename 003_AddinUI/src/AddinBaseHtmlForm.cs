@@ -18,6 +18,10 @@ namespace AddinUI
 		/// </summary>
 		public virtual async Task InitializeAsync(bool connectControl=true)
 		{
+			WebView2.AddinWebView2LoadCompleted += AddinWebView2LoadCompleted;
+			WebView2.AddinWebView2CloseDialog += AddinWebView2CloseDialog;
+			WebView2.AddinWebView2UserOperation += OnWebView2UserOperation;
+
 			if(connectControl)
 			{
 				string pathToCache = Path.Combine(ControlObjects.AppContext.AppStoragePath, "edge_cache");
@@ -26,10 +30,6 @@ namespace AddinUI
 					GetSource(),
 					ControlObjects.AddinManager.AppContext.ConfigSettings.WebView2DebuggingPort);
 			}
-
-			WebView2.AddinWebView2LoadCompleted += AddinWebView2LoadCompleted;
-			WebView2.AddinWebView2CloseDialog += AddinWebView2CloseDialog;
-			WebView2.AddinWebView2UserOperation += OnWebView2UserOperation;
 		}
 
 		/// <summary>

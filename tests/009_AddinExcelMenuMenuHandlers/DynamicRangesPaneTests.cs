@@ -142,22 +142,13 @@ namespace Tests.AddinExcelMenu
             data.Setup(d => d.Add(It.IsAny<ICallContext>(), It.IsAny<DynamicRangeSchema>(), null))
                 .Returns<ICallContext, DynamicRangeSchema, AnalyticsData>((c, s, a) => Task.FromResult((added = s, new global::DotNetUtils.MultiParamResultHttp { Success = true })));
             run.Ctrl.DynamicRangesData = data.Object;
-            using (var user = new System.Windows.Forms.Timer { Interval = 50 })
+            Hosts.Windows.Reply("window:Accounts,Recover");
+            using (new System.Threading.Timer(_ =>
             {
-                user.Tick += (s, e) =>
-                {
-                    var forms = Application.OpenForms.Cast<Form>().ToList();
-                    var pick = forms.OfType<global::AddinExcelMenu.AddinForms.DynamicRanges.Recovery.RecoverDynamicRange>().FirstOrDefault();
-                    var list = pick?.Controls.OfType<ListBox>().First();
-                    if (list?.Items.Count > 0)
-                    {
-                        list.SelectedIndex = 0;
-                        pick.Controls.OfType<Button>().First().PerformClick();
-                    }
-                    var rename = forms.OfType<RenameDynamicRangeHtml>().FirstOrDefault(f => f.Model != null);
-                    rename?.Controls.OfType<global::AddinUI.AddinWebView2>().First().CoreWebView2.DeliverWebMessage("{\"messageType\":\"form_close\",\"dialogResult\":\"ok\"}");
-                };
-                user.Start();
+                var rename = Application.OpenForms.Cast<Form>().OfType<RenameDynamicRangeHtml>().FirstOrDefault(f => f.Model != null);
+                rename?.Controls.OfType<global::AddinUI.AddinWebView2>().First().CoreWebView2.DeliverWebMessage("{\"messageType\":\"form_close\",\"dialogResult\":\"ok\"}");
+            }, null, 0, 50))
+            {
                 var click = run.Click("dynamic_ranges_recover_ribbon");
                 Pump(() => click.IsCompleted && added != null);
             }
