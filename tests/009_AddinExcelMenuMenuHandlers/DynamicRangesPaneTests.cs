@@ -145,8 +145,13 @@ namespace Tests.AddinExcelMenu
             Hosts.Windows.Reply("window:Accounts,Recover");
             using (new System.Threading.Timer(_ =>
             {
-                var rename = Application.OpenForms.Cast<Form>().OfType<RenameDynamicRangeHtml>().FirstOrDefault(f => f.Model != null);
-                rename?.Controls.OfType<global::AddinUI.AddinWebView2>().First().CoreWebView2.DeliverWebMessage("{\"messageType\":\"form_close\",\"dialogResult\":\"ok\"}");
+                // Read off the forms' thread: a window opening or closing meanwhile is read again on the next tick.
+                try
+                {
+                    var rename = Application.OpenForms.Cast<Form>().OfType<RenameDynamicRangeHtml>().FirstOrDefault(f => f.Model != null);
+                    rename?.Controls.OfType<global::AddinUI.AddinWebView2>().First().CoreWebView2.DeliverWebMessage("{\"messageType\":\"form_close\",\"dialogResult\":\"ok\"}");
+                }
+                catch (Exception) { }
             }, null, 0, 50))
             {
                 var click = run.Click("dynamic_ranges_recover_ribbon");
