@@ -113,7 +113,7 @@ namespace AddinAPI.API
 			        Action<string> onSucccess = content =>
 			        {
 				        result.Item1 = true;
-				        result.Item2 = MultiParamResultExtensions.SuccessResult(true).Item2;
+				        result.Item2 = MultiParamResultHttp.CreateSuccess();
 				        success = true;
 			        };
 			
@@ -193,7 +193,7 @@ namespace AddinAPI.API
                         {
                             result.Item1 = (TReturn)customResponseDeserializer(content);
                         }
-                        result.Item2 = MultiParamResultExtensions.SuccessResult(result.Item1).Item2;
+                        result.Item2 = MultiParamResultHttp.CreateSuccess();
                         success = true;
                     };
 
@@ -248,7 +248,7 @@ namespace AddinAPI.API
                     // subclasses may override DoDecode.
                     string decodedContent = doDecode ? DoDecode(content) : content;
                     result.Item1 = decodedContent.Deserialize<TReturn>();
-                    result.Item2 = MultiParamResultExtensions.SuccessResult(result.Item1).Item2;
+                    result.Item2 = MultiParamResultHttp.CreateSuccess();
                     success = true;
                 };
 

@@ -89,7 +89,7 @@ namespace AddinAPI.API
                          {
                              try
                              {
-                                 result.Item2 = MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
+                                 result.Item2 = MultiParamResultHttp.CreateSuccess();
                                  LogHelper.Info($"GetWidgetImage -> saving to {targetFile}");
                                  File.WriteAllText(targetFile, content);
                                  result.Item1 = new DownloadedFileData
@@ -173,7 +173,7 @@ namespace AddinAPI.API
                         {
                             try
                             {
-                                result.Item2 = MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
+                                result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 LogHelper.Info($"GetWidgetImage -> saving to {targetFile}");
                                 File.WriteAllBytes(targetFile, Convert.FromBase64String(content));
                                 result.Item1 = new DownloadedFileData
@@ -256,7 +256,7 @@ namespace AddinAPI.API
                     {
                         try
                         {
-                            result.Item2 = MultiParamResultExtensions.SuccessResult<ImageAndInsightTextModel>().Item2;
+                            result.Item2 = MultiParamResultHttp.CreateSuccess();
                             ImageAndInsightTextResponse responseDeserialized = content.Deserialize<ImageAndInsightTextResponse>();
                             result.Item1 = new ImageAndInsightTextModel
                             {
@@ -321,7 +321,7 @@ namespace AddinAPI.API
                         {
                             try
                             {
-                                result.Item2 = MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
+                                result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 LogHelper.Info($"GetLogo -> saving to {targetFile}");
                                 File.WriteAllBytes(targetFile, Convert.FromBase64String(content));
                                 result.Item1 = new DownloadedFileData
@@ -474,7 +474,7 @@ namespace AddinAPI.API
                         traceIdHolder.TraceId = request.TraceId;
                         var response = AppContext.RestClient.Execute(request);
                         // Only success or failure matters here. The response body is ignored.
-                        return response.AfterResponse((content) => { result.Item2 = MultiParamResultExtensions.SuccessResult<bool>().Item2; }, (r) =>
+                        return response.AfterResponse((content) => { result.Item2 = MultiParamResultHttp.CreateSuccess(); }, (r) =>
                         {
                             result.Item2 = r;
                         });
@@ -538,7 +538,7 @@ namespace AddinAPI.API
                         }.Serialize(), ParameterType.RequestBody);
                     traceIdHolder.TraceId = request.TraceId;
                     var response = await Rest.ExecuteTaskAsyncEx(request, context.Cts.Token);
-                    return response.AfterResponse((content) => { result.Item2 = MultiParamResultExtensions.SuccessResult<bool>().Item2; }, (r) =>
+                    return response.AfterResponse((content) => { result.Item2 = MultiParamResultHttp.CreateSuccess(); }, (r) =>
                     {
                         result.Item2 = r;
                     });

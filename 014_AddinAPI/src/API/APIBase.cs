@@ -68,7 +68,7 @@ namespace AddinAPI.API
                 success = res.AfterResponse(content => //On Success
                     {
                         result.success = true;
-                        result.res = MultiParamResultExtensions.SuccessResult(false).Item2;
+                        result.res = MultiParamResultHttp.CreateSuccess();
                         success = true;
                     },
                     res => result.res = res); //on 403 or 408
@@ -127,7 +127,7 @@ namespace AddinAPI.API
                     else
                         result.res = (TReturn)customResponseDeserializer(content);
                         
-                    result.res2 = MultiParamResultExtensions.SuccessResult(false).Item2;
+                    result.res2 = MultiParamResultHttp.CreateSuccess();
                     success = true;
                 }, res => result.res2 = res, null, clientContextInfo);  //403 or 408
                 
@@ -178,7 +178,7 @@ namespace AddinAPI.API
                         // Subclasses can change this through DoDecode.
                         var str = doDecode ? DoDecode(content) : content;                        
                         result.res = str.Deserialize<TReturn>();                            
-                        result.res2 = MultiParamResultExtensions.SuccessResult(false).Item2;
+                        result.res2 = MultiParamResultHttp.CreateSuccess();
                         success = true;
                     },
                     res => result.res2 = res); //403 or 408

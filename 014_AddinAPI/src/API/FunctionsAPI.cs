@@ -66,7 +66,7 @@ namespace AddinAPI.API
                 LogHelper.Info($"Getting data for function id={WidgetHelpers.SafeSchemaId(function)} name={WidgetHelpers.SafeSchemaName(function)}");
                 success = response.AfterResponse(content =>
                 {
-                    result.Item2 = MultiParamResultExtensions.SuccessResult<WidgetProcessedData>().Item2;
+                    result.Item2 = MultiParamResultHttp.CreateSuccess();
                     var data = JsonUtils.Deserialize<FunctionDataResponse>(content);
                     data.DoDecode();
                     result.Item1 = DataProcessingExtensions.BuildFunctionData(context, function, data, keyToAddress);
@@ -267,7 +267,7 @@ namespace AddinAPI.API
                             }
                             return AppContext.RestClient.Execute(req).AfterResponse(content =>
                             {
-                                result.Item2 = MultiParamResultExtensions.SuccessResult<DrillDownModel>().Item2;
+                                result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 if (schema.Config.IsNewTable())
                                 {
                                     result.Item1 = BuildModelForExTable(context, content, schema, valuesColumn);
@@ -507,7 +507,7 @@ namespace AddinAPI.API
                                     var model = JsonUtils.Deserialize<DrillDownPaginationModel>(content);
                                     model?.DoDecode();
                                     result.Item1 = model;
-                                    result.Item2 = MultiParamResultExtensions.SuccessResult<DrillDownPaginationModel>().Item2;
+                                    result.Item2 = MultiParamResultHttp.CreateSuccess();
                                     // TryAdd keeps only the first model stored for a page. A null
                                     // model is stored as well. The merge loop then passes it on
                                     // only when it is the final page.

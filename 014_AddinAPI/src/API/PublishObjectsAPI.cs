@@ -96,7 +96,7 @@ namespace AddinAPI.API
                         // is the widget data call.
                         Extensions.OnHttpSuccess onSuccess = (content) =>
                         {
-                            result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
+                            result.Item2 = MultiParamResultHttp.CreateSuccess();
                             LogHelper.Info($"GetWidgetImage -> saving to {targetFile}");
                             File.WriteAllText(targetFile, content);
                             result.Item1 = new DownloadedFileData { Path = targetFile };
@@ -167,7 +167,7 @@ namespace AddinAPI.API
                         {
                             try
                             {
-                                result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
+                                result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 LogHelper.Info($"GetWidgetImage -> saving to {targetFile}");
                                 // The server sends the image as base64 text. A malformed body
                                 // throws here and is caught below, so a bad payload counts as a
@@ -247,7 +247,7 @@ namespace AddinAPI.API
 
                     Extensions.OnHttpSuccess onSuccess = (content) =>
                     {
-                        result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<ImageAndInsightTextModel>().Item2;
+                        result.Item2 = MultiParamResultHttp.CreateSuccess();
                         // A deserialize or base64 failure here is not caught inside the callback,
                         // so it reaches the outer catch and the attempt is retried.
                         var model = content.Deserialize<ImageAndInsightTextResponse>();
@@ -311,7 +311,7 @@ namespace AddinAPI.API
                         {
                             try
                             {
-                                result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<DownloadedFileData>().Item2;
+                                result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 LogHelper.Info($"GetLogo -> saving to {targetFile}");
                                 File.WriteAllBytes(targetFile, Convert.FromBase64String(content));
                                 result.Item1 = new DownloadedFileData { Path = targetFile };
@@ -476,7 +476,7 @@ namespace AddinAPI.API
                         // Only the status matters for prepare calls; the response body is ignored.
                         Extensions.OnHttpSuccess onSuccess = (content) =>
                         {
-                            result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<bool>().Item2;
+                            result.Item2 = MultiParamResultHttp.CreateSuccess();
                         };
                         Extensions.OnHttpForbiddenOrTimeout onCustomHttpError = (res) => { result.Item2 = res; };
                         return response.AfterResponse(onSuccess, onCustomHttpError);
@@ -542,7 +542,7 @@ namespace AddinAPI.API
 
                     Extensions.OnHttpSuccess onSuccess = (content) =>
                     {
-                        result.Item2 = Talvezo.DotNet.Utils.MultiParamResultExtensions.SuccessResult<bool>().Item2;
+                        result.Item2 = MultiParamResultHttp.CreateSuccess();
                     };
                     Extensions.OnHttpForbiddenOrTimeout onCustomHttpError = (res) => { result.Item2 = res; };
                     return response.AfterResponse(onSuccess, onCustomHttpError);

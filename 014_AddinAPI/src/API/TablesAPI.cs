@@ -127,7 +127,7 @@ namespace AddinAPI.API
                     var response = await Rest.ExecuteTaskAsyncEx(request, context.Cts.Token, restContext);
                     success = response.AfterResponse(content =>
                         {
-                            ret.Item2 = MultiParamResultExtensions.SuccessResult<WidgetProcessedData>().Item2;
+                            ret.Item2 = MultiParamResultHttp.CreateSuccess();
                             ret.Item1 = DataProcessingExtensions.ToDataTableAndUniqueValuesTableNew(context, content, table.Schema, table.Schema.Values.IsNullOrEmpty() ? null : table.Schema.Values.FirstOrSelectedValue());
                             LogPayload(context, content, $"extable_data_res_{table.SchemaId}.json");
                             success = true;

@@ -112,7 +112,7 @@ namespace AddinAPI.API
                                                    return AppContext.RestClient.Execute(request).AfterResponse(
                                                             successAction: content =>
                                                                            {
-                                                                               result.Item2 = MultiParamResultExtensions.SuccessResult<DrillDownModel>().Item2;
+                                                                               result.Item2 = MultiParamResultHttp.CreateSuccess();
                                                                                result.Item1 = content.Deserialize<DrillDownModel>();
                                                                                // Set before the null check below, so a body that
                                                                                // deserializes to null throws here and is caught as
