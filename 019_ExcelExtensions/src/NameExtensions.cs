@@ -33,6 +33,14 @@ namespace ExcelExtensions
             }
         }
 
+        /// <summary>True when the name's RefersTo begins with that sheet, plain or quoted ("=Sheet1!..." or "='My Sheet'!...").</summary>
+        public static bool RefersToSheet(this Name name, string sheetName)
+        {
+            string refersTo = name.RefersTo?.ToString();
+            return refersTo != null && (refersTo.StartsWith($"={sheetName}!", StringComparison.OrdinalIgnoreCase)
+                || refersTo.StartsWith($"='{sheetName.Replace("'", "''")}'!", StringComparison.OrdinalIgnoreCase));
+        }
+
         /// <summary>True when the name refers to a deleted sheet or cells (#REF!).</summary>
         public static bool ContainsDeletedSheetName(this Name name)
         {

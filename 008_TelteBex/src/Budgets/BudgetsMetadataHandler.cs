@@ -85,9 +85,7 @@ namespace TelteBex.Budgets
         // the id. The sheet filter requires RefersTo to begin with this sheet's name, plain or
         // quoted, followed by "!".
         var allBudgetObjects = _NameRangesManager.GetNamesByNameRegex(workbook,
-          new Regex($"^{prefixName}")).Where(n => n.RefersTo != null &&
-            (n.RefersTo.ToString().StartsWith($"={sheetName}!", StringComparison.Ordinal) ||
-             n.RefersTo.ToString().StartsWith($"='{sheetName.Replace("'", "''")}'!", StringComparison.Ordinal))).ToList().OrderBy(n =>
+          new Regex($"^{prefixName}")).Where(n => n.RefersToSheet(sheetName)).ToList().OrderBy(n =>
           {
             try
             {

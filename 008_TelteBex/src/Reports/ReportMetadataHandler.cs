@@ -85,9 +85,7 @@ namespace TelteBex.Reports
                 var allRangeNames = _NameRangesManager.GetNamesByNameRegex(workbook, new Regex($"^{reportRangeName}"));
                 // The sheet filter requires RefersTo to start with this sheet's name, plain or
                 // quoted, followed by "!".
-                foreach (Name name in allRangeNames.Where(n => n.RefersTo != null
-                        && (n.RefersTo.ToString().StartsWith($"={sheetName}!", StringComparison.OrdinalIgnoreCase)
-                            || n.RefersTo.ToString().StartsWith($"='{sheetName.Replace("'", "''")}'!", StringComparison.OrdinalIgnoreCase)))
+                foreach (Name name in allRangeNames.Where(n => n.RefersToSheet(sheetName))
                     .OrderBy(n =>
                     {
                         // Names whose range cannot be read sort by -1, so they come first rather
