@@ -50,7 +50,7 @@ namespace AddinMenu.MenuHandlers.Agent
 
             // Entries that are null or have an empty name are dropped before counting, so total
             // reflects only listed functions.
-            var all = (Schemas ?? new WidgetSchemas())
+            var all = Schemas
                 .Where(s => s != null && !string.IsNullOrEmpty(s.Name))
                 .Select(s => new
                 {
