@@ -72,7 +72,7 @@ namespace AddinManagers.Managers
                     FileBoxName = context.File.FileBoxName,
                     UserName = context.UI.AddinManager.AppContext.ConfigSettings.UserName,
                     DocumentVersionId = context.File.DocumentVersionId,
-                    DocumentId = context.File.DocumentVersionId
+                    DocumentId = context.File.DocumentId
                 };
             }
         }
