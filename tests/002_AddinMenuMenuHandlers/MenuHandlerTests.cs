@@ -291,14 +291,17 @@ namespace Tests.AddinMenu
             {
                 using (var run = new BackendRun())
                 {
-                    var context = AnalysisCall(run, "B2:B3");
+                    // A range's top cell holds its total: it shows 100%, the cells below are its shares.
+                    var context = AnalysisCall(run, "B2:B4");
                     var sheet = (Worksheet)context.RunningApp.Sh;
-                    sheet.Range["B2"].Value2 = 10.5;
-                    sheet.Range["B3"].Value2 = 29.5;
+                    sheet.Range["B2"].Value2 = 40.0;
+                    sheet.Range["B3"].Value2 = 10.5;
+                    sheet.Range["B4"].Value2 = 29.5;
 
                     await Build(run, context).OnRibbonClick(new Hosts.Control { Id = "vertical_analysis_abs" });
 
-                    Assert.Equal("=ABS(29.5/40)", (string)sheet.Range["C3"].Formula);
+                    Assert.Equal("=1/1", (string)sheet.Range["C2"].Formula);
+                    Assert.Equal("=ABS(29.5/40)", (string)sheet.Range["C4"].Formula);
                 }
             }
             finally

@@ -90,6 +90,11 @@ public abstract class VerticalAnalysisBase : AnalysisBase
                 selectedRange = selection.DirectPrecedents;
                 selectedCell = selectedRange.Cells[1];
             }
+            else
+            {
+                // The top cell holds the whole, so the sums and shares are of the cells below it.
+                selectedRange = selection.Offset[1].Resize[selection.Count - 1];
+            }
             // Three sums are computed so that both modes can be built in one pass. Example: values
             // 30, -10 give 40, 30 and -10.
             double sumValue = (double)selectedRange.SumRange((num) => Math.Abs(num), context.Cts.Token);
