@@ -8,8 +8,10 @@ using System.Threading.Tasks;
 using AddinAPI.API;
 using AddinAPI.Urls;
 using AddinInterfaces.Models;
+using AddinInterfaces.Models.Widgets;
 using Newtonsoft.Json.Linq;
 using SyncInterfaces.Models;
+using Talvezo.DotNet.ServerModels;
 using Xunit;
 
 namespace Tests.AddinAPI
@@ -39,6 +41,25 @@ namespace Tests.AddinAPI
 
             Assert.True(files.LoadFromOpenFilesReports(polled.TrackedVersions));
             Assert.False(context.File.IsLatestVersion);
+        }
+
+        // Repairing a table clones it (CloneTableWidget); adding that table afterwards asks for its schema as a table
+        // (GetWidgetSchema, WidgetKind.Table), which answers the table itself, not the clone made from it.
+        [Fact]
+        public async Task GetWidgetSchema_OfAClonedTableAnswersTheTableNotItsClone()
+        {
+            _b.Ctrl.TemplatesAPI = new TemplatesAPI(_b.App.Object, _b.Ctrl);
+            var api = new DrAPI(_b.App.Object, _b.Ctrl, new TableUrls("m"));
+            var call = _b.Call();
+            var (clone, cloned) = await api.CloneTableWidget(call, 201, WidgetBaseInfo.BuildWidgetKey(201, 0), "Sheet1");
+
+            var (schema, http) = await api.GetWidgetSchema(call, 201, WidgetBaseInfo.BuildWidgetKey(201, 0), WidgetKind.Table);
+
+            Assert.True(cloned.Success);
+            Assert.NotEqual(201, clone.Id);
+            Assert.True(http.Success);
+            Assert.Equal(201, schema.Id);
+            Assert.Equal("Revenue by region", schema.Name);
         }
 
         // Submitting and publishing upload the workbook as a file (RestSharp multipart): a new filebox (CreateFileBox),

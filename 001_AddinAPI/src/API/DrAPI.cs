@@ -366,9 +366,10 @@ namespace AddinAPI.API
                             gotSuccess = true;
                             result.result = MultiParamResultHttp.CreateSuccess();
                             result.widgetSchema = FromJson(widgetKey, content, true);
-                            // Stored under the widget id passed in, not under any id from the
-                            // response. TryAdd keeps an existing entry for that key.
-                            _widgetSchemaCache.TryAdd((widgetId, AddinInterfaces.Models.Widgets.SchemaSource.DbTable), result.widgetSchema);
+                            // Stored under the clone's own id from the response, not under the
+                            // widget id passed in (the source table's). TryAdd keeps an existing
+                            // entry for that key. A null schema has no id and is not cached.
+                            if (result.widgetSchema != null) _widgetSchemaCache.TryAdd((result.widgetSchema.Id, AddinInterfaces.Models.Widgets.SchemaSource.DbTable), result.widgetSchema);
                         }
 
                         return res.AfterResponse(OnSuccess, OnTimeout);

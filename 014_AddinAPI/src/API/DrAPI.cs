@@ -375,9 +375,9 @@ namespace AddinAPI.API
                                 result.Item2 = MultiParamResultHttp.CreateSuccess();
                                 result.Item1 = FromJson(widgetKey, content, addFilters);
 
-                                if (!_widgetSchemaCache.ContainsKey(widgetId))
+                                if (result.Item1 != null && !_widgetSchemaCache.ContainsKey(result.Item1.Id))
                                 {
-                                    _widgetSchemaCache[widgetId] = result.Item1;
+                                    _widgetSchemaCache[result.Item1.Id] = result.Item1;
                                 }
                             }, res => { result.Item2 = res; }, null
                         );
