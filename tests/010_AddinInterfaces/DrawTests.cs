@@ -122,5 +122,20 @@ namespace Tests.AddinInterfaces
             Assert.Null(sheet.Range["A3"].Value2);
             Assert.Equal("note", sheet.Range["C3"].Value2);
         }
+
+        // Updating a published chart item with its own chart (re-selected) keeps the chart's object named after the item.
+        [Fact]
+        public void PublishedChartUpdatedWithItsOwnChartKeepsTheItemsName()
+        {
+            var chartObject = new Mock<ChartObject>();
+            chartObject.SetupProperty(o => o.Name, "DR_PUBv2_1");
+            var chart = new Mock<Chart>();
+            chart.Setup(c => c.Parent).Returns(chartObject.Object);
+            var item = new PublishChartItem { Name = "DR_PUBv2_1", Object = chart.Object, Type = PublishSelectorType.chart };
+
+            Assert.True(PublishObjectDraw.Update(null, item, new SelectedChart(chart.Object)));
+
+            Assert.Equal("DR_PUBv2_1", chartObject.Object.Name);
+        }
     }
 }

@@ -41,10 +41,10 @@ namespace AddinInterfaces.Models
             var selectedChart = (SelectedChart)selectionHelperSelectedObject;
             var oldChart = (Chart) Object;
 
-            // The new chart takes this item's name before the old one is reset, so the name is
-            // handed over from old to new.
-            selectedChart.Chart.TryRenameChart(Name);
+            // The old chart is reset before the new one takes this item's name, so the name is
+            // handed over from old to new, and kept when both are the same chart.
             oldChart.TryRenameChart("Chart");
+            selectedChart.Chart.TryRenameChart(Name);
             Object = selectedChart.Chart;
             Address = selectedChart.Chart.TryGetChartTitle();
         }
