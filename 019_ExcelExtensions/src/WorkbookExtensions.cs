@@ -657,9 +657,10 @@ namespace ExcelExtensions
         /// </summary>
         public static bool SetNamedValueWithRetry(this Workbook wb,string namedRange, string value, int maxRetries = 5)
         {
-            // The return value is true only when the last attempt still found Excel busy. Success
-            // and non-busy failures both return false.
+            // The return value is true only when the value was set. Excel still busy after the
+            // last attempt, or any other failure, returns false.
             var isServerBusy = false;
+            var valueSet = false;
             // retryCount is raised before each attempt, so attempts run with counts 2, 3, 4, 5 and
             // 6. With maxRetries 5 that allows at most five attempts.
             var retryCount = 1;
@@ -671,6 +672,7 @@ namespace ExcelExtensions
                     wb.Names.Item(namedRange).Value =
                         value;
                     isServerBusy = false;
+                    valueSet = true;
                 }
                 catch (COMException comException)
                 {
@@ -702,7 +704,7 @@ namespace ExcelExtensions
 
             } while (isServerBusy && retryCount <= maxRetries);
 
-            return isServerBusy;
+            return valueSet;
         }
 
 
