@@ -49,7 +49,9 @@ namespace AddinMenu.MenuHandlers.Options
 
                 _highlightTimer.Interval = HighlightTimerIntervalInMiliSec;
                 // The callback captures this call's context so the removal step acts on the same
-                // document that was highlighted.
+                // document that was highlighted. The previous run's callback is unsubscribed before
+                // it is overwritten, so only this one fires on the next tick.
+                _highlightTimer.Tick -= _elapsedCallback;
                 _elapsedCallback = async (sender, args) => await OnHighlightTimerElapsedWithContext(sender, args, context);
                 _highlightTimer.Tick += _elapsedCallback;
                 WinFormsTimer.SafeEnable(_highlightTimer, true);
