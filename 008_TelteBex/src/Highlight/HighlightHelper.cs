@@ -56,7 +56,7 @@ namespace TelteBex.Highlight
                     return Task.FromResult(false);
                 }
 
-                Excel.Shape addedShape = wsToHighlight.Shapes.AddShape(Microsoft.Office.Core.MsoAutoShapeType.msoShapeRectangle, rangeToHighlight.Left, rangeToHighlight.Top, rangeToHighlight.Width, rangeToHighlight.Height);
+                Excel.Shape addedShape = wsToHighlight.Shapes.AddShape(Microsoft.Office.Core.MsoAutoShapeType.msoShapeRectangle, (float)rangeToHighlight.Left, (float)rangeToHighlight.Top, (float)rangeToHighlight.Width, (float)rangeToHighlight.Height);
                 if (addedShape == null)
                 {
                     LogHelper.Error($"{GetType().Name}.Highlight - Failed adding shape under worksheet = {wsToHighlight.Name}");
