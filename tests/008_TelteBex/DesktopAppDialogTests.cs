@@ -173,6 +173,26 @@ namespace Tests.TelteBex
             Assert.True(ExcelAddinTests.Wait(() => Hosts.Windows.Shown.Any(w => w.Contains($"{name} (range ='Sheet1'!$A$1:$B$3)"))));
         });
 
+        // Highlight: the published range's marker on Sheet1 is removed three seconds later, though another sheet was
+        // activated meanwhile.
+        [Fact]
+        public void HighlightMarkerLeavesThePublishedRangeAfterAnotherSheetIsActivated() => Run("highlight_addin_objects", (backend, press, label) =>
+        {
+            var book = ((ApplicationClass)ExcelDna.Integration.ExcelDnaUtil.Application).ActiveWorkbook;
+            press("connect_file");
+            Assert.True(ExcelAddinTests.Wait(() => label("process_name") == "PROCESS: Start"));
+            Hosts.Windows.Reply("select:Sheet1!A1:B4", "window:Sales overview,Publish to Dashboard");
+            press("published_objects_dashboards");
+            Assert.True(ExcelAddinTests.Wait(() => Get(backend, "api/dashboards/widgets").Any()));
+            Func<int> markers = () => { var n = 0; UiThread.Context.Send(_ => n = ((Worksheet)book.Worksheets["Sheet1"]).Shapes.Count, null); return n; };
+            Environment.SetEnvironmentVariable("PRESS_WAIT_MS", "500"); // the press returns within the three seconds
+            try { press("highlight_objects"); }
+            finally { Environment.SetEnvironmentVariable("PRESS_WAIT_MS", null); }
+            Assert.True(ExcelAddinTests.Wait(() => markers() == 1));
+            UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "Other"), null);
+            Assert.True(ExcelAddinTests.Wait(() => markers() == 0));
+        });
+
         private static void Run(string features, Action<Backend.BackendServer, Action<string>, Func<string, string>> test)
         {
             Environment.SetEnvironmentVariable("ADDIN_FEATURES", features);

@@ -45,14 +45,15 @@ namespace AddinMenu.MenuHandlers.Options
             {
                 Ctrl.API.SendTrackAnalytics(Analytics(context), context.Cts.Token);
 
-                await Ctrl.HighlightObjectsManager.HighlightObjects(context, GetObjectsToHighlightFromActiveSheet(context));
+                var objectsToHighlight = GetObjectsToHighlightFromActiveSheet(context);
+                await Ctrl.HighlightObjectsManager.HighlightObjects(context, objectsToHighlight);
 
                 _highlightTimer.Interval = HighlightTimerIntervalInMiliSec;
-                // The callback captures this call's context so the removal step acts on the same
-                // document that was highlighted. The previous run's callback is unsubscribed before
-                // it is overwritten, so only this one fires on the next tick.
+                // The callback captures this call's context and objects so the removal step acts on
+                // the same document and objects that were highlighted. The previous run's callback
+                // is unsubscribed before it is overwritten, so only this one fires on the next tick.
                 _highlightTimer.Tick -= _elapsedCallback;
-                _elapsedCallback = async (sender, args) => await OnHighlightTimerElapsedWithContext(sender, args, context);
+                _elapsedCallback = async (sender, args) => await OnHighlightTimerElapsedWithContext(sender, args, context, objectsToHighlight);
                 _highlightTimer.Tick += _elapsedCallback;
                 WinFormsTimer.SafeEnable(_highlightTimer, true);
 
@@ -82,7 +83,7 @@ namespace AddinMenu.MenuHandlers.Options
             return objectsToHighlight;
         }
 
-        private async Task OnHighlightTimerElapsedWithContext(object sender, EventArgs args, ICallContext context)
+        private async Task OnHighlightTimerElapsedWithContext(object sender, EventArgs args, ICallContext context, List<IHighlightObject> highlightedObjects)
         {
             try
             {
@@ -99,9 +100,9 @@ namespace AddinMenu.MenuHandlers.Options
                 // state.
                 await Ctrl.UI.SynchronizationContext;
 
-                // The object list is recomputed from whichever sheet is active now, not the list
-                // that was highlighted.
-                await Ctrl.HighlightObjectsManager.RemoveHighlightFromObjects(context, GetObjectsToHighlightFromActiveSheet(context));
+                // The objects highlighted in Do carry their own ranges, so their markers are removed
+                // whichever sheet is active now.
+                await Ctrl.HighlightObjectsManager.RemoveHighlightFromObjects(context, highlightedObjects);
             }
             finally
             {
