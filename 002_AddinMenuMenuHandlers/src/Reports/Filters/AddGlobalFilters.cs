@@ -73,6 +73,9 @@ namespace AddinMenu.MenuHandlers.Reports.Filters
                                 TemplateIds = templateIds,
                             };
                             var appResult = await Ctrl.ExternalAppAPI.GetFiltersExternalInfo(electronModel, context.Cts.Token).ConfigureAwait(false);
+                            // Back on the UI context: both commands below read and write the
+                            // workbook through Excel interop.
+                            await Ctrl.UI.SynchronizationContext;
 
                             // An invalid context from the picker means the user cancelled. The
                             // method returns without writing anything to the sheet.
@@ -90,6 +93,7 @@ namespace AddinMenu.MenuHandlers.Reports.Filters
                                     // A null result means the filter could not be stored. The user
                                     // sees an error and no cells or ribbon entry are created.
                                     FilterValues filterValues = await Ctrl.GlobalFilters.AddOrReplaceFilter(context, appResult.ContextId, null).ConfigureAwait(false);
+                                    await Ctrl.UI.SynchronizationContext;
                                     if (filterValues is null)
                                     {
                                         Ctrl.Alerts.ErrorMessage("Error adding global filter.");
