@@ -202,9 +202,9 @@ namespace TelteBex
         }
 
         [ExcelFunction(Name = FunctionListDateFunctionNew, IsMacroType = true, Description = "Get value of the function list date.", IsHidden = true)]
-        public static string FunctionListDate(string functionKey, int listId)
+        public static int FunctionListDate(string functionKey, int listId)
         {
-            return GetFunctionFilterInternal(functionKey, listId, false, "List");
+            return GetFunctionFilterInternal(functionKey, listId, true, "List").ToIntOrZero();
         }
 
         [ExcelFunction(Name = FunctionListNameFunctionNew, IsMacroType = true, Description = "Get name of the function list.", IsHidden = true)]

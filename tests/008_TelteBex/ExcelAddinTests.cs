@@ -160,6 +160,22 @@ namespace Tests.TelteBex
             Assert.True(Wait(() => Equals(Recalculated(app, "Sheet1!C2"), 2950.0) && Equals(Recalculated(app, "Sheet1!C3"), 6950.0)));
         });
 
+        // A date list on the function (1 Jan 2024 picked): DR.FUNCTIONLISTDATE gives its Excel date, as DR.TABLELISTDATE gives a table list's.
+        [Fact]
+        public void FunctionListDateGivesTheDateListsExcelDate() => WithAddedFunction((app, book, press, ribbon) =>
+        {
+            var menu = Menu(ribbon);
+            global::AddinInterfaces.Interfaces.ICallContext context = null;
+            UiThread.Context.Send(_ => context = menu.CurrentCallingContext(ExcelHost.Host.Control(app, "", "refresh_ribbon")), null);
+            var revenue = menu.Ctrl.WP.Widgets.For(context).GetFunctionByKey("101_0");
+            var day = new global::AddinInterfaces.Models.TemplateField { Id = 3, Name = "Day", Type = "Date", TableId = 1 };
+            revenue.CustomWidgetFilters.UpdateFilterValue(new global::AddinInterfaces.Models.Filters.FilterValues(revenue,
+                new global::AddinInterfaces.Models.Filters.FunctionFilter(day, "Day", revenue.Key, true), new System.Collections.Generic.List<string> { "1704067200" }));
+            object cell = null;
+            UiThread.Context.Send(_ => cell = ExcelHost.Host.Calculate(app, "C2=DR.FUNCTIONLISTDATE(Revenue,3)"), null);
+            Assert.Equal(45292, cell);
+        });
+
         // DR.INCLUDE of a range gives its cells' values; an empty cell among them gives none.
         [Fact]
         public void IncludeOfARangeWithAnEmptyCellGivesTheOtherCellsValues()
