@@ -160,12 +160,7 @@ namespace Tests.TelteBex
         [Fact]
         public void ManagePublishedItemsChangeRangeMovesTheItemToTheSelectedRange() => Run(null, (backend, press, label) =>
         {
-            var book = ((ApplicationClass)ExcelDna.Integration.ExcelDnaUtil.Application).ActiveWorkbook;
-            press("connect_file");
-            Assert.True(ExcelAddinTests.Wait(() => label("process_name") == "PROCESS: Start"));
-            Hosts.Windows.Reply("select:Sheet1!A1:B4", "window:Sales overview,Publish to Dashboard");
-            press("published_objects_dashboards");
-            Assert.True(ExcelAddinTests.Wait(() => Get(backend, "api/dashboards/widgets").Any()));
+            var book = ConnectAndPublish(backend, press, label);
             string name = null, to = null;
             UiThread.Context.Send(_ => { foreach (Name n in book.Names) if (n.Name.StartsWith("DR_PUBv2_")) (name, to) = (n.Name, Convert.ToString(n.RefersTo)); }, null);
             Hosts.Windows.Reply("select:Sheet1!A1:B3", $"window:{name} (range {to}),Change range");
@@ -178,12 +173,7 @@ namespace Tests.TelteBex
         [Fact]
         public void HighlightMarkerLeavesThePublishedRangeAfterAnotherSheetIsActivated() => Run("highlight_addin_objects", (backend, press, label) =>
         {
-            var book = ((ApplicationClass)ExcelDna.Integration.ExcelDnaUtil.Application).ActiveWorkbook;
-            press("connect_file");
-            Assert.True(ExcelAddinTests.Wait(() => label("process_name") == "PROCESS: Start"));
-            Hosts.Windows.Reply("select:Sheet1!A1:B4", "window:Sales overview,Publish to Dashboard");
-            press("published_objects_dashboards");
-            Assert.True(ExcelAddinTests.Wait(() => Get(backend, "api/dashboards/widgets").Any()));
+            var book = ConnectAndPublish(backend, press, label);
             Func<int> markers = () => { var n = 0; UiThread.Context.Send(_ => n = ((Worksheet)book.Worksheets["Sheet1"]).Shapes.Count, null); return n; };
             Environment.SetEnvironmentVariable("PRESS_WAIT_MS", "500"); // the press returns within the three seconds
             try { press("highlight_objects"); }
@@ -192,6 +182,18 @@ namespace Tests.TelteBex
             UiThread.Context.Send(_ => ExcelHost.Host.AddSheet(book, "Other"), null);
             Assert.True(ExcelAddinTests.Wait(() => markers() == 0));
         });
+
+        // Connects the workbook and publishes Sheet1!A1:B4 to the Sales overview dashboard; answers the workbook.
+        private static Workbook ConnectAndPublish(Backend.BackendServer backend, Action<string> press, Func<string, string> label)
+        {
+            var book = ((ApplicationClass)ExcelDna.Integration.ExcelDnaUtil.Application).ActiveWorkbook;
+            press("connect_file");
+            Assert.True(ExcelAddinTests.Wait(() => label("process_name") == "PROCESS: Start"));
+            Hosts.Windows.Reply("select:Sheet1!A1:B4", "window:Sales overview,Publish to Dashboard");
+            press("published_objects_dashboards");
+            Assert.True(ExcelAddinTests.Wait(() => Get(backend, "api/dashboards/widgets").Any()));
+            return book;
+        }
 
         private static void Run(string features, Action<Backend.BackendServer, Action<string>, Func<string, string>> test)
         {
